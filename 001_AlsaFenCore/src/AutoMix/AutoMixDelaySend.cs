@@ -1,0 +1,6 @@
+namespace AlsaFen.Core.AutoMix;
+
+/// <summary>
+/// TrackId is both this record's property and the value given to the base.
+/// </summary>
+public sealed record AutoMixDelaySend(ulong TrackId, double SendDb) : AutoMixAction(TrackId);

@@ -1,0 +1,536 @@
+using System.Collections.Immutable;
+using AlsaFen.Core.Model;
+using AlsaFen.Engine;
+namespace AlsaFen.Core;
+/// <summary>The editable project plus engine, undo and project operations shared by every UI.</summary>
+public sealed partial class DawSession : IDisposable
+{
+    /// <summary>Duplicates the track and everything it contains, chosen routes, sends and plugins included.</summary>
+    /// <remarks>
+    /// External input and MIDI output are left off so the copy cannot talk over the original.
+    /// </remarks>
+    public ulong DuplicateTrack(ulong id)
+    {
+        // Rejects an unknown id before any plugin state is captured or ids are reserved.
+        RequireTrackIndex(id);
+        HashSet<ulong> originalIds = Project.Subtree(id).Select(t => t.Id).ToHashSet();
+        // Plugin states are captured first so the copied devices carry the current plugin settings
+        // rather than the last saved ones.
+        CapturePluginStates(t => t.Id == id || originalIds.Contains(t.Id), false, false);
+        Project source = Project;
+        var family = source.Subtree(id);
+        ulong nextTrack = source.NextTrackId, nextClip = source.NextClipId, nextMod = source.NextModulationId;
+        // Every track in the subtree gets a fresh id in subtree order, taken from NextTrackId; the
+        // counter is written back to the project in the same update.
+        var ids = family.ToDictionary(t => t.Id, _ => nextTrack++);
+        foreach (TrackModel track in family)
+            Claim(track);
+
+        // Thins automation lanes that hold more points than the limit for their kind; volume and
+        // trim lanes have their own, separate limit.
+        void Claim(TrackModel track)
+        {
+            foreach (AutomationLane lane in track.Automation)
+            {
+                bool volume = lane.Parameter == ParameterKey.Volume || lane.Parameter == ParameterKey.TrimDb;
+                // Loops until the lane is at or under its limit; each pass inserts a point and
+                // re-sorts the lane.
+                while (volume && lane.Points.Count > AutomationLane.VolumePointLimit ||
+                       !volume && lane.Points.Count > AutomationLane.PointLimit)
+                {
+                    double width = lane.TimelineEnd - lane.TimelineStart;
+                    // Starts below any possible jump so the first qualifying gap always wins the
+                    // comparison.
+                    double highest = (volume ? -1e9 : ParameterSpec.Of(lane.Parameter).Minimum) - 1;
+                    int gap = 1;
+                    double strongest = highest;
+                    for (int i = 0; i < lane.Points.Count - 1; i++)
+                    {
+                        double a = lane.Points[i].TimelineBeat, c = lane.Points[i + 1].TimelineBeat;
+                        // Only continuous parameters with points closer together than the lane
+                        // width divided by PointLimit are considered.
+                        if (!ParameterSpec.Of(lane.Parameter).Continuous || c - a > width / AutomationLane.PointLimit)
+                            continue;
+                        double empty = a - (c - a) / 2;
+                        // The lower bound keeps the new point at least MinimumGap after the
+                        // previous point; for the first gap it keeps it inside the lane start.
+                        empty = Math.Clamp(empty,
+                            i == 0 ? lane.TimelineStart : lane.Points[i - 1].TimelineBeat + AutomationLane.MinimumGap,
+                            i == 0 ? a - AutomationLane.MinimumGap : c - 2 * AutomationLane.MinimumGap);
+                        double value = lane.Sample(empty);
+                        // A point is only inserted here when its value reads back unchanged in the
+                        // lane, so the curve keeps its shape.
+                        if (new AutomationPoint(empty, value).ValueIn(lane) == value)
+                        {
+                            lane.Points.Insert(i + 1, new AutomationPoint(empty, value));
+                            // Skips over the point just inserted so the next comparison starts at
+                            // the original following point.
+                            i++;
+                            continue;
+                        }
+                        double jump = Math.Abs(lane.Points[i + 1].Value - lane.Points[i].Value);
+                        if (jump > highest)
+                        {
+                            highest = jump;
+                            gap = i;
+                            strongest = lane.Points[i + 1].Value;
+                        }
+                    }
+                    // Only volume lanes can throw here, and only while highest is still at or
+                    // below its starting sentinel.
+                    if (highest <= (volume ? -1e9 : 0.02) && volume)
+                        throw new InvalidOperationException("An audio track cannot be duplicated with more than 63 level changes.");
+                    // The new point sits midway between the two points of the largest jump, kept
+                    // at least MinimumGap inside the lane ends.
+                    lane.Points.Insert(gap + 1, new AutomationPoint(
+                        Math.Clamp((lane.Points[gap].TimelineBeat + lane.Points[gap + 1].TimelineBeat) / 2,
+                            lane.TimelineStart + AutomationLane.MinimumGap, lane.TimelineEnd - AutomationLane.MinimumGap),
+                        volume ? AutomationPoint.THold : (lane.Points[gap].Value + strongest) / 2));
+                    // Keeps the points in beat order after the insert, which the gap search relies
+                    // on.
+                    lane.Points.Sort((a, b) => a.TimelineBeat.CompareTo(b.TimelineBeat));
+                }
+            }
+        }
+
+        // Sources inside the duplicated family point at their copies; sources outside it stay on
+        // the original track, so a copy keeps listening to the same external sidechain.
+        ulong? MapSource(ulong trackId) => ids.TryGetValue(trackId, out ulong copy) ? copy : trackId;
+        var copies = family.Select(t => t with
+        {
+            Id = ids[t.Id],
+            Parent = t.Parent == null ? null : ids[t.Parent.Value],
+            Name = t.Name + " copy",
+            ExternalInput = null,
+            MidiOutput = null,
+            Devices = RemapDeviceSources(t.Devices, MapSource),
+            Automation = t.Automation.Select(lane => lane with { Id = nextMod++ }).ToList(),
+            Clips = t.Clips.Select(clip => clip with
+            {
+                Id = nextClip++,
+                Instrument = RemapInstrumentSource(clip.Instrument, MapSource)
+            }).ToImmutableList()
+        }).ToImmutableList();
+        // Only modulations whose source lies in the family are copied, and only when the target is
+        // in the family or there is none, so the copy never drives a track outside it.
+        ImmutableList<ModulationModel> modulations = source.Modulations.Where(item =>
+            item.Source is { } from && ids.ContainsKey(from.Track) &&
+            !(item.TargetTrack != null && !ids.ContainsKey(item.TargetTrack.Value))).Select(item => item with
+        {
+            Id = nextMod++,
+            TargetTrack = item.TargetTrack == null ? item.TargetTrack : ids[item.TargetTrack.Value],
+            Source = item.Source switch { VocalDynamicsSource dynamics => dynamics with { Track = ids[dynamics.Track], GroupOrdinal = null },
+                ControlAreaSource area => area with { Track = ids[area.Track] },
+                _ => item.Source }
+        }).ToImmutableList();
+
+        // Copies go straight after the last track of the original subtree, keeping the family
+        // together.
+        int position = source.Tracks.IndexOf(family[^1]) + 1;
+        Update(p => p with
+        {
+            Tracks = p.Tracks.InsertRange(position, copies),
+            Modulations = p.Modulations.AddRange(modulations),
+            NextTrackId = nextTrack,
+            NextClipId = nextClip,
+            NextModulationId = nextMod
+        }, "Duplicate Track");
+        // The selection moves to the copy of the requested track, which is also the return value.
+        SelectTrack(ids[id]);
+        return ids[id];
+    }
+
+    private static InstrumentModel? RemapInstrumentSource(InstrumentModel? instrument, Func<ulong, ulong?> map) =>
+        instrument?.Sidechain is { } sidechain
+            ? instrument with
+            {
+                Sidechain = map(sidechain.SourceTrackId) is { } source ? sidechain with { SourceTrackId = source } : null
+            }
+            : instrument;
+
+    private static ImmutableList<DeviceModel> RemapDeviceSources(ImmutableList<DeviceModel> devices, Func<ulong, ulong?> map)
+    {
+        if (!devices.Any(d => d.Sidechain != null))
+            return devices;
+        // Only devices with a sidechain are rebuilt; the list is returned unchanged when none have
+        // one.
+        return devices.Select(d => d.Sidechain is { } sidechain && map(sidechain.SourceTrackId) is { } source
+            ? d with { Sidechain = sidechain with { SourceTrackId = source } }
+            : d).ToImmutableList();
+    }
+
+    /// <summary>
+    /// Moves the given tracks, with their subtrees, so that they land at index in the current track
+    /// list.
+    /// </summary>
+    public void ReorderTracks(IReadOnlyList<ulong> ids, int index)
+    {
+        Project project = Project;
+        // Rejects an empty or duplicated list, unknown ids, and an index outside 0 to the track
+        // count.
+        if (ids.Count == 0 || ids.Distinct().Count() != ids.Count ||
+            ids.Any(id => project.FindTrack(id) == null) || index < 0 || index > project.Tracks.Count)
+            throw new ArgumentException("Select existing tracks and a valid position.");
+        var selected = ids.Select(id => project.FindTrack(id)!).ToArray();
+        // Tracks nested under another selected track are dropped because their parent's subtree
+        // brings them along; the blocks keep their project order.
+        TrackModel[] block = [.. selected
+            .Where(t => !selected.Any(parent => parent.Id != t.Id && project.IsWithin(t, parent.Id)))
+            .OrderBy(t => project.IndexOfTrack(t.Id))
+            .SelectMany(t => project.Subtree(t.Id))
+            .Distinct()];
+        var remainder = project.Tracks.RemoveAll(block.Contains);
+        // The target index counts moved tracks, so those lying before it are subtracted once the
+        // block is taken out.
+        int removed = project.Tracks.Take(index).Count(block.Contains);
+        var moving = block.Where(t => !t.IsReturn).ToImmutableList();
+        var returns = block.Where(t => t.IsReturn).ToImmutableList();
+        int returnIndex = remainder.FindIndex(t => t.IsReturn);
+        if (returnIndex < 0)
+            returnIndex = remainder.Count;
+        // Normal tracks are clamped to land before the first return track.
+        var proposed = remainder.InsertRange(Math.Clamp(index - removed, 0, returnIndex), moving);
+        returnIndex = proposed.FindIndex(t => t.IsReturn);
+        if (returnIndex < 0)
+            returnIndex = proposed.Count;
+        // Return tracks are clamped to land at or after the first return, so returns always stay
+        // after normal tracks.
+        proposed = proposed.InsertRange(Math.Clamp(index - removed + moving.Count, returnIndex, proposed.Count), returns);
+        // A move that changes nothing leaves no undo entry.
+        if (proposed.SequenceEqual(project.Tracks))
+            return;
+        Update(_ => project with { Tracks = proposed }, "Reorder Tracks");
+    }
+
+    public void SetTrackDisabled(ulong trackId, bool disabled)
+    {
+        var track = Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
+        if (track.Disabled == disabled) return;
+        // An armed track cannot be disabled while the transport records.
+        if (disabled && GetTransportState().Recording && track.Arm)
+            throw new ArgumentException("Stop recording before disabling a track that records.");
+        if (disabled)
+            CapturePluginStates(t => t.Id == trackId || Project.IsWithin(t, trackId), false, false);
+        UpdateTrack(trackId, t => disabled
+            ? t with { Disabled = true, Arm = false, Solo = false }
+            : t with { Disabled = false }, disabled ? "Disable Track" : "Enable Track");
+    }
+
+    public void SetTrackHidden(ulong trackId, bool hidden)
+    {
+        var track = Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
+        if (track.Hidden == hidden) return;
+        UpdateTrack(trackId, t => t with { Hidden = hidden }, hidden ? "Hide Track" : "Show Track");
+    }
+
+    public int ShowAllTracks()
+    {
+        // Returns how many tracks were hidden; with none hidden no undo entry is made.
+        int count = Project.Tracks.Count(t => t.Hidden);
+        if (count > 0)
+            Update(p => p with { Tracks = MapTracks(p.Tracks, t => t.Hidden ? t with { Hidden = false } : t) }, "Show All Tracks");
+        return count;
+    }
+
+    /// <summary>
+    /// Adds an alternative as a new version of the track content.
+    /// </summary>
+    /// <remarks>
+    /// Every clip lives in an alternative once the first one exists, so switching can never lose a
+    /// musical idea and the comping lane always has something to play. The new alternative becomes
+    /// active because that is the point of creating one.
+    /// </remarks>
+    public ulong NewTrackAlternative(ulong trackId, bool duplicate, string? name = null)
+    {
+        var track = AlternativeTrack(trackId);
+        // A track holds at most 64 alternatives, counting the implicit first one.
+        if (track.Alternatives.Count >= 64)
+            throw new ArgumentException("A track holds at most 64 alternatives.");
+        var list = track.Alternatives;
+        ulong next = track.NextAlternativeId;
+        ulong active = track.ActiveAlternative;
+        if (list.Count == 0)
+        {
+            // The content that exists before the first alternative becomes alternative A.
+            active = next++;
+            list = ImmutableList.Create(new TrackAlternative(active, AlternativeName(0), ImmutableList<ClipModel>.Empty));
+        }
+        ulong id = next++;
+        string label = string.IsNullOrWhiteSpace(name) ? AlternativeName(list.Count) : name.Trim();
+        // The active alternative's stored clips are refreshed from the track's live clips before
+        // the new alternative is added.
+        list = [.. list.Select(a => a.Id == active ? a with { Clips = track.Clips } : a), new TrackAlternative(id, label, ImmutableList<ClipModel>.Empty)];
+        ulong nextClip = Project.NextClipId;
+        // A duplicate copies the current clips with fresh clip ids; the automation lane ids are
+        // drawn from the same NextClipId counter.
+        var clips = duplicate
+            ? track.Clips.Select(c => c with
+            {
+                Id = nextClip++,
+                Automation = c.Automation.Select(lane => lane with { Id = nextClip++ }).ToList()
+            }).ToImmutableList()
+            : ImmutableList<ClipModel>.Empty;
+        Update(p => p with
+        {
+            Tracks = MapTracks(p.Tracks, t => t.Id != trackId ? t : t with { Clips = clips, Alternatives = list, ActiveAlternative = id, NextAlternativeId = next }),
+            NextClipId = nextClip
+        }, duplicate ? "Duplicate Alternative" : "New Alternative");
+        return id;
+    }
+
+    /// <summary>
+    /// Makes one alternative the track's content, keeping the clips it was edited as.
+    /// </summary>
+    public void SelectTrackAlternative(ulong trackId, ulong alternativeId)
+    {
+        var track = AlternativeTrack(trackId);
+        // Selecting the already active alternative does nothing and leaves no undo entry.
+        if (track.ActiveAlternative == alternativeId) return;
+        RequireAlternative(track, alternativeId);
+        Update(p => SwitchAlternative(p, trackId, alternativeId), "Select Alternative");
+    }
+
+    public void RenameTrackAlternative(ulong trackId, ulong alternativeId, string name)
+    {
+        var track = Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
+        var alternative = RequireAlternative(track, alternativeId);
+        name = name.Trim();
+        if (name.Length == 0) throw new ArgumentException("Name the alternative.");
+        if (name == alternative.Name) return;
+        UpdateTrack(trackId, t => t with
+        {
+            Alternatives = t.Alternatives.Replace(alternative, alternative with { Name = name })
+        }, "Rename Alternative");
+    }
+
+    /// <summary>
+    /// Removes an alternative, switching to a neighbour first when it is the active one.
+    /// </summary>
+    public void DeleteTrackAlternative(ulong trackId, ulong alternativeId)
+    {
+        var track = AlternativeTrack(trackId);
+        var alternative = RequireAlternative(track, alternativeId);
+        Update(p =>
+        {
+            // When the active one is deleted, playback content moves to the previous alternative,
+            // or to the second one when the first is deleted.
+            if (track.ActiveAlternative == alternativeId)
+            {
+                int index = track.Alternatives.IndexOf(alternative);
+                ulong neighbour = track.Alternatives[index > 0 ? index - 1 : 1].Id;
+                p = SwitchAlternative(p, trackId, neighbour);
+            }
+            return p with
+            {
+                Tracks = MapTracks(p.Tracks, t =>
+                {
+                    if (t.Id != trackId) return t;
+                    var remaining = t.Alternatives.RemoveAll(a => a.Id == alternativeId);
+                    // With fewer than two alternatives left the track drops back to having none,
+                    // and ActiveAlternative becomes 0.
+                    return remaining.Count >= 2
+                        ? t with { Alternatives = remaining }
+                        : t with { Alternatives = ImmutableList<TrackAlternative>.Empty, ActiveAlternative = 0 };
+                })
+            };
+        }, "Delete Alternative");
+    }
+
+    /// <summary>
+    /// Loads the alternative's clips and stores the outgoing arrangement in its own list.
+    /// </summary>
+    private static Project SwitchAlternative(Project p, ulong trackId, ulong alternativeId)
+    {
+        var track = p.FindTrack(trackId)!;
+        var chosen = track.Alternatives.First(a => a.Id == alternativeId);
+        // Remapping keeps the two alternatives' clips from sharing ids.
+        ulong next = p.NextClipId;
+        // Both the loaded clips and the stored outgoing clips get new ids, so switching back and
+        // forth never repeats an id.
+        var clips = chosen.Clips.Select(c => c with { Id = next++, Automation = c.Automation.Select(lane => lane with { Id = next++ }).ToList() }).ToImmutableList();
+        var list = track.Alternatives.Select(a => a.Id == track.ActiveAlternative || a.Id == alternativeId
+            ? a with
+            {
+                Clips = a.Id == alternativeId ? clips : track.Clips.Select(c => c with { Id = next++, Automation = c.Automation.Select(lane => lane with { Id = next++ }).ToList() }).ToImmutableList()
+            }
+            : a).ToImmutableList();
+        return p with
+        {
+            Tracks = MapTracks(p.Tracks, t => t.Id != trackId ? t : t with { Clips = clips, Alternatives = list }),
+            NextClipId = next
+        };
+    }
+
+    private TrackModel AlternativeTrack(ulong trackId)
+    {
+        var track = Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
+        if (!track.HasClips)
+            throw new ArgumentException("Only audio and MIDI tracks have alternatives.");
+        if (track.IsFrozen)
+            throw new ArgumentException("Unfreeze the track before changing its alternatives.");
+        // Alternatives are locked while audio or MIDI recording runs.
+        if (GetTransportState().Recording || IsRecordingMidi)
+            throw new ArgumentException("Stop recording before changing alternatives.");
+        return track;
+    }
+
+    private static TrackAlternative RequireAlternative(TrackModel track, ulong alternativeId) =>
+        track.Alternatives.FirstOrDefault(a => a.Id == alternativeId)
+        ?? throw new ArgumentException($"Unknown alternative {alternativeId}.");
+
+    /// <summary>A–Z, then numbered.</summary>
+    internal static string AlternativeName(int index) => index < 26 ? $"{(char)('A' + index)}" : $"Alt {index + 1}";
+
+    public bool IsAuditioningTransitions => _transitionAudition != null;
+
+    public TransitionAuditionStatus? TransitionAudition
+    {
+        get
+        {
+            var run = _transitionAudition;
+            if (run == null) return null;
+            TransitionAuditionStep step = run.Steps[run.Index];
+            // The joint is read fresh from the markers so renamed or re-marked sections show
+            // current data, falling back to the stored joint.
+            TransitionJoint joint = TransitionJoints().FirstOrDefault(j => j.MarkerId == step.Joint.MarkerId) ?? step.Joint;
+            return new TransitionAuditionStatus(run.Mode, run.Bars, run.Index, run.Steps.Count, joint, step.From, step.To);
+        }
+    }
+
+    public IReadOnlyList<TransitionJoint> TransitionJoints() => TransitionAuditionPlan.Joints(Project.Markers);
+
+    public void SetTransitionReview(ulong markerId, TransitionReview review)
+    {
+        if (!Enum.IsDefined(review))
+            throw new ArgumentException("Transition state must be none, weak or ok.");
+        var marker = Project.Markers.FirstOrDefault(m => m.Id == markerId) ?? throw new ArgumentException("Unknown marker.");
+        // Only markers that start a joint are accepted, which excludes the first section.
+        if (TransitionJoints().All(j => j.MarkerId != markerId))
+            throw new ArgumentException("A transition is marked on the section it leads into: choose a section after the first one.");
+        if (marker.Review == review) return;
+        Update(p => p with { Markers = p.Markers.Replace(marker, marker with { Review = review }) }, review switch
+        {
+            TransitionReview.Weak => MarkTransitionWeakLabel,
+            TransitionReview.Ok => MarkTransitionOkLabel,
+            _ => ClearTransitionMarkLabel
+        });
+    }
+
+    public void SetAuditionBars(int bars)
+    {
+        if (bars is < 1 or > 8)
+            throw new ArgumentException("Audition 1 to 8 bars around a transition.");
+        UpdateTransportSettings(_transportSettings with { AuditionBars = bars });
+    }
+
+    public TransitionAuditionStatus? AuditionTransitions(TransitionAuditionMode mode = TransitionAuditionMode.All, int? bars = null, ulong? startMarkerId = null)
+    {
+        if (DjEnabled)
+            throw new ArgumentException("Leave DJ mode before auditioning transitions.");
+        TransportState transport = _engine.GetTransportState();
+        if (transport.Recording || transport.CountingIn || _recordingActive || _slotRecording != null)
+            throw new ArgumentException("Stop recording before auditioning transitions.");
+        int length = bars ?? _transportSettings.AuditionBars;
+        if (length is < 1 or > 8)
+            throw new ArgumentException("Audition 1 to 8 bars around a transition.");
+        var joints = TransitionJoints();
+        if (joints.Count == 0)
+            throw new ArgumentException("Audition Transitions needs at least two sections: drag sections in the marker lane or insert a song structure.");
+        var steps = TransitionAuditionPlan.Steps(joints, mode, length, Project.TimeSignature.BeatsPerBar);
+        if (steps.Count == 0)
+            throw new ArgumentException(mode switch
+            {
+                TransitionAuditionMode.Unreviewed => "Every transition is reviewed already: audition All or Weak.",
+                TransitionAuditionMode.Weak => "No transition is marked weak.",
+                TransitionAuditionMode.Drops => "No transition leads into or out of a Drop, Peak or Chorus section.",
+                _ => "No transitions to audition."
+            });
+        int index = 0;
+        if (startMarkerId is { } start)
+        {
+            // Starting mid-run requires the chosen marker to be among the steps of this mode.
+            index = steps.ToList().FindIndex(s => s.Joint.MarkerId == start);
+            if (index < 0)
+                throw new ArgumentException("That section has no transition in this audition mode.");
+        }
+        // A restarted audition keeps the original playhead position so stopping returns to where
+        // the user was before the first run.
+        double previousBeat = _transitionAudition?.PreviousBeat ?? transport.Beat;
+        // The take audition is stopped first so two auditions never share the transport.
+        StopTakeAudition();
+        // Bars are stored as the new default only when the caller passed them explicitly.
+        if (bars.HasValue)
+            SetAuditionBars(length);
+        _transitionAudition = new TransitionAuditionRun(mode, length, steps, index, previousBeat, true, 0);
+        try
+        {
+            _sync.Apply(Project, false);
+            _engine.Locate(steps[index].From);
+            _engine.Play();
+        }
+        catch
+        {
+            // A failed start ends the run and restores the transport before rethrowing.
+            EndTransitionAudition(true);
+            throw;
+        }
+        RaiseChanged();
+        return TransitionAudition;
+    }
+
+    public void AuditionNextTransition() => GoToTransition(RequireTransitionAudition().Index + 1);
+
+    public void AuditionPreviousTransition() => GoToTransition(Math.Max(0, RequireTransitionAudition().Index - 1));
+
+    public void ReplayTransition() => GoToTransition(RequireTransitionAudition().Index);
+
+    public bool StopTransitionAudition()
+    {
+        if (_transitionAudition == null) return false;
+        EndTransitionAudition(true);
+        return true;
+    }
+
+    private TransitionAuditionRun RequireTransitionAudition() =>
+        _transitionAudition ?? throw new ArgumentException("Transitions are not being auditioned: start Audition Transitions first.");
+
+    private void GoToTransition(int index)
+    {
+        var run = RequireTransitionAudition();
+        // Stepping past the last transition ends the audition and restores the previous position.
+        if (index >= run.Steps.Count)
+        {
+            EndTransitionAudition(true);
+            return;
+        }
+        // Settling is reset on each jump so the new step is allowed time to arrive before it is
+        // judged.
+        _transitionAudition = run with { Index = index, Settling = true, SettlePolls = 0 };
+        _engine.Locate(run.Steps[index].From);
+        if (!_engine.GetTransportState().Playing)
+            _engine.Play();
+        RaiseChanged();
+    }
+
+    private void CancelTransitionAudition()
+    {
+        if (_transitionAudition != null)
+            EndTransitionAudition(false);
+    }
+
+    private void EndTransitionAudition(bool restore)
+    {
+        var run = _transitionAudition;
+        if (run == null) return;
+        // The run is cleared before syncing, so Apply sees normal playback state.
+        _transitionAudition = null;
+        _transitionViewBase = _transitionView = null;
+        _sync.Apply(Project, false);
+        if (restore)
+        {
+            _engine.Stop();
+            _engine.Locate(run.PreviousBeat);
+        }
+        RaiseChanged();
+    }
+}

@@ -1,0 +1,5 @@
+namespace AlsaFen.Core.External;
+
+public sealed partial class ExternalControlServer : IAsyncDisposable
+{
+}

@@ -1,0 +1,16 @@
+using AlsaFen.Core.Ai;
+using AlsaFen.Core.Analyzers;
+using AlsaFen.Core.Engines;
+using AlsaFen.Core.Licensing;
+using AlsaFen.Core.Librarians;
+using AlsaFen.Core.Model;
+using AlsaFen.Core.Types;
+
+namespace AlsaFen.Core.Generators;
+
+/// <summary>One instrument in a request — its notes plus whether kicks are to dodge.</summary>
+public sealed record WandCompanion(
+    IReadOnlyList<NoteModel>      Notes,
+    bool                          Drums    = false,
+    string                        Name     = "",
+    IReadOnlyDictionary<int, string>? PadNames = null);

@@ -1,0 +1,11 @@
+namespace AlsaFen.Core.Persistence;
+public static partial class FactoryPresets
+{
+ /// <summary>
+ /// Registers the stereo imager's factory presets under the "stereoimager" device, grouped by
+ /// category name. Band-indexed keys appear to follow "bands" as a count of extra splits: "bands" 0
+ /// uses only b1_ keys, 1 reaches b2_, and 3 reaches b4_ with split1 to split3 set. Parameters a
+ /// preset omits are left unset here, so "Mono Bass 100 Hz" changes only the bass mono settings.
+ /// </summary>
+ static void StereoImager(Builder b){var s=b.Device("stereoimager");s.Add("Mastering","Gentle Master Width",("bands",3),("split1",150),("split2",1500),("split3",7000),("b1_width",.6),("b3_width",1.1),("b4_width",1.2),("b3_mono_safe",1),("b4_mono_safe",1),("mono_bass",1),("mono_freq",110),("mono_slope",2));s.Add("Mastering","Linear Phase Master",("crossover",1),("bands",3),("split1",140),("split2",1200),("split3",6500),("b1_width",.5),("b3_width",1.08),("b4_width",1.15),("b4_mono_safe",1),("mono_bass",1),("mono_freq",100));s.Add("Mastering","Mono Bass 100 Hz",("bands",0),("mono_bass",1),("mono_freq",100),("mono_slope",2));s.Add("Mastering","Tight Low, Open Top",("bands",2),("split1",200),("split2",4000),("b1_width",0),("b2_width",.95),("b3_width",1.35),("b3_mono_safe",1));s.Add("Mix","Vocal Focus",("bands",2),("split1",250),("split2",5000),("b2_mid",1.5),("b2_side",-2),("b2_width",.85));s.Add("Mix","Pad Widener",("bands",2),("split1",200),("split2",3000),("b1_width",.7),("b2_stereoize",.45),("b3_stereoize",.6),("b2_width",1.2),("b3_width",1.35),("b2_mono_safe",1),("b3_mono_safe",1));s.Add("Mix","Haas Guitar Spread",("bands",1),("split1",180),("b2_stereoize",.7),("b2_stereo_mode",1),("b2_stereo_time",14),("b1_width",.4));s.Add("Mix","Drum Overheads Wide",("bands",2),("split1",160),("split2",6000),("b1_width",.3),("b2_width",1.15),("b3_width",1.4),("b3_mono_safe",1));s.Add("Creative","Super Wide Highs",("bands",1),("split1",3000),("b2_width",2),("b2_stereoize",.5),("b2_mono_safe",1));s.Add("Creative","Lean Right",("bands",0),("b1_rotation",20),("b1_width",.8));s.Add("Utility","Mono Check",("bands",0),("b1_width",0));s.Add("Utility","Swap Left and Right",("bands",0),("swap",1));s.Add("Utility","Fix Right Polarity",("bands",0),("invert_r",1));s.Add("Utility","Side Boost +3 dB",("bands",0),("out_side",3));}
+}

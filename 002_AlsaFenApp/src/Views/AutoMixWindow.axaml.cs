@@ -1,0 +1,403 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using AlsaFen.App.ViewModels;
+using AlsaFen.Core;
+using AlsaFen.Core.AutoMix;
+
+namespace AlsaFen.App.Views;
+
+public sealed partial class AutoMixWindow : Window, IBusyWindow
+{
+    /// <summary>
+    /// Builds the Auto Mix window and wires every control to a session command. Rebuild runs once
+    /// at the end, so the handlers set up here only fire after the first layout is filled in.
+    /// </summary>
+    public AutoMixWindow()
+    {
+        Title = "Auto Mix";
+        Width = 980;
+        Height = 600;
+
+        // Without a main view model there is no session to drive, so the window shows a plain
+        // message and leaves every control unwired.
+        var vm = MainViewModel.Instance;
+        if (vm is null)
+        {
+            Content = new TextBlock { Text = "No window context.", Padding = new(12) };
+            return;
+        }
+
+        _template.SelectionChanged += (_, _) =>
+        {
+            // The _building guard stops a programmatic refill of the list from sending the
+            // template back as a fresh command. The range check covers a cleared selection, which
+            // reports -1.
+            if (_building || _template.SelectedIndex < 0 || _template.SelectedIndex >= _templates.Count)
+            {
+                return;
+            }
+
+            _vm.Execute("automix.setTemplate", new JsonObject { ["template"] = _templates[_template.SelectedIndex].Id });
+            // Rebuild runs after the command so the rest of the window reflects the newly chosen
+            // template.
+            Rebuild();
+        };
+        _useGenre.Click += (_, _) =>
+        {
+            // The genre button carries its suggested template id in Tag. When the tag is not a
+            // string the click does nothing.
+            if (_useGenre.Tag is string genre)
+            {
+                _vm.Execute("automix.setTemplate", new JsonObject { ["template"] = genre });
+            }
+        };
+        _analyze.Click += async (_, _) =>
+        {
+            _status.Text = "Analyzing.";
+            await vm.ExecuteAsync("automix.analyze", null);
+            // The window moves on to the Heard step even when the analysis returned nothing. The
+            // status line is left for the session to report.
+            GoTo(StudioStep.Heard);
+        };
+        _preview.Click += async (_, _) =>
+        {
+            _status.Text = "Rendering a preview.";
+            var result = await vm.ExecuteAsync("automix.preview", null);
+            // A null result means the preview produced no output, and the message says so instead
+            // of claiming a ready A/B.
+            _status.Text = result is null
+                ? "The preview didn't render (empty output)."
+                : "Preview A/B ready: the mix again vs your template (uncalibrated, no peak guard; the true render comes at Render Auto Mix). Compare to carry it — it stays on the render list.";
+            GoTo(StudioStep.Heard);
+        };
+        _render.Click += async (_, _) =>
+        {
+            _status.Text = "Rendering the finished file.";
+            var result = await vm.ExecuteAsync("automix.render", null);
+            // On a failed render the session's InfoText carries the reason. The format string
+            // shows a positive boost with +, a negative one with a minus sign, and zero as a plain
+            // 0, for example 1.24 becomes "+1.2".
+            _status.Text = result is null ? vm.InfoText
+                : $"Finished file: {(string?)result["path"]} — {(string?)result["android"]} on your phone and in the car. It came up {(double?)result["boostDb"]:+0.0;−0.0;0} dB. Render Auto Mix keeps the 24-bit and the MP3. Six more formats: File → Deliverables, a checkbox each and one click.";
+            GoTo(StudioStep.Hear);
+        };
+        _deleteTemplate.Click += (_, _) =>
+        {
+            // Only a user template can be deleted. When the current template is a built-in one, no
+            // user template matches and the click does nothing.
+            var template = _vm.Session.AutoMixUserTemplates.FirstOrDefault(t => t.Id == _vm.Session.AutoMixTemplateId);
+            if (template is null)
+            {
+                return;
+            }
+
+            _vm.Execute("automix.deleteTemplate", new JsonObject { ["template"] = template.Id });
+            Rebuild();
+        };
+        _compare.Click += (_, _) => _vm.Execute("automix.compare",
+            new JsonObject { ["off"] = !_vm.Session.AutoMixRacksOff });
+        _remove.Click += (_, _) =>
+            _vm.Execute("automix.remove", null);
+        _cancel.Click += (_, _) => _vm.Execute("automix.cancel", null);
+        _meter.Click += (_, _) =>
+        {
+            if (Owner is Window owner)
+            {
+                MixSpaceWindow.ShowFor(owner, vm);
+            }
+        };
+        _returnTo.Click += (_, _) => _vm.Execute("view.masteringToReference", null);
+        var mixPart = vm.Session.ActiveMixPart;
+        _mixLink.Text = mixPart is null ? "" : $"Taken from «{mixPart.Name}» — what it has sounds here.";
+        _compareBefore.Click += (_, _) => _vm.Execute("automix.compareBefore",
+            new JsonObject { ["on"] = !_vm.Session.ComparingBeforeAutoMix });
+        _showMix.Click += (_, _) => ShowCards(_vm.Session.AutoMix);
+        _keepSnapshot.Click += (_, _) =>
+        {
+            var taken = _vm.Session.MixSnapshots;
+            // Snapshot names are the first free letter from A to Z. Once all 26 are taken, the
+            // name falls back to taken[0] and that snapshot is overwritten. This assumes taken is
+            // non-empty whenever every letter is used.
+            var name = Enumerable.Range(0, 26).Select(i => ((char)('A' + i)).ToString())
+                .FirstOrDefault(n => !taken.Contains(n)) ?? taken[0];   // A–Z, then reuse A
+            _vm.Execute("automix.saveSnapshot", new JsonObject { ["name"] = name });
+            ShowSnapshots(name);
+            _status.Text = $"Snapshot {name} kept.";
+        };
+        _recallSnapshot.Click += (_, _) =>
+        {
+            if (_snapshot.SelectedItem is string name)
+            {
+                _vm.Execute("automix.recallSnapshot", new JsonObject { ["name"] = name });
+                _status.Text = $"Snapshot {name} is back (Undo returns the mix before it).";
+            }
+        };
+        _deleteSnapshot.Click += (_, _) =>
+        {
+            if (_snapshot.SelectedItem is string name)
+            {
+                _vm.Execute("automix.deleteSnapshot", new JsonObject { ["name"] = name });
+                ShowSnapshots();
+            }
+        };
+        _hearSnapshot.Click += (_, _) =>
+        {
+            // While a snapshot is already playing, a click sends an empty object with no name,
+            // which returns playback to the mix. Otherwise the click plays the selected snapshot.
+            var name = _vm.Session.HearingMixSnapshot is not null ? null : _snapshot.SelectedItem as string;
+            var result = _vm.Execute("automix.hearSnapshot", name is not null ? new JsonObject { ["name"] = name } : new JsonObject());
+            _status.Text = name is not null
+                ? (result?["matchDb"] is { } db
+                    ? $"Hearing snapshot {name}, the Master moved {(double)db:+0.0;−0.0;0} dB to the mix's loudness."
+                    : $"Hearing snapshot {name} as it is (analyze to match the loudness).")
+                : "The mix again.";
+            // The list is refilled with the current selection kept, so the Hear button's state
+            // follows the session.
+            ShowSnapshots(_snapshot.SelectedItem as string);
+        };
+        _snapshotDiff.Click += (_, _) =>
+        {
+            ShowSnapshotDifferences();
+        };
+        _snapshotSections.Click += (_, _) =>
+        {
+            if (_snapshot.SelectedItem is not string name)
+            {
+                return;
+            }
+
+            // A single part is sent, starting at the transport's current beat, so the snapshot is
+            // applied from the playhead onward.
+            var result = _vm.Execute("automix.snapshotsToSections",
+                new JsonObject
+                {
+                    ["parts"] = new JsonArray(new JsonObject
+                    {
+                        ["at"] = _vm.Session.GetTransportState().Beat, ["snapshot"] = name,
+                    }),
+                });
+            // Only the first returned section is reported. When no section comes back, the
+            // session's InfoText explains why.
+            _status.Text = result?["sections"] is JsonArray { Count: > 0 } sections && sections[0] is JsonObject first
+                ? $"Snapshot {name} on beats {(double)first["start"]:0.#}–{(double)first["end"]:0.#}."
+                : _vm.InfoText;
+        };
+        _autoFix.Click += (_, _) => ShowAutoFix();
+        _build.Click += async (_, _) =>
+        {
+            _status.Text = "Running the pipeline and the gates.";
+            await vm.ExecuteAsync("automix.build", null);
+            GoTo(StudioStep.Judge);
+        };
+
+        _references.SelectionChanged += (_, _) => ShowCards(_vm.Session.AutoMix);
+        _templateReference.SelectionChanged += (_, _) => ShowCards(_vm.Session.AutoMix);
+        _preflight.Click += (_, _) => ShowPreflight();
+        _referenceLibrary.Click += (_, _) =>
+        {
+            var options = _vm.Session.AutoMixReferenceLibrary.Select(r =>
+            {
+                var use = new MenuItem
+                {
+                    Header = "Use",
+                    Name = "AutoMixUseReference:" + r.Name,
+                    IsEnabled = r.Exists,
+                };
+                use.Click += (_, _) =>
+                {
+                    _vm.Execute("automix.useReference", new JsonObject { ["path"] = r.Path });
+                    _status.Text = "Reference: " + r.Name + ". Analyze again to compare.";
+                };
+                var forget = new MenuItem
+                {
+                    Header = "Forget",
+                    Name = "AutoMixForgetReference:" + r.Name,
+                };
+                forget.Click += (_, _) =>
+                    _vm.Execute("automix.forgetReference", new JsonObject { ["path"] = r.Path });
+                return (object)new MenuItem
+                {
+                    Header = r.Exists ? r.Name : r.Name + " (missing)",
+                    ItemsSource = new[] { use, forget },
+                };
+            }).ToList();
+            // An empty library still opens a menu with one disabled entry that explains how to add
+            // a reference, so the click is never silent.
+            if (options.Count == 0)
+            {
+                options.Add(new MenuItem { Header = "No references yet: load one into a Loudness Meter on the Master.", IsEnabled = false });
+            }
+
+            new ContextMenu { ItemsSource = options }.Open(_references);
+        };
+        _colorByRole.Click += (_, _) =>
+        {
+            var result = _vm.Execute("automix.colorByRole", null);
+            _status.Text = result?["changed"] is { } n
+                ? $"{(int)n} tracks coloured by role."
+                : _vm.InfoText;
+        };
+        _deliverables.Click += (_, _) =>
+        {
+            new ContextMenu
+            {
+                // Passing null versions sends an empty object, which asks for every deliverable.
+                // Each single entry sends a one-element versions array.
+                ItemsSource = new[] { Make("AutoMixDeliverAll", "All Six Versions", null) }
+                    .Concat(DawSession.Deliverables.Select(d => Make("AutoMixDeliver:" + d.Name, d.Label,
+                        new JsonArray((JsonNode)d.Name))))
+                    .ToList(),
+            }.Open(_deliverables);
+        };
+        MenuItem Make(string name, string header, JsonArray? versions)
+        {
+            var item = new MenuItem { Header = header, Name = name };
+            item.Click += (_, _) =>
+            {
+                var result = _vm.Execute("automix.deliverables",
+                    versions is not null ? new JsonObject { ["versions"] = versions } : new JsonObject());
+                _status.Text = result?["jobs"] is JsonArray jobs
+                    ? "Added to the render queue: " + string.Join(", ", jobs.Select(j => (string?)j)) + ". Render them from File → Render Queue."
+                    : _vm.InfoText;
+            };
+            return item;
+        }
+        _revert.Click += (_, _) =>
+        {
+            _vm.Execute("automix.revert", null);
+            _status.Text = "Back to the mix before Auto Mix (Undo brings Auto Mix's work back).";
+        };
+        void CompareSources(int index)
+        {
+            // Comparing needs at least two sources. The chosen source goes on side A and the last
+            // source in the list goes on side B.
+            if (_compareB.ItemsSource is not List<string> sources || sources.Count <= 1)
+            {
+                return;
+            }
+
+            _compareA.SelectedIndex = index;
+            _compareB.SelectedIndex = sources.Count - 1;
+        }
+        _timeline.Click += (_, _) => ShowGlide();
+        _speaker.SelectionChanged += (_, _) =>
+        {
+            if (_building || _speaker.SelectedIndex < 0)
+            {
+                return;
+            }
+
+            // SpeakerKeys lines up by index with the speaker list. A null key means no simulation,
+            // and the command then gets an empty object.
+            var speaker = SpeakerKeys[_speaker.SelectedIndex];
+            // Choosing the speaker that is already playing sends no command. This avoids a
+            // repeated call when the selection is set back to the same value.
+            if (_vm.Session.HearingSpeaker == speaker)
+            {
+                return;
+            }
+
+            var result = _vm.Execute("automix.speaker", speaker is not null ? new JsonObject { ["speaker"] = speaker } : new JsonObject());
+            if (speaker is null)
+            {
+                _status.Text = "The mix as it is.";
+                return;
+            }
+
+            // Only the four biggest losses are listed. The order is taken from the session's array
+            // as returned.
+            var top = result?["losses"] is JsonArray losses
+                ? losses.OfType<JsonObject>().Take(4).Select(l => (string)l["name"] + $" ({(double)l["db"]:0} dB)").ToList()
+                : [];
+            _status.Text = $"On the {_speaker.SelectedItem}: " + (top.Count > 0
+                ? "lost most — " + string.Join(", ", top) + "."
+                : _vm.Session.AutoMix is null
+                    ? "analyze to see what it loses."
+                    : "nothing heard drops 6 dB more than the mix.");
+        };
+        _compareA.SelectionChanged += (_, _) => ShowComparison();
+        _compareB.SelectionChanged += (_, _) => ShowComparison();
+        _streaming.SelectionChanged += (_, _) =>
+        {
+            // Index 0 and any unknown index mean streaming loudness is off. The comparison treats
+            // a null session value as "off", so reselecting off sends nothing.
+            var platform = _streaming.SelectedIndex switch { 1 => "spotify", 2 => "apple", 3 => "youtube", _ => "off" };
+            if ((_vm.Session.AutoMixStreaming ?? "off") == platform)
+            {
+                return;
+            }
+
+            var result = _vm.Execute("automix.streaming",
+                new JsonObject { ["platform"] = platform });
+            var gain = result?["gainDb"];
+            if (gain is not null && platform != "off")
+            {
+                _status.Text = $"{_streaming.SelectedItem}: the mix plays {(double)gain:+0.0;−0.0;0} dB.";
+            }
+        };
+        // The device bar is hidden for the VOD profile.
+        _devicesBar.IsVisible = vm.Session.Project.Profile != TrackProfile.VOD;
+        _devices.Click += (_, _) => _vm.Execute("automix.devicesOff",
+            new JsonObject { ["off"] = !_vm.Session.AutoMixDevicesOff });
+        _refCompare.Click += (_, _) =>
+        {
+            _vm.Execute("automix.listenReference",
+                new JsonObject { ["on"] = !_vm.Session.AutoMixHearingReference });
+            ShowCards(_vm.Session.AutoMix);
+        };
+        ShowProgress();
+        // A null progress value leaves the bar where it was, so it does not jump back to zero
+        // between updates.
+        vm.Session.AutoMixProgressChanged += (_, _) =>
+        {
+            if (vm.Session.AutoMixProgress is { } fraction)
+            {
+                _progress.Value = fraction;
+            }
+        };
+        _markProblems.Click += async (_, _) =>
+        {
+            _status.Text = "Asking the Mixer where the problems are.";
+            var result = await vm.ExecuteAsync("automix.problemMarkers",
+                new JsonObject { ["at"] = vm.Session.GetTransportState().Beat });
+            // A "noproblems" reason gets its own wording. Any other reason is shown as it arrives,
+            // and when there is no reason at all the session's InfoText is shown.
+            _status.Text = result?["markers"] is JsonArray { Count: > 0 } m
+                ? $"{m.Count} places marked for polishing — the clock stops there on the way past, and Undo takes the marks away."
+                : (string?)result?["reason"] switch
+                {
+                    "noproblems" => "The Mixer found nothing worth marking — nothing changed.",
+                    _ => result?["reason"] is { } r ? "Nothing marked: " + (string)r + "." : vm.InfoText,
+                };
+        };
+        _partsOptions.Click += (_, _) => ShowPartsOptions();
+        _active.Click += (_, _) => ShowPartsTable();
+        _scoreNow.Click += (_, _) => ShowCards(_vm.Session.AutoMix);
+        _ventureDetails.Click += (_, _) => ShowRoleNames();
+        _markProblemsMenu.Click += (_, _) =>
+        {
+            var analysis = _vm.Session.AutoMix;
+            var run = new MenuItem
+            {
+                Header = "Mark the Problems",
+                Name = "AutoMixMarkProblemsRun",
+                IsEnabled = analysis is not null && !analysis.Stale,
+            };
+            run.Click += RunProblemMarkers;
+            var clear = new MenuItem
+            {
+                Header = "Take the Markers Away",
+                Name = "AutoMixMarkProblemsClear",
+                IsEnabled = _vm.Session.Project.Markers.Any(IsProblemMarker),
+            };
+            clear.Click += ClearProblemMarkers;
+            new ContextMenu { ItemsSource = new[] { run, clear } }.Open(_markProblems);
+        };
+
+        Rebuild();
+    }
+}

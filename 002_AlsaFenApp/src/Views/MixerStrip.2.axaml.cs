@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace AlsaFen.App.Views;
+
+public partial class MixerStrip : UserControl
+{
+}

@@ -1,0 +1,133 @@
+using System;
+
+namespace AlsaFen.Engine;
+
+/// <summary>
+/// The numeric values of the enums in this file are passed to native code, so members must not be
+/// reordered or inserted.
+/// </summary>
+public enum TrackKind { Audio, Midi, Return, Group }
+
+public enum MonitorMode { Off, Auto, In }
+
+public enum LooperAction { Press, Record, Overdub, Play, Stop, Clear, Undo, Double, Half }
+
+/// <summary>
+/// Backed by a byte to fit the one-byte Kind field of NdMidiSource.
+/// </summary>
+public enum MidiSourceKind : byte { ControlChange, Note }
+
+public enum CvCalibrationState { Idle, Running, Done, Failed }
+
+public enum CvCalibrationError
+{
+    None,
+    NotRouted,
+    NoInput,
+    NoPitch,
+    NotMonotonic,
+    Offline,
+}
+
+public enum CvSamplingState { Idle, Requested, Running, Done, Failed }
+
+public enum CvSamplingError
+{
+    None,
+    NotRouted,
+    Offline,
+    NoInput,
+    Busy,
+    Cancelled,
+    Interrupted,
+}
+
+public enum ExternalPingState { Idle, Running, Done, Failed }
+
+public enum ExternalPingError
+{
+    None,
+    NotRouted,
+    Offline,
+    NoInput,
+    Noisy,
+    Timeout,
+    MidiQueueFull,
+}
+
+public enum RoomMeasureState { Idle, Running, Done, Failed }
+
+public enum RoomMeasureError
+{
+    None,
+    NoMicInput,
+    Offline,
+    NoInput,
+    Clipped,
+    Cancelled,
+    TooQuiet,
+    Interrupted,
+}
+
+public enum NoteExpressionKind : byte { Pitch, Slide, Pressure }
+
+public enum MidiEventKind : byte
+{
+    Midi1,
+    HiRes,
+    PerNoteRegistered,
+    PerNoteAssignable,
+    PerNotePitchBend,
+    PerNoteManagement,
+}
+
+public enum MatchCurve { Correction, Reference, Input }
+
+/// <summary>
+/// Flags: Both is the combination of Reference and Input, and None is zero.
+/// </summary>
+[Flags]
+public enum MatchCaptureTarget
+{
+    None,
+    Reference,
+    Input,
+    Both = Reference | Input,
+}
+
+public enum AutomationTarget { Volume, Pan, Send, DeviceParam }
+/// <summary>
+/// Backed by uint to fit the WarpMode field of NdAudioClip.
+/// </summary>
+public enum WarpMode : uint { Complex, Beats }
+/// <summary>
+/// Backed by uint to fit the BeatsLoop field.
+/// </summary>
+public enum BeatsLoop : uint { Off, Forward, BackAndForth }
+
+public enum CameraAccess { Unavailable, NotDetermined, Denied, Authorized }
+
+public enum SidechainTap { PreFx, PostFx, PostMixer }
+public enum RoomCurve { Measured, Target, Correction, Predicted, Ideal }
+
+public enum DeviceParamKind { Continuous, Integer, Enum, Toggle }
+
+public enum FollowKind { None, Stop, Again, Previous, Next, First, Last, Any, Other, Jump }
+
+/// <summary>
+/// Backed by uint to fit the FadeInShape and FadeOutShape fields.
+/// </summary>
+public enum AudioFadeShape : uint { Linear, EqualPower }
+
+public enum AudioDeviceEvent { None, DeviceLost, DefaultChanged, RateChanged, RestartFailed }
+
+public static class HandJoint
+{
+    /// <summary>
+    /// Indices into the 21-entry joint arrays of NdHand; Count sets those array sizes, so changing
+    /// it changes the native layout.
+    /// </summary>
+    public const int Wrist = 0, ThumbMp = 2, ThumbTip = 4, IndexMcp = 5, IndexTip = 8,
+        MiddleMcp = 9, MiddleTip = 12, RingMcp = 13, RingTip = 16, LittleMcp = 17,
+        LittleTip = 20, Count = 21;
+}
