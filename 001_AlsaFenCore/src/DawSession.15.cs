@@ -4,7 +4,6 @@ using AlsaFen.Core.Model;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Core.Plugins;
 using AlsaFen.Core.Scripting;
-using AlsaFen.Core.Support;
 using AlsaFen.Engine;
 using System.Collections.Immutable;
 using System.Diagnostics;

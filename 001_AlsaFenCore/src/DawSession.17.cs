@@ -3,26 +3,15 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using AlsaFen.Core.AudioFiles;
 using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.Automation;
 using AlsaFen.Core.Editing;
-using AlsaFen.Core.ExternalPlugins;
-using AlsaFen.Core.FileWatching;
-using AlsaFen.Core.FileWatching.Internal;
 using AlsaFen.Core.KeyStep;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Modulation;
-using AlsaFen.Core.MusicTheory;
-using AlsaFen.Core.Patterns;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Core.Plugins;
-using AlsaFen.Core.Recording;
-using AlsaFen.Core.Recording.Internal;
-using AlsaFen.Core.VocalTune;
 using AlsaFen.Engine;
 using AlsaFen.Core.Modular;
-using AlsaFen.Core.Slots;
 
 namespace AlsaFen.Core;
 

@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using AlsaFen.Core.Model;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

@@ -1,8 +1,7 @@
 using System.Collections.Immutable;
-using AlsaFen.Core.Export;
-using AlsaFen.Core.Midi;
 using AlsaFen.Core.Modular;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Core.Music;
 using AlsaFen.Engine;
 

@@ -1,6 +1,8 @@
 using System.Collections.Immutable;
 using System.Linq;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Engine;
 

@@ -1,6 +1,8 @@
 using System.IO;
 using AlsaFen.Core.Editing;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Engine;
 

@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Engine;
 namespace AlsaFen.Core;

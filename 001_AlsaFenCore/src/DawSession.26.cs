@@ -1,12 +1,8 @@
 using System.Collections.Immutable;
 using AlsaFen.Core;
-using AlsaFen.Core.Assistant;
 using AlsaFen.Core.Commands;
-using AlsaFen.Core.Engine;
-using AlsaFen.Core.Export;
-using AlsaFen.Core.History;
-using AlsaFen.Core.IO;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Core.Stems;
 using AlsaFen.Engine;
 using System.Linq;

@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using System.Diagnostics;
 using AlsaFen.Core.AutoMix;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

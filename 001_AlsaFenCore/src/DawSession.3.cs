@@ -1,9 +1,6 @@
 using AlsaFen.Engine;
-using AlsaFen.Engine.Devices;
-using AlsaFen.Core.Audio;
 using AlsaFen.Core.AutoMix;
 using AlsaFen.Core.Commands;
-using AlsaFen.Core.Midi;
 using AlsaFen.Core.Model;
 
 namespace AlsaFen.Core;

@@ -3,11 +3,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Nodes;
 using System.Security.Cryptography;
-using AlsaFen.Core.Fingerprinting;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
-using static AlsaFen.Core.JsonBoundary;
-using static AlsaFen.Core.NativeTextEncoding;
 
 
 namespace AlsaFen.Core;

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using AlsaFen.Core.AutoMix;
 using AlsaFen.Core.Mastering;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using AlsaFen.Core.Editing;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Engine;
 

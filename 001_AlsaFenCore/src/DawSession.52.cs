@@ -1,16 +1,9 @@
 using System.Collections.Immutable;
-using AlsaFen.Core.Arrangement;
-using AlsaFen.Core.Audio;
 using AlsaFen.Core.Editing;
-using AlsaFen.Core.LiveTime;
-using AlsaFen.Core.Mapping;
 using AlsaFen.Core.Music;
-using AlsaFen.Core.Rewire;
 using AlsaFen.Core.RoomCorrection;
-using AlsaFen.Core.Sampler;
-using AlsaFen.Core.StepSequencer;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Packs;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

@@ -1,5 +1,7 @@
 using System.Collections.Immutable;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

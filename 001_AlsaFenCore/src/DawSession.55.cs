@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using AlsaFen.Core.Editing;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

@@ -1,7 +1,4 @@
-using AlsaFen.Core.Addons;
-using AlsaFen.Core.Automation;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Models;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Core.Plugins;
 using AlsaFen.Engine;
@@ -55,17 +52,6 @@ public sealed partial class DawSession : IDisposable
             .Select(m => new StructurePart(m.Name, Math.Round(m.Length / bar, 4))).ToList();
         if (parts.Count == 0) throw new ArgumentException("Add sections to the arrangement first.");
         return SongStructures.Validated(new SongStructure("user:" + name.Trim(), name, genre, Project.Tempo, parts));
-    }
-    public sealed record TakeAuditionInfo(ulong TrackId, ulong TakeId, double Start, double End);
-
-    private sealed class TakeAuditionPlayback(TakeAuditionInfo info, TakeLaneModel lane, ImmutableList<ClipModel> baseClips, ImmutableList<ClipModel> clips, bool ownsPlayback, double previousBeat)
-    {
-        public TakeAuditionInfo Info { get; } = info;
-        public TakeLaneModel Source { get; } = lane;
-        public ImmutableList<ClipModel> BaseClips { get; } = baseClips;
-        public ImmutableList<ClipModel> Clips { get; } = clips;
-        public bool OwnsPlayback { get; } = ownsPlayback;
-        public double PreviousBeat { get; } = previousBeat;
     }
     public TakeAuditionInfo? AuditioningTake => _takeAudition?.Info;
     public void AuditionTake(ulong trackId, ulong takeId, double? start = null, double? end = null)

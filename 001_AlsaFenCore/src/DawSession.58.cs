@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using AlsaFen.Core.Model;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 using AlsaFen.Engine;
 namespace AlsaFen.Core;
 /// <summary>The editable project plus engine, undo and project operations shared by every UI.</summary>

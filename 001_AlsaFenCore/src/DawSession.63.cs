@@ -1,9 +1,3 @@
-using AlsaFen.Core.Analysis;
-using AlsaFen.Core.Composition;
-using AlsaFen.Core.Composition.Theory;
-using AlsaFen.Core.Models;
-using AlsaFen.Core.Notation;
-using AlsaFen.Core.Serialization;
 using AlsaFen.Core.Stems;
 
 namespace AlsaFen.Core;

@@ -3,9 +3,6 @@ using System.Text.Json.Nodes;
 using System.Security.Cryptography;
 using System.Linq;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Samples;
-using AlsaFen.Core.Analysis;
-using AlsaFen.Core.Powers;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

@@ -25,7 +25,4 @@ public sealed partial class DawSession : IDisposable
     /// </summary>
     public sealed record DeliveryCheck(string Job, double Lufs, double TruePeakDb,
         double Seconds, double CeilingDb, bool OverCeiling);
-
-    public sealed partial record SceneMove(ulong TrackId, string Track, double Azimuth,
-        double Distance, double Height, double Width, string Missing);
 }

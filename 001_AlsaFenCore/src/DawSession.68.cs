@@ -16,7 +16,6 @@ using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using ModelContextProtocol.AspNetCore;
 using ModelContextProtocol.Server;
-using AlsaFen.Core.Engine;
 using AlsaFen.Core.Model;
 namespace AlsaFen.Core;
 
@@ -66,7 +65,6 @@ public sealed partial class DawSession : IDisposable
     }
 
     public sealed record MixSpaceCollision(ulong Other, string OtherName, int Band, double Start, double End);
-    public sealed partial record MixSpaceJump(ulong TrackId, string Track, double From, double To, double Degrees);
 
     private sealed partial class AutomationComparer : System.Collections.Generic.IEqualityComparer<AlsaFen.Core.Model.AutomationLane>
     {

@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.Content;
 using AlsaFen.Core.Mastering;
-using AlsaFen.Core.Sound;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

@@ -1,5 +1,6 @@
 using AlsaFen.Core.Mastering;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

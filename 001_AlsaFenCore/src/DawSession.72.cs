@@ -5,15 +5,6 @@ namespace AlsaFen.Core;
 
 public sealed partial class DawSession : IDisposable
 {
-    /// <summary>The outcome of a stem-separation run (or its cache hit).</summary>
-    public sealed record StemSeparationResult(
-        ulong TrackId,
-        ulong ClipId,
-        ulong GroupId,
-        IReadOnlyList<StemTrack> Stems,
-        bool Cached,
-        double Seconds);
-
     /// <summary>Adapter onto <see cref="IProgress{T}"/> for when an API insists on one.</summary>
     private sealed class Progress(Action<double> report) : IProgress<double>
     {

@@ -1,15 +1,7 @@
 using System.Security.Cryptography;
-using AlsaFen.Bridge.Plugins;
-using AlsaFen.Bridge.Sf2;
-using AlsaFen.Core.AI;
 using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.Devices;
 using AlsaFen.Core.Modular;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Rendering;
-using AlsaFen.Core.Themes;
-using AlsaFen.Engine.Analysis;
-using AlsaFen.Engine.Dsp;
 
 namespace AlsaFen.Core;
 

@@ -179,7 +179,7 @@ public sealed partial class DawSession : IDisposable
             => roles.Contains(writer.export.analysis.Roles.GetValueOrDefault(id, AutoMixRole.Other));
     }
 
-    private sealed class StemSeparation
+    private sealed class StemSeparationState
     {
         public string folder;
         public DawSession session;
@@ -201,7 +201,7 @@ public sealed partial class DawSession : IDisposable
         public bool released;
         public (ulong, SampleInfo) sample;
         public CancellationToken token;
-        public StemSeparation separation;
+        public StemSeparationState separation;
 
         internal void Release()
         {

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using AlsaFen.Core.Audio;
 using AlsaFen.Core.AutoMix;
 using AlsaFen.Core.External;
 using AlsaFen.Core.Model;

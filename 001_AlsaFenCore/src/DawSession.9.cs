@@ -3,6 +3,7 @@ using System.Globalization;
 using AlsaFen.Core.AutoMix;
 using AlsaFen.Core.Mastering;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Collections.Immutable;
 using AlsaFen.Core.Model;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

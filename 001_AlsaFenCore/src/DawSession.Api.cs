@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

@@ -1,8 +1,8 @@
 using AlsaFen.Core.AutoMix;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Core.Mastering;
 using AlsaFen.Engine;
-using AlsaFen.Engine.Analysis;
 
 namespace AlsaFen.Core;
 

@@ -1,6 +1,7 @@
 using AlsaFen.Core.Controllers;
 using AlsaFen.Core.KeyStep;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Engine;
 using System.Diagnostics;
 using System.Collections.Concurrent;

@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using AlsaFen.Core.Controllers;
 using AlsaFen.Core.Editing;
 using AlsaFen.Core.Model;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Core.Stems;
 using AlsaFen.Engine;

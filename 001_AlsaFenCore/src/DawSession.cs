@@ -4,15 +4,11 @@ using System.Collections.Immutable;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using AlsaFen.Core.Arrangement;
 using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.Automation;
 using AlsaFen.Core.Controllers;
 using AlsaFen.Core.Editing;
 using AlsaFen.Core.KeyStep;
-using AlsaFen.Core.Midi;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Sections;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core;

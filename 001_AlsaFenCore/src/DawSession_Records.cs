@@ -11,6 +11,6 @@ public sealed partial class DawSession
     /// <summary>
     /// Each measure comes as a pair: the value now and the value after the mix would apply.
     /// </summary>
-    public sealed record AutoMixWhatIf(ulong TrackId, double LevelNow, double LevelThen, double Target,
+    public sealed partial record AutoMixWhatIf(ulong TrackId, double LevelNow, double LevelThen, double Target,
         double MixNow, double MixThen, double OffNow, double OffThen);
 }
