@@ -6,6 +6,11 @@ public sealed partial class DawSession : IDisposable
 {
     public sealed partial record DeconstructResult
     {
+        private double ijm = Seconds;
+        private IReadOnlyList<string> ijn = Notes;
+        private ulong? ijo = ChordsTrackId;
+        private string ijp = Progression;
+
         /// <summary>The length, in seconds.</summary>
         public double Seconds { get => ijm; init => ijm = value; }
 

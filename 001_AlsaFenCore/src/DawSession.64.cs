@@ -25,9 +25,9 @@ public sealed partial class DawSession : IDisposable
             RenderAsync(Project view, ulong trackId,
                         IReadOnlyList<ulong>? stems = null)
         {
-            ikr.ThrowIfCancellationRequested();
+            _cancel.ThrowIfCancellationRequested();
             int i = Done;
-            string neutralPath = Path.Combine(ikn, $"render-{i}.wav");
+            string neutralPath = Path.Combine(_folder, $"render-{i}.wav");
             var outputs = new List<RenderOutput>
             {
                 new(trackId == 0 ? null : trackId, neutralPath),
@@ -35,21 +35,21 @@ public sealed partial class DawSession : IDisposable
             foreach (ulong id in stems ?? [])
                 outputs.Add(new RenderOutput(
                     id,
-                    Path.Combine(ikn, $"render-{i}-stem-{id}.wav")));
-            // Progress for render i maps the render's own 0..1 into slot i of ikp, scaled by
+                    Path.Combine(_folder, $"render-{i}-stem-{id}.wav")));
+            // Progress for render i maps the render's own 0..1 into slot i of _total, scaled by
             // MonoCorrelation and clamped first so a stray value cannot spill past its slot.
-            var report = new DirectProgress(v => Report((i + Math.Clamp(v, 0, 1) * MonoCorrelation) / ikp));
+            var report = new DirectProgress(v => Report((i + Math.Clamp(v, 0, 1) * MonoCorrelation) / _total));
             await AudioExport.RenderOutputsAsync(view, outputs,
-                iko, stems is null ? StemTap.Neutral : StemTap.Dry,
-                report, ikr, ikm.AudioExportIsolation);
+                _options, stems is null ? StemTap.Neutral : StemTap.Dry,
+                report, _cancel, _session.AudioExportIsolation);
             var measured = await Task.Run(() => outputs
                 .Select(output => ExplainFeatures.FromWav(output.Path,
-                    ikr))
-                .ToList(), ikr);
+                    _cancel))
+                .ToList(), _cancel);
             // Renders are deleted as soon as they are measured, so every render gets a fresh file
             // name from its index.
             foreach (RenderOutput output in outputs) File.Delete(output.Path);
-            var measuredHook = ikm.ExplainMeasuredForTests;
+            var measuredHook = _session.ExplainMeasuredForTests;
             // The hook only replaces the neutral row; dry stem rows pass through unchanged.
             if (measuredHook is not null)
                 measured[0] = measuredHook(i, measured[0]);
@@ -57,8 +57,8 @@ public sealed partial class DawSession : IDisposable
             // the counter and its file index unchanged.
             int done = Done;
             Done = done + 1;
-            ikm.ExplainRendersForTests++;
-            Report((double)Done / ikp);
+            _session.ExplainRendersForTests++;
+            Report((double)Done / _total);
             // Measured rows follow outputs order: row 0 is the neutral render, row k+1 is the stem
             // at outputs[k+1], whose TrackId is always set.
             return (measured[0], outputs.Skip(1)
@@ -71,9 +71,9 @@ public sealed partial class DawSession : IDisposable
         {
             // The shared progress field is written only while an Explain run is active, with
             // Volatile so another thread reads the latest value.
-            if (ikm.IsExplaining)
-                Volatile.Write(ref ikm._explainProgress, value);
-            ikq?.Report(value);
+            if (_session.IsExplaining)
+                Volatile.Write(ref _session._explainProgress, value);
+            _progress?.Report(value);
         }
     }
 

@@ -10,6 +10,13 @@ public sealed partial class DawSession : IDisposable
 {
     public sealed partial record AnalysisSegment
     {
+        private double iuk = PeakDb;
+        private double iul = MaxShortTermLufs;
+        private double ium;
+        private double iun;
+        private double iuo;
+        private string iup = "";
+
         /// <summary>
         /// Init-only accessors over backing fields, so a segment's values are fixed once the object
         /// initializer has run.
