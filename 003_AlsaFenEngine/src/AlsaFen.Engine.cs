@@ -11,7 +11,8 @@ public enum ExternalPingState
     /// The numeric values are explicit, so keep them stable if the state crosses a boundary as an
     /// integer; append new states rather than renumbering.
     /// </summary>
-    Idle = 0, Deadline = 1, Arming = 2, Armed = 3, Waiting = 4, Detected = 5, Failed = 6
+    Idle = 0, Deadline = 1, Arming = 2, Armed = 3, Waiting = 4, Detected = 5, Failed = 6,
+    Completed = Detected
 }
 
 /// <summary>
@@ -72,7 +73,8 @@ public enum CvSamplingState
     /// Values are explicit and stable; Finished and Failed are the terminal states after which the
     /// counters stop changing.
     /// </summary>
-    Idle = 0, Arming = 1, Finding = 2, Scanning = 3, Finished = 4, Failed = 5
+    Idle = 0, Arming = 1, Finding = 2, Scanning = 3, Finished = 4, Failed = 5,
+    Complete = Finished
 }
 
 /// <summary>

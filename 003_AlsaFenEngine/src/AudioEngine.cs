@@ -41,9 +41,9 @@ public sealed partial class AudioEngine : IDisposable
         // must treat null as "nothing loaded or readable".
         if (r != 0) return null;
         return new ImpulseInfo(
-            NativeMethods.FixedToString(&info.Reference.FixedElementField, 1024),
-            NativeMethods.FixedToString(&info.Name.FixedElementField, 256),
-            NativeMethods.FixedToString(&info.Error.FixedElementField, 256),
+            NativeMethods.FixedToString(info.Reference, 1024),
+            NativeMethods.FixedToString(info.Name, 256),
+            NativeMethods.FixedToString(info.Error, 256),
             (int)info.Channels, (int)info.SourceRate, info.Seconds, info.Loaded != 0, info.Building != 0, wave);
     }
     /// <summary>Factory impulses discovered from the app bundle or repository checkout.</summary>
@@ -56,7 +56,7 @@ public sealed partial class AudioEngine : IDisposable
             // Entries that fail to read are skipped rather than failing the whole list, so the
             // result can be shorter than the reported count.
             if (NativeMethods.ConvolutionFactoryGet(i, out var raw) != (int)EngineResult.Ok) continue;
-            unsafe { result.Add(new(NativeMethods.FixedToString(&raw.Id.FixedElementField, 64), NativeMethods.FixedToString(&raw.Name.FixedElementField, 64), NativeMethods.FixedToString(&raw.Category.FixedElementField, 32), (int)raw.Channels, raw.Seconds)); }
+            unsafe { result.Add(new(NativeMethods.FixedToString(raw.Id, 64), NativeMethods.FixedToString(raw.Name, 64), NativeMethods.FixedToString(raw.Category, 32), (int)raw.Channels, raw.Seconds)); }
         }
         return result;
     }
@@ -414,6 +414,13 @@ public sealed partial class AudioEngine : IDisposable
 
     private static NdNote ToNative(NoteEvent n) => new() { Start = n.Start, Duration = n.Duration, Pitch = n.Pitch, Velocity = n.Velocity, Chance = n.Chance, VelocityRange = n.VelocityRange, Channel = n.Channel, Velocity16 = n.Velocity16 };
 
+    /// <summary>
+    /// A message with a Value is sent as a hi-res message carrying that value; without one the data
+    /// bytes alone are sent.
+    /// </summary>
+    private static NdTimedMidi ToNative(TimedMidiMessage m) =>
+        new() { Beat = m.Beat, Status = m.Status, Data1 = m.Data1, Data2 = m.Data2, Hires = m.Value.HasValue ? (byte)1 : (byte)0, Value = m.Value ?? 0 };
+
     private static NdNoteExpression ToNative(NoteExpressionPoint p) =>
         new() { Note = checked((uint)p.Note), Kind = (byte)p.Kind, Time = p.Time, Value = p.Value };
 
@@ -639,7 +646,7 @@ public sealed partial class AudioEngine : IDisposable
         };
         // UTF-8 bytes are written into the fixed field without an explicit terminator, so this
         // relies on the struct starting zeroed so the remaining bytes end the string.
-        Encoding.UTF8.GetBytes(source.AsSpan(), new Span<byte>(&raw.SourceId.FixedElementField, 255));
+        Encoding.UTF8.GetBytes(source.AsSpan(), new Span<byte>(raw.SourceId, 255));
         Check(NativeMethods.MidiForwardScriptEvent(Handle, &raw));
     }
 
@@ -767,11 +774,11 @@ public sealed partial class AudioEngine : IDisposable
             {
                 // Labels sit in 24-byte strides inside one fixed field; label j starts at offset j
                 // × 24.
-                byte* labelField = &p.EnumLabels.FixedElementField;
+                byte* labelField = p.EnumLabels;
                 labels[j] = NativeMethods.FixedToString(labelField + j * 24, 24);
             }
-            result.Add(new((int)i, NativeMethods.FixedToString(&p.Id.FixedElementField, 32),
-                NativeMethods.FixedToString(&p.Name.FixedElementField, 64), NativeMethods.FixedToString(&p.Unit.FixedElementField, 16),
+            result.Add(new((int)i, NativeMethods.FixedToString(p.Id, 32),
+                NativeMethods.FixedToString(p.Name, 64), NativeMethods.FixedToString(p.Unit, 16),
                 p.Min, p.Max, p.DefaultValue, (DeviceParamKind)p.Kind, p.Logarithmic != 0, labels));
         }
         return result;
@@ -942,7 +949,7 @@ public sealed partial class AudioEngine : IDisposable
     public void LoadPadSample(ulong trackId, int pad, string path)
         => Check(NativeMethods.DrumRackLoadPad(Handle, trackId, checked((uint)pad), path));
 
-    public byte[] SaveDeviceState(ulong trackId, int slot, int maxBytes = int.MaxValue)
+    public unsafe byte[] SaveDeviceState(ulong trackId, int slot, int maxBytes = int.MaxValue)
     {
         // The first call asks for the size only; the second call may report fewer bytes, so the
         // result is trimmed to that count.
@@ -1048,9 +1055,9 @@ public sealed partial class AudioEngine : IDisposable
             var fitCount = (int)Math.Min(raw.Steps, CvCalibrationPoints);
             var matchCount = (int)Math.Min(raw.FitCount, CvCalibrationPoints);
             return new((CvCalibrationState)raw.State, (CvCalibrationError)raw.Error, (int)raw.Step,
-                (int)Math.Min(raw.Steps, CvCalibrationPoints), CopyF(&raw.Volts.FixedElementField, fitCount),
-                CopyF(&raw.Hz.FixedElementField, fitCount), CopyF(&raw.FitFrom.FixedElementField, matchCount),
-                CopyF(&raw.FitTo.FixedElementField, matchCount), raw.TunerHz, raw.Confidence, raw.LevelDb);
+                (int)Math.Min(raw.Steps, CvCalibrationPoints), CopyF(raw.Volts, fitCount),
+                CopyF(raw.Hz, fitCount), CopyF(raw.FitFrom, matchCount),
+                CopyF(raw.FitTo, matchCount), raw.TunerHz, raw.Confidence, raw.LevelDb);
         }
     }
 
@@ -1353,7 +1360,7 @@ public sealed partial class AudioEngine : IDisposable
             for (int i = 0; i < marks.Length; i++)
                 marks[i] = new TakeTimePoint(raw.TimingPoints[i].Beat, raw.TimingPoints[i].Seconds);
             result.Add(new RecordedTakeInfo(
-                NativeMethods.FixedToString(&raw.Path.FixedElementField, 1024),
+                NativeMethods.FixedToString(raw.Path, 1024),
                 raw.StartBeat,
                 raw.Frames,
                 raw.TrackId,
@@ -1379,7 +1386,7 @@ public sealed partial class AudioEngine : IDisposable
         raw.BufferSize = checked((uint)settings.BufferSize);
         raw.InputChannels = checked((uint)settings.InputChannels);
         raw.OutputChannels = checked((uint)settings.OutputChannels);
-        NativeMethods.StringToFixed(settings.DeviceId, &raw.DeviceId.FixedElementField, 256);
+        NativeMethods.StringToFixed(settings.DeviceId, raw.DeviceId, 256);
         Check(NativeMethods.EngineAudioConfigure(Handle, in raw));
     }
 
@@ -1388,8 +1395,8 @@ public sealed partial class AudioEngine : IDisposable
         Check(NativeMethods.EngineAudioGetStatus(Handle, out var raw));
         return new AudioStatus(raw.Running != 0,
             (int)raw.SampleRate, (int)raw.BufferSize, (int)raw.RequestedBufferSize,
-            NativeMethods.FixedToString(&raw.DeviceId.FixedElementField, 256),
-            NativeMethods.FixedToString(&raw.DeviceName.FixedElementField, 256),
+            NativeMethods.FixedToString(raw.DeviceId, 256),
+            NativeMethods.FixedToString(raw.DeviceName, 256),
             (int)raw.InputChannels, (int)raw.Latency, (int)raw.OutputChannels);
     }
 
@@ -1513,6 +1520,43 @@ public sealed partial class AudioEngine : IDisposable
         => CreateProxy(typeId, parameters, workerLatency, linkPath ?? throw new ArgumentNullException(nameof(linkPath)),
             instrument, quantum, pipeline);
 
+    private unsafe ulong CreateProxy(string typeId, IReadOnlyList<DeviceParamInfo> parameters, int workerLatency,
+                                     string? linkPath, bool instrument, int quantum, int pipeline)
+    {
+        ArgumentNullException.ThrowIfNull(typeId);
+        // The descriptors are copied into native layout for the call only; text longer than a
+        // field is cut at the field's size.
+        var raw = new NdParamInfo[parameters.Count];
+        for (int i = 0; i < raw.Length; i++)
+        {
+            var p = parameters[i];
+            fixed (NdParamInfo* r = &raw[i])
+            {
+                CopyUtf8(p.Id, r->Id, 32);
+                CopyUtf8(p.Name, r->Name, 64);
+                CopyUtf8(p.Unit, r->Unit, 16);
+                r->Min = p.Min; r->Max = p.Max; r->DefaultValue = p.DefaultValue;
+                r->Kind = (uint)p.Kind; r->Logarithmic = p.Logarithmic ? 1 : 0;
+                var labels = Math.Min(p.EnumLabels.Count, MaxInlineEnumLabels);
+                r->EnumCount = (uint)p.EnumLabels.Count;
+                for (int j = 0; j < labels; j++) CopyUtf8(p.EnumLabels[j], r->EnumLabels + j * 24, 24);
+            }
+        }
+        ulong token;
+        fixed (NdParamInfo* p = raw)
+            Check(NativeMethods.FxProxyCreate(Handle, typeId, p, (uint)raw.Length, checked((uint)Math.Max(0, workerLatency)),
+                linkPath, instrument ? 1 : 0, checked((uint)quantum), checked((uint)pipeline), out token));
+        return token;
+    }
+
+    private static unsafe void CopyUtf8(string? text, byte* buffer, int capacity)
+    {
+        var bytes = Encoding.UTF8.GetBytes(text ?? "");
+        var length = Math.Min(bytes.Length, capacity - 1);
+        for (int i = 0; i < length; i++) buffer[i] = bytes[i];
+        buffer[length] = 0;
+    }
+
     public static string FxProxyTypeId(ulong token)
         => "fxipc:" + token.ToString(CultureInfo.InvariantCulture);
 
@@ -1612,6 +1656,16 @@ public sealed partial class AudioEngine : IDisposable
         if (r == unchecked((int)EngineResult.Stale)) return null;
         Check(r);
         return values;
+    }
+
+    /// <summary>The frequencies in Hz of the match EQ's analysis bands; curves have one value per band.</summary>
+    public static unsafe float[] MatchEqGrid()
+    {
+        // A sizing call with a null buffer, then a call that fills a buffer of that size.
+        Check(NativeMethods.MatchEqGrid(null, 0, out var count));
+        var hz = new float[(int)count];
+        fixed (float* p = hz) Check(NativeMethods.MatchEqGrid(p, count, out count));
+        return hz[..(int)Math.Min(count, (uint)hz.Length)];
     }
 
     private static byte[] Utf8z(string text)

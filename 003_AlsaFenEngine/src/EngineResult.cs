@@ -12,4 +12,8 @@ public enum EngineResult
     State = -4,
     Unsupported = -5,
     Internal = -6,
+    /// <summary>The requested data is not ready yet (for example no curve captured so far).</summary>
+    Stale = -7,
+    /// <summary>The named device, port or object is gone.</summary>
+    Missing = -8,
 }

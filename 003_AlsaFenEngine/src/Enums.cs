@@ -29,45 +29,7 @@ public enum CvCalibrationError
     Offline,
 }
 
-public enum CvSamplingState { Idle, Requested, Running, Done, Failed }
-
-public enum CvSamplingError
-{
-    None,
-    NotRouted,
-    Offline,
-    NoInput,
-    Busy,
-    Cancelled,
-    Interrupted,
-}
-
-public enum ExternalPingState { Idle, Running, Done, Failed }
-
-public enum ExternalPingError
-{
-    None,
-    NotRouted,
-    Offline,
-    NoInput,
-    Noisy,
-    Timeout,
-    MidiQueueFull,
-}
-
-public enum RoomMeasureState { Idle, Running, Done, Failed }
-
-public enum RoomMeasureError
-{
-    None,
-    NoMicInput,
-    Offline,
-    NoInput,
-    Clipped,
-    Cancelled,
-    TooQuiet,
-    Interrupted,
-}
+public enum RoomMeasureState { Idle, Running, Done, Failed, Measuring = Running }
 
 public enum NoteExpressionKind : byte { Pitch, Slide, Pressure }
 
@@ -75,10 +37,20 @@ public enum MidiEventKind : byte
 {
     Midi1,
     HiRes,
+    /// <summary>
+    /// The first per-note kind: kinds from here on carry a per-note value.
+    /// </summary>
+    PolyPressure,
     PerNoteRegistered,
     PerNoteAssignable,
     PerNotePitchBend,
     PerNoteManagement,
+    PolyAftertouch = PolyPressure,
+    MidiV1 = Midi1,
+    MidiV2 = HiRes,
+    Midi2Channel = HiRes,
+    NoteOn16 = HiRes,
+    ControlChange = HiRes,
 }
 
 public enum MatchCurve { Correction, Reference, Input }

@@ -48,7 +48,7 @@ public static class HandTracking {
     /// <summary>Capture devices the engine can pick from (<see cref="SelectCamera"/>).</summary>
     public sealed record Camera(string Id, string Name);
 
-    public static IReadOnlyList<Camera> Cameras() {
+    public static unsafe IReadOnlyList<Camera> Cameras() {
         // The first call passes no buffer only to learn the byte count; a failure or zero count
         // means no cameras.
         if (NativeMethods.HandsCameras(null, 0, out uint needed) != 0 || needed == 0) {

@@ -8,42 +8,14 @@ namespace AlsaFen.Engine;
 public sealed record LooperLoop(float[] Left, float[] Right, int Frames, double SampleRate,
     double Beats, double Tempo);
 
-/// <summary>Which buffer a match capture records: <see cref="Reference"/>,
-/// <see cref="Input"/> or <see cref="Output"/>.</summary>
-public enum MatchCaptureTarget
-{
-    /// <summary>Not capturing.</summary>
-    Idle,
-    /// <summary>
-    /// Reference and Input are the buffers whose held length MatchCaptureStatus reports in seconds;
-    /// Output has no such field.
-    /// </summary>
-    Reference,
-    Input,
-    Output,
-}
-
 /// <summary>Capture progress: which buffer is recording, whether it is recorded from the
 /// sidechain, and how many seconds the reference and input buffers hold.</summary>
 public readonly record struct MatchCaptureStatus(MatchCaptureTarget Running, bool Sidechain,
     double ReferenceSeconds, double InputSeconds);
 
-/// <summary>Where the in-app room measurement is.</summary>
-public enum RoomMeasureState
-{
-    Idle,
-    Preparing,
-    Speaker,
-    /// <summary>
-    /// Reached once the sweep finished; Error stays None outside the Error state.
-    /// </summary>
-    Complete,
-    Error,
-}
-
 /// <summary>
 /// Why a measurement sweep failed. Anything other than <see cref="None"/> is reported
-/// while the state is <see cref="RoomMeasureState.Error"/>.
+/// while the state is <see cref="RoomMeasureState.Failed"/>.
 /// </summary>
 public enum RoomMeasureError
 {

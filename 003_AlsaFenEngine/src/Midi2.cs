@@ -1,5 +1,3 @@
-using AlsaFen.Contracts;
-
 namespace AlsaFen.Engine;
 
 public static class Midi2

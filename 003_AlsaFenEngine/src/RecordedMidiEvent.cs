@@ -1,5 +1,3 @@
-using AlsaFen.Contracts;
-
 namespace AlsaFen.Engine;
 
 public readonly record struct RecordedMidiEvent(
