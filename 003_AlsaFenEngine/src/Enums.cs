@@ -6,9 +6,9 @@ namespace AlsaFen.Engine;
 /// The numeric values of the enums in this file are passed to native code, so members must not be
 /// reordered or inserted.
 /// </summary>
-public enum TrackKind { Audio, Midi, Return, Group }
+public enum TrackKind { Audio, Midi, Return, Group, Drum, Master, Instrument = Midi }
 
-public enum MonitorMode { Off, Auto, In }
+public enum MonitorMode { Off, Auto, In, Input = In, On = In, Always = In, Assisted = Auto }
 
 public enum LooperAction { Press, Record, Overdub, Play, Stop, Clear, Undo, Double, Half }
 
@@ -17,7 +17,7 @@ public enum LooperAction { Press, Record, Overdub, Play, Stop, Clear, Undo, Doub
 /// </summary>
 public enum MidiSourceKind : byte { ControlChange, Note }
 
-public enum CvCalibrationState { Idle, Running, Done, Failed }
+public enum CvCalibrationState { Idle, Running, Done, Failed, Complete = Done, Error = Failed }
 
 public enum CvCalibrationError
 {
@@ -31,7 +31,7 @@ public enum CvCalibrationError
 
 public enum RoomMeasureState { Idle, Running, Done, Failed, Measuring = Running }
 
-public enum NoteExpressionKind : byte { Pitch, Slide, Pressure }
+public enum NoteExpressionKind : byte { Pitch, Slide, Pressure, PitchBend = Pitch, Tuning = Pitch, Brightness = Slide }
 
 public enum MidiEventKind : byte
 {
@@ -71,27 +71,27 @@ public enum AutomationTarget { Volume, Pan, Send, DeviceParam }
 /// <summary>
 /// Backed by uint to fit the WarpMode field of NdAudioClip.
 /// </summary>
-public enum WarpMode : uint { Complex, Beats }
+public enum WarpMode : uint { Complex, Beats, Off }
 /// <summary>
 /// Backed by uint to fit the BeatsLoop field.
 /// </summary>
-public enum BeatsLoop : uint { Off, Forward, BackAndForth }
+public enum BeatsLoop : uint { Off, Forward, BackAndForth, None = Off, BackForth = BackAndForth }
 
-public enum CameraAccess { Unavailable, NotDetermined, Denied, Authorized }
+public enum CameraAccess { Unavailable, NotDetermined, Denied, Authorized, Undetermined = NotDetermined }
 
 public enum SidechainTap { PreFx, PostFx, PostMixer }
 public enum RoomCurve { Measured, Target, Correction, Predicted, Ideal }
 
-public enum DeviceParamKind { Continuous, Integer, Enum, Toggle }
+public enum DeviceParamKind { Continuous, Integer, Enum, Toggle, Channel, Float = Continuous, Number = Continuous, Numeric = Continuous, Int = Integer, Stepped = Integer, Bool = Toggle }
 
-public enum FollowKind { None, Stop, Again, Previous, Next, First, Last, Any, Other, Jump }
+public enum FollowKind { None, Stop, Again, Previous, Next, First, Last, Any, Other, Jump, JumpTo = Jump, Play = Jump, Random = Any }
 
 /// <summary>
 /// Backed by uint to fit the FadeInShape and FadeOutShape fields.
 /// </summary>
-public enum AudioFadeShape : uint { Linear, EqualPower }
+public enum AudioFadeShape : uint { Linear, EqualPower, SCurve }
 
-public enum AudioDeviceEvent { None, DeviceLost, DefaultChanged, RateChanged, RestartFailed }
+public enum AudioDeviceEvent { None, DeviceLost, DefaultChanged, RateChanged, RestartFailed, Disconnected = DeviceLost, TrackingFailed = RestartFailed }
 
 public static class HandJoint
 {

@@ -74,6 +74,25 @@ public static class HandTracking {
             .ToList();
     }
 
+    /// <summary>
+    /// The latest delivered frame with every tracked hand; <see cref="HandFrame.Empty"/> when
+    /// nothing is tracked or the read fails.
+    /// </summary>
+    public static unsafe HandFrame Read() {
+        NdHandFrame frame;
+        if (NativeMethods.HandsRead(&frame) != 0 || frame.Count == 0) {
+            return HandFrame.Empty;
+        }
+        var hands = new List<HandPose>();
+        // Only Hand0 and Hand1 exist, so a larger count is cut to two.
+        for (int i = 0; i < Math.Min(frame.Count, 2u); i++) {
+            NdHand* hand = i == 0 ? &frame.Hand0 : &frame.Hand1;
+            hands.Add(new HandPose(AudioEngine.CopyF(hand->X, HandJoint.Count), AudioEngine.CopyF(hand->Y, HandJoint.Count),
+                AudioEngine.CopyF(hand->Confidence, HandJoint.Count), hand->Score, hand->Chirality));
+        }
+        return new HandFrame(frame.Sequence, frame.Seconds, hands);
+    }
+
     /// <summary>Selects the capture device.</summary>
     public static void SelectCamera(string id) {
         // A nonzero result throws, so the previous camera selection should be assumed still

@@ -14,7 +14,8 @@ internal static partial class NativeMethods
 
     /// <summary>
     /// Writes one value per point into db, so db must hold at least count floats; state and size
-    /// pass a caller-owned byte buffer and its length.
+    /// pass a caller-owned byte buffer and its length. index picks one measured position, -1 the
+    /// combined measurement.
     /// </summary>
     [LibraryImport(Library, EntryPoint = "nd_roomeq_curve")]
     internal static unsafe partial int RoomEqCurve(
@@ -23,6 +24,7 @@ internal static partial class NativeMethods
         double sampleRate,
         uint channel,
         uint kind,
+        int index,
         float* db,
         uint count);
 
