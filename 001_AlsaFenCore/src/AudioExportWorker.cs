@@ -1,3 +1,9 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using AlsaFen.Core.Model;
+using AlsaFen.Core.Persistence;
+using AlsaFen.Core.Plugins;
+
 namespace AlsaFen.Core;
 
 /// <summary>
@@ -37,6 +43,9 @@ public sealed class AudioExportWorkerException : InvalidOperationException
 
     /// <summary>The exit code when the worker returned one before the wrapper faulted.</summary>
     public int? ExitCode { get; }
+
+    public AudioExportWorkerException(string stage, string message, int? exitCode = null, Exception? inner = null)
+        : base(message, inner) { Stage = stage; ExitCode = exitCode; }
 }
 
 /// <summary>
@@ -71,4 +80,77 @@ internal sealed record AudioRenderRequest(
     /// </summary>
     internal static string OutputFile(string work, ulong? trackId, int index) =>
         Path.Combine(work, trackId is null ? "rendered.audio" : $"stem-{index}.audio");
+
+    /// <summary>The single request line the host writes to the worker's stdin.</summary>
+    internal string Serialize() => JsonSerializer.Serialize(this, AudioRenderJsonContext.Default.AudioRenderRequest);
+}
+
+/// <summary>
+/// The child side of <see cref="IsolatedAudioExport"/> (<c>--audio-export-worker</c>): reads one
+/// <see cref="AudioRenderRequest"/> line, renders it in this process and answers with
+/// <c>NDRENDER &lt;token&gt; {json}</c> frames: stage, progress, done (with the frame count) or error.
+/// </summary>
+public static class AudioRenderWorker
+{
+    public const string Argument = "--audio-export-worker";
+
+    public static int Run(TextReader input, TextWriter output)
+    {
+        WorkerCrashMode.ExitImmediately();
+        AudioRenderRequest? request = null;
+        var gate = new object();
+        void Frame(JsonObject frame)
+        {
+            lock (gate)
+            {
+                frame["protocol"] = request!.Protocol;
+                // A leading newline ends any partial line native code may have written.
+                output.WriteLine();
+                output.WriteLine("NDRENDER " + request.Token + " " + frame.ToJsonString());
+                output.Flush();
+            }
+        }
+        try
+        {
+            var line = input.ReadLine() ?? throw new InvalidDataException("Missing render request.");
+            if (line.Length > IsolatedAudioExport.MaxRequestChars) throw new InvalidDataException("Render request too large.");
+            var parsed = JsonSerializer.Deserialize(line, AudioRenderJsonContext.Default.AudioRenderRequest)
+                ?? throw new InvalidDataException("Missing render request.");
+            if (parsed.Token is not { Length: 32 } || parsed.Token.Any(c => !char.IsAsciiHexDigit(c)))
+                throw new InvalidDataException("Invalid render token.");
+            request = parsed;
+            if (request.Protocol != request.ExpectedProtocol || request.Options is null)
+                throw new InvalidDataException("Wrong export protocol.");
+            var project = ProjectFile.LoadManifest(request.Manifest).Project;
+            long frames = request.Options.FrameCount(project);
+            var progress = new FrameProgress(v => Frame(new JsonObject { ["kind"] = "progress", ["value"] = v }));
+            void Phase(string stage) => Frame(new JsonObject { ["kind"] = "stage", ["stage"] = stage });
+            if (request.Outputs is { } ids)
+            {
+                string work = Path.GetDirectoryName(request.Output)!;
+                RenderOutput[] outputs = [.. ids.Select((id, i) => new RenderOutput(id, AudioRenderRequest.OutputFile(work, id, i)))];
+                AudioExport.RenderOutputsLocalAsync(project, outputs, request.Options,
+                    request.PostFader ? StemTap.PostFader : StemTap.PreFader, progress, default, Phase).GetAwaiter().GetResult();
+            }
+            else
+                AudioExport.RenderLocalAsync(project, request.Output, request.Options, progress, default, Phase,
+                    trackId: request.TrackId).GetAwaiter().GetResult();
+            Frame(new JsonObject { ["kind"] = "done", ["frames"] = frames });
+            return 0;
+        }
+        catch (Exception e)
+        {
+            // Without a valid token an error frame could not be matched, so only the exit code and
+            // stderr report it.
+            if (request is null) Console.Error.WriteLine(e.Message);
+            else Frame(new JsonObject { ["kind"] = "error", ["message"] = e.Message.Length <= 1024 ? e.Message : e.Message[..1024] });
+            return 1;
+        }
+    }
+
+    /// <summary>Reports on the rendering thread, so frames keep their order.</summary>
+    private sealed class FrameProgress(Action<double> report) : IProgress<double>
+    {
+        public void Report(double value) => report(value);
+    }
 }

@@ -59,3 +59,22 @@ public sealed record AutoArrangeOptions
     public bool Sends { get; init; } = true;
     public bool Fills { get; init; } = true;
 }
+
+/// <summary>One section of a planned arrangement, in beats from the plan's start.</summary>
+public sealed record AutoArrangeSection(string Name, SectionKind Kind, double Start, double Length)
+{
+    public double End => Start + Length;
+}
+
+/// <summary>
+/// One track's layer in a planned arrangement: its role (and where that came from) and, per
+/// section, whether it plays and the beats inside the section where it enters and exits.
+/// </summary>
+public sealed record AutoArrangeLayer(
+    ulong TrackId,
+    string TrackName,
+    TrackRole Role,
+    TrackRoleSource Source,
+    IReadOnlyList<bool> Plays,
+    IReadOnlyList<double> Enter,
+    IReadOnlyList<double> Exit);

@@ -1,20 +1,23 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Conversions;
-using AlsaFen.Core.Mapping;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Presentation.ViewEditors;
-using AlsaFen.Core.Sequencing;
-using AlsaFen.Engine.Audio;
 
 namespace AlsaFen.Core;
 
 public sealed record ClipboardAutomation(
-    int TrackOffset,
+    int TrackIndex,
     AutomationTarget Target,
     ImmutableList<AutomationPoint> Points,
+    TrackModel? Source = null);
+
+/// <summary>One copied clip: its track's position relative to the copied block's top track, that
+/// track's type (paste falls back to the first track of the same type) and the clip rebased to the
+/// copy start.</summary>
+public sealed record ClipboardItem(
+    int TrackIndex,
+    TrackType Type,
+    ClipModel Clip,
     TrackModel? Source = null);
 
 public sealed record ArrangementClipboard(

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using AlsaFen.Core.Fx;
 using AlsaFen.Core.Model;
 
 namespace AlsaFen.Core;

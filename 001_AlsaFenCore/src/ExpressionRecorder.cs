@@ -11,7 +11,7 @@ internal sealed class ExpressionRecorder
     /// <summary>The lane a raw event carries, or null when it drives no expression.</summary>
     public static NoteExpressionKind? Lane(byte status, byte data2, MidiEventKind kind) => kind switch {
         MidiEventKind.PerNotePitchBend => NoteExpressionKind.Pitch,
-        MidiEventKind.ControlChange when data2 == 74 => NoteExpressionKind.Brightness,
+        MidiEventKind.ControlChange when data2 == 74 => NoteExpressionKind.Slide,
         MidiEventKind.Midi2Channel when status is >= 0xA0 and <= 0xAF => NoteExpressionKind.Pressure,
         _ => null,
     };

@@ -124,7 +124,7 @@ public static class FinishLine
     /// <summary>The meter a genre presets, for the Master's loudness check without one mounted.</summary>
     public static LoudnessMeterLayout.Target GenreTarget(ArrangeGenre? genre) =>
         genre is ArrangeGenre.Psytrance or ArrangeGenre.Techno or ArrangeGenre.House
-            or ArrangeGenre.Trance or ArrangeGenre.Bass
+            or ArrangeGenre.Trance or ArrangeGenre.BassMusic
                 ? LoudnessMeterLayout.Targets[3]
                 : LoudnessMeterLayout.Targets[0];
 

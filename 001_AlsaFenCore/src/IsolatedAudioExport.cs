@@ -115,7 +115,9 @@ public sealed class IsolatedAudioExport(Func<System.Diagnostics.ProcessStartInfo
 		using var stop=CancellationTokenSource.CreateLinkedTokenSource(cancellation);
 		using var readersStop=CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
 		bool done=false;string stage="start";long activity=Stopwatch.GetTimestamp();double lastProgress=-1;
-		var process=new Process{StartInfo=startInfo()};process.Start();
+		var info=startInfo();info.ArgumentList.Add(AudioRenderWorker.Argument);
+		info.RedirectStandardInput=info.RedirectStandardOutput=info.RedirectStandardError=true;
+		var process=new Process{StartInfo=info};process.Start();
 		void Fail(Exception error)
 		{lock(gate)failure??=error;stop.Cancel();}
 		void HandleLine(string line)

@@ -14,6 +14,18 @@ public enum TrackRoleSource
     Stored,
     /// <summary>A whole-token match in the track's editable name.</summary>
     Keyword,
+    /// <summary>The track's name is exactly a role's name.</summary>
+    Name,
+    /// <summary>A word in the file name of one of the track's samples.</summary>
+    FileName,
+    /// <summary>A word in the name of the track's instrument plug-in, or its drum rack.</summary>
+    Instrument,
+    /// <summary>The rhythm and range of the track's notes.</summary>
+    Notes,
+    /// <summary>The sound of the track's samples.</summary>
+    Audio,
+    /// <summary>Same as <see cref="Instrument"/>.</summary>
+    Plugin = Instrument,
 }
 
 /// <summary>Role plus where the guess came from (so UI can say so, and the
