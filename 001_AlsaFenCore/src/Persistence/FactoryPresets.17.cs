@@ -2,7 +2,6 @@ namespace AlsaFen.Core.Persistence;
 
 public static partial class FactoryPresets
 {
-    private const int Kick = 0, Snare = 2;
     // ----------------------------------------------------------- Transition
     private static void RiserDevices(Builder b)
     {

@@ -6,12 +6,6 @@ namespace AlsaFen.Core.Persistence;
 public static partial class FactoryPresets
 {
     /// <summary>
-    /// Built once at type initialisation. An exception thrown while building, such as an unknown
-    /// kit model, makes the whole class unusable.
-    /// </summary>
-    private static readonly Dictionary<string, ImmutableArray<DevicePreset>> Table = Build();
-
-    /// <summary>
     /// The wavetable synth's factory menu: pads, leads, basses, plucks, keys
     /// and effects.
     /// </summary>
@@ -336,22 +330,6 @@ public static partial class FactoryPresets
             [.. global,
              .. bands.SelectMany(x => x)]);
     }
-
-    /// <summary>
-    /// One operator: its coarse and fine ratio, output level, envelope and
-    /// velocity sensitivity.
-    /// </summary>
-    internal static ValueTuple<string, double>[] Operator(char op, double coarse, double level, double decay, double sustain, double release, double fine = 0, double attack = 0.002, double velocity = 0.4) =>
-    [
-        new($"{op}_coarse", coarse),
-        new($"{op}_fine", fine),
-        new($"{op}_level", level),
-        new($"{op}_attack", attack),
-        new($"{op}_decay", decay),
-        new($"{op}_sustain", sustain),
-        new($"{op}_release", release),
-        new($"{op}_vel", velocity)
-    ];
 
     /// <summary>
     /// Switches the given operators off.

@@ -1,5 +1,3 @@
-using AlsaFen.Core.Persistence.Formats;
-
 namespace AlsaFen.Core.Persistence;
 
 /// <summary>

@@ -5,15 +5,8 @@ namespace AlsaFen.Core.Persistence;
 /// <summary>Authoring helper for the shipped starter device presets.</summary>
 public static partial class FactoryPresets
 {
-    // Pad note numbers for the 16-pad layout: toms sit on 5 / 7 / 9, closed hats on 6 / 8.
-    private const int Kick = 0, Rim = 1, Snare = 2, Clap = 3;
-    /// <summary>
-    /// Named pads keep the same slot in every kit, so a pattern written against one kit plays the
-    /// matching role in any other. The unnamed slots 4, 5, 7, 9 (toms) and 6, 8 (closed hats)
-    /// follow the layout in the comment above. Renumbering a constant moves that role in all kits
-    /// at once.
-    /// </summary>
-    private const int OpenHat = 10, PercB = 12, Crash = 13, PercC = 14, Ride = 15;
+    // Pad note numbers for the 16-pad layout (the constants in FactoryPresets.cs): toms sit on
+    // 5 / 7 / 9, closed hats on 6 / 8; named pads keep the same slot in every kit.
 
     // Drum-kit pads reference the built-in samples by name.
     private static void DrumKits(Builder b)

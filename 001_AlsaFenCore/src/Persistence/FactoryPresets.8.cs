@@ -1,5 +1,3 @@
-using AlsaFen.Core.Engine;
-
 namespace AlsaFen.Core.Persistence;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using AlsaFen.Core.Editing;
-using AlsaFen.Core.Hardware;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
 

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.Chords;
 using AlsaFen.Core.Model;
 
 namespace AlsaFen.Core.Persistence;

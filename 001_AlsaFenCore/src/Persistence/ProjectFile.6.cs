@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using AlsaFen.Core.Editing;
-using AlsaFen.Core.Midi;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
 
