@@ -263,46 +263,7 @@ public static partial class ProjectFile
             Transport = new TransportDto { Metronome = t.Metronome, MetronomeVolume = t.MetronomeVolume, CountInBars = t.CountInBars, PreRollBars = t.PreRollBars, AuditionBars = t.AuditionBars, EnergyProfile = t.EnergyProfile, Dj = t.Dj, WorkTime = t.WorkTime,
                 AutoMixDismissed = t.AutoMixDismissed is { Count: > 0 } ? [.. t.AutoMixDismissed]           : null, // only when one was stated
                 AutoMixLog       = t.AutoMixLog       is { Count: > 0 } ? [.. t.AutoMixLog]                   : null  },
-            Tracks = p.Tracks.Select(tr => new TrackDto
-            {
-                Id = tr.Id, Name = tr.Name, Kind = tr.Kind.ToString(), Color = tr.Color, VolumeDb = tr.VolumeDb, Pan = tr.Pan,
-                Mute = tr.Mute, Solo = tr.Solo, RecordArmed = tr.RecordArmed, MonitorInput = tr.MonitorInput.ToString(), InputSource = tr.InputSource?.ToString(), Output = tr.Output, ADown = tr.ADown, ADownTail = tr.ADownTail, Pitched = tr.Pitched, PitchRatio = tr.PitchRatio == 1 ? null : tr.PitchRatio,
-                Unison = tr.Unison == 1 && tr.UnisonDetuneCents == 8 ? null : new UnisonDto { Voices = tr.Unison, DetuneCents = tr.UnisonDetuneCents <= 0 ? null : tr.UnisonDetuneCents }, FreezeMode = tr.FreezeMode.ToString(),
-                Groove = tr.Groove, GrooveDepth = tr.GrooveDepth,
-                Gain = tr.Gain, PhaseInvert = tr.PhaseInvert, DelayMs = tr.DelayMs, Cue = tr.Cue, ProbationNotes = t.WorkTime && tr.ProbationNotes is { Count: > 0 } notes ? [.. notes] : null, Arm = tr.Arm == 0 ? null : new[] { tr.Arm, tr.ArmUp, tr.ArmDown, tr.ArmRelease }, Matrix = tr.Matrix.Count == 0 && tr.MatrixOther.Count == 0 ? null : tr.Matrix, MatrixOther = tr.MatrixOther.Count == 0 ? null : tr.MatrixOther, Cues = tr.Cues.Count == 0 ? null : tr.Cues.Select(c => new CueDto { Id = c.Id, Name = c.Name, Position = c.Position, OtherTrackId = c.OtherTrackId }).ToArray(), Sends = tr.Sends.Count == 0 ? null : tr.Sends.Select(s => new SendDto { TargetId = s.TargetTrackId, Gain = s.Gain, Pan = s.Pan, Enabled = s.Enabled, PostFader = s.PostFader ? true : null, ExtraTargets = s.ExtraTargetIds.Count == 0 ? null : s.ExtraTargetIds.ToList() }).ToList(),
-                Devices = DeviceDtos(tr.Devices, $"track{tr.Id}", states, bundlePath), Racks = tr.Racks.Count == 0 ? null : tr.Racks.ToList(),
-                NextDeviceId = tr.NextDeviceId,
-                Scales = tr.HasClipScale ? tr.NamedScales.ToDictionary(pair => pair.Key.Name, pair => pair.Value) : null,
-                Tunings = tr.HasClipTuning ? tr.NamedTunings.ToDictionary(pair => pair.Key, pair => new ClipTuningDto { Scale = pair.Value.Scale, Keyboard = pair.Value.Keyboard, ConcertA = pair.Value.ConcertA }) : null,
-                Scale = tr.Scale?.ToString(), ScaleMode = tr.ScaleMode,
-                Tuning = tr.Tuning is { } tuning ? new TuningDto { Name = tuning.Name, Scale = tuning.Scale, Keyboard = tuning.Keyboard, ConcertA = tuning.ConcertA } : null,
-                Automation = AutomationDtos(tr.Automation), Channel = ChannelDtoOf(tr.Channel),
-                Items = t.WorkTime ? tr.WorkItems.Select(i =>
-                {
-                    // Work items are written only while WorkTime is on; otherwise Items is null
-                    // and none are saved.
-                    var item = new WorkItemDto
-                    {
-                        Time = i.Time, Kind = i.Kind.ToString(), Text = i.Text, KindOverridden = i.KindOverridden,
-                        Created = i.Created, Modified = i.Modified, Status = i.Status.ToString(), Author = i.Author, Done = i.Done ? true : null,
-                    };
-                    return item;
-                }).ToArray() : null,
-                Clips = tr.Clips.Select(c => new ClipDto
-                {
-                    Id = c.Id, Name = c.Name, Kind = (c is MidiClip ? TrackKind.Instrument : TrackKind.Audio).ToString(), Start = c.Start, Length = c.Length,
-                    Looped = c.Looped, Offset = c.Offset, LoopLength = c.LoopLength, Color = c.Color, Gain = c.Gain, FadeIn = c.FadeIn, FadeOut = c.FadeOut ? true : null, OpenEnded = c.OpenEnded ? true : null, Reversed = c.Reversed ? true : null, Muted = c.Muted, LocatorIn = c.LocatorIn, LocatorOut = c.LocatorOut,
-                    FadeInCurve = c.FadeInCurve == FadeCurve.Exponential ? null : c.FadeInCurve.ToString(), FadeOutCurve = c.FadeOutCurve == FadeCurve.Exponential ? null : c.FadeOutCurve.ToString(), FadeCurveMode = c.FadeCurveMode == FadeCurveMode.Auto ? null : c.FadeCurveMode.ToString(),
-                    TakeLane = c.TakeLane == 0 ? null : c.TakeLane, TakeGroup = c.TakeGroup ?? ((c as MidiClip)?.Figure is null ? null : $"fig:{((MidiClip)c).Figure}"), GroupColor = c.GroupColor, Locked = c.Locked ? true : null,
-                    Source = c is AudioClip sa ? sa.SourcePath : c is MidiClip sm && sm.Source.IsFile ? sm.Source.Path : null,
-                    Notes = c is MidiClip mc ? mc.Notes.Select(NoteToDto).ToList() : null,
-                    NotesFile = c is MidiClip mc2 ? NotesSidecar.FileFor(bundlePath, tr.Id, c.Id, mc2.NotesCount) : null,
-                    Stretch = c.Stretch.Clamped().IsIdentity ? null : c.Stretch.Clamped(),
-                    // Emitted only while a render is actually stale — a project with no stale
-                    // renders writes nothing.
-                    Stale = c.StaleDependents.Length == 0 ? null : c.StaleDependents.Select(d => d.ToString()).ToArray(),
-                }).ToList(),
-            }).ToList(),
+            Tracks = TrackDtos(p, t, bundlePath, states),
             Master = new MasterDto
             {
                 VolumeDb = p.Master.VolumeDb, Pan = p.Master.Pan,

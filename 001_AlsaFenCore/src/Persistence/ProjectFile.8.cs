@@ -6,8 +6,8 @@ using AlsaFen.Engine;
 namespace AlsaFen.Core.Persistence;
 
 public static partial class ProjectFile {
-    /// <summary>Model → DTO snapshot, no disk I/O.</summary>
-    public static ProjectDto ToDto(Project p, TransportSettings t, string bundlePath, Dictionary<string, byte[]>? states) {
+    /// <summary>The tracks of a ToDto snapshot (model → DTO, no disk I/O).</summary>
+    private static List<TrackDto> TrackDtos(Project p, TransportSettings t, string? bundlePath, Dictionary<string, byte[]>? states) {
         // Each track becomes one DTO. Flags are written as true or null, and values at their
         // defaults as null, so unset keys are left out of the saved file. An Output of
         // ulong.MaxValue means "no output" and is saved as Output 0 with OutputNone true.
@@ -74,67 +74,7 @@ public static partial class ProjectFile {
             TuningRetune = tr.TuningRetune == 0 ? null : tr.TuningRetune.ToString(),
             TuningBendRange = tr.TuningBendRange,
         }).ToList();
-        // Project-level settings follow the same rule: defaults become null. Examples are
-        // MetronomeMix 0.7, CountInBars 1, GridSize 0.25, a GridStride equal to GridSize, and a
-        // GridBarPhase of double.MaxValue. A negative locator also means unset. KeyLock, Snap,
-        // UnitedVol and UnitedSend are on by default, so they are written only as false. A
-        // non-zero TransportPrimary is written as the string "secondary".
-        var dto = new ProjectDto { Title = p.Title, Master = p.Master, MasterControl = p.MasterControl == 0 ? null : p.MasterControl,
-            Cue = p.Cue.Length == 0 ? null : p.Cue, CueControl = p.CueControl == 0 ? null : p.CueControl,
-            TempoMap = p.TempoMap, Signatures = p.Signatures,
-            LoudnessTarget = p.LoudnessTarget == LoudnessTargets.DefaultLufs ? null : p.LoudnessTarget,
-            Mono = p.Mono ? true : null, LimiterOff = p.LimiterOff ? true : null, ProjectOut = p.ProjectOut, ProjectChannels = p.ProjectChannels,
-            Solos = p.Solos.Count == 0 ? null : [.. p.Solos], Miscellany = p.Miscellany.IsEmpty ? null : p.Miscellany,
-            Tempo = p.Tempo, Metronome = p.MetronomeOn ? true : null,
-            MetronomeMix = p.MetronomeMix == 0.7 ? null : p.MetronomeMix,
-            MetronomeDb = p.MetronomeDb == 0 ? null : p.MetronomeDb,
-            CountIn = p.CountIn ? true : null, CountInBars = p.CountInBars == 1 ? null : p.CountInBars,
-            Recording = p.Recording ? true : null, MidiInput = p.MidiInput ? true : null, RecordDelaySec = p.RecordDelaySec,
-            LocatorLeft = p.Locators.Left < 0 ? null : p.Locators.Left,
-            LocatorRight = p.Locators.Right < 0 ? null : p.Locators.Right,
-            Locators = p.Locators.Loops.Count == 0 ? null : p.Locators.Loops.ToDictionary(l => l.Id, l => new LoopDto { Name = l.Name, L = l.L, R = l.R }),
-            Comping = p.Comping ? true : null,
-            KeyLock = p.KeyLock ? null : false,
-            Snap = p.Snap == true ? null : false,
-            SnapDivision = p.SnapDivision == TransportDefaults.SnapDivision ? null : p.SnapDivision switch {
-                1 => "1/8", 2 => "1/16", 3 => "1/32" },
-            Grid = p.Grid == true ? true : null,
-            GridSize = p.GridSize == 0.25 ? null : p.GridSize, GridStride = p.GridStride == p.GridSize ? null : p.GridStride,
-            GridBarPhase = p.GridBarPhase == Double.MaxValue ? null : p.GridBarPhase,
-            // An empty list is the "reference grid off" intent ("off"), which must
-            // NOT be dropped by the null-omitting serializer — it falls back to the
-            // default grid only when the key is absent entirely (a legacy project).
-            QuantizeCells = p.QuantizeCells.OrderBy(cell => cell.Subdivision).Select(cell => cell.Amount).ToList(),
-            Warp = [..p.Warp.Select(w => new WarpDto(w.Id, w.At, w.Ratio, w.Anchored))],
-            NextWarpId = p.NextWarpId,
-            Phase = [..p.Phase.Select(p => new PhaseDto(p.Track, p.Invert ? true : null))],
-            NextPhaseId = p.NextPhaseId,
-            Mappings = p.MidiMappings.Count == 0 ? null : [.. p.MidiMappings.Select(ToMapping)],
-            Groups = p.Groups.Count == 0 ? null : new(p.Groups),
-            Markers = p.Markers.Count == 0 ? null : [.. p.Markers.Select(m => new MarkerDto(m.Id, m.Name, m.At, m.IsSection ? true : null))],
-            NextMarkerId = p.NextMarkerId,
-            Arranger = p.Arranger.Count == 0 ? null : [.. p.Arranger],
-            ArrangerMode = p.ArrangerMode == ArrangerModes.Snap ? null : p.ArrangerMode,
-            ArrangerPlaylist = p.ArrangerPlaylist ? true : null,
-            Modulations = p.Modulations.Count == 0 ? null : [.. p.Modulations.Select(ToModulation)],
-            NextModulationId = p.NextModulationId,
-            Reactions = p.Reactions.Count == 0 ? null : [.. p.Reactions.Select(ToReaction)],
-            NextReactionId = p.NextReactionId,
-            Rig = p.Rig.Count == 0 ? null : [.. p.Rig.Select(f => new
-                RigFilterDto(f.Id, f.Enabled ? null : false, (int)f.Family, f.Primary, f.Semi == 0 ? null : f.Semi,
-                    f.Absent ? true : null, f.BendRange == RigRules.DefaultBendRange ? null : f.BendRange))],
-            NextRigId = p.NextRigId,
-            TransportPinned = p.Transport.Pinned.Count == 0 ? null : [.. p.Transport.Pinned],
-            TransportActive = p.Transport.Active.IsEmpty ? null : [.. p.Transport.Active.Select(a => new TransportActiveDto(
-                a.Generation == 0 ? null : a.Generation, a.Ordinal, a.Slot, a.Type))],
-            TransportNextOrdinal = p.Transport.NextOrdinal,
-            TransportParked = p.Transport.Parked.Count == 0 ? null : [.. p.Transport.Parked],
-            UnitedVol = p.UnitedVol ? null : false,
-            UnitedSend = p.UnitedSend ? null : false,
-            Transport = p.TransportPrimary == 0 ? null : "secondary",
-            TransportClock = p.TransportClock == 0 ? null : p.TransportClock,
-            Tracks = tracks };
-        return dto; }
+        return tracks; }
 
     /// <summary>
     /// Converts a device chain for saving. An empty chain gives null so the key is left out. Each
