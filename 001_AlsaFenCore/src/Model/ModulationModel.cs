@@ -7,6 +7,10 @@ namespace AlsaFen.Core.Model;
 // and reach the engine as normalized positions.
 public sealed partial record ModulationModel(ulong Id, ulong SourceTrackId, ulong SourceDeviceId, ulong TargetTrackId, ulong TargetDeviceId, string Param, double Depth, int SourceOutput = 0, double? Min = null, double? Max = null)
 {
+    /// <summary>A Macro knob's mapping: it carries the target's range (Min..Max) rather than a
+    /// depth, and its SourceOutput is the knob.</summary>
+    public bool IsMacroMapping => Min is not null || Max is not null;
+
     /// <summary>
     /// Min and Max are only read for macro mappings and must both be set then, or .Value throws;
     /// other routings send the full 0–1 span.

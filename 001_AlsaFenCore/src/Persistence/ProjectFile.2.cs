@@ -53,9 +53,9 @@ public static partial class ProjectFile
         Chance = n.Chance,
         VelocityRange = n.VelocityRange,
         Velocity16 = n.HasHiResVelocity ? n.Velocity16 : null,
-        PitchBend = Encode(n.Expression, NoteExpressionKind.PitchBend),
-        Slide = Encode(n.Expression, NoteExpressionKind.Slide),
-        Pressure = Encode(n.Expression, NoteExpressionKind.Pressure),
+        PitchBend = ExpressionToDto(n.Expression, NoteExpressionKind.Pitch),
+        Slide = ExpressionToDto(n.Expression, NoteExpressionKind.Slide),
+        Pressure = ExpressionToDto(n.Expression, NoteExpressionKind.Pressure),
         #pragma warning disable CS0618 // persisting the retired fields under their own names
         StepOffset = n.StepOffset == 0 ? null : n.StepOffset,
         StepRepeat = n.StepRepeat == 1 ? null : n.StepRepeat,
@@ -75,7 +75,7 @@ public static partial class ProjectFile
         NoteExpression expression = NoteExpression.Empty;
         foreach ((NoteExpressionKind kind, List<double[]>? points) in new[]
         {
-            (NoteExpressionKind.PitchBend, n.PitchBend), (NoteExpressionKind.Slide, n.Slide), (NoteExpressionKind.Pressure, n.Pressure),
+            (NoteExpressionKind.Pitch, n.PitchBend), (NoteExpressionKind.Slide, n.Slide), (NoteExpressionKind.Pressure, n.Pressure),
         })
         {
             // An absent curve leaves that kind unset rather than replacing it with an empty one.
@@ -96,11 +96,11 @@ public static partial class ProjectFile
             Velocity16 = n.Velocity16,
         };
         // An expression with no curves is stored as null, matching notes that never had one.
-        m.Expression = expression.IsEmpty ? null : expression;
+        m = m with { Expression = expression.IsEmpty ? null : expression };
         #pragma warning disable CS0618 // reading the retired fields back still
         // The absent-field defaults (offset 0, repeat 1, pitch 0) mirror what NoteToDto leaves
         // out, so a save and load of a note with default step values gives back the same values.
-        m.StepOffset = n.StepOffset ?? 0; m.StepRepeat = n.StepRepeat ?? 1; m.StepPitch = n.StepPitch ?? 0;
+        m = m with { StepOffset = n.StepOffset ?? 0, StepRepeat = n.StepRepeat ?? 1, StepPitch = n.StepPitch ?? 0 };
         #pragma warning restore CS0618
         return m;
     }
@@ -279,7 +279,7 @@ public static partial class ProjectFile
             // Always present: 0 is "triggers fire NOW", and a project must be able to say that
             // apart from a project saved without the field.
             LaunchQuantization = p.LaunchQuantization,
-            SceneTransition = (p.SceneTransition.Style == LiveTransition.Cut && p.SceneTransition.Bars is null) ? null : LiveTransitions.Name(p.SceneTransition.Style), SceneTransitionBars = p.SceneTransition.Bars,
+            SceneTransition = (p.SceneTransition.Style == SceneTransitionStyle.Off && p.SceneTransition.Bars is null) ? null : LiveTransitions.Name(p.SceneTransition.Style), SceneTransitionBars = p.SceneTransition.Bars,
             RootNote = p.RootNote, Scale = p.Scale.ToString(), ScaleMode = p.ScaleMode,
             Tuning = p.Tuning is { } pTune ? new TuningDto { Name = pTune.Name, Scale = pTune.Scale, Keyboard = pTune.Keyboard, ConcertA = pTune.ConcertA } : null,
             Chords = p.Chords.Count == 0 ? null : p.Chords.Select(c => new ChordDto { Id = c.Id, Start = c.Start, Length = c.Length, Symbol = c.Symbol }).ToList(), NextChordId = p.NextChordId,

@@ -152,74 +152,6 @@ public static partial class ProjectFile
         return result;
     }
 
-    /// <summary>A track's or bus's devices as their DTOs, kind-dispatched through the registry. Each
-    /// device that has private state is given a file name and an entry in <paramref name="states"/> —
-    /// the keys are the bundle-relative paths the archive step writes under, the same indirection
-    /// <see cref="AudioClipModel.FilePath"/> uses, so reload finds what save put.</summary>
-    private static List<DeviceDto>? DeviceDtos(
-        IReadOnlyList<DeviceModel> devices, string owner, Dictionary<string, byte[]>? states, string? bundlePath)
-    {
-        if (devices.Count == 0) return null;
-        // Nested variant and chain devices share the parent's prefix "owner-id", so their state
-        // files are named from that prefix plus their own id.
-        return devices.Select(d =>
-        {
-            // A version outside 1 to the registry's highest for its kind fails the whole save with
-            // a message naming owner, device and range; a kind with no registered version is not
-            // checked.
-            if (DeviceTypes.Version(d.Type) is { } version && (d.Version < 1 || d.Version > version))
-                throw new InvalidOperationException(
-                    $"{owner} device '{d.Name}' version {d.Version} is unsupported; expected 1-{version}.");
-            return new DeviceDto
-            {
-                Id = d.Id, Type = d.Type, Version = d.Version, Name = d.Name, Bypassed = d.Bypassed,
-                Controls = ControlDtos(d.Type, d.Controls),
-                StateFile = StateFile(d.State, $"{owner}-{d.Id}", states),
-                PluginId = d.PluginId, Instrument = d.Instrument, Host = d.Host, Receive = d.Receive,
-                Sidechain = d.Sidechain is null ? null : new SidechainDto
-                    { Track = d.Sidechain.Track, Point = d.Sidechain.Point.ToString(), GainDb = d.Sidechain.GainDb },
-                Variants = d.Variants is null ? null : new DeviceVariantsDto
-                {
-                    Selection = d.Variants.Selection,
-                    Chains = d.Variants.Chains.Select(c => new DeviceVariantChainDto
-                    {
-                        Selection = c.Selection,
-                        Values = c.Values.ToList(),
-                        Devices = DeviceDtos(c.Devices, $"{owner}-{d.Id}", states, bundlePath),
-                    }).ToList(),
-                    Mix = d.Variants.Mix,
-                },
-                BassBoxes = d.BassBoxes?.Select(b => new DeviceBassBoxDto
-                {
-                    Target = b.Target, Gain = b.Gain, Center = b.Center, Q = b.Q,
-                    State = b.State,
-                }).ToList() ?? [],
-                Chains = d.Chains is null ? null : new DeviceChainDto
-                {
-                    Selection = d.Chains.Selection,
-                    Plugins = d.Chains.Plugins.Select(pl => new DeviceChainPluginDto
-                    {
-                        Name = pl.Name, Alias = pl.Alias, Banks = pl.Banks,
-                        Devices = DeviceDtos(pl.Devices, $"{owner}-{d.Id}", states, bundlePath),
-                    }).ToList(),
-                },
-                Macro = d.Macro,
-                MultibandSelected = d.MultibandSelected,
-                GroupSelected = d.GroupSelected,
-                Effects = d.Effects is null ? null : new VocalPlatesDto
-                {
-                    StartSpeaking = d.Effects.StartSpeaking,
-                    Begin = d.Effects.Begin,
-                    Finish = d.Effects.Finish,
-                },
-                Automation = AutomationDtos(d.Automation),
-                EngineId = d.EngineId,
-                PortState = d.PortState is null ? null : Convert.ToBase64String(d.PortState),
-                Ports = d.Ports.Select(p => new PortDto(p.Id, p.Kind, p.Connected, p.Ports)).ToList(),
-            };
-        }).ToList();
-    }
-
     /// <summary>A device's sidechain from its DTO. An off switch — no track, or a reference to track 0,
     /// which no track carries — is no reference at all, and neither is one on a device that accepts
     /// no sidechain.</summary>
@@ -229,82 +161,20 @@ public static partial class ProjectFile
         // unparsable point falls back to Pre, and gain defaults to 0 dB, clamped to ±24.
         if (track is not { } id || id == 0 || !DeviceTypes.AcceptsSidechain(type)) return null;
         return new SidechainModel(id,
-            Enum.TryParse<SidechainPoint>(point, out var p) ? p : SidechainPoint.Pre,
+            Enum.TryParse<SidechainPoint>(point, out var p) ? p : SidechainPoint.PreFx,
             double.IsFinite(gain ?? 0) ? Math.Clamp(gain ?? 0, -24, 24) : 0);
     }
 
     /// <summary>Devices from their DTOs. The id counter gets at least one past the highest id in the
-    /// file, as clips' do — two devices must never answer to one id. Unknown kinds and duplicate ids
-    /// are dropped on load and logged.</summary>
+    /// file, as clips' do — two devices must never answer to one id. Entries without an id or a kind,
+    /// and duplicate ids, are dropped on load (see <see cref="Devices"/>).</summary>
     private static ImmutableList<DeviceModel> ReadDevices(
         List<DeviceDto>? dtos, string? bundlePath, out ulong nextId)
     {
         var ids = new HashSet<ulong>();
-        // The Where/Select chain is lazy; ToImmutableList forces it before ids is read for the
-        // counter.
-        var result = (dtos ?? []).Where(d =>
-        {
-            // Unknown kinds are checked before the id is recorded, so a skipped unknown device
-            // does not claim its id.
-            if (!DeviceTypes.IsKnown(d.Type))
-            {
-                Console.Error.WriteLine($"project has a device of unknown kind '{d.Type}'; skipped");
-                return false;
-            }
-            // First occurrence of an id wins; the Where runs in file order, so a later duplicate
-            // is the one skipped.
-            if (!ids.Add(d.Id))
-            {
-                Console.Error.WriteLine($"project has a duplicate device id {d.Id}; skipped");
-                return false;
-            }
-            return true;
-        }).Select(d => new DeviceModel(d.Id, d.Type, d.Name, d.Bypassed,
-                ReadControls(d.Type, d.Controls), ReadState(d.StateFile, d.State, bundlePath),
-                d.PluginId, d.Instrument, d.Host, d.Receive,
-                ReadSidechain(d.Type, d.Sidechain?.Track, d.Sidechain?.Point, d.Sidechain?.GainDb),
-                [],
-                d.Variants is { } v ? new DeviceVariantsModel(
-                    v.Selection,
-                    v.Chains.Select(c => new DeviceVariantChain(
-                            c.Selection, [.. c.Values],
-                            ReadDevices(c.Devices, bundlePath, out _))).ToImmutableList(),
-                    Math.Clamp(v.Mix, 0, 1)) : null,
-                // bass boxes: a bad entry (an unknown target name, a non-finite parameter) is dropped
-                // on load, never escalated to a format error — the track and its other boxes still open
-                d.BassBoxes?.Where(b =>
-                    AuxTarget.TryParse(b.Target) != null &&
-                    (b.Gain is null || double.IsFinite(AuxBassBox.Normalize(b.Gain).Value)) &&
-                    (b.Center is null || double.IsFinite(AuxBassBox.Normalize(b.Center).Value)) &&
-                    (b.Q is null || double.IsFinite(AuxBassBox.Normalize(b.Q).Value)))
-                    .GroupBy(b => b.Target).Select(g => g.First())
-                    .Select(b => new AuxBassBox(
-                        AuxBassBox.Normalize(b.Gain), AuxBassBox.Normalize(b.Center),
-                        AuxBassBox.Normalize(b.Q),
-                        AuxTarget.TryParse(b.Target)!, b.State)).ToImmutableList()
-                    ?? ImmutableList<AuxBassBox>.Empty,
-                d.Chains is { } chains ? new DeviceChainsModel(
-                    chains.Selection,
-                    chains.Plugins.Select(pl => new DeviceChainPlugin(
-                            pl.Name, pl.Alias, pl.Banks ?? 1,
-                            ReadDevices(pl.Devices, bundlePath, out _))).ToImmutableList()) : null,
-                d.Macro is >= 0 and <= 0x0F ? d.Macro : -1,
-                d.MultibandSelected,
-                d.GroupSelected,
-                d.Effects is { } fx ? new VocalPlatesState
-                {
-                    StartSpeaking = fx.StartSpeaking,
-                    Begin = fx.Begin,
-                    Finish = fx.Finish,
-                } : null,
-                ReadAutomation(d.Automation),
-                d.EngineId, null,
-                d.PortState is string port0 ? Convert.FromBase64String(port0) : null,
-                (d.Ports ?? []).Select(p => new DevicePort(p.Id, p.Kind, p.Connected, p.Ports)).ToArray()))
-            .ToImmutableList();
-        // The counter starts at 1 on an empty list; ids holds both kept and duplicate ids, so it
-        // is one past the highest id seen in the file. Nested variant and chain lists keep their
-        // own counters and discard them.
+        var result = Devices(dtos, ids, bundlePath);
+        // The counter starts at 1 on an empty list; ids holds every id seen in the file, so it is
+        // one past the highest.
         nextId = ids.Count == 0 ? 1UL : ids.Max() + 1UL;
         return result;
     }

@@ -149,7 +149,7 @@ public static partial class ProjectFile
               TuningRetune = type == TrackType.Midi && Enum.TryParse<TuningRetune>(
                   t.TuningRetune, out var retune)
                   && Enum.IsDefined(retune)
-                      ? retune : TuningRetune.Always,
+                      ? retune : TuningRetune.Off,
               // Non-finite ranges fall back to the default.
               TuningBendRange = double.IsFinite(t.TuningBendRange)
                   ? Math.Clamp(t.TuningBendRange, 1, 96)
@@ -200,7 +200,7 @@ public static partial class ProjectFile
                 Devices = masterDevices,
                 Racks = DeviceRacks.Normalize(
                     (masterDto.Racks ?? []).Where(r => r != null && r.Devices != null)
-                    .ToImmutableList(), masterDevices, withInstrument: false),
+                    .ToImmutableList(), masterDevices, instrument: false),
                 NextDeviceId = Math.Max(masterDto.NextDeviceId, masterDeviceId),
                 Channel = ReadChannel(masterDto.Channel),
                 Automation = ValidateAutomation(ReadAutomation(masterDto.Automation),

@@ -101,12 +101,10 @@ public static partial class ProjectFile
         {
             Tracks = [.. project.Tracks.Select(t => t with
             {
-                Notes = [.. t.Notes.Select(n => n with
-                {
-                    Groove = n.Groove is { } g && (g == 0 || g == ulong.MaxValue || !ids.Contains(g))
-                        ? null
-                        : n.Groove
-                })]
+                Clips = [.. t.Clips.Select(c => c is MidiClipModel { GrooveId: { } groove } midi
+                    && (groove == 0 || groove == ulong.MaxValue || !ids.Contains(groove))
+                        ? midi with { GrooveId = null }
+                        : c)]
             })],
             Grooves = [.. grooves],
             // NaN/infinite from a hand save falls back to 1; anything else
@@ -119,7 +117,7 @@ public static partial class ProjectFile
         // is dropped, the show-from point is clamped.
         project = project with
         {
-            MixGoal = dto.MixGoal is { } g && g is >= 1 and <= 100 ? g : null,
+            MixGoal = dto.MixGoal is { } goal && goal is >= 1 and <= 100 ? goal : null,
             MixShowFrom = dto.MixShowFrom is { } s && double.IsFinite(s)
                 ? Math.Clamp(s, 0, 1)
                 : 0,
@@ -167,8 +165,7 @@ public static partial class ProjectFile
                 .ToImmutableDictionary(
                     kv => kv.Key.Trim(),
                     kv => kv.Value is { Count: > 0 }
-                        ? [.. kv.Value.Distinct().Where(id => id != 0 && id != ulong.MaxValue && project.FindTrack(id) != null)
-                            .Take(DawSession.MixSpaceSceneCap)]
+                        ? [.. kv.Value.Distinct().Where(id => id != 0 && id != ulong.MaxValue && project.FindTrack(id) != null)]
                         : ImmutableList<ulong>.Empty)
         };
         // The id counter never goes below the saved value and never below the highest kept groove
@@ -260,22 +257,22 @@ public static partial class ProjectFile
                     Master = job.Master,
                     Stems = job.Stems,
                     StemTrackIds = job.StemTrackIds?.Where(ids.Contains).ToImmutableList(),
-                    Tap = KnownOr(job.Tap, StemTap.PostFader),
+                    Tap = ParseEnum(job.Tap, StemTap.PostFader),
                     Muted = job.Muted?.Where(ids.Contains).ToImmutableList(),
-                    Range = KnownOr(job.Range, RenderRangeKind.Project),
+                    Range = ParseEnum(job.Range, RenderRangeKind.Project),
                     Gains = job.Gains?
                         .Where(kv => ids.Contains(kv.Key) && double.IsFinite(kv.Value))
                         .ToImmutableDictionary(kv => kv.Key, kv => Math.Clamp(kv.Value, -24, 24)) is { Count: > 0 } kept ? kept : null,
                     Start = job.Start,
                     End = job.End,
                     SectionId = job.SectionId,
-                    Format = KnownOr(job.Format, AudioExportFormat.Wav),
-                    Encoding = KnownOr(job.Encoding, AudioExportEncoding.Pcm24),
+                    Format = ParseEnum(job.Format, AudioExportFormat.Wav),
+                    Encoding = ParseEnum(job.Encoding, AudioExportEncoding.Pcm24),
                     SampleRate = job.SampleRate,
                     TailSeconds = job.TailSeconds,
                     Dither = job.Dither,
                     Realtime = job.Realtime,
-                    Normalize = KnownOr(job.Normalize, AudioNormalization.None),
+                    Normalize = ParseEnum(job.Normalize, AudioNormalization.None),
                     Target = job.Target,
                     Ceiling = job.Ceiling
                 }.Validated());
@@ -311,7 +308,7 @@ public static partial class ProjectFile
                 FinishMarkKind kind = Enum.Parse<FinishMarkKind>(m.Kind);
                 return new KeyValuePair<string, FinishMark>(
                     m.Item,
-                    new FinishMark(kind, kind == FinishMarkKind.Postponed ? ParseDate(m.Until) : null));
+                    new FinishMark(kind, kind == FinishMarkKind.Snoozed ? ParseDate(m.Until) : null));
             });
         // A hand save can carry out-of-range percents; those fall back to
         // the default.
@@ -359,7 +356,7 @@ public static partial class ProjectFile
             AnnotationOrigin origin = Enum.TryParse(e.Origin, out AnnotationOrigin knownOrigin) &&
                 Enum.IsDefined(knownOrigin)
                 ? knownOrigin
-                : AnnotationOrigin.User;
+                : AnnotationOrigin.Local;
             // A negative or non-finite start means the annotation is not anchored to a time.
             double? start = e.Start is { } s && double.IsFinite(s) && s >= 0 ? s : null;
             // The length is kept only if the end stays finite. For example, a start of 1e308 with
@@ -429,5 +426,51 @@ public static partial class ProjectFile
         {
             return null;
         }
+    }
+
+    // MIDI Learn mappings. A source or target this build cannot read, a non-finite range or a
+    // track that is gone drops the mapping; one source drives one mapping, first wins.
+    private static ImmutableList<MidiMapping> ReadMidiMappings(List<MidiMappingDto>? dtos, Project project)
+    {
+        var kept = ImmutableList.CreateBuilder<MidiMapping>();
+        foreach (var m in dtos ?? [])
+        {
+            if (m is null || MidiSource.TryParse(m.Source) is not { } source
+                || MidiMapTarget.TryParse(m.Target) is not { } target
+                || !double.IsFinite(m.Min) || !double.IsFinite(m.Max)
+                || (!target.IsGlobal && project.FindTrack(m.TrackId) is null)
+                || kept.Any(k => k.Source == source))
+            {
+                continue;
+            }
+            kept.Add(new MidiMapping(source, m.TrackId, target, Math.Clamp(m.Min, 0, 1), Math.Clamp(m.Max, 0, 1)));
+        }
+        return kept.ToImmutable();
+    }
+
+    // Modulations. Ids 0 and UInt64.MaxValue and repeated ids are refused, as is a mapping whose
+    // source or target device is gone, with no parameter, or with a non-finite depth. A range is
+    // kept only whole (both ends finite): that is what makes a Macro mapping.
+    private static ImmutableList<ModulationModel> ReadModulations(List<ModulationDto>? dtos, Project project)
+    {
+        bool HasDevice(ulong trackId, ulong deviceId) => trackId == TrackModel.MasterOutput
+            ? project.Master.FindDevice(deviceId) is not null
+            : project.FindTrack(trackId)?.FindDevice(deviceId) is not null;
+        var ids = new HashSet<ulong>();
+        var kept = ImmutableList.CreateBuilder<ModulationModel>();
+        foreach (var m in dtos ?? [])
+        {
+            if (m is null || m.Id is 0 or ulong.MaxValue || string.IsNullOrEmpty(m.Param)
+                || !double.IsFinite(m.Depth) || m.SourceOutput < 0
+                || !HasDevice(m.SourceTrackId, m.SourceDeviceId) || !HasDevice(m.TargetTrackId, m.TargetDeviceId)
+                || !ids.Add(m.Id))
+            {
+                continue;
+            }
+            bool range = m.Min is { } min && double.IsFinite(min) && m.Max is { } max && double.IsFinite(max);
+            kept.Add(new ModulationModel(m.Id, m.SourceTrackId, m.SourceDeviceId, m.TargetTrackId, m.TargetDeviceId,
+                m.Param, m.Depth, m.SourceOutput, range ? m.Min : null, range ? m.Max : null));
+        }
+        return kept.ToImmutable();
     }
 }

@@ -82,8 +82,8 @@ public static partial class ProjectFile {
     /// DeviceMedia.Remap rewrites media paths inside the state so they are relative to the bundle
     /// where possible. Without a states dictionary, the remapped bytes are inlined as base64.
     /// </summary>
-    private static IReadOnlyList<DeviceDto>? DeviceDtos(ImmutableList<DeviceModel> devices, string owner,
-        Dictionary<string, byte[]>? states, string bundlePath) {
+    private static List<DeviceDto>? DeviceDtos(ImmutableList<DeviceModel> devices, string owner,
+        Dictionary<string, byte[]>? states, string? bundlePath) {
         if (devices.Count == 0) return null;
         return [.. devices.Select(d => new DeviceDto { Id = d.Id, Type = d.Type, Name = d.Name,
             ClipScene = d.ClipScene == 0 ? null : d.ClipScene,
@@ -110,7 +110,7 @@ public static partial class ProjectFile {
     /// plugin types. A missing ClipScene becomes 0. State comes from the file or inline data, then
     /// has its media paths resolved against the bundle.
     /// </summary>
-    private static ImmutableList<DeviceModel> Devices(IEnumerable<DeviceDto>? dtos, HashSet<ulong> ids, string bundlePath) =>
+    private static ImmutableList<DeviceModel> Devices(IEnumerable<DeviceDto>? dtos, HashSet<ulong> ids, string? bundlePath) =>
         (dtos ?? []).Where(d => d.Id != 0 && d.Type.Length > 0 && ids.Add(d.Id))
             .Select(d => new DeviceModel(d.Id, d.Type, string.IsNullOrWhiteSpace(d.Name) ? DeviceTypes.DefaultName(d.Type) : d.Name) { Bypass = d.Bypass,
                 Source = d.Source is { } source ? source with { SamplePath = source.SamplePath is { } path ? ResolvePath(path, bundlePath) : null,
