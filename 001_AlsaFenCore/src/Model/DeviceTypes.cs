@@ -25,6 +25,10 @@ public static class DeviceTypes
         _ => null,
     };
 
+    /// <summary>Audio devices that can play notes, and so take MIDI from another track: those with a
+    /// MIDI mode (<see cref="MidiModeOf"/>).</summary>
+    public static bool AcceptsMidiFrom(string type) => MidiModeOf(type) is not null;
+
     /// <summary>Devices whose output modulates other devices' parameters.</summary>
     public static bool IsModulator(string type) => type is
         "lfo" or "envfollow" or "arpstep" or "stepseq" or "cvin" or "macros"

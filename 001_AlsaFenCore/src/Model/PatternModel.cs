@@ -229,7 +229,7 @@ public sealed partial record PatternModel(int Steps, double StepBeats, Immutable
 
 	/// <summary>Renders the playing rows' cells across the clip, ordered by start and pitch
 	/// and numbered from 1.</summary>
-	private IEnumerable<NoteModel> RenderRows(MidiClipModel clip)
+	public IEnumerable<NoteModel> Render(MidiClipModel clip)
 	{
 		// When any row is soloed, only soloed rows play.
 		var sequencing = Rows.Any(r => r.Solo);

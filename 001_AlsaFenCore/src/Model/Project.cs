@@ -91,7 +91,7 @@ public sealed record Project(
         return new Project(
             Tempo: 120.0,
             TimeSignature: TimeSignature.FourFour,
-            Loop: new LoopRegion(Enabled: false, Start: 0.0, End: 16.0, Displayed: false, FollowProject: false, Tug: false),
+            Loop: new LoopRegion(Enabled: false, Start: 0.0, End: 16.0),
             Tracks: tracks,
             Master: new MasterModel(0.0, 0.0),
             NextTrackId: 5);

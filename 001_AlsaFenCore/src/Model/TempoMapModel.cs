@@ -218,12 +218,14 @@ public sealed record TempoMapModel(bool Enabled, ImmutableList<TempoMapPoint> Po
             .Select((p) =>
             {
                 // A copy is made so that clamping the controls never mutates the caller's points.
-                var q = p with { };
-                q.Control1X = double.IsFinite(p.Control1X) && p.Control1X is >= 0 and <= 1 ? p.Control1X : 1.0 / 3;
-                q.Control2X = double.IsFinite(p.Control2X) && p.Control2X is >= 0 and <= 1 ? p.Control2X : 2.0 / 3;
                 double? c1 = p.Control1Bpm, c2 = p.Control2Bpm;
-                q.Control1Bpm = c1 is { } v1 && double.IsFinite(v1) && v1 is >= 20 and <= 999 ? v1 : null;
-                q.Control2Bpm = c2 is { } v2 && double.IsFinite(v2) && v2 is >= 20 and <= 999 ? v2 : null;
+                var q = p with
+                {
+                    Control1X = double.IsFinite(p.Control1X) && p.Control1X is >= 0 and <= 1 ? p.Control1X : 1.0 / 3,
+                    Control2X = double.IsFinite(p.Control2X) && p.Control2X is >= 0 and <= 1 ? p.Control2X : 2.0 / 3,
+                    Control1Bpm = c1 is { } v1 && double.IsFinite(v1) && v1 is >= 20 and <= 999 ? v1 : null,
+                    Control2Bpm = c2 is { } v2 && double.IsFinite(v2) && v2 is >= 20 and <= 999 ? v2 : null,
+                };
                 return q;
             })
             .DistinctBy((p) => p.Id).DistinctBy((p) => p.Beat).OrderBy((p) => p.Beat).Take(MaxPoints));

@@ -72,8 +72,8 @@ public static partial class ProjectFile
         if (dto is null) return ChannelModel.Default;
         var defaults = ChannelModel.Default;
         return new(
-            defaults.Pre with { Params = ReadParams(dto.Pre, "chpre"), Bypass = dto.PreBypass },
-            defaults.Strip with { Params = ReadParams(dto.Strip, "chstrip"), Bypass = dto.StripBypass });
+            defaults.Pre with { Params = SanitizeParameters(dto.Pre, "chpre"), Bypass = dto.PreBypass },
+            defaults.Strip with { Params = SanitizeParameters(dto.Strip, "chstrip"), Bypass = dto.StripBypass });
     }
 
     private static ImmutableDictionary<ulong, SessionClipModel> ReadSessionClips(List<SessionClipDto> dtos, HashSet<ulong> clipIds,
@@ -128,8 +128,8 @@ public static partial class ProjectFile
         // removed. Both lists are rebuilt in key order.
         var tracks = Enumerable.Select(project.Tracks, track => track with
         {
-            Slots = [.. Enumerable.Where(Enumerable.OrderBy(track.Slots, pair => pair.Key), pair => ids.Contains(pair.Key))],
-            Sends = [.. Enumerable.Where(Enumerable.OrderBy(track.Sends, pair => pair.Key), pair => returns.Contains(pair.Key))]
+            SessionClips = Enumerable.Where(Enumerable.OrderBy(track.SessionClips, pair => pair.Key), pair => ids.Contains(pair.Key)).ToImmutableDictionary(),
+            Sends = Enumerable.Where(Enumerable.OrderBy(track.Sends, pair => pair.Key), pair => returns.Contains(pair.Key)).ToImmutableDictionary()
         }).ToImmutableList();
         return project with
         {
@@ -166,12 +166,29 @@ public static partial class ProjectFile
         var returns = Enumerable.Concat(Enumerable.Select(Enumerable.Where(tracks, t => t.IsReturn), t => t.Id), outerReturns ?? ImmutableHashSet<ulong>.Empty).ToHashSet();
         var filtered = Enumerable.Select(tracks, t => t with
         {
-            RouteTo = t.RouteTo != 0 && t.RouteTo != t.Id && returns.Contains(t.RouteTo) && Routes(byId, t.RouteTo, t.Id) ? t.RouteTo : 0,
-            Sends = [.. Enumerable.Where(t.Sends, pair => returns.Contains(pair.Key))]
+            // The output is the master, none, or a group track (never for a return) that does not
+            // lead back to this track; anything else goes to the master.
+            Output = t.Output is TrackModel.MasterOutput or TrackModel.NoOutput
+                || (!t.IsReturn && t.Output != t.Id && byId.TryGetValue(t.Output, out var target) && target.IsGroup && Routes(byId, t.Output, t.Id))
+                ? t.Output : TrackModel.MasterOutput,
+            Sends = Enumerable.Where(t.Sends, pair => returns.Contains(pair.Key)).ToImmutableDictionary()
         }).ToList();
         // Non-return tracks come first and return tracks last, each group keeping its original
         // order.
         return [.. Enumerable.Where(filtered, t => !t.IsReturn), .. Enumerable.Where(filtered, t => t.IsReturn)];
+    }
+
+    /// <summary>Whether following outputs from <paramref name="start"/> ends at the master (or none)
+    /// without coming back to <paramref name="self"/> or reaching a track that is not there.</summary>
+    private static bool Routes(Dictionary<ulong, TrackModel> byId, ulong start, ulong self)
+    {
+        var seen = new HashSet<ulong>();
+        for (ulong id = start; id is not (TrackModel.MasterOutput or TrackModel.NoOutput);)
+        {
+            if (id == self || !seen.Add(id) || !byId.TryGetValue(id, out var track)) return false;
+            id = track.Output;
+        }
+        return true;
     }
 
     private static ImmutableList<AutomationLane> ValidateAutomation(ImmutableList<AutomationLane> lanes, ImmutableList<DeviceModel> devices, InstrumentModel? instrument, IReadOnlySet<ulong> returns)

@@ -89,7 +89,7 @@ public static partial class ProjectFile
                     Stretch = x.Stretch && !x.Repitch,
                     Formant = x.Formant,
                     WarpMarkers = x.Warp && markers.Count >= 2 ? markers : [],
-                    WarpMode = x.WarpMode == 1 ? Engine.WarpMode.Monophonic : Engine.WarpMode.Polyphonic,
+                    WarpMode = x.WarpMode is { } wm && Enum.IsDefined((Engine.WarpMode)wm) ? (Engine.WarpMode)wm : Engine.WarpMode.Beats,
                     BeatsPreserve = x.BeatsPreserve is { } bp && double.IsFinite(bp) && bp >= 1 / 32.0 && bp <= 16
                         ? bp : 0,
                     BeatsLoop = x.BeatsLoop is >= 0 and <= 2 ? (Engine.BeatsLoop)x.BeatsLoop : Engine.BeatsLoop.None,

@@ -19,7 +19,7 @@ public static partial class ProjectFile {
         // default project. That project holds only the frozen source track, with this project's
         // tempo and the frozen mappings and modulations. It shares the same states dictionary, so
         // its device state lands beside the live track's state.
-        var tracks = p.TracksPreservingMissing.Select(tr => new TrackDto {
+        var tracks = p.Tracks.Select(tr => new TrackDto {
             Id = tr.Id, Type = tr.Type switch { TrackType.Midi => "midi", TrackType.Return => "return", TrackType.Group => "group", _ => "audio" }, Name = tr.Name,
             Color = tr.Color, VolumeDb = tr.VolumeDb, Pan = tr.Pan, Output = tr.Output == ulong.MaxValue ? 0 : tr.Output, OutputNone = tr.Output == ulong.MaxValue,
             Mute = tr.Mute, Solo = tr.Solo, Arm = tr.Arm,
@@ -116,7 +116,7 @@ public static partial class ProjectFile {
                 Source = d.Source is { } source ? source with { SamplePath = source.SamplePath is { } path ? ResolvePath(path, bundlePath) : null,
                     PadSamples = source.PadSamples.ToImmutableDictionary(k => k.Key, k => ResolvePath(k.Value, bundlePath)) } : null,
                 InsertSlot = d.InsertSlot is { } s && s is >= 0 and <= 255 ? s : null,
-                Params = (d.Params ?? new Dictionary<string, double>()).Where(p => !string.IsNullOrEmpty(p.Key) && MathEx.IsFinite(p.Value)).ToImmutableDictionary(),
+                Params = (d.Params ?? new Dictionary<string, double>()).Where(p => !string.IsNullOrEmpty(p.Key) && double.IsFinite(p.Value)).ToImmutableDictionary(),
                 State = DeviceMedia.Remap(d.Type, ReadState(d.State, d.StateData, bundlePath), p => ResolvePath(p, bundlePath)),
                 Sidechain = ReadSidechain(d.Type, d.SidechainTrack, d.SidechainPoint, d.SidechainGain),
                 MidiFrom = d.MidiFrom is { } midiFrom and not 0 && DeviceTypes.AcceptsMidiFrom(d.Type) ? midiFrom : null,
