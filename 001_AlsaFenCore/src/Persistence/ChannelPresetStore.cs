@@ -122,7 +122,7 @@ public sealed class ChannelPresetStore
         // of zero get the 1-based position among kept inserts, so the third kept insert with Id 0
         // becomes 3.
         var inserts = (dto.Inserts ?? []).Where(i => i is not null && (
-            DeviceTypes.FindBuiltIn(i.Type) is { Category: DeviceCategory.Effect or DeviceCategory.Note }
+            DeviceTypes.FindBuiltIn(i.Type) is { Category: DeviceCategory.AudioEffect or DeviceCategory.MidiEffect }
             || (i.Source is not null && DeviceTypes.FindBuiltIn(i.Type)?.Category == DeviceCategory.Instrument)
             || DeviceTypes.IsPlugin(i.Type)))
             .Select((i, n) => new DeviceModel(
@@ -158,11 +158,13 @@ public sealed class ChannelPresetStore
         if (instrument is null) return null;
         // Copies the record so that rewriting sample paths to their stored copies does not change
         // the caller's instrument.
-        var sample = instrument with { };
-        sample.SamplePath = instrument.SamplePath is { } sp ? StoreSample(sp) : null;
         // Every pad sample is copied and hashed on each save; a missing source file throws and
         // aborts the save before the preset file is written.
-        sample.PadSamples = instrument.PadSamples.ToImmutableDictionary(kv => kv.Key, kv => StoreSample(kv.Value));
+        var sample = instrument with
+        {
+            SamplePath = instrument.SamplePath is { } sp ? StoreSample(sp) : null,
+            PadSamples = instrument.PadSamples.ToImmutableDictionary(kv => kv.Key, kv => StoreSample(kv.Value)),
+        };
         return sample;
     }
 
