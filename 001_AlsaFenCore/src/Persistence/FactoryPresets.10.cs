@@ -3,7 +3,7 @@ namespace AlsaFen.Core.Persistence;
 public static partial class FactoryPresets
 {
     /// <summary>
-    /// Each preset pairs a category and a name with a list of key/value settings. The fcr and fcs
+    /// Each preset pairs a category and a name with a list of key/value settings. The Operator and OperatorsOff
     /// helpers expand into per-letter entries that are spliced into the list alongside plain tuples
     /// such as "algorithm".
     /// </summary>
@@ -18,19 +18,19 @@ public static partial class FactoryPresets
         fm.Add("Keys", "Tine Piano",
         [
             ("algorithm", 5),
-            .. fcr('a', 1, 0.95, 3, 0.15, 0.7, 0, 0.002, 0.8),
-            .. fcr('b', 1, 0.3, 0.8, 0.1, 0.4, 0, 0.002, 0.9),
-            .. fcr('c', 1, 0.5, 2, 0.2, 0.6, 3, 0.002, 0.7),
-            .. fcr('d', 7, 0.18, 0.25, 0, 0.2, 0, 0.002, 1),
+            .. Operator('a', 1, 0.95, 3, 0.15, 0.7, 0, 0.002, 0.8),
+            .. Operator('b', 1, 0.3, 0.8, 0.1, 0.4, 0, 0.002, 0.9),
+            .. Operator('c', 1, 0.5, 2, 0.2, 0.6, 3, 0.002, 0.7),
+            .. Operator('d', 7, 0.18, 0.25, 0, 0.2, 0, 0.002, 1),
         ]);
 
         fm.Add("Keys", "Digital Piano",
         [
             ("algorithm", 9),
-            .. fcr('a', 1, 0.9, 2.2, 0.1, 0.5, 0, 0.002, 0.7),
-            .. fcr('b', 2, 0.35, 1.5, 0.05, 0.4, 0, 0.002, 0.4),
-            .. fcr('c', 1, 0.3, 0.6, 0, 0.3, 0, 0.002, 0.8),
-            .. fcr('d', 3, 0.15, 0.3, 0, 0.2, 0, 0.002, 0.9),
+            .. Operator('a', 1, 0.9, 2.2, 0.1, 0.5, 0, 0.002, 0.7),
+            .. Operator('b', 2, 0.35, 1.5, 0.05, 0.4, 0, 0.002, 0.4),
+            .. Operator('c', 1, 0.3, 0.6, 0, 0.3, 0, 0.002, 0.8),
+            .. Operator('d', 3, 0.15, 0.3, 0, 0.2, 0, 0.002, 0.9),
             ("tone", 0.6),
         ]);
 
@@ -39,9 +39,9 @@ public static partial class FactoryPresets
         fm.Add("Keys", "Clavinet FM",
         [
             ("algorithm", 0),
-            .. fcr('a', 1, 0.9, 0.6, 0.1, 0.1, 0, 0.002, 0.8),
-            .. fcr('b', 3, 0.45, 0.25, 0.1, 0.1, 0, 0.002, 0.8),
-            .. fcs(['c', 'd']),
+            .. Operator('a', 1, 0.9, 0.6, 0.1, 0.1, 0, 0.002, 0.8),
+            .. Operator('b', 3, 0.45, 0.25, 0.1, 0.1, 0, 0.002, 0.8),
+            .. OperatorsOff(['c', 'd']),
             ("filter_on", 1),
             ("filter_type", 1),
             ("cutoff", 250),
@@ -50,10 +50,10 @@ public static partial class FactoryPresets
         fm.Add("Keys", "Vibraphone",
         [
             ("algorithm", 4),
-            .. fcr('a', 1, 0.7, 3.5, 0, 2.5, 0, 0.002, 0.4),
-            .. fcr('b', 4, 0.25, 1, 0, 1, 0, 0.002, 0.7),
-            .. fcr('c', 1, 0.45, 3, 0, 2.5, 0, 0.002, 0.4),
-            .. fcr('d', 10, 0.12, 0.4, 0, 0.4, 0, 0.002, 0.4),
+            .. Operator('a', 1, 0.7, 3.5, 0, 2.5, 0, 0.002, 0.4),
+            .. Operator('b', 4, 0.25, 1, 0, 1, 0, 0.002, 0.7),
+            .. Operator('c', 1, 0.45, 3, 0, 2.5, 0, 0.002, 0.4),
+            .. Operator('d', 10, 0.12, 0.4, 0, 0.4, 0, 0.002, 0.4),
             ("lfo_amp", 0.25),
             ("lfo_rate", 5.5),
         ]);
@@ -61,9 +61,9 @@ public static partial class FactoryPresets
         fm.Add("Bells", "Music Box",
         [
             ("algorithm", 0),
-            .. fcr('a', 2, 0.8, 1.8, 0, 1.5, 0, 0.002, 0.4),
-            .. fcr('b', 7, 0.25, 0.6, 0, 0.6, 0, 0.002, 0.4),
-            .. fcs(['c', 'd']),
+            .. Operator('a', 2, 0.8, 1.8, 0, 1.5, 0, 0.002, 0.4),
+            .. Operator('b', 7, 0.25, 0.6, 0, 0.6, 0, 0.002, 0.4),
+            .. OperatorsOff(['c', 'd']),
             ("transpose", 12),
         ]);
 
@@ -72,27 +72,27 @@ public static partial class FactoryPresets
         fm.Add("Bells", "Gamelan",
         [
             ("algorithm", 2),
-            .. fcr('a', 1, 0.85, 4, 0, 3.5, 0, 0.002, 0.4),
-            .. fcr('b', 2, 0.3, 2, 0, 2, 410, 0.002, 0.4),
-            .. fcr('c', 3, 0.35, 2.5, 0, 2.5, 870, 0.002, 0.4),
-            .. fcr('d', 5, 0.2, 1.5, 0, 1.5, 130, 0.002, 0.4),
+            .. Operator('a', 1, 0.85, 4, 0, 3.5, 0, 0.002, 0.4),
+            .. Operator('b', 2, 0.3, 2, 0, 2, 410, 0.002, 0.4),
+            .. Operator('c', 3, 0.35, 2.5, 0, 2.5, 870, 0.002, 0.4),
+            .. Operator('d', 5, 0.2, 1.5, 0, 1.5, 130, 0.002, 0.4),
         ]);
 
         fm.Add("Bells", "Marimba",
         [
             ("algorithm", 0),
-            .. fcr('a', 1, 0.95, 0.5, 0, 0.3, 0, 0.002, 0.7),
-            .. fcr('b', 4, 0.3, 0.08, 0, 0.08, 0, 0.002, 0.8),
-            .. fcs(['c', 'd']),
+            .. Operator('a', 1, 0.95, 0.5, 0, 0.3, 0, 0.002, 0.7),
+            .. Operator('b', 4, 0.3, 0.08, 0, 0.08, 0, 0.002, 0.8),
+            .. OperatorsOff(['c', 'd']),
         ]);
 
         fm.Add("Bass", "Solid Bass",
         [
             ("algorithm", 2),
-            .. fcr('a', 1, 1, 0.9, 0.7, 0.1, 0, 0.002, 0.4),
-            .. fcr('b', 0, 0.35, 0.3, 0.3, 0.1, 0, 0.002, 0.4),
-            .. fcr('c', 1, 0.3, 0.2, 0.1, 0.1, 0, 0.002, 0.7),
-            .. fcr('d', 1, 0.2, 0.2, 0.1, 0.1, 0, 0.002, 0.4),
+            .. Operator('a', 1, 1, 0.9, 0.7, 0.1, 0, 0.002, 0.4),
+            .. Operator('b', 0, 0.35, 0.3, 0.3, 0.1, 0, 0.002, 0.4),
+            .. Operator('c', 1, 0.3, 0.2, 0.1, 0.1, 0, 0.002, 0.7),
+            .. Operator('d', 1, 0.2, 0.2, 0.1, 0.1, 0, 0.002, 0.4),
             ("voices", 1),
             ("glide", 0.03),
         ]);
@@ -102,9 +102,9 @@ public static partial class FactoryPresets
         fm.Add("Bass", "Slap Bass",
         [
             ("algorithm", 0),
-            .. fcr('a', 1, 1, 0.5, 0.35, 0.08, 0, 0.002, 0.7),
-            .. fcr('b', 1, 0.6, 0.12, 0.05, 0.08, 0, 0.002, 0.9),
-            .. fcr('c', 3, 0.2, 0.05, 0, 0.05, 0, 0.002, 1),
+            .. Operator('a', 1, 1, 0.5, 0.35, 0.08, 0, 0.002, 0.7),
+            .. Operator('b', 1, 0.6, 0.12, 0.05, 0.08, 0, 0.002, 0.9),
+            .. Operator('c', 3, 0.2, 0.05, 0, 0.05, 0, 0.002, 1),
             ("d_on", 0),
             ("voices", 1),
         ]);
@@ -114,10 +114,10 @@ public static partial class FactoryPresets
         fm.Add("Bass", "Growl Bass",
         [
             ("algorithm", 0),
-            .. fcr('a', 1, 1, 1, 0.9, 0.1, 0, 0.002, 0.4),
-            .. fcr('b', 1, 0.5, 1, 0.8, 0.1, 0, 0.002, 0.4),
-            .. fcr('c', 2, 0.3, 1, 0.8, 0.1, 0, 0.002, 0.4),
-            .. fcr('d', 1, 0.4, 1, 0.8, 0.1, 0, 0.002, 0.4),
+            .. Operator('a', 1, 1, 1, 0.9, 0.1, 0, 0.002, 0.4),
+            .. Operator('b', 1, 0.5, 1, 0.8, 0.1, 0, 0.002, 0.4),
+            .. Operator('c', 2, 0.3, 1, 0.8, 0.1, 0, 0.002, 0.4),
+            .. Operator('d', 1, 0.4, 1, 0.8, 0.1, 0, 0.002, 0.4),
             ("feedback", 0.5),
             ("lfo_rate", 3),
             ("lfo_filter", 18),
@@ -130,9 +130,9 @@ public static partial class FactoryPresets
         fm.Add("Lead", "Hollow FM Lead",
         [
             ("algorithm", 0),
-            .. fcr('a', 1, 1, 0.6, 0.85, 0.2, 0, 0.002, 0.4),
-            .. fcr('b', 2, 0.4, 0.6, 0.6, 0.2, 0, 0.002, 0.4),
-            .. fcs(['c', 'd']),
+            .. Operator('a', 1, 1, 0.6, 0.85, 0.2, 0, 0.002, 0.4),
+            .. Operator('b', 2, 0.4, 0.6, 0.6, 0.2, 0, 0.002, 0.4),
+            .. OperatorsOff(['c', 'd']),
             ("voices", 1),
             ("glide", 0.06),
             ("lfo_pitch", 10),
@@ -142,9 +142,9 @@ public static partial class FactoryPresets
         fm.Add("Lead", "Saw-Like Lead",
         [
             ("algorithm", 0),
-            .. fcr('a', 1, 1, 0.5, 0.9, 0.2, 0, 0.002, 0.4),
-            .. fcr('b', 1, 0.55, 0.5, 0.8, 0.2, 0, 0.002, 0.4),
-            .. fcs(['c', 'd']),
+            .. Operator('a', 1, 1, 0.5, 0.9, 0.2, 0, 0.002, 0.4),
+            .. Operator('b', 1, 0.55, 0.5, 0.8, 0.2, 0, 0.002, 0.4),
+            .. OperatorsOff(['c', 'd']),
             ("feedback", 0),
             ("tone", 0.85),
             ("voices", 1),
@@ -154,10 +154,10 @@ public static partial class FactoryPresets
         fm.Add("Brass", "Soft Horns",
         [
             ("algorithm", 1),
-            .. fcr('a', 1, 0.85, 0.6, 0.8, 0.3, 0, 0.08, 0.4),
-            .. fcr('b', 1, 0.35, 0.5, 0.5, 0.3, 0, 0.12, 0.4),
-            .. fcr('c', 1, 0.15, 0.6, 0.4, 0.3, 0, 0.15, 0.4),
-            .. fcr('d', 2, 0.1, 0.6, 0.3, 0.3, 0, 0.2, 0.4),
+            .. Operator('a', 1, 0.85, 0.6, 0.8, 0.3, 0, 0.08, 0.4),
+            .. Operator('b', 1, 0.35, 0.5, 0.5, 0.3, 0, 0.12, 0.4),
+            .. Operator('c', 1, 0.15, 0.6, 0.4, 0.3, 0, 0.15, 0.4),
+            .. Operator('d', 2, 0.1, 0.6, 0.3, 0.3, 0, 0.2, 0.4),
             ("spread", 0.3),
             ("lfo_pitch", 6),
             ("lfo_rate", 5),
@@ -168,10 +168,10 @@ public static partial class FactoryPresets
         fm.Add("Pads", "Breathing Pad",
         [
             ("algorithm", 9),
-            .. fcr('a', 1, 0.8, 3, 0.85, 3, 0, 1.8, 0.4),
-            .. fcr('b', 1, 0.6, 3, 0.85, 3, 6, 2.2, 0.4),
-            .. fcr('c', 2, 0.25, 4, 0.5, 3, 0, 2, 0.4),
-            .. fcr('d', 3, 0.1, 4, 0.5, 3, 0, 3, 0.4),
+            .. Operator('a', 1, 0.8, 3, 0.85, 3, 0, 1.8, 0.4),
+            .. Operator('b', 1, 0.6, 3, 0.85, 3, 6, 2.2, 0.4),
+            .. Operator('c', 2, 0.25, 4, 0.5, 3, 0, 2, 0.4),
+            .. Operator('d', 3, 0.1, 4, 0.5, 3, 0, 3, 0.4),
             ("spread", 0.8),
             ("lfo_amp", 0.15),
             ("lfo_rate", 0.3),
@@ -180,10 +180,10 @@ public static partial class FactoryPresets
         fm.Add("Pads", "Crystal Pad",
         [
             ("algorithm", 10),
-            .. fcr('a', 1, 0.6, 3, 0.8, 3, 0, 1, 0.4),
-            .. fcr('b', 2, 0.35, 3, 0.7, 3, 4, 1.3, 0.4),
-            .. fcr('c', 4, 0.2, 3, 0.6, 3, 8, 1.6, 0.4),
-            .. fcr('d', 8, 0.12, 3, 0.5, 3, 0, 2, 0.4),
+            .. Operator('a', 1, 0.6, 3, 0.8, 3, 0, 1, 0.4),
+            .. Operator('b', 2, 0.35, 3, 0.7, 3, 4, 1.3, 0.4),
+            .. Operator('c', 4, 0.2, 3, 0.6, 3, 8, 1.6, 0.4),
+            .. Operator('d', 8, 0.12, 3, 0.5, 3, 0, 2, 0.4),
             ("spread", 1),
         ]);
 
@@ -192,10 +192,10 @@ public static partial class FactoryPresets
         fm.Add("Pads", "Dark Organ Pad",
         [
             ("algorithm", 10),
-            .. fcr('a', 0, 0.5, 1, 1, 1.5, 0, 0.6, 0),
-            .. fcr('b', 1, 0.6, 1, 1, 1.5, 0, 0.6, 0),
-            .. fcr('c', 2, 0.25, 1, 1, 1.5, 0, 0.8, 0),
-            .. fcr('d', 4, 0.1, 1, 1, 1.5, 0, 1, 0),
+            .. Operator('a', 0, 0.5, 1, 1, 1.5, 0, 0.6, 0),
+            .. Operator('b', 1, 0.6, 1, 1, 1.5, 0, 0.6, 0),
+            .. Operator('c', 2, 0.25, 1, 1, 1.5, 0, 0.8, 0),
+            .. Operator('d', 4, 0.1, 1, 1, 1.5, 0, 1, 0),
             ("filter_on", 1),
             ("cutoff", 1800),
             ("spread", 0.5),
@@ -205,9 +205,9 @@ public static partial class FactoryPresets
         fm.Add("Percussion", "FM Tom",
         [
             ("algorithm", 0),
-            .. fcr('a', 1, 1, 0.4, 0, 0.3, 0, 0.002, 0.4),
-            .. fcr('b', 1, 0.4, 0.05, 0, 0.05, 0, 0.002, 0.4),
-            .. fcs(['c', 'd']),
+            .. Operator('a', 1, 1, 0.4, 0, 0.3, 0, 0.002, 0.4),
+            .. Operator('b', 1, 0.4, 0.05, 0, 0.05, 0, 0.002, 0.4),
+            .. OperatorsOff(['c', 'd']),
             ("pitch_env", 18),
             ("pitch_decay", 0.12),
             ("voices", 4),
@@ -216,9 +216,9 @@ public static partial class FactoryPresets
         fm.Add("Percussion", "FM Cowbell",
         [
             ("algorithm", 10),
-            .. fcr('a', 3, 0.7, 0.3, 0, 0.2, 0, 0.002, 0.4),
-            .. fcr('b', 5, 0.6, 0.3, 0, 0.2, 200, 0.002, 0.4),
-            .. fcs(['c', 'd']),
+            .. Operator('a', 3, 0.7, 0.3, 0, 0.2, 0, 0.002, 0.4),
+            .. Operator('b', 5, 0.6, 0.3, 0, 0.2, 200, 0.002, 0.4),
+            .. OperatorsOff(['c', 'd']),
             ("filter_on", 1),
             ("filter_type", 2),
             ("cutoff", 900),
@@ -228,9 +228,9 @@ public static partial class FactoryPresets
         fm.Add("FX", "Laser Zap",
         [
             ("algorithm", 0),
-            .. fcr('a', 1, 1, 0.4, 0, 0.2, 0, 0.002, 0.4),
-            .. fcr('b', 3, 0.7, 0.3, 0, 0.2, 0, 0.002, 0.4),
-            .. fcs(['c', 'd']),
+            .. Operator('a', 1, 1, 0.4, 0, 0.2, 0, 0.002, 0.4),
+            .. Operator('b', 3, 0.7, 0.3, 0, 0.2, 0, 0.002, 0.4),
+            .. OperatorsOff(['c', 'd']),
             ("pitch_env", 48),
             ("pitch_decay", 0.25),
             ("feedback", 0.3),
@@ -241,10 +241,10 @@ public static partial class FactoryPresets
         fm.Add("FX", "Noise Burst",
         [
             ("algorithm", 0),
-            .. fcr('a', 1, 0.9, 0.6, 0, 0.4, 0, 0.002, 0.4),
-            .. fcr('b', 1, 0.9, 0.6, 0, 0.4, 0, 0.002, 0.4),
-            .. fcr('c', 1, 0.9, 0.6, 0, 0.4, 0, 0.002, 0.4),
-            .. fcr('d', 1, 0.9, 0.6, 0, 0.4, 0, 0.002, 0.4),
+            .. Operator('a', 1, 0.9, 0.6, 0, 0.4, 0, 0.002, 0.4),
+            .. Operator('b', 1, 0.9, 0.6, 0, 0.4, 0, 0.002, 0.4),
+            .. Operator('c', 1, 0.9, 0.6, 0, 0.4, 0, 0.002, 0.4),
+            .. Operator('d', 1, 0.9, 0.6, 0, 0.4, 0, 0.002, 0.4),
             ("feedback", 1),
             ("filter_on", 1),
             ("filter_type", 1),

@@ -185,5 +185,9 @@ public static partial class FactoryPresets
         // end up in the list.
         void Preset(string category, string name, params (string, double)[][] parts) =>
             shaper.Add(category, name, [.. parts.SelectMany(p => p)]);
+        static (string, double)[] Shape(int lane, string shape) => ShaperShape(lane, shape);
+        static (string, double)[] Pattern(string steps) => ShaperSteps(steps);
+        static (string, double)[] Draw(int lane, ShaperPoint[] points) => ShaperPoints(lane, points);
+        static (string, double)[] Knobs((string, double)[] values) => values;
     }
 }

@@ -231,7 +231,7 @@ public static partial class FactoryPresets
         sequencer.Add(category, name, values);
     }
 
-    private static void AddShape(string category, string name, double[] ys, ref Scope shaper, int curve = 0, int division = 3, params ValueTuple<string, double>[] extra)
+    private static void AddShape(string category, string name, double[] ys, int curve, int division, ValueTuple<string, double>[] extra, ref Scope shaper)
     {
         Dictionary<string, double> values = new()
         {

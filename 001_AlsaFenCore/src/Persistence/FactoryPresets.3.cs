@@ -205,5 +205,15 @@ public static partial class FactoryPresets
         Pattern("Drums", "Half-Time Groove", 16, 3,
             new[] { 36,42,42,42, 42,42,36,42, 38,42,42,36, 42,42,42,42 },
             new[] { 120, 60, 75, 60 }, new[] { 0.2 }, null, ("swing", 0.25));
+
+        // The shorthands above, filing into the device scopes of this method.
+        void Chord(string category, string name, params int[] shifts) => AddChord(category, name, shifts, ref chord);
+        void Euclid(string category, string name, (string, double)[] global, params (string, double)[][] lanes)
+            => AddEuclid(category, name, global, lanes, ref eu);
+        static (string, double)[] Trk(int n, int steps, int pulses, int rotate, int note, int velocity, double chance, bool on)
+            => EuclidLane(n, steps, pulses, rotate, note, velocity, chance, on);
+        static (string, double)[] ArpSteps(int[] rhythm, int[] octaves, int[] velocities) => ArpLanes(rhythm, octaves, velocities);
+        void Pattern(string category, string name, int steps, int rate, int[] notes, int[] velocities, double[] lengths,
+            bool[]? on, params (string, double)[] extra) => AddSequence(category, name, steps, rate, notes, extra, ref seq, velocities, lengths, on);
     }
 }

@@ -232,6 +232,9 @@ public static partial class FactoryPresets
             new KitPad(Crash, "Crash", 0.14, 0.05, 0.2, -3.0, -0.2, 0),
             new KitPad(PercC, "Shaker", 0.30, 0.1, 0.55, -4.5, 0.25, 0),
             new KitPad(Ride, "Ride", 0.16, 0.05, 0.2, -4.5, 0.2, 0));
+
+        void Kit(string category, string name, double velVolume, double velTimbre, params KitPad[] pads)
+            => AddKit(category, name, velVolume, velTimbre, pads, ref rack);
     }
 
     /// <summary>
@@ -269,5 +272,8 @@ public static partial class FactoryPresets
         // At -3.0 this is the lowest final value in the list, and its second and third values
         // (0.20, 0.30) are also low for this list, in line with the preset name.
         Synth("Bell", "Dull Cow Bell", "Cow Bell", 0.20, 0.20, 0.30, -3.0);
+
+        void Synth(string category, string name, string model, double decay, double color, double amount, double transpose)
+            => AddKick(category, name, model, decay, color, amount, ref d, transpose);
     }
 }
