@@ -53,9 +53,9 @@ public static partial class ProjectFile
         Chance = n.Chance,
         VelocityRange = n.VelocityRange,
         Velocity16 = n.HasHiResVelocity ? n.Velocity16 : null,
-        PitchBend = Encode(n.Expression, NoteExpressionKind.PitchBend),
-        Slide = Encode(n.Expression, NoteExpressionKind.Slide),
-        Pressure = Encode(n.Expression, NoteExpressionKind.Pressure),
+        PitchBend = ExpressionToDto(n.Expression, NoteExpressionKind.Pitch),
+        Slide = ExpressionToDto(n.Expression, NoteExpressionKind.Slide),
+        Pressure = ExpressionToDto(n.Expression, NoteExpressionKind.Pressure),
         #pragma warning disable CS0618 // persisting the retired fields under their own names
         StepOffset = n.StepOffset == 0 ? null : n.StepOffset,
         StepRepeat = n.StepRepeat == 1 ? null : n.StepRepeat,
@@ -75,7 +75,7 @@ public static partial class ProjectFile
         NoteExpression expression = NoteExpression.Empty;
         foreach ((NoteExpressionKind kind, List<double[]>? points) in new[]
         {
-            (NoteExpressionKind.PitchBend, n.PitchBend), (NoteExpressionKind.Slide, n.Slide), (NoteExpressionKind.Pressure, n.Pressure),
+            (NoteExpressionKind.Pitch, n.PitchBend), (NoteExpressionKind.Slide, n.Slide), (NoteExpressionKind.Pressure, n.Pressure),
         })
         {
             // An absent curve leaves that kind unset rather than replacing it with an empty one.
@@ -96,11 +96,11 @@ public static partial class ProjectFile
             Velocity16 = n.Velocity16,
         };
         // An expression with no curves is stored as null, matching notes that never had one.
-        m.Expression = expression.IsEmpty ? null : expression;
+        m = m with { Expression = expression.IsEmpty ? null : expression };
         #pragma warning disable CS0618 // reading the retired fields back still
         // The absent-field defaults (offset 0, repeat 1, pitch 0) mirror what NoteToDto leaves
         // out, so a save and load of a note with default step values gives back the same values.
-        m.StepOffset = n.StepOffset ?? 0; m.StepRepeat = n.StepRepeat ?? 1; m.StepPitch = n.StepPitch ?? 0;
+        m = m with { StepOffset = n.StepOffset ?? 0, StepRepeat = n.StepRepeat ?? 1, StepPitch = n.StepPitch ?? 0 };
         #pragma warning restore CS0618
         return m;
     }
@@ -263,46 +263,7 @@ public static partial class ProjectFile
             Transport = new TransportDto { Metronome = t.Metronome, MetronomeVolume = t.MetronomeVolume, CountInBars = t.CountInBars, PreRollBars = t.PreRollBars, AuditionBars = t.AuditionBars, EnergyProfile = t.EnergyProfile, Dj = t.Dj, WorkTime = t.WorkTime,
                 AutoMixDismissed = t.AutoMixDismissed is { Count: > 0 } ? [.. t.AutoMixDismissed]           : null, // only when one was stated
                 AutoMixLog       = t.AutoMixLog       is { Count: > 0 } ? [.. t.AutoMixLog]                   : null  },
-            Tracks = p.Tracks.Select(tr => new TrackDto
-            {
-                Id = tr.Id, Name = tr.Name, Kind = tr.Kind.ToString(), Color = tr.Color, VolumeDb = tr.VolumeDb, Pan = tr.Pan,
-                Mute = tr.Mute, Solo = tr.Solo, RecordArmed = tr.RecordArmed, MonitorInput = tr.MonitorInput.ToString(), InputSource = tr.InputSource?.ToString(), Output = tr.Output, ADown = tr.ADown, ADownTail = tr.ADownTail, Pitched = tr.Pitched, PitchRatio = tr.PitchRatio == 1 ? null : tr.PitchRatio,
-                Unison = tr.Unison == 1 && tr.UnisonDetuneCents == 8 ? null : new UnisonDto { Voices = tr.Unison, DetuneCents = tr.UnisonDetuneCents <= 0 ? null : tr.UnisonDetuneCents }, FreezeMode = tr.FreezeMode.ToString(),
-                Groove = tr.Groove, GrooveDepth = tr.GrooveDepth,
-                Gain = tr.Gain, PhaseInvert = tr.PhaseInvert, DelayMs = tr.DelayMs, Cue = tr.Cue, ProbationNotes = t.WorkTime && tr.ProbationNotes is { Count: > 0 } notes ? [.. notes] : null, Arm = tr.Arm == 0 ? null : new[] { tr.Arm, tr.ArmUp, tr.ArmDown, tr.ArmRelease }, Matrix = tr.Matrix.Count == 0 && tr.MatrixOther.Count == 0 ? null : tr.Matrix, MatrixOther = tr.MatrixOther.Count == 0 ? null : tr.MatrixOther, Cues = tr.Cues.Count == 0 ? null : tr.Cues.Select(c => new CueDto { Id = c.Id, Name = c.Name, Position = c.Position, OtherTrackId = c.OtherTrackId }).ToArray(), Sends = tr.Sends.Count == 0 ? null : tr.Sends.Select(s => new SendDto { TargetId = s.TargetTrackId, Gain = s.Gain, Pan = s.Pan, Enabled = s.Enabled, PostFader = s.PostFader ? true : null, ExtraTargets = s.ExtraTargetIds.Count == 0 ? null : s.ExtraTargetIds.ToList() }).ToList(),
-                Devices = DeviceDtos(tr.Devices, $"track{tr.Id}", states, bundlePath), Racks = tr.Racks.Count == 0 ? null : tr.Racks.ToList(),
-                NextDeviceId = tr.NextDeviceId,
-                Scales = tr.HasClipScale ? tr.NamedScales.ToDictionary(pair => pair.Key.Name, pair => pair.Value) : null,
-                Tunings = tr.HasClipTuning ? tr.NamedTunings.ToDictionary(pair => pair.Key, pair => new ClipTuningDto { Scale = pair.Value.Scale, Keyboard = pair.Value.Keyboard, ConcertA = pair.Value.ConcertA }) : null,
-                Scale = tr.Scale?.ToString(), ScaleMode = tr.ScaleMode,
-                Tuning = tr.Tuning is { } tuning ? new TuningDto { Name = tuning.Name, Scale = tuning.Scale, Keyboard = tuning.Keyboard, ConcertA = tuning.ConcertA } : null,
-                Automation = AutomationDtos(tr.Automation), Channel = ChannelDtoOf(tr.Channel),
-                Items = t.WorkTime ? tr.WorkItems.Select(i =>
-                {
-                    // Work items are written only while WorkTime is on; otherwise Items is null
-                    // and none are saved.
-                    var item = new WorkItemDto
-                    {
-                        Time = i.Time, Kind = i.Kind.ToString(), Text = i.Text, KindOverridden = i.KindOverridden,
-                        Created = i.Created, Modified = i.Modified, Status = i.Status.ToString(), Author = i.Author, Done = i.Done ? true : null,
-                    };
-                    return item;
-                }).ToArray() : null,
-                Clips = tr.Clips.Select(c => new ClipDto
-                {
-                    Id = c.Id, Name = c.Name, Kind = (c is MidiClip ? TrackKind.Instrument : TrackKind.Audio).ToString(), Start = c.Start, Length = c.Length,
-                    Looped = c.Looped, Offset = c.Offset, LoopLength = c.LoopLength, Color = c.Color, Gain = c.Gain, FadeIn = c.FadeIn, FadeOut = c.FadeOut ? true : null, OpenEnded = c.OpenEnded ? true : null, Reversed = c.Reversed ? true : null, Muted = c.Muted, LocatorIn = c.LocatorIn, LocatorOut = c.LocatorOut,
-                    FadeInCurve = c.FadeInCurve == FadeCurve.Exponential ? null : c.FadeInCurve.ToString(), FadeOutCurve = c.FadeOutCurve == FadeCurve.Exponential ? null : c.FadeOutCurve.ToString(), FadeCurveMode = c.FadeCurveMode == FadeCurveMode.Auto ? null : c.FadeCurveMode.ToString(),
-                    TakeLane = c.TakeLane == 0 ? null : c.TakeLane, TakeGroup = c.TakeGroup ?? ((c as MidiClip)?.Figure is null ? null : $"fig:{((MidiClip)c).Figure}"), GroupColor = c.GroupColor, Locked = c.Locked ? true : null,
-                    Source = c is AudioClip sa ? sa.SourcePath : c is MidiClip sm && sm.Source.IsFile ? sm.Source.Path : null,
-                    Notes = c is MidiClip mc ? mc.Notes.Select(NoteToDto).ToList() : null,
-                    NotesFile = c is MidiClip mc2 ? NotesSidecar.FileFor(bundlePath, tr.Id, c.Id, mc2.NotesCount) : null,
-                    Stretch = c.Stretch.Clamped().IsIdentity ? null : c.Stretch.Clamped(),
-                    // Emitted only while a render is actually stale — a project with no stale
-                    // renders writes nothing.
-                    Stale = c.StaleDependents.Length == 0 ? null : c.StaleDependents.Select(d => d.ToString()).ToArray(),
-                }).ToList(),
-            }).ToList(),
+            Tracks = TrackDtos(p, t, bundlePath, states),
             Master = new MasterDto
             {
                 VolumeDb = p.Master.VolumeDb, Pan = p.Master.Pan,
@@ -318,7 +279,7 @@ public static partial class ProjectFile
             // Always present: 0 is "triggers fire NOW", and a project must be able to say that
             // apart from a project saved without the field.
             LaunchQuantization = p.LaunchQuantization,
-            SceneTransition = (p.SceneTransition.Style == LiveTransition.Cut && p.SceneTransition.Bars is null) ? null : LiveTransitions.Name(p.SceneTransition.Style), SceneTransitionBars = p.SceneTransition.Bars,
+            SceneTransition = (p.SceneTransition.Style == SceneTransitionStyle.Off && p.SceneTransition.Bars is null) ? null : LiveTransitions.Name(p.SceneTransition.Style), SceneTransitionBars = p.SceneTransition.Bars,
             RootNote = p.RootNote, Scale = p.Scale.ToString(), ScaleMode = p.ScaleMode,
             Tuning = p.Tuning is { } pTune ? new TuningDto { Name = pTune.Name, Scale = pTune.Scale, Keyboard = pTune.Keyboard, ConcertA = pTune.ConcertA } : null,
             Chords = p.Chords.Count == 0 ? null : p.Chords.Select(c => new ChordDto { Id = c.Id, Start = c.Start, Length = c.Length, Symbol = c.Symbol }).ToList(), NextChordId = p.NextChordId,
