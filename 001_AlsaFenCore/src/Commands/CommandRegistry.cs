@@ -2,7 +2,6 @@ namespace AlsaFen.Core.Commands;
 
 using AlsaFen.Core.Persistence;
 using AlsaFen.Engine;
-using AlsaFen.Core.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,9 +1,7 @@
 using System.Linq;
 using System.Text.Json.Nodes;
 using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.Devices;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Mixing;
 
 namespace AlsaFen.Core.Commands;
 

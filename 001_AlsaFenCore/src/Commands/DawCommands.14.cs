@@ -1,14 +1,7 @@
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Ai;
-using AlsaFen.Core.Digital;
-using AlsaFen.Core.Import;
 using AlsaFen.Core.KeyStep;
-using AlsaFen.Core.Midi;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Modulation;
 using AlsaFen.Core.Plugins;
-using AlsaFen.Core.Build;
-using AlsaFen.Core.Gpt;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core.Commands;

@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Patching;
-using AlsaFen.Core.Undo;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core.Commands;

@@ -3,7 +3,6 @@ using AlsaFen.Core.Model;
 using AlsaFen.Core.RoomCorrection;
 using AlsaFen.Engine;
 using System.Text.Json.Nodes;
-using static AlsaFen.Core.Commands.Command;
 using static AlsaFen.Core.Commands.CommandParamType;
 using RoomCorrection = AlsaFen.Core.RoomCorrection.RoomCorrection;
 

@@ -1,11 +1,5 @@
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Automation;
-using AlsaFen.Core.Clipboard;
-using AlsaFen.Core.Collections;
-using AlsaFen.Core.Composition;
 using AlsaFen.Core.Editing;
-using AlsaFen.Core.IO;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
 

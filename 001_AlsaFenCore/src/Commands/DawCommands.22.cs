@@ -1,12 +1,4 @@
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Automation;
-using AlsaFen.Core.Devices;
-using AlsaFen.Core.Devices.DrumKitAnalyzer;
-using AlsaFen.Core.Devices.Melodyne;
-using AlsaFen.Core.Setup;
-using AlsaFen.Core.Templates;
-using AlsaFen.Core.Themes;
 
 namespace AlsaFen.Core.Commands;
 

@@ -1,17 +1,9 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AlsaFen.Core;
-using AlsaFen.Core.Ai;
-using AlsaFen.Core.Documentation;
 using AlsaFen.Core.Editing;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Audio.Onnx;
-using AlsaFen.Core.Export;
 using AlsaFen.Core.Plugins;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.TrackTypes;
-using AlsaFen.Core.Tracks;
-using AlsaFen.Core.Visualization.Properties;
 
 namespace AlsaFen.Core.Commands;
 

@@ -6,6 +6,7 @@ using AlsaFen.Engine;
 using AlsaFen.Core.Mastering;
 using AlsaFen.Core.Model;
 using AlsaFen.Core.Modular;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 
 namespace AlsaFen.Core.Commands;
 

@@ -1,161 +1,15 @@
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Automation;
 using AlsaFen.Engine;
 using AlsaFen.Core.Editing;
 using AlsaFen.Core.External;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Preview;
-using AlsaFen.Core.Session;
 
 namespace AlsaFen.Core.Commands;
 
 public static partial class DawCommands
 {
-    /// <summary>
-    /// Project Notes: the editorial inbox.
-    /// </summary>
-    private static void RegisterNotes(CommandRegistry registry, DawSession session)
-    {
-        registry.Register(new CommandSpec(
-            "notes.list",
-            "List the project's Project Notes, the editorial inbox: text/label/status/where/author/origin.",
-            Mutates: false,
-            Get: a =>
-            {
-                // Each filter is optional, and a null argument means no filtering on that field.
-                var notes = session.Annotations(
-                    a.Has("status") ? ParseStatus(a.String("status")) : null,
-                    a.Has("label") ? ParseLabel(a.String("label")) : null,
-                    a.Has("trackId") ? a.Id("trackId") : null,
-                    a.OptionalNumber("from"), a.OptionalNumber("to"));
-                return new JsonObject
-                {
-                    ["notes"] = new JsonArray([.. notes.Select(n => AnnotationJson(session, n))]),
-                    ["openBlockers"] = session.OpenBlockerCount,
-                };
-            }));
-
-        registry.Register(new CommandSpec(
-            "notes.add",
-            "Pin a Project Note: text (required), label (issue|keep|tuneTomorrow|handoff), "
-            + "status (open|inProgress|solved|wontFix), and any mix of anchors: trackId, "
-            + "deviceId, start (beats), length (beats), author, origin (local|script|remote, "
-            + "default local).",
-            Mutates: true,
-            Invoke: a =>
-            {
-                // Origin matching is exact and case-sensitive, unlike the trimmed,
-                // case-insensitive state parsing in finish.setItemState.
-                var origin = a.Has("origin")
-                    ? a.String("origin") switch
-                    {
-                        "local" => AnnotationOrigin.Local,
-                        "script" => AnnotationOrigin.Script,
-                        "remote" => AnnotationOrigin.Remote,
-                        _ => throw new ArgumentException("origin is local, script or remote."),
-                    }
-                    : AnnotationOrigin.Local;
-                AnnotationFix? fix = null;
-                if (a.Json("fix") is { } fixNode)
-                {
-                    if (fixNode is not JsonObject o)
-                        throw new ArgumentException("fix must be an object { operation, args, title }.");
-                    // Unknown fields in fix are rejected rather than ignored, so a misspelled key
-                    // fails loudly instead of being silently dropped.
-                    foreach (var (key, _) in o)
-                        if (key is not ("operation" or "args" or "title"))
-                            throw new ArgumentException($"fix: unknown field '{key}'.");
-                    if (o["operation"] is not JsonValue { } opNode || !opNode.TryGetValue<string>(out var operation))
-                        throw new ArgumentException("fix.operation must be an operation id.");
-                    // title is optional: if it is absent the title is null, and if it is present
-                    // but not a string the command throws.
-                    var title = o["title"] is JsonValue { } titleNode && titleNode.TryGetValue<string>(out var t) ? t
-                        : o["title"] is null ? null : throw new ArgumentException("fix.title must be text.");
-                    // The operation and args are checked against the registry before the note
-                    // exists, so a note is never stored with an unvalidated fix.
-                    fix = AnnotationFixPolicy.Validate(registry, operation, o["args"], title);
-                }
-                // An explicit author wins. Otherwise the default depends on origin: script gives
-                // "script", local gives "me", and everything else gives "remote".
-                var author = a.Has("author")
-                    ? a.String("author")
-                    : origin switch
-                    {
-                        AnnotationOrigin.Script => "script",
-                        AnnotationOrigin.Local => "me",
-                        _ => "remote",
-                    };
-                // The id passed here is 0; the id reported to the caller is the one AddAnnotation
-                // returns.
-                var note = new Annotation(0, a.String("text"))
-                {
-                    Label = a.Has("label") ? ParseLabel(a.String("label")) : AnnotationLabel.Issue,
-                    Status = a.Has("status") ? ParseStatus(a.String("status")) : AnnotationStatus.Open,
-                    Author = author,
-                    Origin = origin,
-                    Start = a.OptionalNumber("start"),
-                    Length = a.OptionalNumber("length").GetValueOrDefault(),
-                    TrackId = a.Has("trackId") ? a.Id("trackId") : null,
-                    DeviceId = a.Has("deviceId") ? a.Id("deviceId") : null,
-                    Fix = fix,
-                };
-                var id = session.AddAnnotation(note, "Add Project Note");
-                return new JsonObject { ["id"] = id };
-            }));
-
-        registry.Register(new CommandSpec(
-            "notes.edit",
-            "Edit a Project Note: id (required), plus any of text, label, status, start, "
-            + "length, trackId, deviceId; meta changes carry update, layout changes invalidate. "
-            + "A no-op when nothing changed.",
-            Mutates: true,
-            Invoke: a =>
-            {
-                // A null field leaves that property unchanged. That is why removing a time, track
-                // or device anchor needs the separate clear flags rather than an omitted value.
-                session.EditAnnotation(
-                    a.Id("id"),
-                    new DawSession.AnnotationEdit
-                    {
-                        Text = a.Has("text") ? a.String("text") : null,
-                        Label = a.Has("label") ? ParseLabel(a.String("label")) : null,
-                        Status = a.Has("status") ? ParseStatus(a.String("status")) : null,
-                        Start = a.OptionalNumber("start"),
-                        Length = a.OptionalNumber("length"),
-                        TrackId = a.Has("trackId") ? a.Id("trackId") : null,
-                        DeviceId = a.Has("deviceId") ? a.Id("deviceId") : null,
-                        ClearTime = a.Boolean("clearTime", false),
-                        ClearTrack = a.Boolean("clearTrack", false),
-                        ClearDevice = a.Boolean("clearDevice", false),
-                    },
-                    "Edit Project Note");
-                return null;
-            }));
-
-        registry.Register(new CommandSpec(
-            "notes.setStatus",
-            "Set a Project Note's workflow status: id, status (open|inProgress|solved|wontFix).",
-            Mutates: true,
-            Invoke: a =>
-            {
-                session.SetAnnotationStatus(a.Id("id"), ParseStatus(a.String("status")));
-                return null;
-            }));
-
-        registry.Register(new CommandSpec(
-            "notes.delete",
-            "Delete a Project Note: id.",
-            Mutates: true,
-            Invoke: a =>
-            {
-                session.RemoveAnnotation(a.Id("id"));
-                return null;
-            }));
-    }
-
     private static void RegisterFinish(CommandRegistry registry, DawSession session)
     {
         registry.Register(new CommandSpec(
@@ -239,57 +93,6 @@ public static partial class DawCommands
                     : AnnotationOrigin.Local;
                 return FinishToNotes(registry, session, a.String("id"), origin);
             }));
-    }
-
-    /// <summary>
-    /// File one open finish item as a Project Note. An open note with the same text
-    /// is returned instead of filing a second one.
-    /// </summary>
-    internal static JsonNode FinishToNotes(
-        CommandRegistry registry,
-        DawSession session,
-        string id,
-        AnnotationOrigin origin = AnnotationOrigin.Local)
-    {
-        // An unknown id throws rather than returning null, so the caller always gets either a note
-        // id or an error.
-        var item = session.FinishStatus().Items.FirstOrDefault(i => i.Id == id)
-            ?? throw new ArgumentException($"No finish item '{id}'.");
-        // Items without a reading cannot be filed, because the note text needs a value to quote.
-        if (item.Value is not { } value)
-            throw new InvalidOperationException($"'{item.Label}' has no reading to file.");
-        EffectiveFinishSuggestion(id, session);
-        // This text is also the duplicate key in the lookup below, so any change to its format
-        // stops older notes from matching.
-        var text = $"{item.Label} is {value}, target {item.Target}. {item.Suggestion}";
-
-        // Only an open note by FinishAuthor with exactly the same text counts as a duplicate. The
-        // text embeds the current value, so a changed reading files a new note. A solved or
-        // wontFix note does not block filing again.
-        var existing = session.Annotations().FirstOrDefault(n =>
-            n.IsOpen && n.Author == FinishAuthor && n.Text == text);
-        if (existing is not null)
-            return new JsonObject { ["id"] = existing.Id, ["appended"] = true };
-
-        // The suggestion's args are deep-cloned because a JsonNode can have only one parent; the
-        // note gets its own copy and does not share the node with the suggestion.
-        var fix = FinishSuggestionFix(id, registry, session);
-        var noteId = session.AddAnnotation(
-            new Annotation(0, text)
-            {
-                Label = AnnotationLabel.Issue,
-                Status = AnnotationStatus.Open,
-                Origin = origin,
-                Author = FinishAuthor,
-                Fix = fix is null
-                    ? null
-                    : new AnnotationFix(
-                        fix.Value.Operation,
-                        fix.Value.Args.DeepClone(),
-                        "Make the fix"),
-            },
-            "File Finish Item");
-        return new JsonObject { ["id"] = noteId };
     }
 
     /// <summary>Explain a track's processing chain over an optional beat range.</summary>

@@ -1,15 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Automation;
 using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.MidiIo;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Packages;
 using AlsaFen.Core.Scripting;
-using AlsaFen.Core.PluginHosting;
-using AlsaFen.Core.Recording;
-using AlsaFen.Core.Render;
 
 namespace AlsaFen.Core.Commands;
 

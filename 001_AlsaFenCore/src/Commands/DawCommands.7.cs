@@ -1,15 +1,3 @@
-using AlsaFen.Audio.Loudness;
-using AlsaFen.Core.Commerce;
-using AlsaFen.Core.History;
-using AlsaFen.Core.Project;
-using AlsaFen.Engine.Arrangement;
-using AlsaFen.Engine.Automation;
-using AlsaFen.Engine.Clips;
-using AlsaFen.Engine.Devices;
-using AlsaFen.Engine.ExternalPlugins;
-using AlsaFen.Engine.Mixing;
-using AlsaFen.Engine.Sessions;
-using AlsaFen.Engine.Time;
 using System.Text.Json.Nodes;
 
 namespace AlsaFen.Core.Commands;

@@ -1,25 +1,6 @@
 using System.Text.Json.Nodes;
-using AlsaFen.Editor;
-using AlsaFen.Editor.Actions;
-using AlsaFen.Editor.Analysis;
-using AlsaFen.Editor.Arrangement;
-using AlsaFen.Editor.Audio;
-using AlsaFen.Editor.Midi;
-using AlsaFen.Editor.Notation;
-using AlsaFen.Editor.Notation.Invention;
-using AlsaFen.Editor.Patching;
-using AlsaFen.Editor.Formats;
-using AlsaFen.Editor.Instruments;
-using AlsaFen.Editor.IO;
-using AlsaFen.Editor.Nodal;
-using AlsaFen.Editor.Rendering;
-using AlsaFen.Editor.Text;
-using AlsaFen.Editor.Text.Music;
-using AlsaFen.Editor.Theory;
-using AlsaFen.Editor.Timeline;
 using AlsaFen.Engine;
 using AlsaFen.Engine.Interop;
-using AlsaFen.Engine.Plugins;
 namespace AlsaFen.Core.Commands;
 
 /// <summary>Registers all DAW commands.</summary>

@@ -1,12 +1,7 @@
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Audio.Devices;
-using AlsaFen.Core.Media;
-using AlsaFen.Core.Project;
 using AlsaFen.Core;
 using AlsaFen.Core.Model;
 using AlsaFen.Core.Plugins;
-using AlsaFen.Core.Project.Undo;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core.Commands;

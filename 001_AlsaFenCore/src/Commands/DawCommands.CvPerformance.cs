@@ -1,10 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Delay;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Dsp;
-using AlsaFen.Core.Midi;
-using AlsaFen.Core.Automatable;
 
 namespace AlsaFen.Core.Commands;
 

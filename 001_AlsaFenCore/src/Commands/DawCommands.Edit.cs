@@ -1,7 +1,4 @@
 using System.Text.Json.Nodes;
-using AlsaFen.Core.App;
-using AlsaFen.Core.Domain;
-using AlsaFen.Core.Playback;
 
 namespace AlsaFen.Core.Commands;
 

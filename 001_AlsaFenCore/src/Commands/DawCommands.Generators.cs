@@ -2,7 +2,6 @@ namespace AlsaFen.Core.Commands;
 
 using System.Text.Json.Nodes;
 using AlsaFen.Core.Generators;
-using AlsaFen.Core.Modulation;
 using AlsaFen.Core.Model;
 
 public static partial class DawCommands

@@ -1,15 +1,10 @@
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Api;
 using AlsaFen.Core.Model;
-using AlsaFen.Engine.OutputFormat;
 
 namespace AlsaFen.Core.Commands;
 
 public static partial class DawCommands
 {
-    const string RenderJobShape =
-        "{ name, enabled?, master?, stems?, tracks?: [trackId] (default: tracks with clips and returns), tap?: post|pre, mute?: [trackId] (default: the mix as it is), range?: project|loop|custom|section, start?, end?, section?: markerId, format?: wav|aiff|flac, encoding?: pcm16|pcm24|pcm32|float32, sampleRate?, tail?, dither?, realtime?, normalize?: none|peak|loudness, target?, ceiling? }";
-
     // ---- Racks --------------------------------------------------------
 
     static void RegisterRacks(CommandRegistry r, DawSession s)

@@ -1,10 +1,5 @@
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Devices;
-using AlsaFen.Core.Devices.Synths;
-using AlsaFen.Core.Engine;
-using AlsaFen.Core.Io;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.MusicOpenAi;
 
 namespace AlsaFen.Core.Commands;
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Devices;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Engine;
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AlsaFen.Engine;
-using AlsaFen.Engine.Clap;
 
 namespace AlsaFen.Core.Commands;
 

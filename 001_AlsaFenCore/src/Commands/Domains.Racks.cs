@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using AlsaFen.Core.Commands;
-using AlsaFen.Engine.MidiEffects;
 
 namespace AlsaFen.Core.Commands;
 

@@ -439,6 +439,97 @@ public sealed class Apc40Surface : ControlSurface
         _ => [0x90, note, 0]
     };
 
+    /// <summary>
+    /// Lights the grid, the track, scene and mode buttons, the transport and the knob rings for
+    /// the current session ring.
+    /// </summary>
+    public override void Render(LedFrame frame)
+    {
+        SessionRing ring = Ring;
+        List<TrackModel> tracks = RingTracks();
+        bool mkII = Hardware == Apc40Model.MkII;
+        for (int column = 0; column < 8; column++)
+        {
+            var track = column < ring.TrackIds.Count ? tracks.Find(t => t.Id == ring.TrackIds[column]) : null;
+            for (int row = 0; row < 5; row++)
+            {
+                ulong? sceneId = row < ring.SceneIds.Count ? ring.SceneIds[row] : null;
+                SessionSlotState state = track is not null && sceneId is { } scene
+                    ? Session.SlotState(track.Id, scene) : SessionSlotState.Empty;
+                if (mkII)
+                {
+                    byte note = Apc40Protocol.MkIIPadNote(column, row);
+                    byte color = track is not null && sceneId is { } id && track.SessionClips.TryGetValue(id, out var slot)
+                        ? PadColor(slot.Clip.Color) : (byte)0;
+                    frame.Set(new LedKey(false, 0, note), MkIIPadLed(note, state, color));
+                }
+                else
+                {
+                    frame.Note(column, 53 + row, OriginalPadLed(state));
+                }
+            }
+            // Track buttons carry their column in the MIDI channel; the activator is lit while
+            // the track plays (is not muted).
+            frame.Note(column, 50, track is { Mute: false } ? 1 : 0);
+            frame.Note(column, 49, track is { Solo: true } ? 1 : 0);
+            frame.Note(column, 48, track is { Arm: true } ? 1 : 0);
+            frame.Note(column, 51, track is not null && Session.SelectedTrackId == track.Id ? 1 : 0);
+            frame.Note(column, 52, track is not null && Session.TrackPlayingClip(track.Id) ? 1 : 0);
+        }
+        for (int row = 0; row < 5; row++)
+        {
+            bool active = row < ring.SceneIds.Count && Session.SceneState(ring.SceneIds[row]) != SessionSceneState.Idle;
+            frame.Note(0, 82 + row, active ? (mkII ? 21 : 1) : 0);
+        }
+        frame.Note(0, 80, Session.SelectedTrackId is 0UL ? 1 : 0);
+        // Knob mode buttons.
+        frame.Note(0, 87, KnobMode == Apc40KnobMode.Pan ? 1 : 0);
+        if (mkII)
+        {
+            frame.Note(0, 88, KnobMode == Apc40KnobMode.Sends ? 1 : 0);
+            frame.Note(0, 89, KnobMode == Apc40KnobMode.User ? 1 : 0);
+        }
+        else
+        {
+            for (int send = 0; send < 3; send++)
+                frame.Note(0, 88 + send, KnobMode == Apc40KnobMode.Sends && SendIndex == send ? 1 : 0);
+        }
+        var transport = Session.GetTransportState();
+        frame.Note(0, 91, transport.Playing ? 1 : 0);
+        frame.Note(0, 93, transport.Recording ? 1 : 0);
+        frame.Note(0, mkII ? 90 : 65, Session.TransportSettings.Metronome ? 1 : 0);
+        frame.Note(0, 63, DeviceLocked ? 1 : 0);
+        RenderRings(frame, ring, tracks);
+    }
+
+    /// <summary>
+    /// The mkII pad colour nearest to a clip's "#RRGGBB" colour, from the bright steps of the
+    /// unit's velocity palette.
+    /// </summary>
+    private static byte PadColor(string? color)
+    {
+        if (color is not { Length: 7 } || color[0] != '#'
+            || !int.TryParse(color.AsSpan(1), System.Globalization.NumberStyles.HexNumber, null, out int rgb))
+            return 3;
+        int r = rgb >> 16 & 0xFF, g = rgb >> 8 & 0xFF, b = rgb & 0xFF;
+        byte best = 3;
+        int bestDistance = int.MaxValue;
+        foreach (var (velocity, pr, pg, pb) in PadPalette)
+        {
+            int distance = (r - pr) * (r - pr) + (g - pg) * (g - pg) + (b - pb) * (b - pb);
+            if (distance < bestDistance) { bestDistance = distance; best = velocity; }
+        }
+        return best;
+    }
+
+    private static readonly (byte Velocity, int R, int G, int B)[] PadPalette =
+    [
+        (3, 255, 255, 255), (5, 255, 0, 0), (9, 255, 84, 0), (13, 255, 255, 0), (17, 136, 255, 0),
+        (21, 0, 255, 0), (25, 0, 255, 85), (29, 0, 255, 153), (33, 0, 255, 255), (37, 0, 153, 255),
+        (41, 0, 85, 255), (45, 0, 0, 255), (49, 85, 0, 255), (53, 255, 0, 255), (57, 255, 0, 85),
+        (2, 128, 128, 128),
+    ];
+
     private void RenderRings(LedFrame frame, SessionRing ring, List<TrackModel> tracks)
     {
         for (int knob = 0; knob < 8; knob++)

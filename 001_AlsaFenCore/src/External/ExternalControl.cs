@@ -3,10 +3,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AlsaFen.Core.Commands;
-using AlsaFen.Core.Engine;
 using AlsaFen.Core.Model;
 using AlsaFen.Core.Music;
-using AlsaFen.Core.Project;
 
 namespace AlsaFen.Core.External
 {

@@ -1,18 +1,12 @@
 using System.Buffers.Binary;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Devices;
-using AlsaFen.Core.Ai;
-using AlsaFen.Core.Midi;
-using AlsaFen.Core.Transcription;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using ModelContextProtocol.AspNetCore;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Synthesis;
 
 namespace AlsaFen.Core.External;
 

@@ -2,8 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AlsaFen.Core.Commands;
-using AlsaFen.Core.Demos.Minutes;
-using AlsaFen.Core.Identity;
 using AlsaFen.Core.Model;
 using AlsaFen.Core.Music;
 using AlsaFen.Core.Persistence;

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using AlsaFen.Core.Messages;
 using AlsaFen.Core.Persistence;
 using ModelContextProtocol.AspNetCore;
 using ModelContextProtocol.Protocol;

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Aat;
 using AlsaFen.Core.Commands;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;

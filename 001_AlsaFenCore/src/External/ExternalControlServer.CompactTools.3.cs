@@ -52,7 +52,7 @@ public sealed partial class ExternalControlServer
             };
         }
 
-        internal JsonNode Structure(Fields f)
+        internal JsonNode ApplyStructure(Fields f)
         {
             var o = new JsonObject { ["id"] = f.Text("structure") };
             if (f.Has("at")) o["start"] = f.Position("at", Signature);
@@ -159,9 +159,6 @@ public sealed partial class ExternalControlServer
             Op("notes.setStatus", new JsonObject { ["id"] = f.Id("id"), ["status"] = status });
             return Op("notes.list", null)!;
         }
-
-        internal JsonNode Finish(Fields f) =>
-            Op("finish.toNotes", new JsonObject { ["id"] = f.Text("id") })!;
 
         internal JsonNode FinishItem(Fields _, JsonObject args)
         {
@@ -304,6 +301,4 @@ public sealed partial class ExternalControlServer
             _cancel.Dispose();
         }
     }
-
-    sealed partial record RemoteJob(string Id, string Name, DawSession Session, Task<JsonNode> Work);
 }

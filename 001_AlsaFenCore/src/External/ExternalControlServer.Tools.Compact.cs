@@ -1,9 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using AlsaFen.Core.App;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Collision;
-using AlsaFen.Core.Devices;
 using AlsaFen.Core.Editing;
 using AlsaFen.Core.Music;
 

@@ -7,7 +7,6 @@ using Jint.Native;
 using Jint.Runtime.Descriptors;
 using Jint.Runtime.Interop;
 using AlsaFen.Core.Commands;
-using AlsaFen.Core.Engines;
 using AlsaFen.Engine;
 
 namespace AlsaFen.Core.Scripting;
