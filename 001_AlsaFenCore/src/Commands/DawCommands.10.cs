@@ -19,7 +19,7 @@ public static partial class DawCommands
                 Param("index", CommandParamType.Integer, "Position in the chain (default: the end).", false),
                 PresetParam,
                 Param("isolated", CommandParamType.Boolean, "External effect only: run it in a separate process from the start.", false),
-            ], "{ deviceId }", mutates: true), a =>
+            ], "{ deviceId }", Undoable: true), a =>
             {
                 string type = a.String("type");
                 var plugin = plugins?.Find(type);
@@ -44,7 +44,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("device.remove",
             "Delete Device",
             "Remove a device from a track's chain.",
-            [TrackIdParam, DeviceIdParam], "null", mutates: true), a =>
+            [TrackIdParam, DeviceIdParam], "null", Undoable: true), a =>
         {
             s.RemoveDevice(a.Id("trackId"), a.Id("deviceId"));
             return null;
@@ -53,7 +53,7 @@ public static partial class DawCommands
             "Move Device",
             "Move a device to a new position in the chain.",
             [TrackIdParam, DeviceIdParam, Param("index", CommandParamType.Integer, "New position (0 — first).", true)],
-            "null", mutates: true), a =>
+            "null", Undoable: true), a =>
         {
             s.MoveDevice(a.Id("trackId"), a.Id("deviceId"), a.Integer("index"));
             return null;
@@ -63,13 +63,13 @@ public static partial class DawCommands
             "Transfer Insert",
             "Swap slots in one channel, move to another channel, or copy with all settings.",
             [TrackIdParam, DeviceIdParam, Param("toTrackId", CommandParamType.Integer, "Destination channel.", true), Param("index", CommandParamType.Integer, "Destination slot (0 — first).", true), Param("copy", CommandParamType.Boolean, "Copy instead of move.", false)],
-            "{ deviceId }", mutates: true), a => new JsonObject { ["deviceId"] = s.TransferDevice(a.Id("trackId"), a.Id("deviceId"), a.Id("toTrackId"), a.Integer("index"), a.OptionalBoolean("copy") ?? false) });
+            "{ deviceId }", Undoable: true), a => new JsonObject { ["deviceId"] = s.TransferDevice(a.Id("trackId"), a.Id("deviceId"), a.Id("toTrackId"), a.Integer("index"), a.OptionalBoolean("copy") ?? false) });
 
         r.Register(new CommandInfo("device.setBypass",
             "Device On/Off",
             "Turn a device off (bypass) or on (device activator).",
             [TrackIdParam, DeviceIdParam, Param("bypass", CommandParamType.Boolean, "True — off.", true)],
-            "null", mutates: true), a =>
+            "null", Undoable: true), a =>
         {
             s.SetDeviceBypass(a.Id("trackId"), a.Id("deviceId"), a.Boolean("bypass"));
             return null;
@@ -79,7 +79,7 @@ public static partial class DawCommands
             "Run in Separate Process",
             "Run an external audio effect in its own process (a crash does not stop GAS Music Studio) or back inside GAS Music Studio. The plug-in state moves along.",
             [TrackIdParam, DeviceIdParam, Param("enabled", CommandParamType.Boolean, "True — separate process.", true)],
-            "null", mutates: true) { AllowInScripts = false }, a =>
+            "null", Undoable: true) { AllowInScripts = false }, a =>
         {
             s.SetDeviceIsolated(a.Id("trackId"), a.Id("deviceId"), a.Boolean("enabled"));
             return null;
@@ -89,7 +89,7 @@ public static partial class DawCommands
             "Restart Plug-in Process",
             "Start a crashed or stopped isolated effect again with its last saved state.",
             [TrackIdParam, DeviceIdParam],
-            "null", mutates: false) { AllowInScripts = false }, a =>
+            "null", Undoable: false) { AllowInScripts = false }, a =>
         {
             s.RestartIsolatedDevice(a.Id("trackId"), a.Id("deviceId"));
             return null;
@@ -99,7 +99,7 @@ public static partial class DawCommands
             "Open Plug-in Window (Separate Process)",
             "Open the own window of an isolated effect or instrument (deviceId 0); its process shows it.",
             [TrackIdParam, DeviceIdParam],
-            "null", mutates: false) { AllowInScripts = false }, a =>
+            "null", Undoable: false) { AllowInScripts = false }, a =>
         {
             // The editor check comes first, so a device outside a separate process, or one without
             // a window, fails with this message instead of reaching the open call.
@@ -117,7 +117,7 @@ public static partial class DawCommands
             "Plug-in Process Status",
             "State of an isolated effect: starting, running or crashed, error, process id, delivered and missed audio blocks.",
             [TrackIdParam, DeviceIdParam],
-            "{ state, error, processId, delivered, underruns } or null", mutates: false), a =>
+            "{ state, error, processId, delivered, underruns } or null", Undoable: false), a =>
         {
             var status = s.DeviceIsolation(a.Id("trackId"), a.Id("deviceId"));
             // A null status gives a null result instead of an object. The state name is
@@ -135,7 +135,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("device.setParam",
             "Set Device Parameter",
             "Set a device parameter (value in its units).",
-            [TrackIdParam, DeviceIdParam, Param("param", CommandParamType.String, "Parameter id (see device.params).", true), Param("value", CommandParamType.Number, "New value.", true)], "null", mutates: true), a =>
+            [TrackIdParam, DeviceIdParam, Param("param", CommandParamType.String, "Parameter id (see device.params).", true), Param("value", CommandParamType.Number, "New value.", true)], "null", Undoable: true), a =>
         {
             s.SetDeviceParam(a.Id("trackId"), a.Id("deviceId"), a.String("param"), a.Number("value"));
             return null;
@@ -145,7 +145,7 @@ public static partial class DawCommands
             "List Devices",
             "Instrument and audio effects of a track with plugin delay.",
             [TrackIdParam],
-            "{ instrument, devices: [{ id, type, name, bypass, missing, sidechain, midiFrom, isolated }], latency, projectLatency }", mutates: false), a =>
+            "{ instrument, devices: [{ id, type, name, bypass, missing, sidechain, midiFrom, isolated }], latency, projectLatency }", Undoable: false), a =>
         {
             ulong trackId = a.Id("trackId");
             // Track id 0 skips the lookup, so track stays null and no instrument is reported. Any
@@ -187,13 +187,13 @@ public static partial class DawCommands
             "Parameters of a device with current values, one page at a time: a plug-in can have thousands. " +
             "Use query to find them, nextOffset for the next page.",
             [TrackIdParam, DeviceIdParam, .. ParamsPageParams],
-            "{ total, offset, nextOffset, params: [{ id, name, unit, min, max, default, value, options }] }", mutates: false), a => ParamsPage(a, s, a.Id("trackId"), a.Id("deviceId")));
+            "{ total, offset, nextOffset, params: [{ id, name, unit, min, max, default, value, options }] }", Undoable: false), a => ParamsPage(a, s, a.Id("trackId"), a.Id("deviceId")));
 
         r.Register(new CommandInfo("device.types",
             "List Device Types",
             "Built-in instruments, audio effects and MIDI effects for instrument.set and device.add.",
             [Param("category", CommandParamType.String, "'Instrument', 'AudioEffect' or 'MidiEffect' (default: all).", false)],
-            "{ types: [{ type, name, category }] }", mutates: false), a =>
+            "{ types: [{ type, name, category }] }", Undoable: false), a =>
         {
             string category = a.String("category", "");
             return new JsonObject
@@ -209,7 +209,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("plugin.list", "List Plug-ins", "Installed plug-ins found by the last scan.",
             [Param("query", CommandParamType.String, "Filter by name or vendor.", false)],
             "{ scanning, plugins: [{ typeId, name, vendor, format, version, instrument }] }",
-            mutates: false), a =>
+            Undoable: false), a =>
         {
             string query = a.String("query", "");
             var list = new JsonArray();
@@ -240,7 +240,7 @@ public static partial class DawCommands
         });
 
         r.Register(new CommandInfo("plugin.scan", "Rescan Plug-ins", "Scan plug-in folders in the background (full — rescan unchanged files too).",
-            [Param("full", CommandParamType.Boolean, "Rescan everything.", false)], "{ started }", mutates: false),
+            [Param("full", CommandParamType.Boolean, "Rescan everything.", false)], "{ started }", Undoable: false),
             a =>
             {
                 // Nothing is started when there is no catalog, when scanning is not possible, or
@@ -271,7 +271,7 @@ public static partial class DawCommands
     {
         r.Register(new CommandInfo("automation.list", "List Automation",
             "Automation envelopes of a track (0 — the master).",
-            [TrackIdParam], "{ lanes: [{ target, overridden, points: [[beat, value, curve]] }], overridden }", mutates: false), a =>
+            [TrackIdParam], "{ lanes: [{ target, overridden, points: [[beat, value, curve]] }], overridden }", Undoable: false), a =>
         {
             ulong id = a.Id("trackId");
             var lanes = new JsonArray();
@@ -288,7 +288,7 @@ public static partial class DawCommands
         });
         r.Register(new CommandInfo("automation.setPoints", "Set Automation",
             "Replace all points of an envelope (empty — remove it).",
-            [TrackIdParam, TargetParam, Param("points", CommandParamType.Json, "Array of [beat, value] or [beat, value, curve].", true)], "null", mutates: true), a =>
+            [TrackIdParam, TargetParam, Param("points", CommandParamType.Json, "Array of [beat, value] or [beat, value, curve].", true)], "null", Undoable: true), a =>
         {
             var points = new List<AutomationPoint>();
             // Anything other than a JSON array, including a missing or null value, is rejected
@@ -311,7 +311,7 @@ public static partial class DawCommands
         });
         r.Register(new CommandInfo("automation.offsetVolume", "Offset Volume Automation",
             "Move every point of the track's volume envelope by dB (points at silence stay).",
-            [TrackIdParam, Param("db", CommandParamType.Number, "Offset in dB.", true)], "{ }", mutates: true), a =>
+            [TrackIdParam, Param("db", CommandParamType.Number, "Offset in dB.", true)], "{ }", Undoable: true), a =>
         {
             // The last argument is the name of the undo step.
             s.OffsetVolumeAutomation(a.Id("trackId"), a.Number("db"), "Offset Volume Automation");
@@ -320,7 +320,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("automation.addPoint", "Add Automation Point",
             "Add a breakpoint to an envelope.",
             [TrackIdParam, TargetParam, Param("beat", CommandParamType.Number, "Position in beats.", true), Param("value", CommandParamType.Number, "Value in the target's units.", true),
-             Param("curve", CommandParamType.Number, "Segment shape to the next point (-1 … 1).", false)], "{ index }", mutates: true), a =>
+             Param("curve", CommandParamType.Number, "Segment shape to the next point (-1 … 1).", false)], "{ index }", Undoable: true), a =>
         {
             // Curve defaults to 0, a straight segment. The index returned is where the session
             // placed the new point.
@@ -330,7 +330,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("automation.movePoint", "Move Automation Point",
             "Move a breakpoint.",
             [TrackIdParam, TargetParam, Param("index", CommandParamType.Integer, "Point index.", true), Param("beat", CommandParamType.Number, "New position.", true), Param("value", CommandParamType.Number, "New value.", true)],
-            "null", mutates: true), a =>
+            "null", Undoable: true), a =>
         {
             s.MoveAutomationPoint(a.Id("trackId"), Target(a), a.Integer("index"), a.Number("beat"), a.Number("value"));
             return null;
@@ -338,21 +338,21 @@ public static partial class DawCommands
         r.Register(new CommandInfo("automation.setCurve", "Change Automation Curve",
             "Shape of the segment after a breakpoint.",
             [TrackIdParam, TargetParam, Param("index", CommandParamType.Integer, "Point index.", true), Param("curve", CommandParamType.Number, "-1 … 1 (0 — straight).", true)],
-            "null", mutates: true), a =>
+            "null", Undoable: true), a =>
         {
             s.SetAutomationCurve(a.Id("trackId"), Target(a), a.Integer("index"), a.Number("curve"));
             return null;
         });
         r.Register(new CommandInfo("automation.removePoint", "Delete Automation Point",
             "Delete a breakpoint.",
-            [TrackIdParam, TargetParam, Param("index", CommandParamType.Integer, "Point index.", true)], "null", mutates: true), a =>
+            [TrackIdParam, TargetParam, Param("index", CommandParamType.Integer, "Point index.", true)], "null", Undoable: true), a =>
         {
             s.RemoveAutomationPoint(a.Id("trackId"), Target(a), a.Integer("index"));
             return null;
         });
         r.Register(new CommandInfo("automation.clear", "Clear Automation",
             "Delete an envelope.",
-            [TrackIdParam, TargetParam], "null", mutates: true), a =>
+            [TrackIdParam, TargetParam], "null", Undoable: true), a =>
         {
             s.ClearAutomation(a.Id("trackId"), Target(a));
             return null;
@@ -361,14 +361,14 @@ public static partial class DawCommands
         // control back to the ones that manual changes overrode.
         r.Register(new CommandInfo("automation.reenable", "Re-Enable Automation",
             "Envelopes overridden by manual changes take control again.",
-            [], "null", mutates: false), _ =>
+            [], "null", Undoable: false), _ =>
         {
             s.ReEnableAutomation();
             return null;
         });
         r.Register(new CommandInfo("automation.setArm", "Automation Arm",
             "Record control movements into envelopes during arrangement recording.",
-            [Param("arm", CommandParamType.Boolean, "On or off.", true)], "null", mutates: false), a =>
+            [Param("arm", CommandParamType.Boolean, "On or off.", true)], "null", Undoable: false), a =>
         {
             s.SetAutomationArm(a.Boolean("arm"));
             return null;

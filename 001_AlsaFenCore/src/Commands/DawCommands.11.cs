@@ -25,7 +25,7 @@ public static partial class DawCommands
                 Param("targetDeviceId", CommandParamType.Integer, "Target device id (0 — the instrument).", true),
                 Param("param", CommandParamType.String, "Target parameter id.", true),
                 Param("depth", CommandParamType.Number, "Depth, -1..1 of the parameter range (default 0.5).", false),
-            }, "{ id }", Mutates: true),
+            }, "{ id }", Undoable: true),
             a => new JsonObject { ["id"] = s.AddModulation(a.Id("sourceTrackId"), a.Id("sourceDeviceId"),
                 a.Id("targetTrackId"), a.Id("targetDeviceId"), a.String("param"), a.OptionalNumber("depth") ?? 0.5) });
 
@@ -34,14 +34,14 @@ public static partial class DawCommands
             {
                 Param("id", CommandParamType.Integer, "Mapping id.", true),
                 Param("depth", CommandParamType.Number, "Depth, -1..1.", true),
-            }, "null", Mutates: true),
+            }, "null", Undoable: true),
             a => { s.SetModulationDepth(a.Id("id"), a.Number("depth")); return null; });
 
         r.Register(new CommandInfo("modulation.unmap", "Remove Modulation",
             "Remove a modulator mapping.", new List<CommandParameter>
             {
                 Param("id", CommandParamType.Integer, "Mapping id.", true),
-            }, "null", Mutates: true),
+            }, "null", Undoable: true),
             a => { s.RemoveModulation(a.Id("id")); return null; });
     }
 
@@ -68,7 +68,7 @@ public static partial class DawCommands
                 MidiTargetParam,
                 Param("min", CommandParamType.Number, "Value at the controller minimum (default: the control minimum).", false),
                 Param("max", CommandParamType.Number, "Value at the controller maximum (default: the control maximum).", false),
-            }, "null", Mutates: true),
+            }, "null", Undoable: true),
             a => { s.MapMidi(Source(a), MidiTrack(a), MidiTarget(a), a.OptionalNumber("min"), a.OptionalNumber("max")); return null; });
 
         r.Register(new CommandInfo("midi.setMappingRange", "Set MIDI Mapping Range",
@@ -77,12 +77,12 @@ public static partial class DawCommands
                 MidiSourceParam,
                 Param("min", CommandParamType.Number, "Value at the controller minimum.", true),
                 Param("max", CommandParamType.Number, "Value at the controller maximum.", true),
-            }, "null", Mutates: true),
+            }, "null", Undoable: true),
             a => { s.SetMidiMappingRange(Source(a), a.Number("min"), a.Number("max")); return null; });
 
         r.Register(new CommandInfo("midi.unmap", "Remove MIDI Mapping",
             "Remove the mapping of a MIDI source.",
-            new List<CommandParameter> { MidiSourceParam }, "null", Mutates: true),
+            new List<CommandParameter> { MidiSourceParam }, "null", Undoable: true),
             a => { s.UnmapMidi(Source(a)); return null; });
 
         r.Register(new CommandInfo("midi.setMapMode", "MIDI Map Mode",
@@ -147,7 +147,7 @@ public static partial class DawCommands
                 TrackIdParam,
                 PadParam,
                 Param("path", CommandParamType.String, "Audio file.", true),
-            }, "null", Mutates: true),
+            }, "null", Undoable: true),
             a => { s.LoadPadSample(a.Id("trackId"), a.Integer("pad"), a.String("path")); return null; });
 
         r.Register(new CommandInfo("drumrack.setPadSynth", "Set Pad Synth",
@@ -158,7 +158,7 @@ public static partial class DawCommands
                 Param("model", CommandParamType.String, "Model name (see drumsynth.models). Default: the preset's, or Round Kick.", false),
                 Param("preset", CommandParamType.String, "A Drum Synth preset id to start from.", false),
                 Param("deviceId", CommandParamType.Integer, "Branch Drum Rack; default the track's instrument.", false),
-            }, "null", Mutates: true),
+            }, "null", Undoable: true),
             a => { s.SetPadSynth(a.Id("trackId"), a.Integer("pad"),
                 a.Has("model") ? DrumModelArg(a) : null, a.Has("preset") ? a.String("preset") : null,
                 a.Has("deviceId") ? a.Id("deviceId") : null); return null; });
@@ -171,7 +171,7 @@ public static partial class DawCommands
                 Param("model", CommandParamType.String, "Model name (see drumsynth.models).", true),
                 Param("deviceId", CommandParamType.Integer, "Device; default the track's instrument.", false),
                 Param("pad", CommandParamType.Integer, "Drum Rack pad 0…15; leave out for a Drum Synth device.", false),
-            }, "null", Mutates: true),
+            }, "null", Undoable: true),
             a => { s.SetDrumSynthModel(a.Id("trackId"),
                 DrumModelArg(a), a.Has("deviceId") ? a.Id("deviceId") : 0L, a.Has("pad") ? a.Integer("pad") : null); return null; });
 
@@ -188,7 +188,7 @@ public static partial class DawCommands
 
         r.Register(new CommandInfo("drumrack.clearPad", "Clear Pad",
             "Remove the sample or synthesized drum of a pad.",
-            new List<CommandParameter> { TrackIdParam, PadParam }, "null", Mutates: true),
+            new List<CommandParameter> { TrackIdParam, PadParam }, "null", Undoable: true),
             a => { s.ClearPad(a.Id("trackId"), a.Integer("pad")); return null; });
 
         r.Register(new CommandInfo("drumrack.movePad", "Move Pad", "Swap two pads (samples and settings).",
@@ -197,7 +197,7 @@ public static partial class DawCommands
                 TrackIdParam,
                 Param("from", CommandParamType.Integer, "Pad 0…15.", true),
                 Param("to", CommandParamType.Integer, "Pad 0…15.", true),
-            }, "null", Mutates: true),
+            }, "null", Undoable: true),
             a => { s.SwapPads(a.Id("trackId"), a.Integer("from"), a.Integer("to")); return null; });
     }
 
@@ -257,12 +257,12 @@ public static partial class DawCommands
                 TrackIdParam, SectionParam,
                 Param("param", CommandParamType.String, "Parameter id (see channel.params).", true),
                 Param("value", CommandParamType.Number, "Value in the parameter's units.", true),
-            }, "null", Mutates: true),
+            }, "null", Undoable: true),
             a => { s.SetDeviceParam(a.Id("trackId"), Section(a), a.String("param"), a.Number("value")); return null; });
 
         r.Register(new CommandInfo("channel.setBypass", "Bypass Channel Strip",
             "Bypass a channel strip section.",
-            new List<CommandParameter> { TrackIdParam, SectionParam, Param("bypass", CommandParamType.Boolean, "Bypassed.", true) }, "null", Mutates: true),
+            new List<CommandParameter> { TrackIdParam, SectionParam, Param("bypass", CommandParamType.Boolean, "Bypassed.", true) }, "null", Undoable: true),
             a => { s.SetDeviceBypass(a.Id("trackId"), Section(a), a.Boolean("bypass")); return null; });
 
         r.Register(new CommandInfo("channel.presets", "Channel Presets",
@@ -291,14 +291,14 @@ public static partial class DawCommands
 
         r.Register(new CommandInfo("channel.loadPreset", "Load Channel Preset",
             "Replace the channel strip and inserts with a preset.",
-            new List<CommandParameter> { TrackIdParam, Param("name", CommandParamType.String, "Preset name.", true) }, "null", Mutates: true),
+            new List<CommandParameter> { TrackIdParam, Param("name", CommandParamType.String, "Preset name.", true) }, "null", Undoable: true),
             a => { s.LoadChannelPreset(a.Id("trackId"), a.String("name")); return null; });
 
         r.Register(new CommandInfo("channel.loadFactoryPreset", "Load Factory Channel Preset",
             "Set the channel strip from a factory preset for a role and a key (e.g. Kick F, "
                 + "Hi-Hat), timed to the tempo at the play position; the inserts stay.",
             new List<CommandParameter> { TrackIdParam,
-                Param("id", CommandParamType.String, "Preset id, e.g. factory:channel/kick-f (channel.factoryPresets lists them).", true) }, "null", Mutates: true),
+                Param("id", CommandParamType.String, "Preset id, e.g. factory:channel/kick-f (channel.factoryPresets lists them).", true) }, "null", Undoable: true),
             a => { s.LoadFactoryChannelPreset(a.Id("trackId"), a.String("id")); return null; });
 
         r.Register(new CommandInfo("channel.factoryPresets", "Factory Channel Presets",
@@ -338,7 +338,7 @@ public static partial class DawCommands
 
         r.Register(new CommandInfo("channel.reset", "Reset Channel Strip",
             "Reset a channel strip section to its defaults.",
-            new List<CommandParameter> { TrackIdParam, SectionParam }, "null", Mutates: true),
+            new List<CommandParameter> { TrackIdParam, SectionParam }, "null", Undoable: true),
             a => { s.ResetChannelDevice(a.Id("trackId"), Section(a)); return null; });
     }
 

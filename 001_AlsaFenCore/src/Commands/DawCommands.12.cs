@@ -25,7 +25,7 @@ public static partial class DawCommands
             "target — the section's own target is cleared; without id and target — every section's. One Undo step.",
             [Param("id", CommandParamType.Integer, "Id of the section marker (arrangement.energy markerId).", false),
              Param("target", CommandParamType.Number, "0..1; omit to clear.", false)],
-            "{ cleared }", writesProject: true),
+            "{ cleared }", Undoable: true),
             a =>
             {
                 if (a.Has("id"))
@@ -47,7 +47,7 @@ public static partial class DawCommands
             "The genre whose layer matrix gives every section its energy target (the layers of the project that the genre lets play in a section of that kind) and the " +
             "usual length of an intro and outro; off — no profile. Kept in the project.",
             [Param("genre", CommandParamType.String, "off, psytrance, techno, house, trance, bass, song or ambient.", true)],
-            "{ profile }", writesProject: false),
+            "{ profile }", Undoable: false),
             a =>
             {
                 s.SetEnergyProfile(EnergyTargets.ParseProfile(a.String("genre")));
@@ -201,7 +201,7 @@ public static partial class DawCommands
         });
 
         // This answers JSON null on success, as its reply schema "null" says.
-        r.Register(new CommandInfo("device.cancelExplain", "Cancel Explain Chain", "Stop the running device.explainChain or meter.explainBand.", [], "null", writesProject: false)
+        r.Register(new CommandInfo("device.cancelExplain", "Cancel Explain Chain", "Stop the running device.explainChain or meter.explainBand.", [], "null", Undoable: false)
         { Category = "Mix" }, _ => { s.CancelExplain(); return null; });
 
         // Listening: bypass one device without touching the project.

@@ -114,7 +114,7 @@ public static partial class DawCommands
             "Fit Kick Designer to a kick sample: Tune, Pitch, Pitch Decay and Curve from the pitch of the low band, Attack / Hold / Decay / Decay Curve from its envelope, the click's type, tone, decay and level from the first milliseconds, Drive and Shape from the tail's harmonics, Level from the body. One Undo step. The sample stays on the device as its reference: the Reference parameter plays it in place of the model (A/B). A sample that is not a single kick (silent, longer than 2.6 s, several hits, no low pitch sweep) is refused and nothing changes.",
             [TrackIdParam, deviceParam, Param("path", CommandParamType.String, "Kick sample (audio file).", true)],
             "{ trackId, deviceId, path, quality, percent, summary, pitchError, envelopeError, tailHz, startHz, offsetMs, lengthMs, driveEstimated, clickFound, notes, params }",
-            undoable: false) { AllowInScripts = false, Category = "Devices" },
+            Undoable: false) { AllowInScripts = false, Category = "Devices" },
             async a =>
             {
                 // The fit runs asynchronously because it loads and analyses an audio file. A
@@ -128,13 +128,13 @@ public static partial class DawCommands
             "Remove the reference sample of a Kick Designer (Reference goes off). One Undo step; nothing happens without a reference.",
             [TrackIdParam, deviceParam],
             "{ removed }",
-            undoable: true) { AllowInScripts = true, Category = "Devices" },
+            Undoable: true) { AllowInScripts = true, Category = "Devices" },
             a => new JsonObject { ["removed"] = s.ClearKickReference(a.Id("trackId"), a.Has("deviceId") ? a.Id("deviceId") : 0) });
         r.Register(new CommandInfo("kick.tuneToKey", "Tune Kick to Key",
             "Move the tail note (Tune) of a Kick Designer to the nearest root or fifth of the project key. One Undo step; refused while Follow Note is on.",
             [TrackIdParam, deviceParam, Param("direction", CommandParamType.String, "nearest (default), down or up.", false)],
             "{ tune, note, name, hz, semitones, degree }",
-            undoable: true) { AllowInScripts = true, Category = "Devices" },
+            Undoable: true) { AllowInScripts = true, Category = "Devices" },
             a =>
             {
                 // The direction is mapped to a sign: 0 picks the nearest root or fifth, -1 only
@@ -196,7 +196,7 @@ public static partial class DawCommands
             "Per band: gain reduction in dB and the peak level at the band's compressor input in dB.",
             [TrackIdParam, deviceParam],
             "{ bands: [ { band, reductionDb, levelDb } ] }",
-            undoable: false),
+            Undoable: false),
             a => new JsonObject { ["bands"] = new JsonArray([.. s.CompressorMeters(a.Id("trackId"), a.Id("deviceId"))
                 .Select(m => (JsonNode)new JsonObject { ["band"] = m.Source, ["reductionDb"] = m.ReductionDb, ["levelDb"] = m.LevelDb })]) });
 
@@ -205,7 +205,7 @@ public static partial class DawCommands
             "Set every band's Threshold to its measured peak level minus the headroom (default 6 dB). Play the loudest part first.",
             [TrackIdParam, deviceParam, Param("headroomDb", CommandParamType.Number, "dB below the measured peak, 0…24 (default 6).", false)],
             "{ thresholds: [ number ] }",
-            undoable: true),
+            Undoable: true),
             a => new JsonObject { ["thresholds"] = new JsonArray([.. s.LearnMultibandThresholds(a.Id("trackId"), a.Id("deviceId"),
                 a.Has("headroomDb") ? a.Number("headroomDb") : 6).Select(v => (JsonNode)Math.Round(v, 2))]) });
 
@@ -214,7 +214,7 @@ public static partial class DawCommands
             "Set every control of one band (threshold, ratio, range, attack, release, gain, Solo, Mute, Bypass) back to its default.",
             [TrackIdParam, deviceParam, Param("band", CommandParamType.Integer, "Band 1…5.", true)],
             "null",
-            undoable: true),
+            Undoable: true),
             a => { s.ResetMultibandBand(a.Id("trackId"), a.Id("deviceId"), (int)a.Number("band")); return null; });
     }
 
@@ -236,7 +236,7 @@ public static partial class DawCommands
              Param("style", CommandParamType.String, "off, fill, riser, cut, swell or default.", true),
              Param("bars", CommandParamType.Number, "Length in bars, 0.125…16 (default: the style's — Fill 1, Riser 4, Swell 2, Cut 1 beat).", false)],
             "null",
-            undoable: true),
+            Undoable: true),
             a =>
             {
                 var style = a.String("style");
@@ -261,7 +261,7 @@ public static partial class DawCommands
             [Param("style", CommandParamType.String, "off, fill, riser, cut or swell.", true),
              Param("bars", CommandParamType.Number, "Length in bars, 0.125…16 (default: the style's).", false)],
             "null",
-            undoable: true),
+            Undoable: true),
             a =>
             {
                 s.SetDefaultSceneTransition(new SceneTransition(LiveTransitions.Parse(a.String("style")), a.OptionalNumber("bars")));
@@ -272,7 +272,7 @@ public static partial class DawCommands
             "While on, a pending scene launch is postponed by one launch grid each time its boundary comes near: the fill repeats, the riser and swell hold their peak. Off — the scene starts on the boundary already set.",
             [Param("on", CommandParamType.Boolean, "Hold on (true) or released (false).", true)],
             "{ held, pending }",
-            undoable: false),
+            Undoable: false),
             a =>
             {
                 s.SetTransitionHold(a.Boolean("on"));
@@ -315,7 +315,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("looper.action", "Looper Action",
             "Press a Looper transport button: " + names + ". press is the multi-purpose button (empty → record, recording/stopped/overdubbing → play, playing → overdub; twice quickly → stop). While the song plays, record/overdub/play/stop wait for the Quantize grid. Not an Undo step.",
             [TrackIdParam, deviceParam, Param("action", CommandParamType.String, names, true)],
-            "null", undoable: false),
+            "null", Undoable: false),
             a =>
             {
                 // An unrecognised action is refused before the session is called, so the Looper
@@ -329,7 +329,7 @@ public static partial class DawCommands
             "The Looper's state (empty, stopped, recording, playing, overdubbing), the state waiting for the grid, the loop's length in seconds and beats, the playhead (0…1), whether Undo or Redo is available and the playback rate.",
             [TrackIdParam, deviceParam],
             "{ state, waiting, seconds, beats, position, undo, rate }",
-            undoable: false),
+            Undoable: false),
             a =>
             {
                 // A null status means the Looper has no loaded instance. This is reported as an
@@ -351,7 +351,7 @@ public static partial class DawCommands
             "Save the loop as it plays now (a WAV in the project's recordings) and place it on a new audio track at the bar of the playhead, warped to the loop's tempo. One Undo step.",
             [TrackIdParam, deviceParam],
             "{ trackId, clipId }",
-            undoable: false) { AllowInScripts = false },
+            Undoable: false) { AllowInScripts = false },
             async a =>
             {
                 var (track, clip) = await s.LooperToClipAsync(a.Id("trackId"), a.Id("deviceId"));
@@ -368,7 +368,7 @@ public static partial class DawCommands
             "Readings of a Loudness Meter: the input (LUFS momentary, short-term, integrated, range in LU, true peak in dBTP, maxima, correlation, width, balance), the target, and the reference — file, status, whole-file loudness, live readings, gain applied, whether B is heard.",
             [TrackIdParam, deviceParam],
             "{ input: {...}, target: { name, lufs, truePeak }, reference: { path, status, integrated, range, truePeak, length, position, gain, live: {...} }, listening }",
-            undoable: false),
+            Undoable: false),
             a =>
             {
                 var trackId = a.Id("trackId");
@@ -404,7 +404,7 @@ public static partial class DawCommands
             "Delivery targets of the Loudness Meter (the target parameter's choices): integrated loudness and true-peak ceiling.",
             Array.Empty<CommandParameter>(),
             "[ { index, name, lufs, truePeak, use } ]",
-            undoable: false),
+            Undoable: false),
             static _ => new JsonArray([.. LoudnessMeterLayout.Targets.Select((t, i) => (JsonNode)new JsonObject
             {
                 ["index"] = i, ["name"] = t.Name, ["lufs"] = t.Lufs, ["truePeak"] = t.TruePeak, ["use"] = t.Use,
@@ -412,17 +412,17 @@ public static partial class DawCommands
         r.Register(new CommandInfo("loudness.setReference", "Load Reference Track",
             "Load a reference track (WAV, AIFF, FLAC, MP3 or OGG) for A/B comparison; it plays level-matched when the reference parameter is on. It becomes project media.",
             [TrackIdParam, deviceParam, Param("path", CommandParamType.String, "Audio file.", true)],
-            "null", undoable: true) { AllowInScripts = false },
+            "null", Undoable: true) { AllowInScripts = false },
             a => { s.SetLoudnessReference(a.Id("trackId"), a.Id("deviceId"), a.String("path")); return null; });
         r.Register(new CommandInfo("loudness.clearReference", "Remove Reference Track",
             "Remove the reference track of a Loudness Meter.",
             [TrackIdParam, deviceParam],
-            "null", undoable: true),
+            "null", Undoable: true),
             a => { s.SetLoudnessReference(a.Id("trackId"), a.Id("deviceId"), null); return null; });
         r.Register(new CommandInfo("loudness.reset", "Reset Loudness",
             "Clear the integrated loudness, range and maxima of a Loudness Meter (input and reference).",
             [TrackIdParam, deviceParam],
-            "null", undoable: false),
+            "null", Undoable: false),
             a => { s.ResetLoudness(a.Id("trackId"), a.Id("deviceId")); return null; });
     }
 }

@@ -58,20 +58,20 @@ public static partial class DawCommands
     {
         // Only the first letter is lowered, so a name such as NaturalMinor is listed as
         // naturalMinor.
-        r.Register(new("music.scales", "Musical Scales", "Names of supported scales.", [], ReturnType: "[string]"), _ => new JsonArray(Enum.GetNames<MusicalScaleKind>().Select(n => (JsonNode)JsonValue.Create(char.ToLowerInvariant(n[0]) + n[1..])!).ToArray()));
-        r.Register(new("music.chords", "Chord Types", "Names of supported chord voicings.", [], ReturnType: "[string]"), _ => new JsonArray(Chords.Keys.Select(n => (JsonNode)JsonValue.Create(n)!).ToArray()));
+        r.Register(new("music.scales", "Musical Scales", "Names of supported scales.", [], Result: "[string]"), _ => new JsonArray(Enum.GetNames<MusicalScaleKind>().Select(n => (JsonNode)JsonValue.Create(char.ToLowerInvariant(n[0]) + n[1..])!).ToArray()));
+        r.Register(new("music.chords", "Chord Types", "Names of supported chord voicings.", [], Result: "[string]"), _ => new JsonArray(Chords.Keys.Select(n => (JsonNode)JsonValue.Create(n)!).ToArray()));
         r.Register(new("music.scale", "Scale Notes", "One ascending octave, starting at a MIDI root; no repeated octave note.",
             [Param("root", CommandParamType.Integer, "MIDI root 0..127.", true), Param("kind", CommandParamType.String, "Scale name; default major.")], ReturnType: "[pitch]"),
             a => { var root = Pitch(a.Integer("root")); var kind = ScaleKind(a.String("kind", "major")); return Pitches(root, Enumerable.Range(0, 12).Where(step => MusicalScale.Contains(root + step, root, kind))); });
         r.Register(new("music.chord", "Chord Notes", "Root-position chord pitches; errors if a note exceeds MIDI range.",
-            [Param("root", CommandParamType.Integer, "MIDI root 0..127.", true), Param("kind", CommandParamType.String, "Chord type; default major.")], ReturnType: "[pitch]"),
+            [Param("root", CommandParamType.Integer, "MIDI root 0..127.", true), Param("kind", CommandParamType.String, "Chord type; default major.")], Result: "[pitch]"),
             a => { var root = Pitch(a.Integer("root")); return Chords.TryGetValue(a.String("kind", "major"), out var chord) ? Pitches(root, chord) : throw new ArgumentException("Unknown chord type."); });
         r.Register(new("music.snap", "Snap Pitch to Scale", "Nearest in-scale MIDI note; ties choose the lower pitch.",
             [Param("pitch", CommandParamType.Integer, "MIDI pitch.", true), Param("root", CommandParamType.Integer, "Root pitch class or MIDI root.", true), Param("kind", CommandParamType.String, "Scale name; default major.")],
             ReturnType: "pitch"), a => JsonValue.Create(MusicalScale.Snap(Pitch(a.Integer("pitch")), Pitch(a.Integer("root")), ScaleKind(a.String("kind", "major")))));
         r.Register(new("music.euclidean", "Euclidean Rhythm", "Evenly distribute pulses over steps, starting with a pulse; rotation shifts right.",
             [Param("steps", CommandParamType.Integer, "Steps 1..1024.", true), Param("pulses", CommandParamType.Integer, "Pulses 0..steps.", true), Param("rotation", CommandParamType.Integer, "Rotation in steps; default 0.")],
-            ReturnType: "[boolean]"), a =>
+            Result: "[boolean]"), a =>
             {
                 var steps = a.Integer("steps"); var pulses = a.Integer("pulses");
                 // The upper bound of 1024 also limits the size of the returned array.
@@ -86,7 +86,7 @@ public static partial class DawCommands
             });
         r.Register(new("music.quantize", "Quantize Note Data", "Return quantized copies of note data; does not edit the project.",
             [Param("notes", CommandParamType.Json, "Array of MIDI note snapshots (max 1024).", true), Param("grid", CommandParamType.Number, "Grid > 0, in quarter notes.", true), Param("strength", CommandParamType.Number, "Strength 0..1; default 1.")],
-            ReturnType: "[note]"), a =>
+            Result: "[note]"), a =>
             {
                 var grid = a.Number("grid"); var strength = a.Number("strength", 1);
                 if (grid <= 0 || strength is < 0 or > 1) throw new ArgumentException("Grid must be positive; strength must be 0..1.");
@@ -98,7 +98,7 @@ public static partial class DawCommands
             });
         r.Register(new("music.humanize", "Humanize Note Data", "Return note copies with bounded seeded timing/velocity variation; does not edit the project.",
             [Param("notes", CommandParamType.Json, "Array of MIDI note snapshots (max 1024).", true), Param("time", CommandParamType.Number, "Maximum +/- quarter notes, 0..16; default .02."), Param("velocity", CommandParamType.Integer, "Maximum +/- velocity, 0..127; default 5."), Param("seed", CommandParamType.Integer, "Deterministic seed; default 1.")],
-            ReturnType: "[note]"), a =>
+            Result: "[note]"), a =>
             {
                 var time = a.Number("time", .02); var amount = a.Integer("velocity", 5); if (time is < 0 or > 16 || amount is < 0 or > 127) throw new ArgumentException("Humanize time 0..16; velocity 0..127.");
                 // A xorshift state of zero stays zero forever, so a zero seed is replaced with a
@@ -154,7 +154,7 @@ public static partial class DawCommands
     {
         r.Register(new CommandInfo("pattern.create", "Insert Pattern Clip", "Create a repeating step pattern on a MIDI track or in an empty Session slot.",
             [TrackIdParam, Param("start", CommandParamType.Number, "Arrangement start."), Param("length", CommandParamType.Number, "Event length; default one cycle."), Param("sceneId", CommandParamType.Integer, "Session scene."), Param("steps", CommandParamType.Integer, "1..128 steps."), Param("stepBeats", CommandParamType.Number, "Step resolution in beats.")],
-            ReturnType: "{ clipId }", Undoable: true), a =>
+            Result: "{ clipId }", Undoable: true), a =>
         {
             // Omitted values fall back as follows. Length 0 is passed, a scene id of -1 is passed,
             // and the default is 16 steps. Step length defaults to a quarter of a bar, so a bar of
@@ -163,12 +163,12 @@ public static partial class DawCommands
             return new JsonObject { ["clipId"] = args.ClipId };
         });
         r.Register(new CommandInfo("pattern.convert", "Convert Pattern / MIDI", "Convert to MIDI preserving repetition/swing/phase, or quantize MIDI up to 32 beats into steps.",
-            [TrackIdParam, ClipIdParam, Param("pattern", CommandParamType.Boolean, "true: MIDI to pattern; false: pattern to MIDI.", true)], ReturnType: "null", Undoable: true), a =>
+            [TrackIdParam, ClipIdParam, Param("pattern", CommandParamType.Boolean, "true: MIDI to pattern; false: pattern to MIDI.", true)], Result: "null", Undoable: true), a =>
         {
             s.ConvertPattern(a.Integer("trackId"), a.Integer("clipId"), a.Bool("pattern")); return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.configure", "Configure Pattern", "Step count, resolution and swing; resizing a whole single cycle resizes its event too.",
-            [TrackIdParam, ClipIdParam, Param("steps", CommandParamType.Integer, "1..128."), Param("stepBeats", CommandParamType.Number, "Resolution."), Param("swing", CommandParamType.Number, "0..0.5 odd-step delay.")], ReturnType: "null", Undoable: true), a =>
+            [TrackIdParam, ClipIdParam, Param("steps", CommandParamType.Integer, "1..128."), Param("stepBeats", CommandParamType.Number, "Resolution."), Param("swing", CommandParamType.Number, "0..0.5 odd-step delay.")], Result: "null", Undoable: true), a =>
         {
             // Each omitted option is passed as null instead of a default, so ConfigurePattern can
             // tell "not given" apart from a real value.
@@ -176,34 +176,34 @@ public static partial class DawCommands
         });
         r.Register(new CommandInfo("pattern.setStep", "Edit Pattern Step", "Add/change/remove a cell; all repetitions update together.",
             [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true), Param("step", CommandParamType.Integer, "0-based step.", true), Param("enabled", CommandParamType.Boolean, "Cell active.", true), Param("velocity", CommandParamType.Integer, "1..127."), Param("gate", CommandParamType.Number, "0.1..1 of step length."), Param("chance", CommandParamType.Number, "0..1 probability.")],
-            ReturnType: "null", Undoable: true), a =>
+            Result: "null", Undoable: true), a =>
         {
             s.SetPatternStep(a.Integer("trackId"), a.Integer("clipId"), a.Integer("pitch"), a.Integer("step"), a.Bool("enabled"), new PatternStepUpdate());
             return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.paint", "Paint Pattern Steps", "Atomically paint cells in one Undo step.",
-            [TrackIdParam, ClipIdParam, Param("cells", CommandParamType.Json, "[[pitch,step],...], at most 4096.", true), Param("enabled", CommandParamType.Boolean, "Activate cells.", true)], ReturnType: "null", Undoable: true), a => { s.PaintPatternSteps(a.Integer("trackId"), a.Integer("clipId"), a.Positions("cells"), a.Bool("enabled")); return new JsonObject(); });
+            [TrackIdParam, ClipIdParam, Param("cells", CommandParamType.Json, "[[pitch,step],...], at most 4096.", true), Param("enabled", CommandParamType.Boolean, "Activate cells.", true)], Result: "null", Undoable: true), a => { s.PaintPatternSteps(a.Integer("trackId"), a.Integer("clipId"), a.Positions("cells"), a.Bool("enabled")); return new JsonObject(); });
         r.Register(new CommandInfo("pattern.setRow", "Edit Pattern Row", "Rename/remap a row and all its steps.",
-            [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Existing row.", true), Param("newPitch", CommandParamType.Integer, "New note0..127.", true), Param("name", CommandParamType.String, "Row label.", true)], ReturnType: "null", Undoable: true), a =>
+            [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Existing row.", true), Param("newPitch", CommandParamType.Integer, "New note0..127.", true), Param("name", CommandParamType.String, "Row label.", true)], Result: "null", Undoable: true), a =>
         {
             // The new pitch and the name are both required, so a rename always passes a pitch as
             // well.
             s.SetPatternRow(a.Integer("trackId"), a.Integer("clipId"), a.Integer("pitch"), new PatternRowUpdate(NewPitch: a.Integer("newPitch"), Name: a.RequireString("name"))); return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.setRowOptions", "Edit Pattern Row Options", "A row's own steps, rate, direction and swing, its mute and solo. A value equal to the pattern's makes the row follow the pattern again; a row plays on its own cycle.",
-            [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true), Param("steps", CommandParamType.Integer, "1..128 steps."), Param("stepBeats", CommandParamType.Number, "Step length in beats, one of the pattern resolutions."), Param("direction", CommandParamType.String, "forward, backward, pingpong or random."), Param("swing", CommandParamType.Number, "0..0.5 odd-step delay."), Param("muted", CommandParamType.Boolean, "Row silent."), Param("solo", CommandParamType.Boolean, "Only soloed rows sound.")], ReturnType: "null", Undoable: true), a =>
+            [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true), Param("steps", CommandParamType.Integer, "1..128 steps."), Param("stepBeats", CommandParamType.Number, "Step length in beats, one of the pattern resolutions."), Param("direction", CommandParamType.String, "forward, backward, pingpong or random."), Param("swing", CommandParamType.Number, "0..0.5 odd-step delay."), Param("muted", CommandParamType.Boolean, "Row silent."), Param("solo", CommandParamType.Boolean, "Only soloed rows sound.")], Result: "null", Undoable: true), a =>
         {
             // As in configure, each absent option becomes null. The direction is parsed only when
             // present, so a missing one never fails ParseDirection.
             s.SetPatternRow(a.Integer("trackId"), a.Integer("clipId"), a.Integer("pitch"), new PatternRowUpdate(Steps: a.HasValue("steps") ? a.Integer("steps") : null, StepBeats: a.HasValue("stepBeats") ? a.Number("stepBeats") : null, Direction: a.HasValue("direction") ? ParseDirection(a.String("direction")) : null, Swing: a.HasValue("swing") ? a.RequireNumber("swing") : null, Muted: a.HasValue("muted") ? a.Bool("muted") : null, Solo: a.HasValue("solo") ? a.Bool("solo") : null)); return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.setStepLayer", "Edit Pattern Step Layer", "Atomically set one layer of active steps: velocity 1..127, offset -0.5..0.5 of a step, length 0.1..1 of a step, repeat 1..8 hits, pitch -24..24 semitones, chance 0..1.",
-            [TrackIdParam, ClipIdParam, Param("layer", CommandParamType.String, "velocity, offset, length, repeat, pitch or chance.", true), Param("cells", CommandParamType.Json, "[[pitch,step,value],...], at most 4096.", true)], ReturnType: "null", Undoable: true), a => { s.SetPatternStepLayer(a.Integer("trackId"), a.Integer("clipId"), a.String("layer"), a.Cells("cells")); return new JsonObject(); });
-        r.Register(new CommandInfo("pattern.rowsFromPads", "Pattern Rows from Pads", "One row per Drum Rack pad with a sound; rows with steps or a custom name stay.", [TrackIdParam, ClipIdParam], ReturnType: "null", Undoable: true),
+            [TrackIdParam, ClipIdParam, Param("layer", CommandParamType.String, "velocity, offset, length, repeat, pitch or chance.", true), Param("cells", CommandParamType.Json, "[[pitch,step,value],...], at most 4096.", true)], Result: "null", Undoable: true), a => { s.SetPatternStepLayer(a.Integer("trackId"), a.Integer("clipId"), a.String("layer"), a.Cells("cells")); return new JsonObject(); });
+        r.Register(new CommandInfo("pattern.rowsFromPads", "Pattern Rows from Pads", "One row per Drum Rack pad with a sound; rows with steps or a custom name stay.", [TrackIdParam, ClipIdParam], Result: "null", Undoable: true),
             a => { s.RowsFromPads(a.Integer("trackId"), a.Integer("clipId")); return new JsonObject(); });
-        r.Register(new CommandInfo("pattern.addRow", "Add Pattern Row", "Add an unused MIDI pitch, at most32 rows.", [TrackIdParam, ClipIdParam], ReturnType: "null", Undoable: true), a => { s.AddPatternRow(a.Integer("trackId"), a.Integer("clipId")); return new JsonObject(); });
-        r.Register(new CommandInfo("pattern.removeRow", "Remove Pattern Row", "Remove a row and its steps; retain at least one row.", [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true)], ReturnType: "null", Undoable: true), a => { s.RemovePatternRow(a.Integer("trackId"), a.Integer("clipId"), a.Integer("pitch")); return new JsonObject(); });
-        r.Register(new CommandInfo("pattern.clear", "Clear Pattern", "Remove steps, keeping cycle and rows.", [TrackIdParam, ClipIdParam], ReturnType: "null", Undoable: true), a => { s.ClearPattern(a.Integer("trackId"), a.Integer("clipId")); return new JsonObject(); });
-        r.Register(new CommandInfo("pattern.state", "Pattern State", "Read cycle, rows and canonical steps.", [TrackIdParam, ClipIdParam], ReturnType: "{steps,stepBeats,swing,phase,rows,cells}"), a => s.PatternState(a.Integer("trackId"), a.Integer("clipId")));
+        r.Register(new CommandInfo("pattern.addRow", "Add Pattern Row", "Add an unused MIDI pitch, at most32 rows.", [TrackIdParam, ClipIdParam], Result: "null", Undoable: true), a => { s.AddPatternRow(a.Integer("trackId"), a.Integer("clipId")); return new JsonObject(); });
+        r.Register(new CommandInfo("pattern.removeRow", "Remove Pattern Row", "Remove a row and its steps; retain at least one row.", [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true)], Result: "null", Undoable: true), a => { s.RemovePatternRow(a.Integer("trackId"), a.Integer("clipId"), a.Integer("pitch")); return new JsonObject(); });
+        r.Register(new CommandInfo("pattern.clear", "Clear Pattern", "Remove steps, keeping cycle and rows.", [TrackIdParam, ClipIdParam], Result: "null", Undoable: true), a => { s.ClearPattern(a.Integer("trackId"), a.Integer("clipId")); return new JsonObject(); });
+        r.Register(new CommandInfo("pattern.state", "Pattern State", "Read cycle, rows and canonical steps.", [TrackIdParam, ClipIdParam], Result: "{steps,stepBeats,swing,phase,rows,cells}"), a => s.PatternState(a.Integer("trackId"), a.Integer("clipId")));
     }
 }

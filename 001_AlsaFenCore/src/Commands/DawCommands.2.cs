@@ -24,9 +24,7 @@ public static partial class DawCommands
              Param("from", CommandParamType.Number, "Listen only from this beat (with to); the renders after it keep the stretch."),
              Param("to", CommandParamType.Number, "Up to this beat."),
              Param("loop", CommandParamType.Boolean, "Listen only to the loop region.")],
-            "{ template, stale, range, mix: { lufs, truePeak, headroom, lra }, tracks: [...], skipped: [...], plan: [...], roles: [...], conflicts: [...], conflictsAfterPlan: [...] } or { cancelled: true }",
-            allowInScripts: false,
-            category: "Mix"),
+            "{ template, stale, range, mix: { lufs, truePeak, headroom, lra }, tracks: [...], skipped: [...], plan: [...], roles: [...], conflicts: [...], conflictsAfterPlan: [...] } or { cancelled: true }") { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // The loop flag wins over from/to. When only one of from/to is given, the other
@@ -58,7 +56,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.state", "Auto Mix State",
             "The last Auto Mix analysis as it stands now (roles, plan, conflicts) and the last result; the templates and the roles to choose from.",
-            [], "{ running, template, templates, ownTemplates, roles, planes, analysis, result, accepted }", false, category: "Mix"),
+            [], "{ running, template, templates, ownTemplates, roles, planes, analysis, result, accepted }", false) { Category = "Mix" },
             _ => new JsonObject
             {
                 ["running"] = s.IsAutoMixRunning,
@@ -86,7 +84,7 @@ public static partial class DawCommands
             "Tell Auto Mix what a track is, instead of what it detected; the plan follows at once and the choice stays with the project.",
             [TrackIdParam,
              Param("role", CommandParamType.String, "kick, snare, hats, percussion, drums, bass, lead, vocal, music, pad, atmos, fx or other; auto — back to the detected role.", required: true)],
-            "null", true, category: "Mix"),
+            "null", true) { Category = "Mix" },
             a =>
             {
                 // "auto" is the one value turned into null, which clears the user's choice so the
@@ -103,7 +101,7 @@ public static partial class DawCommands
             "Stand a track on the near, middle or far plane instead of the one of its role: its level, distance, room, top end and attack follow at once in the plan, and the choice stays with the project.",
             [TrackIdParam,
              Param("plane", CommandParamType.String, "near, middle or far; auto — back to the plane of its role.", required: true)],
-            "null", true, category: "Mix"),
+            "null", true) { Category = "Mix" },
             a =>
             {
                 // The same "auto" to null rule as setRole: null returns the track to the plane its
@@ -118,7 +116,7 @@ public static partial class DawCommands
             "automix.setTemplate", "Set Auto Mix Template",
             "Choose the genre template of the Auto Mix plan, kept with the project (one Undo step); the plan follows without a new render.",
             [Param("template", CommandParamType.String, "psytrance, techno, house, pop, or the id of a template of your own (automix.state ownTemplates).", required: true)],
-            "null", true, category: "Mix"),
+            "null", true) { Category = "Mix" },
             a =>
             {
                 // The command returns null whether or not the plan changed.
@@ -131,7 +129,7 @@ public static partial class DawCommands
             "automix.saveTemplate", "Save Mix Template",
             "Save the balance the analysis hears as a template of your own (role levels, mix loudness, headroom; places and rules from the genre it was planned with), kept in the settings for every project and chosen for this one (one Undo step). A template of the same name is replaced.",
             [Param("name", CommandParamType.String, "1 to 60 characters, not a genre's name.", required: true)],
-            "{ id }", true, category: "Mix"),
+            "{ id }", true) { Category = "Mix" },
             a => new JsonObject { ["id"] = s.SaveAutoMixTemplate(a.String("name")) });
         // Writes outside the project, so it is not offered to scripts (the fourth argument is
         // false).
@@ -140,7 +138,7 @@ public static partial class DawCommands
             "Write a template of your own to a file (.gasmix) to share it or carry it to another computer.",
             [Param("template", CommandParamType.String, "Its id (automix.state ownTemplates).", required: true),
              Param("path", CommandParamType.String, "The file to write.", required: true)],
-            "null", false, category: "Mix"),
+            "null", false) { Category = "Mix" },
             a =>
             {
                 // The path is used exactly as given here; no extension is added by this handler.
@@ -152,7 +150,7 @@ public static partial class DawCommands
             "automix.exportReport", "Export Auto Mix Report",
             "Write the Auto Mix report to an HTML file: the mix at the start and now, against the reference (tone regions and both spectra), the suggestions accepted and open, the tracks with their roles, levels and places.",
             [Param("path", CommandParamType.String, "The file to write (.html).", required: true)],
-            "{ path }", false, category: "Mix"),
+            "{ path }", false) { Category = "Mix" },
             a =>
             {
                 // The path is read once and used for the write as well as for the answer.
@@ -170,7 +168,7 @@ public static partial class DawCommands
             "automix.importTemplate", "Import Mix Template",
             "Add a template from a file to your own (a template of the same name is replaced); every value is checked.",
             [Param("path", CommandParamType.String, "The file to read.", required: true)],
-            "{ id, name }", false, category: "Mix"),
+            "{ id, name }", false) { Category = "Mix" },
             a =>
             {
                 // The name is read back from the user templates and not from the file. If the
@@ -186,7 +184,7 @@ public static partial class DawCommands
             "automix.deleteTemplate", "Delete Mix Template",
             "Remove a template of your own from the settings; a project that uses it keeps its copy.",
             [Param("template", CommandParamType.String, "Its id (automix.state ownTemplates).", required: true)],
-            "null", false, category: "Mix"),
+            "null", false) { Category = "Mix" },
             a =>
             {
                 // An unknown id is left to the session to handle.
@@ -201,9 +199,7 @@ public static partial class DawCommands
             [Param("levels", CommandParamType.Boolean, "Set the faders (default true)."),
              Param("space", CommandParamType.Boolean, "Set the pans and Mix Space places (default true)."),
              Param("trackIds", CommandParamType.Json, "Only these tracks (default all in the plan).")],
-            "{ before, after, rolesBefore, rolesAfter, conflictsBefore, conflictsAfter, plan, renders } or { cancelled: true }",
-            allowInScripts: false,
-            category: "Mix"),
+            "{ before, after, rolesBefore, rolesAfter, conflictsBefore, conflictsAfter, plan, renders } or { cancelled: true }") { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // trackIds has to be a JSON array of unsigned numbers. A non-array makes AsArray
@@ -235,8 +231,7 @@ public static partial class DawCommands
             "Accept one Auto Mix suggestion: its ready fix is one Undo step, then the project is rendered again and the suggestions and the report follow what was measured.",
             [Param("id", CommandParamType.String, "The suggestion's id (automix.state: analysis.findings).", required: true),
              Param("fix", CommandParamType.String, "Which of its fixes; default — the first.")],
-            "{ id, title, fix, outcome, before, after } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            "{ id, title, fix, outcome, before, after } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // A missing fix goes in as null, meaning the suggestion's first fix.
@@ -256,8 +251,7 @@ public static partial class DawCommands
             "automix.acceptMany", "Accept Auto Mix Suggestions",
             "Accept several Auto Mix suggestions at once: their fixes in the order given are one Undo step, with one render after them all (then a glue's or a de-esser's fit on its own render, in the same step).",
             [Param("items", CommandParamType.Json, "[{ id, fix? }]: the suggestions (automix.state: analysis.findings) and which of their fixes (default — the first).", required: true)],
-            "{ accepted: [{ id, title, fix, outcome, before, after }] } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            "{ accepted: [{ id, title, fix, outcome, before, after }] } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // A missing list, an empty list, or any value that is not an array is rejected
@@ -286,8 +280,7 @@ public static partial class DawCommands
         r.RegisterAsync(new CommandInfo(
             "automix.compareStems", "Compare Stems with the Reference",
             "Compare the mix with the reference stem by stem: the reference (the first Loudness Meter's) is split by the stem model into Drums, Bass, Other and Vocals (kept in the stem cache), the project is rendered and summed by Auto Mix's roles into the same four, and each part's level, tone and width against its own mix is compared with the reference stem's. The differences become Auto Mix suggestions (refstem:…) with ready fixes. Needs an analysis that is not stale; the project does not change.",
-            [], "{ reference, stems: [{ stem, ours, tracks, level, tone, width }] } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            [], "{ reference, stems: [{ stem, ours, tracks, level, tone, width }] } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async _ =>
             {
                 // Splitting the reference stems and the project render can both take a long time,
@@ -309,7 +302,7 @@ public static partial class DawCommands
             "A/B against the reference: the Loudness Meter holding it plays the reference in step with the song at the mix's loudness (on), or the mix again (off). With a part's suggestion id (refpart:…) the playhead goes to that part first.",
             [Param("on", CommandParamType.Boolean, "Hear the reference (true) or the mix (false).", required: true),
              Param("id", CommandParamType.String, "A suggestion whose part to go to.")],
-            "{ hearing }", true, category: "Mix"),
+            "{ hearing }", true) { Category = "Mix" },
             a =>
             {
                 // The id is optional. Without it only the on/off switch applies and the playhead
@@ -323,7 +316,7 @@ public static partial class DawCommands
             "Hear a suggestion's fix before accepting it: applied as offered (a glue or a de-esser at its first guess), no render; automix.endPreview takes it back or accepts it.",
             [Param("id", CommandParamType.String, "The suggestion's id.", required: true),
              Param("fix", CommandParamType.String, "Which of its fixes; default — the first.")],
-            "{ previewing }", true, category: "Mix"),
+            "{ previewing }", true) { Category = "Mix" },
             a =>
             {
                 // The fix is applied straight away for listening; endPreview has to follow to take
@@ -338,8 +331,7 @@ public static partial class DawCommands
             "automix.endPreview", "End Auto Mix Preview",
             "End hearing a fix: take it back (accept false), or accept it — taken back, then applied, rendered and fitted as automix.accept does.",
             [Param("accept", CommandParamType.Boolean, "Accept the fix (true) or take it back (false).", required: true)],
-            "{ accepted: [...] } or { back }", false,
-            allowInScripts: false, category: "Mix"),
+            "{ accepted: [...] } or { back }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // Taking the fix back returns at once without awaiting anything. It answers with
@@ -368,7 +360,7 @@ public static partial class DawCommands
             "automix.compareBefore", "Compare Before Auto Mix",
             "Hear the mix as it was before Auto Mix first changed it, at the loudness of the mix now (on), or the mix now again (off). The analysis stays as it is.",
             [Param("on", CommandParamType.Boolean, "The mix before (true) or now (false).", required: true)],
-            "{ before }", false, category: "Mix"),
+            "{ before }", false) { Category = "Mix" },
             a =>
             {
                 // The answer reads ComparingBeforeAutoMix from the session, so it shows the real
@@ -382,7 +374,7 @@ public static partial class DawCommands
             "automix.streaming", "Hear as Streaming",
             "Hear the mix as a streaming service plays it back: spotify (−14 LUFS, turned up too, to −1 dBTP), apple (−16 LUFS) or youtube (−14 LUFS), from the last analysis's loudness; off — as it is. Playback only, no Undo step.",
             [Param("platform", CommandParamType.String, "spotify, apple, youtube or off.", required: true)],
-            "{ platform, gainDb }", false, category: "Mix"),
+            "{ platform, gainDb }", false) { Category = "Mix" },
             a =>
             {
                 // Both "off" and the empty string turn streaming off by passing null. Any other
@@ -400,7 +392,7 @@ public static partial class DawCommands
             "automix.devicesOff", "Hear Without Auto Mix Devices",
             "Hear the mix with every device Auto Mix put in (its names begin \"Auto Mix\") bypassed, or back on: for playback only, no Undo step, nothing saved; faders and places stay.",
             [Param("off", CommandParamType.Boolean, "Bypassed (true) or heard again (false).", required: true)],
-            "{ off, devices }", false, category: "Mix"),
+            "{ off, devices }", false) { Category = "Mix" },
             a =>
             {
                 // The answer's device count comes from the session and tells how many devices the
@@ -412,7 +404,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.guessTemplate", "Guess Auto Mix Template",
             "The built-in genre template the last analysis sounds like — by the tempo, a kick on every beat, a rolling bass, a vocal, a backbeat — with how sure (0…1) and why. Nothing changes; automix.setTemplate takes it.",
-            [], "{ template, confidence, reasons } or {}", false, category: "Mix"),
+            [], "{ template, confidence, reasons } or {}", false) { Category = "Mix" },
             _ => s.AutoMixGenreGuess is { } g
                 ? new JsonObject { ["template"] = g.TemplateId, ["confidence"] = g.Confidence, ["reasons"] = new JsonArray([.. g.Reasons.Select(x => (JsonNode)x)]) }
                 : new JsonObject());
@@ -422,8 +414,7 @@ public static partial class DawCommands
             "Take one accepted suggestion back (with those accepted together with it), not only the last: the tracks it touched go back as they were before it, while nothing has changed them since; then a new render.",
             [Param("index", CommandParamType.Integer, "Its place in automix.state accepted (0 — the first).", required: false),
              Param("indices", CommandParamType.IntegerList, "Several places at once (0.7.39), one step.", required: false)],
-            "{ withdrawn: [{ id, title }] } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            "{ withdrawn: [{ id, title }] } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // Select(i => i) copies the list into a new one before it is handed to the
@@ -456,7 +447,7 @@ public static partial class DawCommands
             "Two analyses of the history (automix.state history, 0 — the oldest) side by side: loudness, true peak, range, width, score and cards.",
             [Param("a", CommandParamType.Integer, "The first.", required: true),
              Param("b", CommandParamType.Integer, "The second.", required: true)],
-            "{ a, b }", false, category: "Mix"),
+            "{ a, b }", false) { Category = "Mix" },
             a =>
             {
                 // Range checks on the indexes are left to CompareAutoMixHistory.
@@ -469,8 +460,7 @@ public static partial class DawCommands
         r.RegisterAsync(new CommandInfo(
             "automix.fixSafe", "Fix Safe Auto Mix Suggestions",
             "Analyze if needed, then accept every safe suggestion (it adds no track or group, and can be taken back alone) with its first fix, one step, one render after them.",
-            [], "{ accepted, scoreBefore, scoreAfter } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            [], "{ accepted, scoreBefore, scoreAfter } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async _ =>
             {
                 // It may analyze first, so it is async and can be cancelled.
@@ -492,15 +482,14 @@ public static partial class DawCommands
             "automix.compareTracks", "Compare Auto Mix Tracks",
             "Two heard tracks side by side: loudness, peak, crest, range, width and six bands.",
             [Param("a", CommandParamType.Integer, "A track.", required: true), Param("b", CommandParamType.Integer, "Another.", required: true)],
-            "{ a, b } or null", false, category: "Mix"),
+            "{ a, b } or null", false) { Category = "Mix" },
             a => s.CompareAutoMixTracks(a.Id("a"), a.Id("b")) is { } pair
                 ? new JsonObject { ["a"] = Side(pair.Item1), ["b"] = Side(pair.Item2) } : null);
         // Analyzes at most 32 beats, taken from where the most tracks play.
         r.RegisterAsync(new CommandInfo(
             "automix.analyzeQuick", "Quick Auto Mix Analysis",
             "Analyze only the part of the song where the most tracks play (up to 32 beats): several times faster; the cards say they come from that part.",
-            [], "{ score, cards, from, to } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            [], "{ score, cards, from, to } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async _ =>
             {
                 // The range is asked for before the analysis. The answer assumes
@@ -526,7 +515,7 @@ public static partial class DawCommands
             "What changed between the project before one log line and before a later one (or now): faders, pans, mutes, outputs, sends, devices (added, removed, bypassed, parameters, sidechain), the Master, tracks added or removed. Only for steps still in the Undo history; 300 lines at most.",
             [Param("from", CommandParamType.Integer, "The earlier log line, 0 — the oldest.", required: true),
              Param("to", CommandParamType.Integer, "A later log line; omit for now.")],
-            "{ changes: [{ track, what, from, to }] }", false, category: "Mix"),
+            "{ changes: [{ track, what, from, to }] }", false) { Category = "Mix" },
             a => new JsonObject
             {
                 ["changes"] = new JsonArray([.. s.AutoMixLogChanges((int)a.Number("from"), a.Has("to") ? (int)a.Number("to") : null).Select(c => (JsonNode)new JsonObject
@@ -542,7 +531,7 @@ public static partial class DawCommands
             "The cards on the list of the same kind as this one (its id up to the first ':') that offer the same fix (default its first).",
             [Param("id", CommandParamType.String, "A card.", required: true),
              Param("fix", CommandParamType.String, "A fix id; default the card's first.")],
-            "{ ids }", false, category: "Mix"),
+            "{ ids }", false) { Category = "Mix" },
             a => new JsonObject
             {
                 ["ids"] = new JsonArray([.. s.AutoMixCardsLike(a.String("id"), a.Has("fix") ? a.String("fix") : null).Select(f => (JsonNode)f.Id)]),
@@ -553,8 +542,7 @@ public static partial class DawCommands
             "Accept the same fix on every card of this card's kind: one Undo step, one render after them all.",
             [Param("id", CommandParamType.String, "A card.", required: true),
              Param("fix", CommandParamType.String, "A fix id; default the card's first.")],
-            "{ accepted } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            "{ accepted } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // The cards are accepted together and rendered once, so a cancel stops the whole
@@ -577,7 +565,7 @@ public static partial class DawCommands
             "automix.hearLog", "Hear Before Auto Mix Step",
             "Hear the mix as it was before a step of the log — faders, pans, sends, devices, automation and the Master then, the clips now — for playback only; the same line again, or none, plays the mix as it is. While the Undo history holds that state.",
             [Param("index", CommandParamType.Integer, "The log line, 0 — the oldest; omit to stop.")],
-            "{ hearing }", false, category: "Mix"),
+            "{ hearing }", false) { Category = "Mix" },
             a =>
             {
                 // A fractional index is cut off by the int cast.
@@ -593,7 +581,7 @@ public static partial class DawCommands
             "automix.markProblems", "Auto Mix Problem Markers",
             "A marker at each shown card's worst spot (as Hear the Problem finds it), named \"Auto Mix: \" and the card's title, the most severe first (32 at most); the ones written before go; not taken for the song's parts. clear — only take them away. One Undo step.",
             [Param("clear", CommandParamType.Boolean, "Only take the markers away.")],
-            "{ markers }", true, category: "Mix"),
+            "{ markers }", true) { Category = "Mix" },
             a => new JsonObject
             {
                 ["markers"] = !a.Has("clear") || !a.Boolean("clear") ? s.MarkAutoMixProblems() : -s.ClearAutoMixProblemMarkers(),
@@ -604,7 +592,7 @@ public static partial class DawCommands
             "automix.hearProblem", "Hear Auto Mix Problem",
             "Hear a card's problem where it is worst: the loop on the 4 bars where its tracks sound loudest in its band, the playhead there, its tracks alone (playback only). The same card again, or none, puts the loop back and everything heard.",
             [Param("id", CommandParamType.String, "The card; omit to stop.")],
-            "{ hearing, from, to }", false, category: "Mix"),
+            "{ hearing, from, to }", false) { Category = "Mix" },
             a =>
             {
                 // With no id the problem is not looked up.
@@ -630,7 +618,7 @@ public static partial class DawCommands
             [Param("bars", CommandParamType.Number, "4, 8 or 16."),
              Param("sections", CommandParamType.IntegerList, "Section indexes, 0 — the first."),
              Param("all", CommandParamType.Boolean, "Every section.")],
-            "{ bars, sections, plan }", false, category: "Mix"),
+            "{ bars, sections, plan }", false) { Category = "Mix" },
             a =>
             {
                 // Each argument that is left out goes in as null or false, so only the options
@@ -652,7 +640,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.partsTable", "Auto Mix Parts Table",
             "After a listen across the parts: each part's level, how far under the loudest, and its share of lows, mids and highs.",
-            [], "{ parts: [{ from, to, name, levelDb, fromLoudestDb, lows, mids, highs }] }", false, category: "Mix"),
+            [], "{ parts: [{ from, to, name, levelDb, fromLoudestDb, lows, mids, highs }] }", false) { Category = "Mix" },
             _ => new JsonObject
             {
                 ["parts"] = new JsonArray([.. s.AutoMixPartsTable().Select(p => (JsonNode)new JsonObject
@@ -669,7 +657,7 @@ public static partial class DawCommands
             "automix.logNote", "Auto Mix Log Note",
             "Add a note of your own to the Auto Mix log (up to 200 characters), with the score now; kept with the project.",
             [Param("text", CommandParamType.String, "The note.", required: true)],
-            "{ entries }", false, category: "Mix"),
+            "{ entries }", false) { Category = "Mix" },
             a =>
             {
                 // The score now is attached by the session, not here.
@@ -681,8 +669,7 @@ public static partial class DawCommands
         r.RegisterAsync(new CommandInfo(
             "automix.analyzeParts", "Auto Mix Analysis Across Parts",
             "Analyze 8 bars of each section (8 parts at most), each rendered on its own and spliced: every part of the song heard, several times faster than the whole on a long song.",
-            [], "{ score, cards, parts } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            [], "{ score, cards, parts } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async _ =>
             {
                 // Several renders, so it is async and can be cancelled.
@@ -711,7 +698,7 @@ public static partial class DawCommands
             "automix.cardsHere", "Auto Mix Cards Here",
             "The shown cards that matter at a beat (default the playhead): those about tracks that play in its section (else 8 beats either side), and those about the whole mix.",
             [Param("beat", CommandParamType.Number, "Beat; default the playhead.")],
-            "{ part, from, to, cards }", false, category: "Mix"),
+            "{ part, from, to, cards }", false) { Category = "Mix" },
             a =>
             {
                 // Without a beat the current playhead position is used.
@@ -745,7 +732,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.roleNames", "Auto Mix Names from Roles",
             "Tracks still called by a default name and the name their role gives them.",
-            [], "{ names: [{ trackId, from, to }] }", false, category: "Mix"),
+            [], "{ names: [{ trackId, from, to }] }", false) { Category = "Mix" },
             _ => new JsonObject
             {
                 ["names"] = new JsonArray([.. s.AutoMixRoleNames().Select(n => (JsonNode)new JsonObject
@@ -759,7 +746,7 @@ public static partial class DawCommands
             "automix.applyRoleNames", "Name Tracks by Role",
             "Rename the tracks given (default all of the plan) after their roles. One Undo step.",
             [Param("trackIds", CommandParamType.IntegerList, "The tracks; default — all.")],
-            "{ renamed }", true, category: "Mix"),
+            "{ renamed }", true) { Category = "Mix" },
             a => new JsonObject
             {
                 ["renamed"] = s.ApplyAutoMixRoleNames(a.Has("trackIds") ? a.IntegerList("trackIds")?.Select(i => (ulong)i).ToList() : null),
@@ -769,7 +756,7 @@ public static partial class DawCommands
             "automix.goal", "Auto Mix Score Goal",
             "The score this project aims for (1…100; omit to clear); Fix to Score takes it by default. One Undo step.",
             [Param("score", CommandParamType.Integer, "1…100; omit to clear.")],
-            "{ goal }", true, category: "Mix"),
+            "{ goal }", true) { Category = "Mix" },
             a =>
             {
                 // A fraction is cut off; leaving the score out passes null, which clears the goal.
@@ -782,7 +769,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.scoreByRole", "Auto Mix Points by Role",
             "The points the shown cards take off the score, by the roles of the tracks they name (vocals, drums, bass, music, other tracks, the whole mix), biggest first.",
-            [], "{ groups: [{ group, label, points, cards }] }", false, category: "Mix"),
+            [], "{ groups: [{ group, label, points, cards }] }", false) { Category = "Mix" },
             _ => new JsonObject
             {
                 ["groups"] = new JsonArray([.. s.AutoMixScoreByRole().Select(g => (JsonNode)new JsonObject
@@ -795,7 +782,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.log", "Auto Mix Log",
             "What Auto Mix did to this project, oldest first, with the score before and after; kept with the project.",
-            [], "{ entries, back, text }", false, category: "Mix"),
+            [], "{ entries, back, text }", false) { Category = "Mix" },
             _ => new JsonObject
             {
                 ["entries"] = new JsonArray([.. s.AutoMixLog.Select(l => (JsonNode)l)]),
@@ -806,7 +793,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.clearLog", "Clear Auto Mix Log",
             "Empty this project's Auto Mix log (not an Undo step).",
-            [], "{ entries }", false, category: "Mix"),
+            [], "{ entries }", false) { Category = "Mix" },
             _ =>
             {
                 // The answer is fixed at 0 without reading the log back.
@@ -817,8 +804,7 @@ public static partial class DawCommands
         r.RegisterAsync(new CommandInfo(
             "automix.bypassTrackMatched", "Hear Track Without Devices, Matched",
             "Render the track alone with its devices and without, then hear it without them at the same loudness (no Undo step, nothing kept).",
-            [TrackIdParam], "{ bypassed, matchDb } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            [TrackIdParam], "{ bypassed, matchDb } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // The renders can be cancelled.
@@ -838,7 +824,7 @@ public static partial class DawCommands
             "automix.hearVersion", "Hear Render Version",
             "Hear a render-queue job's version (its mutes and gains) live instead of the mix; no job — the mix again. No Undo step, nothing exported.",
             [Param("job", CommandParamType.String, "The job's name; omit for the mix.")],
-            "{ hearing }", false, category: "Mix"),
+            "{ hearing }", false) { Category = "Mix" },
             a =>
             {
                 // A null job means the mix is heard again.
@@ -851,7 +837,7 @@ public static partial class DawCommands
             "automix.showFrom", "Auto Mix Card Threshold",
             "Fold away the cards under a severity in the window (0…1; 0 — show all). Kept with the project; one Undo step.",
             [Param("severity", CommandParamType.Number, "0…1.", required: true)],
-            "{ severity }", true, category: "Mix"),
+            "{ severity }", true) { Category = "Mix" },
             a =>
             {
                 // Limits on the range are left to the session.
@@ -863,7 +849,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.scoreChange", "Auto Mix Score Change",
             "Each suggestion's share of the score's change since the analysis before: fixed, better, worse or new.",
-            [], "{ moves: [{ id, title, points, what }] }", false, category: "Mix"),
+            [], "{ moves: [{ id, title, points, what }] }", false) { Category = "Mix" },
             _ => new JsonObject
             {
                 ["moves"] = new JsonArray([.. s.AutoMixScoreChange().Select(m =>
@@ -873,8 +859,7 @@ public static partial class DawCommands
         r.RegisterAsync(new CommandInfo(
             "automix.checkDeliverables", "Check Auto Mix Deliverables",
             "Render every enabled render-queue job's Master into a temporary folder and measure it: loudness, true peak, length against its ceiling. Nothing is kept.",
-            [], "{ jobs: [{ job, lufs, truePeak, seconds, ceiling, over }] } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            [], "{ jobs: [{ job, lufs, truePeak, seconds, ceiling, over }] } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async _ =>
             {
                 // Every enabled job is rendered, so the whole check can be cancelled.
@@ -907,7 +892,7 @@ public static partial class DawCommands
             "automix.bypassTrack", "Hear Track Without Devices",
             "Bypass every device of a track for listening (not its Mix Space), or none again (omit trackId); no Undo step, nothing saved.",
             [Param("trackId", CommandParamType.Integer, "The track; omit for none.")],
-            "{ bypassed }", false, category: "Mix"),
+            "{ bypassed }", false) { Category = "Mix" },
             a =>
             {
                 // Null clears the bypass.
@@ -919,14 +904,14 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.todo", "Auto Mix To-Do",
             "The open suggestions as a Markdown checklist, the most serious first, with their first fixes and notes.",
-            [], "{ text }", false, category: "Mix"),
+            [], "{ text }", false) { Category = "Mix" },
             _ => new JsonObject { ["text"] = s.AutoMixTodoText() });
         // No renders, so the command is synchronous. matchDb keeps the loudness level.
         r.Register(new CommandInfo(
             "automix.previewPlan", "Hear Auto Mix Plan",
             "Hear the plan's faders and places as they would be, without renders, the Master at the mix's loudness (on), or the mix again (off); no Undo step.",
             [Param("on", CommandParamType.Boolean, "Hear the plan (true) or the mix (false).", required: true)],
-            "{ previewing, matchDb }", false, category: "Mix"),
+            "{ previewing, matchDb }", false) { Category = "Mix" },
             a =>
             {
                 // Both values are read back from the session.
@@ -939,7 +924,7 @@ public static partial class DawCommands
             "Which parts of a track Auto Mix leaves alone: fader, devices and/or place (an empty list — none). Kept with the project; one Undo step.",
             [TrackIdParam,
              Param("parts", CommandParamType.Json, "[\"fader\", \"devices\", \"place\"].", required: true)],
-            "{ parts }", true, category: "Mix"),
+            "{ parts }", true) { Category = "Mix" },
             a =>
             {
                 // The parts are ORed into one MixLockPart value, so repeats do no harm and an
@@ -964,7 +949,7 @@ public static partial class DawCommands
             "Move a group's targets in the template: vocals, drums, bass or music, −3…3 dB; the plan and the suggestions follow. Kept with the project; one Undo step.",
             [Param("group", CommandParamType.String, "vocals, drums, bass or music.", required: true),
              Param("db", CommandParamType.Number, "−3…3.", required: true)],
-            "{ group, db }", true, category: "Mix"),
+            "{ group, db }", true) { Category = "Mix" },
             a =>
             {
                 // The group string is passed as given.
@@ -976,13 +961,13 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.learned", "Auto Mix Learned Kinds",
             "The kinds of suggestion you usually dismiss (shown at half their severity).",
-            [], "{ kinds }", false, category: "Mix"),
+            [], "{ kinds }", false) { Category = "Mix" },
             _ => new JsonObject { ["kinds"] = new JsonArray([.. s.AutoMixLearnedKinds.Select(k => (JsonNode)k.ToString().ToLowerInvariant())]) });
         // Not allowed in scripts because it clears learning saved outside the project.
         r.Register(new CommandInfo(
             "automix.resetLearning", "Reset Auto Mix Learning",
             "Forget which kinds of suggestion you accept and dismiss.",
-            [], "null", false, allowInScripts: false, category: "Mix"),
+            [], "null", false) { AllowInScripts = false, Category = "Mix" },
             _ =>
             {
                 // The command returns null.
@@ -994,7 +979,7 @@ public static partial class DawCommands
             "automix.snooze", "Snooze Auto Mix Suggestion",
             "Hide a suggestion until it gets worse (its severity 0.1 over what it is now).",
             [Param("id", CommandParamType.String, "The suggestion's id.", required: true)],
-            "null", false, category: "Mix"),
+            "null", false) { Category = "Mix" },
             a =>
             {
                 // Snoozing does not change the project.
@@ -1005,7 +990,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.sectionScores", "Auto Mix Scores by Section",
             "Each part of the song scored from the suggestions that sound in it, with the worst of them.",
-            [], "{ sections: [{ name, start, end, score, worst }] }", false, category: "Mix"),
+            [], "{ sections: [{ name, start, end, score, worst }] }", false) { Category = "Mix" },
             _ => new JsonObject
             {
                 ["sections"] = new JsonArray([.. s.AutoMixSectionScores().Select(x => (JsonNode)new JsonObject
@@ -1019,7 +1004,7 @@ public static partial class DawCommands
             "automix.cardHistory", "Auto Mix Card History",
             "A suggestion's severity in each analysis kept, oldest first (null — not on that list).",
             [Param("id", CommandParamType.String, "The suggestion's id.", required: true)],
-            "{ history: [{ index, severity }] }", false, category: "Mix"),
+            "{ history: [{ index, severity }] }", false) { Category = "Mix" },
             a => new JsonObject
             {
                 ["history"] = new JsonArray([.. s.AutoMixCardHistory(a.String("id")).Select(h => (JsonNode)new JsonObject
@@ -1035,8 +1020,7 @@ public static partial class DawCommands
             "Accept the most serious safe suggestion, analyze again, and go on until the score reaches the target (or nothing safe is left, or the steps run out); a step that lowered the score is undone.",
             [Param("target", CommandParamType.Integer, "1…100; default the project's goal."),
              Param("steps", CommandParamType.Integer, "At most this many steps (1…12, default 12).")],
-            "{ steps: [{ card, title, before, after, kept }], score } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            "{ steps: [{ card, title, before, after, kept }], score } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // Argument errors are thrown inside the try, but only cancellation is caught, so
@@ -1069,7 +1053,7 @@ public static partial class DawCommands
             "automix.whatIf", "Auto Mix What If",
             "What moving a track's fader would do, from the analysis without a render: its level, the mix's loudness, and its distance from the plan's target before and after.",
             [TrackIdParam, Param("db", CommandParamType.Number, "The move, −24…24 dB.", required: true)],
-            "{ levelNow, levelThen, target, mixNow, mixThen, offNow, offThen } or null", false, category: "Mix"),
+            "{ levelNow, levelThen, target, mixNow, mixThen, offNow, offThen } or null", false) { Category = "Mix" },
             a => s.AutoMixFaderWhatIf(a.Id("trackId"), a.Number("db")) is { } w
                 ? new JsonObject
                 {
@@ -1082,7 +1066,7 @@ public static partial class DawCommands
             "automix.exportJson", "Export Auto Mix Analysis",
             "Write the analysis as JSON: the mix, every heard track (role, level, fader, bands, width, target), the suggestions and the score.",
             [Param("path", CommandParamType.String, "The .json file.", required: true)],
-            "{ path }", false, allowInScripts: false, category: "Mix"),
+            "{ path }", false) { AllowInScripts = false, Category = "Mix" },
             a =>
             {
                 // The path is used as given; no extension is added.
@@ -1094,7 +1078,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.loudnessCurve", "Auto Mix Track Loudness",
             "A track's level each beat as the last analysis heard it (silent beats left out).",
-            [TrackIdParam], "{ points: [{ beat, db }] }", false, category: "Mix"),
+            [TrackIdParam], "{ points: [{ beat, db }] }", false) { Category = "Mix" },
             a => new JsonObject
             {
                 ["points"] = new JsonArray([.. s.AutoMixLoudnessOverSong(a.Id("trackId")).Select(p => (JsonNode)new JsonObject { ["beat"] = p.Beat, ["db"] = p.Db })]),
@@ -1103,7 +1087,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.preflight", "Auto Mix Pre-flight",
             "What to look at before export: analyzed as it is, true peak under −1 dBTP, mono, mutes and solos, the export tail, serious suggestions, the limiter last; each with the card that fixes it.",
-            [], "{ ready, checks: [{ id, title, ok, detail, card }] }", false, category: "Mix"),
+            [], "{ ready, checks: [{ id, title, ok, detail, card }] }", false) { Category = "Mix" },
             _ =>
             {
                 // The checks are read once, so "ready" and the list agree.
@@ -1125,7 +1109,7 @@ public static partial class DawCommands
             "How strongly a suggestion's fix goes in when it is accepted or heard: 0.5…1.5 (its fader steps, gains, sends and parameter steps scaled). Kept until another project opens.",
             [Param("id", CommandParamType.String, "The suggestion's id.", required: true),
              Param("strength", CommandParamType.Number, "0.5…1.5; 1 — as offered.", required: true)],
-            "{ strength }", false, category: "Mix"),
+            "{ strength }", false) { Category = "Mix" },
             a =>
             {
                 // The range is checked by the session.
@@ -1137,8 +1121,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.references", "Auto Mix Reference Library",
             "The references loaded so far, the latest first, and whether each file is still there.",
-            [], "{ references: [{ path, name, exists }] }", false,
-            allowInScripts: false, category: "Mix"),
+            [], "{ references: [{ path, name, exists }] }", false) { AllowInScripts = false, Category = "Mix" },
             _ => new JsonObject
             {
                 ["references"] = new JsonArray([.. s.AutoMixReferenceLibrary.Select(x => (JsonNode)new JsonObject
@@ -1152,7 +1135,7 @@ public static partial class DawCommands
             "automix.useReference", "Use Auto Mix Reference",
             "Load a reference from the library into Auto Mix (the meter holding the reference, else a Loudness Meter added at the end of the Master). One Undo step.",
             [Param("path", CommandParamType.String, "The reference file.", required: true)],
-            "{ path }", true, allowInScripts: false, category: "Mix"),
+            "{ path }", true) { AllowInScripts = false, Category = "Mix" },
             a =>
             {
                 // The path is used as given.
@@ -1165,7 +1148,7 @@ public static partial class DawCommands
             "automix.forgetReference", "Forget Auto Mix Reference",
             "Take a reference off the library (the file stays).",
             [Param("path", CommandParamType.String, "The reference file.", required: true)],
-            "{ references }", false, allowInScripts: false, category: "Mix"),
+            "{ references }", false) { AllowInScripts = false, Category = "Mix" },
             a =>
             {
                 // Returns how many references are left.
@@ -1176,14 +1159,14 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.colorByRole", "Colour Tracks by Role",
             "Colour every track that has a role (chosen or heard) in its role's colour, as Mix Space draws them by role. One Undo step.",
-            [], "{ changed }", true, category: "Mix"),
+            [], "{ changed }", true) { Category = "Mix" },
             _ => new JsonObject { ["changed"] = s.ColorTracksByRole() });
         // Versions are made from the analysis roles.
         r.Register(new CommandInfo(
             "automix.deliverables", "Add Auto Mix Deliverables",
             "Add the usual versions of the mix to the render queue from the analysis's roles: main, instrumental (vocals muted), acappella (only vocals and returns), vocalup / vocaldown (vocals ±1 dB), tv (the lead vocal muted). One Undo step.",
             [Param("versions", CommandParamType.Json, "[\"main\", \"instrumental\", …]; default all.")],
-            "{ jobs }", true, category: "Mix"),
+            "{ jobs }", true) { Category = "Mix" },
             a => new JsonObject
             {
                 ["jobs"] = new JsonArray([.. s.AddAutoMixDeliverables(a.Has("versions") ? (a.Json("versions") as JsonArray)?.Select(n => n?.GetValue<string>() ?? "").ToList() : null).Select(n => (JsonNode)n)]),
@@ -1192,7 +1175,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.scoreBreakdown", "Auto Mix Score Breakdown",
             "Where the mix score comes from: the points each kind of suggestion takes from 100, the most first, and how many there are.",
-            [], "{ score, kinds: [{ kind, points, cards }] } or null", false, category: "Mix"),
+            [], "{ score, kinds: [{ kind, points, cards }] } or null", false) { Category = "Mix" },
             _ => s.AutoMix is not { Stale: false } mix ? null : new JsonObject
             {
                 ["score"] = mix.Score,
@@ -1206,7 +1189,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.revert", "Revert to Before Auto Mix",
             "Go back to the mix as it was before Auto Mix first changed the project: every track there was then takes back its fader, pan, sends, devices, automation and output, the Master too; returns and groups Auto Mix made go; clips stay. One Undo step.",
-            [], "{ reverted }", true, category: "Mix"),
+            [], "{ reverted }", true) { Category = "Mix" },
             _ =>
             {
                 // The answer is always true once no exception is thrown.
@@ -1218,8 +1201,7 @@ public static partial class DawCommands
             "automix.acceptKind", "Accept Auto Mix Suggestions by Kind",
             "Analyze if needed, then accept every suggestion of one kind (tone, edit, return, image, …) with its first fix, one step, one render after them.",
             [Param("kind", CommandParamType.String, "headroom, lowend, conflict, balance, depth, lowcut, widelows, space, section, tone, return, image, sibilance, bus or edit.", required: true)],
-            "{ accepted } or { cancelled: true }", false,
-            allowInScripts: false, category: "Mix"),
+            "{ accepted } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // Names are matched to the enum ignoring case. TryParse also accepts numeric
@@ -1245,7 +1227,7 @@ public static partial class DawCommands
              Param("to", CommandParamType.String, "The snapshot at the end.", required: true),
              Param("start", CommandParamType.Number, "First beat.", required: true),
              Param("end", CommandParamType.Number, "Last beat.", required: true)],
-            "{ lanes }", true, category: "Mix"),
+            "{ lanes }", true) { Category = "Mix" },
             a =>
             {
                 // What lanes holds is the value GlideMixSnapshots returns.
@@ -1257,7 +1239,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.trackStory", "Auto Mix Track Story",
             "What Auto Mix knows of a track: its role and why, loudness, fader, six bands, width, place, the suggestions naming it and the fixes accepted on it.",
-            [TrackIdParam], "{ name, role, roleByUser, why, lufs, faderDb, bands, correlation, place, locked, cards, accepted } or null", false, category: "Mix"),
+            [TrackIdParam], "{ name, role, roleByUser, why, lufs, faderDb, bands, correlation, place, locked, cards, accepted } or null", false) { Category = "Mix" },
             a => s.AutoMixTrackStoryOf(a.Id("trackId")) is { } story ? new JsonObject
             {
                 ["name"] = story.Name,
@@ -1278,7 +1260,7 @@ public static partial class DawCommands
             "automix.setNote", "Note on Auto Mix Suggestion",
             "Write a note on a suggestion (by its id), kept with the project and shown on its card and in the report; no text — the note goes. One Undo step.",
             [Param("id", CommandParamType.String, "The suggestion's id.", required: true), Param("note", CommandParamType.String, "Up to 500 characters; omit to remove.")],
-            "{ note }", true, category: "Mix"),
+            "{ note }", true) { Category = "Mix" },
             a =>
             {
                 // A missing note passes null, which removes it.
@@ -1291,7 +1273,7 @@ public static partial class DawCommands
             "automix.exportStems", "Export Auto Mix Stems",
             "Render the mix as stems by role — Drums, Bass, Music, Vocals, FX and the Returns — into a folder (32-bit float WAVs, each starting at the same frame).",
             [Param("folder", CommandParamType.String, "Where to write them.", required: true)],
-            "{ files }", false, allowInScripts: false, category: "Mix"),
+            "{ files }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // Several renders, so the export can be cancelled.
@@ -1310,7 +1292,7 @@ public static partial class DawCommands
             "automix.saveSnapshot", "Save Mix Snapshot",
             "Keep the whole mix as it is now under a name — faders, pans, sends, devices, automation, mutes and solos of every track and the Master, not the clips — to compare with others (kept until another project opens). The project does not change.",
             [Param("name", CommandParamType.String, "1–40 characters; the same name replaces it.", required: true)],
-            "{ snapshots }", false, category: "Mix"),
+            "{ snapshots }", false) { Category = "Mix" },
             a =>
             {
                 // The same name replaces the old snapshot.
@@ -1324,7 +1306,7 @@ public static partial class DawCommands
             "Put a mix snapshot back: every track it knows takes its fader, pan, sends, devices, automation, mute and solo, the Master its own; clips and tracks made since stay. With trackIds only those tracks (the Master by its id). One Undo step.",
             [Param("name", CommandParamType.String, "The snapshot.", required: true),
              Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — all and the Master.")],
-            "{ recalled }", true, category: "Mix"),
+            "{ recalled }", true) { Category = "Mix" },
             a =>
             {
                 // A null list means every track and the Master.
@@ -1337,7 +1319,7 @@ public static partial class DawCommands
             "automix.hearSnapshot", "Hear Mix Snapshot",
             "Hear a snapshot instead of the mix, at the loudness of the mix now when Auto Mix heard both (no Undo step, the project does not change); no name — the mix again.",
             [Param("name", CommandParamType.String, "The snapshot; omit for the mix.")],
-            "{ hearing, matchDb }", false, category: "Mix"),
+            "{ hearing, matchDb }", false) { Category = "Mix" },
             a =>
             {
                 // A missing name turns snapshot listening off.
@@ -1352,7 +1334,7 @@ public static partial class DawCommands
             "automix.compareSnapshots", "Compare Mix Snapshots",
             "What differs between two snapshots, or a snapshot and the mix now: each track's fader, pan, sends, devices, device settings, automation, mute and solo, and the Master's.",
             [Param("a", CommandParamType.String, "A snapshot.", required: true), Param("b", CommandParamType.String, "Another; default — the mix now.")],
-            "{ differences: [{ trackId, track, what, from, to }] }", false, category: "Mix"),
+            "{ differences: [{ trackId, track, what, from, to }] }", false) { Category = "Mix" },
             a => new JsonObject
             {
                 ["differences"] = new JsonArray([.. s.CompareMixSnapshots(a.String("a"), a.Has("b") ? a.String("b") : null).Select(d =>
@@ -1364,7 +1346,7 @@ public static partial class DawCommands
             "A snapshot for each part of the song: each item names a beat inside a section and a snapshot; the section takes the snapshot's faders, pans and sends as automation, with a short ramp in and out (devices stay). One Undo step.",
             [Param("parts", CommandParamType.Json, "[{ at, snapshot }]: a beat in the section and the snapshot's name.", required: true),
              Param("fade", CommandParamType.Number, "Beats of the ramp in and out (default 0.25).")],
-            "{ sections: [{ start, end, snapshot }] }", true, category: "Mix"),
+            "{ sections: [{ start, end, snapshot }] }", true) { Category = "Mix" },
             a =>
             {
                 // A missing list, an empty list, or a non-array is rejected before anything
@@ -1390,7 +1372,7 @@ public static partial class DawCommands
             "automix.speaker", "Hear on a Speaker",
             "Hear the mix as a speaker plays it — phone, laptop, earbuds, car or club (mono) — by an EQ at the end of the Master for playback only (no Undo step, nothing saved); no speaker — as it is. Answers with the heard tracks that speaker takes 6 dB or more from, beyond the mix as a whole.",
             [Param("speaker", CommandParamType.String, "phone, laptop, earbuds, car or club; omit for none.")],
-            "{ speaker, losses: [{ trackId, name, db }] }", false, category: "Mix"),
+            "{ speaker, losses: [{ trackId, name, db }] }", false) { Category = "Mix" },
             a =>
             {
                 // A missing speaker turns the EQ off.
@@ -1413,7 +1395,7 @@ public static partial class DawCommands
             "project.setExportTail", "Set Export Tail",
             "Seconds an export runs past the last clip, for reverb and echo tails (0…60); omit for the export window's own 1 s. Saved with the project; one Undo step.",
             [Param("seconds", CommandParamType.Number, "0…60; omit to clear.")],
-            "{ seconds }", true, category: "Mix"),
+            "{ seconds }", true) { Category = "Mix" },
             a =>
             {
                 // Null clears the tail.
@@ -1426,7 +1408,7 @@ public static partial class DawCommands
             "automix.deleteSnapshot", "Delete Mix Snapshot",
             "Forget a mix snapshot.",
             [Param("name", CommandParamType.String, "The snapshot.", required: true)],
-            "{ snapshots }", false, category: "Mix"),
+            "{ snapshots }", false) { Category = "Mix" },
             a =>
             {
                 // The list of names after the delete.
@@ -1439,7 +1421,7 @@ public static partial class DawCommands
             "Lock a track from Auto Mix (no card about it, no move in its plan, no rack from Apply All), or unlock it. Kept with the project; one Undo step.",
             [TrackIdParam,
              Param("locked", CommandParamType.Boolean, "Locked (true) or not.", required: true)],
-            "{ locked }", true, category: "Mix"),
+            "{ locked }", true) { Category = "Mix" },
             a =>
             {
                 // The stored value is read back from the track.
@@ -1453,7 +1435,7 @@ public static partial class DawCommands
             "Keep a track's devices (not its Mix Space, at most 16) as your own chain for a role (default the track's role): Apply All puts it on the tracks of that role in every project.",
             [TrackIdParam,
              Param("role", CommandParamType.String, "A role id; default — the track's.")],
-            "{ devices, roles }", false, allowInScripts: false, category: "Mix"),
+            "{ devices, roles }", false) { AllowInScripts = false, Category = "Mix" },
             a =>
             {
                 // A null role means the track's own role; n is the number of devices saved.
@@ -1466,7 +1448,7 @@ public static partial class DawCommands
             "automix.deleteRoleChain", "Delete Auto Mix Role Chain",
             "Forget your own chain for a role: Apply All goes back to its own rack for it.",
             [Param("role", CommandParamType.String, "A role id.", required: true)],
-            "{ roles }", false, allowInScripts: false, category: "Mix"),
+            "{ roles }", false) { AllowInScripts = false, Category = "Mix" },
             a =>
             {
                 // An unknown role is left to the session.
@@ -1478,7 +1460,7 @@ public static partial class DawCommands
             "automix.dismiss", "Dismiss Auto Mix Suggestion",
             "Take one suggestion off the list until the list is restored. The project does not change.",
             [Param("id", CommandParamType.String, "The suggestion's id.", required: true)],
-            "null", false, category: "Mix"),
+            "null", false) { Category = "Mix" },
             a =>
             {
                 // The command returns null.
@@ -1489,7 +1471,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.restoreDismissed", "Restore Auto Mix Suggestions",
             "Bring the dismissed suggestions back.",
-            [], "null", false, category: "Mix"),
+            [], "null", false) { Category = "Mix" },
             _ =>
             {
                 // The command returns null.
@@ -1503,9 +1485,7 @@ public static partial class DawCommands
             [Param("levels", CommandParamType.Boolean, "Set the faders (default true)."),
              Param("space", CommandParamType.Boolean, "Set the pans, places and room sends (default true)."),
              Param("trackIds", CommandParamType.Json, "Only these tracks (default all in the plan).")],
-            "{ before, after, rolesBefore, rolesAfter, conflictsBefore, conflictsAfter, plan, renders, racks } or { cancelled: true }",
-            allowInScripts: false,
-            category: "Mix"),
+            "{ before, after, rolesBefore, rolesAfter, conflictsBefore, conflictsAfter, plan, renders, racks } or { cancelled: true }") { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // trackIds is parsed as in automix.apply: a non-array, or a null or non-number
@@ -1533,7 +1513,7 @@ public static partial class DawCommands
             "automix.compare", "Compare Auto Mix",
             "Turn every Auto Mix rack off to hear the tracks without them, at the same level, or on again. Faders and places stay.",
             [Param("off", CommandParamType.Boolean, "Racks off (true) or on.", required: true)],
-            "null", true, category: "Mix"),
+            "null", true) { Category = "Mix" },
             a =>
             {
                 // The command returns null.
@@ -1544,7 +1524,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.remove", "Remove Auto Mix",
             "Delete every device Auto Mix added: racks and accepted suggestions. Faders and places stay.",
-            [], "null", true, category: "Mix"),
+            [], "null", true) { Category = "Mix" },
             _ =>
             {
                 // The command returns null.
@@ -1555,7 +1535,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.cancel", "Cancel Auto Mix",
             "Stop the running Auto Mix analysis or render; the project stays as it was unless Apply has already changed it.",
-            [], "null", false, category: "Mix"),
+            [], "null", false) { Category = "Mix" },
             _ =>
             {
                 // Calling it when nothing is running is left to the session.

@@ -43,7 +43,7 @@ public static partial class DawCommands
         r.Register(new("clip.setCrossfade", "Set Audio Crossfade",
             "Set a linked crossfade between neighbouring audio clips; zero removes it.",
             [trackIdParam, Param("leftClipId", Size.Integer, "Left clip id.", true), Param("rightClipId", Size.Integer, "Right clip id.", true), Param("length", Size.Number, "Length in beats;0 removes.", true)],
-            Undo: true), a =>
+            Undoable: true), a =>
             {
                 // A length of 0 removes the crossfade, according to the parameter text.
                 s.SetAudioCrossfade(a.Id("trackId"), a.Id("leftClipId"), a.Id("rightClipId"), a.Number("length"));
@@ -53,7 +53,7 @@ public static partial class DawCommands
             "Set matching linear/equal-power fade curves on a linked audio pair.",
             [trackIdParam, Param("leftClipId", Size.Integer, "Left clip id.", true), Param("rightClipId", Size.Integer, "Right clip id.", true),
              Param("shape", Size.String, "linear or equalPower.", true), Param("curve", Size.Number, "Symmetric easing-1..1; omit to retain.")],
-            Undo: true), a =>
+            Undoable: true), a =>
         {
             // Shape names are matched exactly and are case-sensitive. Any other text is rejected
             // before the session is called.
@@ -72,20 +72,20 @@ public static partial class DawCommands
             [trackIdParam, Param("name", Size.String, "Optional name.")], "{id}", true), a =>
             new JsonObject { ["id"] = s.CaptureTake(a.Id("trackId"), a.Has("name") ? a.String("name") : null) });
         r.Register(new("takes.rename", "Rename Take", "Rename an archived take.",
-            [trackIdParam, Param("takeId", Size.Integer, "Take id.", true), Param("name", Size.String, "Name.", true)], Undo: true), a =>
+            [trackIdParam, Param("takeId", Size.Integer, "Take id.", true), Param("name", Size.String, "Name.", true)], Undoable: true), a =>
         {
             s.RenameTake(a.Id("trackId"), a.Id("takeId"), a.String("name"));
             return null;
         });
         r.Register(new("takes.delete", "Delete Take", "Remove a lane; promoted clips remain in the arrangement.",
-            [trackIdParam, Param("takeId", Size.Integer, "Take id.", true)], Undo: true), a =>
+            [trackIdParam, Param("takeId", Size.Integer, "Take id.", true)], Undoable: true), a =>
         {
             s.DeleteTake(a.Id("trackId"), a.Id("takeId"));
             return null;
         });
         r.Register(new("takes.comp", "Comp Take Range", "Replace an arrangement range from a take, preserving originals and gaps.",
             [trackIdParam, Param("takeId", Size.Integer, "Take id.", true), Param("start", Size.Number, "Range start beat.", true),
-             Param("end", Size.Number, "Range end beat.", true)], Undo: true), a =>
+             Param("end", Size.Number, "Range end beat.", true)], Undoable: true), a =>
         {
             s.CompTakeRange(a.Id("trackId"), a.Id("takeId"), a.Number("start"), a.Number("end"));
             return null;
@@ -226,7 +226,7 @@ public static partial class DawCommands
             });
         r.Register(new("tempo.setEnabled", "Enable Tempo Map",
             "Toggle the map; enabling an empty map creates beat 0.",
-            [Param("enabled", Size.Boolean, "Enable.", true)], Undo: true), a =>
+            [Param("enabled", Size.Boolean, "Enable.", true)], Undoable: true), a =>
         {
             s.SetTempoMapEnabled(a.Boolean("enabled"));
             return null;
@@ -240,7 +240,7 @@ public static partial class DawCommands
             "Move a point or edit BPM; beat 0 is pinned.",
             [Param("id", Size.Integer, "Point id.", true), Param("beat", Size.Number, "Beat."), Param("bpm", Size.Number, "BPM."),
              Param("shape", Size.String, "Step / Linear / Exponential / Bezier.")],
-            Undo: true), a =>
+            Undoable: true), a =>
         {
             // Each omitted field is passed as null. A shape that is present is validated before
             // the session is called.
@@ -252,7 +252,7 @@ public static partial class DawCommands
             "Set outgoing Bezier handles; X is segment fraction 0..1, BPM 20..999. Reset restores a straight control polygon.",
             [Param("id", Size.Integer, "Point id.", true), Param("control1X", Size.Number, "First handle fraction."),
              Param("control1Bpm", Size.Number, "First handle BPM."), Param("control2X", Size.Number, "Second handle fraction."),
-             Param("control2Bpm", Size.Number, "Second handle BPM."), Param("reset", Size.Boolean, "Restore default handles.")], Undo: true), a =>
+             Param("control2Bpm", Size.Number, "Second handle BPM."), Param("reset", Size.Boolean, "Restore default handles.")], Undoable: true), a =>
         {
             // An omitted handle value is passed as null. An omitted reset counts as false.
             s.SetTempoCurve(a.Id("id"), a.Has("control1X") ? a.Number("control1X") : null,
@@ -261,19 +261,19 @@ public static partial class DawCommands
             return null;
         });
         r.Register(new("tempo.removePoint", "Delete Tempo Point",
-            "Delete a point after beat 0.", [Param("id", Size.Integer, "Point id.", true)], Undo: true), a =>
+            "Delete a point after beat 0.", [Param("id", Size.Integer, "Point id.", true)], Undoable: true), a =>
         {
             s.RemoveTempoPoint(a.Id("id"));
             return null;
         });
         r.Register(new("tempo.clear", "Clear Tempo Map",
-            "Remove points and disable automation.", Undo: true), _ =>
+            "Remove points and disable automation.", Undoable: true), _ =>
         {
             s.ClearTempoMap();
             return null;
         });
         r.Register(new("tempo.setPoints", "Set Tempo Map",
-            "Replace map with sorted points starting at 0.", [Param("points", Size.Json, "[{beat,bpm,shape?}]", true)], Undo: true), a =>
+            "Replace map with sorted points starting at 0.", [Param("points", Size.Json, "[{beat,bpm,shape?}]", true)], Undoable: true), a =>
         {
             // Each element becomes a new point with id 0. Missing control X fractions default to
             // 1/3 and 2/3, and missing control BPMs stay null. A missing shape defaults to Step. A

@@ -20,7 +20,7 @@ public static partial class DawCommands
             [TrackIdParam, Param("hidden", CommandParamType.Boolean, "Hidden.", required: true)]),
             a => { s.SetTrackHidden(a.Id("trackId"), a.Boolean("hidden")); return null; });
         r.Register(new CommandInfo("track.showAll", "Show All Tracks",
-            "Show every hidden track.", [], output: "{ count }"), _ => new JsonObject { ["count"] = s.ShowAllTracks() });
+            "Show every hidden track.", [], Result: "{ count }"), _ => new JsonObject { ["count"] = s.ShowAllTracks() });
         r.Register(new CommandInfo("track.alternatives", "Track Alternatives",
             "The track's alternatives (as in Logic): other versions of its arrangement clips.",
             [TrackIdParam], "{ alternatives: [{ id, name, clips, active }] }", false),
@@ -46,7 +46,7 @@ public static partial class DawCommands
             [TrackIdParam,
              Param("duplicate", CommandParamType.Boolean, "Copy the current clips (default true).", required: false),
              Param("name", CommandParamType.String, "Name (default A, B, C…).", required: false)],
-            output: "{ id }"),
+            Result: "{ id }"),
             a => new JsonObject
             {
                 ["id"] = s.NewTrackAlternative(a.Id("trackId"),
@@ -185,7 +185,7 @@ public static partial class DawCommands
              Param("at", CommandParamType.Number, "Beat (default: the insert marker).", required: false),
              Param("trackId", CommandParamType.Integer, "A MIDI track with a Riser to use (default: the kind's track, created when missing).", required: false),
              Param("audio", CommandParamType.Boolean, "Bounce it to an audio track (default false: a playable Riser).", required: false)],
-            output: "{ trackId, clipId }") { AllowInScripts = false },
+            Result: "{ trackId, clipId }") { AllowInScripts = false },
             a =>
             {
                 var (trackId, clipId) = s.GenerateTransition(a.String("kind")!, a.Number("bars"),
@@ -199,7 +199,7 @@ public static partial class DawCommands
             [Param("riserBars", CommandParamType.Number, "Longest riser in bars (default 8).", required: false),
              Param("riser", CommandParamType.String, "Riser kind (default Noise Riser; empty — none).", required: false),
              Param("impact", CommandParamType.String, "Impact kind (default Impact; empty — none).", required: false)],
-            output: "{ drops }") { AllowInScripts = false },
+            Result: "{ drops }") { AllowInScripts = false },
             a =>
             {
                 // A riser of at most 8 bars by default; the value is the longest allowed, so
@@ -281,7 +281,7 @@ public static partial class DawCommands
             "Read a Scala scale file (.scl) and an optional keyboard mapping (.kbm) as the project tuning.",
             [Param("path", CommandParamType.String, "Path of the .scl file.", required: true),
              Param("keyboard", CommandParamType.String, "Path of a .kbm file.", required: false)],
-            output: "{ name }") { AllowInScripts = false },
+            Result: "{ name }") { AllowInScripts = false },
             a => new JsonObject
             {
                 ["name"] = s.ImportScala(a.String("path")!, a.Has("keyboard") ? a.String("keyboard") : null).Name,

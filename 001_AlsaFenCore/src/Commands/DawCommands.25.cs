@@ -22,7 +22,7 @@ public static partial class DawCommands
         r.Register(
             new CommandInfo("volumeshaper.curve", "Volume Shaper Curve",
                 "The points of a lane, sorted by x: [[x, y, curve], …].", [TrackIdParam, laneParam, laneKey],
-                "{ points: [[x, y, curve], …] }", AppliesEdits: false),
+                "{ points: [[x, y, curve], …] }", Undoable: false),
             a =>
             {
                 (_, VolumeShaperLane lane) = Shaper(s, a);
@@ -116,7 +116,7 @@ public static partial class DawCommands
         r.Register(
             new CommandInfo("volumeshaper.shapes", "Volume Shaper Shapes",
                 "The shape library and the trance-gate patterns.", [],
-                "{ shapes: [{ name, rate }], patterns: [{ name, steps }] }", AppliesEdits: false),
+                "{ shapes: [{ name, rate }], patterns: [{ name, steps }] }", Undoable: false),
             _ => new JsonObject
             {
                 ["shapes"] = new JsonArray(VolumeShaperLayout.Shapes.Select(sh => (JsonNode)new JsonObject

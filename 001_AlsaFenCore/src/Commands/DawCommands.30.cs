@@ -15,34 +15,34 @@ public static partial class DawCommands
             // persistence/review.
             r.Register(new CommandInfo("ClipHitpointsSetDetection", "Store Hitpoint Detection Settings",
                 "Hitpoints: stores the detection sensitivity / grid on a clip for persistence and review. The detection itself runs in the platform's Audio Tools dialog through the engine's natively interruptible detector; slicing uses the review list via SliceAtHitpoints. Transactional; one Undo.",
-                [new("trackId", "Track id"), new("clipId", "Clip id"), new("sensitivity", "Sensitivity", "number"), new("grid", "Grid", "number", DefaultValue: 0, Description: "0 = Off, 0.25 = 16th … 4 = bar.")], "null", Mutates: true)
+                [new("trackId", "Track id"), new("clipId", "Clip id"), new("sensitivity", "Sensitivity", "number"), new("grid", "Grid", "number", DefaultValue: 0, Description: "0 = Off, 0.25 = 16th … 4 = bar.")], "null", Undoable: true)
                 { AllowInScripts = true }, a => HitpointsSet(s, a));
             r.Register(new("ClipHitpointsGet", "Get Hitpoint Review State", "Hitpoints: returns the kept candidates (seconds, beat, manual flag, level dB) plus the clip's stored sensitivity/grid settings.",
-                [new("trackId", "Track id"), new("clipId", "Clip id")], "{ sensitivity, grid, hitpoints: [{ seconds, beat, manual, levelDb }] }", Mutates: false)
+                [new("trackId", "Track id"), new("clipId", "Clip id")], "{ sensitivity, grid, hitpoints: [{ seconds, beat, manual, levelDb }] }", Undoable: false)
                 { AllowInScripts = true }, a => HitpointsGet(s, a));
             r.Register(new("HitpointAdd", "Add Hitpoint", "Hitpoints: add a manual transient at a beat (protected from every rebuild) — straight into the session's review list. Pair with ClipHitpointsGet to read the updated list.",
-                [new("trackId", "Track id"), new("clipId", "Clip id"), new("beat", "Beat")], "{ seconds: number }", Mutates: true)
+                [new("trackId", "Track id"), new("clipId", "Clip id"), new("beat", "Beat")], "{ seconds: number }", Undoable: true)
             { AllowInScripts = true }, a => HitpointsAdd(s, a));
             r.Register(new("HitpointMove", "Move Hitpoint", "Hitpoints: move a review-list transient to a beat; the session refreshes.",
-                [new("trackId", "Track id"), new("clipId", "Clip id"), new("seconds", "The hitpoint's current position (seconds)"), new("beat", "Target beat")], "{ seconds }", Mutates: true)
+                [new("trackId", "Track id"), new("clipId", "Clip id"), new("seconds", "The hitpoint's current position (seconds)"), new("beat", "Target beat")], "{ seconds }", Undoable: true)
             { AllowInScripts = true }, a => HitpointsMove(s, a));
             r.Register(new CommandInfo("HitpointRemove", "Remove Hitpoint", "Hitpoints: discard a review-list transient (silent no-op for an unknown position).",
-                [new("trackId", "Track id"), new("clipId", "Clip id"), new("seconds", "The hitpoint's position (seconds)")], "null", Mutates: true)
+                [new("trackId", "Track id"), new("clipId", "Clip id"), new("seconds", "The hitpoint's position (seconds)")], "null", Undoable: true)
             { AllowInScripts = true }, a => HitpointsRemove(s, a));
             r.Register(new CommandInfo("ClipHitpointsReset", "Reset Hitpoints", "Hitpoints: empty the review list and clear manual protections for the clip.",
-                [new("trackId", "Track id"), new("clipId", "Clip id")], "null", Mutates: true)
+                [new("trackId", "Track id"), new("clipId", "Clip id")], "null", Undoable: true)
             { AllowInScripts = true }, a => HitpointsReset(s, a));
             r.Register(new("ClipHitpointsSlice", "Slice At Hitpoints", "Hitpoints: split the clip at every enabled hitpoint in its review list in ONE transaction — one undo step, crossfade joins and hook names preserved. Returns the portions' clip ids in order.",
-                [new("trackId", "Track id"), new("clipId", "Clip id")], "{ clipIds }", Mutates: true)
+                [new("trackId", "Track id"), new("clipId", "Clip id")], "{ clipIds }", Undoable: true)
             { AllowInScripts = true }, a => HitpointsSlice(s, a));
             r.Register(new("ClipHitpointsToWarp", "Hitpoints To Warp Markers", "Hitpoints: convert the clip's candidates to one-beat warp markers (compat: wraps MarkersFromOnsets). Transactional; one Undo.",
-                [new("trackId", "Track id"), new("clipId", "Clip id"), new("quantize", "Quantize", "number", DefaultValue: 0, Description: "Grid in beats; 0 = off."), new("strength", "Quantize Strength", "number", DefaultValue: 1)], "{ added }", Mutates: true)
+                [new("trackId", "Track id"), new("clipId", "Clip id"), new("quantize", "Quantize", "number", DefaultValue: 0, Description: "Grid in beats; 0 = off."), new("strength", "Quantize Strength", "number", DefaultValue: 1)], "{ added }", Undoable: true)
             { AllowInScripts = true }, a => HitpointsToWarp(s, a));
             r.Register(new("ClipHitpointsToMidi", "Hitpoints To MIDI Notes", "Hitpoints: emit a one-note-per-hit MIDI clip on a new instrument track placed BELOW the source, routed from the source track. The source audio clip is left untouched and its per-clip beat links are re-targeted. Transactional; one Undo.",
-                [new("trackId", "Track id"), new("clipId", "Clip id"), new("pitch", "Pitch", "integer", DefaultValue: 36, Description: "MIDI note number (0-127, 36 = C1 kick)."), new("dynamicVelocity", "Dynamic Velocity", "boolean", DefaultValue: true, Description: "Map level dB → velocity; off = fixed 100."), new("noteLength", "Note Length", "number", DefaultValue: 0.25, Description: "Beats; 0/negative = until the next hit.")], "{ trackId, clipId }", Mutates: true)
+                [new("trackId", "Track id"), new("clipId", "Clip id"), new("pitch", "Pitch", "integer", DefaultValue: 36, Description: "MIDI note number (0-127, 36 = C1 kick)."), new("dynamicVelocity", "Dynamic Velocity", "boolean", DefaultValue: true, Description: "Map level dB → velocity; off = fixed 100."), new("noteLength", "Note Length", "number", DefaultValue: 0.25, Description: "Beats; 0/negative = until the next hit.")], "{ trackId, clipId }", Undoable: true)
             { AllowInScripts = true }, a => HitpointsToMidi(s, a));
             r.Register(new("ClipHitpointsToMarkers", "Hitpoints To Project Markers", "Hitpoints: one project marker per KEPT candidate (enabled && !removed), skipping occupied labels. Transactional; one Undo.",
-                [new("trackId", "Track id"), new("clipId", "Clip id")], "{ count }", Mutates: true)
+                [new("trackId", "Track id"), new("clipId", "Clip id")], "{ count }", Undoable: true)
             { AllowInScripts = true }, a => HitpointsToMarkers(s, a));
         }
 
@@ -55,37 +55,37 @@ public static partial class DawCommands
                 new Param("channel", "Channel", "integer", Description: "0-indexed channel; omit for all channels."),
                 new Param("frame", "Frame", "number", DefaultValue: 0, Description: "Starting source-sample position; rounded down and clamped to zero.")
             ],
-            "null", Mutates: true){ AllowInScripts = true },
+            "null", Undoable: true){ AllowInScripts = true },
             a => WaveformSet(s, a));
 
         // Clear Waveform — discard every waveform override on the clip.
         r.Register(new("SelectedClipWaveformClear", "Clear Waveform", "Clear every waveform draw-edit override on the clip in one transaction; rendering reverts to the pristine pyramid.",
-            [new Param("trackId", "Track id"), new Param("clipId", "Clip id")], "null", Mutates: true)
+            [new Param("trackId", "Track id"), new Param("clipId", "Clip id")], "null", Undoable: true)
             { AllowInScripts = true }, a => WaveformClear(s, a));
 
         // Audio Tools commands (Vari-Audio).
         r.Register(new("SelectedClipVariAudioEnabled", "Set Vari-Audio Enabled", "Enable or bypass Vari-Audio tuning for a clip without clearing its correction data.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("enabled", "Enabled", "boolean")], "null", Mutates: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("enabled", "Enabled", "boolean")], "null", Undoable: true)
             { AllowInScripts = true }, a => VariEnabled(s, a));
 
         r.Register(new("SelectedClipVariQuantize", "Quantize Vari-Audio Pitch", "Snap Vari-Audio segment pitch to the equal-tempered grid, or straighten all voiced segments when no segment is selected.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Mutates: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Undoable: true)
             { AllowInScripts = true }, a => VariQuantize(s, a));
 
         r.Register(new("SelectedClipVariStraighten", "Straighten Vari-Audio Pitch", "Move Vari-Audio pitch toward a constant target; amount 0 is a no-op and 1 reaches the target.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("amount", "Amount", "number", DefaultValue: 1, Validation: "finite, normally 0-1"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Mutates: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("amount", "Amount", "number", DefaultValue: 1, Validation: "finite, normally 0-1"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Undoable: true)
             { AllowInScripts = true }, a => VariStraighten(s, a));
 
         r.Register(new("SelectedClipVariReset", "Reset Vari-Audio Pitch", "Reset authored Vari-Audio pitch and formant corrections to their original values.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Mutates: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Undoable: true)
             { AllowInScripts = true }, a => VariReset(s, a));
 
         r.Register(new("SelectedClipVariTranspose", "Transpose Vari-Audio Notes", "Add semitones to Vari-Audio note pitches, optionally snapping the result to the nearest 12-TET semitone.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("semitones", "Semitones", "number", Validation: "finite"), new("segmentIds", "Segment ids", "array"), new("snap", "Snap", "boolean", DefaultValue: true)], "null", Mutates: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("semitones", "Semitones", "number", Validation: "finite"), new("segmentIds", "Segment ids", "array"), new("snap", "Snap", "boolean", DefaultValue: true)], "null", Undoable: true)
             { AllowInScripts = true }, a => VariTranspose(s, a));
 
         r.Register(new("SelectedClipVariToMidi", "Vari-Audio To MIDI", "Build a MIDI clip from the clip's Vari-Audio notes, using its tempo and guide sequence when present.",
-            [new("trackId", "Track id"), new("clipId", "Clip id")], "{ trackId, clipId }", Mutates: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id")], "{ trackId, clipId }", Undoable: true)
             { AllowInScripts = true }, a => VariToMidi(s, a));
     }
 

@@ -42,16 +42,14 @@ public static partial class DawCommands
             new("chord.list", "List Chords",
                 "Chords of the chord track in arrangement time.",
                 [],
-                "[{ id, start, length, symbol, root, quality, bass, pitchClasses }]",
-                allowInScripts: false),
+                "[{ id, start, length, symbol, root, quality, bass, pitchClasses }]") { AllowInScripts = false },
             _ => new JsonArray([.. s.Project.Chords.Select(c => ChordJson(c, s.Project))]));
 
         r.Register(
             new("chord.progressions", "Chord Progressions",
                 "Names of the ready-made progressions for chord.generate.",
                 [],
-                "[string]",
-                allowInScripts: false),
+                "[string]") { AllowInScripts = false },
             _ => new JsonArray([.. ChordProgressions.Presets.Select(p => (JsonNode?)JsonValue.Create(p.Name))]));
 
         r.Register(
@@ -196,8 +194,7 @@ public static partial class DawCommands
         r.Register(
             new("transport.nudgeTempo", "Nudge Tempo",
                 "Temporarily run the engine 2% slower (-1) or faster (1); 0 returns to the project tempo. No Undo.",
-                [Param("direction", CommandParamType.Integer, "-1, 0 or 1.")],
-                allowInScripts: false),
+                [Param("direction", CommandParamType.Integer, "-1, 0 or 1.")]) { AllowInScripts = false },
             args =>
             {
                 var direction = args.Integer("direction");
@@ -216,8 +213,7 @@ public static partial class DawCommands
             new("controller.list", "List Controllers",
                 "Detected control surfaces (APC40, APC40 mkII) and their session ring.",
                 [],
-                "[{ model, port, inputId, outputId, connected, trackOffset, sceneOffset, knobMode, sendIndex, deviceBank, deviceLocked, knobTrackId, knobDeviceId }]",
-                allowInScripts: false),
+                "[{ model, port, inputId, outputId, connected, trackOffset, sceneOffset, knobMode, sendIndex, deviceBank, deviceLocked, knobTrackId, knobDeviceId }]") { AllowInScripts = false },
             _ => new JsonArray([.. s.Controllers.Surfaces.Select(ControllerJson)]));
 
         r.Register(
@@ -227,8 +223,7 @@ public static partial class DawCommands
                     Param("trackOffset", CommandParamType.Integer, "First track column (0-based)."),
                     Param("sceneOffset", CommandParamType.Integer, "First scene row (0-based)."),
                     Param("port", CommandParamType.String, "Controller port name or input ID; default the first connected.", required: false),
-                ],
-                allowInScripts: false),
+                ]) { AllowInScripts = false },
             args =>
             {
                 // Find gets null when no port is given. The `as` cast means a surface that is not
@@ -256,8 +251,7 @@ public static partial class DawCommands
         r.Register(
             new("controller.setTakeover", "Controller Takeover",
                 "Absolute faders: 'pickup' (default) waits until the fader reaches the value, 'jump' applies at once.",
-                [Param("mode", CommandParamType.String, "pickup or jump.")],
-                allowInScripts: false),
+                [Param("mode", CommandParamType.String, "pickup or jump.")]) { AllowInScripts = false },
             args =>
             {
                 // The mode is lowercased first, so "Jump" and "PICKUP" are accepted. Anything else
@@ -320,8 +314,7 @@ public static partial class DawCommands
             new("convolution.impulse", "Convolution Impulse Response",
                 "The impulse response a Convolution Reverb uses: reference (“factory:<id>” or a file), source channels and rate, shaped length and whether it is loaded.",
                 [TrackIdParam, device],
-                "{ reference, name, factory, channels, sourceRate, seconds, loaded, building, error }",
-                allowInScripts: false),
+                "{ reference, name, factory, channels, sourceRate, seconds, loaded, building, error }") { AllowInScripts = false },
             args =>
             {
                 var trackId = args.Id("trackId");
@@ -349,8 +342,7 @@ public static partial class DawCommands
             new("convolution.factoryImpulses", "Factory Impulse Responses",
                 "The built-in impulse responses (synthesized rooms, halls, plates and springs).",
                 [],
-                "[ { id, reference, name, category, channels } ]",
-                allowInScripts: false),
+                "[ { id, reference, name, category, channels } ]") { AllowInScripts = false },
             _ => new JsonArray([.. ConvolutionImpulse.FactorySet.Select(f => (JsonNode?)new JsonObject
             {
                 ["id"] = f.Id,
@@ -375,8 +367,7 @@ public static partial class DawCommands
         r.Register(
             new("convolution.loadImpulseFile", "Load Impulse Response File",
                 "Use an impulse response file (WAV, AIFF or FLAC; 1 channel mono, 2 stereo, 4 true stereo). It becomes project media: Collect All copies it into the project.",
-                [TrackIdParam, device, Param("path", CommandParamType.String, "Audio file.")],
-                allowInScripts: false),
+                [TrackIdParam, device, Param("path", CommandParamType.String, "Audio file.")]) { AllowInScripts = false },
             args =>
             {
                 s.SetConvolutionImpulse(args.Id("trackId"), args.Id("deviceId"), args.String("path"));

@@ -71,7 +71,7 @@ public static partial class DawCommands
             [TrackIdParam, Param("start", CommandParamType.Number, "Range start in beats.", required: false),
              Param("end", CommandParamType.Number, "Range end in beats.", required: false),
              Param("tail", CommandParamType.Number, "Tail in seconds (default 1).", required: false)], "{ trackId }",
-            isMutating: false) { AllowInScripts = false }, async a =>
+            Undoable: false) { AllowInScripts = false }, async a =>
         {
             return new JsonObject { ["trackId"] = await s.BounceToNewTrackAsync(a.Id("trackId"),
                 a.OptionalNumber("start"), a.OptionalNumber("end"), a.OptionalNumber("tail") ?? 1.0) };
@@ -79,21 +79,21 @@ public static partial class DawCommands
         r.RegisterAsync(new CommandInfo("track.bounceInPlaceAsync", "Bounce in Place (Async)",
             "Replace a track only after its isolated render succeeds; preserve its fader, pan, routes and sends.",
             [TrackIdParam, Param("tail", CommandParamType.Number, "Tail in seconds (default 1).", required: false)],
-            "{ trackId }", isMutating: false) { AllowInScripts = false }, async a =>
+            "{ trackId }", Undoable: false) { AllowInScripts = false }, async a =>
         {
             return new JsonObject { ["trackId"] = await s.BounceInPlaceAsync(a.Id("trackId"), a.OptionalNumber("tail") ?? 1.0) };
         });
         r.RegisterAsync(new CommandInfo("track.freezeAsync", "Freeze Track (Async)",
             "Freeze after successful isolated rendering; discard a result if the originating project changed.",
             [TrackIdParam, Param("tail", CommandParamType.Number, "Tail in seconds (default 1).", required: false)],
-            "{ trackId }", isMutating: false) { AllowInScripts = false }, async a =>
+            "{ trackId }", Undoable: false) { AllowInScripts = false }, async a =>
         {
             return new JsonObject { ["trackId"] = await s.FreezeTrackAsync(a.Id("trackId"), a.OptionalNumber("tail") ?? 1.0) };
         });
         // This is also non-mutating and script-excluded, matching the async render commands it
         // cancels.
         r.Register(new CommandInfo("track.cancelRender", "Cancel Track Render", "Cancel this project's pending isolated Bounce/Freeze; keep its original tracks and history.",
-            [], "null", isMutating: false) { AllowInScripts = false }, _ =>
+            [], "null", Undoable: false) { AllowInScripts = false }, _ =>
         {
             s.CancelTrackRender();
             return null;
@@ -144,7 +144,7 @@ public static partial class DawCommands
             "null"),
             a => { s.SetTrackArm(a.Id("trackId"), a.Boolean("arm"), a.Boolean("exclusive", s.ExclusiveArm)); return null; });
         // Selecting a track is registered as non-mutating.
-        r.Register(new CommandInfo("track.select", "Select Track", "Select a track.", [TrackIdParam], "null", isMutating: false),
+        r.Register(new CommandInfo("track.select", "Select Track", "Select a track.", [TrackIdParam], "null", Undoable: false),
             a => { s.SelectTrack(a.Id("trackId")); return null; });
         r.Register(new CommandInfo("track.setInput", "Set Track Input", "Audio input of an audio track.",
             [TrackIdParam, Param("channel", CommandParamType.Integer, "First input channel (1-based); 0 for no input.", required: true), Param("stereo", CommandParamType.Boolean, "Stereo pair starting at the channel (default true).", required: false)], "null"),
@@ -224,7 +224,7 @@ public static partial class DawCommands
         // Track id 0 reads the master channel, matching the 0 = master convention of setOutput.
         // Each read covers the levels since the previous read.
         r.Register(new CommandInfo("meter.read", "Read Meter", "Levels of a track (0 — the master) since the last read, in dB.",
-            [TrackIdParam], "{ peak: [l, r], rms: [l, r], truePeak: [l, r] }", isMutating: false),
+            [TrackIdParam], "{ peak: [l, r], rms: [l, r], truePeak: [l, r] }", Undoable: false),
             a =>
             {
                 var reading = s.ReadMeter(a.Id("trackId"));

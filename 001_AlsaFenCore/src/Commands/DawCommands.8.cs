@@ -50,14 +50,14 @@ public static partial class DawCommands
 
     private static void RegisterClips(CommandRegistry r, DawSession s)
     {
-        r.Register(new CommandInfo("clip.setEnabled", "Activate/Deactivate Clip", "Enable or disable playback of an Arrangement or Session clip.", [TrackIdParam, ClipIdParam, Param("enabled", CommandParamType.Boolean, "Clip active.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.setEnabled", "Activate/Deactivate Clip", "Enable or disable playback of an Arrangement or Session clip.", [TrackIdParam, ClipIdParam, Param("enabled", CommandParamType.Boolean, "Clip active.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             clip.ClipData.Enabled = a.Boolean("enabled");
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.create", "Insert MIDI Clip", "Create a MIDI clip; overlapped clips are trimmed.", [TrackIdParam, Param("start", CommandParamType.Number, "Start in beats.", true), Param("length", CommandParamType.Number, "Length in beats.", true), Param("name", CommandParamType.String, "Clip name (default: track name).")], "{ clipId }", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.create", "Insert MIDI Clip", "Create a MIDI clip; overlapped clips are trimmed.", [TrackIdParam, Param("start", CommandParamType.Number, "Start in beats.", true), Param("length", CommandParamType.Number, "Length in beats.", true), Param("name", CommandParamType.String, "Clip name (default: track name).")], "{ clipId }", Undoable: true), a =>
         {
             BasicTrack track = s.Track(a.Integer("trackId"));
             if (track is not IMidiTrack mct)
@@ -78,7 +78,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return new JsonObject { ["clipId"] = clip.Id };
         });
-        r.Register(new CommandInfo("clip.delete", "Delete Clip", "Delete a clip.", [TrackIdParam, ClipIdParam], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.delete", "Delete Clip", "Delete a clip.", [TrackIdParam, ClipIdParam], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             switch (track)
@@ -97,7 +97,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.move", "Move Clip", "Move a clip in time and/or to another MIDI track.", [TrackIdParam, ClipIdParam, Param("start", CommandParamType.Number, "New start in beats.", true), Param("toTrackId", CommandParamType.Integer, "Destination track id.")], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.move", "Move Clip", "Move a clip in time and/or to another MIDI track.", [TrackIdParam, ClipIdParam, Param("start", CommandParamType.Number, "New start in beats.", true), Param("toTrackId", CommandParamType.Integer, "Destination track id.")], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             var newStart = (long)Math.Round(Math.Max(0.0, a.Double("start")) * s.Song.TicksPerBeat);
@@ -165,7 +165,7 @@ public static partial class DawCommands
                 targetHost.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clips.move", "Move Clips", "Move multiple clips in time and/or across tracks atomically.", [Param("moves", CommandParamType.Json, "Array of { trackId, clipId, start, toTrackId? } objects.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clips.move", "Move Clips", "Move multiple clips in time and/or across tracks atomically.", [Param("moves", CommandParamType.Json, "Array of { trackId, clipId, start, toTrackId? } objects.", true)], "null", Undoable: true), a =>
         {
             var arr = a.JsonArray("moves");
             // A missing or empty array does nothing.
@@ -248,7 +248,7 @@ public static partial class DawCommands
                 h.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.resize", "Resize Clip", "Change the clip length (end edge).", [TrackIdParam, ClipIdParam, Param("length", CommandParamType.Number, "New length in beats.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.resize", "Resize Clip", "Change the clip length (end edge).", [TrackIdParam, ClipIdParam, Param("length", CommandParamType.Number, "New length in beats.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             // Length is clamped to at least 1/16 beat and 1 tick. Group mates change by the same
@@ -263,7 +263,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.trimStart", "Resize Clip", "Move the clip start edge; notes keep their song positions.", [TrackIdParam, ClipIdParam, Param("start", CommandParamType.Number, "New start in beats.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.trimStart", "Resize Clip", "Move the clip start edge; notes keep their song positions.", [TrackIdParam, ClipIdParam, Param("start", CommandParamType.Number, "New start in beats.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             // Moves the start edge: MIDI notes shift back by the delta, and audio offset grows by
@@ -318,7 +318,7 @@ public static partial class DawCommands
             Param("gainRange", CommandParamType.Number, "Largest cut in dB (default 6)."),
             Param("seed", CommandParamType.Integer, "Random seed for a repeatable result.")
         ];
-        r.Register(new CommandInfo("clip.sliceShuffle", "Slice and Shuffle", "Slice an audio clip on the grid, at its transients, by bars or into equal parts, and reorder the slices within the clip (random, reverse, swapped pairs, rotated or not at all) — optionally reversing, repeating, dropping, pitching or turning down slices by chance.", sliceParams, "{ clipIds }", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.sliceShuffle", "Slice and Shuffle", "Slice an audio clip on the grid, at its transients, by bars or into equal parts, and reorder the slices within the clip (random, reverse, swapped pairs, rotated or not at all) — optionally reversing, repeating, dropping, pitching or turning down slices by chance.", sliceParams, "{ clipIds }", Undoable: true), a =>
         {
             var trackId = a.Integer("trackId");
             if (s.Track(trackId) is not IAudioTrack ait)
@@ -370,7 +370,7 @@ public static partial class DawCommands
             s.Track(trackId).RefreshFingerprintsFromHost();
             return new JsonObject { ["clipIds"] = new JsonArray(newClips.Select(c => (JsonNode)JsonValue.Create(c.Id)).ToArray()) };
         });
-        r.Register(new CommandInfo("clip.sliceToSampler", "Slice to Sampler", "Cut an audio clip into slices (at most 32) in a Sampler on a new MIDI track, with a MIDI clip that plays them in the given order where the clip was.", sliceParams, "{ trackId, clipId }", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.sliceToSampler", "Slice to Sampler", "Cut an audio clip into slices (at most 32) in a Sampler on a new MIDI track, with a MIDI clip that plays them in the given order where the clip was.", sliceParams, "{ trackId, clipId }", Undoable: true), a =>
         {
             var trackId = a.Integer("trackId");
             if (s.Track(trackId) is not IAudioTrack ait)
@@ -418,7 +418,7 @@ public static partial class DawCommands
             Param("fade", CommandParamType.Number, "Fade at the cuts, ms (default 5)."),
             Param("closeGaps", CommandParamType.Boolean, "Move the pieces together so no gaps are left (default false)."),
         ];
-        r.Register(new CommandInfo("clip.stripSilence", "Strip Silence", "Cut the silence out of audio clips: quiet parts are removed, the sounding pieces stay in place (or close up with closeGaps) with short fades.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips."), .. stripParams], "{ clipIds }", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.stripSilence", "Strip Silence", "Cut the silence out of audio clips: quiet parts are removed, the sounding pieces stay in place (or close up with closeGaps) with short fades.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips."), .. stripParams], "{ clipIds }", Undoable: true), a =>
         {
             var arr = a.JsonArray("clips");
             // With no clips given, or an empty array, the current selection is used. Each element
@@ -465,7 +465,7 @@ public static partial class DawCommands
                 ["keptBeats"] = rms.Song(rms.SoundSamples(o)),
             };
         });
-        r.Register(new CommandInfo("clip.slip", "Slip Clip Content", "Move the audio inside an audio clip (the clip stays in place; the file is not changed).", [TrackIdParam, ClipIdParam, Param("beats", CommandParamType.Number, "Shift in beats (positive — later).", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.slip", "Slip Clip Content", "Move the audio inside an audio clip (the clip stays in place; the file is not changed).", [TrackIdParam, ClipIdParam, Param("beats", CommandParamType.Number, "Shift in beats (positive — later).", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip audio)
@@ -476,7 +476,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.duplicate", "Duplicate Clip", "Place a copy right after the clip.", [TrackIdParam, ClipIdParam], "{ clipId }", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.duplicate", "Duplicate Clip", "Place a copy right after the clip.", [TrackIdParam, ClipIdParam], "{ clipId }", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             // The copy starts right at the source's end, and any clips in that span are trimmed
@@ -517,7 +517,7 @@ public static partial class DawCommands
             // added. An audio track with no clips would report -1.
             return new JsonObject { ["clipId"] = track is IMidiTrack mct2 ? mct2.TrackData.Clips.Last().Id : track is IAudioTrack ait && ait.TrackData.Clips.Count > 0 ? ait.TrackData.Clips.Last().Id : -1 };
         });
-        r.Register(new CommandInfo("clip.split", "Split Clip", "Split a clip at a song position.", [TrackIdParam, ClipIdParam, Param("beat", CommandParamType.Number, "Split position in beats.", true)], "{ clipId }", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.split", "Split Clip", "Split a clip at a song position.", [TrackIdParam, ClipIdParam, Param("beat", CommandParamType.Number, "Split position in beats.", true)], "{ clipId }", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             var beat = a.Double("beat");
@@ -569,7 +569,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.consolidate", "Consolidate", "Consolidate selected clips or time selection into a new clip (MIDI on MIDI tracks, Audio on Audio tracks, Cmd/Ctrl+J).", [TrackIdParam, Param("from", CommandParamType.Number, "Start beat."), Param("to", CommandParamType.Number, "End beat.")], "{ clipId }", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.consolidate", "Consolidate", "Consolidate selected clips or time selection into a new clip (MIDI on MIDI tracks, Audio on Audio tracks, Cmd/Ctrl+J).", [TrackIdParam, Param("from", CommandParamType.Number, "Start beat."), Param("to", CommandParamType.Number, "End beat.")], "{ clipId }", Undoable: true), a =>
         {
             // Splits the clip into up to three parts: a left remainder, the consolidated middle
             // and a right remainder. Missing from/to default to the clip edges, and both are
@@ -661,7 +661,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return new JsonObject { ["clipId"] = consolidatedId };
         });
-        r.Register(new CommandInfo("clip.rename", "Rename Clip", "Rename a clip.", [TrackIdParam, ClipIdParam, Param("name", CommandParamType.String, "New name.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.rename", "Rename Clip", "Rename a clip.", [TrackIdParam, ClipIdParam, Param("name", CommandParamType.String, "New name.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             var old = clip.Name;
@@ -673,7 +673,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.setColor", "Set Clip Color", "Set a clip color (empty: track color).", [TrackIdParam, ClipIdParam, Param("color", CommandParamType.String, "Color as #RRGGBB, or empty.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.setColor", "Set Clip Color", "Set a clip color (empty: track color).", [TrackIdParam, ClipIdParam, Param("color", CommandParamType.String, "Color as #RRGGBB, or empty.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             // An empty or missing color stores 0, which stands for the track color.
@@ -681,7 +681,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("audio.import", "Import Audio", "Import an audio file (WAV, AIFF, FLAC, MP3, OGG Vorbis) as a clip; without an audio track id a new track is created.", [Param("path", CommandParamType.String, "Path to the audio file.", true), Param("start", CommandParamType.Number, "Start in beats (default 0)."), Param("trackId", CommandParamType.Integer, "Audio track id.")], "{ trackId, clipId }", MutatesState: true), a =>
+        r.Register(new CommandInfo("audio.import", "Import Audio", "Import an audio file (WAV, AIFF, FLAC, MP3, OGG Vorbis) as a clip; without an audio track id a new track is created.", [Param("path", CommandParamType.String, "Path to the audio file.", true), Param("start", CommandParamType.Number, "Start in beats (default 0)."), Param("trackId", CommandParamType.Integer, "Audio track id.")], "{ trackId, clipId }", Undoable: true), a =>
         {
             var path = a.String("path") ?? throw new ArgumentException("path is required.");
             var audio = AudioFile.Read(path);
@@ -726,7 +726,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id };
         });
-        r.Register(new CommandInfo("clip.setGain", "Set Clip Gain", "Set the gain of an audio clip.", [TrackIdParam, ClipIdParam, Param("db", CommandParamType.Number, "Gain in dB, -70 .. +24.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.setGain", "Set Clip Gain", "Set the gain of an audio clip.", [TrackIdParam, ClipIdParam, Param("db", CommandParamType.Number, "Gain in dB, -70 .. +24.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -738,7 +738,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.setRangeGain", "Set Range Volume", "Change the volume of a range inside an audio clip (as in Cubase): adds dB between two song positions, with 10 ms ramps.", [TrackIdParam, ClipIdParam, Param("from", CommandParamType.Number, "Range start in beats (song).", true), Param("to", CommandParamType.Number, "Range end in beats (song).", true), Param("db", CommandParamType.Number, "Change in dB (negative — quieter).", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.setRangeGain", "Set Range Volume", "Change the volume of a range inside an audio clip (as in Cubase): adds dB between two song positions, with 10 ms ramps.", [TrackIdParam, ClipIdParam, Param("from", CommandParamType.Number, "Range start in beats (song).", true), Param("to", CommandParamType.Number, "Range end in beats (song).", true), Param("db", CommandParamType.Number, "Change in dB (negative — quieter).", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -757,7 +757,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.resetEnvelope", "Reset Clip Volume", "Remove the volume envelope of an audio clip.", [TrackIdParam, ClipIdParam], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.resetEnvelope", "Reset Clip Volume", "Remove the volume envelope of an audio clip.", [TrackIdParam, ClipIdParam], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -767,7 +767,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.setFades", "Set Fades", "Set fade-in/out lengths of an audio clip (beats); omitted values stay.", [TrackIdParam, ClipIdParam, Param("fadeIn", CommandParamType.Number, "Fade-in length in beats."), Param("fadeOut", CommandParamType.Number, "Fade-out length in beats.")], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.setFades", "Set Fades", "Set fade-in/out lengths of an audio clip (beats); omitted values stay.", [TrackIdParam, ClipIdParam, Param("fadeIn", CommandParamType.Number, "Fade-in length in beats."), Param("fadeOut", CommandParamType.Number, "Fade-out length in beats.")], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -781,7 +781,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.setReverse", "Reverse Clip", "Play an audio clip backwards.", [TrackIdParam, ClipIdParam, Param("reverse", CommandParamType.Boolean, "Reversed.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.setReverse", "Reverse Clip", "Play an audio clip backwards.", [TrackIdParam, ClipIdParam, Param("reverse", CommandParamType.Boolean, "Reversed.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -791,7 +791,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.setWarp", "Warp Clip", "Turn warping (time-stretch following the tempo) on or off for an audio clip.", [TrackIdParam, ClipIdParam, Param("warp", CommandParamType.Boolean, "Warped.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.setWarp", "Warp Clip", "Turn warping (time-stretch following the tempo) on or off for an audio clip.", [TrackIdParam, ClipIdParam, Param("warp", CommandParamType.Boolean, "Warped.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -809,7 +809,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.setWarpMode", "Set Warp Mode", "Warp mode of a warped audio clip: complex (time-stretch, any material) or beats (segments at the clip's hitpoints or at a beat division play at their own speed — drums and loops).", [TrackIdParam, ClipIdParam, Param("mode", CommandParamType.String, "complex | beats.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.setWarpMode", "Set Warp Mode", "Warp mode of a warped audio clip: complex (time-stretch, any material) or beats (segments at the clip's hitpoints or at a beat division play at their own speed — drums and loops).", [TrackIdParam, ClipIdParam, Param("mode", CommandParamType.String, "complex | beats.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -837,7 +837,7 @@ public static partial class DawCommands
             Param("loop", CommandParamType.String, "off | forward | backForth."),
             Param("envelope", CommandParamType.Number, "0..1.")
         ];
-        r.Register(new CommandInfo("clip.setBeatsOptions", "Set Beats Options", "Beats warp mode: preserve (0 — the clip's hitpoints, else a division in beats, e.g. 0.25 = 1/16), what a segment does once its audio runs out (loop: off | forward | backForth) and the transient envelope (0..1, 1 — no decay). Omitted values stay.", beatsParams, "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.setBeatsOptions", "Set Beats Options", "Beats warp mode: preserve (0 — the clip's hitpoints, else a division in beats, e.g. 0.25 = 1/16), what a segment does once its audio runs out (loop: off | forward | backForth) and the transient envelope (0..1, 1 — no decay). Omitted values stay.", beatsParams, "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -868,7 +868,7 @@ public static partial class DawCommands
             track.RefreshFingerprintsFromHost();
             return null;
         });
-        r.Register(new CommandInfo("clip.convertToSampler", "Convert to Sampler", "Convert an audio clip into a new MIDI track with Sampler instrument.", [Param("trackId", CommandParamType.Integer, "Audio track id."), Param("clipId", CommandParamType.Integer, "Audio clip id.")], "{ trackId, clipId }", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.convertToSampler", "Convert to Sampler", "Convert an audio clip into a new MIDI track with Sampler instrument.", [Param("trackId", CommandParamType.Integer, "Audio track id."), Param("clipId", CommandParamType.Integer, "Audio clip id.")], "{ trackId, clipId }", Undoable: true), a =>
         {
             var trackId = a.Integer("trackId");
             var (_, clip) = s.FindClip(trackId, a.Integer("clipId"));
@@ -905,7 +905,7 @@ public static partial class DawCommands
             s.Track(trackId).RefreshFingerprintsFromHost();
             return new JsonObject { ["trackId"] = midiTrack.Id, ["clipId"] = midiClip.Id };
         });
-        r.Register(new CommandInfo("warp.addMarker", "Add Warp Marker", "Add a warp marker at a beat (from the clip start).", [TrackIdParam, ClipIdParam, Param("beat", CommandParamType.Number, "Position in beats from the clip start.", true)], "{ index }", MutatesState: true), a =>
+        r.Register(new CommandInfo("warp.addMarker", "Add Warp Marker", "Add a warp marker at a beat (from the clip start).", [TrackIdParam, ClipIdParam, Param("beat", CommandParamType.Number, "Position in beats from the clip start.", true)], "{ index }", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -923,7 +923,7 @@ public static partial class DawCommands
 
             return new JsonObject { ["index"] = index };
         });
-        r.Register(new CommandInfo("warp.moveMarker", "Move Warp Marker", "Move a warp marker to another beat; its audio position stays.", [TrackIdParam, ClipIdParam, Param("index", CommandParamType.Integer, "Marker index.", true), Param("beat", CommandParamType.Number, "New beat from the clip start.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("warp.moveMarker", "Move Warp Marker", "Move a warp marker to another beat; its audio position stays.", [TrackIdParam, ClipIdParam, Param("index", CommandParamType.Integer, "Marker index.", true), Param("beat", CommandParamType.Number, "New beat from the clip start.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -938,7 +938,7 @@ public static partial class DawCommands
 
             return null;
         });
-        r.Register(new CommandInfo("warp.removeMarker", "Delete Warp Marker", "Delete a warp marker (at least two remain).", [TrackIdParam, ClipIdParam, Param("index", CommandParamType.Integer, "Marker index.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("warp.removeMarker", "Delete Warp Marker", "Delete a warp marker (at least two remain).", [TrackIdParam, ClipIdParam, Param("index", CommandParamType.Integer, "Marker index.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             if (clip is not DawAudioClip ac)
@@ -953,7 +953,7 @@ public static partial class DawCommands
 
             return null;
         });
-        r.Register(new CommandInfo("clip.setOriginalTempo", "Set Clip Tempo", "Set the original tempo of a warped clip (Seg. BPM).", [TrackIdParam, ClipIdParam, Param("bpm", CommandParamType.Number, "Original tempo of the audio, BPM.", true)], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clip.setOriginalTempo", "Set Clip Tempo", "Set the original tempo of a warped clip (Seg. BPM).", [TrackIdParam, ClipIdParam, Param("bpm", CommandParamType.Number, "Original tempo of the audio, BPM.", true)], "null", Undoable: true), a =>
         {
             var (track, clip) = s.FindClip(a.Integer("trackId"), a.Integer("clipId"));
             var bpm = a.Double("bpm");
@@ -992,7 +992,7 @@ public static partial class DawCommands
             return null;
         });
         r.Register(new CommandInfo("clip.selection", "Clip Selection", "Selected clips (the last one is shown in the detail view).", [], "[{ trackId, clipId }]"), a => new JsonArray(s.SelectedClips.Select(c => (JsonNode)new JsonObject { ["trackId"] = c.TrackId, ["clipId"] = c.ClipId }).ToArray()));
-        r.Register(new CommandInfo("clips.setFades", "Set Fades", "Set fade-in/out lengths (beats) of several audio clips at once; omitted values stay per clip.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips."), Param("fadeIn", CommandParamType.Number, "Fade-in length in beats."), Param("fadeOut", CommandParamType.Number, "Fade-out length in beats.")], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clips.setFades", "Set Fades", "Set fade-in/out lengths (beats) of several audio clips at once; omitted values stay per clip.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips."), Param("fadeIn", CommandParamType.Number, "Fade-in length in beats."), Param("fadeOut", CommandParamType.Number, "Fade-out length in beats.")], "null", Undoable: true), a =>
         {
             var arr = a.JsonArray("clips");
             var targets = arr == null || arr.Count == 0
@@ -1019,7 +1019,7 @@ public static partial class DawCommands
             s.Raise(a.CommandId, Recording.Senders.Daw, $"{{ \"clipIds\": [{string.Join(", ", targets.Select(c => c.Clip.Id))}] }}");
             return null;
         });
-        r.Register(new CommandInfo("clips.delete", "Delete Clips", "Delete several clips at once.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips.")], "null", MutatesState: true), a =>
+        r.Register(new CommandInfo("clips.delete", "Delete Clips", "Delete several clips at once.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips.")], "null", Undoable: true), a =>
         {
             var arr = a.JsonArray("clips");
             var targets = arr == null || arr.Count == 0

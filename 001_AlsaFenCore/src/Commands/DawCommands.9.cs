@@ -33,7 +33,7 @@ public static partial class DawCommands
              Param("chance", CommandParamType.Number, "Chance 0..1 (default 1).", false),
              Param("velocityRange", CommandParamType.Integer, "Random +/- velocity 0..126 (default 0).", false),
              Param("channel", CommandParamType.Integer, "MIDI channel0..15, default0.", false)],
-            result: "{ noteId }"), _ =>
+            Result: "{ noteId }"), _ =>
             new JsonObject { ["noteId"] = (long)s.AddNote(_.Id("trackId"), _.Id("clipId"), _.Integer("pitch"),
                 _.Number("start"), _.Number("duration"), _.Has("velocity") ? _.Integer("velocity") : 100,
                 _.Number("chance", 1), _.Has("velocityRange") ? _.Integer("velocityRange") : 0,
@@ -42,7 +42,7 @@ public static partial class DawCommands
             "Add many notes to a MIDI clip as one change (positions relative to the clip start).",
             [TrackIdParam, ClipIdParam, Param("notes", CommandParamType.Json, "[[pitch, start, duration, velocity?, chance?], ...], at most 20000."),
              Param("replace", CommandParamType.Boolean, "Remove the clip's notes first (default false).", false)],
-            result: "{ added, firstNoteId }"), _ =>
+            Result: "{ added, firstNoteId }"), _ =>
         {
             (int, double, double, int?, double, int, byte)[] notes = _.Json("notes") is JsonArray arr
                 ? [.. arr.Select(n => (n![0]!.GetValue<int>(), n[1]!.GetValue<double>(), n[2]!.GetValue<double>(),
@@ -141,7 +141,7 @@ public static partial class DawCommands
         { s.ScaleNotes(_.Id("trackId"), _.Id("clipId"), NoteIds(_), _.Number("factor")); return null; });
         r.Register(new CommandInfo("note.list", "List Notes", "Notes of a MIDI clip.",
             [TrackIdParam, ClipIdParam],
-            result: "[{ noteId, pitch, start, duration, velocity, chance, velocityRange, channel, velocity16?, expression? }]", mutates: false), _ =>
+            Result: "[{ noteId, pitch, start, duration, velocity, chance, velocityRange, channel, velocity16?, expression? }]", Undoable: false), _ =>
             new JsonArray([.. (s.NoteList(_.Id("trackId"), _.Id("clipId")) ?? []).Select(n => new JsonObject
             {
                 ["noteId"] = (long)n.Id, ["pitch"] = n.Pitch, ["start"] = n.Start, ["duration"] = n.Duration,
@@ -196,7 +196,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("instrument.info", "Instrument Info",
             "Instrument type and parameters with current values, one page at a time: a plug-in can have thousands. Use query to find them, nextOffset for the next page.",
             [TrackIdParam, .. ParamsPageParams],
-            result: "{ type, sample, isolated, total, offset, nextOffset, params: [{ id, name, unit, min, max, default, value, options }] }", mutates: false), _ =>
+            Result: "{ type, sample, isolated, total, offset, nextOffset, params: [{ id, name, unit, min, max, default, value, options }] }", Undoable: false), _ =>
         {
             // An unknown track id is an argument error, while a track with no instrument returns
             // only { type: null } with no paging fields.

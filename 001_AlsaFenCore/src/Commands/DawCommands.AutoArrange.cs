@@ -49,7 +49,7 @@ public static partial class DawCommands
             "{ structureId, structureName, genre, sourceFrom, sourceTo, totalBeats, beatsPerBar, " +
             "dropped: [{ trackId, trackName, clips }], warnings, " +
             "sections: [{ name, kind, start, length, energy }], " +
-            "layers: [{ trackId, trackName, role, source, plays, enter, exit }] }", mutates: true),
+            "layers: [{ trackId, trackName, role, source, plays, enter, exit }] }", Undoable: true),
             a => Plan(s.AutoArrange(ArrangeFrom(a) with { Transitions = a.Boolean("transitions", false) })));
 
         // Lists only the stored presets. Each one is cast to JsonNode so the array can be built
@@ -68,7 +68,7 @@ public static partial class DawCommands
             "arrangement.savePreset", "Save Matrix Preset",
             "Save the layer matrix of the plan (with the given rows) as your own preset; the same name replaces it.",
             [Param("name", CommandParamType.String, "Preset name.", required: true), .. spec],
-            "{ id, name, base, plays }", mutates: false) { AllowInScripts = false },
+            "{ id, name, base, plays }", Undoable: false) { AllowInScripts = false },
             a => ArrangePresetJson(s.SaveArrangePreset(a.String("name"), ArrangeFrom(a))));
 
         // Returns JSON null after deleting. It is declared non-mutating and not allowed in
@@ -77,7 +77,7 @@ public static partial class DawCommands
             "arrangement.deletePreset", "Delete Matrix Preset",
             "Delete one of your own matrix presets.",
             [Param("id", CommandParamType.String, "Preset id (user:<name>).", required: true)],
-            "null", mutates: false) { AllowInScripts = false },
+            "null", Undoable: false) { AllowInScripts = false },
             a => { s.ArrangePresetStore.Delete(a.String("id")); return null; });
 
         // Loudness is passed through only when requested, because estimating it reads the samples.

@@ -49,9 +49,9 @@ public static partial class DawCommands
         // The undone flag reports whether anything was undone; an empty history gives false rather
         // than an error.
         r.Register(new CommandInfo("edit.undo", "Undo", "Undo the last change.",
-            returns: "{ undone }"), _ => new JsonObject { ["undone"] = s.Undo() });
+            Result: "{ undone }"), _ => new JsonObject { ["undone"] = s.Undo() });
         r.Register(new CommandInfo("edit.redo", "Redo", "Redo the last undone change.",
-            returns: "{ redone }"), _ => new JsonObject { ["redone"] = s.Redo() });
+            Result: "{ redone }"), _ => new JsonObject { ["redone"] = s.Redo() });
 
         // Copy is not flagged as a mutation because it only fills the clipboard and leaves the
         // arrangement unchanged.
@@ -61,7 +61,7 @@ public static partial class DawCommands
             return null;
         });
         r.Register(new CommandInfo("edit.cut", "Cut", "Copy the selected clips and delete them.",
-            isMutation: true), _ =>
+            Undoable: true), _ =>
         {
             s.CutSelection();
             return null;
@@ -93,7 +93,7 @@ public static partial class DawCommands
                     "Range start in beats (default: time selection or loop start).", false),
                 Param("end", CommandParamType.Number,
                     "Range end in beats (default: time selection or loop end).", false),
-            ], isMutation: true), a =>
+            ], Undoable: true), a =>
         {
             var (start, end) = s.OperationSpan(a.Optional("start")?.AsValue().GetValue<double>(),
                 a.Optional("end")?.AsValue().GetValue<double>());
@@ -110,7 +110,7 @@ public static partial class DawCommands
                     "Range end in beats (default: time selection or loop end).", false),
                 Param("trackIds", CommandParamType.IntegerList,
                     "Only these tracks (default: the time selection's tracks, or every track).", false),
-            ], isMutation: true), a =>
+            ], Undoable: true), a =>
         {
             var (start, end) = s.OperationSpan(a.Optional("start")?.AsValue().GetValue<double>(),
                 a.Optional("end")?.AsValue().GetValue<double>());
@@ -133,7 +133,7 @@ public static partial class DawCommands
                     "Only these tracks (default: the time selection's tracks, or every track).", false),
                 Param("keepClipboard", CommandParamType.Boolean,
                     "Leave the clipboard as it was (default false: it holds the copied span).", false),
-            ], isMutation: true), a =>
+            ], Undoable: true), a =>
         {
             var (start, end) = s.OperationSpan(a.Optional("start")?.AsValue().GetValue<double>(),
                 a.Optional("end")?.AsValue().GetValue<double>());
@@ -152,7 +152,7 @@ public static partial class DawCommands
                 Param("beat", CommandParamType.Number, "Position in beats (default: insert marker).", false),
                 Param("trackId", CommandParamType.Integer,
                     "First target track for copied clips (default: selected track).", false),
-            ], "{ clips }", isMutation: true), a =>
+            ], "{ clips }", Undoable: true), a =>
         {
             var beat = a.Optional("beat")?.AsValue().GetValue<double>();
             // Null lets the paste fall back to the selected track as the first target.
@@ -168,7 +168,7 @@ public static partial class DawCommands
                 Param("beat", CommandParamType.Number, "Position in beats (default: insert marker).", false),
                 Param("trackId", CommandParamType.Integer,
                     "First target track for copied clips (default: selected track).", false),
-            ], "{ clips }", isMutation: true), a =>
+            ], "{ clips }", Undoable: true), a =>
         {
             var beat = a.Optional("beat")?.AsValue().GetValue<double>();
             var trackId = a.Optional("trackId") == null ? null : IdJson.TrackId(a, "trackId");
@@ -180,7 +180,7 @@ public static partial class DawCommands
             [
                 Param("beat", CommandParamType.Number, "Position in beats (default: loop start).", false),
                 Param("length", CommandParamType.Number, "Length in beats (default: loop length).", false),
-            ], isMutation: true), a =>
+            ], Undoable: true), a =>
         {
             var beat = a.Optional("beat")?.AsValue().GetValue<double>();
             var length = a.Optional("length")?.AsValue().GetValue<double>();

@@ -41,14 +41,14 @@ public static partial class DawCommands {
 
   private static void RegisterExternalIo(CommandRegistry r, DawSession s) {
     r.RegisterAsync(new CommandInfo(
-      name: "device.pingLatency",
-      summary: "Ping Hardware Latency",
-      description: "Measure the round trip of an External Instrument, External Audio Effect or CV " +
+      Name: "device.pingLatency",
+      Title: "Ping Hardware Latency",
+      Description: "Measure the round trip of an External Instrument, External Audio Effect or CV " +
         "Instrument (a gate pulse to the voice) through the audio interface and store it as Hardware " +
         "Latency (one Undo). Audio must be running and the device's output/input channels selected.",
-      parameters: [TrackIdParam, DeviceIdParam],
-      returns: "{ loopSamples, driverSamples, hardwareMs }",
-      mutates: false
+      Parameters: [TrackIdParam, DeviceIdParam],
+      Result: "{ loopSamples, driverSamples, hardwareMs }",
+      Undoable: false
     ) { AllowInScripts = false, AllowAsyncInActionMacros = false },
     async a => {
       // Both ids go straight to the session, which does the measuring and the Undo step. This
@@ -66,13 +66,13 @@ public static partial class DawCommands {
     // recorded.
     var def = new AutoSamplePlan(36, 84, 3, 1, 1.5, 1.0, null);
     r.RegisterAsync(new CommandInfo(
-      name: "cv.autoSample",
-      summary: "Auto Sample CV Instrument",
-      description: "Auto Sampler: the CV Instrument plays every Step semitones from lowNote to highNote " +
+      Name: "cv.autoSample",
+      Title: "Auto Sample CV Instrument",
+      Description: "Auto Sampler: the CV Instrument plays every Step semitones from lowNote to highNote " +
         "at 1-4 velocity layers on the modular, records what returns (latency-compensated: Ping first) " +
         "and builds a new MIDI track with an Instrument Rack of Samplers zoned between the notes (one " +
         "Undo). Audio must be running.",
-      parameters: [
+      Parameters: [
         TrackIdParam, DeviceIdParam,
         new Param("lowNote", ParamType.Integer, "Lowest note (0-127)."),
         new Param("highNote", ParamType.Integer, "Highest note (0-127)."),
@@ -82,8 +82,8 @@ public static partial class DawCommands {
         new Param("releaseSeconds", ParamType.Number, "Recorded after the note's release."),
         new Param("name", ParamType.String, "Name of the new track (default: <track> Sampled)."),
       ],
-      returns: "{ trackId, rackId, samples, folder }",
-      mutates: false
+      Result: "{ trackId, rackId, samples, folder }",
+      Undoable: false
     ) { AllowInScripts = false, AllowAsyncInActionMacros = false, Category = "CV" },
     async a => {
       // An empty name becomes null so the session picks its own default track name.
@@ -102,37 +102,37 @@ public static partial class DawCommands {
     // Cancel is synchronous and returns immediately, so it can be invoked while the async take is
     // still awaiting.
     r.Register(new CommandInfo(
-      name: "cv.cancelAutoSample",
-      summary: "Cancel Auto Sample",
-      description: "Stop a running Auto Sampler take (nothing is created).",
-      parameters: [],
-      returns: "null", mutates: false
+      Name: "cv.cancelAutoSample",
+      Title: "Cancel Auto Sample",
+      Description: "Stop a running Auto Sampler take (nothing is created).",
+      Parameters: [],
+      Result: "null", Undoable: false
     ) { AllowInScripts = false, Category = "CV" },
       _ => { s.CancelAutoSample(); return null; });
   }
 
   private static void RegisterFinishLine(CommandRegistry r, DawSession s) {
     r.Register(new CommandInfo(
-      name: "finish.status",
-      summary: "Finish Line Status",
-      description: "Readiness 0-100 % overall and per stage, each item with state, reason, place and Fix; the deadline (docs: Finish Line).",
-      parameters: [Param("open", ParamType.Boolean, "Only failing or unknown items.", required: false)],
-      returns: "{ overall, stage, profile, text, deadline, stages, items: [{ id, stage, state, reason, bar, trackId, fix }], exportGate }",
-      mutates: false
+      Name: "finish.status",
+      Title: "Finish Line Status",
+      Description: "Readiness 0-100 % overall and per stage, each item with state, reason, place and Fix; the deadline (docs: Finish Line).",
+      Parameters: [Param("open", ParamType.Boolean, "Only failing or unknown items.", required: false)],
+      Result: "{ overall, stage, profile, text, deadline, stages, items: [{ id, stage, state, reason, bar, trackId, fix }], exportGate }",
+      Undoable: false
     ) { Category = FinishAuthor },
       a => FinishJson(s, s.FinishStatus(), openOnly: a.Bool("open", false)));
 
     r.Register(new CommandInfo(
-      name: "finish.setItemState",
-      summary: "Set Finish Item State",
-      description: "Snooze an item, mark it not applicable, or clear that. One Undo step.",
-      parameters: [
+      Name: "finish.setItemState",
+      Title: "Set Finish Item State",
+      Description: "Snooze an item, mark it not applicable, or clear that. One Undo step.",
+      Parameters: [
         Param("id", ParamType.String, "Item id.", required: true),
         Param("state", ParamType.String, "snoozed, notApplicable or clear.", required: true),
         Param("until", ParamType.String, "Snooze until yyyy-MM-dd.", required: false),
         Param("days", ParamType.Integer, "Snooze for days.", required: false),
       ],
-      returns: "null", mutates: true),
+      Result: "null", Undoable: true),
       a => {
         // The id is validated first, so an unknown item fails before the state string is looked
         // at.
@@ -164,15 +164,15 @@ public static partial class DawCommands {
       });
 
     r.Register(new CommandInfo(
-      name: "finish.setDeadline",
-      summary: "Set Finish Deadline",
-      description: "The deadline and its target readiness. One Undo step.",
-      parameters: [
+      Name: "finish.setDeadline",
+      Title: "Set Finish Deadline",
+      Description: "The deadline and its target readiness. One Undo step.",
+      Parameters: [
         Param("date", ParamType.String, "yyyy-MM-dd.", required: false),
         Param("target", ParamType.Integer, "1-100 %.", required: false),
         Param("clear", ParamType.Boolean, "No deadline.", required: false),
       ],
-      returns: "null", mutates: true),
+      Result: "null", Undoable: true),
       a => {
         // Clear wins over date and target. With clear set, any date or target given is ignored.
         if (a.Bool("clear", false)) {
@@ -187,14 +187,14 @@ public static partial class DawCommands {
       });
 
     r.Register(new CommandInfo(
-      name: "finish.toNotes",
-      summary: FinishToNotesLabel,
-      description: "An item as a note at its bar and track, with its Fix only if the note Fix rules allow it. One Undo step.",
-      parameters: [
+      Name: "finish.toNotes",
+      Title: FinishToNotesLabel,
+      Description: "An item as a note at its bar and track, with its Fix only if the note Fix rules allow it. One Undo step.",
+      Parameters: [
         Param("id", ParamType.String, "Item id.", required: true),
         Param("origin", ParamType.String, "Set by the call's path.", required: false),
       ],
-      returns: "{ id, existing, fixDropped }", mutates: true),
+      Result: "{ id, existing, fixDropped }", Undoable: true),
       a => FinishToNotes(r, s, a.Id("id"), a.Origin));
   }
 

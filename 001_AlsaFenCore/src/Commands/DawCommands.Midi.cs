@@ -49,7 +49,7 @@ public static partial class DawCommands
             "Release held hardware input notes; empty portId selects all inputs. App/clip notes and transport continue.",
             [Param("portId", CommandParamType.String,
                 "Input ID or empty for all enabled inputs.", false)],
-            Mutation: false) { AllowInScripts = true }, a =>
+            Undoable: false) { AllowInScripts = true }, a =>
         {
             // An empty portId is the "all enabled inputs" selector, so it must reach the engine as
             // an empty string and not as null.
@@ -65,7 +65,7 @@ public static partial class DawCommands
         // Refreshing reconnects devices, so scripts are not allowed to run it, while releasing
         // notes and clearing system input are allowed.
         r.Register(new CommandInfo("midi.refreshInputs", "Refresh MIDI Inputs",
-            "Connect newly available enabled MIDI inputs.", [], Mutation: false) { AllowInScripts = false }, _ =>
+            "Connect newly available enabled MIDI inputs.", [], Undoable: false) { AllowInScripts = false }, _ =>
         {
             s.Engine.RefreshMidiInputs();
             return null;
@@ -86,7 +86,7 @@ public static partial class DawCommands
         // left as they are.
         r.Register(new CommandInfo("midi.clearSystemInput", "Clear MIDI System Input",
             "Discard queued/partial System and SysEx input; instruments are unaffected.",
-            [], Mutation: false) { AllowInScripts = true }, _ =>
+            [], Undoable: false) { AllowInScripts = true }, _ =>
         {
             s.ClearMidiSystemInput();
             return null;

@@ -23,7 +23,7 @@ public static partial class DawCommands
                 Param("height", CommandParamType.Number, "Metres above the ear, −2…4; default — unchanged.", false),
                 Param("width", CommandParamType.Number, "Stereo width 0…2; default — unchanged.", false),
             },
-            "{ trackId, deviceId, azimuth, distance, height, width, plane }", Mutates: true),
+            "{ trackId, deviceId, azimuth, distance, height, width, plane }", Undoable: true),
             a => PlacementJson(s, s.SetMixSpacePosition(a.Id("trackId"), a.OptionalNumber("azimuth"),
                 a.OptionalNumber("distance"), a.OptionalNumber("height"), a.OptionalNumber("width"))));
 
@@ -38,7 +38,7 @@ public static partial class DawCommands
                 Param("merge", CommandParamType.Boolean, "Join the keyframes there are (one at the same beat is replaced); default false."),
                 Param("clearFrom", CommandParamType.Number, "With merge: take away the keyframes after this beat up to the last new one (a recording over them)."),
             },
-            "{ keyframes: [{ beat, azimuth, distance, height, width }] }", Mutates: true),
+            "{ keyframes: [{ beat, azimuth, distance, height, width }] }", Undoable: true),
             a =>
             {
                 // Anything other than a JSON array is refused before the session is touched, so a
@@ -74,7 +74,7 @@ public static partial class DawCommands
                 TrackIdParam,
                 Param("beat", CommandParamType.Number, "Beat; default — the playhead."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = MixSpaceKeyframesJson(s.KeyframeMixSpacePlace(a.Id("trackId"),
@@ -95,7 +95,7 @@ public static partial class DawCommands
                 Param("depth", CommandParamType.Number, "Octaves of distance; default 0.5 for orbit, 1 for approach, 0 for pendulum."),
                 Param("section", CommandParamType.Boolean, "Over the whole section (marker part) that `from` is in, instead of from/to (0.7.32)."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a =>
             {
                 // Defaults: playhead at beat 32 gives from 32, to 48. These values are used only
@@ -126,7 +126,7 @@ public static partial class DawCommands
             "mixspace.saveScene", "Save Mix Space Scene",
             "Keep where every placed track stands now (a moving one where it is at the playhead) as a named scene of the project; a scene of the same name is replaced.",
             new[] { Param("name", CommandParamType.String, "1…64 characters.") },
-            "{ name, tracks }", Mutates: true),
+            "{ name, tracks }", Undoable: true),
             a => new JsonObject
             {
                 ["name"] = a.String("name").Trim(),
@@ -141,7 +141,7 @@ public static partial class DawCommands
                 Param("name", CommandParamType.String, "The scene."),
                 Param("trackIds", CommandParamType.IntegerList, "Only these tracks (0.7.52); the room then stays. Default — the whole scene."),
             },
-            "{ tracks }", Mutates: true),
+            "{ tracks }", Undoable: true),
             a => new JsonObject { ["tracks"] = s.RecallMixSpaceScene(a.String("name"),
                 a.Has("trackIds") ? a.IntegerList("trackIds")?.Select(i => (ulong)i).ToList() : null) });
 
@@ -149,7 +149,7 @@ public static partial class DawCommands
             "mixspace.deleteScene", "Delete Mix Space Scene",
             "Take a scene out of the project.",
             new[] { Param("name", CommandParamType.String, "The scene.") },
-            "null", Mutates: true),
+            "null", Undoable: true),
             a => { s.DeleteMixSpaceScene(a.String("name")); return null; });
 
         r.Register(new CommandInfo(
@@ -162,7 +162,7 @@ public static partial class DawCommands
                 Param("start", CommandParamType.Number, "First beat; default the playhead."),
                 Param("end", CommandParamType.Number, "Last beat; default 16 beats after start."),
             },
-            "{ tracks }", Mutates: true),
+            "{ tracks }", Undoable: true),
             a =>
             {
                 // end defaults to start + 16, computed after start's own default. A playhead at 64
@@ -208,7 +208,7 @@ public static partial class DawCommands
                 Param("start", CommandParamType.Number, "First beat (lower)."),
                 Param("end", CommandParamType.Number, "Last beat (lower)."),
             },
-            "null", Mutates: true),
+            "null", Undoable: true),
             a =>
             {
                 // band is truncated to an int, so 1.9 is band 1. start and end are read with
@@ -226,7 +226,7 @@ public static partial class DawCommands
                 Param("parts", CommandParamType.Json, "[{ at, scene }]: a beat in the section and the scene's name."),
                 Param("glide", CommandParamType.Number, "Beats of the glide in and out (default 4)."),
             },
-            "{ sections: [{ start, end, scene }] }", Mutates: true),
+            "{ sections: [{ start, end, scene }] }", Undoable: true),
             a =>
             {
                 // An empty list is refused here rather than passed on, so
@@ -277,7 +277,7 @@ public static partial class DawCommands
                 Param("start", CommandParamType.Number, "First beat."),
                 Param("end", CommandParamType.Number, "Last beat."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = s.SeparateMixSpaceMotion(a.Id("trackId"), a.Id("other"),
@@ -304,7 +304,7 @@ public static partial class DawCommands
             "mixspace.untangle", "Untangle Mix Space",
             "Find places for all placed tracks at once where they mask each other least, moving them as little as that allows (tracks held to the middle — kick, bass, snare, vocal — stay). One Undo step; apply false only answers.",
             new[] { Param("apply", CommandParamType.Boolean, "Move them (default true) or only say where.") },
-            "{ before, after, moved: [{ trackId, name, fromAzimuth, toAzimuth, fromDistance, toDistance }] }", Mutates: true),
+            "{ before, after, moved: [{ trackId, name, fromAzimuth, toAzimuth, fromDistance, toDistance }] }", Undoable: true),
             a =>
             {
                 // A missing "apply" means apply. Only an explicit false keeps the places and just
@@ -350,7 +350,7 @@ public static partial class DawCommands
                 Param("beat", CommandParamType.Number, "The keyframe's beat."),
                 Param("ease", CommandParamType.String, "linear, smooth or hold."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = s.SetMixSpaceKeyframeEase(a.Id("trackId"), a.Number("beat"), a.String("ease")).Count,
@@ -363,7 +363,7 @@ public static partial class DawCommands
             {
                 TrackIdParam, Param("grid", CommandParamType.Number, "Beats."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = s.QuantizeMixSpaceMotion(a.Id("trackId"), a.Number("grid")),
@@ -379,7 +379,7 @@ public static partial class DawCommands
                 Param("mirror", CommandParamType.Boolean, "Left for right (default false)."),
                 Param("offset", CommandParamType.Number, "Beats later (default 0; negative — earlier)."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = s.CopyMixSpaceMotion(a.Id("from"), a.Id("to"),
@@ -394,7 +394,7 @@ public static partial class DawCommands
                 Param("degrees", CommandParamType.Number, "Degrees, positive — to the right."),
                 Param("trackIds", CommandParamType.IntegerList, "The tracks; default — every placed track."),
             },
-            "{ rotated }", Mutates: true),
+            "{ rotated }", Undoable: true),
             a => new JsonObject
             {
                 ["rotated"] = s.RotateMixSpace(a.Number("degrees"),
@@ -440,7 +440,7 @@ public static partial class DawCommands
             "mixspace.importScenes", "Import Mix Space Scenes",
             "Read scenes from a .gasscene file: each place finds a track by name, else by role; a scene of the same name is replaced. One Undo step.",
             new[] { Param("path", CommandParamType.String, "The file.") },
-            "{ scenes: [{ name, placed }] }", Mutates: true)
+            "{ scenes: [{ name, placed }] }", Undoable: true)
         { AllowInScripts = false },
             a => new JsonObject
             {
@@ -452,7 +452,7 @@ public static partial class DawCommands
             "mixspace.resetAll", "Reset All Mix Space",
             "Every placed track back to the front and centre at the reference distance, its movement taken away. One Undo step.",
             Array.Empty<CommandParameter>(),
-            "{ reset }", Mutates: true),
+            "{ reset }", Undoable: true),
             _ => new JsonObject { ["reset"] = s.ResetAllMixSpace() });
 
         r.Register(new CommandInfo(
@@ -466,7 +466,7 @@ public static partial class DawCommands
                 Param("from", CommandParamType.Number, "First beat; default the song's start."),
                 Param("to", CommandParamType.Number, "Last beat; default its end."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = MixSpaceKeyframesJson(s.WriteMixSpacePanFromNotes(a.Id("trackId"),
@@ -515,7 +515,7 @@ public static partial class DawCommands
                 TrackIdParam,
                 Param("mirrored", CommandParamType.Boolean, "Mirrored (true) or not."),
             },
-            "{ mirrored }", Mutates: true),
+            "{ mirrored }", Undoable: true),
             a =>
             {
                 s.SetMixSpacePairMotion(a.Id("trackId"), a.Boolean("mirrored"));
@@ -535,7 +535,7 @@ public static partial class DawCommands
                 Param("distanceRatio", CommandParamType.Number, "The leader's distance times this (0.25…4)."),
                 Param("lag", CommandParamType.Number, "Beats its written movement comes after the leader's (0…8; 0.7.52)."),
             },
-            "{ leader, azimuthOffset, distanceRatio, lag }", Mutates: true),
+            "{ leader, azimuthOffset, distanceRatio, lag }", Undoable: true),
             a =>
             {
                 var id = a.Id("trackId");
@@ -591,7 +591,7 @@ public static partial class DawCommands
                 Param("referenceId", CommandParamType.Integer, "The track to line up with."),
                 Param("axis", CommandParamType.String, "azimuth, distance, height or width."),
             },
-            "{ tracks }", Mutates: true),
+            "{ tracks }", Undoable: true),
             a => new JsonObject
             {
                 ["tracks"] = s.AlignMixSpace([.. a.IntegerList("trackIds")!.Select(i => (ulong)i)],
@@ -602,7 +602,7 @@ public static partial class DawCommands
             "mixspace.sameHeight", "Same Mix Space Height",
             "Put the tracks at their average height (2 or more; pinned stay). One Undo step.",
             new[] { Param("trackIds", CommandParamType.IntegerList, "The tracks.") },
-            "{ height }", Mutates: true),
+            "{ height }", Undoable: true),
             a => new JsonObject
             {
                 ["height"] = s.SameMixSpaceHeight([.. a.IntegerList("trackIds")!.Select(i => (ulong)i)]),
@@ -612,7 +612,7 @@ public static partial class DawCommands
             "mixspace.sameWidth", "Same Mix Space Width",
             "Give the tracks their average width (2 or more; pinned stay). One Undo step.",
             new[] { Param("trackIds", CommandParamType.IntegerList, "The tracks.") },
-            "{ width }", Mutates: true),
+            "{ width }", Undoable: true),
             a => new JsonObject
             {
                 ["width"] = s.SameMixSpaceWidth([.. a.IntegerList("trackIds")!.Select(i => (ulong)i)]),
@@ -622,7 +622,7 @@ public static partial class DawCommands
             "mixspace.widthBySound", "Mix Space Width by Sound",
             "Set each track's width from how stereo it sounded in the last analysis: mono (correlation 0.95+) 30 %, wide (0.2 or less) 160 %, between in a line; out of phase or not heard stays. One Undo step.",
             new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — every placed one (pinned stay).") },
-            "{ changed }", Mutates: true),
+            "{ changed }", Undoable: true),
             a => new JsonObject
             {
                 ["changed"] = s.MixSpaceWidthBySound(Ids(a)),
@@ -632,7 +632,7 @@ public static partial class DawCommands
             "mixspace.heightByTone", "Mix Space Height by Tone",
             "Set the heights from the tone in the last analysis: the brightest highest (3 m), the dullest lowest (−1 m); a kick or bass on the floor. One Undo step.",
             new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — every placed one (pinned stay).") },
-            "{ changed }", Mutates: true),
+            "{ changed }", Undoable: true),
             a => new JsonObject
             {
                 ["changed"] = s.MixSpaceHeightByTone(Ids(a)),
@@ -653,7 +653,7 @@ public static partial class DawCommands
             "mixspace.smoothJumps", "Smooth Mix Space Jumps",
             "Smooth every jump: the turn stretched to a beat where the keyframes around leave room, else eased in and out. One Undo step.",
             new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — all.") },
-            "{ smoothed }", Mutates: true),
+            "{ smoothed }", Undoable: true),
             a => new JsonObject
             {
                 ["smoothed"] = s.SmoothMixSpaceJumps(Ids(a)),
@@ -663,7 +663,7 @@ public static partial class DawCommands
             "mixspace.centreGroup", "Centre Mix Space Group",
             "Move the tracks together so their average azimuth is 0° (pinned stay). One Undo step.",
             new[] { Param("trackIds", CommandParamType.IntegerList, "The tracks.") },
-            "{ shift }", Mutates: true),
+            "{ shift }", Undoable: true),
             a => new JsonObject
             {
                 ["shift"] = s.CentreMixSpace([.. a.IntegerList("trackIds")!.Select(i => (ulong)i)]),
@@ -677,7 +677,7 @@ public static partial class DawCommands
                 Param("trackIds", CommandParamType.IntegerList, "The tracks."),
                 Param("beat", CommandParamType.Number, "Beat; default the playhead."),
             },
-            "{ tracks }", Mutates: true),
+            "{ tracks }", Undoable: true),
             a => new JsonObject
             {
                 ["tracks"] = s.KeyframeMixSpaceGroup([.. a.IntegerList("trackIds")!.Select(i => (ulong)i)],
@@ -688,7 +688,7 @@ public static partial class DawCommands
             "mixspace.distribute", "Distribute Mix Space",
             "Space the tracks' azimuths evenly between the leftmost and the rightmost (3 or more; pinned stay). One Undo step.",
             new[] { Param("trackIds", CommandParamType.IntegerList, "The tracks.") },
-            "{ tracks }", Mutates: true),
+            "{ tracks }", Undoable: true),
             a => new JsonObject
             {
                 ["tracks"] = s.DistributeMixSpace([.. a.IntegerList("trackIds")!.Select(i => (ulong)i)]),
@@ -698,7 +698,7 @@ public static partial class DawCommands
             "mixspace.sameDistance", "Same Mix Space Distance",
             "Put the tracks at their average distance (2 or more; pinned stay). One Undo step.",
             new[] { Param("trackIds", CommandParamType.IntegerList, "The tracks.") },
-            "{ distance }", Mutates: true),
+            "{ distance }", Undoable: true),
             a => new JsonObject
             {
                 ["distance"] = s.SameMixSpaceDistance([.. a.IntegerList("trackIds")!.Select(i => (ulong)i)]),
@@ -712,7 +712,7 @@ public static partial class DawCommands
                 Param("name", CommandParamType.String, "1–40 characters; the same name replaces it."),
                 Param("trackIds", CommandParamType.IntegerList, "The tracks."),
             },
-            "{ selections }", Mutates: true),
+            "{ selections }", Undoable: true),
             a =>
             {
                 // The selection's tracks are required, and the name is passed untrimmed. The
@@ -725,7 +725,7 @@ public static partial class DawCommands
             "mixspace.deleteSelection", "Delete Mix Space Selection",
             "Forget a saved selection. One Undo step.",
             new[] { Param("name", CommandParamType.String, "The selection.") },
-            "{ selections }", Mutates: true),
+            "{ selections }", Undoable: true),
             a =>
             {
                 s.DeleteMixSpaceSelection(a.String("name"));
@@ -755,7 +755,7 @@ public static partial class DawCommands
                 Param("distance", CommandParamType.Number, "Times (0.1…10)."),
                 Param("height", CommandParamType.Number, "Metres to add (±6)."),
             },
-            "{ moved }", Mutates: true),
+            "{ moved }", Undoable: true),
             a => new JsonObject
             {
                 ["moved"] = s.MoveMixSpaceBy([.. a.IntegerList("trackIds")!.Select(i => (ulong)i)],
@@ -766,7 +766,7 @@ public static partial class DawCommands
             "mixspace.swap", "Swap Mix Space Places",
             "Two tracks trade places, written movement included. One Undo step.",
             new[] { TrackIdParam, Param("other", CommandParamType.Integer, "The track to swap with.") },
-            "{ a, b }", Mutates: true),
+            "{ a, b }", Undoable: true),
             a => { s.SwapMixSpacePlaces(a.Id("trackId"), a.Id("other"));
                 // Both places are read back after the swap, so "a" is the first track at its new
                 // place and "b" the other.
@@ -782,7 +782,7 @@ public static partial class DawCommands
                 Param("amount", CommandParamType.Number, "0…3, default 1."),
                 Param("seed", CommandParamType.Integer, "Repeatable randomness."),
             },
-            "{ moved }", Mutates: true),
+            "{ moved }", Undoable: true),
             a => new JsonObject
             {
                 ["moved"] = s.HumanizeMixSpace(a.Has("trackIds") ? a.IntegerList("trackIds")?.Select(i => (ulong)i).ToList() : null,
@@ -799,7 +799,7 @@ public static partial class DawCommands
             "mixspace.importCsv", "Import Mix Space Places",
             "Place tracks from a CSV table (a header row names Track, Azimuth, Distance, Height, Width; tracks found by name, an empty cell keeps that value). One Undo step.",
             new[] { Param("csv", CommandParamType.String, "The table's text.") },
-            "{ placed, unknown }", Mutates: true),
+            "{ placed, unknown }", Undoable: true),
             a => { var (placed, unknown) = s.ImportMixSpaceCsv(a.String("csv"));
                 return new JsonObject { ["placed"] = placed,
                                         ["unknown"] = new JsonArray(unknown.Select(n => (JsonNode)n).ToArray()) }; });
@@ -808,7 +808,7 @@ public static partial class DawCommands
             "mixspace.alternatives", "Mix Space Alternatives",
             "Make three scenes from the scene as it stands — more air, tighter, untangled and mirrored — to hear with A/B and keep the best; the scene itself does not change. One Undo step.",
             Array.Empty<CommandParameter>(),
-            "{ scenes }", Mutates: true),
+            "{ scenes }", Undoable: true),
             _ => new JsonObject { ["scenes"] =
                 new JsonArray(s.MakeMixSpaceAlternatives().Select(n => (JsonNode)n).ToArray()) });
 
@@ -826,7 +826,7 @@ public static partial class DawCommands
             "mixspace.makeWay", "Make Way for the Vocal",
             "While the vocal sings, the placed tracks that share its mids stand further back (depth times), gliding back in the gaps. One Undo step.",
             new[] { Param("depth", CommandParamType.Number, "1.05…2 times as far; default 1.3.") },
-            "{ moved }", Mutates: true),
+            "{ moved }", Undoable: true),
             a => new JsonObject { ["moved"] =
                 new JsonArray(s.MakeWayForVocal(a.OptionalNumber("depth") ?? 1.3).Select(id => (JsonNode)id).ToArray()) });
 
@@ -834,7 +834,7 @@ public static partial class DawCommands
             "mixspace.depthByTone", "Mix Space Depth by Tone",
             "Place the tracks in depth by how bright they are: the brightest near, the dullest far (a vocal, kick or bass near); the azimuth stays. One Undo step.",
             Array.Empty<CommandParameter>(),
-            "{ moved }", Mutates: true),
+            "{ moved }", Undoable: true),
             _ => new JsonObject { ["moved"] = s.MixSpaceDepthByTone() });
 
         r.Register(new CommandInfo(
@@ -857,7 +857,7 @@ public static partial class DawCommands
             "mixspace.bake", "Bake Mix Space",
             "Write a track's place and movement as its fader, pan and room send (values, or automation every half beat over its movement) and take its Mix Space off. One Undo step.",
             new[] { TrackIdParam },
-            "{ baked }", Mutates: true),
+            "{ baked }", Undoable: true),
             a => { s.BakeMixSpace(a.Id("trackId")); return new JsonObject { ["baked"] = a.Id("trackId") }; });
 
         r.Register(new CommandInfo(
@@ -868,7 +868,7 @@ public static partial class DawCommands
                 Param("factor", CommandParamType.Number, "0.25…2; over 1 wider."),
                 Param("trackIds", CommandParamType.IntegerList, "The tracks; default — every placed one."),
             },
-            "{ moved }", Mutates: true),
+            "{ moved }", Undoable: true),
             a => new JsonObject
             {
                 ["moved"] = s.SpreadMixSpace(a.Number("factor"),
@@ -903,7 +903,7 @@ public static partial class DawCommands
             "mixspace.applyLayout", "Apply Mix Space Layout",
             "Put a layout of your own on this project: each track with a role takes its role's places, left to right as the tracks stand now; pinned tracks stay. One Undo step.",
             new[] { Param("name", CommandParamType.String, "The layout.") },
-            "{ moved }", Mutates: true),
+            "{ moved }", Undoable: true),
             a => new JsonObject { ["moved"] = s.ApplyMixSpaceLayout(a.String("name")) });
 
         r.Register(new CommandInfo(
@@ -933,7 +933,7 @@ public static partial class DawCommands
                 TrackIdParam,
                 Param("other", CommandParamType.Integer, "The track to pair it with; omit to unlink."),
             },
-            "{ linked }", Mutates: true),
+            "{ linked }", Undoable: true),
             a =>
             {
                 // Omitting other passes null, which unlinks the track rather than failing as a
@@ -952,7 +952,7 @@ public static partial class DawCommands
                 TrackIdParam, Param("beats", CommandParamType.Json, "[beat, …]: the keyframes."),
                 Param("by", CommandParamType.Number, "Beats to move them."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a =>
             {
                 // Beats are parsed from each element's JSON text with the invariant culture, so
@@ -977,7 +977,7 @@ public static partial class DawCommands
                 Param("keyframes", CommandParamType.Json, "[{ beat, azimuth?, distance?, height?, width? }]."),
                 Param("at", CommandParamType.Number, "Beat; default the playhead."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a =>
             {
                 // An empty array is refused here, so PasteMixSpaceKeyframes always has a first
@@ -1009,7 +1009,7 @@ public static partial class DawCommands
                 Param("factor", CommandParamType.Number, "For stretch: 0.25…4, default 2."),
                 Param("times", CommandParamType.Integer, "For repeat: 1…16, default 1."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = MixSpaceKeyframesJson(s.TransformMixSpaceMotion(a.Id("trackId"), a.String("op"),
@@ -1021,7 +1021,7 @@ public static partial class DawCommands
             "mixspace.roomPreset", "Mix Space Room Preset",
             "Set the Mix Space Room to a preset: dry (a dry studio), club (a small club), hall, cathedral or plate — size, decay, damping, low cut, width and level. One Undo step.",
             new[] { Param("preset", CommandParamType.String, "dry, club, hall, cathedral or plate.") },
-            "{ preset }", Mutates: true),
+            "{ preset }", Undoable: true),
             a =>
             {
                 s.ApplyMixSpaceRoomPreset(a.String("preset"));
@@ -1041,7 +1041,7 @@ public static partial class DawCommands
                 Param("height", CommandParamType.Number, "Metres."),
                 Param("width", CommandParamType.Number, "0…2."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = MixSpaceKeyframesJson(s.EditMixSpaceKeyframe(a.Id("trackId"), a.Number("beat"), a.OptionalNumber("newBeat"),
@@ -1052,7 +1052,7 @@ public static partial class DawCommands
             "mixspace.deleteKeyframe", "Delete Mix Space Keyframe",
             "Take one keyframe out of a track's movement; the last one — the movement goes and the place stays. One Undo step.",
             new[] { TrackIdParam, Param("beat", CommandParamType.Number, "The keyframe's beat.") },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = MixSpaceKeyframesJson(s.DeleteMixSpaceKeyframe(a.Id("trackId"), a.Number("beat"))),
@@ -1102,7 +1102,7 @@ public static partial class DawCommands
                 Param("low", CommandParamType.Number, "Height of the lowest note, metres (default −0.5)."),
                 Param("high", CommandParamType.Number, "Height of the highest, metres (default 1.5)."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = s.WriteMixSpaceHeightFromNotes(a.Id("trackId"),
@@ -1117,7 +1117,7 @@ public static partial class DawCommands
                 TrackIdParam,
                 Param("depth", CommandParamType.Number, "Octaves of distance either way (default 0.5)."),
             },
-            "{ keyframes }", Mutates: true),
+            "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
                 ["keyframes"] = s.WriteMixSpaceLoudnessMotion(a.Id("trackId"), a.OptionalNumber("depth") ?? 0.5).Count,
@@ -1131,7 +1131,7 @@ public static partial class DawCommands
                 Param("from", CommandParamType.Integer, "The track whose place."),
                 Param("to", CommandParamType.IntegerList, "The tracks that take it."),
             },
-            "{ copied }", Mutates: true),
+            "{ copied }", Undoable: true),
             a => new JsonObject
             {
                 ["copied"] = s.CopyMixSpacePlace(a.Id("from"), a.IntegerList("to")?.Select(i => (ulong)i).ToList() ?? []),
@@ -1145,7 +1145,7 @@ public static partial class DawCommands
                 TrackIdParam,
                 Param("within", CommandParamType.Number, "Beats (default 2)."),
             },
-            "{ moved }", Mutates: true),
+            "{ moved }", Undoable: true),
             a => new JsonObject
             {
                 ["moved"] = s.SnapMixSpaceKeysToMarkers(a.Id("trackId"), a.OptionalNumber("within") ?? 2),
@@ -1159,7 +1159,7 @@ public static partial class DawCommands
                 TrackIdParam,
                 Param("pinned", CommandParamType.Boolean, "Pinned (true) or not."),
             },
-            "{ pinned }", Mutates: true),
+            "{ pinned }", Undoable: true),
             a =>
             {
                 s.SetMixSpacePinned(a.Id("trackId"), a.Boolean("pinned"));
@@ -1174,7 +1174,7 @@ public static partial class DawCommands
                 TrackIdParam,
                 Param("preset", CommandParamType.String, "lead, backing, bass, drums, pad or fx."),
             },
-            "{ placement }", Mutates: true),
+            "{ placement }", Undoable: true),
             a =>
             {
                 // Only the four values of the returned place are sent back, not the device or
@@ -1196,7 +1196,7 @@ public static partial class DawCommands
             "mixspace.spreadPairs", "Spread Pairs in Mix Space",
             "Spread doubled parts — two tracks of one role (not kick, bass, snare or vocal) that sound nearly alike, from the last Auto Mix analysis — to both sides at the same distance and height. One Undo step.",
             Array.Empty<CommandParameter>(),
-            "{ pairs: [{ left, right, azimuth }] }", Mutates: true),
+            "{ pairs: [{ left, right, azimuth }] }", Undoable: true),
             _ => new JsonObject
             {
                 ["pairs"] = new JsonArray(s.SpreadMixSpacePairs().Select(p => (JsonNode)new JsonObject
@@ -1207,7 +1207,7 @@ public static partial class DawCommands
             "mixspace.mirror", "Mirror Mix Space",
             "Left for right: the tracks given (default every placed track) to the mirrored azimuth; a moving place gets its keyframes mirrored. One Undo step.",
             new[] { Param("trackIds", CommandParamType.IntegerList, "The tracks; default — every placed track.") },
-            "{ mirrored }", Mutates: true),
+            "{ mirrored }", Undoable: true),
             a => new JsonObject
             {
                 ["mirrored"] = s.MirrorMixSpace(a.IntegerList("trackIds")?.Select(i => (ulong)i).ToList()),
@@ -1221,7 +1221,7 @@ public static partial class DawCommands
                 Param("stage", CommandParamType.String, "club, band, orchestra or podcast."),
                 Param("magnet", CommandParamType.Boolean, "Move a track off one it masks afterwards (default true)."),
             },
-            "{ placed, moved: [{ trackId, name, azimuth, distance }] }", Mutates: true),
+            "{ placed, moved: [{ trackId, name, azimuth, distance }] }", Undoable: true),
             a =>
             {
                 // The magnet runs unless "magnet" is given as false.
@@ -1246,7 +1246,7 @@ public static partial class DawCommands
                 Param("from", CommandParamType.Number, "First beat; default 0."),
                 Param("to", CommandParamType.Number, "Last beat; default the end."),
             },
-            "{ removed }", Mutates: true),
+            "{ removed }", Undoable: true),
             a => new JsonObject
             {
                 ["removed"] = s.ThinMixSpaceMotion(a.Id("trackId"), a.OptionalNumber("from") ?? 0,
@@ -1256,13 +1256,13 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.clearMotion", "Clear Mix Space Motion",
             "Take away a track's movement through Mix Space: the place stands where it stands, the volume, pan and room send go back with it (one Undo step).",
-            new[] { TrackIdParam }, "null", Mutates: true),
+            new[] { TrackIdParam }, "null", Undoable: true),
             a => { s.ClearMixSpaceMotion(a.Id("trackId")); return null; });
 
         r.Register(new CommandInfo(
             "mixspace.reset", "Reset Mix Space Position",
             "Put a placed track back at the front and centre (reference distance 1.5 m, height 0, full width).",
-            new[] { TrackIdParam }, "null", Mutates: true),
+            new[] { TrackIdParam }, "null", Undoable: true),
             a => { s.ResetMixSpacePosition(a.Id("trackId")); return PlacementJson(s, s.MixSpacePlacementOf(a.Id("trackId"))); });
 
         r.Register(new CommandInfo(
@@ -1270,7 +1270,7 @@ public static partial class DawCommands
             "Add Mix Space to every audio, MIDI and group track that has none (they start where their pan points); then, unless magnet is false, a newly placed track that masks another goes to the nearest free spot. One Undo step.",
             new[] { Param("magnet", CommandParamType.Boolean, "Move newly placed tracks off the ones they mask (default true)."),
                     Param("heights", CommandParamType.Boolean, "Raise each new track by its brightness (default true).") },
-            "{ placed, moved: [{ trackId, name, azimuth, distance }] }", Mutates: true),
+            "{ placed, moved: [{ trackId, name, azimuth, distance }] }", Undoable: true),
             a =>
             {
                 // Both options are on unless given as false. "heights" is passed by name to pick

@@ -48,7 +48,7 @@ public static partial class DawCommands
                     TrackIdParam,
                     Param("deviceIds", CommandParamType.Json, "Consecutive device ids; instrument is 0.", true),
                     Param("name", CommandParamType.String, "Rack name.", false),
-                }, "{ rackId }", changesState: true),
+                }, "{ rackId }", Undoable: true),
             a => new JsonObject
             {
                 ["rackId"] = s.CreateRack(
@@ -62,7 +62,7 @@ public static partial class DawCommands
             new CommandInfo("rack.rename", "Rename Rack", "Set rack name.", new[]
             {
                 TrackIdParam, rackParam, Param("name", CommandParamType.String, "Name.", true),
-            }, changesState: true),
+            }, Undoable: true),
             a => { s.RenameRack(a.Id("trackId"), a.Id("rackId"), a.String("name")); return null; });
 
         r.Register(
@@ -70,25 +70,25 @@ public static partial class DawCommands
                 "Bypass members without changing their individual flags.", new[]
                 {
                     TrackIdParam, rackParam, Param("bypass", CommandParamType.Boolean, "Bypass.", true),
-                }, changesState: true),
+                }, Undoable: true),
             a => { s.SetRackBypass(a.Id("trackId"), a.Id("rackId"), a.Boolean("bypass")); return null; });
 
         r.Register(
             new CommandInfo("rack.ungroup", "Ungroup Rack",
                 "Retain devices, macros and mappings; remove common bypass/grouping.", [TrackIdParam, rackParam],
-                changesState: true),
+                Undoable: true),
             a => { s.UngroupRack(a.Id("trackId"), a.Id("rackId")); return null; });
 
         r.Register(
             new CommandInfo("rack.delete", "Delete Rack", "Delete members and their automation/mappings.",
-                [TrackIdParam, rackParam], changesState: true),
+                [TrackIdParam, rackParam], Undoable: true),
             a => { s.DeleteRack(a.Id("trackId"), a.Id("rackId")); return null; });
 
         // The index is a boundary in the flat device list counted before the group is taken out.
         r.Register(
             new CommandInfo("rack.move", "Move Rack", "Move group before a flat insert position; rack boundaries only.",
                 new[] { TrackIdParam, rackParam, Param("index", CommandParamType.Integer, "Insertion boundary before removing the group.", true) },
-                changesState: true),
+                Undoable: true),
             a => { s.MoveRack(a.Id("trackId"), a.Id("rackId"), a.Integer("index")); return null; });
 
         r.Register(
@@ -99,7 +99,7 @@ public static partial class DawCommands
                     Param("toTrackId", CommandParamType.Integer, "Destination.", true),
                     Param("index", CommandParamType.Integer, "Insert position.", true),
                     Param("copy", CommandParamType.Boolean, "Copy instead of move.", false),
-                }, "{ rackId }", changesState: true),
+                }, "{ rackId }", Undoable: true),
             a => new JsonObject
             {
                 ["rackId"] = s.TransferRack(
@@ -140,7 +140,7 @@ public static partial class DawCommands
         r.Register(
             new CommandInfo("track.toggleArmSelected", "Arm Selected Track",
                 "Arm or disarm the selected audio or MIDI track (other tracks are disarmed).",
-                [], changesState: true),
+                [], Undoable: true),
             _ =>
             {
                 var selected = s.SelectedTrackId is { } id ? s.Project.FindTrack(id) : null;
@@ -166,7 +166,7 @@ public static partial class DawCommands
                 [TrackIdParam, DeviceIdParam,
                     Param("x", CommandParamType.Number, "Pad X, 0…1.", true),
                     Param("y", CommandParamType.Number, "Pad Y, 0…1 (1 = top).", true)],
-                changesState: true),
+                Undoable: true),
             a =>
             {
                 XyPadTargets.Apply(s, a.Id("trackId"), a.Id("deviceId"), a.Number("x"), a.Number("y"));
@@ -223,7 +223,7 @@ public static partial class DawCommands
             new CommandInfo("render.addJob", "Add Render Job",
                 "Add a job (a variant: Master and/or stems, range, muted tracks, format) to the render queue.",
                 [Param("job", CommandParamType.Json, RenderJobShape, true)],
-                "{ index }", changesState: true),
+                "{ index }", Undoable: true),
             a => new JsonObject { ["index"] = s.AddRenderJob(ParseRenderJob(a.Json("job"), null)) });
 
         r.Register(
@@ -233,7 +233,7 @@ public static partial class DawCommands
                 {
                     Param("index", CommandParamType.Integer, "Job index.", true),
                     Param("job", CommandParamType.Json, RenderJobShape, true),
-                }, changesState: true),
+                }, Undoable: true),
             a =>
             {
                 var index = a.Integer("index");
@@ -247,7 +247,7 @@ public static partial class DawCommands
 
         r.Register(
             new CommandInfo("render.removeJob", "Remove Render Job", "Remove a job from the render queue.",
-                [Param("index", CommandParamType.Integer, "Job index.", true)], changesState: true),
+                [Param("index", CommandParamType.Integer, "Job index.", true)], Undoable: true),
             a => { s.RemoveRenderJob(a.Integer("index")); return null; });
 
         r.Register(
@@ -256,7 +256,7 @@ public static partial class DawCommands
                 {
                     Param("index", CommandParamType.Integer, "Job index.", true),
                     Param("to", CommandParamType.Integer, "New index.", true),
-                }, changesState: true),
+                }, Undoable: true),
             a => { s.MoveRenderJob(a.Integer("index"), a.Integer("to")); return null; });
 
         // Excluded from scripts because it writes files and runs for the whole queue.

@@ -47,43 +47,43 @@ public static partial class DawCommands
         r.Register(
             new CommandInfo("session.addScene", "Insert Scene", "Insert an empty scene.",
                 [Param("index", CommandParamType.Integer, "Position (default: last).", false)],
-                "{ sceneId }", mutates: true),
+                "{ sceneId }", Undoable: true),
             a => new JsonObject { ["sceneId"] = s.AddScene(a.Has("index") ? a.Integer("index") : null) });
 
         r.Register(
             new CommandInfo("session.duplicateScene", "Duplicate Scene", "Copy a scene with its clips below it.",
-                [SceneIdParam], "{ sceneId }", mutates: true),
+                [SceneIdParam], "{ sceneId }", Undoable: true),
             a => new JsonObject { ["sceneId"] = s.DuplicateScene(a.Id("sceneId")) });
 
         r.Register(
             new CommandInfo("session.deleteScene", "Delete Scene", "Delete a scene and its clips.",
-                [SceneIdParam], "null", mutates: true),
+                [SceneIdParam], "null", Undoable: true),
             a => { s.DeleteScene(a.Id("sceneId")); return null; });
 
         r.Register(
             new CommandInfo("session.renameScene", "Rename Scene", "Rename a scene.",
                 [SceneIdParam, Param("name", CommandParamType.String, "New name.", true)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a => { s.RenameScene(a.Id("sceneId"), a.String("name")); return null; });
 
         r.Register(
             new CommandInfo("session.moveScene", "Move Scene", "Move a scene to a new position.",
                 [SceneIdParam, Param("index", CommandParamType.Integer, "New position.", true)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a => { s.MoveScene(a.Id("sceneId"), a.Integer("index")); return null; });
 
         r.Register(
             new CommandInfo("session.setSceneTempo", "Set Scene Tempo",
                 "Tempo the song switches to when the scene is launched.",
                 [SceneIdParam, Param("tempo", CommandParamType.Number, "BPM (omit to clear).", false)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a => { s.SetSceneTempo(a.Id("sceneId"), a.OptionalNumber("tempo")); return null; });
 
         r.Register(
             new CommandInfo("session.setQuantization", "Set Launch Quantization",
                 "Global launch quantization in beats (0 — none, 4 — one bar in 4/4).",
                 [Param("beats", CommandParamType.Number, "Beats.", true)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a => { s.SetLaunchQuantization(a.Number("beats")); return null; });
 
         // An omitted length falls back to 4 beats, which is one bar in 4/4.
@@ -92,7 +92,7 @@ public static partial class DawCommands
                 "Create an empty MIDI or silent audio clip in a slot. Empty audio is limited to five minutes.",
                 [TrackIdParam, SceneIdParam,
                  Param("length", CommandParamType.Number, "Length in beats (default 4).", false)],
-                "{ clipId }", mutates: true),
+                "{ clipId }", Undoable: true),
             a => new JsonObject { ["clipId"] = s.CreateSessionClip(a.Id("trackId"), a.Id("sceneId"),
                 a.OptionalNumber("length") ?? 4) });
 
@@ -108,7 +108,7 @@ public static partial class DawCommands
                  Param("index", CommandParamType.Integer,
                     "Position among the clip's effects of that kind, MIDI or audio (default: the end).",
                     false)],
-                "{ deviceId }", mutates: true),
+                "{ deviceId }", Undoable: true),
             a => new JsonObject
             {
                 ["deviceId"] = s.AddSessionClipEffect(a.Id("trackId"), a.Id("sceneId"),
@@ -135,26 +135,26 @@ public static partial class DawCommands
             new CommandInfo("session.moveClipEffect", "Move Clip Effect", "Move an effect within its clip's chain.",
                 [TrackIdParam, Param("deviceId", CommandParamType.Integer, "Clip effect id.", true),
                  Param("index", CommandParamType.Integer, "New position in the clip's chain.", true)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a => { s.MoveSessionClipEffect(a.Id("trackId"), a.Id("deviceId"), a.Integer("index")); return null; });
 
         r.Register(
             new CommandInfo("session.removeClipEffect", "Delete Clip Effect",
                 "Delete an effect of a Session clip.",
                 [TrackIdParam, Param("deviceId", CommandParamType.Integer, "Clip effect id.", true)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a => { s.RemoveSessionClipEffect(a.Id("trackId"), a.Id("deviceId")); return null; });
 
         r.Register(
             new CommandInfo("session.importAudio", "Import Audio", "Put an audio file into a slot of an audio track.",
                 [TrackIdParam, SceneIdParam, Param("path", CommandParamType.String, "Audio file.", true)],
-                "{ clipId }", mutates: true),
+                "{ clipId }", Undoable: true),
             a => new JsonObject { ["clipId"] =
                 s.ImportAudioToSession(a.String("path"), a.Id("trackId"), a.Id("sceneId")) });
 
         r.Register(
             new CommandInfo("session.deleteClip", "Delete Clip", "Delete the clip of a slot.",
-                [TrackIdParam, SceneIdParam], "null", mutates: true),
+                [TrackIdParam, SceneIdParam], "null", Undoable: true),
             a => { s.DeleteSessionClip(a.Id("trackId"), a.Id("sceneId")); return null; });
 
         // copy defaults to false, so by default the source slot is emptied.
@@ -164,7 +164,7 @@ public static partial class DawCommands
                  Param("toTrackId", CommandParamType.Integer, "Target track.", true),
                  Param("toSceneId", CommandParamType.Integer, "Target scene.", true),
                  Param("copy", CommandParamType.Boolean, "Copy instead of moving.", false)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a => { s.MoveSessionClip(a.Id("trackId"), a.Id("sceneId"), a.Id("toTrackId"), a.Id("toSceneId"),
                 a.OptionalBoolean("copy") ?? false); return null; });
 
@@ -175,7 +175,7 @@ public static partial class DawCommands
                  Param("mode", CommandParamType.String, "trigger, gate, toggle or repeat.", false),
                  Param("quantization", CommandParamType.Number, "Beats (negative — use the global quantization).", false),
                  Param("loop", CommandParamType.Boolean, "Loop the clip.", false)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a =>
             {
                 // Quantization is tri-state here: a value of 0 or more sets the clip's own grid, a
@@ -203,7 +203,7 @@ public static partial class DawCommands
                  Param("chanceA", CommandParamType.Number, "Probability of A, 0..1 (default 1).", false),
                  Param("jumpA", CommandParamType.Integer, "Scene for jump (A).", false),
                  Param("jumpB", CommandParamType.Integer, "Scene for jump (B).", false)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a =>
             {
                 // Time alone decides whether a Follow Action exists. Without it, null is passed
@@ -233,7 +233,7 @@ public static partial class DawCommands
                 "send. Omit db to use the channel's send.",
                 [TrackIdParam, SceneIdParam, Param("returnId", CommandParamType.Integer, "Return track id.", true),
                  Param("db", CommandParamType.Number, "Level in dB.", false)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a => { s.SetSessionClipSend(a.Id("trackId"), a.Id("sceneId"), a.Id("returnId"),
                 a.OptionalNumber("db")); return null; });
 
@@ -302,7 +302,7 @@ public static partial class DawCommands
                 [TrackIdParam, SceneIdParam,
                  Param("beat", CommandParamType.Number, "Position in beats (default: insert marker).", false),
                  Param("toTrackId", CommandParamType.Integer, "Destination track (default: source track).", false)],
-                "{ clipId }", mutates: true),
+                "{ clipId }", Undoable: true),
             a => new JsonObject
             {
                 ["clipId"] = s.CopySessionClipToArrangement(a.Id("trackId"), a.Id("sceneId"),
@@ -317,7 +317,7 @@ public static partial class DawCommands
                 "Copy an arrangement clip into a slot of a compatible track.",
                 [TrackIdParam, ClipIdParam, SceneIdParam,
                  Param("toTrackId", CommandParamType.Integer, "Destination track (default: source track).", false)],
-                "null", mutates: true),
+                "null", Undoable: true),
             a => { s.CopyArrangementClipToSession(a.Id("trackId"), a.Id("clipId"), a.Id("sceneId"),
                 a.Has("toTrackId") ? a.Id("toTrackId") : null); return null; });
 
@@ -328,7 +328,7 @@ public static partial class DawCommands
                 "Put a Drum Rack pad's sample or MIDI note into a slot.",
                 [Param("sourceTrackId", CommandParamType.Integer, "Track containing the Drum Rack.", true),
                  PadParam, TrackIdParam, SceneIdParam],
-                "{ clipId }", mutates: true),
+                "{ clipId }", Undoable: true),
             a => new JsonObject { ["clipId"] = s.CopyDrumPadToSession(a.Id("sourceTrackId"), a.Integer("pad"),
                 a.Id("trackId"), a.Id("sceneId")) });
     }

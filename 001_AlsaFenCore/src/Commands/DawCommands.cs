@@ -54,7 +54,7 @@ public static partial class DawCommands
                 Param("to", CommandParamType.Number, "End of the time range (beats).", false),
             ],
             "{ notes: [{ id, text, label, status, author, origin, created, start, length, bar, position, trackId, deviceId, fix: { operation, title, args } | null }], openBlockers }",
-            writes: false), a =>
+            Undoable: false), a =>
         {
             var now = s.Project.Annotations;
             // from equal to to passes this check, which lets a single point in time be asked
@@ -212,7 +212,7 @@ public static partial class DawCommands
         // session methods.
         var clipParams = new[] { TrackIdParam, ClipIdParam };
         r.Register(new CommandInfo("hitpoints.list", "List Hitpoints", "Hitpoints of an audio clip after the sensitivity and grid filters, plus manual ones.",
-            clipParams, "{ sensitivity, grid, hitpoints: [{ seconds, beat, manual, levelDb }] }", writes: false),
+            clipParams, "{ sensitivity, grid, hitpoints: [{ seconds, beat, manual, levelDb }] }", Undoable: false),
             a => s.Hitpoints(a.Params.Int("trackId"), a.Params.Int("clipId")));
         r.Register(new CommandInfo("hitpoints.setDetection", "Set Hitpoint Threshold", "Hitpoint sensitivity (0 — only the strongest attacks, 1 — all) and the grid filter (0 — all, otherwise beats, e.g. 0.25 = 1/16).",
             [.. clipParams, Param("sensitivity", CommandParamType.Number, "0..1.", true),

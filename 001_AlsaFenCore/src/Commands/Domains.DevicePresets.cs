@@ -70,7 +70,7 @@ public static partial class DawCommands
                 "Load a factory or user preset into a built-in device: all parameters at once (CV routing and sample slices stay), and the device takes the preset name. A Drum Rack preset is a kit: it replaces all pads, samples included.",
                 [TrackIdParam, DeviceIdParam, Param("preset", CommandParamType.String, "Preset id (see device.presets).")],
                 "null",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {
@@ -87,7 +87,7 @@ public static partial class DawCommands
                 "Set the lengths of the tempo preset the device was loaded from (compressor release, reverb decay, delay time) again at the tempo at the play position; other settings stay.",
                 [TrackIdParam, DeviceIdParam],
                 "null",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {
@@ -104,7 +104,7 @@ public static partial class DawCommands
                 "Set an Exciter's crossovers, modes, amounts and blends from what its Learn heard (compared with its Target tilt); switches Learn off. Fails until Learn has heard a second of audio.",
                 [TrackIdParam, DeviceIdParam],
                 "{ summary }",
-                Mutates: true
+                Undoable: true
             ),
             a =>
                 new JsonObject
@@ -121,7 +121,7 @@ public static partial class DawCommands
                 "Set a Phase Align's Delay and Phase from what its Align heard against the sidechain (best lag and rotation of the low band); switches Align off. Fails until Align has heard two seconds of both signals.",
                 [TrackIdParam, DeviceIdParam],
                 "{ delay, phase, before, after }",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {

@@ -44,7 +44,7 @@ public static partial class DawCommands
                     Param("name", CommandParamType.String, "Display name.", false),
                 ],
                 "{ deviceId }",
-                Mutates: true
+                Undoable: true
             )
             {
                 AllowInScripts = true,
@@ -82,7 +82,7 @@ public static partial class DawCommands
                     ),
                 ],
                 "{ deviceId }",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {
@@ -112,7 +112,7 @@ public static partial class DawCommands
                     Param("path", CommandParamType.String, "Audio file."),
                 ],
                 "null",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {
@@ -139,7 +139,7 @@ public static partial class DawCommands
                     Param("path", CommandParamType.String, "File, empty to clear."),
                 ],
                 "null",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {
@@ -166,7 +166,7 @@ public static partial class DawCommands
                     Param("to", CommandParamType.Integer, "Pad."),
                 ],
                 "null",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {
@@ -191,7 +191,7 @@ public static partial class DawCommands
                 "Split audio effects into branches; converting to serial removes mixers and merges effects.",
                 [TrackIdParam, rackId, Param("parallel", CommandParamType.Boolean, "Parallel.")],
                 "null",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {
@@ -211,7 +211,7 @@ public static partial class DawCommands
                     Param("name", CommandParamType.String, "Name.", false),
                 ],
                 "{ chainId }",
-                Mutates: true
+                Undoable: true
             ),
             a =>
                 new JsonObject
@@ -240,7 +240,7 @@ public static partial class DawCommands
                     Param("velocityHigh", CommandParamType.Integer, "Highest velocity 1..127."),
                 ],
                 "null",
-                Mutates: true
+                Undoable: true
             )
             {
                 AllowInScripts = true,
@@ -276,7 +276,7 @@ public static partial class DawCommands
                     Param("velocityFadeHigh", CommandParamType.Integer, "Upper velocity fade."),
                 ],
                 "null",
-                Mutates: true
+                Undoable: true
             )
             {
                 AllowInScripts = true,
@@ -302,7 +302,7 @@ public static partial class DawCommands
                 "Rename a branch.",
                 [TrackIdParam, rackId, chainId, Param("name", CommandParamType.String, "Name.")],
                 "null",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {
@@ -319,7 +319,7 @@ public static partial class DawCommands
                 "Move an effect or complete child rack into a branch; MIDI effects require an instrument rack. Retain ids and mappings.",
                 [TrackIdParam, rackId, chainId, Param("deviceId", CommandParamType.Integer, "Effect or child rack controller.")],
                 "{ deviceId }",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {
@@ -335,7 +335,7 @@ public static partial class DawCommands
                 "Delete the branch and its effects. Undo restores settings.",
                 [TrackIdParam, rackId, chainId],
                 "null",
-                Mutates: true
+                Undoable: true
             ),
             a =>
             {
