@@ -24,7 +24,7 @@ private sealed partial class Fields
             // Each element must be an object; its index is part of the message and of the path its
             // own errors carry.
             if (node is not JsonObject object_) { throw Fail($"'{name}[{index}]' must be an object."); }
-            result.Add(new Fields(aeqr, object_, $"{name}[{index}]"));
+            result.Add(new Fields(tool, object_, $"{name}[{index}]"));
         }
         return result;
     }
@@ -34,7 +34,7 @@ private sealed partial class Fields
     {
         // A string is read as a position and its format error is reported under this field's name;
         // any other value must be a number.
-        if (aeqs[name] is JsonValue value && value.TryGetValue(out string? text))
+        if (node[name] is JsonValue value && value.TryGetValue(out string? text))
         {
             try { return NoteText.ParsePosition(text, signature); }
             catch (FormatException ex) { throw Fail($"'{name}': {ex.Message}"); }

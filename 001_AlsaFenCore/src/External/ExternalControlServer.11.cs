@@ -149,7 +149,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
             {
                 // Only the loop fields that are present are sent. An empty loop object still sends
                 // song.setLoop with no arguments.
-                var m = new Fields(Context, a.Object("loop"), "loop").Only("enabled", "from", "to");
+                var m = new Fields(ToolName, a.Object("loop"), "loop").Only("enabled", "from", "to");
                 var loop = new JsonObject();
                 if (m.Has("enabled")) loop["enabled"] = m.Flag("enabled");
                 // Loop positions are read with the signature as it stands when parsing happens. A

@@ -506,7 +506,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
     /// Embedded at build time: no assets directory next to the binary, so a packaged build
     /// serves the same UI as a tree.
     /// </summary>
-    private static IReadOnlyDictionary<string, (byte[] Bytes, string Type)> LoadRemoteFiles()
+    private static IReadOnlyDictionary<string, (byte[] Data, string Type)> LoadRemoteFiles()
     {
         var assembly = typeof(ExternalControlServer).Assembly;
         var files = new Dictionary<string, (byte[], string)>(StringComparer.Ordinal);

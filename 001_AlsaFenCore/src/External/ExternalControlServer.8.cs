@@ -93,7 +93,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
                 JsonArray written = [];
                 foreach (var (p, rows) in parsed)
                     try { written.Add(WritePattern(p, rows)); }
-                    catch (CommandException ex) when (ex.Command != aeqv) { throw p.Fail(ex.Message); }
+                    catch (CommandException ex) when (ex.Command != ToolName) { throw p.Fail(ex.Message); }
                 return new JsonObject { ["written"] = written };
             });
         }

@@ -132,7 +132,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
 							["structureId"] = a.Text("structure"),
 							["start"] = a.Has("at")
 								? a.Position("at", Signature)
-								: Geometry.Quantize(S.Playhead, Bar),
+								: Geometry.Quantize(S.GetTransportState().Beat, Bar),
 							["replace"] = a.Flag("replace"),
 							["setTempo"] = a.Flag("setTempo")
 						})!);

@@ -295,6 +295,15 @@ public sealed partial class ExternalControlServer
             }
         }
 
+        /// <summary>Closes the socket politely when it is still open; a peer that is gone is left as it is.</summary>
+        public async Task CloseAsync()
+        {
+            if (Socket.State is not (WebSocketState.Open or WebSocketState.CloseReceived)) return;
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+            try { await Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, timeout.Token).ConfigureAwait(false); }
+            catch (Exception e) when (e is OperationCanceledException or WebSocketException or IOException or ObjectDisposedException) { }
+        }
+
         public void Dispose()
         {
             Socket.Dispose();

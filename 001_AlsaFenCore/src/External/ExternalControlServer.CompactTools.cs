@@ -48,7 +48,7 @@ public sealed partial class ExternalControlServer
         private JsonArray Commands()
         {
             // Only commands that RemoteCommandPolicy allows are listed.
-            return new([.. aequ._registry.Commands.Where(c => RemoteCommandPolicy.Allows(aequ._registry, c.Name)).Select(c => (JsonNode)new JsonObject
+            return new([.. Server._registry.Commands.Where(c => RemoteCommandPolicy.Allows(Server._registry, c.Name)).Select(c => (JsonNode)new JsonObject
             {
                 ["name"] = c.Name,
                 ["what"] = c.Description,
@@ -169,7 +169,7 @@ public sealed partial class ExternalControlServer
                         {
                             effect = e as JsonObject ?? throw c.Fail("an effect is a type id or {type,preset,values}.");
                         }
-                        devices.Add(AddDevice(trackId, new(aeqv, effect, c.Path + ".effects")));
+                        devices.Add(AddDevice(trackId, new(ToolName, effect, c.Path + ".effects")));
                     }
                     made["devices"] = devices;
                 }
@@ -314,7 +314,7 @@ public sealed partial class ExternalControlServer
                     {
                         written.Add(WriteClip(w, notes));
                     }
-                    catch (CommandException error) when (error.Command != aeqv)
+                    catch (CommandException error) when (error.Command != ToolName)
                     {
                         throw w.Fail(error.Message);
                     }

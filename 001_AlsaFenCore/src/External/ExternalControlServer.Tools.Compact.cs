@@ -25,7 +25,7 @@ public sealed partial class ExternalControlServer
             {
                 // The nested path reads "sidechain" at top level and "<path>.sidechain" otherwise,
                 // so errors point at the field that failed.
-                var g = new Fields(aeqv, o, f.Path.Length == 0
+                var g = new Fields(ToolName, o, f.Path.Length == 0
                     ? "sidechain" : f.Path + ".sidechain")
                     .Only("trackId", "point", "gain");
                 args["sourceTrackId"] = g.Id("trackId");
@@ -39,7 +39,7 @@ public sealed partial class ExternalControlServer
                         : throw g.Fail("'point' is pre, post or mixer.");
                 if (g.Has("gain")) args["gain"] = g.Number("gain");
             }
-            else args["sourceTrackId"] = new Fields(aeqv,
+            else args["sourceTrackId"] = new Fields(ToolName,
                 new JsonObject { ["sidechain"] = key.DeepClone() },
                 f.Path).Id("sidechain");
             Op("device.setSidechain", args);
@@ -279,7 +279,7 @@ public sealed partial class ExternalControlServer
                             + "or [at, value, curve].");
                     // The position is wrapped in a one-field object so its errors name
                     // "<path>.points[i]".
-                    var point = new Fields(aeqv,
+                    var point = new Fields(ToolName,
                         new JsonObject { ["at"] = row[0]?.DeepClone() },
                         $"{w.Path}.points[{i}]");
                     var at = (JsonNode)point.Position("at", Signature);

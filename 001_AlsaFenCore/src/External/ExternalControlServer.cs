@@ -237,14 +237,16 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
         // Runs whatever was already taken from the queue before the clients are cancelled, so
         // those callers still get real answers.
         await DrainOneAsync().ConfigureAwait(false);
-        foreach (Client client in _clients) client.Cancel();
+        foreach (Client client in _clients.Values) client.Cancel();
         if (_receive != null) try { await _receive.ConfigureAwait(false); } catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException) { }
         if (_osc != null) try { await _osc.ConfigureAwait(false); } catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException) { }
         foreach (Task process in _processes.Select(item => item.Worker)) try { await process.ConfigureAwait(false); } catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException) { }
         // Anything still in the channel is answered with an error. TryComplete keeps the answer
         // from racing with an expiry that has already replied.
         foreach (Pending work in _pending.Reader.ReadAllAsync().ToBlockingEnumerable())
-            if (work.TryComplete()) work.Result.TrySetResult(Error(work.Request?["id"], -32003, "External control stopped; queued request discarded."));
+            if (work.TryStart()) work.Result.TrySetResult(Error(work.Request?["id"], -32003, "External control stopped; queued request discarded."));
+        if (_app is not null) await _app.DisposeAsync().ConfigureAwait(false);
+        _tls?.Dispose();
         _stop.Dispose();
     }
 
@@ -383,61 +385,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
             foreach (JsonNode? item in reply["result"]!.AsArray()) tools.Add(CommandTool(item!.AsObject()));
             return new ListToolsResult { Tools = tools };
         })
-        .WithCallToolHandler(async (request, ct) =>
-        {
-            string name = request.Params!.Name, arguments;
-            try
-            {
-                arguments = request.Params.Arguments == null ? "{}" :
-                    JsonSerializer.Serialize(request.Params.Arguments, jsonNodeOptions);
-            }
-            catch (Exception ex) when (ex is JsonException or ArgumentException or NotSupportedException or InvalidOperationException)
-            { throw new McpProtocolException("Invalid JSON.", McpErrorCode.ParseError); }
-            JsonNode? reply;
-            if (_options.McpFullTools && name == "write_script")
-            {
-                if (request.Params.Arguments is not JsonObject parameters) throw new McpProtocolException("Expected arguments object.", McpErrorCode.InvalidParams);
-                if (parameters.Count != 1 || parameters["source"] is not JsonValue source || !source.TryGetValue(out string? text)) throw new McpProtocolException("Expected only source string.", McpErrorCode.InvalidParams);
-                reply = StageScript(text ?? "");
-            }
-            else
-            {
-                bool compact = !_options.McpFullTools;
-                // In compact mode, "connect" maps to daw.catalog and other names go through
-                // GasMethod. Separators such as ':', '.', '-' and '/' become '_' so that tool
-                // names line up with command names.
-                string method = compact && name == "connect" ? "daw.catalog"
-                    : compact ? GasMethod("daw." + name.Replace(':', '_').Replace('.', '_')
-                        .Replace('-', '_').Replace('/', '_'))
-                    : "daw." + name.Replace('.', '_').Replace('-', '_').Replace('/', '_');
-                JsonObject call = new()
-                {
-                    ["method"] = method,
-                    ["params"] = request.Params.Arguments is JsonObject args ? JsonNode.Parse(JsonSerializer.Serialize(args, jsonNodeOptions)) : new JsonObject()
-                };
-                if (compact && name == "job")
-                {
-                    if (call["params"] is not JsonObject parameters || parameters.Count > 1 ||
-                        parameters.ContainsKey("jobId") && (parameters["jobId"] is not JsonValue value ||
-                            !value.TryGetValue(out string? _)))
-                        throw new McpProtocolException("Expected one jobId.", McpErrorCode.InvalidParams);
-                    // Normalises the job id through JobId before it is forwarded.
-                    parameters["jobId"] = JobId(parameters, "jobId");
-                }
-                reply = await McpRpc(method, (JsonObject)call["params"]!, ct, request.Params.ProgressToken, request.Server).ConfigureAwait(false);
-            }
-            JsonObject failure = (reply as JsonObject)?["error"] as JsonObject ?? [];
-            JsonObject? job = reply?["result"] as JsonObject;
-            // In compact mode, a reply that carries a jobId is followed until it finishes, so the
-            // client gets the finished report instead of a handle.
-            bool jobField = !_options.McpFullTools && job != null && job.ContainsKey("jobId");
-            return MakeMcpResult(new JsonObject
-            {
-                ["result"] = (jobField ? await FollowJob(request.Server, request.Params.ProgressToken, JobId(job!), ct)
-                    : reply?.DeepClone()) ?? new JsonObject { ["content"] = "" },
-                ["error"] = failure["message"] is JsonValue errorText ? errorText.GetValue<string>() : null
-            }, failure["message"] is JsonValue messageValue ? messageValue.GetValue<string>() : reply?.ToJsonString(jsonNodeOptions) ?? "", failure.Count > 0);
-        });
+        .WithCallToolHandler(HandleCallToolAsync);
         RegisterResourcesAndPrompts(builder);
     }
     private static CallToolResult MakeMcpResult(JsonObject content, string json, bool failed, byte[]? chart = null)
