@@ -52,7 +52,7 @@ public sealed partial class ExternalControlServer
             };
         }
 
-        internal JsonNode Structure(Fields f)
+        internal JsonNode ApplyStructure(Fields f)
         {
             var o = new JsonObject { ["id"] = f.Text("structure") };
             if (f.Has("at")) o["start"] = f.Position("at", Signature);
@@ -159,9 +159,6 @@ public sealed partial class ExternalControlServer
             Op("notes.setStatus", new JsonObject { ["id"] = f.Id("id"), ["status"] = status });
             return Op("notes.list", null)!;
         }
-
-        internal JsonNode Finish(Fields f) =>
-            Op("finish.toNotes", new JsonObject { ["id"] = f.Text("id") })!;
 
         internal JsonNode FinishItem(Fields _, JsonObject args)
         {
@@ -298,12 +295,19 @@ public sealed partial class ExternalControlServer
             }
         }
 
+        /// <summary>Closes the socket politely when it is still open; a peer that is gone is left as it is.</summary>
+        public async Task CloseAsync()
+        {
+            if (Socket.State is not (WebSocketState.Open or WebSocketState.CloseReceived)) return;
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+            try { await Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, timeout.Token).ConfigureAwait(false); }
+            catch (Exception e) when (e is OperationCanceledException or WebSocketException or IOException or ObjectDisposedException) { }
+        }
+
         public void Dispose()
         {
             Socket.Dispose();
             _cancel.Dispose();
         }
     }
-
-    sealed partial record RemoteJob(string Id, string Name, DawSession Session, Task<JsonNode> Work);
 }
