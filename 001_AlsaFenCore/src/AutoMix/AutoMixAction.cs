@@ -1,8 +1,5 @@
 namespace AlsaFen.Core.AutoMix;
 
-/// <summary>A single edit the plan will apply to a track.</summary>
-public abstract record AutoMixAction(ulong TrackId);
-
 /// <summary>
 /// Set a stem's fader to exactly <paramref name="Db"/>.
 /// </summary>

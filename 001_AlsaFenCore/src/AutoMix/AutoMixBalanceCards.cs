@@ -30,7 +30,7 @@ public static class AutoMixBalanceCards
         {
             if (st.Features.IsSilent
                 || !roles.TryGetValue(st.TrackId, out var role)
-                || role is not (AutoMixRole.Case or AutoMixRole.Bass))
+                || role is not (AutoMixRole.Kick or AutoMixRole.Bass))
                 continue;
             if (project.FindTrack(st.TrackId) is not { } track)
                 continue;

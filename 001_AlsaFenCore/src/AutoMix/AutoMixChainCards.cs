@@ -44,7 +44,7 @@ namespace AlsaFen.Core.AutoMix
         /// These roles are exempt from the stacked-compressor check.
         /// </summary>
         private static bool IsDrum(AutoMixRole r) => r is AutoMixRole.Kick or AutoMixRole.Snare
-            or AutoMixRole.Tom or AutoMixRole.Drumloop or AutoMixRole.Drums;
+            or AutoMixRole.Percussion or AutoMixRole.Drums;
 
         /// <summary>The runaway delay (#549).</summary>
         /// <remarks>

@@ -317,9 +317,9 @@ public static class AutoMixDeviceCards
     {
         foreach (AutoMixStem st in stems.Where(s => !s.Features.IsSilent))
         {
-            // Only stems whose role is Anything or Bass are checked, and a stem with no role is
+            // Only stems whose role is Kick or Bass are checked, and a stem with no role is
             // skipped.
-            if (!roles.TryGetValue(st.TrackId, out AutoMixRole role) || role is not (AutoMixRole.Anything or AutoMixRole.Bass)) continue;
+            if (!roles.TryGetValue(st.TrackId, out AutoMixRole role) || role is not (AutoMixRole.Kick or AutoMixRole.Bass)) continue;
             TrackModel? track = project.FindTrack(st.TrackId);
             if (track is null) continue;
 

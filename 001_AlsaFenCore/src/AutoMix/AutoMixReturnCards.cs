@@ -60,10 +60,10 @@ public static class AutoMixReturnCards
     }
 
     /// <summary>
-    /// This range check depends on the AutoMixRole members from Kick through Clap being declared
+    /// This range check depends on the AutoMixRole members from Kick through Drums being declared
     /// next to each other. Reordering the enum changes which roles count as drums.
     /// </summary>
-    private static bool IsDrum(AutoMixRole role) => role is >= AutoMixRole.Kick and <= AutoMixRole.Clap;
+    private static bool IsDrum(AutoMixRole role) => role is >= AutoMixRole.Kick and <= AutoMixRole.Drums;
 
     public static IEnumerable<AutoMixFinding> ReturnEsses(IReadOnlyList<AutoMixStem> stems,
         IReadOnlyDictionary<ulong, AutoMixRole> roles, Project project)
@@ -139,8 +139,8 @@ public static class AutoMixReturnCards
         if (kick.Features.OnsetsPerSecond / (tempo / 60) < 0.8) yield break;
         // Only the three loudest pads, chords or synths that are not already ducked under this
         // kick get a finding.
-        foreach (var part in stems.Where(s => roles.GetValueOrDefault(s.TrackId) is AutoMixRole.Pad or AutoMixRole.Chords
-                     or AutoMixRole.Synth && !s.Features.IsSilent && !ducked(s.TrackId, kick.TrackId))
+        foreach (var part in stems.Where(s => roles.GetValueOrDefault(s.TrackId) is AutoMixRole.Pad or AutoMixRole.Music
+                     && !s.Features.IsSilent && !ducked(s.TrackId, kick.TrackId))
                      .OrderByDescending(s => s.LevelLufs).Take(3))
         {
             var fix = AutoMixFindings.Duck(kick, part, PumpDb, 500) with { Id = "pump" };

@@ -1,4 +1,3 @@
-using AlsaFen.Engine.Events;
 
 namespace AlsaFen.Core.AutoMix;
 

@@ -248,7 +248,7 @@ public static class AutoMixSibilance
 
             if (!roles.TryGetValue(s.TrackId, out var role)
 
-                || role is not (AutoMixRole.Vocal or AutoMixRole.VocalAdlib)
+                || role is not AutoMixRole.Vocal
 
                 || Spikes(s.Features) is not (var mx, var quiet)
 

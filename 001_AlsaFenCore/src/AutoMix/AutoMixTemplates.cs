@@ -78,7 +78,7 @@ public static class AutoMixTemplates
             var place = Places[l.Role];
             // Front wins over Back: a role listed in both would be placed in front. Anything in
             // neither list sits in the middle plane.
-            var plane = front.Contains(l.Role) ? AutoMixPlane.Front : Back.Contains(l.Role) ? AutoMixPlane.Back : AutoMixPlane.Middle;
+            var plane = front.Contains(l.Role) ? AutoMixPlane.Near : Back.Contains(l.Role) ? AutoMixPlane.Far : AutoMixPlane.Middle;
             return new AutoMixRoleTarget(l.Level, place.Balance, place.Depth, AutoMixStage.Rules[plane].Distance, place.Back,
                 // A ratio of the room that settles anywhere: what reverb lives in is not just where the sound is.
                 style.Width.GetValueOrDefault(l.Role, place.Size), plane);

@@ -37,8 +37,8 @@ public sealed record ClipLevelReport(double? TargetDb, IReadOnlyList<ClipLevelEn
             // e.g. "Skipped: 2 silent, 1 muted."
             List<string> skipped = new[]
             {
-                (ClipLevelStatus.Midi, "MIDI"), (ClipLevelStatus.Silent, "silent"), (ClipLevelStatus.Muted, "muted"),
-                (ClipLevelStatus.Unavailable, "unreadable"), (ClipLevelStatus.Modified, "changed while measuring"),
+                (ClipLevelStatus.SkippedNotAudio, "MIDI"), (ClipLevelStatus.SkippedSilent, "silent"), (ClipLevelStatus.SkippedDisabled, "muted"),
+                (ClipLevelStatus.Unavailable, "unreadable"), (ClipLevelStatus.Stale, "changed while measuring"),
             }.Select(k => (n: Clips.Count(c => c.Status == k.Item1), label: k.Item2)).Where(k => k.n > 0).Select(k => $"{k.n} {k.label}").ToList();
             if (skipped.Count > 0) text += " Skipped: " + string.Join(", ", skipped) + ".";
 

@@ -403,3 +403,11 @@ internal sealed class ParameterUsageEntryDto {
     public DateTime LastAt { get; set; }
     public List<int>? Steps { get; set; }
 }
+
+[JsonSerializable(typeof(ParameterUsageFileDto))]
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
+)]
+internal sealed partial class ParameterUsageJsonContext : JsonSerializerContext;

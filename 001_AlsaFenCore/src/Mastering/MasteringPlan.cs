@@ -10,8 +10,6 @@ namespace AlsaFen.Core.Mastering;
 // Pure mastering arithmetic: the analysis of a rendered mix and the named
 // character -> the device recipe.
 
-public enum MasteringCharacter { Clean, Warm, Punch, Open }
-
 public sealed record MasteringPlan(
     IReadOnlyList<MasteringPlan.Device> Devices,
     MasteringCharacter Character,

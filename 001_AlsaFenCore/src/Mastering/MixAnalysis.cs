@@ -1,7 +1,6 @@
 using System.Numerics;
 using System.Buffers.Binary;
 using AlsaFen.Core.External;
-using AlsaFen.Engine.Audio;
 
 namespace AlsaFen.Core.Mastering;
 

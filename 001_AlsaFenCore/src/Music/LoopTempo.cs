@@ -52,7 +52,7 @@ public static partial class LoopTempo
         // A tempo in the name wins over everything. The length is rounded to a quarter beat, so 8
         // s at 120 bpm gives 16, and 8.1 s gives 16.25.
         if (BpmFromName(Path.GetFileNameWithoutExtension(path)) is { } named)
-            return new LoopTempoGuess(named, Math.Round(seconds * named / MinBpm * 4) / 4, "name", Exact: true);
+            return new LoopTempoGuess(named, Math.Round(seconds * named / MinBpm * 4) / 4, "name", IsLoop: true);
 
         // Candidates are ranked against the detected tempo when there is one. Otherwise they are
         // ranked against the project's tempo.
@@ -74,7 +74,7 @@ public static partial class LoopTempo
 
         // A length-derived match is marked exact only for clips of a second or more.
         if (counted.Count > 0)
-            return new(Math.Round(counted[0].Bpm, 2), counted[0].Bars, "length", Exact: seconds >= 1);
+            return new(Math.Round(counted[0].Bpm, 2), counted[0].Bars, "length", IsLoop: seconds >= 1);
 
         // The detected tempo is used only inside the fitting range. Its length is left unrounded.
         if (analysisBpm is >= MinBpm and <= MaxBpm)
@@ -91,6 +91,6 @@ public static partial class LoopTempo
 /// <summary>A loop's grid: its tempo, its length at that tempo, where the tempo came from and whether it is certain.</summary>
 public sealed record LoopTempoGuess(
     double Bpm,
-    double Bars,
+    double Beats,
     string Source,
-    bool Exact = false);
+    bool IsLoop = false);

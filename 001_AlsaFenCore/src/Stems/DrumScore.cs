@@ -1,5 +1,4 @@
 namespace AlsaFen.Core.Stems {
-using Engine.Core.Devices;
 
 /// <summary>One drum onset: its time, its drum piece, and its level.</summary>
 public sealed record DrumHit(double Seconds, DrumPiece Piece, double LevelDb);

@@ -1,0 +1,37 @@
+namespace AlsaFen.Core.AutoMix;
+
+/// <summary>What area of the mix a finding is about.</summary>
+public enum AutoMixFindingKind
+{
+    Headroom,
+    LowEnd,
+    Conflict,
+    Balance,
+    Depth,
+    LowCut,
+    WideLows,
+    Space,
+    Section,
+    Tone,
+    Return,
+    Image,
+    Sibilance,
+    Bus,
+    Edit,
+    Width,
+    Level,
+    Mud,
+    Mix,
+    Routing,
+    Taste,
+    Tidy,
+    Safety,
+    Hygiene,
+    Tempo,
+    Ends,
+    ToolMisuse,
+    SectionBalance,
+    FailedClimax,
+    ReferenceLevel,
+    ReferenceLoudness,
+}
