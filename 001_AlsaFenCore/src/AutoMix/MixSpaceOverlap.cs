@@ -1,4 +1,4 @@
-namespace AlsaFen.Core.AutoMix;
+namespace AlsaFen.Core;
 
 /// <summary>
 /// Two tracks that share a place in the Mix Space and sound in the same band, so one masks the

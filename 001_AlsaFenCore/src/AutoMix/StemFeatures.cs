@@ -321,6 +321,28 @@ public sealed record StemFeatures(
             }
         }
 
+        /// <summary>
+        /// One spectrum frame: its bins summed into the six bands (bin 0, DC, is left out), added
+        /// to each band's energy and kept as that frame's band level in whole dB, with the Hann
+        /// window's 1.5 taken out as the analysis does for its own spectrum.
+        /// </summary>
+        public void Frame(ReadOnlySpan<double> binPower, double binHz)
+        {
+            if (_bandOfBin is null || _bandOfBin.Length != binPower.Length)
+            {
+                _bandOfBin = new int[binPower.Length];
+                for (var k = 1; k < binPower.Length; k++) _bandOfBin[k] = AutoMixBands.Of(k * binHz);
+            }
+            Span<double> bands = stackalloc double[6];
+            for (var k = 1; k < binPower.Length; k++) bands[_bandOfBin[k]] += binPower[k];
+            for (var b = 0; b < 6; b++)
+            {
+                _bandEnergy[b] += bands[b];
+                _frames[b].Add((sbyte)Math.Clamp(Math.Round(ToDb(bands[b] / 1.5)), FloorDb, 30));
+            }
+            _frameCount++;
+        }
+
         public StemFeatures Finish(MixAnalysis audio)
         {
             // The peak is squared because ToDb takes power. A full-scale sample gives 0 dB.
