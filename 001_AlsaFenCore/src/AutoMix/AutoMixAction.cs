@@ -14,8 +14,8 @@ public sealed record AutoMixOffsetVolume(ulong TrackId, double Db) : AutoMixActi
 /// </summary>
 public sealed record AutoMixSetPlace(
     ulong TrackId,
-    double? Azimuth,
-    double? Distance,
-    double? Height,
-    double? Width,
+    double? Azimuth = null,
+    double? Distance = null,
+    double? Height = null,
+    double? Width = null,
     double? Room = null) : AutoMixAction(TrackId);

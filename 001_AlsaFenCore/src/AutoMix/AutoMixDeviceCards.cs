@@ -76,10 +76,10 @@ public static class AutoMixDeviceCards
             // listing all of its tracks.
             yield return new AutoMixFinding(
                 Id: $"ghostsend:{ret.Id}",
-                Kind: AutoMixFindingKind.Routing, Score: 0.25,
+                Kind: AutoMixFindingKind.Routing, Severity: 0.25,
                 Title: T($"{who} {(open.Count == 1 ? "is" : "are")} pulled down but still heard in {ret.Name} (sends before the fader)"),
-                Detail: "A pre-fader send ignores the fader: the dry track is gone, its reverb or echo plays on alone, a ghost in the mix. Usually the fader was meant to take it all away.",
-                Subjects: [ret.Id, .. open.Select(t => t.Id)],
+                Why: "A pre-fader send ignores the fader: the dry track is gone, its reverb or echo plays on alone, a ghost in the mix. Usually the fader was meant to take it all away.",
+                Tracks: [ret.Id, .. open.Select(t => t.Id)],
                 Fixes:
                 [
                     new AutoMixFix("remove",
@@ -135,10 +135,10 @@ public static class AutoMixDeviceCards
             double aim = Math.Round(Math.Clamp(peakDb - 6, PulledDownDb, 0));
             yield return new AutoMixFinding(
                 Id: $"idlecomp:{track.Id}:{dev.Id}",
-                Kind: AutoMixFindingKind.Balance, Score: 0.15,
+                Kind: AutoMixFindingKind.Balance, Severity: 0.15,
                 Title: T($"{name} on {track.Name} never works: its threshold {threshold:0.#} dB is above the loudest peak in ({peakDb:0.#} dB)"),
-                Detail: "The signal never reaches the threshold, so not one hit is compressed: the device costs a slot and promises control the track does not get.",
-                Subjects: [track.Id],
+                Why: "The signal never reaches the threshold, so not one hit is compressed: the device costs a slot and promises control the track does not get.",
+                Tracks: [track.Id],
                 Fixes:
                 [
                     new AutoMixFix("threshold", T($"Threshold {aim:0} dB"),
@@ -184,10 +184,10 @@ public static class AutoMixDeviceCards
             double aim = Math.Round(Math.Clamp(peakDb - ClosedAimDb, -80, 0));
             yield return new AutoMixFinding(
                 Id: $"closedgate:{track.Id}:{dev.Id}",
-                Kind: AutoMixFindingKind.Balance, Score: 0.45,
+                Kind: AutoMixFindingKind.Balance, Severity: 0.45,
                 Title: T($"{name} on {track.Name} never opens: its threshold {threshold:0.#} dB, the loudest peak in {peakDb:0.#} dB"),
-                Detail: "Nothing coming in is loud enough to open the gate, so the track plays and is not heard. A gate is meant to shut the gaps, not the notes.",
-                Subjects: [track.Id],
+                Why: "Nothing coming in is loud enough to open the gate, so the track plays and is not heard. A gate is meant to shut the gaps, not the notes.",
+                Tracks: [track.Id],
                 Fixes:
                 [
                     new AutoMixFix("threshold", T($"Threshold {aim:0} dB"),
@@ -229,10 +229,10 @@ public static class AutoMixDeviceCards
             TrackModel child = children[0];
             yield return new AutoMixFinding(
                 Id: $"lonegroup:{group.Id}",
-                Kind: AutoMixFindingKind.Edit, Score: 0.10,
+                Kind: AutoMixFindingKind.Edit, Severity: 0.10,
                 Title: T($"The group {group.Name} holds only {child.Name} and does nothing to it"),
-                Detail: "A group with one track, no effects and its fader at 0 dB changes nothing you hear: it is one more strip to look past and one more level to open.",
-                Subjects: [group.Id, child.Id],
+                Why: "A group with one track, no effects and its fader at 0 dB changes nothing you hear: it is one more strip to look past and one more level to open.",
+                Tracks: [group.Id, child.Id],
                 Fixes:
                 [
                     new AutoMixFix("ungroup", "Ungroup",
@@ -291,10 +291,10 @@ public static class AutoMixDeviceCards
             string what = string.Join(", ", acts.Take(3).Select(a => a.What)) + (acts.Count > 3 ? T($" and {acts.Count - 3} more") : "");
             yield return new AutoMixFinding(
                 Id: $"flatlane:{track.Id}",
-                Kind: AutoMixFindingKind.Hygiene, Score: 0.10,
+                Kind: AutoMixFindingKind.Hygiene, Severity: 0.10,
                 Title: T($"{track.Name}: automation that never moves ({what})"),
-                Detail: "Every point holds the same value, so the lane changes nothing — but while it is there the knob or the fader cannot be moved by hand: it snaps back.",
-                Subjects: [track.Id],
+                Why: "Every point holds the same value, so the lane changes nothing — but while it is there the knob or the fader cannot be moved by hand: it snaps back.",
+                Tracks: [track.Id],
                 Fixes:
                 [
                     new AutoMixFix("static",
@@ -350,10 +350,10 @@ public static class AutoMixDeviceCards
                 if (mended is null) continue;
                 yield return new AutoMixFinding(
                     Id: $"stereolows:{track.Id}:{d.Id}",
-                    Kind: AutoMixFindingKind.Mix, Score: 0.30,
+                    Kind: AutoMixFindingKind.Mix, Severity: 0.30,
                     Title: T($"{track.Name} ({AutoMixRoles.Name(role)}): {mended.Value.Title}"),
-                    Detail: "Lows in stereo smear and lose their punch, and in mono — a phone, a club, a speaker — part of them cancels. The low end should stay single and in the middle.",
-                    Subjects: [track.Id],
+                    Why: "Lows in stereo smear and lose their punch, and in mono — a phone, a club, a speaker — part of them cancels. The low end should stay single and in the middle.",
+                    Tracks: [track.Id],
                     Fixes:
                     [
                         mended.Value.Fix,

@@ -542,7 +542,7 @@ public static class AutoMixFindings
                     // count. With a loudest band of −10 dB, a band at −23 dB is skipped.
                     if (s.Features.BandLevelDb[b] < s.Features.BandLevelDb.Max() - DepthMainBandDb) continue;
                     if (f.Features.BandLevelDb[b] < f.Features.BandLevelDb.Max() - DepthMainBandDb) continue;
-                    if (StemFeatures.Overlap(s.Features, f.Features, b).Share < DepthTogether) continue;
+                    if (StemFeatures.Overlap(s.Features, f.Features, b).share < DepthTogether) continue;
                     // The parent gains are added on both sides, so the comparison is made at the
                     // level the two tracks reach after their parents.
                     var deficit = StemFeatures.LevelWhile(s.Features, f.Features, b) + s.ParentGainDb
@@ -747,7 +747,7 @@ public static class AutoMixFindings
     private static AutoMixFinding? Space(AutoMixListening listening, AutoMixPlan plan, Func<ulong, TrackModel?> track)
     {
         bool NoSpace(AutoMixMove m) => m.Place is not null
-                                       && track(m.TrackId)?.Devices.Any(d => d.Type == MixSpaceLayout.DeviceType) is false;
+                                       && track(m.TrackId)?.Devices.Any(d => d.Type == MixSpaceLayout.Type) is false;
 
         var flat = plan.Moves.Where(NoSpace).ToList();
         if (flat.Count < 2) return null;

@@ -129,21 +129,21 @@ public static class AutoMixFinishCards
         return new AutoMixFinding(
             "ending",
             AutoMixFindingKind.Edit,
-            Confidence: 0.25,
-            Reason: T($"The end cuts the tails: {device} on {track} rings {longest:0.0} s, " +
-                      $"an export adds {now:0.#} s after the last clip"),
-            Evidence: "When the last sound stops, its reverb and echoes keep going; " +
+            Severity: 0.25,
+            Title: T($"The end cuts the tails: {device} on {track} rings {longest:0.0} s, ") +
+                      T($"an export adds {now:0.#} s after the last clip"),
+            Why: "When the last sound stops, its reverb and echoes keep going; " +
                       "an export that stops sooner ends on a cut instead of a decay.",
             Tracks: [],
             Fixes:
             [
                 new(Id: "tail",
-                    Description: T($"Export {want:0.#} s past the last clip"),
-                    Effect: "The project keeps the tail, and the export window starts with it; " +
+                    Label: T($"Export {want:0.#} s past the last clip"),
+                    Why: "The project keeps the tail, and the export window starts with it; " +
                             "the song itself does not change.",
                     Actions: [ new AutoMixSetExportTail(want) ])
             ],
-            Badge: -1);
+            Band: -1);
     }
 
     /// <summary>
@@ -170,14 +170,14 @@ public static class AutoMixFinishCards
         return new AutoMixFinding(
             "silentstart",
             AutoMixFindingKind.Edit,
-            Confidence: 0.15,
-            Reason: T($"{firstAudible / bar:0.#} bars of silence before the first sound"),
-            Evidence: "An export starts at the song's start: a listener waits through the " +
+            Severity: 0.15,
+            Title: T($"{firstAudible / bar:0.#} bars of silence before the first sound"),
+            Why: "An export starts at the song's start: a listener waits through the " +
                       "silence. Move the song to the start, or export from the first bar " +
                       "that plays.",
             Tracks: [],
             Fixes: [],
-            Badge: -1);
+            Band: -1);
     }
 
     /// <summary>
@@ -224,22 +224,22 @@ public static class AutoMixFinishCards
             yield return new AutoMixFinding(
                 $"rumble:{s.TrackId}",
                 AutoMixFindingKind.Tone,
-                Confidence: Math.Min(0.45, 0.2 + share * 3 + dc * HumOverDb),
-                Reason: T($"{s.Name} rumbles: {reason}"),
-                Evidence: "Below 25 Hz nothing is heard, but it is still level: it takes headroom " +
+                Severity: Math.Min(0.45, 0.2 + share * 3 + dc * HumOverDb),
+                Title: T($"{s.Name} rumbles: {reason}"),
+                Why: "Below 25 Hz nothing is heard, but it is still level: it takes headroom " +
                           "from the mix and makes compressors and the limiter work on nothing.",
                 Tracks: [s.TrackId],
                 Fixes:
                 [
                     new(Id: "cut",
-                        Description: T($"A 12 dB high-pass at {RumbleCutHz:0} Hz at the start of {s.Name}"),
-                        Effect: "Everything a listener hears stays; the rumble and the offset go " +
+                        Label: T($"A 12 dB high-pass at {RumbleCutHz:0} Hz at the start of {s.Name}"),
+                        Why: "Everything a listener hears stays; the rumble and the offset go " +
                                 "before any effect reacts to them. Checked on a new render.",
                         Actions: [
                             new AutoMixAddDevice(s.TrackId, "eq8", RumbleCutName, band) { AtStart = true }
                         ])
                 ],
-                Badge: -1);
+                Band: -1);
         }
     }
 
@@ -278,23 +278,23 @@ public static class AutoMixFinishCards
             yield return new AutoMixFinding(
                 $"hum:{s.TrackId}",
                 AutoMixFindingKind.Tone,
-                Confidence: Math.Min(0.5, 0.25 + (s.Audio.HumDb - HumOverDb) / 40),
-                Reason: T($"{s.Name} hums at {f0:0} Hz ({s.Audio.HumDb:0} dB over the sound beside it)"),
-                Evidence: "A steady tone at the mains frequency and its harmonics — a ground loop, " +
+                Severity: Math.Min(0.5, 0.25 + (s.Audio.HumDb - HumOverDb) / 40),
+                Title: T($"{s.Name} hums at {f0:0} Hz ({s.Audio.HumDb:0} dB over the sound beside it)"),
+                Why: "A steady tone at the mains frequency and its harmonics — a ground loop, " +
                           "a cable, a pickup: under the music it muddies the lows, in the quiet " +
                           "parts it is heard.",
                 Tracks: [s.TrackId],
                 Fixes:
                 [
                     new(Id: "notch",
-                        Description: T($"Narrow notches at {f0:0}, {f0 * 2:0} and {f0 * 3:0} Hz at the start of {s.Name}"),
-                        Effect: "Only those three thin slices go; the instrument's own lows stay. " +
+                        Label: T($"Narrow notches at {f0:0}, {f0 * 2:0} and {f0 * 3:0} Hz at the start of {s.Name}"),
+                        Why: "Only those three thin slices go; the instrument's own lows stay. " +
                                 "Checked on a new render.",
                         Actions: [
                             new AutoMixAddDevice(s.TrackId, "eq8", HumNotchName, band) { AtStart = true }
                         ])
                 ],
-                Badge: -1);
+                Band: -1);
         }
     }
 }

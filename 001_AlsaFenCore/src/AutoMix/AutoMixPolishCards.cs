@@ -79,8 +79,8 @@ public static class AutoMixPolishCards
         // The text names at most four tracks of each list; the fix still covers all of them.
         var parts = new List<string>();
         if (muted.Count > 0)
-            parts.Add(T($"{muted.Count} track{(muted.Count == 1 ? "" : "s")} with clips muted "
-                + $"({string.Join(", ", muted.Take(4).Select(t => t.Name))})"));
+            parts.Add(T($"{muted.Count} track{(muted.Count == 1 ? "" : "s")} with clips muted ")
+                + T($"({string.Join(", ", muted.Take(4).Select(t => t.Name))})"));
         if (soloed.Count > 0)
             parts.Add(T($"solo on {string.Join(", ", soloed.Take(4).Select(t => t.Name))}"));
         // A track both muted and soloed appears once among the affected ids, through Distinct.
@@ -92,8 +92,8 @@ public static class AutoMixPolishCards
             muted.Concat(soloed).Select(t => t.Id).Distinct().ToArray(),
             [new AutoMixFix(
                 "restore",
-                T($"{(muted.Count > 0 ? "Unmute them" : "")}{(muted.Count > 0 && soloed.Count > 0 ? " and " : "")}"
-                    + $"{(soloed.Count > 0 ? "turn the solos off" : "")}"),
+                T($"{(muted.Count > 0 ? "Unmute them" : "")}{(muted.Count > 0 && soloed.Count > 0 ? " and " : "")}")
+                    + T($"{(soloed.Count > 0 ? "turn the solos off" : "")}"),
                 "Only mute and solo change; then a new render hears every part.",
                 muted.Select(t => (AutoMixAction)new AutoMixSetMuteSolo(t.Id, Mute: false, null))
                     .Concat(soloed.Select(t => (AutoMixAction)new AutoMixSetMuteSolo(
@@ -151,8 +151,8 @@ public static class AutoMixPolishCards
             // Severity grows by 0.02 per jump from 0.2, capped at 0.4 from ten jumps on.
             yield return new AutoMixFinding(
                 $"ridejumps:{track.Id}", AutoMixFindingKind.Edit, Math.Min(0.4, 0.2 + jumps / 50.0),
-                T($"{track.Name}'s volume ride jumps {jumps} time{(jumps == 1 ? "" : "s")} "
-                    + "(6 dB or more within a 32nd note)"),
+                T($"{track.Name}'s volume ride jumps {jumps} time{(jumps == 1 ? "" : "s")} ")
+                    + "(6 dB or more within a 32nd note)",
                 "A fader step that sudden is heard as a click or a cut, not as a ride.",
                 [track.Id],
                 [new AutoMixFix(

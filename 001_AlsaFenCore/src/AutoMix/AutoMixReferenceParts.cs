@@ -233,7 +233,7 @@ public static class AutoMixReferenceParts
                     // Each tone region steered against the mean difference of its reported bands, 70 % of
                     // the way and at most 4 dB either way.
                     var regions = AutoMixTone.BandRegions
-                        .Select(g => (region: AutoMixTone.Regions[g.region], shown: g.bands.Where(bands.Contains).ToList())).Where(g => g.shown.Count > 0)
+                        .Select(g => (region: AutoMixTone.Regions[g.Group], shown: g.Readings.Where(bands.Contains).ToList())).Where(g => g.shown.Count > 0)
                         .ToDictionary(g => g.region.Item2, g => Math.Round(Math.Clamp(
                             -g.shown.Average(b => tone[b]) * 0.7,
                             -4.0, 4.0), 1));
@@ -241,7 +241,7 @@ public static class AutoMixReferenceParts
                     // action. The fix is only added when at least one region remains.
                     if (regions.Values.Any(g => Math.Abs(g) >= 0.5))
                         fixes.Add(new AutoMixFix("part-tone", T($"Shape {section.Name}'s tone on the Master: {string.Join(", ", regions.Where(g => Math.Abs(g.Value) >= 0.5)
-                            .Select(g => T($"{AutoMixTone.Regions.First(r => r.Item2 == g.Key).name} {g.Value:+0.0;−0.0} dB")))}"),
+                            .Select(g => T($"{AutoMixTone.Regions.First(r => r.Item2 == g.Key).Name} {g.Value:+0.0;−0.0} dB")))}"),
                             "Envelopes on the Master's Auto Mix Tone over that part only, each region 70 % of the way: the rest of the song keeps its tone.",
                             [new AutoMixSectionTone(section.Start, section.End, regions.Where(g => Math.Abs(g.Value) >= 0.5).ToDictionary())]));
                     // The finding key comes from the section start, so each part gets its own

@@ -42,7 +42,7 @@ public static class AutoMixRoutingCards
             var why = ret.Mute && ret.Output == ulong.MaxValue ? "muted and goes nowhere" : ret.Mute ? "muted" : "goes nowhere";
             var actions = new List<AutoMixAction>();
             if (ret.Mute)
-                actions.Add(new AutoMixSetMuteSolo(ret.Id, false));
+                actions.Add(new AutoMixSetMuteSolo(ret.Id, false, null));
             // Output 0 is the Master, matching the fix text "sent to the Master".
             if (ret.Output == ulong.MaxValue)
                 actions.Add(new AutoMixSetOutput(ret.Id, 0));

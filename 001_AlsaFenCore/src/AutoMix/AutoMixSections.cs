@@ -88,15 +88,15 @@ public static class AutoMixSections
                 }
 
                 var role = roles[stem.TrackId];
-                var now = here.TryGetValue(role, out var acc) ? acc : (double.NegativeInfinity, double.NegativeInfinity, new List<AutoMixStem>());
+                var now = here.TryGetValue(role, out var acc) ? acc : (Difference: double.NegativeInfinity, Level: double.NegativeInfinity, Stems: new List<AutoMixStem>());
                 now.Stems.Add(stem);
                 // Difference sums each stem's loudness over the song, shifted by how much louder
                 // it plays here than over the song. Level sums the same loudness without the
                 // shift. Difference minus Level is the role's change for this part: two equal
                 // stems that are both 3 dB up here give 3.
                 here[role] = (
-                    AutoMixPlanner.PowerSum(now.Difference, stem.LevelLufs + level - whole[stem.TrackId]),
-                    AutoMixPlanner.PowerSum(now.Level, stem.LevelLufs),
+                    AutoMixPlanner.PowerSum([now.Difference, stem.LevelLufs + level - whole[stem.TrackId]]),
+                    AutoMixPlanner.PowerSum([now.Level, stem.LevelLufs]),
                     now.Stems);
             }
 
@@ -162,20 +162,20 @@ public static class AutoMixSections
                 yield return new AutoMixFinding(
                     Id: label,
                     Kind: AutoMixFindingKind.SectionBalance,
-                    ProblemDb: prize,
-                    Problem: problem,
+                    Severity: prize,
+                    Title: problem,
                     Why: because,
                     Tracks: [.. tracks.Select(t => t.TrackId)],
                     Fixes:
                     [
                         new AutoMixFix(
-                            Removal: "even",
-                            Summary: why,
-                            How: how,
+                            Id: "even",
+                            Label: why,
+                            Why: how,
                             Actions: [.. tracks.Where(_ => Math.Abs(fix) >= 0.05).Select(t => new AutoMixSectionVolume(t.TrackId, section.Start, section.End, Math.Round(fix, 1)) as AutoMixAction),
                                 .. down.Select(t => new AutoMixSectionVolume(t.TrackId, section.Start, section.End, -rest) as AutoMixAction)])
                     ],
-                    GainDb: -1);
+                    Band: -1);
             }
         }
     }

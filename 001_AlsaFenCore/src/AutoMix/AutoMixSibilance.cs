@@ -291,7 +291,7 @@ public static class AutoMixSibilance
 
                     "Its loudest hits above 5 kHz stand far above the rest of it: they sound harsh and tire the ear "
 
-                    + "before the level does.", new[] { s.TrackId }, fixes: new[] { fix }, userId: -1);
+                    + "before the level does.", new[] { s.TrackId }, Fixes: new[] { fix }, Band: -1);
 
         }
 
@@ -346,7 +346,7 @@ public static class AutoMixSibilance
 
                 "On its loudest moments the mix has much more above 5 kHz over its mids than the reference: it "
 
-                + "sounds edgy next to it.", Array.Empty<ulong>(), fixes: new[] { fix }, userId: -1);
+                + "sounds edgy next to it.", Array.Empty<ulong>(), Fixes: new[] { fix }, Band: -1);
 
         }
 
@@ -447,7 +447,7 @@ public static class AutoMixSibilance
             // 0.35.
             yield return new AutoMixFinding("sibilance:" + s.TrackId, AutoMixFindingKind.Sibilance,
 
-                Math.Min(0.5, 0.25 + sib / 20), head, because, new[] { s.TrackId }, fixes: new[] { fix }, userId: -1);
+                Math.Min(0.5, 0.25 + sib / 20), head, because, new[] { s.TrackId }, Fixes: new[] { fix }, Band: -1);
 
         }
 

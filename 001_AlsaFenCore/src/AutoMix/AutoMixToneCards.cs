@@ -62,7 +62,7 @@ public static class AutoMixToneCards
                              {
                                  ["threshold"] = ReverbDuckThresholdDb, ["ratio"] = 3, ["attack"] = 10, ["release"] = 250, ["knee"] = 6,
                              },
-                             ScKeyTrackId: vocal.TrackId, ScInputTrim: overBy),
+                             Key: vocal.TrackId, KeyGainDb: overBy),
                      })]);
         }
     }
@@ -167,7 +167,7 @@ public static class AutoMixToneCards
                     "A wide Parametric EQ bell on each of them, where they add the most mud and carry the least of "
                         + "their own sound. Checked on a new render.",
                     worst.Select(Cut).ToList()),
-            }, Sort: -1);
+            }, Band: -1);
     }
 
     // --- The bassline's notes -------------------------------------------------
@@ -297,8 +297,8 @@ public static class AutoMixToneCards
         var shift = -cents / 100;
         return new AutoMixFinding(
             $"kicktune:{stem.TrackId}", AutoMixFindingKind.Tone, MudShare,
-            T($"{stem.Name} is tuned between notes: {hz:0.0} Hz is {Math.Abs(cents):0} cents "
-                + $"{(cents > 0 ? "over" : "under")} {NoteName(midi)} ({key})"),
+            T($"{stem.Name} is tuned between notes: {hz:0.0} Hz is {Math.Abs(cents):0} cents ")
+                + T($"{(cents > 0 ? "over" : "under")} {NoteName(midi)} ({key})"),
             "A kick's body is a note: off the song's key it beats against the bass and the low end sounds sour.",
             [stem.TrackId],
             tunable

@@ -130,7 +130,7 @@ public static class VariAudioEditing
     {
         double chromatic = Math.Round(target);
         // A missing root, a missing scale, or Off all fall back to plain semitone rounding.
-        if (root is not { } r || scale is not { } s || s == MusicalScaleKind.Off) return chromatic;
+        if (root is not { } r || scale is not { } s || s == MusicalScaleKind.Chromatic) return chromatic;
         var degrees = MusicalScale.Degrees(s);
         // The double-modulo keeps the pitch class in 0..11 for pitches below the root.
         bool InScale(double p) => degrees.Contains((((int)p - r) % 12 + 12) % 12);

@@ -26,14 +26,21 @@ public sealed class IsolatedStemSeparation(Func<ProcessStartInfo> start) : IStem
         startInfo.RedirectStandardInput = true;
         startInfo.RedirectStandardOutput = true;
         startInfo.RedirectStandardError = true;
-        const string prefix = "AlsaFen-Stem:";
-        // The job travels as one argument behind the same prefix the worker uses for its reports,
-        // so no stdin protocol is needed to start it.
-        startInfo.ArgumentList.Add(prefix + JsonSerializer.Serialize(job, EngineJson.Context.StemJobTransfer));
+        // The worker's switch; the job goes in as one line on stdin, and the worker frames its
+        // reports as "NDSTEM <token> {json}". Stdin stays open: the worker exits when it closes.
+        startInfo.ArgumentList.Add(StemWorker.Argument);
+        var token = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+        var prefix = "NDSTEM " + token + " ";
         if (!process.Start())
         {
             throw new InvalidOperationException("Could not start the separator.");
         }
+        await process.StandardInput.WriteLineAsync(new JsonObject
+        {
+            ["protocol"] = StemWorker.Protocol, ["token"] = token, ["input"] = job.Input,
+            ["output"] = job.OutputDirectory, ["model"] = job.Model, ["threads"] = job.Threads,
+        }.ToJsonString().AsMemory(), cancel).ConfigureAwait(false);
+        await process.StandardInput.FlushAsync(cancel).ConfigureAwait(false);
         var gate = new object();
         var activity = Stopwatch.GetTimestamp();
         var done = false;
