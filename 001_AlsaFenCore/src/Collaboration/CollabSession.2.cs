@@ -1,5 +1,4 @@
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Render;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;

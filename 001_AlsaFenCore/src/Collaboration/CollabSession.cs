@@ -5,10 +5,16 @@ namespace AlsaFen.Core.Collaboration;
 /// <summary>Connection state of a host↔peer link.</summary>
 public enum CollabLinkState
 {
-    /// <summary>The link is up and authenticated.</summary>
-    Connected,
+    /// <summary>The link is being set up.</summary>
+    Connecting,
+    /// <summary>The link is up and authenticated over a direct peer-to-peer path.</summary>
+    DirectP2p,
+    /// <summary>The link is up and authenticated through a TURN relay.</summary>
+    TurnRelay,
     /// <summary>The link dropped; the host waits for a resume.</summary>
-    Reconnecting,
+    Disconnected,
+    /// <summary>The link could not be set up.</summary>
+    Failed,
 }
 
 /// <summary>One participant: the local session itself, a connected peer, or a known member.</summary>

@@ -2,15 +2,6 @@ using AlsaFen.Core.Model;
 
 namespace AlsaFen.Core.Generators;
 
-/// <summary>Pattern-melody styles.</summary>
-public enum MelodyStyle
-{
-	House,
-	Ambient,
-	Bass,
-	Synth
-}
-
 /// <summary>A generated note in beat coordinates.</summary>
 public sealed record GeneratedNote(
 	double Start,

@@ -1,10 +1,5 @@
-using AlsaFen.Core.Ai;
-using AlsaFen.Core.Analyzers;
-using AlsaFen.Core.Engines;
 using AlsaFen.Core.Licensing;
-using AlsaFen.Core.Librarians;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Types;
 
 namespace AlsaFen.Core.Generators;
 

@@ -1,10 +1,4 @@
-using AlsaFen.Core.Ai;
 using AlsaFen.Core.Generators;
-using AlsaFen.Core.Librarians;
-using AlsaFen.Core.Analyzers;
-using AlsaFen.Core.Translators;
-using AlsaFen.Core.Types;
-using AlsaFen.Core.Engines;
 
 namespace AlsaFen.Core.Generators;
 

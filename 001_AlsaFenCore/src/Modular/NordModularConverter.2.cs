@@ -181,9 +181,6 @@ internal sealed partial class NordModularConverter
     // ---- Bookkeeping for the cable pass ---------------------------------------------------
 
     private enum Domain { Norm, Hz, Bipolar }
-    private readonly record struct Target(int Module, int Port, double Gain, Domain Domain);
-    private readonly record struct Source(int Module, int Port, double Factor, Domain Domain);
-    private readonly record struct Link(int Module, string Id, Func<int, double> Convert);
 
     private void In(int connector, int module, int port, double gain = 1, Domain domain = Domain.Norm)
     {

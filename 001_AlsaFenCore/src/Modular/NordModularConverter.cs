@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using FileFormat.NordModular;
 
 namespace AlsaFen.Core.Modular;
 

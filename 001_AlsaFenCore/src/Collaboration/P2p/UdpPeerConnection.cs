@@ -451,7 +451,7 @@ public sealed class UdpPeerConnection : IDisposable
         _selected = path;
         _selectedAt = Now;
         _lastReceived = Now;
-        return path.Relay ? CollabLinkState.RelayConnected : CollabLinkState.DirectConnected;
+        return path.Relay ? CollabLinkState.TurnRelay : CollabLinkState.DirectP2p;
     }
 
     private void SetState(CollabLinkState state)

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using AlsaFen.Core.Analysis;
-using AlsaFen.Core.Groove;
 using AlsaFen.Core.Model;
 
 namespace AlsaFen.Core.Generators.WandAi;
