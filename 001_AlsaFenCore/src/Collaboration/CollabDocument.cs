@@ -78,7 +78,7 @@ public sealed partial class CollabDocument
         // Tracks and master are emptied here and added below from the per-instance cache, so the
         // rest of the project is serialized only once.
         var dto = ProjectFile.ToDto(project with { Tracks = [], Master = new MasterModel(0, 0) },
-            new TransportSettings(false, 0.5, 0));
+            new TransportSettings(false, 0.5, 0), null, null);
         var root = Serialize(dto);
         // Format, version and transport are never written into the shared document, so every peer
         // builds the same bytes.
@@ -101,7 +101,7 @@ public sealed partial class CollabDocument
         // tempo is carried so frozen rendering matches.
         var empty = Project.CreateDefault() with { Tempo = tempo, Tracks = [track] };
         var json = (JsonObject)JsonSerializer.SerializeToNode(ProjectFile.ToDto(empty,
-            new TransportSettings(false, 0.5, 0)).Tracks[0], ProjectJsonContext.Default.TrackDto)!;
+            new TransportSettings(false, 0.5, 0), null, null).Tracks[0], ProjectJsonContext.Default.TrackDto)!;
         StripCounters(json);
         // Cached shapes already hold references, never local paths.
         MapPaths(json, ToReference);
@@ -115,7 +115,7 @@ public sealed partial class CollabDocument
         if (_masters.TryGetValue(master, out var cached)) return cached;
         var empty = Project.CreateDefault() with { Tracks = [], Master = master };
         var json = (JsonObject)JsonSerializer.SerializeToNode(ProjectFile.ToDto(empty,
-            new TransportSettings(false, 0.5, 0)).Master, ProjectJsonContext.Default.MasterDto)!;
+            new TransportSettings(false, 0.5, 0), null, null).Master, ProjectJsonContext.Default.MasterDto)!;
         StripCounters(json);
         MapPaths(json, ToReference);
         _masters.AddOrUpdate(master, json);
@@ -153,7 +153,7 @@ public sealed partial class CollabDocument
                 ?? throw new CollabProtocolException("invalid_project", "Empty project.");
             // The catch below turns any of these exception types into a protocol error; other
             // exceptions pass through unchanged.
-            project = ProjectFile.FromDto(dto).Project;
+            project = ProjectFile.FromDto(dto, null).Project;
             // A project assembled peer-by-peer can cycle where no single state did. Treat
             // it as a rejected patch.
             MacroDependencies.Validate(project);
@@ -262,19 +262,19 @@ public sealed partial class CollabDocument
         }).ToImmutableList();
         // When no track changed, the original list instance is kept for the same reason.
         var next = project with { Tracks = tracks.SequenceEqual(project.Tracks) ? project.Tracks : tracks };
-        next.NextTrackId = Next(project.Tracks.Select(t => t.Id), slot);
-        next.NextClipId = Next(project.Tracks.SelectMany(Clips).Select(c => c.Id), slot);
-        next.NextSceneId = Next(project.Scenes.Select(s => s.Id), slot);
-        next.NextMarkerId = Next(project.Markers.Select(m => m.Id), slot);
-        next.NextAnnotationId = Next(project.Annotations.Select(a => a.Id), slot);
-        next.NextModulationId = Next(project.Modulations.Select(m => m.Id), slot);
+        next = next with { NextTrackId = Next(project.Tracks.Select(t => t.Id), slot) };
+        next = next with { NextClipId = Next(project.Tracks.SelectMany(Clips).Select(c => c.Id), slot) };
+        next = next with { NextSceneId = Next(project.Scenes.Select(s => s.Id), slot) };
+        next = next with { NextMarkerId = Next(project.Markers.Select(m => m.Id), slot) };
+        next = next with { NextAnnotationId = Next(project.Annotations.Select(a => a.Id), slot) };
+        next = next with { NextModulationId = Next(project.Modulations.Select(m => m.Id), slot) };
         // The master keeps its instance unless its device counter actually moves.
-        next.Master = project.Master.NextDeviceId != Next(project.Master.Devices.Select(d => d.Id)
+        next = next with { Master = project.Master.NextDeviceId != Next(project.Master.Devices.Select(d => d.Id)
             .Concat(project.Master.Racks.SelectMany(r => r.Chains.Select(c => c.Id).Append(r.Id))), slot)
             ? project.Master with { NextDeviceId = Next(project.Master.Devices.Select(d => d.Id).Concat(
                 project.Master.Racks.SelectMany(r => r.Chains.Select(c => c.Id).Append(r.Id))), slot) }
-            : project.Master;
-        next.TempoMap = project.TempoMap with { NextPointId = Next(project.TempoMap.Points.Select(p => p.Id), slot) };
+            : project.Master };
+        next = next with { TempoMap = project.TempoMap with { NextPointId = Next(project.TempoMap.Points.Select(p => p.Id), slot) } };
         return next;
     }
 

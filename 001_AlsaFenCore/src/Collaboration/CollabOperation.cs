@@ -86,7 +86,7 @@ public sealed partial record CollabOperation(
         // whole operation.
         foreach (var step in steps) CollabDocument.ValidateStep(step);
         // A missing base is read through OptLong rather than failing.
-        return new CollabOperation(id, author, CollabProtocol.OptLong(o, "base"), seq, command,
+        return new CollabOperation(id, author, CollabProtocol.OptLong(o, "base", 0), seq, command,
             o["args"]?.DeepClone() as JsonObject, label, steps);
     }
 }

@@ -794,7 +794,7 @@ public sealed partial class CollabSession : IUndoOverride, IDisposable
             return;
         }
 
-        var operation = CollabOperation.FromJson(payload, host, allowSeq: true);
+        var operation = CollabOperation.FromJson(payload, host, sequenced: true);
         // Operations at or below Seq were already applied, for example those sent again after a
         // reconnect.
         if (operation.Seq <= Seq)
@@ -1148,7 +1148,7 @@ public sealed partial class CollabSession : IUndoOverride, IDisposable
         CollabOperation operation;
         try
         {
-            operation = CollabOperation.FromJson(payload, user, allowSeq: false);
+            operation = CollabOperation.FromJson(payload, user, sequenced: false);
         }
         catch (CollabProtocolException ex)
         {

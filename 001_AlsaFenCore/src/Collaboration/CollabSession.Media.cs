@@ -284,6 +284,75 @@ public sealed partial class CollabSession
         }
     }
 
+    /// <summary>Stores a media chunk from the source of a download; completes the file once every byte arrived.</summary>
+    private void HandleChunk(string user, CollabProtocol.Chunk chunk)
+    {
+        // Chunks of files not being downloaded from this peer (late resends after completion, or
+        // another peer's) are ignored.
+        if (!_downloads.TryGetValue(chunk.Hash, out var download) || download.Source != user)
+        {
+            return;
+        }
+
+        _media.WriteChunk(chunk.Hash, chunk.Offset, chunk.Total, chunk.Data.Span);
+        if (chunk.Offset + chunk.Data.Length < chunk.Total)
+        {
+            return;
+        }
+
+        bool complete;
+        try
+        {
+            complete = _media.TryComplete(chunk.Hash, download.Name, out _);
+        }
+        catch (CollabProtocolException)
+        {
+            // The part was deleted; ask for the whole file again a few times before giving up.
+            if (++download.Attempts < 3)
+            {
+                download.Requested = false;
+                return;
+            }
+
+            _downloads.Remove(chunk.Hash);
+            FailParked(chunk.Hash);
+            Notice?.Invoke("A media file from " + Participant(user).Name + " arrived damaged and was dropped.");
+            return;
+        }
+
+        if (!complete)
+        {
+            return;
+        }
+
+        _downloads.Remove(chunk.Hash);
+        // Requests that waited for this file are served now.
+        if (_parked.Remove(chunk.Hash, out var waiting))
+        {
+            foreach (var (peer, offset) in waiting)
+            {
+                _uploads.RemoveAll(u => u.Peer == peer && u.Hash == chunk.Hash);
+                _uploads.Add(new Upload { Peer = peer, Hash = chunk.Hash, Offset = offset });
+            }
+        }
+
+        Changed?.Invoke();
+    }
+
+    /// <summary>Tells the peers waiting for a file that will not arrive that it is not available.</summary>
+    private void FailParked(string hash)
+    {
+        if (!_parked.Remove(hash, out var waiting))
+        {
+            return;
+        }
+
+        foreach (var (peer, _) in waiting)
+        {
+            Send(peer, "ERROR", new JsonObject { ["code"] = "not_found", ["hash"] = hash, ["message"] = "The media file is not available." });
+        }
+    }
+
     private void DropTransfers(string user)
     {
         _uploads.RemoveAll(u => u.Peer == user);

@@ -213,8 +213,8 @@ public sealed partial class CollabSession
                 if (DocumentPatch.TryGetAnchor(current, entry.Path, out var position)
                     && position == entry.AfterAnchor && entry.BeforeAnchor != entry.AfterAnchor)
                 {
-                    steps.Add(new PatchStep(entry.Path, null, HasValue: false, HasAfter: false, HasPosition: true,
-                        AnchorPath: entry.BeforeAnchor));
+                    steps.Add(new PatchStep(entry.Path, null, HasValue: false, HasAfter: true,
+                        After: entry.BeforeAnchor));
                 }
             }
             else if (DocumentPatch.TryGet(current, entry.Path, out var now) is var present
@@ -227,8 +227,8 @@ public sealed partial class CollabSession
                 else if (positional && !present)
                 {
                     // Re-insert the content behind its *own* element so removed concurrent neighbours return with it.
-                    steps.Add(new PatchStep(entry.Path, Value: entry.Before?.DeepClone(), HasValue: true, HasAfter: false, HasPosition: true,
-                        AnchorPath: entry.BeforeAnchor));
+                    steps.Add(new PatchStep(entry.Path, Value: entry.Before?.DeepClone(), HasValue: true, HasAfter: true,
+                        After: entry.BeforeAnchor));
                 }
                 else
                 {

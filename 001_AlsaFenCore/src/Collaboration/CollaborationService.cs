@@ -225,7 +225,7 @@ public sealed class CollaborationService
         _active.TryGetValue(session, out var a) ? a : throw new InvalidOperationException("This project is not shared.");
 
     /// <summary>Stop sharing this session: detach the bridge, hang up, release the room server-side (so the next joiner starts fresh), tear down.</summary>
-    public async Task LeaveAsync(DawSession session, CancellationToken ct)
+    public async Task LeaveAsync(DawSession session, CancellationToken ct = default)
     {
         // Removing first makes a second LeaveAsync, or a Tick or Detach racing it, a no-op instead
         // of a double dispose.
@@ -244,7 +244,7 @@ public sealed class CollaborationService
     }
 
     /// <summary>Remove a participant from the shared session: server reject (the key bumps, so the token is dead on the next attempt) + kick by the entry's user id. Owner only.</summary>
-    public async Task KickAsync(DawSession session, string userId, CancellationToken ct)
+    public async Task KickAsync(DawSession session, string userId, CancellationToken ct = default)
     {
         var a = Require(session);
         if (!a.Collab.IsHost) throw new InvalidOperationException("Only the owner removes members.");
@@ -257,7 +257,7 @@ public sealed class CollaborationService
 
     /// <summary>Change the role of a participant: server update (upsert — also re-seats an offline one) + kick by the entry's user id (thus the HTTP token dies and the mesh
     /// re-seats on the new authorization at the next connection attempt). Owner only; editor/viewer.</summary>
-    public async Task SetRoleAsync(DawSession session, string userId, string role, CancellationToken ct)
+    public async Task SetRoleAsync(DawSession session, string userId, string role, CancellationToken ct = default)
     {
         var a = Require(session);
         if (!a.Collab.IsHost) throw new InvalidOperationException("Only the owner changes roles.");

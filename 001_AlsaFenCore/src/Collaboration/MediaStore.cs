@@ -67,6 +67,43 @@ public sealed partial class MediaStore : IMediaReferenceMap
         return hash is null ? $"lost:{name}" : $"cas:{hash}/{name}";
     }
 
+    /// <summary>
+    /// The content hash of a local file, or null when it cannot be read. The hash is computed once per length and
+    /// write time, and the file is registered so it can be served to collaborators.
+    /// </summary>
+    private string? TryHash(string path)
+    {
+        try
+        {
+            var info = new FileInfo(path);
+            if (!info.Exists) return null;
+            var (length, time) = (info.Length, info.LastWriteTimeUtc);
+            lock (_lock)
+            {
+                if (_hashes.TryGetValue(path, out var known) && known.Length == length && known.Time == time)
+                {
+                    _files[known.Hash] = path;
+                    return known.Hash;
+                }
+            }
+
+            string hash;
+            using (var stream = File.OpenRead(path))
+                hash = Convert.ToHexStringLower(SHA256.HashData(stream));
+            lock (_lock)
+            {
+                _hashes[path] = (length, time, hash);
+                _files[hash] = path;
+            }
+
+            return hash;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Resolves a reference to a local path, registering a wanted hash.</summary>
     public string ToLocalPath(string reference)
     {

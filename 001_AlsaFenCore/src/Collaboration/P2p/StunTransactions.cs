@@ -70,11 +70,11 @@ public sealed class StunTransactions
     {
         var request = new StunMessage { Type = StunMessage.BindingRequest };
         var (answer, _) = await RequestAsync(request, request.Encode(), server, ct);
-        if (answer.Type != StunMessage.BindingSuccessResponse)
+        if (answer.Type != StunMessage.BindingSuccess)
             throw new IOException("STUN binding failed.");
         // The XOR form is tried first and the plain mapped address is the fallback.
-        return answer.GetAddress(StunMessage.XorMappedAddressAttribute)
-            ?? answer.GetAddress(StunMessage.MappedAddressAttribute)
+        return answer.GetAddress(StunMessage.XorMappedAddress)
+            ?? answer.GetAddress(StunMessage.MappedAddress)
             ?? throw new IOException("STUN answer has no address.");
     }
 }
@@ -118,22 +118,22 @@ public sealed class TurnAllocation
         // The first request is always answered with a 401 challenge; it
         // exists only to hand over the realm and nonce.
         var probe = new StunMessage { Type = StunMessage.AllocateRequest }
-            .Add(StunMessage.RequestedTransportAttribute, [17, 0, 0, 0]);
+            .Add(StunMessage.RequestedTransport, [17, 0, 0, 0]);
         // An actual success here would mean the relay never asked for credentials, so it is
         // refused rather than used.
         var (challenge, _) = await transactions.RequestAsync(probe, probe.Encode(), server, ct);
-        if (challenge.Type == StunMessage.AllocateSuccessResponse)
+        if (challenge.Type == StunMessage.AllocateSuccess)
             throw new IOException("The TURN server allocated without authentication.");
         allocation.TakeChallenge(challenge);
 
         var answer = await allocation.AuthenticatedAsync(
             () => new StunMessage { Type = StunMessage.AllocateRequest }
-                .Add(StunMessage.RequestedTransportAttribute, [17, 0, 0, 0])
-                .Add(StunMessage.LifetimeAttribute, StunMessage.Lifetime32(600)),
-            StunMessage.AllocateSuccessResponse, ct);
-        allocation.Relayed = answer.GetAddress(StunMessage.XorRelayedAddressAttribute)
+                .Add(StunMessage.RequestedTransport, [17, 0, 0, 0])
+                .Add(StunMessage.Lifetime, StunMessage.Lifetime32(600)),
+            StunMessage.AllocateSuccess, ct);
+        allocation.Relayed = answer.GetAddress(StunMessage.XorRelayedAddress)
             ?? throw new IOException("TURN answer has no relayed address.");
-        allocation.Mapped = answer.GetAddress(StunMessage.XorMappedAddressAttribute);
+        allocation.Mapped = answer.GetAddress(StunMessage.XorMappedAddress);
         allocation.RefreshedAt = DateTime.UtcNow;
         return allocation;
     }
@@ -146,8 +146,8 @@ public sealed class TurnAllocation
             throw new IOException(
                 $"TURN refused: {challenge.Error?.Reason ?? "unexpected answer"}.");
         // A 438 may omit the realm, so the earlier realm is kept in that case.
-        _realm = challenge.GetString(StunMessage.RealmAttribute) ?? _realm;
-        _nonce = challenge.GetString(StunMessage.NonceAttribute)
+        _realm = challenge.GetString(StunMessage.Realm) ?? _realm;
+        _nonce = challenge.GetString(StunMessage.Nonce)
             ?? throw new IOException("TURN challenge without nonce.");
         // The key depends on the realm, so it is rebuilt on every challenge.
         _key = StunMessage.LongTermKey(_username, _realm, _password);
@@ -165,9 +165,9 @@ public sealed class TurnAllocation
             // The request is rebuilt on each attempt because the nonce may have changed, and the
             // packet is signed with the current key.
             var request = build()
-                .AddString(StunMessage.UsernameAttribute, _username)
-                .AddString(StunMessage.RealmAttribute, _realm)
-                .AddString(StunMessage.NonceAttribute, _nonce);
+                .AddString(StunMessage.Username, _username)
+                .AddString(StunMessage.Realm, _realm)
+                .AddString(StunMessage.Nonce, _nonce);
             var (answer, raw) = await _transactions.RequestAsync(request, request.Encode(_key), Server, ct);
             if (answer.Type == success)
             {
@@ -198,9 +198,9 @@ public sealed class TurnAllocation
         {
             var permission = new StunMessage { Type = StunMessage.CreatePermissionRequest };
             foreach (var peer in missing)
-                permission.AddAddress(StunMessage.XorPeerAddressAttribute, new IPEndPoint(peer, 0));
+                permission.AddAddress(StunMessage.XorPeerAddress, new IPEndPoint(peer, 0));
             return permission;
-        }, StunMessage.CreatePermissionSuccessResponse, ct);
+        }, StunMessage.CreatePermissionSuccess, ct);
         // Addresses are recorded only after the server confirmed, so a failed request leaves them
         // to be retried.
         lock (_lock) foreach (var peer in missing) _permitted.Add(peer);
@@ -210,8 +210,8 @@ public sealed class TurnAllocation
     public async Task RefreshAsync(CancellationToken ct)
     {
         await AuthenticatedAsync(() => new StunMessage { Type = StunMessage.RefreshRequest }
-            .Add(StunMessage.LifetimeAttribute, StunMessage.Lifetime32(600)),
-            StunMessage.RefreshSuccessResponse, ct);
+            .Add(StunMessage.Lifetime, StunMessage.Lifetime32(600)),
+            StunMessage.RefreshSuccess, ct);
         List<IPAddress> permitted;
         // The set is cleared so that PermitAsync, which skips addresses already known, sends every
         // peer again and renews them all.
@@ -228,8 +228,8 @@ public sealed class TurnAllocation
         {
             // A refresh with a lifetime of zero deletes the allocation.
             await AuthenticatedAsync(() => new StunMessage { Type = StunMessage.RefreshRequest }
-                .Add(StunMessage.LifetimeAttribute, StunMessage.Lifetime32(0)),
-                StunMessage.RefreshSuccessResponse, ct);
+                .Add(StunMessage.Lifetime, StunMessage.Lifetime32(0)),
+                StunMessage.RefreshSuccess, ct);
         }
         // A release that cannot be confirmed is not an error worth failing
         // the whole client over.
@@ -239,13 +239,13 @@ public sealed class TurnAllocation
     /// <summary>A Send indication carrying opaque data to a peer.</summary>
     public byte[] SendIndication(IPEndPoint peer, byte[] data) =>
         new StunMessage { Type = StunMessage.SendIndication }
-            .AddAddress(StunMessage.XorPeerAddressAttribute, peer)
-            .Add(StunMessage.DataAttribute, data).Encode(null, false);
+            .AddAddress(StunMessage.XorPeerAddress, peer)
+            .Add(StunMessage.Data, data).Encode(null, false);
 
     /// <summary>Unwraps a Data indication, or null if the message is not one.</summary>
     public static (IPEndPoint Peer, byte[] Data)? ReadDataIndication(StunMessage message) =>
         message.Type == StunMessage.DataIndication
-            && message.GetAddress(StunMessage.XorPeerAddressAttribute) is { } peer
-            && message.Get(StunMessage.DataAttribute) is { } data
+            && message.GetAddress(StunMessage.XorPeerAddress) is { } peer
+            && message.Get(StunMessage.Data) is { } data
         ? (peer, data) : null;
 }

@@ -139,16 +139,15 @@ public sealed class UdpPeerConnection : IDisposable
         {
             try
             {
-                var srflx = await _transactions.DiscoverSrflxAsync(stun, ct);
+                var srflx = await _transactions.BindingAsync(stun, ct);
                 AddLocal(new P2pCandidate("srflx", srflx));
             }
             catch (Exception exception) when (exception is TimeoutException or OperationCanceledException or SocketException) { }
         }
         if (turn is { } credentials)
         {
-            _turn = new TurnAllocation(_socket, credentials.Server, credentials.Username, credentials.Password, _transactions, SendTo);
-            await _turn.AllocateAsync(ct);
-            AddLocal(new P2pCandidate("relay", _turn.RelayAddress));
+            _turn = await TurnAllocation.AllocateAsync(_transactions, credentials.Server, credentials.Username, credentials.Password, ct);
+            AddLocal(new P2pCandidate("relay", _turn.Relayed));
             IPAddress[] addresses;
             lock (_gate)
             {
