@@ -29,8 +29,8 @@ public static class CollaborationCommands
 
         // Both parameters are optional at registration, so an absent role or user id reaches the
         // service unchanged and the service decides whether that is an error.
-        var role = new CommandParameter("role", CommandParamType.String, "editor or viewer.", Optional: true);
-        var user = new CommandParameter("userId", CommandParamType.String, "Member's account user id (collab.status participants).", Optional: true);
+        var role = new CommandParameter("role", CommandParamType.String, "editor or viewer.", Required: false);
+        var user = new CommandParameter("userId", CommandParamType.String, "Member's account user id (collab.status participants).", Required: false);
 
         // Status is the one synchronous command; every other command is async and goes through
         // Guard.

@@ -146,7 +146,7 @@ internal sealed partial class NordModularConverter
     private int Add(string type, params (string Id, double Value)[] values) =>
         AddIn(_current, _current?.Area ?? 1, type, values);
 
-    private int AddIn(NordModularModule? group, int area, string type, (string Id, double Value)[] values)
+    private int AddIn(NordModularModule? group, int area, string type, params (string Id, double Value)[] values)
     {
         var spec = ModularCatalog.Find(type);
         // Instance numbers are one-based and equal list position plus one. Set relies on this by
@@ -165,7 +165,7 @@ internal sealed partial class NordModularConverter
         // still run per voice.
         _modules.Add(new ModularModule(instance, type, 0, 0) { Params = parameters.ToImmutable(), Post = area == 0 && type != "voicemix" });
         // Shared helpers are registered with a null owner, so one group per area collects them.
-        var owner = (area, group!);
+        var owner = (area, group);
         if (!_groups.TryGetValue(owner, out var list)) _groups[owner] = list = [];
         list.Add(instance);
         return instance;
@@ -180,7 +180,7 @@ internal sealed partial class NordModularConverter
 
     // ---- Bookkeeping for the cable pass ---------------------------------------------------
 
-    private enum Domain { Norm, Hz, Bipolar }
+    private enum Domain { Norm, Hz, Bipolar, Pitch }
 
     private void In(int connector, int module, int port, double gain = 1, Domain domain = Domain.Norm)
     {
@@ -199,7 +199,7 @@ internal sealed partial class NordModularConverter
     /// <summary>A feed-through: driving the output is the same as driving the input.</summary>
     private void Alias(int output, int input, double factor = 1) => _aliases[Here(output)] = (Here(input), factor);
 
-    private void Cable(int from, int output, int to, int input, double amount)
+    private void Cable(int from, int output, int to, int input, double amount = 1)
     {
         int existing = _cables.FindIndex(c => c.From == from && c.Output == output && c.To == to && c.Input == input);
         if (existing >= 0)
@@ -282,6 +282,10 @@ internal sealed partial class NordModularConverter
     /// Fine 64 is 0 cents, fine 0 is −50, and fine 128 would be +50.
     /// </summary>
     private static double Cents(int fine) => (fine - 64) / 64.0 * 50;
+    /// <summary>
+    /// Coarse pitch 64 is 0 semitones; the offset is held to ±48, the oscillator's tune range.
+    /// </summary>
+    private static double Semitones(int v) => Math.Clamp(v - 64, -48, 48);
     private static double Bipolar(int v) => (Math.Clamp(v, 0, 127) - 64) / 64.0;
     /// <summary>
     /// ±64 steps span about ±12.04 dB: v = 127 gives +11.85 and v = 0 gives −12.04.

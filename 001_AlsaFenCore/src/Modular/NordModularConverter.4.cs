@@ -615,5 +615,26 @@ internal sealed partial class NordModularConverter
         }
 
         return (assigns, values);
+
+        // Binds a macro to a linked parameter over the span the raw values from..to convert to, within the
+        // parameter's range; a parameter already on that macro is not bound twice.
+        ModularAssign? EmitAssign(int macro, Link link, int from, int to)
+        {
+            if (!assigned.Add((macro, $"{link.Module}.{link.Param}")))
+            {
+                missed++;
+                return null;
+            }
+
+            var spec = _modules[link.Module - 1].Spec.Params.First(p => p.Id == link.Param);
+            var assign = new ModularAssign(macro, link.Module, link.Param,
+                Math.Clamp(link.Convert(from), spec.Min, spec.Max), Math.Clamp(link.Convert(to), spec.Min, spec.Max));
+            assigns.Add(assign);
+            return assign;
+        }
     }
+
+    /// <summary>The raw value (0..127) a module parameter of the file holds; 0 when the module or parameter is absent.</summary>
+    private int MetaToRead(int area, int module, int param) =>
+        Module(area, module) is { } m && param >= 0 && param < m.Params.Count ? m.Params[param] : 0;
 }

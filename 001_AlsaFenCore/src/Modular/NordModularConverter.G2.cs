@@ -538,7 +538,7 @@ internal sealed partial class NordModularConverter
                 // clock, so when they are the only listeners, a free-running clock here would go
                 // unused.
                 if (OutputUsed(0) && !_sourceOf
-                        .Where(p => p.Value.Area == _current.Area && p.Value.Module == _current.Module && p.Value.Connector == 0)
+                        .Where(p => p.Value.Area == _current.Area && p.Value.Module == _current.Index && p.Value.Connector == 0)
                         .All(p => Module(p.Key.Area, p.Key.Module) is { Type: 69 }))
                 {
                     // At 120 BPM this is 120 / 60 * 24 = 48 Hz. It is capped at 50, so from 125

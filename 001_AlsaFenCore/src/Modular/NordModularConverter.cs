@@ -4,30 +4,30 @@ namespace AlsaFen.Core.Modular;
 
 internal sealed partial class NordModularConverter
 {
-    private NordModularFile _file;
-    private readonly List<ModularModule> _modules;
-    private readonly List<ModularCable> _cables;
-    private readonly Dictionary<Key, List<Target>> _inputs;
-    private readonly Dictionary<Key, List<Source>> _outputs;
-    private readonly Dictionary<Key, (Key, double)> _aliases;
-    private readonly Dictionary<Key, Link> _links;
-    private readonly Dictionary<Key, Key> _sourceOf;
-    private readonly HashSet<Key> _usedOutputs;
-    private readonly Dictionary<(int, NordModularModule), List<int>> _groups;
-    private readonly Dictionary<string, int> _exact;
-    private readonly Dictionary<string, int> _skipped;
-    private readonly Dictionary<string, string> _approx;
-    private readonly List<string> _notes;
-    private readonly Dictionary<(int, string), int> _shared;
-    private readonly Dictionary<(int, int), int> _pitchToNorm;
-    private readonly HashSet<(int, int)> _pitchBias;
-    private readonly Dictionary<int, NordModularModule> _poly;
-    private readonly Dictionary<int, NordModularModule> _common;
+    private NordModularFile fji;
+    private readonly List<ModularModule> _modules = [];
+    private readonly List<ModularCable> _cables = [];
+    private readonly Dictionary<Key, List<Target>> _inputs = new();
+    private readonly Dictionary<Key, List<Source>> _outputs = new();
+    private readonly Dictionary<Key, (Key Source, double Factor)> _aliases = new();
+    private readonly Dictionary<Key, Link> _links = new();
+    private readonly Dictionary<Key, Key> _sourceOf = new();
+    private readonly HashSet<Key> _usedOutputs = new();
+    private readonly Dictionary<(int Area, NordModularModule? Module), List<int>> _groups = new();
+    private readonly Dictionary<string, int> _exact = new();
+    private readonly Dictionary<string, int> _skipped = new();
+    private readonly Dictionary<string, string> _approx = new();
+    private readonly List<string> _notes = [];
+    private readonly Dictionary<(int, string), int> _shared = new();
+    private readonly Dictionary<(int, int), int> _pitchToNorm = new();
+    private readonly HashSet<(int, int)> _pitchBias = new();
+    private readonly Dictionary<int, NordModularModule> _poly = new();
+    private readonly Dictionary<int, NordModularModule> _common = new();
     private NordModularModule _current;
     private string? _approxWhy;
     private bool _skip;
     public static IReadOnlyCollection<int> G2KnownTypes => G2Names.Keys;
-    private bool G2 => _file.Generation == 2;
+    private bool G2 => fji.Generation == 2;
     private static bool G2Supported(NordModularModule m) => G2Names.ContainsKey(m.Type) && !G2Unsupported.Contains(m.Type) && G2ParamCounts[m.Type] == m.Params.Count;
     private static string G2TypeName(NordModularModule m) => G2Names.TryGetValue(m.Type, out string? name) ? name : Regex.Match(m.Name, @"^([A-Za-z][A-Za-z0-9&+\-]*?)\d+$") is { Success: true } match ? match.Groups[1].Value : $"Type {m.Type}";
     private int Mode(int index, int fallback = 0) => index < _current.Modes.Count ? _current.Modes[index] : fallback;
@@ -39,7 +39,7 @@ internal sealed partial class NordModularConverter
     /// </summary>
     private static double G2Bpm(int v) => v < 32 ? v * 2.0 + 24.0 : v <= 96 ? v + 56.0 : (v - 96) * 2.0 + 152.0;
     private static double GainDb(int v) => ((Math.Clamp(v, 0, 127) - 64) / 64.0) * 18.0;
-    private double Tempo => _file.Tempo > 0d ? _file.Tempo : 120d;
+    private double Tempo => fji.Tempo > 0d ? fji.Tempo : 120d;
     /// <summary>
     /// The input mode picks a level and bias, and the output mode then scales and shifts that
     /// result; e.g. input 2 with output 1 gives scale -1 and offset -1·1 + 1 = 0.
@@ -103,6 +103,25 @@ internal sealed partial class NordModularConverter
         int id = Add("osc", ("wave", type), ("pw", Math.Clamp(width, .05, .95)), ("fine", Cents(fine)), ("level", muted ? 0 : 1));
         LinkParam(1, id, "fine", Cents);
         return id;
+    }
+    /// <summary>
+    /// One resonant filter of the hold modes: its type follows the remapped hold value, its cutoff the
+    /// frequency knob, and its cutoff inputs the keyboard tracking and the two modulation inputs.
+    /// </summary>
+    private int G2HoldResonator(int mode, double kbt, double res)
+    {
+        int f = Add("filter", ("type", mode), ("cutoff", G2FilterHz(P(0, 64))), ("res", res));
+        G2FilterInputs(f, kbt, (1, 1), (3, 7));
+        return f;
+    }
+    /// <summary>
+    /// The module type of a shared input node, named by its label ("audio in" → audioin); notes which
+    /// input channel the area listens on.
+    /// </summary>
+    private string ListeningLabel(string label, int area)
+    {
+        _notes.Add($"The {(area == 1 ? "voice" : "FX")} area's {label} listens on input {(area == 1 ? 1 : 2)}.");
+        return label.Replace(" ", "", StringComparison.Ordinal);
     }
     private static int EnvShape(int g2) => g2 switch { 2 => 1, 3 => 0, _ => 2 };
     private int G2Env(int shape, int sustain, params (double Level, int Time)[] segments)
