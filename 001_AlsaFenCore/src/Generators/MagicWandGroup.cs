@@ -12,7 +12,7 @@ public static class MagicWandGroup
         IContinuationModel model = null, WandAiOptions ai = null)
     {
         var rules = ContinueWithRules(requests, companions, model);
-        if (ai is null || ai.Mode == WandAiMode.Off || requests.Count == 0)
+        if (ai is null || ai.Mode == WandAiMode.Algorithm || requests.Count == 0)
             return rules with { Engines = [.. requests.Select(_ => "Rules")] };
 
         WandAiOutcome outcome;
@@ -79,7 +79,7 @@ public static class MagicWandGroup
 
         // The other parts follow the chords of one leader, so they never clash. The chords are
         // read from the best-ranked companion track or, failing that, from the best-ranked part.
-        if (reqs.All(r => r.Chords.Count == 0) && melodic.Where(i => analyses[i].Kind != MotifKind.Gestural).ToList() is var leaders)
+        if (reqs.All(r => r.Chords.Count == 0) && melodic.Where(i => analyses[i].Kind != MotifKind.Gate).ToList() is var leaders)
         {
             var gesture = companionPitched
                 .Where(p => GestureRank(p.a.Kind) < 9 && p.c.Notes.Any(n => n.Start >= songFrom - 1e-9 && n.Start < songTo))
@@ -193,14 +193,14 @@ public static class MagicWandGroup
         if (a is null) return Role.Other;
         if (a.Kind == MotifKind.Drums)
             return notes.Any(n => KickPitches.Contains(n.Pitch)) ? Role.Kick : Role.Other;
-        if (a.Kind == MotifKind.Gestural && a.LowPitch <= 50)
+        if (a.Kind == MotifKind.Gate && a.LowPitch <= 50)
         {
             // A low roll on the beats is a kick whose name does not say so; one that falls
             // wherever it lands is the bass.
             bool onTheBeat = notes.Count(n => Math.Abs(n.Start - Math.Round(n.Start)) < Near) >= 0.75 * notes.Count;
             return onTheBeat ? Role.Kick : a.LowPitch < 55 ? Role.Bass : Role.Other;
         }
-        if (a.Kind == MotifKind.Gestural && a.LowPitch < 55) return Role.Bass;
+        if (a.Kind == MotifKind.Gate && a.LowPitch < 55) return Role.Bass;
         return a.Kind == MotifKind.Bass ? Role.Bass : Role.Other;
     }
 

@@ -35,7 +35,7 @@ public static class MidiToolsMore
     /// <summary>Steps up/down from <paramref name="pitch"/>: in the selected scale, or the major scale when none is selected.</summary>
     private static int Degree(int pitch, int degrees, int root, MusicalScaleKind scale)
     {
-        if (scale != MusicalScaleKind.None)
+        if (scale != MusicalScaleKind.Chromatic)
         {
             // When the scale has no step in that direction, the pitch pins to the MIDI edge in the
             // direction of travel: 127 going up, 0 going down.
@@ -59,7 +59,7 @@ public static class MidiToolsMore
     /// With no scale selected, the pitch is only clamped into the MIDI range 0..127, not snapped.
     /// </summary>
     private static int SnapTo(int pitch, int root, MusicalScaleKind scale)
-        => scale == MusicalScaleKind.None ? Math.Clamp(pitch, 0, 127) : MusicalScale.Snap(pitch, root, scale);
+        => scale == MusicalScaleKind.Chromatic ? Math.Clamp(pitch, 0, 127) : MusicalScale.Snap(pitch, root, scale);
     private static readonly int[] MajorSteps = [0, 2, 4, 5, 7, 9, 11];
 
     /// <summary>Classic few-chord progressions as scale-degree roots (offsets from the selected key's tonic).</summary>
@@ -138,7 +138,7 @@ public static class MidiToolsMore
         foreach (var n in notes)
         {
             int v = Math.Clamp((int)Math.Round(n.Velocity * Math.Clamp(velocity, 0.05, 1)), 1, 127);
-            if (kind == OrnamentKind.Trill)
+            if (kind == OrnamentKind.Flam)
             {
                 // A grace note that would start before time zero is dropped, not moved.
                 if (n.Start - time >= 0) result.Add((n.Pitch, n.Start - time, Math.Max(1.0 / 128, time * 0.9), v));
@@ -303,7 +303,7 @@ public static class MidiToolsMore
         // built.
         int lowest = Math.Clamp(Math.Min(low, high), 0, 127); high = Math.Clamp(Math.Max(low, high), 0, 127); low = lowest;
         var pitches = Enumerable.Range(low, high - low + 1)
-            .Where(p => scale == MusicalScaleKind.None || MusicalScale.Contains(p, root, scale)).ToList();
+            .Where(p => scale == MusicalScaleKind.Chromatic || MusicalScale.Contains(p, root, scale)).ToList();
         // A range with no pitch in the scale produces no notes at all.
         if (pitches.Count == 0) return [];
         double shortest = Math.Max(1.0 / 128, Math.Min(minLength, maxLength));

@@ -88,9 +88,9 @@ internal static class MotifAnalyzer
         var arpCycle = kind == MotifKind.Arpeggio && cycConf >= .85 && tops.Length >= cyc + 2 ? cyc : 0;
         // The "and" binds tighter than the "or" pattern, so this reads (Chords or Eighths) and a
         // weak score and at least four groups.
-        var strategy = kind is MotifKind.Chords or MotifKind.Eighths && score < .75 && groups.Count >= 4
+        var strategy = kind is MotifKind.Chords or MotifKind.Gate && score < .75 && groups.Count >= 4
             ? WandStrategy.Chain
-            : arpCycle > 0 ? WandStrategy.ArpCycle : WandStrategy.PeriodRepeat;
+            : arpCycle > 0 ? WandStrategy.ArpCycle : WandStrategy.Repeat;
 
         var unit = bar;
         var (templates, sources, fillTemplate) = Structure(context, origin, unit, grid, swing, r.From);

@@ -401,7 +401,7 @@ public sealed class RuleContinuation : IContinuationModel
             if (score <= bestScore) continue;
             // A missing third is supplied as major when the key holds the root's major third or
             // the key is major, otherwise as minor. A missing fifth becomes a perfect fifth.
-            if (third == 0) third = key.Contains(key.Root + root + 4) || key.Kind == ScaleKind.Major ? 4 : 3;
+            if (third == 0) third = key.Contains(key.Root + root + 4) || key.Kind == MusicalScaleKind.Major ? 4 : 3;
             fifth = fifth > 0 ? fifth : 7;
             var tones = new List<int> { root, (root + third) % 12, (root + fifth) % 12 };
             if (seventh > 0) tones.Add((root + seventh) % 12);
@@ -902,13 +902,13 @@ public sealed class RuleContinuation : IContinuationModel
 
             var chord = ChordAt(r, start);             // chords.md §8.3
             bool downbeat = OnBeat(start, a.Origin)    // bsdm grid hit (derivation.md §3)
-                            || (chord is not null && r.Chords.Any(c => Math.Abs(c.From - start) < 1e-6));
+                            || (chord is not null && r.Chords.Any(c => Math.Abs(c.Start - start) < 1e-6));
             if (chord is not null && downbeat && dice.Chance(bass ? 0.9 : 0.7))
             {
                 var tones = Tones(chord);
                 // Bass on an exact chord change takes the nearest chord root. Elsewhere it takes
                 // the nearest chord tone.
-                int snapped = bass && r.Chords.Any(c => Math.Abs(c.From - start) < 1e-6)
+                int snapped = bass && r.Chords.Any(c => Math.Abs(c.Start - start) < 1e-6)
                     ? pitch + Signed(tones[0] - MagicWand.Mod12(pitch))   // nearest chord ROOT
                     : Nearest(pitch, tones.ToHashSet());
                 pitch = snapped;

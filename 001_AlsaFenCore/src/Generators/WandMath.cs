@@ -81,7 +81,7 @@ public static class WandRanking
             var chord = r.Chords.FirstOrDefault(c => c.Start <= n.Start + 1e-6 && n.Start < c.End - 1e-6).Chord;
             // With no chord covering the note, only the scale is checked, and Mode.None accepts
             // every pitch.
-            var ok = chord is not null ? RuleContinuation.Tones(chord).Contains(MagicWand.Mod12(n.Pitch)) : a.Scale == Mode.None || scale.Contains(n.Pitch);
+            var ok = chord is not null ? RuleContinuation.Tones(chord).Contains(MagicWand.Mod12(n.Pitch)) : a.Scale == MusicalScaleKind.Chromatic || scale.Contains(n.Pitch);
             if (!ok) conflicts++;
         }
 

@@ -214,7 +214,7 @@ public static class BitwigProjectReader
             var project = new Project(_tempo, signature, new LoopRegion(false, 0, 16, false, false, false),
                                       tracks.ToImmutable(), master, _nextTrack) { NextClipId = _nextClipId };
             // Scene ids run from 1 to the count, so the next free id is one past it.
-            project.Scenes = scenes; project.NextSceneId = (ulong)scenes.Count + 1;
+            project = project with { Scenes = scenes, NextSceneId = (ulong)scenes.Count + 1 };
             if (Mute(mixer)) _warnings.Add("The master channel was muted in Bitwig; here it is not.");
             if (root.Obj(F.MarkersHolder)?.List(F.MarkerList).Any() == true)
                 _warnings.Add("The project has entries that look like cue markers; no test project had " +

@@ -598,7 +598,7 @@ public static class CubaseProjectReader
                 // A curve event ramps from the one before it.
                 var shaped = i + 1 < events.Count && events[i + 1].Curve;
                 points.Add(new TempoMapPoint((ulong)points.Count + 1, events[i].Beat, events[i].Bpm,
-                    shaped ? TempoShape.Linear : TempoShape.Jump));
+                    shaped ? TempoShape.Linear : TempoShape.Step));
             }
             // Point ids run 1..n; the next free id is n + 1.
             return new TempoMapModel(true, points.ToImmutableList(), (ulong)points.Count + 1);
@@ -1139,7 +1139,7 @@ public static class CubaseProjectReader
                             break;
                         case "MAudioPartEvent" when t.Type == TrackType.Audio:
                         {
-                            foreach (var clip in AudioPart(e, t.Domain)) { clips.Add(clip); _clipCount++; }
+                            foreach (var partClip in AudioPart(e, t.Domain)) { clips.Add(partClip); _clipCount++; }
                             break;
                         }
                         case "MMidiPartEvent" when t.Type == TrackType.Midi:

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Xml.Linq;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 
 namespace AlsaFen.Core.Interchange;
 
@@ -168,7 +169,7 @@ public static class DawProjectWriter
 					new XElement("Target", new XAttribute("parameter", TempoId)),
 					automated.Points.Select(p => new XElement("RealPoint",
 						new XAttribute("time", F(p.Beat)), new XAttribute("value", F(p.Bpm)),
-						new XAttribute("interpolation", p.Shape == TempoCurveShape.Step ? "hold" : "linear")))));
+						new XAttribute("interpolation", p.Shape == TempoShape.Step ? "hold" : "linear")))));
 
 			var scenes = new XElement("Scenes");
 			foreach (var scene in _project.Scenes)
@@ -612,8 +613,8 @@ public static class DawProjectWriter
 				case MidiClipModel midi:
 					element.Add(new XElement("Notes", new XAttribute("id", Id()),
 						midi.AudibleNoteModels().Select(n => new XElement("Note",
-							new XAttribute("time", F(n.Start - midi.Start)),
-							new XAttribute("duration", F(n.Length)),
+							new XAttribute("time", F(n.StartBeats - midi.Start)),
+							new XAttribute("duration", F(n.Duration)),
 							new XAttribute("channel", n.Note.Channel),
 							new XAttribute("key", n.Note.Pitch),
 							new XAttribute("vel", F(n.Note.PreciseVelocity / 127)),

@@ -553,7 +553,7 @@ public static class LiveDevices
         var named = d.Element("UserName")?.Attribute("Value")?.Value;
         // As with devices, a non-empty user name is kept. Otherwise the Live instrument name is
         // used.
-        instrument.Name = named is { Length: > 0 } ? named : liveName;
+        instrument = instrument with { Name = named is { Length: > 0 } ? named : liveName };
         return instrument;
     }
 

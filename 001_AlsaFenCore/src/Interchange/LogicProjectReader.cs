@@ -556,10 +556,7 @@ public static class LogicProjectReader
                 NextMarkerId = (ulong)markerList.Count + 1,
             };
             var scene = new SceneModel(1, "1");
-            project.Scenes = [scene];
-            project.NextSceneId = 2;
-            project.RootNote = rootNote;
-            project.Scale = scale;
+            project = project with { Scenes = [scene], NextSceneId = 2, RootNote = rootNote, Scale = scale };
             // Automation is only counted, across every class-23 sequence, so the report can say
             // how much was dropped.
             int automation = data.Sequences.Values.Where(q => q.Class == 23)

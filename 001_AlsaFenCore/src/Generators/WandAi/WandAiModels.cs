@@ -174,7 +174,7 @@ public static class WandAiModels
             _groove = groove;
             _lead = lead;
             Folder = folder;
-            _status = [groove, lead].Where(m => m is not null).Select(m => new WandModelStatus(
+            _status = new[] { groove, lead }.Where(m => m is not null).Select(m => new WandModelStatus(
                 m!.Header.Kind, m.Path, true, m.Header.ModelVersion, m.Header.TrainedAt, m.Header.Params,
                 null)).ToList();
         }
