@@ -6,7 +6,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using AlsaFen.Core;
 using AlsaFen.Core.Diagnostics;
-using AlsaFen.Core.Engine;
 using AlsaFen.Core.Licensing;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Core.Plugins;
@@ -51,7 +50,7 @@ public partial class App : Application
                 {
                     // Only I/O, native-library and invalid-operation failures are caught and
                     // traced; the app continues without a custom dock icon.
-                    using var stream = AssetLoader.Open(new Uri("avares://DradaZa/Assets/gas-logo.png"));
+                    using var stream = AssetLoader.Open(new Uri("avares://GASMusicStudio/Assets/gas-logo.png"));
                     using var buffer = new MemoryStream();
                     stream.CopyTo(buffer);
                     Infrastructure.MacNativeVisuals.SetDockIcon(buffer.ToArray());

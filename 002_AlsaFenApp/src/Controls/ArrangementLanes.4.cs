@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using AlsaFen.Core;
 using AlsaFen.Core.Model;
-using AlsaFen.App.Automation;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.App.Themes;
 using AlsaFen.App.ViewModels;

@@ -9,7 +9,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.App.ViewModels;
-using AlsaFen.App.Windows;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
 using System.Linq;

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Media;
-using AlsaFen.Blocks;
 using AlsaFen.App.ViewModels;
 using System.Collections.Generic;
 using System.Globalization;

@@ -15,9 +15,6 @@ namespace AlsaFen.App.Controls;
 
 public sealed partial class MixSpaceView : Control
 {
-    /// A body dragged by hand: its track, where the press began, where it
-    /// stood and how wide it was then.
-    private sealed partial record HandDrag(ulong Id, Point Start, MixSpacePlacement From, double SpreadStart);
 
     /// <summary>
     /// Only this band of the view counts as the listener; the numbers are in the same unzoomed

@@ -80,7 +80,7 @@ public sealed partial class MixSpaceView : Control
     {
         try
         {
-            using var stream = AssetLoader.Open(new Uri("avares://DradaZa/Assets/" + name));
+            using var stream = AssetLoader.Open(new Uri("avares://GASMusicStudio/Assets/" + name));
             return new Bitmap(stream);
         }
         catch (Exception e) when (e is IOException or InvalidOperationException or ArgumentException or UriFormatException)

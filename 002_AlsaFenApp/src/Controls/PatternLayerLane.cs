@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using Avalonia.Styling;
-using AlsaFen.App.Services;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;

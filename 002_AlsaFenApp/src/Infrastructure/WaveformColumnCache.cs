@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Media;
-using AlsaFen.Engine.Infrastructure;
 using System;
 using System.Buffers;
 using System.Collections.Generic;

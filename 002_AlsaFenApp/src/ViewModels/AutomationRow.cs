@@ -5,6 +5,7 @@ using System.Linq;
 using AlsaFen.Core;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 
 namespace AlsaFen.App.ViewModels;
 

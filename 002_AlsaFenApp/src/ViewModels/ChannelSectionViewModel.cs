@@ -31,7 +31,7 @@ public sealed class ChannelSectionViewModel : ObservableObject, IParamOwner
 
     public Dictionary<string, ParamViewModel> Parameters { get; } = new();
 
-    (ulong Track, ulong Device)? IParamOwner.ParamDevice => (TrackId, DeviceId);
+    (ulong, ulong)? IParamOwner.ParamDevice => (TrackId, DeviceId);
 
     public ParamViewModel this[string id] => Parameters[id];
 

@@ -1,10 +1,8 @@
 using Avalonia.Input;
 using Avalonia.Threading;
 using AlsaFen.App.Infrastructure;
-using AlsaFen.Core.Analysis;
 using AlsaFen.Core.AutoMix;
 using AlsaFen.Core.Diagnostics;
-using AlsaFen.Core.Engine;
 using AlsaFen.Core.Model;
 using AlsaFen.Core.Persistence;
 using AlsaFen.Core.Plugins;
@@ -12,15 +10,11 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AlsaFen.Core;
-using AlsaFen.Core.Audio;
 using AlsaFen.Core.Collaboration;
 using AlsaFen.Core.Commands;
-using AlsaFen.Core.ExpressionControl;
 using AlsaFen.Core.Licensing;
-using AlsaFen.Core.Mapping;
 using AlsaFen.Core.Modular;
 using AlsaFen.Core.Scripting;
-using AlsaFen.Core.VideoSync;
 
 namespace AlsaFen.App.ViewModels;
 

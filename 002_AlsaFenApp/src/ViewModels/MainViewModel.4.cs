@@ -3,9 +3,7 @@ using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
 using Avalonia;
 using AlsaFen.App.Infrastructure;
-using AlsaFen.App.Windows;
 using AlsaFen.Core;
-using AlsaFen.Core.Capture;
 using AlsaFen.Core.Collaboration;
 using AlsaFen.Core.Commands;
 using AlsaFen.Core.Diagnostics;
@@ -15,7 +13,6 @@ using AlsaFen.Core.Persistence;
 using AlsaFen.App.Controls;
 using AlsaFen.Core.Editing;
 using AlsaFen.Core.Plugins;
-using AlsaFen.Core.Audio;
 using System.ComponentModel;
 using Avalonia.Threading;
 using Avalonia.Platform;
@@ -30,8 +27,8 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using System.Threading.Tasks;
 using AlsaFen.Core.Stems;
-using AlsaFen.Core.Caching;
 using System.IO;
+using LicenseManager = AlsaFen.Core.Licensing.LicenseManager;
 
 namespace AlsaFen.App.ViewModels;
 
@@ -328,10 +325,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private readonly Dictionary<ulong, double> _zoomedFrom = new();
     public double TracksViewportHeight { get; set; } = 500;
     internal int MixerInsertRows { get; private set; } = 8;
-    private string _finishText = "";
-    private string _finishHint = "";
     private bool _finishDirty = true;
-    private string _fitAuditionText = "";
     public TouchedParameters Touched { get; } = new TouchedParameters();
     private string _liveTransitionText = "";
     private readonly List<(ulong, ulong)> _selectedSessionSlots = new();

@@ -4,8 +4,6 @@ using Avalonia;
 using Avalonia.Input.Platform;
 using Avalonia.Media;
 using AlsaFen.App.Infrastructure;
-using AlsaFen.App.Models;
-using AlsaFen.App.Services;
 using AlsaFen.App.Themes;
 using AlsaFen.Core;
 using AlsaFen.Core.Model;

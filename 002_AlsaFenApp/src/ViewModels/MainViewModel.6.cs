@@ -11,6 +11,7 @@ using AlsaFen.Core.Persistence;
 using AlsaFen.Core.Plugins;
 using AlsaFen.Core.Scripting;
 using AlsaFen.Engine;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 
 namespace AlsaFen.App.ViewModels;
 
@@ -261,7 +262,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     internal void RefreshTrackList() => SyncFromSession();
 
-    readonly System.Diagnostics.Stopwatch _meterClock = System.Diagnostics.Stopwatch.StartNew();
     bool _loudnessWasPlaying;
 
     private void UpdateMeters()

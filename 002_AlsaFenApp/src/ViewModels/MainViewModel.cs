@@ -74,9 +74,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private bool _automationMode;
     private bool _wasMidiMapMode;
     private bool _showAllAutomation;
-    private DeviceBoxViewModel? _hotSwap;
-    private (ulong, ulong)? _modulationMapSource;
-    private bool _loudnessWasPlaying;
     private uint _audioDeviceEvents;
     private ulong _streamMisses;
     private bool _loadingCvCalibrations;

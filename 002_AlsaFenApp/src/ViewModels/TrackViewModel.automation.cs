@@ -2,6 +2,7 @@ using AlsaFen.Core.Model;
 using AlsaFen.Engine;
 using System.Globalization;
 using System.Text.Json.Nodes;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 
 namespace AlsaFen.App.ViewModels;
 

@@ -4,6 +4,7 @@ using AlsaFen.Core.Model;
 using AlsaFen.Engine;
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 
 namespace AlsaFen.App.ViewModels;
 

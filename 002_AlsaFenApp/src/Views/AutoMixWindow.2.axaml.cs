@@ -7,8 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using AlsaFen.Contracts;
-using AlsaFen.Core.Projects;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AlsaFen.App.ViewModels;

@@ -9,7 +9,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using AlsaFen.App.Audition;
 using AlsaFen.App.Controls;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core;

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.Dsp;
 using AlsaFen.App.ViewModels;
 
 namespace AlsaFen.App.Views;

@@ -8,7 +8,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using AlsaFen.App.Services;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
 using AlsaFen.Core.AutoMix;

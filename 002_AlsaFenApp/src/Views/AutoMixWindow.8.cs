@@ -13,7 +13,6 @@ using Avalonia.Threading;
 using AlsaFen.Core;
 using AlsaFen.Core.AutoMix;
 using AlsaFen.Core.Model;
-using AlsaFen.App.Stories;
 using AlsaFen.App.ViewModels;
 
 namespace AlsaFen.App.Views;

@@ -5,9 +5,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using AlsaFen.App.Controls;
-using AlsaFen.Core.Models;
-using AlsaFen.Engine.Audio;
-using AlsaFen.Engine.Similarity;
 
 namespace AlsaFen.App.Views;
 

@@ -1,13 +1,4 @@
-using AlsaFen._Scripts.Database;
-using AlsaFen.App.Audio;
-using AlsaFen.App.Editor.Properties;
-using AlsaFen.App.Models.Avalonia;
-using AlsaFen.App.Services;
-using AlsaFen.App.Services.Database;
 using AlsaFen.App.ViewModels;
-using AlsaFen.App.ViewModels.Browser;
-using AlsaFen.App.ViewModels.ContentDialog;
-using AlsaFen.App.Views.ContentDialogs;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -21,7 +12,6 @@ using TextBox = Avalonia.Controls.TextBox;
 using Point = Avalonia.Point;
 using Size = Avalonia.Size;
 using Icon = AlsaFen.App.Controls.Icon;
-using AlsaFen.App.Views.Editor.Properties;
 
 namespace AlsaFen.App.Views;
 

@@ -10,7 +10,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using AlsaFen.App.ViewModels;
-using AlsaFen.App.Services;
 
 /// <summary>
 /// 设备框组件

@@ -13,7 +13,6 @@ using Avalonia.Platform.Storage;
 using AlsaFen.App.Controls;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.App.ViewModels;
-using AlsaFen.Core.Assets;
 using AlsaFen.Core.Model;
 
 namespace AlsaFen.App.Views;

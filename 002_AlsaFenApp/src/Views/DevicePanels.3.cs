@@ -6,7 +6,6 @@ using Avalonia.Media;
 using AlsaFen.App.Controls;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.App.ViewModels;
-using AlsaFen.Core.Devices;
 using AlsaFen.Core.Model;
 
 namespace AlsaFen.App.Views;

@@ -5,11 +5,9 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using AlsaFen.App.Composition;
 using AlsaFen.App.Controls;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.App.ViewModels;
-using AlsaFen.Core.Audio;
 using AlsaFen.Core.Model;
 
 namespace AlsaFen.App.Views;

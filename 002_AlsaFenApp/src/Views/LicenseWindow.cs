@@ -9,7 +9,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AlsaFen.App.Themes;
 using AlsaFen.App.ViewModels;
-using AlsaFen.Core.Ipc;
 using AlsaFen.Core.Licensing;
 
 namespace AlsaFen.App.Views;

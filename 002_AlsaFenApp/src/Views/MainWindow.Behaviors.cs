@@ -11,18 +11,12 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.Shapes;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AlsaFen.App.Controls;
-using AlsaFen.App.Engine;
-using AlsaFen.App.Platform;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
-using AlsaFen.Core.Audio;
 using AlsaFen.Engine;
-using AlsaFen.Engine.Dsp;
-using AlsaFen.Engine.Scripting;
 
 namespace AlsaFen.App.Views;
 

@@ -9,7 +9,6 @@ using AlsaFen.App.Controls;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
-using AlsaFen.Core.Extensions;
 using AlsaFen.Core.Interchange;
 using AlsaFen.Core.Model;
 using AlsaFen.Core.Persistence;

@@ -12,7 +12,6 @@ using AlsaFen.App.Controls;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
-using AlsaFen.Core.Extensions;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
 

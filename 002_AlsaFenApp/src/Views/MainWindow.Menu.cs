@@ -1,10 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using AlsaFen.App.Platform;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Midi;
 
 namespace AlsaFen.App.Views;
 

@@ -5,12 +5,10 @@ using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AlsaFen.App.Infrastructure;
-using AlsaFen.App.Services;
 using AlsaFen.Core;
 using AlsaFen.Core.Commands;
 using AlsaFen.Core.Plugins;
 using AlsaFen.Core.Persistence;
-using AlsaFen.Core.Sessions;
 using AlsaFen.Engine;
 namespace AlsaFen.App.Views;
 public partial class PreferencesWindow : Window

@@ -10,7 +10,6 @@ using Avalonia.Threading;
 using AlsaFen.App.Controls;
 using AlsaFen.App.Themes;
 using AlsaFen.App.Infrastructure;
-using AlsaFen.App.Infrastructure.Services;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
 using AlsaFen.Core.External;

@@ -11,20 +11,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using AlsaFen.App.Commands;
-using AlsaFen.App.Accessibility;
 using AlsaFen.App.Controls;
-using AlsaFen.App.Controls.Audio;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.App.ViewModels;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Audio.Devices;
 using AlsaFen.Core.Commands;
 using AlsaFen.Core.External;
 using AlsaFen.Core.Plugins;
-using AlsaFen.Core.Theming;
-using AlsaFen.Core.Update;
-using AlsaFen.Engine.Plugins;
 
 namespace AlsaFen.App.Views;
 

@@ -6,14 +6,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AlsaFen.App.ViewModels;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Plugin;
-using AlsaFen.Core.Preferences;
-using YesNo = AlsaFen.Core.Midi.MidiMappingDocument.YesNo;
-using AlsaFen.Core.Midi;
-using AlsaFen.App.Views.Dialogs;
-using AlsaFen.App.Services;
-using AlsaFen.App.Views.Preferences;
 
 namespace AlsaFen.App.Views;
 

@@ -13,8 +13,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using AlsaFen.App;
-using AlsaFen.App.Auxd.Views;
-using AlsaFen.App.I18n;
 using AlsaFen.App.ViewModels;
 
 /// <summary>
