@@ -5,15 +5,8 @@ namespace AlsaFen.Core.Persistence;
 /// <summary>Authoring helper for the shipped starter device presets.</summary>
 public static partial class FactoryPresets
 {
-    // Pad note numbers for the 16-pad layout: toms sit on 5 / 7 / 9, closed hats on 6 / 8.
-    private const int Kick = 0, Rim = 1, Snare = 2, Clap = 3;
-    /// <summary>
-    /// Named pads keep the same slot in every kit, so a pattern written against one kit plays the
-    /// matching role in any other. The unnamed slots 4, 5, 7, 9 (toms) and 6, 8 (closed hats)
-    /// follow the layout in the comment above. Renumbering a constant moves that role in all kits
-    /// at once.
-    /// </summary>
-    private const int OpenHat = 10, PercB = 12, Crash = 13, PercC = 14, Ride = 15;
+    // Pad note numbers for the 16-pad layout (the constants in FactoryPresets.cs): toms sit on
+    // 5 / 7 / 9, closed hats on 6 / 8; named pads keep the same slot in every kit.
 
     // Drum-kit pads reference the built-in samples by name.
     private static void DrumKits(Builder b)
@@ -239,6 +232,9 @@ public static partial class FactoryPresets
             new KitPad(Crash, "Crash", 0.14, 0.05, 0.2, -3.0, -0.2, 0),
             new KitPad(PercC, "Shaker", 0.30, 0.1, 0.55, -4.5, 0.25, 0),
             new KitPad(Ride, "Ride", 0.16, 0.05, 0.2, -4.5, 0.2, 0));
+
+        void Kit(string category, string name, double velVolume, double velTimbre, params KitPad[] pads)
+            => AddKit(category, name, velVolume, velTimbre, pads, ref rack);
     }
 
     /// <summary>
@@ -276,5 +272,8 @@ public static partial class FactoryPresets
         // At -3.0 this is the lowest final value in the list, and its second and third values
         // (0.20, 0.30) are also low for this list, in line with the preset name.
         Synth("Bell", "Dull Cow Bell", "Cow Bell", 0.20, 0.20, 0.30, -3.0);
+
+        void Synth(string category, string name, string model, double decay, double color, double amount, double transpose)
+            => AddKick(category, name, model, decay, color, amount, ref d, transpose);
     }
 }
