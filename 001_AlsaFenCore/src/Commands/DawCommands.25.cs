@@ -1,17 +1,9 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AlsaFen.Core;
-using AlsaFen.Core.Ai;
-using AlsaFen.Core.Documentation;
 using AlsaFen.Core.Editing;
-using AlsaFen.Core.Audio;
-using AlsaFen.Core.Audio.Onnx;
-using AlsaFen.Core.Export;
 using AlsaFen.Core.Plugins;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.TrackTypes;
-using AlsaFen.Core.Tracks;
-using AlsaFen.Core.Visualization.Properties;
 
 namespace AlsaFen.Core.Commands;
 
@@ -30,7 +22,7 @@ public static partial class DawCommands
         r.Register(
             new CommandInfo("volumeshaper.curve", "Volume Shaper Curve",
                 "The points of a lane, sorted by x: [[x, y, curve], …].", [TrackIdParam, laneParam, laneKey],
-                "{ points: [[x, y, curve], …] }", AppliesEdits: false),
+                "{ points: [[x, y, curve], …] }", Undoable: false),
             a =>
             {
                 (_, VolumeShaperLane lane) = Shaper(s, a);
@@ -124,7 +116,7 @@ public static partial class DawCommands
         r.Register(
             new CommandInfo("volumeshaper.shapes", "Volume Shaper Shapes",
                 "The shape library and the trance-gate patterns.", [],
-                "{ shapes: [{ name, rate }], patterns: [{ name, steps }] }", AppliesEdits: false),
+                "{ shapes: [{ name, rate }], patterns: [{ name, steps }] }", Undoable: false),
             _ => new JsonObject
             {
                 ["shapes"] = new JsonArray(VolumeShaperLayout.Shapes.Select(sh => (JsonNode)new JsonObject
