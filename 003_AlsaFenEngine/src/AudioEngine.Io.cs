@@ -1,3 +1,4 @@
+using System.Buffers;
 using System.Text;
 using AlsaFen.Engine.Interop;
 
@@ -69,27 +70,32 @@ public sealed partial class AudioEngine
     public unsafe IReadOnlyList<MidiMessage> ReadMidiInput()
     {
         var result = new List<MidiMessage>();
-        var buffer = new NdMidiMessage[MidiInputBatch];
-        fixed (NdMidiMessage* p = buffer)
+        // Polled every frame: the batch buffer is pooled rather than allocated per read.
+        var buffer = ArrayPool<NdMidiMessage>.Shared.Rent(MidiInputBatch);
+        try
         {
-            // At most 64 batches per call, so a source that keeps sending cannot hold the caller.
-            for (int batch = 0; batch < 64; batch++)
+            fixed (NdMidiMessage* p = buffer)
             {
-                Check(NativeMethods.MidiReadInput(Handle, p, (uint)buffer.Length, out var n));
-                for (int i = 0; i < Math.Min(n, (uint)buffer.Length); i++)
+                // At most 64 batches per call, so a source that keeps sending cannot hold the caller.
+                for (int batch = 0; batch < 64; batch++)
                 {
-                    var m = p + i;
-                    result.Add(new MidiMessage(m->Status, m->Data1, m->Data2)
+                    Check(NativeMethods.MidiReadInput(Handle, p, MidiInputBatch, out var n));
+                    for (int i = 0; i < Math.Min(n, (uint)MidiInputBatch); i++)
                     {
-                        SourceId = NativeMethods.FixedToString(m->SourceId, 256),
-                        SourceGeneration = m->SourceGeneration,
-                        Kind = (MidiEventKind)m->Kind,
-                        Value = m->Value,
-                    });
+                        var m = p + i;
+                        result.Add(new MidiMessage(m->Status, m->Data1, m->Data2)
+                        {
+                            SourceId = NativeMethods.FixedToString(m->SourceId, 256),
+                            SourceGeneration = m->SourceGeneration,
+                            Kind = (MidiEventKind)m->Kind,
+                            Value = m->Value,
+                        });
+                    }
+                    if (n < MidiInputBatch) break;
                 }
-                if (n < buffer.Length) break;
             }
         }
+        finally { ArrayPool<NdMidiMessage>.Shared.Return(buffer); }
         return result;
     }
 
@@ -97,39 +103,53 @@ public sealed partial class AudioEngine
     public unsafe IReadOnlyList<MidiSystemMessage> ReadMidiSystemInput(int maxMessages)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(maxMessages);
-        var buffer = new NdMidiSystemMessage[Math.Min(maxMessages, MidiSystemQueueCapacity)];
-        if (buffer.Length == 0) return Array.Empty<MidiSystemMessage>();
-        uint n;
-        fixed (NdMidiSystemMessage* p = buffer) Check(NativeMethods.MidiReadSystemInput(Handle, p, (uint)buffer.Length, out n));
-        var result = new List<MidiSystemMessage>((int)Math.Min(n, (uint)buffer.Length));
-        for (int i = 0; i < Math.Min(n, (uint)buffer.Length); i++)
-            fixed (NdMidiSystemMessage* m = &buffer[i])
-            {
-                var data = new ReadOnlySpan<byte>(m->Bytes, (int)Math.Min(m->Size, (uint)MaxMidiSystemBytes)).ToArray();
-                // Every message carries at least its status byte; an empty one is dropped.
-                if (data.Length == 0) continue;
-                result.Add(new MidiSystemMessage(NativeMethods.FixedToString(m->SourceId, 256), m->Group, m->ReceivedSeconds, data));
-            }
-        return result;
+        var capacity = Math.Min(maxMessages, MidiSystemQueueCapacity);
+        if (capacity == 0) return Array.Empty<MidiSystemMessage>();
+        // Each entry carries a 4 KiB payload and this is polled every few milliseconds, so the
+        // buffer is pooled rather than allocated per read.
+        var buffer = ArrayPool<NdMidiSystemMessage>.Shared.Rent(capacity);
+        try
+        {
+            uint n;
+            fixed (NdMidiSystemMessage* p = buffer) Check(NativeMethods.MidiReadSystemInput(Handle, p, (uint)capacity, out n));
+            var result = new List<MidiSystemMessage>((int)Math.Min(n, (uint)capacity));
+            for (int i = 0; i < Math.Min(n, (uint)capacity); i++)
+                fixed (NdMidiSystemMessage* m = &buffer[i])
+                {
+                    var data = new ReadOnlySpan<byte>(m->Bytes, (int)Math.Min(m->Size, (uint)MaxMidiSystemBytes)).ToArray();
+                    // Every message carries at least its status byte; an empty one is dropped.
+                    if (data.Length == 0) continue;
+                    result.Add(new MidiSystemMessage(NativeMethods.FixedToString(m->SourceId, 256), m->Group, m->ReceivedSeconds, data));
+                }
+            return result;
+        }
+        finally { ArrayPool<NdMidiSystemMessage>.Shared.Return(buffer); }
     }
 
     /// <summary>Read up to maxMessages queued extended (MIDI 2.0 / SysEx8 / MTC / SPP) input messages.</summary>
     public unsafe IReadOnlyList<MidiExtendedMessage> ReadMidiExtendedInput(int maxMessages)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(maxMessages);
-        var buffer = new NdMidiExtendedMessage[Math.Min(maxMessages, MidiSystemQueueCapacity)];
-        if (buffer.Length == 0) return Array.Empty<MidiExtendedMessage>();
-        uint n;
-        fixed (NdMidiExtendedMessage* p = buffer) Check(NativeMethods.MidiReadExtendedInput(Handle, p, (uint)buffer.Length, out n));
-        var result = new List<MidiExtendedMessage>((int)Math.Min(n, (uint)buffer.Length));
-        for (int i = 0; i < Math.Min(n, (uint)buffer.Length); i++)
-            fixed (NdMidiExtendedMessage* m = &buffer[i])
-            {
-                var data = new ReadOnlySpan<byte>(m->Bytes, (int)Math.Min(m->Size, (uint)MaxMidiSystemBytes)).ToArray();
-                result.Add(new MidiExtendedMessage(NativeMethods.FixedToString(m->SourceId, 256), m->Group, m->ReceivedSeconds,
-                    m->Kind, m->StreamId, data));
-            }
-        return result;
+        var capacity = Math.Min(maxMessages, MidiSystemQueueCapacity);
+        if (capacity == 0) return Array.Empty<MidiExtendedMessage>();
+        // Each entry carries a 4 KiB payload and this is polled every few milliseconds, so the
+        // buffer is pooled rather than allocated per read.
+        var buffer = ArrayPool<NdMidiExtendedMessage>.Shared.Rent(capacity);
+        try
+        {
+            uint n;
+            fixed (NdMidiExtendedMessage* p = buffer) Check(NativeMethods.MidiReadExtendedInput(Handle, p, (uint)capacity, out n));
+            var result = new List<MidiExtendedMessage>((int)Math.Min(n, (uint)capacity));
+            for (int i = 0; i < Math.Min(n, (uint)capacity); i++)
+                fixed (NdMidiExtendedMessage* m = &buffer[i])
+                {
+                    var data = new ReadOnlySpan<byte>(m->Bytes, (int)Math.Min(m->Size, (uint)MaxMidiSystemBytes)).ToArray();
+                    result.Add(new MidiExtendedMessage(NativeMethods.FixedToString(m->SourceId, 256), m->Group, m->ReceivedSeconds,
+                        m->Kind, m->StreamId, data));
+                }
+            return result;
+        }
+        finally { ArrayPool<NdMidiExtendedMessage>.Shared.Return(buffer); }
     }
 
     /// <summary>Publish a track's effect chain; slot n (from 1) is descriptor n - 1.</summary>
