@@ -31,6 +31,29 @@ public sealed partial class DawSession : IDisposable
         // Levels to a tenth of a decibel; −70 dB and below read as silence.
         string Db(double v) => v <= -69.99 ? "−inf" : v.ToString("+0.0;−0.0;0.0", System.Globalization.CultureInfo.InvariantCulture) + " dB";
         var rows = new List<LogChange>();
+        // A row only where the two sides read differently.
+        void Change(string track, string what, string from, string to)
+        {
+            if (!string.Equals(from, to, StringComparison.Ordinal)) rows.Add(new LogChange(track, what, from, to));
+        }
+        // Devices added, removed, switched on or off, and parameters moved, by device id.
+        void Devices(string track, System.Collections.Immutable.ImmutableList<DeviceModel> was, System.Collections.Immutable.ImmutableList<DeviceModel> now)
+        {
+            string Value(double v) => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+            var before = was.ToDictionary(d => d.Id);
+            foreach (var device in now)
+            {
+                if (!before.TryGetValue(device.Id, out var old)) { rows.Add(new LogChange(track, device.Name, "—", "added")); continue; }
+                Change(track, device.Name, old.Bypass ? "off" : "on", device.Bypass ? "off" : "on");
+                foreach (var key in old.Params.Keys.Union(device.Params.Keys).Order(StringComparer.Ordinal))
+                    Change(track, $"{device.Name} {key}",
+                        old.Params.TryGetValue(key, out double from) ? Value(from) : "—",
+                        device.Params.TryGetValue(key, out double to) ? Value(to) : "—");
+            }
+            var kept = now.Select(d => d.Id).ToHashSet();
+            foreach (var old in was)
+                if (!kept.Contains(old.Id)) rows.Add(new LogChange(track, old.Name, "on the track", "removed"));
+        }
         var had = a.Tracks.ToDictionary(t => t.Id);
         foreach (var t in b.Tracks)
             if (!had.TryGetValue(t.Id, out var old)) rows.Add(new LogChange(t.Name, "track", "—", "added"));

@@ -1,0 +1,214 @@
+using System.Collections.Immutable;
+using System.Globalization;
+using AlsaFen.Core.AutoMix;
+using AlsaFen.Core.Model;
+using AlsaFen.Engine;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
+
+namespace AlsaFen.Core;
+
+/// <summary>
+/// Members the DawSession parts call that no part held: written from what their callers need.
+/// </summary>
+public sealed partial class DawSession
+{
+    // ────────────── Mix Space ──────────────
+
+    /// <summary>A space's motion as keyframes (the keys traced from its place lanes); empty without motion.</summary>
+    private IReadOnlyList<MixSpaceKeyframe> MixSpaceKeyframesOf(ulong trackId) =>
+        KeyframesOf(trackId).Select(p => p.Key).ToList();
+
+    /// <summary>
+    /// The role a track plays in Mix Space: the one stated on the track, else the one the current
+    /// Auto Mix analysis heard; null when neither gives one.
+    /// </summary>
+    private AutoMixRole? MixSpaceRoleOf(ulong trackId)
+    {
+        if (Project.FindTrack(trackId) is not { } track) return null;
+        if (AutoMixRoles.TryParse(track.MixRole, out var stated)) return stated;
+        return AutoMix is { } analysis && analysis.Roles.TryGetValue(trackId, out var heard) ? heard : null;
+    }
+
+    /// <summary>Whether the track carries a Mix Space device.</summary>
+    private bool HasMixSpace(ulong trackId) =>
+        Project.FindTrack(trackId) is not null && MixSpaceDevice(trackId) is not null;
+
+    /// <summary>Whether the track's place is pinned, so automatic placement leaves it where it is.</summary>
+    private bool IsSpacePinned(ulong trackId) => Project.FindTrack(trackId)?.SpacePinned ?? false;
+
+    // ────────────── Mix snapshots ──────────────
+
+    /// <summary>The current (this generation's) mix snapshot of that name.</summary>
+    private MixSnapshot FindSnapshot(string name) =>
+        _snapshots.LastOrDefault(s => s.Generation == ProjectGeneration && s.Name == name)
+        ?? throw new ArgumentException($"No mix snapshot named “{name}”.");
+
+    /// <summary>
+    /// The project as it sounds while a mix snapshot is heard: every track the snapshot holds
+    /// takes the snapshot's levels, pans, sends, devices, channel, automation, mute and solo, and
+    /// the master its master. The project itself stays as it is.
+    /// </summary>
+    private Project SnapshotPlaybackView(Project project)
+    {
+        if (_hearSnapshot is not (string name, long generation) || generation != ProjectGeneration
+            || _snapshots.LastOrDefault(s => s.Generation == generation && s.Name == name) is not { } snapshot)
+            return project;
+        if (_snapshotView is var (source, view) && ReferenceEquals(source, project)) return view;
+        view = project with
+        {
+            Tracks = project.Tracks.Select(t => snapshot.Tracks.TryGetValue(t.Id, out var state)
+                ? t with
+                {
+                    VolumeDb = state.VolumeDb, Pan = state.Pan, Sends = state.Sends, Devices = state.Devices,
+                    Racks = state.Racks, Channel = state.Channel, Automation = state.Automation,
+                    Mute = state.Mute, Solo = state.Solo,
+                }
+                : t).ToImmutableList(),
+            Master = snapshot.Master,
+        };
+        _snapshotView = (project, view);
+        return view;
+    }
+
+    // ────────────── Explain Listen ──────────────
+
+    /// <summary>
+    /// The project as it sounds while Explain's Listen compares a device: the device bypassed,
+    /// and the track (or master) level moved by the remembered Match correction so the compare is
+    /// level-matched. Without Listen, or once its device is gone, the project as it is.
+    /// </summary>
+    private Project ExplainListenView(Project project)
+    {
+        if (_explainListen is not { } listen || ExplainListenDevice(project, listen) is null) return project;
+        if (_explainListenView is var (source, view) && ReferenceEquals(source, project)) return view;
+        if (listen.TrackId == 0)
+        {
+            var master = project.Master;
+            view = project with
+            {
+                Master = master with
+                {
+                    Devices = master.Devices.Select(d => d.Id == listen.DeviceId ? d with { Bypass = true } : d).ToImmutableList(),
+                    VolumeDb = master.VolumeDb + listen.MatchDb,
+                },
+            };
+        }
+        else
+        {
+            view = project with
+            {
+                Tracks = project.Tracks.Select(t => t.Id != listen.TrackId ? t : t with
+                {
+                    Devices = t.Devices.Select(d => d.Id == listen.DeviceId ? d with { Bypass = true } : d).ToImmutableList(),
+                    VolumeDb = t.VolumeDb + listen.MatchDb,
+                }).ToImmutableList(),
+            };
+        }
+        _explainListenView = (project, view);
+        return view;
+    }
+
+    // ────────────── Modulations ──────────────
+
+    /// <summary>
+    /// Pushes the project's modulations to the engine, each with its target parameter's index;
+    /// one whose parameter the target device does not (yet) report is left out. The engine is
+    /// called only when the set changed.
+    /// </summary>
+    private void SyncModulations()
+    {
+        var desired = new List<ModulationDesc>();
+        foreach (var modulation in Project.Modulations)
+        {
+            IReadOnlyList<DeviceParamInfo> parameters;
+            try { parameters = DeviceParameters(modulation.TargetTrackId, modulation.TargetDeviceId); }
+            catch (ArgumentException) { continue; }
+            if (parameters.FirstOrDefault(p => p.Id == modulation.Param) is { } info)
+                desired.Add(modulation.ToEngine(info));
+        }
+        if (_syncedModulations is { } previous && previous.SequenceEqual(desired)) return;
+        try { _engine.SetModulations(desired); }
+        catch (EngineException e) { Warning?.Invoke(this, "Modulation could not be set: " + e.Message); return; }
+        _syncedModulations = desired;
+    }
+
+    // ────────────── Reports ──────────────
+
+    /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
+    private static string PanText(double pan)
+    {
+        int percent = (int)Math.Round(Math.Abs(pan) * 100);
+        return percent == 0 ? "C" : (pan < 0 ? "L " : "R ") + percent.ToString(CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>Where an output goes, by name: the master, nowhere, or the track's name.</summary>
+    private static string TrackText(Project project, ulong id) => id switch
+    {
+        TrackModel.MasterOutput => "Master",
+        TrackModel.NoOutput => "none",
+        _ => project.FindTrack(id)?.Name ?? "track " + id.ToString(CultureInfo.InvariantCulture),
+    };
+
+    // ────────────── Closure scopes (fields their members read) ──────────────
+
+    private sealed partial class ajq
+    {
+        public DawSession osp;
+        public int firstTrack;
+        public int firstScene;
+        public bool fromArrangement;
+        public double[] arrangementStarts = [];
+        public double firstBeat;
+    }
+
+    private sealed partial class amy
+    {
+        /// <summary>An automation point moved like the markers and gain points: its beat scaled by the ratio.</summary>
+        private AutomationPoint ozt(AutomationPoint p) => p with { Beat = p.Beat * ratio };
+    }
+
+    private sealed partial class abv
+    {
+        public ulong trackId;
+        public ulong clipId;
+        public ulong nextId;
+        public IEnumerable<ClipModel> placed = [];
+        public Func<TrackModel, TrackModel>? nyv;
+        public Predicate<ClipModel>? nyu;
+    }
+
+    /// <summary>The listenings being checked and the prints they are checked against.</summary>
+    private sealed class ListeningScope
+    {
+        public DawSession session;
+        public Dictionary<ulong, object[]> prints = [];
+    }
+
+    private sealed partial class ListeningMatch
+    {
+        public ListeningScope mpt;
+        public ulong id;
+    }
+
+    /// <summary>One collision walk: this track's stem and the collisions found so far.</summary>
+    private sealed class CollisionWalk
+    {
+        public AutoMixStem mine;
+        public List<MixSpaceCollision> found = [];
+    }
+
+    /// <summary>The other track a walk compares against.</summary>
+    private sealed class CollisionPair
+    {
+        public CollisionWalk nce;
+        public TrackModel other;
+    }
+
+    private sealed partial class sv
+    {
+        public CollisionPair ncg;
+        public AutoMixStem theirs;
+        public double?[] open = new double?[3];
+    }
+}
