@@ -50,6 +50,10 @@ public sealed partial class DawSession
         var tracks = MixSpaceTracks.ToList();
         var taken = new List<(string Scene, int Tracks)>();
         var scenes = Project.MixSpaceScenes;
+        // A number from the file, or the default where it is missing or not a number.
+        static double D(System.Text.Json.Nodes.JsonNode? node, double fallback) =>
+            node is System.Text.Json.Nodes.JsonValue value && value.TryGetValue(out double number) && double.IsFinite(number)
+                ? number : fallback;
         foreach (var s in arr.OfType<System.Text.Json.Nodes.JsonObject>())
         {
             var name = (s["name"]?.GetValue<string>() ?? "").Trim();

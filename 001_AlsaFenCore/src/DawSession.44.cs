@@ -199,6 +199,16 @@ public sealed partial class DawSession : IDisposable
         var power = level.ToDictionary(s => s.TrackId, s => Math.Pow(10, s.LevelLufs / 10));
         var mix = 10 * Math.Log10(level.Sum(s => power[s.TrackId]) / level.Sum(s => power[s.TrackId]));
 
+        // A stem's level through the speaker's band response, against the mix's.
+        MixSpeakerLoss Loss(AutoMixStem stem)
+        {
+            var shares = stem.Features.BandShares;
+            double heard = 0;
+            for (int i = 0; i < shares.Length && i < info.BandDb.Length; i++)
+                heard += shares[i] * Math.Pow(10, info.BandDb[i] / 10);
+            double db = Math.Round(10 * Math.Log10(Math.Max(heard, 1e-12)) - mix, 1);
+            return new MixSpeakerLoss(stem.TrackId, Project.FindTrack(stem.TrackId)?.Name ?? "", db);
+        }
         var result = new List<MixSpeakerLoss>();
         result.AddRange(level.Select(Loss).Where(l => l.Db <= -6).OrderBy(l => l.Db));
         return result;

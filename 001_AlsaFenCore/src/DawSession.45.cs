@@ -63,6 +63,13 @@ public sealed partial class DawSession : IDisposable
                 // Holds the beat where each band's current stretch began, or null when no stretch
                 // is running.
                 var open = new double?[3];
+                // Ends a band's running stretch at a beat; a stretch of a beat or more is a collision.
+                void Close(int band, double at)
+                {
+                    if (open[band] is { } opened && at - opened >= 1)
+                        found.Add(new MixSpaceCollision(other.Id, other.Name, band, opened, at));
+                    open[band] = null;
+                }
 
                 for (double b = 0; b <= end; b += step)
                 {
@@ -128,6 +135,18 @@ public sealed partial class DawSession : IDisposable
         // For example, start 3 and end 10 give anchors 3, 5, 7, 9 and 10, plus this device's own
         // keyframes strictly between 3 and 10.
         for (double b = start + 2; b < end; b += 2) anchors.Add(b);
+        // This device's place at a beat, pushed to its own side of the other by at least the gap
+        // both widths need; a push past the edge flips it to the other's far side instead.
+        MixSpaceKeyframe Az(double beat, bool hold)
+        {
+            var own = MixSpacePlacementAt(trackId, beat);
+            var rival = MixSpacePlacementAt(other, beat);
+            double spread = 20d + SingingBelowPeakDb * (Math.Clamp(own.Width, 0d, 2d) + Math.Clamp(rival.Width, 0d, 2d)) / 2d;
+            double azimuth = side * (own.Azimuth - rival.Azimuth) >= spread ? own.Azimuth : rival.Azimuth + side * spread;
+            if (Math.Abs(azimuth) > JumpDegrees) azimuth = rival.Azimuth - side * spread;
+            return new MixSpaceKeyframe(beat, Math.Clamp(azimuth, -90d, JumpDegrees), own.Distance, own.Height, own.Width,
+                hold ? "hold" : null);
+        }
         var keyframes = new List<MixSpaceKeyframe>();
         // The leading skirt is skipped when it would fall before beat 0. The trailing skirt is
         // always added.

@@ -133,6 +133,42 @@ public sealed partial class DawSession
         _syncedModulations = desired;
     }
 
+    /// <summary>
+    /// A track's level in the three Mix Space bands (low, mid, high, dB) as the latest listening
+    /// heard it: each group's bands summed by power. Silence (-70 dB) where it was not heard.
+    /// </summary>
+    public double[] MixSpaceBandsHeard(ulong trackId)
+    {
+        var heard = new[] { StemFeatures.SilentLufs, StemFeatures.SilentLufs, StemFeatures.SilentLufs };
+        if (_autoMixListenings.Count == 0) return heard;
+        var listening = AutoMix is { Stale: false } analysis ? analysis.Listening : _autoMixListenings[^1];
+        if (listening.Stems.FirstOrDefault(s => s.TrackId == trackId) is not { Features: var features } || features.IsSilent)
+            return heard;
+        for (int group = 0; group < MixSpaceBandGroups.Length && group < heard.Length; group++)
+        {
+            double power = MixSpaceBandGroups[group].Where(b => b < features.BandLevelDb.Length)
+                .Sum(b => Math.Pow(10, features.BandLevelDb[b] / 10));
+            if (power > 0) heard[group] = Math.Max(StemFeatures.SilentLufs, 10 * Math.Log10(power));
+        }
+        return heard;
+    }
+
+    // ────────────── FX runtime checks ──────────────
+
+    /// <summary>
+    /// Keeps a runtime check's result, replacing the earlier one of the same plug-in and kind,
+    /// unless the project was replaced while it ran. Returns the result either way.
+    /// </summary>
+    private FxRuntimeCheckResult Store(FxRuntimeCheckResult result, long generation)
+    {
+        if (generation == ProjectGeneration && !IsDisposed)
+        {
+            _fxRuntimeResults.RemoveAll(r => r.TypeId == result.TypeId && r.Proxy == result.Proxy);
+            _fxRuntimeResults.Add(result);
+        }
+        return result;
+    }
+
     // ────────────── Reports ──────────────
 
     /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
