@@ -140,7 +140,7 @@ public sealed partial class DawSession : IDisposable
     private (Project Project, double Start, long Mark)? _autoMixBefore;
     private AutoMixAnalysis? _autoMixCompare;
 
-    private (ulong, long, int, string, List<MixSpaceMaskingStretch>)? _maskingTimeline;
+    private (ulong Track, long Generation, int Heard, string Overlaps, List<MixSpaceMaskingStretch> Stretches)? _maskingTimeline;
 
     public const string WithdrawLabel = "Undo Auto Mix Suggestion";
 
@@ -280,7 +280,7 @@ public sealed partial class DawSession : IDisposable
     private long _midiExtendedRevision;
     private IReadOnlyList<MidiRouteDesc>? _syncedMidiRoutes;
     private ImmutableList<MidiMapping>? _syncedMappings;
-    private (MidiMapping, long, int)? _lastMidiControl;
+    private (MidiMapping Mapping, long Tick, int Burst)? _lastMidiControl;
     private int _midiBurst;
     private Func<MidiMessage, bool>? _scriptMidiInterceptor;
     private Action<MidiSystemMessage>? _scriptMidiSystemListener;
@@ -316,7 +316,7 @@ public sealed partial class DawSession : IDisposable
     public const string DeliverablesLabel = "Add Auto Mix Deliverables";
     public const double VocalStepDb = 1.0;
     public const string RevertAutoMixLabel = "Revert to Before Auto Mix";
-    private (Project, Project)? _previewView;
+    private (Project Exact, Project Shown)? _previewView;
     public const string TransformMotionLabel = "Transform Mix Space Motion";
     public const string RoomPresetLabel = "Mix Space Room Preset";
     public const double PreflightPeakDb = -1.0;
@@ -331,7 +331,7 @@ public sealed partial class DawSession : IDisposable
     public const string ShiftKeysLabel = "Nudge Mix Space Keyframes";
     public const string PasteKeysLabel = "Paste Mix Space Keyframes";
     public const double ProblemBars = 4.0;
-    private (string, LoopRegion)? _hearingProblem;
+    private (string CardId, LoopRegion Loop)? _hearingProblem;
     public const int MaxLogNote = 200;
     public const string DistributeLabel = "Distribute Mix Space";
     public const string SameDistanceLabel = "Same Mix Space Distance";
@@ -355,14 +355,14 @@ public sealed partial class DawSession : IDisposable
     public const string BakeLabel = "Bake Mix Space";
     public const double BakeStep = 0.5;
     private (string, long)? _hearVersion;
-    private (Project, Project)? _versionView;
+    private (Project Exact, Project Shown)? _versionView;
     public const string ShowFromLabel = "Auto Mix Card Threshold";
     private bool _ownTourSeen;
     public const string AlternativesLabel = "Mix Space Alternatives";
     private (ulong, Project, long)? _previousPlace;
-    private (Project, Project)? _previousView;
+    private (Project Exact, Project Shown)? _previousView;
     private (Project, long, int)? _hearLog;
-    private (Project, Project)? _hearLogView;
+    private (Project Exact, Project Shown)? _hearLogView;
     /// <summary>
     /// Markers are named with this prefix followed by the problem, which lets them be told apart
     /// from other markers by name.
@@ -375,13 +375,13 @@ public sealed partial class DawSession : IDisposable
     public const string AutoMixDevicePrefix = "Auto Mix";
     private bool _autoMixDevicesOff;
     private long _autoMixDevicesOffGeneration;
-    private (Project, Project)? _autoMixOffView;
+    private (Project Exact, Project Shown)? _autoMixOffView;
     public const string QuantizeMotionLabel = "Quantize Mix Space Motion";
     public const string CopyMotionLabel = "Copy Mix Space Motion";
     public const string RotateLabel = "Rotate Mix Space";
     public const double SpotlightDb = -10.0;
     private (ulong, long)? _spotlight;
-    private (Project, Project)? _spotlightView;
+    private (Project Exact, Project Shown)? _spotlightView;
     public const string ScenesExtension = ".gasscene";
     public const string ScenesFormat = "gas-mixspace-scenes";
     public const string ImportScenesLabel = "Import Mix Space Scenes";
@@ -404,15 +404,15 @@ public sealed partial class DawSession : IDisposable
     /// </summary>
     public const ulong MonoCheckDeviceId = ulong.MaxValue - 10;
     private long? _monoCheck;
-    private (Project, Project)? _monoView;
+    private (Project Exact, Project Shown)? _monoView;
     public const double OutOfPhase = 0.0;
     public const string PitchHeightLabel = "Mix Space Height from Notes";
     public const string LoudnessMotionLabel = "Mix Space Nearer When Louder";
     public const int MaxGeneratedKeys = 512;
     private (ulong, long)? _bypassedTrack;
-    private (Project, Project)? _bypassView;
-    private (AutoMixAnalysis, long)? _planPreview;
-    private (Project, Project)? _planView;
+    private (Project Exact, Project Shown)? _bypassView;
+    private (AutoMixAnalysis Analysis, long Generation)? _planPreview;
+    private (Project Exact, Project Shown)? _planView;
     public const string LockPartsLabel = "Lock Parts for Auto Mix";
     public const string MakeWayLabel = "Make Way for the Vocal";
     public const double SingingBelowPeakDb = 15.0;
@@ -425,7 +425,7 @@ public sealed partial class DawSession : IDisposable
     public const string PinTrackLabel = "Pin Track in Mix Space";
     public const string PlacePresetLabel = "Mix Space Place Preset";
     private (string, long)? _hearSnapshot;
-    private (Project, Project)? _snapshotView;
+    private (Project Exact, Project Shown)? _snapshotView;
     public const string SnapshotsToSectionsLabel = "Mix Snapshots to Sections";
     public const double DefaultSnapshotFade = 0.25;
     /// <summary>
@@ -434,7 +434,7 @@ public sealed partial class DawSession : IDisposable
     public const ulong TranslationEqDeviceId = ulong.MaxValue - 11;
     public const ulong TranslationMonoDeviceId = ulong.MaxValue - 12;
     private (string, long)? _speaker;
-    private (Project, Project)? _speakerView;
+    private (Project Exact, Project Shown)? _speakerView;
     public const string ExportTailLabel = "Set Export Tail";
     public const string MixSpacePositionLabel = "Set Mix Space Position";
     public const string SpreadPairsLabel = "Spread Pairs in Mix Space";
@@ -460,9 +460,9 @@ public sealed partial class DawSession : IDisposable
     public const double DefaultSceneGlide = 4.0;
     public const double CollisionStep = 0.5;
     public const double MinCollisionBeats = 1.0;
-    private (Project, ulong, int, List<MixSpaceCollision>)? _collisions;
-    private (ImmutableHashSet<ulong>, long)? _mixSpaceSolo;
-    private (Project, Project)? _mixSpaceSoloView;
+    private (Project Project, ulong TrackId, int Heard, List<MixSpaceCollision> Found)? _collisions;
+    private (ImmutableHashSet<ulong> Ids, long Generation)? _mixSpaceSolo;
+    private (Project Exact, Project Shown)? _mixSpaceSoloView;
     public const string WidthBySoundLabel = "Mix Space Width by Sound";
     public const string HeightByToneLabel = "Mix Space Height by Tone";
     public const string SmoothJumpsLabel = "Smooth Mix Space Jumps";
