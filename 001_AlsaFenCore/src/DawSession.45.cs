@@ -206,7 +206,7 @@ public sealed partial class DawSession : IDisposable
         var soloed = project with
         {
             Tracks = MapTracks(project.Tracks,
-                t => t.IsReturn || solo.Ids.Contains(t.Id) ? t : t with { Muted = true })
+                t => t.IsReturn || solo.Ids.Contains(t.Id) ? t : t with { Mute = true })
         };
         _mixSpaceSoloView = (project, soloed);
         return soloed;
