@@ -40,7 +40,7 @@ public sealed partial class DawSession : IDisposable
         }
         // The first apply replaces the whole state rather than committing over the existing
         // history.
-        if (initial) { _engine.Stop(); LoadState(next, _transportSettings); return; }
+        if (initial) { _engine.Stop(); LoadState(next, _transportSettings, ProjectPath); return; }
         if (ReferenceEquals(next, Project)) return;
         // Replacing the current state during an open undo group would break that group, so the
         // call fails instead.
@@ -63,7 +63,7 @@ public sealed partial class DawSession : IDisposable
         // Applying a copy with the listed recordings forgotten, then the current project, makes
         // the sync layer drop and re-read those files without restarting audio.
         var old = current with { Tracks = current.Tracks.Select(t => t.ForgetRecording(set)).ToImmutableList() };
-        _sync.Apply(old, respawnAudio: false); _sync.Apply(current, respawnAudio: false);
+        _sync.Apply(old, false); _sync.Apply(current, false);
         RaiseChanged();
     }
     public void CollectAllAndSave(string? path = null)
@@ -77,7 +77,7 @@ public sealed partial class DawSession : IDisposable
         var next = ProjectMedia.Collect(Project, target);
         ProjectFile.Save(target, next, TransportForSave(), copyReferencedMedia: true);
         _history.ReplaceCurrent(next);
-        _sync.Apply(next, respawnAudio: false);
+        _sync.Apply(next, false);
         ProjectPath = target;
         _savedState = next;
         _djNeedsSave = false;

@@ -346,7 +346,7 @@ public sealed partial class DawSession : IDisposable
         // current one.
         if (track.Instrument?.Type == type) return; // no-op: skip the history entry and engine churn
         // Capture the track's plugin states before its instrument changes.
-        CapturePluginStates(t => t.Id == trackId, capturePreview: false, rememberGui: false);
+        CapturePluginStates(t => t.Id == trackId, false, false);
         var instrument = type is null ? null : AlsaFen.Core.Model.StrataKey.Follow(new InstrumentModel(type, ImmutableDictionary<string, double>.Empty, null) {
             Name = DeviceTypes.IsPlugin(type) ? name : null,
             Isolated = isolated,

@@ -276,7 +276,7 @@ public sealed partial class DawSession : IDisposable
         }, label);
         // The engine graph is resized at once so that slots and missing-device status exist for
         // the checks below.
-        _sync.Apply(Project, sizeOnly: true);
+        _sync.Apply(Project, true);
         if (inserts.Any(d => d.RunsIsolated) || (trackId != 0 && Project.FindTrack(trackId)?.Instrument?.RunsIsolated == true))
         {
             PollIsolatedDevices();

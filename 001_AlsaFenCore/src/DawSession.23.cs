@@ -324,7 +324,7 @@ public sealed partial class DawSession : IDisposable
         var state = Engine.GetTransportState();
         if (_takeAudition is not null)
         {
-            ClearTakeAudition();
+            ClearTakeAudition(false);
             _sync.Apply(Project);
             RaiseChanged();
         }
@@ -369,7 +369,7 @@ public sealed partial class DawSession : IDisposable
             Engine.Stop();
             if (_takeAudition is not null)
             {
-                ClearTakeAudition();
+                ClearTakeAudition(false);
                 _sync.Apply(Project);
                 RaiseChanged();
             }

@@ -109,7 +109,7 @@ public sealed partial class DawSession : IDisposable
         // the engine holds the new launch times when the transition's shape is applied.
         AnchorLaunches(run, state.Beat);
         _liveViewBase = _liveView = null;
-        _sync.Apply(Project, resetPlayback: false);
+        _sync.Apply(Project, false);
         return true;
     }
 
@@ -241,7 +241,7 @@ public sealed partial class DawSession : IDisposable
             run.End += run.Grid;
             run.Version++;
             AnchorLaunches(run, state.Beat);
-            _sync.Apply(Project, resetPlayback: false);
+            _sync.Apply(Project, false);
             RaiseChanged();
         }
     }
@@ -257,7 +257,7 @@ public sealed partial class DawSession : IDisposable
         if (_transition == null) return;
         _transition = null;
         _liveViewBase = _liveView = null;
-        _sync.Apply(Project, resetPlayback: false);
+        _sync.Apply(Project, false);
         // Finished fills are cleared after the transition is dropped, since its own fills are kept
         // while it is open.
         ClearFinishedFills();
@@ -459,7 +459,7 @@ public sealed partial class DawSession : IDisposable
         var saved = Project with { Tracks = tracks, Master = Project.Master with { Devices = master } };
         _history.ReplaceCurrent(saved);
         if (wasSaved) _savedState = saved;
-        _sync.Apply(saved, resetPlayback: false);
+        _sync.Apply(saved, false);
     }
 
     /// <summary>The device, which must be a Looper.</summary>

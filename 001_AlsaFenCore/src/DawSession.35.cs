@@ -226,7 +226,7 @@ public sealed partial class DawSession : IDisposable
 			? Math.Round(Math.Clamp(SpotlightDb * Math.Log10(gap / signal), -6, 6), 1)
 			: 0;
 		if (Math.Abs(AutoMixPreviewMatchDb) < 0.05) AutoMixPreviewMatchDb = 0;
-		_sync.Apply(Project, structural: false);
+		_sync.Apply(Project, false);
 	}
 
 	/// <summary>The project the engine plays for a comparison: its master lifted by the match, cached per project.</summary>

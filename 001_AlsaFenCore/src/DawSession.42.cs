@@ -122,7 +122,7 @@ public sealed partial class DawSession : IDisposable
         _monoCheck = on ? ProjectGeneration : null;
         // The cached playback view belongs to the old state and has to be rebuilt.
         _monoView = null;
-        _sync.Apply(Project, playing: false);
+        _sync.Apply(Project, false);
         RaiseChanged();
     }
     Project MonoCheckPlaybackView(Project project)
@@ -330,7 +330,7 @@ public sealed partial class DawSession : IDisposable
         // next edit.
         _bypassedTrack = trackId is null ? null : (trackId.Value, ProjectGeneration);
         _bypassView = null;
-        _sync.Apply(Project, playing: false);
+        _sync.Apply(Project, false);
         RaiseChanged();
     }
 }

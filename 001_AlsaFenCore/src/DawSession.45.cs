@@ -183,7 +183,7 @@ public sealed partial class DawSession : IDisposable
             ? null : (wanted, ProjectGeneration);
         // The cached muted view belongs to the old solo and must be rebuilt.
         _mixSpaceSoloView = null;
-        _sync.Apply(Project, force: false);
+        _sync.Apply(Project, false);
         RaiseChanged();
     }
 
@@ -421,7 +421,7 @@ public sealed partial class DawSession : IDisposable
         _autoMixCache = null;
         // The action is the second " · " field of the line, or the whole line when it has none.
         string action = line.Split(" · ") is { Length: >= 2 } parts ? parts[1] : line;
-        LogAutoMix("Went back to before: " + action);
+        LogAutoMix("Went back to before: " + action, null, null);
         RaiseChanged();
     }
 

@@ -24,7 +24,7 @@ public sealed partial class DawSession : IDisposable
 
     public sealed record PastPlace(int Steps, double Azimuth, double Distance, double Height, double Width);
 
-    public sealed record PreflightCheck(string Id, string Title, bool Ok, string Detail, string Card);
+    public sealed record PreflightCheck(string Id, string Title, bool Ok, string Detail, string Card = "");
 
     public sealed partial record RolePoints(string Group, string Label, double Points, int Cards);
 }

@@ -11,7 +11,7 @@ public sealed partial class DawSession
     {
         var (selected, skipped) = AutoMixTracks(Project);
         // Plugin states are captured before the project is read, so the fingerprints include them.
-        CapturePluginStates(null, deep: true);
+        CapturePluginStates(null, true);
         var project = Project;
         var fingerprint = AutoMixFingerprint(project);
 

@@ -27,7 +27,7 @@ namespace AlsaFen.Core {
             RequireMidiTrack(trackId);
             // States are captured before the project snapshot so the instrument that moves into
             // the rack carries its current plug-in state and the undo point records it too.
-            CapturePluginStates(t => t.Id == trackId, withUi: false);
+            CapturePluginStates(t => t.Id == trackId, false);
             TrackModel track = Project.FindTrack(trackId);
             DeviceRackModel rack = RequireRack(trackId, rackId);
             if (track.Instrument is not { } instrument)
@@ -115,7 +115,7 @@ namespace AlsaFen.Core {
             }
             // A replacement reuses the old id so rack and chain membership stay valid.
             ulong id = old?.Id ?? NextInsertId(trackId);
-            CapturePluginStates(t => t.Id == trackId, withUi: false);
+            CapturePluginStates(t => t.Id == trackId, false);
             Project before = Project;
             // Modular types start from their default patch state. Other types start with no state.
             byte[]? modular = ModularCatalog.IsModular(type) ? ModularCatalog.DefaultPatch(type).ToState() : null;

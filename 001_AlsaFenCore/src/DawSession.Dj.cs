@@ -11,7 +11,7 @@ public sealed partial class DawSession : IDisposable
     /// <summary>Move one user tempo marker's beat.</summary>
     public void MoveDjTempoMarker(int deck, int index, double beat)
     {
-        var model = MarkerTarget(deck, index);
+        var model = MarkerTarget(deck, index, false);
         var old = model.Markers;
         // The first marker is never moved here (index - 1 is read), so index 0 must be rejected by
         // MarkerTarget; the new beat must stay strictly between both neighbours and before the
@@ -29,7 +29,7 @@ public sealed partial class DawSession : IDisposable
     }
     public void SetDjTempoMarkerBpm(int deck, int index, double bpm)
     {
-        var model = MarkerTarget(deck, index, requireBpm: true);
+        var model = MarkerTarget(deck, index, allowFirst: true);
         ValidateDjMarkerBpm(model, bpm);
         SetDjMarkers(deck, model, model.Markers.Select((marker, i) =>
             i == index ? marker with { Bpm = bpm } : marker).ToArray());
