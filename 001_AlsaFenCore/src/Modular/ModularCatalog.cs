@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AlsaFen.Engine;
@@ -58,12 +57,17 @@ public static class ModularCatalog
         _ => "Effects",
     };
 
-    /// <summary>The patch a new Modular device starts with: a playable voice, or a straight pass-through for the effect.</summary>
+    /// <summary>
+    /// The patch a new Modular device starts with: a playable voice, or a straight pass-through for the effect;
+    /// empty when the engine offers none of the modules it needs.
+    /// </summary>
     public static ModularPatch DefaultPatch(string type) => type == "modularfx"
-        ? ModularPatch.Parse("m 1 audioin 40 160\nm 2 out 240 160 level=1\nc 1 0 2 0 1\n")
-        : ModularPatch.Parse(
+        ? Known("audioin", "out") ? ModularPatch.Parse("m 1 audioin 40 160\nm 2 out 240 160 level=1\nc 1 0 2 0 1\n") : ModularPatch.Empty
+        : Known("osc", "adsr", "vca", "out") ? ModularPatch.Parse(
             "m 1 osc 40 160 wave=2 level=0.6\nm 2 adsr 40 280\nm 3 vca 240 160\nm 4 out 440 160 level=0.8\n" +
-            "c 1 0 3 0 1\nc 2 0 3 1 1\nc 3 0 4 0 1\n");
+            "c 1 0 3 0 1\nc 2 0 3 1 1\nc 3 0 4 0 1\n") : ModularPatch.Empty;
+
+    private static bool Known(params string[] types) => types.All(t => Find(t) is not null);
 
     /// <summary>
     /// The band routing values (one per <c>route</c> parameter of the vocoder) for a named routing: each analysis
@@ -160,20 +164,29 @@ public static class ModularCatalog
         {
             for (var seed = 1; seed <= 3; seed++)
             {
-                var generated = ModularGenerator.Generate(category, seed);
+                GeneratedModularPatch generated;
+                // A design that needs a module the engine does not offer is left out of the list.
+                try { generated = ModularGenerator.Generate(category, seed); }
+                catch (Exception ex) when (ex is FormatException or ArgumentException) { continue; }
                 if (patches.Any(p => p.Name == generated.Name)) continue;
                 patches.Add(new FactoryPatch(generated.Name, false, generated.Patch));
             }
         }
 
-        patches.Add(new FactoryPatch("Through", true, DefaultPatch("modularfx")));
-        patches.Add(new FactoryPatch("Echo", true, Chain("delay time=375 feedback=0.4 mix=0.3")));
-        patches.Add(new FactoryPatch("Chorus", true, Chain("chorus rate=0.5 depth=3 mix=0.4")));
-        patches.Add(new FactoryPatch("Room", true, Chain("reverb size=0.5 damping=0.5 mix=0.25")));
+        Effect("Through", "audioin 40 160");
+        Effect("Echo", "delay 240 160 time=375 feedback=0.4 mix=0.3");
+        Effect("Chorus", "chorus 240 160 rate=0.5 depth=3 mix=0.4");
+        Effect("Room", "reverb 240 160 size=0.5 damping=0.5 mix=0.25");
         return patches;
-    }
 
-    /// <summary>An effect patch: audio input → one module → output.</summary>
-    private static ModularPatch Chain(string module) => ModularPatch.Parse(string.Create(CultureInfo.InvariantCulture,
-        $"m 1 audioin 40 160\nm 2 {module.Split(' ')[0]} 240 160 {string.Join(' ', module.Split(' ').Skip(1))}\nm 3 out 440 160 level=1\nc 1 0 2 0 1\nc 2 0 3 0 1\n"));
+        // An effect patch: audio input → one module → output; left out when the engine lacks a module or port.
+        void Effect(string name, string module)
+        {
+            var text = module.StartsWith("audioin ", StringComparison.Ordinal)
+                ? "m 1 audioin 40 160\nm 2 out 240 160 level=1\nc 1 0 2 0 1\n"
+                : $"m 1 audioin 40 160\nm 2 {module}\nm 3 out 440 160 level=1\nc 1 0 2 0 1\nc 2 0 3 0 1\n";
+            try { patches.Add(new FactoryPatch(name, true, ModularPatch.Parse(text))); }
+            catch (Exception ex) when (ex is FormatException or ArgumentException) { }
+        }
+    }
 }
