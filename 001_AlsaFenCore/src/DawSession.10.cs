@@ -49,7 +49,7 @@ public sealed partial class DawSession : IDisposable
     /// </summary>
     public TrackRoleGuess GuessTrackRole(TrackModel track)
     {
-        if (track.Type is TrackType.Master or TrackType.Sends)
+        if (track.Type is TrackType.Return)
             return TrackRoleGuess.Unknown;
 
         var names = TrackSamplePaths(track).ToList();

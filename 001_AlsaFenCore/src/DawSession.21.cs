@@ -38,7 +38,7 @@ public sealed partial class DawSession : IDisposable
         }
         UpdateTrack(trackId, t => t with
         {
-            Instrument = (t.Instrument ?? InstrumentModel.Empty) with { SamplePath = full },
+            Instrument = (t.Instrument ?? new InstrumentModel("sampler", ImmutableDictionary<string, double>.Empty)) with { SamplePath = full },
             Loop = auto ?? t.Loop,
         }, "Load Sample");
     }
@@ -56,7 +56,7 @@ public sealed partial class DawSession : IDisposable
             throw new ArgumentException($"File not found: {path}");
         UpdateTrack(trackId, t => t with
         {
-            Instrument = (t.Instrument ?? InstrumentModel.Empty) with
+            Instrument = (t.Instrument ?? new InstrumentModel(InstrumentModel.DrumRackType, ImmutableDictionary<string, double>.Empty)) with
             {
                 PadSamples = (t.Instrument?.PadSamples ?? ImmutableDictionary<int, string>.Empty)
                     .SetItem(pad, full),
@@ -183,7 +183,7 @@ public sealed partial class DawSession : IDisposable
             throw new ArgumentException("Set pads on the addressed branch Drum Rack.");
         UpdateTrack(trackId, t => t with
         {
-            Instrument = (t.Instrument ?? InstrumentModel.Empty) with
+            Instrument = (t.Instrument ?? new InstrumentModel(InstrumentModel.DrumRackType, ImmutableDictionary<string, double>.Empty)) with
             {
                 Params = PadSynthParams(t.Instrument?.Params ?? ImmutableDictionary<string, double>.Empty,
                     pad, model, presetId),

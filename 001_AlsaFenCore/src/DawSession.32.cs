@@ -13,13 +13,13 @@ public sealed partial class DawSession : IDisposable
     /// </summary>
     private double Position(MidiMapping mapping, double value)
     {
-        if (mapping.Target.Param is { Kind: AutomationKind.TrackVolume or AutomationKind.Send }) return Decibels.ToFaderPosition(value);
+        if (mapping.Target.Param is { Kind: AutomationKind.Volume or AutomationKind.Send }) return Decibels.ToFaderPosition(value);
         if (mapping.Target.Param is { Kind: AutomationKind.DeviceParam } param && DeviceParameters(mapping.TrackId, param.Id).FirstOrDefault(p => p.Id == param.Param) is { } info) return ParamScale.ToPosition(info, value);
         return value;
     }
     private double FromPosition(MidiMapping mapping, double position)
     {
-        if (mapping.Target.Param is { Kind: AutomationKind.TrackVolume or AutomationKind.Send }) return Decibels.FromFaderPosition(position);
+        if (mapping.Target.Param is { Kind: AutomationKind.Volume or AutomationKind.Send }) return Decibels.FromFaderPosition(position);
         if (mapping.Target.Param is { Kind: AutomationKind.DeviceParam } param && DeviceParameters(mapping.TrackId, param.Id).FirstOrDefault(p => p.Id == param.Param) is { } info) return ParamScale.FromPosition(info, position);
         return position;
     }

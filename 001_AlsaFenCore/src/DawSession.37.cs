@@ -233,7 +233,7 @@ public sealed partial class DawSession : IDisposable
 
         // A track's group is decided in this order: drum, MIDI, return, else mix. Track ids not
         // found count as mix.
-        string GroupOf(ulong id) { var t = Project.FindTrack(id); return t is { Kind: TrackKind.Drum } ? "drums" : t is { Kind: TrackKind.Midi } ? "music" : t is { IsReturn: true } ? "fx" : "mix"; }
+        string GroupOf(ulong id) { var t = Project.FindTrack(id); return t is { Instrument.Type: InstrumentModel.DrumRackType } ? "drums" : t is { Type: TrackType.Midi } ? "music" : t is { IsReturn: true } ? "fx" : "mix"; }
         // ScoreGroups must include drums, music, fx and mix, or adding points below throws.
         var points = ScoreGroups.ToDictionary(g => g.Id, _ => 0.0);
         var cards = ScoreGroups.ToDictionary(g => g.Id, _ => 0);

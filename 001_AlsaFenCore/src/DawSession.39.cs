@@ -86,7 +86,7 @@ public sealed partial class DawSession : IDisposable
         // From the first enabled clip to the mastering end, kept between 4 and 32 past it.
         double from = clipsStart, end = Min(Max(clipsStart + 4, MasteringEnd), from + 32);
         // Every track that produces sound is listed as muted in the job.
-        ImmutableList<ulong> allTracks = [.. Project.Tracks.Where(t => t.Kind is TrackKind.Midi or TrackKind.Audio or TrackKind.Instrument).Select(t => t.Id)];
+        ImmutableList<ulong> allTracks = [.. Project.Tracks.Where(t => t.Type is TrackType.Midi or TrackType.Audio).Select(t => t.Id)];
         RenderJob job = new RenderJob("bypass")
         {
             Master = true, Muted = allTracks, Range = RenderRangeKind.Custom, Start = from, End = end,
