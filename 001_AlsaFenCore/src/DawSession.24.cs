@@ -176,7 +176,7 @@ public sealed partial class DawSession : IDisposable
         SyncModulations();
         SyncSidechains();
         SyncMidiRoutes();
-        if (MidiLearnTarget is { } learned && learned.Track != 0 && Project.FindTrack(learned.Track) is null)
+        if (MidiLearnTarget is { } learned && learned.TrackId != 0 && Project.FindTrack(learned.TrackId) is null)
             MidiLearnTarget = null;
         RaiseChanged();
     }
@@ -243,15 +243,15 @@ public sealed partial class DawSession : IDisposable
             if (punch.ranged && preview <= punch.lo + 1e-9) continue;
             IReadOnlyList<MidiRecorder.RecordedNote> held = _recorder.NotesFor(track, preview);
             if (punch.ranged)
-                held = held.Where(n => n.Beat >= punch.lo - 1e-9).ToList();
+                held = held.Where(n => n.Start >= punch.lo - 1e-9).ToList();
             if (punch.looping)
                 held = held
-                    .Where(n => n.Beat + 1e-9 < punch.hi)
+                    .Where(n => n.Start + 1e-9 < punch.hi)
                     .Select(n => new MidiRecorder.RecordedNote(
-                        n.Note,
-                        n.Velocity,
-                        n.Beat,
-                        n.ReleaseBeat.HasValue ? Math.Min(n.ReleaseBeat.Value, punch.hi) : null))
+                        n.Pitch,
+                        n.Start,
+                        Math.Min(n.Start + n.Duration, punch.hi) - n.Start,
+                        n.Velocity))
                     .ToList();
             // A track that has been deleted, or is no longer MIDI, is skipped after its notes have
             // been read.
@@ -262,8 +262,8 @@ public sealed partial class DawSession : IDisposable
             if (_loopTakeRecording && preview <= rangeStart + 1e-9) continue;
             // The take covers both the point where recording began and any earlier note, and
             // reaches at least to the playhead.
-            double rawStart = Math.Min(rangeStart, held.Count == 0 ? rangeStart : held.Min(n => n.Beat));
-            double rawEnd = Math.Max(preview, held.Count == 0 ? preview : held.Max(n => n.ReleaseBeat ?? n.Beat));
+            double rawStart = Math.Min(rangeStart, held.Count == 0 ? rangeStart : held.Min(n => n.Start));
+            double rawEnd = Math.Max(preview, held.Count == 0 ? preview : held.Max(n => n.Start + n.Duration));
             bool continuous = _loopTakeRecording || punch.ranged || punch.looping;
             // Free recording snaps outward to whole beats. For example, notes spanning 3.4 to 5.2
             // give a take from 3 to 6, and the take is never shorter than one beat.
@@ -280,7 +280,7 @@ public sealed partial class DawSession : IDisposable
             if (!_takeClips.TryGetValue(track, out ulong clipId))
                 _takeClips[track] = clipId = Project.NextClipId;
             ImmutableList<NoteModel> notes = [.. held
-                .Select((n, i) => new NoteModel(i + 1, n.Note, n.Velocity, n.Beat - start, Math.Max(0.0625, (n.ReleaseBeat ?? n.Beat) - n.Beat), Recording: true))];
+                .Select((n, i) => new NoteModel(i + 1, n.Pitch, n.Start - start, Math.Max(0.0625, n.Duration), n.Velocity))];
             MidiClipModel clip = new(
                 clipId,
                 Project.FindTrack(track)!.Name,

@@ -57,20 +57,20 @@ public sealed partial class DawSession
 		if (track.FindLane(AutomationTarget.Volume) is { Enabled: true, Points.Count: > 0 } volume)
 		{
 			SetAutomationPoints(trackId, AutomationTarget.Volume, [], MixSpaceClearMotionLabel);
-			SetTrackVolume(trackId, volume.Read());
+			SetTrackVolume(trackId, volume.ValueAt(_engine.GetTransportState().Beat) ?? track.VolumeDb);
 		}
 
 		if (track.FindLane(AutomationTarget.Pan) is { Enabled: true, Points.Count: > 0 } pan)
 		{
 			SetAutomationPoints(trackId, AutomationTarget.Pan, [], MixSpaceClearMotionLabel);
-			SetTrackPan(trackId, pan.Read());
+			SetTrackPan(trackId, pan.ValueAt(_engine.GetTransportState().Beat) ?? track.Pan);
 		}
 
 		if (MixSpaceRoomTrack is { } room &&
 			track.FindLane(AutomationTarget.Send(room.Id)) is { Enabled: true, Points.Count: > 0 } send)
 		{
 			SetAutomationPoints(trackId, AutomationTarget.Send(room.Id), [], MixSpaceClearMotionLabel);
-			SetSend(trackId, room.Id, send.Read());
+			SetSend(trackId, room.Id, send.ValueAt(_engine.GetTransportState().Beat) ?? track.SendDb(room.Id));
 		}
 	}
 
