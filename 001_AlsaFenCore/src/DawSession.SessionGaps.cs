@@ -243,6 +243,32 @@ public sealed partial class DawSession
         _ => project.FindTrack(id)?.Name ?? "track " + id.ToString(CultureInfo.InvariantCulture),
     };
 
+    /// <summary>Text with its numbers formatted the culture-invariant way.</summary>
+    private static string Inv(FormattableString text) => FormattableString.Invariant(text);
+
+    /// <summary>Whether two maps hold the same keys with the same values (order aside).</summary>
+    private static bool DictEqual<TKey>(IReadOnlyDictionary<TKey, double> a, IReadOnlyDictionary<TKey, double> b)
+        where TKey : notnull =>
+        ReferenceEquals(a, b)
+        || a.Count == b.Count && a.All(kv => b.TryGetValue(kv.Key, out double value) && value.Equals(kv.Value));
+
+    /// <summary>Whether a track filter leaves no track out: no filter, or one naming every track.</summary>
+    private bool CoversAllTracks(IEnumerable<ulong>? filter)
+    {
+        if (filter is null) return true;
+        var named = filter.ToHashSet();
+        return Project.Tracks.All(t => named.Contains(t.Id));
+    }
+
+    /// <summary>How many rack levels a rack spans: 1 for a rack without nested racks, one more per level below it.</summary>
+    private int RackHeight(ulong trackId, DeviceRackModel rack)
+    {
+        var racks = RacksOf(trackId);
+        int Height(DeviceRackModel r, int guard) =>
+            guard > 64 ? 1 : 1 + racks.Where(c => c.ParentRackId == r.Id).Select(c => Height(c, guard + 1)).DefaultIfEmpty(0).Max();
+        return Height(rack, 0);
+    }
+
     // ────────────── Closure scopes (fields their members read) ──────────────
 
     private sealed partial class ajq
