@@ -145,7 +145,7 @@ public sealed partial class DawSession : IDisposable
     {
         // Selected keys whose clip no longer exists are dropped here. Track positions are indices
         // into Project.Tracks.
-        var pairs = SelectedClips.Select(k => (track: Project.Tracks.FindIndex(t => t.Id == k.TrackId), clip: Project.FindTrack(k.TrackId)?.FindClip(k.ClipId)))
+        var pairs = SelectedClips.Select(k => (track: Project.Tracks.FindIndex(t => t.Id == k.Track), clip: Project.FindTrack(k.Track)?.FindClip(k.Clip)))
                                  .Where(pair => pair.clip is not null).ToList();
         if (pairs.Count == 0) throw new ArgumentException("Select clips to copy.");
         // Tracks are stored relative to the topmost selected track, so pasting onto track k puts
@@ -186,7 +186,7 @@ public sealed partial class DawSession : IDisposable
         var keys = SelectedClips.ToHashSet();
         Update(p => p with
         {
-            Tracks = MapTracks(p.Tracks, t => keys.Any(k => k.TrackId == t.Id)
+            Tracks = MapTracks(p.Tracks, t => keys.Any(k => k.Track == t.Id)
                 ? t with { Clips = t.Clips.RemoveAll(c => keys.Contains((t.Id, c.Id))) }
                 : t),
         }, "Cut");

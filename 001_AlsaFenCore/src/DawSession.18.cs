@@ -544,7 +544,7 @@ public sealed partial class DawSession : IDisposable
         }
 
         // The selection follows the clip to its new track.
-        if (SelectedClip?.ClipId == clipId)
+        if (SelectedClip?.Clip == clipId)
         {
             SelectClip(target, clipId);
         }

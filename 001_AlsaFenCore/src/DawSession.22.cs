@@ -290,7 +290,7 @@ public sealed partial class DawSession : IDisposable
     }
 
     public ChannelModel ChannelOf(ulong trackId) =>
-        (trackId == 0 ? Project.Master : Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.")).Channel;
+        trackId == 0 ? Project.Master.Channel : (Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.")).Channel;
 
     public void ResetChannelDevice(ulong trackId, ulong deviceId)
     {
@@ -380,8 +380,8 @@ public sealed partial class DawSession : IDisposable
     public bool IsAutomationOverridden(ulong trackId, AutomationTarget target) => _overridden.Contains((trackId, target));
 
     public ImmutableList<AutomationLane> AutomationOf(ulong trackId) =>
-        (trackId == 0 ? Project.Master : Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}."))
-        .Automation;
+        trackId == 0 ? Project.Master.Automation
+        : (Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.")).Automation;
 
     /// <summary>The lane driving <paramref name="target"/> on a track, or <see langword="null"/>.</summary>
     public AutomationLane? FindLane(ulong trackId, AutomationTarget target) =>

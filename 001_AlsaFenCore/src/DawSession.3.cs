@@ -18,10 +18,10 @@ public sealed partial class DawSession : IDisposable
         AutoMixTemplate template = CurrentAutoMixTemplate;
         // The fingerprint of the project as it stands now; a stored listening is reused as current
         // only when its fingerprint matches this value.
-        int now = AutoMixFingerprint(Project);
+        object[] now = AutoMixFingerprint(Project);
         // The listening to reuse - the newest one for exactly this project as it now stands, else
         // one for the project altered in only its fader moves.
-        AutoMixListening? fresh = _autoMixListenings.FindLast(m => m.Fingerprint == now)
+        AutoMixListening? fresh = _autoMixListenings.FindLast(m => AutoMixFingerprintEquals(m.Fingerprint, now))
                                   ?? AutoMixFaderMoved(now);
         // A reused listening whose mix was only estimated is queued for a real measurement when
         // its stems were also estimated or the master bus shapes the sound; the report is still

@@ -100,7 +100,7 @@ public sealed partial class DawSession : IDisposable
         // All preset parameters are written inside this one group, so a single undo restores the
         // earlier room.
         using var undo = BeginUndoGroup(RoomPresetLabel);
-        foreach (var (name, value) in p.Params)
+        foreach (var (name, value) in p.Settings)
             SetDeviceParam(room.Id, device.Id, name, value);
     }
 
