@@ -71,7 +71,7 @@ public sealed partial class DawSession
             case MidiClipModel midi:
                 // Beats here are absolute; audio hitpoints get the clip start added to match.
                 onsets = midi.AudibleNoteModels()
-                    .Select(n => (n.Beat, (double)n.Note.Velocity));
+                    .Select(n => (n.StartBeats, (double)n.Note.Velocity));
                 break;
             case AudioClipModel:
                 // Loudness as a linear amplitude rather than decibels.

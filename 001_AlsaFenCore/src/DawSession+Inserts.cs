@@ -51,8 +51,8 @@ public sealed partial class DawSession
         {
             throw new ArgumentException("MIDI effects require a MIDI track.");
         }
-        var positions = DeviceSlots.Positions(dest).ToDictionary(p => p.Device.Id, p => p.Slot);
-        var oldSource = DeviceSlots.Positions(source).ToDictionary(p => p.Device.Id, p => p.Slot);
+        var positions = DeviceSlots.Positions(dest).ToDictionary(p => p.Device.Id, p => p.End);
+        var oldSource = DeviceSlots.Positions(source).ToDictionary(p => p.Device.Id, p => p.End);
         var rack = RacksOf(trackId).Find(r => r.DeviceIds.Contains(deviceId));
         // An instrument rack may only go to slot 0.
         if (rack?.IsInstrument == true && slot != 0)

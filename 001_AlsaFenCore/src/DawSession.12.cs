@@ -232,7 +232,7 @@ public sealed partial class DawSession : IDisposable
     {
         var old=Project.Chords.FirstOrDefault(c=>c.Id==id) ?? throw new ArgumentException("Unknown chord.");
         var chord=old with{Start=start??old.Start,Length=length??old.Length};
-        if(symbol!=null){var s=ChordSymbol.Parse(symbol);chord=chord with{Root=s.Root,Quality=s.Quality,Bass=s.Bass};}
+        if(symbol!=null){var s=ChordSymbol.Parse(symbol);chord=chord with{Root=s.root,Quality=s.quality,Bass=s.bass};}
         ValidateChordRange(chord.Start,chord.Length);
         // An edit that changes nothing adds no undo step.
         if(chord==old)return;

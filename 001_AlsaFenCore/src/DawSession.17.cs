@@ -53,7 +53,7 @@ public sealed partial class DawSession : IDisposable
     private long _autoMixStemGeneration = -1;
     private readonly Dictionary<string, (IReadOnlyList<AutoMixStemMeasure> Measures, double Loudness)> _referenceStemMeasures = [];
     private readonly List<AutoMixUserTemplate> _autoMixOwnTemplates = [];
-    private readonly Dictionary<string, (DateTime Time, AutoMixReference Reference)> _autoMixReferenceFiles = [];
+    private readonly Dictionary<string, (DateTime Written, AutoMixReference Reference)> _autoMixReferenceFiles = [];
     private readonly List<(ulong Track, int Slot)> _fillSlots = [];
     private int _liveViewVersion = -1;
     private Dictionary<(ulong Track, ulong Clip), (double Bpm, double Energy, double Flux)> _looperRequests = [];
@@ -106,14 +106,14 @@ public sealed partial class DawSession : IDisposable
     private readonly HashSet<ulong> _preservedTakeTracks = [];
     public AlsaFen.Core.Persistence.TemplateLibrary Templates { get; set; } =
         AlsaFen.Core.Persistence.TemplateLibrary.Default;
-    private readonly ConcurrentQueue<(byte Cc, double Value, double At)> _keyStepRealTime = [];
+    private readonly ConcurrentQueue<(byte Status, double Arrived, double Now)> _keyStepRealTime = [];
 
     private bool _keyStepKnobs = true;
     private IReadOnlyList<MidiSource> _syncedKeyStepKnobs = [];
 
     /// <summary>Per CC: the control, the track, whether the value is caught up, and the last
     /// motorized value written — what the layout is showing, not always the live value.</summary>
-    private readonly Dictionary<int, (MidiMapTarget Control, ulong Track, bool Caught, double? Written)> _keyStepPickups = [];
+    private readonly Dictionary<int, (MidiMapTarget Target, ulong Track, bool Taken, double? Last)> _keyStepPickups = [];
     public bool KeyStepFollowTransport { get; set; } = true;
     public KeyStepLive KeyStepLive { get; } = new();
 

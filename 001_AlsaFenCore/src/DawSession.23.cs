@@ -277,7 +277,7 @@ public sealed partial class DawSession : IDisposable
         // Float arithmetic: the equal-tempo record must keep one status tempo so
         // session play stays on the constant-tempo play path.
         if (Math.Abs(tempo - Project.Tempo) < 1e-8 * Project.Tempo) tempo = Project.Tempo;
-        ArchiveRecordedTake(track.Id, clip, tempo, timing.Map);
+        ArchiveRecordedTake(track.Id, clip, tempo, timing.TempoMap);
         PlaceClip(track.Id, clip, "Record Audio");
     }
 

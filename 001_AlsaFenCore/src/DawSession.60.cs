@@ -179,7 +179,7 @@ public sealed partial class DawSession : IDisposable
     /// The keys "other" and "mix" have no entry in TiltGroups, so a lookup there by score-group key
     /// must allow for a missing key.
     /// </summary>
-    public static readonly IReadOnlyList<(string Key, string Label)> ScoreGroups =
+    public static readonly IReadOnlyList<(string Id, string Label)> ScoreGroups =
     [
         ("vocals", "Vocals"), ("drums", "Drums"), ("bass", "Bass"),
         ("music", "Music"), ("other", "Other tracks"), ("mix", "The whole mix"),

@@ -101,7 +101,7 @@ public sealed partial class DawSession
                 [.. t.Clips.OfType<MidiClipModel>()
                     .Where(c => c.End > from && c.Start < to)
                     .SelectMany(c => c.AudibleNoteModels()
-                        .Select(n => n.Note with { Start = n.Start, Duration = n.Duration }))],
+                        .Select(n => n.Note with { Start = n.StartBeats, Duration = n.Duration }))],
                 t.Instrument?.Type == "drumrack", t.Name, PadNames(t)))
             .Where(c => c.Notes.Count > 0)
             .ToList();

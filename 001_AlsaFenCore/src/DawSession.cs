@@ -117,17 +117,17 @@ public sealed partial class DawSession : IDisposable
     /// The shown listening, its mark and the per-track row of level and bus. The row is keyed by
     /// name.
     /// </summary>
-    private (AutoMixListening Listening, long Mark, Dictionary<string, (double Db, string Bus)> Row)? _autoMixShown;
+    private (AutoMixListening Listening, long Mark, Dictionary<string, (double Severity, string Title)> Row)? _autoMixShown;
     /// <summary>
     /// The row as it stood before the shown suggestion, kept so the two can be compared.
     /// </summary>
-    private Dictionary<string, (double Db, string Bus)>? _autoMixShownBefore;
+    private Dictionary<string, (double Severity, string Title)>? _autoMixShownBefore;
 
     public const double AutoMixChangeStep = 0.05;
 
     private CancellationTokenSource? _autoMixEstimate;
     private object[]? _autoMixEstimateFor;
-    private (double First, double Last)? _autoMixRange;
+    private (double Start, double End)? _autoMixRange;
 
     public const string AutoMixPreviewLabel = "Preview Auto Mix Suggestion";
     private (string Path, string State, AutoMixAnalysis Analysis)? _autoMixPreview;
@@ -159,7 +159,7 @@ public sealed partial class DawSession : IDisposable
 
     public const string AutoMixSaveTemplateLabel = "Save Mix Template";
 
-    private (string Path, DateTime Modified, AutoMixReference Reference)? _autoMixReference;
+    private (string Signature, DateTime Written, AutoMixReference Reference)? _autoMixReference;
 
     public const string HearReferenceLabel = "Hear the Reference";
     private CancellationTokenSource? _autoSample;
