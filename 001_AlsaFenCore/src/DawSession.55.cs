@@ -391,6 +391,9 @@ public sealed partial class DawSession : IDisposable
         if (trackId != 0 && Project.FindTrack(trackId) is null)
             throw new ArgumentException($"Unknown track id {trackId}.");
         var chain = ControllerDeviceChain(trackId);
+        // A device whose parameters can go under macros: one that reports any, racks excluded.
+        bool HasParameters(ulong id) =>
+            RackById(trackId, id) is null && DeviceParameters(trackId, id).Count > 0;
         if (deviceId is null)
         {
             // For a whole track, the first rack on the chain both owns the macros and is the rack

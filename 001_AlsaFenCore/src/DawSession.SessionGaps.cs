@@ -269,6 +269,20 @@ public sealed partial class DawSession
         return Height(rack, 0);
     }
 
+    /// <summary>A marker someone placed, as against a section the arrangement tools made.</summary>
+    private static bool IsNotAuto(ArrangementMarker marker) => !marker.IsSection;
+
+    /// <summary>
+    /// A knob name cut to fit <see cref="DeviceRackModel.MacroNameLength"/> with the suffix kept
+    /// whole at its end (an ellipsis marks the cut).
+    /// </summary>
+    private static string Clip(string name, string suffix)
+    {
+        int room = DeviceRackModel.MacroNameLength - suffix.Length;
+        if (name.Length + suffix.Length <= DeviceRackModel.MacroNameLength) return name + suffix;
+        return (room > 1 ? name[..(room - 1)].TrimEnd() + "…" : "") + suffix;
+    }
+
     // ────────────── Closure scopes (fields their members read) ──────────────
 
     private sealed partial class ajq
