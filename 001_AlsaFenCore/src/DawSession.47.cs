@@ -57,7 +57,7 @@ public sealed partial class DawSession : IDisposable
         // Enum parameters are flagged as not continuous, since a sweep in an enum is a choice
         // rather than a drift.
         _parameterUsage.Note(new ParameterUsageKey(type, PresetNameOf(trackId, deviceId, type), info.Id),
-                value, Stopwatch.GetTimestamp(), info.Kind != ParamKind.Enum,
+                value, Stopwatch.GetTimestamp(), info.Kind != DeviceParamKind.Enum,
                 now: null);
     }
 

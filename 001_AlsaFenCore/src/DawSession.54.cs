@@ -121,7 +121,7 @@ public sealed partial class DawSession : IDisposable
     {
         var info = lane.Target.Kind == AutomationKind.DeviceParam
             ? DeviceParameters(trackId, lane.Target.Id).FirstOrDefault(p => p.Id == lane.Target.Param) : null;
-        return lane.ValueAt(beat, info is { Kind: not ParamKind.Float },
+        return lane.ValueAt(beat, info is { Kind: not DeviceParamKind.Float },
             info is { Logarithmic: true, Min: > 0 }) ?? 0;
     }
     private ImmutableList<AutomationLane> FitSessionAutomation(ulong trackId, SessionClipModel clip, double length) =>

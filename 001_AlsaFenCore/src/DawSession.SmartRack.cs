@@ -23,7 +23,7 @@ public sealed partial class DawSession
         // Targets another modulation already drives, other than the ones being replaced.
         var drawn = Project.Modulations.Where(m => m.TargetTrackId == trackId && !replaced.Contains(m.Id)).Select(m => (m.TargetDeviceId, m.Param)).ToHashSet();
         // Which parameters are reachable from a physical control, so the performer learned them on purpose.
-        var mapped = Project.MidiMappings.Where(m => m.TrackId == trackId && m.Target.Kind == InputTargetKind.Device && m.Target.Param?.Kind == AutomationKind.DeviceParam)
+        var mapped = Project.MidiMappings.Where(m => m.TrackId == trackId && m.Target.Kind == MidiMapKind.Param && m.Target.Param?.Kind == AutomationKind.DeviceParam)
             .Select(m => (m.Target.Param!.Id, m.Target.Param.Param)).ToHashSet();
 
         var all = new List<SmartMacroCandidate>();
@@ -39,7 +39,7 @@ public sealed partial class DawSession
             {
                 // Parameters with an empty or inverted range would divide by zero below.
                 if (info.Max <= info.Min || DevicePresetRules.Keeps(info.Id, info.Unit)) continue;
-                var stepped = info.Kind != ParamKind.Float;
+                var stepped = info.Kind != DeviceParamKind.Float;
                 if (stepped && !includeStepped) continue;
                 if (automated.Contains(AutomationTarget.Device(did, info.Id))) continue;
                 if (drawn.Contains((did, info.Id))) continue;
