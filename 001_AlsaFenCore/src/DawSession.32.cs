@@ -39,13 +39,12 @@ public sealed partial class DawSession : IDisposable
         var prunedList = next.MidiMappings.RemoveAll(mapping =>
         {
             var target = mapping.Target;
-            return target.Kind switch
-            {
-                MidiMapKind.Volume or MidiMapKind.Pan or MidiMapKind.Send =>
-                    next.Tracks.FirstOrDefault(t => t.Id == mapping.TrackId)?.Devices.Any(d => d.Id == target.DeviceId) != true,
-                MidiMapKind.Tempo or MidiMapKind.TimeSignature => false,
-                _ => next.Master.Devices.Any(d => d.Id == target.DeviceId) != true,
-            };
+            // A mapping on a device parameter goes when its device (on its track, or the Master for
+            // track 0) is gone; the instrument (device 0) and every other kind of target stay.
+            return target.Param is { Kind: AutomationKind.DeviceParam } param && param.Id != 0
+                && (mapping.TrackId == 0
+                    ? next.Master.FindDevice(param.Id) is null
+                    : next.Tracks.FirstOrDefault(t => t.Id == mapping.TrackId)?.FindDevice(param.Id) is null);
         });
         // Returns the same next instance when nothing was removed, so callers relying on
         // ReferenceEquals do not see a change.

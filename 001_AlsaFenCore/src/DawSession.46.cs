@@ -154,19 +154,19 @@ public sealed partial class DawSession : IDisposable
         // Whatever still points at a removed parameter goes with it.
         nextTracks = nextTracks.Select(track => track with
         {
-            Automation = track.Automation.RemoveAll(l => l.Kind == AutomationTargetKind.Device &&
-                dropped.Contains((track.Id, l.Target.DeviceId, l.Target.Parameter)))
+            Automation = track.Automation.RemoveAll(l => l.Target.Kind == AutomationKind.DeviceParam &&
+                dropped.Contains((track.Id, l.Target.Id, l.Target.Param)))
         }).ToImmutableList();
         nextMaster = nextMaster with
         {
-            Automation = nextMaster.Automation.RemoveAll(l => l.Kind == AutomationTargetKind.Device &&
-                dropped.Contains((0ul, l.Target.DeviceId, l.Target.Parameter)))
+            Automation = nextMaster.Automation.RemoveAll(l => l.Target.Kind == AutomationKind.DeviceParam &&
+                dropped.Contains((0ul, l.Target.Id, l.Target.Param)))
         };
         return next with
         {
             Tracks = nextTracks, Master = nextMaster,
-            MidiMappings = next.MidiMappings.RemoveAll(m => m.Kind == MidiControllableKind.Device &&
-                dropped.Contains((m.TrackId, m.DeviceId, m.Parameter))),
+            MidiMappings = next.MidiMappings.RemoveAll(m => m.Target is { Kind: MidiMapKind.Param, Param: { Kind: AutomationKind.DeviceParam } param } &&
+                dropped.Contains((m.TrackId, param.Id, param.Param))),
             Modulations = next.Modulations.RemoveAll(m => m.IsMacroMapping &&
                 dropped.Contains((m.TargetTrackId, m.TargetDeviceId, m.Param)))
         };
