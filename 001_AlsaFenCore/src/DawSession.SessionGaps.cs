@@ -283,6 +283,27 @@ public sealed partial class DawSession
         return (room > 1 ? name[..(room - 1)].TrimEnd() + "…" : "") + suffix;
     }
 
+    /// <summary>
+    /// Note ids taken in a block from a clip's next note id: the block's first id, and the clip's
+    /// next id once the block is used. Ids stay within <see cref="int"/>, as notes hold them.
+    /// </summary>
+    private static class NoteIdReservation
+    {
+        /// <summary>Reserves <paramref name="count"/> ids from <paramref name="nextNoteId"/>; the first of them.</summary>
+        public static ulong Reserve(int nextNoteId, int count)
+        {
+            if (nextNoteId < 1 || count < 0 || (long)nextNoteId + count > int.MaxValue)
+                throw new ArgumentException("The clip has no note ids left.");
+            return (ulong)nextNoteId;
+        }
+
+        /// <summary>The first id of a reserved block.</summary>
+        public static ulong First(ulong reserved) => reserved;
+
+        /// <summary>The clip's next note id after a block ending before <paramref name="next"/>.</summary>
+        public static int New(ulong next) => checked((int)next);
+    }
+
     // ────────────── Closure scopes (fields their members read) ──────────────
 
     private sealed partial class ajq
