@@ -44,7 +44,7 @@ public sealed partial class DawSession : IDisposable
         {
             return;
         }
-        if (members.Any(DeviceRack.IsInstrumentPlugin) && chain.Devices.Any(DeviceRack.IsInstrumentPlugin))
+        if (members.Any(id => DeviceRack.IsInstrumentPlugin(DevicesOf(trackId).Find(d => d.Id == id))) && chain.Devices.Any(id => DeviceRack.IsInstrumentPlugin(DevicesOf(trackId).Find(d => d.Id == id))))
         {
             throw new ArgumentException("A branch has one instrument; use separate branches to layer instruments.");
         }

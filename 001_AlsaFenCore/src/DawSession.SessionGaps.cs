@@ -304,6 +304,50 @@ public sealed partial class DawSession
         public static int New(ulong next) => checked((int)next);
     }
 
+    // ────────────── Render versions ──────────────
+
+    /// <summary>
+    /// A render job for one delivery version: the tracks muted now stay muted, the listed ones are
+    /// muted too, and the given tracks move by the given dB.
+    /// </summary>
+    private static RenderJob DeliverableJob(string name, IEnumerable<ulong> mutedNow, IEnumerable<ulong>? mute,
+        IReadOnlyDictionary<ulong, double>? gains)
+    {
+        var muted = mutedNow.Concat(mute ?? []).Distinct().ToImmutableList();
+        return new RenderJob(name)
+        {
+            Muted = muted.Count > 0 ? muted : null,
+            Gains = gains is { Count: > 0 } ? gains.ToImmutableDictionary() : null,
+        };
+    }
+
+    /// <summary>The project with these jobs in its render queue, each replacing a queued job of the same name.</summary>
+    private static Project WithRenderJobs(Project project, IReadOnlyCollection<RenderJob> jobs)
+    {
+        var names = jobs.Select(j => j.Name).ToHashSet(StringComparer.Ordinal);
+        return project with { RenderQueue = project.RenderQueue.RemoveAll(j => names.Contains(j.Name)).AddRange(jobs) };
+    }
+
+    // ────────────── Mix Space keys ──────────────
+
+    /// <summary>A key holding the track's place at a beat, with the width set where one is given.</summary>
+    private MixSpaceKeyframe SectionKeyframe(ulong trackId, double beat, double? width) => KeyframeAt(beat, width, trackId);
+
+    /// <summary>A key moving the track's place at a beat back by a distance factor (1 keeps it), eased.</summary>
+    private MixSpaceKeyframe MakeWayKeyframe(ulong trackId, double beat, double factor)
+    {
+        var place = MixSpacePlacementAt(trackId, beat);
+        return new MixSpaceKeyframe(beat, place.Azimuth, Math.Clamp(Math.Round(place.Distance * factor, 3), 0.5, 40),
+            place.Height, place.Width, "smooth");
+    }
+
+    /// <summary>Rack membership rules.</summary>
+    private static class DeviceRack
+    {
+        /// <summary>Whether a device is an instrument plug-in (a plug-in carrying the instrument it was grouped from).</summary>
+        public static bool IsInstrumentPlugin(DeviceModel? device) => device is { IsPlugin: true, Source: not null };
+    }
+
     // ────────────── Closure scopes (fields their members read) ──────────────
 
     private sealed partial class ajq
