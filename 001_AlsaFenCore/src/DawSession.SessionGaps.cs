@@ -341,6 +341,28 @@ public sealed partial class DawSession
             place.Height, place.Width, "smooth");
     }
 
+    /// <summary>A linked partner's key: the same key mirrored across the centre (azimuth negated).</summary>
+    private static MixSpaceKeyframe MirroredKeyframe(MixSpaceKeyframe key) => key with { Azimuth = -key.Azimuth };
+
+    /// <summary>Whether a stem is one the analysis gave the Vocal role.</summary>
+    private static bool IsVocalStem(AutoMixAnalysis analysis, AutoMixStem stem) =>
+        analysis.Roles.TryGetValue(stem.TrackId, out var role) && role == AutoMixRole.Vocal;
+
+    /// <summary>Whether the vocal sings at a point: within <see cref="SingingBelowPeakDb"/> of its peak.</summary>
+    private static bool IsVocalPhrase((double Time, double Lufs) point, double peak) => point.Lufs >= peak - SingingBelowPeakDb;
+
+    /// <summary>
+    /// Whether a stem steps back for the vocal: another heard track with a space of its own, not
+    /// pinned, not kick or bass, and with at least 30 % of its sound in the vocal's middle bands.
+    /// </summary>
+    private bool MakesWayFor(AutoMixAnalysis analysis, AutoMixStem vocal, AutoMixStem stem) =>
+        stem.TrackId != vocal.TrackId
+        && !stem.Features.IsSilent
+        && MixSpaceDevice(stem.TrackId) is not null
+        && !IsSpacePinned(stem.TrackId)
+        && analysis.Roles.GetValueOrDefault(stem.TrackId) is not (AutoMixRole.Kick or AutoMixRole.Bass)
+        && stem.Features.BandShares.Skip(2).Take(3).Sum() >= 0.3;
+
     /// <summary>Rack membership rules.</summary>
     private static class DeviceRack
     {
