@@ -196,9 +196,12 @@ public sealed partial class DawSession : IDisposable
                     };
                     // A keyed device gets a post-effects sidechain with its key gain; a device
                     // without a key has any sidechain cleared.
-                    model.Sidechain = d.Key is { } key
-                        ? new SidechainModel(key, SidechainPoint.PostFx, d.KeyGainDb)
-                        : null;
+                    model = model with
+                    {
+                        Sidechain = d.Key is { } key
+                            ? new SidechainModel(key, SidechainPoint.PostFx, d.KeyGainDb)
+                            : null,
+                    };
                     return model;
                 }).ToList();
                 track = track with
@@ -326,10 +329,12 @@ public sealed partial class DawSession : IDisposable
             next.Devices.ForEach(d => parts.Add(d));
             next.Racks.ForEach(r => r.Devices.ForEach(d => parts.Add(d)));
             parts.Add(next.Clips);
-            // The walk follows the output route: the master output leads to the master track, any
-            // other output is matched by track name, and a name with no match ends the walk.
-            Through(project.Tracks.FirstOrDefault(
-                t => next.Output == Device.MasterOutput ? t.IsMaster : t.Name == next.Output));
+            // The walk follows the output route: the master output adds the master chain, any
+            // other output leads to the track with that id, and an id with no track ends the walk.
+            if (next.Output == TrackModel.MasterOutput)
+                project.Master.Devices.ForEach(d => parts.Add(d));
+            else
+                Through(project.FindTrack(next.Output));
         }
         Through(track);
         return parts.ToArray();
