@@ -4,8 +4,11 @@ using AlsaFen.Engine;
 
 namespace AlsaFen.Core.Plugins;
 
-/// <summary>What the host knows of one isolated plug-in's process: its state, its pid while it runs, and the last error.</summary>
-public sealed record IsolationStatus(IsolationState State, int? ProcessId, string? Error, int Restarts = 0);
+/// <summary>
+/// What the host knows of one isolated plug-in's process: its state, its pid while it runs, the
+/// last error, and how many audio blocks its link delivered and missed.
+/// </summary>
+public sealed record IsolationStatus(IsolationState State, int? ProcessId, string? Error, ulong Delivered = 0, ulong Underruns = 0);
 
 /// <summary>
 /// The plug-ins of a session that run out of process. Every device (and track instrument, device
@@ -234,9 +237,12 @@ public sealed class IsolatedDevices : IDisposable
         {
             if (!_entries.TryGetValue((trackId, deviceId), out var entry)) return null;
             int? pid = null;
+            FxProxyStatus link = default;
             if (entry is { State: IsolationState.Running, Session: { } session })
                 try { pid = session.ProcessId; } catch (InvalidOperationException) { }
-            return new IsolationStatus(entry.State, pid, entry.Error, entry.Restarts);
+            if (entry.Token is { } token)
+                try { link = _engine.GetFxProxyStatus(token); } catch (EngineException) { }
+            return new IsolationStatus(entry.State, pid, entry.Error, link.Delivered, link.Underruns);
         }
     }
 
