@@ -85,7 +85,7 @@ public static class ArrangementEnergy
     }
 
     /// <summary>The kinds of track that <em>are</em> the arrangement — §4.4's layers, with clips. Buses and playlists aren't parts of a song.</summary>
-    public static bool IsLayer(TrackModel track) => track.Type is TrackType.Audio or TrackType.Instrument
+    public static bool IsLayer(TrackModel track) => track.Type is TrackType.Audio or TrackType.Midi
         && track.Clips.Count > 0;
 
     /// <summary>

@@ -75,7 +75,7 @@ public static class EnergyTargets
             var bars = parts[s].Length;
             var inPart = new List<(int I, TrackRole Role, bool Plays)>();
             inPart.AddRange(tracks.Select((t, i) => (i, t.Role, plays[i][s])));
-            var (inTime, outTime) = AutoArranger.Staggering(kind, bars, inPart, bpb, measured: true, genre: genre);
+            var (inTime, outTime) = AutoArranger.Staggering(kind, bars, inPart, bpb, progressive: true, genre: genre);
             for (int i = 0; i < tracks.Count; i++)
             { enter[i][s] = inTime[i]; exit[i][s] = outTime[i]; }
         }

@@ -581,7 +581,7 @@ public static class FinishLine
     private static bool MasterFades(Project p, double end, double bar)
     {
         AutomationLane? lane = p.Master.Automation.FirstOrDefault(l =>
-            l.Target.Kind == AutomationTargetKind.Volume && l.Enabled && l.Points.Count >= 2);
+            l.Target.Kind == AutomationKind.Volume && l.Enabled && l.Points.Count >= 2);
         if (lane is null) return false;
 
         if (lane.ValueAt(end) is not { } atEnd) return false;

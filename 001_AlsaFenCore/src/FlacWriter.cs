@@ -38,6 +38,42 @@ public sealed partial class FlacWriter : IDisposable
     private readonly BitWriter _out;
     private readonly Subframes _subframes;
 
+    /// <summary>
+    /// Writes the stream marker, a placeholder STREAMINFO (filled in by <see cref="Finish"/>, so
+    /// <paramref name="stream"/> must be seekable) and a VORBIS_COMMENT block naming
+    /// <paramref name="vendor"/>. <paramref name="bits"/> is 16 or 24.
+    /// </summary>
+    public FlacWriter(Stream stream, uint sampleRate, int bits, string vendor)
+    {
+        if (bits is not (16 or 24)) throw new ArgumentOutOfRangeException(nameof(bits), "FLAC export supports 16- and 24-bit PCM.");
+        _stream = stream;
+        _rate = sampleRate;
+        _bits = bits;
+        _minFrame = int.MaxValue;
+        _md5 = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
+        _md5Bytes = new byte[BlockSize * 2 * (bits / 8)];
+        _out = new BitWriter(BlockSize * 8);
+        _subframes = new Subframes();
+
+        byte[] vendorBytes = System.Text.Encoding.UTF8.GetBytes(vendor);
+        Span<byte> header = stackalloc byte[4];
+        _stream.Write("fLaC"u8);
+        // Metadata block header: last-block flag and type (0 = STREAMINFO), then a 24-bit length.
+        BinaryPrimitives.WriteUInt32BigEndian(header, 34u);
+        _stream.Write(header);
+        _streamInfoAt = _stream.Position;
+        _stream.Write(StreamInfo());
+        // The last block (flag 0x80) is a VORBIS_COMMENT (type 4): vendor string and no comments,
+        // its lengths little-endian.
+        BinaryPrimitives.WriteUInt32BigEndian(header, (0x84u << 24) | (uint)(8 + vendorBytes.Length));
+        _stream.Write(header);
+        BinaryPrimitives.WriteUInt32LittleEndian(header, (uint)vendorBytes.Length);
+        _stream.Write(header);
+        _stream.Write(vendorBytes);
+        BinaryPrimitives.WriteUInt32LittleEndian(header, 0);
+        _stream.Write(header);
+    }
+
     public void Write(ReadOnlySpan<int> stereo)
     {
         if (_finished) throw new InvalidOperationException("FLAC stream already finished.");
@@ -609,6 +645,44 @@ public sealed partial class FlacWriter : IDisposable
         }
 
         private readonly ulong[] _sums = new ulong[256];
+
+        /// <summary>
+        /// Picks the Rice partition order and per-partition parameters for a residual whose first
+        /// <paramref name="order"/> samples are warm-up, writes them into <paramref name="plan"/>
+        /// and returns the residual section's estimated size in bits.
+        /// </summary>
+        private long Plan(int[] r, int n, int order, RicePlan plan)
+        {
+            Span<int> parameters = stackalloc int[1 << MaxPartitionOrder];
+            long bestBits = long.MaxValue;
+            for (int o = 0; o <= MaxPartitionOrder; o++)
+            {
+                // Partitions split the block evenly, and the first must hold more than the warm-up.
+                if (o > 0 && ((n & ((1 << o) - 1)) != 0 || (n >> o) <= order)) break;
+                int partitions = 1 << o, size = n >> o;
+                bool wide = false;
+                long bits = 2 + 4;
+                for (int part = 0; part < partitions; part++)
+                {
+                    int begin = part == 0 ? order : part * size, end = (part + 1) * size;
+                    ulong sum = 0;
+                    for (int i = begin; i < end; i++) sum += Fold(r[i]);
+                    _sums[part] = sum;
+                    var (parameter, cost) = BestParameter(sum, end - begin);
+                    parameters[part] = parameter;
+                    // Parameters above 14 need the 5-bit fields of method 1 (15 is the escape code).
+                    wide |= parameter > 14;
+                    bits += cost;
+                }
+                bits += (long)partitions * (wide ? 5 : 4);
+                if (bits >= bestBits) continue;
+                bestBits = bits;
+                plan.Order = o;
+                plan.Wide = wide;
+                parameters[..partitions].CopyTo(plan.Parameters);
+            }
+            return bestBits;
+        }
 
         /// <summary>
         /// Zigzag folding maps 0, -1, 1, -2 to 0, 1, 2, 3, so small magnitudes of either sign get

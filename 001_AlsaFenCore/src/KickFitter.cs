@@ -156,7 +156,7 @@ public static class KickFitter
 		{
 			parameters = parameters with
 				{ Click = click.Value.Level, ClickType = click.Value.Type, ClickTone = click.Value.Tone };
-			if (click.Value.Decay is { } snap) parameters.ClickDecay = snap;
+			if (click.Value.Decay is { } snap) parameters = parameters with { ClickDecay = snap };
 			clickFitted = true;
 		}
 		else parameters = parameters with { Click = 0 };
@@ -166,11 +166,11 @@ public static class KickFitter
 		double confidence = 0.5 * Math.Max(0, 1 - pitch.Error / MaxPitchErrorSemitones)
 			+ 0.5 * Math.Max(0, 1 - amp.Error / 0.25);
 		return new KickFit(parameters,
-			Confidence: Math.Clamp(confidence, 0, 1),
-			PitchErrorSemitones: pitch.Error, AmpErrorDb: amp.Error,
-			SampleTailHz: tail, TunedTailHz: tail * Math.Pow(2, pitch.Semitones / 12),
-			StartSeconds: start / (double)rate, DurationSeconds: seconds,
-			HarmonicsFitted: harmonicsFitted, ClickFitted: clickFitted, Notes: notes);
+			Quality: Math.Clamp(confidence, 0, 1),
+			PitchErrorSemitones: pitch.Error, EnvelopeError: amp.Error,
+			TailHz: tail, StartHz: tail * Math.Pow(2, pitch.Semitones / 12),
+			OffsetSeconds: start / (double)rate, LengthSeconds: seconds,
+			DriveEstimated: harmonicsFitted, ClickFound: clickFitted, Notes: notes);
 	}
 
 	internal static double[] ZeroPhase(

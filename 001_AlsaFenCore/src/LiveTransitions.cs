@@ -356,12 +356,12 @@ public static class LiveTransitions
         var notes = ImmutableList.CreateBuilder<NoteModel>();
         // Note times are relative to the clip, which begins at shape.Start. The first note covers
         // the whole rise up to the peak.
-        notes.Add(new NoteModel(1, shape.RiserPitch, 0, shape.Peak - shape.Start));
+        notes.Add(new NoteModel(1, shape.RiserPitch, 0, shape.Peak - shape.Start, 100));
         // After the peak the riser repeats on the grid until the span ends. The last hit is
         // shortened so it does not run past End.
         for (var beat = shape.Peak; beat < shape.End - 1e-9; beat += shape.Grid)
             notes.Add(new NoteModel(notes.Count + 1, shape.RiserPitch,
-                beat - shape.Start, Math.Min(shape.Grid, shape.End - beat)));
+                beat - shape.Start, Math.Min(shape.Grid, shape.End - beat), 100));
         var restore = shape.End - RestoreLead;
         var lanes = ImmutableList.CreateBuilder<AutomationLane>();
         // The riser plays at RiserVolumeDb and drops to silence at the restore point, so it does

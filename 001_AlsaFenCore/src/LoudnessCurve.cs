@@ -53,9 +53,9 @@ public sealed record LoudnessCurve(string Name, double Seconds, double Integrate
         // A sample already in the library is read in place and stays loaded; only the path below
         // loads and releases its own copy.
         if (samples.TryGet(path, out var loaded))
-            return FromReader(Path.GetFileNameWithoutExtension(path), (uint)loaded.info.SampleRate, (long)loaded.info.Frames,
-                Math.Max(1, loaded.info.Channels),
-                (channel, at, buffer) => samples.Engine.ReadFrames(loaded.id, channel, at, buffer),
+            return FromReader(Path.GetFileNameWithoutExtension(path), (uint)loaded.Info.SampleRate, (long)loaded.Info.Frames,
+                Math.Max(1, loaded.Info.Channels),
+                (channel, at, buffer) => samples.Engine.ReadFrames(loaded.Id, channel, at, buffer),
                 slices, cancel);
 
         // Not in the library: load the file for the measurement and release it afterwards.

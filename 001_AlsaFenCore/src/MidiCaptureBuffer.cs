@@ -89,16 +89,16 @@ internal sealed class MidiCaptureBuffer
                 // 0) releases the notes the pedal held. Reset-all-controllers (CC121) does the
                 // same. Pitch bend with Data2 = 64 is the centre position. Channel pressure is set
                 // to 0. These land in _messages, so a replay reaches the reset state.
-                reset.Status = (byte)(0xB0 | ch); reset.Data1 = 64; reset.Data2 = 0;
+                reset = reset with { Status = (byte)(0xB0 | ch), Data1 = 64, Data2 = 0 };
                 Feed(reset);
                 reset = e;
-                reset.Status = (byte)(0xB0 | ch); reset.Data1 = 121; reset.Data2 = 0;
+                reset = reset with { Status = (byte)(0xB0 | ch), Data1 = 121, Data2 = 0 };
                 Feed(reset);
                 reset = e;
-                reset.Status = (byte)(0xE0 | ch); reset.Data1 = 0; reset.Data2 = 64;
+                reset = reset with { Status = (byte)(0xE0 | ch), Data1 = 0, Data2 = 64 };
                 Feed(reset);
                 reset = e;
-                reset.Status = (byte)(0xD0 | ch); reset.Data1 = 0; reset.Data2 = 0;
+                reset = reset with { Status = (byte)(0xD0 | ch), Data1 = 0, Data2 = 0 };
                 Feed(reset);
             }
             // A null channel closes every channel of the track and drops all of its pedal state.
@@ -183,7 +183,7 @@ internal sealed class MidiCaptureBuffer
         _messages.RemoveAll(e => e.Clock < cutoff || !tracks.Contains(e.TrackId));
         // State events are moved to the cutoff and put first, so a replay sets state before the
         // later messages.
-        _messages.InsertRange(0, retained.Select(e => { var m = e; m.Clock = cutoff; return m; }));
+        _messages.InsertRange(0, retained.Select(e => { var m = e with { Clock = cutoff }; return m; }));
         _notes.RemoveAll(n => n.End <= cutoff || !tracks.Contains(n.TrackId));
         foreach (var k in _open.Keys.Where(k => !tracks.Contains(k.track)).ToArray()) { _open.Remove(k); _expression.Remove(k); }
         _sustain.RemoveWhere(k => !tracks.Contains(k.track));
@@ -195,7 +195,7 @@ internal sealed class MidiCaptureBuffer
         var inRange = _messages.Where(e => tracks.Contains(e.TrackId)).ToArray();
         // The state events all take the clock from, so they sort ahead of the range. The range
         // includes both ends.
-        return Initial(inRange, from).Select(e => { var m = e; m.Clock = from; return m; })
+        return Initial(inRange, from).Select(e => { var m = e with { Clock = from }; return m; })
             .Concat(inRange.Where(e => e.Clock >= from && e.Clock <= to)).ToArray();
     }
 
