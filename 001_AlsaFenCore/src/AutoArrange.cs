@@ -74,7 +74,7 @@ public sealed record AutoArrangeLayer(
     ulong TrackId,
     string TrackName,
     TrackRole Role,
-    TrackRoleSource Source,
+    TrackRoleSource RoleSource,
     IReadOnlyList<bool> Plays,
     IReadOnlyList<double> Enter,
     IReadOnlyList<double> Exit);

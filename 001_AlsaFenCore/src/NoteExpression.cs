@@ -46,6 +46,41 @@ public sealed record NoteExpression
         };
     }
 
+    /// <summary>
+    /// The expression of the same note after its start moved <paramref name="delta"/> beats later
+    /// (earlier when negative): every point keeps its place in time, so its offset drops by
+    /// <paramref name="delta"/>; points that fall before the new start are cut, and a lane that
+    /// was sounding there starts with its value at the cut. Null when nothing is left.
+    /// </summary>
+    public NoteExpression? TrimStart(double delta)
+    {
+        if (delta == 0) return this;
+        var result = Empty;
+        foreach (var kind in Kinds)
+        {
+            var lane = this[kind];
+            var kept = lane.Where(p => p.Time - delta >= 0).Select(p => p with { Time = p.Time - delta }).ToList();
+            if (lane.Count > 0 && lane[0].Time < delta && (kept.Count == 0 || kept[0].Time > 0))
+                kept.Insert(0, new ExpressionPoint(0, ValueAt(lane, delta)));
+            result = result.With(kind, kept);
+        }
+        return result.IsEmpty ? null : result;
+    }
+
+    /// <summary>The lane's piecewise-linear value at <paramref name="time"/>, held flat before its
+    /// first point and after its last.</summary>
+    private static double ValueAt(IReadOnlyList<ExpressionPoint> lane, double time)
+    {
+        if (time <= lane[0].Time) return lane[0].Value;
+        for (int i = 1; i < lane.Count; i++)
+            if (time <= lane[i].Time)
+            {
+                var (a, b) = (lane[i - 1], lane[i]);
+                return b.Time - a.Time <= 0 ? b.Value : a.Value + (b.Value - a.Value) * (time - a.Time) / (b.Time - a.Time);
+            }
+        return lane[^1].Value;
+    }
+
     /// <summary>The lane's lowest value: -48 semitones for Pitch, else 0.</summary>
     public static double Min(NoteExpressionKind kind) => kind == NoteExpressionKind.Pitch ? -48 : 0;
 
