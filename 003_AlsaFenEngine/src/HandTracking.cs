@@ -48,7 +48,7 @@ public static class HandTracking {
     /// <summary>Capture devices the engine can pick from (<see cref="SelectCamera"/>).</summary>
     public sealed record Camera(string Id, string Name);
 
-    public static IReadOnlyList<Camera> Cameras() {
+    public static unsafe IReadOnlyList<Camera> Cameras() {
         // The first call passes no buffer only to learn the byte count; a failure or zero count
         // means no cameras.
         if (NativeMethods.HandsCameras(null, 0, out uint needed) != 0 || needed == 0) {
@@ -72,6 +72,25 @@ public static class HandTracking {
             .Where(parts => parts.Length == 2)
             .Select(parts => new Camera(parts[0], parts[1]))
             .ToList();
+    }
+
+    /// <summary>
+    /// The latest delivered frame with every tracked hand; <see cref="HandFrame.Empty"/> when
+    /// nothing is tracked or the read fails.
+    /// </summary>
+    public static unsafe HandFrame Read() {
+        NdHandFrame frame;
+        if (NativeMethods.HandsRead(&frame) != 0 || frame.Count == 0) {
+            return HandFrame.Empty;
+        }
+        var hands = new List<HandPose>();
+        // Only Hand0 and Hand1 exist, so a larger count is cut to two.
+        for (int i = 0; i < Math.Min(frame.Count, 2u); i++) {
+            NdHand* hand = i == 0 ? &frame.Hand0 : &frame.Hand1;
+            hands.Add(new HandPose(AudioEngine.CopyF(hand->X, HandJoint.Count), AudioEngine.CopyF(hand->Y, HandJoint.Count),
+                AudioEngine.CopyF(hand->Confidence, HandJoint.Count), hand->Score, hand->Chirality));
+        }
+        return new HandFrame(frame.Sequence, frame.Seconds, hands);
     }
 
     /// <summary>Selects the capture device.</summary>
