@@ -265,8 +265,8 @@ public static class LiveTransitions
         WithWindow(lanes, AutomationTarget.Volume, rest, from, to, (first, last) =>
             [
                 new AutomationPoint(from, first),
-                new AutomationPoint(Math.Min(from + RestoreLead, (from + to) / 2), AutomationLane.SilenceDb),
-                new AutomationPoint(to, AutomationLane.SilenceDb),
+                new AutomationPoint(Math.Min(from + RestoreLead, (from + to) / 2), Decibels.MinDb),
+                new AutomationPoint(to, Decibels.MinDb),
                 new AutomationPoint(to, last)
             ]);
 
@@ -319,8 +319,8 @@ public static class LiveTransitions
                 {
                     points.Add(new(t, first));
                     points.Add(new(unmuted, first));
-                    points.Add(new(unmuted, AutomationLane.SilenceDb));
-                    points.Add(new(Math.Min(t + gap, to), AutomationLane.SilenceDb));
+                    points.Add(new(unmuted, Decibels.MinDb));
+                    points.Add(new(Math.Min(t + gap, to), Decibels.MinDb));
                 }
 
                 t += gap;
@@ -341,7 +341,7 @@ public static class LiveTransitions
     /// </summary>
     private static TrackModel? RiserTrack(Project project, LiveTransitionShape shape)
     {
-        var preset = FactoryPresets.For(InstrumentModel.KitTypeId)
+        var preset = FactoryPresets.For(RiserLayout.Type)
             .FirstOrDefault(p => p.Id == TransitionFx.PresetId(TransitionFx.Kind.NoiseRiser));
         // Nothing is built without the noise-riser preset, or when the rise from Start to Peak is
         // shorter than 1/16 beat.
@@ -370,7 +370,7 @@ public static class LiveTransitions
         [
             new AutomationPoint(shape.Start, RiserVolumeDb),
             new AutomationPoint(restore, RiserVolumeDb),
-            new AutomationPoint(restore, AutomationLane.SilenceDb)
+            new AutomationPoint(restore, Decibels.MinDb)
         ]));
         // The device jumps are written only when there is a tail after the peak. Without one, the
         // preset settings stay fixed for the whole clip.
@@ -398,7 +398,7 @@ public static class LiveTransitions
         return new TrackModel(RiserTrackId, TrackType.Midi, RiserTrackName, "#9aa0a6",
             RiserVolumeDb, 0, false, false, false)
         {
-            Instrument = new InstrumentModel(InstrumentModel.KitTypeId, @params),
+            Instrument = new InstrumentModel(RiserLayout.Type, @params),
             Clips = ImmutableList.Create<ClipModel>(clip),
             Automation = lanes.ToImmutable()
         };

@@ -24,8 +24,6 @@ public enum TrackRoleSource
     Notes,
     /// <summary>The sound of the track's samples.</summary>
     Audio,
-    /// <summary>Same as <see cref="Instrument"/>.</summary>
-    Plugin = Instrument,
 }
 
 /// <summary>Role plus where the guess came from (so UI can say so, and the
