@@ -144,6 +144,13 @@ namespace AlsaFen.Core.Persistence
             // ---- FMSYNTH + WAVETABLE ----
             FmPresets(b.Device("fmsynth"));
             WavetablePresets(b.Device("wavetable"));
+
+            // Upward and downward thresholds, ratios and times, the same on all three bands.
+            static (string, double)[] FullUdBands(double aboveThreshold, double aboveRatio, double belowThreshold,
+                double belowRatio, double attack, double release)
+                => BandDynamics(aboveThreshold, aboveRatio, belowThreshold, belowRatio, attack, release);
+            // The pitches of resonator rows 2 to 5.
+            static (string, double)[] ResPartials(int ii, int iii, int iv, int v) => Pitches(ii, iii, iv, v);
         }
     }
 }

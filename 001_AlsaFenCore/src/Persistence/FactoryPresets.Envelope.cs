@@ -153,6 +153,10 @@ public static partial class FactoryPresets
         public void Add(string category, string name, IReadOnlyDictionary<string, double> values)
             => builder.Add(type, category, name, values);
 
+        /// <summary>A shared default table, then the preset's own values, which win on a shared key.</summary>
+        public void Add(string category, string name, (string, double)[] defaults, params (string, double)[] values)
+            => Add(category, name, [.. defaults, .. values]);
+
         public void AddTempo(string category, string name,
             (string, double)[] beats, params (string, double)[] values)
             => builder.Add(type, category, name, values.Select(v => KeyValuePair.Create(v.Item1, v.Item2)),
