@@ -30,41 +30,41 @@ public static partial class FactoryPresets
             ("drive",0.0),("output",-3.0)};
         // Only the noise layer is raised, from -60 to 0. Tone, roll and impact keep their -60
         // defaults, so this preset is noise-only.
-        d.Add("Risers", "Noise Riser", defs, ("bars",8),("curve",0.4),("fade",0.8),
+        d.AddOnDefaults("Risers", "Noise Riser", defs, ("bars",8),("curve",0.4),("fade",0.8),
             ("noise_level",0),("noise_color",0.2),("noise_from",300),("noise_to",14000),
             ("noise_reso",0.4),("spin",0.3),("width_from",0.3),("width_to",1.6),
             ("echo_mix",0.1),("space_mix",0.25),("drive",0.1));
-        d.Add("Risers", "Synth Riser", defs, ("bars",8),("curve",0.5),("fade",0.8),
+        d.AddOnDefaults("Risers", "Synth Riser", defs, ("bars",8),("curve",0.5),("fade",0.8),
             ("noise_level",-14),("noise_from",2000),("noise_to",16000),
             ("tone_level",0),("tone_from",-12),("tone_to",12),("tone_voices",7),
             ("tone_detune",8),("tone_detune_end",45),("tone_cutoff",500),("tone_open",0.9),
             ("spin",0.2),("width_from",0.4),("width_to",1.5),("echo_mix",0.12),("space_mix",0.3));
-        d.Add("Risers", "Shepard Riser", defs, ("bars",8),("curve",0.0),("fade",0.6),
+        d.AddOnDefaults("Risers", "Shepard Riser", defs, ("bars",8),("curve",0.0),("fade",0.6),
             ("noise_level",-20),("noise_from",1000),("noise_to",12000),
             ("tone_level",0),("tone_wave",4),("tone_from",0),("tone_to",36),
             ("tone_cutoff",20000),("width_from",0.8),("width_to",1.4),
             ("echo_mix",0.15),("space_mix",0.35));
         // type 1 is shared with Laser Zap and Sub Drop. Downlifter's tone runs from -24 to 0,
         // upward in value, so a falling sound cannot rest on the sign of tone_from/tone_to alone.
-        d.Add("Downlifters", "Downlifter", defs, ("type",1),("bars",4),("curve",0.3),("fade",0.9),
+        d.AddOnDefaults("Downlifters", "Downlifter", defs, ("type",1),("bars",4),("curve",0.3),("fade",0.9),
             ("noise_level",0),("noise_from",400),("noise_to",12000),
             ("tone_level",-16),("tone_from",-24),("tone_to",0),
             ("spin",0.2),("width_from",0.5),("width_to",1.5),("space_mix",0.3));
-        d.Add("Sweeps", "Whoosh", defs, ("type",2),("bars",2),("curve",0.0),("fade",0.9),
+        d.AddOnDefaults("Sweeps", "Whoosh", defs, ("type",2),("bars",2),("curve",0.0),("fade",0.9),
             ("noise_level",0),("noise_filter",1),("noise_from",300),("noise_to",8000),
             ("noise_reso",0.5),("spin",0.8),("width_from",0.5),("width_to",1.8),("space_mix",0.3));
         // Impacts set type 3 and raise only impact_level. space_grow is forced to 0 here, although
         // the default table sets it to 1.
-        d.Add("Impacts", "Impact", defs, ("type",3),("bars",2),
+        d.AddOnDefaults("Impacts", "Impact", defs, ("type",3),("bars",2),
             ("impact_level",0),("impact_pitch",42),("impact_drop",24),("impact_decay",1.6),
             ("impact_noise",0.45),("space_mix",0.35),("space_size",0.8),("space_grow",0));
-        d.Add("Sweeps", "Reverse Swell", defs, ("bars",4),("curve",0.9),("fade",1.0),
+        d.AddOnDefaults("Sweeps", "Reverse Swell", defs, ("bars",4),("curve",0.9),("fade",1.0),
             ("noise_level",0),("noise_color",0),("noise_filter",2),("noise_from",1500),
             ("noise_to",9000),("width_from",0.6),("width_to",1.6),
             ("space_mix",0.6),("space_size",0.9));
         // The only riser that also raises impact_level (to -4) while building. Psy Snare Roll does
         // the same. 16 bars is twice the default of 8.
-        d.Add("Risers", "Supersaw Lift 16", defs, ("bars",16),("curve",0.6),("fade",0.8),
+        d.AddOnDefaults("Risers", "Supersaw Lift 16", defs, ("bars",16),("curve",0.6),("fade",0.8),
             ("noise_level",-10),("noise_from",200),("noise_to",16000),
             ("tone_level",0),("tone_from",-24),("tone_to",12),("tone_voices",9),
             ("tone_detune",5),("tone_detune_end",60),("tone_cutoff",400),
@@ -73,42 +73,42 @@ public static partial class FactoryPresets
             ("echo_mix",0.1),("space_mix",0.3));
         // gate_from 0 overrides the default of 2, so the gate sweep starts lower here than in
         // Supersaw Lift 16 (2 to 7).
-        d.Add("Risers", "Tension 32", defs, ("bars",32),("curve",0.7),("fade",0.9),
+        d.AddOnDefaults("Risers", "Tension 32", defs, ("bars",32),("curve",0.7),("fade",0.9),
             ("noise_level",-4),("noise_color",0.6),("noise_from",150),("noise_to",10000),
             ("tone_level",-6),("tone_wave",4),("tone_from",0),("tone_to",24),
             ("tone_cutoff",20000),("gate_amount",0.3),("gate_from",0),("gate_to",4),
             ("space_mix",0.4),("space_size",0.9));
         // bars 0.5 and curve -0.5 are the shortest length and the only negative curve in this
         // table.
-        d.Add("Risers", "Laser Zap", defs, ("type",1),("bars",0.5),("curve",-0.5),("fade",0.3),
+        d.AddOnDefaults("Risers", "Laser Zap", defs, ("type",1),("bars",0.5),("curve",-0.5),("fade",0.3),
             ("tone_level",0),("tone_wave",2),("tone_voices",1),("tone_from",-24),("tone_to",36),
             ("tone_cutoff",20000),("echo_mix",0.35),("echo_div",3),("echo_fb",0.5),
             ("space_mix",0.2));
         // Roll presets raise roll_level. roll_from and roll_to restate the defaults (1 and 6) so
         // the intended sweep stays explicit if the defaults change.
-        d.Add("Rolls", "Psy Snare Roll", defs, ("bars",8),("curve",0.5),("fade",0.6),
+        d.AddOnDefaults("Rolls", "Psy Snare Roll", defs, ("bars",8),("curve",0.5),("fade",0.6),
             ("noise_level",-14),("noise_from",500),("noise_to",12000),
             ("roll_level",0),("roll_from",1),("roll_to",6),("roll_tone",240),
             ("roll_pitch",12),("roll_snap",0.7),("roll_decay",80),
             ("impact_level",-4),("echo_mix",0.1),("space_mix",0.2));
-        d.Add("Rolls", "Techno Build", defs, ("bars",16),("curve",0.4),("fade",0.7),
+        d.AddOnDefaults("Rolls", "Techno Build", defs, ("bars",16),("curve",0.4),("fade",0.7),
             ("noise_level",-8),("noise_filter",2),("noise_from",200),("noise_to",8000),
             ("roll_level",-3),("roll_from",1),("roll_to",4),("roll_tone",200),
             ("roll_snap",0.8),("roll_decay",60),
             ("gate_amount",0.5),("gate_from",1),("gate_to",6),("space_mix",0.25));
-        d.Add("Downlifters", "Sub Drop", defs, ("type",1),("bars",2),("curve",0.2),("fade",0.7),
+        d.AddOnDefaults("Downlifters", "Sub Drop", defs, ("type",1),("bars",2),("curve",0.2),("fade",0.7),
             ("tone_level",0),("tone_wave",2),("tone_voices",1),("tone_from",-36),("tone_to",0),
             ("tone_cutoff",20000),("drive",0.3));
-        d.Add("Sweeps", "Filter Sweep Up 4", defs, ("bars",4),("curve",0.2),("fade",0.3),
+        d.AddOnDefaults("Sweeps", "Filter Sweep Up 4", defs, ("bars",4),("curve",0.2),("fade",0.3),
             ("noise_level",0),("noise_filter",1),("noise_from",200),("noise_to",12000),
             ("noise_reso",0.8),("spin",0.2),("space_mix",0.2));
         // bars is not listed, so this preset keeps the default of 8 bars, unlike Impact, which
         // sets 2.
-        d.Add("Impacts", "Cinematic Boom", defs, ("type",3),
+        d.AddOnDefaults("Impacts", "Cinematic Boom", defs, ("type",3),
             ("impact_level",0),("impact_pitch",32),("impact_drop",36),("impact_decay",4),
             ("impact_noise",0.6),("drive",0.4),("space_mix",0.6),("space_size",1),("space_grow",0));
         // Like Cinematic Boom, this inherits bars 8 from the default table.
-        d.Add("Impacts", "Short Thud", defs, ("type",3),
+        d.AddOnDefaults("Impacts", "Short Thud", defs, ("type",3),
             ("impact_level",0),("impact_pitch",55),("impact_drop",12),("impact_decay",0.4),
             ("impact_noise",0.2),("space_mix",0.1),("space_grow",0));
     }

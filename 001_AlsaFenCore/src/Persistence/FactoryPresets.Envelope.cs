@@ -154,7 +154,7 @@ public static partial class FactoryPresets
             => builder.Add(type, category, name, values);
 
         /// <summary>A shared default table, then the preset's own values, which win on a shared key.</summary>
-        public void Add(string category, string name, (string, double)[] defaults, params (string, double)[] values)
+        public void AddOnDefaults(string category, string name, (string, double)[] defaults, params (string, double)[] values)
             => Add(category, name, [.. defaults, .. values]);
 
         public void AddTempo(string category, string name,
