@@ -1,10 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using AlsaFen.Core.Delay;
 using AlsaFen.Core.Model;
-using AlsaFen.Core.Dsp;
-using AlsaFen.Core.Midi;
-using AlsaFen.Core.Automatable;
 
 namespace AlsaFen.Core.Commands;
 
@@ -37,12 +33,12 @@ public static partial class DawCommands
         // Every command registered through this helper reports Mutates false and returns JSON null
         // regardless of what the handler does.
         void DjRegister(string id, string name, CommandParameter[] parameters, Action<CommandArgs> handler) =>
-            r.Register(new(id, name, "DJ performance operation in the current project; stored performance settings without project Undo; playback is transient.", parameters, "null", Mutates: false) { AllowInScripts = true }, a => { handler(a); return null; });
+            r.Register(new(id, name, "DJ performance operation in the current project; stored performance settings without project Undo; playback is transient.", parameters, "null", Undoable: false) { AllowInScripts = true }, a => { handler(a); return null; });
         DjRegister("DjEnabled", "Enable DJ", [new Param("enabled", "Enabled", "boolean")], a => s.EnableDj(a.Boolean("enabled")));
         DjRegister("DjLoad", "Load DJ Deck", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("trackId", "Track id"), new Param("sceneId", "Scene id")], a => s.LoadDj(a.Integer("deck"), a.Id("trackId"), a.Id("sceneId")));
         // Registered directly rather than through DjRegister so it can carry its own description;
         // it still returns null despite the declared result shape.
-        r.Register(new("DjImportTrack", "Import DJ Audio", "DJ: import an audio path, copy it under a project assets folder, create a beat grid, and load one deck. Audio smoke/operator path.", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("path", "Audio path")], "{ trackId, trackName, assetPath }", Mutates: false) { AllowInScripts = true }, a => { s.ImportDjAudio(a.Integer("deck"), a.String("path")); return null; });
+        r.Register(new("DjImportTrack", "Import DJ Audio", "DJ: import an audio path, copy it under a project assets folder, create a beat grid, and load one deck. Audio smoke/operator path.", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("path", "Audio path")], "{ trackId, trackName, assetPath }", Undoable: false) { AllowInScripts = true }, a => { s.ImportDjAudio(a.Integer("deck"), a.String("path")); return null; });
         DjRegister("DjPlay", "Play/Pause DJ Deck", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("playing", "Playing", "boolean")], a => s.PlayDj(a.Integer("deck"), a.Boolean("playing")));
         DjRegister("DjTempo", "Set DJ Tempo", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("bpm", "BPM", "number")], a => s.SetDjTempo(a.Integer("deck"), a.Number("bpm")));
         DjRegister("DjSync", "Sync DJ Deck", [new Param("deck", "Deck", "integer", DefaultValue: 0)], a => s.SyncDj(a.Integer("deck")));
@@ -80,13 +76,13 @@ public static partial class DawCommands
         DjRegister("DjEffect", "Set DJ Effect", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("type", "Type", "string", false, "echo/smear/riser/fall/off"), new Param("wet", "Wet", "number", false), new Param("amount", "Amount", "number", false)], a => s.SetDjFx(a.Integer("deck"), a.Has("type") ? ParseDjFx(a.String("type")) : null, a.Has("wet") ? a.Number("wet") : null, a.Has("amount") ? a.Number("amount") : null));
         // Registered directly because it returns the new marker's index instead of null; beat and
         // bpm are each null when omitted.
-        r.Register(new("DjTempoMarkerAdd", "Add DJ Tempo Marker", "DJ performance tempo ramp: add a beat/BPM marker to the active deck; stored markers are project data and UI playback re-evaluates them.", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("beat", "Beat", "number", false), new Param("bpm", "BPM", "number", false)], "{ index }", Mutates: false){AllowInScripts=true}, a => new JsonObject{["index"]=s.AddDjTempoMarker(a.Integer("deck"), a.Has("beat")?a.Number("beat"):null, a.Has("bpm")?a.Number("bpm"):null)});
+        r.Register(new("DjTempoMarkerAdd", "Add DJ Tempo Marker", "DJ performance tempo ramp: add a beat/BPM marker to the active deck; stored markers are project data and UI playback re-evaluates them.", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("beat", "Beat", "number", false), new Param("bpm", "BPM", "number", false)], "{ index }", Undoable: false){AllowInScripts=true}, a => new JsonObject{["index"]=s.AddDjTempoMarker(a.Integer("deck"), a.Has("beat")?a.Number("beat"):null, a.Has("bpm")?a.Number("bpm"):null)});
         DjRegister("DjTempoMarkerRemove", "Remove DJ Tempo Marker", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("index", "Marker index", "integer")], a => s.RemoveDjTempoMarker(a.Integer("deck"), a.Integer("index")));
         DjRegister("DjTempoMarkerMove", "Move DJ Tempo Marker", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("index", "Marker index", "integer"), new Param("beat", "Beat", "number")], a => s.MoveDjTempoMarker(a.Integer("deck"), a.Integer("index"), a.Number("beat")));
         DjRegister("DjTempoMarkerBpm", "Set DJ Tempo Marker BPM", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("index", "Marker index", "integer"), new Param("bpm", "BPM", "number")], a => s.SetDjTempoMarkerBpm(a.Integer("deck"), a.Integer("index"), a.Number("bpm")));
         DjRegister("DjSuggestedApply", "Apply Suggested Markers", [new Param("deck", "Deck", "integer", DefaultValue: 0)], a => s.ApplyDjSuggestedMarkers(a.Integer("deck")));
         // The engine snapshot always covers decks 0 and 1; serializing with the web defaults gives
         // camelCase property names.
-        r.Register(new("DjState", "Get DJ State", "Retained DJ state.", [], "object", Mutates: false) { AllowInScripts = true }, _ => JsonSerializer.SerializeToNode(new { enabled = s.DjEnabled, autoGain = s.DjAutoGain, crossfader = s.DjCrossfader, phonesMix = s.DjPhonesMix, phonesGain = s.DjPhonesGain, decks = s.DjDecks, engine = new[] { s.GetDjState(0), s.GetDjState(1) } }, JsonSerializerOptions.Web));
+        r.Register(new("DjState", "Get DJ State", "Retained DJ state.", [], "object", Undoable: false) { AllowInScripts = true }, _ => JsonSerializer.SerializeToNode(new { enabled = s.DjEnabled, autoGain = s.DjAutoGain, crossfader = s.DjCrossfader, phonesMix = s.DjPhonesMix, phonesGain = s.DjPhonesGain, decks = s.DjDecks, engine = new[] { s.GetDjState(0), s.GetDjState(1) } }, JsonSerializerOptions.Web));
     }
 }

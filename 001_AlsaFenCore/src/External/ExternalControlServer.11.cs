@@ -2,8 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AlsaFen.Core.Commands;
-using AlsaFen.Core.Demos.Minutes;
-using AlsaFen.Core.Identity;
 using AlsaFen.Core.Model;
 using AlsaFen.Core.Music;
 using AlsaFen.Core.Persistence;
@@ -151,7 +149,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
             {
                 // Only the loop fields that are present are sent. An empty loop object still sends
                 // song.setLoop with no arguments.
-                var m = new Fields(Context, a.Object("loop"), "loop").Only("enabled", "from", "to");
+                var m = new Fields(ToolName, a.Object("loop"), "loop").Only("enabled", "from", "to");
                 var loop = new JsonObject();
                 if (m.Has("enabled")) loop["enabled"] = m.Flag("enabled");
                 // Loop positions are read with the signature as it stands when parsing happens. A
