@@ -90,7 +90,7 @@ public static class ProjectBackups
         {
             return; // an unreadable current version has nothing recoverable to back up - its own problem, not this save's.
         }
-        byte[] snapshot = JsonSerializer.SerializeToUtf8Bytes(ProjectFile.ToDto(previous.Project, previous.Transport, bundlePath), ProjectJsonContext.Default.ProjectDto);
+        byte[] snapshot = JsonSerializer.SerializeToUtf8Bytes(ProjectFile.ToDto(previous.Project, previous.Transport, bundlePath, states: null), ProjectJsonContext.Default.ProjectDto);
         ProjectFile.WriteAtomic(bak, snapshot);
         // Dated file name and project.bak's write time both use the manifest's write time, which
         // is how List recognises the two as the same state.

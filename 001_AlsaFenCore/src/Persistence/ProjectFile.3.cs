@@ -3,6 +3,8 @@ using System.Text.Json;
 using AlsaFen.Core.Editing;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 
 namespace AlsaFen.Core.Persistence;
 

@@ -47,7 +47,7 @@ public static partial class ProjectFile
                 LoopLength = Math.Max(0.0625, Finite(d.LoopLength, 4)),
                 GridOffset = ClampFinite(d.GridOffset, 0, 4, 0),
                 Filter = ClampFinite(d.Filter, -1, 1, 0),
-                Fx = Enum.IsDefined(d.Fx) ? d.Fx : DjFxType.Off,
+                Fx = Enum.IsDefined(d.Fx) ? d.Fx : DjFxType.None,
                 FxWet = ClampFinite(d.FxWet, 0, 1, .5),
                 FxAmount = ClampFinite(d.FxAmount, 0, 1, .5),
                 LoopSize = ClampFinite(d.LoopSize, .125, 32, 4),
