@@ -339,7 +339,10 @@ public sealed record AudioClipModel : ClipModel
     /// Transient detection parameters, recorded so re-opening the dialog
     /// restores (R-1546). Clamped to the dialog's 0..20 sensitivity range.
     /// </summary>
-    public double HitpointSensitivity { get; init; } = 0.5;
+    public double HitpointSensitivity { get; init; } = DefaultHitpointSensitivity;
+
+    /// <summary>The transient sensitivity a clip starts with (and that a save leaves out).</summary>
+    public const double DefaultHitpointSensitivity = 0.5;
 
     /// <summary>
     /// Grid the markers were snapped to, or 0 (none). A property of how the

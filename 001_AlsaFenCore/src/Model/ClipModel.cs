@@ -93,6 +93,13 @@ public abstract record ClipModel(
                 })
             .ToImmutableList();
     }
+
+    /// <summary>An audio clip with its repitch curve switched on or off, the curve itself kept;
+    /// any other clip as it is.</summary>
+    public ClipModel WithPitchEnvelopeEnabled(bool enabled) =>
+        this is AudioClipModel audio && audio.PitchEnvelopeEnabled != enabled
+            ? audio with { PitchEnvelopeEnabled = enabled }
+            : this;
     #endregion Utilities
 
     #region Length

@@ -36,6 +36,11 @@ public sealed partial record PatternModel(int Steps, double StepBeats, Immutable
 		return null;
 	}
 
+	/// <summary>The pattern with the row on <paramref name="pitch"/> replaced by what
+	/// <paramref name="change"/> makes of it; unchanged when no row plays that pitch.</summary>
+	public PatternModel WithRow(int pitch, Func<PatternRow, PatternRow> change) =>
+		RowOf(pitch) is { } row ? this with { Rows = Rows.Replace(row, change(row)) } : this;
+
 	public int StepsOf(PatternRow row) => row.Steps ?? Steps;
 	public double BeatsOf(PatternRow row) => row.StepBeats ?? StepBeats;
 	public double BeatsOf(int pitch) => RowOf(pitch) is { } row ? BeatsOf(row) : StepBeats;

@@ -278,6 +278,15 @@ public sealed class AppSettings
     /// <summary>Whether a track-header control is shown. Defaults to shown, which is why
     /// the setting stores what the user turned OFF rather than what they turned on.</summary>
     public bool TrackControlVisible(string id) => !(HiddenTrackControls ?? []).Contains(id, StringComparer.Ordinal);
+    /// <summary>Shows or hides a track-header control: hiding records its id in
+    /// <see cref="HiddenTrackControls"/>, showing removes it (an empty list is dropped).</summary>
+    public void SetTrackControlVisible(string id, bool visible)
+    {
+        var hidden = HiddenTrackControls ?? [];
+        hidden.RemoveAll(h => string.Equals(h, id, StringComparison.Ordinal));
+        if (!visible) hidden.Add(id);
+        HiddenTrackControls = hidden.Count == 0 ? null : hidden;
+    }
     public bool TransportAtBottom { get; set; }
     public bool AutomationFollowsTouched { get; set; }  // writes automatically instead of one track at a time.
     public bool ParameterUsageEnabled { get; set; }  // off = no meter rings, no counting, no cost.
