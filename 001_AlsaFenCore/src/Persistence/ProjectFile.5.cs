@@ -429,7 +429,9 @@ public static partial class ProjectFile
     }
 
     // MIDI Learn mappings. A source or target this build cannot read, a non-finite range or a
-    // track that is gone drops the mapping; one source drives one mapping, first wins.
+    // track that is gone drops the mapping: a global control (tempo, transport) sits on track 0,
+    // a parameter or device action on the master (0) or a track, mute/solo/arm on a track. One
+    // source drives one target and one target has one source, first wins.
     private static ImmutableList<MidiMapping> ReadMidiMappings(List<MidiMappingDto>? dtos, Project project)
     {
         var kept = ImmutableList.CreateBuilder<MidiMapping>();
@@ -438,12 +440,16 @@ public static partial class ProjectFile
             if (m is null || MidiSource.TryParse(m.Source) is not { } source
                 || MidiMapTarget.TryParse(m.Target) is not { } target
                 || !double.IsFinite(m.Min) || !double.IsFinite(m.Max)
-                || (!target.IsGlobal && project.FindTrack(m.TrackId) is null)
-                || kept.Any(k => k.Source == source))
+                || kept.Any(k => k.Source == source || (k.TrackId == m.TrackId && k.Target == target)))
             {
                 continue;
             }
-            kept.Add(new MidiMapping(source, m.TrackId, target, Math.Clamp(m.Min, 0, 1), Math.Clamp(m.Max, 0, 1)));
+            bool onMaster = m.TrackId == DawSession.MasterTrackId;
+            bool placed = target.IsGlobal ? onMaster
+                : target.Kind is MidiMapKind.Param or MidiMapKind.DeviceAction
+                    ? onMaster || project.FindTrack(m.TrackId) is not null
+                    : project.FindTrack(m.TrackId) is not null;
+            if (placed) kept.Add(new MidiMapping(source, m.TrackId, target, m.Min, m.Max));
         }
         return kept.ToImmutable();
     }
