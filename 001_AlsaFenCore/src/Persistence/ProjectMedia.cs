@@ -120,6 +120,11 @@ public static class ProjectMedia
         };
     }
 
+    /// <summary>A clip pointed at the media of its collected copy (see <see cref="Collect"/>): an audio
+    /// clip takes the copy's file, anything else is returned as it is.</summary>
+    public static ClipModel WithOwnedMedia(ClipModel clip, ClipModel collected) =>
+        clip is AudioClipModel audio && collected is AudioClipModel copy ? audio with { FilePath = copy.FilePath } : clip;
+
     private static ImmutableList<DeviceModel> RemapDevices(ImmutableList<DeviceModel> devices, Func<string, string> map) => devices.Select(d =>
     {
         var source = d.Source is { } b
