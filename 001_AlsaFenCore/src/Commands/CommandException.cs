@@ -7,4 +7,5 @@ public sealed class CommandException : Exception
     /// </summary>
     public string Command { get; }
     public CommandException(string command, string message) : base(message) { Command = command; }
+    public CommandException(string command, string message, Exception? inner) : base(message, inner) { Command = command; }
 }

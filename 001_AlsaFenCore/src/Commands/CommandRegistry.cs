@@ -105,6 +105,8 @@ public sealed class CommandRegistry(DawSession session)
     }
 
     /// <summary>Convenience overload with CLR values, mirroring the console syntax.</summary>
+    /// <remarks>Ranked below the JSON overload, so <c>Execute(name, null)</c> means "no arguments".</remarks>
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(-1)]
     public JsonNode? Execute(string name, IReadOnlyDictionary<string, object?> args)
     {
         var obj = new JsonObject();

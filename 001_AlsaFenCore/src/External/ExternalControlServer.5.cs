@@ -49,8 +49,8 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
                 result = new JsonObject
                 {
                     ["project"] = ProjectState(),
-                    ["transport"] = _registry!.Execute("transport.state", null),
-                    ["selection"] = _registry.Execute("clip.selection", null),
+                    ["transport"] = _registry!.Execute("transport.state"),
+                    ["selection"] = _registry.Execute("clip.selection"),
                     ["events"] = new JsonArray(Events.Select(e => (JsonNode)JsonValue.Create(e)!).ToArray()),
                 };
                 break;
@@ -150,7 +150,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
     /// Serialised to JSON so the "selection" event can compare strings and send the same snapshot
     /// back parsed.
     /// </summary>
-    private string SelectionSignature() => _session is null ? "" : new JsonObject { ["trackId"] = _session.SelectedTrackId, ["clips"] = _registry!.Execute("clip.selection", null) }.ToJsonString();
+    private string SelectionSignature() => _session is null ? "" : new JsonObject { ["trackId"] = _session.SelectedTrackId, ["clips"] = _registry!.Execute("clip.selection") }.ToJsonString();
     private void ResetEvents()
     {
         _tracks = TrackSignature();
@@ -184,7 +184,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
             Notify("edit", new JsonObject { ["undo"] = _session.UndoLabel });
         }
         var transport = _session.GetTransportState();
-        if (transport.Playing != _playing) { _playing = transport.Playing; Publish(_playing ? "play" : "stop", _registry!.Execute("transport.state", null)); }
+        if (transport.Playing != _playing) { _playing = transport.Playing; Publish(_playing ? "play" : "stop", _registry!.Execute("transport.state")); }
         if (transport.Tempo != _tempo) { _tempo = transport.Tempo; Publish("tempo", new JsonObject { ["bpm"] = transport.Tempo }); }
         string tracks = TrackSignature();
         if (tracks != _tracks) { _tracks = tracks; Publish("tracks", new JsonArray(_session.Project.Tracks.Select(t => (JsonNode)new JsonObject { ["trackId"] = t.Id, ["name"] = t.Name }).ToArray())); }
@@ -192,7 +192,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
         if (selection != _selection) { _selection = selection; Publish("selection", JsonNode.Parse(selection)); }
         // The transport snapshot is published at most about every 100 ms. ResetEvents sets
         // _lastTransport to 0, so the next poll after a reset publishes at once.
-        if (Stopwatch.GetElapsedTime(_lastTransport).TotalMilliseconds >= 100) { _lastTransport = Stopwatch.GetTimestamp(); Publish("transport", _registry!.Execute("transport.state", null)); }
+        if (Stopwatch.GetElapsedTime(_lastTransport).TotalMilliseconds >= 100) { _lastTransport = Stopwatch.GetTimestamp(); Publish("transport", _registry!.Execute("transport.state")); }
     }
     private void Publish(string eventName, JsonNode? data)
     {

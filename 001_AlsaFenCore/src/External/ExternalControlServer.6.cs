@@ -222,6 +222,13 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
             return (int)number;
         }
         public int IntOr(string name, int fallback) => Has(name) ? Int(name) : fallback;
+        /// <summary>As IntOr, and the value must lie in min..max.</summary>
+        public int IntOr(string name, int fallback, int min, int max)
+        {
+            var value = IntOr(name, fallback);
+            if (value < min || value > max) throw Fail($"'{name}' is {min} to {max}.");
+            return value;
+        }
         public ulong Id(string name)
         {
             var number = Number(name);

@@ -243,7 +243,7 @@ public sealed partial class ExternalControlServer
                 if (m.Has("noteLength")) conversion["noteLength"] = m.Number("noteLength");
                 result["midi"] = Op("hitpoints.toMidi", conversion).DeepClone();
             }
-            JsonObject listed = Op("hitpoints.list", ArgumentsWithTrackAndClip());
+            JsonObject listed = Op("hitpoints.list", ArgumentsWithTrackAndClip()).AsObject();
             // The list is always read at the end, so the counts reflect every edit in this call;
             // only the first 32 beats are returned, rounded to 3 decimals.
             result["hitpoints"] = listed["hitpoints"]!.AsArray().Count;

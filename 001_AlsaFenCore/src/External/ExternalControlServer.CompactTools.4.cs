@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using AlsaFen.Core.Commands;
 
 namespace AlsaFen.Core.External;
 

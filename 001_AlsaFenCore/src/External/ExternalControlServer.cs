@@ -414,7 +414,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
             string? phase = state?["status"] is JsonValue s ? s.GetValue<string>() : null;
             double? done = state?["progress"] is JsonValue p ? p.GetValue<double>() : null;
             if (token != null && done != null)
-                await server.NotifyProgressAsync(token.Value, new ProgressNotificationValue { Progress = done.Value * 100 }, ct).ConfigureAwait(false);
+                await server.NotifyProgressAsync(token.Value, new ProgressNotificationValue { Progress = (float)(done.Value * 100) }, cancellationToken: ct).ConfigureAwait(false);
             if (phase != "running") return status?.DeepClone();
             await Task.Delay(TimeSpan.FromMilliseconds(350), ct).ConfigureAwait(false);
         }

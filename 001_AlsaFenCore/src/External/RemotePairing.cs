@@ -137,7 +137,7 @@ public static class RemoteCommandPolicy
         if (DeviceTypes.FindBuiltIn(type) is not null) return true;     // built-in type — always loads
         // plugin.list is executed on every check, with null arguments. If it returns null or has
         // no "plugins" array, the load is refused.
-        var list = registry.Execute("plugin.list", null)?["plugins"] as JsonArray;
+        var list = registry.Execute("plugin.list")?["plugins"] as JsonArray;
         // The match is exact and case-sensitive on typeId. Null entries and entries without a
         // typeId never match, and an empty plug-in list refuses every non-built-in type.
         return list is not null && list.Any(p => p?["typeId"]?.GetValue<string>() == type);
