@@ -401,7 +401,7 @@ public sealed partial class DawSession : IDisposable
         try
         {
             var fx = await host.OpenAsync(typeId, rate,
-                blockSize: 512, stop.Token, wantsServerState: false);
+                blockSize: 512, stop.Token);
             try
             {
                 using var endpoint = proxy ? new FxProxyDiagnostic(typeId, rate, fx) : null;

@@ -58,6 +58,7 @@ public sealed class IsolatedFxSession : IAsyncDisposable {
         psi.WorkingDirectory = _work; psi.RedirectStandardInput = psi.RedirectStandardOutput = psi.RedirectStandardError = true;
         psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.StandardInputEncoding = psi.StandardOutputEncoding = psi.StandardErrorEncoding = new UTF8Encoding(false);
         psi.Environment["VIBEDAW_FX_TOKEN"] = _token;
+        psi.ArgumentList.Add("--fx-worker");
         _process.StartInfo = psi;
         if (!_process.Start()) throw new InvalidOperationException("Worker could not be started.");
         _started = true;
@@ -65,7 +66,7 @@ public sealed class IsolatedFxSession : IAsyncDisposable {
         _stdout = DrainAsync(_process.StandardOutput, true);
         _stderr = DrainAsync(_process.StandardError, false);
         _watch = WatchAsync();
-        await CallAsync<bool>("init", new JsonObject { ["typeId"] = typeId, ["rate"] = rate, ["blockSize"] = BlockSize, ["work"] = _work }, cancellation, r => {
+        await CallAsync<bool>("init", new JsonObject { ["typeId"] = typeId, ["sampleRate"] = rate, ["blockSize"] = BlockSize, ["work"] = _work, ["role"] = instrument ? "instrument" : "effect" }, cancellation, r => {
             if (r["typeId"]?.GetValue<string>() != typeId || r["byteOrder"]?.GetValue<string>() != "little-f32")
                 throw new InvalidDataException("Worker metadata mismatch.");
             var parameters = JsonSerializer.Deserialize(r["parameters"], FxWorkerJsonContext.Default.DeviceParamInfoArray) ?? [];

@@ -50,7 +50,7 @@ public static class IsolatedScriptWorker
             var reads = request["reads"]!.AsArray().Select(n => n!.GetValue<string>()).ToHashSet(StringComparer.Ordinal);
             var writes = request["writes"]!.AsArray().Select(n => n!.GetValue<string>()).ToHashSet(StringComparer.Ordinal);
             var plan = new JsonArray(); var logs = new JsonArray(); var calls = 0;
-            using var engine = new Engine(o =>
+            using var engine = new Jint.Engine(o =>
             {
                 o.LimitRecursion(MaxCalls).MaxStatements(20_000).LimitMemory(16L * 1024 * 1024).TimeoutInterval(TimeSpan.FromSeconds(2)).DisableStringCompilation();
                 o.Interop.Enabled = false; o.Interop.AllowGetType = false; o.Interop.AllowSystemReflection = false; o.Interop.AllowWrite = false;
