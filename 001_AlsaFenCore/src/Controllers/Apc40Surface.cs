@@ -569,7 +569,7 @@ public sealed class Apc40Surface : ControlSurface
         try
         {
             return DawSession.ControllerCcValue(
-                Session.ControllerPosition(Session.ControllerMapping(trackId, target)));
+                Session.ControllerPosition(Session.ControllerMapping(trackId, target, null)));
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or EngineException)
         { return null; }

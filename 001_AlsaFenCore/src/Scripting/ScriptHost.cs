@@ -414,7 +414,7 @@ public sealed class ScriptHost : IDisposable
 	private string SelectionSignature() => new JsonObject
 	{
 		["trackId"] = Session.SelectedTrackId,
-		["clipId"] = Session.SelectedClip?.clipId,
+		["clipId"] = Session.SelectedClip?.Clip,
 	}.ToJsonString();
 
 	private void Emit(string name, string json)
