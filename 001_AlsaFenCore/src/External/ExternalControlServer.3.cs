@@ -388,21 +388,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
                 },
                 // The phone needs which strip carries each module, and whether the inserted
                 // mode fits the display.
-                ["modules"] = new JsonArray(ChannelStripLayout.Modules.Select(m => (JsonNode?)new JsonObject
-                {
-                    ["name"] = m.Module.ToString(),
-                    ["pre"] = m.FromPre,
-                    ["mode"] = (long)m.PhoneMode(track),
-                    ["fits"] = m.FitsDisplay(track),
-                    // Only modules with an enable switch carry this; the phone defaults an
-                    // absent field to enabled.
-                    ["enabled"] = m.Module == Module.Click
-                        ? track.ClickEnabled
-                        : m.Module == Module.AudioAlignTrim
-                            ? AatStage.IsEnabled(AatStage.StageForStrip(m.FromPre)) == true
-                            : null,
-                    ["actions"] = new JsonArray(m.Actions.Select(a => (JsonNode?)a.Name).ToArray()),
-                }).ToArray()),
+                ["modules"] = new JsonArray(ChannelStripLayout.Modules.Select(m => (JsonNode?)ChannelStripMap(s, track.Id, m)).ToArray()),
             },
         };
     }
