@@ -1,6 +1,6 @@
 namespace AlsaFen.Core.Commands;
 
-public sealed record CommandParameter(string Name, CommandParamType Type, string Description, bool Required = true);
+public sealed partial record CommandParameter(string Name, CommandParamType Type, string Description, bool Required = true);
 
 public sealed record CommandInfo(
     string Name,

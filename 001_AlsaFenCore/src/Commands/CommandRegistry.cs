@@ -207,7 +207,7 @@ public sealed class CommandArgs
         if (_info.Parameters.All(p => p.Name != name)) throw new InvalidOperationException($"Command '{_info.Name}' does not declare parameter '{name}'.");
         // Absent and JSON null both give null; an empty array gives an empty list.
         if (!_args.TryGetPropertyValue(name, out var node) || node is null) return null;
-        if (node is not JsonArray arr) throw new CommandException(_info.Name, $"parameter '{name}' must be an array of integers");
+        if (node is not System.Text.Json.Nodes.JsonArray arr) throw new CommandException(_info.Name, $"parameter '{name}' must be an array of integers");
         var result = new List<int>(arr.Count);
         foreach (var item in arr)
         {
@@ -218,6 +218,52 @@ public sealed class CommandArgs
     }
 
     public double? OptionalNumber(string name) => Has(name) ? Number(name) : null;
+
+    // Other spellings the command groups use for the readers above.
+    public double Double(string name, double? fallback = null) => Number(name, fallback);
+    public bool Bool(string name, bool? fallback = null) => Boolean(name, fallback);
+    public bool HasValue(string name) => Has(name);
+    public double RequireNumber(string name) => Number(name);
+    public JsonNode? Optional(string name) => Json(name);
+
+    public bool TryDouble(string name, out double value)
+    {
+        value = Has(name) ? Number(name) : 0;
+        return Has(name);
+    }
+
+    /// <summary>A json-typed parameter that must be an array; null when omitted.</summary>
+    public System.Text.Json.Nodes.JsonArray? JsonArray(string name) => Json(name) switch
+    {
+        null => null,
+        System.Text.Json.Nodes.JsonArray array => array,
+        _ => throw new CommandException(_info.Name, $"parameter '{name}' must be an array"),
+    };
+
+    /// <summary>An integer-list parameter read as ids; null when omitted.</summary>
+    public IReadOnlyList<ulong>? IdList(string name) =>
+        IntegerList(name) is { } values
+            ? values.Select(v => v >= 0 ? (ulong)v : throw new CommandException(_info.Name, $"parameter '{name}' must hold ids")).ToList()
+            : null;
+
+    /// <summary>The same parameters through short reader names (Has, Int, Num, Str, Text, Bool, Numbers).</summary>
+    public ParameterReader Params => new(this);
+
+    public readonly struct ParameterReader(CommandArgs args)
+    {
+        public bool Has(string name) => args.Has(name);
+        public int Int(string name) => args.Integer(name);
+        public double Num(string name) => args.Number(name);
+        public string? Str(string name) => args.Has(name) ? args.String(name) : null;
+        public string Text(string name) => args.String(name);
+        public bool Bool(string name, bool fallback = false) => args.Boolean(name, fallback);
+        public IReadOnlyList<double>? Numbers(string name) => args.Json(name) switch
+        {
+            null => null,
+            System.Text.Json.Nodes.JsonArray array => array.Select(n => args.NumberOf(n!, name)).ToList(),
+            var other => [args.NumberOf(other, name)],
+        };
+    }
 
     /// <summary>Raw JSON value of a json-typed parameter, or null when omitted.</summary>
     public JsonNode? Json(string name)

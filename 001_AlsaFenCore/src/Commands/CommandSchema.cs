@@ -1,0 +1,65 @@
+using System.Text.Json.Nodes;
+
+namespace AlsaFen.Core.Commands;
+
+/// <summary>Parameter types written as text ("integer", "uint64[]?", "number", ...), as some command groups declare them.</summary>
+internal static class CommandParamTypes
+{
+    /// <summary>The type a spelling names; a trailing '?' (optional) is ignored here.</summary>
+    public static CommandParamType Parse(string? type) => (type ?? "integer").TrimEnd('?').ToLowerInvariant() switch
+    {
+        "integer" or "int" or "uint64" or "int64" or "long" or "id" => CommandParamType.Integer,
+        "number" or "double" or "float" => CommandParamType.Number,
+        "boolean" or "bool" => CommandParamType.Boolean,
+        "string" or "text" => CommandParamType.String,
+        "integer[]" or "int[]" or "uint64[]" or "ids" => CommandParamType.IntegerList,
+        _ => CommandParamType.Json,
+    };
+}
+
+public sealed partial record CommandParameter
+{
+    /// <summary>
+    /// A parameter declared by title and type name; it is optional when it has a default value,
+    /// and the description defaults to the title.
+    /// </summary>
+    public CommandParameter(string name, string title, string type = "integer", object? DefaultValue = null, string? Description = null)
+        : this(name, CommandParamTypes.Parse(type), Description ?? title, DefaultValue is null) { }
+}
+
+/// <summary>The same declaration as <see cref="CommandParameter"/>'s title form, usable as <c>new Param(...)</c>.</summary>
+public sealed record Param(string Name, string Title, string Type = "integer", object? DefaultValue = null, string? Description = null)
+{
+    public static implicit operator CommandParameter(Param p) => new(p.Name, p.Title, p.Type, p.DefaultValue, p.Description);
+}
+
+/// <summary>
+/// A command declared by behaviour: <paramref name="Mutates"/> commands are undoable edits run
+/// through <paramref name="Invoke"/>; reads run through <paramref name="Get"/>.
+/// </summary>
+public sealed record CommandSpec(string Name, string Description, bool Mutates,
+    Func<CommandArgs, JsonNode?>? Get = null, Func<CommandArgs, JsonNode?>? Invoke = null,
+    IReadOnlyList<CommandParameter>? Parameters = null);
+
+/// <summary>The short registration forms some command groups use, on top of <see cref="CommandRegistry.Register"/>.</summary>
+public static class CommandRegistryForms
+{
+    /// <summary>Name, description, parameters, result shape and handler; the rollback note joins the description.</summary>
+    public static void Register(this CommandRegistry registry, string name, string description,
+        IReadOnlyList<CommandParameter> parameters, Json result, Func<CommandArgs, JsonNode?> handler,
+        string? rollback = null, bool idempotent = false) =>
+        registry.Register(new CommandInfo(name, name, Describe(description, rollback, idempotent), parameters, result.Shape), handler);
+
+    /// <summary>The async form: an async command is never undoable.</summary>
+    public static void Register(this CommandRegistry registry, string name, string description,
+        IReadOnlyList<CommandParameter> parameters, Json result, Func<CommandArgs, Task<JsonNode?>> handler,
+        string? rollback = null, bool idempotent = false) =>
+        registry.RegisterAsync(new CommandInfo(name, name, Describe(description, rollback, idempotent), parameters, result.Shape, Undoable: false), handler);
+
+    public static void Register(this CommandRegistry registry, CommandSpec spec) =>
+        registry.Register(new CommandInfo(spec.Name, spec.Name, spec.Description, spec.Parameters ?? [], "json", spec.Mutates),
+            spec.Invoke ?? spec.Get ?? throw new ArgumentException($"Command '{spec.Name}' has no handler."));
+
+    private static string Describe(string description, string? rollback, bool idempotent) =>
+        description + (rollback is null ? "" : " Rollback: " + rollback + ".") + (idempotent ? " Repeating it changes nothing." : "");
+}
