@@ -33,9 +33,9 @@ public static partial class DawCommands
         var deck = Param("deck", CommandParamType.Integer, "0=A,1=B.");
         // Required values are unwrapped with !.Value, so a missing argument throws before the
         // session changes.
-        Command("dj.setEnabled", "DJ Mode", p => s.SetDjEnabled(p.Boolean("enabled")!.Value),
+        Command("dj.setEnabled", "DJ Mode", p => s.EnableDj(p.Boolean("enabled")),
             Param("enabled", CommandParamType.Boolean, "Enter/leave DJ mode."));
-        Command("dj.load", "Load DJ Deck", p => s.LoadDjDeck(p.Integer("deck")!.Value, p.Id("trackId"), p.Integer("sceneId")!.Value),
+        Command("dj.load", "Load DJ Deck", p => s.LoadDj(p.Integer("deck"), p.Id("trackId"), p.Id("sceneId")),
             deck, TrackIdParam, Param("sceneId", CommandParamType.Integer, "Session scene ID."));
         // Registered by hand so it can set flags: blocked in scripts because it reads a file path,
         // but allowed as a synchronous macro step.
@@ -45,68 +45,68 @@ public static partial class DawCommands
         { AllowInScripts = false, AllowSyncInActionMacros = true },
             p =>
             {
-                s.ImportDjAudio(p.Integer("deck")!.Value, p.String("path")!);
+                s.ImportDjAudio(p.Integer("deck"), p.String("path")!);
                 return null;
             });
-        Command("dj.play", "DJ Play / Pause", p => s.SetDjDeckPlaying(p.Integer("deck")!.Value, p.Boolean("playing")!.Value),
+        Command("dj.play", "DJ Play / Pause", p => s.PlayDj(p.Integer("deck"), p.Boolean("playing")),
             deck, Param("playing", CommandParamType.Boolean, "Start or pause."));
-        Command("dj.setTempo", "DJ Deck Tempo", p => s.SetDjDeckTempo(p.Integer("deck")!.Value, p.Number("bpm")!.Value),
+        Command("dj.setTempo", "DJ Deck Tempo", p => s.SetDjTempo(p.Integer("deck"), p.Number("bpm")),
             deck, Param("bpm", CommandParamType.Number, "Half to double the clip tempo; speed and pitch change together."));
-        Command("dj.sync", "DJ Sync", p => s.SyncDjDecks(p.Integer("deck")!.Value), deck);
-        Command("dj.autoGain", "DJ Auto Gain", p => s.AutoGainDjDeck(p.Integer("deck")!.Value), deck);
-        Command("dj.setKeylock", "DJ Keylock", p => s.SetDjDeckKeyLock(p.Integer("deck")!.Value, p.Boolean("enabled")!.Value),
+        Command("dj.sync", "DJ Sync", p => s.SyncDj(p.Integer("deck")), deck);
+        Command("dj.autoGain", "DJ Auto Gain", p => s.AutoGainDj(p.Integer("deck")), deck);
+        Command("dj.setKeylock", "DJ Keylock", p => s.SetDjKeylock(p.Integer("deck"), p.Boolean("enabled")),
             deck, Param("enabled", CommandParamType.Boolean, "Keep the pitch while the deck tempo changes."));
-        Command("dj.setGrid", "DJ Beat Grid", p => s.SetDjDeckGrid(p.Integer("deck")!.Value, p.Number("bpm"), p.Number("offset")),
+        Command("dj.setGrid", "DJ Beat Grid", p => s.SetDjGrid(p.Integer("deck"), p.OptionalNumber("bpm"), p.OptionalNumber("offset")),
             deck, Param("bpm", CommandParamType.Number, "Grid tempo 40..300 (×2/÷2 corrections); deck paused.", required: false),
             Param("offset", CommandParamType.Number, "Beat of the first downbeat, 0..4.", required: false));
-        Command("dj.seek", "Seek DJ Deck", p => s.SeekDjDeck(p.Integer("deck")!.Value, p.Number("beat")!.Value),
+        Command("dj.seek", "Seek DJ Deck", p => s.SeekDj(p.Integer("deck"), p.Number("beat")),
             deck, Param("beat", CommandParamType.Number, "Local clip beat."));
         // With beat omitted, the cue is stored at the current playhead.
-        Command("dj.setCue", "Store DJ Cue", p => s.SetDjHotCue(p.Integer("deck")!.Value, p.Integer("point")!.Value, p.Number("beat")),
+        Command("dj.setCue", "Store DJ Cue", p => s.SetDjCue(p.Integer("deck"), p.Integer("point"), p.OptionalNumber("beat")),
             deck, Param("point", CommandParamType.Integer, "0..7."),
             Param("beat", CommandParamType.Number, "Omit for current position.", required: false));
-        Command("dj.clearCue", "Clear DJ Cue", p => s.ClearDjHotCue(p.Integer("deck")!.Value, p.Integer("point")!.Value),
+        Command("dj.clearCue", "Clear DJ Cue", p => s.ClearDjCue(p.Integer("deck"), p.Integer("point")),
             deck, Param("point", CommandParamType.Integer, "0..7."));
         // point defaults to cue 0 and play defaults to false, so a plain call jumps to the first
         // cue and leaves the deck paused.
-        Command("dj.cue", "Recall DJ Cue", p => s.RecallDjHotCue(p.Integer("deck")!.Value, p.Integer("point") ?? 0, p.Boolean("play") ?? false),
+        Command("dj.cue", "Recall DJ Cue", p => s.CueDj(p.Integer("deck"), p.Integer("point", 0), p.Boolean("play", false)),
             deck, Param("point", CommandParamType.Integer, "0..7; default0.", required: false),
             Param("play", CommandParamType.Boolean, "Jump and play; defaultfalse.", required: false));
         // When omitted, start is beat 0 and length is 4 quarter notes.
-        Command("dj.setLoop", "DJ Beat Loop", p => s.SetDjBeatLoop(p.Integer("deck")!.Value, p.Boolean("enabled")!.Value,
-                p.Number("start") ?? 0, p.Number("length") ?? 4),
+        Command("dj.setLoop", "DJ Beat Loop", p => s.LoopDj(p.Integer("deck"), p.Boolean("enabled"),
+                p.Number("start", 0), p.Number("length", 4)),
             deck, Param("enabled", CommandParamType.Boolean, "Loop on/off."),
             Param("start", CommandParamType.Number, "Local beat."), Param("length", CommandParamType.Number, "Length in quarter notes."));
         // The two null arguments leave those mixer settings as they are; every other omitted value
         // is also passed as null, meaning unchanged.
-        Command("dj.setMixer", "DJ Deck Mixer", p => s.SetDjMixer(p.Integer("deck")!.Value, p.Number("volume"), null, null,
-                p.Number("trim"), p.Number("low"), p.Number("mid"), p.Number("high"), p.Boolean("cue")),
+        Command("dj.setMixer", "DJ Deck Mixer", p => s.MixDj(p.Integer("deck"), p.OptionalNumber("volume"),
+                p.OptionalNumber("trim"), p.OptionalNumber("low"), p.OptionalNumber("mid"), p.OptionalNumber("high"), p.OptionalBoolean("cue")),
             deck, Param("volume", CommandParamType.Number, "0..1.", required: false),
             Param("trim", CommandParamType.Number, "-12..12 dB.", required: false),
             Param("low", CommandParamType.Number, "-24..12 dB.", required: false),
             Param("mid", CommandParamType.Number, "-24..12 dB.", required: false),
             Param("high", CommandParamType.Number, "-24..12 dB.", required: false),
             Param("cue", CommandParamType.Boolean, "Headphone bus pre-fader.", required: false));
-        Command("dj.setCrossfader", "DJ Crossfader", p => s.SetDjCrossfader(p.Number("value")!.Value),
+        Command("dj.setCrossfader", "DJ Crossfader", p => s.CrossfadeDj(p.Number("value")),
             Param("value", CommandParamType.Number, "-1=A,0=center,1=B; equal power."));
-        Command("dj.setPhones", "DJ Headphones", p => s.SetDjPhones(p.Number("mix")!.Value, p.Number("gain")!.Value),
+        Command("dj.setPhones", "DJ Headphones", p => s.PhonesDj(p.Number("mix"), p.Number("gain")),
             Param("mix", CommandParamType.Number, "0=cue,1=master."), Param("gain", CommandParamType.Number, "0..1."));
         // Takes a deck argument that run never reads; quantize is set once for both decks.
-        Command("dj.setQuantize", "DJ Quantize", p => s.SetDjQuantize(p.Boolean("enabled")!.Value),
+        Command("dj.setQuantize", "DJ Quantize", p => s.SetDjQuantize(p.Integer("deck"), p.Boolean("enabled")),
             deck, Param("enabled", CommandParamType.Boolean, "Hot cues, loops and jumps land on the nearest beat of the deck grid."));
         // Performance loops: set the loop size (resizing an active loop), toggle, halve, double, loop in and out.
-        Command("dj.beatLoop", "DJ Beat Loop Size", p => s.DjBeatLoopSize(p.Integer("deck")!.Value, p.Number("beats")!.Value),
+        Command("dj.beatLoop", "DJ Beat Loop Size", p => s.BeatLoopDj(p.Integer("deck"), p.Number("beats")),
             deck, Param("beats", CommandParamType.Number, "1/8..32 beats of the deck grid; resizes an active loop."));
-        Command("dj.toggleLoop", "DJ Loop On / Off", p => s.DjBeatLoopToggle(p.Integer("deck")!.Value), deck);
+        Command("dj.toggleLoop", "DJ Loop On / Off", p => s.ToggleDjLoop(p.Integer("deck")), deck);
         // The factor 0.5 halves the loop and 2 doubles it; both go through the same shift call.
-        Command("dj.loopHalve", "DJ Loop ½", p => s.DjBeatLoopShift(p.Integer("deck")!.Value, 0.5), deck);
-        Command("dj.loopDouble", "DJ Loop ×2", p => s.DjBeatLoopShift(p.Integer("deck")!.Value, 2), deck);
-        Command("dj.loopIn", "DJ Loop In", p => s.DjLoopIn(p.Integer("deck")!.Value), deck);
-        Command("dj.loopOut", "DJ Loop Out", p => s.DjLoopOut(p.Integer("deck")!.Value), deck);
-        Command("dj.setFilter", "DJ Filter", p => s.SetDjFilter(p.Integer("deck")!.Value, p.Number("value")!.Value),
+        Command("dj.loopHalve", "DJ Loop ½", p => s.ResizeDjLoop(p.Integer("deck"), 0.5), deck);
+        Command("dj.loopDouble", "DJ Loop ×2", p => s.ResizeDjLoop(p.Integer("deck"), 2), deck);
+        Command("dj.loopIn", "DJ Loop In", p => s.LoopInDj(p.Integer("deck")), deck);
+        Command("dj.loopOut", "DJ Loop Out", p => s.LoopOutDj(p.Integer("deck")), deck);
+        Command("dj.setFilter", "DJ Filter", p => s.SetDjFilter(p.Integer("deck"), p.Number("value")),
             deck, Param("value", CommandParamType.Number, "-1 low-pass .. 0 off .. 1 high-pass."));
-        Command("dj.setFx", "DJ Deck FX", p => s.SetDjFx(p.Integer("deck")!.Value,
-                p.String("type") is { } m ? ParseDjFx(m) : null, p.Number("wet"), p.Number("amount")),
+        Command("dj.setFx", "DJ Deck FX", p => s.SetDjFx(p.Integer("deck"),
+                p.Has("type") ? ParseDjFx(p.String("type")) : null, p.OptionalNumber("wet"), p.OptionalNumber("amount")),
             deck, Param("type", CommandParamType.String, "none, echo (tempo-synced), reverb, flanger or bitcrusher.", required: false),
             Param("wet", CommandParamType.Number, "Dry/Wet 0..1.", required: false),
             Param("amount", CommandParamType.Number, "Effect amount 0..1 (feedback, decay, depth, crush).", required: false));
@@ -118,20 +118,20 @@ public static partial class DawCommands
                     Param("bpm", CommandParamType.Number, "Segment tempo; omit to keep the current segment's.", required: false) }, "null")
         { AllowInScripts = true }, p =>
         {
-            s.AddDjTempoMarker(p.Integer("deck")!.Value, p.Number("beat"), p.Number("bpm"));
+            s.AddDjTempoMarker(p.Integer("deck"), p.OptionalNumber("beat"), p.OptionalNumber("bpm"));
             return null;
         });
         // Index 0 is the first downbeat, which cannot be removed, so valid indices start at 1.
-        Command("dj.removeTempoMarker", "Remove DJ Tempo Marker", p => s.RemoveDjTempoMarker(p.Integer("deck")!.Value, p.Integer("index")!.Value),
+        Command("dj.removeTempoMarker", "Remove DJ Tempo Marker", p => s.RemoveDjTempoMarker(p.Integer("deck"), p.Integer("index")),
             deck, Param("index", CommandParamType.Integer, "1.. (0 is the first downbeat)."));
-        Command("dj.moveTempoMarker", "Move DJ Tempo Marker", p => s.MoveDjTempoMarker(p.Integer("deck")!.Value, p.Integer("index")!.Value, p.Number("beat")!.Value),
+        Command("dj.moveTempoMarker", "Move DJ Tempo Marker", p => s.MoveDjTempoMarker(p.Integer("deck"), p.Integer("index"), p.Number("beat")),
             deck, Param("index", CommandParamType.Integer, "1..", true), Param("beat", CommandParamType.Number, "New clip beat; snaps to a whole beat between the neighbours.", true));
         // Unlike remove and move, index 0 is accepted here and sets the tempo from the first
         // downbeat.
-        Command("dj.setTempoMarkerBpm", "DJ Segment Tempo", p => s.SetDjTempoMarkerBpm(p.Integer("deck")!.Value, p.Integer("index")!.Value, p.Number("bpm")!.Value),
+        Command("dj.setTempoMarkerBpm", "DJ Segment Tempo", p => s.SetDjTempoMarkerBpm(p.Integer("deck"), p.Integer("index"), p.Number("bpm")),
             deck, Param("index", CommandParamType.Integer, "0.. (0 — from the first downbeat).", true),
             Param("bpm", CommandParamType.Number, "Half to double the deck grid tempo.", true));
-        Command("dj.applyTempoSuggestions", "Apply Detected DJ Tempo Changes", p => s.ApplyDjTempoSuggestions(p.Integer("deck")!.Value),
+        Command("dj.applyTempoSuggestions", "Apply Detected DJ Tempo Changes", p => s.ApplyDjSuggestedMarkers(p.Integer("deck")),
             deck);
         // Returns null for now and always does; a script may call it.
         r.Register(new CommandInfo("dj.state", "DJ State", "Performance state of both decks, cue points and mixer.",
