@@ -249,10 +249,25 @@ public sealed class CommandArgs
     /// <summary>The same parameters through short reader names (Has, Int, Num, Str, Text, Bool, Numbers).</summary>
     public ParameterReader Params => new(this);
 
+    /// <summary>An integer argument as <see cref="ParameterReader.Int"/> gives it.</summary>
+    public readonly struct WholeNumber(int value, string name, string command)
+    {
+        public static implicit operator int(WholeNumber n) => n.Value;
+        public static implicit operator long(WholeNumber n) => n.Value;
+        public static implicit operator double(WholeNumber n) => n.Value;
+        public static implicit operator ulong(WholeNumber n) =>
+            n.Value >= 0 ? (ulong)n.Value : throw new CommandException(n.Command, $"parameter '{n.Name}' must be an id");
+        public int Value => value;
+        private string Name => name;
+        private string Command => command;
+        public override string ToString() => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    }
+
     public readonly struct ParameterReader(CommandArgs args)
     {
         public bool Has(string name) => args.Has(name);
-        public int Int(string name) => args.Integer(name);
+        /// <summary>A whole number, usable both as an int and as an id (ulong; negative ids are refused).</summary>
+        public WholeNumber Int(string name) => new(args.Integer(name), name, args._info.Name);
         public double Num(string name) => args.Number(name);
         public string? Str(string name) => args.Has(name) ? args.String(name) : null;
         public string Text(string name) => args.String(name);

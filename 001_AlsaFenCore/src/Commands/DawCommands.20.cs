@@ -3,7 +3,6 @@ using AlsaFen.Core.Model;
 using AlsaFen.Core.RoomCorrection;
 using AlsaFen.Engine;
 using System.Text.Json.Nodes;
-using static AlsaFen.Core.Commands.CommandParamType;
 using RoomCorrection = AlsaFen.Core.RoomCorrection.RoomCorrection;
 
 namespace AlsaFen.Core.Commands;
@@ -14,10 +13,10 @@ public static partial class DawCommands
 
     static void RegisterRoomCorrection(CommandRegistry r, DawSession s)
     {
-        var deviceId = Param("deviceId", Integer,
+        var deviceId = Param("deviceId", CommandParamType.Integer,
             "Room Correction device id (on the master track: trackId 0).", required: true);
-        var channel = Param("channel", Integer, "Speaker: 0 left, 1 right.", required: true);
-        var index = Param("index", Integer,
+        var channel = Param("channel", CommandParamType.Integer, "Speaker: 0 left, 1 right.", required: true);
+        var index = Param("index", CommandParamType.Integer,
             "Band index among the channel's bands (sorted by frequency after a fit).",
             required: true);
 
@@ -35,24 +34,24 @@ public static partial class DawCommands
             "Change correction settings (only the given ones). With auto-fit on, the "
             + "bands are refitted.",
             [TrackIdParam, deviceId,
-             Param("mode", String, "peq (minimum-phase parametric EQ) or fir "
+             Param("mode", CommandParamType.String, "peq (minimum-phase parametric EQ) or fir "
                  + "(minimum-phase FIR, 256 samples latency)."),
-             Param("smoothing", Integer, "Smoothing 1/N octave: 3, 6, 12, 24 or 48."),
-             Param("lowHz", Number, "Lower limit of the correction range, Hz."),
-             Param("highHz", Number, "Upper limit of the correction range, Hz."),
-             Param("maxBoost", Number, "Largest boost, dB (0…18)."),
-             Param("maxCut", Number, "Largest cut, dB (0…30)."),
-             Param("bands", Integer, "PEQ bands per speaker for the fit (1…20)."),
-             Param("firTaps", Integer,
+             Param("smoothing", CommandParamType.Integer, "Smoothing 1/N octave: 3, 6, 12, 24 or 48."),
+             Param("lowHz", CommandParamType.Number, "Lower limit of the correction range, Hz."),
+             Param("highHz", CommandParamType.Number, "Upper limit of the correction range, Hz."),
+             Param("maxBoost", CommandParamType.Number, "Largest boost, dB (0…18)."),
+             Param("maxCut", CommandParamType.Number, "Largest cut, dB (0…30)."),
+             Param("bands", CommandParamType.Integer, "PEQ bands per speaker for the fit (1…20)."),
+             Param("firTaps", CommandParamType.Integer,
                  "FIR length at 48 kHz: 4096, 8192, 16384 or 32768."),
-             Param("link", Boolean,
+             Param("link", CommandParamType.Boolean,
                  "One correction for both speakers from the average of all measurements."),
-             Param("autoFit", Boolean,
+             Param("autoFit", CommandParamType.Boolean,
                  "Refit the bands whenever the settings or measurements change."),
-             Param("target", String, "flat, house or custom."),
-             Param("tilt", Number, "House curve tilt, dB per octave around 1 kHz."),
-             Param("bassDb", Number, "House curve bass shelf, dB."),
-             Param("bassHz", Number, "House curve bass shelf corner, Hz.")],
+             Param("target", CommandParamType.String, "flat, house or custom."),
+             Param("tilt", CommandParamType.Number, "House curve tilt, dB per octave around 1 kHz."),
+             Param("bassDb", CommandParamType.Number, "House curve bass shelf, dB."),
+             Param("bassHz", CommandParamType.Number, "House curve bass shelf corner, Hz.")],
             "null", true),
             a =>
             {
@@ -88,7 +87,7 @@ public static partial class DawCommands
             "Set Room Correction",
             "Replace the whole state with state text (see roomcorrection.state → text).",
             [TrackIdParam, deviceId,
-             Param("text", String, "State text.", required: true)],
+             Param("text", CommandParamType.String, "State text.", required: true)],
             "null", true),
             a =>
             {
@@ -106,7 +105,7 @@ public static partial class DawCommands
             + "measurements are added (one Undo). Repeat at several listening "
             + "positions: they are averaged. Audio must be running.",
             [TrackIdParam, deviceId,
-             Param("speakers", String, "left, right or both (default: the device's Speakers setting).")],
+             Param("speakers", CommandParamType.String, "left, right or both (default: the device's Speakers setting).")],
             "{ added, measurements }", false)
         { AllowInScripts = false, AllowAsyncInActionMacros = false },
             async a => await s.MeasureRoomCorrectionAsync(a.Id("trackId"),
@@ -128,7 +127,7 @@ public static partial class DawCommands
 
         r.Register(new CommandInfo("roomcorrection.removeMeasurement",
             "Remove Room Measurement", "Remove one measurement (position).",
-            [TrackIdParam, deviceId, Param("index", Integer,
+            [TrackIdParam, deviceId, Param("index", CommandParamType.Integer,
                 "Measurement index (roomcorrection.state).", required: true)],
             "null", true),
             a =>
@@ -141,7 +140,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("roomcorrection.clearMeasurements",
             "Clear Room Measurements", "Remove the measurements of one speaker or of both.",
             [TrackIdParam, deviceId,
-             Param("channel", Integer, "0 left, 1 right; omit for both.")],
+             Param("channel", CommandParamType.Integer, "0 left, 1 right; omit for both.")],
             "null", true),
             a =>
             {
@@ -160,7 +159,7 @@ public static partial class DawCommands
             "Load the measurement microphone's calibration file (.cal/.txt with "
             + "“frequency dB” lines); it is subtracted from every measurement.",
             [TrackIdParam, deviceId,
-             Param("path", String, "Calibration file.", required: true)],
+             Param("path", CommandParamType.String, "Calibration file.", required: true)],
             "null", true)
         { AllowInScripts = false },
             a =>
@@ -184,7 +183,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("roomcorrection.loadTarget",
             "Load Target Curve", "Load a target curve file (“frequency dB” lines) as the Custom target.",
             [TrackIdParam, deviceId,
-             Param("path", String, "Target curve file.", required: true)],
+             Param("path", CommandParamType.String, "Target curve file.", required: true)],
             "null", true)
         { AllowInScripts = false },
             a =>
@@ -197,7 +196,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("roomcorrection.setTargetPoints",
             "Set Target Curve", "Custom target from points [[hz, dB], …] (log-frequency interpolation).",
             [TrackIdParam, deviceId,
-             Param("points", Json, "Array of [hz, dB] pairs.", required: true)],
+             Param("points", CommandParamType.Json, "Array of [hz, dB] pairs.", required: true)],
             "null", true),
             a =>
             {
@@ -232,10 +231,10 @@ public static partial class DawCommands
         r.Register(new CommandInfo("roomcorrection.setBand",
             "Edit Correction Band", "Change a PEQ band (only the given values); turns auto-fit off.",
             [TrackIdParam, deviceId, channel, index,
-             Param("on", Boolean, "Band on."),
-             Param("hz", Number, "Frequency, Hz."),
-             Param("gain", Number, "Gain, dB (within the limits)."),
-             Param("q", Number, "Q (0.1…40).")],
+             Param("on", CommandParamType.Boolean, "Band on."),
+             Param("hz", CommandParamType.Number, "Frequency, Hz."),
+             Param("gain", CommandParamType.Number, "Gain, dB (within the limits)."),
+             Param("q", CommandParamType.Number, "Q (0.1…40).")],
             "null", true),
             a =>
             {
@@ -260,9 +259,9 @@ public static partial class DawCommands
         r.Register(new CommandInfo("roomcorrection.addBand",
             "Add Correction Band", "Add a PEQ band; turns auto-fit off.",
             [TrackIdParam, deviceId, channel,
-             Param("hz", Number, "Frequency, Hz.", required: true),
-             Param("gain", Number, "Gain, dB."),
-             Param("q", Number, "Q.")],
+             Param("hz", CommandParamType.Number, "Frequency, Hz.", required: true),
+             Param("gain", CommandParamType.Number, "Gain, dB."),
+             Param("q", CommandParamType.Number, "Q.")],
             "null", true),
             a =>
             {
@@ -380,8 +379,8 @@ public static partial class DawCommands
             "Set Sampler Slices",
             "Set boundaries normalized within the sampler Start/End region and switch to Slice playback.",
             [TrackIdParam,
-             Param("deviceId", Integer, "Branch instrument, default0."),
-             Param("boundaries", Json, "Increasing boundary positions, excluding 0 and 1.", required: true)],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default0."),
+             Param("boundaries", CommandParamType.Json, "Increasing boundary positions, excluding 0 and 1.", required: true)],
             "null", true),
             a =>
             {
@@ -401,8 +400,8 @@ public static partial class DawCommands
             "Slice Sampler Evenly",
             "Divide the sampler region into equal slices (1…32).",
             [TrackIdParam,
-             Param("deviceId", Integer, "Branch instrument, default0."),
-             Param("count", Integer, "Number of slices.", required: true)],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default0."),
+             Param("count", CommandParamType.Integer, "Number of slices.", required: true)],
             "null", true),
             a =>
             {
@@ -418,8 +417,8 @@ public static partial class DawCommands
             "Analyze transients in the current sample region in the background; "
             + "returns boundaries without changing the instrument.",
             [TrackIdParam,
-             Param("deviceId", Integer, "Branch instrument, default0."),
-             Param("sensitivity", Number, "0…1, higher detects quieter hits.")],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default0."),
+             Param("sensitivity", CommandParamType.Number, "0…1, higher detects quieter hits.")],
             "{ boundaries }", false),
             async a => new JsonObject
             {
@@ -435,7 +434,7 @@ public static partial class DawCommands
             "The tempo of the Sampler's sample region: from its name, its length in "
             + "whole bars or the beat analysis.",
             [TrackIdParam,
-             Param("deviceId", Integer, "Branch instrument, default 0.")],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0.")],
             "{ bpm, beats, source, loop } or null", false),
             a =>
             {
@@ -457,9 +456,9 @@ public static partial class DawCommands
             "The sample's tempo (0 — unknown) and Sync: a loop follows the project "
             + "tempo, its pitch moving with it.",
             [TrackIdParam,
-             Param("deviceId", Integer, "Branch instrument, default 0."),
-             Param("bpm", Number, "20…999, or 0.", required: true),
-             Param("sync", Boolean, "Follow the project tempo.")],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0."),
+             Param("bpm", CommandParamType.Number, "20…999, or 0.", required: true),
+             Param("sync", CommandParamType.Boolean, "Follow the project tempo.")],
             "null", true),
             a =>
             {
@@ -476,8 +475,8 @@ public static partial class DawCommands
             "Slice the loop every N beats of its tempo (0.25 — 1/16, 0.5 — 1/8, 1 — "
             + "beats, 4 — bars), at most 32 slices.",
             [TrackIdParam,
-             Param("deviceId", Integer, "Branch instrument, default 0."),
-             Param("beats", Number, "Slice length in beats.", required: true)],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0."),
+             Param("beats", CommandParamType.Number, "Slice length in beats.", required: true)],
             "{ slices }", true),
             a => new JsonObject
             {
@@ -491,7 +490,7 @@ public static partial class DawCommands
             + "MIDI track, in one choke group, with a clip that plays them in order "
             + "at the insert marker.",
             [TrackIdParam,
-             Param("deviceId", Integer, "Branch instrument, default 0.")],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0.")],
             "{ trackId, clipId }", false),
             async a =>
             {
@@ -505,8 +504,8 @@ public static partial class DawCommands
             "A MIDI clip on the Sampler's track that plays the slices in order at "
             + "their places in the loop.",
             [TrackIdParam,
-             Param("deviceId", Integer, "Branch instrument, default 0."),
-             Param("start", Number, "Arrangement start, default 0.")],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0."),
+             Param("start", CommandParamType.Number, "Arrangement start, default 0.")],
             "{ clipId }", true),
             a => new JsonObject
             {
@@ -520,8 +519,8 @@ public static partial class DawCommands
     {
         r.Register(new CommandInfo("sequencer.applyPreset","Load Arp / Step Preset","Load a note and modulation pattern in one undo step."
             ,[TrackIdParam,
-             Param("deviceId", Integer, "Arp / Step device.", required: true),
-             Param("preset", String, "Factory preset name.", required: true)]
+             Param("deviceId", CommandParamType.Integer, "Arp / Step device.", required: true),
+             Param("preset", CommandParamType.String, "Factory preset name.", required: true)]
             ,"null", true
         ),
             a=>{
@@ -540,12 +539,12 @@ public static partial class DawCommands
     {
         // This target parameter is shared by all four envelope commands. AutomationTargetOf reads
         // it from the arguments.
-        var target = Param("target", String,
+        var target = Param("target", CommandParamType.String,
             "volume, pan, send:<returnId>, pre:<param>, strip:<param>, device:<id>:<param>.",
             required: true);
         r.Register(new CommandInfo("session.setAutomation","Edit Clip Envelope","Replace clip-local automation points; [] removes the envelope."
             ,[TrackIdParam, SceneIdParam, target,
-             Param("points", Json, "[beat, value, curve?] points inside the clip.",
+             Param("points", CommandParamType.Json, "[beat, value, curve?] points inside the clip.",
                  required: true)]
             ,"null", true
         ),   a =>
@@ -572,7 +571,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("session.setAutomationEnabled",
             "Enable Clip Envelope","Enable or bypass a clip-local envelope.",
             [TrackIdParam, SceneIdParam, target,
-             Param("enabled", Boolean, "Envelope enabled.", required: true)],
+             Param("enabled", CommandParamType.Boolean, "Envelope enabled.", required: true)],
             "null", true),
             a =>
             {
@@ -584,7 +583,7 @@ public static partial class DawCommands
             "Edit Arrangement Clip Envelope",
             "Replace the envelope of an Arrangement clip (points in the clip's own beats; [] removes it).",
             [TrackIdParam, ClipIdParam, target,
-             Param("points", Json, "[beat, value, curve?] points inside the clip.",
+             Param("points", CommandParamType.Json, "[beat, value, curve?] points inside the clip.",
                  required: true)],
             "null", true),
             a =>
@@ -611,7 +610,7 @@ public static partial class DawCommands
             "Enable Arrangement Clip Envelope",
             "Enable or bypass an envelope of an Arrangement clip.",
             [TrackIdParam, ClipIdParam, target,
-             Param("enabled", Boolean, "Envelope enabled.", required: true)],
+             Param("enabled", CommandParamType.Boolean, "Envelope enabled.", required: true)],
             "null", true),
             a =>
             {

@@ -65,11 +65,11 @@ public static partial class DawCommands
             // ArgumentException instead of being quietly left out of the filter.
             var label = a.Params.Has("label") ? ParseLabel(a.Params.Str("label")!) : (AnnotationLabel?)null;
             var status = a.Params.Has("status") ? ParseStatus(a.Params.Str("status")!) : (AnnotationStatus?)null;
-            var track = a.Params.Has("trackId") ? a.Params.Int("trackId") : (int?)null;
+            var track = a.Params.Has("trackId") ? a.Id("trackId") : (ulong?)null;
             // Only a real track id is checked: FindTrack is called for its throw on an unknown id,
             // and 0 (the master) is let through because it names no track in the list.
-            if (track is not (null or 0))
-                _ = s.FindTrack((int)track!);
+            if (track is not (null or 0UL) && s.Project.FindTrack(track.Value) is null)
+                throw new ArgumentException($"Unknown track id {track}.");
             var open = 0;
             var shown = new JsonArray();
             foreach (var n in now)
@@ -105,11 +105,10 @@ public static partial class DawCommands
             // Begin and End bracket the session call so the whole edit is one Undo step. If
             // AddAnnotation throws, EndUndoStep is never reached, so how an open step gets closed
             // is left to the session.
-            s.BeginUndoStep(s.Undo.CommandName("notes.add"));
             // The same place fields and parsers serve both add and update, so add and edit always
-            // read and check start, length, trackId and deviceId the same way.
-            var id = s.AddAnnotation(a.Params.Text("text"), ReadAnnotationFields(a.Params));
-            s.EndUndoStep();
+            // read and check start, length, trackId and deviceId the same way. The registry makes
+            // the call one Undo step.
+            var id = s.AddAnnotation(NewAnnotation(r, a));
             return new JsonObject { ["id"] = id };
         });
 
@@ -126,9 +125,7 @@ public static partial class DawCommands
                 Param("clearDevice", CommandParamType.Boolean, "No device.", false),
             ]), a =>
         {
-            s.BeginUndoStep(s.Undo.CommandName("notes.update"));
-            s.UpdateAnnotation(a.Params.Int("id"), ReadAnnotationFields(a.Params));
-            s.EndUndoStep();
+            s.EditAnnotation(a.Id("id"), AnnotationEditOf(a));
             return null;
         });
 
@@ -136,20 +133,14 @@ public static partial class DawCommands
             "Mark a note done or open it again (Done does not run its Fix). One Undo step.",
             [Param("id", CommandParamType.Integer, "Note id.", true), Param("status", CommandParamType.String, "open or done.", true)]), a =>
         {
-            s.BeginUndoStep(s.Undo.CommandName("notes.setStatus"));
-            // The status is parsed inside the open Undo step, so a bad status throws after
-            // BeginUndoStep has already been called.
-            s.SetAnnotationStatus(a.Params.Int("id"), ParseStatus(a.Params.Text("status")));
-            s.EndUndoStep();
+            s.SetAnnotationStatus(a.Id("id"), ParseStatus(a.Params.Text("status")));
             return null;
         });
 
         r.Register(new CommandInfo("notes.remove", "Remove Project Note", "Remove a note. One Undo step.",
             [Param("id", CommandParamType.Integer, "Note id.", true)]), a =>
         {
-            s.BeginUndoStep(s.Undo.CommandName("notes.remove"));
-            s.RemoveAnnotation(a.Params.Int("id"));
-            s.EndUndoStep();
+            s.RemoveAnnotation(a.Id("id"));
             return null;
         });
     }
