@@ -271,6 +271,7 @@ public sealed class CommandArgs
         public double Num(string name) => args.Number(name);
         public string? Str(string name) => args.Has(name) ? args.String(name) : null;
         public string Text(string name) => args.String(name);
+        public IReadOnlyList<int>? IntegerList(string name) => args.IntegerList(name);
         public bool Bool(string name, bool fallback = false) => args.Boolean(name, fallback);
         public IReadOnlyList<double>? Numbers(string name) => args.Json(name) switch
         {

@@ -59,4 +59,7 @@ public static partial class DawCommands
     /// <summary>Whether a note's time touches from..to; a note without a time never does.</summary>
     private static bool OverlapsRange(Annotation note, double from, double to) =>
         note.Start is { } start && start <= to && start + Math.Max(0, note.Length) >= from;
+
+    /// <summary>The VariAudio segments a command names ("segmentIds"); null means all.</summary>
+    private static IReadOnlyCollection<int>? GetVariAudioSegmentIds(CommandArgs.ParameterReader p) => p.IntegerList("segmentIds");
 }

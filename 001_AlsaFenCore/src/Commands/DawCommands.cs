@@ -241,29 +241,29 @@ public static partial class DawCommands
                 Param("values", CommandParamType.Json, "Sample values, -4..4 (1 = 0 dBFS).", true)]),
             a => { s.DrawWaveform(a.Params.Int("trackId"), a.Params.Int("clipId"), a.Params.Int("channel"), a.Params.Int("frame"), a.Params.Numbers("values").Select(v => (float)v).ToArray()); return null; });
         r.Register(new CommandInfo("clip.restoreOriginalAudio", "Restore Original Audio", "Remove all samples drawn with the pencil from an audio clip.", clipParams),
-            a => { s.RestoreOriginalAudio(a.Params.Int("trackId"), a.Params.Int("clipId")); return null; });
+            a => { s.ClearWaveformEdits(a.Params.Int("trackId"), a.Params.Int("clipId")); return null; });
 
         // Commands for VariAudio operations
         r.Register(new CommandInfo("clip.setVariAudio", "Set VariAudio", "Enable or disable VariAudio pitch editing on an audio clip.",
             [.. clipParams, Param("enabled", CommandParamType.Boolean, "True to enable VariAudio, false to disable.", true)]),
-            a => { s.SetVariAudio(a.Params.Int("trackId"), a.Params.Int("clipId"), a.Params.Bool("enabled")); return null; });
+            a => { s.SetVariAudioEnabled(a.Params.Int("trackId"), a.Params.Int("clipId"), a.Params.Bool("enabled")); return null; });
         // segmentIds is shared by the VariAudio commands. When segmentId is also given, both sets
         // are used, and leaving both out means every segment.
         var segmentIdParam = Param("segmentIds", CommandParamType.IntegerList, "Optional segment IDs (the selected notes); with segmentId — both; omit both for all.", false);
         r.Register(new CommandInfo("clip.quantizePitch", "Quantize Pitch", "Snap VariAudio note segments to the nearest semitone, or to the project scale when Scale Mode is on.",
             [.. clipParams, Param("segmentId", CommandParamType.Integer, "Optional segment ID to quantize; omits for all.", false), segmentIdParam]),
-            a => { var segId = a.Params.Has("segmentId") ? a.Params.Int("segmentId") : 0; s.QuantizePitch(a.Params.Int("trackId"), a.Params.Int("clipId"), segId, GetVariAudioSegmentIds(a.Params)); return null; });
+            a => { var segId = a.Params.Has("segmentId") ? (int?)a.Params.Int("segmentId") : null; s.QuantizeVariAudioPitch(a.Params.Int("trackId"), a.Params.Int("clipId"), segId, GetVariAudioSegmentIds(a.Params)); return null; });
         r.Register(new CommandInfo("clip.straightenPitch", "Straighten Pitch", "Flatten vibrato / micro-pitch variations in VariAudio note segments.",
             [.. clipParams, Param("amount", CommandParamType.Number, "Straighten amount 0..1, default 1.0.", false),
                 Param("segmentId", CommandParamType.Integer, "Optional segment ID; omits for all.", false), segmentIdParam]),
-            a => { var amount = a.Params.Has("amount") ? a.Params.Num("amount") : 1.0; var segId = a.Params.Has("segmentId") ? a.Params.Int("segmentId") : 0; s.StraightenPitch(a.Params.Int("trackId"), a.Params.Int("clipId"), amount, segId, GetVariAudioSegmentIds(a.Params)); return null; });
+            a => { var amount = a.Params.Has("amount") ? a.Params.Num("amount") : 1.0; var segId = a.Params.Has("segmentId") ? (int?)a.Params.Int("segmentId") : null; s.StraightenVariAudioPitch(a.Params.Int("trackId"), a.Params.Int("clipId"), amount, segId, GetVariAudioSegmentIds(a.Params)); return null; });
         r.Register(new CommandInfo("clip.resetVariAudio", "Reset VariAudio", "Reset all VariAudio pitch offsets and straightening to zero.",
             [.. clipParams, Param("segmentId", CommandParamType.Integer, "Optional segment ID; omits for all.", false), segmentIdParam]),
-            a => { var segId = a.Params.Has("segmentId") ? a.Params.Int("segmentId") : 0; s.ResetVariAudio(a.Params.Int("trackId"), a.Params.Int("clipId"), segId, GetVariAudioSegmentIds(a.Params)); return null; });
+            a => { var segId = a.Params.Has("segmentId") ? (int?)a.Params.Int("segmentId") : null; s.ResetVariAudio(a.Params.Int("trackId"), a.Params.Int("clipId"), segId, GetVariAudioSegmentIds(a.Params)); return null; });
         r.Register(new CommandInfo("clip.transposeVariAudio", "Transpose VariAudio Notes", "Move the target pitch of VariAudio notes by semitones; snapped, each lands on the nearest semitone.",
             [.. clipParams, Param("semitones", CommandParamType.Number, "Semitones to move (fractions for cents).", true), segmentIdParam,
                 Param("snap", CommandParamType.Boolean, "Snap each target pitch to the nearest semitone, default true.", false)]),
-            a => { var snap = !a.Params.Has("snap") || a.Params.Bool("snap"); s.TransposeVariAudio(a.Params.Int("trackId"), a.Params.Int("clipId"), a.Params.Num("semitones"), GetVariAudioSegmentIds(a.Params), snap); return null; });
+            a => { var snap = !a.Params.Has("snap") || a.Params.Bool("snap"); s.TransposeVariAudioNotes(a.Params.Int("trackId"), a.Params.Int("clipId"), a.Params.Num("semitones"), GetVariAudioSegmentIds(a.Params), snap); return null; });
         r.Register(new CommandInfo("clip.variAudioToMidi", "Extract MIDI from VariAudio", "Export VariAudio note segments to a new MIDI track.",
             clipParams, "{ trackId, clipId }"), a => { var (track, clip) = s.VariAudioToMidi(a.Params.Int("trackId"), a.Params.Int("clipId")); return new JsonObject { ["trackId"] = track, ["clipId"] = clip }; });
     }
