@@ -10,14 +10,14 @@ public static partial class DawCommands
     /// <summary>Reads a room-correction device's state.</summary>
     public static JsonNode RoomCorrectionGet(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         return StateJson(s, track, id);
     }
 
     /// <summary>Sets a room-correction device's analysis, target and limit state.</summary>
     public static JsonNode RoomCorrectionSet(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         string? mode = a.Has("mode") ? a.String("mode") : null;
         // Mode and target are checked here, before any state is touched, so a bad value fails
         // without leaving a half-applied edit or an undo entry.
@@ -68,7 +68,7 @@ public static partial class DawCommands
     /// <summary>Replaces a room-correction device's state from text.</summary>
     public static JsonNode RoomCorrectionSetText(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         s.SetRoomCorrectionText(track, id, a.String("text"), "Set Room Correction");
         return null;
     }
@@ -76,7 +76,7 @@ public static partial class DawCommands
     /// <summary>Runs a room measurement into a room-correction device.</summary>
     public static async Task<JsonNode> RoomCorrectionMeasureAsync(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         // Without a speakers argument -1 is passed, leaving the choice of speakers to the session;
         // otherwise left, right and both map to 0, 1 and 2.
         int speaker = a.Has("speakers")
@@ -101,7 +101,7 @@ public static partial class DawCommands
     /// <summary>Cancels a running room measurement.</summary>
     public static JsonNode RoomCorrectionMeasureCancel(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         s.CancelRoomMeasurement(track, id);
         return null;
     }
@@ -109,7 +109,7 @@ public static partial class DawCommands
     /// <summary>Removes one measurement by its row index.</summary>
     public static JsonNode RoomCorrectionRemoveMeasurement(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         s.RemoveRoomMeasurement(track, id, a.Integer("index"));
         return null;
     }
@@ -117,7 +117,7 @@ public static partial class DawCommands
     /// <summary>Drops every measurement, or one channel's.</summary>
     public static JsonNode RoomCorrectionClearMeasurements(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         // A channel is clamped to 0 or 1, so any value at or above 1 clears the right channel;
         // without one, every measurement is dropped.
         s.ClearRoomMeasurements(track, id,
@@ -128,7 +128,7 @@ public static partial class DawCommands
     /// <summary>Loads a calibration file.</summary>
     public static JsonNode RoomCorrectionLoadCalibration(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         s.LoadRoomCalibration(track, id, a.String("path"));
         return null;
     }
@@ -136,7 +136,7 @@ public static partial class DawCommands
     /// <summary>Drops the calibration file.</summary>
     public static JsonNode RoomCorrectionClearCalibration(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         s.ClearRoomCalibration(track, id);
         return null;
     }
@@ -144,7 +144,7 @@ public static partial class DawCommands
     /// <summary>Loads a custom target curve from a file.</summary>
     public static JsonNode RoomCorrectionLoadTarget(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         s.LoadRoomTarget(track, id, a.String("path"));
         return null;
     }
@@ -152,7 +152,7 @@ public static partial class DawCommands
     /// <summary>Replaces the custom target curve with drawn anchors.</summary>
     public static JsonNode RoomCorrectionSetTargetPoints(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         if (a.Json("points") is not JsonArray pts)
             throw new ArgumentException("points must be an array of [hz, dB] pairs.");
         // Every pair is parsed before anything is written, so one malformed entry rejects the
@@ -170,7 +170,7 @@ public static partial class DawCommands
     /// <summary>Fits the room correction now.</summary>
     public static JsonNode RoomCorrectionFit(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         s.FitRoomCorrection(track, id);
         return null;
     }
@@ -178,7 +178,7 @@ public static partial class DawCommands
     /// <summary>Edits one explicit parametric band's enabled, frequency, gain or Q.</summary>
     public static JsonNode RoomCorrectionSetBand(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         // The channel is clamped but the band index is passed through unchanged, so its range is
         // for the session to enforce.
         s.SetRoomBand(track, id, Math.Clamp(a.Integer("channel"), 0, 1),
@@ -190,7 +190,7 @@ public static partial class DawCommands
     /// <summary>Adds an explicit peaking band to one channel.</summary>
     public static JsonNode RoomCorrectionAddBand(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         // Without gain or Q the band starts at 0 dB with Q 2.
         s.AddRoomBand(track, id, Math.Clamp(a.Integer("channel"), 0, 1),
             a.Number("hz"), a.OptionalNumber("gain") ?? 0, a.OptionalNumber("q") ?? 2);
@@ -200,7 +200,7 @@ public static partial class DawCommands
     /// <summary>Removes an explicit parametric band.</summary>
     public static JsonNode RoomCorrectionRemoveBand(DawSession s, CommandArgs a)
     {
-        var (track, id) = RoomCtx(a);
+        var (track, id) = Owner(a);
         s.RemoveRoomBand(track, id, Math.Clamp(a.Integer("channel"), 0, 1), a.Integer("index"));
         return null;
     }
