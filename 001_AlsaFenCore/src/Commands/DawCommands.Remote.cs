@@ -183,16 +183,16 @@ public static partial class DawCommands
     public static JsonArray XyPadsJson(DawSession s, ulong trackId) => new(
         [.. XyPadTargets.OnTrack(s, trackId).Select(d =>
         {
-            var values = XyPadTargets.Values(s, trackId, d.DeviceId);
-            var (x, y) = d.Target.Read(values);
-            var (xText, yText) = d.Target.Describe(values);
+            var values = XyPadTargets.Values(s, trackId, d.id);
+            var (x, y) = d.target.Read(values);
+            var (xText, yText) = d.target.Describe(values);
             return (JsonNode)new JsonObject
             {
-                ["deviceId"] = d.DeviceId, ["type"] = d.Type, ["name"] = d.Name,
+                ["deviceId"] = d.id, ["type"] = d.type, ["name"] = d.name,
                 ["x"] = Math.Round(Math.Clamp(x, 0, 1), 4), ["y"] = Math.Round(Math.Clamp(y, 0, 1), 4),
                 ["xText"] = xText, ["yText"] = yText,
-                ["xLabel"] = d.Target.XLabel, ["yLabel"] = d.Target.YLabel,
-                ["corners"] = d.Target.Corners is { } c
+                ["xLabel"] = d.target.XLabel, ["yLabel"] = d.target.YLabel,
+                ["corners"] = d.target.Corners is { } c
                     ? new JsonArray([.. c.Select(n => (JsonNode)JsonValue.Create(n)!)]) : null,
             };
         })]);
@@ -217,7 +217,7 @@ public static partial class DawCommands
             new CommandInfo("render.jobs", "Render Queue",
                 "List the project's render queue: each job's settings and the files it writes.",
                 [], $"{{ jobs: [{RenderJobShape} & {{ index }}] }}"),
-            _ => new JsonArray([.. s.Project.RenderQueue.Jobs.Select((job, i) => (JsonNode)RenderJobJson(job)!)]));
+            _ => new JsonArray([.. s.Project.RenderQueue.Select((job, i) => (JsonNode)RenderJobJson(job)!)]));
 
         r.Register(
             new CommandInfo("render.addJob", "Add Render Job",
@@ -240,7 +240,7 @@ public static partial class DawCommands
                 // Reading the current job first gives the edit its base, so fields left out keep
                 // their value. ParseIndex runs before the lookup so a bad index fails there; the
                 // raw index is still what goes to UpdateRenderJob.
-                RenderJob current = s.Project.RenderQueue.Jobs[ParseIndex(index)];
+                RenderJob current = s.Project.RenderQueue[ParseIndex(index)];
                 s.UpdateRenderJob(index, ParseRenderJob(a.Json("job"), current));
                 return null;
             });
