@@ -2,7 +2,7 @@ namespace AlsaFen.Core.Commands;
 
 public sealed partial record CommandParameter(string Name, CommandParamType Type, string Description, bool Required = true);
 
-public sealed record CommandInfo(
+public sealed partial record CommandInfo(
     string Name,
     string Title,
     string Description,

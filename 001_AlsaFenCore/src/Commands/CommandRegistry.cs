@@ -263,8 +263,9 @@ public sealed class CommandArgs
         public override string ToString() => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
-    public readonly struct ParameterReader(CommandArgs args)
+    public readonly struct ParameterReader(CommandArgs reader)
     {
+        private readonly CommandArgs args = reader;
         public bool Has(string name) => args.Has(name);
         /// <summary>A whole number, usable both as an int and as an id (ulong; negative ids are refused).</summary>
         public WholeNumber Int(string name) => new(args.Integer(name), name, args._info.Name);

@@ -51,6 +51,8 @@ public static class CommandRegistryForms
         registry.Register(new CommandInfo(name, name, Describe(description, rollback, idempotent), parameters, result.Shape), handler);
 
     /// <summary>The async form: an async command is never undoable.</summary>
+    /// <remarks>Ranked below the sync form, so a handler that only returns null stays synchronous.</remarks>
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(-1)]
     public static void Register(this CommandRegistry registry, string name, string description,
         IReadOnlyList<CommandParameter> parameters, Json result, Func<CommandArgs, Task<JsonNode?>> handler,
         string? rollback = null, bool idempotent = false) =>
@@ -62,4 +64,10 @@ public static class CommandRegistryForms
 
     private static string Describe(string description, string? rollback, bool idempotent) =>
         description + (rollback is null ? "" : " Rollback: " + rollback + ".") + (idempotent ? " Repeating it changes nothing." : "");
+}
+
+public sealed partial record CommandInfo
+{
+    /// <summary>A command without parameters that returns nothing and is one Undo step.</summary>
+    public CommandInfo(string Name, string Title, string Description) : this(Name, Title, Description, []) { }
 }

@@ -73,12 +73,12 @@ public static partial class DawCommands
                 ? a.Id("trackId")
                 : (s.SelectedTrackId
                     ?? (s.SelectedClips.Count > 0
-                        ? s.SelectedClips[0].trackId
+                        ? s.SelectedClips[0].Track
                         : (s.Project.Tracks.FirstOrDefault()?.Id
                             ?? throw new ArgumentException("No track selected."))));
             ulong clipId = a.Has("clipId")
                 ? a.Id("clipId")
-                : s.SelectedClips.FirstOrDefault(c => c.trackId == trackId).clipId;
+                : s.SelectedClips.FirstOrDefault(c => c.Track == trackId).Clip;
             // When the requested track has no selected clip, FirstOrDefault yields a default tuple
             // whose clipId is 0, so the first selected clip overrides the chosen track as well as
             // the clip.
@@ -123,8 +123,8 @@ public static partial class DawCommands
         {
             return new JsonArray(s.SelectedClips.Select(k => (JsonNode)new JsonObject
             {
-                ["trackId"] = k.trackId,
-                ["clipId"] = k.clipId
+                ["trackId"] = k.Track,
+                ["clipId"] = k.Clip
             }).ToArray());
         });
         r.Register("daw.clip.setFadesMany", "Set fade-in/fade-out (beats, 0 = none) on the selected clips (or trackId+clipId of one)", a =>

@@ -244,7 +244,7 @@ public static partial class DawCommands
                 s.Controllers.AutoDetect = args.Boolean("enabled");
                 // Scan runs straight after the flag changes, so turning detection on or off takes
                 // effect now rather than at the next scan.
-                s.Controllers.Scan(resendHandshake: true);
+                s.Controllers.Scan(force: true);
                 return null;
             });
 
@@ -271,7 +271,7 @@ public static partial class DawCommands
                 allowInScripts: false),
             _ =>
             {
-                s.Controllers.Scan(resendHandshake: true);
+                s.Controllers.Scan(force: true);
                 return null;
             });
     }
@@ -300,7 +300,7 @@ public static partial class DawCommands
             // JSON null rather than left out.
             var device = a.Device();
             o["knobTrackId"] = device?.Track;
-            o["knobDeviceId"] = device?.DeviceId;
+            o["knobDeviceId"] = device?.Device;
         }
         return o;
     }
@@ -500,7 +500,7 @@ public static partial class DawCommands
                 [],
                 "[{id,title,parameters,scriptAllowed,remoteAllowed}]",
                 allowInScripts: false),
-            _ => r.Catalog());
+            _ => OperationCatalog(r));
 
         return r;
     }

@@ -43,4 +43,31 @@ public static partial class DawCommands
 
     /// <summary>A finite number rounded for reports; null otherwise.</summary>
     static JsonNode? N(double value) => double.IsFinite(value) ? Math.Round(value, 3) : null;
+
+    /// <summary>A command that answers with a true/false field.</summary>
+    static Json Bool() => new("{ boolean }");
+
+    /// <summary>A command that answers with a structured object, named for the reader.</summary>
+    static Json Rich(string shape) => new(shape);
+
+    /// <summary>The from..to of an edit: as given, else the time selection's.</summary>
+    static (double From, double To) ResolveRange(CommandArgs a, DawSession s)
+    {
+        double? from = a.OptionalNumber("from"), to = a.OptionalNumber("to");
+        if (s.TimeSelection is { } selection)
+        {
+            from ??= selection.From;
+            to ??= selection.To;
+        }
+        if (from is not { } start || to is not { } end)
+            throw new ArgumentException("Give from and to, or select a time range first.");
+        if (!(end > start)) throw new ArgumentException("to must be after from.");
+        return (start, end);
+    }
+
+    /// <summary>The LFO device a command names; no trackId means the master's chain (0).</summary>
+    static (ulong Track, ulong Device) LfoTarget(CommandArgs a) => (a.Has("trackId") ? a.Id("trackId") : 0, a.Id("deviceId"));
+
+    /// <summary>A measured value for a report: finite and rounded to 0.01, or null.</summary>
+    static JsonNode? Val(double? value) => value is double v && double.IsFinite(v) ? Math.Round(v, 2) : null;
 }
