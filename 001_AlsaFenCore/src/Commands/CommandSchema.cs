@@ -12,7 +12,8 @@ internal static class CommandParamTypes
         "number" or "double" or "float" => CommandParamType.Number,
         "boolean" or "bool" => CommandParamType.Boolean,
         "string" or "text" => CommandParamType.String,
-        "integer[]" or "int[]" or "uint64[]" or "ids" => CommandParamType.IntegerList,
+        "integer[]" or "int[]" or "uint64[]" or "ids" or "integerlist" => CommandParamType.IntegerList,
+        "json" => CommandParamType.Json,
         _ => CommandParamType.Json,
     };
 }
@@ -30,7 +31,22 @@ public sealed partial record CommandParameter
 /// <summary>The same declaration as <see cref="CommandParameter"/>'s title form, usable as <c>new Param(...)</c>.</summary>
 public sealed record Param(string Name, string Title, string Type = "integer", object? DefaultValue = null, string? Description = null)
 {
-    public static implicit operator CommandParameter(Param p) => new(p.Name, p.Title, p.Type, p.DefaultValue, p.Description);
+    /// <summary>Set by the typed form; otherwise a parameter is required when it has no default.</summary>
+    public bool? Required { get; init; }
+
+    /// <summary>The typed form: name, type, description and whether it is required.</summary>
+    public Param(string name, CommandParamType type, string description, bool required = true)
+        : this(name, description, type.ToString(), null, description) => Required = required;
+
+    public static implicit operator CommandParameter(Param p) =>
+        new CommandParameter(p.Name, p.Title, p.Type, p.DefaultValue, p.Description) with { Required = p.Required ?? p.DefaultValue is null };
+}
+
+/// <summary>Clamp as an extension, the form some command groups use ("x.Clamp(0, 1)").</summary>
+internal static class NumberClamp
+{
+    public static double Clamp(this double value, double min, double max) => Math.Clamp(value, min, max);
+    public static int Clamp(this int value, int min, int max) => Math.Clamp(value, min, max);
 }
 
 /// <summary>

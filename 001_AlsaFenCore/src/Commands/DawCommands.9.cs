@@ -100,8 +100,8 @@ public static partial class DawCommands
             }
             // Each point is a [time, value] pair; an empty array clears the lane. Points with
             // fewer than two elements throw while reading.
-            s.SetNoteExpression(_.Id("trackId"), _.Id("clipId"), _.Id("noteId"), _.String("lane"),
-                [.. a.Select(p => new[] { p![0]!.GetValue<double>(), p[1]!.GetValue<double>() })]);
+            s.SetNoteExpression(_.Id("trackId"), _.Id("clipId"), _.Integer("noteId"), ExpressionLane(_.String("lane")),
+                [.. a.Select(p => new ExpressionPoint(p![0]!.GetValue<double>(), p[1]!.GetValue<double>()))]);
             return null;
         });
         r.Register(new CommandInfo("note.setChance", "Set Note Chance", "Chance per note strike, Arrangement or Session.",

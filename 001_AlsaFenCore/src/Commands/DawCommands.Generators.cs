@@ -112,7 +112,7 @@ public static partial class DawCommands
 			_ => new JsonObject
 			{
 				["amount"] = s.Project.GrooveAmount,
-				["grooves"] = new JsonArray(s.Project.Grooves.Select(g => (JsonNode)Json(g)).ToArray()),
+				["grooves"] = new JsonArray(s.Project.Grooves.Select(g => (JsonNode)GrooveOut(g)).ToArray()),
 				["factory"] = new JsonArray(FactoryGrooves.All.Select(g => (JsonNode)g.Name).ToArray())
 			});
 
