@@ -19,3 +19,21 @@ public static partial class DawCommands
         _ => throw new ArgumentException("lane is pitch, slide or pressure."),
     };
 }
+
+public static partial class DawCommands
+{
+    /// <summary>A 0..1 score as a whole percentage; null when it could not be scored.</summary>
+    private static System.Text.Json.Nodes.JsonNode? ScoreValue(double? score) =>
+        score is double v && double.IsFinite(v) ? Math.Round(v * 100) : null;
+}
+
+/// <summary>JSON building helpers of the command groups.</summary>
+internal static class JsonObjectForms
+{
+    /// <summary>Adds the field only when it has a value.</summary>
+    public static System.Text.Json.Nodes.JsonObject WithOptional(this System.Text.Json.Nodes.JsonObject o, string name, System.Text.Json.Nodes.JsonNode? value)
+    {
+        if (value is not null) o[name] = value;
+        return o;
+    }
+}

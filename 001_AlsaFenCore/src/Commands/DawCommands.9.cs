@@ -44,12 +44,13 @@ public static partial class DawCommands
              Param("replace", CommandParamType.Boolean, "Remove the clip's notes first (default false).", false)],
             Result: "{ added, firstNoteId }"), _ =>
         {
-            (int, double, double, int?, double, int, byte)[] notes = _.Json("notes") is JsonArray arr
-                ? [.. arr.Select(n => (n![0]!.GetValue<int>(), n[1]!.GetValue<double>(), n[2]!.GetValue<double>(),
-                    n.AsArray().Count > 3 ? n[3]!.GetValue<int>() : (int?)null,
-                    n.AsArray().Count > 4 ? n[4]!.GetValue<double>() : 1.0, 0, (byte)0))]
+            AlsaFen.Core.Music.TextNote[] notes = _.Json("notes") is JsonArray arr
+                ? [.. arr.Select(n => new AlsaFen.Core.Music.TextNote(n![0]!.GetValue<int>(), n[1]!.GetValue<double>(), n[2]!.GetValue<double>(),
+                    n.AsArray().Count > 3 ? n[3]!.GetValue<int>() : 100,
+                    n.AsArray().Count > 4 ? n[4]!.GetValue<double>() : 1.0))]
                 : throw new ArgumentException("notes must be an array.");
-            ulong first = s.AddNotes(_.Id("trackId"), _.Id("clipId"), notes, Boolean(_, "replace"));
+            var ids = s.AddNotes(_.Id("trackId"), _.Id("clipId"), notes, Boolean(_, "replace"));
+            ulong first = ids.Count > 0 ? (ulong)ids[0] : 0;
             // added is the count of notes submitted, not a count read back. A first id of 0 is
             // reported as null.
             return new JsonObject { ["added"] = notes.Length, ["firstNoteId"] = first == 0 ? null : (long?)first };

@@ -136,8 +136,8 @@ public static partial class DawCommands {
       a => {
         // The id is validated first, so an unknown item fails before the state string is looked
         // at.
-        if (FinishLine.CheckOf(a.Id("id")) == null) {
-          throw new ArgumentException($"Unknown Finish Line item '{a.Id("id")}'.");
+        if (FinishLine.CheckOf(a.String("id")) == null) {
+          throw new ArgumentException($"Unknown Finish Line item '{a.String("id")}'.");
         }
 
         // The state is trimmed and lower-cased, so "notApplicable", "NotApplicable" and " clear "
@@ -148,14 +148,14 @@ public static partial class DawCommands {
             // default, to the session.
             var until = a.Has("until") ? ParseDay(a.String("until", "")) : (DateOnly?)null;
             var days = a.Has("days") ? a.Integer("days", 0) : (int?)null;
-            s.SnoozeFinishItem(a.Id("id"), until, days);
+            s.SetFinishItemState(a.String("id"), FinishMarkKind.Snoozed, until ?? (days is { } d ? s.Today.AddDays(d) : null));
             break;
           }
           case "notapplicable":
-            s.MarkFinishNotApplicable(a.Id("id"));
+            s.SetFinishItemState(a.String("id"), FinishMarkKind.NotApplicable);
             break;
           case "clear":
-            s.ClearFinishItemState(a.Id("id"));
+            s.SetFinishItemState(a.String("id"), null);
             break;
           default:
             throw new ArgumentException($"finish.setItemState: unknown state '{a.String("state", "")}'.");
@@ -176,7 +176,7 @@ public static partial class DawCommands {
       a => {
         // Clear wins over date and target. With clear set, any date or target given is ignored.
         if (a.Bool("clear", false)) {
-          s.ClearFinishDeadline();
+          s.SetFinishDeadline(null, null, clearDeadline: true);
         } else {
           // Date and target are each optional. A missing one is passed as null rather than as a
           // default value.
@@ -195,7 +195,7 @@ public static partial class DawCommands {
         Param("origin", ParamType.String, "Set by the call's path.", required: false),
       ],
       Result: "{ id, existing, fixDropped }", Undoable: true),
-      a => FinishToNotes(r, s, a.Id("id"), a.Origin));
+      a => FinishToNotes(r, s, a.String("id"), a.Has("origin") ? ParseOrigin(a.String("origin")) : AnnotationOrigin.Local));
   }
 
   /// <summary>yyyy-MM-dd, culture-invariant.</summary>
@@ -226,12 +226,12 @@ public static partial class DawCommands {
     var item = s.FinishStatus().Find(itemId);
     // Only failing, unknown or otherwise non-passing results can be noted. A passing item throws
     // instead of writing an empty reminder.
-    if (item.Result == FinishResult.Pass) {
+    if (item.Result == FinishState.Pass) {
       throw new ArgumentException($"{item.Title}: it passes, nothing to note.");
     }
     // The text is cleaned before the duplicate lookup so that it compares equal to the text stored
     // on earlier notes.
-    var text = DawSession.CleanText($"{item.Title}: {item.Reason}");
+    var text = DawSession.CleanText($"{item.Title}: {item.Reason}", Annotation.MaxText);
 
     // Only an open note by the Finish Line author with the same cleaned text counts as a
     // duplicate, so writing the same item twice returns the existing note with existing true and
@@ -261,7 +261,7 @@ public static partial class DawCommands {
     // longer resolves is dropped, so the note is placed at its beat without a track rather than
     // failing.
     var id = s.AddAnnotation(new Annotation(0, text) {
-      Label = item.Check.Blocker || item.Stage == FinishStage.Master ? AnnotationLabel.Issue : AnnotationLabel.Review,
+      Label = item.Check.Blocker || item.Stage == FinishStage.Master ? AnnotationLabel.Blocker : AnnotationLabel.Todo,
       Author = FinishAuthor,
       Origin = origin,
       Start = item.Beat,
