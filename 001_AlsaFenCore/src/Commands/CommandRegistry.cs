@@ -274,12 +274,16 @@ public sealed class CommandArgs
         public string Text(string name) => args.String(name);
         public IReadOnlyList<int>? IntegerList(string name) => args.IntegerList(name);
         public bool Bool(string name, bool fallback = false) => args.Boolean(name, fallback);
-        public IReadOnlyList<double>? Numbers(string name) => args.Json(name) switch
+        public IReadOnlyList<double>? Numbers(string name)
         {
-            null => null,
-            System.Text.Json.Nodes.JsonArray array => array.Select(n => args.NumberOf(n!, name)).ToList(),
-            var other => [args.NumberOf(other, name)],
-        };
+            var source = args;
+            return source.Json(name) switch
+            {
+                null => null,
+                System.Text.Json.Nodes.JsonArray array => array.Select(n => source.NumberOf(n!, name)).ToList(),
+                var other => [source.NumberOf(other, name)],
+            };
+        }
     }
 
     /// <summary>Raw JSON value of a json-typed parameter, or null when omitted.</summary>

@@ -84,6 +84,7 @@ public static class CommandRegistryForms
 
 public sealed partial record CommandInfo
 {
-    /// <summary>A command without parameters that returns nothing and is one Undo step.</summary>
-    public CommandInfo(string Name, string Title, string Description) : this(Name, Title, Description, []) { }
+    /// <summary>A command without parameters; by default it returns nothing and is one Undo step.</summary>
+    public CommandInfo(string Name, string Title, string Description, string Result = "null", bool Undoable = true)
+        : this(Name, Title, Description, [], Result, Undoable) { }
 }

@@ -61,14 +61,14 @@ public static partial class DawCommands
         r.Register(new("music.scales", "Musical Scales", "Names of supported scales.", [], Result: "[string]"), _ => new JsonArray(Enum.GetNames<MusicalScaleKind>().Select(n => (JsonNode)JsonValue.Create(char.ToLowerInvariant(n[0]) + n[1..])!).ToArray()));
         r.Register(new("music.chords", "Chord Types", "Names of supported chord voicings.", [], Result: "[string]"), _ => new JsonArray(Chords.Keys.Select(n => (JsonNode)JsonValue.Create(n)!).ToArray()));
         r.Register(new("music.scale", "Scale Notes", "One ascending octave, starting at a MIDI root; no repeated octave note.",
-            [Param("root", CommandParamType.Integer, "MIDI root 0..127.", true), Param("kind", CommandParamType.String, "Scale name; default major.")], ReturnType: "[pitch]"),
+            [Param("root", CommandParamType.Integer, "MIDI root 0..127.", true), Param("kind", CommandParamType.String, "Scale name; default major.")], Result: "[pitch]"),
             a => { var root = Pitch(a.Integer("root")); var kind = ScaleKind(a.String("kind", "major")); return Pitches(root, Enumerable.Range(0, 12).Where(step => MusicalScale.Contains(root + step, root, kind))); });
         r.Register(new("music.chord", "Chord Notes", "Root-position chord pitches; errors if a note exceeds MIDI range.",
             [Param("root", CommandParamType.Integer, "MIDI root 0..127.", true), Param("kind", CommandParamType.String, "Chord type; default major.")], Result: "[pitch]"),
             a => { var root = Pitch(a.Integer("root")); return Chords.TryGetValue(a.String("kind", "major"), out var chord) ? Pitches(root, chord) : throw new ArgumentException("Unknown chord type."); });
         r.Register(new("music.snap", "Snap Pitch to Scale", "Nearest in-scale MIDI note; ties choose the lower pitch.",
             [Param("pitch", CommandParamType.Integer, "MIDI pitch.", true), Param("root", CommandParamType.Integer, "Root pitch class or MIDI root.", true), Param("kind", CommandParamType.String, "Scale name; default major.")],
-            ReturnType: "pitch"), a => JsonValue.Create(MusicalScale.Snap(Pitch(a.Integer("pitch")), Pitch(a.Integer("root")), ScaleKind(a.String("kind", "major")))));
+            Result: "pitch"), a => JsonValue.Create(MusicalScale.Snap(Pitch(a.Integer("pitch")), Pitch(a.Integer("root")), ScaleKind(a.String("kind", "major")))));
         r.Register(new("music.euclidean", "Euclidean Rhythm", "Evenly distribute pulses over steps, starting with a pulse; rotation shifts right.",
             [Param("steps", CommandParamType.Integer, "Steps 1..1024.", true), Param("pulses", CommandParamType.Integer, "Pulses 0..steps.", true), Param("rotation", CommandParamType.Integer, "Rotation in steps; default 0.")],
             Result: "[boolean]"), a =>

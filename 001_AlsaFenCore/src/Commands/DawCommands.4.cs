@@ -237,8 +237,7 @@ public static partial class DawCommands
         r.Register(
             new("controller.setAutoDetect", "Auto-Detect Controllers",
                 "Detect APC40 / APC40 mkII by MIDI port name; off releases the ports and turns the LEDs off.",
-                [Param("enabled", CommandParamType.Boolean, "Enabled.")],
-                allowInScripts: false),
+                [Param("enabled", CommandParamType.Boolean, "Enabled.")]) { AllowInScripts = false },
             args =>
             {
                 s.Controllers.AutoDetect = args.Boolean("enabled");
@@ -267,8 +266,7 @@ public static partial class DawCommands
 
         r.Register(
             new("controller.rescan", "Rescan Controllers",
-                "Look for controllers now and resend the handshake/LEDs of a reconnected one.",
-                allowInScripts: false),
+                "Look for controllers now and resend the handshake/LEDs of a reconnected one.") { AllowInScripts = false },
             _ =>
             {
                 s.Controllers.Scan(force: true);
@@ -498,8 +496,7 @@ public static partial class DawCommands
             new("operation.catalog", "Operation IDs",
                 "All stable operation IDs, typed parameters and capabilities.",
                 [],
-                "[{id,title,parameters,scriptAllowed,remoteAllowed}]",
-                allowInScripts: false),
+                "[{id,title,parameters,scriptAllowed,remoteAllowed}]") { AllowInScripts = false },
             _ => OperationCatalog(r));
 
         return r;

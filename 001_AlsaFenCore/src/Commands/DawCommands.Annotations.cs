@@ -62,4 +62,23 @@ public static partial class DawCommands
 
     /// <summary>The VariAudio segments a command names ("segmentIds"); null means all.</summary>
     private static IReadOnlyCollection<int>? GetVariAudioSegmentIds(CommandArgs.ParameterReader p) => p.IntegerList("segmentIds");
+
+    /// <summary>An audio clip's hitpoints with the detection settings they were found with.</summary>
+    private static JsonObject HitpointsJson(DawSession s, ulong trackId, ulong clipId)
+    {
+        var clip = s.Project.FindTrack(trackId)?.FindClip(clipId) as AudioClipModel
+            ?? throw new ArgumentException("This operation needs an audio clip.");
+        return new JsonObject
+        {
+            ["sensitivity"] = clip.HitpointSensitivity,
+            ["grid"] = clip.HitpointGrid,
+            ["hitpoints"] = new JsonArray([.. s.Hitpoints(trackId, clipId).Select(h => (JsonNode?)new JsonObject
+            {
+                ["seconds"] = Math.Round(h.Seconds, 4),
+                ["beat"] = Math.Round(h.Beat, 4),
+                ["manual"] = h.Manual,
+                ["levelDb"] = double.IsFinite(h.LevelDb) ? Math.Round(h.LevelDb, 1) : null,
+            })]),
+        };
+    }
 }

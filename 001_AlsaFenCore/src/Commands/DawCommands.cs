@@ -204,7 +204,7 @@ public static partial class DawCommands
         var clipParams = new[] { TrackIdParam, ClipIdParam };
         r.Register(new CommandInfo("hitpoints.list", "List Hitpoints", "Hitpoints of an audio clip after the sensitivity and grid filters, plus manual ones.",
             clipParams, "{ sensitivity, grid, hitpoints: [{ seconds, beat, manual, levelDb }] }", Undoable: false),
-            a => s.Hitpoints(a.Params.Int("trackId"), a.Params.Int("clipId")));
+            a => HitpointsJson(s, a.Id("trackId"), a.Id("clipId")));
         r.Register(new CommandInfo("hitpoints.setDetection", "Set Hitpoint Threshold", "Hitpoint sensitivity (0 — only the strongest attacks, 1 — all) and the grid filter (0 — all, otherwise beats, e.g. 0.25 = 1/16).",
             [.. clipParams, Param("sensitivity", CommandParamType.Number, "0..1.", true),
                 Param("grid", CommandParamType.Number, "0 or 1/32..4 beats.", false)]),
