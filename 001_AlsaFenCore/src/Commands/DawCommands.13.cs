@@ -19,14 +19,14 @@ public static partial class DawCommands
 			_ =>
 			{
 				// manual: true marks this as a scan the user asked for, unlike background scans.
-				s.ScanKeyStep(manual: true);
+				s.ScanKeyStep(force: true);
 				return KeyStepStatus(s);
 			});
 		r.Register(new CommandInfo("keystep.setEnabled", "KeyStep Integration",
 				"Turn the KeyStep integration on or off (off releases its port).",
 				new[] { Param("enabled", CommandParamType.Boolean, "Enabled.", true) }, "null")
 			{ AllowInScripts = false },
-			a => { s.KeyStep.Enabled = a.Boolean("enabled"); s.ScanKeyStep(manual: true); return KeyStepStatus(s); });
+			a => { s.KeyStep.Enabled = a.Boolean("enabled"); s.ScanKeyStep(force: true); return KeyStepStatus(s); });
 		r.Register(new CommandInfo("keystep.setSync", "KeyStep Sync",
 				"MIDI Clock between the DAW and the KeyStep: off, lead (the DAW sends clock, Start/Stop and "
 					+ "Song Position to the KeyStep) or follow (the DAW takes the tempo from the KeyStep's clock). "
