@@ -243,7 +243,7 @@ public static class ActionMacroRunner
         {
             for (int i = 0; i < prepared.Count; i++)
             {
-                progress?.Invoke(new(i + 1, prepared.Count, prepared[i].OperationId));
+                progress?.Invoke(new(i + 1, prepared.Count, prepared[i].OperationId, registry.IsAsync(prepared[i].OperationId)));
                 var rawArgs = ActionMacroResults.Resolve(prepared[i].Arguments, i + 1, results);
                 resultChars += rawArgs.ToJsonString().Length + prepared[i].OperationId.Length;
                 if (resultChars > MacroExecutionLimit.MaximumSerializedCharacters)
@@ -295,7 +295,7 @@ public static class ActionMacroRunner
                         if (!binding.TryAdd(key2, current)) current = binding[key2];
                         // The project ID is written into the arguments so the owning registry sees
                         // an explicit target; the session name is used when the project has no ID.
-                        rawArgs!["project"] = key2.ProjectId ?? key2.Name;
+                        rawArgs!["project"] = project.ProjectId ?? key2.ProjectName;
                         prepared[i] = new(prepared[i].OperationId, rawArgs);
                     }
                 }

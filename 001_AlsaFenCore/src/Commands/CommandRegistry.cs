@@ -49,6 +49,26 @@ public sealed class CommandRegistry(DawSession session)
         return Execute(name, args);
     }
 
+    /// <summary>Names registered in the short, schema-less form (see <see cref="RegisterRaw"/>).</summary>
+    private readonly HashSet<string> _raw = new(StringComparer.Ordinal);
+
+    /// <summary>Registers a command in the short form, without a versioned parameter schema.</summary>
+    public void RegisterRaw(CommandInfo info, Func<CommandArgs, JsonNode?> handler)
+    {
+        Register(info, handler);
+        _raw.Add(info.Name);
+    }
+
+    /// <summary>The command when it was registered in the short form; null otherwise.</summary>
+    public CommandInfo? FindRaw(string name) => _raw.Contains(name) ? Find(name) : null;
+
+    /// <summary>Runs a command (sync or async) and gives its result, stopping the wait on cancellation.</summary>
+    public async Task<T> InvokeAsync<T>(string name, JsonObject args, CancellationToken cancellationToken = default) where T : JsonNode?
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return (T)(await ExecuteAsync(name, args).WaitAsync(cancellationToken).ConfigureAwait(false))!;
+    }
+
     public IEnumerable<CommandInfo> Commands => _commands.Values.Select(c => c.Info).Concat(_asyncCommands.Values.Select(c => c.Info)).OrderBy(c => c.Name, StringComparer.Ordinal);
 
     public void Register(CommandInfo info, Func<CommandArgs, JsonNode?> handler)

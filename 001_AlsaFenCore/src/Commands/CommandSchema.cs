@@ -87,4 +87,15 @@ public sealed partial record CommandInfo
     /// <summary>A command without parameters; by default it returns nothing and is one Undo step.</summary>
     public CommandInfo(string Name, string Title, string Description, string Result = "null", bool Undoable = true)
         : this(Name, Title, Description, [], Result, Undoable) { }
+
+    /// <summary>The selection token ($clipId or $trackId, without the $) a macro step projects onto.</summary>
+    public string? ProjectionKey =>
+        Parameters.Any(p => p.Name == "clipId") ? "clipId" : Parameters.Any(p => p.Name == "trackId") ? "trackId" : null;
+}
+
+/// <summary>Limits of one action macro run.</summary>
+public static class MacroExecutionLimit
+{
+    /// <summary>Expanded step arguments, summed over the run.</summary>
+    public const int MaximumSerializedCharacters = 256 * 1024;
 }

@@ -12,5 +12,5 @@ public sealed class DawCommandRegistry(CommandRegistry registry)
     public CommandRegistry Registry => registry;
 
     public void Register(string name, string description, Func<CommandArgs, JsonNode?> handler) =>
-        registry.Register(new CommandInfo(name, name, description, []), handler);
+        registry.RegisterRaw(new CommandInfo(name, name, description, []), handler);
 }
