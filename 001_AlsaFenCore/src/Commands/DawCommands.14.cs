@@ -287,7 +287,7 @@ public static partial class DawCommands
         transition is null ? null : new JsonObject
         {
             ["style"] = LiveTransitions.Name(transition.Style),
-            ["bars"] = transition.Style == LiveTransitionStyle.Off ? null : LiveTransitions.Bars(transition, beatsPerBar),
+            ["bars"] = transition.Style == SceneTransitionStyle.Off ? null : LiveTransitions.Bars(transition, beatsPerBar),
         };
 
     /// <summary>The pending transition as JSON, null when none.</summary>
@@ -328,7 +328,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("looper.state", "Looper State",
             "The Looper's state (empty, stopped, recording, playing, overdubbing), the state waiting for the grid, the loop's length in seconds and beats, the playhead (0…1), whether Undo or Redo is available and the playback rate.",
             [TrackIdParam, deviceParam],
-            "{ state, waiting, seconds, beats, position, undo, rate }",
+            "{ state, waiting, beats, position, beat, layers, nextLayerBeat }",
             Undoable: false),
             a =>
             {
@@ -339,12 +339,12 @@ public static partial class DawCommands
                 return new JsonObject
                 {
                     ["state"] = status.State.ToString().ToLowerInvariant(),
-                    ["waiting"] = status.Waiting?.ToString().ToLowerInvariant(),
-                    ["seconds"] = status.Seconds,
+                    ["waiting"] = status.Pending?.ToString().ToLowerInvariant(),
                     ["beats"] = status.Beats,
-                    ["position"] = status.Position,
-                    ["undo"] = status.Undo switch { 1 => "undo", 2 => "redo", _ => "none" },
-                    ["rate"] = status.Rate,
+                    ["position"] = status.Progress,
+                    ["beat"] = status.Beat,
+                    ["layers"] = status.Layers,
+                    ["nextLayerBeat"] = status.NextLayerBeat,
                 };
             });
         r.RegisterAsync(new CommandInfo("looper.toClip", "Looper to Clip",
