@@ -25,3 +25,11 @@ public static partial class DawCommands
         ["maxShortTerm"] = ReadingJson(readings[block + LoudnessMeterLayout.MaxShortTerm]),
     };
 }
+
+public static partial class DawCommands
+{
+    /// <summary>The module ids of a modular command ("moduleIds": a JSON array of whole numbers).</summary>
+    private static IReadOnlyList<int> IntList(CommandArgs a) => a.Json("moduleIds") is JsonArray ids
+        ? [.. ids.Select(n => (int)a.NumberOf(n!, "moduleIds") is var id && id == a.NumberOf(n!, "moduleIds") ? id : throw new ArgumentException("moduleIds holds whole numbers."))]
+        : throw new ArgumentException("moduleIds must be an array of module ids.");
+}

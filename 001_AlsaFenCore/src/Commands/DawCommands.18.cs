@@ -486,7 +486,7 @@ public static partial class DawCommands
             "{ converted, modules, created, approximate: { type: reason }, skipped: { type: count }, summary }",
             true)
             { AllowInScripts = false },
-            a => ImportPatch(s.ImportNordModularPatch(a.Id("trackId"), a.Id("deviceId"), a.String("path"))));
+            a => NordModularResult(s.ImportNordModularPatch(a.Id("trackId"), a.Id("deviceId"), a.String("path"))));
         // The G2 command goes through the same session import call as the G1 command. The reply is
         // built by ImportPatch in the same shape.
         r.Register(new CommandInfo(
@@ -497,7 +497,7 @@ public static partial class DawCommands
             "{ converted, modules, created, approximate: { type: reason }, skipped: { type: count }, summary }",
             true)
             { AllowInScripts = false },
-            a => ImportPatch(s.ImportNordModularPatch(a.Id("trackId"), a.Id("deviceId"), a.String("path"))));
+            a => NordModularResult(s.ImportNordModularPatch(a.Id("trackId"), a.Id("deviceId"), a.String("path"))));
 
         // modular.modules — the module catalog: type, name, category, ports, parameters.
         r.Register(new CommandInfo(
