@@ -65,11 +65,11 @@ public static partial class DawCommands
             // ArgumentException instead of being quietly left out of the filter.
             var label = a.Params.Has("label") ? ParseLabel(a.Params.Str("label")!) : (AnnotationLabel?)null;
             var status = a.Params.Has("status") ? ParseStatus(a.Params.Str("status")!) : (AnnotationStatus?)null;
-            var track = a.Params.Has("trackId") ? a.Params.Int("trackId") : (int?)null;
+            var track = a.Params.Has("trackId") ? a.Id("trackId") : (ulong?)null;
             // Only a real track id is checked: FindTrack is called for its throw on an unknown id,
             // and 0 (the master) is let through because it names no track in the list.
-            if (track is not (null or 0))
-                _ = s.FindTrack((int)track!);
+            if (track is not (null or 0UL) && s.Project.FindTrack(track.Value) is null)
+                throw new ArgumentException($"Unknown track id {track}.");
             var open = 0;
             var shown = new JsonArray();
             foreach (var n in now)
@@ -105,11 +105,10 @@ public static partial class DawCommands
             // Begin and End bracket the session call so the whole edit is one Undo step. If
             // AddAnnotation throws, EndUndoStep is never reached, so how an open step gets closed
             // is left to the session.
-            s.BeginUndoStep(s.Undo.CommandName("notes.add"));
             // The same place fields and parsers serve both add and update, so add and edit always
-            // read and check start, length, trackId and deviceId the same way.
-            var id = s.AddAnnotation(a.Params.Text("text"), ReadAnnotationFields(a.Params));
-            s.EndUndoStep();
+            // read and check start, length, trackId and deviceId the same way. The registry makes
+            // the call one Undo step.
+            var id = s.AddAnnotation(NewAnnotation(r, a));
             return new JsonObject { ["id"] = id };
         });
 
@@ -126,9 +125,7 @@ public static partial class DawCommands
                 Param("clearDevice", CommandParamType.Boolean, "No device.", false),
             ]), a =>
         {
-            s.BeginUndoStep(s.Undo.CommandName("notes.update"));
-            s.UpdateAnnotation(a.Params.Int("id"), ReadAnnotationFields(a.Params));
-            s.EndUndoStep();
+            s.EditAnnotation(a.Id("id"), AnnotationEditOf(a));
             return null;
         });
 
@@ -136,20 +133,14 @@ public static partial class DawCommands
             "Mark a note done or open it again (Done does not run its Fix). One Undo step.",
             [Param("id", CommandParamType.Integer, "Note id.", true), Param("status", CommandParamType.String, "open or done.", true)]), a =>
         {
-            s.BeginUndoStep(s.Undo.CommandName("notes.setStatus"));
-            // The status is parsed inside the open Undo step, so a bad status throws after
-            // BeginUndoStep has already been called.
-            s.SetAnnotationStatus(a.Params.Int("id"), ParseStatus(a.Params.Text("status")));
-            s.EndUndoStep();
+            s.SetAnnotationStatus(a.Id("id"), ParseStatus(a.Params.Text("status")));
             return null;
         });
 
         r.Register(new CommandInfo("notes.remove", "Remove Project Note", "Remove a note. One Undo step.",
             [Param("id", CommandParamType.Integer, "Note id.", true)]), a =>
         {
-            s.BeginUndoStep(s.Undo.CommandName("notes.remove"));
-            s.RemoveAnnotation(a.Params.Int("id"));
-            s.EndUndoStep();
+            s.RemoveAnnotation(a.Id("id"));
             return null;
         });
     }
@@ -213,7 +204,7 @@ public static partial class DawCommands
         var clipParams = new[] { TrackIdParam, ClipIdParam };
         r.Register(new CommandInfo("hitpoints.list", "List Hitpoints", "Hitpoints of an audio clip after the sensitivity and grid filters, plus manual ones.",
             clipParams, "{ sensitivity, grid, hitpoints: [{ seconds, beat, manual, levelDb }] }", Undoable: false),
-            a => s.Hitpoints(a.Params.Int("trackId"), a.Params.Int("clipId")));
+            a => HitpointsJson(s, a.Id("trackId"), a.Id("clipId")));
         r.Register(new CommandInfo("hitpoints.setDetection", "Set Hitpoint Threshold", "Hitpoint sensitivity (0 — only the strongest attacks, 1 — all) and the grid filter (0 — all, otherwise beats, e.g. 0.25 = 1/16).",
             [.. clipParams, Param("sensitivity", CommandParamType.Number, "0..1.", true),
                 Param("grid", CommandParamType.Number, "0 or 1/32..4 beats.", false)]),
@@ -250,29 +241,29 @@ public static partial class DawCommands
                 Param("values", CommandParamType.Json, "Sample values, -4..4 (1 = 0 dBFS).", true)]),
             a => { s.DrawWaveform(a.Params.Int("trackId"), a.Params.Int("clipId"), a.Params.Int("channel"), a.Params.Int("frame"), a.Params.Numbers("values").Select(v => (float)v).ToArray()); return null; });
         r.Register(new CommandInfo("clip.restoreOriginalAudio", "Restore Original Audio", "Remove all samples drawn with the pencil from an audio clip.", clipParams),
-            a => { s.RestoreOriginalAudio(a.Params.Int("trackId"), a.Params.Int("clipId")); return null; });
+            a => { s.ClearWaveformEdits(a.Params.Int("trackId"), a.Params.Int("clipId")); return null; });
 
         // Commands for VariAudio operations
         r.Register(new CommandInfo("clip.setVariAudio", "Set VariAudio", "Enable or disable VariAudio pitch editing on an audio clip.",
             [.. clipParams, Param("enabled", CommandParamType.Boolean, "True to enable VariAudio, false to disable.", true)]),
-            a => { s.SetVariAudio(a.Params.Int("trackId"), a.Params.Int("clipId"), a.Params.Bool("enabled")); return null; });
+            a => { s.SetVariAudioEnabled(a.Params.Int("trackId"), a.Params.Int("clipId"), a.Params.Bool("enabled")); return null; });
         // segmentIds is shared by the VariAudio commands. When segmentId is also given, both sets
         // are used, and leaving both out means every segment.
         var segmentIdParam = Param("segmentIds", CommandParamType.IntegerList, "Optional segment IDs (the selected notes); with segmentId — both; omit both for all.", false);
         r.Register(new CommandInfo("clip.quantizePitch", "Quantize Pitch", "Snap VariAudio note segments to the nearest semitone, or to the project scale when Scale Mode is on.",
             [.. clipParams, Param("segmentId", CommandParamType.Integer, "Optional segment ID to quantize; omits for all.", false), segmentIdParam]),
-            a => { var segId = a.Params.Has("segmentId") ? a.Params.Int("segmentId") : 0; s.QuantizePitch(a.Params.Int("trackId"), a.Params.Int("clipId"), segId, GetVariAudioSegmentIds(a.Params)); return null; });
+            a => { var segId = a.Params.Has("segmentId") ? (int?)a.Params.Int("segmentId") : null; s.QuantizeVariAudioPitch(a.Params.Int("trackId"), a.Params.Int("clipId"), segId, GetVariAudioSegmentIds(a.Params)); return null; });
         r.Register(new CommandInfo("clip.straightenPitch", "Straighten Pitch", "Flatten vibrato / micro-pitch variations in VariAudio note segments.",
             [.. clipParams, Param("amount", CommandParamType.Number, "Straighten amount 0..1, default 1.0.", false),
                 Param("segmentId", CommandParamType.Integer, "Optional segment ID; omits for all.", false), segmentIdParam]),
-            a => { var amount = a.Params.Has("amount") ? a.Params.Num("amount") : 1.0; var segId = a.Params.Has("segmentId") ? a.Params.Int("segmentId") : 0; s.StraightenPitch(a.Params.Int("trackId"), a.Params.Int("clipId"), amount, segId, GetVariAudioSegmentIds(a.Params)); return null; });
+            a => { var amount = a.Params.Has("amount") ? a.Params.Num("amount") : 1.0; var segId = a.Params.Has("segmentId") ? (int?)a.Params.Int("segmentId") : null; s.StraightenVariAudioPitch(a.Params.Int("trackId"), a.Params.Int("clipId"), amount, segId, GetVariAudioSegmentIds(a.Params)); return null; });
         r.Register(new CommandInfo("clip.resetVariAudio", "Reset VariAudio", "Reset all VariAudio pitch offsets and straightening to zero.",
             [.. clipParams, Param("segmentId", CommandParamType.Integer, "Optional segment ID; omits for all.", false), segmentIdParam]),
-            a => { var segId = a.Params.Has("segmentId") ? a.Params.Int("segmentId") : 0; s.ResetVariAudio(a.Params.Int("trackId"), a.Params.Int("clipId"), segId, GetVariAudioSegmentIds(a.Params)); return null; });
+            a => { var segId = a.Params.Has("segmentId") ? (int?)a.Params.Int("segmentId") : null; s.ResetVariAudio(a.Params.Int("trackId"), a.Params.Int("clipId"), segId, GetVariAudioSegmentIds(a.Params)); return null; });
         r.Register(new CommandInfo("clip.transposeVariAudio", "Transpose VariAudio Notes", "Move the target pitch of VariAudio notes by semitones; snapped, each lands on the nearest semitone.",
             [.. clipParams, Param("semitones", CommandParamType.Number, "Semitones to move (fractions for cents).", true), segmentIdParam,
                 Param("snap", CommandParamType.Boolean, "Snap each target pitch to the nearest semitone, default true.", false)]),
-            a => { var snap = !a.Params.Has("snap") || a.Params.Bool("snap"); s.TransposeVariAudio(a.Params.Int("trackId"), a.Params.Int("clipId"), a.Params.Num("semitones"), GetVariAudioSegmentIds(a.Params), snap); return null; });
+            a => { var snap = !a.Params.Has("snap") || a.Params.Bool("snap"); s.TransposeVariAudioNotes(a.Params.Int("trackId"), a.Params.Int("clipId"), a.Params.Num("semitones"), GetVariAudioSegmentIds(a.Params), snap); return null; });
         r.Register(new CommandInfo("clip.variAudioToMidi", "Extract MIDI from VariAudio", "Export VariAudio note segments to a new MIDI track.",
             clipParams, "{ trackId, clipId }"), a => { var (track, clip) = s.VariAudioToMidi(a.Params.Int("trackId"), a.Params.Int("clipId")); return new JsonObject { ["trackId"] = track, ["clipId"] = clip }; });
     }
