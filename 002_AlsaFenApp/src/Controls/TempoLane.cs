@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core.Model;
+using AlsaFen.App.Infrastructure;
 
 namespace AlsaFen.App.Controls;
 

@@ -11,6 +11,7 @@ using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
 using AlsaFen.Core.Model;
 using System.Globalization;
+using AlsaFen.App.Infrastructure;
 
 namespace AlsaFen.App.Views;
 
