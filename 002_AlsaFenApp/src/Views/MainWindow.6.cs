@@ -13,5 +13,5 @@ namespace AlsaFen.App.Views;
 public partial class MainWindow : Window
 {
     // Menu tree model: label + a command id, an action or a submenu.
-    private sealed record MenuNode(string Header, string? CommandId, Action? Action, MenuNode[]? Children);
+    private sealed record MenuNode(string Header, string? CommandId, Action? Action, MenuNode[]? Children = null);
 }
