@@ -224,7 +224,7 @@ public partial class MainWindow : Window
 
         internal void ImportLogic()
         {
-            window!.ImportLogicAsync();
+            window!.ImportLogicProjectAsync(null, false);
         }
 
         internal void ImportBitwig()
@@ -512,7 +512,7 @@ public partial class MainWindow : Window
             // as null, so the note is not bound to a track.
             NotesWindow.AddHereAsync(window!.HostWindow, vm!,
                 beat: vm.Session.GetTransportState().Beat,
-                trackId: vm.Session.SelectedTrackId is { } selectedId and not 0 ? selectedId : null);
+                trackId: vm.Session.SelectedTrackId is { } selectedId and not 0 ? selectedId : null, deviceId: null);
         }
 
         internal void ConvertToSampler()
@@ -812,7 +812,7 @@ public partial class MainWindow : Window
         internal void ExplainMasterChain()
         {
             ExplainChainWindow.ShowFor(window!.HostWindow, vm!,
-                trackId: vm.Session.SelectedTrackId.GetValueOrDefault(), master: true);
+                trackId: vm.Session.SelectedTrackId.GetValueOrDefault(), explain: true);
         }
 
         internal void ToggleMixerWindow()
@@ -976,7 +976,7 @@ public partial class MainWindow : Window
 
         internal void MarkGood()
         {
-            vm!.MarkAuditionedTransition(TransitionReview.Good);
+            vm!.MarkAuditionedTransition(TransitionReview.Ok);
         }
 
         internal void MarkWeak()
