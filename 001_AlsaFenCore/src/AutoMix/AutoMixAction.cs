@@ -1,8 +1,5 @@
 namespace AlsaFen.Core.AutoMix;
 
-/// <summary>A single edit the plan will apply to a track.</summary>
-public abstract record AutoMixAction(ulong TrackId);
-
 /// <summary>
 /// Set a stem's fader to exactly <paramref name="Db"/>.
 /// </summary>
@@ -17,8 +14,8 @@ public sealed record AutoMixOffsetVolume(ulong TrackId, double Db) : AutoMixActi
 /// </summary>
 public sealed record AutoMixSetPlace(
     ulong TrackId,
-    double? Azimuth,
-    double? Distance,
-    double? Height,
-    double? Width,
+    double? Azimuth = null,
+    double? Distance = null,
+    double? Height = null,
+    double? Width = null,
     double? Room = null) : AutoMixAction(TrackId);
