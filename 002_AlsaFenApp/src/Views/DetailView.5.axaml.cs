@@ -117,7 +117,7 @@ public partial class DetailView : UserControl
         self.VariAudioStraightenButton.Click += (_, _) => vm.AudioEditor.StraightenVariAudioPitch();
         self.VariAudioMidiButton.Click += (_, _) => vm.AudioEditor.VariAudioToMidi();
         self.VariAudioResetButton.Click += (_, _) => vm.AudioEditor.ResetVariAudio();
-        self.RmsBox.ValueChanged += (_, args) => vm.RmsTargetDb = args.Value;
+        self.RmsBox.ValueChanging += (_, args) => vm.RmsTargetDb = args.Value;
         // An index of -1 (cleared selection) is ignored; any other index is cast straight to the
         // enum, so item order must match the enum order.
         self.MidiScopeBox.SelectionChanged += (_, _) => { if (self.MidiScopeBox.SelectedIndex >= 0) vm.Editor.Scope = (MidiEditScope)self.MidiScopeBox.SelectedIndex; };
