@@ -308,7 +308,7 @@ public sealed partial class ArrangementLanes : Control
 
 		// Take keyboard focus for the editing gesture.
 		Focus();
-		track.Click();
+		track.Click(false, false);
 		if (hitPoint >= 0 && NumericEntry.IsCommandClick(e) && track.ShownLane is { } commandedLane && hitPoint < commandedLane.Points.Count)
 		{
 			OpenAutomationFields(track, commandedLane.Points[hitPoint], hitPoint, pos);

@@ -154,7 +154,7 @@ public sealed partial class ArrangementLanes : Control
                 NumericEntry.Open(this, new NumericField(gainClip.GainDb.ToString("0.0",
                     System.Globalization.CultureInfo.InvariantCulture), NumericInput.Decibels,
                     v => ClipGainNumericPreview?.Invoke(track, gainClip, v),
-                    "Clip Volume"), anchor: new Rect(handle.Center.X - 36, handle.Y, 72, 20));
+                    "Clip Volume"), at: new Rect(handle.Center.X - 36, handle.Y, 72, 20));
                 e.Handled = true;
                 return true;
             }
@@ -322,9 +322,9 @@ public sealed partial class ArrangementLanes : Control
                 var clipRight = state.X(clip.End);
                 // The trim zones are 5 px at each edge. The end is tested first, so on clips
                 // narrower than 10 px the press trims the end.
-                _drag = rangeToggle ? DragMode.BreakRange
+                _drag = rangeToggle ? DragMode.Slip
                     : Math.Abs(p.X - clipRight) <= 5
-                    ? DragMode.TrimEnd
+                    ? DragMode.ResizeEnd
                     : Math.Abs(p.X - clipLeft) <= 5 ? DragMode.TrimStart : DragMode.Move;
                 // The press is kept so a drag can hand off to the library.
                 _libraryPress = e;

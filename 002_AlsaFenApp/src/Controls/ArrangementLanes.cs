@@ -189,7 +189,7 @@ public sealed partial class ArrangementLanes : Control
             DrawClip(context, state, dragTrack, dragged is AudioClipModel { } au
                         ? _drag switch
                         {
-                            DragMode.Slip => au.Slip(_previewSlip, state.Tempo),
+                            DragMode.Slip => au.Slip(_previewSlip, state.Tempo, null),
                             DragMode.Pitch => au.WithPitch(_previewPitch),
                             _ => au,
                         }
@@ -245,7 +245,7 @@ public sealed partial class ArrangementLanes : Control
                 iconEstimate += 11;
             }
             var title = DrawingCache.ClipTitle(clip.Name, rect.Right - 3 - iconEstimate,
-                strokeOverFill: palette is not null);
+                light: palette is not null);
             context.DrawText(title, new Point(iconEstimate, headerRect.Center.Y - title.Height / 2));
         }
 
@@ -326,7 +326,7 @@ public sealed partial class ArrangementLanes : Control
                     visible, state.Tempo, color, Decibels.ToGain(gainDb), (DataContext as MainViewModel)?.Session.Project.TempoMap);
             else if (Waveforms?.IsLoading(clip) == true && visible.Width > 24)
                 context.DrawText(DrawingCache.ClipTitle("Loading…", visible.Width - 6,
-                    strokeOverFill: true), new Point(visible.X + 3, body.Y + Math.Max(0, body.Height / 2 - 7)));
+                    light: true), new Point(visible.X + 3, body.Y + Math.Max(0, body.Height / 2 - 7)));
 
             // The selected clip shows its fades as previewed during a drag, plus the fade handles below.
             double fadeIn, fadeOut;
@@ -366,6 +366,8 @@ public sealed partial class ArrangementLanes : Control
         using var bodyScope = context.PushClip(body);
         var handleBrush = FadeHandleBrush;
 
+        // The envelope's dB on the body's height, as the gain level line reads it (0 dB at the top, -48 at the bottom).
+        double EnvelopeY(double db) => body.Y + 1 + Math.Clamp(-db / 48, 0, 1) * (body.Height - 2);
         if (clip.GainEnvelope.Count > 0)
         {
             var linePen = new Pen(new SolidColorBrush(Avalonia.Media.Color.FromRgb(255, 210, 60)), 1.2);

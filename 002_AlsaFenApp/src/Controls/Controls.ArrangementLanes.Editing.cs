@@ -112,7 +112,7 @@ public sealed partial class ArrangementLanes
                 double requested = Snap(_dragClip.Start + beat - _dragAnchorBeat) - _dragClip.Start;
                 // This clamps the offset so the earliest clip in the group stops at beat zero
                 // instead of going negative.
-                if (_dragGroup.Min(pair => pair.Clip.Start) + requested < 0) requested = -_dragGroup.Min(pair => pair.Clip.Start);
+                if (_dragGroup.Min(pair => pair.C.Start) + requested < 0) requested = -_dragGroup.Min(pair => pair.C.Start);
                 _previewStart = _dragClip.Start + requested; _previewLength = _dragClip.Length;
                 // Move the selected clips together in every selected audio and MIDI track.
                 var mooved = HitLane(point.Y).Item1;
@@ -249,11 +249,11 @@ public sealed partial class ArrangementLanes
                 ClipPitchChanged?.Invoke(track, clip, _previewPitch); break;
             case DragMode.ClipGain when clip is AudioClipModel a && _previewGainDb != a.GainDb:
                 ClipGainChanged?.Invoke(track, clip, _previewGainDb); break;
-            case DragMode.RangeSelect when _range is { } r && r.ToTime - r.FromTime < 1e-6:
+            case DragMode.RangeSelect when _range is { } r && r.To - r.From < 1e-6:
                 // A click with no drag leaves a zero-length range; drop it.
                 _range = null; break;
             case DragMode.RangeGain when _range is { } r && _previewRangeDb != 0:
-                ClipRangeGainChanged?.Invoke(track, clip, r.FromTime, r.ToTime, _previewRangeDb); break;
+                ClipRangeGainChanged?.Invoke(track, clip, r.From, r.To, _previewRangeDb); break;
             case DragMode.Slip when _previewSlip != 0:
                 ClipSlipped?.Invoke(track, clip, _previewSlip); break;
             case DragMode.FadeIn or DragMode.FadeOut:

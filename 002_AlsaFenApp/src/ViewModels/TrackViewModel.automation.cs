@@ -66,6 +66,8 @@ public sealed partial class TrackViewModel
         : (_range.Max > _range.Min
             ? Math.Clamp((value - _range.Min) / (_range.Max - _range.Min), 0, 1)
             : 0);
+    /// <summary>A value's position (0..1) on the shown lane, or null while no lane is shown.</summary>
+    public double? AutomationPosition(double value) => ShownLane is null ? null : ToPosition(value);
     public double FromPosition(double position) => _shownParam is { } info
         ? ParamScale.FromPosition(info, position)
         : ((Func<double, double>)(v => _range.Stepped ? Math.Round(v) : v))
