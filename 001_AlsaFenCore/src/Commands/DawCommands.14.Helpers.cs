@@ -33,3 +33,19 @@ public static partial class DawCommands
         ? [.. ids.Select(n => (int)a.NumberOf(n!, "moduleIds") is var id && id == a.NumberOf(n!, "moduleIds") ? id : throw new ArgumentException("moduleIds holds whole numbers."))]
         : throw new ArgumentException("moduleIds must be an array of module ids.");
 }
+
+public static partial class DawCommands
+{
+    /// <summary>One side of an Auto Mix track comparison.</summary>
+    private static JsonObject Side(DawSession.TrackSide t) => new()
+    {
+        ["trackId"] = t.TrackId,
+        ["name"] = t.Name,
+        ["lufs"] = ReadingJson(t.Lufs),
+        ["peakDb"] = ReadingJson(t.PeakDb),
+        ["crestDb"] = ReadingJson(t.CrestDb),
+        ["range"] = ReadingJson(t.Range),
+        ["correlation"] = double.IsFinite(t.Correlation) ? Math.Round(t.Correlation, 2) : null,
+        ["bands"] = new JsonArray([.. t.Bands.Select(b => ReadingJson(b))]),
+    };
+}

@@ -40,7 +40,7 @@ public static partial class DawCommands
                     // A template argument that is absent goes in as null and not as an empty
                     // string. The description says the current template is kept in that case. The
                     // token passed is default; stopping comes through CancelAutoMix.
-                    return AutoMixAnalysisJson(await s.AnalyzeAutoMixAsync(a.Has("template") ? a.String("template") : null, cancellation: default, range: range),
+                    return AutoMixAnalysisJson(await s.AnalyzeAutoMixAsync(a.Has("template") ? a.String("template") : null, cancel: default, range: range),
                         s);
                 }
                 catch (OperationCanceledException)
@@ -453,7 +453,7 @@ public static partial class DawCommands
                 // Range checks on the indexes are left to CompareAutoMixHistory.
                 var comparison = s.CompareAutoMixHistory((int)a.Number("a"), (int)a.Number("b"));
                 // Entry is used for both sides, so a and b have the same shape.
-                return new JsonObject { ["a"] = Entry(comparison.A, comparison.ScoreA, comparison.CardsA), ["b"] = Entry(comparison.B, comparison.ScoreB, comparison.CardsB) };
+                return new JsonObject { ["a"] = comparison.A is { } heardA ? HeardSummary(heardA, comparison.ScoreA, comparison.CardsA) : null, ["b"] = comparison.B is { } heardB ? HeardSummary(heardB, comparison.ScoreB, comparison.CardsB) : null };
             });
         // "Safe" means the suggestion adds no track or group and can be taken back on its own.
         // This command does not take arguments.
@@ -738,7 +738,7 @@ public static partial class DawCommands
                 ["names"] = new JsonArray([.. s.AutoMixRoleNames().Select(n => (JsonNode)new JsonObject
                 {
                     // from is the current name and to is the suggested one.
-                    ["trackId"] = n.TrackId, ["from"] = n.From, ["to"] = n.To,
+                    ["trackId"] = n.TrackId, ["from"] = n.Name, ["to"] = n.Suggestion,
                 })]),
             });
         // Returns how many tracks were renamed.
@@ -1010,7 +1010,7 @@ public static partial class DawCommands
                 ["history"] = new JsonArray([.. s.AutoMixCardHistory(a.String("id")).Select(h => (JsonNode)new JsonObject
                 {
                     // index is the position in the kept analysis history.
-                    ["index"] = h.Index, ["severity"] = h.Severity,
+                    ["index"] = h.Listening, ["severity"] = h.Severity,
                 })]),
             });
         // Stops at the target, when no safe suggestion is left, or when steps run out. A step that
@@ -1081,7 +1081,7 @@ public static partial class DawCommands
             [TrackIdParam], "{ points: [{ beat, db }] }", false) { Category = "Mix" },
             a => new JsonObject
             {
-                ["points"] = new JsonArray([.. s.AutoMixLoudnessOverSong(a.Id("trackId")).Select(p => (JsonNode)new JsonObject { ["beat"] = p.Beat, ["db"] = p.Db })]),
+                ["points"] = new JsonArray([.. s.AutoMixLoudnessOverSong(a.Id("trackId")).Select(p => (JsonNode)new JsonObject { ["beat"] = p.Beat, ["db"] = p.Lufs })]),
             });
         // The command changes nothing; each check names the card that fixes it.
         r.Register(new CommandInfo(
@@ -1182,7 +1182,7 @@ public static partial class DawCommands
                 ["kinds"] = new JsonArray([.. DawSession.AutoMixScoreBreakdown(mix.Findings).Select(k => (JsonNode)new JsonObject
                 {
                     // Kind names are lowercased enum names.
-                    ["kind"] = k.Kind.ToString().ToLowerInvariant(), ["points"] = k.Points, ["cards"] = k.Cards,
+                    ["kind"] = k.Kind.ToString().ToLowerInvariant(), ["points"] = k.Points, ["cards"] = k.Count,
                 })]),
             });
         // Returns to the mix before Auto Mix first changed the project; clips stay.
