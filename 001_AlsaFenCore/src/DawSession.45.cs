@@ -63,6 +63,13 @@ public sealed partial class DawSession : IDisposable
                 // Holds the beat where each band's current stretch began, or null when no stretch
                 // is running.
                 var open = new double?[3];
+                // Ends a band's running stretch at a beat; a stretch of a beat or more is a collision.
+                void Close(int band, double at)
+                {
+                    if (open[band] is { } opened && at - opened >= 1)
+                        found.Add(new MixSpaceCollision(other.Id, other.Name, band, opened, at));
+                    open[band] = null;
+                }
 
                 for (double b = 0; b <= end; b += step)
                 {
@@ -128,6 +135,18 @@ public sealed partial class DawSession : IDisposable
         // For example, start 3 and end 10 give anchors 3, 5, 7, 9 and 10, plus this device's own
         // keyframes strictly between 3 and 10.
         for (double b = start + 2; b < end; b += 2) anchors.Add(b);
+        // This device's place at a beat, pushed to its own side of the other by at least the gap
+        // both widths need; a push past the edge flips it to the other's far side instead.
+        MixSpaceKeyframe Az(double beat, bool hold)
+        {
+            var own = MixSpacePlacementAt(trackId, beat);
+            var rival = MixSpacePlacementAt(other, beat);
+            double spread = 20d + SingingBelowPeakDb * (Math.Clamp(own.Width, 0d, 2d) + Math.Clamp(rival.Width, 0d, 2d)) / 2d;
+            double azimuth = side * (own.Azimuth - rival.Azimuth) >= spread ? own.Azimuth : rival.Azimuth + side * spread;
+            if (Math.Abs(azimuth) > JumpDegrees) azimuth = rival.Azimuth - side * spread;
+            return new MixSpaceKeyframe(beat, Math.Clamp(azimuth, -90d, JumpDegrees), own.Distance, own.Height, own.Width,
+                hold ? "hold" : null);
+        }
         var keyframes = new List<MixSpaceKeyframe>();
         // The leading skirt is skipped when it would fall before beat 0. The trailing skirt is
         // always added.
@@ -164,7 +183,7 @@ public sealed partial class DawSession : IDisposable
             ? null : (wanted, ProjectGeneration);
         // The cached muted view belongs to the old solo and must be rebuilt.
         _mixSpaceSoloView = null;
-        _sync.Apply(Project, force: false);
+        _sync.Apply(Project, false);
         RaiseChanged();
     }
 
@@ -187,7 +206,7 @@ public sealed partial class DawSession : IDisposable
         var soloed = project with
         {
             Tracks = MapTracks(project.Tracks,
-                t => t.IsReturn || solo.Ids.Contains(t.Id) ? t : t with { Muted = true })
+                t => t.IsReturn || solo.Ids.Contains(t.Id) ? t : t with { Mute = true })
         };
         _mixSpaceSoloView = (project, soloed);
         return soloed;
@@ -402,7 +421,7 @@ public sealed partial class DawSession : IDisposable
         _autoMixCache = null;
         // The action is the second " · " field of the line, or the whole line when it has none.
         string action = line.Split(" · ") is { Length: >= 2 } parts ? parts[1] : line;
-        LogAutoMix("Went back to before: " + action);
+        LogAutoMix("Went back to before: " + action, null, null);
         RaiseChanged();
     }
 

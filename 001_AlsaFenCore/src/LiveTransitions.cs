@@ -265,8 +265,8 @@ public static class LiveTransitions
         WithWindow(lanes, AutomationTarget.Volume, rest, from, to, (first, last) =>
             [
                 new AutomationPoint(from, first),
-                new AutomationPoint(Math.Min(from + RestoreLead, (from + to) / 2), AutomationLane.SilenceDb),
-                new AutomationPoint(to, AutomationLane.SilenceDb),
+                new AutomationPoint(Math.Min(from + RestoreLead, (from + to) / 2), Decibels.MinDb),
+                new AutomationPoint(to, Decibels.MinDb),
                 new AutomationPoint(to, last)
             ]);
 
@@ -319,8 +319,8 @@ public static class LiveTransitions
                 {
                     points.Add(new(t, first));
                     points.Add(new(unmuted, first));
-                    points.Add(new(unmuted, AutomationLane.SilenceDb));
-                    points.Add(new(Math.Min(t + gap, to), AutomationLane.SilenceDb));
+                    points.Add(new(unmuted, Decibels.MinDb));
+                    points.Add(new(Math.Min(t + gap, to), Decibels.MinDb));
                 }
 
                 t += gap;
@@ -341,7 +341,7 @@ public static class LiveTransitions
     /// </summary>
     private static TrackModel? RiserTrack(Project project, LiveTransitionShape shape)
     {
-        var preset = FactoryPresets.For(InstrumentModel.KitTypeId)
+        var preset = FactoryPresets.For(RiserLayout.Type)
             .FirstOrDefault(p => p.Id == TransitionFx.PresetId(TransitionFx.Kind.NoiseRiser));
         // Nothing is built without the noise-riser preset, or when the rise from Start to Peak is
         // shorter than 1/16 beat.
@@ -356,12 +356,12 @@ public static class LiveTransitions
         var notes = ImmutableList.CreateBuilder<NoteModel>();
         // Note times are relative to the clip, which begins at shape.Start. The first note covers
         // the whole rise up to the peak.
-        notes.Add(new NoteModel(1, shape.RiserPitch, 0, shape.Peak - shape.Start));
+        notes.Add(new NoteModel(1, shape.RiserPitch, 0, shape.Peak - shape.Start, 100));
         // After the peak the riser repeats on the grid until the span ends. The last hit is
         // shortened so it does not run past End.
         for (var beat = shape.Peak; beat < shape.End - 1e-9; beat += shape.Grid)
             notes.Add(new NoteModel(notes.Count + 1, shape.RiserPitch,
-                beat - shape.Start, Math.Min(shape.Grid, shape.End - beat)));
+                beat - shape.Start, Math.Min(shape.Grid, shape.End - beat), 100));
         var restore = shape.End - RestoreLead;
         var lanes = ImmutableList.CreateBuilder<AutomationLane>();
         // The riser plays at RiserVolumeDb and drops to silence at the restore point, so it does
@@ -370,7 +370,7 @@ public static class LiveTransitions
         [
             new AutomationPoint(shape.Start, RiserVolumeDb),
             new AutomationPoint(restore, RiserVolumeDb),
-            new AutomationPoint(restore, AutomationLane.SilenceDb)
+            new AutomationPoint(restore, Decibels.MinDb)
         ]));
         // The device jumps are written only when there is a tail after the peak. Without one, the
         // preset settings stay fixed for the whole clip.
@@ -398,7 +398,7 @@ public static class LiveTransitions
         return new TrackModel(RiserTrackId, TrackType.Midi, RiserTrackName, "#9aa0a6",
             RiserVolumeDb, 0, false, false, false)
         {
-            Instrument = new InstrumentModel(InstrumentModel.KitTypeId, @params),
+            Instrument = new InstrumentModel(RiserLayout.Type, @params),
             Clips = ImmutableList.Create<ClipModel>(clip),
             Automation = lanes.ToImmutable()
         };
