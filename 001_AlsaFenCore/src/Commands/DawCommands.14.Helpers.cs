@@ -49,3 +49,48 @@ public static partial class DawCommands
         ["bands"] = new JsonArray([.. t.Bands.Select(b => ReadingJson(b))]),
     };
 }
+
+public static partial class DawCommands
+{
+    /// <summary>A lane's shaper points as [[x, y, curve], …].</summary>
+    private static JsonArray ShaperPointsJson(IReadOnlyList<ShaperPoint> points) =>
+        new([.. points.Select(p => (JsonNode?)new JsonArray(p.X, p.Y, p.Curve))]);
+
+    /// <summary>A Spacer band level in dB; null while silent or unknown.</summary>
+    private static JsonNode? SpacerLevel(double db) => double.IsFinite(db) && db > -120 ? Math.Round(db, 1) : null;
+
+    /// <summary>A left/right pair of meter gains as dB, -90 for silence.</summary>
+    private static JsonArray MeterPair(float left, float right)
+    {
+        static double Db(float gain) => !(gain > 3.2e-05f) ? -90.0 : Math.Round(20.0 * Math.Log10(gain), 1);
+        return new JsonArray(Db(left), Db(right));
+    }
+}
+
+public static partial class DawCommands
+{
+    /// <summary>Runs an action for a command that answers nothing.</summary>
+    private static JsonNode? RunNull(Action action)
+    {
+        action();
+        return null;
+    }
+
+    /// <summary>A song structure template as structure.list shows it.</summary>
+    private static JsonObject JsonOf(SongStructure t) => new()
+    {
+        ["id"] = t.Id,
+        ["name"] = t.Name,
+        ["genre"] = t.Genre,
+        ["tempo"] = t.Tempo,
+        ["bars"] = t.TotalBars,
+        ["factory"] = t.IsFactory,
+        ["parts"] = new JsonArray([.. t.Parts.Select(p => (JsonNode?)new JsonObject { ["name"] = p.Name, ["bars"] = p.Bars })]),
+    };
+
+    /// <summary>A finite reading rounded to 0.1; null otherwise.</summary>
+    private static JsonNode? FiniteJson(double value) => double.IsFinite(value) ? Math.Round(value, 1) : null;
+
+    /// <summary>Band levels in dB, rounded; null when there are none.</summary>
+    private static JsonArray? Band(double[]? db) => db is null ? null : new([.. db.Select(v => ReadingJson(v))]);
+}

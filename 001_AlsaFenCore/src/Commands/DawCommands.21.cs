@@ -253,7 +253,7 @@ public static partial class DawCommands
                 var bands = new JsonArray(s.DeviceAmounts(a.Id("trackId"), a.Id("deviceId"))
                     .Select((reductionDb, band) => (JsonNode)new JsonObject
                     {
-                        ["hz"] = Spacer.BandFrequency(band),
+                        ["hz"] = SpacerLayout.BandFrequency(band),
                         ["levelDb"] = s.DeviceMeter(a.Id("trackId"), a.Id("deviceId"), band, false),
                         ["reductionDb"] = reductionDb,
                     }).ToArray());

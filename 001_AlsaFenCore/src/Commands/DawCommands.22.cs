@@ -176,7 +176,7 @@ public static partial class DawCommands
                     ["leadNotes"] = r.LeadNotes,
                     ["audio"] = new JsonArray([.. r.AudioTracks.Select(x => (JsonNode?)new JsonObject
                     {
-                        ["stem"] = x.Stem, ["trackId"] = x.TrackId,
+                        ["stem"] = x.Role, ["trackId"] = x.TrackId,
                     })]),
                     ["sections"] = new JsonArray([.. r.Sections.Select(x => (JsonNode?)x)]),
                     ["cached"] = r.Cached,

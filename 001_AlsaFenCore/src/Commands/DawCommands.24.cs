@@ -225,7 +225,7 @@ public static partial class DawCommands
                     ["category"] = "Standard", ["degrees"] = 12 } };
                 items.AddRange(FactoryTunings.All.Select<FactoryTunings.Entry, JsonNode>(
                     e => new JsonObject { ["id"] = e.Id, ["name"] = e.Tuning.Name,
-                        ["category"] = e.Category, ["degrees"] = e.Tuning.DegreeCount() }));
+                        ["category"] = e.Category, ["degrees"] = Tuning.DegreeCount(e.Tuning) }));
                 return new JsonArray([.. items]);
             });
         r.Register(new CommandInfo("tuning.get", "Get Tuning",
@@ -241,7 +241,7 @@ public static partial class DawCommands
                 {
                     ["name"] = t?.Name ?? "Standard",
                     ["standard"] = t is null,
-                    ["degrees"] = t.DegreeCount(),
+                    ["degrees"] = Tuning.DegreeCount(t),
                     ["concertA"] = t?.ConcertA ?? 440,
                     ["keyboard"] = t?.Keyboard is not null,
                     ["scale"] = t?.Scale,

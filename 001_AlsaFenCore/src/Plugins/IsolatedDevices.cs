@@ -5,7 +5,12 @@ using AlsaFen.Engine;
 namespace AlsaFen.Core.Plugins;
 
 /// <summary>What the host knows of one isolated plug-in's process: its state, its pid while it runs, and the last error.</summary>
-public sealed record IsolationStatus(IsolationState State, int? ProcessId, string? Error, int Restarts = 0);
+public sealed record IsolationStatus(IsolationState State, int? ProcessId, string? Error, int Restarts = 0)
+{
+    /// <summary>Audio blocks the worker returned over the live link, and blocks it missed.</summary>
+    public ulong Delivered { get; init; }
+    public ulong Underruns { get; init; }
+}
 
 /// <summary>
 /// The plug-ins of a session that run out of process. Every device (and track instrument, device
@@ -236,7 +241,14 @@ public sealed class IsolatedDevices : IDisposable
             int? pid = null;
             if (entry is { State: IsolationState.Running, Session: { } session })
                 try { pid = session.ProcessId; } catch (InvalidOperationException) { }
-            return new IsolationStatus(entry.State, pid, entry.Error, entry.Restarts);
+            FxProxyStatus link = default;
+            if (entry.Token is { } token)
+                try { link = _engine.GetFxProxyStatus(token); } catch (EngineException) { }
+            return new IsolationStatus(entry.State, pid, entry.Error, entry.Restarts)
+            {
+                Delivered = link.Delivered,
+                Underruns = link.Underruns,
+            };
         }
     }
 
