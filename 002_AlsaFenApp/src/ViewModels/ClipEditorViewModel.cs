@@ -740,16 +740,16 @@ public sealed class ClipEditorViewModel : ObservableObject
             else if (Scope is MidiEditScope.SelectedClips && sceneId is null)
             {
                 next.AddRange(_owner.Session.SelectedClips
-                    .Select(k => project.FindTrack(k.TrackId)?.FindClip(k.ClipId) is MidiClipModel c
-                        ? new Source(k.TrackId, c)
+                    .Select(k => project.FindTrack(k.Track)?.FindClip(k.Clip) is MidiClipModel c
+                        ? new Source(k.Track, c)
                         : null)
                     .OfType<Source>());
             }
             else if (Scope is MidiEditScope.SelectedClips)
             {
                 next.AddRange(_owner.SelectedSessionSlots
-                    .Select(k => _owner.Session.SessionClip(k.TrackId, k.SceneId)?.Clip is MidiClipModel c
-                        ? new Source(k.TrackId, c)
+                    .Select(k => _owner.Session.SessionClip(k.Track, k.Scene)?.Clip is MidiClipModel c
+                        ? new Source(k.Track, c)
                         : null)
                     .OfType<Source>());
             }

@@ -248,8 +248,8 @@ public sealed class DeviceViewModel : ObservableObject
         // Clip effects are shown only when the selected session slot is on this track and holds a
         // clip in that scene.
         var selectedClip = sessionSelection is { } slot && track is not null &&
-            slot.trackId == track.Id && track.SessionClips.ContainsKey(slot.sceneId)
-            ? slot.sceneId
+            slot.Track == track.Id && track.SessionClips.ContainsKey(slot.Scene)
+            ? slot.Scene
             : (ulong?)null;
         // Signal order: MIDI clip effects, then MIDI-side track devices, then the instrument (id
         // 0), then audio clip effects, then the remaining track effects.
@@ -380,8 +380,8 @@ public sealed class DeviceViewModel : ObservableObject
     {
         get
         {
-            return _owner.SelectedSessionSlot is { } slot && slot.trackId == _trackId &&
-                _owner.Session.SessionClip(slot.trackId, slot.sceneId) is not null ? slot : null;
+            return _owner.SelectedSessionSlot is { } slot && slot.Track == _trackId &&
+                _owner.Session.SessionClip(slot.Track, slot.Scene) is not null ? slot : null;
         }
     }
 

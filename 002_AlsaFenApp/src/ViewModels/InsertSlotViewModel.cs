@@ -35,6 +35,7 @@ public sealed partial class InsertSlotViewModel : ObservableObject
     /// </summary>
     public ulong? DeviceId { get => _deviceId; private set { if (Set(ref _deviceId, value)) { Raise(nameof(IsEmpty)); Raise(nameof(IsFilled)); Raise(nameof(IsActive)); } } }
     public bool IsEmpty => _deviceId == null;
+    public bool IsFilled => !IsEmpty;
 
     public string Type { get => _type; private set => Set(ref _type, value); }
     public string Name { get => _name; private set => Set(ref _name, value); }

@@ -19,8 +19,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         RegisterAnnotationOperations();
         RegisterFinishOperations();
-        RegisterUiOperation("roomcorrection.openEditor", "Devices", "Edit Room Correction", null, () => OpenModuleEditor(Session.RoomCorrectionId));
-        RegisterUiOperation("modular.openEditor", "Devices", "Edit Modular Patch", null, () => OpenModuleEditor(Session.ModularId));
+        RegisterUiOperation("roomcorrection.openEditor", "Devices", "Edit Room Correction", null, () => OpenModuleEditor("roomcorrection"));
+        RegisterUiOperation("modular.openEditor", "Devices", "Edit Modular Patch", null, () => OpenModuleEditor("modular"));
         // DJ decks: transport, cue, sync and keylock per deck.
         for (int deck = 0; deck < 2; deck++)
         {
@@ -75,9 +75,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             () => Editor.SetGhosts(!Editor.ShowGhosts, null, null));
         Commands.Register(new("view.notes.setGhosts", "Set Ghost Notes",
             "Show notes of other MIDI clips faintly in the note editor: from all MIDI tracks, the selected tracks or one track.",
-            [new("enabled", CommandParamType.Bool, "Show ghost notes.", false),
+            [new("enabled", CommandParamType.Boolean, "Show ghost notes.", false),
              new("source", CommandParamType.String, "all, selected or track.", false),
-             new("trackId", CommandParamType.Int, "The track for source = track.", false)],
+             new("trackId", CommandParamType.Integer, "The track for source = track.", false)],
             "null")
         { Category = "MIDI", AllowInScripts = false }, a =>
         {
@@ -134,9 +134,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         });
         Commands.Register(new("browser.tagSamples", "Tag Samples",
             "Add tags to sample files and take tags off them (kept in your library).",
-            [new("paths", CommandParamType.Array, "Array of sample files.", true),
-             new("add", CommandParamType.Array, "Tags to add.", false),
-             new("remove", CommandParamType.Array, "Tags to remove.", false)], "null")
+            [new("paths", CommandParamType.Json, "Array of sample files.", true),
+             new("add", CommandParamType.Json, "Tags to add.", false),
+             new("remove", CommandParamType.Json, "Tags to remove.", false)], "null")
         { Category = "Browser", AllowInScripts = false }, a =>
         {
             // An empty paths array is rejected. The add and remove lists may each be empty.
@@ -147,7 +147,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         });
         Commands.Register(new("browser.resetSampleTags", "Reset Sample Tags",
             "Back to the automatic tags of sample files.",
-            [new("paths", CommandParamType.Array, "Array of sample files.", true)], "null")
+            [new("paths", CommandParamType.Json, "Array of sample files.", true)], "null")
         { Category = "Browser", AllowInScripts = false }, a =>
         {
             // Unlike browser.tagSamples, an empty paths list is passed through without a check.
@@ -156,7 +156,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         });
         Commands.Register(new("browser.setTagFilter", "Filter Samples by Tags",
             "Show only samples with all of these tags in the current sample folder; empty — all.",
-            [new("tags", CommandParamType.Array, "Array of tags.", true)], "null")
+            [new("tags", CommandParamType.Json, "Array of tags.", true)], "null")
         { Category = "Browser", AllowInScripts = false }, a =>
         {
             // An empty tags array clears the filter and shows all samples.
@@ -190,9 +190,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         RegisterUiOperation("drumrack.auditionCancel", "Devices", "Restore Pad Sample", null, () => CancelFitAudition(false));
         Commands.Register(new("view.device.setCollapsed", "Fold Device",
             "Show a device as a vertical strip in this project tab; presentation only.",
-            [new("trackId", CommandParamType.Int, "Track or Master id.", true),
-             new("deviceId", CommandParamType.Int, "Device id;0 for the track instrument.", true),
-             new("collapsed", CommandParamType.Bool, "Fold the card.", true)], "null")
+            [new("trackId", CommandParamType.Integer, "Track or Master id.", true),
+             new("deviceId", CommandParamType.Integer, "Device id;0 for the track instrument.", true),
+             new("collapsed", CommandParamType.Boolean, "Fold the card.", true)], "null")
         { Category = "Devices", AllowInScripts = false }, a =>
         {
             // deviceId 0 stands for the track instrument, as the parameter text says.
@@ -209,7 +209,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         RegisterUiOperation("view.device.toggleCollapse", "Devices", "Fold / Unfold Selected Device", null, () =>
         {
             var device = Device.Devices.FirstOrDefault(d => d.IsSelected) ?? Device.Devices.FirstOrDefault();
-            if (device is not null) device.IsCollapsed = !device.IsCollapsed;
+            if (device is not null) device.ToggleCollapsed();
         });
         RegisterUiOperation("device.buildSmartMacrosSelected", "Devices", "Build Smart Macros", null, () =>
         {
@@ -222,9 +222,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         });
         Commands.Register(new("view.rack.setZonesVisible", "Instrument Rack Zones",
             "Show the selected branch's note/velocity ranges; presentation only.",
-            [new("trackId", CommandParamType.Int, "Displayed MIDI track.", true),
-             new("rackId", CommandParamType.Int, "Instrument rack.", true),
-             new("visible", CommandParamType.Bool, "Show fields.", true)], "null")
+            [new("trackId", CommandParamType.Integer, "Displayed MIDI track.", true),
+             new("rackId", CommandParamType.Integer, "Instrument rack.", true),
+             new("visible", CommandParamType.Boolean, "Show fields.", true)], "null")
         { Category = "Devices", AllowInScripts = false }, a =>
         {
             var track = a.Id("trackId");
@@ -261,7 +261,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         CommandParameter Arg(string name, CommandParamType type, string text) => new(name, type, text, true);
         Setting("preferences.setTrackControl", "Track Control Visibility",
             [Arg("control", CommandParamType.String, "Stable track control id."),
-             Arg("visible", CommandParamType.Bool, "Show this control.")], a =>
+             Arg("visible", CommandParamType.Boolean, "Show this control.")], a =>
         {
             var id = a.String("control");
             // Only ids listed in TrackControlOptions are accepted, so no unknown id is stored in
@@ -321,7 +321,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             Raise(nameof(AccentColor));
             SaveSettings();
         });
-        Setting("preferences.setScale", "Interface Scale", [Arg("percent", CommandParamType.Int, "50..200.")], a =>
+        Setting("preferences.setScale", "Interface Scale", [Arg("percent", CommandParamType.Integer, "50..200.")], a =>
         {
             var percent = a.Integer("percent");
             // Both ends are inclusive, so 50 and 200 are accepted.
@@ -333,7 +333,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // The colour string is not checked here.
             WaveformColor = a.String("color");
         });
-        Setting("preferences.setBrowserVisible", "Browser Visibility", [Arg("enabled", CommandParamType.Bool, "Browser visible.")], a =>
+        Setting("preferences.setBrowserVisible", "Browser Visibility", [Arg("enabled", CommandParamType.Boolean, "Browser visible.")], a =>
         {
             ShowBrowser = a.Boolean("enabled");
         });
@@ -354,18 +354,18 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             IsolationSafeLatency = mode == "safe";
         });
         Setting("preferences.setIsolateNewEffects", "Isolate New Plug-ins",
-            [Arg("enabled", CommandParamType.Bool, "Add new external plug-ins (effects and instruments) in a separate process unless they are trusted. On by default.")], a =>
+            [Arg("enabled", CommandParamType.Boolean, "Add new external plug-ins (effects and instruments) in a separate process unless they are trusted. On by default.")], a =>
         {
             IsolateNewEffects = a.Boolean("enabled");
         });
         Setting("preferences.setPluginTrusted", "Trusted Plug-in",
             [Arg("type", CommandParamType.String, "Plug-in type id (clap:…, vst3:…, au:…)."),
-             Arg("enabled", CommandParamType.Bool, "New instances run inside GAS Music Studio even when new plug-ins are isolated.")], a =>
+             Arg("enabled", CommandParamType.Boolean, "New instances run inside GAS Music Studio even when new plug-ins are isolated.")], a =>
         {
             SetPluginTrusted(a.String("type"), a.Boolean("enabled"));
         });
         Setting("preferences.setDjAutoGain", "DJ Auto Gain",
-            [Arg("enabled", CommandParamType.Bool, "Level each clip loaded on a deck with Trim.")], a =>
+            [Arg("enabled", CommandParamType.Boolean, "Level each clip loaded on a deck with Trim.")], a =>
         {
             DjAutoGain = a.Boolean("enabled");
         });
@@ -377,27 +377,27 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             BoldDevices = style == "bold";
         });
         Setting("preferences.setShowDisabledTracks", "Show Disabled Tracks",
-            [Arg("enabled", CommandParamType.Bool, "Keep disabled tracks in the track list, greyed.")], a =>
+            [Arg("enabled", CommandParamType.Boolean, "Keep disabled tracks in the track list, greyed.")], a =>
         {
             ShowDisabledTracks = a.Boolean("enabled");
         });
         Setting("preferences.setMasterVisible", "Master Zone Visibility",
-            [Arg("enabled", CommandParamType.Bool, "Master zone visible.")], a =>
+            [Arg("enabled", CommandParamType.Boolean, "Master zone visible.")], a =>
         {
             ShowMasterZone = a.Boolean("enabled");
         });
         Setting("preferences.setTransportAtBottom", "Transport at Bottom",
-            [Arg("enabled", CommandParamType.Bool, "The transport bar at the bottom of the window.")], a =>
+            [Arg("enabled", CommandParamType.Boolean, "The transport bar at the bottom of the window.")], a =>
         {
             TransportAtBottom = a.Boolean("enabled");
         });
         Setting("preferences.setAutomationFollowsTouched", "Automation Follows Last Touched",
-            [Arg("enabled", CommandParamType.Bool, "In Automation Mode a track shows the parameter touched last.")], a =>
+            [Arg("enabled", CommandParamType.Boolean, "In Automation Mode a track shows the parameter touched last.")], a =>
         {
             AutomationFollowsTouched = a.Boolean("enabled");
         });
         Setting("preferences.setParameterUsage", "Collect Parameter Usage",
-            [Arg("enabled", CommandParamType.Bool, "Remember how often and how far each parameter is turned by hand, over all projects, for Smart Macros and the knob tooltips. Off: nothing new is recorded; what was recorded stays.")], a =>
+            [Arg("enabled", CommandParamType.Boolean, "Remember how often and how far each parameter is turned by hand, over all projects, for Smart Macros and the knob tooltips. Off: nothing new is recorded; what was recorded stays.")], a =>
         {
             var on = a.Boolean("enabled");
             Settings.ParameterUsageEnabled = on;
@@ -426,18 +426,18 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             SaveSettings();
         });
         Setting("preferences.setAutoNameTracks", "Auto-Name New Tracks",
-            [Arg("enabled", CommandParamType.Bool, "Name and colour new tracks by their samples, pads and notes (Kick, Hats, Bass, Pad…).")], a =>
+            [Arg("enabled", CommandParamType.Boolean, "Name and colour new tracks by their samples, pads and notes (Kick, Hats, Bass, Pad…).")], a =>
         {
             Settings.AutoNameTracks = a.Boolean("enabled");
             SaveSettings();
         });
         Setting("preferences.setStartScreen", "Start Screen at Launch",
-            [Arg("enabled", CommandParamType.Bool, "Show the start window when the application opens.")], a =>
+            [Arg("enabled", CommandParamType.Boolean, "Show the start window when the application opens.")], a =>
         {
             Settings.ShowStartScreen = a.Boolean("enabled");
             SaveSettings();
         });
-        Setting("preferences.setAutoPreview", "Automatic Sample Preview", [Arg("enabled", CommandParamType.Bool, "Preview on selection.")], a =>
+        Setting("preferences.setAutoPreview", "Automatic Sample Preview", [Arg("enabled", CommandParamType.Boolean, "Preview on selection.")], a =>
         {
             Browser.AutoPreview = a.Boolean("enabled");
         });
@@ -449,7 +449,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             if (volume is < 0 or > 1) throw new ArgumentException("Preview volume must be0..1.");
             Browser.PreviewVolume = volume;
         });
-        Setting("preferences.setAutosaveInterval", "Autosave Interval", [Arg("seconds", CommandParamType.Int, "1..60 seconds.")], a =>
+        Setting("preferences.setAutosaveInterval", "Autosave Interval", [Arg("seconds", CommandParamType.Integer, "1..60 seconds.")], a =>
         {
             var seconds = a.Integer("seconds");
             // Both ends are inclusive: 1 and 60 are valid.
@@ -457,19 +457,19 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             Settings.Recovery.AutosaveSeconds = seconds;
             SaveSettings();
         });
-        Setting("preferences.setPluginStateInterval", "Plugin State Interval", [Arg("seconds", CommandParamType.Int, "1..300 seconds.")], a =>
+        Setting("preferences.setPluginStateInterval", "Plugin State Interval", [Arg("seconds", CommandParamType.Integer, "1..300 seconds.")], a =>
         {
             var seconds = a.Integer("seconds");
             if (seconds is < 1 or > 300) throw new ArgumentException("Plugin state interval must be1..300 seconds.");
             Settings.Recovery.PluginStateSeconds = seconds;
             SaveSettings();
         });
-        Setting("preferences.setSelectedPluginsOnly", "Selected Plug-ins Filter", [Arg("enabled", CommandParamType.Bool, "Show selected plug-ins only.")], a =>
+        Setting("preferences.setSelectedPluginsOnly", "Selected Plug-ins Filter", [Arg("enabled", CommandParamType.Boolean, "Show selected plug-ins only.")], a =>
         {
             Browser.SetSelectedPluginsOnly(a.Boolean("enabled"));
         });
         Setting("preferences.setCvTiming", "CV Timing",
-            [Arg("compensate", CommandParamType.Bool, "CV outputs follow the audio's delay compensation."),
+            [Arg("compensate", CommandParamType.Boolean, "CV outputs follow the audio's delay compensation."),
              Arg("offsetMs", CommandParamType.Number, "−100..100 ms on top (positive: later).")], a =>
         {
             var ms = a.Number("offsetMs");
@@ -485,7 +485,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             SaveSettings();
         });
         Setting("preferences.setSamplerZeroSnap", "Sampler Zero Crossings",
-            [Arg("enabled", CommandParamType.Bool, "Sampler markers and slice boundaries land on zero crossings.")], a =>
+            [Arg("enabled", CommandParamType.Boolean, "Sampler markers and slice boundaries land on zero crossings.")], a =>
         {
             // The session and the saved settings get the same value. Sampler views are then
             // refreshed so their markers snap again.
@@ -507,10 +507,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         });
         Setting("preferences.applyAudio", "Apply Audio Settings",
             [Arg("deviceId", CommandParamType.String, "Device id; empty for system default."),
-             Arg("sampleRate", CommandParamType.Int, "0 or a supported sample rate."),
-             Arg("bufferSize", CommandParamType.Int, "32,64,128,256,512,1024 or2048."),
-             Arg("inputs", CommandParamType.Int, "0..64 input channels."),
-             Arg("outputs", CommandParamType.Int, "0 for stereo, or2..64 channels."),
+             Arg("sampleRate", CommandParamType.Integer, "0 or a supported sample rate."),
+             Arg("bufferSize", CommandParamType.Integer, "32,64,128,256,512,1024 or2048."),
+             Arg("inputs", CommandParamType.Integer, "0..64 input channels."),
+             Arg("outputs", CommandParamType.Integer, "0 for stereo, or2..64 channels."),
              Arg("cvFullScale", CommandParamType.Number, "0.1..100 volts.")], a =>
         {
             var rate = a.Integer("sampleRate");
@@ -546,7 +546,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             if (!StartAudio()) throw new ArgumentException(InfoText);
         });
         Setting("preferences.setAudioThreads", "Audio Threads",
-            [Arg("threads", CommandParamType.Int, "0 — automatic (one per CPU core, up to 9), 1 — single thread, 2..33 — threads.")], a =>
+            [Arg("threads", CommandParamType.Integer, "0 — automatic (one per CPU core, up to 9), 1 — single thread, 2..33 — threads.")], a =>
         {
             var threads = a.Integer("threads");
             // 0 means automatic and 1 means single thread. The upper limit 33 is inclusive.
@@ -558,7 +558,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             if (Session.Engine.GetAudioStatus().Running && !StartAudio()) throw new ArgumentException(InfoText);
         });
         Setting("preferences.setPluginVisible", "Plug-in Visibility", [Arg("typeId", CommandParamType.String, "Plug-in type id."),
-            Arg("enabled", CommandParamType.Bool, "Show plug-in.")], a =>
+            Arg("enabled", CommandParamType.Boolean, "Show plug-in.")], a =>
         {
             Browser.SetPluginSelected(a.String("typeId"), a.Boolean("enabled"));
         });
@@ -591,7 +591,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Setting("preferences.removeSampleFolder", "Remove Sample Folder", [Arg("folder", CommandParamType.String, "Registered sample folder.")],
             a => Browser.RemoveSamplePlace(a.String("folder")));
         Setting("preferences.setMidiInput", "MIDI Input Enabled",
-            [Arg("id", CommandParamType.String, "Input port id."), Arg("enabled", CommandParamType.Bool, "Input enabled.")], a =>
+            [Arg("id", CommandParamType.String, "Input port id."), Arg("enabled", CommandParamType.Boolean, "Input enabled.")], a =>
         {
             var id = a.String("id");
             var enabled = a.Boolean("enabled");

@@ -243,9 +243,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         set => Set(ref _sessionRecordLength, value, "SessionRecordLength");
     }
 
-    public (ulong, ulong)? SelectedSessionSlot => _selectedSessionSlot;
+    public (ulong Track, ulong Scene)? SelectedSessionSlot => _selectedSessionSlot;
 
-    public IReadOnlyList<(ulong, ulong)> SelectedSessionSlots => _selectedSessionSlots;
+    public IReadOnlyList<(ulong Track, ulong Scene)> SelectedSessionSlots => _selectedSessionSlots;
 
     public (ulong, ulong)? SessionPasteTarget => _sessionPasteTarget;
 

@@ -21,7 +21,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 "Run the Fix of a note — its stored operation with its stored arguments, "
                     + "checked against the remote policy now — and mark the note done, as one Undo step. "
                     + "The local user's Fix button only: not for scripts, action macros or remote control.",
-                new[] { new CommandParameter("id", CommandParamType.Uid, "Note id.", true) }, "result of the "
+                new[] { new CommandParameter("id", CommandParamType.Integer, "Note id.", true) }, "result of the "
                     + "operation", false) { Category = "Notes", AllowInScripts = false },
             a => AnnotationFixPolicy.Run(Commands, a.Id("id")));
     }
@@ -180,12 +180,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // empty slots are dropped.
         if (SelectedSessionSlots.Count > 0)
             return SelectedSessionSlots
-                .Select(s => (s.TrackId,
-                    Clip: Session.SessionClip(s.TrackId, s.SlotIndex)?.Clip))
-                .Where(s => s.Clip is AudioClipModel).Select(s => (s.TrackId, (AudioClipModel)s.Clip!)).ToList();
+                .Select(s => (s.Track,
+                    Clip: Session.SessionClip(s.Track, s.Scene)?.Clip))
+                .Where(s => s.Clip is AudioClipModel).Select(s => (s.Track, (AudioClipModel)s.Clip!)).ToList();
         return Session.SelectedClips
-            .Select(s => (s.TrackId, Clip: Session.Project.FindTrack(s.TrackId)?.FindClip(s.ClipId)))
-            .Where(s => s.Clip is AudioClipModel).Select(s => (s.TrackId, (AudioClipModel)s.Clip!)).ToList();
+            .Select(s => (s.Track, Clip: Session.Project.FindTrack(s.Track)?.FindClip(s.Clip)))
+            .Where(s => s.Clip is AudioClipModel).Select(s => (s.Track, (AudioClipModel)s.Clip!)).ToList();
     }
 
     /// <summary>Reverses the selected audio clips as one undoable gesture: all on when any is
@@ -255,8 +255,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         if (Session.Project.FindTrack(trackId)?.FindClip(clipId) is not AudioClipModel clip) return;
         var selected = Session.IsClipSelected(trackId, clipId)
-            ? Session.SelectedClips.Select(k => (k.TrackId, Clip: Session.Project.FindTrack(k.TrackId)?.FindClip(k.ClipId) as AudioClipModel))
-                .Where(k => k.Clip is not null).Select(k => (k.TrackId, k.Clip!)).ToList()
+            ? Session.SelectedClips.Select(k => (k.Track, Clip: Session.Project.FindTrack(k.Track)?.FindClip(k.Clip) as AudioClipModel))
+                .Where(k => k.Clip is not null).Select(k => (k.Track, k.Clip!)).ToList()
             : [];
         // With zero or one selected clip, or when the grabbed clip is not selected, only that clip
         // is set absolutely.

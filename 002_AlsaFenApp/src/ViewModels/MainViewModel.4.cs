@@ -328,7 +328,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private bool _finishDirty = true;
     public TouchedParameters Touched { get; } = new TouchedParameters();
     private string _liveTransitionText = "";
-    private readonly List<(ulong, ulong)> _selectedSessionSlots = new();
+    private readonly List<(ulong Track, ulong Scene)> _selectedSessionSlots = new();
     private double? _sessionRecordLength = 4;
     private string _transitionAuditionText = "";
     internal string UpdateFolder { get; set; } = Path.Combine(Path.GetTempPath(), "GASMusicStudio-update");
@@ -364,7 +364,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "view.setAllAutomation",
             "Show All Automation",
             "Show the used track envelopes in separate editable rows.",
-            new[] { new CommandParameter("enabled", CommandParamType.Bool, "Show all envelope rows.", true) },
+            new[] { new CommandParameter("enabled", CommandParamType.Boolean, "Show all envelope rows.", true) },
             "null",
             false), a =>
         {
@@ -377,8 +377,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "Expand archived take rows below an arrangement track.",
             new[]
             {
-                new CommandParameter("trackId", CommandParamType.Id, "Audio/MIDI track id.", true),
-                new CommandParameter("enabled", CommandParamType.Bool, "Show the rows.", true)
+                new CommandParameter("trackId", CommandParamType.Integer, "Audio/MIDI track id.", true),
+                new CommandParameter("enabled", CommandParamType.Boolean, "Show the rows.", true)
             },
             "null",
             false), a =>
@@ -394,7 +394,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "view.setMegasampler",
             "Megasampler",
             "Enable or disable the optional Master audio capture panel.",
-            new[] { new CommandParameter("enabled", CommandParamType.Bool, "Enable capture and show the panel.", true) },
+            new[] { new CommandParameter("enabled", CommandParamType.Boolean, "Enable capture and show the panel.", true) },
             "null",
             false), a =>
         {
@@ -405,7 +405,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "view.setTrackCpu",
             "Track CPU Meters",
             "Show the CPU load of each channel in the mixer strips.",
-            new[] { new CommandParameter("enabled", CommandParamType.Bool, "Show the meters.", true) },
+            new[] { new CommandParameter("enabled", CommandParamType.Boolean, "Show the meters.", true) },
             "null",
             false), a =>
         {
@@ -424,7 +424,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "view.setPluginsByCategory",
             "Plug-ins by Category",
             "Show the browser's plug-in folders by category (Reverb, Delay, Synth… as in Cubase) or by manufacturer.",
-            new[] { new CommandParameter("enabled", CommandParamType.Bool, "By category.", true) },
+            new[] { new CommandParameter("enabled", CommandParamType.Boolean, "By category.", true) },
             "null",
             false), a =>
         {
@@ -435,7 +435,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "view.setPluginPictures",
             "Plug-ins as Pictures",
             "Show the browser's plug-ins as tiles with pictures of their windows, or as a list.",
-            new[] { new CommandParameter("enabled", CommandParamType.Bool, "Show pictures.", true) },
+            new[] { new CommandParameter("enabled", CommandParamType.Boolean, "Show pictures.", true) },
             "null",
             false), a =>
         {

@@ -85,7 +85,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private bool _showMatrix;
     private bool _showSession;
     private bool _showHybrid;
-    private (ulong, ulong)? _selectedSessionSlot;
+    private (ulong Track, ulong Scene)? _selectedSessionSlot;
     private (ulong, ulong)? _sessionPasteTarget;
     private long _sessionPasteGeneration;
     public const double DefaultHybridWidth = 260;
@@ -112,7 +112,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _ => new JsonArray(ActionMacros.Select(MacroJson).ToArray()));
         Commands.Register(new("actionMacros.save", "Save Action Macro", "Create or replace a profile macro; id omitted creates a stable new ID.",
             [new("id", CommandParamType.String, "Existing macro ID.", false), new("name", CommandParamType.String, "Name."),
-             new("steps", CommandParamType.Array, "Array of {operationId,arguments}.")], "{id}", false)
+             new("steps", CommandParamType.Json, "Array of {operationId,arguments}.")], "{id}", false)
         { AllowInScripts = false, Category = "Action Macros" },
         a => { string id = a.Has("id") ? a.String("id") : ActionMacroDefinition.NewId();
             if (a.Has("id") && !ActionMacros.Any(m => m.Id == id)) throw new ArgumentException("Unknown macro ID.");
@@ -126,7 +126,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             if (next.Count > 64) throw new ArgumentException("The profile supports up to64 action macros."); SaveMacroSettings(next);
             return new JsonObject { ["id"] = id }; });
         Commands.Register(new("actionMacros.validate", "Validate Action Macro", "Check operation IDs, literal argument types and backward result references without executing steps; result values/types are checked during Run.",
-            [new("name", CommandParamType.String, "Name."), new("steps", CommandParamType.Array, "Array of {operationId,arguments}.")], "null", false)
+            [new("name", CommandParamType.String, "Name."), new("steps", CommandParamType.Json, "Array of {operationId,arguments}.")], "null", false)
         { AllowInScripts = false, Category = "Action Macros" },
         a => { ActionMacroRunner.Validate(Commands, ParseMacro(ActionMacroDefinition.NewId(), a.String("name"), a.Json("steps"))); return null; });
         Commands.Register(new("actionMacros.delete", "Delete Action Macro", "Remove the sequence and its shortcut from the profile.", [new("id", CommandParamType.String, "Macro ID.")], "null", false)

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
             vm.Commands.Register(new CommandInfo(
                 "device.captureThumbnail", "Refresh Plug-in Thumbnail",
                 "Capture the currently open native editor into the compact Devices preview.",
-                new[] { new CommandParameter("trackId", CommandParamType.Int, "Track id.", true), new CommandParameter("deviceId", CommandParamType.Int, "Device id;0 for instrument.", true) },
+                new[] { new CommandParameter("trackId", CommandParamType.Integer, "Track id.", true), new CommandParameter("deviceId", CommandParamType.Integer, "Device id;0 for instrument.", true) },
                 "null", false) { AllowInScripts = false, Category = "Devices" },
                 actions.CapturePreview);
         // Same guard as above, for the same reason.
@@ -33,7 +33,7 @@ public partial class MainWindow : Window
             vm.Commands.Register(new CommandInfo(
                 "view.closePluginEditor", "Close Plug-in Editor",
                 "Close the native editor for the specified device.",
-                new[] { new CommandParameter("trackId", CommandParamType.Int, "Track id.", true), new CommandParameter("deviceId", CommandParamType.Int, "Device id;0 for instrument.", true) },
+                new[] { new CommandParameter("trackId", CommandParamType.Integer, "Track id.", true), new CommandParameter("deviceId", CommandParamType.Integer, "Device id;0 for instrument.", true) },
                 "null", false) { AllowInScripts = false, Category = "Devices" },
                 actions.CloseEditor);
         var b = vm.KeyCommands;

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using AlsaFen.Core.Commands;
+
+namespace AlsaFen.App.ViewModels;
+
+public sealed partial class MainViewModel
+{
+    /// <summary>A command argument holding a JSON array of strings; empty when absent.</summary>
+    private static IReadOnlyList<string> StringsOf(CommandArgs args, string name) =>
+        args.Has(name) && args.Json(name) is JsonArray array
+            ? array.Select(n => n?.GetValue<string>()).OfType<string>().ToList()
+            : [];
+
+    /// <summary>Opens the editor window of the selected device of a type (else the first such device on the track).</summary>
+    private void OpenModuleEditor(string type)
+    {
+        var device = Device.Devices.FirstOrDefault(d => d.IsSelected && d.Type == type)
+                     ?? Device.Devices.FirstOrDefault(d => d.Type == type);
+        if (device is null) return;
+        if (type == "roomcorrection") OpenRoomCorrectionEditor(device.TrackId, device.DeviceId);
+        else OpenModularEditor(device.TrackId, device.DeviceId);
+    }
+
+    /// <summary>Applies a preference change, saves the preferences and tells the views.</summary>
+    private void UpdateSettings(Action change)
+    {
+        change();
+        SaveSettings();
+        Raise(nameof(Settings));
+    }
+
+    /// <summary>Whether a clip is open in the inspector (a Session slot's or the arrangement's).</summary>
+    private bool HasInspectedClip => InspectedClip is not null;
+
+    /// <summary>Stem separation progress: the status line's running task ("…") with its percentage.</summary>
+    private void OnProgress(double fraction)
+    {
+        if (_disposed) return;
+        var text = InfoText ?? "";
+        int cut = text.IndexOf('…');
+        InfoText = (cut >= 0 ? text[..(cut + 1)] : text) + $" {fraction:P0}";
+    }
+}
