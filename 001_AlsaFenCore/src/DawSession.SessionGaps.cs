@@ -1,0 +1,347 @@
+using System.Collections.Immutable;
+using System.Globalization;
+using AlsaFen.Core.AutoMix;
+using AlsaFen.Core.Model;
+using AlsaFen.Engine;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
+
+namespace AlsaFen.Core;
+
+/// <summary>
+/// Members the DawSession parts call that no part held: written from what their callers need.
+/// </summary>
+public sealed partial class DawSession
+{
+    // ────────────── Mix Space ──────────────
+
+    /// <summary>A space's motion as keyframes (the keys traced from its place lanes); empty without motion.</summary>
+    private IReadOnlyList<MixSpaceKeyframe> MixSpaceKeyframesOf(ulong trackId) =>
+        KeyframesOf(trackId).Select(p => p.Key).ToList();
+
+    /// <summary>
+    /// The role a track plays in Mix Space: the one stated on the track, else the one the current
+    /// Auto Mix analysis heard; null when neither gives one.
+    /// </summary>
+    private AutoMixRole? MixSpaceRoleOf(ulong trackId)
+    {
+        if (Project.FindTrack(trackId) is not { } track) return null;
+        if (AutoMixRoles.TryParse(track.MixRole, out var stated)) return stated;
+        return AutoMix is { } analysis && analysis.Roles.TryGetValue(trackId, out var heard) ? heard : null;
+    }
+
+    /// <summary>Whether the track carries a Mix Space device.</summary>
+    private bool HasMixSpace(ulong trackId) =>
+        Project.FindTrack(trackId) is not null && MixSpaceDevice(trackId) is not null;
+
+    /// <summary>Whether the track's place is pinned, so automatic placement leaves it where it is.</summary>
+    private bool IsSpacePinned(ulong trackId) => Project.FindTrack(trackId)?.SpacePinned ?? false;
+
+    // ────────────── Mix snapshots ──────────────
+
+    /// <summary>The current (this generation's) mix snapshot of that name.</summary>
+    private MixSnapshot FindSnapshot(string name) =>
+        _snapshots.LastOrDefault(s => s.Generation == ProjectGeneration && s.Name == name)
+        ?? throw new ArgumentException($"No mix snapshot named “{name}”.");
+
+    /// <summary>
+    /// The project as it sounds while a mix snapshot is heard: every track the snapshot holds
+    /// takes the snapshot's levels, pans, sends, devices, channel, automation, mute and solo, and
+    /// the master its master. The project itself stays as it is.
+    /// </summary>
+    private Project SnapshotPlaybackView(Project project)
+    {
+        if (_hearSnapshot is not (string name, long generation) || generation != ProjectGeneration
+            || _snapshots.LastOrDefault(s => s.Generation == generation && s.Name == name) is not { } snapshot)
+            return project;
+        if (_snapshotView is var (source, view) && ReferenceEquals(source, project)) return view;
+        view = project with
+        {
+            Tracks = project.Tracks.Select(t => snapshot.Tracks.TryGetValue(t.Id, out var state)
+                ? t with
+                {
+                    VolumeDb = state.VolumeDb, Pan = state.Pan, Sends = state.Sends, Devices = state.Devices,
+                    Racks = state.Racks, Channel = state.Channel, Automation = state.Automation,
+                    Mute = state.Mute, Solo = state.Solo,
+                }
+                : t).ToImmutableList(),
+            Master = snapshot.Master,
+        };
+        _snapshotView = (project, view);
+        return view;
+    }
+
+    // ────────────── Explain Listen ──────────────
+
+    /// <summary>
+    /// The project as it sounds while Explain's Listen compares a device: the device bypassed,
+    /// and the track (or master) level moved by the remembered Match correction so the compare is
+    /// level-matched. Without Listen, or once its device is gone, the project as it is.
+    /// </summary>
+    private Project ExplainListenView(Project project)
+    {
+        if (_explainListen is not { } listen || ExplainListenDevice(project, listen) is null) return project;
+        if (_explainListenView is var (source, view) && ReferenceEquals(source, project)) return view;
+        if (listen.TrackId == 0)
+        {
+            var master = project.Master;
+            view = project with
+            {
+                Master = master with
+                {
+                    Devices = master.Devices.Select(d => d.Id == listen.DeviceId ? d with { Bypass = true } : d).ToImmutableList(),
+                    VolumeDb = master.VolumeDb + listen.MatchDb,
+                },
+            };
+        }
+        else
+        {
+            view = project with
+            {
+                Tracks = project.Tracks.Select(t => t.Id != listen.TrackId ? t : t with
+                {
+                    Devices = t.Devices.Select(d => d.Id == listen.DeviceId ? d with { Bypass = true } : d).ToImmutableList(),
+                    VolumeDb = t.VolumeDb + listen.MatchDb,
+                }).ToImmutableList(),
+            };
+        }
+        _explainListenView = (project, view);
+        return view;
+    }
+
+    // ────────────── Modulations ──────────────
+
+    /// <summary>
+    /// Pushes the project's modulations to the engine, each with its target parameter's index;
+    /// one whose parameter the target device does not (yet) report is left out. The engine is
+    /// called only when the set changed.
+    /// </summary>
+    private void SyncModulations()
+    {
+        var desired = new List<ModulationDesc>();
+        foreach (var modulation in Project.Modulations)
+        {
+            IReadOnlyList<DeviceParamInfo> parameters;
+            try { parameters = DeviceParameters(modulation.TargetTrackId, modulation.TargetDeviceId); }
+            catch (ArgumentException) { continue; }
+            if (parameters.FirstOrDefault(p => p.Id == modulation.Param) is { } info)
+                desired.Add(modulation.ToEngine(info));
+        }
+        if (_syncedModulations is { } previous && previous.SequenceEqual(desired)) return;
+        try { _engine.SetModulations(desired); }
+        catch (EngineException e) { Warning?.Invoke(this, "Modulation could not be set: " + e.Message); return; }
+        _syncedModulations = desired;
+    }
+
+    /// <summary>
+    /// A track's level in the three Mix Space bands (low, mid, high, dB) as the latest listening
+    /// heard it: each group's bands summed by power. Silence (-70 dB) where it was not heard.
+    /// </summary>
+    public double[] MixSpaceBandsHeard(ulong trackId)
+    {
+        var heard = new[] { StemFeatures.SilentLufs, StemFeatures.SilentLufs, StemFeatures.SilentLufs };
+        if (_autoMixListenings.Count == 0) return heard;
+        var listening = AutoMix is { Stale: false } analysis ? analysis.Listening : _autoMixListenings[^1];
+        if (listening.Stems.FirstOrDefault(s => s.TrackId == trackId) is not { Features: var features } || features.IsSilent)
+            return heard;
+        for (int group = 0; group < MixSpaceBandGroups.Length && group < heard.Length; group++)
+        {
+            double power = MixSpaceBandGroups[group].Where(b => b < features.BandLevelDb.Length)
+                .Sum(b => Math.Pow(10, features.BandLevelDb[b] / 10));
+            if (power > 0) heard[group] = Math.Max(StemFeatures.SilentLufs, 10 * Math.Log10(power));
+        }
+        return heard;
+    }
+
+    // ────────────── FX runtime checks ──────────────
+
+    /// <summary>
+    /// Keeps a runtime check's result, replacing the earlier one of the same plug-in and kind,
+    /// unless the project was replaced while it ran. Returns the result either way.
+    /// </summary>
+    private FxRuntimeCheckResult Store(FxRuntimeCheckResult result, long generation)
+    {
+        if (generation == ProjectGeneration && !IsDisposed)
+        {
+            _fxRuntimeResults.RemoveAll(r => r.TypeId == result.TypeId && r.Proxy == result.Proxy);
+            _fxRuntimeResults.Add(result);
+        }
+        return result;
+    }
+
+    // ────────────── Tracks and bindings ──────────────
+
+    /// <summary>The track with that id; an unknown id is an argument error.</summary>
+    private TrackModel RequireTrack(ulong trackId) =>
+        Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
+
+    /// <summary>A copy of the track that plays muted.</summary>
+    private static TrackModel Muted(TrackModel track) => track with { Mute = true };
+
+    /// <summary>
+    /// Whether an automation target a binding holds still exists: its track (0: the master), and
+    /// for a send its return, for a device parameter its device (0: the instrument; the pre and
+    /// strip forms are the channel's own).
+    /// </summary>
+    private bool IsBindable((ulong Track, AutomationTarget Target) key)
+    {
+        var (trackId, target) = key;
+        bool channel = target.Id >= ulong.MaxValue - 2;
+        if (trackId == 0)
+            return target.Kind switch
+            {
+                AutomationKind.Send => false,
+                AutomationKind.DeviceParam => channel || Project.Master.FindDevice(target.Id) is not null,
+                _ => true,
+            };
+        if (Project.FindTrack(trackId) is not { } track) return false;
+        return target.Kind switch
+        {
+            AutomationKind.Send => Project.FindTrack(target.Id) is { IsReturn: true },
+            AutomationKind.DeviceParam => channel || (target.Id == 0 ? track.Instrument is not null : track.FindDevice(target.Id) is not null),
+            _ => true,
+        };
+    }
+
+    /// <summary>
+    /// The id a captured note gets in its new clip: its place in the clip's note list, counted
+    /// from 1, so the ids run up to the clip's next note id.
+    /// </summary>
+    private static int StableNoteId(ulong trackId, ulong? sceneId, int note, int channel, int index) => index + 1;
+
+    // ────────────── Recording ──────────────
+
+    /// <summary>
+    /// The punch range a recording keeps: whether punch-in (the loop's, or the pre-roll's
+    /// temporary one) and punch-out are on, and their beats. Recorded notes before the in beat
+    /// and from the out beat on are not kept.
+    /// </summary>
+    private (bool In, bool Out, double InBeat, double OutBeat) Punch
+    {
+        get
+        {
+            var loop = Project.Loop;
+            double? preRoll = _sync.PunchInOverride;
+            return (loop.PunchIn || preRoll is not null, loop.PunchOut, preRoll ?? loop.Start, loop.End);
+        }
+    }
+
+    // ────────────── Reports ──────────────
+
+    /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
+    private static string PanText(double pan)
+    {
+        int percent = (int)Math.Round(Math.Abs(pan) * 100);
+        return percent == 0 ? "C" : (pan < 0 ? "L " : "R ") + percent.ToString(CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>Where an output goes, by name: the master, nowhere, or the track's name.</summary>
+    private static string TrackText(Project project, ulong id) => id switch
+    {
+        TrackModel.MasterOutput => "Master",
+        TrackModel.NoOutput => "none",
+        _ => project.FindTrack(id)?.Name ?? "track " + id.ToString(CultureInfo.InvariantCulture),
+    };
+
+    /// <summary>Text with its numbers formatted the culture-invariant way.</summary>
+    private static string Inv(FormattableString text) => FormattableString.Invariant(text);
+
+    /// <summary>Whether two maps hold the same keys with the same values (order aside).</summary>
+    private static bool DictEqual<TKey>(IReadOnlyDictionary<TKey, double> a, IReadOnlyDictionary<TKey, double> b)
+        where TKey : notnull =>
+        ReferenceEquals(a, b)
+        || a.Count == b.Count && a.All(kv => b.TryGetValue(kv.Key, out double value) && value.Equals(kv.Value));
+
+    /// <summary>Whether a track filter leaves no track out: no filter, or one naming every track.</summary>
+    private bool CoversAllTracks(IEnumerable<ulong>? filter)
+    {
+        if (filter is null) return true;
+        var named = filter.ToHashSet();
+        return Project.Tracks.All(t => named.Contains(t.Id));
+    }
+
+    /// <summary>How many rack levels a rack spans: 1 for a rack without nested racks, one more per level below it.</summary>
+    private int RackHeight(ulong trackId, DeviceRackModel rack)
+    {
+        var racks = RacksOf(trackId);
+        int Height(DeviceRackModel r, int guard) =>
+            guard > 64 ? 1 : 1 + racks.Where(c => c.ParentRackId == r.Id).Select(c => Height(c, guard + 1)).DefaultIfEmpty(0).Max();
+        return Height(rack, 0);
+    }
+
+    /// <summary>A marker someone placed, as against a section the arrangement tools made.</summary>
+    private static bool IsNotAuto(ArrangementMarker marker) => !marker.IsSection;
+
+    /// <summary>
+    /// A knob name cut to fit <see cref="DeviceRackModel.MacroNameLength"/> with the suffix kept
+    /// whole at its end (an ellipsis marks the cut).
+    /// </summary>
+    private static string Clip(string name, string suffix)
+    {
+        int room = DeviceRackModel.MacroNameLength - suffix.Length;
+        if (name.Length + suffix.Length <= DeviceRackModel.MacroNameLength) return name + suffix;
+        return (room > 1 ? name[..(room - 1)].TrimEnd() + "…" : "") + suffix;
+    }
+
+    // ────────────── Closure scopes (fields their members read) ──────────────
+
+    private sealed partial class ajq
+    {
+        public DawSession osp;
+        public int firstTrack;
+        public int firstScene;
+        public bool fromArrangement;
+        public double[] arrangementStarts = [];
+        public double firstBeat;
+    }
+
+    private sealed partial class amy
+    {
+        /// <summary>An automation point moved like the markers and gain points: its beat scaled by the ratio.</summary>
+        private AutomationPoint ozt(AutomationPoint p) => p with { Beat = p.Beat * ratio };
+    }
+
+    private sealed partial class abv
+    {
+        public ulong trackId;
+        public ulong clipId;
+        public ulong nextId;
+        public IEnumerable<ClipModel> placed = [];
+        public Func<TrackModel, TrackModel>? nyv;
+        public Predicate<ClipModel>? nyu;
+    }
+
+    /// <summary>The listenings being checked and the prints they are checked against.</summary>
+    private sealed class ListeningScope
+    {
+        public DawSession session;
+        public Dictionary<ulong, object[]> prints = [];
+    }
+
+    private sealed partial class ListeningMatch
+    {
+        public ListeningScope mpt;
+        public ulong id;
+    }
+
+    /// <summary>One collision walk: this track's stem and the collisions found so far.</summary>
+    private sealed class CollisionWalk
+    {
+        public AutoMixStem mine;
+        public List<MixSpaceCollision> found = [];
+    }
+
+    /// <summary>The other track a walk compares against.</summary>
+    private sealed class CollisionPair
+    {
+        public CollisionWalk nce;
+        public TrackModel other;
+    }
+
+    private sealed partial class sv
+    {
+        public CollisionPair ncg;
+        public AutoMixStem theirs;
+        public double?[] open = new double?[3];
+    }
+}
