@@ -237,14 +237,13 @@ public static partial class DawCommands
         r.Register(
             new("controller.setAutoDetect", "Auto-Detect Controllers",
                 "Detect APC40 / APC40 mkII by MIDI port name; off releases the ports and turns the LEDs off.",
-                [Param("enabled", CommandParamType.Boolean, "Enabled.")],
-                allowInScripts: false),
+                [Param("enabled", CommandParamType.Boolean, "Enabled.")]) { AllowInScripts = false },
             args =>
             {
                 s.Controllers.AutoDetect = args.Boolean("enabled");
                 // Scan runs straight after the flag changes, so turning detection on or off takes
                 // effect now rather than at the next scan.
-                s.Controllers.Scan(resendHandshake: true);
+                s.Controllers.Scan(force: true);
                 return null;
             });
 
@@ -267,11 +266,10 @@ public static partial class DawCommands
 
         r.Register(
             new("controller.rescan", "Rescan Controllers",
-                "Look for controllers now and resend the handshake/LEDs of a reconnected one.",
-                allowInScripts: false),
+                "Look for controllers now and resend the handshake/LEDs of a reconnected one.") { AllowInScripts = false },
             _ =>
             {
-                s.Controllers.Scan(resendHandshake: true);
+                s.Controllers.Scan(force: true);
                 return null;
             });
     }
@@ -300,7 +298,7 @@ public static partial class DawCommands
             // JSON null rather than left out.
             var device = a.Device();
             o["knobTrackId"] = device?.Track;
-            o["knobDeviceId"] = device?.DeviceId;
+            o["knobDeviceId"] = device?.Device;
         }
         return o;
     }
@@ -498,9 +496,8 @@ public static partial class DawCommands
             new("operation.catalog", "Operation IDs",
                 "All stable operation IDs, typed parameters and capabilities.",
                 [],
-                "[{id,title,parameters,scriptAllowed,remoteAllowed}]",
-                allowInScripts: false),
-            _ => r.Catalog());
+                "[{id,title,parameters,scriptAllowed,remoteAllowed}]") { AllowInScripts = false },
+            _ => OperationCatalog(r));
 
         return r;
     }
