@@ -226,6 +226,23 @@ public sealed partial class DawSession
         }
     }
 
+    // ────────────── Edit passes ──────────────
+
+    /// <summary>
+    /// Drops the clip effects of session clips that are gone: an effect rendering a scene's clip
+    /// stays only while its track still has a clip in that scene. Same instance when nothing goes.
+    /// </summary>
+    private static Project PruneClipEffects(Project project)
+    {
+        var tracks = MapTracks(project.Tracks, t =>
+        {
+            if (t.ClipEffects.Count == 0) return t;
+            var kept = t.ClipEffects.RemoveAll(d => d.ClipScene != 0 && !t.SessionClips.ContainsKey(d.ClipScene));
+            return kept.Count == t.ClipEffects.Count ? t : t with { ClipEffects = kept };
+        });
+        return ReferenceEquals(tracks, project.Tracks) ? project : project with { Tracks = tracks };
+    }
+
     // ────────────── Reports ──────────────
 
     /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
