@@ -62,7 +62,7 @@ public sealed partial class DawSession : IDisposable
         var current = Project;
         // Applying a copy with the listed recordings forgotten, then the current project, makes
         // the sync layer drop and re-read those files without restarting audio.
-        var old = current with { Tracks = current.Tracks.Select(t => t.ForgetRecording(set)).ToImmutableList() };
+        var old = current with { Tracks = current.Tracks.Select(t => ForgetRecording(t, set)).ToImmutableList() };
         _sync.Apply(old, false); _sync.Apply(current, false);
         RaiseChanged();
     }
@@ -75,7 +75,7 @@ public sealed partial class DawSession : IDisposable
         // Media is collected against the save target so references point into the new project
         // folder before writing.
         var next = ProjectMedia.Collect(Project, target);
-        ProjectFile.Save(target, next, TransportForSave(), copyReferencedMedia: true);
+        ProjectFile.Save(target, next, TransportForSave());
         _history.ReplaceCurrent(next);
         _sync.Apply(next, false);
         ProjectPath = target;

@@ -243,6 +243,17 @@ public sealed partial class DawSession
         return ReferenceEquals(tracks, project.Tracks) ? project : project with { Tracks = tracks };
     }
 
+    /// <summary>The track without the audio clips (arranged or in session slots) that play one of the listed files.</summary>
+    private static TrackModel ForgetRecording(TrackModel track, IReadOnlySet<string> paths)
+    {
+        bool Plays(ClipModel clip) => clip is AudioClipModel { FilePath: { Length: > 0 } file } && paths.Contains(Path.GetFullPath(file));
+        var clips = track.Clips.RemoveAll(Plays);
+        var slots = track.SessionClips.Where(kv => !Plays(kv.Value.Clip)).ToImmutableDictionary();
+        return clips.Count == track.Clips.Count && slots.Count == track.SessionClips.Count
+            ? track
+            : track with { Clips = clips, SessionClips = slots };
+    }
+
     // ────────────── Reports ──────────────
 
     /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
