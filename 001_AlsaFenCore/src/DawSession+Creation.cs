@@ -16,7 +16,10 @@ public sealed partial class DawSession
     {
         var track = RequireMidiTrack(trackId);
         var clip = RequireMidiClip(trackId, clipId);
-        var map = DrumKit.Map(track.Instrument);
+        var routing = DrumKit.Map(track.Instrument);
+        // A GM pitch on the kit: its pad's pitch, null when the kit has no pad for it; without a
+        // kit every pitch stays as it is.
+        int? map(int pitch) => routing is null ? pitch : routing.TryGetValue(pitch, out int pad) ? pad : null;
         // With other parts kept, these are the kit pitches the generated parts own; only notes on
         // them are dropped. Null means every existing note is replaced.
         var replaced = options.KeepOtherParts

@@ -53,14 +53,14 @@ public sealed partial class DawSession
         }
         var positions = DeviceSlots.Positions(dest).ToDictionary(p => p.Device.Id, p => p.End);
         var oldSource = DeviceSlots.Positions(source).ToDictionary(p => p.Device.Id, p => p.End);
-        var rack = RacksOf(trackId).Find(r => r.DeviceIds.Contains(deviceId));
+        var rack = RacksOf(trackId).Find(r => r.Devices.Contains(deviceId));
         // An instrument rack may only go to slot 0.
         if (rack?.IsInstrument == true && slot != 0)
         {
             throw new ArgumentException("An instrument rack needs the first insert slot.");
         }
         // A device in a rack moves the rack's devices together, in source order.
-        var movedIds = rack is null ? [deviceId] : source.Where(d => rack.DeviceIds.Contains(d.Id)).Select(d => d.Id).ToArray();
+        var movedIds = rack is null ? [deviceId] : source.Where(d => rack.Devices.Contains(d.Id)).Select(d => d.Id).ToArray();
         var sameTrack = trackId == toTrackId;
         // A single device moved within its track swaps places with whatever occupies the target
         // slot; nothing shifts.

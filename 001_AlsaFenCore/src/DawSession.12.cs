@@ -103,7 +103,7 @@ public sealed partial class DawSession : IDisposable
         {
             Devices=ImmutableList<DeviceModel>.Empty,Racks=ImmutableList<DeviceRackModel>.Empty,ClipEffects=ImmutableList<DeviceModel>.Empty,
             Channel=ChannelModel.Default,Mute=false,Solo=false,Output=0,Sends=ImmutableDictionary<ulong,double>.Empty,Frozen=null,SessionClips=ImmutableDictionary<ulong,SessionClipModel>.Empty,
-            Automation=track.Automation.RemoveAll(l=>l.Target.Kind is AutomationKind.TrackChannel or AutomationKind.Renderer)
+            Automation=track.Automation.RemoveAll(l=>!(l.Target.Kind==AutomationKind.DeviceParam&&l.Target.Id==0))
         };
         var cleanProject=Project with{Tracks=ImmutableList.Create(cleanTrack),Master=new MasterModel(0,0),Modulations=ImmutableList<ModulationModel>.Empty,MidiMappings=ImmutableList<MidiMapping>.Empty};
         var options=new AudioExportOptions(start,end,_engine.SampleRate,AudioExportFormat.Wav,AudioExportEncoding.Float32,false,0, false, AudioNormalization.None);

@@ -502,8 +502,9 @@ public sealed partial class DawSession : IDisposable
                     var moved = new List<MixSpaceKeyframe>();
                     moved.AddRange(keys.Select(k =>
                     {
-                        var (azimuth, distance) = FollowPlace(follower, k.Azimuth, k.Distance);
-                        return k with { Azimuth = azimuth, Distance = distance };
+                        // A key that leaves azimuth or distance unset leaves it unset for the follower too.
+                        var (azimuth, distance) = FollowPlace(follower, k.Azimuth ?? 0, k.Distance ?? 1);
+                        return k with { Azimuth = k.Azimuth is null ? null : azimuth, Distance = k.Distance is null ? null : distance };
                     }));
                     AutomateMixSpacePlace(id, [.. moved], true, null);
                 }

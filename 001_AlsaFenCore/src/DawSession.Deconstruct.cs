@@ -89,7 +89,7 @@ public sealed partial class DawSession : IDisposable
             RenameTrack(leadTrack, audio.Name + " Lead");
             var leadNotes = ImmutableList.ToImmutableList(leads.Select((p, i) => new NoteModel(
                 Id: i + 1, Pitch: p.Note.Pitch, Start: p.Start,
-                Length: Math.Max(0.0078125, p.End - p.Start),
+                Duration: Math.Max(0.0078125, p.End - p.Start),
                 Velocity: NoteVelocity(p.Note.LevelDb))));
             PlaceClip(leadTrack, new MidiClipModel(Project.NextClipId, audio.Name + " Lead",
                 audio.Start, audio.Length, leadNotes, leadNotes.Count + 1), DeconstructTrackLabel);

@@ -45,7 +45,7 @@ namespace AlsaFen.Core {
                 Isolated = instrument.Isolated, Params = instrument.Params, State = instrument.State,
                 Source = instrument with { Params = System.Collections.Immutable.ImmutableDictionary<string, double>.Empty, State = null },
             };
-            ImmutableList<DeviceModel> effects = [.. track.Devices.Where(d => DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.Effect)];
+            ImmutableList<DeviceModel> effects = [.. track.Devices.Where(d => DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.AudioEffect)];
             // Single throws unless exactly one track device is listed in this rack.
             DeviceModel firstEffect = track.Devices.Single(d => rack.Devices.Contains(d.Id));
             // Resulting order: that rack device, the instrument, the track's effects, then the two

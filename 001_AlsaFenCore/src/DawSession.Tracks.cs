@@ -212,7 +212,7 @@ public sealed partial class DawSession : IDisposable
     public ulong GroupTracks(IReadOnlyCollection<ulong> trackIds)
     {
         var project = Project;
-        var selected = trackIds.Distinct().Select(project.RequireTrack).ToList();
+        var selected = trackIds.Distinct().Select(RequireTrack).ToList();
         if (selected.Count == 0) throw new ArgumentException("Select one or more tracks to group.");
         if (selected.Any(t => t.IsReturn)) throw new ArgumentException("Return tracks cannot be grouped.");
 
