@@ -127,7 +127,7 @@ public sealed partial class DawSession
             .ToImmutableList();
         // Clearing Source applies to every clip kind, not only MIDI clips.
         UpdateClip(
-            trackId, clipId, c => (c is MidiClipModel midi
-                ? midi with { Notes = models } : c)! with { Source = null }, label);
+            trackId, clipId, c => c is MidiClipModel midi
+                ? midi with { Notes = models } : c, label);
     }
 }
