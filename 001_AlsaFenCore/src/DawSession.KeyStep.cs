@@ -79,9 +79,9 @@ public sealed partial class DawSession : IDisposable
 			return;
 		switch (status)
 		{
-			case KeyStepLive.Start: Play(); break;
-			case KeyStepLive.Continue: Continue(); break;
-			case KeyStepLive.Stop:
+			case MidiStartStatus: Play(); break;
+			case MidiContinueStatus: Continue(); break;
+			case MidiStopStatus:
 				// Stop is sent only while playing, so a Stop from the hardware while idle does not
 				// act as a second press of Stop.
 				if (GetTransportState().Playing)
@@ -218,8 +218,8 @@ public sealed partial class DawSession : IDisposable
 			return;
 		if (message.IsSysEx)
 			hardware.Receive(message.Data.Span);
-		else if (message.IsRealTime && message.Status is KeyStepLive.Clock or KeyStepLive.Start
-			or KeyStepLive.Continue or KeyStepLive.Stop && _keyStepRealTime.Count < MaxChords)
+		else if (message.IsRealTime && message.Status is MidiClockStatus or MidiStartStatus
+			or MidiContinueStatus or MidiStopStatus && _keyStepRealTime.Count < MaxChords)
 			_keyStepRealTime.Enqueue((message.Status, message.ReceivedSeconds, KeyStepClock));
 	}
 
@@ -250,7 +250,7 @@ public sealed partial class DawSession : IDisposable
 			if (_keyStepSync != KeyStepSyncMode.Lead)
 			{
 				KeyStepLive.RealTime(clock.Status, clock.Arrived, clock.Now);
-				if (clock.Status != KeyStepLive.Clock)
+				if (clock.Status != MidiClockStatus)
 					FollowKeyStep(clock.Status);
 			}
 		KeyStepLive.Tick(now);
@@ -277,7 +277,7 @@ public sealed partial class DawSession : IDisposable
 			? CreateSessionClip(trackId, scene, length)
 			: CreateMidiClip(trackId, start, length, name);
 		UpdateMidiClip(trackId, clipId,
-			c => c with { Notes = notes.Select(n => new NoteModel(n.Pitch, n.Start, n.Duration, n.Velocity)).ToImmutableList() },
+			c => c with { Notes = notes.Select((n, i) => new NoteModel(i + 1, n.Pitch, n.Start, n.Duration, n.Velocity)).ToImmutableList(), NextNoteId = notes.Count + 1 },
 			"KeyStep Pattern to Clip");
 		return (trackId, clipId);
 	}

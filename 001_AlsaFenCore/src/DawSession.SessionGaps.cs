@@ -302,6 +302,11 @@ public sealed partial class DawSession
             : track with { Clips = clips, SessionClips = slots };
     }
 
+    // ────────────── KeyStep clock ──────────────
+
+    /// <summary>The MIDI real-time status bytes the KeyStep link follows: clock, start, continue and stop.</summary>
+    private const byte MidiClockStatus = 0xF8, MidiStartStatus = 0xFA, MidiContinueStatus = 0xFB, MidiStopStatus = 0xFC;
+
     // ────────────── Reports ──────────────
 
     /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
