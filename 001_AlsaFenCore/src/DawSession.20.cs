@@ -145,7 +145,7 @@ public sealed partial class DawSession : IDisposable
         // The id is read before the update; AddNotes uses the same pattern, starting at NextNoteId
         // and counting up from it.
         var id = RequireMidiClip(trackId, clipId).NextNoteId;
-        UpdateMidiClip(trackId, clipId, c => c with { Notes = c.Notes.Add(new NoteModel(id, channel, pitch, start, duration, velocity, chance, velocityRange: velocityRange)) }, "Add Note");
+        UpdateMidiClip(trackId, clipId, c => c with { Notes = c.Notes.Add(new NoteModel(id, pitch, start, duration, velocity) { Channel = channel, Chance = chance, VelocityRange = velocityRange }) }, "Add Note");
         return id;
     }
 
@@ -162,8 +162,8 @@ public sealed partial class DawSession : IDisposable
         UpdateMidiClip(trackId, clipId, c => c with
         {
             Notes = (replace ? c.Notes.Clear() : c.Notes).AddRange(
-                notes.Select((n, i) => new NoteModel(first + i, 0, n.Pitch, n.Start, n.Duration,
-                    n.Velocity, n.Chance, velocityRange: 0)))
+                notes.Select((n, i) => new NoteModel(first + i, n.Pitch, n.Start, n.Duration,
+                    n.Velocity) { Chance = n.Chance }))
         }, "Add Notes");
         return Enumerable.Range(first, notes.Count).ToArray();
     }
