@@ -26,7 +26,7 @@ public sealed partial class DawSession : IDisposable
                           From: var cf, To: var ct, Context: var context }
             && ReferenceEquals(cached, p) && target == targetTrackId && cf == from && ct == to)
             return context;
-        var roles = p.Tracks.Where(t => t.Role != TrackRole.None).ToDictionary(t => t.Id, t => t.Role);
+        var roles = p.Tracks.Select(t => (t.Id, ArrangeRole(t).Role)).Where(t => t.Role != TrackRole.None).ToDictionary(t => t.Id, t => t.Role);
         var bassTracks = roles.Where(r => r.Value == TrackRole.Bass).Select(r => r.Key).ToHashSet();
         // The root is folded into 0…11 so negative roots work too: -1 gives ((-1 % 12) + 12) % 12
         // = 11.

@@ -229,7 +229,7 @@ public sealed partial class DawSession : IDisposable
     private Project? _padAuditionBase;
     private Project? _padAuditionView;
     private int _padAuditionViewIndex = -1;
-    private (Project Project, ulong? TrackId, double Start, double End, FitMixContext Context)? _fitContext;
+    private (Project Project, ulong? TargetTrackId, double From, double To, FitMixContext Context)? _fitContext;
     private CancellationTokenSource? _fxRuntimeStop;
     public const int MaxGrooves = 64;
     private AlsaFen.Core.Plugins.IsolatedDevices? _isolationHost;
