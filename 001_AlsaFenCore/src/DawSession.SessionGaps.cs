@@ -307,6 +307,25 @@ public sealed partial class DawSession
     /// <summary>The MIDI real-time status bytes the KeyStep link follows: clock, start, continue and stop.</summary>
     private const byte MidiClockStatus = 0xF8, MidiStartStatus = 0xFA, MidiContinueStatus = 0xFB, MidiStopStatus = 0xFC;
 
+    // ────────────── Sample fit ──────────────
+
+    /// <summary>
+    /// The bass's note over a beat range: of the notes the bass tracks' MIDI clips play there,
+    /// the pitch that sounds longest. Null when the bass plays no note in the range.
+    /// </summary>
+    private static int? FitBassNote(Project project, IReadOnlySet<ulong> bassTracks, double from, double to)
+    {
+        var held = new Dictionary<int, double>();
+        foreach (var track in project.Tracks.Where(t => bassTracks.Contains(t.Id)))
+            foreach (var clip in track.Clips.OfType<MidiClipModel>())
+                foreach (var (start, duration, note) in clip.AudibleNoteModels(project.FindGroove(clip.GrooveId), project.GrooveAmount))
+                {
+                    double overlap = Math.Min(start + duration, to) - Math.Max(start, from);
+                    if (overlap > 0) held[note.Pitch] = held.GetValueOrDefault(note.Pitch) + overlap;
+                }
+        return held.Count == 0 ? null : held.MaxBy(kv => kv.Value).Key;
+    }
+
     // ────────────── Reports ──────────────
 
     /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
