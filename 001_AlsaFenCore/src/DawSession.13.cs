@@ -273,20 +273,23 @@ public sealed partial class DawSession : IDisposable
                 }));
             // Chords, tempo points and sections only move when every track is affected. A partial
             // delete must not shift the song's timeline under the untouched tracks.
-            var file = wholeSong
-                ? p.File with
+            if (!wholeSong) return p with { NextClipId = next, Tracks = tracks };
+            return p with
+            {
+                NextClipId = next, Tracks = tracks,
+                Chords = ImmutableList.ToImmutableList(p.Chords.Select(c =>
+                    c.Start >= end - 1e-9 ? c with { Start = c.Start - length } : c)),
+                TempoMap = p.TempoMap with
                 {
-                    ChordTrack = ImmutableList.ToImmutableList(p.File.ChordTrack.Select(p =>
-                        p.Beat >= end - 1e-9 ? p with { Beat = p.Beat - length } : p)),
-                    TempoPoints = ImmutableList.ToImmutableList(p.File.TempoPoints.Select(p =>
-                        p.Beat <= start + 1e-9 ? p : p.Beat >= end - 1e-9 ? p with { Beat = p.Beat - length } : p with { Beat = start })),
-                    SectionTrack = ImmutableList.ToImmutableList(p.File.SectionTrack.Select(s =>
-                        s.Start >= end - 1e-9 ? s with { Start = s.Start - length } :
-                        s.End <= start + 1e-9 ? s :
-                        s with { End = Math.Max(start, s.End - length) })),
-                }
-                : p.File;
-            return p with { NextClipId = next, Tracks = tracks, File = file };
+                    Points = ImmutableList.ToImmutableList(p.TempoMap.Points.Select(t =>
+                        t.Beat <= start + 1e-9 ? t : t.Beat >= end - 1e-9 ? t with { Beat = t.Beat - length } : t with { Beat = start })),
+                },
+                Markers = ImmutableList.ToImmutableList(p.Markers.Select(s =>
+                    !s.IsSection ? s :
+                    s.Start >= end - 1e-9 ? s with { Start = s.Start - length } :
+                    s.End <= start + 1e-9 ? s :
+                    s with { Length = Math.Max(start, s.End - length) - s.Start })),
+            };
         }, "Delete Time");
         ClearTimeSelection();
     }
@@ -327,18 +330,21 @@ public sealed partial class DawSession : IDisposable
                 // Tempo points strictly inside the range are dropped, and those at or after its
                 // end move right by its length. Sections that start before the range but reach
                 // into it are cut at its start.
-                var file = p.File with
+                return p with
                 {
-                    TempoPoints = ImmutableList.ToImmutableList(
-                        p.File.TempoPoints.Where(point => point.Beat < start + 1e-9)
-                            .Concat(p.File.TempoPoints.Where(point => point.Beat >= end - 1e-9)
-                                .Select(point => point with { Beat = point.Beat + length }))),
-                    SectionTrack = ImmutableList.ToImmutableList(p.File.SectionTrack.Select(s =>
+                    TempoMap = p.TempoMap with
+                    {
+                        Points = ImmutableList.ToImmutableList(
+                            p.TempoMap.Points.Where(point => point.Beat < start + 1e-9)
+                                .Concat(p.TempoMap.Points.Where(point => point.Beat >= end - 1e-9)
+                                    .Select(point => point with { Beat = point.Beat + length }))),
+                    },
+                    Markers = ImmutableList.ToImmutableList(p.Markers.Select(s =>
+                        !s.IsSection ? s :
                         s.Start >= end - 1e-9 ? s with { Start = s.Start + length } :
                         s.End <= start + 1e-9 ? s :
-                        s with { End = Math.Max(s.Start, Math.Min(s.End, start)) })),
+                        s with { Length = Math.Max(s.Start, Math.Min(s.End, start)) - s.Start })),
                 };
-                return p with { File = file };
             }, "Duplicate Time");
         }
         finally
