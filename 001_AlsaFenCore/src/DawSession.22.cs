@@ -157,6 +157,12 @@ public sealed partial class DawSession : IDisposable
     public void LoadChannelPreset(ulong trackId, string name) =>
         ApplyChannelPreset(trackId, ChannelPresets.Load(name), "Load Channel Preset");
 
+    /// <summary>A channel with a factory preset's pre-fader and strip values set over its own.</summary>
+    private static ChannelModel WithFactoryPreset(ChannelModel channel,
+        ImmutableDictionary<string, double> pre, ImmutableDictionary<string, double> strip) =>
+        channel.With(channel.Pre with { Params = channel.Pre.Params.SetItems(pre) })
+               .With(channel.Strip with { Params = channel.Strip.Params.SetItems(strip) });
+
     public void LoadFactoryChannelPreset(ulong trackId, string id)
     {
         if (trackId != 0)
@@ -172,20 +178,14 @@ public sealed partial class DawSession : IDisposable
         {
             Update(p => p with { Master = p.Master with
             {
-                Channel = p.Master.Channel.With(strip),
-                Instrument = preset.Instrument,
-                Devices = [.. preset.Inserts],
-                Racks = [.. DeviceRacks.Normalize(preset.Racks, preset.Inserts, false)],
+                Channel = WithFactoryPreset(p.Master.Channel, preset.Pre, strip),
             } }, $"Load {preset.Name}");
         }
         else
         {
             UpdateTrack(trackId, t => t with
             {
-                Channel = t.Channel.With(strip),
-                Instrument = t.Type == TrackType.Midi ? preset.Instrument : null,
-                Devices = [.. preset.Inserts],
-                Racks = [.. DeviceRacks.Normalize(preset.Racks, preset.Inserts, false)],
+                Channel = WithFactoryPreset(t.Channel, preset.Pre, strip),
             }, $"Load {preset.Name}");
         }
     }
