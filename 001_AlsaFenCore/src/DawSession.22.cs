@@ -227,7 +227,7 @@ public sealed partial class DawSession : IDisposable
         // Inserts are renumbered from the channel's NextDeviceId in preset order. With next = 12
         // and three inserts they become 12, 13 and 14, so they cannot collide with ids already
         // used on the channel.
-        var inserts = preset.Inserts.Select((d, n) => d.WithSavedState() with { Id = next + (ulong)n }).ToImmutableList();
+        var inserts = preset.Inserts.Select((d, n) => d with { Id = next + (ulong)n }).ToImmutableList();
         // The channel's NextDeviceId moves past the new inserts; for the example above it becomes
         // 15.
         var nextId = next + (ulong)inserts.Count;
@@ -237,35 +237,37 @@ public sealed partial class DawSession : IDisposable
         var racks = DeviceRacks.Normalize(preset.Racks, preset.Inserts,
             Project.FindTrack(trackId)?.Type == TrackType.Midi
             && (preset.IncludeInstrument ? preset.Instrument is not null : Project.FindTrack(trackId)?.Instrument is not null))
-            .Select(r => r with
-        {
-            Members = r.Members.Select(m => m == 0UL ? 0UL : next + (ulong)preset.Inserts.FindIndex(d => d.Id == m)).ToImmutableList(),
-            FaderId = AlsaFen.Core.Model.ChannelModel.IsFader(r.FaderId)
-                ? r.FaderId
-                : next + (ulong)preset.Inserts.FindIndex(d => d.Id == r.FaderId),
-        }).ToImmutableList();
+            .Select(r => r.Remap(Renumbered)).ToImmutableList();
+        // A preset id on the channel: the instrument (0) and the channel's own devices keep theirs,
+        // an insert takes the id it was renumbered to, anything else stays as it was.
+        ulong Renumbered(ulong id) =>
+            id == 0UL || ChannelModel.IsChannelDevice(id) ? id
+            : preset.Inserts.FindIndex(d => d.Id == id) is var n and >= 0 ? next + (ulong)n : id;
         if (trackId == 0)
         {
             Update(p => p with { Master = p.Master with
             {
-                Channel = p.Master.Channel.With((preset.IncludeChannel ? preset.Channel : p.Master.Channel).Preset),
-                Instrument = preset.IncludeInstrument ? preset.Instrument?.WithSavedState() : p.Master.Instrument,
+                Channel = preset.Channel,
                 Devices = inserts, Racks = racks, NextDeviceId = nextId } }, label);
         }
         else
         {
             UpdateTrack(trackId, t => t with
             {
-                Channel = t.Channel.With((preset.IncludeChannel ? preset.Channel : t.Channel).Preset),
-                Instrument = preset.IncludeInstrument && t.Type == TrackType.Midi ? preset.Instrument?.WithSavedState() : t.Instrument,
+                Channel = preset.Channel,
+                Instrument = preset.IncludeInstrument && t.Type == TrackType.Midi ? preset.Instrument : t.Instrument,
                 Devices = inserts, Racks = racks, NextDeviceId = nextId }, label);
         }
         // Each new modulation gets a fresh id above the project's current maximum. Modulations
         // whose target cannot be driven in this project are dropped.
         var nextMod = Project.NextModulationId;
         var modulations = preset.Modulations
-            .Where(m => DeviceTypes.CanDrive(Project, m.Target))
-            .Select(m => m with { SourceTrackId = trackId, TargetTrackId = trackId, Id = ++nextMod })
+            .Where(m => m.TargetDeviceId == 0 ? preset.IncludeInstrument : preset.Inserts.Any(d => d.Id == m.TargetDeviceId))
+            .Select(m => m with
+            {
+                SourceTrackId = trackId, TargetTrackId = trackId, Id = ++nextMod,
+                SourceDeviceId = Renumbered(m.SourceDeviceId), TargetDeviceId = Renumbered(m.TargetDeviceId),
+            })
             .ToImmutableList();
         Update(p => p with
         {
