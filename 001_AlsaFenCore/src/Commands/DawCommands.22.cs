@@ -265,7 +265,7 @@ public static partial class DawCommands
                 "Stereoize, Solo, Mute) back to its default.",
                 [TrackIdParam, ide, Param("band", CommandParamType.Integer, "Band 1…4.", true)],
                 "null", true),
-            a => RunNull(() => s.ResetImagerBand(a.Id("trackId"), a.Id("deviceId"), a.Int("band"))));
+            a => RunNull(() => s.ResetImagerBand(a.Id("trackId"), a.Id("deviceId"), a.Integer("band"))));
     }
 
     /// <summary>
