@@ -94,3 +94,16 @@ public static partial class DawCommands
     /// <summary>Band levels in dB, rounded; null when there are none.</summary>
     private static JsonArray? Band(double[]? db) => db is null ? null : new([.. db.Select(v => ReadingJson(v))]);
 }
+
+public static partial class DawCommands
+{
+    /// <summary>The loudness figures of a mix analysis (before or after mastering).</summary>
+    private static JsonObject MetricsJson(AlsaFen.Core.Mastering.MixAnalysis m) => new()
+    {
+        ["lufs"] = ReadingJson(m.IntegratedLufs),
+        ["truePeak"] = ReadingJson(m.TruePeakDb),
+        ["lra"] = ReadingJson(m.LoudnessRange),
+        ["seconds"] = Math.Round(m.Seconds, 2),
+        ["lowCorrelation"] = double.IsFinite(m.LowCorrelation) ? Math.Round(m.LowCorrelation, 2) : null,
+    };
+}

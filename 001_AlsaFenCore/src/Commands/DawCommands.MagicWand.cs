@@ -103,7 +103,7 @@ public static partial class DawCommands
                 // Anything other than an object throws, so one malformed entry rejects the whole
                 // group before any clip is changed.
                 if (node is not JsonObject o) throw new ArgumentException("Each clip is { trackId, clipId, start, end }.");
-                items.Add((AdapterHelpers.Ulong(o, "trackId"), AdapterHelpers.Ulong(o, "clipId"),
+                items.Add((ReadId(o["trackId"]), ReadId(o["clipId"]),
                     a.NumberOf(o["start"], "start"), a.NumberOf(o["end"], "end")));
             }
             // A single seed, strength and mode apply to every clip in the group.

@@ -52,7 +52,7 @@ public static partial class DawCommands
                 // means 0.6.
                 MasteringResult result = await s.RunMasteringAssistantAsync(character,
                     choice >= 0 ? MasteringPlan.TargetChoices[choice] : 0,
-                    a.OptionalNumber("eqAmount") ?? 0.6, reference: reference);
+                    a.OptionalNumber("eqAmount") ?? 0.6, custom: reference);
                 // The target and the EQ moves are reported from the plan actually built, so a
                 // reference target shows the averaged reference values.
                 return new JsonObject
@@ -61,7 +61,7 @@ public static partial class DawCommands
                     ["after"] = MetricsJson(result.After),
                     ["rackId"] = result.RackId,
                     ["target"] = new JsonObject { ["name"] = result.Plan.Target.Name, ["lufs"] = result.Plan.Target.Lufs, ["truePeak"] = result.Plan.Target.TruePeak },
-                    ["eq"] = new JsonArray(result.Plan.EqMoves.Select(m => (JsonNode)new JsonObject { ["region"] = m.Region, ["gainDb"] = m.GainDb }).ToArray())
+                    ["eq"] = new JsonArray(result.Plan.EqMoves.Select(m => (JsonNode)new JsonObject { ["region"] = m.Region, ["gainDb"] = m.DeltaDb }).ToArray())
                 };
             });
 

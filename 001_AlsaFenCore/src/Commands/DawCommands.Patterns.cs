@@ -121,7 +121,8 @@ public static partial class DawCommands
             // The clip is searched first on the arrangement and then among session clips. A
             // missing track, a missing clip, a non-MIDI clip or a clip with no pattern all give
             // the same error.
-            PatternModel p = ((track?.FindClip(id) ?? track?.SessionClips.Values.FirstOrDefault(c => c.Clip.Id == id)?.Clip) as MidiClipModel)?.Pattern
+            MidiClipModel? clip = (track?.FindClip(id) ?? track?.SessionClips.Values.FirstOrDefault(c => c.Clip.Id == id)?.Clip) as MidiClipModel;
+            PatternModel p = clip?.Pattern
                 ?? throw new ArgumentException("Select a pattern clip.");
             return Task.FromResult<JsonNode?>(new JsonObject
             {
@@ -137,7 +138,7 @@ public static partial class DawCommands
                     ["direction"] = DirectionId(row.Direction), ["muted"] = row.Muted, ["solo"] = row.Solo,
                     ["sound"] = track?.Instrument?.PadSoundName(row.Pitch),
                 }).ToArray()),
-                ["cells"] = new JsonArray(p.Notes.Select(n => (JsonNode?)new JsonObject
+                ["cells"] = new JsonArray(clip.Notes.Select(n => (JsonNode?)new JsonObject
                 {
                     // `gate` is read from the Length layer rather than from a note field, and
                     // `step` is derived from the note's position through p.Step.
