@@ -170,8 +170,8 @@ public static partial class DawCommands
                     Param("maxGain", CommandParamType.Number, "Highest clip gain the match may set, dB 0…24 (default +12).", required: false),
                 ],
                 "{ changed, target, summary, clips: [{ trackId, clipId, name, status, beforeDb, afterDb, changeDb, gainDb }] }",
-                allowInScripts: false)
-            { Category = "Clips" },
+                Undoable: false)
+            { Category = "Clips", AllowInScripts = false },
             async args => await s.MatchClipLevelsAsync(
                 args.Has("trackId") ? args.Id("trackId") : null,
                 args.Has("session") && args.Boolean("session"),

@@ -70,7 +70,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
                     entry["bandsDb"] = new JsonArray([.. o.Bands.Select(b => double.IsFinite(b) ? (JsonNode)Math.Round(b, 1) : null)]);
 
                 // The track's motion keyframes, the first 32; absent when it doesn't move.
-                var keyframes = S.MixSpaceKeyframesOf(o.TrackId);
+                var keyframes = S.MixSpaceKeyframes(o.TrackId);
                 if (keyframes is { Count: > 0 })
                     entry["keyframes"] = new JsonArray([.. keyframes.Take(32).Select(k => (JsonNode)new JsonObject
                     {
