@@ -430,7 +430,7 @@ public static partial class DawCommands
             { AllowAsyncInActionMacros = true },
             async args => new JsonObject
             {
-                ["path"] = await session.AutosaveAsync(args.Has("capturePlugins") && args.Boolean("capturePlugins")),
+                ["path"] = await session.AutosaveIfDirtyAsync(args.Has("capturePlugins") && args.Boolean("capturePlugins")),
             });
 
         r.Register(
