@@ -38,7 +38,7 @@ public static partial class DawCommands
             "dropped: [{ trackId, trackName, clips }], warnings, " +
             "sections: [{ name, kind, start, length, energy }], " +
             "layers: [{ trackId, trackName, role, source, plays, enter, exit }] }"),
-            a => Plan(s.AutoArrangePlan(ArrangeFrom(a))));
+            a => PlanJson(s.AutoArrangePlan(AutoArrangeOptionsOf(a))));
 
         // Appends "transitions" to the shared spec. ArrangeFrom does not read it, so it is applied
         // afterwards with a `with` copy, defaulting to false.
@@ -50,7 +50,7 @@ public static partial class DawCommands
             "dropped: [{ trackId, trackName, clips }], warnings, " +
             "sections: [{ name, kind, start, length, energy }], " +
             "layers: [{ trackId, trackName, role, source, plays, enter, exit }] }", Undoable: true),
-            a => Plan(s.AutoArrange(ArrangeFrom(a) with { Transitions = a.Boolean("transitions", false) })));
+            a => PlanJson(s.AutoArrange(AutoArrangeOptionsOf(a) with { Transitions = a.Boolean("transitions", false) })));
 
         // Lists only the stored presets. Each one is cast to JsonNode so the array can be built
         // from ArrangePresetJson results.
@@ -59,7 +59,7 @@ public static partial class DawCommands
             "Your saved Auto-Arrange layer matrices (user:<name>) with their base genre and the roles per section kind.",
             [],
             "[{ id, name, base, plays: { kind: [roles] } }]"),
-            _ => new System.Text.Json.Nodes.JsonArray(s.ArrangePresetStore.All().Select(p => (System.Text.Json.Nodes.JsonNode)ArrangePresetJson(p)).ToArray()));
+            _ => new System.Text.Json.Nodes.JsonArray(s.ArrangePresetStore.All().Select(p => (System.Text.Json.Nodes.JsonNode)PresetJson(p)).ToArray()));
 
         // "name" is placed before the shared spec, so the preset is saved from the matrix that the
         // same arguments would produce in a plan. It is registered as non-mutating and kept out of
@@ -69,7 +69,7 @@ public static partial class DawCommands
             "Save the layer matrix of the plan (with the given rows) as your own preset; the same name replaces it.",
             [Param("name", CommandParamType.String, "Preset name.", required: true), .. spec],
             "{ id, name, base, plays }", Undoable: false) { AllowInScripts = false },
-            a => ArrangePresetJson(s.SaveArrangePreset(a.String("name"), ArrangeFrom(a))));
+            a => PresetJson(s.SaveArrangePreset(a.String("name"), AutoArrangeOptionsOf(a))));
 
         // Returns JSON null after deleting. It is declared non-mutating and not allowed in
         // scripts, like savePreset.
