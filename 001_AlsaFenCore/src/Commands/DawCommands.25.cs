@@ -310,7 +310,7 @@ public static partial class DawCommands
     // LLM-as-producer
     // ─────────────────────────────────────────────────────────────────────
 
-    internal static JsonArray PanJson(float l, float r) => new(Decibels.FromGain(l), Decibels.FromGain(r));
+    internal static JsonArray PanJson(float l, float r) => new(AlsaFen.Core.Model.Decibels.FromGain(l), AlsaFen.Core.Model.Decibels.FromGain(r));
 
     /// <summary>trackIds → the optional id set, rejecting a non-array.</summary>
     internal static IReadOnlyCollection<ulong>? TrackIdsOf(CommandArgs a)

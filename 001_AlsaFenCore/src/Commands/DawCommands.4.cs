@@ -425,9 +425,8 @@ public static partial class DawCommands
             new("project.autosave", "Autosave",
                 "Write a crash recovery snapshot in the background.",
                 [Param("capturePlugins", CommandParamType.Boolean, "Capture live plugin state.", required: false)],
-                "{ path }",
-                allowInScripts: false)
-            { AllowAsyncInActionMacros = true },
+                "{ path }")
+            { AllowInScripts = false, AllowAsyncInActionMacros = true },
             async args => new JsonObject
             {
                 ["path"] = await session.AutosaveIfDirtyAsync(args.Has("capturePlugins") && args.Boolean("capturePlugins")),
@@ -454,8 +453,7 @@ public static partial class DawCommands
                     TrackIdParam,
                     Param("deviceId", CommandParamType.Integer, "LFO device."),
                     Param("name", CommandParamType.String, "Preset name."),
-                ],
-                allowInScripts: false),
+                ]) { AllowInScripts = false },
             args =>
             {
                 session.SaveLfoPreset(args.Id("trackId"), args.Id("deviceId"), args.String("name"));
