@@ -22,19 +22,18 @@ public static partial class DawCommands
             var to = a.Number("to");
             // TrackId.Create yields null for integers it rejects; those are dropped silently
             // rather than failing the command, and the set removes duplicate ids.
-            var ids = a.IntegerList("trackIds")
-                .Select(TrackId.Create)
-                .Where(id => id != null)
-                .Select(id => id!.Value)
+            var ids = a.IntegerList("trackIds")!
+                .Where(id => id >= 0)
+                .Select(id => (ulong)id)
                 .ToHashSet();
             // The returned clip list is read from the selection after this call, so it reflects
             // whatever SelectTimeRegion chose, not the raw ids passed in.
-            s.SelectTimeRegion(from, to, ids);
+            s.SelectTime(from, to, ids);
             return new JsonObject
             {
                 ["from"] = from,
                 ["to"] = to,
-                ["clips"] = IdJson.SelectedClips(s.Selection.SelectedClipKeys),
+                ["clips"] = PastedJson([.. s.SelectedClips])["clips"]!.DeepClone(),
             };
         });
         // Only the time region is cleared; clip selection survives so a later copy or cut still
@@ -57,13 +56,13 @@ public static partial class DawCommands
         // arrangement unchanged.
         r.Register(new CommandInfo("edit.copy", "Copy", "Copy the selected clips."), _ =>
         {
-            s.CopySelection();
+            s.CopyClips();
             return null;
         });
         r.Register(new CommandInfo("edit.cut", "Cut", "Copy the selected clips and delete them.",
             Undoable: true), _ =>
         {
-            s.CutSelection();
+            s.CutClips();
             return null;
         });
 
@@ -117,8 +116,8 @@ public static partial class DawCommands
             // An absent trackIds stays null, which DeleteTime treats as the time selection's
             // tracks or every track; an explicit list, even an empty one, is passed through as
             // given.
-            var trackIds = a.Optional("trackIds") == null ? null : IdJson.TrackIds(a, "trackIds");
-            s.DeleteTime(start, end, trackIds);
+            var trackIds = a.Optional("trackIds") == null ? null : a.IdList("trackIds");
+            s.DeleteRange(start, end, trackIds);
             return null;
         });
         r.Register(new CommandInfo("edit.duplicateTime", "Duplicate Time",
@@ -138,10 +137,10 @@ public static partial class DawCommands
             var (start, end) = s.OperationSpan(a.Optional("start")?.AsValue().GetValue<double>(),
                 a.Optional("end")?.AsValue().GetValue<double>());
             // Same null-versus-list rule as deleteTime: null means the default track set.
-            var trackIds = a.Optional("trackIds") == null ? null : IdJson.TrackIds(a, "trackIds");
+            var trackIds = a.Optional("trackIds") == null ? null : a.IdList("trackIds");
             // Defaults to false, so a plain duplicate replaces the clipboard with the copied span.
             var keep = a.Optional("keepClipboard")?.AsValue().GetValue<bool>() ?? false;
-            s.DuplicateTime(start, end, trackIds, keep);
+            s.DuplicateRange(start, end, trackIds, keep);
             return null;
         });
 
@@ -156,10 +155,10 @@ public static partial class DawCommands
         {
             var beat = a.Optional("beat")?.AsValue().GetValue<double>();
             // Null lets the paste fall back to the selected track as the first target.
-            var trackId = a.Optional("trackId") == null ? null : IdJson.TrackId(a, "trackId");
+            var trackId = a.Optional("trackId") == null ? null : a.Id("trackId");
             // The reply lists every clip created by the paste, each paired with its track, so
             // callers can address the new clips directly.
-            return PastedJson(s.PasteAtPosition(beat, trackId));
+            return PastedJson(s.Paste(s.ClosestPositionOrPlayhead(beat), trackId));
         });
         r.Register(new CommandInfo("edit.pasteTime", "Paste Time",
             "Insert the clipboard at a position, moving everything after it to the right by the " +
@@ -171,8 +170,8 @@ public static partial class DawCommands
             ], "{ clips }", Undoable: true), a =>
         {
             var beat = a.Optional("beat")?.AsValue().GetValue<double>();
-            var trackId = a.Optional("trackId") == null ? null : IdJson.TrackId(a, "trackId");
-            return PastedJson(s.PasteTimeRange(beat, trackId));
+            var trackId = a.Optional("trackId") == null ? null : a.Id("trackId");
+            return PastedJson(s.PasteTime(s.ClosestPositionOrPlayhead(beat), trackId));
         });
 
         r.Register(new CommandInfo("edit.insertSilence", "Insert Silence",
@@ -187,7 +186,8 @@ public static partial class DawCommands
             // The position falls back through ClosestPositionOrPlayhead, but the span passed
             // alongside always comes from DefaultOperationSpan, so an explicit beat does not
             // change that span; only length overrides it when given.
-            s.InsertSilence(s.ClosestPositionOrPlayhead(beat), s.DefaultOperationSpan(), length);
+            var span = s.DefaultOperationSpan();
+            s.InsertSilence(s.ClosestPositionOrPlayhead(beat), length ?? span.End - span.Start);
             return null;
         });
     }
