@@ -155,7 +155,7 @@ public static partial class DawCommands
         {
             var beat = a.Optional("beat")?.AsValue().GetValue<double>();
             // Null lets the paste fall back to the selected track as the first target.
-            var trackId = a.Optional("trackId") == null ? null : a.Id("trackId");
+            var trackId = a.Optional("trackId") == null ? (ulong?)null : a.Id("trackId");
             // The reply lists every clip created by the paste, each paired with its track, so
             // callers can address the new clips directly.
             return PastedJson(s.Paste(s.ClosestPositionOrPlayhead(beat), trackId));
@@ -170,7 +170,7 @@ public static partial class DawCommands
             ], "{ clips }", Undoable: true), a =>
         {
             var beat = a.Optional("beat")?.AsValue().GetValue<double>();
-            var trackId = a.Optional("trackId") == null ? null : a.Id("trackId");
+            var trackId = a.Optional("trackId") == null ? (ulong?)null : a.Id("trackId");
             return PastedJson(s.PasteTime(s.ClosestPositionOrPlayhead(beat), trackId));
         });
 
