@@ -107,3 +107,28 @@ public static partial class DawCommands
         ["lowCorrelation"] = double.IsFinite(m.LowCorrelation) ? Math.Round(m.LowCorrelation, 2) : null,
     };
 }
+
+public static partial class DawCommands
+{
+    /// <summary>Pattern cells as [[pitch, step], …] (or {pitch, step} objects), at most 4096.</summary>
+    private static IReadOnlyList<(int pitch, int step)> PatternCells(CommandArgs a, string name) =>
+        [.. PatternCellNodes(a, name).Select(c => ((int)a.NumberOf(c[0], "pitch"), (int)a.NumberOf(c[1], "step")))];
+
+    /// <summary>Pattern cells with a value: [[pitch, step, value], …] (or {pitch, step, value} objects).</summary>
+    private static IReadOnlyList<(int pitch, int step, double value)> PatternLayerCells(CommandArgs a, string name) =>
+        [.. PatternCellNodes(a, name).Select(c => ((int)a.NumberOf(c[0], "pitch"), (int)a.NumberOf(c[1], "step"),
+            a.NumberOf(c.Length > 2 ? c[2] : throw new ArgumentException("Each cell needs a value."), "value")))];
+
+    private static IEnumerable<JsonNode[]> PatternCellNodes(CommandArgs a, string name)
+    {
+        if (a.Json(name) is not JsonArray cells || cells.Count is < 1 or > MaxMatrixCells)
+            throw new ArgumentException($"{name}: expected 1..{MaxMatrixCells} cells.");
+        foreach (var cell in cells)
+            yield return cell switch
+            {
+                JsonArray values when values.Count >= 2 => [.. values.Select(v => v ?? throw new ArgumentException("A cell value is missing."))],
+                JsonObject o => [o["pitch"] ?? throw new ArgumentException("A cell needs pitch."), o["step"] ?? throw new ArgumentException("A cell needs step."), .. o["value"] is { } v ? new[] { v } : []],
+                _ => throw new ArgumentException("A cell is [pitch, step] or { pitch, step }."),
+            };
+    }
+}

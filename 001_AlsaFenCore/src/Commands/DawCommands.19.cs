@@ -159,51 +159,51 @@ public static partial class DawCommands
             // Omitted values fall back as follows. Length 0 is passed, a scene id of -1 is passed,
             // and the default is 16 steps. Step length defaults to a quarter of a bar, so a bar of
             // 4 beats gives steps 1 beat long.
-            var args = s.CreatePattern(a.Integer("trackId"), a.Number("start"), a.Number("length", 0), a.Integer("sceneId", -1), a.Integer("steps", 16), a.Number("stepBeats", s.Codec.Project.BeatsPerBar / 4.0));
-            return new JsonObject { ["clipId"] = args.ClipId };
+            var args = s.CreatePattern(a.Id("trackId"), a.Number("start", 0), a.OptionalNumber("length"), a.Has("sceneId") ? a.Id("sceneId") : null, a.Integer("steps", 16), a.Number("stepBeats", s.Project.TimeSignature.BeatsPerBar / 4.0));
+            return new JsonObject { ["clipId"] = args };
         });
         r.Register(new CommandInfo("pattern.convert", "Convert Pattern / MIDI", "Convert to MIDI preserving repetition/swing/phase, or quantize MIDI up to 32 beats into steps.",
             [TrackIdParam, ClipIdParam, Param("pattern", CommandParamType.Boolean, "true: MIDI to pattern; false: pattern to MIDI.", true)], Result: "null", Undoable: true), a =>
         {
-            s.ConvertPattern(a.Integer("trackId"), a.Integer("clipId"), a.Bool("pattern")); return new JsonObject();
+            s.ConvertPattern(a.Id("trackId"), a.Id("clipId"), a.Bool("pattern")); return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.configure", "Configure Pattern", "Step count, resolution and swing; resizing a whole single cycle resizes its event too.",
             [TrackIdParam, ClipIdParam, Param("steps", CommandParamType.Integer, "1..128."), Param("stepBeats", CommandParamType.Number, "Resolution."), Param("swing", CommandParamType.Number, "0..0.5 odd-step delay.")], Result: "null", Undoable: true), a =>
         {
             // Each omitted option is passed as null instead of a default, so ConfigurePattern can
             // tell "not given" apart from a real value.
-            s.ConfigurePattern(a.Integer("trackId"), a.Integer("clipId"), a.HasValue("steps") ? a.Integer("steps") : null, a.HasValue("stepBeats") ? a.Number("stepBeats") : null, a.HasValue("swing") ? a.RequireNumber("swing") : null); return new JsonObject();
+            s.ConfigurePattern(a.Id("trackId"), a.Id("clipId"), a.HasValue("steps") ? a.Integer("steps") : null, a.HasValue("stepBeats") ? a.Number("stepBeats") : null, a.HasValue("swing") ? a.RequireNumber("swing") : null); return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.setStep", "Edit Pattern Step", "Add/change/remove a cell; all repetitions update together.",
             [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true), Param("step", CommandParamType.Integer, "0-based step.", true), Param("enabled", CommandParamType.Boolean, "Cell active.", true), Param("velocity", CommandParamType.Integer, "1..127."), Param("gate", CommandParamType.Number, "0.1..1 of step length."), Param("chance", CommandParamType.Number, "0..1 probability.")],
             Result: "null", Undoable: true), a =>
         {
-            s.SetPatternStep(a.Integer("trackId"), a.Integer("clipId"), a.Integer("pitch"), a.Integer("step"), a.Bool("enabled"), new PatternStepUpdate());
+            s.SetPatternStep(a.Id("trackId"), a.Id("clipId"), a.Integer("pitch"), a.Integer("step"), a.Bool("enabled"), a.Integer("velocity", 100), a.Number("gate", 0.8), a.Number("chance", 1));
             return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.paint", "Paint Pattern Steps", "Atomically paint cells in one Undo step.",
-            [TrackIdParam, ClipIdParam, Param("cells", CommandParamType.Json, "[[pitch,step],...], at most 4096.", true), Param("enabled", CommandParamType.Boolean, "Activate cells.", true)], Result: "null", Undoable: true), a => { s.PaintPatternSteps(a.Integer("trackId"), a.Integer("clipId"), a.Positions("cells"), a.Bool("enabled")); return new JsonObject(); });
+            [TrackIdParam, ClipIdParam, Param("cells", CommandParamType.Json, "[[pitch,step],...], at most 4096.", true), Param("enabled", CommandParamType.Boolean, "Activate cells.", true)], Result: "null", Undoable: true), a => { s.PaintPatternSteps(a.Id("trackId"), a.Id("clipId"), PatternCells(a, "cells"), a.Bool("enabled")); return new JsonObject(); });
         r.Register(new CommandInfo("pattern.setRow", "Edit Pattern Row", "Rename/remap a row and all its steps.",
             [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Existing row.", true), Param("newPitch", CommandParamType.Integer, "New note0..127.", true), Param("name", CommandParamType.String, "Row label.", true)], Result: "null", Undoable: true), a =>
         {
             // The new pitch and the name are both required, so a rename always passes a pitch as
             // well.
-            s.SetPatternRow(a.Integer("trackId"), a.Integer("clipId"), a.Integer("pitch"), new PatternRowUpdate(NewPitch: a.Integer("newPitch"), Name: a.RequireString("name"))); return new JsonObject();
+            s.SetPatternRow(a.Id("trackId"), a.Id("clipId"), a.Integer("pitch"), a.Integer("newPitch"), a.String("name")); return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.setRowOptions", "Edit Pattern Row Options", "A row's own steps, rate, direction and swing, its mute and solo. A value equal to the pattern's makes the row follow the pattern again; a row plays on its own cycle.",
             [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true), Param("steps", CommandParamType.Integer, "1..128 steps."), Param("stepBeats", CommandParamType.Number, "Step length in beats, one of the pattern resolutions."), Param("direction", CommandParamType.String, "forward, backward, pingpong or random."), Param("swing", CommandParamType.Number, "0..0.5 odd-step delay."), Param("muted", CommandParamType.Boolean, "Row silent."), Param("solo", CommandParamType.Boolean, "Only soloed rows sound.")], Result: "null", Undoable: true), a =>
         {
             // As in configure, each absent option becomes null. The direction is parsed only when
             // present, so a missing one never fails ParseDirection.
-            s.SetPatternRow(a.Integer("trackId"), a.Integer("clipId"), a.Integer("pitch"), new PatternRowUpdate(Steps: a.HasValue("steps") ? a.Integer("steps") : null, StepBeats: a.HasValue("stepBeats") ? a.Number("stepBeats") : null, Direction: a.HasValue("direction") ? ParseDirection(a.String("direction")) : null, Swing: a.HasValue("swing") ? a.RequireNumber("swing") : null, Muted: a.HasValue("muted") ? a.Bool("muted") : null, Solo: a.HasValue("solo") ? a.Bool("solo") : null)); return new JsonObject();
+            s.SetPatternRowOptions(a.Id("trackId"), a.Id("clipId"), a.Integer("pitch"), (a.HasValue("steps") ? a.Integer("steps") : null, StepBeats: a.HasValue("stepBeats") ? a.Number("stepBeats") : null, Direction: a.HasValue("direction") ? ParseDirection(a.String("direction")) : null, Swing: a.HasValue("swing") ? a.RequireNumber("swing") : null, Muted: a.HasValue("muted") ? a.Bool("muted") : null, Solo: a.HasValue("solo") ? a.Bool("solo") : null)); return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.setStepLayer", "Edit Pattern Step Layer", "Atomically set one layer of active steps: velocity 1..127, offset -0.5..0.5 of a step, length 0.1..1 of a step, repeat 1..8 hits, pitch -24..24 semitones, chance 0..1.",
-            [TrackIdParam, ClipIdParam, Param("layer", CommandParamType.String, "velocity, offset, length, repeat, pitch or chance.", true), Param("cells", CommandParamType.Json, "[[pitch,step,value],...], at most 4096.", true)], Result: "null", Undoable: true), a => { s.SetPatternStepLayer(a.Integer("trackId"), a.Integer("clipId"), a.String("layer"), a.Cells("cells")); return new JsonObject(); });
+            [TrackIdParam, ClipIdParam, Param("layer", CommandParamType.String, "velocity, offset, length, repeat, pitch or chance.", true), Param("cells", CommandParamType.Json, "[[pitch,step,value],...], at most 4096.", true)], Result: "null", Undoable: true), a => { s.SetPatternStepLayer(a.Id("trackId"), a.Id("clipId"), PatternLayerInfo.Find(a.String("layer")).Layer, PatternLayerCells(a, "cells")); return new JsonObject(); });
         r.Register(new CommandInfo("pattern.rowsFromPads", "Pattern Rows from Pads", "One row per Drum Rack pad with a sound; rows with steps or a custom name stay.", [TrackIdParam, ClipIdParam], Result: "null", Undoable: true),
-            a => { s.RowsFromPads(a.Integer("trackId"), a.Integer("clipId")); return new JsonObject(); });
-        r.Register(new CommandInfo("pattern.addRow", "Add Pattern Row", "Add an unused MIDI pitch, at most32 rows.", [TrackIdParam, ClipIdParam], Result: "null", Undoable: true), a => { s.AddPatternRow(a.Integer("trackId"), a.Integer("clipId")); return new JsonObject(); });
-        r.Register(new CommandInfo("pattern.removeRow", "Remove Pattern Row", "Remove a row and its steps; retain at least one row.", [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true)], Result: "null", Undoable: true), a => { s.RemovePatternRow(a.Integer("trackId"), a.Integer("clipId"), a.Integer("pitch")); return new JsonObject(); });
-        r.Register(new CommandInfo("pattern.clear", "Clear Pattern", "Remove steps, keeping cycle and rows.", [TrackIdParam, ClipIdParam], Result: "null", Undoable: true), a => { s.ClearPattern(a.Integer("trackId"), a.Integer("clipId")); return new JsonObject(); });
-        r.Register(new CommandInfo("pattern.state", "Pattern State", "Read cycle, rows and canonical steps.", [TrackIdParam, ClipIdParam], Result: "{steps,stepBeats,swing,phase,rows,cells}"), a => s.PatternState(a.Integer("trackId"), a.Integer("clipId")));
+            a => { s.SetPatternRowsFromPads(a.Id("trackId"), a.Id("clipId")); return new JsonObject(); });
+        r.Register(new CommandInfo("pattern.addRow", "Add Pattern Row", "Add an unused MIDI pitch, at most32 rows.", [TrackIdParam, ClipIdParam], Result: "null", Undoable: true), a => { s.AddPatternRow(a.Id("trackId"), a.Id("clipId")); return new JsonObject(); });
+        r.Register(new CommandInfo("pattern.removeRow", "Remove Pattern Row", "Remove a row and its steps; retain at least one row.", [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true)], Result: "null", Undoable: true), a => { s.RemovePatternRow(a.Id("trackId"), a.Id("clipId"), a.Integer("pitch")); return new JsonObject(); });
+        r.Register(new CommandInfo("pattern.clear", "Clear Pattern", "Remove steps, keeping cycle and rows.", [TrackIdParam, ClipIdParam], Result: "null", Undoable: true), a => { s.ClearPattern(a.Id("trackId"), a.Id("clipId")); return new JsonObject(); });
+        r.Register(new CommandInfo("pattern.state", "Pattern State", "Read cycle, rows and canonical steps.", [TrackIdParam, ClipIdParam], Result: "{steps,stepBeats,swing,phase,rows,cells}"), a => PatternDescriptors()["pattern.get"](s, a).GetAwaiter().GetResult());
     }
 }
