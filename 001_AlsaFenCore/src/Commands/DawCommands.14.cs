@@ -197,8 +197,7 @@ public static partial class DawCommands
             [TrackIdParam, deviceParam],
             "{ bands: [ { band, reductionDb, levelDb } ] }",
             Undoable: false),
-            a => new JsonObject { ["bands"] = new JsonArray([.. s.CompressorMeters(a.Id("trackId"), a.Id("deviceId"))
-                .Select(m => (JsonNode)new JsonObject { ["band"] = m.Source, ["reductionDb"] = m.ReductionDb, ["levelDb"] = m.LevelDb })]) });
+            a => LinearMultibandMeters(s, a));
 
         r.Register(new CommandInfo(
             "linmb.learn", "Learn Multiband Thresholds",
@@ -206,8 +205,7 @@ public static partial class DawCommands
             [TrackIdParam, deviceParam, Param("headroomDb", CommandParamType.Number, "dB below the measured peak, 0…24 (default 6).", false)],
             "{ thresholds: [ number ] }",
             Undoable: true),
-            a => new JsonObject { ["thresholds"] = new JsonArray([.. s.LearnMultibandThresholds(a.Id("trackId"), a.Id("deviceId"),
-                a.Has("headroomDb") ? a.Number("headroomDb") : 6).Select(v => (JsonNode)Math.Round(v, 2))]) });
+            a => LearnLinearMultibandThresholds(s, a));
 
         r.Register(new CommandInfo(
             "linmb.resetBand", "Reset Multiband Band",
@@ -215,7 +213,7 @@ public static partial class DawCommands
             [TrackIdParam, deviceParam, Param("band", CommandParamType.Integer, "Band 1…5.", true)],
             "null",
             Undoable: true),
-            a => { s.ResetMultibandBand(a.Id("trackId"), a.Id("deviceId"), (int)a.Number("band")); return null; });
+            a => ResetLinearMultibandBand(s, a));
     }
 
     private static void RequireLinearMultiband(DawSession s, ulong track, ulong id)

@@ -245,20 +245,6 @@ public static partial class DawCommands
         r.Register(new CommandInfo("spacer.meters", "Spacer Meters", "Per band: centre frequency, the sidechain level in dB FS and the current cut in dB (≤ 0).",
             [TrackIdParam,
                 Param("deviceId", CommandParamType.Integer, "Spacer device id.")], "{ bands: [ { hz, levelDb, reductionDb } ] }", false),
-            a =>
-            {
-                // Each element of DeviceAmounts is one band's reduction, and its position in the
-                // sequence is used as the band index for the frequency and meter lookups. The
-                // number of bands therefore follows DeviceAmounts.
-                var bands = new JsonArray(s.DeviceAmounts(a.Id("trackId"), a.Id("deviceId"))
-                    .Select((reductionDb, band) => (JsonNode)new JsonObject
-                    {
-                        ["hz"] = SpacerLayout.BandFrequency(band),
-                        ["levelDb"] = s.DeviceMeter(a.Id("trackId"), a.Id("deviceId"), band, false),
-                        ["reductionDb"] = reductionDb,
-                    }).ToArray());
-
-                return new JsonObject { ["bands"] = bands };
-            });
+            a => SpacerModulatorSamples(s, a));
     }
 }
