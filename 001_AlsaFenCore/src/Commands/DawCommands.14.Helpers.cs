@@ -132,3 +132,31 @@ public static partial class DawCommands
             };
     }
 }
+
+public static partial class DawCommands
+{
+    /// <summary>A Stereo Imager's live output meters, overall and per band.</summary>
+    private static JsonObject ImagerMetersJson(DawSession s, ulong track, ulong id)
+    {
+        if (s.DeviceTypeOf(track, id) != StereoImagerLayout.Type)
+            throw new ArgumentException($"Device {id} is not a Stereo Imager.");
+        double Output(int i) => s.ModulatorOutput(track, id, i) ?? double.NaN;
+        static JsonNode? Value(double v, int digits) => double.IsFinite(v) ? Math.Round(v, digits) : null;
+        int bands = StereoImagerLayout.BandCountOf(s.GetDeviceParam(track, id, "bands"));
+        return new JsonObject
+        {
+            ["correlation"] = Value(Output(StereoImagerLayout.Correlation), 2),
+            ["width"] = Value(Output(StereoImagerLayout.Width), 2),
+            ["balance"] = Value(Output(StereoImagerLayout.Balance), 2),
+            ["levelDb"] = Value(Output(StereoImagerLayout.Level), 1),
+            ["bands"] = new JsonArray([.. Enumerable.Range(1, bands).Select(b => (JsonNode?)new JsonObject
+            {
+                ["band"] = b,
+                ["correlation"] = Value(Output(StereoImagerLayout.BandOutput(b, StereoImagerLayout.BandCorrelation)), 2),
+                ["width"] = Value(Output(StereoImagerLayout.BandOutput(b, StereoImagerLayout.BandWidth)), 2),
+                ["balance"] = Value(Output(StereoImagerLayout.BandOutput(b, StereoImagerLayout.BandBalance)), 2),
+                ["levelDb"] = Value(Output(StereoImagerLayout.BandOutput(b, StereoImagerLayout.BandLevel)), 1),
+            })]),
+        };
+    }
+}

@@ -258,7 +258,7 @@ public static partial class DawCommands
                 "balance (−1 left…+1 right) and RMS level (dB), overall and per band.",
                 [TrackIdParam, ide],
                 "{ correlation, width, balance, levelDb, bands: [ { band, correlation, width, balance, levelDb } ] }"),
-            a => s.ImagerMeters(a.Id("trackId"), a.Id("deviceId")).ToJson());
+            a => ImagerMetersJson(s, a.Id("trackId"), a.Id("deviceId")));
 
         r.Register(new CommandInfo("imager.resetBand", "Reset Stereo Imager Band",
                 "Set every control of one band (width, Mono Safe, Mid/Side gain, rotation, balance, " +
