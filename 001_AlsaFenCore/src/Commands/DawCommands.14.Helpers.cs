@@ -160,3 +160,19 @@ public static partial class DawCommands
         };
     }
 }
+
+public static partial class DawCommands
+{
+    /// <summary>Sets the level and/or gate length of one trance-gate step (1…32) of a Volume Shaper.</summary>
+    private static JsonNode? VolumeShaperSetStep(DawSession s, CommandArgs a)
+    {
+        var (track, id) = VolumeShaperContext(s, a);
+        int step = a.Integer("step");
+        if (step is < 1 or > 32) throw new ArgumentException("step must be 1…32.");
+        if (a.OptionalNumber("level") is { } level)
+            s.SetDeviceParam(track, id, VolumeShaperLayout.StepLevelId(step - 1), Math.Clamp(level, 0, 1));
+        if (a.OptionalNumber("gate") is { } gate)
+            s.SetDeviceParam(track, id, VolumeShaperLayout.StepGateId(step - 1), Math.Clamp(gate, 0, 1));
+        return null;
+    }
+}

@@ -23,40 +23,14 @@ public static partial class DawCommands
             new CommandInfo("volumeshaper.curve", "Volume Shaper Curve",
                 "The points of a lane, sorted by x: [[x, y, curve], …].", [TrackIdParam, laneParam, laneKey],
                 "{ points: [[x, y, curve], …] }", Undoable: false),
-            a =>
-            {
-                (_, VolumeShaperLane lane) = Shaper(s, a);
-                // The points come out in lane order, which is sorted by x, so an index from this
-                // list matches the indexes that setPoint and removePoint take.
-                return new JsonObject { ["points"] = new JsonArray(lane.Points
-                    .Select(p => (JsonNode)new JsonArray(p.X, p.Y, p.Curve)).ToArray()) };
-            });
+            a => VolumeShaperGet(s, a));
 
         r.Register(
             new CommandInfo("volumeshaper.setCurve", "Set Shaper Curve",
                 "Replace the points of a lane: [[x, y, curve?], …] with x, y in 0…1 and curve −1…1 "
                 + "(1…16 points; sorted by x).", [TrackIdParam, laneParam, laneKey,
                     Param("points", CommandParamType.Json, "Points [[x, y, curve?], …].", true)]),
-            a => Edit(s, a, (track, lane) =>
-            {
-                // A null entry throws before any parsing, so one bad point rejects the whole list
-                // rather than being skipped.
-                IReadOnlyList<JsonNode> raw = PointArray(a);
-                // Each point must be an array whose x and y are present. A missing curve, or a
-                // null in its slot, becomes 0, so [x, y] and [x, y, null] both mean a straight
-                // segment.
-                IReadOnlyList<VolumeShaperPoint> points = [.. raw.Select(n => (JsonNode)(n
-                        ?? throw new ArgumentException("Points must not be null.")))
-                    .Select((n, i) => n is JsonArray arr ? arr : throw new ArgumentException("Each point must be [x, y, curve?]."))
-                    .Select((arr, i) => new VolumeShaperPoint(
-                        arr[0]?.GetValue<double>() ?? throw new ArgumentException("x is required."),
-                        arr[1]?.GetValue<double>() ?? throw new ArgumentException("y is required."),
-                        arr.Count > 2 && arr[2] is not null ? arr[2]!.GetValue<double>() : 0))];
-                // Range, count and ordering rules for the new point list are applied by
-                // WithPoints, not by the parsing above.
-                lane = VolumeShaperLayout.WithPoints(lane, points);
-                return (track, lane);
-            }));
+            a => VolumeShaperSetPoints(s, a));
 
         r.Register(
             new CommandInfo("volumeshaper.setPoint", "Move Shaper Point",
@@ -65,22 +39,7 @@ public static partial class DawCommands
                     Param("x", CommandParamType.Number, "Position in the cycle 0…1.", false),
                     Param("y", CommandParamType.Number, "Level 0…1.", false),
                     Param("curve", CommandParamType.Number, "Curve of the segment that starts at the point, −1…1.", false)]),
-            a => Edit(s, a, (track, lane) =>
-            {
-                int index = a.Integer("index", null);
-                // x is applied first and the point is read again afterwards. WithPointX keeps x
-                // between its neighbours, so the index still names the same point when y or curve
-                // are written next.
-                if (a.Has("x")) lane = VolumeShaperLayout.WithPointX(lane, index, a.Number("x", null));
-                VolumeShaperPoint p = lane.Points[index];
-                // When only x was given, the second write is skipped. When only one of y and curve
-                // is given, the other keeps the point's current value.
-                if (a.Has("y") || a.Has("curve"))
-                    lane = VolumeShaperLayout.WithPointAt(lane, index,
-                        a.Has("y") ? a.Number("y", null) : p.Y,
-                        a.Has("curve") ? a.Number("curve", null) : p.Curve);
-                return (track, lane);
-            }));
+            a => VolumeShaperMovePoint(s, a));
 
         r.Register(
             new CommandInfo("volumeshaper.addPoint", "Add Shaper Point",
@@ -89,29 +48,13 @@ public static partial class DawCommands
                     Param("y", CommandParamType.Number, "Level 0…1.", true),
                     Param("curve", CommandParamType.Number, "Curve −1…1 (default 0).")],
                 "{ index }"),
-            a =>
-            {
-                int index = 0;
-                // Edit runs the lambda synchronously, so index is captured from inside it and
-                // returned afterwards. Without the capture the new point's position after sorting
-                // by x would be lost.
-                Edit(s, a, (track, lane) =>
-                {
-                    (VolumeShaperLane next, int i) = VolumeShaperLayout.WithPointAdded(lane, a.Number("x", null), a.Number("y", null),
-                        a.Has("curve") ? a.Number("curve", null) : 0);
-                    index = i;
-                    return (track, next);
-                });
-                // The returned index is the inserted point's position after sorting, not its
-                // insertion order.
-                return new JsonObject { ["index"] = index };
-            });
+            a => VolumeShaperAddPoint(s, a));
 
         r.Register(
             new CommandInfo("volumeshaper.removePoint", "Remove Shaper Point",
                 "Remove a point (a lane keeps at least one).",
                 [TrackIdParam, laneParam, laneKey, Param("index", CommandParamType.Integer, "Point index (sorted by x).", true)]),
-            a => Edit(s, a, (track, lane) => (track, VolumeShaperLayout.WithoutPoint(lane, a.Integer("index", null)))));
+            a => VolumeShaperRemovePoint(s, a));
 
         r.Register(
             new CommandInfo("volumeshaper.shapes", "Volume Shaper Shapes",
@@ -134,25 +77,13 @@ public static partial class DawCommands
                 + "the Rate the shape was drawn for.",
                 [TrackIdParam, laneParam, laneKey, Param("shape", CommandParamType.String, "Shape name, e.g. Kick Duck, Pump, Gate 1/8, Gate 1/16.", true),
                     Param("setRate", CommandParamType.Boolean, "Also set Rate (sync) to the shape's division.")]),
-            a => Edit(s, a, (track, lane) =>
-            {
-                string name = a.String("shape", null);
-                bool setRate = a.Boolean("setRate");
-                // Single throws when the shape name is missing or appears twice. The lookup only
-                // happens when setRate is true, so otherwise the name is checked only by
-                // WithShape.
-                int? rate = setRate ? VolumeShaperLayout.Shapes.Single(x => x.Name == name).Rate : null;
-                // Setting the rate also forces the sync mode to Synced, so the shape's division
-                // takes effect. A shape drawn with no division writes a null rate.
-                return (setRate ? track with { VolumeShaperSyncMode = TempoSyncMode.Synced, VolumeShaperRate = rate } : track,
-                    VolumeShaperLayout.WithShape(lane, name));
-            }));
+            a => VolumeShaperApplyShape(s, a));
 
         r.Register(
             new CommandInfo("volumeshaper.loadSteps", "Load Gate Pattern",
                 "Load a trance-gate pattern (see volumeshaper.shapes) and switch the Volume lane to Steps.",
                 [TrackIdParam, laneParam, Param("pattern", CommandParamType.String, "Pattern name, e.g. Trance 1, Offbeat 8ths.", true)]),
-            a => Edit(s, a, (track, lane) => (track, VolumeShaperLayout.WithSteps(lane, a.String("pattern", null)))));
+            a => VolumeShaperApplySteps(s, a));
 
         r.Register(
             new CommandInfo("volumeshaper.setStep", "Set Gate Step",
@@ -160,15 +91,7 @@ public static partial class DawCommands
                 [TrackIdParam, laneParam, Param("step", CommandParamType.Integer, "Step 1…32.", true),
                     Param("level", CommandParamType.Number, "Level 0…1."),
                     Param("gate", CommandParamType.Number, "Gate length 0…1 of the step.")]),
-            a => Edit(s, a, (track, lane) =>
-            {
-                int step = a.Integer("step", null);
-                // Level and gate are independent. Either, both or neither may be set, and neither
-                // leaves the lane unchanged.
-                if (a.Has("level")) lane = VolumeShaperLayout.WithStepLevel(lane, step, a.Number("level", null));
-                if (a.Has("gate")) lane = VolumeShaperLayout.WithStepGate(lane, step, a.Number("gate", null));
-                return (track, lane);
-            }));
+            a => VolumeShaperSetStep(s, a));
     }
 
     // ─────────────────────────────────────────────────────────────────────
