@@ -94,3 +94,85 @@ public static partial class DawCommands
     /// <summary>Band levels in dB, rounded; null when there are none.</summary>
     private static JsonArray? Band(double[]? db) => db is null ? null : new([.. db.Select(v => ReadingJson(v))]);
 }
+
+public static partial class DawCommands
+{
+    /// <summary>The loudness figures of a mix analysis (before or after mastering).</summary>
+    private static JsonObject MetricsJson(AlsaFen.Core.Mastering.MixAnalysis m) => new()
+    {
+        ["lufs"] = ReadingJson(m.IntegratedLufs),
+        ["truePeak"] = ReadingJson(m.TruePeakDb),
+        ["lra"] = ReadingJson(m.LoudnessRange),
+        ["seconds"] = Math.Round(m.Seconds, 2),
+        ["lowCorrelation"] = double.IsFinite(m.LowCorrelation) ? Math.Round(m.LowCorrelation, 2) : null,
+    };
+}
+
+public static partial class DawCommands
+{
+    /// <summary>Pattern cells as [[pitch, step], …] (or {pitch, step} objects), at most 4096.</summary>
+    private static IReadOnlyList<(int pitch, int step)> PatternCells(CommandArgs a, string name) =>
+        [.. PatternCellNodes(a, name).Select(c => ((int)a.NumberOf(c[0], "pitch"), (int)a.NumberOf(c[1], "step")))];
+
+    /// <summary>Pattern cells with a value: [[pitch, step, value], …] (or {pitch, step, value} objects).</summary>
+    private static IReadOnlyList<(int pitch, int step, double value)> PatternLayerCells(CommandArgs a, string name) =>
+        [.. PatternCellNodes(a, name).Select(c => ((int)a.NumberOf(c[0], "pitch"), (int)a.NumberOf(c[1], "step"),
+            a.NumberOf(c.Length > 2 ? c[2] : throw new ArgumentException("Each cell needs a value."), "value")))];
+
+    private static IEnumerable<JsonNode[]> PatternCellNodes(CommandArgs a, string name)
+    {
+        if (a.Json(name) is not JsonArray cells || cells.Count is < 1 or > MaxMatrixCells)
+            throw new ArgumentException($"{name}: expected 1..{MaxMatrixCells} cells.");
+        foreach (var cell in cells)
+            yield return cell switch
+            {
+                JsonArray values when values.Count >= 2 => [.. values.Select(v => v ?? throw new ArgumentException("A cell value is missing."))],
+                JsonObject o => [o["pitch"] ?? throw new ArgumentException("A cell needs pitch."), o["step"] ?? throw new ArgumentException("A cell needs step."), .. o["value"] is { } v ? new[] { v } : []],
+                _ => throw new ArgumentException("A cell is [pitch, step] or { pitch, step }."),
+            };
+    }
+}
+
+public static partial class DawCommands
+{
+    /// <summary>A Stereo Imager's live output meters, overall and per band.</summary>
+    private static JsonObject ImagerMetersJson(DawSession s, ulong track, ulong id)
+    {
+        if (s.DeviceTypeOf(track, id) != StereoImagerLayout.Type)
+            throw new ArgumentException($"Device {id} is not a Stereo Imager.");
+        double Output(int i) => s.ModulatorOutput(track, id, i) ?? double.NaN;
+        static JsonNode? Value(double v, int digits) => double.IsFinite(v) ? Math.Round(v, digits) : null;
+        int bands = StereoImagerLayout.BandCountOf(s.GetDeviceParam(track, id, "bands"));
+        return new JsonObject
+        {
+            ["correlation"] = Value(Output(StereoImagerLayout.Correlation), 2),
+            ["width"] = Value(Output(StereoImagerLayout.Width), 2),
+            ["balance"] = Value(Output(StereoImagerLayout.Balance), 2),
+            ["levelDb"] = Value(Output(StereoImagerLayout.Level), 1),
+            ["bands"] = new JsonArray([.. Enumerable.Range(1, bands).Select(b => (JsonNode?)new JsonObject
+            {
+                ["band"] = b,
+                ["correlation"] = Value(Output(StereoImagerLayout.BandOutput(b, StereoImagerLayout.BandCorrelation)), 2),
+                ["width"] = Value(Output(StereoImagerLayout.BandOutput(b, StereoImagerLayout.BandWidth)), 2),
+                ["balance"] = Value(Output(StereoImagerLayout.BandOutput(b, StereoImagerLayout.BandBalance)), 2),
+                ["levelDb"] = Value(Output(StereoImagerLayout.BandOutput(b, StereoImagerLayout.BandLevel)), 1),
+            })]),
+        };
+    }
+}
+
+public static partial class DawCommands
+{
+    /// <summary>Sets the level and/or gate length of one trance-gate step (1…32) of a Volume Shaper.</summary>
+    private static JsonNode? VolumeShaperSetStep(DawSession s, CommandArgs a)
+    {
+        var (track, id) = VolumeShaperContext(s, a);
+        int step = a.Integer("step");
+        if (step is < 1 or > 32) throw new ArgumentException("step must be 1…32.");
+        if (a.OptionalNumber("level") is { } level)
+            s.SetDeviceParam(track, id, VolumeShaperLayout.StepLevelId(step - 1), Math.Clamp(level, 0, 1));
+        if (a.OptionalNumber("gate") is { } gate)
+            s.SetDeviceParam(track, id, VolumeShaperLayout.StepGateId(step - 1), Math.Clamp(gate, 0, 1));
+        return null;
+    }
+}
