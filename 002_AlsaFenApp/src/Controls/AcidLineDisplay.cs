@@ -19,6 +19,7 @@ namespace AlsaFen.App.Controls;
 /// </summary>
 public sealed class AcidLineDisplay : LiveDisplay
 {
+    public AcidLineDisplay(DeviceBoxViewModel box) : base(box) => FollowsFrames = true;
     static readonly string[] RowNames = [ "Oct", "Acc", "Slide" ];
 
     // The toggled fields, one per row, in RowNames order.

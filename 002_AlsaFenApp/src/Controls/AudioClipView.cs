@@ -298,7 +298,7 @@ public sealed class AudioClipView : Control
 		// their own beat-to-source mapping, so the frame matches what is drawn.
 		double sourceSeconds = tm is { Enabled: true } && !clip.IsWarped ? tm.PlaybackSourceSeconds(clip, beat, editor.Tempo) : clip.PlaybackSourceSeconds(beat, editor.Tempo);
 		// The frame is clamped to the last valid frame, or 0 for empty audio.
-		long frame = Math.Clamp((long)Math.Round(sourceSeconds * waveform.Info.SampleRate), 0L, Math.Max(0L, waveform.Info.Frames - 1));
+		long frame = Math.Clamp((long)Math.Round(sourceSeconds * waveform.Info.SampleRate), 0L, Math.Max(0L, (long)waveform.Info.Frames - 1));
 		// Stereo is split into two lanes only when each lane would be at least 18 px tall.
 		// Otherwise both channels share one lane and channel 0 is edited.
 		bool stereo = waveform.Channels == 2 && area.Height >= 36;
@@ -486,8 +486,8 @@ public sealed class AudioClipView : Control
 		// The ruler step doubles from one beat until ticks are at least 45 px apart. For example,
 		// at 10 px per beat the step is 8 beats.
 		double every = 1; while (every * ppb < 45) every *= 2;
-		var tick = new Pen(Brush("Nd.Brush.RulerMarkings"), 1), sub = new Pen(Brush("Nd.Brush.ClipGrid"), 1), gridLine = new Pen(Brush("Nd.Brush.ClipGrid"), 1);
-		var labelBrush = Brush("Nd.Brush.Text"), secondsBrush = Brush("Nd.Brush.RulerMarkings");
+		Pen tick = new Pen(Brush("Nd.Brush.RulerMarkings"), 1), sub = new Pen(Brush("Nd.Brush.ClipGrid"), 1), gridLine = new Pen(Brush("Nd.Brush.ClipGrid"), 1);
+		IBrush labelBrush = Brush("Nd.Brush.Text"), secondsBrush = Brush("Nd.Brush.RulerMarkings");
 		var area = WaveformArea;
 		// The loop starts at the step boundary at or before the left offset, so the first partly
 		// visible tick is drawn.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Media;
 using AlsaFen.App.Themes;
 using AlsaFen.Core.AutoMix;
@@ -94,8 +95,8 @@ public sealed class AutoMixSpectrumView : Avalonia.Controls.Control
         for (var r = 0; r < AutoMixTone.Regions.Length; r++)
         {
             var region = AutoMixTone.Regions[r];
-            var left = X(region.LoHz);
-            var right = X(region.HiHz);
+            var left = X(region.Lo);
+            var right = X(region.Hi);
             var off = _offsets != null && r < _offsets.Length ? _offsets[r] : double.NaN;
             // A region is flagged when the offset exceeds its spread by 2 dB or more. For example,
             // an offset of -4 with a spread of 1.5 is flagged, because 4 - 1.5 = 2.5. A missing
@@ -105,8 +106,8 @@ public sealed class AutoMixSpectrumView : Avalonia.Controls.Control
                 new SolidColorBrush(accentCol, flagged ? .18 : .07),
                 new Rect(left, 0, right - left, Bounds.Height));
             var label = double.IsFinite(off)
-                ? $"{region.Label} {off.ToString("+0.0;−0.0;0.0", CultureInfo.InvariantCulture)} dB"
-                : region.Label;
+                ? $"{region.Name} {off.ToString("+0.0;−0.0;0.0", CultureInfo.InvariantCulture)} dB"
+                : region.Name;
             Text(ctx, label, new Point(left + 2, Bounds.Height - 14), flagged ? Brush("Nd.Brush.Text") : dim);
         }
 
@@ -116,7 +117,7 @@ public sealed class AutoMixSpectrumView : Avalonia.Controls.Control
             {
                 var region = AutoMixTone.Regions[i];
                 var band = Enumerable.Range(0, _reference.Length)
-                    .Where(j => centers[j] >= region.LoHz && centers[j] <= region.HiHz && _reference[j] > -85).ToList();
+                    .Where(j => centers[j] >= region.Lo && centers[j] <= region.Hi && _reference[j] > -85).ToList();
                 // Regions with no audible reference bands or no positive spread get no tolerance
                 // shape; pts[0] below relies on a non-empty band.
                 if (band.Count == 0 || spread[i] <= 0)

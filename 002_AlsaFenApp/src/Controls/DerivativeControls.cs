@@ -184,7 +184,7 @@ public sealed class ResonatorDisplay : LiveDisplay
         for (var note = Low; note < Low + 49; note++)
         {
             var rect = new Rect((note - Low) * keyWidth, keyTop, keyWidth - .5, s.Height - keyTop);
-            ctx.DrawRectangle(Brush(Black(note) ? "Nd.Brush.ControlBg" : "Nd.Brush.DisplayLine"), null, Black(note) ? rect.Deflate(new(0, 0, 0, rect.Height * .4)) : rect);
+            ctx.DrawRectangle(Brush(Black(note) ? "Nd.Brush.ControlBg" : "Nd.Brush.DisplayLine"), null, Black(note) ? rect.Deflate(new Thickness(0, 0, 0, rect.Height * .4)) : rect);
             // Only C keys are labelled. The octave is note/12 - 2, so note 60 reads C3.
             if (note % 12 == 0) Text(ctx, $"C{note / 12 - 2}", new(rect.X + 1, s.Height - 11), "Nd.Brush.DisplayScale", 9);
         }

@@ -3,12 +3,19 @@ using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;
 using AlsaFen.Core.Model;
+using AlsaFen.App.ViewModels;
 
 namespace AlsaFen.App.Controls;
 
 /// <summary>Linear-phase multiband: vertical splits, one threshold pin per band.</summary>
 public sealed class LinearMultibandDisplay : LiveDisplay
 {
+    public LinearMultibandDisplay(DeviceBoxViewModel box, Func<int> selected, Action<int> select) : base(box)
+    {
+        _selected = selected;
+        _select = select;
+        FollowsFrames = true;
+    }
     private const double TopDb = 0, BottomDb = -60, MinRatio = 1.26;
     private const double Header = 12;
     private readonly Func<int> _selected;
@@ -143,6 +150,7 @@ public sealed class LinearMultibandDisplay : LiveDisplay
 /// <summary>Output and reduction curve for the selected band.</summary>
 public sealed class LinearMultibandCurveDisplay : LiveDisplay
 {
+    public LinearMultibandCurveDisplay(DeviceBoxViewModel box, Func<int> band) : base(box) => _band = band;
     private readonly Func<int> _band;
     public override void Render(DrawingContext ctx)
     {

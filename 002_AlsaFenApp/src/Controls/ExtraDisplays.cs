@@ -87,6 +87,7 @@ public sealed class XyPad : LiveDisplay
 
 public sealed class ShaperDisplay : LiveDisplay
 {
+    public ShaperDisplay(DeviceBoxViewModel box) : base(box) { }
     protected override string GestureLabel => "Edit Shape";
 
     private (double, double)[] Points() =>
@@ -205,6 +206,12 @@ public sealed class ExpressionDisplay : LiveDisplay
 
 public sealed class StepGrid : LiveDisplay
 {
+    public StepGrid(DeviceBoxViewModel box, Func<int> page, Func<int> lane) : base(box)
+    {
+        _page = page;
+        _lane = lane;
+        FollowsFrames = true;
+    }
     private static readonly string[] Lanes = { "note", "velocity", "length", "chance", "mod" };
     private readonly Func<int> _page;
     private readonly Func<int> _lane;
@@ -243,8 +250,8 @@ public sealed class StepGrid : LiveDisplay
                 // The numeric entry is opened over the clicked step's lane cell, below the header.
                 _clicked = null;
                 var cell = (_dragStep - _page() * 16) * Bounds.Width / 16;
-                NumericEntry.Open(this, NumericField.For(parameter, parameter.Name),
-                    area: new Rect(cell, Header, Bounds.Width / 16, Bounds.Height - Header));
+                NumericEntry.Open(this, NumericField.For(parameter, parameter.Name), null,
+                    new Rect(cell, Header, Bounds.Width / 16, Bounds.Height - Header));
                 _dragStep = -1;
                 e.Handled = true;
                 return;

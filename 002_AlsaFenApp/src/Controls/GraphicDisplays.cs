@@ -153,6 +153,11 @@ public static class GainReductionText
 
 public sealed class EqDisplay : LiveDisplay
 {
+    public EqDisplay(DeviceBoxViewModel box, Func<int> selected, Action<int> select) : base(box)
+    {
+        _selected = selected;
+        _select = select;
+    }
     private readonly Func<int> _selected;
     private readonly Action<int> _select;
     protected override string GestureLabel => "Edit EQ Band";

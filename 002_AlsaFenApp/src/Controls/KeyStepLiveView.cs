@@ -67,7 +67,7 @@ public sealed class KeyStepLiveView : KeyStepControl {
                     DrawDirection(context, view.Direction, new Rect(inner.X, inner.Y, inner.Width, inner.Height - 14),
                         accent);
                     DrawText(context,
-                        view.Direction == KeyStepArpDirection.Unknown
+                        view.Direction == KeyStepArpDirection.None
                             ? "—" : view.Direction.ToString(), new Point(inner.X, inner.Bottom - 12), 9, ink);
                     break;
                 case 3:
@@ -166,9 +166,9 @@ public sealed class KeyStepLiveView : KeyStepControl {
             KeyStepArpDirection.Up => [1, .66, .33, 0],
             KeyStepArpDirection.Down => [0, .33, .66, 1],
             KeyStepArpDirection.UpDown => [1, .5, 0, .5, 1],
-            KeyStepArpDirection.Conversion => [.5, 1, 0, .66],
+            KeyStepArpDirection.Order => [.5, 1, 0, .66],
             KeyStepArpDirection.Random => [.2, .9, .4, 0, .7],
-            KeyStepArpDirection.AllTogether => [.5, .5, .5],
+            KeyStepArpDirection.Poly => [.5, .5, .5],
             _ => []
         };
         if (levels.Length == 0) return;
@@ -180,7 +180,7 @@ public sealed class KeyStepLiveView : KeyStepControl {
             var y = rect.Y + levels[i] * (rect.Height - 6);
             context.DrawRectangle(brush, null, new Rect(rect.X + i * width + 1, y, width - 3, 5), 1, 1);
             // All Together stacks the notes rather than stepping them.
-            if (direction == KeyStepArpDirection.AllTogether)
+            if (direction == KeyStepArpDirection.Poly)
                 for (var voice = 1; voice <= 2; voice++)
                     context.DrawRectangle(brush, null, new Rect(rect.X + i * width + 1, y - voice * 7, width - 3, 5),
                         1, 1);

@@ -98,7 +98,7 @@ public sealed class KeyStepStepGrid : KeyStepControl
                     {
                         var rect = new Rect(X(step) + .5, Y(note.Pitch) + .5, Math.Max(3, stepWidth * note.Length / 2 - 1), RowHeight - 1);
                         bool selected = _selected is { } s && s.step == step && s.pitch == note.Pitch;
-                        context.DrawRectangle(Alpha(step < length ? "Nd.Brush.Accent" : "Nd.Brush.TextDim", .35 + .65 * note.Velocity / 127), new Pen(selected ? Brush("Nd.Brush.Text") : Brush("Nd.Brush.ClipView"), selected ? 1.5 : 1, null, 0, 1, RowHeight), rect, 1.5, 1.5);
+                        context.DrawRectangle(Alpha(step < length ? "Nd.Brush.Accent" : "Nd.Brush.TextDim", .35 + .65 * note.Velocity / 127), new Pen(selected ? Brush("Nd.Brush.Text") : Brush("Nd.Brush.ClipView"), selected ? 1.5 : 1, null, PenLineCap.Flat, PenLineJoin.Bevel, RowHeight), rect, 1.5, 1.5);
                     }
         }
         context.FillRectangle(Brush("Nd.Brush.Chrome"), new Rect(0, 0, bounds.Width, RulerHeight));
@@ -118,7 +118,7 @@ public sealed class KeyStepStepGrid : KeyStepControl
                 double x = X(step) + stepWidth / 2;
                 var selected = _selected is { } s && s.step == step && s.pitch == n.Pitch;
                 var brush = selected ? Brush("Nd.Brush.Text") : Alpha("Nd.Brush.Accent", (step < length ? .9 : .35));
-                context.DrawLine(new Pen(brush, Math.Max(1.5, stepWidth * .35), null, 0, 1, RowHeight), new Point(x, lanes.Bottom), new Point(x, lanes.Bottom - barh));
+                context.DrawLine(new Pen(brush, Math.Max(1.5, stepWidth * .35), null, PenLineCap.Flat, PenLineJoin.Bevel, RowHeight), new Point(x, lanes.Bottom), new Point(x, lanes.Bottom - barh));
             }
     }
 
@@ -254,7 +254,7 @@ public sealed class KeyStepStepGrid : KeyStepControl
             new NumericField(note.Velocity.ToString(culture), NumericInput.Number, v => Apply(n => n with { Velocity = Math.Clamp((int)Math.Round(v), 1, 127) }), "Velocity"),
             new NumericField(note.Length.ToString(culture), NumericInput.Number, v => Apply(n => n with { Length = Math.Clamp((int)Math.Round(v), 1, 64) }), "Length"),
             new NumericField(note.Pitch.ToString(culture), NumericInput.Note, v => Apply(n => n with { Pitch = Math.Clamp((int)Math.Round(v), 0, 127) }), "Note")],
-            anchor: new Rect(at - new Point(32, RowHeight), new Size(64, 20)));
+            at: new Rect(at - new Point(32, RowHeight), new Size(64, 20)));
     }
 
     private void SetLength(double x)

@@ -9,6 +9,12 @@ namespace AlsaFen.App.Controls;
 
 public sealed class EnvelopeDisplay : LiveDisplay
 {
+    public EnvelopeDisplay(DeviceBoxViewModel box, string[] adsr, string[]? second, double maxSeconds) : base(box, [.. adsr, .. second ?? []])
+    {
+        _adsr = adsr;
+        _second = second;
+        _maxSeconds = maxSeconds;
+    }
     protected override string GestureLabel => "Set Envelope";
     private readonly string[] _adsr;
     private readonly string[]? _second;
@@ -110,6 +116,7 @@ public sealed class TransferDisplay : LiveDisplay
 
 public sealed class MultibandDisplay : LiveDisplay
 {
+    public MultibandDisplay(DeviceBoxViewModel box) : base(box) => FollowsFrames = true;
     private static readonly string[] Edges = ["low", "split1", "split2", "split3", "high"];
     private const double Top = 24, Bottom = -30;
     protected override string GestureLabel => "Edit Filterbank";

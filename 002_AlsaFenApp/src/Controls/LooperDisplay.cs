@@ -104,10 +104,10 @@ public sealed class LooperDisplay : LiveDisplay
     private static string StateName(LooperState state) =>
         state switch
         {
-            LooperState.Record => "Record",
-            LooperState.Play => "Play",
-            LooperState.Overdub => "Overdub",
-            LooperState.Stop => "Stop",
+            LooperState.Recording => "Record",
+            LooperState.Playing => "Play",
+            LooperState.Overdubbing => "Overdub",
+            LooperState.Stopped => "Stop",
             _ => "Empty",
         };
 
@@ -122,7 +122,7 @@ public sealed class LooperDisplay : LiveDisplay
         }
         var state = State;
         var waiting = Waiting;
-        var recording = state == LooperState.Record;
+        var recording = state == LooperState.Recording;
 
         // Recording is the state that must be seen, not read: the whole
         // canvas washes in the arm colour.
@@ -183,7 +183,7 @@ public sealed class LooperDisplay : LiveDisplay
         }
 
         var brush = !Enabled ? "Nd.Brush.DisplayScale"
-            : state == LooperState.Overdub ? "Nd.Brush.DisplayAccent2"
+            : state == LooperState.Overdubbing ? "Nd.Brush.DisplayAccent2"
             : recording ? "Nd.Brush.DisplayTitle"
             : "Nd.Brush.DisplayAccent";
         if (length > 0)
@@ -215,7 +215,7 @@ public sealed class LooperDisplay : LiveDisplay
         }
 
         // The playhead, while the loop plays or overdubs.
-        if (length > 0 && !recording && state is LooperState.Play or LooperState.Overdub)
+        if (length > 0 && !recording && state is LooperState.Playing or LooperState.Overdubbing)
         {
             var x = wave.X + wave.Width * progress;
             ctx.DrawLine(
@@ -239,7 +239,7 @@ public sealed class LooperDisplay : LiveDisplay
             ctx,
             stateText,
             new Point(3, 0),
-            recording ? "Nd.Brush.DisplayTitle" : state == LooperState.Overdub ? "Nd.Brush.DisplayAccent2" : "Nd.Brush.DisplayTitle"
+            recording ? "Nd.Brush.DisplayTitle" : state == LooperState.Overdubbing ? "Nd.Brush.DisplayAccent2" : "Nd.Brush.DisplayTitle"
         );
 
         // The extent, and where "here" is: bar and beat when the phrase has

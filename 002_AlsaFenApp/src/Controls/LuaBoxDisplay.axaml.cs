@@ -14,6 +14,12 @@ namespace AlsaFen.App.Controls;
 /// input spectrum. In de-esser mode it shows the band, its ducking response and a level meter instead.</summary>
 public sealed class DynamicEqDisplay : LiveDisplay
 {
+    public DynamicEqDisplay(DeviceBoxViewModel box, Func<int> selected, Action<int> select) : base(box)
+    {
+        _selected = selected;
+        _select = select;
+        FollowsFrames = true;
+    }
     /// <summary>
     /// Field names looked up per band through DynamicEqLayout.Param; the order here is not read by
     /// this file.

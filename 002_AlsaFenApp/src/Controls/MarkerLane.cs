@@ -114,12 +114,12 @@ public sealed class MarkerLane : Control
         if (marker.IsSection) using (context.PushOpacity(0.30)) context.FillRectangle(Brush("Accent"), bounds);
         context.DrawLine(new Pen(Brush("Accent"), 2), bounds.TopLeft, bounds.BottomLeft);
         var review = ReviewMark(marker);
-        if (review == TransitionReview.Problem)
+        if (review == TransitionReview.Weak)
         {
             context.DrawLine(new Pen(Brush("Error"), 2), bounds.TopLeft, bounds.BottomLeft);
             context.DrawGeometry(Brush("Error"), null, new PolylineGeometry([bounds.TopLeft, bounds.TopLeft + new Vector(8, 4), bounds.TopLeft + new Vector(0, 8)], true));
         }
-        else if (review == TransitionReview.Accepted)
+        else if (review == TransitionReview.Ok)
             context.DrawEllipse(Brush("Play"), null, bounds.TopLeft + new Vector(4, 4), 3, 3);
         // With a review mark the label shifts 8 px right so it clears the mark.
         if (review != TransitionReview.None) bounds = new Rect(bounds.X + 8, bounds.Y, System.Math.Max(0, bounds.Width - 8), bounds.Height);
@@ -143,7 +143,7 @@ public sealed class MarkerLane : Control
             var menu = new ContextMenu();
             void Item(string name, System.Action action) { var menuItem = new MenuItem { Header = name }; menuItem.Click += (_, _) => action(); menu.Items.Add(menuItem); }
             Item("Add Marker", () => vm.Execute("marker.add", new JsonObject { ["name"] = "Marker", ["start"] = beat }));
-            Item("Add Note Here…", () => { if (TopLevel.GetTopLevel(this) is Window window) Views.NotesWindow.AddHereAsync(window, vm, beat); });
+            Item("Add Note Here…", () => { if (TopLevel.GetTopLevel(this) is Window window) Views.NotesWindow.AddHereAsync(window, vm, beat, null, null); });
             if (note != null)
             {
                 Item("Show Note…", () => vm.ShowNotes(note.Id));

@@ -14,6 +14,12 @@ namespace AlsaFen.App.Controls;
 /// handle, removes it as one gesture (so does a right click on a handle); the wheel writes Q.</summary>
 public sealed class MasteringEqDisplay : LiveDisplay
 {
+    public MasteringEqDisplay(DeviceBoxViewModel box, Func<int> selected, Action<int> select) : base(box)
+    {
+        _selected = selected;
+        _select = select;
+        FollowsFrames = true;
+    }
     /// <summary>The band fields (port order) in one read probe.</summary>
     private static readonly string[] BandFields = ["on", "type", "freq", "gain", "q", "slope", "channel"];
 

@@ -35,7 +35,7 @@ public sealed partial class MixSpaceView : Control
     private const double HeightScale = 0.25;
 
     private readonly MainViewModel _vm;
-    private (ulong Id, Point Start, MixSpacePlacement From, bool Moved)? _drag;
+    private (ulong Id, Point Start, MixSpacePlacement Place, bool Height)? _drag;
     private char? _axis;
     private double? _dragKey;
     private (double, double)? _lastDotClick;

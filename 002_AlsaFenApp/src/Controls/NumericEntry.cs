@@ -237,7 +237,7 @@ public static class NumericEntry
         if (burden.Parent is not OverlayLayer overlay) return;
         var centre = session.Anchor.TranslatePoint(at.Center, overlay)
             ?? new Point(w / 2, burden.Height / 2);
-        var bounds = session.Anchor.GetVisualRoot() is TopLevel top ? top.ClientSize : overlay.Bounds.Size;
+        var bounds = TopLevel.GetTopLevel(session.Anchor) is { } top ? top.ClientSize : overlay.Bounds.Size;
         // The pocket is centred on the target rect, then clamped to the window so it never spills
         // past an edge; Math.Max keeps the upper bound at 0 or more when the pocket is wider than
         // the window.

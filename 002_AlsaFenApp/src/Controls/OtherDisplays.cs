@@ -8,6 +8,7 @@ namespace AlsaFen.App.Controls;
 /// attack and sustain settings, or the per-band gain change when multiband.</summary>
 public sealed class TransientDisplay : LiveDisplay
 {
+    public TransientDisplay(DeviceBoxViewModel box) : base(box) => FollowsFrames = true;
     /// <summary>
     /// Each band feeds three consecutive live outputs (input level, gain change, output level), so
     /// band b reads indexes 3b, 3b+1 and 3b+2.

@@ -91,8 +91,8 @@ public sealed class PatternStepGrid : Control
 	{
 		PatternStepLayer.Velocity => value.ToString("0", CultureInfo.InvariantCulture),
 		PatternStepLayer.Repeat => "×" + value.ToString("0", CultureInfo.InvariantCulture),
-		PatternStepLayer.PitchOffset => value.ToString("+0;-0;0", CultureInfo.InvariantCulture),
-		PatternStepLayer.Timing => (value * 100).ToString("+0;-0;0", CultureInfo.InvariantCulture) + " %",
+		PatternStepLayer.Pitch => value.ToString("+0;-0;0", CultureInfo.InvariantCulture),
+		PatternStepLayer.Offset => (value * 100).ToString("+0;-0;0", CultureInfo.InvariantCulture) + " %",
 		_ => (value * 100).ToString("0", CultureInfo.InvariantCulture) + " %",
 	};
 	internal static void Text(DrawingContext c, string text, Point at, double width, IBrush brush, double size = 10)
@@ -183,7 +183,7 @@ public sealed class PatternStepGrid : Control
 				c.DrawLine(pen, new(x, cell.Y + 2), new(x, cell.Y + 6));
 			}
 		}
-		if (Layer == PatternStepLayer.Timing && note.StepOffset != 0)
+		if (Layer == PatternStepLayer.Offset && note.StepOffset != 0)
 		{
 			// StepOffset is a fraction of a cell, so 0.25 on a 24 px cell puts the mark 6 px right
 			// of centre.
@@ -194,8 +194,8 @@ public sealed class PatternStepGrid : Control
 		if (cell.Width < 20) return;
 		var label = Layer switch
 		{
-			PatternStepLayer.PitchOffset when note.StepPitch != 0 => LayerText(Layer, note.StepPitch),
-			PatternStepLayer.Timing when note.StepOffset != 0 => LayerText(Layer, note.StepOffset),
+			PatternStepLayer.Pitch when note.StepPitch != 0 => LayerText(Layer, note.StepPitch),
+			PatternStepLayer.Offset when note.StepOffset != 0 => LayerText(Layer, note.StepOffset),
 			PatternStepLayer.Repeat when note.StepRepeat > 1 => LayerText(Layer, note.StepRepeat),
 			_ when note.Chance < 1 => LayerText(PatternStepLayer.Chance, note.Chance),
 			_ => null,

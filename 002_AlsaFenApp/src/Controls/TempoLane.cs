@@ -183,7 +183,7 @@ public sealed class TempoLane : Control
             NumericEntry.Open(this, [
                 new NumericField(hit.Bpm.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), t => Core.Model.NumericInput.Parse(t, "bpm"), bpm => { using (vm.BeginGesture("Move Tempo Point")) vm.Execute("tempo.movePoint", new JsonObject { ["id"] = id, ["bpm"] = Math.Clamp(Math.Round(bpm, 2), 20, 999) }); }, "BPM"),
                 new NumericField(MusicalPosition.FromBeats(hit.Beat, vm.Session.Project.TimeSignature).ToString(), t => MusicalPosition.Parse(t, vm.Session.Project.TimeSignature), beat => { using (vm.BeginGesture("Move Tempo Point")) vm.Execute("tempo.movePoint", new JsonObject { ["id"] = id, ["beat"] = beat }); }, "Position")
-            ], anchorBounds: new Rect(at - new Point(32, 10), new Size(64, 20)));
+            ], at: new Rect(at - new Point(32, 10), new Size(64, 20)));
             InvalidateVisual();
             e.Handled = true;
             return;

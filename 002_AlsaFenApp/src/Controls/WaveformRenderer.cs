@@ -606,26 +606,26 @@ public static class WaveformRenderer
             // The open trace and the filled body down to the
             // baseline.
             path = new StreamGeometry();
-            using (var context = path.Open())
+            using (var geometry = path.Open())
             {
-                context.BeginFigure(new Point(0, Y(half, gain, values[0])), false);
+                geometry.BeginFigure(new Point(0, Y(half, gain, values[0])), false);
                 // The trace has one point per screen column, up to `width`. `values` is assumed to
                 // hold at least that many.
                 for (var index = 1; index < width; index++)
                 {
-                    context.LineTo(new Point(index, Y(half, gain, values[index])), true);
+                    geometry.LineTo(new Point(index, Y(half, gain, values[index])), true);
                 }
 
-                context.EndFigure(false);
+                geometry.EndFigure(false);
             }
 
             body = new StreamGeometry();
-            using (var context = body.Open())
+            using (var geometry = body.Open())
             {
-                context.BeginFigure(new Point(0, 0), true);
+                geometry.BeginFigure(new Point(0, 0), true);
                 for (var index = 0; index < width; index++)
                 {
-                    context.LineTo(new Point(index, Y(half, gain, values[index])), true);
+                    geometry.LineTo(new Point(index, Y(half, gain, values[index])), true);
                 }
                 // The body returns to the baseline under the last column, so the fill is closed
                 // between the trace and zero.

@@ -159,7 +159,20 @@ public sealed class ParamViewModel : ObservableObject
 
     /// <summary>The modulation-adjusted effective value of the parameter.
     /// Null = unmodulated.</summary>
-    public double? ModulatedValue => _modulatedValue;
+    public double? ModulatedValue
+    {
+        get => _modulatedValue;
+        set
+        {
+            if (!Set(ref _modulatedValue, value)) return;
+            Raise(nameof(ModulatedPosition));
+            Raise(nameof(ModulatedKnobPosition));
+            Raise(nameof(IsModulated));
+        }
+    }
+
+    /// <summary>Whether a modulator or session automation drives the value.</summary>
+    public bool IsModulated => _modulatedValue is not null;
 
     /// <summary>The modulation-adjusted effective value, in the knob's own
     /// 0..1 position space; 0 when nothing contributes.</summary>
