@@ -27,6 +27,8 @@ public sealed class PianoRollState : ObservableObject
     private bool _wandMode;
     private bool _showExpression;
     private NoteExpressionKind _expressionLane = NoteExpressionKind.Pitch;
+    private double _topPitch = 84;
+    private double _keyHeight = 12;
     private double _velocityViewMinimum = 1;
     private double _velocityViewMaximum = 127;
 
@@ -52,6 +54,18 @@ public sealed class PianoRollState : ObservableObject
         PixelsPerBeat *= factor;
         OffsetBeats = beat - pivotX / PixelsPerBeat;
     }
+
+    /// <summary>The pitch at the top edge (a fraction while scrolled between keys).</summary>
+    public double TopPitch { get => _topPitch; set => Set(ref _topPitch, Math.Clamp(value, 11, 127)); }
+
+    /// <summary>The height of one key row, in pixels.</summary>
+    public double KeyHeight { get => _keyHeight; set => Set(ref _keyHeight, Math.Clamp(value, 4, 40)); }
+
+    /// <summary>The top of a pitch's row.</summary>
+    public double Y(int pitch) => (TopPitch - pitch) * KeyHeight;
+
+    /// <summary>The pitch whose row holds a y.</summary>
+    public int Pitch(double y) => Math.Clamp((int)Math.Ceiling(TopPitch - y / KeyHeight), 0, 127);
 
     /// <summary>A new clip in view: scrolled to its start, zoomed to show about four bars of it.</summary>
     public void ShowClip(ClipModel clip)
