@@ -24,7 +24,7 @@ public partial class MainWindow : Window {
         Lanes.LaneClicked += (track, beat) => {
             // The clip selection is cleared before the track is selected, so nothing selected
             // earlier stays focused.
-            vm.Session.SelectClip(null);
+            vm.Session.SelectClip(null, null);
             track?.Select(); _clipFocused = false;
             vm.Execute("transport.locate", new System.Text.Json.Nodes.JsonObject { ["beat"] = beat });
         };

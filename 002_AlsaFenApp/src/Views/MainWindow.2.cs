@@ -104,15 +104,15 @@ public partial class MainWindow : Window
     {
         ApplyTransportPosition(vm);
         vm.ModularEditorRequested += (trackId, instrumentId) =>
-            ModularEditorWindow.Present(MidiOverlay!, vm.Session, vm, trackId, instrumentId, HostWindow);
+            ModularEditorWindow.ShowFor(HostWindow, vm, trackId, instrumentId);
         vm.NotesWindowRequested += performerId =>
-            NotesWindow.Present(vm, MidiOverlay!, performerId, HostWindow);
+            NotesWindow.ShowFor(HostWindow, vm, performerId);
         vm.RoomCorrectionEditorRequested += (trackId, deviceId) =>
-            RoomCorrectionWindow.Present(MidiOverlay!, vm.Session, vm, trackId, deviceId, HostWindow);
+            RoomCorrectionWindow.ShowFor(HostWindow, vm, trackId, deviceId);
         vm.ClipLevelsMatched += clip => Controls.AudioClipParams.Restore(vm.Session, clip);
         vm.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(MainViewModel.Mapping)) RefreshMidiOverlay();
+            if (e.PropertyName == nameof(MainViewModel.MidiMapMode)) RefreshMidiOverlay();
         };
 
         void ApplyLayout()

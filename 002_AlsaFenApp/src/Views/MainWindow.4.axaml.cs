@@ -26,11 +26,11 @@ public partial class MainWindow
         // goes between them and the factory ones.
         var presets = structures.Where(t => !t.IsFactory).Select(t => Item(t.Name, () =>
         {
-            _ = vm.InsertStructureAsync(t.Name);
+            vm.Execute("structure.apply", new JsonObject { ["id"] = t.Id });
         })).ToArray();
         var factory = structures.Where(t => t.IsFactory).Select(t => Item(t.Name, () =>
         {
-            _ = vm.InsertStructureAsync(t.Name);
+            vm.Execute("structure.apply", new JsonObject { ["id"] = t.Id });
         }));
         // Factory structures come first; the user's own follow after a separator, which is added
         // only when there are any, so an empty preset list leaves no doubled separator.
@@ -40,7 +40,7 @@ public partial class MainWindow
         if (presets.Length > 0) inserts.Add(null!);
         inserts.AddRange(presets);
         inserts.Add(null!);
-        inserts.Add(Item("Markers / Arranger…", () => MarkerLane.Add(vm)));
+        inserts.Add(Item("Markers / Arranger…", () => ArrangerWindow.ShowFor(HostWindow, vm)));
         return Group("Insert Song Structure", inserts.ToArray());
     }
 
@@ -161,7 +161,7 @@ public partial class MainWindow
     private async Task SaveProjectTemplateAsync(MainViewModel vm)
     {
         var choice = await TemplateSaveDialog.ShowAsync(HostWindow!, "Save as Project Template",
-            vm.Session.ProjectName, includeClips: true);
+            vm.Session.ProjectName, project: true);
         if (choice is null) return;
         if (vm.Execute("template.saveProject", new JsonObject
             {
@@ -208,15 +208,16 @@ public partial class MainWindow
         };
 
         var keys = vm.KeyCommands;
+        var actions = new MenuActions { window = this, vm = vm };
         var timeline = vm.Timeline;
         var menu = new ContextMenu();
-        menu.Items.Add(Item("Add Audio Track", () => vm.AddTrackCommand.Execute(TrackKind.Audio)));
-        menu.Items.Add(Item("Add MIDI Track", () => vm.AddTrackCommand.Execute(TrackKind.Midi)));
+        menu.Items.Add(Item("Add Audio Track", actions.CreateAudioTrack));
+        menu.Items.Add(Item("Add MIDI Track", actions.CreateMidiTrack));
         var selection = vm.Session.TimeSelection;
         // This entry appears only when the right-clicked MIDI track is part of the time selection.
         if (selection is not null && track is { IsMidi: true } && selection.TrackIds.Contains(track.Id))
             menu.Items.Add(Item("Create MIDI Clip in Selection",
-                () => vm.CreateMidiClipInSelectionCommand.Execute(null)));
+                () => vm.Execute("clip.create", new JsonObject { ["trackId"] = track!.Id, ["start"] = selection.From, ["length"] = selection.To - selection.From })));
         if (track is { IsMidi: true })
         {
             // A selection that covers this track sets the pattern's start and length; otherwise
@@ -229,22 +230,22 @@ public partial class MainWindow
             var length = onTrack is null ? vm.Timeline.Signature.BeatsPerBar
                                          : onTrack.To - onTrack.From;
             menu.Items.Add(Item("Insert Pattern Clip",
-                () => vm.InsertPatternAsync(track.Id, start, length)));
+                () => vm.Execute("pattern.create", new JsonObject { ["trackId"] = track.Id, ["start"] = start, ["length"] = length })));
         }
         menu.Items.Add(new Separator());
-        menu.Items.Add(Item("Cut Time", () => vm.CutNativeTextAsync(), false, "edit.cutTime"));
-        menu.Items.Add(Item("Copy Time", () => vm.CopyNativeTextAsync(), false, "edit.copyRange"));
-        menu.Items.Add(Item("Paste Time", () => vm.PasteNativeTextAsync(), false, "edit.pasteTime"));
-        menu.Items.Add(Item("Duplicate Time", () => vm.DuplicateNativeTextAsync(), false, "edit.duplicateTime"));
-        menu.Items.Add(Item("Delete Time", () => vm.DeleteTimeCommand.Execute(null), false, "edit.deleteTime"));
+        menu.Items.Add(Item("Cut Time", actions.CutTime, false, "edit.cutTime"));
+        menu.Items.Add(Item("Copy Time", actions.CopyRange, false, "edit.copyRange"));
+        menu.Items.Add(Item("Paste Time", actions.PasteTime, false, "edit.pasteTime"));
+        menu.Items.Add(Item("Duplicate Time", actions.DuplicateTime, false, "edit.duplicateTime"));
+        menu.Items.Add(Item("Delete Time", actions.DeleteTime, false, "edit.deleteTime"));
         if (track is not null)
-            menu.Items.Add(Item("Consolidate", () => vm.ConsolidateSelectionCommand.Execute(null), false, "clip.consolidate"));
+            menu.Items.Add(Item("Consolidate", actions.Consolidate, false, "clip.consolidate"));
         menu.Items.Add(new Separator());
         // The header reflects the loop state at the moment the menu is built, and so does the
         // checked state of each toggle below.
         menu.Items.Add(Item(timeline.Loop.Enabled ? "Deactivate Loop" : "Activate Loop",
-            () => vm.ToggleLoopCommand.Execute(null), false, "transport.loop"));
-        menu.Items.Add(Item("Skip Loop Region", () => vm.ToggleSkipLoopRegionCommand.Execute(null),
+            actions.ToggleLoop, false, "transport.loop"));
+        menu.Items.Add(Item("Skip Loop Region", actions.ToggleLoopSkip,
             timeline.Loop.Enabled && timeline.Loop.Skip, "transport.skipLoop"));
         menu.Items.Add(new Separator());
         menu.Items.Add(Item("Snap to Grid", () => timeline.SnapToGrid = !timeline.SnapToGrid,
@@ -258,7 +259,7 @@ public partial class MainWindow
             // Each button's lambda captures its own copy of the loop index so that it sets its own
             // level.
             var l = level;
-            adaptiveRow.Children.Add(GridButton(TimelineState.AdaptiveNames[l], $"AdaptiveGrid{l}",
+            adaptiveRow.Children.Add(SnapTab(TimelineState.AdaptiveNames[l], $"AdaptiveGrid{l}",
                 timeline.AdaptiveGrid && timeline.AdaptiveLevel == l, 0, () => timeline.AdaptiveLevel = l));
         }
         menu.Items.Add(new MenuItem { Header = adaptiveRow, Name = "AdaptiveGridButtons", Padding = new Avalonia.Thickness(8, 2) });
@@ -277,7 +278,7 @@ public partial class MainWindow
                 fixedRow = Row();
             }
             var index = i;
-            fixedRow.Children.Add(GridButton(name, $"FixedGrid{index}",
+            fixedRow.Children.Add(SnapTab(name, $"FixedGrid{index}",
                 !timeline.AdaptiveGrid && timeline.FixedIndex == index,
                 beats < 0 ? 52 : 40, () => timeline.FixedIndex = index));
         }
@@ -445,7 +446,7 @@ public partial class MainWindow
         // are imported onto the lanes only when none of them is a project.
         if (files.FirstOrDefault(IsAbletonSet) is { } set) return ImportAbletonAsync(set);
         if (files.FirstOrDefault(IsDawProject) is { } daw) return ImportDawProjectAsync(daw);
-        if (files.FirstOrDefault(LogicProjectReader.IsPackagePath) is { } logic) return ImportLogicAsync(logic);
+        if (files.FirstOrDefault(LogicProjectReader.IsPackagePath) is { } logic) return ImportLogicProjectAsync(logic, false);
         if (files.FirstOrDefault(BitwigProjectReader.IsProjectFile) is { } bitwig) return ImportBitwigAsync(bitwig);
         return vm.ImportFilesAsync(files, track, beat);
     }

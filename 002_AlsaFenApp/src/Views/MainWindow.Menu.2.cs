@@ -14,6 +14,7 @@ using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
+using Avalonia.LogicalTree;
 
 namespace AlsaFen.App.Views;
 
@@ -124,7 +125,7 @@ public partial class MainWindow
         b.Classes.Set("on", on);
         // Marked handled and the menu closed, so that the click does not also reach the menu item
         // beneath.
-        b.Click += (_, e) => { pick(); e.Handled = true; menu.Close(); };
+        b.Click += (_, e) => { pick(); e.Handled = true; b.FindLogicalAncestorOfType<ContextMenu>()?.Close(); };
         return b;
     }
 

@@ -107,7 +107,7 @@ public partial class MainWindow : Window
 
         // Color actions stay in the app pipeline as a registered operation.
         vm.RegisterUiOperation("view.trackColor", "Tracks", "Choose Selected Track Color",
-            action: () => ShowTrackColorPalette(vm));
+            null!, () => ShowTrackColorPalette(vm));
 
         // Energy bar: a chart *and* a map — click a stretch to move the playhead there.
         EnergyBar.SectionClicked += section =>
