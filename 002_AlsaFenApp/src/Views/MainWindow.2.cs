@@ -525,6 +525,7 @@ public partial class MainWindow : Window
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);
+        OpenLayout();
 
         if (ViewModel is null)
         {

@@ -18,8 +18,9 @@ public partial class MainWindow : Window
 {
     public ContextMenu ClipMenu(MainViewModel vm, TrackViewModel track, ClipModel clip)
     {
+        var actions = new ClipMenuActions { owner = this, vm = vm, track = track, clip = clip };
         var rename = new MenuItem { Header = "Rename…" };
-        rename.Click += (_, _) => vm.RenameRequested?.Invoke(track, clip);
+        rename.Click += (_, _) => actions.RenameClip();
         var duplicate = new MenuItem { Header = "Duplicate", InputGesture = new KeyGesture(Key.D, CommandKey) };
         duplicate.Click += (_, _) => vm.Execute("clip.duplicate", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id });
         var split = new MenuItem { Header = "Split at Insert Marker", InputGesture = new KeyGesture(Key.E, CommandKey) };
@@ -31,13 +32,13 @@ public partial class MainWindow : Window
         var color = new MenuItem { Header = "Color" };
         var sameColor = new MenuItem { Header = "Track Color" };
         // An empty colour string means the clip follows its track colour.
-        sameColor.Click += (_, _) => { clip.Color = ""; vm.SetDirty(); vm.UpdateExplain(); };
+        sameColor.Click += new ClipColorItem { color = null, menu = actions }.OnClick;
         color.Items.Add(sameColor);
         foreach (var choice in TrackColors.Palette)
         {
             var item = new MenuItem { Header = choice };
             item.Icon = new Border { Width = 14, Height = 14, Background = new SolidColorBrush(Color.Parse(choice)) };
-            item.Click += (_, _) => { clip.Color = choice; vm.SetDirty(); vm.UpdateExplain(); };
+            item.Click += new ClipColorItem { color = choice, menu = actions }.OnClick;
             color.Items.Add(item);
         }
         var items = new ContextMenu { Items = { rename, duplicate, split, consolidate, color } };
@@ -97,12 +98,12 @@ public partial class MainWindow : Window
             items.Items.Add(reverse);
             items.Items.Add(SmartTempoMenu(vm, track.Id, clip.Id, audioMode.Reverse));
             var fades = new MenuItem { Header = "Set Fades…" };
-            fades.Click += (_, _) => vm.FadesRequested?.Invoke(track, clip);
+            fades.Click += (_, _) => actions.SetFades();
             items.Items.Add(fades);
             var tuneSelected = new MenuItem { Header = "Tune Selected Audio to Root", IsEnabled = vm.CanEditAudio };
-            tuneSelected.Click += (_, _) => vm.TuneSelectedAudioToProjectRoot();
+            tuneSelected.Click += (_, _) => _ = vm.TuneAudioSelectionAsync();
             var matchSelected = new MenuItem { Header = "Match Selected Audio RMS", IsEnabled = vm.CanEditAudio };
-            matchSelected.Click += (_, _) => _ = vm.MatchSelectedAudioLevelsAsync();
+            matchSelected.Click += (_, _) => _ = vm.MatchSelectedClipLevelsAsync();
             items.Items.Add(tuneSelected);
             items.Items.Add(matchSelected);
             // RMS matching across selected clips is offered only when more than one clip is
@@ -115,7 +116,7 @@ public partial class MainWindow : Window
             }
             // Frozen tracks cannot have their clip levels matched.
             var matchTrack = new MenuItem { Header = "Match Clip Levels on Track (RMS)", IsEnabled = vm.CanEditAudio && !track.IsFrozen };
-            matchTrack.Click += (_, _) => _ = vm.MatchTrackClipLevelsAsync(track);
+            matchTrack.Click += (_, _) => _ = vm.MatchClipLevelsOnTrackAsync(track.Id);
             items.Items.Add(matchTrack);
             var sliceShuffle = new MenuItem { Header = "Slice and Shuffle" };
             var sliceGrid = new MenuItem { Header = "By Grid (" + vm.Timeline.GridLabel + ")" };
@@ -126,9 +127,9 @@ public partial class MainWindow : Window
             sliceShuffle.Items.Add(sliceTransients);
             sliceShuffle.Items.Add(new Separator());
             var sliceOptions = new MenuItem { Header = "Options…" };
-            sliceOptions.Click += (_, _) => SliceShuffleWindow.ShowFor(HostWindow, vm, track, clip);
+            sliceOptions.Click += (_, _) => SliceShuffleWindow.ShowFor(HostWindow, vm, track.Id, clip.Id, clip.Name, vm.Timeline.GridStep());
             var sliceToSampler = new MenuItem { Header = "Slice to Sampler" };
-            sliceToSampler.Click += (_, _) => SliceToSampler(vm, track, clip);
+            sliceToSampler.Click += (_, _) => vm.Execute("clip.sliceToSampler", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id });
             sliceShuffle.Items.Add(sliceOptions);
             sliceShuffle.Items.Add(sliceToSampler);
             items.Items.Add(sliceShuffle);
@@ -162,7 +163,7 @@ public partial class MainWindow : Window
         // clip.
         if (PianoRollFocused) { vm.Editor.DuplicateSelected(); return; }
         if (vm.Session.SelectedClip is { } sel)
-            vm.Execute("clip.duplicate", new JsonObject { ["trackId"] = sel.TrackId, ["clipId"] = sel.ClipId });
+            vm.Execute("clip.duplicate", new JsonObject { ["trackId"] = sel.Track, ["clipId"] = sel.Clip });
     }
     void SplitSelectedClip(MainViewModel vm)
     {
@@ -170,7 +171,7 @@ public partial class MainWindow : Window
         // the arrangement insert marker.
         if (_detailFocused && vm.ShowClip && vm.AudioEditor.HasClip) { vm.AudioEditor.Split(); return; }
         if (vm.Session.SelectedClip is { } sel)
-            vm.Execute("clip.split", new JsonObject { ["trackId"] = sel.TrackId, ["clipId"] = sel.ClipId, ["beat"] = vm.Session.StartMarker });
+            vm.Execute("clip.split", new JsonObject { ["trackId"] = sel.Track, ["clipId"] = sel.Clip, ["beat"] = vm.Session.StartMarker });
     }
     internal ContextMenu OpenAutomationQuickMenu(MainViewModel vm)
     {
@@ -195,7 +196,7 @@ public partial class MainWindow : Window
                 var groupItem = new MenuItem { Header = group.Key };
                 foreach (var choice in group)
                 {
-                    var item = new MenuItem { Header = choice.Parameter };
+                    var item = new MenuItem { Header = choice.Label };
                     item.Click += (_, _) => vm.ShowAutomation(track.Id, choice.Target);
                     groupItem.Items.Add(item);
                 }
@@ -210,8 +211,8 @@ public partial class MainWindow : Window
     }
     void StripSelectedSilence(MainViewModel vm)
     {
-        if (vm.Session.SelectedClip is { } sel && vm.Session.Project.FindTrack(sel.TrackId)?.FindClip(sel.ClipId) is AudioClipModel clip)
-            StripSilenceWindow.ShowFor(HostWindow, vm, sel.TrackId, sel.ClipId, clip.Name);
+        if (vm.Session.SelectedClip is { } sel && vm.Session.Project.FindTrack(sel.Track)?.FindClip(sel.Clip) is AudioClipModel clip)
+            StripSilenceWindow.ShowFor(HostWindow, vm, sel.Track, sel.Clip, clip.Name);
         else vm.InfoText = "Select an audio clip in the Arrangement to strip its silence.";
     }
     static void ToggleSelectedClipReverse(MainViewModel vm) => vm.ToggleAudioReverse();
@@ -242,7 +243,7 @@ public partial class MainWindow : Window
         // the per-clip command with its ids.
         if (_clipFocused && vm.Session.SelectedClips.Count > 1) { vm.Execute("clips.delete", null); return; }
         if (_clipFocused && vm.Session.SelectedClip is { } sel)
-            vm.Execute("clip.delete", new JsonObject { ["trackId"] = sel.TrackId, ["clipId"] = sel.ClipId });
+            vm.Execute("clip.delete", new JsonObject { ["trackId"] = sel.Track, ["clipId"] = sel.Clip });
         else vm.SelectedTrack?.Delete();
     }
     void InsertMidiClip(MainViewModel vm, bool pattern = false)

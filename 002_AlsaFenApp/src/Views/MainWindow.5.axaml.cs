@@ -32,9 +32,9 @@ public partial class MainWindow : Window
         else vm.SetInfo("Enter a numeric curve between-100 and100%.");
     }
 
-    protected override void OnOpened(EventArgs e)
+    /// <summary>The layout's part of opening (called from <see cref="OnOpened"/>): zone widths and the panels' wiring.</summary>
+    private void OpenLayout()
     {
-        base.OnOpened(e);
         if (ViewModel is not { } vm) return;
         double pinnedBrowserWidth = 0, pinnedMasterWidth = 0;
         double? widthBeforePictures = null;

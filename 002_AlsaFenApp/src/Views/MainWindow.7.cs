@@ -19,7 +19,7 @@ namespace AlsaFen.App.Views;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class ClipMenu
+    private sealed partial class ClipMenuActions
     {
         internal async void SetFades()
         {
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
     private sealed class ClipColorItem
     {
         public string? color;
-        public ClipMenu? menu;
+        public ClipMenuActions? menu;
 
         internal void OnClick(object? sender, RoutedEventArgs e)
         {
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
     private sealed class SceneItem
     {
         public SceneModel? scene;
-        public ClipMenu? menu;
+        public ClipMenuActions? menu;
 
         internal void OnClick(object? sender, RoutedEventArgs e) => menu!.vm.Execute("session.fromArrangement",
             new JsonObject
