@@ -175,4 +175,12 @@ public sealed partial class DawSession
             foreach (var p in DeviceParameters(trackId, deviceId).Where(p => p.Id.StartsWith(prefix, StringComparison.Ordinal)))
                 SetDeviceParam(trackId, deviceId, p.Id, p.DefaultValue);
     }
+
+    /// <summary>Locks a whole track away from Auto Mix (no card, no plan move, no rack) or unlocks it; kept with the project.</summary>
+    public void SetAutoMixLocked(ulong trackId, bool locked)
+    {
+        TrackModel track = Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
+        if (track.MixLocked == locked) return;
+        UpdateTrack(trackId, t => t with { MixLocked = locked }, locked ? "Lock Track for Auto Mix" : "Unlock Track for Auto Mix");
+    }
 }

@@ -70,7 +70,7 @@ public static partial class DawCommands
 				.Select(p => (System.Text.Json.Nodes.JsonNode)ParamJson(p,
 					s.KeyStep.Settings.TryGetValue(p.Id, out var v) ? v : null)).ToArray()));
 		r.RegisterAsync(new CommandInfo("keystep.readSettings", "Read KeyStep Settings",
-				"Read all device settings from the KeyStep.", [], "{ key: value }") { AllowInScripts = false },
+				"Read all device settings from the KeyStep.", [], "{ key: value }", Undoable: false) { AllowInScripts = false },
 			async _ => SettingsJson(await s.KeyStep.ReadSettingsAsync()));
 		r.RegisterAsync(new CommandInfo("keystep.setSetting", "Set KeyStep Setting",
 				"Send one device setting to the KeyStep (it is stored at once).",
@@ -78,7 +78,7 @@ public static partial class DawCommands
 				{
 					Param("name", CommandParamType.String, "Setting key (e.g. midi.outputChannel) or device id.", true),
 					Param("value", CommandParamType.Json, "Choice text, number in the setting's unit, or index.", true),
-				}, "{ key: value }") { AllowInScripts = false },
+				}, "{ key: value }", Undoable: false) { AllowInScripts = false },
 			async a =>
 			{
 				var (p, index) = GlobalValue(a.String("name")!, a.Json("value"));
@@ -89,7 +89,7 @@ public static partial class DawCommands
 			});
 		r.RegisterAsync(new CommandInfo("keystep.writeSettings", "Write KeyStep Settings",
 				"Send several device settings to the KeyStep.",
-				new[] { Param("settings", CommandParamType.Json, "{ key: value } as in keystep.setSetting.", true) }, "{ key: value }")
+				new[] { Param("settings", CommandParamType.Json, "{ key: value } as in keystep.setSetting.", true) }, "{ key: value }", Undoable: false)
 			{ AllowInScripts = false },
 			async a =>
 			{
@@ -116,7 +116,7 @@ public static partial class DawCommands
 			});
 		r.RegisterAsync(new CommandInfo("keystep.importSettings", "Import KeyStep Settings",
 				"Send a MIDI Control Center device settings file (.keystep2_ds) to the KeyStep.",
-				new[] { Param("path", CommandParamType.String, "File path.", true) }, "{ key: value }") { AllowInScripts = false },
+				new[] { Param("path", CommandParamType.String, "File path.", true) }, "{ key: value }", Undoable: false) { AllowInScripts = false },
 			async a =>
 			{
 				// The file is parsed in full before anything is sent, so a parse error writes
@@ -129,11 +129,11 @@ public static partial class DawCommands
 		// Sequences
 		r.RegisterAsync(new CommandInfo("keystep.readSequence", "Read KeyStep Sequence",
 				"Read one sequencer pattern (steps and settings) from the KeyStep.",
-				new[] { Pattern }, "pattern") { AllowInScripts = false },
+				new[] { Pattern }, "pattern", Undoable: false) { AllowInScripts = false },
 			async a => { var index = PatternIndex(a); return PatternJson(index, await s.KeyStep.ReadPatternAsync(index)); });
 		r.RegisterAsync(new CommandInfo("keystep.writeSequence", "Write KeyStep Sequence",
 				"Send the local copy of a pattern to the KeyStep (overwrites the pattern on the device).",
-				new[] { Pattern }, "pattern") { AllowInScripts = false },
+				new[] { Pattern }, "pattern", Undoable: false) { AllowInScripts = false },
 			async a =>
 			{
 				var index = PatternIndex(a);

@@ -24,7 +24,7 @@ public static partial class DawCommands
              Param("from", CommandParamType.Number, "Listen only from this beat (with to); the renders after it keep the stretch."),
              Param("to", CommandParamType.Number, "Up to this beat."),
              Param("loop", CommandParamType.Boolean, "Listen only to the loop region.")],
-            "{ template, stale, range, mix: { lufs, truePeak, headroom, lra }, tracks: [...], skipped: [...], plan: [...], roles: [...], conflicts: [...], conflictsAfterPlan: [...] } or { cancelled: true }") { AllowInScripts = false, Category = "Mix" },
+            "{ template, stale, range, mix: { lufs, truePeak, headroom, lra }, tracks: [...], skipped: [...], plan: [...], roles: [...], conflicts: [...], conflictsAfterPlan: [...] } or { cancelled: true }", Undoable: false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // The loop flag wins over from/to. When only one of from/to is given, the other
@@ -199,7 +199,7 @@ public static partial class DawCommands
             [Param("levels", CommandParamType.Boolean, "Set the faders (default true)."),
              Param("space", CommandParamType.Boolean, "Set the pans and Mix Space places (default true)."),
              Param("trackIds", CommandParamType.Json, "Only these tracks (default all in the plan).")],
-            "{ before, after, rolesBefore, rolesAfter, conflictsBefore, conflictsAfter, plan, renders } or { cancelled: true }") { AllowInScripts = false, Category = "Mix" },
+            "{ before, after, rolesBefore, rolesAfter, conflictsBefore, conflictsAfter, plan, renders } or { cancelled: true }", Undoable: false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // trackIds has to be a JSON array of unsigned numbers. A non-array makes AsArray
@@ -1485,7 +1485,7 @@ public static partial class DawCommands
             [Param("levels", CommandParamType.Boolean, "Set the faders (default true)."),
              Param("space", CommandParamType.Boolean, "Set the pans, places and room sends (default true)."),
              Param("trackIds", CommandParamType.Json, "Only these tracks (default all in the plan).")],
-            "{ before, after, rolesBefore, rolesAfter, conflictsBefore, conflictsAfter, plan, renders, racks } or { cancelled: true }") { AllowInScripts = false, Category = "Mix" },
+            "{ before, after, rolesBefore, rolesAfter, conflictsBefore, conflictsAfter, plan, renders, racks } or { cancelled: true }", Undoable: false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
                 // trackIds is parsed as in automix.apply: a non-array, or a null or non-number

@@ -15,7 +15,7 @@ public static partial class DawCommands
                 [TrackIdParam, ClipIdParam,
                     Param("stems", CommandParamType.Json, "Stems to make: an array of Drums, Bass, Other, Vocals (default all four).",
                         false)],
-                "{ groupId, stems: [{ stem, trackId, clipId, path }], cached, seconds }")
+                "{ groupId, stems: [{ stem, trackId, clipId, path }], cached, seconds }", Undoable: false)
             {
                 AllowInScripts = false,
                 Category = "Audio",
@@ -71,7 +71,7 @@ public static partial class DawCommands
                 [TrackIdParam, ClipIdParam,
                     Param("fromStem", CommandParamType.Boolean, "Separate the drums first (default true); false when the clip is drums already.", false),
                     Param("kickDesigner", CommandParamType.Boolean, "The kick on its own track with Kick Designer (default false).", false)],
-                "{ trackId, clipId, kickTrackId, kickClipId, pads: [{ name, pitch, hits, path }], notes, fromStem, cached, seconds, kick }")
+                "{ trackId, clipId, kickTrackId, kickClipId, pads: [{ name, pitch, hits, path }], notes, fromStem, cached, seconds, kick }", Undoable: false)
             {
                 AllowInScripts = false,
                 Category = "Audio",
@@ -116,7 +116,7 @@ public static partial class DawCommands
                 [TrackIdParam, ClipIdParam,
                     Param("fromStem", CommandParamType.Boolean, "Separate the bass first (default true); false when the clip is bass already.", false),
                     Param("kickLock", CommandParamType.Boolean, "Kick-Lock to the project's kick when there is one (default true).", false)],
-                "{ trackId, clipId, notes, found, pattern, patternShare, kickTrackId, fromStem, cached, seconds, range }")
+                "{ trackId, clipId, notes, found, pattern, patternShare, kickTrackId, fromStem, cached, seconds, range }", Undoable: false)
             {
                 AllowInScripts = false,
                 Category = "Audio",
@@ -153,7 +153,7 @@ public static partial class DawCommands
                 "lead; sections (Intro, Main, Break, Drop, Outro) are marked from where the kick " +
                 "plays. One Undo step.",
                 [TrackIdParam, ClipIdParam],
-                "{ groupId, bpm, key, drumsTrackId, kickTrackId, bassTrackId, pattern, leadTrackId, leadNotes, chordsTrackId, progression, audio: [{ stem, trackId }], sections, cached, seconds, notes }")
+                "{ groupId, bpm, key, drumsTrackId, kickTrackId, bassTrackId, pattern, leadTrackId, leadNotes, chordsTrackId, progression, audio: [{ stem, trackId }], sections, cached, seconds, notes }", Undoable: false)
             {
                 AllowInScripts = false,
                 Category = "Audio",
@@ -196,7 +196,7 @@ public static partial class DawCommands
                 "Undo step; the original clip stays.",
                 [TrackIdParam, ClipIdParam,
                     Param("fromStem", CommandParamType.Boolean, "Separate the harmony first (default true); false when the clip is the harmony already.", false)],
-                "{ trackId, clipId, chords, progression, fromStem, cached, seconds }")
+                "{ trackId, clipId, chords, progression, fromStem, cached, seconds }", Undoable: false)
             {
                 AllowInScripts = false,
                 Category = "Audio",

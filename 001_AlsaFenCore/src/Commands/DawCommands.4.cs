@@ -425,7 +425,7 @@ public static partial class DawCommands
             new("project.autosave", "Autosave",
                 "Write a crash recovery snapshot in the background.",
                 [Param("capturePlugins", CommandParamType.Boolean, "Capture live plugin state.", required: false)],
-                "{ path }")
+                "{ path }", Undoable: false)
             { AllowInScripts = false, AllowAsyncInActionMacros = true },
             async args => new JsonObject
             {

@@ -25,7 +25,7 @@ public static partial class DawCommands
                 Param("ceiling", CommandParamType.Number, "True-peak ceiling for loudness normalization, dBTP (default −1).", false),
                 Param("analyze", CommandParamType.Boolean, "Measure loudness (EBU R128) and true peak of the result.", false),
             },
-            "{ path, loudness?: { integrated, range, maxMomentary, maxShortTerm, truePeak, samplePeak, gain, ceilingLimited } }")
+            "{ path, loudness?: { integrated, range, maxMomentary, maxShortTerm, truePeak, samplePeak, gain, ceilingLimited } }", Undoable: false)
         { AllowAsyncInActionMacros = true }, async a =>
         {
             // Each string option is matched case-insensitively and an unknown value throws before

@@ -29,7 +29,7 @@ public static partial class DawCommands
         r.RegisterAsync(new("cv.calibrate", "Calibrate CV Pitch Output", "Run a CV Calibrator: voltage steps on its Pitch Out, the oscillator's pitch measured on its Audio In, and (save, default) the fitted table stored as the output's calibration for CV Note, CV Poly and Modular Pitch Out.",
                 new CommandParameter[] { TrackIdParam, DeviceIdParam,
                     new("save", CommandParamType.Boolean, "Store the result as the output's calibration.", Required: false) },
-                "{ output, volts, hz, errorCents }")
+                "{ output, volts, hz, errorCents }", Undoable: false)
             { AllowInScripts = false, AllowAsyncInActionMacros = false, Category = "CV" }, async a =>
         {
             // save defaults to true when omitted, so a plain call also replaces the output's

@@ -27,7 +27,7 @@ public static partial class DawCommands
                     ),
                 ],
                 "null"
-            )
+            , Undoable: false)
             {
                 AllowInScripts = false,
             },
@@ -55,7 +55,7 @@ public static partial class DawCommands
                     ),
                 ],
                 "{typeId,ok,stage,error,seconds,blocks,sampleRate,checkedAt}"
-            )
+            , Undoable: false)
             {
                 AllowInScripts = false,
             },
@@ -114,7 +114,7 @@ public static partial class DawCommands
                     Param("fresh", CommandParamType.Boolean, "Repeat a cached check.", false),
                 ],
                 "{typeId,ok,stage,error,cached,checkedAt}"
-            )
+            , Undoable: false)
             {
                 AllowInScripts = false,
             },
