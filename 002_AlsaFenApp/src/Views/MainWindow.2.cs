@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         // The Browser panel can close its side list itself; the layout follows.
         vm.Browser.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(vm.Browser.ShowListPanel)) ApplyLayout();
+            if (e.PropertyName == nameof(vm.Browser.ShowPictures)) ApplyLayout();
         };
 
         // Layout changes also refit the floating mixer.
@@ -140,12 +140,12 @@ public partial class MainWindow : Window
         {
             if (e.PropertyName == nameof(vm.ShowBrowser) ||
                 e.PropertyName == nameof(vm.ShowMixer) ||
-                e.PropertyName == nameof(vm.SelectedTrackId) ||
+                e.PropertyName == nameof(vm.SelectedTrack) ||
                 e.PropertyName == nameof(vm.ExpandedDevice))
             {
                 ApplyLayoutAndMixerFit();
             }
-            if (e.PropertyName == nameof(vm.ShowMaster) || e.PropertyName == nameof(vm.ShowTrackNo))
+            if (e.PropertyName == nameof(vm.ShowMasterZone) || e.PropertyName == nameof(vm.ShowTrackCpu))
             {
                 FitMixerPanel(vm);
             }
@@ -232,8 +232,8 @@ public partial class MainWindow : Window
         FitMixerPanel(vm);
 
         // The zone buttons open the clip editor.
-        LeftZoneButton.Click += (_, _) => vm.DisplayClipEditor = true;
-        RightZoneButton.Click += (_, _) => vm.DisplayClipEditor = true;
+        LeftZoneButton.Click += (_, _) => vm.OpenClipEditor();
+        RightZoneButton.Click += (_, _) => vm.OpenClipEditor();
 
         // A device box's editor request opens its plug-in window.
         vm.Device.EditorRequested += (_, device) => OpenPluginEditor(vm, device);
