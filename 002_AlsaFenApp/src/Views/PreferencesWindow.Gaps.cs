@@ -1,0 +1,26 @@
+using System;
+using Avalonia.Controls;
+using AlsaFen.App.Controls;
+using AlsaFen.App.ViewModels;
+
+namespace AlsaFen.App.Views;
+
+public partial class PreferencesWindow
+{
+    // The binders InitPreferences calls; they share PreferenceHandlers' rules (nothing is sent
+    // while the window fills its own controls).
+    private void Wire(CheckBox box, Action<bool> run) => new PreferenceHandlers { window = this, vm = _vm }.BindCheck(box, run);
+
+    private void Select(ComboBox box, Action<int> run) => new PreferenceHandlers { window = this, vm = _vm }.BindCombo(box, run);
+
+    private void Number(DragNumberBox box, Func<double, string> format, Action<double> run) =>
+        new PreferenceHandlers { window = this, vm = _vm }.BindNumber(box, format, run);
+
+    /// <summary>The state the window's event handlers share: the window and its view model.</summary>
+    private sealed partial class agk
+    {
+        public PreferencesWindow ibd;
+        public MainViewModel vm;
+        public Action? ibg;
+    }
+}
