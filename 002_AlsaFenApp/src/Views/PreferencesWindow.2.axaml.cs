@@ -13,12 +13,7 @@ namespace AlsaFen.App.Views;
 public partial class PreferencesWindow : Window
 {
     public PreferencesWindow()
-        : this(null)
-    {
-    }
-
-    public PreferencesWindow(MainViewModel? vm)
-        : this(vm, null)
+        : this(null!, null)
     {
     }
 

@@ -57,8 +57,8 @@ public partial class PreferencesWindow : Window
             CountInBox.SelectedIndex = TransportSettings.CountInChoices.ToList().IndexOf(t.CountInBars);
             PreRollBox.SelectedIndex = TransportSettings.PreRollChoices.ToList().IndexOf(t.PreRollBars);
             RecordOffsetBox.Value = Math.Clamp(s.Audio.RecordOffsetMs, -200, 200);
-            LaunchQuantizationBox.SelectedIndex = Array.FindIndex(Quantizations, q => q.Value == _vm.Session.Project.LaunchQuantization);
-            RecordLengthBox.SelectedIndex = Array.FindIndex(RecordLengths, q => q.Value == _vm.SessionRecordLength);
+            LaunchQuantizationBox.SelectedIndex = Array.FindIndex(Quantizations, q => q.Beats == _vm.Session.Project.LaunchQuantization);
+            RecordLengthBox.SelectedIndex = Array.FindIndex(RecordLengths, q => q.Beats == _vm.SessionRecordLength);
             SyncAddedPreferences();
         }
         finally { _syncing = false; }

@@ -54,11 +54,11 @@ public partial class PreferencesWindow
             };
             // Renames are committed on blur and on Enter. Enter followed by leaving the box calls
             // RenameRemote twice with the same text. A null Text is sent as an empty string.
-            name.LostFocus += (_, _) => external.RenameRemote(device.Id, name.Text ?? "");
+            name.LostFocus += (_, _) => external.RemoteDevices.Rename(device.Id, name.Text ?? "");
             name.KeyDown += (_, e) =>
             {
                 if (e.Key != Key.Enter) return;
-                external.RenameRemote(device.Id, name.Text ?? "");
+                external.RemoteDevices.Rename(device.Id, name.Text ?? "");
                 e.Handled = true;
             };
 
@@ -77,7 +77,7 @@ public partial class PreferencesWindow
                 Name = "RemoteDeviceRemove_" + device.Id,
                 Content = "Remove",
             };
-            remove.Click += (_, _) => external.RemoveDevice(device.Id);
+            remove.Click += (_, _) => external.RemoteDevices.Revoke(device.Id);
 
             // Column 0 (Auto) holds the name box, column 1 (*) takes the spare width for the
             // last-seen text, and column 2 (Auto) holds the button.

@@ -269,7 +269,7 @@ public partial class PreferencesWindow
         if (status.Count == 0) return "Loading…";
         // The dates are cut to their first 10 characters; anything shorter shows a dash.
         var lines = status.Select(m => m.Loaded
-            ? $"{(m.Kind == "groove" ? "Groove (drums + bass)" : "Lead")}: {m.Version}, trained {(m.TrainedAt.Length >= 10 ? m.TrainedAt[..10] : "—")}, {FormatParams(m.Params)} — {Path.GetFileName(Path.GetDirectoryName(m.File))}/{Path.GetFileName(m.File)}"
+            ? $"{(m.Kind == "groove" ? "Groove (drums + bass)" : "Lead")}: {m.Version}, trained {(m.TrainedAt.Length >= 10 ? m.TrainedAt[..10] : "—")}, {ParameterCount(m.Params)} — {Path.GetFileName(Path.GetDirectoryName(m.File))}/{Path.GetFileName(m.File)}"
             : $"Not loaded: {Path.GetFileName(m.File)} — {m.Error}");
         // name each kind of model that did not load
         var missing = new[] { ("groove", "No groove model: drums and bass use the algorithm."), ("lead", "No lead model: melodies use the algorithm.") }

@@ -55,7 +55,7 @@ public partial class PreferencesWindow : Window
         [("Manual", null), ("4 beats", 4.0), ("8 beats", 8.0), ("16 beats", 16.0), ("32 beats", 32.0)];
     private static readonly int[] ScaleSteps = [50, 67, 75, 80, 90, 100, 110, 125, 150, 175, 200];
     private static readonly int[] ThreadChoices = [0, 1, 2, 3, 4, 6, 8, 12, 16];
-    private static readonly WandAiMode[] WandModes = [WandAiMode.Clean, WandAiMode.Convert, WandAiMode.Create];
+    private static readonly WandAiMode[] WandModes = [WandAiMode.Algorithm, WandAiMode.Ai, WandAiMode.Auto];
 
     /// <summary>
     /// Below one million the count is printed whole; from one million up it is shown in millions

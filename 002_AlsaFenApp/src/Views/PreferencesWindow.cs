@@ -57,12 +57,12 @@ public partial class PreferencesWindow : Window
             var box = new CheckBox
             {
                 Name = "TrackControl_" + option.Id,
-                Content = option.Label,
+                Content = option.Title,
                 Tag = option.Id,
                 Width = 170,
                 IsChecked = vm.Settings.TrackControlVisible(option.Id),
             };
-            box.IsCheckedChanged += (_, _) => vm.Settings.SetTrackControlVisible(option.Id, box.IsChecked is true);
+            box.IsCheckedChanged += (_, _) => { if (!_syncing) vm.Execute("preferences.setTrackControl", new System.Text.Json.Nodes.JsonObject { ["control"] = option.Id, ["visible"] = box.IsChecked == true }); };
             TrackControlsPanel.Children.Add(box);
         }
         CountInBox.ItemsSource = TransportSettings.CountInChoices.Select(FormatBars).ToArray();
@@ -93,50 +93,14 @@ public partial class PreferencesWindow : Window
         CvScaleBox.Value = Math.Clamp(vm.Settings.Audio.CvFullScale, 0.1f, 100f);
         CvCompensateBox.IsChecked = vm.Settings.Audio.CvCompensate;
         CvOffsetBox.Value = Math.Clamp(vm.Settings.Audio.CvOffsetMs, -100f, 100f);
-        DeviceBox.SelectionChanged += (_, _) => RefreshRatesAndInputs();
-        // The scale slider previews live while dragging; the application waits for
-        // the drop, like every other slider (plug-in space, metronome volume).
-        InterfaceScaleBox.DragStarted += (_, _) => SetPreview(null);
-        // Dropping the thumb applies the final value. DragStarted clears the preview first.
-        InterfaceScaleBox.DragCompleted += (_, _) => SetPreview(InterfaceScaleBox.Value);
-        // Only changes made while the slider has focus count as user edits. Values set in code by
-        // SyncPreferences do not feed back into the preview.
-        InterfaceScaleBox.PropertyChanged += (_, e) => { if (e.Property == RangeBase.ValueProperty && InterfaceScaleBox.IsFocused) SetPreview(InterfaceScaleBox.Value); };
-        // While typing in the box, the value reaches the window once the user
-        // pauses, like every other value box; clearing the box keeps the last size.
-        InterfaceScaleBox.ValueChanging += (_, e) => { if (e.Value >= 70) SetPreview(e.Value); };
-        ScaleDownButton.Click += (_, _) => ScaleStep(-25);
-        ScaleUpButton.Click += (_, _) => ScaleStep(25);
-        ResetInterfaceScale.Click += (_, _) => vm.InterfaceScalePercent = 100d;
-        // A zero or cleared box is ignored, so the stored full scale keeps its last value.
-        // Anything else is clamped to 0.1–100 V.
-        CvScaleBox.ValueChanging += (_, e) => { if (e.Value > 0) vm.Settings.Audio.CvFullScale = (float)Math.Clamp(e.Value, 0.1, 100); };
         CvOffsetBox.Formatter = value => $"{value.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)} ms";
         Hint.SetText(CvCompensateBox, "Delay the CV outputs by the plug-in delay compensation so they line up with the tracks' audio.");
         Hint.SetText(CvOffsetBox, "Move the CV outputs later (+) or earlier (−) by up to 100 ms, for a slow external path.");
-        CvCompensateBox.IsCheckedChanged += (_, _) => vm.Settings.Audio.CvCompensate = CvCompensateBox.IsChecked is true;
         ThreadsBox.ItemsSource = ThreadChoices.Select(c => c == 0 ? "Automatic" : $"{c} thread" + (c == 1 ? "" : "s")).ToArray();
         Hint.SetText(ThreadsBox, "Threads that process the tracks of each audio buffer. Tracks that do not depend on each other run in parallel; the sound is identical for any setting. Automatic leaves one core for the rest of the system. Applies at once; audio restarts.");
-        // The index is clamped so a cleared selection (-1) maps to the first choice, Automatic,
-        // rather than throwing.
-        ThreadsBox.SelectionChanged += (_, _) => vm.SetAudioThreads(ThreadChoices[Math.Clamp(ThreadsBox.SelectedIndex, 0, ThreadChoices.Length - 1)]);
-        CvPresetBox.ItemsSource = CvInterfacePresets.All.Select(p => p.Label).ToList();
+        CvPresetBox.ItemsSource = CvInterfacePresets.All.Select(PresetName).ToList();
         CvPresetBox.SelectedIndex = 0;
         Hint.SetText(CvPresetButton, "Name the channels of this audio device as the chosen DC-coupled interface (CV outputs as mono channels, audio pairs as stereo) and set CV full scale.");
-        CvPresetButton.Click += (_, _) =>
-        {
-            // The index is clamped because the selection can be -1. SyncPreferences afterwards
-            // shows the channel count and full scale the preset wrote.
-            var index = Math.Clamp(CvPresetBox.SelectedIndex, 0, CvInterfacePresets.All.Length - 1);
-            vm.ApplyCvPreset(CvInterfacePresets.All[index]);
-            SyncPreferences();
-            vm.SetStatus($"CV interface preset \"{CvInterfacePresets.All[index].Label}\" applied to the {vm.Settings.Audio.OutputChannels} output channels.", Localization.Text("Engine"));
-        };
-        // Unlike the scale box, every value is taken here, clamped to ±100 ms.
-        CvOffsetBox.ValueChanging += (_, e) => { vm.Settings.Audio.CvOffsetMs = (float)Math.Clamp(e.Value, -100, 100); };
-        ThemeBox.SelectionChanged += (_, _) => { if (ThemeBox.SelectedIndex >= 0) vm.Theme = NdThemes.Definitions[ThemeBox.SelectedIndex].Theme; };
-        LanguageBox.SelectionChanged += (_, _) => { if (LanguageBox.SelectedIndex >= 0) vm.Language = AvailableLanguages[LanguageBox.SelectedIndex]; };
-        DeviceStyleBox.SelectionChanged += (_, _) => vm.DeviceLook = DeviceStyleBox.SelectedIndex == 1 ? "Bold" : "Live";
         foreach (var preset in NdAccent.Presets)
         {
             var (name, hex) = preset;
@@ -144,121 +108,43 @@ public partial class PreferencesWindow : Window
                 Background = new SolidColorBrush(Color.Parse(hex)), Tag = hex, BorderBrush = Brushes.White, BorderThickness = new(0) };
             ToolTip.SetTip(dot, name);
             Hint.SetText(dot, "Accent color: " + name + ".");
-            dot.Click += (_, _) => vm.AccentColor = hex;
+            dot.Click += (_, _) => SetAccent(hex);
             AccentSwatches.Children.Add(dot);
         }
-        // Invalid text is replaced by the current accent color, so the box never keeps a value
-        // that was not applied.
-        AccentHexBox.LostFocus += (_, _) => { if (NdAccent.IsValidHex(AccentHexBox.Text ?? "")) vm.AccentColor = AccentHexBox.Text!;
-            else AccentHexBox.Text = vm.AccentColor; };
-        AccentDefaultButton.Click += (_, _) => vm.AccentColor = NdAccent.FactoryDefault;
-        // Enter applies the same rule as leaving the box.
-        AccentHexBox.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) { if (NdAccent.IsValidHex(AccentHexBox.Text ?? "")) vm.AccentColor = AccentHexBox.Text!; else AccentHexBox.Text = vm.AccentColor; } };
-        ShowBrowserBox.IsCheckedChanged += (_, _) => vm.ShowBrowser = ShowBrowserBox.IsChecked is true;
-        StartScreenBox.IsCheckedChanged += (_, _) => vm.StartScreenEnabled = StartScreenBox.IsChecked is true;
-        ShowMasterBox.IsCheckedChanged += (_, _) => vm.ShowMasterZone = ShowMasterBox.IsChecked is true;
-        TransportBottomBox.IsCheckedChanged += (_, _) => vm.TransportAtBottom = TransportBottomBox.IsChecked is true;
-        ProjectTabsBox.IsCheckedChanged += (_, _) => vm.ProjectTabsMode = ProjectTabsBox.IsChecked is true ? ProjectTabsMode.Auto : ProjectTabsMode.Off;
-        IsolationSafeLatencyBox.IsCheckedChanged += (_, _) => vm.SessionIsolationSafeLatency = IsolationSafeLatencyBox.IsChecked is true;
-        IsolateNewEffectsBox.IsCheckedChanged += (_, _) => vm.SessionIsolateNewEffects = IsolateNewEffectsBox.IsChecked is true;
-        SelectedPluginsOnlyBox.IsCheckedChanged += (_, _) => vm.Settings.ShowOnlySelectedEffectPlugins = SelectedPluginsOnlyBox.IsChecked is true;
-        ChoosePluginsButton.Click += (_, _) => vm.ChooseKeptPluginsCommand.Execute(null);
-        ExternalControlButton.Click += (_, _) => ToggleExternalControl((Button)ExternalControlButton);
         InitRemote(vm);
-        KeyCommandsButton.Click += (_, _) => OpenKeyCommands();
         ControlKeysButton.Click += (_, _) => OpenControlKeys();
-        AboutButton.Click += (_, _) => OpenAbout();
-        LicenseButton.Click += (_, _) => OpenLicense();
         LicenseText.Text = vm.LicenseStatusText;
         LicenseDeviceText.Text = "Computer ID " + vm.License.DeviceId + " · sign-in kept in " + (vm.License.TokenStorage == "File" ? "the license file (this user only)" : vm.License.TokenStorage);
-        // The handler is kept in a local so that Closed can remove the same delegate. It refreshes
-        // the licence text and the isolation default together.
-        System.ComponentModel.PropertyChangedEventHandler licenseChanged = (_, e) => { if (e.PropertyName == nsl(187, 15, 253, 246, 173, 128, -183)) { LicenseText.Text = vm.LicenseStatusText; SyncIsolationDefault(); } };
-        vm.PropertyChanged += licenseChanged;
-        Closed += (_, _) => vm.PropertyChanged -= licenseChanged;
-        AutoPreviewBox.IsCheckedChanged += (_, _) => vm.Settings.AutoPreviewAudio = AutoPreviewBox.IsChecked is true;
-        AutoNameTracksBox.IsCheckedChanged += (_, _) => vm.Settings.AutoNameImportedTracks = AutoNameTracksBox.IsChecked is true;
         // These keys are in the same order as the SmartTempoBox labels. The index is clamped to
         // 0–3, so -1 (no selection) maps to "off".
         string[] smartModes = ["off", "auto", "project", "audio"];
         SmartTempoBox.ItemsSource = new[] { "Off", "Auto (empty project follows, then audio follows)", "Adapt project tempo", "Adapt audio to project" };
-        SmartTempoBox.SelectionChanged += (_, _) => vm.Settings.SmartTempo = smartModes[Math.Clamp(SmartTempoBox.SelectedIndex, 0, 3)];
-        // The focus check keeps SyncPreferences from triggering a preview sound when it sets the
-        // value.
-        PreviewVolumeBox.PropertyChanged += (_, e) => { if (e.Property == RangeBase.ValueProperty && PreviewVolumeBox.IsFocused) SetPreview(PreviewVolumeBox.Value / 100d); };
-        // The box shows 0–100%, but the setting is stored as a 0–1 fraction.
-        PreviewVolumeBox.ValueChanging += (_, e) => { SetPreview(e.Value / 100d); vm.Settings.PreviewVolume = (float)(e.Value / 100d); };
-        AutosaveSecondsBox.PropertyChanged += (_, e) => { if (e.Property == RangeBase.ValueProperty && AutosaveSecondsBox.IsFocused) vm.Session.Autosave.Interval = TimeSpan.FromSeconds(AutosaveSecondsBox.Value); };
-        // A zero interval disables the plug-in state interval box, since that setting then has no
-        // effect.
-        AutosaveSecondsBox.ValueChanging += (_, e) => { vm.Session.Autosave.Interval = TimeSpan.FromSeconds(e.Value); PluginStateSecondsBox.IsEnabled = e.Value > 0; };
-        PluginStateSecondsBox.PropertyChanged += (_, e) => { if (e.Property == RangeBase.ValueProperty && PluginStateSecondsBox.IsFocused) vm.Session.Autosave.PluginStateInterval = TimeSpan.FromSeconds(PluginStateSecondsBox.Value); };
-        PluginStateSecondsBox.ValueChanging += (_, e) => vm.Session.Autosave.PluginStateInterval = TimeSpan.FromSeconds(e.Value);
-        MetronomeBox.IsCheckedChanged += (_, _) => vm.Settings.Metronome = MetronomeBox.IsChecked is true;
-        ClickVolumeBox.PropertyChanged += (_, e) => { if (e.Property == RangeBase.ValueProperty && ClickVolumeBox.IsFocused) SetClickPreview(ClickVolumeBox.Value / 100d); };
-        ClickVolumeBox.ValueChanging += (_, e) => { SetClickPreview(e.Value / 100d); vm.Settings.ClickVolume = (float)(e.Value / 100d); };
+        SmartTempoBox.SelectionChanged += (_, _) => { if (!_syncing && SmartTempoBox.SelectedIndex >= 0) vm.Execute("preferences.setSmartTempoOnImport", new System.Text.Json.Nodes.JsonObject { ["mode"] = smartModes[Math.Clamp(SmartTempoBox.SelectedIndex, 0, 3)] }); };
         PreRollBox.ItemsSource = TransportSettings.PreRollChoices.Select(p => p == 0 ? "No pre-roll" : $"{p} beat" + (p == 1 ? "" : "s")).ToArray();
-        // The clamp keeps -1 or a stale index inside PreRollChoices. The same pattern is used for
-        // the other choice boxes below.
-        PreRollBox.SelectionChanged += (_, _) => vm.Transport.PreRollBars = TransportSettings.PreRollChoices[Math.Clamp(PreRollBox.SelectedIndex, 0, TransportSettings.PreRollChoices.Length - 1)];
         RecordOffsetBox.Formatter = ms => Math.Round(ms).ToString("0") + " ms";
-        RecordOffsetBox.ValueChanging += (_, e) => vm.Transport.RecordOffsetMs = (float)Math.Clamp(e.Value, -2000, 2000);
-        CountInBox.SelectionChanged += (_, _) => vm.Transport.CountInBars = TransportSettings.CountInChoices[Math.Clamp(CountInBox.SelectedIndex, 0, TransportSettings.CountInChoices.Length - 1)];
-        LaunchQuantizationBox.SelectionChanged += (_, _) =>
-        {
-            var index = Math.Clamp(LaunchQuantizationBox.SelectedIndex, 0, Quantizations.Length - 1);
-            vm.Lane.Value = Quantizations[index].Lane;
-            // Setting lane.value alone would not persist it, so the preference is saved
-            // explicitly.
-            vm.SetPreference("lane.value", vm.Lane.Value);
-        };
-        RecordLengthBox.SelectionChanged += (_, _) => vm.Transport.SessionLength = RecordLengths[Math.Clamp(RecordLengthBox.SelectedIndex, 0, RecordLengths.Length - 1)].Value;
-        AddPluginFolderButton.Click += async (_, _) => { if (await StorageProvider.OpenFolderPickerAsync(new()) is [{ } folder]) { vm.AddPluginFolder(folder.Path.LocalPath); SyncFolders(); } };
-        AddSampleFolderButton.Click += async (_, _) => { if (await StorageProvider.OpenFolderPickerAsync(new()) is [{ } folder]) { vm.Settings.AddSampleFolder(folder.Path.LocalPath); SyncFolders(); } };
-        RemovePluginFolderButton.Click += (_, _) => { if (PluginFoldersBox.SelectedItem is string path) { vm.Settings.RemovePluginFolder(path); SyncFolders(); } };
-        RemoveSampleFolderButton.Click += (_, _) => { if (SampleFoldersBox.SelectedItem is string path) { vm.Settings.RemoveSampleFolder(path); SyncFolders(); } };
-        RescanPluginsButton.Click += (_, _) => _ = vm.Plugins.RescanAllAsync();
         // The spread copies the list, so refilling _validationPlugins later does not change a
         // validation that has already started.
-        ValidatePluginButton.Click += (_, _) => vm.Session.Engine.PluginValidation.Validate([.. _validationPlugins]);
-        CheckFxRuntimeButton.Click += (_, _) => _ = CheckFxRuntimeAsync();
+        ValidatePluginButton.Click += async (_, _) => await CheckSelectedPluginAsync();
+        CheckFxRuntimeButton.Click += (_, _) => _ = CheckSelectedFxRuntimeAsync();
         // Registering the check as a UI operation lets it run from other places as well as from
         // this button.
-        var proxyOperation = vm.RegisterUiOperation("preferences.checkFxProxy", "Plug-ins", "Check Selected FX Proxy", null, () => _ = CheckSelectedFxProxyAsync());
+        var proxyOperation = vm.RegisterUiOperation("preferences.checkFxProxy", "Plug-ins", "Check Selected FX Proxy", null, () => _ = CheckSelectedFxRuntimeAsync(proxy: true));
         CheckFxProxyButton.Click += (_, _) => proxyOperation.Run();
-        StopFxRuntimeButton.Click += (_, _) => vm.Session.Engine.StopFxRuntime();
-        ClearPluginChecksButton.Click += (_, _) => vm.Plugins.ClearCrashRecords();
-        RetryMissingPluginsButton.Click += (_, _) => vm.RetryMissingPlugins();
-        RefreshAudioButton.Click += (_, _) => FillDevices(ReadDevices());
-        InputConfigButton.Click += (_, _) => OpenInputChannels();
-        OutputConfigButton.Click += (_, _) => OpenOutputConfigurations();
+        RefreshAudioButton.Click += (_, _) => FillDevices(ReadDevices(), SelectedDeviceId, SelectedRate, SelectedOutputs);
+        InputConfigButton.Click += (_, _) => IoConfigWindow.ShowFor(this, vm, true);
+        OutputConfigButton.Click += (_, _) => IoConfigWindow.ShowFor(this, vm, false);
         RefreshMidiButton.Click += (_, _) => FillMidiInputs();
         // Only here do the pending device, rate, channels, buffer and inputs reach the engine.
         // Everything else on the Audio page is written at once.
-        ApplyButton.Click += (_, _) => { vm.RestartAudio(AudioDeviceId, SelectedRate, OutputChannels, SelectedBufferSize, SelectedInputChannels); ShowStatus(); };
+        ApplyButton.Click += (_, _) => Apply();
         CloseButton.Click += (_, _) => Close();
         TestToneButton.IsCheckedChanged += (_, _) =>
         {
-            // Checked or unchecked (paging away), the engine runs exactly what
-            // the page currently selects; leaving the page silences the tone.
-            if (TestToneButton.IsChecked is true)
-                vm.Session.Engine.SetTestTone(_CoreState.PreferenceTestTone(AudioDeviceId, SelectedRate, OutputChannels));
-            else vm.Session.Engine.SetTestTone(false);
+            // The tone follows the button state; leaving the page unchecks it and silences the tone.
+            vm.Execute("audio.setTestTone", new System.Text.Json.Nodes.JsonObject { ["enabled"] = TestToneButton.IsChecked == true });
         };
-        ValidationPluginBox.SelectionChanged += (_, _) =>
-        {
-            // The bounds check covers -1 (no selection) and a list refilled after the selection
-            // was made.
-            if (ValidationPluginBox.SelectedIndex >= 0 && ValidationPluginBox.SelectedIndex < _validationPlugins.Length)
-            {
-                var plugin = _validationPlugins[ValidationPluginBox.SelectedIndex];
-                var record = vm.Session.Engine.PluginValidation.Record(plugin);
-                var badge = record is null ? "UNCHECKED" : record.IsBlocked ? "BLOCKED" : "ALLOWED";
-                ValidationResultText.Text = record is null
-                    ? plugin.Format + " · " + badge + " · run the check to prepare this plug‑in."
-                    : plugin.Format + " · " + badge + " · " + record.Name + " · " + record.ManufacturerName + " · " + record.Version;
-            }
-        };
+        // Selection changes made while syncing do not trigger another validation sync.
+        ValidationPluginBox.SelectionChanged += (_, _) => { if (!_syncing) SyncPluginValidation(); };
         vm.Plugins.Changed += OnPluginsChanged;
         vm.Session.Engine.PluginValidation.Changed += OnValidationChanged;
         vm.Session.Changed += OnSessionChanged;
