@@ -270,13 +270,18 @@ public sealed class PanelBuilder
 
     /// <summary>Instrument section, with an optional title.</summary>
     /// <param name="dark">Dark display section, for LCD readouts.</param>
-    public Border Section(string? title, Control content, bool dark = false)
+    /// <param name="grow">Stretch across the width the row leaves; false keeps it at its own width.</param>
+    /// <param name="pad">The section's inner padding; false puts the content flush to the frame.</param>
+    /// <param name="middle">Centre the content vertically in a taller section.</param>
+    public Border Section(string? title, Control content, bool dark = false, bool grow = true, bool pad = true, bool middle = false)
     {
         Control inner = title is null ? content : V(3, new TextBlock { Text = title, Classes = { "sectionTitle" } }, content);
+        if (middle) inner.VerticalAlignment = VerticalAlignment.Center;
         return new Border
         {
-            Classes = { dark ? "liveDisplay" : "liveSection" }, Padding = new Thickness(5, 4),
+            Classes = { dark ? "liveDisplay" : "liveSection" }, Padding = pad ? new Thickness(5, 4) : new Thickness(0),
             Child = inner, VerticalAlignment = VerticalAlignment.Stretch,
+            HorizontalAlignment = grow ? HorizontalAlignment.Stretch : HorizontalAlignment.Left,
         };
     }
 
