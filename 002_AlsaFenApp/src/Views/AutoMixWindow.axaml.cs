@@ -16,15 +16,16 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     /// Builds the Auto Mix window and wires every control to a session command. Rebuild runs once
     /// at the end, so the handlers set up here only fire after the first layout is filled in.
     /// </summary>
-    public AutoMixWindow()
+    public AutoMixWindow(MainViewModel vm)
     {
+        InitializeComponent();
+        _vm = vm;
         Title = "Auto Mix";
         Width = 980;
         Height = 600;
 
         // Without a main view model there is no session to drive, so the window shows a plain
         // message and leaves every control unwired.
-        var vm = MainViewModel.Instance;
         if (vm is null)
         {
             Content = new TextBlock { Text = "No window context.", Padding = new(12) };
@@ -397,6 +398,13 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             clear.Click += ClearProblemMarkers;
             new ContextMenu { ItemsSource = new[] { run, clear } }.Open(_markProblems);
         };
+
+        // The idle timer re-analyses a project that changed and then stayed still (ListenIfIdle);
+        // the live timer keeps the "here" loudness line current while the song plays.
+        _idle.Tick += (_, _) => ListenIfIdle();
+        _idle.Start();
+        _liveTimer.Tick += LiveTick;
+        _liveTimer.Start();
 
         Rebuild();
     }

@@ -25,113 +25,26 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     private const string ColumnWidths = "22,110,110,104,*,105,90,85,100";
 
     private readonly MainViewModel _vm;
-    private readonly ComboBox _template;
-    private readonly Button _saveTemplate;
-    private readonly Button _deleteTemplate;
-    private readonly Button _exportReport;
-    private readonly Button _exportStems;
-    private readonly CheckBox _loopOnly;
-    private readonly TextBlock _genre;
-    private readonly HashSet<int> _withdrawPicked;
-    private readonly ComboBox _compareA;
-    private readonly ComboBox _compareB;
-    private readonly TextBlock _comparison;
-    private readonly StackPanel _history;
-    private readonly CheckBox _onlySelected;
-    private readonly TextBlock _summary;
-    private readonly Button _useGenre;
-    private readonly Button _exportTemplate;
-    private readonly Button _importTemplate;
+    private readonly HashSet<int> _withdrawPicked = [];
     private IReadOnlyList<AlsaFen.Core.AutoMix.AutoMixTemplate> _templates;
-    private readonly Button _analyze;
-    private readonly Button _apply;
-    private readonly Button _applyAll;
-    private readonly Button _compare;
-    private readonly Button _remove;
-    private readonly Button _cancel;
-    private readonly Button _mixSpace;
-    private readonly Button _abReference;
-    private readonly Button _beforeAfter;
-    private readonly ComboBox _streaming;
-    private readonly Button _devicesOff;
-    private readonly Button _masterToReference;
-    private readonly CheckBox _levels;
-    private readonly CheckBox _space;
-    private readonly ProgressBar _progress;
-    private readonly TextBlock _status;
-    private readonly StackPanel _rows;
-    private readonly StackPanel _cards;
-    private readonly Button _cardsTab;
-    private readonly Button _planTab;
-    private readonly Button _stageTab;
-    private readonly ScrollViewer _stageView;
-    private readonly Button _toneTab;
-    private readonly AlsaFen.App.Controls.AutoMixSpectrumView _spectrum;
-    private readonly StackPanel _toneView;
-    private readonly StackPanel _stage;
-    private readonly ScrollViewer _cardsView;
-    private readonly DockPanel _planView;
-    private readonly StackPanel _planControls;
-    private readonly TextBlock _skipped;
-    private readonly Grid _mixReport;
-    private readonly Grid _roleReport;
-    private readonly StackPanel _conflicts;
-    private readonly DispatcherTimer _timer;
-    private readonly CheckBox _keepListening;
-    private readonly DispatcherTimer _idle;
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(100) };
+    private readonly DispatcherTimer _idle = new() { Interval = TimeSpan.FromSeconds(1) };
     private AlsaFen.Core.Model.Project _seen;
     private DateTime _changed;
     public const double IdleSeconds = 3;
-    private readonly HashSet<ulong> _excluded;
+    private readonly HashSet<ulong> _excluded = [];
     private bool _building;
-    private readonly ComboBox _snapshot;
-    private readonly Button _saveSnapshot;
-    private readonly Button _recallSnapshot;
-    private readonly Button _deleteSnapshot;
-    private readonly AlsaFen.App.Controls.AutoMixMiniScene _miniScene;
-    private readonly Button _hearSnapshot;
-    private readonly Button _diffSnapshot;
-    private readonly Button _snapshotSection;
-    private readonly ComboBox _speaker;
-    private readonly Button _glideSnapshot;
-    private readonly List<(AlsaFen.Core.AutoMix.AutoMixFinding, Border)> _cardOrder;
-    private readonly Button _deliverables;
-    private readonly Button _revert;
-    private readonly AlsaFen.App.Controls.AutoMixScoreChart _scoreChart;
-    private readonly Button _preflight;
-    private readonly Button _references;
-    private readonly Button _autoFix;
-    private readonly Button _exportJson;
-    private readonly ComboBox _cardFilter;
+    private readonly List<(AlsaFen.Core.AutoMix.AutoMixFinding, Border)> _cardOrder = [];
     private StackPanel _cardTools;
-    private readonly WrapPanel _tilt;
-    private readonly TextBlock _live;
-    private readonly TextBlock _sections;
-    private readonly Button _resetLearning;
-    private readonly Button _checkDeliverables;
-    private readonly Button _todo;
-    private readonly Button _hearPlan;
-    private readonly ComboBox _version;
-    private readonly ComboBox _showFrom;
-    private readonly Button _tour;
-    private readonly Button _markProblems;
-    private readonly Button _partsTable;
-    private readonly Button _parts;
-    private readonly CheckBox _here;
-    private readonly Button _quick;
-    private readonly Button _roleNames;
-    private readonly NumericUpDown _goal;
-    private readonly TextBlock _byRole;
-    private readonly Button _log;
-    private readonly ProgressBar _goalBar;
-    private readonly DispatcherTimer _liveTimer;
-    private readonly ComboBox _cardSort;
-    private readonly Button _colorByRole;
+    private readonly DispatcherTimer _liveTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private string _currentCard;
-    private readonly HashSet<string> _picked;
-    private readonly Button _compareStems;
-    private readonly Grid _stemTable;
-    private readonly TextBlock _stemNote;
+    private readonly HashSet<string> _picked = [];
+    // The withdraw row under the cards, the open track story, the track a what-if moves, and
+    // whether the story plays with the track bypassed.
+    private readonly StackPanel _withdrawPanel = new() { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6 };
+    private Flyout? _storyFlyout;
+    private ulong? _whatIfTarget;
+    private bool _storyBypassed;
     private StackPanel _stemSection;
 
     /// <summary>
@@ -139,7 +52,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     /// </summary>
     public bool IsBusy => _vm.Session.IsAutoMixRunning;
 
-    internal Func<DateTime> Clock { get; set; }
+    internal Func<DateTime> Clock { get; set; } = () => DateTime.Now;
 
     public static AutoMixWindow ShowFor(Window owner, MainViewModel vm)
     {

@@ -80,7 +80,7 @@ public static partial class DevicePanels
         {
             if (TopLevel.GetTopLevel(editButton) is Window window)
             {
-                RoomCorrectionWindow.Show(window, box);
+                RoomCorrectionWindow.ShowFor(window, box.Owner, box.TrackId, box.DeviceId);
             }
         };
 
