@@ -325,10 +325,10 @@ public sealed class ActionMacrosWindow : Window
         foreach (var p in command.Parameters.Where(p => p.Required))
             args[p.Name] = p.Name is "trackId" or "clipId" or "sceneId" or "deviceId" ? "$" + p.Name : p.Type switch
             {
-                CommandParamType.Int or CommandParamType.Float => 1,
-                CommandParamType.Bool => true,
+                CommandParamType.Integer or CommandParamType.Number => 1,
+                CommandParamType.Boolean => true,
                 CommandParamType.String => "",
-                CommandParamType.NumberList => new JsonArray(),
+                CommandParamType.IntegerList => new JsonArray(),
                 _ => new JsonObject()
             };
         // Required selection parameters get the "$trackId"-style placeholders, and other required

@@ -19,9 +19,9 @@ public partial class BrowserView : UserControl
 {
     private Window? Owner => TopLevel.GetTopLevel(this) as Window;
 
-    protected override void OnDataContextChanged(EventArgs e)
+    /// <summary>The Places width and the picture fitting follow a new browser (from OnDataContextChanged).</summary>
+    private void OnBrowserAttached()
     {
-        base.OnDataContextChanged(e);
         var browser = Browser;
         if (browser == null)
             return;
@@ -258,7 +258,7 @@ public partial class BrowserView : UserControl
                 menu.Items.Add(pictures);
             }
         }
-        else if (item.Kind is BrowserItemKind.Sample or BrowserItemKind.Kit)
+        else if (item.Kind is BrowserItemKind.Sample or BrowserItemKind.Clip)
         {
             if (item.CanFindSimilar)
             {
@@ -387,7 +387,7 @@ public partial class BrowserView : UserControl
         _pressItem = item;
         if (_pressItem is not { Kind:
             BrowserItemKind.Sample or BrowserItemKind.Device or
-            BrowserItemKind.Plugin or BrowserItemKind.Kit })
+            BrowserItemKind.Clip })
             return;
         _press = e;
         // The press point is relative to the list so later movement can be measured from it.

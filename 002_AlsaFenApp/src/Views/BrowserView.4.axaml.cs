@@ -41,6 +41,7 @@ public partial class BrowserView : UserControl
                     ApplyPlacesWidth();
             };
         }
+        OnBrowserAttached();
     }
 
     void OnItemContextRequested(object? sender, ContextRequestedEventArgs e)
@@ -71,7 +72,7 @@ public partial class BrowserView : UserControl
 
         // TagsFor is called once per path here so each menu entry can test membership against
         // these lists without querying the view model again.
-        var tagLists = paths.Select(browser.TagsFor).ToList();
+        var tagLists = paths.Select(browser.TagsOf).ToList();
         // Tags differing only in case collapse to one menu entry, matching the case-insensitive
         // Contains check below.
         var tags = tagLists.SelectMany(t => t).Distinct(StringComparer.OrdinalIgnoreCase).ToList();

@@ -17,11 +17,6 @@ namespace AlsaFen.App.Views;
 
 public partial class BrowserView : UserControl
 {
-    public BrowserView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one browser list row with no data of its own: the icon and name bind by path to the
     /// row's DataContext, so the same template works for any entry exposing IconKind, IconBrush and

@@ -182,7 +182,7 @@ public partial class BrowserView : UserControl
             // Only plugin rows react to plain selection; samples wait for an explicit preview or
             // activation.
             if (Browser is { } b
-                && ItemList.SelectedItem is BrowserItem { Kind: BrowserItemKind.Plugin or BrowserItemKind.PluginParent } item)
+                && ItemList.SelectedItem is BrowserItem { Kind: BrowserItemKind.Device or BrowserItemKind.VendorParent } item)
                 _ = b.SelectAsync(item);
         };
         ItemList.KeyDown += (_, e) =>

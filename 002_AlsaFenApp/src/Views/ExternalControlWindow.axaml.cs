@@ -1,3 +1,4 @@
+using Avalonia.Input.Platform;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -334,13 +334,13 @@ public sealed class GroovePoolWindow : OwnerWindow
         // A session slot counts only when it holds a clip; an empty selected slot falls through to
         // the arrangement clip selection.
         if (_vm.SelectedSessionSlot is { } slot
-            && _vm.Session.SessionClip(slot.trackId, slot.sceneId) is { } sc)
+            && _vm.Session.SessionClip(slot.Item1, slot.Item2) is { } sc)
         {
-            clip = (slot.trackId, sc.Clip.Id);
+            clip = (slot.Item1, sc.Clip.Id);
         }
         else if (_vm.Session.SelectedClip is { } c)
         {
-            clip = (c.trackId, c.clipId);
+            clip = (c.Track, c.Clip);
         }
         if (clip is not { } selection)
         {

@@ -1,3 +1,4 @@
+using Avalonia.Input.Platform;
 using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
@@ -362,7 +363,7 @@ public sealed class LicenseWindow : Window, IApplicationWindow
 
         // Grace period still counts as signed in, so renew and deactivate stay reachable instead
         // of the sign-in form.
-        bool signedIn = lic.State is LicenseState.Licensed or LicenseState.GracePeriod;
+        bool signedIn = lic.State is LicenseState.Licensed;
         _signIn.IsVisible = !signedIn;
         _licensed.IsVisible = signedIn;
         // A license file has no refresh token, so renewal is pointless.

@@ -1,3 +1,4 @@
+using Avalonia.Layout;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Platform;

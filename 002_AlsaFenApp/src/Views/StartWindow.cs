@@ -43,7 +43,7 @@ public sealed class StartWindow : Window, IApplicationWindow
         startColumn.Children.Add(Tile("StartNewButton", IconKind.Plus,
             "New Project", "From your default template", () => host.StartNewProject()));
         startColumn.Children.Add(Tile("StartOpenButton", IconKind.Folder,
-            "Open…", "A project, Ableton Live set or DAWproject", () => host.OpenFromStartAsync()));
+            "Open…", "A project, Ableton Live set or DAWproject", () => _ = OpenPickedAsync(host)));
 
         // === Templates: one row per template, default marked. ===
         startColumn.Children.Add(Heading("TEMPLATES", top: 12));
@@ -210,6 +210,22 @@ public sealed class StartWindow : Window, IApplicationWindow
         };
         Grid.SetColumn(viewer, column);
         return viewer;
+    }
+
+    /// <summary>
+    /// The Open tile: the file is picked over the host (this window closes at once), then opened
+    /// the way the start screen opens a project.
+    /// </summary>
+    private static async System.Threading.Tasks.Task OpenPickedAsync(MainWindow host)
+    {
+        if (TopLevel.GetTopLevel(host) is not { } top) return;
+        var files = await top.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        {
+            Title = "Open Project",
+            AllowMultiple = false,
+            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Project, Live set or DAWproject") { Patterns = ["*.ndproj", "*.als", "*.dawproject"] }],
+        });
+        if (files is [{ } file] && Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(file) is { } path) await host.OpenFromStartAsync(path);
     }
 
     private Button Tile(string name, IconKind icon, string title, string detail, Action action)

@@ -53,7 +53,7 @@ public sealed class TextPrompt : Window
         Opened += (_, _) => { box.Focus(); box.SelectAll(); };
     }
 
-    public static async Task<string?> ShowAsync(Window owner, string title, string label, string initial)
+    public static async Task<string?> ShowAsync(Window owner, string title, string label, string initial = "")
     {
         var prompt = new TextPrompt(title, label, initial);
         await prompt.ShowDialog(owner);

@@ -1,3 +1,4 @@
+using AlsaFen.App.Controls;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
