@@ -53,16 +53,16 @@ public sealed partial class FinishLineWindow : Window
 
     internal static string StateBrush(FinishState state) => state switch
     {
-        FinishState.Passed => "Nd.Brush.Play",
-        FinishState.Failed => "Nd.Brush.Error",
+        FinishState.Pass => "Nd.Brush.Play",
+        FinishState.Fail => "Nd.Brush.Error",
         FinishState.Unknown => "Nd.Brush.Solo",
         _ => "Nd.Brush.TextDim",
     };
 
     private static Controls.IconKind StateIcon(FinishState state) => state switch
     {
-        FinishState.Passed => Controls.IconKind.Check,
-        FinishState.Failed => Controls.IconKind.Close,
+        FinishState.Pass => Controls.IconKind.Check,
+        FinishState.Fail => Controls.IconKind.Close,
         FinishState.Snoozed => Controls.IconKind.Clock,
         FinishState.NotApplicable => Controls.IconKind.Minus,
         _ => Controls.IconKind.Dot,
@@ -83,8 +83,8 @@ public sealed partial class FinishLineWindow : Window
 
         _overall.Text = report.OverallPercent is { } p ? $"{p} % ready" : "Nothing to score yet";
         var d = report.Deadline;
-        _summary.Text = report.Current is { } stage
-            ? "Now: " + FinishLine.StageTitle(stage)
+        _summary.Text = report.Current is { } current
+            ? "Now: " + FinishLine.StageTitle(current)
             : "Every stage passes";
         _summary.Text += " · profile: "
             + (report.Genre is { } g ? AutoArranger.GenreName(g) : "off")
@@ -120,7 +120,7 @@ public sealed partial class FinishLineWindow : Window
         }
         // The counts cover every item in the report, not just the shown rows, so they stay the
         // same when "Only open" is toggled.
-        var failing = report.Items.Count(i => i.State == FinishState.Failed);
+        var failing = report.Items.Count(i => i.State == FinishState.Fail);
         // "Nothing open." is keyed to the shown list, so it also appears when the report has no
         // items at all.
         _status.Text = Shown.Count == 0
@@ -230,7 +230,7 @@ public sealed partial class FinishLineWindow : Window
         };
         var buttons = new WrapPanel { ItemSpacing = 6, LineSpacing = 4 };
         // Fix: the action that can make this item pass, run as one Undo step.
-        if (item.Fix is { } fix && item.State == FinishState.Failed)
+        if (item.Fix is { } fix && item.State == FinishState.Fail)
         {
             var fixButton = new Button
             {
@@ -245,7 +245,7 @@ public sealed partial class FinishLineWindow : Window
             fixButton.Click += (_, e) => { e.Handled = true; _vm.RunFinishFix(item.Id); };
             buttons.Children.Add(fixButton);
         }
-        if (item.Check.Open is { } area && (item.State is FinishState.Failed or FinishState.Unknown))
+        if (item.Check.Open is { } area && (item.State is FinishState.Fail or FinishState.Unknown))
         {
             var open = new Button
             {
@@ -279,7 +279,7 @@ public sealed partial class FinishLineWindow : Window
                 clear.Click += (_, e) => { e.Handled = true; _vm.SetFinishItem(item.Id, null, null); };
                 buttons.Children.Add(clear);
             }
-            else if (item.State != FinishState.Passed)
+            else if (item.State != FinishState.Pass)
             {
                 var snooze = new Button
                 {
@@ -326,7 +326,7 @@ public sealed partial class FinishLineWindow : Window
 
         // Result is used here rather than State, so a snoozed or N/A item whose check still fails
         // can be sent to Notes.
-        if (item.Result != FinishState.Passed)
+        if (item.Result != FinishState.Pass)
         {
             var toNotes = new Button
             {

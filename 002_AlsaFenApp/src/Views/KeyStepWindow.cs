@@ -677,10 +677,10 @@ public sealed class KeyStepWindow : Window
         JsonObject args;
         // A selected Session slot takes the pattern only when it is empty. A filled slot falls
         // through to the Arrangement track.
-        if (_vm.SelectedSessionSlot is { } slot && s.SessionClip(slot.TrackId, slot.SceneId) is null)
+        if (_vm.SelectedSessionSlot is { } slot && s.SessionClip(slot.Track, slot.Scene) is null)
         {
             // An empty selected Session slot takes the pattern.
-            args = new JsonObject { ["pattern"] = Pattern, ["trackId"] = slot.TrackId, ["sceneId"] = slot.SceneId };
+            args = new JsonObject { ["pattern"] = Pattern, ["trackId"] = slot.Track, ["sceneId"] = slot.Scene };
         }
         else if (s.SelectedTrackId is { } track)
         {
@@ -698,8 +698,8 @@ public sealed class KeyStepWindow : Window
     {
         var s = _vm.Session;
         // A filled, selected Session slot wins over the selected Arrangement clip.
-        var clip = _vm.SelectedSessionSlot is { } slot && s.SessionClip(slot.TrackId, slot.SceneId) is not null
-            ? (slot.TrackId, s.SessionClip(slot.TrackId, slot.SceneId)!.Clip.Id)
+        var clip = _vm.SelectedSessionSlot is { } slot && s.SessionClip(slot.Track, slot.Scene) is not null
+            ? (slot.Track, s.SessionClip(slot.Track, slot.Scene)!.Clip.Id)
             : s.SelectedClip;
         if (clip is not { } selected) { _status.Text = "Select a MIDI clip first."; return; }
         if (_vm.Execute("keystep.clipToSequence", new JsonObject

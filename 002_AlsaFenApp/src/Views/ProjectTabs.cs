@@ -37,7 +37,7 @@ public sealed class ProjectTabs {
     /// </summary>
     private static IReadOnlyList<(ulong TrackId, ulong ClipId)> CopySelection(MainViewModel vm)
         => vm.SelectedSessionSlots.Count > 0 && (vm.ShowSession || vm.ShowHybrid) && vm.Session.SelectedClips.Count == 0
-            ? vm.SelectedSessionSlots.Where(s => vm.Session.SessionClip(s.TrackId, s.SceneId) is not null)
+            ? vm.SelectedSessionSlots.Where(s => vm.Session.SessionClip(s.Track, s.Scene) is not null)
                 .Select(s => (s.TrackId, vm.Session.SessionClip(s.TrackId, s.SceneId)!.Clip.Id)).ToArray()
             : vm.Session.SelectedClips;
     /// <summary>
@@ -59,16 +59,16 @@ public sealed class ProjectTabs {
         var vm = tab.ViewModel; var c = vm.Commands;
         c.Register(new CommandInfo("workspace.copyClips", "Copy Clips Between Projects", "Snapshot selected Arrangement/Session clips into the window's shared clipboard.", [new("clips", CommandParamType.Json, "Explicit [{trackId,clipId}]; otherwise current clip selection.", false)], "{ count }", false) { AllowInScripts = false },
             a => { var keys = a.Has("clips") ? ClipKeys(a) : CopySelection(vm); var transfer = vm.Session.CaptureClipTransfer(keys, _clipboardFolder); if (!a.Has("clips") && keys.All(k => vm.Session.Project.FindTrack(k.TrackId).FindClip(k.ClipId) is not null)) vm.Session.CopyClips(); _clipClipboard = transfer; vm.InfoText = $"Copied {transfer.Items.Count} clip(s)"; return new JsonObject { ["count"] = transfer.Items.Count }; });
-        c.Register(new CommandInfo("workspace.pasteClips", "Paste Clips Between Projects", "Paste the shared clip snapshot into this project's Arrangement or Session.", [new("beat", CommandParamType.Number, "Arrangement beat; default insert marker."), new("trackId", CommandParamType.Id, "First destination channel; incompatible/missing channels are created."), new("sceneId", CommandParamType.Id, "Session destination scene; otherwise current Session selection or Arrangement.")], "{ clips }", false) { AllowInScripts = false },
+        c.Register(new CommandInfo("workspace.pasteClips", "Paste Clips Between Projects", "Paste the shared clip snapshot into this project's Arrangement or Session.", [new("beat", CommandParamType.Number, "Arrangement beat; default insert marker."), new("trackId", CommandParamType.Integer, "First destination channel; incompatible/missing channels are created."), new("sceneId", CommandParamType.Integer, "Session destination scene; otherwise current Session selection or Arrangement.")], "{ clips }", false) { AllowInScripts = false },
             a => { if (_clipClipboard is null) return c.Execute("edit.paste", new JsonObject { ["beat"] = a.OptionalNumber("beat") ?? vm.Session.StartMarker, ["trackId"] = a.Has("trackId") ? a.Id("trackId") : vm.Session.SelectedTrackId }); var target = vm.ShowSession || vm.ShowHybrid ? vm.Session.SelectedClips.Count == 0 ? vm.SessionPasteTarget : null : null; var scene = (ulong?)(a.Has("sceneId") ? a.Id("sceneId") : a.Has("beat") ? null : target?.SceneId ?? (vm.ShowSession ? vm.Session.Project.Scenes.FirstOrDefault()?.Id : null)); return TransferResult(PasteTransfer(vm, _clipClipboard, a.OptionalNumber("beat") ?? vm.Session.StartMarker, a.Has("trackId") ? a.Id("trackId") : target?.TrackId ?? vm.Session.SelectedTrackId, scene)); });
-        c.Register(new CommandInfo("workspace.transferClips", "Transfer Clips Between Projects", "Copy specified clips from an open project into this project; shared drag/drop handler.", [new("source", CommandParamType.Text, "Source project tab id.", true), new("clips", CommandParamType.Json, "[{trackId,clipId}].", true), new("beat", CommandParamType.Number, "Arrangement destination beat.", true), new("trackId", CommandParamType.Id, "Destination channel; otherwise new channels."), new("sceneId", CommandParamType.Id, "Session scene; otherwise Arrangement.")], "{ clips }", false) { AllowInScripts = false, AllowSyncInActionMacros = true },
+        c.Register(new CommandInfo("workspace.transferClips", "Transfer Clips Between Projects", "Copy specified clips from an open project into this project; shared drag/drop handler.", [new("source", CommandParamType.String, "Source project tab id.", true), new("clips", CommandParamType.Json, "[{trackId,clipId}].", true), new("beat", CommandParamType.Number, "Arrangement destination beat.", true), new("trackId", CommandParamType.Integer, "Destination channel; otherwise new channels."), new("sceneId", CommandParamType.Integer, "Session scene; otherwise Arrangement.")], "{ clips }", false) { AllowInScripts = false, AllowSyncInActionMacros = true },
             a => { var source = _projects.FirstOrDefault(p => p.Id == a.String("source")) ?? throw new ArgumentException("Unknown source project tab."); var transfer = source.ViewModel.Session.CaptureClipTransfer(ClipKeys(a)); return TransferResult(PasteTransfer(vm, transfer, a.Number("beat"), a.Has("trackId") ? a.Id("trackId") : 0, a.Has("sceneId") ? a.Id("sceneId") : null)); });
     }
     public bool ImportClips(MainViewModel target, ProjectClipDrag drag, double beat, ulong? trackId = null, ulong? sceneId = null) {
         // Fails without throwing when the drag is stale, the target is not one of these tabs or
         // the source project has been closed.
         if (!drag.IsValid || _projects.All(p => p.ViewModel != target) || _projects.FirstOrDefault(p => p.ViewModel.Session == drag.Source) is not { } source) return false;
-        var args = new JsonObject { ["source"] = source.Id, ["beat"] = beat, ["clips"] = new JsonArray(drag.Clips.Select(c => (JsonNode)new JsonObject { ["trackId"] = c.TrackId, ["clipId"] = c.ClipId }).ToArray()) };
+        var args = new JsonObject { ["source"] = source.Id, ["beat"] = beat, ["clips"] = new JsonArray(drag.Clips.Select(c => (JsonNode)new JsonObject { ["trackId"] = c.Track, ["clipId"] = c.Clip }).ToArray()) };
         if (trackId.HasValue) args["trackId"] = trackId.Value; if (sceneId.HasValue) args["sceneId"] = sceneId.Value;
         // Goes through the target's command registry so the transfer is handled like the scripted
         // command; a null result is reported as failure.
@@ -156,14 +156,14 @@ public sealed class ProjectTabs {
     private void RegisterCommands(ProjectTab tab) {
         var registry = tab.ViewModel.Commands;
         ProjectTab P(string id) => _projects.FirstOrDefault(p => p.Id == id) ?? throw new ArgumentException("Unknown project tab.");
-        var text = CommandParamType.Text; var id = CommandParamType.Id;
+        var text = CommandParamType.String; var id = CommandParamType.Id;
         registry.Register(new CommandInfo("workspace.listProjects", "List Project Tabs", "List all open project tabs.", [], "[{ id, name, path, active, dirty }]", false) { AllowSyncInActionMacros = true },
             _ => new JsonArray(_projects.Select(p => (JsonNode)new JsonObject { ["id"] = p.Id, ["name"] = p.ViewModel.Session.ProjectName, ["path"] = p.ViewModel.Session.ProjectPath, ["active"] = Active == p, ["dirty"] = p.ViewModel.Session.IsDirty }).ToArray()));
-        registry.Register(new CommandInfo("workspace.newProject", "New Project Tab", "Create an independent project tab.", [], "{ id }", false) { MacroBoundary = ActionMacroBoundary.WorkspaceCommand },
+        registry.Register(new CommandInfo("workspace.newProject", "New Project Tab", "Create an independent project tab.", [], "{ id }", false) { MacroBoundary = ActionMacroBoundary.Project },
             _ => new JsonObject { ["id"] = NewProject().Id });
-        registry.Register(new CommandInfo("workspace.openProject", "Open Project Tab", "Open a saved project in a tab.", [new("path", text, "Project path.", true)], "{ id }", false) { MacroBoundary = ActionMacroBoundary.WorkspaceCommand },
+        registry.Register(new CommandInfo("workspace.openProject", "Open Project Tab", "Open a saved project in a tab.", [new("path", text, "Project path.", true)], "{ id }", false) { MacroBoundary = ActionMacroBoundary.Project },
             a => new JsonObject { ["id"] = NewProject(a.String("path")).Id });
-        registry.Register(new CommandInfo("workspace.activateProject", "Activate Project Tab", "Select an open project.", [new("id", text, "Project tab id.", true)], "null", false) { MacroBoundary = ActionMacroBoundary.WorkspaceCommand },
+        registry.Register(new CommandInfo("workspace.activateProject", "Activate Project Tab", "Select an open project.", [new("id", text, "Project tab id.", true)], "null", false) { MacroBoundary = ActionMacroBoundary.Project },
             a => { Activate(P(a.String("id"))); return null; });
         registry.Register(new CommandInfo("workspace.copyTrack", "Copy Track from Project", "Copy a track/group with instruments, effects, clips and collected media into this project.", [new("source", text, "Source tab id.", true), new("trackId", id, "Source track id.", true)], "{ trackId }", false) { AllowSyncInActionMacros = true },
             a => new JsonObject { ["trackId"] = tab.ViewModel.Session.CopyTrackFrom(P(a.String("source")).ViewModel.Session, a.Id("trackId")) });
@@ -339,7 +339,7 @@ public sealed class ProjectTabs {
     internal IActionMacroDialogs MacroDialogs { get; set; }
     private void RegisterMacroWorkspace(ProjectTab tab) {
         var vm = tab.ViewModel;
-        var hosted = new CommandParameter("title", CommandParamType.Text, "Dialog title.", false);
+        var hosted = new CommandParameter("title", CommandParamType.String, "Dialog title.", false);
         static string DialogTitle(CommandArgs a, string fallback) {
             var title = a.Has("title") ? a.String("title").Trim() : fallback;
             // The title is trimmed first, so a title of spaces only counts as empty.
@@ -350,13 +350,13 @@ public sealed class ProjectTabs {
             var path = await MacroDialogs.ShowAsync(request);
             return path is null ? null : new JsonObject { ["path"] = path };
         }
-        vm.Commands.RegisterAsync(Info("dialog.openFile", "Choose Input File", hosted, new("filter", CommandParamType.Text, "any, audio or midi.", false)), a => {
+        vm.Commands.RegisterAsync(Info("dialog.openFile", "Choose Input File", hosted, new("filter", CommandParamType.String, "any, audio or midi.", false)), a => {
             var filter = a.Has("filter") ? a.String("filter") : "any";
             if (filter is not ("any" or "audio" or "midi")) throw new ArgumentException("Choose any, audio or midi.");
             return ShowDialogAsync(new(ActionMacroDialogType.OpenFile, DialogTitle(a, "Choose Input File"), filter, null, null));
         });
         vm.Commands.RegisterAsync(Info("dialog.selectFolder", "Choose Folder", hosted), a => ShowDialogAsync(new(ActionMacroDialogType.Folder, DialogTitle(a, "Choose Folder / Project"), "any", null, null)));
-        vm.Commands.RegisterAsync(Info("dialog.saveFile", "Choose Output File", hosted, new("fileName", CommandParamType.Text, "Suggested file name.", false), new("extension", CommandParamType.Text, "Extension without dot; default wav.", false)), a => {
+        vm.Commands.RegisterAsync(Info("dialog.saveFile", "Choose Output File", hosted, new("fileName", CommandParamType.String, "Suggested file name.", false), new("extension", CommandParamType.String, "Extension without dot; default wav.", false)), a => {
             var extension = a.Has("extension") ? a.String("extension") : "wav";
             if (extension.Length is < 1 or > 16 || extension.Any(c => !char.IsAsciiLetterOrDigit(c))) throw new ArgumentException("Extension must contain1..16 letters/digits without a dot.");
             var name = a.Has("fileName") ? a.String("fileName") : vm.Session.ProjectName + "." + extension;
@@ -380,5 +380,5 @@ public sealed class ProjectTabs {
     /// Dialog commands are blocked in scripts and mark a macro boundary; a null result cancels the
     /// macro.
     /// </summary>
-    internal static CommandInfo Info(string id, string title, params CommandParameter[] parameters) => new(id, title, "Choose a local path; null cancels this macro. No model edits.", parameters, "{ path } or null", false) { AllowInScripts = false, MacroBoundary = ActionMacroBoundary.DialogProvider, Category = "Dialogs" };
+    internal static CommandInfo Info(string id, string title, params CommandParameter[] parameters) => new(id, title, "Choose a local path; null cancels this macro. No model edits.", parameters, "{ path } or null", false) { AllowInScripts = false, MacroBoundary = ActionMacroBoundary.Dialog, Category = "Dialogs" };
 }
