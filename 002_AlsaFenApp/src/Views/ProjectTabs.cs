@@ -156,7 +156,7 @@ public sealed class ProjectTabs {
     private void RegisterCommands(ProjectTab tab) {
         var registry = tab.ViewModel.Commands;
         ProjectTab P(string id) => _projects.FirstOrDefault(p => p.Id == id) ?? throw new ArgumentException("Unknown project tab.");
-        var text = CommandParamType.String; var id = CommandParamType.Id;
+        var text = CommandParamType.String; var id = CommandParamType.Integer;
         registry.Register(new CommandInfo("workspace.listProjects", "List Project Tabs", "List all open project tabs.", [], "[{ id, name, path, active, dirty }]", false) { AllowSyncInActionMacros = true },
             _ => new JsonArray(_projects.Select(p => (JsonNode)new JsonObject { ["id"] = p.Id, ["name"] = p.ViewModel.Session.ProjectName, ["path"] = p.ViewModel.Session.ProjectPath, ["active"] = Active == p, ["dirty"] = p.ViewModel.Session.IsDirty }).ToArray()));
         registry.Register(new CommandInfo("workspace.newProject", "New Project Tab", "Create an independent project tab.", [], "{ id }", false) { MacroBoundary = ActionMacroBoundary.Project },
