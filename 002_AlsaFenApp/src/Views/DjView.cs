@@ -509,8 +509,8 @@ public sealed partial class DjView : UserControl
 		(object Label, string Name, string Hint, double Width)[] gridEdits =
 			[("÷2", "Half", "Halve the detected tempo (deck paused).", 24),
 			 ("×2", "Double", "Double the detected tempo (deck paused).", 24),
-			 (App.Controls.Icons.Make(App.Controls.IconKind.ChevronLeft, 8), "Earlier", "Move the beat grid 5 ms earlier.", 20),
-			 (App.Controls.Icons.Make(App.Controls.IconKind.ChevronRight, 8), "Later", "Move the beat grid 5 ms later.", 20),
+			 (AlsaFen.App.Controls.Icons.Make(AlsaFen.App.Controls.IconKind.ChevronLeft, 8), "Earlier", "Move the beat grid 5 ms earlier.", 20),
+			 (AlsaFen.App.Controls.Icons.Make(AlsaFen.App.Controls.IconKind.ChevronRight, 8), "Later", "Move the beat grid 5 ms later.", 20),
 			 ("Set 1", "Set", "Make the current position the first beat of a bar.", 40)];
 		var gridButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1 };
 		gridButtons.HorizontalAlignment = HorizontalAlignment.Right;
@@ -568,10 +568,10 @@ public sealed partial class DjView : UserControl
 		var markerRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1 };
 		markerRow.HorizontalAlignment = HorizontalAlignment.Right;
 		(object Label, string Name, string Hint, double Width)[] markers =
-			[(App.Controls.Icons.Make(App.Controls.IconKind.Plus, 8), "Add", "Add a tempo marker on the nearest beat.", 20),
-			 (App.Controls.Icons.Make(App.Controls.IconKind.Minus, 8), "Remove", "Remove the tempo marker of this segment.", 20),
-			 (App.Controls.Icons.Make(App.Controls.IconKind.ChevronLeft, 8), "Earlier", "Move this segment's tempo marker one beat earlier.", 20),
-			 (App.Controls.Icons.Make(App.Controls.IconKind.ChevronRight, 8), "Later", "Move this segment's tempo marker one beat later.", 20),
+			[(AlsaFen.App.Controls.Icons.Make(AlsaFen.App.Controls.IconKind.Plus, 8), "Add", "Add a tempo marker on the nearest beat.", 20),
+			 (AlsaFen.App.Controls.Icons.Make(AlsaFen.App.Controls.IconKind.Minus, 8), "Remove", "Remove the tempo marker of this segment.", 20),
+			 (AlsaFen.App.Controls.Icons.Make(AlsaFen.App.Controls.IconKind.ChevronLeft, 8), "Earlier", "Move this segment's tempo marker one beat earlier.", 20),
+			 (AlsaFen.App.Controls.Icons.Make(AlsaFen.App.Controls.IconKind.ChevronRight, 8), "Later", "Move this segment's tempo marker one beat later.", 20),
 			 ("Apply", "Apply", "Apply the tempo changes found by tempo detection (dashed lines).", 46)];
 		for (var b = 0; b < markers.Length; b++)
 		{
@@ -1066,7 +1066,7 @@ public sealed partial class DjView : UserControl
 	{
 		_launcherHost = new Border { Classes = { "liveDisplay" }, Padding = new Thickness(1), Child = _launcherScroll };
 		_playlistHost = BuildPlaylist();
-		var stop = new Button { Content = App.Controls.Icons.WithText(App.Controls.IconKind.Stop, "Stop All"), Classes = { "titleIcon" }, VerticalAlignment = VerticalAlignment.Center };
+		var stop = new Button { Content = AlsaFen.App.Controls.Icons.WithText(AlsaFen.App.Controls.IconKind.Stop, "Stop All"), Classes = { "titleIcon" }, VerticalAlignment = VerticalAlignment.Center };
 		stop.Click += (_, _) => _vm?.Execute("session.stopAll", null);
 		Hint.SetText(stop, "Stop all Session clips (decks keep playing).");
 		Hint.SetText(_sessionTab, "Session clips: launch them as in Session view; drag an audio clip onto a deck to load it.");
@@ -1187,7 +1187,7 @@ public sealed partial class DjView : UserControl
 		{
 			// Records compare by value, so the check finds the selected clip even when the choices
 			// were rebuilt.
-			var item = new MenuItem { Header = choice.Label, Icon = Equals(choice, _selected[deck]) ? App.Controls.Icons.Check() : null };
+			var item = new MenuItem { Header = choice.Label, Icon = Equals(choice, _selected[deck]) ? AlsaFen.App.Controls.Icons.Check() : null };
 			item.Click += (_, _) =>
 			{
 				_selected[deck] = choice;
@@ -1239,7 +1239,7 @@ public sealed partial class DjView : UserControl
 		var current = vm.Session.DjDecks[deck].Fx;
 		foreach (var (type, name, _) in FxChoices)
 		{
-			var item = new MenuItem { Header = name, Icon = type == current ? App.Controls.Icons.Check() : null };
+			var item = new MenuItem { Header = name, Icon = type == current ? AlsaFen.App.Controls.Icons.Check() : null };
 			// The effect goes as its lower-case enum name, e.g. Echo becomes "echo".
 			item.Click += (_, _) => Run("dj.setFx", Args(deck, ("type", JsonValue.Create(type.ToString().ToLowerInvariant()))));
 			menu.Items.Add(item);

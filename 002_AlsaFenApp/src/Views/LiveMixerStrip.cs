@@ -56,7 +56,7 @@ public partial class LiveMixerStrip : UserControl
     {
         InitializeComponent();
 
-        TrackReorderDrag.Attach(ChannelName, this, () => Track);
+        TrackReorderDrag.Attach(ChannelName, this, () => Track, horizontal: true);
 
         // The pan control shows its value itself ("25L").
         PanBox.Formatter = TrackViewModel.FormatPan;

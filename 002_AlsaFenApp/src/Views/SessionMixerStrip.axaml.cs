@@ -23,7 +23,7 @@ public partial class SessionMixerStrip : UserControl
         InitializeComponent();
 
         // Name column = the draggable part of this header (and consumes the track context menu).
-        TrackReorderDrag.Attach(ChannelName, this, () => Track);
+        TrackReorderDrag.Attach(ChannelName, this, () => Track, horizontal: true);
         ContextRequested += (_, e) =>
         {
             if (Track is { } track)

@@ -26,9 +26,9 @@ public partial class TrackHeaderView : UserControl
     private bool _dragFromName;
     private Point _dragOrigin;
 
-    public TrackHeaderView()
+    /// <summary>The name gestures and the track subscriptions (from the constructor).</summary>
+    private void WireSubscriptions()
     {
-        this.InitializeComponent();
         WireNameInteractions();
         this.DataContextChanged += (_, _) => Subscribe();
         this.AttachedToVisualTree += (_, _) => Subscribe();

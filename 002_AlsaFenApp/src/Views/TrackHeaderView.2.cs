@@ -23,7 +23,7 @@ public partial class TrackHeaderView : UserControl
     }
 
     // Freeze / bounce rows: enable only when something to render exists; cancel while rendering.
-    private static IEnumerable<MenuItem> RenderItems(TrackViewModel track)
+    private static IEnumerable<MenuItem> BounceItems(TrackViewModel track)
     {
         MenuItem RenderItem(string header, string command)
         {

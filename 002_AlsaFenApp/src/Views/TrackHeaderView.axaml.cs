@@ -156,7 +156,7 @@ item.Items.Add(child);
 if (track.HasClips)
 {
 menu.Items.Add(new Separator());
-foreach (MenuItem item in RenderItems(track)) menu.Items.Add(item);
+foreach (MenuItem item in BounceItems(track)) menu.Items.Add(item);
 }
 menu.Items.Add(ExplainItem(track));
 menu.Items.Add(new Separator());

@@ -26,18 +26,20 @@ public partial class TrackHeaderView : UserControl
     public TrackHeaderView()
     {
         InitializeComponent();
+        WireSubscriptions();
         TrackReorderDrag.Attach(
             NameText,
             this,
             () => Track,
-            setDropLine: after =>
+            horizontal: false,
+            highlight: after =>
             {
                 // Passing null for after hides both drop lines. Passing false shows the line above
                 // the track, and true shows the line below.
                 TrackDropBefore.IsVisible = after == false;
                 TrackDropAfter.IsVisible = after == true;
             },
-            rowHeight: () => Track?.BaseHeight ?? Bounds.Height);
+            splitExtent: () => Track?.BaseHeight ?? Bounds.Height);
         TrackReorderDrag.AttachHandle(TrackDragGrip, () => Track);
         AutomationRowsList.AddHandler(
             Button.ClickEvent,
