@@ -1,8 +1,8 @@
 namespace AlsaFen.Core.Commands;
 
-public sealed record CommandParameter(string Name, CommandParamType Type, string Description, bool Required = true);
+public sealed partial record CommandParameter(string Name, CommandParamType Type, string Description, bool Required = true);
 
-public sealed record CommandInfo(
+public sealed partial record CommandInfo(
     string Name,
     string Title,
     string Description,

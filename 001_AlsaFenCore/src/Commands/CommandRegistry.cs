@@ -49,6 +49,26 @@ public sealed class CommandRegistry(DawSession session)
         return Execute(name, args);
     }
 
+    /// <summary>Names registered in the short, schema-less form (see <see cref="RegisterRaw"/>).</summary>
+    private readonly HashSet<string> _raw = new(StringComparer.Ordinal);
+
+    /// <summary>Registers a command in the short form, without a versioned parameter schema.</summary>
+    public void RegisterRaw(CommandInfo info, Func<CommandArgs, JsonNode?> handler)
+    {
+        Register(info, handler);
+        _raw.Add(info.Name);
+    }
+
+    /// <summary>The command when it was registered in the short form; null otherwise.</summary>
+    public CommandInfo? FindRaw(string name) => _raw.Contains(name) ? Find(name) : null;
+
+    /// <summary>Runs a command (sync or async) and gives its result, stopping the wait on cancellation.</summary>
+    public async Task<T> InvokeAsync<T>(string name, JsonObject args, CancellationToken cancellationToken = default) where T : JsonNode?
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return (T)(await ExecuteAsync(name, args).WaitAsync(cancellationToken).ConfigureAwait(false))!;
+    }
+
     public IEnumerable<CommandInfo> Commands => _commands.Values.Select(c => c.Info).Concat(_asyncCommands.Values.Select(c => c.Info)).OrderBy(c => c.Name, StringComparer.Ordinal);
 
     public void Register(CommandInfo info, Func<CommandArgs, JsonNode?> handler)
@@ -105,6 +125,8 @@ public sealed class CommandRegistry(DawSession session)
     }
 
     /// <summary>Convenience overload with CLR values, mirroring the console syntax.</summary>
+    /// <remarks>Ranked below the JSON overload, so <c>Execute(name, null)</c> means "no arguments".</remarks>
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(-1)]
     public JsonNode? Execute(string name, IReadOnlyDictionary<string, object?> args)
     {
         var obj = new JsonObject();
@@ -205,7 +227,7 @@ public sealed class CommandArgs
         if (_info.Parameters.All(p => p.Name != name)) throw new InvalidOperationException($"Command '{_info.Name}' does not declare parameter '{name}'.");
         // Absent and JSON null both give null; an empty array gives an empty list.
         if (!_args.TryGetPropertyValue(name, out var node) || node is null) return null;
-        if (node is not JsonArray arr) throw new CommandException(_info.Name, $"parameter '{name}' must be an array of integers");
+        if (node is not System.Text.Json.Nodes.JsonArray arr) throw new CommandException(_info.Name, $"parameter '{name}' must be an array of integers");
         var result = new List<int>(arr.Count);
         foreach (var item in arr)
         {
@@ -216,6 +238,73 @@ public sealed class CommandArgs
     }
 
     public double? OptionalNumber(string name) => Has(name) ? Number(name) : null;
+
+    // Other spellings the command groups use for the readers above.
+    public double Double(string name, double? fallback = null) => Number(name, fallback);
+    public bool Bool(string name, bool? fallback = null) => Boolean(name, fallback);
+    public bool HasValue(string name) => Has(name);
+    public double RequireNumber(string name) => Number(name);
+    public JsonNode? Optional(string name) => Json(name);
+
+    public bool TryDouble(string name, out double value)
+    {
+        value = Has(name) ? Number(name) : 0;
+        return Has(name);
+    }
+
+    /// <summary>A json-typed parameter that must be an array; null when omitted.</summary>
+    public System.Text.Json.Nodes.JsonArray? JsonArray(string name) => Json(name) switch
+    {
+        null => null,
+        System.Text.Json.Nodes.JsonArray array => array,
+        _ => throw new CommandException(_info.Name, $"parameter '{name}' must be an array"),
+    };
+
+    /// <summary>An integer-list parameter read as ids; null when omitted.</summary>
+    public IReadOnlyList<ulong>? IdList(string name) =>
+        IntegerList(name) is { } values
+            ? values.Select(v => v >= 0 ? (ulong)v : throw new CommandException(_info.Name, $"parameter '{name}' must hold ids")).ToList()
+            : null;
+
+    /// <summary>The same parameters through short reader names (Has, Int, Num, Str, Text, Bool, Numbers).</summary>
+    public ParameterReader Params => new(this);
+
+    /// <summary>An integer argument as <see cref="ParameterReader.Int"/> gives it.</summary>
+    public readonly struct WholeNumber(int value, string name, string command)
+    {
+        public static implicit operator int(WholeNumber n) => n.Value;
+        public static implicit operator long(WholeNumber n) => n.Value;
+        public static implicit operator double(WholeNumber n) => n.Value;
+        public static implicit operator ulong(WholeNumber n) =>
+            n.Value >= 0 ? (ulong)n.Value : throw new CommandException(n.Command, $"parameter '{n.Name}' must be an id");
+        public int Value => value;
+        private string Name => name;
+        private string Command => command;
+        public override string ToString() => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    public readonly struct ParameterReader(CommandArgs reader)
+    {
+        private readonly CommandArgs args = reader;
+        public bool Has(string name) => args.Has(name);
+        /// <summary>A whole number, usable both as an int and as an id (ulong; negative ids are refused).</summary>
+        public WholeNumber Int(string name) => new(args.Integer(name), name, args._info.Name);
+        public double Num(string name) => args.Number(name);
+        public string? Str(string name) => args.Has(name) ? args.String(name) : null;
+        public string Text(string name) => args.String(name);
+        public IReadOnlyList<int>? IntegerList(string name) => args.IntegerList(name);
+        public bool Bool(string name, bool fallback = false) => args.Boolean(name, fallback);
+        public IReadOnlyList<double>? Numbers(string name)
+        {
+            var source = args;
+            return source.Json(name) switch
+            {
+                null => null,
+                System.Text.Json.Nodes.JsonArray array => array.Select(n => source.NumberOf(n!, name)).ToList(),
+                var other => [source.NumberOf(other, name)],
+            };
+        }
+    }
 
     /// <summary>Raw JSON value of a json-typed parameter, or null when omitted.</summary>
     public JsonNode? Json(string name)
