@@ -32,13 +32,13 @@ public sealed partial class MixSpaceWindow
 		// with no local file path, and both cases return without importing.
 		var path = files.Count > 0 ? files[0].TryGetLocalPath() : null;
 		if (path is null) return;
-		var result = vm.Execute("mixspace.importScenes", new JsonObject { ["path"] = path });
+		var result = _vm.Execute("mixspace.importScenes", new JsonObject { ["path"] = path });
 		// When the result has no "scenes" array, the import is taken as failed and the view
 		// model's info text is shown. For example, 1 scene gives "Imported 1 scene." and 3 gives
 		// "Imported 3 scenes."
 		_note = (result?["scenes"] as JsonArray) is { } imported
 			? $"Imported {imported.Count} scene{(imported.Count == 1 ? "" : "s")}."
-			: vm.InfoText;
+			: _vm.InfoText;
 		Refresh();
 	}
 
@@ -46,26 +46,26 @@ public sealed partial class MixSpaceWindow
 	{
 		// Export stops before opening the picker when no scenes exist, so an empty file is never
 		// written.
-		if (vm.Session.MixSpaceScenes.Count == 0) { _note = "Save a scene first."; UpdateStatus(); return; }
+		if (_vm.Session.MixSpaceScenes.Count == 0) { _note = "Save a scene first."; UpdateStatus(); return; }
 		var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
 		{
 			Title = "Export Mix Space Scenes",
-			SuggestedFileName = vm.Session.ProjectName + ".gasscene",
+			SuggestedFileName = _vm.Session.ProjectName + ".gasscene",
 			DefaultExtension = ".gasscene",
 			FileTypeChoices = new[] { SceneFiles },
 		});
 		// A null file means the save dialog was cancelled.
 		var path = file?.TryGetLocalPath();
 		if (path is null) return;
-		vm.Execute("mixspace.exportScenes", new JsonObject { ["path"] = path });
+		_vm.Execute("mixspace.exportScenes", new JsonObject { ["path"] = path });
 	}
 
 	private void OnSelectByClick(object? s, RoutedEventArgs e)
 	{
 		// Only roles that at least one mix-space track holds are listed, so an empty list disables
 		// the "By Role" entry.
-		var roles = AutoMixRoles.All.Where(role => vm.Session.MixSpaceTracks.Any(t
-			=> vm.Session.MixSpaceRole(t.Id) == role)).Select(role =>
+		var roles = AutoMixRoles.All.Where(role => _vm.Session.MixSpaceTracks.Any(t
+			=> _vm.Session.MixSpaceRole(t.Id) == role)).Select(role =>
 		{
 			var item = new MenuItem
 			{
@@ -88,7 +88,7 @@ public sealed partial class MixSpaceWindow
 				MixSpaceLayout.PlaneNames[i]);
 			return (object)item;
 		}).ToList();
-		var colours = vm.Session.MixSpaceColors.Select((color, i) =>
+		var colours = _vm.Session.MixSpaceColors.Select((color, i) =>
 		{
 			var swatch = new Border
 			{
@@ -106,7 +106,7 @@ public sealed partial class MixSpaceWindow
 			item.Click += (_, _) => Select(new JsonObject { ["color"] = color }, "colour " + color);
 			return (object)item;
 		}).ToList();
-		var groups = vm.Session.MixSpaceGroups.Select(g =>
+		var groups = _vm.Session.MixSpaceGroups.Select(g =>
 		{
 			var item = new MenuItem { Header = g.name, Name = $"MixSpaceSelectGroup:{g.id}" };
 			item.Click += (_, _) => Select(new JsonObject { ["groupId"] = g.id }, "in " + g.name);
@@ -133,13 +133,13 @@ public sealed partial class MixSpaceWindow
 		// Align needs both a reference track and a non-empty group. The reference is captured
 		// here, so every menu item lines the group up with the track that was selected when the
 		// menu opened.
-		if (vm.Session.SelectedTrackId is not { } reference || View.Group.Count == 0)
+		if (_vm.Session.SelectedTrackId is not { } reference || View.Group.Count == 0)
 		{
 			_note = "Make a group, then select the track to line it up with.";
 			UpdateStatus();
 			return;
 		}
-		var name = vm.Session.Project.FindTrack(reference)?.Name ?? "the selected track";
+		var name = _vm.Session.Project.FindTrack(reference)?.Name ?? "the selected track";
 		var items = new[]
 		{
 			("azimuth", "Azimuth"),
@@ -157,16 +157,16 @@ public sealed partial class MixSpaceWindow
 			{
 				// View.Group is read when an item is clicked, not when the menu is built, so any
 				// change to the group while the menu is open is used.
-				var result = vm.Execute("mixspace.align", new JsonObject
+				var result = _vm.Execute("mixspace.align", new JsonObject
 				{
 					["trackIds"] = TrackIds(View.Group),
 					["referenceId"] = reference,
 					["axis"] = x.Item1,
 				});
-				// A null result means the command failed and its message is in vm.InfoText;
+				// A null result means the command failed and its message is in _vm.InfoText;
 				// otherwise "tracks" is read as the count of tracks that were moved.
 				_note = result is null
-					? vm.InfoText
+					? _vm.InfoText
 					: $"{(int)result["tracks"]!} tracks lined up on {x.Item1}.";
 				Refresh();
 			};
@@ -187,7 +187,7 @@ public sealed partial class MixSpaceWindow
 		// command runs before the empty-group check below, so a failed solo also leaves the solo
 		// cleared.
 		var ids = soloGroup.IsChecked == true ? GroupStemIds() : new List<ulong>();
-		vm.Execute("mixspace.soloArea", new JsonObject { ["trackIds"] = TrackIds(ids) });
+		_vm.Execute("mixspace.soloArea", new JsonObject { ["trackIds"] = TrackIds(ids) });
 		// With nothing to solo, the toggle is set back to unchecked so it does not show a solo
 		// that never happened.
 		if (soloGroup.IsChecked == true && ids.Count == 0)
@@ -241,10 +241,10 @@ public sealed partial class MixSpaceWindow
 		// SelectedIndex is -1 only after the reset further down, which raises this handler again;
 		// returning here keeps that second call from indexing rooms with -1.
 		if (room.SelectedIndex < 0) return; // our own reset, below
-		_note = vm.Execute("mixspace.roomPreset",
+		_note = _vm.Execute("mixspace.roomPreset",
 			new JsonObject { ["preset"] = rooms[room.SelectedIndex] }) is not null
 			? $"Room: {room.SelectedItem}."
-			: vm.InfoText;
+			: _vm.InfoText;
 		// Clearing the selection turns the combo back into a one-shot trigger, so picking the same
 		// preset twice in a row still raises SelectionChanged and applies it again.
 		room.SelectedIndex = -1; // a preset, not a setting
