@@ -21,6 +21,7 @@ using AlsaFen.App.ViewModels;
 using AlsaFen.Core.Model;
 using AlsaFen.Core.Modular;
 using AlsaFen.Engine;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 
 namespace AlsaFen.App.Views;
 
@@ -59,6 +60,12 @@ public sealed class ModularEditorWindow : Window
         // during the loop.
         foreach (var window in Open.Where(p => p.Key.Session == session).Select(p => p.Value).ToList())
             window.Close();
+    }
+
+    /// <summary>Closes the editor of one device, if it is open.</summary>
+    public static void CloseFor(object session, ulong track, ulong device)
+    {
+        if (Open.TryGetValue((session, track, device), out var window)) window.Close();
     }
 
     readonly Dictionary<int, ModuleView> _views = new();
