@@ -154,7 +154,7 @@ public sealed class ModularEditorWindow : Window
         Height = 680;
         MinWidth = 480;
         MinHeight = 320;
-        this[!BackgroundProperty] = Theme.Dyn(Theme.DeviceChain);
+        this[!BackgroundProperty] = ModularTheme.Dyn(ModularTheme.DeviceChain);
         Focusable = true;
 
         var add = new Button
@@ -409,7 +409,7 @@ public sealed class ModularEditorWindow : Window
         list.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object?>((item, _) =>
         {
             if (item is string heading)
-                return new TextBlock { Text = heading, FontSize = 9, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 6, 0, 1), IsHitTestVisible = false, [!TextBlock.ForegroundProperty] = Theme.Dyn(Theme.TextDim) };
+                return new TextBlock { Text = heading, FontSize = 9, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 6, 0, 1), IsHitTestVisible = false, [!TextBlock.ForegroundProperty] = ModularTheme.Dyn(ModularTheme.TextDim) };
             if (item is not ModuleEntry entry) return new TextBlock();
             var name = new TextBlock { Text = entry.Spec.Name, FontSize = 11 };
             ToolTip.SetTip(name, entry.Spec.Hint);
@@ -454,7 +454,7 @@ public sealed class ModularEditorWindow : Window
         DockPanel.SetDock(search, Dock.Top);
         panel.Children.Add(search);
         panel.Children.Add(list);
-        return new Border { Child = panel, BorderThickness = new Thickness(0, 0, 1, 0), [!Border.BorderBrushProperty] = Theme.Dyn(Theme.ControlFrame) };
+        return new Border { Child = panel, BorderThickness = new Thickness(0, 0, 1, 0), [!Border.BorderBrushProperty] = ModularTheme.Dyn(ModularTheme.ControlFrame) };
     }
 
     /// <summary>A module added from the browser appears where the user is looking, staggered so
@@ -1233,8 +1233,8 @@ public sealed class ModularEditorWindow : Window
             CornerRadius = new CornerRadius(6);
             Padding = new Thickness(0, 0, 0, 6);
             MinWidth = 120;
-            this[!BackgroundProperty] = Theme.Dyn(Theme.DeviceSurface);
-            this[!BorderBrushProperty] = Theme.Dyn(Theme.ControlFrame);
+            this[!BackgroundProperty] = ModularTheme.Dyn(ModularTheme.DeviceSurface);
+            this[!BorderBrushProperty] = ModularTheme.Dyn(ModularTheme.ControlFrame);
             BorderThickness = new Thickness(1);
 
             var spec = module.Spec;
@@ -1275,7 +1275,7 @@ public sealed class ModularEditorWindow : Window
                 {
                     Text = "ONCE", FontSize = 9, FontWeight = FontWeight.SemiBold,
                     VerticalAlignment = VerticalAlignment.Center, Name = "PostTag" + module.Id,
-                    [!TextBlock.ForegroundProperty] = Theme.Dyn(Theme.ControlOn),
+                    [!TextBlock.ForegroundProperty] = ModularTheme.Dyn(ModularTheme.ControlOn),
                 };
                 Hint.SetText(chip, "Runs once for all voices, like everything after Voice Mix. "
                     + "Right-click the title to change.");
@@ -1357,8 +1357,8 @@ public sealed class ModularEditorWindow : Window
             {
                 Width = 11, Height = 11, StrokeThickness = 2, Cursor = new Cursor(StandardCursorType.Hand),
                 Name = $"{(output ? "Out" : "In")}{_module.Id}_{index}",
-                [!Shape.FillProperty] = Theme.Dyn(connected ? Theme.ControlOn : Theme.ControlTextBack),
-                [!Shape.StrokeProperty] = Theme.Dyn(Theme.ControlOn),
+                [!Shape.FillProperty] = ModularTheme.Dyn(connected ? ModularTheme.ControlOn : ModularTheme.ControlTextBack),
+                [!Shape.StrokeProperty] = ModularTheme.Dyn(ModularTheme.ControlOn),
             };
             Hint.SetText(port, output ? $"Output “{label}”: drag to an input to connect."
                 : $"Input “{label}”: drag to an output to connect; several cables are summed.");
@@ -1369,7 +1369,7 @@ public sealed class ModularEditorWindow : Window
             };
             (output ? _outputs : _inputs).Add(port);
 
-            var text = new TextBlock { Text = label, FontSize = 9, VerticalAlignment = VerticalAlignment.Center, [!TextBlock.ForegroundProperty] = Theme.Dyn(Theme.DeviceText) };
+            var text = new TextBlock { Text = label, FontSize = 9, VerticalAlignment = VerticalAlignment.Center, [!TextBlock.ForegroundProperty] = ModularTheme.Dyn(ModularTheme.DeviceText) };
             Control dot = port;
             if (output)
             {
@@ -1378,7 +1378,7 @@ public sealed class ModularEditorWindow : Window
                 {
                     Width = 5, Height = 5, IsHitTestVisible = false, Opacity = 0,
                     HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
-                    [!Shape.FillProperty] = Theme.Dyn(Theme.DeviceText),
+                    [!Shape.FillProperty] = ModularTheme.Dyn(ModularTheme.DeviceText),
                 };
                 _owner.RegisterLed(_module.Id, index, led);
                 dot = new Panel { Width = 11, Height = 11, Children = { port, led } };
@@ -1408,7 +1408,7 @@ public sealed class ModularEditorWindow : Window
                 FontSize = 9, HorizontalAlignment = HorizontalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 48,
                 Name = $"KnobLabel{_module.Id}_{p.Id}",
-                [!TextBlock.ForegroundProperty] = Theme.Dyn(exposed is not null ? Theme.Automation : assign is not null ? Theme.ControlOn : Theme.DeviceText),
+                [!TextBlock.ForegroundProperty] = ModularTheme.Dyn(exposed is not null ? ModularTheme.Automation : assign is not null ? ModularTheme.ControlOn : ModularTheme.DeviceText),
             };
 
             Control input;
