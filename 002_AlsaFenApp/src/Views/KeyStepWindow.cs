@@ -704,7 +704,7 @@ public sealed class KeyStepWindow : Window
         if (clip is not { } selected) { _status.Text = "Select a MIDI clip first."; return; }
         if (_vm.Execute("keystep.clipToSequence", new JsonObject
         {
-            ["trackId"] = selected.TrackId, ["clipId"] = selected.ClipId, ["pattern"] = Pattern,
+            ["trackId"] = selected.Track, ["clipId"] = selected.Clip, ["pattern"] = Pattern,
         }) is null) _status.Text = _vm.InfoText;
         else _modified.Add(Pattern);
         // The grid is refit even when the conversion failed.
