@@ -3,7 +3,7 @@ using AlsaFen.Core.Model;
 using AlsaFen.Core.RoomCorrection;
 using AlsaFen.Engine;
 using System.Text.Json.Nodes;
-using RoomCorrection = AlsaFen.Core.RoomCorrection.RoomCorrection;
+using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 
 namespace AlsaFen.Core.Commands;
 
@@ -53,35 +53,7 @@ public static partial class DawCommands
              Param("bassDb", CommandParamType.Number, "House curve bass shelf, dB."),
              Param("bassHz", CommandParamType.Number, "House curve bass shelf corner, Hz.")],
             "null", true),
-            a =>
-            {
-                // The settings are read first, so fields not given in the call keep their stored
-                // values. Only the keys present in the arguments are overwritten.
-                var settings = s.RoomCorrectionSettingsOf(a.Id("trackId"),
-                    a.Id("deviceId"));
-                // mode and target pass through the Normalize helpers instead of being stored
-                // verbatim.
-                if (a.Has("mode")) settings.Mode = RoomCorrection.NormalizeMode(a.String("mode"));
-                if (a.Has("smoothing")) settings.Smoothing = a.Integer("smoothing");
-                if (a.Has("lowHz")) settings.LowHz = a.Number("lowHz");
-                if (a.Has("highHz")) settings.HighHz = a.Number("highHz");
-                if (a.Has("maxBoost")) settings.MaxBoost = a.Number("maxBoost");
-                if (a.Has("maxCut")) settings.MaxCut = a.Number("maxCut");
-                if (a.Has("bands")) settings.Bands = a.Integer("bands");
-                if (a.Has("firTaps")) settings.FirTaps = a.Integer("firTaps");
-                if (a.Has("link")) settings.Link = a.Boolean("link");
-                if (a.Has("autoFit")) settings.AutoFit = a.Boolean("autoFit");
-                if (a.Has("target")) settings.Target = RoomCorrection.NormalizeTarget(a.String("target"));
-                if (a.Has("tilt")) settings.Tilt = a.Number("tilt");
-                if (a.Has("bassDb")) settings.BassDb = a.Number("bassDb");
-                if (a.Has("bassHz")) settings.BassHz = a.Number("bassHz");
-                // Clamp runs after all fields are assigned and before the write. Out-of-range
-                // values are limited first, so the stored settings stay within the documented
-                // ranges (for example maxBoost 0…18).
-                settings.Clamp();
-                s.SetRoomCorrectionSettings(a.Id("trackId"), settings, a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionSet(s, a));
 
         r.Register(new CommandInfo("roomcorrection.setState",
             "Set Room Correction",
@@ -89,12 +61,7 @@ public static partial class DawCommands
             [TrackIdParam, deviceId,
              Param("text", CommandParamType.String, "State text.", required: true)],
             "null", true),
-            a =>
-            {
-                s.SetRoomCorrectionState(a.Id("trackId"), a.String("text"),
-                    a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionSetText(s, a));
 
         // Measuring drives the speakers and records live input. Because of that it is barred from
         // scripts and from async action macros.
@@ -108,8 +75,7 @@ public static partial class DawCommands
              Param("speakers", CommandParamType.String, "left, right or both (default: the device's Speakers setting).")],
             "{ added, measurements }", false)
         { AllowInScripts = false, AllowAsyncInActionMacros = false },
-            async a => await s.MeasureRoomCorrectionAsync(a.Id("trackId"),
-                a.String("speakers", null), deviceId: a.Id("deviceId")));
+            async a => await RoomCorrectionMeasureAsync(s, a));
 
         // Cancelling is excluded from scripts as well. loadCalibration and loadTarget, which read
         // file paths, are also excluded.
@@ -119,40 +85,21 @@ public static partial class DawCommands
             [TrackIdParam, deviceId],
             "null", false)
         { AllowInScripts = false },
-            a =>
-            {
-                s.CancelRoomCorrectionMeasurement(a.Id("trackId"), a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionMeasureCancel(s, a));
 
         r.Register(new CommandInfo("roomcorrection.removeMeasurement",
             "Remove Room Measurement", "Remove one measurement (position).",
             [TrackIdParam, deviceId, Param("index", CommandParamType.Integer,
                 "Measurement index (roomcorrection.state).", required: true)],
             "null", true),
-            a =>
-            {
-                s.RemoveRoomCorrectionMeasurement(a.Id("trackId"), a.Integer("index"),
-                    a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionRemoveMeasurement(s, a));
 
         r.Register(new CommandInfo("roomcorrection.clearMeasurements",
             "Clear Room Measurements", "Remove the measurements of one speaker or of both.",
             [TrackIdParam, deviceId,
              Param("channel", CommandParamType.Integer, "0 left, 1 right; omit for both.")],
             "null", true),
-            a =>
-            {
-                // channel stays null when absent. That null is passed on to clear the measurements
-                // of both speakers.
-                int? ch = a.Has("channel") ? a.Integer("channel") : null;
-                // This uses the same removal call as removeMeasurement. It passes a channel
-                // instead of an index, so that whole channel is removed.
-                s.RemoveRoomCorrectionMeasurement(a.Id("trackId"), channel: ch,
-                    deviceId: a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionClearMeasurements(s, a));
 
         r.Register(new CommandInfo("roomcorrection.loadCalibration",
             "Load Microphone Calibration",
@@ -162,23 +109,14 @@ public static partial class DawCommands
              Param("path", CommandParamType.String, "Calibration file.", required: true)],
             "null", true)
         { AllowInScripts = false },
-            a =>
-            {
-                s.LoadRoomCorrectionCalibration(a.Id("trackId"), a.String("path"),
-                    a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionLoadCalibration(s, a));
 
         r.Register(new CommandInfo("roomcorrection.clearCalibration",
             "Clear Microphone Calibration",
             "Measure without a calibration (flat microphone).",
             [TrackIdParam, deviceId],
             "null", true),
-            a =>
-            {
-                s.ClearRoomCorrectionCalibration(a.Id("trackId"), a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionClearCalibration(s, a));
 
         r.Register(new CommandInfo("roomcorrection.loadTarget",
             "Load Target Curve", "Load a target curve file (“frequency dB” lines) as the Custom target.",
@@ -186,47 +124,20 @@ public static partial class DawCommands
              Param("path", CommandParamType.String, "Target curve file.", required: true)],
             "null", true)
         { AllowInScripts = false },
-            a =>
-            {
-                s.LoadRoomCorrectionTargetCurve(a.Id("trackId"), a.String("path"),
-                    a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionLoadTarget(s, a));
 
         r.Register(new CommandInfo("roomcorrection.setTargetPoints",
             "Set Target Curve", "Custom target from points [[hz, dB], …] (log-frequency interpolation).",
             [TrackIdParam, deviceId,
              Param("points", CommandParamType.Json, "Array of [hz, dB] pairs.", required: true)],
             "null", true),
-            a =>
-            {
-                // Accepts only a JSON array. Each element must be a two-element array, read as hz
-                // then dB. Any other shape throws ArgumentException.
-                if (a.Json("points") is not JsonArray arr)
-                    throw new System.ArgumentException("points must be an array.");
-                s.SetRoomCorrectionTargetCurve(a.Id("trackId"),
-                    arr.Select(p =>
-                    {
-                        if (p is not JsonArray pair || pair.Count != 2)
-                            throw new System.ArgumentException("Use [hz, dB].");
-                        // Each pair becomes a (hz, dB) tuple. The sequence is lazy, so nothing is
-                        // validated until SetRoomCorrectionTargetCurve enumerates it. A malformed
-                        // pair therefore throws from inside that call.
-                        return (a.NumberOf(pair[0], "hz"), a.NumberOf(pair[1], "dB"));
-                    }),
-                    a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionSetTargetPoints(s, a));
 
         r.Register(new CommandInfo("roomcorrection.fit",
             "Fit Room Correction", "Fit the PEQ bands to the current measurements, target and limits.",
             [TrackIdParam, deviceId],
             "null", true),
-            a =>
-            {
-                s.FitRoomCorrection(a.Id("trackId"), a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionFit(s, a));
 
         r.Register(new CommandInfo("roomcorrection.setBand",
             "Edit Correction Band", "Change a PEQ band (only the given values); turns auto-fit off.",
@@ -236,25 +147,7 @@ public static partial class DawCommands
              Param("gain", CommandParamType.Number, "Gain, dB (within the limits)."),
              Param("q", CommandParamType.Number, "Q (0.1…40).")],
             "null", true),
-            a =>
-            {
-                // The band is read from the current PEQ bands by [channel, index] and edited as a
-                // copy. The edit only takes effect when the band is written back through
-                // SetRoomCorrectionPeqBand. Unset fields keep their current values.
-                var band = s.RoomCorrectionPeqBandsOf(a.Id("trackId"),
-                    a.Id("deviceId"))[a.Integer("channel"), a.Integer("index")];
-                // on and gain fall back to the band's own value when absent. hz and q are left
-                // untouched. Both forms leave an omitted field unchanged.
-                band.On = a.Has("on") ? a.Boolean("on") : band.On;
-                if (a.Has("hz")) band.Hz = a.Number("hz");
-                band.Gain = a.Has("gain") ? a.Number("gain") : band.Gain;
-                if (a.Has("q")) band.Q = a.Number("q");
-                // channel and index are read again here and must match the ones used in the lookup
-                // above. Otherwise the edited band lands in a different slot.
-                s.SetRoomCorrectionPeqBand(a.Id("trackId"), a.Integer("channel"),
-                    a.Integer("index"), band, a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionSetBand(s, a));
 
         r.Register(new CommandInfo("roomcorrection.addBand",
             "Add Correction Band", "Add a PEQ band; turns auto-fit off.",
@@ -263,31 +156,13 @@ public static partial class DawCommands
              Param("gain", CommandParamType.Number, "Gain, dB."),
              Param("q", CommandParamType.Number, "Q.")],
             "null", true),
-            a =>
-            {
-                // A new band is always created switched on. gain defaults to 0 dB and q to 4 when
-                // omitted. Only hz is required.
-                s.AddRoomCorrectionPeqBand(a.Id("trackId"), a.Integer("channel"),
-                    new AlsaFen.Engine.RoomBand
-                    {
-                        On = true,
-                        Hz = a.Number("hz"),
-                        Gain = a.Number("gain", 0d),
-                        Q = a.Number("q", 4d)
-                    }, a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionAddBand(s, a));
 
         r.Register(new CommandInfo("roomcorrection.removeBand",
             "Remove Correction Band", "Remove a PEQ band; turns auto-fit off.",
             [TrackIdParam, deviceId, channel, index],
             "null", true),
-            a =>
-            {
-                s.RemoveRoomCorrectionPeqBand(a.Id("trackId"), a.Integer("channel"),
-                    a.Integer("index"), a.Id("deviceId"));
-                return null;
-            });
+            a => RoomCorrectionRemoveBand(s, a));
     }
 
     /// <summary>
@@ -565,7 +440,7 @@ public static partial class DawCommands
                 });
                 // The label passed with the points names this edit, "Edit Clip Automation".
                 session.SetSessionAutomationPoints(a.Id("trackId"), a.Id("sceneId"),
-                    AutomationTargetOf(a), pts, "Edit Clip Automation");
+                    TargetOf(a), pts, "Edit Clip Automation");
                 return null;
             });
         r.Register(new CommandInfo("session.setAutomationEnabled",
@@ -576,7 +451,7 @@ public static partial class DawCommands
             a =>
             {
                 session.SetSessionAutomationEnabled(a.Id("trackId"), a.Id("sceneId"),
-                    AutomationTargetOf(a), a.Boolean("enabled"));
+                    TargetOf(a), a.Boolean("enabled"));
                 return null;
             });
         r.Register(new CommandInfo("clip.setEnvelope",
@@ -602,7 +477,7 @@ public static partial class DawCommands
                 });
                 // The label passed with the points names this edit, "Edit Clip Envelope".
                 session.SetClipEnvelopePoints(a.Id("trackId"), a.Id("clipId"),
-                    AutomationTargetOf(a), pts, "Edit Clip Envelope");
+                    TargetOf(a), pts, "Edit Clip Envelope");
                 return null;
             });
 
@@ -615,7 +490,7 @@ public static partial class DawCommands
             a =>
             {
                 session.SetClipEnvelopeEnabled(a.Id("trackId"), a.Id("clipId"),
-                    AutomationTargetOf(a), a.Boolean("enabled"));
+                    TargetOf(a), a.Boolean("enabled"));
                 return null;
             });
     }

@@ -73,7 +73,7 @@ public static partial class DawCommands
             { AllowInScripts = true }, a => VariQuantize(s, a));
 
         r.Register(new("SelectedClipVariStraighten", "Straighten Vari-Audio Pitch", "Move Vari-Audio pitch toward a constant target; amount 0 is a no-op and 1 reaches the target.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("amount", "Amount", "number", DefaultValue: 1, Validation: "finite, normally 0-1"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Undoable: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("amount", "Amount", "number", DefaultValue: 1, Description: "Amount; finite, normally 0-1"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Undoable: true)
             { AllowInScripts = true }, a => VariStraighten(s, a));
 
         r.Register(new("SelectedClipVariReset", "Reset Vari-Audio Pitch", "Reset authored Vari-Audio pitch and formant corrections to their original values.",
@@ -81,7 +81,7 @@ public static partial class DawCommands
             { AllowInScripts = true }, a => VariReset(s, a));
 
         r.Register(new("SelectedClipVariTranspose", "Transpose Vari-Audio Notes", "Add semitones to Vari-Audio note pitches, optionally snapping the result to the nearest 12-TET semitone.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("semitones", "Semitones", "number", Validation: "finite"), new("segmentIds", "Segment ids", "array"), new("snap", "Snap", "boolean", DefaultValue: true)], "null", Undoable: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("semitones", "Semitones", "number", Description: "Semitones; finite"), new("segmentIds", "Segment ids", "array"), new("snap", "Snap", "boolean", DefaultValue: true)], "null", Undoable: true)
             { AllowInScripts = true }, a => VariTranspose(s, a));
 
         r.Register(new("SelectedClipVariToMidi", "Vari-Audio To MIDI", "Build a MIDI clip from the clip's Vari-Audio notes, using its tempo and guide sequence when present.",
@@ -226,14 +226,14 @@ public static partial class DawCommands
         return new JsonObject { ["trackId"] = track, ["clipId"] = clip };
     }
 
-    private static JsonNode? ArrangePlan(DawSession s, CommandArgs a) => ToJson(s.AutoArrangePlan(ArrangeOptions(a)));
+    private static JsonNode? ArrangePlan(DawSession s, CommandArgs a) => PlanJson(s.AutoArrangePlan(AutoArrangeOptionsOf(a)));
     /// <summary>
     /// Transitions is applied only when arranging for real; the plan preview reuses the same
     /// options without it, so a preview never reflects transitions.
     /// </summary>
-    private static JsonNode? ArrangeApply(DawSession s, CommandArgs a) => ToJson(s.AutoArrange(ArrangeOptions(a) with { Transitions = a.Boolean("transitions", false) }));
-    private static JsonNode? ArrangePresets(DawSession s) => new JsonArray([.. s.ArrangePresetStore.All().Select(ArrangePresetJson)]);
-    private static JsonNode? ArrangePresetSave(DawSession s, CommandArgs a) => ArrangePresetJson(s.SaveArrangePreset(a.String("name"), ArrangeOptions(a)));
+    private static JsonNode? ArrangeApply(DawSession s, CommandArgs a) => PlanJson(s.AutoArrange(AutoArrangeOptionsOf(a) with { Transitions = a.Boolean("transitions", false) }));
+    private static JsonNode? ArrangePresets(DawSession s) => new JsonArray([.. s.ArrangePresetStore.All().Select(p => (JsonNode)PresetJson(p))]);
+    private static JsonNode? ArrangePresetSave(DawSession s, CommandArgs a) => PresetJson(s.SaveArrangePreset(a.String("name"), AutoArrangeOptionsOf(a)));
     private static JsonNode? ArrangePresetDelete(DawSession s, CommandArgs a) { s.ArrangePresetStore.Delete(a.String("id")); return null; }
 
     /// The timeline-marker energy/density/loudness analysis, for callers that

@@ -96,21 +96,21 @@ public static partial class DawCommands {
 
         // Returns one id per slice produced; rollback deletes the created clips.
         r.Register("clips.sliceAndShuffle", "Slice drum audio at transients and shuffle the hit phrases",
-            [I("trackId", "uint64"), I("clipId", "uint64"), BO("fadeMs"), D("minimumHitMs"),
+            [I("trackId", "uint64"), I("clipId", "uint64"), D("fadeMs", "number?"), D("minimumHitMs"),
                 D("transientStrictness")], R("clipIds", "uint64[]"),
             j => new JsonObject {
                 ["clipIds"] = new JsonArray(s.SliceAndShuffle(j.Id("trackId"), j.Id("clipId"),
-                        TransientSliceOptions(j)).Select(id => (JsonNode?)id).ToArray())
+                        SliceOptionsOf(j)).Select(id => (JsonNode?)id).ToArray())
             },
             rollback: "clips.delete");
 
         // Creates a new track, so rollback removes that track rather than clips.
         r.Register("clips.sliceToSampler", "Build a drum pad sampler from an audio clip",
-            [I("trackId", "uint64"), I("clipId", "uint64"), BO("fadeMs"), D("minimumHitMs"),
+            [I("trackId", "uint64"), I("clipId", "uint64"), D("fadeMs", "number?"), D("minimumHitMs"),
                 D("transientStrictness")], ReturnsId("trackId"),
             j => {
                 // The returned clipId belongs to the new sampler track, not to the source clip.
-                var (trackId, clipId) = s.SliceToSampler(j.Id("trackId"), j.Id("clipId"), TransientSliceOptions(j));
+                var (trackId, clipId) = s.SliceToSampler(j.Id("trackId"), j.Id("clipId"), SliceOptionsOf(j));
                 return new JsonObject { ["trackId"] = trackId, ["clipId"] = clipId };
             },
             rollback: "track.remove");
@@ -119,22 +119,22 @@ public static partial class DawCommands {
         // clipId.
         r.Register("clips.stripSilence", "Split a clip at silent gaps and keep the spoken parts",
             [I("trackIds", "uint64[]"), I("trackId", "uint64"), I("clipId", "uint64"), D("holdBeats"),
-                D("thresholdDb"), BO("fadeMs")], R("clipIds", "uint64[]"),
+                D("thresholdDb"), D("fadeMs", "number?")], R("clipIds", "uint64[]"),
             j => new JsonObject {
                 ["clipIds"] = new JsonArray(s.StripSilence(ClipList(j, s),
-                    SilenceOptions(j)).Select(id => (JsonNode?)id).ToArray())
+                    StripOptions(j)).Select(id => (JsonNode?)id).ToArray())
             },
             rollback: "clips.delete");
 
         // Analysis only, so no rollback is registered.
         r.Register("clips.analyzeSilence", "Find silent and kept regions of an audio clip without editing",
             [I("trackId", "uint64"), I("clipId", "uint64"), D("holdBeats"), D("thresholdDb")],
-            R("regions", "SilenceRegionDto[]") with { ["keptBeats"] = "number" },
+            new Json("{ regions: SilenceRegionDto[], keptBeats: number }"),
             j => {
                 // Uses the same SilenceOptions as stripSilence, so the analysis matches what
                 // stripping with those parameters would keep.
                 var analysis = s.AnalyzeSilence(j.Id("trackId"), j.Id("clipId"),
-                    SilenceOptions(j));
+                    StripOptions(j));
                 // Each region is written as a two-element array holding its start and end.
                 return new JsonObject {
                     ["regions"] = new JsonArray(analysis.Regions
@@ -153,19 +153,15 @@ public static partial class DawCommands {
             rollback: "Slip the clip's content back");
 
         // Schema for trackId with an extra description, since it is optional only in some scopes.
-        CommandSchema paramGain = I("trackId", "uint64?") with {
-            ["description"] =
+        CommandParameter paramGain = I("trackId", "uint64?") with {
+            Description =
                 "Track for session scope; omit with scope=\"selected\" or \"import\""
         };
         // No rollback is registered, even when apply is true.
         r.Register("clips.setLevels", "Preview or set clip gains together to match a target gain density",
             [I("scope", "string"), paramGain, I("clipIds", "uint64[]?"), B("apply", "true"),
                 D("target", "number?"), D("maxGainDb", "6")],
-            R("clips", "ClipLevelEntry[]") with {
-                ["summary"] = "ClipLevelSummary",
-                ["changed"] = "integer",
-                ["target"] = "number"
-            }, async j => {
+            new Json("{ clips: ClipLevelEntry[], summary: ClipLevelSummary, changed: integer, target: number }"), async j => {
                 // When maxGain is absent, a fresh ClipLevelOptions supplies its default, so the
                 // fallback stays in one place.
                 var options = new ClipLevelOptions {
