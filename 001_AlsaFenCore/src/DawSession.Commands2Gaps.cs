@@ -39,4 +39,53 @@ public sealed partial class DawSession
         }
         UpdateClip(trackId, clipId, c => c with { Envelopes = envelopes }, label);
     }
+
+    /// <summary>Renders the given tracks as stems (and the Master when asked) in one pass of the
+    /// graph, every file straight into <paramref name="folder"/>, planned like a render-queue
+    /// job; returns the written paths.</summary>
+    public async Task<IReadOnlyList<string>> ExportStemsAsync(string folder, ImmutableList<ulong>? trackIds,
+        bool stems, bool master, StemTap tap, RenderRangeKind range, double start, double end, ulong sectionId,
+        ImmutableList<ulong>? muted, AudioExportFormat format, AudioExportEncoding encoding, uint sampleRate,
+        double tailSeconds, bool dither, bool realtime, AudioNormalization normalize, double target, double ceiling)
+    {
+        if (string.IsNullOrWhiteSpace(folder)) throw new ArgumentException("Choose a folder to export into.");
+        folder = Path.GetFullPath(folder);
+        var job = new RenderJob(Path.GetFileName(folder))
+        {
+            StemTrackIds = trackIds, Stems = stems, Master = master, Tap = tap, Range = range, Start = start,
+            End = end, SectionId = sectionId, Muted = muted, Format = format, Encoding = encoding,
+            SampleRate = sampleRate, TailSeconds = tailSeconds, Dither = dither, Realtime = realtime,
+            Normalize = normalize, Target = target, Ceiling = ceiling,
+        };
+        var plan = PlanRender(Project, job, folder, ProjectName);
+        // The plan names a sub-folder after the project and job; the files go into the folder given.
+        plan = plan with { Outputs = [.. plan.Outputs.Select(o => o with { Path = Path.Combine(folder, Path.GetFileName(o.Path)) })] };
+        Directory.CreateDirectory(folder);
+        await ExportPlanAsync(plan);
+        return [.. plan.Outputs.Select(o => o.Path)];
+    }
+
+    /// <summary>A metering device's outputs in the order it writes them (the Maximizer's
+    /// <see cref="MaximizerLayout"/>); an output that has not reported reads NaN.</summary>
+    public IReadOnlyList<float> MeterValuesOf(ulong trackId, ulong deviceId, int count = MaximizerLayout.OutputCount)
+    {
+        RequireDevice(trackId, deviceId);
+        var values = new float[count];
+        for (int i = 0; i < count; i++)
+            values[i] = (float)(ModulatorOutput(trackId, deviceId, i) ?? double.NaN);
+        return values;
+    }
+
+    /// <summary>Moves a Maximizer's Threshold by the gap between its Target and the loudness it
+    /// measured over the last 10 seconds; returns the new threshold.</summary>
+    public double MaximizerMatchTarget(ulong trackId, ulong deviceId, out double measuredLufs, out double targetLufs)
+    {
+        measuredLufs = ModulatorOutput(trackId, deviceId, MaximizerLayout.Loudness) ?? double.NaN;
+        targetLufs = GetDeviceParam(trackId, deviceId, "target");
+        if (!double.IsFinite(measuredLufs) || measuredLufs <= -90)
+            throw new InvalidOperationException("Nothing measured yet: play the loudest part first.");
+        double threshold = MaximizerLayout.MatchedThreshold(GetDeviceParam(trackId, deviceId, "threshold"), measuredLufs, targetLufs);
+        SetDeviceParam(trackId, deviceId, "threshold", threshold);
+        return threshold;
+    }
 }

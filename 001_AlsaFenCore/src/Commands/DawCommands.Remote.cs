@@ -277,14 +277,16 @@ public static partial class DawCommands
                 IReadOnlyList<int>? only = a.Has("jobs") && a.Json("jobs") is JsonArray arr
                     ? [.. arr.Select(n => n!.GetValue<int>())]
                     : null;
-                var results = await s.RenderQueueAsync(a.String("folder"), only);
+                var queue = s.Project.RenderQueue;
+                var results = await s.RunRenderJobsAsync(a.String("folder"),
+                    only is null ? [.. queue.Where(j => j.Enabled)] : [.. only.Select(i => queue[i])]);
                 return new JsonObject
                 {
                     ["results"] = new JsonArray([.. results.Select(res => (JsonNode)new JsonObject
                     {
                         ["job"] = res.Job,
                         ["files"] = new JsonArray([.. res.Files.Select(f => (JsonNode)f)]),
-                        ["loudness"] = res.Loudness is { } l ? LoudnessJson(l) : null,
+                        ["loudness"] = res.Report is { } l ? new JsonObject { ["integrated"] = Round(l.IntegratedLufs), ["truePeak"] = Round(l.TruePeakDb), ["gain"] = Round(l.GainDb) } : null,
                     })]),
                 };
             });
@@ -312,7 +314,7 @@ public static partial class DawCommands
                 }
                 // The job name becomes one folder segment under the given folder, with "Stems" as
                 // the fallback, so stem files of different exports land in separate subfolders.
-                var folder = Path.Combine(a.String("folder"), Project.FileSystemSafe(job.Name, "Stems"));
+                var folder = Path.Combine(a.String("folder"), DawSession.SafeFileName(job.Name, "Stems"));
                 var files = await s.ExportStemsAsync(folder, job.StemTrackIds, job.Stems, job.Master,
                     job.Tap, job.Range, job.Start, job.End, job.SectionId, job.Muted,
                     job.Format, job.Encoding, job.SampleRate, job.TailSeconds, job.Dither, job.Realtime,
