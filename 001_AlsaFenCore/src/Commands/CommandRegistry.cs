@@ -49,6 +49,26 @@ public sealed class CommandRegistry(DawSession session)
         return Execute(name, args);
     }
 
+    /// <summary>Names registered in the short, schema-less form (see <see cref="RegisterRaw"/>).</summary>
+    private readonly HashSet<string> _raw = new(StringComparer.Ordinal);
+
+    /// <summary>Registers a command in the short form, without a versioned parameter schema.</summary>
+    public void RegisterRaw(CommandInfo info, Func<CommandArgs, JsonNode?> handler)
+    {
+        Register(info, handler);
+        _raw.Add(info.Name);
+    }
+
+    /// <summary>The command when it was registered in the short form; null otherwise.</summary>
+    public CommandInfo? FindRaw(string name) => _raw.Contains(name) ? Find(name) : null;
+
+    /// <summary>Runs a command (sync or async) and gives its result, stopping the wait on cancellation.</summary>
+    public async Task<T> InvokeAsync<T>(string name, JsonObject args, CancellationToken cancellationToken = default) where T : JsonNode?
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return (T)(await ExecuteAsync(name, args).WaitAsync(cancellationToken).ConfigureAwait(false))!;
+    }
+
     public IEnumerable<CommandInfo> Commands => _commands.Values.Select(c => c.Info).Concat(_asyncCommands.Values.Select(c => c.Info)).OrderBy(c => c.Name, StringComparer.Ordinal);
 
     public void Register(CommandInfo info, Func<CommandArgs, JsonNode?> handler)
@@ -274,12 +294,16 @@ public sealed class CommandArgs
         public string Text(string name) => args.String(name);
         public IReadOnlyList<int>? IntegerList(string name) => args.IntegerList(name);
         public bool Bool(string name, bool fallback = false) => args.Boolean(name, fallback);
-        public IReadOnlyList<double>? Numbers(string name) => args.Json(name) switch
+        public IReadOnlyList<double>? Numbers(string name)
         {
-            null => null,
-            System.Text.Json.Nodes.JsonArray array => array.Select(n => args.NumberOf(n!, name)).ToList(),
-            var other => [args.NumberOf(other, name)],
-        };
+            var source = args;
+            return source.Json(name) switch
+            {
+                null => null,
+                System.Text.Json.Nodes.JsonArray array => array.Select(n => source.NumberOf(n!, name)).ToList(),
+                var other => [source.NumberOf(other, name)],
+            };
+        }
     }
 
     /// <summary>Raw JSON value of a json-typed parameter, or null when omitted.</summary>
