@@ -24,7 +24,7 @@ public static partial class DawCommands
                 Param("width", CommandParamType.Number, "Stereo width 0…2; default — unchanged.", false),
             },
             "{ trackId, deviceId, azimuth, distance, height, width, plane }", Undoable: true),
-            a => PlacementJson(s, s.SetMixSpacePosition(a.Id("trackId"), a.OptionalNumber("azimuth"),
+            a => SpaceOut(s, s.SetMixSpacePosition(a.Id("trackId"), a.OptionalNumber("azimuth"),
                 a.OptionalNumber("distance"), a.OptionalNumber("height"), a.OptionalNumber("width"))));
 
         r.Register(new CommandInfo(
@@ -63,7 +63,7 @@ public static partial class DawCommands
                     replace: !(a.OptionalBoolean("merge") ?? false), clearFrom: a.OptionalNumber("clearFrom"));
                 // The answer is the movement as stored after the write. With merge it includes
                 // keyframes that were already there.
-                return new JsonObject { ["keyframes"] = MixSpaceKeyframesJson(keyframes) };
+                return new JsonObject { ["keyframes"] = SpaceKeysOut(keyframes) };
             });
 
         r.Register(new CommandInfo(
@@ -77,7 +77,7 @@ public static partial class DawCommands
             "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
-                ["keyframes"] = MixSpaceKeyframesJson(s.KeyframeMixSpacePlace(a.Id("trackId"),
+                ["keyframes"] = SpaceKeysOut(s.KeyframeMixSpacePlace(a.Id("trackId"),
                     a.OptionalNumber("beat") ?? s.GetTransportState().Beat)),
             });
 
@@ -116,7 +116,7 @@ public static partial class DawCommands
                 }
                 return new JsonObject
                 {
-                    ["keyframes"] = MixSpaceKeyframesJson(s.WriteMixSpacePattern(a.Id("trackId"),
+                    ["keyframes"] = SpaceKeysOut(s.WriteMixSpacePattern(a.Id("trackId"),
                         a.String("shape"), from, to, a.OptionalNumber("period") ?? 4,
                         a.OptionalNumber("swing"), a.OptionalNumber("depth"))),
                 };
@@ -249,7 +249,7 @@ public static partial class DawCommands
                 return new JsonObject
                 {
                     ["sections"] = new JsonArray(s.ApplyMixSpaceScenesToSections(list, a.OptionalNumber("glide") ?? 4)
-                        .Select(x => (JsonNode)new JsonObject { ["start"] = x.Start, ["end"] = x.End, ["scene"] = x.Scene }).ToArray()),
+                        .Select(x => (JsonNode)new JsonObject { ["start"] = x.Begin, ["end"] = x.End, ["scene"] = x.Scene }).ToArray()),
                 };
             });
 
@@ -445,7 +445,7 @@ public static partial class DawCommands
             a => new JsonObject
             {
                 ["scenes"] = new JsonArray(s.ImportMixSpaceScenes(a.String("path"))
-                    .Select(x => (JsonNode)new JsonObject { ["name"] = x.Name, ["placed"] = x.Placed }).ToArray()),
+                    .Select(x => (JsonNode)new JsonObject { ["name"] = x.Scene, ["placed"] = x.Tracks }).ToArray()),
             });
 
         r.Register(new CommandInfo(
@@ -469,7 +469,7 @@ public static partial class DawCommands
             "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
-                ["keyframes"] = MixSpaceKeyframesJson(s.WriteMixSpacePanFromNotes(a.Id("trackId"),
+                ["keyframes"] = SpaceKeysOut(s.WriteMixSpacePanFromNotes(a.Id("trackId"),
                     a.OptionalNumber("left") ?? -45, a.OptionalNumber("right") ?? 45, a.OptionalNumber("from"), a.OptionalNumber("to"))),
             });
 
@@ -625,7 +625,7 @@ public static partial class DawCommands
             "{ changed }", Undoable: true),
             a => new JsonObject
             {
-                ["changed"] = s.MixSpaceWidthBySound(Ids(a)),
+                ["changed"] = s.MixSpaceWidthBySound(TrackIds(a)),
             });
 
         r.Register(new CommandInfo(
@@ -635,7 +635,7 @@ public static partial class DawCommands
             "{ changed }", Undoable: true),
             a => new JsonObject
             {
-                ["changed"] = s.MixSpaceHeightByTone(Ids(a)),
+                ["changed"] = s.MixSpaceHeightByTone(TrackIds(a)),
             });
 
         r.Register(new CommandInfo(
@@ -645,7 +645,7 @@ public static partial class DawCommands
             "{ jumps: [{ trackId, track, from, to, degrees }] }"),
             a => new JsonObject
             {
-                ["jumps"] = new JsonArray(s.MixSpaceJumps(Ids(a)).Select(j => (JsonNode)new JsonObject
+                ["jumps"] = new JsonArray(s.MixSpaceJumps(TrackIds(a)).Select(j => (JsonNode)new JsonObject
                     { ["trackId"] = j.TrackId, ["track"] = j.Track, ["from"] = j.From, ["to"] = j.To, ["degrees"] = j.Degrees }).ToArray()),
             });
 
@@ -656,7 +656,7 @@ public static partial class DawCommands
             "{ smoothed }", Undoable: true),
             a => new JsonObject
             {
-                ["smoothed"] = s.SmoothMixSpaceJumps(Ids(a)),
+                ["smoothed"] = s.SmoothMixSpaceJumps(TrackIds(a)),
             });
 
         r.Register(new CommandInfo(
@@ -770,8 +770,8 @@ public static partial class DawCommands
             a => { s.SwapMixSpacePlaces(a.Id("trackId"), a.Id("other"));
                 // Both places are read back after the swap, so "a" is the first track at its new
                 // place and "b" the other.
-                return new JsonObject { ["a"] = PlacementJson(s, s.MixSpacePlacementOf(a.Id("trackId"))),
-                                        ["b"] = PlacementJson(s, s.MixSpacePlacementOf(a.Id("other"))) }; });
+                return new JsonObject { ["a"] = SpaceOut(s, s.MixSpacePlacementOf(a.Id("trackId"))),
+                                        ["b"] = SpaceOut(s, s.MixSpacePlacementOf(a.Id("other"))) }; });
 
         r.Register(new CommandInfo(
             "mixspace.humanize", "Humanize Mix Space",
@@ -964,7 +964,7 @@ public static partial class DawCommands
                     ?? throw new ArgumentException("'beats' is a list of beats.");
                 return new JsonObject
                 {
-                    ["keyframes"] = MixSpaceKeyframesJson(s.ShiftMixSpaceKeyframes(a.Id("trackId"), beats, a.Number("by"))),
+                    ["keyframes"] = SpaceKeysOut(s.ShiftMixSpaceKeyframes(a.Id("trackId"), beats, a.Number("by"))),
                 };
             });
 
@@ -992,7 +992,7 @@ public static partial class DawCommands
                         Number(o["azimuth"]), Number(o["distance"]), Number(o["height"]), Number(o["width"]), null)).ToList();
                 return new JsonObject
                 {
-                    ["keyframes"] = MixSpaceKeyframesJson(s.PasteMixSpaceKeyframes(a.Id("trackId"), frames,
+                    ["keyframes"] = SpaceKeysOut(s.PasteMixSpaceKeyframes(a.Id("trackId"), frames,
                         a.OptionalNumber("at") ?? s.GetTransportState().Beat)),
                 };
             });
@@ -1012,7 +1012,7 @@ public static partial class DawCommands
             "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
-                ["keyframes"] = MixSpaceKeyframesJson(s.TransformMixSpaceMotion(a.Id("trackId"), a.String("op"),
+                ["keyframes"] = SpaceKeysOut(s.TransformMixSpaceMotion(a.Id("trackId"), a.String("op"),
                     a.OptionalNumber("from"), a.OptionalNumber("to"),
                     a.OptionalNumber("factor") ?? 2, (int?)a.OptionalNumber("times") ?? 1)),
             });
@@ -1044,7 +1044,7 @@ public static partial class DawCommands
             "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
-                ["keyframes"] = MixSpaceKeyframesJson(s.EditMixSpaceKeyframe(a.Id("trackId"), a.Number("beat"), a.OptionalNumber("newBeat"),
+                ["keyframes"] = SpaceKeysOut(s.EditMixSpaceKeyframe(a.Id("trackId"), a.Number("beat"), a.OptionalNumber("newBeat"),
                     a.OptionalNumber("azimuth"), a.OptionalNumber("distance"), a.OptionalNumber("height"), a.OptionalNumber("width"))),
             });
 
@@ -1055,7 +1055,7 @@ public static partial class DawCommands
             "{ keyframes }", Undoable: true),
             a => new JsonObject
             {
-                ["keyframes"] = MixSpaceKeyframesJson(s.DeleteMixSpaceKeyframe(a.Id("trackId"), a.Number("beat"))),
+                ["keyframes"] = SpaceKeysOut(s.DeleteMixSpaceKeyframe(a.Id("trackId"), a.Number("beat"))),
             });
 
         r.Register(new CommandInfo(
@@ -1263,7 +1263,7 @@ public static partial class DawCommands
             "mixspace.reset", "Reset Mix Space Position",
             "Put a placed track back at the front and centre (reference distance 1.5 m, height 0, full width).",
             new[] { TrackIdParam }, "null", Undoable: true),
-            a => { s.ResetMixSpacePosition(a.Id("trackId")); return PlacementJson(s, s.MixSpacePlacementOf(a.Id("trackId"))); });
+            a => { s.ResetMixSpacePosition(a.Id("trackId")); return SpaceOut(s, s.MixSpacePlacementOf(a.Id("trackId"))); });
 
         r.Register(new CommandInfo(
             "mixspace.placeAll", "Place All Tracks in Mix Space",
@@ -1304,7 +1304,7 @@ public static partial class DawCommands
                     // has a placement. The same session is read twice here, once for the analysis
                     // and once for the place.
                     var placement = s.MixSpacePlacementOf(o.TrackId)!;
-                    var json = PlacementJson(s, placement);
+                    var json = SpaceOut(s, placement);
                     // Band levels that are not finite, such as the −∞ dBFS of silence or NaN, go
                     // out as JSON null because JSON has no number for them. Finite levels are
                     // rounded to 0.1 dB, so −23.46 becomes −23.5.
