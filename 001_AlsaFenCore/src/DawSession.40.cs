@@ -367,6 +367,10 @@ public sealed partial class DawSession : IDisposable
         }
         // Distinct stops a track named twice from being rotated twice.
         var ids = (trackIds ?? MixSpaceTracks.Select(t => t.Id).ToList()).Distinct().ToList();
+        // A turn goes round the horizontal circle, so the result is wrapped into -180..180.
+        double Rotated(double azimuth) => Math.IEEERemainder(azimuth + degrees, 360);
+        MixSpaceKeyframe RotatedAt(MixSpaceKeyframe key) =>
+            key.Azimuth is { } azimuth ? key with { Azimuth = Rotated(azimuth) } : key;
         using (BeginUndoGroup(RotateLabel))
         {
             foreach (var id in ids)

@@ -179,6 +179,16 @@ public sealed partial class DawSession
         var stems = finding.Tracks.Select(id => a.Listening.Stems.FirstOrDefault(s => s.TrackId == id))
             .OfType<AutoMixStem>().ToList();
         if (stems.Count == 0) return [];
+        // A stem is flagged in a frame when the finding's band (any band for a finding without
+        // one) is active there.
+        bool[] FindingMask(StemFeatures f)
+        {
+            var bands = finding.Band >= 0 && finding.Band < f.BandFrames.Length
+                ? [finding.Band] : Enumerable.Range(0, f.BandFrames.Length).ToArray();
+            var frames = f.BandFrames.Length == 0 ? 0 : f.BandFrames.Min(b => b.Length);
+            return Enumerable.Range(0, frames)
+                .Select(i => bands.Any(b => StemFeatures.Active(f.BandFrames[b][i], f.BandLevelDb[b]))).ToArray();
+        }
         var masks = stems.Select(s => FindingMask(s.Features)).ToList();
         var n = masks.Min(m => m.Length);
         // A frame counts only when every stem of the finding is flagged there, and stems of

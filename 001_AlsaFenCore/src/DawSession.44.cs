@@ -252,7 +252,7 @@ public sealed partial class DawSession : IDisposable
         if (width is < 100 or > 4000 || height is < 100 or > 4000)
             throw new ArgumentException("100 to 4000 pixels each way.");
 
-        File.WriteAllText(path, this.MixSpaceSvg(width, height));
+        File.WriteAllText(path, MixSpaceSvg(width, height));
     }
 
     /// <summary>The tracks that can be placed in Mix Space: all but the return tracks.</summary>

@@ -57,8 +57,7 @@ public sealed partial class DawSession : IDisposable
         // Enum parameters are flagged as not continuous, since a sweep in an enum is a choice
         // rather than a drift.
         _parameterUsage.Note(new ParameterUsageKey(type, PresetNameOf(trackId, deviceId, type), info.Id),
-                value, Stopwatch.GetTimestamp(), info.Kind != DeviceParamKind.Enum,
-                now: null);
+                value, Stopwatch.GetTimestamp(), stepped: info.Kind == DeviceParamKind.Enum);
     }
 
     /// <summary>
@@ -131,7 +130,7 @@ public sealed partial class DawSession : IDisposable
         ulong clipId = Project.NextClipId;
         var clip = new MidiClipModel(
             clipId, "Pattern", sceneId is null ? start : 0, length ?? pattern.Cycle,
-            ImmutableList<NoteModel>.Empty, channel: 1) { Pattern = pattern };
+            ImmutableList<NoteModel>.Empty, 1) { Pattern = pattern };
         ValidateClipRange(clip.Start, clip.Length);
         pattern.Validate(clip);
         if (sceneId is { } scene)
@@ -274,7 +273,7 @@ public sealed partial class DawSession : IDisposable
         {
             Notes = cells.Aggregate(c.Notes, (notes, cell) => notes.Select(n =>
                     n.Pitch == cell.pitch && c.Pattern!.Step(n) == cell.step
-                        ? layer.Set(n, cell.value) : n).ToImmutableList()),
+                        ? c.Pattern!.WithLayer(n, layer, cell.value) : n).ToImmutableList()),
         }, "Edit Pattern Steps");
     }
 
@@ -439,7 +438,7 @@ public sealed partial class DawSession : IDisposable
             throw new System.ArgumentException("The device is not a Phase Align.");
         int slot = DeviceSlot(trackId, deviceId)
             ?? throw new System.InvalidOperationException("The Phase Align is not loaded.");
-        double Read(int i) => Engine.Devices.Parameters.ReadMeter(slot, i);
+        double Read(int i) => Engine.GetDeviceParam(trackId, slot, i);
         // The negated comparison also rejects NaN, so a meter that has not reported counts as
         // nothing aligned.
         if (!(Read(2) >= 1))
@@ -463,7 +462,7 @@ public sealed partial class DawSession : IDisposable
         }
         ImmutableDictionary<string, double> aligned = next.ToImmutable();
         UpdateDevices(trackId,
-                list => list.ReplaceById(deviceId, d => d with { Params = aligned }),
+                list => MapList(list, d => d.Id == deviceId ? d with { Params = aligned } : d),
                 "Phase Align Auto");
         // Dry and correlation are read after the write, so they reflect the meter at return time,
         // not at capture.

@@ -171,15 +171,15 @@ public sealed partial class DawSession : IDisposable
         var rate = RoomRate;
         return new RoomCurves(
             AudioEngine.RoomCorrectionGrid(),
-            AudioEngine.RoomCorrectionCurve(text, rate, channel, RoomCurve.Measurement, -1),
-            AudioEngine.RoomCorrectionCurve(text, rate, channel, RoomCurve.Filter, -1),
-            AudioEngine.RoomCorrectionCurve(text, rate, channel, RoomCurve.Corrected, -1),
+            AudioEngine.RoomCorrectionCurve(text, rate, channel, RoomCurve.Measured, -1),
             AudioEngine.RoomCorrectionCurve(text, rate, channel, RoomCurve.Target, -1),
+            AudioEngine.RoomCorrectionCurve(text, rate, channel, RoomCurve.Correction, -1),
+            AudioEngine.RoomCorrectionCurve(text, rate, channel, RoomCurve.Predicted, -1),
             AudioEngine.RoomCorrectionSummaryOf(text, rate, channel));
     }
 
     public float[] RoomMeasurementCurve(ulong trackId, ulong deviceId, int index)
-        => AudioEngine.RoomCorrectionCurve(RoomCorrectionText(trackId, deviceId), RoomRate, 0, RoomCurve.Measurement, index);
+        => AudioEngine.RoomCorrectionCurve(RoomCorrectionText(trackId, deviceId), RoomRate, 0, RoomCurve.Measured, index);
 
     private string? DeviceTypeOrNull(ulong trackId, ulong deviceId)
     {

@@ -12,7 +12,7 @@ public sealed partial class DawSession : IDisposable
     public IReadOnlyList<ulong> InsertTrackTemplate(string id, int? index = null)
     {
         var loaded = Templates.Load(id);
-        if (loaded.Info.Kind != TemplateKind.TrackStrip) throw new ArgumentException("Not a track template.");
+        if (loaded.Info.Kind != TemplateKind.Track) throw new ArgumentException("Not a track template.");
         var source = loaded.Project; var remap = new Dictionary<ulong, ulong>();
         foreach (var oldId in loaded.LinkedReturns)
         {

@@ -40,7 +40,7 @@ public sealed partial class DawSession : IDisposable
             // MonoCorrelation and clamped first so a stray value cannot spill past its slot.
             var report = new DirectProgress(v => Report((i + Math.Clamp(v, 0, 1) * MonoCorrelation) / _total));
             await AudioExport.RenderOutputsAsync(view, outputs,
-                _options, stems is null ? StemTap.Neutral : StemTap.Dry,
+                _options, stems is null ? StemTap.PostFader : StemTap.PreFader,
                 report, _cancel, _session.AudioExportIsolation);
             var measured = await Task.Run(() => outputs
                 .Select(output => ExplainFeatures.FromWav(output.Path,
