@@ -30,7 +30,7 @@ public sealed partial class DawSession : IDisposable
         TransportState state, double boundary, bool force)
     {
         double beats = Project.TimeSignature.BeatsPerBar;
-        double wanted = transition.Style == SceneTransitionStyle.None
+        double wanted = transition.Style == SceneTransitionStyle.Off
             ? 0 : LiveTransitions.Beats(transition, beats);
         // The transition never starts sooner than an eighth of a beat from now, so a long style
         // queued late is shortened rather than placed in the past.
@@ -316,7 +316,7 @@ public sealed partial class DawSession : IDisposable
     /// </summary>
     private Project LiveTransitionView(Project project)
     {
-        if (_transition is not { } run || run.Style == SceneTransitionStyle.None) return project;
+        if (_transition is not { } run || run.Style == SceneTransitionStyle.Off) return project;
         // The cache is keyed on the project instance and the run's version, which a hold raises.
         if (ReferenceEquals(project, _liveViewBase) && _liveViewVersion == run.Version)
             return _liveView;
@@ -381,7 +381,7 @@ public sealed partial class DawSession : IDisposable
             // Tempo first, so a free loop that starts the transport does so at its own
             // speed rather than wherever the project happened to be.
             if (now.Item3 > were.Item3 && Out(10) is var requested && requested > 0)
-                SetTempo(requested, coalesce: false);
+                SetTempo(requested, recordAutomation: false);
             // Song control 1 lets the looper start the transport and 2 also lets it stop; play
             // wins when both counters moved.
             if (now.Item1 > were.Item1 && control >= 1 && !playing) Play();

@@ -320,7 +320,7 @@ public sealed partial class DawSession : IDisposable
 			if (KeyStepKnob(message)) continue;
 			// Controller surfaces get first crack; handled events stop here.
 			Hand handled = Controllers.Route(message);
-			if (handled != Hand.Unhandled) continue;
+			if (handled != Hand.NotHandled) continue;
 			if (!scripting) { HandleMappedMidiInput(message); continue; }
 			// A null interceptor counts as not hooked, so the message falls through to mappings
 			// and may be forwarded.

@@ -232,14 +232,14 @@ public sealed partial class DawSession : IDisposable
         // This set holds both tracks and whatever each was paired with before. OfType drops the
         // nulls when a side had no partner or when unpairing.
         var unlink = new HashSet<ulong>(new ulong?[] { trackId, MixSpaceLinkOf(trackId), other, other is { } x ? MixSpaceLinkOf(x) : null }.OfType<ulong>());
-        Update(p => p.MapTracks(t =>
+        Update(p => p with { Tracks = MapTracks(p.Tracks, t =>
         {
             // The new pair is written before the unlink test, so the two tracks are not cleared
             // even though they are in the unlink set.
             if (t.Id == trackId) return t with { SpaceLink = other };
             if (other is { } partner && t.Id == partner) return t with { SpaceLink = trackId };
             return unlink.Contains(t.Id) ? t with { SpaceLink = null } : t;
-        }), LinkPairLabel);
+        }) }, LinkPairLabel);
     }
 
     /// <summary>A placement seen from the other speaker: the azimuth negates, the

@@ -269,7 +269,7 @@ public sealed partial class DawSession : IDisposable
             if (d.TrackId is 0) continue;
             try
             {
-                LoadDjCore(i, d.TrackId, d.SceneId, d.SourceTempo, persist: false, gridOverride: (d.SourceTempo, d.GridOffset));
+                LoadDjCore(i, d.TrackId, d.SceneId, d.SourceTempo, autoGain: false, fixedGrid: (d.SourceTempo, d.GridOffset));
                 if (d.Keylock && CanDjKeylock(i)) SetDjKeylock(i, true);
                 MixDj(i, d.Volume, d.Trim, d.Low, d.Mid, d.High, d.Cue);
                 // Saved cues, markers and loops are trimmed to the clip's current length, since
