@@ -326,6 +326,15 @@ public sealed partial class DawSession
         return held.Count == 0 ? null : held.MaxBy(kv => kv.Value).Key;
     }
 
+    // ────────────── Preflight ──────────────
+
+    /// <summary>
+    /// The card a preflight check's Fix opens: the analysis finding whose id starts with the
+    /// card's kind and offers fixes, else the card kind itself.
+    /// </summary>
+    private static string FixFor(string card, ref AutoMixAnalysis? analysis) =>
+        analysis?.Findings.FirstOrDefault(f => f.Id.StartsWith(card, StringComparison.Ordinal) && f.Fixes.Count > 0)?.Id ?? card;
+
     // ────────────── Reports ──────────────
 
     /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
