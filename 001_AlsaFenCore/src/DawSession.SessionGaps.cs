@@ -30,6 +30,13 @@ public sealed partial class DawSession
         return AutoMix is { } analysis && analysis.Roles.TryGetValue(trackId, out var heard) ? heard : null;
     }
 
+    /// <summary>
+    /// How far out a distance sits on the top-down pad, 0 (0.5 m, the centre) to 1 (40 m, the
+    /// rim), on the same log scale as the Mix Space view.
+    /// </summary>
+    private static double MixSpaceTopShare(double distance) =>
+        Math.Log(Math.Clamp(distance, 0.5, 40) / 0.5) / Math.Log(80);
+
     /// <summary>Whether the track carries a Mix Space device.</summary>
     private bool HasMixSpace(ulong trackId) =>
         Project.FindTrack(trackId) is not null && MixSpaceDevice(trackId) is not null;
