@@ -60,7 +60,7 @@ public sealed partial class DawSession : IDisposable
             else
             {
                 Change(t.Name, "fader", Db(old.VolumeDb), Db(t.VolumeDb));
-                Change(t.Name, "pan", PanText(old.Pan), PanText(t.Pan));
+                Change(t.Name, "pan", FormatPan(old.Pan), FormatPan(t.Pan));
                 Change(t.Name, "mute", old.Mute ? "on" : "off", t.Mute ? "on" : "off");
                 Change(t.Name, "output", TrackText(a, old.Output), TrackText(b, t.Output));
                 // Sends are walked in id order over the union of both sides, so a send that was
@@ -78,7 +78,7 @@ public sealed partial class DawSession : IDisposable
         foreach (var old in a.Tracks) if (!unchanged.Contains(old.Id))
                 rows.Add(new LogChange(old.Name, "track", "in the project", "removed"));
         Change("Master", "fader", Db(a.Master.VolumeDb), Db(b.Master.VolumeDb));
-        Change("Master", "pan", PanText(a.Master.Pan), PanText(b.Master.Pan));
+        Change("Master", "pan", FormatPan(a.Master.Pan), FormatPan(b.Master.Pan));
         Devices("Master", a.Master.Devices, b.Master.Devices);
         // Rows past the limit are dropped from the end, so Master changes are the first to be lost
         // when tracks change a lot.

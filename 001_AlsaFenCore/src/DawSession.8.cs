@@ -32,7 +32,7 @@ public sealed partial class DawSession : IDisposable
 			|| !ReferenceEquals(a.ClipEffects, b.ClipEffects)
 				&& !a.ClipEffects.SequenceEqual(b.ClipEffects)
 			|| !ReferenceEquals(a.Clips, b.Clips) && !a.Clips.SequenceEqual(b.Clips)
-			|| !DictEqual(a.Sends, b.Sends) || a.Racks.Count != b.Racks.Count
+			|| !DictionaryEquals(a.Sends, b.Sends) || a.Racks.Count != b.Racks.Count
 			|| a.Racks.Zip(b.Racks).Any(r => r.First.Id != r.Second.Id
 				|| r.First.Bypass != r.Second.Bypass)
 			|| a.Devices.Count != b.Devices.Count || a.Automation.Count != b.Automation.Count)
@@ -47,11 +47,11 @@ public sealed partial class DawSession : IDisposable
 			if (x.Id != y.Id || x.Type != y.Type || x.Bypass != y.Bypass || !Equals(x.Sidechain, y.Sidechain)
 				|| x.State != y.State)
 				return null;
-			if (!DictEqual(x.Params, y.Params))
+			if (!DictionaryEquals(x.Params, y.Params))
 			{
 				// Removing "output" from both maps and comparing the rest proves nothing else on
 				// this device moved.
-				if (i != space || !DictEqual(x.Params.Remove("output"), y.Params.Remove("output")))
+				if (i != space || !DictionaryEquals(x.Params.Remove("output"), y.Params.Remove("output")))
 					return null;
 				// The device gain is the difference of the "output" values, a missing value
 				// counting as 0; only one device can reach here, since only index space may
@@ -255,8 +255,8 @@ public sealed partial class DawSession : IDisposable
 		var history = AutoMixHistory;
 		if (a < 0 || b < 0 || a >= history.Count || b >= history.Count)
 			throw new ArgumentException($"The history holds {history.Count} analyses (0…{history.Count - 1}).");
-		var (scoreA, cardsA) = HistoryScore(a);
-		var (scoreB, cardsB) = HistoryScore(b);
+		var (scoreA, cardsA) = ListeningScores(a);
+		var (scoreB, cardsB) = ListeningScores(b);
 		return new AutoMixComparison(history[a], history[b], scoreA, scoreB, cardsA, cardsB);
 	}
 

@@ -333,6 +333,13 @@ public sealed partial class DawSession
         return held.Count == 0 ? null : held.MaxBy(kv => kv.Value).Key;
     }
 
+    /// <summary>A track's place at a beat as a scene place.</summary>
+    private MixSpaceScenePlace SnapshotPlace(ulong trackId, double beat)
+    {
+        var place = MixSpacePlacementAt(trackId, beat);
+        return new MixSpaceScenePlace(place.Azimuth, place.Distance, place.Height, place.Width);
+    }
+
     // ────────────── Preflight ──────────────
 
     /// <summary>
@@ -344,13 +351,6 @@ public sealed partial class DawSession
 
     // ────────────── Reports ──────────────
 
-    /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
-    private static string PanText(double pan)
-    {
-        int percent = (int)Math.Round(Math.Abs(pan) * 100);
-        return percent == 0 ? "C" : (pan < 0 ? "L " : "R ") + percent.ToString(CultureInfo.InvariantCulture);
-    }
-
     /// <summary>Where an output goes, by name: the master, nowhere, or the track's name.</summary>
     private static string TrackText(Project project, ulong id) => id switch
     {
@@ -361,12 +361,6 @@ public sealed partial class DawSession
 
     /// <summary>Text with its numbers formatted the culture-invariant way.</summary>
     private static string Inv(FormattableString text) => FormattableString.Invariant(text);
-
-    /// <summary>Whether two maps hold the same keys with the same values (order aside).</summary>
-    private static bool DictEqual<TKey>(IReadOnlyDictionary<TKey, double> a, IReadOnlyDictionary<TKey, double> b)
-        where TKey : notnull =>
-        ReferenceEquals(a, b)
-        || a.Count == b.Count && a.All(kv => b.TryGetValue(kv.Key, out double value) && value.Equals(kv.Value));
 
     /// <summary>Whether a track filter leaves no track out: no filter, or one naming every track.</summary>
     private bool CoversAllTracks(IEnumerable<ulong>? filter)
