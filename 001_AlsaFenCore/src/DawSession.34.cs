@@ -216,15 +216,12 @@ public sealed partial class DawSession : IDisposable
             // in false instead of spinning forever.
             for (var steps = 0; steps <= Project.Tracks.Count; steps++)
             {
-                // An output of 0 means the Master. A track sent to the Master counts as in the
-                // group when the Master itself feeds that group.
-                if (t.Output == groupId || (t.Output == 0 && Project.Master.Output == groupId)) return true;
-                // A null output reaches nothing, so the chain ends outside the group.
-                if (t.Output == null) return false;
-                // The walk steps to whatever the track feeds, the Master or another track, and
-                // stops when the target no longer exists.
-                if (t.Output == 0) t = Project.Master;
-                else if (Project.FindTrack((ulong)t.Output) is { } via) t = via;
+                if (t.Output == groupId) return true;
+                // The Master (output 0) feeds no group, and no output reaches nothing, so either
+                // ends the chain outside the group.
+                if (t.Output is TrackModel.MasterOutput or TrackModel.NoOutput) return false;
+                // The walk steps to the track this one feeds, and stops when it no longer exists.
+                if (Project.FindTrack(t.Output) is { } via) t = via;
                 else return false;
             }
             return false;
