@@ -240,7 +240,7 @@ public sealed partial class DawSession : IDisposable
                 throw new Persistence.ProjectFormatException("Invalid MIDI clip package.");
             source = packageMidi;
         }
-        else source = AlsaFen.Core.Persistence.MidiFile.Read(path);
+        else source = AlsaFen.Core.Persistence.MidiFile.Read(path, Project.NextClipId, 0);
         // Scene and track are checked before the undo group opens, so invalid input leaves no
         // partial change.
         if (sceneId is { } sceneToValidate && Project.IndexOfScene(sceneToValidate) < 0)

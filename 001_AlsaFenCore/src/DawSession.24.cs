@@ -409,13 +409,15 @@ public sealed partial class DawSession : IDisposable
         {
             static ClipModel Rescale(ClipModel clip, double ratio) => clip switch
             {
+                // An unwarped clip keeps playing its audio in the same seconds, so everything it
+                // holds in beats (length, fades, gain envelope) stretches by the tempo ratio.
                 AudioClipModel { IsWarped: false } audio => audio with
                 {
-                    SampleRate = audio.SampleRate / ratio,
-                    Fades = audio.Fades.Rescaled(ratio),
-                    Clips = audio.Clips.Select(e => e with { Fades = e.Fades.Rescaled(ratio) }).ToImmutableList(),
+                    Length = audio.Length * ratio,
+                    FadeIn = audio.FadeIn * ratio,
+                    FadeOut = audio.FadeOut * ratio,
+                    GainEnvelope = audio.GainEnvelope.Select(g => g with { Beat = g.Beat * ratio }).ToImmutableList(),
                 },
-                MidiClipModel { Pattern: { } pattern } midi => midi with { Pattern = pattern.Rescaled(ratio) },
                 _ => clip,
             };
             ImmutableDictionary<ulong, SessionClipModel> scenes = track.SessionClips.ToImmutableDictionary(
@@ -427,9 +429,6 @@ public sealed partial class DawSession : IDisposable
                 SessionClips = scenes,
                 Clips = track.Clips.Select(c =>
                 {
-                    // Clips that carry a session launch quantization are left exactly as they are.
-                    if (c.SessionTransition?.ActionLaunchQuantization is not null)
-                        return c;
                     ClipModel placed = Rescale(c, ratio);
                     // A clip that Rescale changed is already done. Otherwise, if the clip is
                     // playing from a session slot, it takes that slot's rescaled clip but keeps
