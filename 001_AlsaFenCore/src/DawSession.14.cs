@@ -179,9 +179,23 @@ public sealed partial class DawSession : IDisposable
             else
             {
                 Directory.CreateDirectory(temp);
-                track = track with { Devices = [.. track.Devices.Select(d =>
-                    d.Kind is DeviceKind.VstPlugin ? d with { StatePath = BundleState(temp, "plugin", d.Id, d.Plugin!.StatePath) } : d)] };
+                // Plug-in states travel in the devices' own state, which the bundle save writes.
                 target = target with { Tracks = [track] };
+                // A sample the instrument plays, copied into the package's Samples folder; the
+                // copy's path is what the packaged instrument refers to.
+                var bundled = new Dictionary<string, string>(StringComparer.Ordinal);
+                string BundleSourcePath(string source)
+                {
+                    string full = Path.GetFullPath(source);
+                    if (bundled.TryGetValue(full, out var copied)) return copied;
+                    string folder = Path.Combine(temp, "Samples");
+                    Directory.CreateDirectory(folder);
+                    string name = Path.GetFileName(full), copy = Path.Combine(folder, name);
+                    for (int n = 2; File.Exists(copy); n++)
+                        copy = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(name)} {n}{Path.GetExtension(name)}");
+                    if (File.Exists(full)) File.Copy(full, copy);
+                    return bundled[full] = copy;
+                }
                 if (track.Instrument is { } instrument)
                 {
                     instrument = instrument with
