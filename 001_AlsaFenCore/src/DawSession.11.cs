@@ -203,9 +203,9 @@ public sealed partial class DawSession : IDisposable
             BassToMidiLabel);
         SelectClip(bass, clipId2);
 
-        return new BassMidiResult(Track: bass, Clip: clipId2, Notes: notes.Count, Found: placed.Count,
+        return new BassMidiResult(TrackId: bass, ClipId: clipId2, Notes: notes.Count, Found: placed.Count,
             Pattern: usePattern ? PsyBassLayout.PatternLabels[bars] : "Off",
-            Severity: severity, KickTrack: kick, FromStem: fromStem, Cached: cached,
+            PatternShare: severity, KickTrackId: kick, FromStem: fromStem, Cached: cached,
             Seconds: seconds, Range: Range(notes));
     }
     /// <summary>The beat span a bounce covers: the selected clips of the track, or all of its

@@ -105,7 +105,7 @@ public sealed partial class DawSession
                 t.Instrument?.Type == "drumrack", t.Name, PadNames(t)))
             .Where(c => c.Notes.Count > 0)
             .ToList();
-        var group = Generators.MagicWandGroup.Continue(requests, companions, options: new()
+        var group = Generators.MagicWandGroup.Continue(requests, companions, ai: new()
         {
             Mode = mode ?? WandAiModels.Mode,
             Wait = waitForAi

@@ -182,7 +182,7 @@ public sealed partial class DawSession
                 if (released)
                     return;
                 released = true;
-                Samples.Release(sample.Id);
+                Samples.Engine.ReleaseSample(sample.Id);
             }
             using var run = CancellationTokenSource.CreateLinkedTokenSource(cancel);
             // Set only after the sample is read and validation passed, so a thrown error above
