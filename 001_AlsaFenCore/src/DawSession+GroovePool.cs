@@ -188,8 +188,8 @@ public sealed partial class DawSession
             c => c is MidiClipModel m ? m with
             {
                 GrooveId = null,
-                Notes = [.. GrooveWarp.Apply(m.AudibleNoteModels(), m, groove, amount)
-                    .Select(n => n.Note)],
+                Notes = [.. m.AudibleNoteModels(groove, amount)
+                    .Select(n => n.Note with { Start = n.StartBeats - m.Start, Duration = n.Duration })],
             } : c, "Commit Groove");
     }
 

@@ -83,7 +83,7 @@ public sealed partial class DawSession : IDisposable
                 break;
             case SceneTransitionStyle.Cut:
                 run.Cuts.AddRange(tracks
-                    .Where(t => TransitionPart(t) is LiveTransitions.Part.Melodic or LiveTransitions.Part.Rhythm)
+                    .Where(t => TransitionPart(t) is LiveTransitions.Part.Melodic or LiveTransitions.Part.Drums)
                     .Select(t => t.Id));
                 if (run.Cuts.Count == 0) notes.Add("no track to cut");
                 break;
