@@ -113,6 +113,14 @@ public sealed partial class DawSession : IDisposable
 
     private static (MixAnalysis Analysis, StemFeatures Features, uint SampleRate) AnalyzeFile(SampleLibrary samples, string path, System.Threading.CancellationToken cancel)
     {
+        // Measures a loaded sample straight from the engine's copy of its frames.
+        (MixAnalysis Analysis, StemFeatures Features, uint SampleRate) AnalyzeLoaded(ulong id, SampleInfo info)
+        {
+            uint rate = (uint)info.SampleRate;
+            var (analysis, features) = StemFeatures.FromChannels(rate, (long)info.Frames, info.Channels,
+                (channel, at, buffer) => samples.Engine.ReadFrames(id, channel, at, buffer), cancel);
+            return (analysis, features, rate);
+        }
         // A file already in the session's sample library is analysed in place and left loaded.
         if (samples.TryGet(path, out var loaded))
             return AnalyzeLoaded(loaded.Id, loaded.Info);
