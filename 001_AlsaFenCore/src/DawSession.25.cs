@@ -463,7 +463,7 @@ public sealed partial class DawSession : IDisposable
             throw new InvalidOperationException("The project changed while the track was analysed.");
         // Tempo is detected only from unwarped, forward clips.
         var tempo = clip.IsWarped || clip.Reverse ? null : DetectTempo(trackId, clipId);
-        return Atomically(DeconstructTrackLabel, () => ApplyDeconstruct(
-            trackId, clipId, watch, folder, cached, notes, drums, bass, lead, levels, harmony, tempo));
+        return Atomically(DeconstructTrackLabel, () => ApplyDeconstruction(
+            trackId, clipId, folder, tempo, bass, lead, drums, harmony, levels, cached, notes, watch));
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Globalization;
 using AlsaFen.Core.AutoMix;
+using AlsaFen.Core.Mastering;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
 using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
@@ -338,6 +339,21 @@ public sealed partial class DawSession
     {
         var place = MixSpacePlacementAt(trackId, beat);
         return new MixSpaceScenePlace(place.Azimuth, place.Distance, place.Height, place.Width);
+    }
+
+    // ────────────── Deconstruct ──────────────
+
+    /// <summary>The integrated loudness of the vocals and drums stems in a stem folder; silence where a stem is missing.</summary>
+    private static (double Vocals, double Drums) StemLevels(string folder)
+    {
+        double Level(string stem)
+        {
+            string path = StemFile(folder, stem);
+            if (!File.Exists(path)) return StemFeatures.SilentLufs;
+            double lufs = MixAnalysis.FromWav(path).IntegratedLufs;
+            return double.IsFinite(lufs) ? lufs : StemFeatures.SilentLufs;
+        }
+        return (Level("Vocals"), Level("Drums"));
     }
 
     // ────────────── Preflight ──────────────
