@@ -468,7 +468,7 @@ public static partial class DawCommands
                 {
                     // done is the list of accepted suggestions. before and after are the scores
                     // around the single render.
-                    var (done, before, after) = await s.FixSafeAutoMixAsync();
+                    var (done, before, after) = await s.ApplyAutoMixCleanCardsAsync(null, default);
                     // Only the count is returned, not the list of accepted suggestions.
                     return new JsonObject { ["accepted"] = done.Count, ["scoreBefore"] = before, ["scoreAfter"] = after };
                 }
