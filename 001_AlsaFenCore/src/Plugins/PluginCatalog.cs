@@ -27,7 +27,7 @@ public sealed class PluginCatalog
     public IReadOnlyList<string> ExtraFolders { get; set; } = [];
     public bool IncludeSystemPlugins { get; set; } = true;
 
-    public PluginCatalog(string cachePath, PluginScanner? scanner)
+    public PluginCatalog(string cachePath, PluginScanner? scanner = null)
     {
         _cachePath = cachePath;
         _scanner = scanner;
@@ -244,6 +244,35 @@ public sealed class PluginCatalog
             .Select(e => new PluginScanFailure(e.Key, e.Value.Error!))
             .OrderBy(f => f.Path, StringComparer.Ordinal)
             .ToList();
+    }
+
+    /// <summary>
+    /// Fills the catalog from the cache file written by the last scan, so the plug-ins are known
+    /// before a new scan finishes. A missing, unreadable or older-version cache leaves it empty.
+    /// </summary>
+    public void LoadCache()
+    {
+        PluginCacheDto? dto;
+        try
+        {
+            if (!File.Exists(_cachePath)) return;
+            dto = JsonSerializer.Deserialize(File.ReadAllBytes(_cachePath), PluginCacheContext.Default.PluginCacheDto);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return;
+        }
+        if (dto is null || dto.Version != CacheVersion) return;
+        lock (_lock)
+        {
+            _entries = (dto.Files ?? [])
+                .Where(f => f.Path.Length > 0)
+                .GroupBy(f => f.Path, StringComparer.Ordinal)
+                .ToDictionary(g => g.Key, g => new CacheEntry(g.First().Stamp, g.First().Plugins ?? [], g.First().Error), StringComparer.Ordinal);
+            _audioUnits = dto.AudioUnits ?? [];
+            Publish();
+        }
+        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     private void SaveCache()
