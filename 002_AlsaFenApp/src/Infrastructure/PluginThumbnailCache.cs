@@ -17,6 +17,23 @@ public sealed class PluginThumbnailCache : IDisposable
     readonly List<(ulong Track,ulong Device,string Type)> _order=new();
     public Bitmap? Get(long generation,ulong track,ulong device,string type)=>generation==_generation?_images.GetValueOrDefault((track,device,type)):null;
     /// <summary>
+    /// Keeps a device's editor picture (PNG) for this generation; a picture without detail (a blank
+    /// window) or of another generation is refused. The oldest picture goes past the capacity.
+    /// </summary>
+    public bool Store(long generation,ulong track,ulong device,string type,byte[] png)
+    {
+        if(generation!=_generation)return false;
+        Bitmap image;
+        try{using var stream=new MemoryStream(png);image=new Bitmap(stream);}
+        catch(Exception ex) when(ex is ArgumentException or InvalidOperationException or IOException){return false;}
+        if(!HasDetail(image)){image.Dispose();return false;}
+        var key=(track,device,type);
+        if(_images.Remove(key,out var old)){old.Dispose();_order.Remove(key);}
+        _images[key]=image;_order.Add(key);
+        while(_order.Count>Capacity){var oldest=_order[0];_order.RemoveAt(0);if(_images.Remove(oldest,out var gone))gone.Dispose();}
+        return true;
+    }
+    /// <summary>
     /// A new generation disposes every cached bitmap before switching, so bitmaps from the old
     /// project are never handed out.
     /// </summary>
