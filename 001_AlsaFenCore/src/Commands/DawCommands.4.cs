@@ -170,8 +170,8 @@ public static partial class DawCommands
                     Param("maxGain", CommandParamType.Number, "Highest clip gain the match may set, dB 0…24 (default +12).", required: false),
                 ],
                 "{ changed, target, summary, clips: [{ trackId, clipId, name, status, beforeDb, afterDb, changeDb, gainDb }] }",
-                allowInScripts: false)
-            { Category = "Clips" },
+                Undoable: false)
+            { Category = "Clips", AllowInScripts = false },
             async args => await s.MatchClipLevelsAsync(
                 args.Has("trackId") ? args.Id("trackId") : null,
                 args.Has("session") && args.Boolean("session"),
@@ -425,12 +425,11 @@ public static partial class DawCommands
             new("project.autosave", "Autosave",
                 "Write a crash recovery snapshot in the background.",
                 [Param("capturePlugins", CommandParamType.Boolean, "Capture live plugin state.", required: false)],
-                "{ path }",
-                allowInScripts: false)
-            { AllowAsyncInActionMacros = true },
+                "{ path }", Undoable: false)
+            { AllowInScripts = false, AllowAsyncInActionMacros = true },
             async args => new JsonObject
             {
-                ["path"] = await session.AutosaveAsync(args.Has("capturePlugins") && args.Boolean("capturePlugins")),
+                ["path"] = await session.AutosaveIfDirtyAsync(args.Has("capturePlugins") && args.Boolean("capturePlugins")),
             });
 
         r.Register(
@@ -454,8 +453,7 @@ public static partial class DawCommands
                     TrackIdParam,
                     Param("deviceId", CommandParamType.Integer, "LFO device."),
                     Param("name", CommandParamType.String, "Preset name."),
-                ],
-                allowInScripts: false),
+                ]) { AllowInScripts = false },
             args =>
             {
                 session.SaveLfoPreset(args.Id("trackId"), args.Id("deviceId"), args.String("name"));
