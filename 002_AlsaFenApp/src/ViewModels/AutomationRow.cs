@@ -46,7 +46,7 @@ public sealed class AutomationRow
             this._range = session.AutomationRange(track.Id, target);
             // Only a device parameter carries a descriptor; volume, pan and send targets leave it
             // null and scale over the engine range alone.
-            this._parameter = target.Kind == AutomationKind.Parameter
+            this._parameter = target.Kind == AutomationKind.DeviceParam
                 ? session.DeviceParameters(track.Id, target.Id).FirstOrDefault(p => p.Id == target.Param)
                 : null;
             this.StaticValue = target.Kind switch
@@ -54,7 +54,7 @@ public sealed class AutomationRow
                 AutomationKind.Volume => track.VolumeDb,
                 AutomationKind.Pan => track.Pan,
                 // A missing send buses at silence, and -70 dB is exactly that.
-                AutomationKind.SendLevel => track.Sends.FirstOrDefault(s => s.ReturnId == target.Id)?.Db ?? -70,
+                AutomationKind.Send => track.Sends.FirstOrDefault(s => s.ReturnId == target.Id)?.Db ?? -70,
                 _ => this._parameter is null ? 0 : session.GetDeviceParam(track.Id, target.Id, this._parameter.Id)
             };
             // Reached only when range, descriptor and static value all resolved; any failure above
@@ -147,7 +147,7 @@ public sealed class AutomationRow
     /// <summary>Formats a value for the lane tooltip in the unit the destination reads in.</summary>
     public string Format(double value) => this.Target.Kind switch
     {
-        AutomationKind.Volume or AutomationKind.SendLevel => Decibels.Format(value),
+        AutomationKind.Volume or AutomationKind.Send => Decibels.Format(value),
         AutomationKind.Pan => Math.Abs(value) < 0.0001 ? "C"
             : $"{Math.Abs(value) * 100:0}{(value < 0 ? "L" : "R")}",
         _ => value.ToString("0.###", CultureInfo.InvariantCulture)

@@ -247,7 +247,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public IReadOnlyList<(ulong Track, ulong Scene)> SelectedSessionSlots => _selectedSessionSlots;
 
-    public (ulong, ulong)? SessionPasteTarget => _sessionPasteTarget;
+    public (ulong Track, ulong Scene)? SessionPasteTarget => _sessionPasteTarget;
 
     public void SelectSessionSlot(ulong trackId, ulong sceneId, bool add = false)
     {

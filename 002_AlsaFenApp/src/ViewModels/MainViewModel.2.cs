@@ -256,7 +256,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (Session.Project.FindTrack(trackId)?.FindClip(clipId) is not AudioClipModel clip) return;
         var selected = Session.IsClipSelected(trackId, clipId)
             ? Session.SelectedClips.Select(k => (k.Track, Clip: Session.Project.FindTrack(k.Track)?.FindClip(k.Clip) as AudioClipModel))
-                .Where(k => k.Clip is not null).Select(k => (k.Track, k.Clip!)).ToList()
+                .Where(k => k.Clip is not null).Select(k => (TrackId: k.Track, Clip: k.Clip!)).ToList()
             : [];
         // With zero or one selected clip, or when the grabbed clip is not selected, only that clip
         // is set absolutely.

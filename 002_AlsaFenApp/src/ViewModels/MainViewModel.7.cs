@@ -475,7 +475,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// Browser when it is hidden; never switches the session.</summary>
     public void FindFitForSelectedPad()
     {
-        if (Browser.SelectedPadTarget() is var t and not null) FindFitForPad(t.Value.Track, t.Value.Pad);
+        if (Browser.SelectedPadTarget() is var t and not null) FindFitForPad(t.Value.TrackId, t.Value.Pad);
         else InfoText = "Select a Drum Rack pad with a sample to find samples that fit in its place.";
     }
 

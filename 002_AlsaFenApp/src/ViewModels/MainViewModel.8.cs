@@ -32,7 +32,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
 	private void RegisterHarmonyOperations()
 	{
-		RegisterUiOperation("view.chordTrack", "View", "Show / Hide Chord Track", args: null, () =>
+		RegisterUiOperation("view.chordTrack", "View", "Show / Hide Chord Track", null, () =>
 		{
 			// With chords present the lane cannot be hidden, so the user is told why instead of
 			// the toggle silently doing nothing.
@@ -45,7 +45,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 			// while the project has chords.
 			ShowChordLane = !this._showChordLane;
 		});
-		RegisterUiOperation("song.toggleScaleMode", "Song", "Scale Mode On / Off", args: null, () => ScaleMode = !ScaleMode);
+		RegisterUiOperation("song.toggleScaleMode", "Song", "Scale Mode On / Off", null, () => ScaleMode = !ScaleMode);
 	}
 
 	// ----------------------------------------------------- input/output names
@@ -146,7 +146,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	private void RegisterIoOperations()
 	{
 		this.Commands.Register(new CommandInfo("cv.interfacePresets", "CV Interface Presets",
-			"DC-coupled audio interfaces with their CV full scale and channel layout.", [], returns: "[{ id, name, fullScale, inputs, outputs, cvInputs, cvOutputs, notes }]") { Category = "CV" },
+			"DC-coupled audio interfaces with their CV full scale and channel layout.", [], Result: "[{ id, name, fullScale, inputs, outputs, cvInputs, cvOutputs, notes }]") { Category = "CV" },
 			_ => new JsonArray(CvInterfacePresets.All.Select(p => (JsonNode)new JsonObject
 			{
 				["id"] = p.Id,
@@ -161,7 +161,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 		this.Commands.Register(new CommandInfo("cv.applyInterfacePreset", "Apply CV Interface Preset",
 			"Name and lay out the current audio device's channels as a DC-coupled interface (ES-8, ES-9…) and set the CV full scale. Returns the channel counts to enable in Preferences → Audio.",
 			[new("preset", CommandParamType.String, "Preset id (cv.interfacePresets).", required: true)],
-			returns: "{ inputs, outputs, cvOutputs }") { AllowInScripts = false, Category = "Settings" },
+			Result: "{ inputs, outputs, cvOutputs }") { AllowInScripts = false, Category = "Settings" },
 			a =>
 			{
 				var preset = ApplyCvInterfacePreset(a.String("preset"));
@@ -173,7 +173,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 				};
 			});
 		this.Commands.Register(new CommandInfo("io.config", "Input/Output Config",
-			"Channel pairs of the current audio device (stereo/mono, names) and MIDI port names.", [], returns: "{ device, inputs, outputs, midi }") { Category = "Settings" },
+			"Channel pairs of the current audio device (stereo/mono, names) and MIDI port names.", [], Result: "{ device, inputs, outputs, midi }") { Category = "Settings" },
 			_ =>
 			{
 				var io = CurrentAudioIo ?? new AudioIoConfig();
@@ -194,7 +194,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 			[new("direction", CommandParamType.String, "input or output.", required: true), new("pair", CommandParamType.Integer, "Pair index (0 = channels 1/2).", required: true),
 			 new("stereo", CommandParamType.Boolean, "Stereo pair enabled."), new("monoA", CommandParamType.Boolean, "First channel as mono."), new("monoB", CommandParamType.Boolean, "Second channel as mono."),
 			 new("stereoName", CommandParamType.String, "Name of the stereo pair."), new("nameA", CommandParamType.String, "Name of the first channel."), new("nameB", CommandParamType.String, "Name of the second channel.")],
-			returns: "null") { AllowInScripts = false, Category = "Settings" },
+			Result: "null") { AllowInScripts = false, Category = "Settings" },
 			a =>
 			{
 				var direction = a.String("direction").ToLowerInvariant();
@@ -220,7 +220,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 			"Set the alias of a MIDI port and/or the name of one of its channels.",
 			[new("portId", CommandParamType.String, "MIDI port id.", required: true), new("alias", CommandParamType.String, "Port alias (empty: the device name)."),
 			 new("channel", CommandParamType.Integer, "Channel 1..16 to name."), new("name", CommandParamType.String, "Channel name.")],
-			returns: "null") { AllowInScripts = false, Category = "Settings" },
+			Result: "null") { AllowInScripts = false, Category = "Settings" },
 			a =>
 			{
 				// The command takes channels 1..16 and SetMidiNames takes 0..15, so channel 1
@@ -410,7 +410,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	public bool TransitionHold => Session.TransitionHold;
 
 	private void RegisterLiveTransitionOperations()
-		=> RegisterUiOperation("scene.toggleTransitionHold", "Session", "Transition Hold On / Off", args: null,
+		=> RegisterUiOperation("scene.toggleTransitionHold", "Session", "Transition Hold On / Off", null,
 			() => Execute("scene.transitionHold", new JsonObject { ["on"] = !Session.TransitionHold }));
 
 	/// <summary>Refreshes the pending-transition text and, when the transition note changed,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
+using AlsaFen.Core.Model;
 using AlsaFen.Core.Commands;
 
 namespace AlsaFen.App.ViewModels;
@@ -43,4 +44,8 @@ public sealed partial class MainViewModel
         int cut = text.IndexOf('…');
         InfoText = (cut >= 0 ? text[..(cut + 1)] : text) + $" {fraction:P0}";
     }
+
+    /// <summary>A scriptable Magic Wand setting: a command of the "Magic Wand" category that returns its result.</summary>
+    private void Op(string id, string title, string description, IReadOnlyList<CommandParameter> parameters, Func<CommandArgs, JsonNode?> run) =>
+        Commands.Register(new CommandInfo(id, title, description, parameters, "null", false) { Category = "Magic Wand" }, run);
 }

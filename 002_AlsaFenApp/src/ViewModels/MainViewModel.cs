@@ -86,7 +86,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private bool _showSession;
     private bool _showHybrid;
     private (ulong Track, ulong Scene)? _selectedSessionSlot;
-    private (ulong, ulong)? _sessionPasteTarget;
+    private (ulong Track, ulong Scene)? _sessionPasteTarget;
     private long _sessionPasteGeneration;
     public const double DefaultHybridWidth = 260;
     public const double MinHybridWidth = 160;

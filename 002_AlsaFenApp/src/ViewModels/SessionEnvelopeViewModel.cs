@@ -48,6 +48,10 @@ public sealed partial class SessionEnvelopeViewModel:ObservableObject
     /// </summary>
     public bool Enabled=>Lane is{Enabled:true}&&TrackId is {} track&&!owner.Session.IsAutomationOverridden(track,Target);
     public bool HasLane=>Lane is not null;
+    /// <summary>A clip is open: a Session slot's or an arrangement clip.</summary>
+    public bool HasClip=>Clip is not null||ArrangementClip is not null;
+    /// <summary>The open clip is an arrangement clip (its envelopes are clip envelopes).</summary>
+    public bool IsArrangement=>Clip is null&&ArrangementClip is not null;
     public bool Editable=>HasClip&&Row?.Editable==true;
     public string TargetName=>Row?.Name??Target.ToString();
     public int SelectedIndex{get;private set;}

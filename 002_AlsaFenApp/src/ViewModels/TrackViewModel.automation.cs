@@ -51,7 +51,7 @@ public sealed partial class TrackViewModel
         AutomationKind.Volume => VolumeDb,
         AutomationKind.Pan => Pan,
         AutomationKind.Send => Sends.FirstOrDefault(x => x.ReturnId == _shownTarget.Id)?.Db ?? -70,
-        AutomationKind.Device when _shownParam is { } info => SafeParam(info),
+        AutomationKind.DeviceParam when _shownParam is { } info => SafeParam(info),
         _ => 0
     };
     private double SafeParam(DeviceParamInfo info)
@@ -99,7 +99,7 @@ public sealed partial class TrackViewModel
         try
         {
             _range = session.AutomationRange(Id, _shownTarget);
-            _shownParam = _shownTarget.Kind == AutomationKind.Device
+            _shownParam = _shownTarget.Kind == AutomationKind.DeviceParam
                 ? session.DeviceParameters(Id, _shownTarget.Id)
                       .FirstOrDefault(p => p.Id == _shownTarget.Param)
                 : null;

@@ -86,6 +86,8 @@ public sealed partial class TrackViewModel : ObservableObject
     public ulong Id { get; }
     public TrackType? Type { get; }
     public bool IsMaster => Type is null;
+    /// <summary>A track of the song (not the master).</summary>
+    public bool IsTrack => !IsMaster;
 
     public int Number
     {
