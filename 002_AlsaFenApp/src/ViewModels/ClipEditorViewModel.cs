@@ -467,7 +467,7 @@ public sealed class ClipEditorViewModel : ObservableObject
         var project = _owner.Session.Project;
         var selected = GhostSource == GhostSource.Selected ? _owner.SelectedTrackIds.ToHashSet() : null;
         var result = new List<GhostNote>();
-        foreach (var track in project.Tracks.Where(t => t.Type == TrackType.Instrument
+        foreach (var track in project.Tracks.Where(t => t.Type == TrackType.Midi
             && (GhostSource switch
             {
                 GhostSource.Selected => selected!.Contains(t.Id) || t.Id == _trackId,

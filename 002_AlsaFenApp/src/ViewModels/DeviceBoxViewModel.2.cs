@@ -11,6 +11,7 @@ using AlsaFen.Core.Persistence;
 using AlsaFen.Core.Plugins;
 using AlsaFen.Engine;
 using System.Text.Json.Nodes;
+using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 
 namespace AlsaFen.App.ViewModels;
 

@@ -208,7 +208,7 @@ public sealed class DeviceViewModel : ObservableObject
         // The master (id 0) has no track model of its own, so a temporary one is built around the
         // master's devices and racks so the rest of Sync can treat it like any other track.
         var track = selectedTrackId == 0
-            ? new TrackModel(0, TrackType.Normal, "Master", "#8C8C8C",
+            ? new TrackModel(0, TrackType.Audio, "Master", "#8C8C8C",
                 0, 0, false, false, false)
             { Devices = project.Master.Devices, Racks = project.Master.Racks }
             : selectedTrackId is { } sid ? project.FindTrack(sid) : null;

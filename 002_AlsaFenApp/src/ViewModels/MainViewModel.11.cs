@@ -372,7 +372,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // When the device is itself a rack, no single preset is named and null is returned.
             if (rack is not null && rack.Id == deviceId)
                 return null;
-            Session.ParameterUsage.ForDevice(Session.DeviceTypeOf(trackId, deviceId), Session.PresetNameOf(trackId, deviceId), ref preset);
+            Session.ParameterUsage.ForDevice(Session.DeviceTypeOf(trackId, deviceId), Session.PresetNameOf(trackId, deviceId), out preset);
             return preset;
         }
         catch (ArgumentException)

@@ -357,7 +357,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         KeyCommands = new KeyCommands(settings);
         // Without a supplied catalog a fresh temporary file with a unique name is used, so
         // instances never share plug-in state.
-        Plugins = plugins ?? new PluginCatalog(Path.Combine(Path.GetTempPath(), $"alsafen-plugins-{Guid.NewGuid():N}.json"));
+        Plugins = plugins ?? new PluginCatalog(Path.Combine(Path.GetTempPath(), $"alsafen-plugins-{Guid.NewGuid():N}.json"), null);
         Session.InstalledPlugins = () => Plugins.Plugins;
         Commands = DawCommands.CreateRegistry(session, Plugins);
         Commands.Register(new CommandInfo(
@@ -413,7 +413,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return null;
         });
 
-        Master = new TrackViewModel(this);
+        Master = new TrackViewModel(this, 0, null);
         Editor = new ClipEditorViewModel(this);
         Waveforms = new WaveformCache(session.Samples);
         AudioEditor = new AudioClipEditorViewModel(this);

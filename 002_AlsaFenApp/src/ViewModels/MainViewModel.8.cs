@@ -160,7 +160,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 			}).ToArray()));
 		this.Commands.Register(new CommandInfo("cv.applyInterfacePreset", "Apply CV Interface Preset",
 			"Name and lay out the current audio device's channels as a DC-coupled interface (ES-8, ES-9…) and set the CV full scale. Returns the channel counts to enable in Preferences → Audio.",
-			[new("preset", CommandParamType.String, "Preset id (cv.interfacePresets).", required: true)],
+			[new("preset", CommandParamType.String, "Preset id (cv.interfacePresets).", Required: true)],
 			Result: "{ inputs, outputs, cvOutputs }") { AllowInScripts = false, Category = "Settings" },
 			a =>
 			{
@@ -191,7 +191,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 			});
 		this.Commands.Register(new CommandInfo("io.setAudioPair", "Set Channel Pair",
 			"Enable a channel pair of the current audio device as stereo and/or mono and name it.",
-			[new("direction", CommandParamType.String, "input or output.", required: true), new("pair", CommandParamType.Integer, "Pair index (0 = channels 1/2).", required: true),
+			[new("direction", CommandParamType.String, "input or output.", Required: true), new("pair", CommandParamType.Integer, "Pair index (0 = channels 1/2).", Required: true),
 			 new("stereo", CommandParamType.Boolean, "Stereo pair enabled."), new("monoA", CommandParamType.Boolean, "First channel as mono."), new("monoB", CommandParamType.Boolean, "Second channel as mono."),
 			 new("stereoName", CommandParamType.String, "Name of the stereo pair."), new("nameA", CommandParamType.String, "Name of the first channel."), new("nameB", CommandParamType.String, "Name of the second channel.")],
 			Result: "null") { AllowInScripts = false, Category = "Settings" },
@@ -218,7 +218,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 			});
 		this.Commands.Register(new CommandInfo("io.setMidiNames", "Name MIDI Port",
 			"Set the alias of a MIDI port and/or the name of one of its channels.",
-			[new("portId", CommandParamType.String, "MIDI port id.", required: true), new("alias", CommandParamType.String, "Port alias (empty: the device name)."),
+			[new("portId", CommandParamType.String, "MIDI port id.", Required: true), new("alias", CommandParamType.String, "Port alias (empty: the device name)."),
 			 new("channel", CommandParamType.Integer, "Channel 1..16 to name."), new("name", CommandParamType.String, "Channel name.")],
 			Result: "null") { AllowInScripts = false, Category = "Settings" },
 			a =>

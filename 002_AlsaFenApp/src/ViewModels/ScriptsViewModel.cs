@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.Core.Scripting;
+using AlsaFen.Core.Commands;
 using System.Text.Json.Nodes;
 namespace AlsaFen.App.ViewModels;
 /// <summary>

@@ -525,12 +525,12 @@ public sealed partial class TrackViewModel
         {
             _loudness = new LoudnessMeter(engine.SampleRate);
             _loudnessCursor = 0;
-            while (engine.ReadMasterLoudness(_loudnessBlocks, ref _loudnessCursor, ref overrun) == _loudnessBlocks.Length) { }
+            while (engine.ReadMasterLoudness(_loudnessBlocks, ref _loudnessCursor, out overrun) == _loudnessBlocks.Length) { }
             return;
         }
         int written;
         bool fed = false;
-        while ((written = engine.ReadMasterLoudness(_loudnessBlocks, ref _loudnessCursor, ref overrun)) > 0)
+        while ((written = engine.ReadMasterLoudness(_loudnessBlocks, ref _loudnessCursor, out overrun)) > 0)
         {
             for (int i = 0; i < written; ++i) _loudness.AddSubBlock(_loudnessBlocks[i]);
             fed = true;
