@@ -121,7 +121,7 @@ public sealed partial class MixSpaceView : Control
             {
                 // Record as one undo step, as a mouse drag does; it writes automation when
                 // transport is recording the motion or the placement is already automated.
-                _handGesture ??= _vm.BeginGesture(RecordMotion && TransportNow().Recording ||
+                _handGesture ??= _vm.BeginGesture(RecordMotion && _vm.Session.GetTransportState().Recording ||
                         _vm.Session.MixSpacePlaceAutomated(drag.Id)
                     ? "Automate Mix Space Place" : "Set Mix Space Position");
                 MovePlace(drag.Id, args, drag.From);

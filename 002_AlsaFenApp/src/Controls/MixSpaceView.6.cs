@@ -22,14 +22,22 @@ public sealed partial class MixSpaceView : Control
     private void OpenPlaceFields(ulong trackId, MixSpacePlacement place, Point at)
     {
         var inv = System.Globalization.CultureInfo.InvariantCulture;
+        // Each typed value moves the dot as one step (mixspace.setPosition), like a drag.
+        NumericField Field(string label, string key, string text, string unit, double low, double high) => new(
+            text, t => AlsaFen.Core.Model.NumericInput.Parse(t, unit),
+            value =>
+            {
+                using var gesture = _vm.BeginGesture("Set Mix Space Position");
+                Run("mixspace.setPosition", new System.Text.Json.Nodes.JsonObject { ["trackId"] = trackId, [key] = Math.Clamp(value, low, high) });
+            }, label);
         NumericEntry.Open(this, [
-            new NumericField("Azimuth", "azimuth",
+            Field("Azimuth", "azimuth",
                 place.Azimuth.ToString("0.#", inv) + "\u00B0", "\u00B0", -90, 90),
-            new NumericField("Distance", "distance",
+            Field("Distance", "distance",
                 place.Distance.ToString("0.##", inv), "m", 0.5, 40),
-            new NumericField("Height", "height",
+            Field("Height", "height",
                 place.Height.ToString("0.##", inv), "m", -2, 4),
-            new NumericField("Width", "width",
+            Field("Width", "width",
                 place.Width.ToString("0.##", inv), "\u00D7", 0, 2),
         ], null,
             new Rect(at - new Point(32, 10), new Size(64, 20)));

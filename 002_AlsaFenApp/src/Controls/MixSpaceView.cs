@@ -65,7 +65,7 @@ public sealed partial class MixSpaceView : Control
     private bool _boxSelects;
     public const double GuideDegrees = 2;
     public const double GuideShare = 0.05;
-    private (double?, double?) _guide;
+    private (double? Azimuth, double? Distance) _guide;
     private const double PinchReach = 70;
     private const double LateGrabSeconds = 0.5;
     private HashSet<ulong>? _hearing;
@@ -139,7 +139,7 @@ public sealed partial class MixSpaceView : Control
     private readonly Dictionary<ulong, double> _pulse = new();
     private List<Item> _items = new();
     private List<MixSpaceOverlap> _overlaps = new();
-    private List<(double, Point)> _keyDots = new();
+    private List<(double Beat, Point P)> _keyDots = new();
     private HandGestureState _hand = HandGestureState.None;
     private double _pinchSince = double.NaN;
     public bool ShowMasking { get; set; } = true;
