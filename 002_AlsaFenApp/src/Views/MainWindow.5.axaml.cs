@@ -290,7 +290,7 @@ public partial class MainWindow : Window
         // An arrangement clip dragged over the tracks opens the session view;
         // a session clip closes it.
         DragDrop.SetAllowDrop(ArrangementTracksGrid, true);
-        ArrangementTracksGrid.DragOver += (_, e) =>
+        ArrangementTracksGrid.AddHandler(DragDrop.DragOverEvent, (_, e) =>
         {
             // Each drag kind switches the view toward where its clip can land. Any other payload
             // returns unhandled, so the drop effect is left alone.
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
                 return;
             e.DragEffects = DragDropEffects.Copy;
             e.Handled = true;
-        };
+        });
 
         // Runs once here because the handlers above fire only on later changes. The saved hybrid
         // and lane settings would not show until the first toggle.

@@ -33,4 +33,20 @@ public partial class MainWindow
         TransitionFx.Kind.Downlifter or TransitionFx.Kind.ReverseSwell => 2,
         _ => 1,
     };
+
+    /// <summary>The interface text in the chosen language.</summary>
+    private static string Localize(string text) => Localization.T(text);
+
+    /// <summary>
+    /// A splitter sizes the grid column before it: the column starts at the stored width and each
+    /// finished drag stores the new one.
+    /// </summary>
+    private static void BindSplitterWidth(GridSplitter splitter, Func<double> get, Action<double> set)
+    {
+        if (splitter.Parent is not Grid grid || Grid.GetColumn(splitter) is not (> 0 and var column)
+            || column > grid.ColumnDefinitions.Count) return;
+        var sized = grid.ColumnDefinitions[column - 1];
+        if (get() is > 0 and var width) sized.Width = new GridLength(width);
+        splitter.DragCompleted += (_, _) => set(sized.ActualWidth);
+    }
 }
