@@ -173,12 +173,12 @@ namespace AlsaFen.App.Views
             void Add(string text, Action action, bool enabled = true) => menu.Items.Add(
                 new MenuItem { Header = text, Command = new RelayCommand(action), IsEnabled = enabled });
 
-            Add("Edit", () => OpenInsert(slot, SlotControl(slot.Children) ?? InsertsList));
+            Add("Edit", () => OpenInsert(slot, InsertsList.ContainerFromItem(slot) ?? InsertsList));
             // The label reflects the bypass state at the time the menu is built.
             Add(slot.Bypass ? "Activate" : "Bypass", slot.ToggleBypass);
             // Moves that are not possible stay listed but disabled.
-            Add("Move Up", slot.MoveUp, slot.CanMoveUp);
-            Add("Move Down", slot.MoveDown, slot.CanMoveDown);
+            Add("Move Up", () => slot.MoveTo(slot.Index - 1), slot.CanMoveUp);
+            Add("Move Down", () => slot.MoveTo(slot.Index + 1), slot.CanMoveDown);
 
             var replace = new MenuItem { Header = "Replace" };
             // Replace offers the same groups, and they insert straight into this slot.
