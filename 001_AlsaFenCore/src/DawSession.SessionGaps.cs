@@ -226,6 +226,87 @@ public sealed partial class DawSession
         }
     }
 
+    // ────────────── Inserts ──────────────
+
+    /// <summary>
+    /// Moves an insert to another slot of its channel, or moves or copies it, with all its
+    /// settings and automation, to another channel (track id 0: the master) at
+    /// <paramref name="index"/>. A rack goes as a whole (<see cref="TransferRack"/>). Returns the
+    /// device's id on the destination. One undo step.
+    /// </summary>
+    public ulong TransferDevice(ulong trackId, ulong deviceId, ulong toTrackId, int index, bool copy = false)
+    {
+        if (RacksOf(trackId).Any(r => r.Id == deviceId)) return TransferRack(trackId, deviceId, toTrackId, index, copy);
+        RequireInsert(deviceId);
+        if (trackId == toTrackId && !copy)
+        {
+            MoveDevice(trackId, deviceId, index);
+            return deviceId;
+        }
+        if (toTrackId != 0 && Project.FindTrack(toTrackId) is null)
+            throw new ArgumentException($"Unknown track id {toTrackId}.");
+        var target = DevicesOf(toTrackId);
+        if (index < 0 || index > target.Count) throw new ArgumentException("Insert position outside the chain.");
+        CapturePluginStates(t => t.Id == trackId || t.Id == toTrackId, trackId == 0 || toTrackId == 0);
+        var device = RequireDevice(trackId, deviceId);
+        if (DeviceTypes.FindBuiltIn(device.Type)?.Category == DeviceCategory.MidiEffect
+            && Project.FindTrack(toTrackId)?.Type != TrackType.Midi)
+            throw new ArgumentException("MIDI effects require a MIDI track.");
+        ulong newId = toTrackId == 0 ? Project.Master.NextDeviceId : Project.FindTrack(toTrackId)!.NextDeviceId;
+        // The copy leaves every rack behind: on the destination it is a plain insert.
+        var placed = device with { Id = newId, EngineRackId = 0, EngineChainId = 0, EngineMidiZone = null, InsertSlot = null };
+        var lanes = AutomationOf(trackId)
+            .Where(l => l.Target.Kind == AutomationKind.DeviceParam && l.Target.Id == deviceId)
+            .Select(l => l with { Target = l.Target with { Id = newId } })
+            .ToList();
+        using (BeginUndoGroup(copy ? "Copy Insert" : "Move Insert"))
+        {
+            UpdateDevices(toTrackId, ds => ds.Insert(Math.Min(index, ds.Count), placed), copy ? "Copy Insert" : "Move Insert", newId + 1);
+            foreach (var lane in lanes)
+                SetAutomationPoints(toTrackId, lane.Target, lane.Points, copy ? "Copy Insert" : "Move Insert");
+            if (!copy)
+            {
+                foreach (var lane in lanes)
+                    SetAutomationPoints(trackId, lane.Target with { Id = deviceId }, [], "Move Insert");
+                UpdateDevices(trackId, ds => ds.RemoveAll(d => d.Id == deviceId), "Move Insert");
+            }
+        }
+        return newId;
+    }
+
+    // ────────────── Edit passes ──────────────
+
+    /// <summary>
+    /// Drops the clip effects of session clips that are gone: an effect rendering a scene's clip
+    /// stays only while its track still has a clip in that scene. Same instance when nothing goes.
+    /// </summary>
+    private static Project PruneClipEffects(Project project)
+    {
+        var tracks = MapTracks(project.Tracks, t =>
+        {
+            if (t.ClipEffects.Count == 0) return t;
+            var kept = t.ClipEffects.RemoveAll(d => d.ClipScene != 0 && !t.SessionClips.ContainsKey(d.ClipScene));
+            return kept.Count == t.ClipEffects.Count ? t : t with { ClipEffects = kept };
+        });
+        return ReferenceEquals(tracks, project.Tracks) ? project : project with { Tracks = tracks };
+    }
+
+    /// <summary>The track without the audio clips (arranged or in session slots) that play one of the listed files.</summary>
+    private static TrackModel ForgetRecording(TrackModel track, IReadOnlySet<string> paths)
+    {
+        bool Plays(ClipModel clip) => clip is AudioClipModel { FilePath: { Length: > 0 } file } && paths.Contains(Path.GetFullPath(file));
+        var clips = track.Clips.RemoveAll(Plays);
+        var slots = track.SessionClips.Where(kv => !Plays(kv.Value.Clip)).ToImmutableDictionary();
+        return clips.Count == track.Clips.Count && slots.Count == track.SessionClips.Count
+            ? track
+            : track with { Clips = clips, SessionClips = slots };
+    }
+
+    // ────────────── KeyStep clock ──────────────
+
+    /// <summary>The MIDI real-time status bytes the KeyStep link follows: clock, start, continue and stop.</summary>
+    private const byte MidiClockStatus = 0xF8, MidiStartStatus = 0xFA, MidiContinueStatus = 0xFB, MidiStopStatus = 0xFC;
+
     // ────────────── Reports ──────────────
 
     /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
@@ -302,6 +383,72 @@ public sealed partial class DawSession
 
         /// <summary>The clip's next note id after a block ending before <paramref name="next"/>.</summary>
         public static int New(ulong next) => checked((int)next);
+    }
+
+    // ────────────── Render versions ──────────────
+
+    /// <summary>
+    /// A render job for one delivery version: the tracks muted now stay muted, the listed ones are
+    /// muted too, and the given tracks move by the given dB.
+    /// </summary>
+    private static RenderJob DeliverableJob(string name, IEnumerable<ulong> mutedNow, IEnumerable<ulong>? mute,
+        IReadOnlyDictionary<ulong, double>? gains)
+    {
+        var muted = mutedNow.Concat(mute ?? []).Distinct().ToImmutableList();
+        return new RenderJob(name)
+        {
+            Muted = muted.Count > 0 ? muted : null,
+            Gains = gains is { Count: > 0 } ? gains.ToImmutableDictionary() : null,
+        };
+    }
+
+    /// <summary>The project with these jobs in its render queue, each replacing a queued job of the same name.</summary>
+    private static Project WithRenderJobs(Project project, IReadOnlyCollection<RenderJob> jobs)
+    {
+        var names = jobs.Select(j => j.Name).ToHashSet(StringComparer.Ordinal);
+        return project with { RenderQueue = project.RenderQueue.RemoveAll(j => names.Contains(j.Name)).AddRange(jobs) };
+    }
+
+    // ────────────── Mix Space keys ──────────────
+
+    /// <summary>A key holding the track's place at a beat, with the width set where one is given.</summary>
+    private MixSpaceKeyframe SectionKeyframe(ulong trackId, double beat, double? width) => KeyframeAt(beat, width, trackId);
+
+    /// <summary>A key moving the track's place at a beat back by a distance factor (1 keeps it), eased.</summary>
+    private MixSpaceKeyframe MakeWayKeyframe(ulong trackId, double beat, double factor)
+    {
+        var place = MixSpacePlacementAt(trackId, beat);
+        return new MixSpaceKeyframe(beat, place.Azimuth, Math.Clamp(Math.Round(place.Distance * factor, 3), 0.5, 40),
+            place.Height, place.Width, "smooth");
+    }
+
+    /// <summary>A linked partner's key: the same key mirrored across the centre (azimuth negated).</summary>
+    private static MixSpaceKeyframe MirroredKeyframe(MixSpaceKeyframe key) => key with { Azimuth = -key.Azimuth };
+
+    /// <summary>Whether a stem is one the analysis gave the Vocal role.</summary>
+    private static bool IsVocalStem(AutoMixAnalysis analysis, AutoMixStem stem) =>
+        analysis.Roles.TryGetValue(stem.TrackId, out var role) && role == AutoMixRole.Vocal;
+
+    /// <summary>Whether the vocal sings at a point: within <see cref="SingingBelowPeakDb"/> of its peak.</summary>
+    private static bool IsVocalPhrase((double Time, double Lufs) point, double peak) => point.Lufs >= peak - SingingBelowPeakDb;
+
+    /// <summary>
+    /// Whether a stem steps back for the vocal: another heard track with a space of its own, not
+    /// pinned, not kick or bass, and with at least 30 % of its sound in the vocal's middle bands.
+    /// </summary>
+    private bool MakesWayFor(AutoMixAnalysis analysis, AutoMixStem vocal, AutoMixStem stem) =>
+        stem.TrackId != vocal.TrackId
+        && !stem.Features.IsSilent
+        && MixSpaceDevice(stem.TrackId) is not null
+        && !IsSpacePinned(stem.TrackId)
+        && analysis.Roles.GetValueOrDefault(stem.TrackId) is not (AutoMixRole.Kick or AutoMixRole.Bass)
+        && stem.Features.BandShares.Skip(2).Take(3).Sum() >= 0.3;
+
+    /// <summary>Rack membership rules.</summary>
+    private static class DeviceRack
+    {
+        /// <summary>Whether a device is an instrument plug-in (a plug-in carrying the instrument it was grouped from).</summary>
+        public static bool IsInstrumentPlugin(DeviceModel? device) => device is { IsPlugin: true, Source: not null };
     }
 
     // ────────────── Closure scopes (fields their members read) ──────────────
