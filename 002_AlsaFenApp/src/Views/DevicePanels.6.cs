@@ -74,7 +74,7 @@ public static partial class DevicePanels
         // The cast assumes Tabs returns a StackPanel; any other container throws
         // InvalidCastException here.
         var laneTabs = (Avalonia.Controls.StackPanel)b.Tabs(new[] { "Vol", "Filt", "Pan", "Wid", "Time" }, () => lane,
-            v => { lane = v; editor.Refresh(); UpdateLaneControls(); }, tabWidth: 31);
+            v => { lane = v; editor.Refresh(); UpdateLaneControls(); }, width: 31);
         var shapes = new Button { Classes = { "liveChooser" }, Width = 64, HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Left, Name = "ShaperShapes" };
         Icons.SetText(shapes, IconKind.ChevronDown, "Shapes", labelRight: true);
         Hint.SetText(shapes, "Shape library: load a factory shape into this lane (Kick Duck, Pump, gates…) or, in Steps, a trance-gate pattern.");

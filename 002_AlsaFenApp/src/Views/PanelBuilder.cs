@@ -52,6 +52,9 @@ public sealed class PanelBuilder
     /// <summary>The device being shown, for panel code that needs it directly.</summary>
     public DeviceBoxViewModel Device => _box;
     public double Value(string id, double fallback = 0) => _box.Param(id)?.Value ?? fallback;
+    /// <summary>The usual space between the controls of a row.</summary>
+    public const double Gap = 4;
+
     public static StackPanel H(double spacing, params Control[] items)
     {
         StackPanel panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = spacing };
