@@ -289,10 +289,10 @@ public sealed class CollaborationWindow : Window
         var status = svc.Status(_vm.Session);
         _state.Text = collab.Status switch
         {
-            CollabStatus.Joined => collab.IsHost ? "Shared — you are the owner."
+            CollabStatus.Live => collab.IsHost ? "Shared — you are the owner."
                 : $"Connected — you are {(collab.LocalRole == CollabRole.Viewer ? "a viewer" : "an editor")}.",
             CollabStatus.Connecting => "Connecting to the owner…",
-            CollabStatus.Catchup => "Receiving the project…",
+            CollabStatus.Syncing => "Receiving the project…",
             CollabStatus.Offline => $"Offline — {collab.PendingCount} change(s) wait for the connection.",
             _ => "The session has ended.",
         };
@@ -320,8 +320,8 @@ public sealed class CollaborationWindow : Window
         string link = p.IsLocal ? "you"
             : p.Link switch
             {
-                CollabLinkState.Peer => "direct P2P",
-                CollabLinkState.HostedByServer => "via relay",
+                CollabLinkState.DirectP2p => "direct P2P",
+                CollabLinkState.TurnRelay => "via relay",
                 CollabLinkState.Connecting => "connecting",
                 CollabLinkState.Failed => "connection failed",
                 _ => "offline",

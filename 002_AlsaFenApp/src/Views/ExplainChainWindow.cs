@@ -291,7 +291,7 @@ public sealed class ExplainChainWindow : Window
         var row = new DockPanel { Name = name, Tag = tag };
         // Fix and Listen are offered only for cards in the Changed or Unchanged state; cards in
         // other states get text and a bar only.
-        if (device is { State: ExplainCardState.Changed or ExplainCardState.Unchanged } card)
+        if (device is { State: ExplainCardState.Changes or ExplainCardState.NoChange } card)
         {
             // The target id is captured when the row is built, so the button handlers act on the
             // chain that the row shows.

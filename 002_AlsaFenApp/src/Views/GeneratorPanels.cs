@@ -52,7 +52,7 @@ public static class GeneratorPanels
             var style = candidate;
             var button = new Button
             {
-                Content = style == DrumStyle.HipHop ? "Hip-Hop" : style == DrumStyle.Psy ? "Psy" : style.ToString(),
+                Content = style == DrumStyle.HipHop ? "Hip-Hop" : style == DrumStyle.Psytrance ? "Psy" : style.ToString(),
                 Classes = { "liveTab" },
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 Margin = new Thickness(0, 0, 1, 1),
@@ -172,7 +172,7 @@ public static class GeneratorPanels
             var style = candidate;
             var button = new Button
             {
-                Content = style == MelodyStyle.RnB ? "R&B" : style == MelodyStyle.Classic ? "Classic" : style.ToString(),
+                Content = style == MelodyStyle.RnB ? "R&B" : style == MelodyStyle.Classical ? "Classic" : style.ToString(),
                 Classes = { "liveTab" },
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 Margin = new Thickness(0, 0, 1, 1),

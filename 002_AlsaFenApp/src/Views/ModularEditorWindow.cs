@@ -1887,8 +1887,8 @@ public sealed class ModularEditorWindow : Window
                 var signal = owner._patch.Find(cable.From) is { } source
                     ? ModularCatalog.Signal(source.Type, cable.Output) : ModularSignal.Audio;
                 var selected = owner._selectedCable is { } sel && Same(sel, cable);
-                var tint = signal == ModularSignal.Modulation ? modulation
-                    : signal == ModularSignal.Trigger ? audio : idle;
+                var tint = signal == ModularSignal.Control ? modulation
+                    : signal == ModularSignal.Gate ? audio : idle;
                 if (selected)
                     Draw(context, from, to, new Pen(highlight, 5) { LineCap = PenLineCap.Round });
                 Draw(context, from, to, new Pen(tint, selected ? 3 : 2) { LineCap = PenLineCap.Round });
