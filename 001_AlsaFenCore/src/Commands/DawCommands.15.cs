@@ -521,12 +521,17 @@ public static partial class DawCommands {
 							? Math.Round(comparison.Correlation, 2)
 							: null,
 						["sections"] = new JsonArray([
-							.. comparison.Sections.Select(s2 => (JsonNode)new JsonObject {
-								["name"] = s2.Name,
-								["oursLu"] = Math.Round(s2.OursLu, 1),
-								["referenceLu"] = double.IsFinite(s2.ReferenceLu)
-									? Math.Round(s2.ReferenceLu, 1)
-									: null,
+							.. comparison.Sections.Select((s2, i) => {
+								// The sections come in the analysis's order; ours is the section
+								// against the Master, the reference's is ours less the delta.
+								double oursLu = analysis.Sections[i].Lufs - analysis.Master.IntegratedLufs;
+								return (JsonNode)new JsonObject {
+									["name"] = s2.Name,
+									["oursLu"] = Math.Round(oursLu, 1),
+									["referenceLu"] = double.IsFinite(oursLu - s2.Delta)
+										? Math.Round(oursLu - s2.Delta, 1)
+										: null,
+								};
 							}),
 						]),
 						["notes"] = new JsonArray([.. comparison.Notes.Select(n => (JsonNode)n)]),
