@@ -104,15 +104,15 @@ public partial class MainWindow : Window
     {
         ApplyTransportPosition(vm);
         vm.ModularEditorRequested += (trackId, instrumentId) =>
-            ModularEditorWindow.Present(MidiOverlay!, vm.Session, vm, trackId, instrumentId, HostWindow);
+            ModularEditorWindow.ShowFor(HostWindow, vm, trackId, instrumentId);
         vm.NotesWindowRequested += performerId =>
-            NotesWindow.Present(vm, MidiOverlay!, performerId, HostWindow);
+            NotesWindow.ShowFor(HostWindow, vm, performerId);
         vm.RoomCorrectionEditorRequested += (trackId, deviceId) =>
-            RoomCorrectionWindow.Present(MidiOverlay!, vm.Session, vm, trackId, deviceId, HostWindow);
+            RoomCorrectionWindow.ShowFor(HostWindow, vm, trackId, deviceId);
         vm.ClipLevelsMatched += clip => Controls.AudioClipParams.Restore(vm.Session, clip);
         vm.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(MainViewModel.Mapping)) RefreshMidiOverlay();
+            if (e.PropertyName == nameof(MainViewModel.MidiMapMode)) RefreshMidiOverlay();
         };
 
         void ApplyLayout()
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         // The Browser panel can close its side list itself; the layout follows.
         vm.Browser.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(vm.Browser.ShowListPanel)) ApplyLayout();
+            if (e.PropertyName == nameof(vm.Browser.ShowPictures)) ApplyLayout();
         };
 
         // Layout changes also refit the floating mixer.
@@ -140,12 +140,12 @@ public partial class MainWindow : Window
         {
             if (e.PropertyName == nameof(vm.ShowBrowser) ||
                 e.PropertyName == nameof(vm.ShowMixer) ||
-                e.PropertyName == nameof(vm.SelectedTrackId) ||
+                e.PropertyName == nameof(vm.SelectedTrack) ||
                 e.PropertyName == nameof(vm.ExpandedDevice))
             {
                 ApplyLayoutAndMixerFit();
             }
-            if (e.PropertyName == nameof(vm.ShowMaster) || e.PropertyName == nameof(vm.ShowTrackNo))
+            if (e.PropertyName == nameof(vm.ShowMasterZone) || e.PropertyName == nameof(vm.ShowTrackCpu))
             {
                 FitMixerPanel(vm);
             }
@@ -232,8 +232,8 @@ public partial class MainWindow : Window
         FitMixerPanel(vm);
 
         // The zone buttons open the clip editor.
-        LeftZoneButton.Click += (_, _) => vm.DisplayClipEditor = true;
-        RightZoneButton.Click += (_, _) => vm.DisplayClipEditor = true;
+        LeftZoneButton.Click += (_, _) => vm.OpenClipEditor();
+        RightZoneButton.Click += (_, _) => vm.OpenClipEditor();
 
         // A device box's editor request opens its plug-in window.
         vm.Device.EditorRequested += (_, device) => OpenPluginEditor(vm, device);
@@ -525,6 +525,7 @@ public partial class MainWindow : Window
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);
+        OpenLayout();
 
         if (ViewModel is null)
         {
