@@ -17,7 +17,7 @@ public sealed partial class DawSession : IDisposable
     async Task RenderAutoMixOutputsAsync(Project project, IReadOnlyList<RenderOutput> outputs,
         AudioExportOptions options, IProgress<double>? progress, CancellationToken cancel)
     {
-        var parts = _autoMixParts;
+        var parts = AutoMixParts;
         // With no split, or a single part, the whole project renders straight to the requested
         // outputs.
         if (parts is not { Count: > 1 }) { await AudioExport.RenderOutputsAsync(project, outputs, options, StemTap.PostFader, progress, cancel, AudioExportIsolation); return; }
@@ -28,7 +28,7 @@ public sealed partial class DawSession : IDisposable
             {
                 // Each part renders into its own temporary files; OpenIn is cleared so no piece is
                 // opened once written, only the joined result.
-                var piece = outputs.Select(o => o with { Path = Path.GetTempFileName(), OpenIn = null }).ToList();
+                var piece = outputs.Select(o => o with { Path = Path.GetTempFileName() }).ToList();
                 pieces.Add(piece);
                 // Progress of part i is mapped into its slice of the whole: with 4 parts, part 2
                 // reports 0.5 to 0.75.
@@ -43,7 +43,7 @@ public sealed partial class DawSession : IDisposable
             await Task.Run(() =>
             {
                 foreach (var merged in outputs)
-                    SpliceWavs([.. pieces.Select(piece => piece.Single(o => o.Suffix == merged.Suffix).Path)], merged.Path);
+                    SpliceWavs([.. pieces.Select(piece => piece.Single(o => o.TrackId == merged.TrackId).Path)], merged.Path);
             }, cancel);
         }
         finally
@@ -84,7 +84,7 @@ public sealed partial class DawSession : IDisposable
         {
             // Each piece is copied only up to the frame count its own header claims, so any
             // trailing chunks after the data are left out.
-            var remaining = MixAnalysis.ReadHeader(stream).Length * 8;
+            var remaining = MixAnalysis.ReadHeader(stream).Frames * 8;
             while (remaining > 0)
             {
                 var read = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining));
@@ -130,7 +130,7 @@ public sealed partial class DawSession : IDisposable
         if (!MixSpaceMonoCheck) return project;
         // The mono view is reused while the same project instance is played, so the device is not
         // appended again on every sync.
-        if (_monoView is { Source: var source, Played: var played } && ReferenceEquals(source, project))
+        if (_monoView is { Exact: var source, Shown: var played } && ReferenceEquals(source, project))
             return played;
         var mono = new DeviceModel(MonoCheckDeviceId, "utility", "Mono Check") { Params = ImmutableDictionary<string, double>.Empty.Add("mono", 1) };
         var view = project with { Master = project.Master with { Devices = project.Master.Devices.Add(mono) } };
@@ -207,7 +207,7 @@ public sealed partial class DawSession : IDisposable
         var frames = f.BandFrames.Length == 0 ? 0 : f.BandFrames.Min(b => b.Length);
         if (frames == 0) throw new ArgumentException("Nothing heard of this track.");
         var toBeat = AutoMixSecondsToBeat(listening);
-        var rms = Enumerable.Range(0, frames).Select(k => f.RmsAt(k)).ToArray();
+        var rms = Enumerable.Range(0, frames).Select(k => RmsAt(f, k)).ToArray();
         // Frames are timed in seconds and the placement lane runs on beats: each audible frame's
         // loudness is gathered into the whole beat it falls in.
         var seconds = new SortedDictionary<int, List<double>>();
@@ -306,7 +306,7 @@ public sealed partial class DawSession : IDisposable
                 var file = x.First.Files.FirstOrDefault(File.Exists);
                 var analysis = file is null ? null : MixAnalysis.FromWav(file, cancel);
                 // A job that is not normalized is measured against -1 dB.
-                var ceiling = x.Second.Normalize != DeliveryNormalize.Off ? x.Second.Ceiling : -1;
+                var ceiling = x.Second.Normalize != AudioNormalization.None ? x.Second.Ceiling : -1;
                 var peak = analysis?.TruePeakDb ?? double.NaN;
                 return new DeliveryCheck(x.Second.Name, analysis?.IntegratedLufs ?? double.NaN, peak, analysis?.Seconds ?? 0, ceiling,
                     double.IsFinite(peak) && peak > ceiling + 0.05);

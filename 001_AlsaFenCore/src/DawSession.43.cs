@@ -166,7 +166,7 @@ public sealed partial class DawSession : IDisposable
     private static MixLockPart PartOf(AutoMixAction action) => action switch
     {
         AutoMixSetFader or AutoMixOffsetVolume or AutoMixSectionVolume => MixLockPart.Fader,
-        AutoMixSetAutomation { Target: AutomationTarget.Volume } => MixLockPart.Fader,
+        AutoMixSetAutomation { Target.Kind: AutomationKind.Volume } => MixLockPart.Fader,
         AutoMixSetPlace or AutoMixSectionWidth => MixLockPart.Place,
         AutoMixAddDevice or AutoMixSetDeviceParam or AutoMixRemoveDevice or AutoMixMoveDevice
             or AutoMixInputTrim or AutoMixGlue => MixLockPart.Devices,

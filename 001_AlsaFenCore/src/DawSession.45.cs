@@ -155,7 +155,7 @@ public sealed partial class DawSession : IDisposable
         keyframes.Add(Az(end + 1, hold: false));
 
         using (BeginUndoGroup(SeparateMotionLabel))
-            return AutomateMixSpacePlace(trackId, keyframes, holdCentre: false, heldUntil: Math.Max(0, keyframes[0].Beat - TransitionBeatTolerance));
+            return AutomateMixSpacePlace(trackId, keyframes, replace: false, clearFrom: Math.Max(0, keyframes[0].Beat - TransitionBeatTolerance));
     }
 
     /// <summary>Which tracks are soloed in the mix space, or null when none are (or the solo
@@ -362,7 +362,7 @@ public sealed partial class DawSession : IDisposable
                 var planned = new List<MixSpaceKeyframe>();
                 // Reordered by beat, because moved keyframes may no longer be in list order.
                 planned.AddRange(keys.OrderBy(k => k.Beat));
-                AutomateMixSpacePlace(group.Key, planned, holdCentre: true);
+                AutomateMixSpacePlace(group.Key, planned, replace: true);
             }
         }
         return jumps.Count;
@@ -445,9 +445,9 @@ public sealed partial class DawSession : IDisposable
             SetMixSpacePosition(b, placeA.Azimuth, placeA.Distance, placeA.Height, placeA.Width);
             // Paths cross over. A track whose partner had no path loses its own, so neither keeps
             // stale motion.
-            if (keysB.Count > 0) AutomateMixSpacePlace(a, keysB, holdCentre: true);
+            if (keysB.Count > 0) AutomateMixSpacePlace(a, keysB, replace: true);
             else if (keysA.Count > 0) ClearMixSpaceMotion(a);
-            if (keysA.Count > 0) AutomateMixSpacePlace(b, keysA, holdCentre: true);
+            if (keysA.Count > 0) AutomateMixSpacePlace(b, keysA, replace: true);
             else if (keysB.Count > 0) ClearMixSpaceMotion(b);
         }
     }

@@ -139,10 +139,10 @@ public sealed partial class DawSession : IDisposable
                 var automation = clip.Automation.RemoveAll(l => l.Target.Kind switch
                 {
                     AutomationKind.DeviceParam => track.Devices.All(d => d.Id != l.Target.Id),
-                    AutomationKind.Send => project.Mixer.Sends.All(s => s.Id != l.Target.Id),
+                    AutomationKind.Send => !project.Tracks.Any(t => t.IsReturn && t.Id == l.Target.Id),
                     _ => false
                 });
-                var sends = clip.SendsDb.RemoveRange(clip.SendsDb.Keys.Where(id => project.Mixer.Sends.All(s => s.Id != id)));
+                var sends = clip.SendsDb.RemoveRange(clip.SendsDb.Keys.Where(id => !project.Tracks.Any(t => t.IsReturn && t.Id == id)));
                 if (automation != clip.Automation || sends != clip.SendsDb)
                     clips = clips.SetItem(id, clip with { Automation = automation, SendsDb = sends });
             }
@@ -242,10 +242,10 @@ public sealed partial class DawSession : IDisposable
     public static IReadOnlyList<SidechainDesc> SidechainsOf(Project project)
     {
         var list = new List<SidechainDesc>();
-        foreach (var track in project.Tracks.Where(t => !t.Bus))
+        foreach (var track in project.Tracks)
         {
             if (track.Instrument is { Sidechain: { } instrument } && DeviceTypes.AcceptsSidechain(track.Instrument.Type))
-                list.Add(new SidechainDesc(track.Id, 0, instrument.SourceTrackId, instrument.Point, (float)Math.Pow(10, instrument.GainDb / 20)));
+                list.Add(new SidechainDesc(track.Id, 0, instrument.SourceTrackId, (SidechainTap)instrument.Point, (float)Math.Pow(10, instrument.GainDb / 20)));
             add(track.Id, track.Devices);
         }
         add(0, project.Master.Devices);
@@ -254,7 +254,7 @@ public sealed partial class DawSession : IDisposable
         {
             foreach (var device in devices)
                 if (device.Sidechain is { } sidechain && DeviceTypes.AcceptsSidechain(device.Type))
-                    list.Add(new SidechainDesc(owner, device.Id, sidechain.SourceTrackId, sidechain.Point, (float)Math.Pow(10, sidechain.GainDb / 20)));
+                    list.Add(new SidechainDesc(owner, device.Id, sidechain.SourceTrackId, (SidechainTap)sidechain.Point, (float)Math.Pow(10, sidechain.GainDb / 20)));
         }
     }
     private void SyncSidechains()

@@ -63,7 +63,7 @@ public sealed partial class DawSession : IDisposable
                 if (!audio.Reverse) { (fromSource, toSource) = (Math.Min(sourceA, sourceB), Math.Max(sourceA, sourceB)); }
                 else { fromSource = audio.SourceStart; toSource = audio.SourceStart + audio.Length * spb; }
                 candidates = Transients.Detect(Samples.Engine, transientsId, info, fromSource, toSource, options.Sensitivity)
-                    .Select(s => audio.TimeAtSource(s, Project.Tempo));
+                    .Select(s => TimeAtSource(audio, s, Project.Tempo));
                 break;
         }
         var points = new List<double>();
@@ -317,6 +317,8 @@ public sealed partial class DawSession : IDisposable
         var spb = audio.SecondsPerBeat(Project.Tempo);
         // The region is the clip's start and end over the sample's duration, clamped to 0..1; the
         // end is kept at least 1e-6 past the start so the region is never empty.
+        // The source second a timeline beat of the clip plays, never before the file's start.
+        double NonZero(double beat) => Math.Max(0, audio.SourceSeconds(beat - audio.Start, Project.Tempo));
         var regionStart = Math.Clamp(NonZero(audio.Start) / info.Duration, 0, 1);
         var regionEnd = Math.Clamp(NonZero(audio.End) / info.Duration, regionStart + 1e-6, 1);
 

@@ -136,7 +136,7 @@ public sealed partial class DawSession
         keyframes.Add(SectionKeyframe(trackId, start, width));
         keyframes.Add(SectionKeyframe(trackId, end - throughMs, width));
         keyframes.Add(SectionKeyframe(trackId, end, null));
-        AutomateMixSpacePlace(trackId, keyframes, locked: false);
+        AutomateMixSpacePlace(trackId, keyframes, replace: false);
     }
 
     // ---------- Auto mix ----------
@@ -279,7 +279,7 @@ public sealed partial class DawSession
         keyframes.Add(moved);
         using var _ = BeginUndoGroup(EditKeyframeLabel);
         // The edited motion is written locked.
-        return AutomateMixSpacePlace(trackId, [.. keyframes.OrderBy(k => k.Beat)], locked: true);
+        return AutomateMixSpacePlace(trackId, [.. keyframes.OrderBy(k => k.Beat)], replace: true);
     }
 
     /// <summary>
@@ -294,7 +294,7 @@ public sealed partial class DawSession
             throw new ArgumentException($"No keyframe at beat {beat}.");
         using var _ = BeginUndoGroup(DeleteKeyframeLabel);
         // What is left is in the order it was stored; it is not sorted again here.
-        if (keyframes.Count > 0) return AutomateMixSpacePlace(trackId, keyframes, locked: true);
+        if (keyframes.Count > 0) return AutomateMixSpacePlace(trackId, keyframes, replace: true);
         ClearMixSpaceMotion(trackId);
         return [];
     }

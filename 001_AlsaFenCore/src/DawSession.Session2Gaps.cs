@@ -121,6 +121,40 @@ public sealed partial class DawSession
         }
     }
 
+    // ────────────── Auto Mix listening ──────────────
+
+    /// <summary>
+    /// A stem's power in one frame, linear: its band levels (whole dB, -100 the floor) summed as
+    /// power; 0 when every band is at the floor.
+    /// </summary>
+    private static double RmsAt(StemFeatures features, int frame)
+    {
+        double power = 0;
+        foreach (var band in features.BandFrames)
+            if (frame < band.Length && band[frame] > -100)
+                power += Math.Pow(10, band[frame] / 10.0);
+        return power;
+    }
+
+    // ────────────── Audio clips ──────────────
+
+    /// <summary>
+    /// The timeline beat at which a clip plays a second of its source: the inverse of
+    /// <see cref="AudioClipModel.SourceSeconds"/>, found by bisection over the clip (that map runs
+    /// one way, forwards or, reversed, backwards), so warp, repitch and reverse all count.
+    /// </summary>
+    private static double TimeAtSource(AudioClipModel clip, double seconds, double tempo)
+    {
+        double lo = 0, hi = clip.Length;
+        bool rising = clip.SourceSeconds(hi, tempo) >= clip.SourceSeconds(lo, tempo);
+        for (int i = 0; i < 60 && hi - lo > 1e-9; i++)
+        {
+            double mid = (lo + hi) / 2;
+            if (clip.SourceSeconds(mid, tempo) < seconds == rising) lo = mid; else hi = mid;
+        }
+        return clip.Start + (lo + hi) / 2;
+    }
+
     // ────────────── Closure scopes (members their users read) ──────────────
 
     private sealed partial class vm
