@@ -28,6 +28,14 @@ public sealed partial class DawSession
                 : "The range runs from a beat ≥ 0 to a later beat.");
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         Interlocked.Exchange(ref _offlineAnalysisCancel, cancel)?.Cancel();
+        IsAnalysisRunning = true;
+        AnalysisProgress = 0;
+        var report = new Progress<double>(v =>
+        {
+            // The session's progress is written only while an analysis runs; the caller's sink is always told.
+            if (IsAnalysisRunning) AnalysisProgress = v;
+            progress?.Report(v);
+        });
         try
         {
             var project = ForAutoMixRender(Project);
@@ -38,7 +46,8 @@ public sealed partial class DawSession
             // Beats to frames from the start of the range, along the tempo map.
             double SecondsAt(double beat) => project.TempoMap.SecondsAt(beat, project.Tempo) - project.TempoMap.SecondsAt(from, project.Tempo);
             long FrameAt(double beat) => (long)Math.Round(SecondsAt(beat) * rate);
-            double Fraction(double beat) => (beat - from) / (to - from);
+            double totalSeconds = SecondsAt(to);
+            double Fraction(double beat) => totalSeconds > 0 ? SecondsAt(Math.Clamp(beat, from, to)) / totalSeconds : 0;
 
             var sections = options.Sections ? AnalysisSections(project, from, to) : [];
             var bars = new List<(double Start, double End)>();
@@ -51,7 +60,7 @@ public sealed partial class DawSession
             var listener = new OfflineSegments(rate,
                 [.. sections.Select(x => (FrameAt(x.Start), FrameAt(x.End))), .. bars.Select(x => (FrameAt(x.Start), FrameAt(x.End)))]);
 
-            var (mix, stems) = await RenderAutoMixAsync(project, ids, progress ?? new Progress<double>(), 0, 1, cancel.Token,
+            var (mix, stems) = await RenderAutoMixAsync(project, ids, report, 0, 1, cancel.Token,
                 from, to, tailSeconds: 0, master: listener);
 
             var energy = options.Sections ? SectionEnergy().ToDictionary(e => e.MarkerId, e => e.Energy) : [];
@@ -81,13 +90,17 @@ public sealed partial class DawSession
             return new OfflineAnalysis(from, to, mix.Seconds, rate, mix,
                 listener.Whole.MaxMomentary, listener.Whole.MaxShortTerm,
                 [.. stems.Select(s => new AnalysisTrack(s.TrackId, s.Name ?? project.FindTrack(s.TrackId)?.Name ?? "", s.Audio, s.Features))],
-                skipped,
-                options.Conflicts ? AutoMixConflicts.Find(stems, AutoMixPlaceOf, _ => double.NaN) : [],
+                [.. skipped.Where(k => options.TrackIds is null || options.TrackIds.Contains(k.TrackId))],
+                options.Conflicts ? AutoMixConflicts.Find(stems, AutoMixPlaceOf, id => stems.First(s => s.TrackId == id).LevelLufs) : [],
                 sectionSegments, barSegments, notes);
         }
         finally
         {
-            Interlocked.CompareExchange(ref _offlineAnalysisCancel, null, cancel);
+            if (Interlocked.CompareExchange(ref _offlineAnalysisCancel, null, cancel) == cancel)
+            {
+                IsAnalysisRunning = false;
+                AnalysisProgress = null;
+            }
         }
     }
 

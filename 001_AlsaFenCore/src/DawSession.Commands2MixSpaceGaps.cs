@@ -199,44 +199,6 @@ public sealed partial class DawSession
         }
     }
 
-    /// <summary>Finds places where the placed tracks mask each other least, moving them as little
-    /// as that allows (pinned tracks and those held to the middle stay); with apply, one Undo
-    /// step. Before and after count the masking pairs.</summary>
-    public (int Before, int After, IReadOnlyList<MixSpaceUntangled> Moved) UntangleMixSpace(bool apply = true)
-    {
-        var (start, overlaps) = MixSpaceAnalysis();
-        int before = overlaps.Count;
-        var objects = start.ToList();
-        bool Movable(ulong id) => !IsSpacePinned(id) && !(MixSpaceRoleOf(id) is { } role && MixSpaceCentreRoles.Contains(role));
-        // A few passes: each moves the farther track of every masking pair to a free spot.
-        for (int pass = 0; pass < 4; pass++)
-        {
-            var current = MixSpaceMasking.Find(objects, null).ToList();
-            if (current.Count == 0) break;
-            bool changed = false;
-            foreach (var o in current)
-            {
-                var a = objects.First(x => x.TrackId == o.A);
-                var b = objects.First(x => x.TrackId == o.B);
-                var mover = new[] { a, b }.Where(x => Movable(x.TrackId)).OrderByDescending(x => x.Distance).FirstOrDefault();
-                if (mover is null || MixSpaceMasking.FreeSpot(mover, objects, 40, null) is not { } spot) continue;
-                objects[objects.IndexOf(mover)] = mover with { Azimuth = spot.Azimuth, Distance = spot.Distance };
-                changed = true;
-            }
-            if (!changed) break;
-        }
-        int after = MixSpaceMasking.Find(objects, null).Count();
-        var moved = objects.Zip(start)
-            .Where(x => x.First.Azimuth != x.Second.Azimuth || x.First.Distance != x.Second.Distance)
-            .Select(x => new MixSpaceUntangled(x.First.TrackId, x.First.Name, x.Second.Azimuth, x.First.Azimuth, x.Second.Distance, x.First.Distance))
-            .ToList();
-        if (apply && moved.Count > 0)
-            using (BeginUndoGroup("Untangle Mix Space"))
-                foreach (var m in moved)
-                    SetMixSpacePosition(m.TrackId, m.ToAzimuth, m.ToDistance);
-        return (before, after, moved);
-    }
-
     /// <summary>Spreads doubled parts (two placed tracks of one role, not held to the middle, whose
     /// bands the last listening heard within 3 dB of each other) to both sides at the same distance
     /// and height. One Undo step.</summary>

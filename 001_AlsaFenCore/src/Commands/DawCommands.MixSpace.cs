@@ -1321,7 +1321,9 @@ public static partial class DawCommands
                         // The band index is used directly as an index into
                         // MixSpaceLayout.BandNames, so overlaps report a band name, not a number.
                         // Scores are rounded to three places.
-                        ["a"] = o.A, ["b"] = o.B, ["band"] = MixSpaceLayout.BandNames[o.Band], ["score"] = Math.Round(o.Score, 3),
+                        ["a"] = o.A, ["b"] = o.B, ["band"] = MixSpaceLayout.BandNames[o.Band],
+                        ["score"] = Math.Round(MixSpaceMasking.BandConflict(
+                            objects.First(x => x.TrackId == o.A).Bands[o.Band], objects.First(x => x.TrackId == o.B).Bands[o.Band]), 3),
                     }).ToArray()),
                 };
             });
