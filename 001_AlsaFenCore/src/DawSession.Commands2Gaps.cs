@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
 using AlsaFen.Core.Model;
-using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
-using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 
 namespace AlsaFen.Core;
 
@@ -17,9 +15,11 @@ public sealed partial class DawSession
     {
         if (string.IsNullOrWhiteSpace(folder)) throw new ArgumentException("Choose a folder to export into.");
         folder = Path.GetFullPath(folder);
+        // Stems are what this export is for: a job asking for neither stems nor the Master
+        // still renders its stems.
         var job = new RenderJob(Path.GetFileName(folder))
         {
-            StemTrackIds = trackIds, Stems = stems, Master = master, Tap = tap, Range = range, Start = start,
+            StemTrackIds = trackIds, Stems = stems || !master, Master = master, Tap = tap, Range = range, Start = start,
             End = end, SectionId = sectionId, Muted = muted, Format = format, Encoding = encoding,
             SampleRate = sampleRate, TailSeconds = tailSeconds, Dither = dither, Realtime = realtime,
             Normalize = normalize, Target = target, Ceiling = ceiling,
