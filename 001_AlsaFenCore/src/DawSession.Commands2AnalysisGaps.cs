@@ -75,13 +75,13 @@ public sealed partial class DawSession
                     Energy = markerId is { } id && energy.TryGetValue(id, out var e) ? e : double.NaN,
                 };
             }
-            var sectionSegments = sections.Select((x, i) => Segment("section", x.MarkerId, x.Name, x.Start, x.End, i)).ToList();
+            var sectionSegments = WithEnergyNotes([.. sections.Select((x, i) => Segment("section", x.MarkerId, x.Name, x.Start, x.End, i))]);
             var barSegments = bars.Select((x, i) => Segment("bar", null, $"Bar {(int)Math.Floor(x.Start / project.TimeSignature.BeatsPerBar) + 1}",
                 x.Start, x.End, sections.Count + i)).ToList();
 
             var notes = new List<string>();
             if (options.Sections && sections.Count == 0)
-                notes.Add("No section markers in the range: add markers to see each part's loudness.");
+                notes.Add("No sections in the range: add markers with a length to see each part's loudness.");
             if (mix.TruePeakDb > -1)
                 notes.Add($"The Master's true peak reaches {mix.TruePeakDb:0.0} dBTP: above −1 dBTP it may clip after encoding.");
             if (options.TrackIds is not null && options.TrackIds.Any(id => listen.All(t => t.Id != id)))
@@ -104,17 +104,28 @@ public sealed partial class DawSession
         }
     }
 
-    /// <summary>The sections in a range: the section markers there, or without any, the spans
-    /// between point markers; each cut to the range.</summary>
-    private static List<(ulong MarkerId, string Name, double Start, double End)> AnalysisSections(Project project, double from, double to)
+    /// <summary>The sections in a range: the section markers (markers with a length) that
+    /// overlap it, each cut to the range.</summary>
+    private static List<(ulong MarkerId, string Name, double Start, double End)> AnalysisSections(Project project, double from, double to) =>
+        [.. project.Markers.Where(m => m.IsSection && m.Start < to && m.End > from).OrderBy(m => m.Start)
+            .Select(m => (m.Id, m.Name, Math.Max(m.Start, from), Math.Min(m.End, to)))];
+
+    /// <summary>A note on each section whose loudness goes against its energy compared with the
+    /// section before it (more energy but over 1 LU quieter, or less energy but over 1 LU louder).</summary>
+    private static List<AnalysisSegment> WithEnergyNotes(List<AnalysisSegment> sections)
     {
-        var points = project.Markers.OrderBy(m => m.Start).ToList();
-        var spans = project.Markers.Any(m => m.IsSection)
-            ? project.Markers.Where(m => m.IsSection).OrderBy(m => m.Start).Select(m => (m.Id, m.Name, m.Start, m.End)).ToList()
-            : points.Select((m, i) => (m.Id, m.Name, m.Start, End: i + 1 < points.Count ? points[i + 1].Start : to)).ToList();
-        return [.. spans.Where(x => x.End > from && x.Start < to)
-            .Select(x => (x.Id, x.Name, Math.Max(x.Start, from), Math.Min(x.End, to)))
-            .Where(x => x.Item4 > x.Item3)];
+        for (int i = 1; i < sections.Count; i++)
+        {
+            var (before, now) = (sections[i - 1], sections[i]);
+            if (!double.IsFinite(before.Energy) || !double.IsFinite(now.Energy)
+                || !double.IsFinite(before.Lufs) || !double.IsFinite(now.Lufs)) continue;
+            double lu = now.Lufs - before.Lufs;
+            if (now.Energy > before.Energy + 0.05 && lu < -1)
+                sections[i] = now with { Note = $"{now.Name} has more energy than {before.Name} but is {-lu:0.0} LU quieter." };
+            else if (now.Energy < before.Energy - 0.05 && lu > 1)
+                sections[i] = now with { Note = $"{now.Name} has less energy than {before.Name} but is {lu:0.0} LU louder." };
+        }
+        return sections;
     }
 
     /// <summary>Compares each analysed section's loudness against the song (LU from the Master's
