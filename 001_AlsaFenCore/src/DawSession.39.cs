@@ -97,6 +97,14 @@ public sealed partial class DawSession : IDisposable
         // A fresh folder name for each call keeps concurrent or leftover renders from colliding.
         string folder = Path.Combine(Path.GetTempPath(), "gas-bypass-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
+        // Renders the job's master from the given project into the folder and measures its
+        // integrated loudness.
+        async Task<double> IntegratedMasterAsync(Project project, string name)
+        {
+            RenderPlan plan = PlanRender(project, job with { Name = name }, folder, "bypass");
+            await ExportPlanAsync(plan, null, cancel);
+            return Mastering.MixAnalysis.FromWav(plan.Outputs[0].Path, cancel).IntegratedLufs;
+        }
         try
         {
             double with = await IntegratedMasterAsync(Project, "with");
@@ -200,22 +208,28 @@ public sealed partial class DawSession : IDisposable
     public IReadOnlyList<string> MakeMixSpaceAlternatives()
     {
         List<(ulong TrackId, MixSpacePlacement Placement)> placed =
-            [.. MixSpaceTracks.Where(t => PlacementTrials(t.Id) is not null)
-                .Select(t => (t.Id, MixSpacePlacementOf(t.Id, PlacementTrials(t.Id)!)))];
+            [.. MixSpaceTracks.Where(t => MixSpaceDevice(t.Id) is not null)
+                .Select(t => (t.Id, MixSpacePlacementOf(t.Id)))];
         if (placed.Count == 0) throw new InvalidOperationException("Place some tracks first.");
-        Dictionary<ulong, MixSpaceUntangled> untangled = UntangleMixSpace().Placements
+        Dictionary<ulong, MixSpaceUntangled> untangled = UntangleMixSpace(false).Moved
             .ToDictionary(p => p.TrackId);
+        // More air: every track a quarter further and a quarter wider; tighter: a fifth nearer
+        // and a quarter narrower; the third: the untangled places, mirrored left for right.
         MixSpaceScene[] scenes =
         [
             new(AlternativeNames[0], placed.ToImmutableDictionary(p => p.TrackId,
-                p => new MixSpaceScenePlace(p.Placement, PlacementTrials(p.TrackId)!))),
+                p => new MixSpaceScenePlace(p.Placement.Azimuth, Clamp(Round(p.Placement.Distance * 1.25, 3), 0.5, 40),
+                    p.Placement.Height, Clamp(p.Placement.Width + 0.25, 0, 2)))),
             new(AlternativeNames[1], placed.ToImmutableDictionary(p => p.TrackId,
-                p => new MixSpaceScenePlace(p.Placement, PlacementTrials(p.TrackId)!, untangled.TryGetValue(p.TrackId, out MixSpaceUntangled v) && v.UntangledRoot.HasValue ? v.UntangledRoot.Value : null, v.OppositeAzimuth))),
+                p => new MixSpaceScenePlace(p.Placement.Azimuth, Clamp(Round(p.Placement.Distance * 0.8, 3), 0.5, 40),
+                    p.Placement.Height, Clamp(p.Placement.Width - 0.25, 0, 2)))),
             new(AlternativeNames[2], placed.ToImmutableDictionary(p => p.TrackId,
-                p => new MixSpaceScenePlace(p.Placement.WithQuality(p.Placement.Quality == SpaceQuality.WhereAuto ? SpaceQuality.Punch : SpaceQuality.WhereAuto),
-                    PlacementTriallerTrials(PlacementTrials(p.TrackId)!)))),
+                p => untangled.TryGetValue(p.TrackId, out MixSpaceUntangled? v)
+                    ? new MixSpaceScenePlace(-v.ToAzimuth, v.ToDistance, p.Placement.Height, p.Placement.Width)
+                    : new MixSpaceScenePlace(-p.Placement.Azimuth, p.Placement.Distance, p.Placement.Height, p.Placement.Width))),
         ];
-        Update(p => p with { MixSpaceScenes =scenes }, AlternativesLabel);
+        Update(p => p with { MixSpaceScenes = [.. p.MixSpaceScenes.Where(s => !AlternativeNames.Contains(s.Name)), .. scenes] },
+            AlternativesLabel);
         return [.. scenes.Select(s => s.Name)];
     }
 
@@ -397,8 +411,8 @@ public sealed partial class DawSession : IDisposable
         // A stale analysis is refused just like a missing one.
         if (analysis.Stale) throw new InvalidOperationException("Analyze the arrangement first.");
         var heard = analysis.Findings.OrderByDescending(f => f.Severity).Select(f => (
-                f, times: (ValueTuple<double, double>?)(f.Kind == "ratio"
-                    ? (double.Parse(f.Subject.Split('|')[2]), double.Parse(f.Subject.Split('|')[4])) : (f.Beat, f.Beat))))
+                f, times: AutoMixFindingStretches(f) is { Count: > 0 } at
+                    ? (ValueTuple<double, double>?)(at[0].Start, at[0].End) : null))
             .Where(p => p.times is not null).Take(32).ToList();
         using var _ = BeginUndoGroup(ProblemMarkersLabel);
         // Old problem markers are cleared inside the same undo group, so one undo restores them.

@@ -388,7 +388,7 @@ public sealed partial class DawSession : IDisposable
         var (_, start, end) = AutoMixPartAt(beat);
         var result = new List<AutoMixFinding>();
         result.AddRange(analysis.Findings.Where(
-            f => f.Start is { } s && s >= start - 1e-9 && s <= end + 1e-9));
+            f => AutoMixFindingStretches(f) is { Count: > 0 } at && at[0].Start >= start - 1e-9 && at[0].Start <= end + 1e-9));
         return result;
     }
 

@@ -55,17 +55,15 @@ public sealed partial class DawSession
             for (var i = 0; i < audio.Count; i++)
             {
                 var (_, _, clip, inSession) = audio[i];
-                var source = library.Find(clip.SourcePath);
-                // A source that cannot be found leaves the result null, which is reported as
+                // A source that cannot be read leaves the result null, which is reported as
                 // Unavailable.
-                if (!source.TryGetValue(out var fullPath))
+                try
                 {
-                    continue;
+                    results[i] = library.MeasureClipLevel(clip, tempo, tempoMap);
                 }
-                results[i] = ClipLevels.Measure(
-                    new AudioClipInput(fullPath, clip.StartBeat, MidiModel.DurationOf(clip), clip.Offset, clip.DurationSeconds, clip.FadeInSeconds, clip.FadeOutSeconds, clip.FadeToEnd, clip.GainDb, inSession),
-                    tempo,
-                    tempoMap);
+                catch (AlsaFen.Engine.EngineException)
+                {
+                }
             }
             return results;
         });

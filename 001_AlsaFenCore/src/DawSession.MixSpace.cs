@@ -109,7 +109,7 @@ public sealed partial class DawSession
 			var b = outer[i];
 			// The place a straight ease from the last kept key to the next outer point would give
 			// at b; a zero-length span falls back to the kept key.
-			var sunk = c.Beat > a.Beat ? Lerp(a, c, (b.Beat - a.Beat) / (c.Beat - a.Beat), interpolateEase: true) : a;
+			var sunk = c.Beat > a.Beat ? Lerp(a, c, (b.Beat - a.Beat) / (c.Beat - a.Beat), log: true) : a;
 
 			// A point stays a key when inner frames lie between its neighbours, or when dropping
 			// it would move the place beyond these tolerances. Distance is compared as a ratio, so
@@ -238,8 +238,8 @@ public sealed partial class DawSession
 				.Concat((volume?.Points ?? []).Concat(sweep?.Points ?? []).Select(x => x.Beat));
 
 			var points = beats.Distinct().Order().ToList();
-			SetAutomationPoints(trackId, AutomationTarget.Volume, points.Select(p => MapOnChannel(p, frames, oldLanes, still, volume)), MixSpaceAutomateLabel);
-			SetAutomationPoints(trackId, AutomationTarget.Pan, points.Select(p => MapOnChannel(p, frames, oldLanes, still, sweep)), MixSpaceAutomateLabel);
+			SetAutomationPoints(trackId, AutomationTarget.Volume, points.Select(p => MapOnChannel(AutomationKind.Volume, p, frames, oldLanes, still, track, volume)), MixSpaceAutomateLabel);
+			SetAutomationPoints(trackId, AutomationTarget.Pan, points.Select(p => MapOnChannel(AutomationKind.Pan, p, frames, oldLanes, still, track, sweep)), MixSpaceAutomateLabel);
 
 			// A device without a room parameter sends at full wetness.
 			var wet = device.Param("room") ?? 1;
@@ -432,13 +432,13 @@ public sealed partial class DawSession
 				{
 					var truth = keys[i];
 					var t = (truth.Beat - x.Beat) / (y.Beat - x.Beat);
-					var predicted = Lerp(x, y, t, interpolateEase: false);
+					var predicted = Lerp(x, y, t, log: false);
 
 					worst = Math.Max(worst, PlacePosition(predicted, truth));
 				}
 
 				// Error is measured against the motion-error limit the mastering report uses.
-				if (worst < MasteringReport.MotionError) keep[(a + b) / 2] = false;
+				if (worst < MixSpaceMotionError) keep[(a + b) / 2] = false;
 			}
 
 			Mark(a, (a + b) / 2);
