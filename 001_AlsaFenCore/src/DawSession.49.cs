@@ -229,16 +229,16 @@ public sealed partial class DawSession : IDisposable
         }
         var existing = RacksOf(trackId);
         // Touching any device of an existing rack pulls in that whole rack.
-        foreach (var rack in existing.Where(r => r.Devices.Any(selected.Contains)))
+        foreach (var held in existing.Where(r => r.Devices.Any(selected.Contains)))
         {
-            selected.UnionWith(rack.Devices);
+            selected.UnionWith(held.Devices);
         }
-        foreach (var rack in existing)
+        foreach (var held in existing)
         {
             // Each rack must either lie entirely inside the selection or contain it entirely, so
             // racks never partly overlap.
-            if (selected.Any(rack.Devices.Contains)
-                && !(rack.Devices.All(selected.Contains) || selected.All(rack.Devices.Contains)))
+            if (selected.Any(held.Devices.Contains)
+                && !(held.Devices.All(selected.Contains) || selected.All(held.Devices.Contains)))
             {
                 throw new ArgumentException("Select complete racks or a range inside one rack branch.");
             }

@@ -26,11 +26,17 @@ public sealed partial class DawSession : IDisposable
         // track again.
         if (job.Muted is { } muted)
             project = project with { Tracks = project.Tracks
-                .Select(t => muted.Contains(t.Id) ? t with { Gain = 0.0, GainEnvelope = null } : t).ToImmutableList() };
+                .Select(t => muted.Contains(t.Id) ? t with { Mute = true } : t).ToImmutableList() };
         // Explicit gains are applied after muting, so a track that is both muted and given a gain
         // ends up at that gain.
         if (job.Gains is { Count: > 0 } gains)
-            project = project with { Tracks = project.Tracks.Select(t => gains.TryGetValue(t.Id, out var g) ? t with { Gain = g, GainEnvelope = null } : t).ToImmutableList() };
+            project = project with { Tracks = project.Tracks.Select(t => gains.TryGetValue(t.Id, out var g) ? t with
+            {
+                Mute = false, VolumeDb = t.VolumeDb + g,
+                // The volume lane moves by the same offset, so automation keeps its shape.
+                Automation = [.. t.Automation.Select(l => l.Target.Kind == AutomationKind.Volume
+                    ? l with { Points = [.. OffsetVolumePoints(l.Points, g)] } : l)],
+            } : t).ToImmutableList() };
         return project;
     }
 
@@ -176,7 +182,8 @@ public sealed partial class DawSession : IDisposable
             || list.Select(p => p.Beat).Distinct().Count() != list.Count)
             throw new ArgumentException("Pitch points need unique beats inside the clip and semitones in -24..24.");
         list = [.. list.OrderBy(p => p.Beat)];
-        UpdateClip(trackId, clipId, c => c.WithEditedPitchEnvelope(list), "Edit Pitch Envelope");
+        UpdateClip(trackId, clipId, c => c is AudioClipModel a
+            ? a with { PitchEnvelope = list, PitchSourceEnvelope = [], PitchEnvelopeEnabled = true } : c, "Edit Pitch Envelope");
     }
 
     /// <summary>Turn an existing repitch curve on or off without changing that curve.</summary>
@@ -197,7 +204,7 @@ public sealed partial class DawSession : IDisposable
         // A clip anchored to a source span is re-anchored at the current tempo so it plays at the
         // constant pitch.
         if (clip.RepitchSourceSpanSeconds != 0)
-            cleared = cleared.WithPitch(clip.PitchSemitones, sourceTempo: Project.Tempo);
+            cleared = cleared.WithPitch(clip.PitchSemitones, tempo: Project.Tempo);
         PlaceClip(trackId, cleared, "Clear Repitch Envelope");
     }
 

@@ -66,8 +66,10 @@ public sealed partial class DawSession : IDisposable
         var launcher = _engine.GetLauncherState(trackId);
         if (launcher.Overriding || launcher.Queued >= 0)
             throw new ArgumentException("Return this track to Arrangement before auditioning takes.");
+        // Only the take's part inside the audition range plays; a clip outside it is left out.
+        ClipModel? StableClip(ClipModel clip) => clip.Slice(from, to, Project.Tempo, Project.TempoMap);
         var clips = lane.Clips.Select(StableClip).OfType<ClipModel>().ToImmutableList();
-        foreach (var clip in clips.OfType<AudioClipModel>().Where(c => c.Buffer is null)) Samples.Load(clip);
+        foreach (var clip in clips.OfType<AudioClipModel>().Where(c => !Samples.TryGet(c, out _))) Samples.Load(clip);
         var beforeTransport = _engine.GetTransportState();
         // A second audition replacing an active one inherits the first's ownership and return
         // position, so stopping still restores the transport state from before any audition.
@@ -218,7 +220,7 @@ public sealed partial class DawSession : IDisposable
         var edited = track with { Clips = final.OrderBy(c => c.Start).ToImmutableList() };
         Update(p => p with { Tracks = MapTracks(p.Tracks, x => x.Id == trackId ? edited : x), NextClipId = next },
             "Comp Take Range");
-        SelectTime(start, end, trackId);
+        SelectTime(start, end, [trackId]);
     }
     private void BeginTakeRecording()
     {

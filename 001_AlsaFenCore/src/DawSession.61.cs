@@ -95,7 +95,7 @@ public sealed partial class DawSession : IDisposable
     }
 
     /// <summary>Drops the parts the lock forbids from one proposal.</summary>
-    private AutoMixMove WithoutLockedParts(AutoMixMove m) { var r = m with { }; r.Fader = IsPartLocked(m.TrackId, MixLockPart.Fader) ? null : m.Fader; r.VolumeLaneOffset = IsPartLocked(m.TrackId, MixLockPart.Fader) ? null : m.VolumeLaneOffset; r.Place = IsPartLocked(m.TrackId, MixLockPart.Place) ? null : m.Place; return r; }
+    private AutoMixMove WithoutLockedParts(AutoMixMove m) => m with { Fader = IsPartLocked(m.TrackId, MixLockPart.Fader) ? null : m.Fader, VolumeLaneOffset = IsPartLocked(m.TrackId, MixLockPart.Fader) ? null : m.VolumeLaneOffset, Place = IsPartLocked(m.TrackId, MixLockPart.Place) ? null : m.Place };
     /// <summary>
     /// A fix is usable only if none of its actions touches a locked part of its track. A single
     /// locked action drops the whole fix.

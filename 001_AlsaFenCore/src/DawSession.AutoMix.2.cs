@@ -60,10 +60,10 @@ public sealed partial class DawSession
         (var mix, var stems) = await RenderAutoMixAsync(
             ForAutoMixRender(project), rendered, report, from, to, token,
             AutoMixRangeStart, AutoMixRangeEnd,
-            kept: kept,
-            publishFeatures: f => mixFeatures = f,
-            publishReturns: s => returnSpectra = s,
-            publishPeaks: p => groupPeaks = p);
+            heardBefore: kept,
+            mixFeatures: f => mixFeatures = f,
+            returnSpectra: s => returnSpectra = s,
+            groupPeaks: p => groupPeaks = p);
         // This only throws when the mix and every stem are silent. A single silent track is
         // recorded as skipped instead.
         if (mix.IsSilent && stems.All(s => s.Features.IsSilent))
@@ -94,7 +94,7 @@ public sealed partial class DawSession
         // still take part in the input-peak lookup below.
         heard.RemoveAll(s => kept.Any(k => k.TrackId == s.TrackId));
 
-        var reference = await Task.Run(() => _lastReference, token);
+        var reference = await Task.Run(() => MeasureAutoMixReference(token), token);
         // Input peaks: from the latest listening that heard a track, otherwise rendered with the track's devices bypassed.
         var inputs = new Dictionary<ulong, double>();
         var missing = new List<ulong>();

@@ -144,7 +144,7 @@ public sealed partial class DawSession
                 var otherId = o.A == trackId ? o.B : o.A;
                 if (listening.Stems.FirstOrDefault(s => s.TrackId == otherId) is not { } other)
                     continue;
-                var (masking, _) = StemFeatures.Frames(stem.Features, other.Features, MixSpaceBandGroups[o.Band]);
+                var (masking, _, _) = StemFeatures.Frames(stem.Features, other.Features, MixSpaceBandGroups[o.Band]);
                 var nameOfOther = o.A == trackId ? o.NameB : o.NameA;
                 for (var f = 0; f < masking.Length; f++)
                 {

@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Globalization;
 using AlsaFen.Core.Mastering;
 using AlsaFen.Core.Model;
@@ -192,9 +193,12 @@ public sealed partial class DawSession
 	{
 		var next = project.Master.NextDeviceId;
 		// Ids continue from the master's NextDeviceId, so they cannot clash with existing devices.
-		var added = plan.Devices.Select(d => new DeviceModel(next++, d.Type, false, false,
-			d.Params.Index().Select(p => p.Index == d.Params.Count - 1 && p.Item.Key == "threshold" ? threshold : p.Item.Value).ToArray(),
-			Name: EffectFactory.ResolveName(d.Type, d.Name), CuePoint: d.CuePoint));
+		var added = plan.Devices.Select(d => new DeviceModel(next++, d.Type,
+			string.IsNullOrWhiteSpace(d.Name) ? DeviceTypes.DefaultName(d.Type) : d.Name)
+		{
+			Params = d.Params.Index().ToImmutableDictionary(p => p.Item.Key,
+				p => p.Index == d.Params.Count - 1 && p.Item.Key == "threshold" ? threshold : p.Item.Value),
+		}).ToList();
 		return project with
 		{
 			Master = project.Master with { Devices = project.Master.Devices.AddRange(added), NextDeviceId = next },
