@@ -273,7 +273,7 @@ public sealed partial class DawSession
         var target = clip.PlaybackSourceSeconds(beat, Project.Tempo);
         UpdateAudioClip(trackId, clipId, clip => clip with
         {
-            HitpointsRemoved = hit.Added ? clip.HitpointsRemoved : clip.HitpointsRemoved.Add(hit.Seconds),
+            HitpointsRemoved = hit.Manual ? clip.HitpointsRemoved : clip.HitpointsRemoved.Add(hit.Seconds),
             HitpointsAdded = [.. clip.HitpointsAdded.Remove(hit.Seconds).Remove(seconds).Remove(target), target]
         }, "Move Hitpoint");
         return target;
@@ -285,7 +285,7 @@ public sealed partial class DawSession
         UpdateAudioClip(trackId, clipId, clip => clip with
         {
             HitpointsAdded = clip.HitpointsAdded.Remove(hit.Seconds),
-            HitpointsRemoved = hit.Added ? clip.HitpointsRemoved : clip.HitpointsRemoved.Add(hit.Seconds)
+            HitpointsRemoved = hit.Manual ? clip.HitpointsRemoved : clip.HitpointsRemoved.Add(hit.Seconds)
         }, "Delete Hitpoint");
     }
     public void ResetHitpoints(ulong trackId, ulong clipId) =>
