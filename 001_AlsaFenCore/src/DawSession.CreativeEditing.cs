@@ -176,9 +176,9 @@ public sealed partial class DawSession
             clip.Name + " Hits");
         // Note ids start at 1 and follow hitpoint order.
         var notes = ImmutableList.ToImmutableList(hits.Select((h, i) =>
-            new NoteModel(i + 1, h.Beat, noteLength, pitch,
-                dynamicVelocity ? Math.Clamp(h.Strength, 0.1, 1) : 100.0 / 127)));
-        UpdateMidiClip(midiId, clipIdNew, c => c with { Notes = notes },
+            new NoteModel(i + 1, pitch, h.Beat, noteLength,
+                (int)Math.Round(127 * (dynamicVelocity ? Math.Clamp(Decibels.ToGain(h.LevelDb), 0.1, 1) : 100.0 / 127)))));
+        UpdateMidiClip(midiId, clipIdNew, c => c with { Notes = notes, NextNoteId = notes.Count + 1 },
             "Create MIDI Notes from Hitpoints");
         return (midiId, clipIdNew);
     }

@@ -374,7 +374,7 @@ public sealed partial class DawSession : IDisposable
         {
             using var f = new FloatWavReader(source);
             var analysis = DrumKitExtractor.Analyze(f.Read, f.Frames, f.SampleRate, cancel,
-                restrainedKick: bassOnsets);
+                bassOnsets: bassOnsets);
             Directory.CreateDirectory(folderOut);
             var files = new Dictionary<DrumPiece, string>();
             foreach (var sound in analysis.Sounds)
