@@ -38,6 +38,17 @@ public sealed partial class DawSession
     private static double MixSpaceTopShare(double distance) =>
         Math.Log(Math.Clamp(distance, 0.5, 40) / 0.5) / Math.Log(80);
 
+    /// <summary>An azimuth spread away from the centre by a factor, kept inside the space; unset stays unset.</summary>
+    private static double? SpreadAzimuth(double? azimuth, double factor) =>
+        azimuth is { } value ? Math.Clamp(value * factor, -90, JumpDegrees) : null;
+
+    /// <summary>The heard mix's loudness with one track's stem moved by <paramref name="db"/>: the stems' powers summed.</summary>
+    private static double HeardMixLufs(IReadOnlyList<AutoMixStem> heard, ulong trackId, double db)
+    {
+        double power = heard.Sum(s => Math.Pow(10, (s.LevelLufs + (s.TrackId == trackId ? db : 0)) / 10));
+        return power > 0 ? 10 * Math.Log10(power) : StemFeatures.SilentLufs;
+    }
+
     /// <summary>Whether the track carries a Mix Space device.</summary>
     private bool HasMixSpace(ulong trackId) =>
         Project.FindTrack(trackId) is not null && MixSpaceDevice(trackId) is not null;
