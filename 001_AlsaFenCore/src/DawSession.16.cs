@@ -115,7 +115,7 @@ public sealed partial class DawSession : IDisposable
         double center = existing?.Center ?? (left.End + right.Start) / 2;
         double from = center - length / 2, to = center + length / 2;
         // Each clip must keep at least one grid step outside the crossfade region.
-        if (from < left.Start + Model.Project.GridStepSeconds || to > right.End - Model.Project.GridStepSeconds)
+        if (from < left.Start + CrossfadeGridStep || to > right.End - CrossfadeGridStep)
             throw new ArgumentException("Crossfade is too long for these clips.");
 
         var post = ResizeCrossfadeEnd(left, to);

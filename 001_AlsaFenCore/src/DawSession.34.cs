@@ -262,11 +262,13 @@ public sealed partial class DawSession : IDisposable
     public (TrackSide TrackA, TrackSide TrackB)? CompareAutoMixTracks(ulong a, ulong b)
     {
         if (AutoMix is null) return null;
-        static TrackSide Side(ulong id, AutoMixAnalysis analysis)
-            => analysis.Roles.TryGetValue(id, out var r) && r != AutoMixRole.None
-                ? (analysis.SideOf(id) is { } s ? TrackSide.Sided(s) : TrackSide.OffTheChain)
-                : TrackSide.OffTheChain;
-        // Side always yields a value, so the result is null only when there is no analysis.
+        // A track's side is its stem as the analysis heard it; a track the analysis did not hear
+        // has none.
+        static TrackSide? Side(ulong id, AutoMixAnalysis analysis)
+            => analysis.Listening.Stems.FirstOrDefault(s => s.TrackId == id) is { } s
+                ? new TrackSide(id, s.Name ?? "", s.LevelLufs, s.Features.PeakDb, s.Features.CrestDb,
+                    s.Audio.LoudnessRange, s.Audio.Correlation, s.Features.BandShares)
+                : null;
         return Side(a, AutoMix) is { } sa && Side(b, AutoMix) is { } sb ? (sa, sb) : null;
     }
 

@@ -376,6 +376,9 @@ public sealed partial class DawSession
     private static string FixFor(string card, ref AutoMixAnalysis? analysis) =>
         analysis?.Findings.FirstOrDefault(f => f.Id.StartsWith(card, StringComparison.Ordinal) && f.Fixes.Count > 0)?.Id ?? card;
 
+    /// <summary>The grid step, in beats (a 1/64 note), each clip keeps outside a crossfade.</summary>
+    private const double CrossfadeGridStep = 0.0625;
+
     // ────────────── Reports ──────────────
 
     /// <summary>Where an output goes, by name: the master, nowhere, or the track's name.</summary>
