@@ -379,6 +379,19 @@ public sealed partial class DawSession
     /// <summary>The grid step, in beats (a 1/64 note), each clip keeps outside a crossfade.</summary>
     private const double CrossfadeGridStep = 0.0625;
 
+    /// <summary>
+    /// How full a stretch of the song (in seconds) is: how many enabled, unmuted tracks have a
+    /// clip sounding in it — the Quick Check plays the fullest section.
+    /// </summary>
+    private int QuickRangeScore(double startSeconds, double endSeconds)
+    {
+        var project = Project;
+        double from = project.TempoMap.BeatAtSeconds(startSeconds, project.Tempo);
+        double to = project.TempoMap.BeatAtSeconds(endSeconds, project.Tempo);
+        return project.Tracks.Count(t => !t.Mute && !t.Disabled
+            && t.Clips.Any(c => c.Enabled && c.Start < to && c.End > from));
+    }
+
     // ────────────── Reports ──────────────
 
     /// <summary>Where an output goes, by name: the master, nowhere, or the track's name.</summary>
