@@ -59,10 +59,10 @@ public sealed partial class DawSession : IDisposable
     private Dictionary<(ulong Track, ulong Clip), (double Bpm, double Energy, double Flux)> _looperRequests = [];
     private readonly Dictionary<(ulong Track, ulong Clip), (double Bpm, string File)> _looperFiles = [];
     private readonly MidiCaptureBuffer _midiCapture = new();
-    private readonly HashSet<(string Script, ulong Track, int Channel, byte Note)> _scriptForwardedNotes = [];
+    private readonly HashSet<(string Src, ulong Gen, int Ch, byte Note)> _scriptForwardedNotes = [];
     private readonly ConcurrentQueue<MidiSystemMessage> _scriptSystemBacklog = [];
     private readonly Lock _systemPumpLock = new();
-    private readonly HashSet<(string Script, ulong Track, int Channel)> _scriptSustain = [];
+    private readonly HashSet<(string Src, ulong Gen, int Ch)> _scriptSustain = [];
     private readonly Dictionary<string, Dictionary<string, List<MixSpaceScenePlace>>> _ownLayouts = [];
     private readonly Dictionary<string, double> _fixStrength = [];
     private readonly List<string> _ownReferences = [];
