@@ -361,10 +361,7 @@ public sealed partial class DawSession
         if (Project.Scenes.Count == 1) throw new ArgumentException("The last scene cannot be deleted.");
         Update(p => p with
         {
-            // A follow action that jumps to the deleted scene loses that jump.
-            Scenes = p.Scenes.RemoveAll(s => s.Id == sceneId)
-                .Select(s => s.Follow is { } follow ? s with { Follow = WithoutJumpTo(follow, sceneId) } : s)
-                .ToImmutableList(),
+            Scenes = p.Scenes.RemoveAll(s => s.Id == sceneId),
             Tracks = p.Tracks.Select(t =>
             {
                 // Clips on the other scenes keep their slots; only their jump to the deleted scene
