@@ -207,7 +207,7 @@ public sealed partial class ExternalControlServer
         if (options.Token is null) throw new ArgumentException("A token is required.");
         if (options.Token.Length > 256 || options.Token.Any(c => c is <= ' ' or > '~'))
             throw new ArgumentException("The token is up to 256 printable ASCII characters without spaces.");
-        if ((options.AllowNetwork || options.McpEnabled) && options.Token.Length < 32)
+        if (options.Enabled && (options.AllowNetwork || options.McpEnabled) && options.Token.Length < 32)
             throw new ArgumentException("Network access and MCP need a token of at least 32 characters.");
         if (options.TlsEnabled && (!Path.IsPathFullyQualified(options.TlsCertificatePath ?? "") || !Path.IsPathFullyQualified(options.TlsPrivateKeyPath ?? "")))
             throw new ArgumentException("TLS needs absolute paths of the PEM certificate and private key.");
@@ -238,9 +238,13 @@ public sealed partial class ExternalControlServer
     {
         CheckThread();
         if (_app is not null) throw new InvalidOperationException("External control is already started.");
-        var address = _options.AllowNetwork
-            ? (_options.UseIpv6 ? IPAddress.IPv6Any : IPAddress.Any)
-            : (_options.UseIpv6 ? IPAddress.IPv6Loopback : IPAddress.Loopback);
+        var any = _options.UseIpv6 ? IPAddress.IPv6Any : IPAddress.Any;
+        var loopback = _options.UseIpv6 ? IPAddress.IPv6Loopback : IPAddress.Loopback;
+        // Control clients are served on loopback unless network access is allowed. The phone
+        // remote needs the local network, so with it on the TCP listener takes every interface
+        // and ControlAllowedFrom keeps control requests to loopback; OSC never serves phones.
+        var address = _options.AllowNetwork || Remote is not null ? any : loopback;
+        var oscAddress = _options.AllowNetwork ? any : loopback;
         if (_options.TlsEnabled) _tls = ExternalTlsIdentity.Load(_options);
 
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
@@ -276,8 +280,8 @@ public sealed partial class ExternalControlServer
 
         if (ControlEnabled)
         {
-            _udp = new UdpClient(address.AddressFamily);
-            _udp.Client.Bind(new IPEndPoint(address, _options.OscPort));
+            _udp = new UdpClient(oscAddress.AddressFamily);
+            _udp.Client.Bind(new IPEndPoint(oscAddress, _options.OscPort));
             _osc = ReceiveOsc();
         }
     }
