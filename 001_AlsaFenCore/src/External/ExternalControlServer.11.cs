@@ -89,6 +89,12 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
             // Keyed by track id for naming the overlaps. ToDictionary throws if the analysis
             // returns the same track twice.
             var names = objects.ToDictionary(o => o.TrackId, o => o.Name);
+            // An overlap carries only its pair and band: its score is the band conflict of the
+            // two levels there, and "together" the share of time both sound (auto-mix analysis
+            // only, while stopped; 0 otherwise).
+            var bandsOf = objects.ToDictionary(o => o.TrackId, o => o.Bands);
+            double Score(MixSpaceOverlap o) => MixSpaceMasking.BandConflict(bandsOf[o.A][o.Band], bandsOf[o.B][o.Band]);
+            double TimeShare(MixSpaceOverlap o) => playing || !autoMix ? 0 : S.AutoMixTogether(o.A, o.B, o.Band);
             return new JsonObject
             {
                 ["planes"] = new JsonArray([.. planes.Select((p, i) => (JsonNode)new JsonObject
@@ -104,13 +110,13 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
                 ["bandsFrom"] = playing ? "playing" : autoMix ? "analysis" : "none: play the song or run gas_mix analyze to see masking",
                 // The overlaps, worst first: which tracks share a band, how much,
                 // and how much of the time they sound together.
-                ["overlaps"] = new JsonArray([.. overlaps.OrderByDescending(o => o.Score).Take(16).Select(o => (JsonNode)new JsonObject
+                ["overlaps"] = new JsonArray([.. overlaps.OrderByDescending(Score).Take(16).Select(o => (JsonNode)new JsonObject
                 {
                     // GetValueOrDefault gives a null name for an overlap whose track is not in
                     // objects.
                     ["a"] = o.A, ["b"] = o.B, ["nameA"] = Short(names.GetValueOrDefault(o.A)), ["nameB"] = Short(names.GetValueOrDefault(o.B)),
                     ["band"] = MixSpaceLayout.BandNames[o.Band],
-                    ["score"] = Math.Round(o.Score, 2), ["together"] = Math.Round(o.TimeShare, 2),
+                    ["score"] = Math.Round(Score(o), 2), ["together"] = Math.Round(TimeShare(o), 2),
                 })]),
                 ["roomTrackId"] = S.MixSpaceRoomTrack?.Id is { } room ? (JsonValue.Create((ulong?)room)) : null,
             };
