@@ -28,6 +28,50 @@ public static class PluginPictureTaker
             .ToList();
     }
 
+    /// <summary>
+    /// Takes the pictures: each plug-in opens in its own worker with its editor hidden, and the
+    /// worker writes the pending picture (1.5 s after opening, again at 3 s). A plug-in without
+    /// an editor, one that fails to open, or one that leaves no picture is remembered as tried.
+    /// <paramref name="progress"/> gets (index, count, name) before each plug-in and (count,
+    /// count, "") at the end.
+    /// </summary>
+    public static async Task RunAsync(IsolatedFxHost host, IReadOnlyList<PluginInfo> plugins,
+        Action<int, int, string>? progress = null, CancellationToken cancel = default)
+    {
+        try
+        {
+            for (int i = 0; i < plugins.Count; i++)
+            {
+                cancel.ThrowIfCancellationRequested();
+                var plugin = plugins[i];
+                progress?.Invoke(i, plugins.Count, plugin.Name);
+                var pending = PluginPreviewFiles.PendingPathFor(plugin.TypeId);
+                try
+                {
+                    Directory.CreateDirectory(PluginPreviewFiles.Folder);
+                    await using var session = await host.OpenAsync(plugin.TypeId, cancellation: cancel, instrument: plugin.Instrument).ConfigureAwait(false);
+                    if (session.HasEditor && await session.OpenEditorAsync(plugin.Name, pending, cancel, hidden: true).ConfigureAwait(false) is null)
+                    {
+                        // The worker captures on its own clock; both shots are due by 3 s.
+                        await Task.Delay(3500, cancel).ConfigureAwait(false);
+                        await session.CloseEditorAsync(cancel).ConfigureAwait(false);
+                    }
+                    await session.CloseAsync(cancel).ConfigureAwait(false);
+                }
+                catch (Exception e) when (e is not OperationCanceledException)
+                {
+                    // A plug-in that cannot be opened is not retried on the next run.
+                }
+                if (!File.Exists(pending) && !File.Exists(PluginPreviewFiles.PathFor(plugin.TypeId)))
+                    MarkTried(plugin.TypeId);
+            }
+        }
+        finally
+        {
+            progress?.Invoke(plugins.Count, plugins.Count, "");
+        }
+    }
+
     private static HashSet<string> ReadTried()
     {
         try

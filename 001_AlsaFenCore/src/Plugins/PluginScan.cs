@@ -11,7 +11,11 @@ public sealed record PluginInfo(
     string Path,
     bool Instrument,
     string TypeId,
-    IReadOnlyList<string> Features);
+    IReadOnlyList<string> Features)
+{
+    /// <summary>An effect (audio in, audio out): every plug-in that is not an instrument.</summary>
+    public bool IsEffect => !Instrument;
+}
 
 /// <summary>The result of the host's scan: the plug-ins found, plus an error
 /// when the host is unavailable.</summary>
