@@ -69,7 +69,9 @@ public sealed partial class DawSession
                 cards.Add(new ExplainCard(x.Device.Id, x.Device.Name, x.Device.Type, x.Index,
                     Off(x.Device) ? ExplainCardState.Off : ExplainCardState.Skipped, ExplainDelta.Zero, [], 0));
             if (removed)
-                _explainMatch[trackId] = (devices, trims);
+                // Kept against the chain as rendered (after the plug-in states were captured): Listen
+                // applies it only while that very list is the track's.
+                _explainMatch[trackId] = (ExplainTarget(project, trackId).Devices, trims);
 
             var notes = new List<string>();
             if (cut) notes.Add($"Only the first {ExplainMaxBars} bars were heard ({ExplainBars(project, start, end)}).");
