@@ -1500,7 +1500,7 @@ public static partial class DawCommands
                 try
                 {
                     // The same result shape as apply, plus racks.
-                    return AutoMixResultJson(await s.ApplyAllAutoMixAsync(options));
+                    return AutoMixResultJson(await s.ApplyAutoMixAsync(options));
                 }
                 catch (OperationCanceledException)
                 {
