@@ -33,9 +33,11 @@ public static partial class MixSpaceMasking
                 for (int band = 0; band < Math.Min(a.Bands.Length, b.Bands.Length); band++)
                 {
                     if (a.Bands[band] <= HeardFloorDb || b.Bands[band] <= HeardFloorDb) continue;
-                    if (BandConflict(a.Bands[band], b.Bands[band]) <= 0) continue;
-                    if (together is not null && !(together(a.TrackId, b.TrackId, band) > 0)) continue;
-                    found.Add(new MixSpaceOverlap(a.TrackId, b.TrackId, a.Name, b.Name, band));
+                    var score = BandConflict(a.Bands[band], b.Bands[band]);
+                    if (score <= 0) continue;
+                    var share = together?.Invoke(a.TrackId, b.TrackId, band) ?? 1;
+                    if (together is not null && !(share > 0)) continue;
+                    found.Add(new MixSpaceOverlap(a.TrackId, b.TrackId, a.Name, b.Name, band, score, share));
                 }
             }
         return found;
