@@ -55,6 +55,26 @@ public sealed class PadViewModel : ObservableObject
     bool _solo;
     public bool Solo { get => _solo; private set => Set(ref _solo, value); }
 
+    /// <summary>Mutes or unmutes the pad (its p{n}_mute parameter on the rack).</summary>
+    public void ToggleMute()
+    {
+        _rack.SetParam($"p{Index + 1}_mute", Mute ? 0 : 1);
+        Mute = !Mute;
+    }
+
+    /// <summary>Solos or unsolos the pad (its p{n}_solo parameter on the rack).</summary>
+    public void ToggleSolo()
+    {
+        _rack.SetParam($"p{Index + 1}_solo", Solo ? 0 : 1);
+        Solo = !Solo;
+    }
+
+    /// <summary>Looks for samples that fit in this pad's place.</summary>
+    public void FindSamples() => _rack.FindFit(Index);
+
+    /// <summary>Empties the pad.</summary>
+    public void ClearPad() => _rack.ClearPad(Index);
+
     int _choke;
     public string ChokeText => _choke > 0 ? $"C{_choke}" : "";
 }

@@ -60,8 +60,8 @@ public partial class DeviceBox : UserControl
             if (e.Source is not DragNumberBox { DataContext: ModulationRowViewModel row } box) return;
             // The macroMin and macroMax sliders set the ends of the range. Any other slider in a
             // mapping row sets the depth.
-            if (box.Classes.Contains("macroMin")) row.SetRange(low: true, e.Value);
-            else if (box.Classes.Contains("macroMax")) row.SetRange(low: false, e.Value);
+            if (box.Classes.Contains("macroMin")) row.SetRange(minimum: true, e.Value);
+            else if (box.Classes.Contains("macroMax")) row.SetRange(minimum: false, e.Value);
             else row.SetDepth(e.Value);
         }, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
@@ -384,7 +384,7 @@ public partial class DeviceBox : UserControl
 
         if (box.IsRackController)   // an expand/collapse control is a sibling of the rack's boxes, not a member of them
         {
-            item(box.RackExpanded ? "Collapse Rack" : "Expand Rack", true, () => box.ToggleRackExpanded());
+            item(box.RackExpanded ? "Collapse Rack" : "Expand Rack", true, () => box.RackExpanded = !box.RackExpanded);
             item("Rename Rack…", true, () => _ = box.RenameRackAsync());
             item(box.Rack!.IsParallel ? "Convert to Serial (merge FX)" : "Make Parallel Rack",
                 !box.Rack.IsInstrument || !box.Rack.IsParallel, () => box.ToggleParallelRack());
@@ -421,8 +421,8 @@ public partial class DeviceBox : UserControl
             item(box.ShowParameters ? "Hide Parameters" : "Show Parameters", true, box.ToggleParameters);
         if (box.CanBypass)
             item(box.Bypass ? "Activate" : "Deactivate", true, box.ToggleBypass);
-        item("Move Left", box.CanMoveLeft, () => box.MoveLeft());
-        item("Move Right", box.CanMoveRight, () => box.MoveRight());
+        item("Move Left", box.CanMoveLeft, () => box.MoveBy(-1));
+        item("Move Right", box.CanMoveRight, () => box.MoveBy(1));
         menu.Items.Add(new Separator());
         item("Delete", true, box.Remove);
         return menu;
