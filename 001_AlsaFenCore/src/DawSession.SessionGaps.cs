@@ -30,6 +30,13 @@ public sealed partial class DawSession
         return AutoMix is { } analysis && analysis.Roles.TryGetValue(trackId, out var heard) ? heard : null;
     }
 
+    /// <summary>
+    /// How far out a distance sits on the top-down pad, 0 (0.5 m, the centre) to 1 (40 m, the
+    /// rim), on the same log scale as the Mix Space view.
+    /// </summary>
+    private static double MixSpaceTopShare(double distance) =>
+        Math.Log(Math.Clamp(distance, 0.5, 40) / 0.5) / Math.Log(80);
+
     /// <summary>Whether the track carries a Mix Space device.</summary>
     private bool HasMixSpace(ulong trackId) =>
         Project.FindTrack(trackId) is not null && MixSpaceDevice(trackId) is not null;
@@ -306,6 +313,34 @@ public sealed partial class DawSession
 
     /// <summary>The MIDI real-time status bytes the KeyStep link follows: clock, start, continue and stop.</summary>
     private const byte MidiClockStatus = 0xF8, MidiStartStatus = 0xFA, MidiContinueStatus = 0xFB, MidiStopStatus = 0xFC;
+
+    // ────────────── Sample fit ──────────────
+
+    /// <summary>
+    /// The bass's note over a beat range: of the notes the bass tracks' MIDI clips play there,
+    /// the pitch that sounds longest. Null when the bass plays no note in the range.
+    /// </summary>
+    private static int? FitBassNote(Project project, IReadOnlySet<ulong> bassTracks, double from, double to)
+    {
+        var held = new Dictionary<int, double>();
+        foreach (var track in project.Tracks.Where(t => bassTracks.Contains(t.Id)))
+            foreach (var clip in track.Clips.OfType<MidiClipModel>())
+                foreach (var (start, duration, note) in clip.AudibleNoteModels(project.FindGroove(clip.GrooveId), project.GrooveAmount))
+                {
+                    double overlap = Math.Min(start + duration, to) - Math.Max(start, from);
+                    if (overlap > 0) held[note.Pitch] = held.GetValueOrDefault(note.Pitch) + overlap;
+                }
+        return held.Count == 0 ? null : held.MaxBy(kv => kv.Value).Key;
+    }
+
+    // ────────────── Preflight ──────────────
+
+    /// <summary>
+    /// The card a preflight check's Fix opens: the analysis finding whose id starts with the
+    /// card's kind and offers fixes, else the card kind itself.
+    /// </summary>
+    private static string FixFor(string card, ref AutoMixAnalysis? analysis) =>
+        analysis?.Findings.FirstOrDefault(f => f.Id.StartsWith(card, StringComparison.Ordinal) && f.Fixes.Count > 0)?.Id ?? card;
 
     // ────────────── Reports ──────────────
 
