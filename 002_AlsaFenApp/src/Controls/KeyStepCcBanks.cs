@@ -61,7 +61,7 @@ public sealed class KeyStepCcBanks : KeyStepControl, INumericEntryTarget
         for (var i = 0; i < 16; i++)
         {
             var rect = KnobRect(i);
-            var dial = rect.Center with { Y = rect.Y + 18 };
+            var dial = new Point(rect.Center.X, rect.Y + 18);
             context.DrawEllipse(Brush("Nd.Brush.ControlBg"), PenOf("Nd.Brush.ControlFrame"), dial, 13, 13);
             // The pointer sweeps 270 degrees starting at 135: CC 0 points lower left, 127 lower
             // right, 64 roughly straight up.
@@ -69,11 +69,11 @@ public sealed class KeyStepCcBanks : KeyStepControl, INumericEntryTarget
                 context.DrawLine(new Pen(Brush("Nd.Brush.Poti"), 2, lineCap: PenLineCap.Round),
                     dial, dial + new Vector(Math.Cos((135 + 270 * value / 127.0) * Math.PI / 180) * 10,
                         Math.Sin((135 + 270 * value / 127.0) * Math.PI / 180) * 10));
-            CenterText(context, _values[i] is { } v ? $"CC {v}" : "—", rect with { Y = rect.Y + 32, Height = 14 },
+            CenterText(context, _values[i] is { } v ? $"CC {v}" : "—", new Rect(rect.X, rect.Y + 32, rect.Width, 14),
                 9, i == _drag ? Brush("Nd.Brush.DisplayAccent") : Brush("Nd.Brush.DeviceText"));
             // Only the first row draws the Knob 1–4 headers, in the strip above it.
             if (i < 4)
-                CenterText(context, $"Knob {i + 1}", rect with { Y = 0, Height = 13 }, 9, Brush("Nd.Brush.DeviceTextDisabled"));
+                CenterText(context, $"Knob {i + 1}", new Rect(rect.X, 0, rect.Width, 13), 9, Brush("Nd.Brush.DeviceTextDisabled"));
         }
     }
 

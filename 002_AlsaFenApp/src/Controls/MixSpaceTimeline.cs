@@ -166,7 +166,7 @@ public sealed class MixSpaceTimeline : Control
             {
                 ["trackId"] = track, ["other"] = other, ["start"] = collision.Start, ["end"] = collision.End,
             });
-        return new[]
+        return new (string, Action)[]
         {
             ($"Move {track.Name} away from {collision.OtherName} here", () => Push(me, collision.Other)),
             ($"Move {collision.OtherName} away from {track.Name} here", () => Push(collision.Other, me)),
@@ -186,7 +186,7 @@ public sealed class MixSpaceTimeline : Control
                 ["kind"] = kind, ["target"] = target, ["key"] = key, ["band"] = stretch.Band,
                 ["start"] = stretch.Start, ["end"] = stretch.End,
             });
-        return new[]
+        return new (string, Action)[]
         {
             ($"Lower {track.Name} here (3 dB)", () => Fix("lower", me, stretch.Other)),
             ($"Lower {stretch.OtherName} here (3 dB)", () => Fix("lower", stretch.Other, me)),

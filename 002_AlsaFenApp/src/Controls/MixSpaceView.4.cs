@@ -58,7 +58,7 @@ public sealed partial class MixSpaceView : Control
         var at = HandPoint(s);
         foreach (var e in s.Events) switch (e)
             {
-                case AlsaFen.Core.HandGestureEvent.Pinch:
+                case AlsaFen.Core.HandGestureEvent.PinchStart:
                     if (GrabTarget(at, PinchReach) is { } hit) Grab(hit, at);
                     else _pinchSince = s.Seconds;
                     break;
@@ -68,13 +68,13 @@ public sealed partial class MixSpaceView : Control
                     _handDrag = d with { SpreadStart = s.Spread, From = _vm.Session.MixSpacePlacementOf(d.Id), Start = at };
                     break;
                 // The second hand let go: the width stays where it was set.
-                case AlsaFen.Core.HandGestureEvent.SpreadStop when _handDrag is { } d:
+                case AlsaFen.Core.HandGestureEvent.SpreadEnd when _handDrag is { } d:
                     _handDrag = d with { SpreadStart = 0, From = _vm.Session.MixSpacePlacementOf(d.Id), Start = at };
                     break;
-                case AlsaFen.Core.HandGestureEvent.Release:
+                case AlsaFen.Core.HandGestureEvent.PinchEnd:
                     EndHandDrag();
                     break;
-                case AlsaFen.Core.HandGestureEvent.DoubleTap when HitCloud(at) is var d &&
+                case AlsaFen.Core.HandGestureEvent.Fist when HitCloud(at) is var d &&
                     (d?.Item.Placed == true || _vm.Session.SelectedTrackId is { } t && _items.Any(i => i.Id == t && i.Placed)):
                     {
                         // The cloud under the hand is preferred; otherwise the selected track,

@@ -42,16 +42,16 @@ public sealed partial class MixSpaceView : Control
     {
         [AutoMixRole.Kick] = Color.Parse("#E5534B"),
         [AutoMixRole.Snare] = Color.Parse("#F07E4F"),
-        [AutoMixRole.HiHat] = Color.Parse("#F2C14E"),
+        [AutoMixRole.Hats] = Color.Parse("#F2C14E"),
         [AutoMixRole.Percussion] = Color.Parse("#D9A441"),
         [AutoMixRole.Drums] = Color.Parse("#E06C5A"),
         [AutoMixRole.Bass] = Color.Parse("#9B6BE0"),
-        [AutoMixRole.Keys] = Color.Parse("#4F9BE8"),
+        [AutoMixRole.Music] = Color.Parse("#4F9BE8"),
         [AutoMixRole.Vocal] = Color.Parse("#E86FB0"),
-        [AutoMixRole.Guitar] = Color.Parse("#5BBF7A"),
+        [AutoMixRole.Lead] = Color.Parse("#5BBF7A"),
         [AutoMixRole.Pad] = Color.Parse("#4FB3A9"),
-        [AutoMixRole.Strings] = Color.Parse("#7FA8C9"),
-        [AutoMixRole.Fx] = Color.Parse("#B3B34F"),
+        [AutoMixRole.Atmos] = Color.Parse("#7FA8C9"),
+        [AutoMixRole.FX] = Color.Parse("#B3B34F"),
         [AutoMixRole.Other] = Color.Parse("#999999"),
     };
 

@@ -629,8 +629,8 @@ public static class WaveformRenderer
                 }
                 // The body returns to the baseline under the last column, so the fill is closed
                 // between the trace and zero.
-                context.LineTo(new Point(width - 1, 0), true);
-                context.EndFigure(true);
+                geometry.LineTo(new Point(width - 1, 0), true);
+                geometry.EndFigure(true);
             }
 
             entry.SetGeometry(half, gain, path, body);

@@ -103,7 +103,7 @@ public sealed class ClipEditorViewModel : ObservableObject
     public void SetNoteExpression(
         int noteId,
         NoteExpressionKind kind,
-        IEnumerable<ExpressionPoint> points)
+        IEnumerable<AlsaFen.Core.ExpressionPoint> points)
     {
         if (IsGroup || Clip is not { } clip) return;
         try
@@ -329,8 +329,28 @@ public sealed class ClipEditorViewModel : ObservableObject
 
     public int TuningDegrees => _owner.Session.TuningDegrees;
 
-    public bool PrefersFlats =>
-        ChordLane.PrefersFlats(_owner.Session.Project.RootNote, _owner.Session.Project.Scale);
+    public bool PrefersFlats => KeyPrefersFlats(_owner.Session.Project.RootNote, _owner.Session.Project.Scale);
+
+    /// <summary>
+    /// Whether a key is written with flats: its relative major (the root moved by the mode's
+    /// offset) is F, Bb, Eb, Ab, Db or Gb.
+    /// </summary>
+    static bool KeyPrefersFlats(int root, MusicalScaleKind scale)
+    {
+        int offset = scale switch
+        {
+            MusicalScaleKind.Minor or MusicalScaleKind.MinorPentatonic or MusicalScaleKind.Blues
+                or MusicalScaleKind.HarmonicMinor or MusicalScaleKind.MelodicMinor => 3,
+            MusicalScaleKind.Dorian => -2,
+            MusicalScaleKind.Phrygian => -4,
+            MusicalScaleKind.Lydian => -5,
+            MusicalScaleKind.Mixolydian => -7,
+            MusicalScaleKind.Locrian => 1,
+            _ => 0,
+        };
+        int major = (((root + offset) % 12) + 12) % 12;
+        return major is 5 or 10 or 3 or 8 or 1 or 6;
+    }
 
     /// <summary>A pitch snapped into the project scale; unchanged when no project scale applies.</summary>
     public int SnapPitch(int pitch) =>

@@ -229,7 +229,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     /// stopped" here, and clicking the banner restarts it.</summary>
     public IsolationStatus? Isolation => IsIsolated ? Owner.Session.DeviceIsolation(TrackId, DeviceId) : null;
     public bool IsIsolationRunning => Isolation?.State == IsolationState.Running;
-    public bool IsCrashed => Isolation?.State == IsolationState.Failed;
+    public bool IsCrashed => Isolation?.State == IsolationState.Crashed;
     public string IsolationText => Isolation switch
     {
         null => "",
@@ -1448,7 +1448,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
         : IsLoading ? "Loading…"
         : IsClipEffect ? "Clip Effect"
         : DeviceTypes.PluginFormat(Type) is { } plugin ? plugin.ToUpperInvariant() + (IsInstrument ? " instrument" : "")
-        : DeviceTypes.FindBuiltIn(Type)?.Category == DeviceCategory.MusicalModifier ? "MIDI Effect"
+        : DeviceTypes.FindBuiltIn(Type)?.Category == DeviceCategory.MidiEffect ? "MIDI Effect"
         : IsInstrument ? "Instrument" : "Audio Effect";
     public string Hint => IsMissing ? "This device could not be loaded. Its settings are kept in the project."
         : HasEditor ? "Edit opens the plug-in window. Params shows host controls for Automation Arm recording and manual override."
@@ -1469,9 +1469,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
         {
             // The copy keeps the shared source untouched when its Params and State are replaced by
             // this device's own.
-            source = deviceSource with { };
-            source.Params = owning.Params;
-            source.State = owning.State;
+            source = deviceSource with { Params = owning.Params, State = owning.State };
         }
         var instrument = source;
         if (IsInstrument)

@@ -85,7 +85,7 @@ public sealed partial class InsertSlotViewModel : ObservableObject
 
             // The browser inserts at a chain position, and a rack counts as one position.
             // So count the positions before this slot and insert there.
-            int position = DeviceSlots.Positions(Owner.Session.DevicesOf(_track.Id)).Count(p => p.index < Index);
+            int position = DeviceSlots.Positions(Owner.Session.DevicesOf(_track.Id)).Count(p => p.End < Index);
             // This snapshot of existing ids is how the new device is found after Activate. The
             // browser doesn't return what it inserted, so whichever id wasn't here before is taken
             // as the added device.

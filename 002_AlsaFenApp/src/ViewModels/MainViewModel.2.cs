@@ -31,7 +31,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     /// <summary>Adds a note; location and track are optional (session-level, unplaced notes
     /// are kept). Returns the new note's uid, or null if the command was rejected.</summary>
-    public ulong? AddNote(string text, AnnotationLabel label = AnnotationLabel.Note,
+    public ulong? AddNote(string text, AnnotationLabel label = AnnotationLabel.Idea,
         double? start = null, double length = 0, ulong? trackId = null, ulong? deviceId = null)
     {
         var args = new JsonObject { ["text"] = text, ["label"] = label.ToString().ToLowerInvariant() };

@@ -397,7 +397,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         try { report = Session.FinishStatus(); }
         catch (ArgumentException) { return; }
         FinishText = FinishLine.StatusText(report);
-        int open = report.Items.Count(i => i.State == FinishState.Open);
+        int open = report.Items.Count(i => i.State == FinishState.Fail);
         FinishHint = "Finish Line: how ready the song is, from checks of the project (no render)"
             + (report.Current is { } stage ? $". Now: {FinishLine.StageTitle(stage)}, {open} item{(open == 1 ? "" : "s")} open"
                 : open == 0 ? ". Nothing open" : "")

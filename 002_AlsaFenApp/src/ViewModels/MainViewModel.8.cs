@@ -446,7 +446,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	internal string LiveTransitionSummary(DawSession.LiveTransitionStatus t)
 	{
 		var bar = MusicalPosition.FromBeats(t.Boundary, this.Session.Project.TimeSignature).Bar;
-		var what = t.Style == SceneTransitionStyle.Launch ? "Launch" : LiveTransitions.Title(t.Style);
+		var what = t.Style == SceneTransitionStyle.Off ? "Launch" : LiveTransitions.Title(t.Style);
 		// Held takes precedence over running; a transition that is neither shows as waiting.
 		var state = t.Held ? " — held (release to launch)" : t.Running ? "" : " — waiting";
 		var note = t.Note is null ? "" : " · " + t.Note;

@@ -48,4 +48,16 @@ public sealed partial class MainViewModel
     /// <summary>A scriptable Magic Wand setting: a command of the "Magic Wand" category that returns its result.</summary>
     private void Op(string id, string title, string description, IReadOnlyList<CommandParameter> parameters, Func<CommandArgs, JsonNode?> run) =>
         Commands.Register(new CommandInfo(id, title, description, parameters, "null", false) { Category = "Magic Wand" }, run);
+
+    bool _showMetronome;
+    /// <summary>Whether the metronome rows above and below the detail panel are shown (outside the Session view).</summary>
+    public bool ShowMetronome { get => _showMetronome; set => Set(ref _showMetronome, value); }
+
+    bool _masterControlsWide;
+    /// <summary>Whether the master zone shows its wide controls, which widens the floating mixer's reserve.</summary>
+    public bool MasterControlsWide { get => _masterControlsWide; set => Set(ref _masterControlsWide, value); }
+
+    bool _displayClipEditor = true;
+    /// <summary>Whether the detail panel is open for the clip editor; false once the panel is dragged shut.</summary>
+    public bool DisplayClipEditor { get => _displayClipEditor; set => Set(ref _displayClipEditor, value); }
 }

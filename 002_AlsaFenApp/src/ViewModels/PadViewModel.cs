@@ -72,6 +72,18 @@ public sealed class PadViewModel : ObservableObject
     /// <summary>Looks for samples that fit in this pad's place.</summary>
     public void FindSamples() => _rack.FindFit(Index);
 
+    /// <summary>Puts the drum synth model <paramref name="model"/> (a drumsynth.models name) on the pad,
+    /// replacing its sample.</summary>
+    public void SetSynth(string model)
+    {
+        var args = new System.Text.Json.Nodes.JsonObject
+        {
+            ["trackId"] = _rack.TrackId, ["pad"] = Index, ["model"] = model,
+        };
+        if (_rack.DeviceId != 0) args["deviceId"] = _rack.DeviceId;
+        _rack.Owner.Execute("drumrack.setPadSynth", args);
+    }
+
     /// <summary>Empties the pad.</summary>
     public void ClearPad() => _rack.ClearPad(Index);
 

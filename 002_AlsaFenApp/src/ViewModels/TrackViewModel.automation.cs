@@ -88,7 +88,7 @@ public sealed partial class TrackViewModel
         // Device readouts are written in the scale's own unit, so they are
         // parsed in it and come back through the scale.
         _ => _shownFormat is { } format
-            ? NumericInput.Invert(v => format(FromPosition(v)), text) is { } position
+            ? NumericInput.Invert(v => format(FromPosition(v)), text, 0, 1) is { } position
                 ? FromPosition(position) : null
             : NumericInput.Number(text)
     };

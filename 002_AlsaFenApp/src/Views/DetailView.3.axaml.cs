@@ -49,9 +49,9 @@ public partial class DetailView : UserControl
         e.DataTransfer.Contains(DragFormats.BrowserItem) || e.DataTransfer.Contains(DragFormats.Device);
 
     private bool CanLoadBrowserDevice(BrowserItem item) =>
-        item.IsDevice && !item.Missing && (ViewModel?.Device.HasTrack ?? false) &&
+        item.IsDevice && !item.Missing && ViewModel?.Device.TrackId is not null &&
         (!item.IsInstrument || ViewModel.Device.IsMidiTrack) &&
-        (DeviceTypes.FindBuiltIn(item.TypeId) is not { } builtIn || builtIn.Category != DeviceCategory.Melodic || ViewModel.Device.IsMidiTrack);
+        (DeviceTypes.FindBuiltIn(item.TypeId) is not { } builtIn || builtIn.Category != DeviceCategory.MidiEffect || ViewModel.Device.IsMidiTrack);
 
     private bool HasDedicatedEffectTarget(object? source, BrowserItem item)
     {

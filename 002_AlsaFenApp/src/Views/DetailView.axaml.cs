@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -54,6 +55,19 @@ public partial class DetailView : UserControl
                 })));
         menu.Items.Add(trackSub);
         return menu;
+    }
+
+    /// <summary>A checkable menu entry that runs <paramref name="pick"/> when chosen.</summary>
+    static MenuItem Choice(string header, bool isChecked, Action pick)
+    {
+        var item = new MenuItem
+        {
+            Header = header,
+            ToggleType = MenuItemToggleType.Radio,
+            IsChecked = isChecked,
+        };
+        item.Click += (_, _) => pick();
+        return item;
     }
 
     /// <summary>Width available to a tool row: the panel width minus the

@@ -276,7 +276,7 @@ public partial class DeviceBox : UserControl
         {
             var sub = new MenuItem { Header = DrumSynthLayout.KindName(kind) };
             foreach (var model in DrumSynthLayout.Of(kind))
-                sub.Items.Add(new MenuItem { Header = model.Name }.Also(it => it.Click += (_, _) => pad.SetSynth(model.Key)));
+                sub.Items.Add(new MenuItem { Header = model.Name }.Also(it => it.Click += (_, _) => pad.SetSynth(model.Name)));
             changeSynth.Items.Add(sub);
         }
         menu.Items.Add(changeSynth);
@@ -385,27 +385,30 @@ public partial class DeviceBox : UserControl
         if (box.IsRackController)   // an expand/collapse control is a sibling of the rack's boxes, not a member of them
         {
             item(box.RackExpanded ? "Collapse Rack" : "Expand Rack", true, () => box.RackExpanded = !box.RackExpanded);
-            item("Rename Rack…", true, () => _ = box.RenameRackAsync());
+            item("Rename Rack…", true, () => _ = RenameRackAsync(box));
             item(box.Rack!.IsParallel ? "Convert to Serial (merge FX)" : "Make Parallel Rack",
-                !box.Rack.IsInstrument || !box.Rack.IsParallel, () => box.ToggleParallelRack());
+                !box.Rack.IsInstrument || !box.Rack.IsParallel, () => box.RackCommand("rack.setParallel", new System.Text.Json.Nodes.JsonObject { ["parallel"] = !box.Rack!.IsParallel }));
             item("Ungroup Rack", !box.Rack.IsParallel || !box.Rack.IsInstrument,
-                () => box.Owner.Session.Dispatch(box.Rack!.Ungroup()));
+                () => box.RackCommand("rack.ungroup"));
         }
         item(box.IsCollapsed ? "Expand Device" : "Collapse Device", true, box.ToggleCollapsed);
         item("Group Selected Devices into Rack", true, box.GroupSelected);
-        item("Add Note Here…", !box.IsMissing, () => box.AddNoteDraft());
+        item("Add Note Here…", !box.IsMissing, () => _ = AddNoteAsync(box));
         // An existing rack rebuilds in place rather than grouping again (task #174); a missing device cannot be built on.
         item(box.IsMacroRack ? "Rebuild Smart Macros" : "Build Smart Macros",
-            !box.IsMissing && (box.IsMacroRack || !box.IsModulator), () => box.BuildSmartMacros());
+            !box.IsMissing && (box.IsMacroRack || !box.IsModulator), () => box.Owner.BuildSmartMacros(box.TrackId, box.DeviceId));
         // A kick designer can deconstruct a kick drum sample into this layer's editable parameters.
         if (box.IsKickDesigner)
         {
             menu.Items.Add(new Separator());
-            item("Deconstruct Kick from Sample…", !box.IsMissing, () => _ = box.DeconstructSamplePickAsync());
+            item("Deconstruct Kick from Sample…", !box.IsMissing, () => _ = DeconstructKickPickAsync(box));
             item("Tune Kick to Key", !box.IsMissing, box.TuneKickToKey);
             item("Remove Reference Sample", box.KickReferencePath is not null, box.ClearKickReference);
         }
-        item("Explain Chain…", !box.IsMissing, () => _ = box.ExplainChainAsync());
+        item("Explain Chain…", !box.IsMissing, () =>
+        {
+            if (OwnerWindow() is { } owner) ExplainChainWindow.ShowFor(owner, box.Owner, box.TrackId, explain: true);
+        });
         menu.Items.Add(new Separator());
         item("Open Plug-in Window", box.HasEditor, box.OpenEditor);
         if (box.CanIsolate)
@@ -416,7 +419,8 @@ public partial class DeviceBox : UserControl
             item(box.IsTrusted ? "Untrust Plug-in (new instances in a separate process)" : "Trust Plug-in (new instances inside GAS Music Studio)",
                 true, box.ToggleTrusted);
         if (box.HasEditor)
-            item("Refresh Editor Preview (window open)", true, () => box.CapturePreviewNow());
+            item("Refresh Editor Preview (window open)", true, () => box.Owner.Execute("device.captureThumbnail",
+            new System.Text.Json.Nodes.JsonObject { ["trackId"] = box.TrackId, ["deviceId"] = box.DeviceId }));
         if (box.CanToggleParameters)
             item(box.ShowParameters ? "Hide Parameters" : "Show Parameters", true, box.ToggleParameters);
         if (box.CanBypass)
@@ -440,5 +444,43 @@ public partial class DeviceBox : UserControl
         // The space left is the panel height below the button's top and its bottom margin. For
         // example, 300 - 40 - 4 gives 256.
         box.SetPreviewSpace(panel.Bounds.Height - PluginPreviewButton.Bounds.Y - PluginPreviewButton.Margin.Bottom);
+    }
+
+    /// <summary>The application's main window, owner of the prompts the device menu opens.</summary>
+    static Window? OwnerWindow() =>
+        (Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)
+            ?.Windows.FirstOrDefault(w => w.IsActive)
+        ?? (Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+
+    /// <summary>Asks for the rack's new name and renames it (rack.rename).</summary>
+    static async System.Threading.Tasks.Task RenameRackAsync(DeviceBoxViewModel box)
+    {
+        if (OwnerWindow() is not { } owner || box.Rack is not { } rack) return;
+        var name = await TextPrompt.ShowAsync(owner, "Rename Rack", "Name", rack.Name);
+        if (string.IsNullOrWhiteSpace(name)) return;
+        box.RackCommand("rack.rename", new System.Text.Json.Nodes.JsonObject { ["name"] = name.Trim() });
+    }
+
+    /// <summary>Asks for a note's text and pins it to this device (notes.add).</summary>
+    static async System.Threading.Tasks.Task AddNoteAsync(DeviceBoxViewModel box)
+    {
+        if (OwnerWindow() is not { } owner) return;
+        var text = await TextPrompt.ShowAsync(owner, "Add Note", $"Note on {box.Name}");
+        if (string.IsNullOrWhiteSpace(text)) return;
+        box.Owner.AddNote(text.Trim(), trackId: box.TrackId, deviceId: box.DeviceId);
+    }
+
+    /// <summary>Picks a kick drum sample and deconstructs it into the kick designer's parameters.</summary>
+    static async System.Threading.Tasks.Task DeconstructKickPickAsync(DeviceBoxViewModel box)
+    {
+        if (OwnerWindow() is not { } owner) return;
+        var files = await owner.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        {
+            Title = "Deconstruct Kick from Sample",
+            AllowMultiple = false,
+            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Audio") { Patterns = ["*.wav", "*.aif", "*.aiff", "*.flac", "*.mp3", "*.ogg"] }],
+        });
+        if (files is [{ } file] && Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(file) is { } path)
+            await box.DeconstructKickAsync(path);
     }
 }

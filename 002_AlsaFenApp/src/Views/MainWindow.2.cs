@@ -109,7 +109,8 @@ public partial class MainWindow : Window
             NotesWindow.ShowFor(HostWindow, vm, performerId);
         vm.RoomCorrectionEditorRequested += (trackId, deviceId) =>
             RoomCorrectionWindow.ShowFor(HostWindow, vm, trackId, deviceId);
-        vm.ClipLevelsMatched += clip => Controls.AudioClipParams.Restore(vm.Session, clip);
+        // Matched clips have new gains: the lanes redraw their waveforms at the new levels.
+        vm.ClipLevelsMatched += _ => { Lanes.InvalidateVisual(); MasterLanes.InvalidateVisual(); };
         vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(MainViewModel.MidiMapMode)) RefreshMidiOverlay();

@@ -147,7 +147,7 @@ public partial class MainWindow : Window
 		// Each project opens in its own tab.
 		if (Workspace is { } workspace)
 		{
-			workspace.OpenProject(path);
+			workspace.NewProject(path);
 			return;
 		}
 		if (!await ConfirmDiscardAsync()) return;
@@ -432,20 +432,24 @@ public partial class MainWindow : Window
 		var fades = track.Crossfades.Where(fade => fade.LeftId == clip.Id || fade.RightId == clip.Id).ToArray();
 		var fadeMenu = new MenuItem { Header = "Crossfade" };
 		foreach (var fade in fades)
-			AddItem(fadeMenu, $"Edit {fade.Center:0.##}", () => vm.OpenCrossfadeAmount(track.Id, fade.LeftId, fade.RightId, fade.Length));
+			AddCrossfadeMenu(fadeMenu, track, ordered, $"Edit {fade.Center:0.##}", fade.LeftId, fade.RightId, fade.Length);
 		// Clips count as touching when the gap is under 1e-8, which absorbs floating-point error:
 		// an end at 4.000000001 still meets a start at 4.0.
 		if (index >= 0 && index + 1 < ordered.Length && ordered[index + 1] is AudioClipModel next
 			&& Math.Abs(clip.End - next.Start) < 1e-8)
-			AddItem(fadeMenu, "With Next Clip", () => vm.OpenCrossfadeAmount(track.Id, clip.Id, next.Id));
+			AddCrossfadeMenu(fadeMenu, track, ordered, "With Next Clip", clip.Id, next.Id, FadeLength(clip.Id, next.Id));
 		if (index > 0 && ordered[index - 1] is AudioClipModel previous
 			&& Math.Abs(previous.End - clip.Start) < 1e-8)
-			AddItem(fadeMenu, "With Previous Clip", () => vm.OpenCrossfadeAmount(track.Id, previous.Id, clip.Id));
+			AddCrossfadeMenu(fadeMenu, track, ordered, "With Previous Clip", previous.Id, clip.Id, FadeLength(previous.Id, clip.Id));
 		// A disabled hint keeps the submenu from being empty when there are no crossfades and no
 		// touching neighbours.
 		if (fadeMenu.Items.Count == 0)
 			fadeMenu.Items.Add(new MenuItem { Header = "Choose touching audio clips", IsEnabled = false });
 		menu.Items.Add(fadeMenu);
+
+		// The stored length of a pair's crossfade, 0 when the pair has none yet.
+		double FadeLength(ulong left, ulong right) =>
+			track.Crossfades.FirstOrDefault(f => f.LeftId == left && f.RightId == right)?.Length ?? 0;
 	}
 
 	/// <summary>The secondary screen window, when it is open (null otherwise).</summary>

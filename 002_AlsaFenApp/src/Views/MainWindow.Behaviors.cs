@@ -56,7 +56,7 @@ public partial class MainWindow
         }
         // Bound after the window's parts resolve, since they were not
         // attached when InitializeComponent assigned the VM.
-        _transportOverflow.Bind(DataContextProperty, GetObservable(DataContextProperty));
+        _transportOverflow.Bind(DataContextProperty, this.GetObservable(DataContextProperty));
         TransportMoreButton.Flyout = new Flyout
         {
             Placement = PlacementMode.Bottom,
