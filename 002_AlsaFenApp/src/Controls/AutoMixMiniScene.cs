@@ -58,7 +58,7 @@ public sealed class AutoMixMiniScene : Avalonia.Controls.Control
         {
             // Each plane's arc radius is its top share of the full radius, so the planes nest as
             // concentric half-circles in front of the listener.
-            var r = radius * MixSpaceTopShare(plane);
+            var r = radius * MixSpaceView.TopShare(plane);
             var arc = new StreamGeometry();
             using (var c = arc.Open())
             {

@@ -101,7 +101,7 @@ public sealed partial class MixSpaceView : Control
 
     public bool ShowEnergy { get; set; }
 
-    internal double[] EnergyNow => _vm.Session.MixSpaceEnergyByAzimuth(18);
+    internal double[] EnergyNow => EnergyByAzimuth(18);
 
     private void DrawEnergy(DrawingContext ctx)
     {
@@ -273,7 +273,7 @@ public sealed partial class MixSpaceView : Control
         double now = TransportNow().Item2;
         foreach (Item item in _items.Where(i => i.Id != selected && i.Placed))
         {
-            IReadOnlyList<MixSpaceKeyframe> keys = session.MixSpaceKeyframesOf(item.Id);
+            IReadOnlyList<MixSpaceKeyframe> keys = session.MixSpaceKeyframes(item.Id);
             if (keys.Count < 2) continue;
             double first = keys[0].Beat;
             double last = keys[keys.Count - 1].Beat;

@@ -110,7 +110,7 @@ public sealed partial class MixSpaceView : Control
     {
         var session = _vm.Session;
         if (session.IsDisposed) return;
-        var keys = session.MixSpaceKeyframesOf(trackId);
+        var keys = session.MixSpaceKeyframes(trackId);
         // Only the behind pass clears the dots, so the front pass that follows appends to a fresh
         // list and hit testing sees just this draw's keys.
         if (behind) _keyDots = [];

@@ -60,7 +60,7 @@ public sealed partial class MixSpaceView : Control
             e.Handled = true;
             // A key with no stored ease shows Linear as checked, matching the menu's fallback
             // header.
-            var current = _vm.Session.MixSpaceKeyframesOf(easeOwner).FirstOrDefault(k => k.Beat == easeBeat)?.Ease ?? "linear";
+            var current = _vm.Session.MixSpaceKeyframes(easeOwner).FirstOrDefault(k => k.Beat == easeBeat)?.Ease ?? "linear";
             new ContextMenu
             {
                 ItemsSource = AlsaFen.Core.DawSession.MixSpaceEases.Select(ease =>
@@ -301,7 +301,7 @@ public sealed partial class MixSpaceView : Control
             && KeyAt(Unzoom(point.Position)) is { } key)
         {
             e.Handled = true;
-            var selected = _vm.Session.MixSpaceKeyframesOf(frozen);
+            var selected = _vm.Session.MixSpaceKeyframes(frozen);
             var clock = Clock.Elapsed.TotalSeconds;
 
             // A double click on a key removes it; a single click selects it and starts dragging it.

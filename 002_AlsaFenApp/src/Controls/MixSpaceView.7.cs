@@ -311,7 +311,7 @@ public sealed partial class MixSpaceView : Control
             _selectedKey = null;
             // Deleting rewrites the track's keyframes without the chosen beat, so every keyframe
             // at that beat goes.
-            RewriteKeys(track, _vm.Session.MixSpaceKeyframesOf(track).Where(k => k.Beat != beat));
+            RewriteKeys(track, _vm.Session.MixSpaceKeyframes(track).Where(k => k.Beat != beat));
         }
     }
 

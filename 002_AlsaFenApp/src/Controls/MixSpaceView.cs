@@ -279,7 +279,7 @@ public sealed partial class MixSpaceView : Control
 
     internal Point TopPoint(double azimuth, double distance)
     {
-        var r = TopRadius * DawSession.MixSpaceTopShare(distance);
+        var r = TopRadius * TopShare(distance);
         // Azimuth in degrees to radians. 0 points straight up from the centre, and -90 and +90
         // point left and right.
         var angle = azimuth / 90 * Math.PI / 2;
