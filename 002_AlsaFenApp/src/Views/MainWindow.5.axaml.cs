@@ -172,7 +172,8 @@ public partial class MainWindow : Window
                 FitDetailToDevices();
             }
         };
-        DetailPanel.Opened += (_, _) => OpenDetailPanel(vm);
+        // The detail panel opens when the clip editor is asked for (OpenDetailPanel is idempotent).
+        vm.ClipEditorOpenRequested += (_, _) => OpenDetailPanel(vm);
         // Raising the panel straight to the mixer line is shutting it,
         // never sizing it; it reopens at the level it was left at.
         DetailSplitter.DragCompleted += (_, _) =>
@@ -200,10 +201,10 @@ public partial class MainWindow : Window
             vm.DetailPanelHeight = row.ActualHeight;
             vm.SaveSettings();
         };
-        DevicePanel.LayoutChanged += (_, _) => FitDetailToDevices();
+        Detail.DevicesNaturalHeightChanged += (_, _) => FitDetailToDevices();
 
-        Spectrum.SizeChanged += (_, _) => FitMixerPanel(vm);
-        ExpandedDevicePanel.NavigateRequested += (_, _) =>
+        MasterZone.SizeChanged += (_, _) => FitMixerPanel(vm);
+        ExpandedDevicePanel.SizeChanged += (_, _) =>
         {
             if (vm.ExpandedDevice is not null)
                 FitExpandedDevice(vm);
@@ -212,11 +213,11 @@ public partial class MainWindow : Window
         {
             vm.ExpandedDevice = null;
         };
-        ExpandedDevicePanel.DesiredHeightRequested += (_, height) =>
+        ExpandedDevicePanel.HeightDragged += (_, height) =>
         {
             vm.ExpandedPanelHeight = height;
         };
-        ExpandedDevicePanel.GeometrySaveRequested += (_, _) => vm.SaveSettings();
+        ExpandedDevicePanel.HeightDragCompleted += (_, _) => vm.SaveSettings();
         vm.Device.Devices.CollectionChanged += (_, _) =>
         {
             DeviceBoxViewModel? shown = vm.ExpandedDevice;
@@ -231,8 +232,7 @@ public partial class MainWindow : Window
             vm.ShowBrowser = !vm.ShowBrowser;
         MasterButton.Click += (_, _) =>
             vm.ShowMasterZone = !vm.ShowMasterZone;
-        Plugins.EditorWindows.OpenEditor
-            = (_, box) => OpenPluginEditor(vm, box);
+        vm.Device.EditorRequested += (_, box) => OpenPluginEditor(vm, box);
         vm.Timeline.DevicesDeleted += (_, _) => CloseStaleEditors(vm);
 
         void UpdateHybridLayout()
