@@ -2,6 +2,8 @@ using System.Collections.Immutable;
 using System.Text.Json.Nodes;
 using AlsaFen.Core.Editing;
 using AlsaFen.Core.Persistence;
+using AlsaFen.Core.Modular;
+using AlsaFen.Core.AutoMix;
 using AlsaFen.Core.Model;
 using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
@@ -182,5 +184,223 @@ public sealed partial class DawSession
         TrackModel track = Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
         if (track.MixLocked == locked) return;
         UpdateTrack(trackId, t => t with { MixLocked = locked }, locked ? "Lock Track for Auto Mix" : "Unlock Track for Auto Mix");
+    }
+
+    /// <summary>The effects of a Session clip, in chain order.</summary>
+    public IReadOnlyList<DeviceModel> SessionClipEffects(ulong trackId, ulong sceneId) =>
+        RequireSlotTrack(trackId, sceneId).ClipEffectsOf(sceneId);
+
+    /// <summary>
+    /// Adds an effect that runs only while one Session clip plays: an audio effect after the clip's
+    /// sound, or a MIDI effect (MIDI tracks) before the track's own. The index counts among the
+    /// clip's effects of the same kind; the end by default. One Undo step; returns the device id.
+    /// </summary>
+    public ulong AddSessionClipEffect(ulong trackId, ulong sceneId, string type, int? index = null)
+    {
+        TrackModel track = RequireSlotTrack(trackId, sceneId);
+        var category = DeviceTypes.FindBuiltIn(type)?.Category;
+        if (category is not (DeviceCategory.AudioEffect or DeviceCategory.MidiEffect) && !DeviceTypes.IsPlugin(type))
+            throw new ArgumentException($"Unknown effect type '{type}'.");
+        bool midi = category == DeviceCategory.MidiEffect;
+        if (midi && track.Type != TrackType.Midi) throw new ArgumentException("MIDI effects require a MIDI track.");
+        ulong id = track.NextDeviceId;
+        var device = new DeviceModel(id, type, DeviceTypes.DefaultName(type))
+        {
+            ClipScene = sceneId,
+            State = ModularCatalog.IsModular(type) ? ModularCatalog.DefaultPatch(type).ToState()
+                : ConvolutionImpulse.Is(type) ? ConvolutionImpulse.DefaultState() : null,
+        };
+        UpdateTrack(trackId, t => t with
+        {
+            ClipEffects = t.ClipEffects.Insert(ClipEffectPosition(t, sceneId, midi, index, null), device),
+            NextDeviceId = id + 1,
+        }, "Add Clip Effect");
+        return id;
+    }
+
+    /// <summary>Moves a clip effect within its clip's chain (among the effects of its kind).</summary>
+    public void MoveSessionClipEffect(ulong trackId, ulong deviceId, int index)
+    {
+        TrackModel track = Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
+        DeviceModel device = track.ClipEffects.Find(d => d.Id == deviceId) ?? throw new ArgumentException($"No clip effect {deviceId} on this track.");
+        bool midi = IsMidiEffect(device.Type);
+        var same = track.ClipEffects.Where(d => d.ClipScene == device.ClipScene && IsMidiEffect(d.Type) == midi).ToList();
+        if (same.IndexOf(device) == Math.Clamp(index, 0, same.Count - 1)) return;
+        UpdateTrack(trackId, t =>
+        {
+            var rest = t with { ClipEffects = t.ClipEffects.Remove(device) };
+            return rest with { ClipEffects = rest.ClipEffects.Insert(ClipEffectPosition(rest, device.ClipScene, midi, index, null), device) };
+        }, "Move Clip Effect");
+    }
+
+    /// <summary>Deletes a clip effect.</summary>
+    public void RemoveSessionClipEffect(ulong trackId, ulong deviceId)
+    {
+        TrackModel track = Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
+        DeviceModel device = track.ClipEffects.Find(d => d.Id == deviceId) ?? throw new ArgumentException($"No clip effect {deviceId} on this track.");
+        UpdateTrack(trackId, t => t with { ClipEffects = t.ClipEffects.Remove(device) }, "Delete Clip Effect");
+    }
+
+    private TrackModel RequireSlotTrack(ulong trackId, ulong sceneId)
+    {
+        TrackModel track = Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
+        if (!track.SessionClips.ContainsKey(sceneId)) throw new ArgumentException("This slot has no clip.");
+        return track;
+    }
+
+    private static bool IsMidiEffect(string type) => DeviceTypes.FindBuiltIn(type)?.Category == DeviceCategory.MidiEffect;
+
+    /// <summary>Where in the track's clip-effect list the index-th effect of one kind of one clip goes.</summary>
+    private static int ClipEffectPosition(TrackModel track, ulong sceneId, bool midi, int? index, DeviceModel? _)
+    {
+        var all = track.ClipEffects;
+        var same = all.Select((d, i) => (d, i)).Where(x => x.d.ClipScene == sceneId && IsMidiEffect(x.d.Type) == midi).ToList();
+        if (same.Count == 0)
+        {
+            // MIDI effects of a clip come before its audio effects.
+            var clip = all.Select((d, i) => (d, i)).Where(x => x.d.ClipScene == sceneId).ToList();
+            return clip.Count == 0 ? all.Count : midi ? clip[0].i : clip[^1].i + 1;
+        }
+        int at = Math.Clamp(index ?? same.Count, 0, same.Count);
+        return at < same.Count ? same[at].i : same[^1].i + 1;
+    }
+
+    /// <summary>The roles that have a saved Auto Mix chain of the user's own, sorted.</summary>
+    public IReadOnlyList<string> AutoMixRoleChains =>
+        Preferences?.AutoMixRoleChains is { } chains ? [.. chains.Keys.Order(StringComparer.Ordinal)] : [];
+
+    /// <summary>
+    /// Keeps a track's devices (without its Mix Space device, at most 16) as the user's chain for a
+    /// role — the track's own role when none is named — for Apply All in every project; returns how
+    /// many devices were kept.
+    /// </summary>
+    public int SaveAutoMixRoleChain(ulong trackId, string? role = null)
+    {
+        var settings = Preferences ?? throw new InvalidOperationException("Saved chains need the workspace settings.");
+        TrackModel track = Project.FindTrack(trackId) ?? throw new ArgumentException($"Unknown track id {trackId}.");
+        string id = role ?? track.MixRole ?? (MixSpaceRoleOf(trackId) is { } detected ? AutoMixRoles.Id(detected) : null)
+            ?? throw new ArgumentException("The track has no role yet: name one.");
+        if (!AutoMixRoles.TryParse(id, out var parsed))
+            throw new ArgumentException($"Unknown role '{id}': {string.Join(", ", AutoMixRoles.All.Select(AutoMixRoles.Id))}.");
+        var mixSpace = MixSpaceDevice(trackId)?.Id;
+        var devices = track.Devices.Where(d => d.Id != mixSpace).Take(16)
+            .Select(d => new AutoMixSavedDevice(d.Type, d.Name,
+                DeviceParameters(trackId, d.Id).ToDictionary(p => p.Id, p => GetDeviceParam(trackId, d.Id, p.Id))))
+            .ToList();
+        if (devices.Count == 0) throw new ArgumentException("The track has no devices to keep.");
+        (settings.AutoMixRoleChains ??= [])[AutoMixRoles.Id(parsed)] = devices;
+        return devices.Count;
+    }
+
+    /// <summary>Forgets the user's chain for a role; Apply All goes back to its own rack for it.</summary>
+    public void DeleteAutoMixRoleChain(string role)
+    {
+        if (Preferences?.AutoMixRoleChains is not { } chains || !chains.Remove(role))
+            throw new ArgumentException($"No saved chain for '{role}'.");
+    }
+
+    /// <summary>The mix loudness Auto Mix last heard; NaN when it has not listened.</summary>
+    private double HeardMixLufs() => AutoMix?.Listening.Mix.Lufs ?? double.NaN;
+
+    /// <summary>
+    /// Keeps the whole mix as it is now under a name (every track's fader, pan, sends, devices,
+    /// channel, automation, mute and solo, and the Master), until another project opens. The same
+    /// name replaces the earlier one. The project does not change.
+    /// </summary>
+    public void SaveMixSnapshot(string name)
+    {
+        name = (name ?? "").Trim();
+        if (name.Length is < 1 or > 40) throw new ArgumentException("A snapshot name is 1–40 characters.");
+        long generation = ProjectGeneration;
+        _snapshots.RemoveAll(x => x.Name == name && x.Generation == generation);
+        _snapshots.Add(new MixSnapshot(name, Project.Tracks.ToImmutableDictionary(t => t.Id, StateOf),
+            Project.Master, generation, HeardMixLufs()));
+        RaiseChanged();
+    }
+
+    /// <summary>
+    /// Puts a snapshot back as one Undo step: every track it knows (or only the given ones; 0 is
+    /// the Master) takes its state; tracks and clips made since stay.
+    /// </summary>
+    public void RecallMixSnapshot(string name, IReadOnlyCollection<ulong>? trackIds = null)
+    {
+        var snapshot = FindSnapshot(name);
+        bool Wanted(ulong id) => trackIds is null || trackIds.Contains(id);
+        Update(p => p with
+        {
+            Tracks = p.Tracks.Select(t => Wanted(t.Id) && snapshot.Tracks.TryGetValue(t.Id, out var st)
+                ? t with
+                {
+                    VolumeDb = st.VolumeDb, Pan = st.Pan, Sends = st.Sends, Devices = st.Devices, Racks = st.Racks,
+                    Channel = st.Channel, Automation = st.Automation, Mute = st.Mute, Solo = st.Solo,
+                }
+                : t).ToImmutableList(),
+            Master = Wanted(0) ? snapshot.Master : p.Master,
+        }, "Recall Mix Snapshot");
+    }
+
+    /// <summary>Plays a snapshot instead of the mix (no Undo step); null plays the mix again.</summary>
+    public void HearMixSnapshot(string? name)
+    {
+        _hearSnapshot = name is null ? null : (FindSnapshot(name).Name, ProjectGeneration);
+        _snapshotView = null;
+        _sync.Apply(Project);
+        RaiseChanged();
+    }
+
+    /// <summary>The snapshot being heard instead of the mix, or null.</summary>
+    public string? HearingMixSnapshot =>
+        _hearSnapshot is (string name, long generation) && generation == ProjectGeneration ? name : null;
+
+    /// <summary>
+    /// How far the snapshot's loudness is from the mix now, in dB, when Auto Mix heard both; null
+    /// when it has not.
+    /// </summary>
+    public double? HearSnapshotMatchDb(string name)
+    {
+        double then = FindSnapshot(name).Lufs, now = HeardMixLufs();
+        return double.IsFinite(then) && double.IsFinite(now) ? Math.Round(now - then, 1) : null;
+    }
+
+    /// <summary>Forgets a snapshot; hearing it stops.</summary>
+    public void DeleteMixSnapshot(string name)
+    {
+        var snapshot = FindSnapshot(name);
+        _snapshots.Remove(snapshot);
+        if (HearingMixSnapshot == snapshot.Name) HearMixSnapshot(null);
+        RaiseChanged();
+    }
+
+    /// <summary>What differs between two snapshots, or a snapshot and the mix now (b null).</summary>
+    public IReadOnlyList<MixSnapshotDifference> CompareMixSnapshots(string a, string? b = null)
+    {
+        var first = FindSnapshot(a);
+        var second = b is null
+            ? new MixSnapshot("now", Project.Tracks.ToImmutableDictionary(t => t.Id, StateOf), Project.Master, ProjectGeneration, HeardMixLufs())
+            : FindSnapshot(b);
+        string Name(ulong id) => Project.FindTrack(id)?.Name ?? $"Track {id}";
+        static string Db(double v) => v.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " dB";
+        static string Devices(IEnumerable<DeviceModel> devices) => string.Join(", ", devices.Select(d => d.Name + (d.Bypass ? " (off)" : "")));
+        var list = new List<MixSnapshotDifference>();
+        foreach (ulong id in first.Tracks.Keys.Union(second.Tracks.Keys).Order())
+        {
+            if (!first.Tracks.TryGetValue(id, out var x)) { list.Add(new(id, Name(id), "track", "—", "present")); continue; }
+            if (!second.Tracks.TryGetValue(id, out var y)) { list.Add(new(id, Name(id), "track", "present", "—")); continue; }
+            void Add(string what, string from, string to) { if (from != to) list.Add(new(id, Name(id), what, from, to)); }
+            Add("fader", Db(x.VolumeDb), Db(y.VolumeDb));
+            Add("pan", x.Pan.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), y.Pan.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+            foreach (ulong send in x.Sends.Keys.Union(y.Sends.Keys).Order())
+                Add($"send {Name(send)}", x.Sends.TryGetValue(send, out var sx) ? Db(sx) : "—", y.Sends.TryGetValue(send, out var sy) ? Db(sy) : "—");
+            Add("devices", Devices(x.Devices), Devices(y.Devices));
+            foreach (var device in x.Devices.Where(d => y.Devices.Any(e => e.Id == d.Id && !Equals(e, d) && e.Type == d.Type)))
+                Add($"{device.Name} settings", "before", "changed");
+            if (!Equals(x.Channel, y.Channel)) Add("channel strip", "before", "changed");
+            if (!x.Automation.SequenceEqual(y.Automation, new AutomationComparer())) Add("automation", $"{x.Automation.Count} lanes", $"{y.Automation.Count} lanes");
+            Add("mute", x.Mute ? "on" : "off", y.Mute ? "on" : "off");
+            Add("solo", x.Solo ? "on" : "off", y.Solo ? "on" : "off");
+        }
+        if (!Equals(first.Master, second.Master))
+            list.Add(new(0, "Master", "master", "before", "changed"));
+        return list;
     }
 }
