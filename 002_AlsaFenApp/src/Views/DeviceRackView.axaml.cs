@@ -44,7 +44,7 @@ public partial class DeviceRackView : UserControl
                 foreach (var type in DeviceTypes.BuiltIn.Where(d => d.Category == DeviceCategory.MidiEffect))
                 {
                     var item = new MenuItem { Header = type.Name };
-                    item.Click += (_, _) => chain.AddDevice(new BrowserItem(type.Type, type.Name, "Built-in",
+                    item.Click += (_, _) => chain.AddDevice(new BrowserItem(type.Type, type.Name, "Built-in", false,
                         Kind: BrowserItemKind.Device));
                     add.Items.Add(item);
                 }

@@ -146,8 +146,8 @@ public partial class FollowActionWindow : Window
             // Times below 0.0625 beats are raised to the editor minimum, e.g. 0.03 shows as
             // 0.0625.
             TimeBox.Value = _timeUnsupported ? decimal.MaxValue : (decimal)Math.Max(0.0625, time);
-            ActionABox.SelectedItem = Actions.Single(a => a.Kind == (_loaded?.ActionA ?? FollowKind.None));
-            ActionBBox.SelectedItem = Actions.Single(a => a.Kind == (_loaded?.ActionB ?? FollowKind.None));
+            ActionABox.SelectedItem = Actions.Single(a => a.Kind == (_loaded?.A ?? FollowKind.None));
+            ActionBBox.SelectedItem = Actions.Single(a => a.Kind == (_loaded?.B ?? FollowKind.None));
             // Stored chance is a 0–1 fraction; the box shows percent, so 0.25 appears as 25.
             ChanceABox.Value = (decimal)(_loaded?.ChanceA ?? 1) * 100;
             // Without a stored target, both jump boxes default to the first scene, which assumes
