@@ -34,7 +34,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     public const double IdleSeconds = 3;
     private readonly HashSet<ulong> _excluded = [];
     private bool _building;
-    private readonly List<(AlsaFen.Core.AutoMix.AutoMixFinding, Border)> _cardOrder = [];
+    private readonly List<(AlsaFen.Core.AutoMix.AutoMixFinding Finding, Border Card)> _cardOrder = [];
     private StackPanel _cardTools;
     private readonly DispatcherTimer _liveTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private string _currentCard;
