@@ -17,7 +17,7 @@ namespace AlsaFen.App.Views;
 public static partial class DevicePanels
 {
     /// <summary>Volume Shaper: the selected lane's controls and its shape menu.</summary>
-    private sealed partial class VolumeShaperPanel
+    private sealed partial class VolumeModulationPanel
     {
         internal void ShowLane()
         {
@@ -34,7 +34,7 @@ public static partial class DevicePanels
                 2 => b.Section(null, PanelBuilder.V(3, b.Toggle("pan_on", "Pan", 116), b.Spacer(4), b.Large("pan_depth", "Depth", 60)), false),
                 3 => b.Section(null, PanelBuilder.V(3, b.Toggle("width_on", "Width", 116), b.Spacer(4), b.Large("width_depth", "Depth", 60)), false),
                 4 => b.Section(null, PanelBuilder.V(3, b.Toggle("time_on", "Time", 116), b.Spacer(4), b.Large("time_depth", "Depth", 60)), false),
-                _ => IsStepMode()
+                _ => VolumeModulationSpecMode()
                     ? b.Section(null, PanelBuilder.V(3,
                         PanelBuilder.H(3, b.Toggle("vol_on", "Volume", 56), b.Box("steps", "Steps", 58)),
                         b.Choose("step_rate", "Step", 117),
@@ -70,7 +70,7 @@ public static partial class DevicePanels
         internal void OnShapesClick(object? sender, RoutedEventArgs e)
         {
             var menu = new ContextMenu();
-            if (IsStepMode())
+            if (VolumeModulationSpecMode())
             {
                 foreach (ShaperStepPattern pattern in VolumeShaperLayout.StepPatterns)
                 {

@@ -10,7 +10,7 @@ namespace AlsaFen.App.Views;
 public static partial class DevicePanels
 {
     /// <summary>One row of eight per-pad controls for the setting picked by <c>field</c>.</summary>
-    private sealed partial class pj
+    private sealed partial class FieldRow
     {
         internal void Rebuild()
         {
