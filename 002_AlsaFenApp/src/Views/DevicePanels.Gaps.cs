@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using AlsaFen.App.Controls;
+using AlsaFen.Core.Model;
 
 namespace AlsaFen.App.Views;
 
@@ -11,4 +13,11 @@ public static partial class DevicePanels
         if (tabs is not Panel row) return;
         for (var i = 0; i < row.Children.Count; i++) row.Children[i].Classes.Set("on", i == index);
     }
+
+    /// <summary>
+    /// A looper button is lit in its state, and blinks while the looper waits to enter it (on
+    /// the next boundary).
+    /// </summary>
+    private static bool Lit(LooperState state, LooperDisplay.Frame frame) =>
+        frame.State == state || (frame.Waiting == state && frame.Blink);
 }
