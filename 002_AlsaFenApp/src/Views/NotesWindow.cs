@@ -195,7 +195,7 @@ public sealed partial class NotesWindow : Window
     }
 
     /// <summary>"Add Note Here": asks for the text and adds it as a question at the given place.</summary>
-    public static async Task AddHereAsync(Window owner, MainViewModel vm, double? beat, ulong? trackId, ulong? deviceId)
+    public static async Task AddHereAsync(Window owner, MainViewModel vm, double? beat, ulong? trackId, ulong? deviceId = null)
     {
         var text = await TextPrompt.ShowAsync(owner, "Add Note", "Note:", "");
         if (!string.IsNullOrWhiteSpace(text))
