@@ -21,7 +21,7 @@ if (track is null || !track.IsTrack) return null;
 
 // Selecting first means the selection-dependent items below, such as the delete header and
 // grouping, reflect this track when the menu opens.
-if (!track.IsSelected) track.Click();
+if (!track.IsSelected) track.Click(false, false);
 
 MenuItem colors = new() { Header = "Color" };
 foreach (string color in AlsaFen.Core.Model.TrackColors.Palette)
