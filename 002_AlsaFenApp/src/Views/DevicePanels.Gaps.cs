@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using AlsaFen.App.ViewModels;
 using AlsaFen.App.Controls;
 using AlsaFen.Core.Model;
 
@@ -20,4 +22,39 @@ public static partial class DevicePanels
     /// </summary>
     private static bool Lit(LooperState state, LooperDisplay.Frame frame) =>
         frame.State == state || (frame.Waiting == state && frame.Blink);
+
+    // The Looper and Loudness panels' helpers, done by their LooperPanel and LoudnessPanel parts.
+
+    /// <summary>A looper transport button that sends its action to the looper.</summary>
+    private static Button LooperButton(PanelBuilder b, DeviceBoxViewModel box, string action, object content, double width, string hint, double height = 16) =>
+        new LooperPanel { b = b, box = box }.ActionButton(action, content, width, hint, height);
+
+    /// <summary>An octave up/down button that moves the looper's speed.</summary>
+    private static Button LooperOctave(PanelBuilder b, DeviceBoxViewModel box, IconKind icon, int semitones, string hint) =>
+        new LooperPanel { b = b, box = box }.OctaveButton(icon, semitones, hint);
+
+    /// <summary>Puts the loop on a new audio track as a clip.</summary>
+    private static void LooperToClip(DeviceBoxViewModel box) =>
+        new LooperPanel { box = box }.ToClipClicked(null, new RoutedEventArgs());
+
+    /// <summary>Lights the looper's buttons and labels the multi-purpose button for one frame.</summary>
+    private static void ShowLooperFrame(LooperDisplay.Frame frame, Button record, Button overdub, Button play, Button stop,
+        Button undo, Button multi, Button twice, Button half, Button toClip) =>
+        new LooperPanel
+        {
+            @record = record, overdub = overdub, play = play, stop = stop, undo = undo,
+            multi = multi, twice = twice, half = half, toClip = toClip,
+        }.Update(frame);
+
+    /// <summary>Resets the loudness meter's measurement.</summary>
+    private static void ResetLoudness(DeviceBoxViewModel box) =>
+        new LoudnessPanel { box = box }.ResetClicked(null, new RoutedEventArgs());
+
+    /// <summary>Picks a reference track for the loudness meter (the picker opens over <paramref name="load"/>'s window).</summary>
+    private static void LoadLoudnessReference(DeviceBoxViewModel box, LoudnessReferenceDisplay reference, Button load) =>
+        new LoudnessPanel { box = box, reference = reference, load = load }.LoadClicked(null, new RoutedEventArgs());
+
+    /// <summary>Clears the loudness meter's reference track, if it has one.</summary>
+    private static void RemoveLoudnessReference(DeviceBoxViewModel box, LoudnessReferenceDisplay reference) =>
+        new LoudnessPanel { box = box, reference = reference }.ClearClicked(null, new RoutedEventArgs());
 }
