@@ -38,6 +38,12 @@ public sealed partial class DawSession {
             .Where(x => x.track != 0 || x.device == "tame").Distinct().ToList();
         var step = new object();
         var touched = chosen.SelectMany(c => c.fix.Actions.Select(a => a.TrackId)).Distinct().ToList();
+        // The state of every track the fixes touch (0 is the master), as the undo record keeps it;
+        // a track a fix removed is left out.
+        var undoTracks = touched.Concat(deEssed.Select(d => d.track)).Distinct().ToList();
+        IReadOnlyDictionary<ulong, object> TakeUndoState() => undoTracks
+            .Select(id => (id, state: id == 0 ? (object?)Project.Master : Project.FindTrack(id)))
+            .Where(x => x.state is not null).ToDictionary(x => x.id, x => x.state!);
         var beforeState = TakeUndoState();
         // Every group below shares the same step object and label, so the applied fixes, the glue
         // moves and the de-essing form one undoable step.
@@ -50,7 +56,7 @@ public sealed partial class DawSession {
         var done = 0;
         // The first listen runs after every fix is applied, so the glue fit measures the mix with
         // the fixes in place.
-        await RenderListen(progress, cancel, analysis.Listening.Project, (double)done++ / phases);
+        await ListenAutoMixAsync(report, (double)done / phases, (double)++done / phases, token);
         // The loudness the analysis measured, which the master's makeup works back toward.
         var loudness = analysis.Listening.Mix.Lufs;
         // The glue fit: per listen, each glue's threshold moves toward its target loudness range; on the master the makeup
@@ -90,7 +96,7 @@ public sealed partial class DawSession {
             // A pass that moves nothing ends the fit early, so fewer than three listens may be
             // used and the progress fractions never reach the last phases.
             if (!moved) break;
-            await RenderListen(progress, cancel, analysis.Listening.Project, (double)done++ / phases);
+            await ListenAutoMixAsync(report, (double)done / phases, (double)++done / phases, token);
         }
         // De-essing: the excess moves the de-esser's threshold and opens its range.
         var deEssing = false;
@@ -106,7 +112,7 @@ public sealed partial class DawSession {
                 deEssing = true;
             }
         // One more listen only if some de-esser moved, so the records measure the final state.
-        if (deEssing) await RenderListen(progress, cancel, analysis.Listening.Project, (double)done++ / phases);
+        if (deEssing) await ListenAutoMixAsync(report, (double)done / phases, (double)++done / phases, token);
         // The cache is cleared so that reading AutoMix returns the analysis from the latest
         // listen.
         _autoMixCache = null;
@@ -115,8 +121,9 @@ public sealed partial class DawSession {
         // cannot be restored from a snapshot.
         var state = chosen.Any(c => c.fix.Actions.Any(a => a is AutoMixDelaySend or AutoMixBus or AutoMixDelayThrows or AutoMixRemoveTrack))
             ? null : new AutoMixUndoState(beforeState, TakeUndoState());
-        var accepted = chosen.Select(c => new AutoMixAccepted(c.finding.Id, c.finding.Title, c.fix.Label, c.finding.Reaction ?? c.fix.Label, true, false,
-            after.Findings.FirstOrDefault(f => f.Id == c.finding.Id)?.Measure, c.finding.Measure, c.fix.Actions, state)).ToList();
+        var accepted = chosen.Select(c => new AutoMixAccepted(c.finding.Id, c.finding.Title, c.fix.Label,
+            after.Findings.Any(f => f.Id == c.finding.Id) ? "Still heard after the fix." : "No longer heard.",
+            analysis.Listening.Mix, after.Listening.Mix, after.Listening.Fingerprint) { UndoState = state }).ToList();
         // Records past the count taken at the start are dropped before the new ones are added, so
         // the list keeps only the earlier records plus this accept.
         _autoMixAccepted.RemoveRange(kept, _autoMixAccepted.Count - kept);
@@ -240,7 +247,7 @@ public sealed partial class DawSession {
                 MoveDevice(m.TrackId, m.DeviceId, m.Index);
                 break;
             case AutoMixClipPitch resemantize:
-                SetAudioClipValues(resemantize.Clips.Select(c => new AudioClipEdit(c.Clip, null, null, null, c.Pitch)), AutoMixAcceptLabel);
+                SetAudioClipValues(resemantize.Clips.Select(c => new AudioClipEdit(resemantize.TrackId, c.Clip, c.Pitch)), AutoMixAcceptLabel);
                 break;
             case AutoMixClipFades setFades:
                 foreach (var (id, fadeIn, fadeOut) in setFades.Clips) SetClipFades(setFades.TrackId, id, fadeIn, fadeOut);

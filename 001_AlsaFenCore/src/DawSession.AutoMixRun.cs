@@ -66,7 +66,8 @@ public sealed partial class DawSession
             .Where(c => chosen.Contains(c.TrackId))
             .Select(c => c with
             {
-                Devices = [.. c.Devices.Where(d => d.Id is not (AutoMixDeviceId.HighPass or AutoMixDeviceId.LowPass))],
+                // The high and low passes are the plane's filters, not the chain's.
+                Devices = [.. c.Devices.Where(d => d.Type != "filter")],
             })
             .ToList();
         // With levels off, Refine gets an empty set, so no track's level is driven toward its
@@ -74,6 +75,22 @@ public sealed partial class DawSession
         IReadOnlySet<ulong> levelled = options.Levels ? chosen : new HashSet<ulong>();
         var automated = plan.Moves.Where(m => chosen.Contains(m.TrackId) && m.VolumeLaneOffset != null)
             .Select(m => m.TrackId).ToHashSet();
+
+        // A chain's trim keeps it level-neutral: after a pass the track should sound where its
+        // dry stem did, moved by the plan's fader change. A miss of half a dB or more moves the
+        // trim by the miss (within the trim range); a smaller miss has settled.
+        (AutoMixChain Chain, bool Settled) AutoMixRetrim(AutoMixChain chain, Project copy, List<AutoMixStem> heard,
+            Dictionary<ulong, double> measured)
+        {
+            if (!measured.TryGetValue(chain.TrackId, out var now)
+                || stems.FirstOrDefault(s => s.TrackId == chain.TrackId) is not { } dry
+                || plan.Move(chain.TrackId) is not { } move)
+                return (chain, true);
+            var want = dry.LevelLufs + ((move.Fader ?? move.FaderNow) - move.FaderNow);
+            var miss = want - now;
+            if (!double.IsFinite(miss) || Math.Abs(miss) < 0.5) return (chain, true);
+            return (chain with { TrimDb = Math.Round(Math.Clamp(chain.TrimDb + miss, -AutoMixChains.MaxTrimDb, AutoMixChains.MaxTrimDb), 1) }, false);
+        }
 
         (Project Project, List<AutoMixStem> Stems)? last = null;
         for (var pass = 0; pass < 3; pass++)
@@ -93,7 +110,7 @@ public sealed partial class DawSession
 
             var (mix, heard) = await RenderAutoMixAsync(copy, render, report,
                 start + pass * step, start + (pass + 1) * step, token, AutoMixRangeStart, AutoMixRangeEnd,
-                1, stems: listen);
+                1, heardBefore: listen);
             last = (copy, heard);
             passes++;
             var measured = heard.Where(s => !s.Features.IsSilent).ToDictionary(s => s.TrackId, s => s.LevelLufs);

@@ -169,13 +169,13 @@ public sealed partial class DawSession
             chosen,
             why,
             stem.LevelLufs,
-            Fader: Project.FindTrack(trackId)?.VolumeDb ?? stem.FaderDb,
+            FaderDb: Project.FindTrack(trackId)?.VolumeDb ?? stem.FaderDb,
             stem.Features.BandShares.ToArray(),
             stem.Audio.Correlation,
             MixSpaceDevice(trackId) is null ? null : MixSpacePlacementOf(trackId),
             Project.FindTrack(trackId)?.MixLocked == true,
-            [.. analysis.Findings.Where(f => f.TrackIds.Contains(id))],
-            [.. AutoMixAcceptedNow.Where(a => a.TrackIds.Contains(id))]);
+            [.. analysis.Findings.Where(f => f.Tracks.Contains(trackId))],
+            [.. AutoMixAcceptedNow.Where(a => a.UndoState?.Before.ContainsKey(trackId) == true)]);
     }
 
     /// <summary>Apply every finding of one kind, analysing first when there is no analysis or it is stale.</summary>
