@@ -58,18 +58,18 @@ public sealed partial class DawSession : IDisposable
             plan = plan with
             {
                 Moves = new List<AutoMixMove>(
-                    plan.Moves.Select(m => locked.Contains(m.TrackId) ? AutoMixMove.Stock(m.TrackId) : m)),
+                    plan.Moves.Select(m => locked.Contains(m.TrackId) ? StockMove(m) : m)),
             };
         // Locked parts are applied after whole locked tracks, so both kinds of lock are held in
         // the plan before any conflicts, levels or findings are read from it.
         plan = WithLockedParts(plan);
-        // Placement conflicts use the roles' own playable places; the hop conflicts that follow
-        // use where each role could land after the template's hop.
+        // Placement conflicts as the tracks stand now; the conflicts that follow are where the
+        // plan would put them, at its target levels.
         IReadOnlyList<AutoMixConflict> conflicts = AutoMixConflicts.Find(listening.Stems, AutoMixPlaceOf,
-                                                                         lid => roles[lid].CouldPlay());
+                                                                         lid => plan.Move(lid)?.LevelNow ?? 0);
         IReadOnlyList<AutoMixConflict> hopConflicts = AutoMixConflicts.Find(listening.Stems,
-                                                                            lid => AutoMixPlaces.HoppableTo(roles[lid].CouldPlay(), template.Hop),
-                                                                            lid => roles[lid].HopLand(template.Hop));
+                                                                            lid => plan.Move(lid)?.Place ?? AutoMixPlaceOf(lid),
+                                                                            lid => plan.Move(lid)?.LevelTarget ?? 0);
         // Role levels come from the plan after the lock passes, so a locked track counts at its
         // stock move.
         IReadOnlyList<AutoMixRoleLevel> levels =
@@ -83,19 +83,14 @@ public sealed partial class DawSession : IDisposable
             findings = findings
                 .Concat(listening.Range == null
                     ? AutoMixSections.Find(listening, roles, AutoMixSectionsOf(Project),
-                        v => plan.LevelTargets.TryGetValue(v, out var tgt)
-                            ? tgt
-                            : plan.Moves.FirstOrDefault(m => m.TrackId == v)?.LevelTarget ?? 0,
-                        lid => listening.GroupWetFraction.TryGetValue(lid, out float wet) && wet >= 0.5f)
+                        beat => Project.TempoMap.SecondsAt(beat, Project.Tempo))
                     : [])
             .Concat(AutoMixReturns.Find(Project, listening.Stems.Select(s => s.TrackId).ToList(),
-                                        (s, c) => AutoMixSends.RunLevel(Project, s, c)))
+                                        (r, d) => Project.FindTrack(r)?.FindDevice(d)?.Param("mix")))
             .Concat(listening.Range == null && listening.MixFeatures != null && listening.Reference != null
                 ? AutoMixReferenceParts.Find(listening.MixFeatures, listening.FrameSeconds,
                                              listening.Reference, AutoMixSectionsOf(Project),
-                                             v => plan.LevelTargets.TryGetValue(v, out var tgt)
-                                                 ? tgt
-                                                 : plan.Moves.FirstOrDefault(m => m.TrackId == v)?.LevelTarget ?? 0,
+                                             beat => Project.TempoMap.SecondsAt(beat, Project.Tempo),
                                              listening.Stems)
                 : [])
             .Concat(AutoMixStemFindings(listening))
@@ -111,7 +106,7 @@ public sealed partial class DawSession : IDisposable
             .Concat(listening.MixSpectrumDb is { } ourShape && listening.Reference is { } ours
                 ? (AutoMixTone.Find(listening.MasteredSpectrumDb ?? ourShape, ours.SpectrumDb, ours.Name,
                         AutoMixToneDevice?.Params,
-                        haveMastered: listening.MasteredSpectrumDb != null,
+                        mastered: listening.MasteredSpectrumDb != null,
                         spread: ours.ToneSpread) is { } deviation
                     ? [deviation] : [])
                 : [])
@@ -120,70 +115,70 @@ public sealed partial class DawSession : IDisposable
                 ? (AutoMixTone.Find(ourShape2, GenreCurve(AutoMixGenreOf(AutoMixTemplateId)),
                         $"the {AutoMixTemplateOf(AutoMixTemplateId)?.Name ?? AutoMixTemplateId} curve",
                         AutoMixToneDevice?.Params,
-                        haveMastered: false, spread: GenreCurveSpread) is { } article
+                        mastered: false, spread: GenreCurveSpread) is { } article
                     ? [article] : [])
                 : [])
             .Concat(AutoMixRide.Find(listening.Stems, roles, listening.FrameSeconds,
                                      AutoMixSecondsToBeat(listening)) is { } ride
                 ? [ride] : [])
             .Concat(AutoMixMono.Find(listening.MixBandCorrelations, listening.Reference, listening.Stems,
-                                     lid => plan.LevelTargets.TryGetValue(lid, out var t) ? t : null) is { } mono
+                                     lid => plan.Move(lid)?.LevelTarget) is { } mono
                 ? [mono] : [])
             .Concat(AutoMixPunch.Find(listening.Stems, roles,
-                                      lid => plan.LevelTargets.ContainsKey(lid)))
+                                      lid => plan.Move(lid) is not null))
             .Concat(AutoMixPumping.Find(listening.MixFeatures, listening.FrameSeconds,
                                         listening.Reference, AutoMixCompressionNow()) is { } pump
                 ? [pump] : [])
             .Concat(AutoMixReturnTone.Find(listening.ReturnSpectra, lid =>
-                Project.FindTrack(lid) is { } t
-                    ? (t.Devices.FirstOrDefault(d => d.Layout == null && d.State == null && d.Type != BuiltInDevices.FilterId)?.Name, t.FaderOpen)
+                Project.FindTrack(lid) is { IsReturn: true } t
+                    ? (t.Name, !AutoMixReturnNamedByUs(t.Name))
                     : null))
             .Concat(AutoMixInputs.Find(listening.InputPeaks, listening.Stems,
-                                       lid => AutoMixInputFixOf(lid) != null))
+                                       lid => AutoMixOwnDevice(lid, "Auto Mix Input Trim") is not null))
             .Concat(AutoMixSibilance.Find(listening.Stems, roles, AutoMixDeEssOf))
-            .Concat(AutoMixPhase.Find(listening.Stems, roles, lid => AutoMixOppositeGroup(lid) != null) is { } phase
+            .Concat(AutoMixPhase.Find(listening.Stems, roles, lid => AutoMixOwnDevice(lid, AutoMixPhase.DeviceName) is not null) is { } phase
                 ? [phase] : [])
             .Concat(AutoMixSibilance.FindHarsh(listening.Stems, roles,
                                                AutoMixTameOf, listening.MixFeatures, listening.Reference))
             // The acoustics: delay, bus glue, resonance and phone-like vocals.
             .Concat(AutoMixSpaceCards.Delay(listening.Stems, roles, AutoMixDry))
-            .Concat(AutoMixSpaceCards.Bus(listening.Stems, roles, lid => AutoMixBus(lid).Length > 0))
-            .Concat(AutoMixSpaceCards.Resonance(listening.Stems, roles, lid => AutoMixRing(lid) is not null))
-            .Concat(AutoMixSpaceCards.Phone(listening.Stems, roles, lid => AutoMixPhone(lid) is not null) is { } phone
+            .Concat(AutoMixSpaceCards.Bus(listening.Stems, roles, lid => Project.FindTrack(lid) is { } t && Project.ParentGroup(t) is null))
+            .Concat(AutoMixSpaceCards.Resonance(listening.Stems, roles, lid => AutoMixOwnDevice(lid, AutoMixSpaceCards.ResonanceDeviceName) is not null))
+            .Concat(AutoMixSpaceCards.Phone(listening.Stems, roles, lid => AutoMixOwnDevice(lid, AutoMixSpaceCards.PhoneDeviceName) is not null) is { } phone
                 ? [phone] : [])
             // The cleaner cards.
             .Concat(AutoMixCleanCards.Throws(listening.Stems, roles, listening.FrameSeconds,
                                              AutoMixSecondsToBeat(listening), AutoMixThrowing) is { } thrown
                 ? [thrown] : [])
             .Concat(AutoMixCleanCards.Lean(listening.Stems, AutoMixPlaceOf) is { } lean ? [lean] : [])
-            .Concat(AutoMixCleanCards.Polarity(listening.Stems, roles, lid => AutoMixOppositeGroup(lid) != null))
+            .Concat(AutoMixCleanCards.Polarity(listening.Stems, roles, lid => AutoMixOwnDevice(lid, AutoMixCleanCards.PolarityName) is not null))
             .Concat(listening.Stems.Select(AutoMixCleanCards.Spiky).OfType<AutoMixFinding>())
-            .Concat(AutoMixCleanCards.Spiky(listening.Stems, roles, lid => plan.LevelTargets.ContainsKey(lid)))
+            .Concat(AutoMixCleanCards.Spiky(listening.Stems, roles, lid => plan.Move(lid) is not null))
             // The polish cards.
             .Concat(AutoMixPolishCards.ThinVocal(listening.Stems, roles, listening.MixCorrelation,
-                                                 AutoMixPhoneBoosting) is { } thin ? [thin] : [])
+                                                 lid => AutoMixOwnDevice(lid, AutoMixPolishCards.DoublerName) is not null) is { } thin ? [thin] : [])
             .Concat(AutoMixPolishCards.RideJumps(Project, listening.Stems.Select(s => s.TrackId).ToList()))
             // The master cards.
-            .Concat(AutoMixMasterCards.SharpVocal(listening.Stems, roles, lid => AutoMixSharping(lid) > 0) is { } sharp
+            .Concat(AutoMixMasterCards.SharpVocal(listening.Stems, roles, lid => AutoMixOwnDevice(lid, AutoMixMasterCards.PresenceTameName) is not null) is { } sharp
                 ? [sharp] : [])
             .Concat(AutoMixMasterCards.DuckTempo(Project, Project.Tempo) is { } duck ? [duck] : [])
             .Concat(AutoMixMasterCards.MasterOrder(Project.Master) is { } masterOrder ? [masterOrder] : [])
-            .Concat(AutoMixMasterCards.KickClick(listening.Stems, roles, lid => AutoMixClicking(lid) is not null) is { } kick
+            .Concat(AutoMixMasterCards.KickClick(listening.Stems, roles, lid => AutoMixOwnDevice(lid, AutoMixMasterCards.KickClickName) is not null) is { } kick
                 ? [kick] : [])
             .Concat(AutoMixToneCards.ReverbDuck(listening.Stems, roles, Project))
-            .Concat(AutoMixToneCards.Mud(listening, roles, lid => AutoMixMuddying(lid).Length > 0) is { } mud
+            .Concat(AutoMixToneCards.Mud(listening, roles, lid => AutoMixOwnDevice(lid, AutoMixToneCards.MudCutName) is not null) is { } mud
                 ? [mud] : [])
             .Concat(AutoMixToneCards.EvenBass(listening.Stems, roles,
-                                              lid => AutoMixBass(lid) is not null) is { } bass ? [bass] : [])
+                                              lid => AutoMixOwnDevice(lid, AutoMixToneCards.BassEvenName) is not null) is { } bass ? [bass] : [])
             .Concat(AutoMixToneCards.KickTune(listening.Stems, roles, Project) is { } kickTune
                 ? [kickTune] : [])
             // The return cards.
             .Concat(AutoMixReturnCards.ReverbTime(Project, roles, Project.Tempo, Project.TimeSignature.BeatsPerBar))
             .Concat(AutoMixReturnCards.ReturnEsses(listening.Stems, roles, Project))
             .Concat(AutoMixReturnCards.HotGroups(listening.GroupPeaks, Project,
-                lid => plan.LevelTargets.TryGetValue(lid, out var t) && t <= -1f))
+                lid => plan.Move(lid) is { } m && m.LevelTarget - m.LevelNow <= -1))
             .Concat(AutoMixReturnCards.Pump(listening.Stems, roles, AutoMixTemplateId, Project.Tempo,
-                (rt, s) => AutoMixKickSends(Project).Contains((rt, s))))
+                (part, kick) => AutoMixKeyedFrom(part, kick)))
             .OrderByDescending(f => f.Severity)
             .ThenBy(f => f.Kind)
             .ThenBy(f => f.Id, StringComparer.Ordinal)
@@ -191,7 +186,8 @@ public sealed partial class DawSession : IDisposable
 
         // Only kinds the advice filter keeps survive, and the sort done above still holds because
         // filtering keeps order.
-        findings = findings.Where(f => AutoMixAdviceKinds.Keeps(f.Kind)).ToList();
+        int dismissed = findings.Count(f => _autoMixDismissed.Contains(f.Id));
+        findings = findings.Where(f => !_autoMixDismissed.Contains(f.Id) && !IsSnoozed(f)).ToList();
 
         // Changes and resolved cards are worked out against the previous showing for this
         // listening and the filtered findings; without a current listening both stay empty.
@@ -224,16 +220,13 @@ public sealed partial class DawSession : IDisposable
             // listening skips them.
             if (listening.Range == null)
                 findings = [.. findings, .. AutoMixLiftCards.Lift(
-                    listening, roles, AutoMixSectionsOf(Project), v =>
-                        plan.LevelTargets.TryGetValue(v, out var tgt)
-                            ? tgt
-                            : plan.Moves.FirstOrDefault(m => m.TrackId == v)?.LevelTarget ?? 0,
+                    listening, roles, AutoMixSectionsOf(Project), beat => Project.TempoMap.SecondsAt(beat, Project.Tempo),
                     lid => AutoMixCleanCards.PreLift(listening.Stems, lid))];
             findings = [.. findings,
                 .. new[] { AutoMixFinishCards.Ending(Project), AutoMixFinishCards.SilentStart(Project) }
                     .OfType<AutoMixFinding>(),
-                .. AutoMixFinishCards.Rumble(listening.Stems, roles, lid => AutoMixRumble(lid) is not null),
-                .. AutoMixFinishCards.Hum(listening.Stems, roles, lid => AutoMixHum(lid) is not null),
+                .. AutoMixFinishCards.Rumble(listening.Stems, roles, lid => AutoMixOwnDevice(lid, AutoMixFinishCards.RumbleCutName) is not null),
+                .. AutoMixFinishCards.Hum(listening.Stems, roles, lid => AutoMixOwnDevice(lid, AutoMixFinishCards.HumNotchName) is not null),
                 .. new[] { AutoMixCraftCards.AbruptEnd(Project), AutoMixCraftCards.AbruptStart(Project) }
                     .OfType<AutoMixFinding>(),
                 .. AutoMixCraftCards.UnsyncedDelay(Project),
@@ -247,7 +240,8 @@ public sealed partial class DawSession : IDisposable
                 .. new[] { AutoMixRoutingCards.MasterFader(Project.Master) }.OfType<AutoMixFinding>(),
                 .. AutoMixRoutingCards.ReturnStaging(Project),
                 .. AutoMixBalanceCards.OffCentreLows(listening.Stems, roles, Project,
-                    lid => listening.StereoWidth.TryGetValue(lid, out float w) ? w : null),
+                    lid => Project.FindTrack(lid) is not { } t ? null
+                        : MixSpaceDevice(lid) is null ? t.Pan * JumpDegrees : MixSpacePlacementOf(lid).Azimuth),
                 .. AutoMixBalanceCards.NarrowBoost(Project),
                 .. AutoMixBalanceCards.QuietSends(Project),
                 .. AutoMixBalanceCards.DeadKeys(Project),
@@ -264,7 +258,7 @@ public sealed partial class DawSession : IDisposable
         findings = WithoutLockedParts(WithoutLocked(findings, locked)).ToList();
         // The board is the subset of kinds shown on the board; the score below still counts every
         // remaining finding.
-        var board = findings.Where(f => AutoMixBoardKinds.Contains(f.Kind)).ToList();
+        var board = findings.ToList();
         if (fresh is not null)
         {
             RememberScore(fresh, AutoMixToneCards.Score(findings.Select(f => f.Severity)), board.Count);
@@ -275,17 +269,8 @@ public sealed partial class DawSession : IDisposable
         board = Learned(board).ToList();
         var analysis = new AutoMixAnalysis(listening, AutoMixTemplateId, roles,
                            stated, plan, conflicts, hopConflicts, levels, fresh is null,
-                           board, findings.Count(f => AutoMixIsBlindSpot(f.Kind)),
-                           AutoMixChains.Build(listening.Stems, roles, plan, hopConflicts)
-                               .Where(c => c.Found)
-                               .Select(c => c with
-                               {
-                                   Stages = ResolveDeviceChain(c.Stages,
-                                       slot => Project.FindTrack(slot.TrackId)?.Devices
-                                           .FirstOrDefault(d => d.Id == slot.DeviceId),
-                                       slot => Project.FindTrack(slot.TrackId))
-                               })
-                               .ToList())
+                           board, dismissed,
+                           AutoMixChains.Build(listening.Stems, roles, plan, hopConflicts))
         {
             Changes = changes, Resolved = resolved,
             Score = AutoMixToneCards.Score(findings.Select(f => f.Severity)),
