@@ -32,9 +32,9 @@ public partial class MainWindow : Window
         else vm.SetInfo("Enter a numeric curve between-100 and100%.");
     }
 
-    protected override void OnOpened(EventArgs e)
+    /// <summary>The layout's part of opening (called from <see cref="OnOpened"/>): zone widths and the panels' wiring.</summary>
+    private void OpenLayout()
     {
-        base.OnOpened(e);
         if (ViewModel is not { } vm) return;
         double pinnedBrowserWidth = 0, pinnedMasterWidth = 0;
         double? widthBeforePictures = null;
@@ -290,7 +290,7 @@ public partial class MainWindow : Window
         // An arrangement clip dragged over the tracks opens the session view;
         // a session clip closes it.
         DragDrop.SetAllowDrop(ArrangementTracksGrid, true);
-        ArrangementTracksGrid.DragOver += (_, e) =>
+        ArrangementTracksGrid.AddHandler(DragDrop.DragOverEvent, (_, e) =>
         {
             // Each drag kind switches the view toward where its clip can land. Any other payload
             // returns unhandled, so the drop effect is left alone.
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
                 return;
             e.DragEffects = DragDropEffects.Copy;
             e.Handled = true;
-        };
+        });
 
         // Runs once here because the handlers above fire only on later changes. The saved hybrid
         // and lane settings would not show until the first toggle.

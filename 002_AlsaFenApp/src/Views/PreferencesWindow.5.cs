@@ -28,16 +28,14 @@ namespace AlsaFen.App.Views;
 public partial class PreferencesWindow : Window
 {
     public PreferencesWindow(MainViewModel vm)
+        : this(vm, null)
     {
-        InitializeComponent();
-
-        CategoryList.SelectionChanged += (_, _) => SelectPage();
-        AudioDeviceCombo.SelectionChanged += (_, _) =>
+        DeviceBox.SelectionChanged += (_, _) =>
         {
             // This guard stops the rates, outputs and channels from being refilled while the
             // device list itself is being populated from settings.
             if (_syncing) return;
-            FillRates(); FillOutputs(); ShowChannels();
+            FillRates(null); FillOutputs(null); ShowChannels();
         };
 
         // ---- Interface scale ----
@@ -74,11 +72,11 @@ public partial class PreferencesWindow : Window
         // This searches for the nearest step below the current scale, which only works if
         // ScaleSteps is in ascending order. At or below the first step, it falls back to
         // ScaleSteps[0].
-        ScaleSmallerButton.Click += (_, _) => SetScale(ScaleSteps.LastOrDefault(s => s < vm.InterfaceScalePercent, ScaleSteps[0]));
+        ScaleDownButton.Click += (_, _) => SetScale(ScaleSteps.LastOrDefault(s => s < vm.InterfaceScalePercent, ScaleSteps[0]));
         // This is the mirror of the smaller button. At or above the last step, it stays on
         // ScaleSteps[^1].
-        ScaleLargerButton.Click += (_, _) => SetScale(ScaleSteps.FirstOrDefault(s => s > vm.InterfaceScalePercent, ScaleSteps[^1]));
-        ScaleResetButton.Click += (_, _) =>
+        ScaleUpButton.Click += (_, _) => SetScale(ScaleSteps.FirstOrDefault(s => s > vm.InterfaceScalePercent, ScaleSteps[^1]));
+        ResetInterfaceScale.Click += (_, _) =>
         {
             // The box is reset even while syncing. The command is sent only outside a sync.
             InterfaceScaleBox.Value = 100;
@@ -103,7 +101,7 @@ public partial class PreferencesWindow : Window
             if (!_syncing && ThreadsBox.SelectedIndex >= 0 && ThreadsBox.SelectedIndex < ThreadChoices.Length)
                 vm.Execute("preferences.setAudioThreads", new JsonObject { ["threads"] = ThreadChoices[ThreadsBox.SelectedIndex] });
         };
-        ApplyCvPresetButton.Click += (_, _) =>
+        CvPresetButton.Click += (_, _) =>
         {
             // The index is clamped, so with no selection (-1) the first preset is applied rather
             // than throwing.
@@ -148,7 +146,7 @@ public partial class PreferencesWindow : Window
         // ---- Interface accent ----
         AccentHexBox.LostFocus += (_, _) => { if (!_syncing) SetAccent(AccentHexBox.Text); };
         AccentHexBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) { SetAccent(AccentHexBox.Text); e.Handled = true; } };
-        AccentResetButton.Click += (_, _) =>
+        AccentDefaultButton.Click += (_, _) =>
         {
             vm.Execute("preferences.setAccentColor", new JsonObject { ["color"] = "default" });
             ShowAccent();
@@ -168,7 +166,7 @@ public partial class PreferencesWindow : Window
             { if (!_syncing) vm.Execute("preferences.setIsolateNewEffects", new JsonObject { ["enabled"] = IsolateNewEffectsBox.IsChecked == true }); };
         SelectedPluginsOnlyBox.Click += (_, _) =>
             { if (!_syncing) vm.Execute("preferences.setSelectedPluginsOnly", new JsonObject { ["enabled"] = SelectedPluginsOnlyBox.IsChecked == true }); };
-        PluginVisibilityButton.Click += (_, _) => new PluginVisibilityWindow(vm).Show(this);
+        ChoosePluginsButton.Click += (_, _) => new PluginVisibilityWindow(vm).Show(this);
         ExternalControlButton.Click += (_, _) => new ExternalControlWindow(vm).Show(this);
         KeyCommandsButton.Click += (_, _) => KeyCommandsWindow.ShowFor(this, vm);
 
@@ -218,9 +216,9 @@ public partial class PreferencesWindow : Window
         CountInBox.SelectionChanged += (_, _) =>
             { if (!_syncing && CountInBox.SelectedIndex >= 0) vm.Execute("metronome.setCountIn", new JsonObject { ["bars"] = TransportSettings.CountInChoices[CountInBox.SelectedIndex] }); };
         LaunchQuantizationBox.SelectionChanged += (_, _) =>
-            { if (!_syncing && LaunchQuantizationBox.SelectedIndex >= 0) vm.Execute("session.setQuantization", new JsonObject { ["beats"] = Quantizations[LaunchQuantizationBox.SelectedIndex].beats }); };
+            { if (!_syncing && LaunchQuantizationBox.SelectedIndex >= 0) vm.Execute("session.setQuantization", new JsonObject { ["beats"] = Quantizations[LaunchQuantizationBox.SelectedIndex].Beats }); };
         RecordLengthBox.SelectionChanged += (_, _) =>
-            { if (!_syncing && RecordLengthBox.SelectedIndex >= 0) vm.Execute("view.setSessionRecordLength", new JsonObject { ["beats"] = RecordLengths[RecordLengthBox.SelectedIndex].beats.GetValueOrDefault() }); };
+            { if (!_syncing && RecordLengthBox.SelectedIndex >= 0) vm.Execute("view.setSessionRecordLength", new JsonObject { ["beats"] = RecordLengths[RecordLengthBox.SelectedIndex].Beats.GetValueOrDefault() }); };
 
         // ---- Plug-in folders ----
         AddPluginFolderButton.Click += async (_, _) =>
@@ -232,18 +230,10 @@ public partial class PreferencesWindow : Window
             });
             if (res.FirstOrDefault()?.Path is { } uri)
             {
-                var folder = uri.LocalPath;
-                // A folder is rejected if it is blank, is the managed internal directory, the app
-                // plug-ins folder or the built-in folder, or is already listed. The directory
-                // checks compare full paths and ignore case, but the duplicate check is an exact
-                // string match.
-                if (!string.IsNullOrWhiteSpace(folder) && !string.Equals(GuiPluginScanner.ManagedInternalDirectory, Path.GetFullPath(folder), StringComparison.OrdinalIgnoreCase) && !PluginStore.PathEquals(folder, NdPaths.PluginsDir) && !string.Equals(BuiltInPluginsDir, Path.GetFullPath(folder), StringComparison.OrdinalIgnoreCase) && !vm.Settings.PluginFolders.Contains(folder))
-                {
-                    vm.Settings.PluginFolders.Add(folder);
-                    // The order matters. The list is saved, then pushed to the scanner's
-                    // ExtraFolders before Rescan, so the rescan sees the new folder.
-                    vm.Settings.Save(); vm.Plugins.ExtraFolders = vm.Settings.PluginFolders.ToArray(); vm.Browser.Rescan(true); SyncPluginStatus();
-                }
+                // AddPluginFolder stores it through the command (which refuses duplicates) and
+                // pushes the list to the scanner before the rescan, so the rescan sees it.
+                AddPluginFolder(uri.LocalPath);
+                vm.Browser.Rescan(true); SyncPluginStatus();
             }
         };
         RemovePluginFolderButton.Click += (_, _) =>
@@ -275,20 +265,17 @@ public partial class PreferencesWindow : Window
             }
         };
 
-        RescanFoldersButton.Click += (_, _) =>
+        RescanPluginsButton.Click += (_, _) =>
         {
             // The settings list is re-pushed to the scanner before the forced rescan, so the scan
             // uses the current folders.
             vm.Plugins.ExtraFolders = vm.Settings.PluginFolders.ToArray();
-            vm.Browser.Rescan(forceDirectories: true);
+            vm.Browser.Rescan(full: true);
             SyncPluginStatus();
         };
-        FxRuntimeButton.Click += (_, _) => _ = TestFxRuntimeAsync();
-        // Switching tabs starts a background runtime check only while the window is still open.
-        PluginBrowserTabs.SelectionChanged += (_, _) => { if (!_closed) CheckSelectedFxRuntimeAsync(background: true); };
-        CancelFxRuntimeButton.Click += (_, _) => vm.Execute("plugin.cancelRuntimeCheck", null);
-        ClearValidationButton.Click += (_, _) => { vm.Execute("plugin.clearValidation", null); SyncPluginValidation(); };
-        RetryMissingButton.Click += (_, _) => vm.Execute("plugin.retryMissing", null);
+        StopFxRuntimeButton.Click += (_, _) => vm.Execute("plugin.cancelRuntimeCheck", null);
+        ClearPluginChecksButton.Click += (_, _) => { vm.Execute("plugin.clearValidation", null); SyncPluginValidation(); };
+        RetryMissingPluginsButton.Click += (_, _) => vm.Execute("plugin.retryMissing", null);
     }
 
     static Control NavItem(string? name, INameScope _)
