@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -15,6 +16,15 @@ namespace AlsaFen.App.Views;
 public sealed partial class MixSpaceWindow
 {
 	// --- wiring ----------------------------------------------------------
+
+	// The controls the handlers below read; the constructor builds them.
+	private static readonly FilePickerFileType SceneFiles = new("Mix Space scenes") { Patterns = new[] { "*.gasscene" } };
+	private static readonly string[] rooms = { "dry", "club", "hall", "cathedral", "plate" };
+	private readonly string?[] filters;
+	private readonly Button selectBy, align, layouts, jumps;
+	private readonly ToggleButton soloGroup;
+	private readonly ComboBox room, filter;
+	private readonly CheckBox allPaths, relations, graph, lockScene, hearMasked, above, levels, sounds, grid, guides, keys, energy, masking, magnet;
 
 	private async void OnExportScenesClick(object? s, RoutedEventArgs e) => await ExportScenesAsync();
 
@@ -60,7 +70,7 @@ public sealed partial class MixSpaceWindow
 		_vm.Execute("mixspace.exportScenes", new JsonObject { ["path"] = path });
 	}
 
-	private void OnSelectByClick(object? s, RoutedEventArgs e)
+	private void ShowSelectBy(Control selectBy)
 	{
 		// Only roles that at least one mix-space track holds are listed, so an empty list disables
 		// the "By Role" entry.
@@ -72,7 +82,7 @@ public sealed partial class MixSpaceWindow
 				Header = AutoMixRoles.Name(role),
 				Name = "MixSpaceSelectRole:" + AutoMixRoles.Id(role),
 			};
-			item.Click += (_, _) => Select(new JsonObject { ["role"] = AutoMixRoles.Id(role) },
+			item.Click += (_, _) => GroupTracksOf(_vm, new JsonObject { ["role"] = AutoMixRoles.Id(role) },
 				AutoMixRoles.Name(role));
 			return (object)item;
 		}).ToList();
@@ -84,7 +94,7 @@ public sealed partial class MixSpaceWindow
 				Header = MixSpaceLayout.PlaneNames[i],
 				Name = $"MixSpaceSelectPlane:{i}",
 			};
-			item.Click += (_, _) => Select(new JsonObject { ["plane"] = i },
+			item.Click += (_, _) => GroupTracksOf(_vm, new JsonObject { ["plane"] = i },
 				MixSpaceLayout.PlaneNames[i]);
 			return (object)item;
 		}).ToList();
@@ -103,21 +113,21 @@ public sealed partial class MixSpaceWindow
 				Icon = swatch,
 				Name = $"MixSpaceSelectColor:{i}",
 			};
-			item.Click += (_, _) => Select(new JsonObject { ["color"] = color }, "colour " + color);
+			item.Click += (_, _) => GroupTracksOf(_vm, new JsonObject { ["color"] = color }, "colour " + color);
 			return (object)item;
 		}).ToList();
 		var groups = _vm.Session.MixSpaceGroups.Select(g =>
 		{
-			var item = new MenuItem { Header = g.name, Name = $"MixSpaceSelectGroup:{g.id}" };
-			item.Click += (_, _) => Select(new JsonObject { ["groupId"] = g.id }, "in " + g.name);
+			var item = new MenuItem { Header = g.Name, Name = $"MixSpaceSelectGroup:{g.Id}" };
+			item.Click += (_, _) => GroupTracksOf(_vm, new JsonObject { ["groupId"] = g.Id }, "in " + g.Name);
 			return (object)item;
 		}).ToList();
 		var menu = new ContextMenu { ItemsSource = new object[]
 		{
-			SelectEntry("All", "MixSpaceSelectAll",
+			CommandItem("All", "MixSpaceSelectAll",
 				OperatingSystem.IsMacOS() ? "Cmd+A" : "Ctrl+A", View.SelectAllGroup),
-			SelectEntry("None", "MixSpaceSelectNone", "Escape", core.DeselectAll),
-			SelectEntry("Invert", "MixSpaceSelectInvert",
+			CommandItem("None", "MixSpaceSelectNone", "Escape", ClearGroup),
+			CommandItem("Invert", "MixSpaceSelectInvert",
 				OperatingSystem.IsMacOS() ? "Cmd+I" : "Ctrl+I", View.InvertGroup),
 			new Separator(),
 			new MenuItem { Header = "By Role", ItemsSource = roles, IsEnabled = roles.Count > 0 },
@@ -128,7 +138,7 @@ public sealed partial class MixSpaceWindow
 		menu.Open(selectBy);
 	}
 
-	private void OnAlignClick(object? s, RoutedEventArgs e)
+	private void ShowAlignMenu(Control align)
 	{
 		// Align needs both a reference track and a non-empty group. The reference is captured
 		// here, so every menu item lines the group up with the track that was selected when the
@@ -159,7 +169,7 @@ public sealed partial class MixSpaceWindow
 				// change to the group while the menu is open is used.
 				var result = _vm.Execute("mixspace.align", new JsonObject
 				{
-					["trackIds"] = TrackIds(View.Group),
+					["trackIds"] = TrackIdArray(View.Group),
 					["referenceId"] = reference,
 					["axis"] = x.Item1,
 				});
@@ -186,8 +196,8 @@ public sealed partial class MixSpaceWindow
 		// An unchecked toggle sends an empty id list, which is how the solo is cleared. The same
 		// command runs before the empty-group check below, so a failed solo also leaves the solo
 		// cleared.
-		var ids = soloGroup.IsChecked == true ? GroupStemIds() : new List<ulong>();
-		_vm.Execute("mixspace.soloArea", new JsonObject { ["trackIds"] = TrackIds(ids) });
+		var ids = soloGroup.IsChecked == true ? GroupOrSelected(_vm) : new List<ulong>();
+		_vm.Execute("mixspace.soloArea", new JsonObject { ["trackIds"] = TrackIdArray(ids) });
 		// With nothing to solo, the toggle is set back to unchecked so it does not show a solo
 		// that never happened.
 		if (soloGroup.IsChecked == true && ids.Count == 0)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -46,7 +47,7 @@ public sealed partial class MixSpaceWindow : Window
     /// The camera at index i here is the one shown at index i in _camera, so the selected index can
     /// be used directly as a camera index.
     /// </summary>
-    private readonly List<HandTracking.Camera> _cameras = new();  // index-aligned with _camera
+    private List<HandTracking.Camera> _cameras = new();  // index-aligned with _camera
     private readonly TextBlock _handsStatus = new()
     {
         Name = "MixSpaceHandStatus",
@@ -112,28 +113,28 @@ public sealed partial class MixSpaceWindow : Window
         View = new MixSpaceView(vm) { Name = "MixSpaceScene" };
         // The view asks the session for the bands and the togetherness where they are heard.
         View.Bands = vm.Session.MixSpaceBandsHeard;
-        View.Together = vm.Session.MixSpaceTogetherHeard;
-        View.Edited += OnPointerEdited;
+        View.Together = vm.Session.AutoMixTogether;
+        View.Edited += Refresh;
         // Changing the group unticks Solo Group, so what is heard never stays the old group alone.
-        View.GroupChanged += () => _soloGroup.IsChecked = false;     // a new group is no longer heard alone
+        View.GroupChanged += () => soloGroup.IsChecked = false;     // a new group is no longer heard alone
 
         _placeAll = new Button { Content = "Place All Tracks", Classes = { "liveTab" }, Height = 22,
                                  Name = "MixSpacePlaceAll",
                                  HorizontalContentAlignment = HorizontalAlignment.Center };
         Hint.SetText(_placeAll, "Put Mix Space on every track that has none (they start where their pan points); with the Magnet on, a new one that masks another goes to the nearest free spot.");
-        _placeAll.Click += (_, _) => { vm.MixSpacePlaceAll(); Refresh(); };
+        _placeAll.Click += (_, _) => { if (vm.Execute("mixspace.placeAll") is null) _note = vm.InfoText; Refresh(); };
 
         var reset = new Button { Content = "Reset Selected", Classes = { "liveTab" }, Height = 22,
                                  Name = "MixSpaceReset",
                                  HorizontalContentAlignment = HorizontalAlignment.Center };
         Hint.SetText(reset, "Put the selected track back at the front and centre.");
-        reset.Click += (_, _) => { vm.MixSpaceReset(); Refresh(); };
+        reset.Click += (_, _) => { if (vm.Session.SelectedTrackId is { } id) vm.Execute("mixspace.reset", new JsonObject { ["trackId"] = id }); Refresh(); };
 
         var keyframe = new Button { Content = "Keyframe at Playhead", Classes = { "liveTab" },
                                     Height = 22, Name = "MixSpaceKeyframe",
                                     HorizontalContentAlignment = HorizontalAlignment.Center };
         Hint.SetText(keyframe, "Write the selected track's place at the playhead as a keyframe of its movement: Mix Space, the fader, the pan and the room send move together.");
-        keyframe.Click += (_, _) => { vm.MixSpaceKeyframeAtPlayhead(); Refresh(); };
+        keyframe.Click += (_, _) => { if (vm.Session.SelectedTrackId is { } id) AddKeyframe(id); };
 
         var shape = new ComboBox
         {
@@ -205,19 +206,7 @@ public sealed partial class MixSpaceWindow : Window
         {
             // The shape index is cast to MixSpacePattern, so the order of the shape list must
             // match that enum. In Section mode the bar count is ignored.
-            var chosen = _patternSection.IsChecked == true
-                ? _vm.MixSpaceWritePatternInSection((MixSpacePattern)shape.SelectedIndex,
-                    _patternDepth.Value, _patternSwing.Value)
-                : _vm.MixSpaceWritePattern((MixSpacePattern)shape.SelectedIndex,
-                    _patternBars.Value, _patternDepth.Value, _patternSwing.Value);
-            // False means nothing was written. The message first checks for the master track, then
-            // for Section mode, and otherwise reports that no plugin is open.
-            if (!chosen) _vm.Status = _vm.SelectedTrackKind == TrackKind.Master
-                ? "Make a track the target first (click one)"
-                : _patternSection.IsChecked == true
-                    ? "The playhead is in no section — put it inside one"
-                    : "No plugin open to move — open one on this track";
-            Refresh();
+            WritePattern(((string)shape.SelectedItem!).ToLowerInvariant());
         };
 
         _scenes = new ComboBox
@@ -237,7 +226,7 @@ public sealed partial class MixSpaceWindow : Window
         };
         Hint.SetText(saveScene, "Keep where every placed track stands now as a named scene of the project.");
         // The save runs in the background and its task is discarded, so the click returns at once.
-        saveScene.Click += (_, _) => _ = SaveScene();
+        saveScene.Click += (_, _) => SaveScene();
         var recallScene = new Button
         {
             Content = "Recall", Classes = { "liveTab" }, Height = 22,
@@ -292,13 +281,13 @@ public sealed partial class MixSpaceWindow : Window
         Hint.SetText(spotlight, "Hold: hear the selected track in the mix with every other track 10 dB down; let go — all as they were. Nothing changes.");
         // Tunnel with handledEventsToo is used because the Button handles its own pointer presses,
         // and a bubbling handler would not be called.
-        spotlight.AddHandler(InputElement.PointerPressedEvent, (_, _) => _vm.Session.TrackSpotlight = true,
+        spotlight.AddHandler(InputElement.PointerPressedEvent, (_, _) => _vm.Session.SpotlightMixSpace(_vm.Session.SelectedTrackId),
                              RoutingStrategies.Tunnel, handledEventsToo: true);
-        spotlight.AddHandler(InputElement.PointerReleasedEvent, (_, _) => _vm.Session.TrackSpotlight = false,
+        spotlight.AddHandler(InputElement.PointerReleasedEvent, (_, _) => _vm.Session.SpotlightMixSpace(null),
                              RoutingStrategies.Tunnel, handledEventsToo: true);
         // If capture is lost, no release may ever arrive. Clearing the flag here stops the
         // spotlight from staying on.
-        spotlight.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) => _vm.Session.TrackSpotlight = false,
+        spotlight.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) => _vm.Session.SpotlightMixSpace(null),
                              RoutingStrategies.Direct, handledEventsToo: true);
 
         var mono = new Button
@@ -308,15 +297,13 @@ public sealed partial class MixSpaceWindow : Window
         };
         Hint.SetText(mono, "Hold: hear the whole mix in mono — what thins out or disappears there; let go — stereo again. Nothing changes.");
         // This works like Spotlight: press turns it on, and release or lost capture turns it off.
-        mono.AddHandler(InputElement.PointerPressedEvent, (_, _) => _vm.Session.TrackMono = true,
+        mono.AddHandler(InputElement.PointerPressedEvent, (_, _) => _vm.Session.SetMixSpaceMonoCheck(true),
                         RoutingStrategies.Tunnel, handledEventsToo: true);
-        mono.AddHandler(InputElement.PointerReleasedEvent, (_, _) => _vm.Session.TrackMono = false,
+        mono.AddHandler(InputElement.PointerReleasedEvent, (_, _) => _vm.Session.SetMixSpaceMonoCheck(false),
                         RoutingStrategies.Tunnel, handledEventsToo: true);
-        mono.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) => _vm.Session.TrackMono = false,
+        mono.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) => _vm.Session.SetMixSpaceMonoCheck(false),
                         RoutingStrategies.Direct, handledEventsToo: true);
 
-        var sceneFiles = new Avalonia.Platform.Storage.FilePickerFileType("Mix Space scenes")
-        { Patterns = new[] { "*.gasscene" } };
         var exportScenes = new Button
         {
             Content = "Export…", Classes = { "liveTab" }, Height = 22,
@@ -324,7 +311,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(exportScenes, "Save the project's scenes to a file, to use them in another project (tracks are found by name, else by role).");
-        exportScenes.Click += (_, _) => _ = ExportScenes(sceneFiles);
+        exportScenes.Click += OnExportScenesClick;
         var importScenes = new Button
         {
             Content = "Import…", Classes = { "liveTab" }, Height = 22,
@@ -332,7 +319,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(importScenes, "Read scenes from a file: each place goes to the track of the same name, else of the same role. One Undo step.");
-        importScenes.Click += (_, _) => _ = ImportScenes(sceneFiles);
+        importScenes.Click += OnImportScenesClick;
         _hearScene = new Button
         {
             Content = "A/B", Classes = { "liveTab" }, Height = 22,
@@ -344,8 +331,7 @@ public sealed partial class MixSpaceWindow : Window
         // it shows which one is being heard.
         _hearScene.Click += (_, _) =>
         {
-            _vm.Session.SetupOfMixSpaceScene();
-            UpdateHearSceneLabel();
+            HearScene();
         };
 
         var untangle = new Button
@@ -357,10 +343,8 @@ public sealed partial class MixSpaceWindow : Window
         Hint.SetText(untangle, "Move the placed tracks (not the kick, bass, snare or vocal) to where they mask each other least, as little as that allows. One Undo step.");
         untangle.Click += (_, _) =>
         {
-            _vm.MixSpaceUntangle();
-            // The view model moves the tracks first, then the view animates from its drawn
-            // positions to the new layout.
-            _ = View.AnimateToLayout();            // the scene travels there instead of jumping
+            _note = _vm.Execute("mixspace.untangle") is null ? _vm.InfoText : null;
+            Refresh();
         };
 
         SideView = new MixSpaceSideView(vm) { Name = "MixSpaceSideView", IsVisible = false, Margin = new Thickness(6, 0, 0, 0) };
@@ -386,7 +370,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(toSection, "Put the chosen scene on the whole part of the song the playhead is in (by the arrangement's markers): it glides in over the bar before and back out over the last bar.");
-        toSection.Click += (_, _) => _vm.MixSpaceSceneToSection();
+        toSection.Click += (_, _) => SceneToSection();
 
         var midi = new Button
         {
@@ -403,7 +387,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(pairs, "Spread doubled parts — two tracks of one role that sound nearly alike (from the last Auto Mix analysis) — to both sides.");
-        pairs.Click += (_, _) => _vm.MixSpacePanPairs();
+        pairs.Click += (_, _) => RunThenRefresh(() => _vm.Execute("mixspace.spreadPairs"));
 
         var mirror = new Button
         {
@@ -412,7 +396,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(mirror, "Left for right: the sounds chosen with Shift+click, else every placed track.");
-        mirror.Click += (_, _) => _vm.MixSpaceMirror();
+        mirror.Click += (_, _) => RunThenRefresh(() => _vm.Execute("mixspace.mirror", GroupArgs()));
 
         var stage = new ComboBox
         {
@@ -428,7 +412,7 @@ public sealed partial class MixSpaceWindow : Window
         // SelectionChanged event.
         stage.SelectionChanged += (_, _) =>
         {
-            if (stage.SelectedItem is string kind) _vm.MixSpaceStage(kind);
+            if (stage.SelectedItem is string kind) RunThenRefresh(() => _vm.Execute("mixspace.applyStage", new JsonObject { ["stage"] = kind.ToLowerInvariant() }));
         };
 
         var record = new CheckBox
@@ -439,7 +423,7 @@ public sealed partial class MixSpaceWindow : Window
             Name = "MixSpaceRecord",
         };
         Hint.SetText(record, "While the song plays, moving a track (with the mouse or Hand Control) writes its movement at the playhead, over what was there.");
-        record.IsCheckedChanged += (_, _) => _vm.MixSpaceRecordMode = record.IsChecked == true;
+        record.IsCheckedChanged += (_, _) => View.RecordMotion = record.IsChecked == true;
 
         var recordMode = new ComboBox
         {
@@ -452,7 +436,7 @@ public sealed partial class MixSpaceWindow : Window
         };
         Hint.SetText(recordMode, "Touch: when you let go, the movement that was there takes over again. Latch: the last place holds until the song stops.");
         recordMode.SelectionChanged += (_, _) =>
-            _vm.MixSpaceRecordLatches = recordMode.SelectedIndex == (int)MixSpaceRecordMode.Latch;
+            View.LatchMotion = recordMode.SelectedIndex == 1;   // 0 Touch, 1 Latch
 
         var groups = new CheckBox
         {
@@ -472,8 +456,7 @@ public sealed partial class MixSpaceWindow : Window
         Hint.SetText(resetAll, "Every placed track back to the front and centre at the reference distance, its movement taken away. One Undo step.");
         resetAll.Click += (_, _) =>
         {
-            _vm.MixSpaceResetAll();
-            Refresh();
+            RunThenRefresh(() => _vm.Execute("mixspace.resetAll"));
         };
 
         var labels = new ComboBox
@@ -488,7 +471,7 @@ public sealed partial class MixSpaceWindow : Window
         Hint.SetText(labels, "The tracks' names on the sounds: always, only under the pointer (and the selected one), or none. Ctrl+wheel zooms the scene.");
         // The combo index is passed to the view as its mode, so the order of the list is the
         // meaning of the mode.
-        labels.SelectionChanged += (_, _) => View.LabelsMode = labels.SelectedIndex;
+        labels.SelectionChanged += (_, _) => View.Labels = labels.SelectedIndex switch { 1 => "hover", 2 => "none", _ => "all" };
 
         var colors = new ComboBox
         {
@@ -501,7 +484,7 @@ public sealed partial class MixSpaceWindow : Window
         };
         Hint.SetText(colors, "Colour the sounds by the tracks' own colours, by their Auto Mix role, by plane (near, middle, far) or by how loud the last analysis heard them; a legend shows in the corner.");
         // As with the labels, the list order must match the view's colour modes.
-        colors.SelectionChanged += (_, _) => View.ColorsMode = colors.SelectedIndex;
+        colors.SelectionChanged += (_, _) => View.ColorMode = colors.SelectedIndex switch { 1 => "role", 2 => "plane", 3 => "loudness", _ => "track" };
 
         var axis = new CheckBox
         {
@@ -511,7 +494,7 @@ public sealed partial class MixSpaceWindow : Window
             Name = "MixSpaceLockAxis",
         };
         Hint.SetText(axis, "A drag keeps to the way it first moves: across changes only the azimuth, up or down only the distance.");
-        axis.IsCheckedChanged += (_, _) => View.LockAxis = axis.IsChecked == true;
+        axis.IsCheckedChanged += (_, _) => View.AxisLock = axis.IsChecked == true;
 
         var image = new Button
         {
@@ -519,7 +502,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(image, "Save the scene as a picture: PNG as you see it, or SVG from above as the report draws it.");
-        image.Click += (_, _) => ShowImageMenu();
+        image.Click += (_, _) => SaveImageAs();
 
         var humanize = new Button
         {
@@ -528,7 +511,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(humanize, "Move the group (else every placed track) a little at random — azimuth ±3°, distance ±10 %, height ±0.2 m — so the scene is not too even; pinned tracks stay. One Undo step.");
-        humanize.Click += (_, _) => _vm.MixSpaceHumanize();
+        humanize.Click += (_, _) => RunThenRefresh(() => _vm.Execute("mixspace.humanize", GroupArgs()));
 
         var distribute = new Button
         {
@@ -537,7 +520,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(distribute, "Space the group's azimuths evenly between its leftmost and rightmost sounds (three or more; pinned stay).");
-        distribute.Click += (_, _) => _vm.MixSpaceDistribute();
+        distribute.Click += (_, _) => DistributeGroup(_vm);
 
         var sameDistance = new Button
         {
@@ -546,7 +529,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(sameDistance, "Put the group at its average distance (two or more; pinned stay).");
-        sameDistance.Click += (_, _) => _vm.MixSpaceEvenDistance();
+        sameDistance.Click += (_, _) => SameDistance(_vm);
 
         var moveBy = new Button
         {
@@ -569,7 +552,7 @@ public sealed partial class MixSpaceWindow : Window
         _selections.SelectionChanged += (_, _) =>
         {
             // Choosing a saved selection replaces the current group.
-            if (_selections.SelectedItem is string name) View.Group = _vm.MixSpaceSelectionGroup(name);
+            SelectionChosen(_vm);
         };
 
         var saveSelection = new Button
@@ -579,14 +562,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(saveSelection, "Keep the group (else the selected track) under a name, to choose it again later; kept with the project.");
-        saveSelection.Click += async (_, _) =>
-        {
-            var name = await TextPrompt.ShowAsync(this, "Save Selection", "Name", _vm.SelectedMixSpaceTrack?.Name ?? "Selection");
-            // Null means the prompt was cancelled, so nothing is saved.
-            if (name is null) return;
-            _vm.MixSpaceSaveSelection(name, View.Group);
-            Refresh();
-        };
+        saveSelection.Click += (_, _) => SaveSelection(_vm);
 
         var deleteSelection = new Button
         {
@@ -595,13 +571,9 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(deleteSelection, "Forget the chosen saved selection (the tracks stay where they are).");
-        deleteSelection.Click += (_, _) =>
-        {
-            if (_selections.SelectedItem is string name) _vm.MixSpaceDeleteSelection(name);
-            Refresh();
-        };
+        deleteSelection.Click += (_, _) => DeleteSelection(_vm);
 
-        var selectBy = new Button
+        selectBy = new Button
         {
             Content = "Select…", Classes = { "liveTab" }, Height = 22, Name = "MixSpaceSelectBy",
             HorizontalContentAlignment = HorizontalAlignment.Center,
@@ -609,7 +581,7 @@ public sealed partial class MixSpaceWindow : Window
         Hint.SetText(selectBy, "Make every placed track of a role, of a plane (near, middle, far), of a colour or inside a group track the group.");
         selectBy.Click += (_, _) => ShowSelectBy(selectBy);
 
-        var align = new Button
+        align = new Button
         {
             Content = "Align…", Classes = { "liveTab" }, Height = 22,
             Name = "MixSpaceAlign",
@@ -625,7 +597,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(sameHeight, "Put the group at its average height (two or more; pinned stay).");
-        sameHeight.Click += (_, _) => _vm.MixSpaceEvenHeight();
+        sameHeight.Click += (_, _) => SameHeight(_vm);
 
         var sameWidth = new Button
         {
@@ -634,9 +606,9 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(sameWidth, "Give the group its average width (two or more; pinned stay).");
-        sameWidth.Click += (_, _) => _vm.MixSpaceEvenWidth();
+        sameWidth.Click += (_, _) => SameWidth(_vm);
 
-        var allPaths = new CheckBox
+        allPaths = new CheckBox
         {
             Content = "All Paths",
             IsChecked = false,
@@ -653,7 +625,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(centre, "Move the group together so its average azimuth is the centre, keeping its shape (pinned stay).");
-        centre.Click += (_, _) => _vm.MixSpaceCentreGroup();
+        centre.Click += (_, _) => CentreGroup(_vm);
 
         var groupKeyframe = new Button
         {
@@ -662,28 +634,18 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(groupKeyframe, "A keyframe of every grouped track's place at the playhead, in one step.");
-        groupKeyframe.Click += (_, _) =>
-        {
-            _vm.MixSpaceGroupKeyframeAtPlayhead();
-            Refresh();
-        };
+        groupKeyframe.Click += (_, _) => KeyframeGroup(_vm);
 
-        var soloGroup = new ToggleButton
+        soloGroup = new ToggleButton
         {
             Content = "Solo Group",
             Classes = { "liveTab" }, Height = 22, Name = "MixSpaceSoloGroup",
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(soloGroup, "Hear only the group (playback only, nothing changes); again for the whole mix.");
-        soloGroup.IsCheckedChanged += (_, _) =>
-        {
-            View.SoloGroup = soloGroup.IsChecked == true;
-            // The audition starts in the background and follows the toggle's new state. It is
-            // called with the active selection.
-            _ = _vm.Session.AuditionMixSpaceSelectionAsync(ActiveSelection(), soloGroup.IsChecked == true);
-        };
+        soloGroup.IsCheckedChanged += OnSoloGroupClick;
 
-        var relations = new CheckBox
+        relations = new CheckBox
         {
             Content = "Relations",
             IsChecked = true,
@@ -699,7 +661,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(fit, "Zoom and centre on the selected group, or on every placed sound; when zoomed, a mini-map in the corner shows where you are — click it to move there.");
-        fit.Click += (_, _) => FitToScene();
+        fit.Click += (_, _) => FitToView();
 
         var exportCsv = new Button
         {
@@ -708,7 +670,7 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(exportCsv, "Save every placed track's place as a CSV table (Track, Azimuth, Distance, Height, Width) to edit in a spreadsheet.");
-        exportCsv.Click += (_, _) => _ = ExportSceneCsv();
+        exportCsv.Click += (_, _) => _ = ExportSceneCsvAsync();
 
         var importCsv = new Button
         {
@@ -717,14 +679,14 @@ public sealed partial class MixSpaceWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(importCsv, "Place tracks from a CSV table: each row's track is found by its name; an empty cell keeps that value. One Undo step.");
-        importCsv.Click += (_, _) => _ = ImportSceneCsv();
+        importCsv.Click += (_, _) => _ = ImportSceneCsvAsync();
 
-        var narrower = PlaceButton("MixSpaceNarrower", "Narrower", 0.8,
-            "Draw the scene (or the Shift+click group) towards the centre: every azimuth × 0.8. Pinned tracks stay.");
-        var wider = PlaceButton("MixSpaceWider", "Wider", 1.25,
-            "Spread the scene (or the Shift+click group) out: every azimuth × 1.25, up to ±90°. Pinned tracks stay.");
+        var narrower = FactorButton("MixSpaceNarrower", "Narrower", 0.8,
+            "Draw the scene (or the Shift+click group) towards the centre: every azimuth × 0.8. Pinned tracks stay.", f => SpreadTracks(_vm, f));
+        var wider = FactorButton("MixSpaceWider", "Wider", 1.25,
+            "Spread the scene (or the Shift+click group) out: every azimuth × 1.25, up to ±90°. Pinned tracks stay.", f => SpreadTracks(_vm, f));
 
-        var graph = new CheckBox
+        graph = new CheckBox
         {
             Content = "Graph",
             IsChecked = false,
@@ -732,49 +694,49 @@ public sealed partial class MixSpaceWindow : Window
             Name = "MixSpaceShowGraph",
         };
         Hint.SetText(graph, "The selected track's azimuth (bright) and distance (dim) over the song; drag a keyframe dot sideways for its beat, up or down for its azimuth.");
-        graph.IsCheckedChanged += (_, _) => ShowMotionGraph(graph.IsChecked == true);
+        graph.IsCheckedChanged += OnGraphClick;
 
         MotionGraph.Edited += Refresh;
 
-        var layouts = new Button
+        layouts = new Button
         {
             Content = "Layouts…", Classes = { "liveTab" }, Height = 22, Name = "MixSpaceLayouts",
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(layouts, "Layouts of your own by role: keep this scene as one, or put one on this project — each track goes where its role stands in it.");
-        layouts.Click += (_, _) => _ = ShowLayoutsMenu(layouts);
+        layouts.Click += OnLayoutsClick;
 
         // Moves drawn from the project's own parts, one Undo step each.
-        var makeWay = LabeledButton("MixSpaceMakeWay", "Make Way",
+        var makeWay = ActionButton("MixSpaceMakeWay", "Make Way",
             "While the vocal sings, the tracks that share its mids step back a little and return in the gaps (from the last Auto Mix analysis). One Undo step.",
-            () => _ = vm.MixSpaceMakeWayAsync());
-        var depthByTone = LabeledButton("MixSpaceDepthByTone", "Depth by Tone",
+            () => RunThenRefresh(() => MakeWay(vm)));
+        var depthByTone = ActionButton("MixSpaceDepthByTone", "Depth by Tone",
             "Place the tracks in depth by brightness: bright near, dull far (vocal, kick and bass near); the azimuth stays. One Undo step.",
-            () => _ = vm.MixSpaceDepthByToneAsync());
-        var widthBySound = LabeledButton("MixSpaceWidthBySound", "Width by Sound",
+            () => RunThenRefresh(() => DepthByTone(vm)));
+        var widthBySound = ActionButton("MixSpaceWidthBySound", "Width by Sound",
             "Each sound's width from how stereo it is in the last analysis: mono narrow, wide stereo wide (the group, else all; pinned stay). One Undo step.",
-            () => vm.MixSpaceWidthBySound());
-        var heightByTone = LabeledButton("MixSpaceHeightByTone", "Height by Tone",
+            () => RunThenRefresh(() => WidthBySound(vm)));
+        var heightByTone = ActionButton("MixSpaceHeightByTone", "Height by Tone",
             "Heights by brightness in the last analysis: the brightest highest, the dullest lowest, kick and bass on the floor (the group, else all; pinned stay). One Undo step.",
-            () => vm.MixSpaceHeightsByTone());
+            () => RunThenRefresh(() => HeightByTone(vm)));
 
-        var jumps = new Button
+        jumps = new Button
         {
             Content = "Jumps…", Classes = { "liveTab" }, Height = 22, Name = "MixSpaceJumps",
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         Hint.SetText(jumps, "Find the movements that turn a sound more than 90° in less than a beat, and smooth them (the group, else all).");
-        jumps.Click += (_, _) => ShowJumpsMenu(jumps);
+        jumps.Click += OnJumpsClick;
 
-        var compareScene = LabeledButton("MixSpaceCompareScene", "Compare…",
+        var compareScene = ActionButton("MixSpaceCompareScene", "Compare…",
             "What moved between the chosen scene and the scene now: degrees, times as far, height, width.",
-            () => vm.MixSpaceShowSceneDiff());
-        var alternatives = LabeledButton("MixSpaceAlternatives", "Alternatives",
+            () => RunThenRefresh(() => CompareWithScene(vm)));
+        var alternatives = ActionButton("MixSpaceAlternatives", "Alternatives",
             "Make three scenes from this one — more air, tighter, untangled and mirrored — to hear with A/B and keep the best. Hold P to hear the selected track where it stood before its last move; Shift+drag a box to choose a group.",
-            () => _ = vm.MixSpaceMakeAlternativesAsync());
+            () => RunThenRefresh(() => MakeAlternatives(vm)));
 
         // Lock the scene: nothing moves, but two clicks measure.
-        var lockScene = new CheckBox
+        lockScene = new CheckBox
         {
             Content = "Lock Scene",
             IsChecked = false,
@@ -782,30 +744,11 @@ public sealed partial class MixSpaceWindow : Window
             Name = "MixSpaceLockScene",
         };
         Hint.SetText(lockScene, "Nothing moves on a click or drag; click two sounds to measure the angle and the distance between them.");
-        lockScene.IsCheckedChanged += (_, _) =>
-        {
-            // The guard is read, changed and assigned back so that the session's setter sees the
-            // new lock.
-            var changed = _vm.Session.MixSpaceGuard;
-            changed.Locked = lockScene.IsChecked == true;
-            _vm.Session.MixSpaceGuard = changed;
-        };
-        View.MeasuredChanged += () =>
-        {
-            // Measured holds the two clicked tracks. Both must be placed, because their places are
-            // dereferenced without a null check. An example of the text: "35° · 2.4 m".
-            var measure = View.Measured is { } pair
-                ? $"{MixSpaceGeometry.Angle(_vm.Session.MixSpaceOf(pair.Item1)!, _vm.Session.MixSpaceOf(pair.Item2)!):0}° · "
-                  + $"{MixSpaceGeometry.Distance(_vm.Session.MixSpaceOf(pair.Item1)!, _vm.Session.MixSpaceOf(pair.Item2)!):0.0} m"
-                : null;
-            // Both views draw the measure, so both are redrawn after it is set.
-            MixSpaceOverlap.Measure = measure;
-            SideView.InvalidateVisual();
-            View.InvalidateVisual();
-        };
+        lockScene.IsCheckedChanged += OnLockSceneClick;
+        View.MeasuredChanged += ShowMeasured;
 
         // While a sound is dragged, hear only it and the sounds it masks.
-        var hearMasked = new CheckBox
+        hearMasked = new CheckBox
         {
             Content = "Hear Masked",
             IsChecked = false,
@@ -813,16 +756,10 @@ public sealed partial class MixSpaceWindow : Window
             Name = "MixSpaceHearMasked",
         };
         Hint.SetText(hearMasked, "While you drag a sound, hear only it and the sounds it masks, to hear them come apart; the whole mix again when you let go. Keys: 1/2/3 — plane, L/C/R — side.");
-        hearMasked.IsCheckedChanged += (_, _) =>
-        {
-            View.HearMasked = hearMasked.IsChecked == true;
-            // This starts or stops the solo of the dragged sound. With no drag the id may be
-            // empty, and the solo then starts only once a drag begins.
-            _ = _vm.Session.AuditionMixSpaceSoloAsync(View.DraggedId, hearMasked.IsChecked == true);
-        };
+        hearMasked.IsCheckedChanged += OnHearMaskedClick;
 
         // The top view: the room seen from above, the listener at the bottom.
-        var above = new CheckBox
+        above = new CheckBox
         {
             Content = "From Above",
             IsChecked = false,
@@ -836,7 +773,7 @@ public sealed partial class MixSpaceWindow : Window
         };
 
         // Under each name, the level that reaches the listener.
-        var levels = new CheckBox
+        levels = new CheckBox
         {
             Content = "Levels",
             IsChecked = false,
@@ -847,8 +784,7 @@ public sealed partial class MixSpaceWindow : Window
         levels.IsCheckedChanged += (_, _) => View.ShowLevels = levels.IsChecked == true;
 
         // Presets for the Mix Space Room.
-        var rooms = new[] { "dry", "club", "hall", "cathedral", "plate" };
-        var room = new ComboBox
+        room = new ComboBox
         {
             Name = "MixSpaceRoomPreset",
             PlaceholderText = "Room…",
@@ -858,16 +794,10 @@ public sealed partial class MixSpaceWindow : Window
             FontSize = 10,
         };
         Hint.SetText(room, "Set the Mix Space Room to a preset — Dry Studio, Small Club, Hall, Cathedral or Plate — in one step; its own controls stay.");
-        room.SelectionChanged += (_, _) =>
-        {
-            // The index is -1 when nothing is chosen. The range check keeps it from indexing
-            // rooms.
-            if (room.SelectedIndex >= 0 && room.SelectedIndex < rooms.Length)
-                _vm.Session.MixSpaceApplyRoomPreset(rooms[room.SelectedIndex]);
-        };
+        room.SelectionChanged += OnRoomChanged;
 
         // The list of sounds.
-        var sounds = new CheckBox
+        sounds = new CheckBox
         {
             Content = "Sounds",
             IsChecked = false,
@@ -875,30 +805,18 @@ public sealed partial class MixSpaceWindow : Window
             Name = "MixSpaceShowSounds",
         };
         Hint.SetText(sounds, "A list of every track: click one to choose it, untick the eye to fade it out of the scene, type to find one.");
-        sounds.IsCheckedChanged += (_, _) => ShowSounds(sounds.IsChecked == true);
+        sounds.IsCheckedChanged += OnSoundsClick;
 
         // A hint on each entry of the scene list.
-        _scenes.ContainerPrepared += (_, e) =>
-        {
-            if (e.Container is not ComboBoxItem item) return;
-            // Scene entries are either names or skeleton shapes, and each kind gets its own hint.
-            if (item.Content is string name)
-                Hint.SetText(item, name == UntitledScene
-                    ? "Back to the scene you are working on — its last place or the setup's."
-                    : $"{name} — front and centre, where a track is new.");
-            else if (item.Content is MixSpaceSkeleton skeleton)
-                Hint.SetText(item, skeleton == MixSpaceSkeleton.None
-                    ? "Back to the saved setup."
-                    : $"Every track in its {skeleton} shape: the front a downbeat, the sides a hard pan split.");
-        };
+        _scenes.ContainerPrepared += (_, e) => SceneContainerPrepared(vm, e);
 
         // This array is index-aligned with the filter's items. Null means all sounds, then plane 0
         // to 2 (near, middle, far), then each role in AutoMixRoles.All order. For example, index 2
         // gives "plane:1", the middle plane.
         var filterList = new List<string?> { null, "plane:0", "plane:1", "plane:2" };
         filterList.AddRange(AutoMixRoles.All.Select(r => $"role:{AutoMixRoles.Id(r)}"));
-        var filters = filterList.ToArray();
-        var filter = new ComboBox
+        filters = filterList.ToArray();
+        filter = new ComboBox
         {
             Name = "MixSpaceFilter",
             ItemsSource = new[] { "All Sounds", "Near Plane", "Middle Plane", "Far Plane" }
@@ -914,7 +832,7 @@ public sealed partial class MixSpaceWindow : Window
                 ? filters[filter.SelectedIndex]
                 : null;
 
-        var grid = new CheckBox
+        grid = new CheckBox
         {
             Content = "Grid",
             IsChecked = false,
@@ -924,7 +842,7 @@ public sealed partial class MixSpaceWindow : Window
         Hint.SetText(grid, "Azimuth lines every 15° and distance lines in metres on the floor, to see exactly where a sound stands.");
         grid.IsCheckedChanged += (_, _) => View.ShowGrid = grid.IsChecked == true;
 
-        var guides = new CheckBox
+        guides = new CheckBox
         {
             Content = "Guides",
             IsChecked = true,
@@ -932,9 +850,9 @@ public sealed partial class MixSpaceWindow : Window
             Name = "MixSpaceGuides",
         };
         Hint.SetText(guides, "While you drag, a sound within 2° of another's azimuth or 5 % of its distance snaps to it, and a line shows.");
-        guides.IsCheckedChanged += (_, _) => View.SnapGuides = guides.IsChecked == true;
+        guides.IsCheckedChanged += OnGuidesClick;
 
-        var keys = new CheckBox
+        keys = new CheckBox
         {
             Content = "Keyframes",
             IsChecked = false,
@@ -942,9 +860,9 @@ public sealed partial class MixSpaceWindow : Window
             Name = "MixSpaceShowKeys",
         };
         Hint.SetText(keys, "The selected track's keyframes as a table: type a beat or a value, delete a row, add one at the playhead.");
-        keys.IsCheckedChanged += (_, _) => { RefreshKeyTable(); RefreshVisibility(); };
+        keys.IsCheckedChanged += OnKeysClick;
 
-        var energy = new CheckBox
+        energy = new CheckBox
         {
             Content = "Energy",
             IsChecked = false,
@@ -954,7 +872,7 @@ public sealed partial class MixSpaceWindow : Window
         Hint.SetText(energy, "Show along the stage where the mix's energy is, left to right: a crowded centre or an empty side shows at once.");
         energy.IsCheckedChanged += (_, _) => View.ShowEnergy = energy.IsChecked == true;
 
-        var masking = new CheckBox
+        masking = new CheckBox
         {
             Content = "Show masking",
             IsChecked = true,
@@ -964,7 +882,7 @@ public sealed partial class MixSpaceWindow : Window
         Hint.SetText(masking, "Mark where two tracks share a place and a band.");
         masking.IsCheckedChanged += (_, _) => _masking.IsVisible = masking.IsChecked == true;
 
-        var magnet = new CheckBox
+        magnet = new CheckBox
         {
             Content = "Magnet",
             IsChecked = true,
@@ -982,19 +900,14 @@ public sealed partial class MixSpaceWindow : Window
             Name = "MixSpaceHands",
         };
         Hint.SetText(_handsBox, "Move the sounds with your hands in front of the camera: pinch to grab, two hands for the width, hold a fist to reset.");
-        _handsBox.IsCheckedChanged += (_, _) => _ = ToggleHandsAsync();
+        _handsBox.IsCheckedChanged += HandsClicked;
 
         Hint.SetText(_camera, "The camera Hand Control watches.");
         // The camera picker is hidden where hand tracking is not supported.
         _camera.IsVisible = HandTracking.Supported;
         // The list is refilled on each open, so a camera plugged in later still appears.
         _camera.DropDownOpened += (_, _) => FillCameras();
-        _camera.SelectionChanged += (_, _) =>
-        {
-            // Hand tracking restarts only when the chosen camera differs from the one running.
-            // Refilling the list back to the same index does not restart it.
-            if (hands is not null && hands.Index != _camera.SelectedIndex) RestartHandsAsync();
-        };
+        _camera.SelectionChanged += CameraSelectionChanged;
         FillCameras();
 
         var help = new TextBlock
@@ -1014,7 +927,7 @@ public sealed partial class MixSpaceWindow : Window
         help.Bind(TextBlock.ForegroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Nd.Brush.TextDim"));
 
         // The main row, then the groups, each under its own button.
-        var toolbar = GroupRow("MixSpaceToolbar", _placeAll, reset, keyframe, _scenes, recallScene, fit);
+        var toolbar = ControlRow("MixSpaceToolbar", _placeAll, reset, keyframe, _scenes, recallScene, fit);
         var groupDefs = new[]
         {
             ("Scenes", "Scenes", "Scenes: save, recall part of one, hear, morph, compare, stages and layouts, export and import.",
@@ -1041,7 +954,7 @@ public sealed partial class MixSpaceWindow : Window
         // is open at a time.
         foreach (var (key, label, meaning, buttons) in groupDefs)
         {
-            var panel = GroupRow("MixSpaceGroup" + key, buttons);
+            var panel = ControlRow("MixSpaceGroup" + key, buttons);
             panel.Margin = new Thickness(0, 4, 0, 0);
             panel.IsVisible = false;
             // The label and a chevron.
@@ -1082,10 +995,8 @@ public sealed partial class MixSpaceWindow : Window
         // The overlap window uses the pattern bar count typed in the field, parsed with the
         // invariant culture. If the text does not parse or is 0 or less, 4 bars are used. For
         // example, "2.5" gives 2.5 bars.
-        Timeline.Overlaps = () => vm.Session.MixSpaceOverlaps(
-            float.TryParse(_patternBars.Text, System.Globalization.NumberStyles.Float,
-                           System.Globalization.CultureInfo.InvariantCulture, out var bars) && bars > 0 ? bars : 4f);
-        Timeline.Playhead = () => _vm.Session.PositionBeats;
+        Timeline.Overlaps = CurrentOverlaps;
+        Timeline.Playhead = () => CurrentBeat(_vm);
         var layout = new DockPanel { Margin = new Thickness(12) };
         DockPanel.SetDock(tapes, Dock.Top);
         DockPanel.SetDock(report, Dock.Bottom);
@@ -1128,32 +1039,9 @@ public sealed partial class MixSpaceWindow : Window
         layout.Children.Add(canvasHolder);                 // last: fills the remaining space
         Content = layout;
 
-        _timer.Tick += (_, _) =>
-        {
-            // A hidden window does no refresh work, but the timer keeps running while it is
-            // hidden.
-            if (!IsVisible) return;
-            if (_vm.Session.Playing) RefreshPlace();
-            else _timer.Stop();
-        };
-        Opened += (_, _) =>
-        {
-            // The listener and target are taken from the session on each open, so a reopened
-            // window starts from the session's current state.
-            View.Listener = _vm.Session.MixSpaceListener;
-            View.Target = _vm.Session.MixSpaceReference;
-            // This is called with no arguments when the window opens and again when it closes.
-            _ = _vm.Session.AuditionMixSpaceSelectionAsync();
-            FoldOut();
-            Refresh();
-        };
-        Closed += (_, _) =>
-        {
-            _ = _vm.Session.AuditionMixSpaceSelectionAsync();
-            // Closing also ends any Hear Masked solo, so a closed window does not leave the mix
-            // soloed.
-            _ = _vm.Session.AuditionMixSpaceSoloAsync(null);
-        };
+        _timer.Tick += TimerTick;
+        Opened += WindowOpened;
+        Closed += (_, _) => WindowClosed(vm);
         // Session changes drive the refreshes.
         _vm.Session.Changed += OnSessionChanged;
         Refresh();

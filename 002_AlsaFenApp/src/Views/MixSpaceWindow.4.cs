@@ -94,7 +94,7 @@ public sealed partial class MixSpaceWindow : Window
         var track = _vm.Session.SelectedTrackId is { } id &&
             _vm.Session.Project.FindTrack(id) is { IsReturn: false } t ? (ulong?)t.Id : null;
         var keys = track is { } sel && _vm.Session.MixSpaceDevice(sel) != null
-            ? (IReadOnlyList<MixSpaceKeyframe>)_vm.Session.MixSpaceKeyframesOf(sel)
+            ? (IReadOnlyList<MixSpaceKeyframe>)_vm.Session.MixSpaceKeyframes(sel)
             : [];
         var shown = string.Join(";", keys.Select(k => $"{k.Beat}/{k.Azimuth}/{k.Distance}/{k.Height}/{k.Width}/{k.Ease}"));
         // Keep an open edit alive: only rebuild when the data or the track really changed.
@@ -117,7 +117,7 @@ public sealed partial class MixSpaceWindow : Window
         add.Classes.Add("liveTab");
         add.Click += (_, _) =>
         {
-            if (MixSpaceWindow.AddKeyAt(_vm, selected)) Refresh();
+            AddKeyframe(selected);
         };
         // Picks are held by beat, so a key that was deleted or moved drops out of the set and the
         // bulk buttons cannot act on a missing beat.
@@ -126,25 +126,12 @@ public sealed partial class MixSpaceWindow : Window
         // A bar nudge moves keys by the beats of one bar, for example 4 in 4/4 or 3 in 3/4.
         var bar = _vm.Session.Project.TimeSignature.BeatsPerBar;
         _keyTable.Children.Add(new WrapPanel { ItemSpacing = 4, LineSpacing = 4, Children = { add,
-            Cell("MixSpaceKeyCopy", "Copy", picked.Count > 0, () =>
-            {
-                // The copied keys are shifted by the earliest picked beat, so a later paste places
-                // the first one at the playhead and keeps the gaps, for example beats 8 and 10
-                // paste as playhead and playhead + 2.
-                _copiedKeys = SessionMoves.ShiftKeys(picked.Min(k => k.Beat), _vm.Session.Transport, picked).ToList();
-                Refresh();
-            }),
-            Cell("MixSpaceKeyPaste", "Paste at Playhead", _copiedKeys.Count > 0, () =>
-            {
-                if (SessionMoves.PasteKeysAt(_vm.Session, selected, MixSpaceWindow.Beats(_vm), _copiedKeys) is { } error)
-                    SetStatus(error);
-                else MixSpaceWindow.WarnIfHidden(_vm, selected);
-                Refresh();
-            }),
-            Cell("MixSpaceKeyEarlierBar", "−1 bar", picked.Count > 0, () => NudgeKeys(selected, picked, -bar)),
-            Cell("MixSpaceKeyEarlier", "−1 beat", picked.Count > 0, () => NudgeKeys(selected, picked, -1)),
-            Cell("MixSpaceKeyLater", "+1 beat", picked.Count > 0, () => NudgeKeys(selected, picked, 1)),
-            Cell("MixSpaceKeyLaterBar", "+1 bar", picked.Count > 0, () => NudgeKeys(selected, picked, bar)),
+            KeyButton("MixSpaceKeyCopy", "Copy", picked.Count > 0, () => CopyKeyframes(picked)),
+            KeyButton("MixSpaceKeyPaste", "Paste at Playhead", _copiedKeys.Count > 0, () => PasteKeyframes(selected)),
+            KeyButton("MixSpaceKeyEarlierBar", "−1 bar", picked.Count > 0, () => ShiftPickedKeyframes(selected, picked, -bar)),
+            KeyButton("MixSpaceKeyEarlier", "−1 beat", picked.Count > 0, () => ShiftPickedKeyframes(selected, picked, -1)),
+            KeyButton("MixSpaceKeyLater", "+1 beat", picked.Count > 0, () => ShiftPickedKeyframes(selected, picked, 1)),
+            KeyButton("MixSpaceKeyLaterBar", "+1 bar", picked.Count > 0, () => ShiftPickedKeyframes(selected, picked, bar)),
         } });
         if (keys.Count == 0)
         {
@@ -200,34 +187,9 @@ public sealed partial class MixSpaceWindow : Window
                     Name = $"MixSpaceKey:" +
                            $"{keyBeat.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}:{field}",
                 };
-                box.KeyDown += (_, e) =>
-                {
-                    if (e.Key != Avalonia.Input.Key.Enter) return;
-                    // Parsing is invariant, so a comma decimal is rejected rather than read as a
-                    // different number.
-                    if (box.Text is not { } text ||
-                        !double.TryParse(text, System.Globalization.NumberStyles.Float,
-                            System.Globalization.CultureInfo.InvariantCulture, out var value))
-                    {
-                        ApplyStatus("Cannot: the value is not a number.");
-                        return;
-                    }
-                    var result = _vm.Session.EditMixSpaceKeyframe(selected, keyBeat, new Dictionary<string, double> { [field] = value });
-                    // The edit returns a status word first and, when moved, a count second; "0"
-                    // means nothing further was affected.
-                    if (result[0] == "cannot")
-                    {
-                        ApplyStatus("Cannot: set a place first (drag the little aircraft).");
-                        return;
-                    }
-                    ApplyStatus(result[0] == "unchanged" ? "Unchanged."
-                        : result[1] == "0" ? "Moved."
-                        : $"Moved; {result[1]} more placed from here won't.");
-                    MixSpaceWindow.WarnIfHidden(_vm, selected);
-                    Refresh();
-                };
+                box.KeyDown += (_, e) => CommitKeyCellOnEnter(e, selected, box, keyBeat, field);
                 box.LostFocus += (_, _) =>          // leaving the field without Enter: put the real value back
-                { if (MixSpace.ParseKeyframeBeat(box.Text ?? "") != keyBeat) ShowKeyTable(true); };
+                ShowKeyTable(true);
                 Grid.SetColumn(box, i + 1);
                 grid.Children.Add(box);
             }
@@ -235,8 +197,7 @@ public sealed partial class MixSpaceWindow : Window
             delete.Classes.Add("liveTab");
             delete.Click += (_, _) =>
             {
-                if (_vm.Session.RemoveMixSpaceKeyframe(selected, keyBeat)) MixSpaceWindow.WarnIfHidden(_vm, selected);
-                Refresh();
+                DeleteKeyframe(selected, keyBeat);
             };
             // Column 6 is the Auto column after the five value boxes.
             Grid.SetColumn(delete, 6);

@@ -29,14 +29,14 @@ public sealed partial class MixSpaceWindow : Window
     {
         // Distribute acts on the group only, never on a lone selected track, unlike CentreGroup
         // and KeyframeGroup.
-        var result = vm.Execute("mixspace.distribute", new JsonObject { ["trackIds"] = JsonArr(View.Group) });
+        var result = vm.Execute("mixspace.distribute", new JsonObject { ["trackIds"] = TrackIdArray(View.Group) });
         _note = result == null ? vm.InfoText : $"{(int)result["tracks"]!} tracks spaced evenly.";
         Refresh();
     }
 
     private void SameDistance(MainViewModel vm)
     {
-        var result = vm.Execute("mixspace.sameDistance", new JsonObject { ["trackIds"] = JsonArr(View.Group) });
+        var result = vm.Execute("mixspace.sameDistance", new JsonObject { ["trackIds"] = TrackIdArray(View.Group) });
         _note = result == null ? vm.InfoText : $"All at {(double)result["distance"]!:0.##} m.";
         Refresh();
     }
@@ -66,7 +66,7 @@ public sealed partial class MixSpaceWindow : Window
         var name = await TextPrompt.ShowAsync(this, "Save Mix Space Selection", "Name", $"Selection {vm.Session.MixSpaceSelections.Count + 1}");
         // A cancelled prompt or a blank name stops the save.
         if (string.IsNullOrWhiteSpace(name)) return;
-        vm.Execute("mixspace.saveSelection", new JsonObject { ["name"] = name, ["trackIds"] = JsonArr(ids) });
+        vm.Execute("mixspace.saveSelection", new JsonObject { ["name"] = name, ["trackIds"] = TrackIdArray(ids) });
         Refresh();
     }
 
@@ -148,14 +148,14 @@ public sealed partial class MixSpaceWindow : Window
 
     private void SameHeight(MainViewModel vm)
     {
-        var result = vm.Execute("mixspace.sameHeight", new JsonObject { ["trackIds"] = JsonArr(View.Group) });
+        var result = vm.Execute("mixspace.sameHeight", new JsonObject { ["trackIds"] = TrackIdArray(View.Group) });
         _note = result == null ? vm.InfoText : $"All at {(double)result["height"]!:0.##} m up.";
         Refresh();
     }
 
     private void SameWidth(MainViewModel vm)
     {
-        var result = vm.Execute("mixspace.sameWidth", new JsonObject { ["trackIds"] = JsonArr(View.Group) });
+        var result = vm.Execute("mixspace.sameWidth", new JsonObject { ["trackIds"] = TrackIdArray(View.Group) });
         // Width comes back as a fraction, so 0.75 shows as "75 % wide".
         _note = result == null ? vm.InfoText : $"All {(double)result["width"]! * 100:0} % wide.";
         Refresh();
@@ -163,7 +163,7 @@ public sealed partial class MixSpaceWindow : Window
 
     private void CentreGroup(MainViewModel vm)
     {
-        var result = vm.Execute("mixspace.centreGroup", new JsonObject { ["trackIds"] = JsonArr(GroupOrSelected(vm)) });
+        var result = vm.Execute("mixspace.centreGroup", new JsonObject { ["trackIds"] = TrackIdArray(GroupOrSelected(vm)) });
         // The custom format prints a signed shift with one decimal, for example 3.25 as "+3.3°"
         // and -1.5 as "−1.5°", and a zero shift as plain "0".
         _note = result == null ? vm.InfoText : $"Moved {(double)result["shift"]!:+0.#;−0.#;0}°.";
@@ -172,7 +172,7 @@ public sealed partial class MixSpaceWindow : Window
 
     private void KeyframeGroup(MainViewModel vm)
     {
-        var result = vm.Execute("mixspace.keyframeGroup", new JsonObject { ["trackIds"] = JsonArr(GroupOrSelected(vm)) });
+        var result = vm.Execute("mixspace.keyframeGroup", new JsonObject { ["trackIds"] = TrackIdArray(GroupOrSelected(vm)) });
         _note = result == null ? vm.InfoText : $"Keyframes for {(int)result["tracks"]!} tracks.";
         Refresh();
     }
@@ -225,7 +225,7 @@ public sealed partial class MixSpaceWindow : Window
 
     /// The group as command arguments; with no group, the command acts on every track.
     private JsonObject GroupArgs() =>
-        View.Group.Count > 0 ? new JsonObject { ["trackIds"] = JsonArr(View.Group) } : new JsonObject();
+        View.Group.Count > 0 ? new JsonObject { ["trackIds"] = TrackIdArray(View.Group) } : new JsonObject();
 
     private void WidthBySound(MainViewModel vm)
     {

@@ -15,7 +15,7 @@ public sealed partial class MixSpaceWindow : Window
 {
     /// <summary>Spread the group (or all tracks) wider, or draw it
     /// together when the factor is below one.</summary>
-    void SpreadTracks(MainWindowViewModel vm, double factor)
+    void SpreadTracks(MainViewModel vm, double factor)
     {
         var args = new JsonObject { ["factor"] = factor };
         // The spread only gets its own track list when two or more tracks are grouped. With one or
@@ -32,7 +32,7 @@ public sealed partial class MixSpaceWindow : Window
     }
 
     /// <summary>Rotate the group (or all tracks) around the listener.</summary>
-    void RotateTracks(MainWindowViewModel vm, int degrees)
+    void RotateTracks(MainViewModel vm, int degrees)
     {
         var args = new JsonObject { ["degrees"] = degrees };
         // Unlike spread, a single grouped track is enough to limit the rotation to the group.
@@ -69,13 +69,13 @@ public sealed partial class MixSpaceWindow : Window
         tab.Classes.Set("on", show);
     }
 
-    void CopyMotion(MainWindowViewModel vm, ulong id)
+    void CopyMotion(MainViewModel vm, ulong id)
     {
         _copiedMotion = id;
         _note = "Movement of " + vm.Session.Project.FindTrack(id).Name + " copied.";
     }
 
-    void PasteMotion(MainWindowViewModel vm, ulong? copied, ulong id, bool mirror, double offset)
+    void PasteMotion(MainViewModel vm, ulong? copied, ulong id, bool mirror, double offset)
     {
         if (vm.Execute("mixspace.copyMotion", new JsonObject
             {
@@ -87,12 +87,12 @@ public sealed partial class MixSpaceWindow : Window
             _note = vm.InfoText;
     }
 
-    void QuantizeMotion(MainWindowViewModel vm, ulong id, JsonNode grid)
+    void QuantizeMotion(MainViewModel vm, ulong id, JsonNode grid)
     {
         vm.Execute("mixspace.quantizeMotion", new JsonObject { ["trackId"] = id, ["grid"] = grid });
     }
 
-    void CopyPlace(MainWindowViewModel vm, ulong id)
+    void CopyPlace(MainViewModel vm, ulong id)
     {
         _copiedPlace = id;
         _note = "Place of " + vm.Session.Project.FindTrack(id).Name + " copied.";
@@ -100,7 +100,7 @@ public sealed partial class MixSpaceWindow : Window
 
     /// <summary>Paste the copied place onto the group, or onto the
     /// track itself when there is no group.</summary>
-    void PastePlace(MainWindowViewModel vm, ulong id)
+    void PastePlace(MainViewModel vm, ulong id)
     {
         // The source track is left out of the group so the place is not pasted back onto itself.
         // Without a group, only the clicked track is the target.
@@ -114,7 +114,7 @@ public sealed partial class MixSpaceWindow : Window
         });
     }
 
-    void KeysToMarkers(MainWindowViewModel vm, ulong id)
+    void KeysToMarkers(MainViewModel vm, ulong id)
     {
         var moved = vm.Execute("mixspace.keysToMarkers", new JsonObject { ["trackId"] = id })?["moved"];
         _note = moved is not null ? $"{(int)moved} keyframes moved onto markers." : vm.InfoText;
@@ -122,13 +122,13 @@ public sealed partial class MixSpaceWindow : Window
 
     /// <summary>Run a per-track command such as height or pan from
     /// notes; a failure shows the view model's message.</summary>
-    void TrackCommand(MainWindowViewModel vm, string command, ulong id)
+    void TrackCommand(MainViewModel vm, string command, ulong id)
     {
         if (vm.Execute(command, new JsonObject { ["trackId"] = id }) is null)
             _note = vm.InfoText;
     }
 
-    MenuItem LearnItem(MainWindowViewModel vm, ulong id, string param)
+    MenuItem LearnItem(MainViewModel vm, ulong id, string param)
     {
         var item = new MenuItem
         {
@@ -139,7 +139,7 @@ public sealed partial class MixSpaceWindow : Window
         return item;
     }
 
-    void MoveTracksBy(MainWindowViewModel vm, List<ulong> tracks, NumericUpDown az, NumericUpDown dist,
+    void MoveTracksBy(MainViewModel vm, List<ulong> tracks, NumericUpDown az, NumericUpDown dist,
         NumericUpDown up, Flyout flyout)
     {
         if (tracks.Count == 0)
@@ -264,7 +264,7 @@ public sealed partial class MixSpaceWindow : Window
             ShowKeyTable(true);
             return;
         }
-        var key = _vm.Session.MixSpaceKeyframesOf(track).FirstOrDefault(k => Math.Abs(k.Beat - beat) < 1e-6);
+        var key = _vm.Session.MixSpaceKeyframes(track).FirstOrDefault(k => Math.Abs(k.Beat - beat) < 1e-6);
         // The key may be gone since the table was drawn; then nothing is sent.
         if (key is null) return;
         // Any field name not listed here is compared against Width.

@@ -7,7 +7,6 @@ using Avalonia.Threading;
 using AlsaFen.App.Controls;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
-using AlsaFen.Engine.HandTracking;
 
 namespace AlsaFen.App.Views;
 
