@@ -230,8 +230,7 @@ public sealed class AutoNameWindow : Window
         _rows.Children.Clear();
         var project = _vm.Session.Project;
         var onlyUnnamed = _onlyUnnamed.IsChecked == true;
-        var suggestions = await Task.Run(
-            () => AutoNamer.Suggest(project, onlyUnnamed: onlyUnnamed));
+        var suggestions = await _vm.Session.AutoNamePlanAsync(onlyUnnamed: onlyUnnamed);
         // A newer refresh or a reloaded project makes this result stale; dropping it keeps rows
         // from an older request or a different project off the list.
         if (id != _request || _generation != _vm.Session.ProjectGeneration) { return; }
@@ -325,7 +324,7 @@ public sealed class AutoNameWindow : Window
         TrackRoleSource.FileName => "file name: " + s.Evidence,
         TrackRoleSource.Audio => "the sound",
         TrackRoleSource.Notes => "notes: " + s.Evidence,
-        TrackRoleSource.Plugin => "instrument: " + s.Evidence,
+        TrackRoleSource.Instrument => "instrument: " + s.Evidence,
         _ => s.Evidence
     };
 

@@ -234,13 +234,13 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             MinHeight = 24,
             FontSize = 10,
             MaxWidth = 420,
-            ItemsSource = new[] { "Now" }.Concat(later.Select(n => LogLabel(log[n]))).ToList(),
+            ItemsSource = new[] { "Now" }.Concat(later.Select(n => log[n].ToString())).ToList(),
             SelectedIndex = to is { } t ? later.IndexOf(t) + 1 : 0,
         };
 
         // This reads the selection at the time it is called, so it reflects whatever the comboBox
         // shows when the selection changes.
-        JsonObject? Compared() => _vm.Execute("automix.logChanges", target.SelectedIndex > 0
+        JsonObject? Compared() => (JsonObject?)_vm.Execute("automix.logChanges", target.SelectedIndex > 0
             ? new JsonObject { ["from"] = from, ["to"] = later[target.SelectedIndex - 1] }
             : new JsonObject { ["from"] = from });
 

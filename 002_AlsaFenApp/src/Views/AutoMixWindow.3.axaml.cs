@@ -346,12 +346,6 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow {
         };
         ToolTip.SetTip(about, "What this kind of suggestion is about, in plain words.");
         about.Click += (_, _) => {
-            var manual = new Button {
-                Name = "AutoMixOpenManual",
-                Content = "Open the Manual",
-                Height = 24,
-            };
-            manual.Click += async (_, _) => await OpenManualAsync(finding.Kind);
             var body = new TextBlock {
                 Text = DawSession.KindHelp.GetValueOrDefault(
                     finding.Kind, finding.Kind.ToString()),
@@ -365,7 +359,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow {
                     Name = "AutoMixAboutText",
                     Spacing = 6,
                     Margin = new Thickness(8),
-                    Children = { body, manual },
+                    Children = { body },
                 },
             };
             flyout.ShowAt(about);

@@ -297,4 +297,16 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         chip.Click += (_, _) => menu.Open(chip);
         return chip;
     }
+
+    /// <summary>The actions follow the run and the analysis: none while a run goes (Cancel instead),
+    /// Apply and Preview only for an analysis that is not stale.</summary>
+    private void ShowButtons(AutoMixAnalysis? analysis)
+    {
+        var running = _vm.Session.IsAutoMixRunning;
+        var ready = analysis is { Stale: false } && !running;
+        _analyze.IsEnabled = !running;
+        _apply.IsEnabled = _applyAll.IsEnabled = _preview.IsEnabled = ready;
+        _compare.IsEnabled = _remove.IsEnabled = analysis is not null && !running;
+        _cancel.IsVisible = running;
+    }
 }

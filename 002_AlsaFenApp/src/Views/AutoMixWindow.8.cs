@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -34,7 +35,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         {
             // Assigned after OpenPanel returns; the checkbox handlers only run on a later click,
             // so they see the opened surface.
-            Surface? surface = null;
+            Flyout? surface = null;
             var stack = new StackPanel { Spacing = 4, Margin = new Thickness(6) };
             CheckBox Part(string text, DawSession.MixLockPart part)
             {
@@ -43,26 +44,35 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 var box = new CheckBox { Content = text, IsChecked = parts.HasFlag(part) };
                 box.IsCheckedChanged += (_, __) =>
                 {
-                    _vm.Execute("automix.lockTrackPart", new JsonObject
+                    // The command takes the whole set of locked parts, so this box's part is
+                    // added to or taken from the parts locked now.
+                    var now = box.IsChecked == true ? parts | part : parts & ~part;
+                    var names = new[] { DawSession.MixLockPart.Fader, DawSession.MixLockPart.Devices, DawSession.MixLockPart.Place }
+                        .Where(p => now.HasFlag(p)).Select(p => (JsonNode)p.ToString().ToLowerInvariant()).ToArray();
+                    _status.Text = _vm.Execute("automix.lockParts", new JsonObject
                     {
-                        ["trackId"] = trackId, ["part"] = part.ToString(), ["locked"] = box.IsChecked == true,
-                    });
-                    _vm.CommitAutoMixSuggestions("Changed what Auto Mix may change on this track.");
+                        ["trackId"] = trackId, ["parts"] = new JsonArray(names),
+                    }) is null ? _vm.InfoText : "Changed what Auto Mix may change on this track.";
                     // Closing and rebuilding after each toggle means the panel never stays open
                     // with checkboxes whose flags no longer match the session; reopening reads the
                     // new locked parts.
-                    surface?.Close();
+                    surface?.Hide();
                     Rebuild();
                 };
                 return box;
             }
-            stack.Children.Add(Part("Fader level", DawSession.MixLockPart.Level));
+            stack.Children.Add(Part("Fader level", DawSession.MixLockPart.Fader));
             stack.Children.Add(Part("Plugins", DawSession.MixLockPart.Devices));
             stack.Children.Add(Part("Place in the room", DawSession.MixLockPart.Place));
-            surface = Surface.OpenPanel(this, lockParts, "Lock parts",
-                "Lock only what the suggestion is about: its level, its devices or its place. "
-                + "Auto Mix may still change the rest. Locking the whole track is the Lock box per track in the report.",
-                stack);
+            stack.Children.Insert(0, new TextBlock
+            {
+                Text = "Lock only what the suggestion is about: its level, its devices or its place. "
+                    + "Auto Mix may still change the rest. Locking the whole track is the Lock box per track in the report.",
+                TextWrapping = TextWrapping.Wrap, MaxWidth = 320, FontSize = 10,
+            });
+            stack.Children.Insert(0, new TextBlock { Text = "Lock parts", FontWeight = FontWeight.SemiBold, FontSize = 11 });
+            surface = new Flyout { Placement = PlacementMode.Bottom, Content = stack };
+            surface.ShowAt(lockParts);
         };
         return lockParts;
     }
@@ -175,11 +185,10 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         lockBox.IsCheckedChanged += (_, __) =>
         {
             if (_building) return;
-            _vm.Execute("automix.lockTrack", new JsonObject
+            _status.Text = _vm.Execute("automix.lockTrack", new JsonObject
             {
                 ["trackId"] = stem.TrackId, ["locked"] = lockBox.IsChecked == true,
-            });
-            _vm.CommitAutoMixSuggestions($"{(lockBox.IsChecked == true ? "Locked" : "Unlocked")} '{stem.Name}' for Auto Mix.");
+            }) is null ? _vm.InfoText : $"{(lockBox.IsChecked == true ? "Locked" : "Unlocked")} '{stem.Name}' for Auto Mix.";
             Rebuild();
         };
 
@@ -202,10 +211,10 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 ? $"Kept {(int)count} devices as your {AutoMixRoles.Id(analysis.Roles[stem.TrackId])} chain." : _vm.InfoText;
         };
 
-        return Row(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { include, lockBox, LockPartsButton(stem.TrackId) } },
+        return Row(new Control?[] { new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { include, lockBox, LockPartsButton(stem.TrackId) } },
             StoryLink(stem), role, plane, because, Value(N(move.LevelNow, "0.0") + " → " + N(move.LevelTarget, "0.0")),
             Value(move.Fader is { } d ? N(move.FaderNow, "0.0") + " → " + N(d, "0.0") : "automated"),
-            Value(wants), new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { rack, keepChain } });
+            Value(wants), new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { rack, keepChain } } });
     }
 
     private void ShowMix(AutoMixAnalysis analysis, AutoMixResult? result)

@@ -154,6 +154,15 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     static string Signed(double value, string unit = "")
         => double.IsFinite(value) ? (value >= 0 ? "+" : "−") + Math.Abs(value).ToString("0.0", CultureInfo.InvariantCulture) + unit : "—";
 
+    /// <summary>Compare the mix with the reference stem by stem (the session keeps the result).</summary>
+    async Task CompareStemsAsync()
+    {
+        Begin("Splitting the reference into stems and comparing the parts…");
+        JsonNode? result = null;
+        try { result = await _vm.ExecuteAsync("automix.compareStems", new JsonObject()); }
+        finally { End(result); }
+    }
+
     void ShowStemCompare(AutoMixAnalysis? analysis)
     {
         if (_stemSection is null) return;
@@ -185,6 +194,13 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         // count in each pair's Tone must match it, or the cells and the Width column land under
         // the wrong headers.
         string[] headers = ["Stem", "Ours", "Level", .. AutoMixBands.Names, "Width"];
+        void Cell(int row, int column, string text, bool head = false, bool danger = false, string? tip = null)
+        {
+            var cell = head ? Header(text) : Value(text);
+            if (danger) cell.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("Nd.Brush.Error"));
+            if (tip is not null) ToolTip.SetTip(cell, tip);
+            AutoMixWindow.Cell(_stemTable, row, column, cell);
+        }
         for (var c = 0; c < headers.Length; c++) Cell(0, c, headers[c], head: true);
         for (var r = 0; r < comparison.Stems.Count; r++)
         {
@@ -194,7 +210,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             Cell(row, 0, pair.Stem);
             // Tracks that have no name are dropped, so the count shown can be smaller than the
             // number of track ids.
-            var lineup = pair.Tracks.Select(session.TrackName).OfType<string>().ToList();
+            var lineup = pair.Tracks.Select(id => session.Project.FindTrack(id)?.Name).OfType<string>().ToList();
             Cell(row, 1, lineup.Count == 0 ? "none" : lineup.Count == 1 ? lineup[0] : $"{pair.Ours} ({lineup.Count})",
                 tip: lineup.Count > 1 ? string.Join(", ", lineup) : null);
             // Example: ours sits at −8 dB against our mix and their stem at −10 dB against their

@@ -62,7 +62,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             await vm.ExecuteAsync("automix.analyze", null);
             // The window moves on to the Heard step even when the analysis returned nothing. The
             // status line is left for the session to report.
-            GoTo(StudioStep.Heard);
+            Show(Tab.Suggestions);
         };
         _preview.Click += async (_, _) =>
         {
@@ -73,7 +73,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             _status.Text = result is null
                 ? "The preview didn't render (empty output)."
                 : "Preview A/B ready: the mix again vs your template (uncalibrated, no peak guard; the true render comes at Render Auto Mix). Compare to carry it — it stays on the render list.";
-            GoTo(StudioStep.Heard);
+            Show(Tab.Suggestions);
         };
         _render.Click += async (_, _) =>
         {
@@ -84,7 +84,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             // 0, for example 1.24 becomes "+1.2".
             _status.Text = result is null ? vm.InfoText
                 : $"Finished file: {(string?)result["path"]} — {(string?)result["android"]} on your phone and in the car. It came up {(double?)result["boostDb"]:+0.0;−0.0;0} dB. Render Auto Mix keeps the 24-bit and the MP3. Six more formats: File → Deliverables, a checkbox each and one click.";
-            GoTo(StudioStep.Hear);
+            Show(Tab.Suggestions);
         };
         _deleteTemplate.Click += (_, _) =>
         {
@@ -112,8 +112,6 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             }
         };
         _returnTo.Click += (_, _) => _vm.Execute("view.masteringToReference", null);
-        var mixPart = vm.Session.ActiveMixPart;
-        _mixLink.Text = mixPart is null ? "" : $"Taken from «{mixPart.Name}» — what it has sounds here.";
         _compareBefore.Click += (_, _) => _vm.Execute("automix.compareBefore",
             new JsonObject { ["on"] = !_vm.Session.ComparingBeforeAutoMix });
         _showMix.Click += (_, _) => ShowCards(_vm.Session.AutoMix);
@@ -142,7 +140,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             if (_snapshot.SelectedItem is string name)
             {
                 _vm.Execute("automix.deleteSnapshot", new JsonObject { ["name"] = name });
-                ShowSnapshots();
+                ShowSnapshots(null);
             }
         };
         _hearSnapshot.Click += (_, _) =>
@@ -192,7 +190,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         {
             _status.Text = "Running the pipeline and the gates.";
             await vm.ExecuteAsync("automix.build", null);
-            GoTo(StudioStep.Judge);
+            Show(Tab.Plan);
         };
 
         _references.SelectionChanged += (_, _) => ShowCards(_vm.Session.AutoMix);
@@ -249,8 +247,8 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 // Passing null versions sends an empty object, which asks for every deliverable.
                 // Each single entry sends a one-element versions array.
                 ItemsSource = new[] { Make("AutoMixDeliverAll", "All Six Versions", null) }
-                    .Concat(DawSession.Deliverables.Select(d => Make("AutoMixDeliver:" + d.Name, d.Label,
-                        new JsonArray((JsonNode)d.Name))))
+                    .Concat(DawSession.Deliverables.Select(d => Make("AutoMixDeliver:" + d.Key, d.Label,
+                        new JsonArray((JsonNode)d.Key))))
                     .ToList(),
             }.Open(_deliverables);
         };
@@ -340,8 +338,8 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 _status.Text = $"{_streaming.SelectedItem}: the mix plays {(double)gain:+0.0;−0.0;0} dB.";
             }
         };
-        // The device bar is hidden for the VOD profile.
-        _devicesBar.IsVisible = vm.Session.Project.Profile != TrackProfile.VOD;
+        // The device bar (no project profile hides it: the project model has none).
+        _devicesBar.IsVisible = true;
         _devices.Click += (_, _) => _vm.Execute("automix.devicesOff",
             new JsonObject { ["off"] = !_vm.Session.AutoMixDevicesOff });
         _refCompare.Click += (_, _) =>
@@ -353,7 +351,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         ShowProgress();
         // A null progress value leaves the bar where it was, so it does not jump back to zero
         // between updates.
-        vm.Session.AutoMixProgressChanged += (_, _) =>
+        _timer.Tick += (_, _) =>
         {
             if (vm.Session.AutoMixProgress is { } fraction)
             {
@@ -363,12 +361,11 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         _markProblems.Click += async (_, _) =>
         {
             _status.Text = "Asking the Mixer where the problems are.";
-            var result = await vm.ExecuteAsync("automix.problemMarkers",
-                new JsonObject { ["at"] = vm.Session.GetTransportState().Beat });
+            var result = await vm.ExecuteAsync("automix.markProblems", new JsonObject());
             // A "noproblems" reason gets its own wording. Any other reason is shown as it arrives,
             // and when there is no reason at all the session's InfoText is shown.
-            _status.Text = result?["markers"] is JsonArray { Count: > 0 } m
-                ? $"{m.Count} places marked for polishing — the clock stops there on the way past, and Undo takes the marks away."
+            _status.Text = (int?)result?["markers"] is > 0 and var m
+                ? $"{m} places marked for polishing — the clock stops there on the way past, and Undo takes the marks away."
                 : (string?)result?["reason"] switch
                 {
                     "noproblems" => "The Mixer found nothing worth marking — nothing changed.",
@@ -407,5 +404,34 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         _liveTimer.Start();
 
         Rebuild();
+    }
+
+    /// <summary>The progress bar reads the session's run fraction (0…1) and shows while a run goes.</summary>
+    private void ShowProgress()
+    {
+        _progress.Minimum = 0;
+        _progress.Maximum = 1;
+        _progress.Value = _vm.Session.AutoMixProgress ?? 0;
+        _progress.IsVisible = _vm.Session.IsAutoMixRunning;
+    }
+
+    /// <summary>The markers Mark the Problems writes are named "Auto Mix: " and the card's title.</summary>
+    private static bool IsProblemMarker(AlsaFen.Core.Model.ArrangementMarker marker) =>
+        marker.Name.StartsWith("Auto Mix: ", System.StringComparison.Ordinal);
+
+    private void RunProblemMarkers(object? sender, RoutedEventArgs e)
+    {
+        var result = _vm.Execute("automix.markProblems", new JsonObject());
+        _status.Text = (int?)result?["markers"] is > 0 and var n
+            ? $"{n} places marked for polishing (Undo takes the marks away)."
+            : result is null ? _vm.InfoText : "Nothing to mark.";
+    }
+
+    private void ClearProblemMarkers(object? sender, RoutedEventArgs e)
+    {
+        var result = _vm.Execute("automix.markProblems", new JsonObject { ["clear"] = true });
+        _status.Text = (int?)result?["markers"] is < 0 and var n
+            ? $"{-n} problem markers taken away."
+            : result is null ? _vm.InfoText : "No problem markers to take away.";
     }
 }

@@ -34,7 +34,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     public const double IdleSeconds = 3;
     private readonly HashSet<ulong> _excluded = [];
     private bool _building;
-    private readonly List<(AlsaFen.Core.AutoMix.AutoMixFinding, Border)> _cardOrder = [];
+    private readonly List<(AlsaFen.Core.AutoMix.AutoMixFinding Finding, Border Card)> _cardOrder = [];
     private StackPanel _cardTools;
     private readonly DispatcherTimer _liveTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private string _currentCard;
@@ -343,6 +343,8 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         // Row 0 holds the headers, so part r sits in grid row r + 1.
         grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         var headers = new[] { "Part", "Level", "Lows", "Mids", "Highs" };
+        void Cell(int row, int column, string text, bool head = false) =>
+            AutoMixWindow.Cell(grid, row, column, head ? Header(text) : Value(text));
         for (var c = 0; c < headers.Length; c++) Cell(0, c, headers[c], true);
         for (var r = 0; r < rows.Count; r++)
         {
