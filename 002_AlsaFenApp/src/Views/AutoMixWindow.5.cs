@@ -32,7 +32,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         // among the finding's tracks.
         if (_onlySelected.IsChecked == true && _vm.Session.SelectedTrackId is { } selected)
             findings = findings.Where(f => f.Tracks.Contains(selected)
-                || f.Fixes.Any(fx => fx.Track == selected)).ToList();
+                || f.Fixes.Any(fx => fx.Actions.Any(a => a.TrackId == selected))).ToList();
         if (_here.IsChecked == true)
         {
             // Here, now: only what is found at the transport's current beat.
@@ -51,7 +51,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         if (_cardSort.SelectedIndex == 1)
             findings = findings.OrderBy(f => f.Title, StringComparer.CurrentCultureIgnoreCase).ThenByDescending(f => f.Severity).ToList();
         else if (_cardSort.SelectedIndex == 2 && analysis is not null)
-            findings = findings.OrderBy(f => analysis.FindingCuts(f)).ThenByDescending(f => f.Severity).ToList();
+            findings = findings.OrderBy(f => ChangeRank(analysis, f)).ThenByDescending(f => f.Severity).ToList();
         // Keep only the ticks of suggestions still listed with a fix.
         _picked.IntersectWith(findings.Where(f => f.Fixes.Count > 0).Select(f => f.Id));
 
@@ -61,7 +61,11 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             // Beats are turned into one-based bars: with 4 beats per bar, a range from beat 8 to
             // 16 reads "bars 3–5".
             var bpb = _vm.Session.Project.TimeSignature.BeatsPerBar;
-            _cards.Children.Add(Dim($"Heard bars {heard.From / bpb + 1:0.#}–{heard.To / bpb + 1:0.#} only: the parts of the song are not checked. Analyze without Loop only for the whole song."));
+            var project = _vm.Session.Project;
+            // The range is heard in seconds; the tempo map turns it into beats.
+            var from = project.TempoMap.BeatAtSeconds(heard.StartSeconds, project.Tempo);
+            var to = project.TempoMap.BeatAtSeconds(heard.EndSeconds, project.Tempo);
+            _cards.Children.Add(Dim($"Heard bars {from / bpb + 1:0.#}–{to / bpb + 1:0.#} only: the parts of the song are not checked. Analyze without Loop only for the whole song."));
         }
 
         // A fix is being previewed: a bar with what is heard, and Accept / Take Back.
@@ -73,14 +77,14 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             if (first is not null)
             {
                 // Falls back to the finding's title when no fix carries the previewed step title.
-                var label = first.Fixes.FirstOrDefault(x => x.Title == stepTitle)?.Label ?? first.Title;
+                var label = first.Fixes.FirstOrDefault(x => x.Id == stepTitle)?.Label ?? first.Title;
                 var accept = new Button { Name = "AutoMixPreviewAccept", Content = "Accept", Height = 24 };
                 accept.Click += (_, _) =>
                 {
                     _ = _vm.Session.AcceptAutoMixPreviewAsync();
                 };
                 var back = new Button { Name = "AutoMixPreviewBack", Content = "Take Back", Classes = { "tb" }, Height = 24 };
-                back.Click += (_, _) => _ = TakeBackPreviewAsync();
+                back.Click += DiscardPreview;
                 var match = _vm.Session.AutoMixPreviewMatchDb;
                 // A zero match adds nothing; otherwise the sign is always shown, as in "+1.5 dB"
                 // or "−2.0 dB".
@@ -117,12 +121,12 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             var accept = new Button { Name = "AutoMixAcceptSelected", Content = _picked.Count == 0 ? "Accept Selected" : $"Accept Selected ({_picked.Count})",
                 Height = 24, IsEnabled = _picked.Count > 0 && !_vm.Session.IsAutoMixRunning, HorizontalAlignment = HorizontalAlignment.Left };
             ToolTip.SetTip(accept, "Accept the ticked suggestions with their first fixes: one Undo step and one render after them all.");
-            accept.Click += (_, _) => _ = FixPickedAsync();
+            accept.Click += (_, _) => _ = AcceptSelectedAsync([.. _picked]);
             var safe = new Button { Name = "AutoMixSelectSafe", Content = "Select Safe", Classes = { "tb" }, Height = 24 };
             ToolTip.SetTip(safe, "Tick every suggestion whose fix only changes the tracks it names (no new return or group): each can later be taken back on its own.");
             // Select Safe replaces the ticks rather than adding to them, then redraws so the card
             // checkboxes follow.
-            safe.Click += (_, _) => { _picked.Clear(); foreach (var f in findings.Where(AutoMixEngine.Reversible)) _picked.Add(f.Id); FillCards(); };
+            safe.Click += (_, _) => { _picked.Clear(); foreach (var f in findings.Where(AutoMixCleanCards.IsSafe)) _picked.Add(f.Id); ShowCards(analysis); };
             var bundle = new Button { Name = "AutoMixFixSafe", Content = "Fix Safe", Classes = { "tb" }, Height = 24,
                 IsEnabled = !_vm.Session.IsAutoMixRunning };
             ToolTip.SetTip(bundle, "Accept every safe suggestion in one step (each can be taken back alone later), then a new render; the score before and after.");
@@ -139,8 +143,10 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         _cardOrder.Clear();
         // Minor is judged with the current filter, so choosing one kind can unfold suggestions
         // that All would fold.
-        var folded = findings.Count(f => AutoMixEngine.Minor(f, filter));
-        if (folded > 0) findings = findings.Where(f => !AutoMixEngine.Minor(f, filter)).ToList();
+        // Minor: under the severity the project shows from (Show From), while no kind is chosen.
+        bool Minor(AutoMixFinding f) => (filter is null || filter == "All") && f.Severity < _vm.Session.Project.MixShowFrom;
+        var folded = findings.Count(Minor);
+        if (folded > 0) findings = findings.Where(f => !Minor(f)).ToList();
         if (folded > 0)
             _cards.Children.Add(Dim(
                 $"+{folded} minor suggestion{(folded == 1 ? "" : "s")} folded away (Show: All to see them)."));
@@ -173,7 +179,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             var show = new Button { Name = "AutoMixRestore", Content = $"Show {shown.DismissedCount} dismissed",
                 Classes = { "tb" }, Height = 24, HorizontalAlignment = HorizontalAlignment.Left };
             // Restoring changes the findings, so the list is refreshed rather than just redrawn.
-            show.Click += (_, _) => { _vm.Session.AutoMixRestoreDismissed(); _ = RefreshAsync(); };
+            show.Click += (_, _) => { _vm.Execute("automix.restoreDismissed"); Rebuild(); };
             _cards.Children.Add(show);
         }
 
@@ -193,7 +199,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 Classes = { "tb" }, Height = 22, IsEnabled = _withdrawPicked.Count > 0 && !_vm.Session.IsAutoMixRunning,
                 HorizontalAlignment = HorizontalAlignment.Left };
             ToolTip.SetTip(undoSel, "Take the ticked fixes back together, in one step; the others stay. Then a new render.");
-            undoSel.Click += (_, _) => _ = UndoPickedAsync();
+            undoSel.Click += (_, _) => _ = WithdrawAsync(_withdrawPicked.Order().ToList());
             _cards.Children.Add(undoSel);
         }
         for (var i = 0; i < accepted.Count; i++)
@@ -211,7 +217,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             var undo = new Button { Name = $"AutoMixWithdraw:{index}", Content = "Undo this", Classes = { "tb" }, Height = 22,
                 VerticalAlignment = VerticalAlignment.Top, IsEnabled = !_vm.Session.IsAutoMixRunning };
             ToolTip.SetTip(undo, "Take this fix back alone (with those accepted together with it); the others stay. Then a new render.");
-            undo.Click += (_, _) => _ = UndoOneAsync(index);
+            undo.Click += (_, _) => _ = WithdrawAsync([index]);
             var pick = new CheckBox { Name = $"AutoMixWithdrawPick:{index}", IsChecked = _withdrawPicked.Contains(index),
                 VerticalAlignment = VerticalAlignment.Top };
             // Ticking only updates the set and does not redraw, so the Undo Selected count catches

@@ -1,6 +1,7 @@
 namespace AlsaFen.App.Views;
 
 using System;
+using System.Text.Json.Nodes;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia;
@@ -36,7 +37,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             // get the toolbar style. Like This, Preview and Strength all act on Fixes[0] as well.
             if (fix != finding.Fixes[0]) button.Classes.Add("tb");
             ToolTip.SetTip(button, fix.Why);
-            button.Click += async (_, _) => await _vm.AutoMixAcceptAsync(finding.Id, fix.Id);
+            button.Click += async (_, _) => await AcceptAsync(finding.Id, fix.Id);
             acts.Children.Add(button);
         }
         if (finding.Fixes.Count > 0)
@@ -53,7 +54,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 // the card is built again.
                 likeAll.IsEnabled = !_vm.Session.IsAutoMixRunning;
                 ToolTip.SetTip(likeAll, finding.Fixes[0].Label + " on every card of this kind (" + like.Count + "): one Undo step, one render after them all.");
-                likeAll.Click += async (_, _) => await AutoMixLikeAll();
+                likeAll.Click += async (_, _) => await AcceptLikeAsync(finding.Id);
                 acts.Children.Add(likeAll);
             }
         }
@@ -63,7 +64,8 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             var hearing = _vm.Session.AutoMixPreviewing is { } p && p.Item1 == finding.Id;
             var preview = new Button { Name = "AutoMixPreview:" + finding.Id, Content = hearing ? "Stop Preview" : "Preview", Classes = { "tb" }, Height = 24 };
             ToolTip.SetTip(preview, "Hear the first fix before accepting it: applied as offered, nothing rendered; Accept or Take Back at the top of the list.");
-            preview.Click += async (_, _) => await _vm.AutoMixPreviewFixAsync(finding.Id);
+            preview.Click += (_, _) => _vm.Execute(hearing ? "automix.endPreview" : "automix.preview",
+                hearing ? new JsonObject { ["accept"] = false } : new JsonObject { ["id"] = finding.Id });
             acts.Children.Insert(0, preview);
             // Select: the card is picked; a kept pick is shown as checked.
             var pick = new CheckBox
@@ -94,22 +96,22 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 label.Text = "Strength " + e.NewValue.ToString("0") + " %";
                 // The label and the stored factor both follow each snapped value. Dragging from
                 // 100 to 130 stores 1.0, then 1.1, 1.2 and 1.3, one step at a time.
-                _vm.Session.AutoMixSetStrength(finding.Id, e.NewValue / 100);
+                _vm.Execute("automix.setStrength", new JsonObject { ["id"] = finding.Id, ["strength"] = e.NewValue / 100 });
             };
             acts.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { label, slider } });
         }
         var show = new Button { Name = "AutoMixShow:" + finding.Id, Content = "Show in Mix Space", Classes = { "tb" }, Height = 24 };
-        show.Click += async (_, _) => await _vm.AutoMixOpenFindingAsync(finding.Id);
+        show.Click += (_, _) => { if (Owner is Window owner) MixSpaceWindow.ShowFor(owner, _vm).ShowTracks(finding.Tracks); };
         var dismiss = new Button { Name = "AutoMixDismiss:" + finding.Id, Content = "Dismiss", Classes = { "tb" }, Height = 24 };
-        dismiss.Click += async (_, _) => await _vm.AutoMixAcceptRecommendationAsync(finding.Id);
+        dismiss.Click += (_, _) => { _vm.Execute("automix.dismiss", new JsonObject { ["id"] = finding.Id }); ShowCards(_vm.Session.AutoMix); };
         // A note on the suggestion, kept with the project (shown below).
         var noteText = _vm.Session.AutoMixNote(finding.Id);
         var note = new Button { Name = "AutoMixNote:" + finding.Id, Content = noteText == null ? "Note…" : "Edit Note…", Classes = { "tb" }, Height = 24 };
         ToolTip.SetTip(note, "Write a note on this suggestion: kept with the project, shown here and in the report.");
-        note.Click += async (_, _) => await _vm.AutoMixEditNoteAsync(finding.Id);
+        note.Click += async (_, _) => await EditNoteAsync(finding.Id, noteText);
         // The evidence behind a suggestion.
         var about = new Button { Name = "AutoMixAbout:" + finding.Id, Content = "About…", Classes = { "tb" }, Height = 24 };
-        about.Click += async (_, _) => await ShowEvidenceAsync(finding);
+        about.Click += (_, _) => ShowEvidence(finding, about);
         // Snooze hides the suggestion until it gets worse.
         var snooze = new Button { Name = "AutoMixSnooze:" + finding.Id, Content = "Snooze", Classes = { "tb" }, Height = 24 };
         ToolTip.SetTip(snooze, "Hide this suggestion until it gets worse.");
@@ -117,10 +119,10 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         {
             // The card's Border is removed from the window content without a rebuild. If it is not
             // found there, a new empty Border is passed in, so Remove has nothing to take out.
-            _vm.Session.AutoMixSnooze(finding);
-            ((Panel)Content!).Children.Remove(_cardOrder.First(c => c.Finding.Id == finding.Id).Card.Parent as Border ?? new Border());
-            // Repaint the roots: the snoozed suggestion is no longer on either of them.
-            BuildRoots();
+            _vm.Execute("automix.snooze", new JsonObject { ["id"] = finding.Id });
+            _cards.Children.Remove(_cardOrder.First(c => c.Finding.Id == finding.Id).Card);
+            // Redraw the list: the snoozed suggestion is no longer on it.
+            ShowCards(_vm.Session.AutoMix);
         };
         // Hear the reference on a reference suggestion (by its kind, or a part's id) while a
         // reference is loaded — the A/B: the reference in step with the song, at the mix's loudness.
@@ -132,7 +134,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             var hearing = _vm.Session.AutoMixHearingReference;
             var hear = new Button { Name = "AutoMixHear:" + finding.Id, Content = hearing ? "Back to the Mix" : "Hear the Reference", Classes = { "tb" }, Height = 24 };
             ToolTip.SetTip(hear, "A/B: the reference in step with the song, at the mix's loudness" + (finding.Id.StartsWith("refpart:", StringComparison.Ordinal) ? ", from this part." : "."));
-            hear.Click += async (_, _) => await _vm.AutoMixHearReferenceAsync(!hearing);
+            hear.Click += (_, _) => { _vm.Execute("automix.listenReference", new JsonObject { ["on"] = !hearing }); ShowCards(_vm.Session.AutoMix); };
             acts.Children.Add(hear);
         }
         // Hear these tracks only, and hear the problem alone at its loudest stretch, looped.
@@ -142,16 +144,16 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             ToolTip.SetTip(listen, "Hold to hear only the tracks this suggestion is about; let go to hear the whole mix.");
             // The handlers are added with handledEventsToo on the tunnel route because a Button
             // handles its own pointer events, and plain Pointer handlers would not fire.
-            listen.AddHandler(InputElement.PointerPressedEvent, async (_, _) => await _vm.AutoMixPreviewTracksAsync(finding.Tracks), RoutingStrategies.Tunnel, true);
-            listen.AddHandler(InputElement.PointerReleasedEvent, async (_, _) => await _vm.AutoMixPreviewTracksAsync([]), RoutingStrategies.Tunnel, true);
+            listen.AddHandler(InputElement.PointerPressedEvent, (_, _) => HearOnly(finding.Tracks), RoutingStrategies.Tunnel, true);
+            listen.AddHandler(InputElement.PointerReleasedEvent, (_, _) => HearOnly([]), RoutingStrategies.Tunnel, true);
             // Losing the capture ends the hearing too.
-            listen.AddHandler(InputElement.PointerCaptureLostEvent, async (_, _) => await _vm.AutoMixPreviewTracksAsync([]), RoutingStrategies.Bubble, true);
+            listen.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) => HearOnly([]), RoutingStrategies.Bubble, true);
             acts.Children.Add(listen);
             var problemOn = _vm.Session.HearingAutoMixProblem == finding.Id;
             var hearProblem = new Button { Name = "AutoMixHearProblem:" + finding.Id, Content = problemOn ? "Stop" : "Hear the Problem", Classes = { "tb" }, Height = 24 };
             hearProblem.Classes.Set("on", problemOn);
             ToolTip.SetTip(hearProblem, "Loop the 4 bars where these tracks are loudest in this band and hear them alone; again — the loop back as it was and the whole mix.");
-            hearProblem.Click += async (_, _) => await _vm.AutoMixHearTheProblemAsync(finding.Id);
+            hearProblem.Click += (_, _) => { _vm.Execute("automix.hearProblem", problemOn ? new JsonObject() : new JsonObject { ["id"] = finding.Id }); ShowCards(_vm.Session.AutoMix); };
             acts.Children.Add(hearProblem);
         }
         acts.Children.Add(show);
@@ -173,8 +175,8 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             Children = { new TextBlock { Text = finding.Title, FontSize = 11, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap }, note2, acts },
         };
         // The band shares of up to three of its tracks, this suggestion's band marked.
-        var bandStems = finding.Tracks.Select(id => _vm.Session.Mix.FindStem(id) is { } st
-            ? st : new AutoMixStem(id, "(new track)", string.Empty, 0)).OfType<AutoMixStem>().Take(3).ToList();
+        var bandStems = finding.Tracks.Select(id => _vm.Session.AutoMix?.Listening.Stems.FirstOrDefault(st => st.TrackId == id))
+            .OfType<AutoMixStem>().Take(3).ToList();
         if (bandStems.Count > 0)
         {
             var bars = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Name = "AutoMixBands:" + finding.Id };
@@ -224,13 +226,13 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         };
         details.Bind(Border.BackgroundProperty, this.GetResourceObservable("Nd.Brush.PanelRaised"));
         // This suggestion's strength across the analyses so far (shown from two on).
-        var card = _vm.Session.AutoMixCardHistory(finding.Id).Where(v => v.Strength != null).ToList();
+        var card = _vm.Session.AutoMixCardHistory(finding.Id).Where(v => v.Severity != null).ToList();
         if (card.Count >= 2)
         {
             body.Children.Insert(2, new TextBlock
             {
                 Name = "AutoMixCardHistory:" + finding.Id, FontSize = 10,
-                Text = "Since analysis #" + (card[0].Tag + 1) + ": " + card[0].Strength!.Value.ToString("0.00") + " → " + card[^1].Strength!.Value.ToString("0.00"),
+                Text = "Since analysis #" + (card[0].Listening + 1) + ": " + card[0].Severity!.Value.ToString("0.00") + " → " + card[^1].Severity!.Value.ToString("0.00"),
             });
         }
         if (noteText != null)

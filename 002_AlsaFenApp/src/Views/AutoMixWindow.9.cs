@@ -123,7 +123,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     void BuildStemCompare()
     {
         ToolTip.SetTip(_compareStems, "Split the reference into drums, bass, other and vocals with the stem model, render the project's parts the same way by their roles, and compare each part's level, tone and width with the reference's. The differences come as suggestions with ready fixes. The stems of the reference are kept, so comparing again only renders the project.");
-        _compareStems.Click += async (_, _) => await CompareStemsAsync();
+        _compareStems.Click += async (_, _) => await CompareStems();
         _stemNote[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Nd.Brush.TextDim");
         _stemSection = StemSection();
         _toneView.Children.Add(_stemSection);
@@ -153,15 +153,6 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     /// <summary>Signed with one decimal and its minus sign: the reading's own convention.</summary>
     static string Signed(double value, string unit = "")
         => double.IsFinite(value) ? (value >= 0 ? "+" : "−") + Math.Abs(value).ToString("0.0", CultureInfo.InvariantCulture) + unit : "—";
-
-    /// <summary>Compare the mix with the reference stem by stem (the session keeps the result).</summary>
-    async Task CompareStemsAsync()
-    {
-        Begin("Splitting the reference into stems and comparing the parts…");
-        JsonNode? result = null;
-        try { result = await _vm.ExecuteAsync("automix.compareStems", new JsonObject()); }
-        finally { End(result); }
-    }
 
     void ShowStemCompare(AutoMixAnalysis? analysis)
     {
