@@ -124,13 +124,14 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             if (!_building)
                 _vm.Execute("automix.tilt", new() { ["group"] = group, ["db"] = knob.Value });
         };
-        return new Border
+        var border = new Border
         {
             Padding = new Thickness(6, 2), CornerRadius = new CornerRadius(4),
-            Background = Brushes.White.WithOpacity(0.04),
-            ToolTip = target,
+            Background = new SolidColorBrush(Colors.White, 0.04),
             Child = new StackPanel { Spacing = 6, Children = { knob, label } },
         };
+        ToolTip.SetTip(border, target);
+        return border;
     }
 
     /// <summary>
@@ -276,7 +277,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 Spacing = 6,
                 Children =
                 {
-                    Caption(Glossary.AutoMix.FaderWhatIf),
+                    Header("What if the fader moved"),
                     new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
@@ -314,6 +315,8 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         if (with.Items.Count > 0)
             with.SelectedIndex = 0;
         var againstLine = Dim($"Loudness · crest · range · width over the same stretch");
+        // This track's value / the other's, with the unit.
+        static string Pair(double a, double b, string unit) => $"{N(a)}/{N(b)}{unit}";
         againstLine.TextWrapping = TextWrapping.Wrap;
         with.SelectionChanged += (_, _) =>
         {
@@ -340,7 +343,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 Spacing = 6,
                 Children =
                 {
-                    Caption(Glossary.AutoMix.Compare),
+                    Header("Compare with another track"),
                     with,
                     againstLine,
                 },
@@ -373,7 +376,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
 
         var chip = new Button
         {
-            Content = move.Plane?.ToString() ?? "Alone",
+            Content = move.Plane.ToString(),
             Classes = { "chip" },
             Cursor = new Cursor(StandardCursorType.Hand),
         };

@@ -56,8 +56,9 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     {
         // The 🎧 help text depends on whether the track's chain was read as primary; a track with
         // no chain counts as not heard.
-        bool hearing = chainByTrack.TryGetValue(stem.TrackId, out AutoMixChain? sc) && sc.Primary;
-        AutoMixChain? planeChain = chainByTrack.GetValueOrDefault(stem.TrackId);
+        bool hearing = chainByTrack.ContainsKey(stem.TrackId);
+        // The plane the plan aims the track at.
+        AutoMixPlane? aimed = analysis.Plan.Moves.FirstOrDefault(m => m.TrackId == stem.TrackId)?.Plane;
         CheckBox include = new() { IsChecked = !_excluded.Contains(stem.TrackId) };
         ToolTip.SetTip(include, "Untick to keep this track out of the mix");
         include.Click += (_, _) =>
@@ -81,14 +82,14 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             Orientation = Orientation.Horizontal,
             Spacing = 6,
             VerticalAlignment = VerticalAlignment.Center,
-            Children = { include, new TextBlock { Text = _vm.StemName(stem), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis } },
+            Children = { include, new TextBlock { Text = stem.Name ?? "", VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis } },
         };
         ComboBox role = new()
         {
-            ItemsSource = AutoMixRoles.All.Select(r => r.Name).ToArray(),
-            SelectedIndex = Array.IndexOf(AutoMixRoles.All.Select(r => r.Id).ToArray(), analysis.Roles[stem.TrackId]),
+            ItemsSource = AutoMixRoles.All.Select(AutoMixRoles.Name).ToArray(),
+            SelectedIndex = AutoMixRoles.All.ToList().IndexOf(analysis.Roles[stem.TrackId]),
         };
-        ToolTip.SetTip(role, analysis.RoleReasons.TryGetValue(stem.TrackId, out string? roleReason) ? roleReason : "The stem's guessed role");
+        ToolTip.SetTip(role, analysis.RolesByUser.Contains(stem.TrackId) ? "The role you chose" : "The stem's guessed role");
         role.SelectionChanged += (_, _) =>
         {
             // SelectedIndex is -1 while nothing is selected, and that value cannot index
@@ -102,7 +103,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         // Index 0 is "Role default" (a null plane), so every plane sits one slot past its index in
         // AutoMixPlanes.All. For example, the third plane is shown at index 3 and mapped back with
         // SelectedIndex - 1.
-        ComboBox planeBox = new() { ItemsSource = new[] { "Role default" }.Concat(AutoMixPlanes.All.Select(p => p.Name)).ToArray(), SelectedIndex = planeChain?.Plane is AutoMixPlane pl ? Array.IndexOf(AutoMixPlanes.All, pl) + 1 : 0 };
+        ComboBox planeBox = new() { ItemsSource = new[] { "Role default" }.Concat(AutoMixPlanes.All.Select(p => p.ToString())).ToArray(), SelectedIndex = aimed is AutoMixPlane pl ? AutoMixPlanes.All.ToList().IndexOf(pl) + 1 : 0 };
         ToolTip.SetTip(planeBox, "The plane this track aims at: its own pull, a director's chair to aim the heroes, or Neutral. Attach an indexed curve to steer the pull over time");
         planeBox.SelectionChanged += (_, _) =>
         {
@@ -112,7 +113,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             }
         };
         // Pins the track's hand-made chain, so Run & Apply uses exactly these devices until it is unlocked.
-        CheckBox lockBox = new() { IsChecked = _vm.Session.AutoMixChains.Any(c => c.TrackId == stem.TrackId), Content = "🔒", FontSize = 11, Padding = new Thickness(4, 1) };
+        CheckBox lockBox = new() { IsChecked = _vm.Session.Project.FindTrack(stem.TrackId)?.MixLocked == true, Content = "🔒", FontSize = 11, Padding = new Thickness(4, 1) };
         ToolTip.SetTip(lockBox, "Lock this track's hand-made chain: keep it as this song's chain for the role, and let Run & Apply use exactly these devices");
         lockBox.Click += (_, _) =>
         {
@@ -131,10 +132,18 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 ? $"Kept {(int)devices} devices as your {AutoMixRoles.Id(analysis.Roles[stem.TrackId])} chain."
                 : _vm.InfoText;
         };
-        Stack(new Grid
+        // 🎧: a chain was read on the track as its role; ✋: the role came from the name or the signal.
+        var heard = new TextBlock { Text = hearing ? "🎧" : "✋", VerticalAlignment = VerticalAlignment.Center };
+        Control Help(string text)
         {
-            ColumnDefinitions = new ColumnDefinitions("2.4*,*,1.1*,Auto,Auto,Auto,Auto"),
-            Children = { Cell(name, 0), Cell(role, 1), Cell(planeBox, 2), Pad(lockBox, 3), Pad(HeardPick(analysis, stem), 4), Pad(Help(hearing ? "The 🎧 column reports how the app heard this track: the devices it saw and the role it read from them." : "The 🎧 column is the app's read of the role. 🎧 means the chain on it was read as its role; ✋ means it was not, and the role came from the name or the signal instead. The chain comboBox picks a role's chain"), 5), Pad(saveChain, 6) },
-        }, 6);
+            var help = new TextBlock { Text = "?", FontSize = 10, VerticalAlignment = VerticalAlignment.Center };
+            ToolTip.SetTip(help, text);
+            return help;
+        }
+        _rows.Children.Add(new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("2.4*,*,1.1*,Auto,Auto,Auto,Auto"), ColumnSpacing = 6,
+            Children = { SetCell(name, 0, 0), SetCell(role, 0, 1), SetCell(planeBox, 0, 2), SetCell(lockBox, 0, 3), SetCell(heard, 0, 4), SetCell(Help(hearing ? "The 🎧 column reports how the app heard this track: the devices it saw and the role it read from them." : "The 🎧 column is the app's read of the role. 🎧 means the chain on it was read as its role; ✋ means it was not, and the role came from the name or the signal instead. The chain comboBox picks a role's chain"), 0, 5), SetCell(saveChain, 0, 6) },
+        });
     }
 }

@@ -32,6 +32,15 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         // never eat typing.
         if (e.Handled || e.Source is TextBox) { return; }
 
+        // Escape closes an open track story first, and the window when none is open.
+        if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None)
+        {
+            e.Handled = true;
+            if (_storyFlyout is { } story) { story.Hide(); _storyFlyout = null; }
+            else Close();
+            return;
+        }
+
         // B toggles the comparison against the unprocessed mix, and is ignored when the session
         // says no comparison is possible.
         if (e.KeyModifiers == KeyModifiers.None && e.Key == Key.B
@@ -85,12 +94,12 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         var finding = index >= 0 ? _cardOrder[index].Item1 : null;
         switch (e.Key)
         {
-            case Key.Down:
+            case Key.Down or Key.Right:
                 // With no current card, Down and Up both go to the first card; otherwise movement
                 // clamps at the ends, so Down on the last card stays put.
                 MoveCard(index < 0 ? 0 : Math.Min(index + 1, _cardOrder.Count - 1));
                 break;
-            case Key.Up:
+            case Key.Up or Key.Left:
                 MoveCard(index < 0 ? 0 : Math.Max(index - 1, 0));
                 break;
             // Enter accepts the first fix of the current card, and only when no analysis is

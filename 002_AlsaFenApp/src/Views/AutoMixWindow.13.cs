@@ -93,6 +93,33 @@ public sealed partial class AutoMixWindow
         new Flyout { Placement = Avalonia.Controls.PlacementMode.Bottom, Content = lines }.ShowAt(anchor);
     }
 
+    /// <summary>A wrapping line of the track story.</summary>
+    private TextBlock Wrap(string text)
+    {
+        var line = Value(text);
+        line.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
+        line.TextTrimming = Avalonia.Media.TextTrimming.None;
+        return line;
+    }
+
+    /// <summary>Hear the track without its devices, matched to the same loudness (a short render
+    /// measures it), or with them again.</summary>
+    private async Task ToggleBypassAsync(ulong trackId, bool on)
+    {
+        if (!on)
+        {
+            if (_storyBypassed) _vm.Execute("automix.bypassTrack", new JsonObject());
+            _storyBypassed = false;
+            return;
+        }
+        _status.Text = "Measuring the track with and without its devices…";
+        var m = await _vm.ExecuteAsync("automix.bypassTrackMatched", new JsonObject { ["trackId"] = trackId });
+        _storyBypassed = m is not null;
+        _status.Text = m?["matchDb"] is { } db
+            ? $"Without its devices, {(double)db:+0.0;−0.0;0} dB to keep the loudness."
+            : _vm.InfoText;
+    }
+
     /// <summary>Hear only these tracks (playback only, nothing changes); an empty list — the whole mix.</summary>
     private void HearOnly(IReadOnlyList<ulong> tracks) =>
         _vm.Execute("mixspace.soloArea", new JsonObject { ["trackIds"] = new JsonArray(tracks.Select(id => (JsonNode?)id).ToArray()) });

@@ -155,7 +155,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         panel.Children.Add(new StackPanel
         {
             Spacing = 2,
-            Children = { Dim("Its six bands"), new AutoMixBandBars(s.BandShares) },
+            Children = { Dim("Its six bands"), new AutoMixBandBars(s.BandShares, -1) },
         });
         panel.Children.Add(Wrap(s.Place is { } p ? $"Mix Space: {p.Azimuth:0}°, {p.Distance:0.#} m, height {p.Height:0.#} m, width {p.Width:0.##}." : "Not placed in Mix Space."));
         panel.Children.Add(Wrap(s.Cards.Count == 0
@@ -189,14 +189,25 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         var prediction = Dim("Move the slider: what the fader would do, without a render.");
         prediction.TextWrapping = TextWrapping.Wrap;
         var applyWhatIf = new Button { Name = "AutoMixWhatIfApply", Content = "Apply", Classes = { "tb" }, Height = 22, IsEnabled = false };
-        whatIf.ValueChanged += (_, _) => Predict(trackId, (double)whatIf.Value);
+        whatIf.ValueChanged += (_, _) =>
+        {
+            // The prediction of the fader move, without a render; Apply follows the slider.
+            _whatIfTarget = trackId;
+            applyWhatIf.IsEnabled = whatIf.Value != 0;
+            if (_vm.Session.AutoMixFaderWhatIf(trackId, whatIf.Value) is { } dry)
+                prediction.Text = $"{whatIf.Value:+0.0;−0.0;0.0} dB: the track {dry.LevelNow:0.0} → {dry.LevelThen:0.0} LUFS (target {dry.Target:0.0}), the mix {dry.MixNow:0.0} → {dry.MixThen:0.0} LUFS.";
+        };
         applyWhatIf.Click += async (_, _) =>
         {
             // Nothing is applied at 0 dB or when no target track is set. The slider snaps to 0.5
             // dB steps between -12 and +12.
             if (_whatIfTarget is ulong t && whatIf.Value != 0)
             {
-                await RunAutoMixAsync("automix.apply", new JsonObject { ["kind"] = "move", ["track"] = t, ["db"] = whatIf.Value }, "What-if fader change");
+                // The move adds to the track's fader as it stands (as the fader what-if does).
+                var current = _vm.Session.Project.FindTrack(t)?.VolumeDb ?? 0;
+                await _vm.ExecuteAsync("track.setVolume", new JsonObject { ["trackId"] = t, ["db"] = Math.Round(current + whatIf.Value, 1) });
+                whatIf.Value = 0;
+                _status.Text = "Fader moved: analyze again to check it.";
             }
         };
         panel.Children.Add(new StackPanel
@@ -210,7 +221,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             },
         });
         // Compare with another part of the song.
-        var others = _vm.Session.AutoMix?.Listening.Stems.Where(x => x.Plane == "song" && x.Trim is null && x.Name != s.Name).ToList() ?? new List<AutoMixStem>();
+        var others = _vm.Session.AutoMix?.Listening.Stems.Where(x => x.TrackId != trackId).ToList() ?? new List<AutoMixStem>();
         if (others.Count > 0)
         {
             var against = Dim("");
@@ -221,8 +232,14 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 // SelectedIndex indexes `others` directly, because the items are built from that
                 // list in the same order. No match from the band comparison leaves the previous
                 // text in place.
-                if (with.SelectedIndex is >= 0 and var i && _vm.Session.AutoMixListenerNearBaritone(s.BandShares, others[i].BandShares) is { } m)
-                    against.Text = $"{others[i].Name} crosses the same {m.Band} Hz in about {m.WithDb:+0.0;−0.0} LUFS against {s.ExportLufs:0.0}; the band you peak in is where it costs you — step down or cut {others[i].Name}.";
+                if (with.SelectedIndex is >= 0 and var i && _vm.Session.CompareAutoMixTracks(trackId, others[i].TrackId) is { } pair)
+                {
+                    // The band both are strongest in together is where they cost each other.
+                    var (a, b) = pair;
+                    var band = Enumerable.Range(0, Math.Min(a.Bands.Length, b.Bands.Length)).DefaultIfEmpty(0)
+                        .MaxBy(k => k < a.Bands.Length && k < b.Bands.Length ? Math.Min(a.Bands[k], b.Bands[k]) : double.MinValue);
+                    against.Text = $"{others[i].Name} sits at {b.Lufs:0.0} LUFS against {a.Lufs:0.0}; both are strongest in {AutoMixBands.Names[band]} ({AutoMixBands.Ranges[band]}) — where it costs you: step down or cut {others[i].Name} there.";
+                }
             };
             panel.Children.Add(new StackPanel { Spacing = 2, Children = { with, against } });
         }
@@ -230,10 +247,10 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         var bypass = new Avalonia.Controls.Primitives.ToggleButton { Name = "AutoMixStoryBypass", Content = "Hear Without Devices", Height = 24, IsChecked = _vm.Session.AutoMixBypassedTrack == trackId };
         ToolTip.SetTip(bypass, "Bypass every device on this track for listening (its Mix Space stays), at the same loudness — measured on a short render first — to hear what the chain does.");
         // The toggle task is discarded, so a failure there does not reach the click handler.
-        bypass.IsCheckedChanged += (_, _) => _ = ToggleBypassAsync(trackId);
+        bypass.IsCheckedChanged += (_, _) => _ = ToggleBypassAsync(trackId, bypass.IsChecked == true);
         panel.Children.Add(bypass);
         var alone = new Avalonia.Controls.Primitives.ToggleButton { Name = "AutoMixStoryAlone", Content = "Hear Alone", Height = 24 };
-        alone.IsCheckedChanged += (_, _) => Solo(trackId);
+        alone.IsCheckedChanged += (_, _) => HearOnly(alone.IsChecked == true ? [trackId] : []);
         panel.Children.Add(alone);
         var f = new Avalonia.Controls.Flyout { Placement = PlacementMode.Bottom, Content = panel };
         // Closing the story always clears the solo. It also drops a listening-only bypass without
@@ -241,279 +258,12 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         f.Closed += (_, _) =>
         {
             if (_storyBypassed)
-                _ = ToggleBypassAsync(trackId, reRender: false); // never leave listening-only state behind
-            Solo(null);
-        };
-        f.ShowAt(anchor);
-    }
-
-    // Keyboard question mode: Option+A opens it (the header, while playing); the track's letter
-    // then opens that track's story and its stop takes focus, Return accepts, Right/Left move
-    // between cards, Space skips to the next track's story, Escape closes the window. Nothing
-    // here fires while a key is held.
-    protected override async void OnKeyDown(KeyEventArgs e)
-    {
-        base.OnKeyDown(e);
-        // Only bare keys go on. Shift and Control chords return here before any check, including
-        // Escape.
-        if (e.KeyModifiers.HasFlag(KeyModifiers.Shift) || e.KeyModifiers.HasFlag(KeyModifiers.Control))
-            return; // bare keys only — Shift+Space and the Cmd/Ctrl chords belong to the transport
-        if (e.Key == Key.Escape)
-        {
-            // With no story open, Escape closes the window. With a story open, it only closes the
-            // story and empties the card order, so the next Escape closes the window.
-            if (_storyFlyout is null)
-            {
-                Close();
-                return; // no mix finders opened in between, so Escape closes the window now
-            }
-            // Escape answers the question first, like the transport: a story card closes, and the
-            // next Escape closes the window — never the other way round.
-            _storyFlyout.Hide();
+                _ = ToggleBypassAsync(trackId, false); // never leave listening-only state behind
+            HearOnly([]);
             _storyFlyout = null;
-            _cardOrder.Clear();
-            return;
-        }
-        // Paging: the previous window is closed first (with its own heard bypass), then this
-        // window's own snapshot is recaptured so that one's listening question matches the song.
-        if (e.Key == Key.L && _vm.Session.AutoMix?.Listening.BarbDifference is { } && !_vm.Session.AutoMixCore)
-        {
-            _vm.ToggleAutoMixListening();
-            return;
-        }
-        if (e.Key == Key.N && _vm.Session.HasAutoMixNext)
-        {
-            // Owner is read before Close so the replacement window can take the same owner.
-            var owner = Owner as Window;
-            using (BeginAction("automix:=next-snapshot"))
-            {
-                var oldId = _vm.Session.GetProject().Id;
-                // The next snapshot is computed off the UI thread. A null result returns inside
-                // the action scope and leaves this window open.
-                var next = await Task.Run(() => _vm.Session.AutoMixNext());
-                if (next is null)
-                    return;
-                // The old window closes before the new one is built for the next snapshot. The old
-                // project is closed hidden only after the new window is tracked and owned, and the
-                // window is shown last.
-                Close();
-                var window = new AutoMixWindow(_vm);
-                this.TrackChildWindow(window);
-                window.Owner = owner;
-                var newId = _vm.Session.GetProject().Id;
-                this.FollowSongChange(window, "Follow Auto Mix", async () => await _vm.SelectProbeHiddenAsync(newId));
-                await _vm.CloseProbeHiddenAsync(oldId);
-                window.Show();
-            }
-            return;
-        }
-        // N… fix/draft — still ask first (Review), accept only after an explicit answer.
-        if (e.Key is Key.F or Key.D)
-        {
-            var af = _vm.Session.AutoMix?.Listening.AutoFix;
-            // F reviews the auto fix and D reviews it as a draft. Both do nothing without lanes,
-            // yet the key is still taken.
-            if (af?.Lanes.Count > 0)
-                await ReviewAutoFixAsync(e.Key == Key.D);
-            return;
-        }
-        if (e.Key == Key.A && _vm.CanAutoMixCommand("automix.showAll"))
-        {
-            _vm.Session.AutoMixFilter = null;
-            await RefreshMixAsync("Showing all suggestions");
-            return;
-        }
-        // T jumps to the Tracks list (and back): every mixable track's whole budget at once, all
-        // suggestions named, Enter accepting the focused one. (T and R each take ownership of
-        // this bare key regardless — See-this nudges, Release clears.)
-        if (e.Key == Key.T && Content is Grid g && g.Children.OfType<TrackRow>().Any())
-        {
-            TracksOverview = !TracksOverview;
-            ((TrackRow?)g.Children.OfType<TrackRow>().FirstOrDefault())?.Focus();
-            return;
-        }
-        // P: the answer to "what does the tool think I should listen for" — Playing in context,
-        // or Listening alone. Only on the mix screen, only when the ear has both answers.
-        if (e.Key == Key.P && Content is Grid pg && pg.Children.OfType<TrackRow>().FirstOrDefault() is { } pr && pr.BandBars is not null)
-        {
-            pr.BandBars.PlayingContext = !pr.BandBars.PlayingContext;
-            return;
-        }
-        // R releases the See-this entity without accepting anything: a nudge's zone, or left
-        // back to the little ears' own picks.
-        if (e.Key == Key.R && Content is Grid gr)
-        {
-            var regular = gr.Children.OfType<TrackRow>().FirstOrDefault();
-            // R clears the backdrop focus first and rebuilds the disclosure from the last core
-            // entry, then focuses the first row.
-            if (regular is not null || BackdropFocus is not null)
-            {
-                if (BackdropFocus is not null)
-                {
-                    BackdropFocus = null;
-                    if (_vm.Session.AutoMix is { } am)
-                        RefreshDisclosure(gr, BackdropRows(gr, am, am.Core[^1]));
-                }
-                regular?.Focus();
-            }
-            return;
-        }
-        // F2 / shift-F2: one stop further along the chain (where a reverb lands), and back
-        if (e.Key == Key.F2)
-        {
-            // Shift reverses the direction of F2.
-            await NudgeAlongChainAsync(/*shift*/e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : +1);
-            return;
-        }
-        // Home / End: what the ear hears first and last — the map's own order, then export.
-        if (e.Key is Key.Home or Key.End)
-        {
-            await JumpToEarEndAsync(e.Key == Key.Home);
-            return;
-        }
-        // "?": the plain-words sentence the caption ladder shortens — what this window is, the
-        // control's own tooltip (the real rule in NDAW-69), the Help references, the keys. One
-        // keystroke, system voice, like the snapshot sentence.
-        if (e.Key == Key.OemQuestion && this.FindControl<Button>("AutoMixMeaning") is { } meaning)
-        {
-            // A new flyout replaces any earlier one on the button each time.
-            meaning.Flyout = new Avalonia.Controls.Flyout
-            {
-                Placement = PlacementMode.Bottom,
-                ShowMode = FlyoutShowMode.Transient,
-                Content = new TextBlock
-                {
-                    Text = AgentHandoff(),
-                    TextWrapping = TextWrapping.Wrap,
-                    MaxWidth = 460,
-                },
-            };
-            meaning.Flyout.ShowAt(meaning);
-            return;
-        }
-        // Everything below needs a card order. Any modifier at all stops here, which makes every
-        // card key a bare key.
-        if (_cardOrder.Count == 0 || e.KeyModifiers != KeyModifiers.None)
-            return;
-        // T opens the track's own story — its words and preview, in one place — but never from a
-        // suggestion card, where T still means what it always meant: Tighten on an Alignment one,
-        // the transient tool on a Rhythm one.
-        if (e.Key == Key.T && (_currentCard is null || _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard).Finding?.Kind != AutoMixCardKind.Alignment))
-        {
-            var song = _vm.Session.AutoMix;
-            if (song is not null)
-                if (Content is Grid ct && ct.Children.OfType<AutoMixTrackRow>().FirstOrDefault(r => r.Stem.TrackId == song.Core[CurrentIndex].TrackId) is { TrackEndBar.TrackEndBarStory: { } bt })
-                    _ = OpenTrackStoryAsync(bt);
-            else
-                ShowTrackStory(song.Core[CurrentIndex].TrackId, CurrentRow!);
-            else
-                ShowNoBackLabel(AutoMixCardKind.Optimisation); // some part, but not a track: there is no track story to open
-            return;
-        }
-        // Skip suggestions: the Optimisation (tools) group skips wholesale, including the card
-        // currently open inside it — a closed window opens at the group's top again either way.
-        // The Rhythm and Alignment cards each have their own single keys, and only Return accepts.
-        switch (e.Key)
-        {
-            case Key.Space:
-                await JumpToNextStoryAsync();
-                break;
-            case Key.Right:
-                // FindIndex returns -1 when no card is current, so Right lands on the first card.
-                // Left gives -2, which MoveCard ignores.
-                MoveCard(_cardOrder.FindIndex(x => x.Finding.Id == _currentCard) + 1);
-                break;
-            case Key.Left:
-                MoveCard(_cardOrder.FindIndex(x => x.Finding.Id == _currentCard) - 1);
-                break;
-            case Key.Return:
-                // Return accepts only when the current card has an item, and accepts it by that
-                // item's id.
-                if (_cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1: not null } current)
-                    await AcceptAsync(current.Item1.Id);
-                break;
-            // Each case checks the kind of the current card, so one key means different things per
-            // kind. In a switch the first matching case wins, so cases for the same key and kind
-            // must not be reordered.
-            case Key.E when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Timbre }:
-                await ApplyTimbreRemedyAsync(_currentCard!);
-                break;
-            case Key.I when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Timbre }:
-                _ = DisclosePanelAction(AutoMixCardKind.Timbre); // "Try it" — open the same panel the mouse does
-                break;
-            case Key.Q or Key.W or Key.S when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Rhythm }:
-                // Q steps 7, S steps 1 and W steps 12.
-                await ApplyRhythmPitchStepAsync(_currentCard!, e.Key == Key.Q ? 7 : e.Key == Key.S ? 1 : 12);
-                break;
-            case Key.T when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Rhythm }:
-                await ShowTransientToolAsync(_currentCard!);
-                break;
-            case Key.T when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Alignment }:
-                await TightenAlignmentAsync(_currentCard!);
-                break;
-            // Alignment: snap the lag six samples along the group's toward most-coherent walk;
-            // w/q step by one sample — measured, never a guess; every step a heard preview.
-            case Key.E or Key.C when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Alignment }:
-                // E and C step six samples forward or back.
-                await NudgeAlignmentAsync(_currentCard!, e.Key == Key.E ? +6 : -6);
-                break;
-            case Key.W or Key.Q when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Alignment }:
-                // W and Q step one sample forward or back.
-                await NudgeAlignmentAsync(_currentCard!, e.Key == Key.W ? +1 : -1);
-                break;
-            // Mix Core's own two-word memory (NDAW-223): `F`+`W` wide — soft-clip widen + nudge; a
-            // third press has nothing further. `M`+`A` punchier. Preview when soloed, queue when not.
-            case Key.W when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Widen }:
-                await ApplyWidenACompactFixAsync(_currentCard!);
-                break;
-            case Key.A when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Widen }:
-                await ApplyWidenAPunchierStepAsync(_currentCard!);
-                break;
-            case Key.D2 or Key.D3 or Key.D4 or Key.D5 or Key.D6 or Key.D7 when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Widen }:
-                await TryWidenStrengthKeyAsync(_currentCard!, e.Key);
-                break;
-            case Key.D8 when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Widen }:
-                await ApplyWidenASoftLinkFixAsync(_currentCard!);
-                break;
-            case Key.D3 or Key.D4 or Key.D5 or Key.D6 or Key.D7 when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Balance }:
-                await ApplyTrimStepAsync(_currentCard!, e.Key);
-                break;
-            // Dynamics: `D`+`1` settle across the stage; `2`/`3`/`4` widen the stage window on this
-            // master's section peaks (scope NDAW-247). The fix sets Stage Origin over that window.
-            case Key.D1 or Key.D2 or Key.D3 or Key.D4 or Key.D5 or Key.D6 or Key.D7 or Key.D8 when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Dynamics }:
-                await ApplyStageWindowFixAsync(_currentCard!, e.Key);
-                break;
-            // Dynamics (on this track): `T` = Mix Core's Take-control gesture. Not the group-level fix.
-            case Key.T when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Dynamics }:
-                _ = DisclosePanelAction(AutoMixCardKind.Dynamics); // "Take control" — open the same panel the mouse does
-                break;
-            // Loudness: `D`+5 glue the section floors; `S` Tidy moves; `V` Tame reduces.
-            case Key.D5 when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Loudness }:
-                await ApplyKickSnareSectionCompactFixAsync(_currentCard!);
-                break;
-            case Key.S when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Loudness }:
-                // Tidy and Tame share the D5 trim step and differ only in direction.
-                await ApplyTrimStepAsync(_currentCard!, Key.D5, direction: 1);
-                break;
-            case Key.V when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Loudness }:
-                await ApplyTrimStepAsync(_currentCard!, Key.D5, direction: -1);
-                break;
-            // Tonal balance (on this track): `I` = Take control. Inline or the dark low-end panel.
-            case Key.I when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.Tone }:
-                await AnswerToneCardAsync(_currentCard!);
-                break;
-            // Low end: `X` Release someone else's; `D`+7 clean your grave. The low-end panel
-            // also offers "Take control here" (Release, Clean, Level) — by mouse or `I`.
-            case Key.X when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.LowEnd }:
-                await ApplyLowReleaseFixAsync(_currentCard!);
-                break;
-            case Key.D7 when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.LowEnd }:
-                await ApplyLowCompactFixAsync(_currentCard!);
-                break;
-            case Key.I when _cardOrder.FirstOrDefault(x => x.Finding.Id == _currentCard) is { Item1.Kind: AutoMixCardKind.LowEnd }:
-                _ = DisclosePanelAction(AutoMixCardKind.LowEnd); // "Take control here" — open the same panel the mouse does
-                break;
-        }
+        };
+        _storyFlyout = f;
+        f.ShowAt(anchor);
     }
 
     /// <summary>
