@@ -123,7 +123,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     void BuildStemCompare()
     {
         ToolTip.SetTip(_compareStems, "Split the reference into drums, bass, other and vocals with the stem model, render the project's parts the same way by their roles, and compare each part's level, tone and width with the reference's. The differences come as suggestions with ready fixes. The stems of the reference are kept, so comparing again only renders the project.");
-        _compareStems.Click += async (_, _) => await CompareStemsAsync();
+        _compareStems.Click += async (_, _) => await CompareStems();
         _stemNote[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Nd.Brush.TextDim");
         _stemSection = StemSection();
         _toneView.Children.Add(_stemSection);
@@ -185,6 +185,13 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         // count in each pair's Tone must match it, or the cells and the Width column land under
         // the wrong headers.
         string[] headers = ["Stem", "Ours", "Level", .. AutoMixBands.Names, "Width"];
+        void Cell(int row, int column, string text, bool head = false, bool danger = false, string? tip = null)
+        {
+            var cell = head ? Header(text) : Value(text);
+            if (danger) cell.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("Nd.Brush.Error"));
+            if (tip is not null) ToolTip.SetTip(cell, tip);
+            AutoMixWindow.Cell(_stemTable, row, column, cell);
+        }
         for (var c = 0; c < headers.Length; c++) Cell(0, c, headers[c], head: true);
         for (var r = 0; r < comparison.Stems.Count; r++)
         {
@@ -194,7 +201,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             Cell(row, 0, pair.Stem);
             // Tracks that have no name are dropped, so the count shown can be smaller than the
             // number of track ids.
-            var lineup = pair.Tracks.Select(session.TrackName).OfType<string>().ToList();
+            var lineup = pair.Tracks.Select(id => session.Project.FindTrack(id)?.Name).OfType<string>().ToList();
             Cell(row, 1, lineup.Count == 0 ? "none" : lineup.Count == 1 ? lineup[0] : $"{pair.Ours} ({lineup.Count})",
                 tip: lineup.Count > 1 ? string.Join(", ", lineup) : null);
             // Example: ours sits at −8 dB against our mix and their stem at −10 dB against their
