@@ -111,27 +111,19 @@ public sealed partial class DawSession : IDisposable
         foreach (var (track, clip) in picked) RequireClip(track, clip);
         // Non-audio clips in the selection are skipped quietly; the call fails only when none of
         // them is audio.
-        var audio = picked.Where(q => FindClip(q.trackId, q.clipId, out _) is AudioClipModel)
+        var audio = picked.Where(q => Project.FindTrack(q.trackId)?.FindClip(q.clipId) is AudioClipModel)
             .ToHashSet();
         if (audio.Count == 0) throw new ArgumentException("Fades need at least one audio clip.");
-        // Changing the fades of a clip that takes part in a crossfade removes that crossfade.
-        var links = Project.Tracks.SelectMany(t => t.AudioCrossfades.Select(x => (trackId: t.Id, link: x)))
-            .Where(l => audio.Contains((l.trackId, l.link.AId))
-                || audio.Contains((l.trackId, l.link.BId))).ToArray();
-        // Removing crossfades is a take edit, so it is checked here, before Update, so that a
-        // refusal leaves nothing half changed.
-        if (links.Length > 0) RequireTakeEditing();
-        Update(p =>
+        // A crossfade follows from the overlap and the fades of its two clips, so the new fades
+        // reshape it within the same undo step.
+        Update(p => p with
         {
-            foreach (var (track, clip) in audio)
+            Tracks = MapTracks(p.Tracks, t => t with
             {
-                var c = (AudioClipModel)FindClip(p, track, clip, out _)!;
-                p = ReplaceClip(p, track, clip,
-                    c with { FadeInSeconds = fadeIn ?? 0, FadeOutSeconds = fadeOut ?? 0 });
-            }
-            // Crossfades go in the same Update as the fades, so one undo restores both.
-            if (links.Length > 0) p = RemoveCrossfades(p, links);
-            return p;
+                Clips = MapList(t.Clips, c => audio.Contains((t.Id, c.Id)) && c is AudioClipModel a
+                    ? a with { FadeIn = fadeIn ?? 0, FadeOut = fadeOut ?? 0 }
+                    : c),
+            }),
         }, audio.Count == 1 ? "Set Fades" : $"Set Fades ({audio.Count} Clips)");
     }
 
