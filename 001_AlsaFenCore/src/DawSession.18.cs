@@ -211,7 +211,7 @@ public sealed partial class DawSession : IDisposable
     }
 
     public void ResetClipEnvelope(ulong trackId, ulong clipId)
-        => UpdateAudioClip(trackId, clipId, c => c.ResetEnvelope(), "Reset Clip Volume");
+        => UpdateAudioClip(trackId, clipId, c => c with { GainEnvelope = [] }, "Reset Clip Volume");
 
     public void SetClipFades(ulong trackId, ulong clipId, double? fadeIn, double? fadeOut)
         => SetClipsFades([(trackId, clipId)], fadeIn, fadeOut);
@@ -375,7 +375,7 @@ public sealed partial class DawSession : IDisposable
     {
         var clip = RequireWarpedClip(trackId, clipId);
         // A new marker closer than half the minimum gap to an existing one counts as a duplicate.
-        if (!double.IsFinite(beat) || clip.WarpMarkers.Any(m => Math.Abs(m.Beat - beat) < WarpMarker.MinBeatGap / 2))
+        if (!double.IsFinite(beat) || clip.WarpMarkers.Any(m => Math.Abs(m.Beat - beat) < WarpMarkerMinBeatGap / 2))
         {
             throw new ArgumentException("Invalid or duplicate warp marker position.");
         }
@@ -525,18 +525,14 @@ public sealed partial class DawSession : IDisposable
                 UpdateTrack(trackId, t => t with
                 {
                     Clips = t.Clips.RemoveAll(c => c.Id == clipId && Math.Abs(c.Start - oldStart) < 1e-9),
-                    AutomationLanes = newSource,
+                    Automation = newSource.Automation,
                 }, "Move Clip");
-                UpdateTrack(target, t => t with { AutomationLanes = newTarget }, "Move Clip");
+                UpdateTrack(target, t => t with { Automation = newTarget.Automation }, "Move Clip");
             }
             else
             {
                 // Same track: the clip exits and re-enters its own automation range.
-                UpdateTrack(trackId, t => t with
-                {
-                    AutomationLanes = ClipAutomation.TransferEdit(
-                        t.AutomationLanes, oldStart, oldEnd, delta, curtainEntry: true),
-                }, "Move Clip");
+                UpdateTrack(trackId, t => MoveAutomationInRange(t, oldStart, oldEnd, delta), "Move Clip");
             }
 
             // The clip is placed after the automation has moved, inside the same undo group.

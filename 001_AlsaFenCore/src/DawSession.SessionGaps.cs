@@ -431,6 +431,9 @@ public sealed partial class DawSession
     private static string FixFor(string card, ref AutoMixAnalysis? analysis) =>
         analysis?.Findings.FirstOrDefault(f => f.Id.StartsWith(card, StringComparison.Ordinal) && f.Fixes.Count > 0)?.Id ?? card;
 
+    /// <summary>The least distance, in beats, between two warp markers of a clip.</summary>
+    private const double WarpMarkerMinBeatGap = 1.0 / 64;
+
     /// <summary>The grid step, in beats (a 1/64 note), each clip keeps outside a crossfade.</summary>
     private const double CrossfadeGridStep = 0.0625;
 
