@@ -171,12 +171,10 @@ public sealed partial class DawSession : IDisposable
             var device = RequireDevice(trackId, deviceId.Value);
             if (device.Source is not { Type: "drumrack" } source)
                 throw new ArgumentException("Choose a branch Drum Rack.");
-            // A sidechained device's params live on its source, so the source's id is the member
-            // that gets mapped.
-            UpdateDevices(trackId, devices => devices.MapMember(
-                device.UsesSidechain ? source.Id : deviceId.Value,
-                d => d with { Params = PadSynthParams(d.Params, pad, model, presetId) },
-                "Child synth pad"), $"Set Pad {pad + 1} Synth");
+            // The branch Drum Rack's pads are the device's own params.
+            UpdateDevices(trackId, devices => MapList(devices,
+                d => d.Id == deviceId.Value ? d with { Params = PadSynthParams(d.Params, pad, model, presetId) } : d),
+                $"Set Pad {pad + 1} Synth");
             return;
         }
         if (RequireMidiTrack(trackId).Racks.Any(static r => r.IsParallel))
@@ -212,11 +210,7 @@ public sealed partial class DawSession : IDisposable
             {
                 Instrument = t.Instrument! with
                 {
-                    // The preset marker is removed because the sound no longer matches the preset
-                    // once the model changes.
-                    Params = t.Instrument!.Params
-                        .SetItem(prefix + DrumSynthLayout.ModelParam, number)
-                        .Remove(prefix + DrumSynthLayout.PresetParam),
+                    Params = t.Instrument!.Params.SetItem(prefix + "model", number),
                 },
             }, "Set Drum Model");
             return;
@@ -224,15 +218,9 @@ public sealed partial class DawSession : IDisposable
         var device = RequireDevice(trackId, deviceId);
         if (device.Type != (pad is null ? "drumsynth" : "drumrack"))
             throw new ArgumentException("Choose a Drum Synth or a Drum Rack pad.");
-        UpdateDevices(trackId, devices => devices.MapMember(
-            device.UsesSidechain ? device.Source!.Id : deviceId,
-            d => d with
-            {
-                Params = d.Params
-                    .SetItem(prefix + DrumSynthLayout.ModelParam, number)
-                    .Remove(prefix + DrumSynthLayout.PresetParam),
-            },
-            "Child drum model"), "Set Drum Model");
+        UpdateDevices(trackId, devices => MapList(devices,
+            d => d.Id == deviceId ? d with { Params = d.Params.SetItem(prefix + "model", number) } : d),
+            "Set Drum Model");
     }
 
     // ----- device order -------------------------------------------------------
