@@ -20,15 +20,15 @@ public sealed partial class DawSession : IDisposable
         var full = Path.GetFullPath(path);
         if (!File.Exists(full))
             throw new ArgumentException($"File not found: {path}");
-        KitLoop? auto = null;
+        Music.LoopTempoGuess? auto = null;
         var rack = Project.FindTrack(trackId)?.Instrument;
-        // Tempo is not guessed for "strata" instruments, which keep their current Loop.
+        // Tempo is not guessed for "strata" instruments, which keep their current sample tempo.
         if (rack?.Type != "strata")
         {
             try
             {
-                // A guessed loop replaces the track's Loop; when no guess is made, the existing
-                // Loop stays.
+                // A loop's guessed tempo becomes the sample's tempo; when the file is no loop, the
+                // existing sample tempo stays.
                 auto = GuessLoopTempo(full, 0, 1);
             }
             catch (EngineException)
@@ -36,10 +36,12 @@ public sealed partial class DawSession : IDisposable
                 // Not a loadable sample; the Sampler load reports the real error.
             }
         }
-        UpdateTrack(trackId, t => t with
+        UpdateTrack(trackId, t =>
         {
-            Instrument = (t.Instrument ?? new InstrumentModel("sampler", ImmutableDictionary<string, double>.Empty)) with { SamplePath = full },
-            Loop = auto ?? t.Loop,
+            var instrument = (t.Instrument ?? new InstrumentModel("sampler", ImmutableDictionary<string, double>.Empty)) with { SamplePath = full };
+            if (auto is { IsLoop: true } loop)
+                instrument = instrument with { Params = instrument.Params.SetItem("sample_bpm", loop.Bpm) };
+            return t with { Instrument = instrument };
         }, "Load Sample");
     }
 
