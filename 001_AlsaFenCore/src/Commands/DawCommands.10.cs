@@ -109,7 +109,7 @@ public static partial class DawCommands
             }
             // The open call is started and not awaited, so the command returns before the window
             // appears.
-            s.OpenIsolatedWindowAsync(a.Id("trackId"), a.Id("deviceId"));
+            _ = s.OpenIsolatedWindowAsync(a.Id("trackId"), a.Id("deviceId"));
             return null;
         });
 
@@ -252,7 +252,7 @@ public static partial class DawCommands
                 }
                 // The scan runs in the background. Callers follow its progress through the
                 // scanning flag of plugin.list.
-                plugins.ScanAsync(a.Boolean("full", false), null);
+                _ = plugins.ScanAsync(a.Boolean("full", false), null);
                 return new JsonObject { ["started"] = true };
             });
     }
