@@ -24,11 +24,13 @@ public sealed class CommandRegistry(DawSession session)
     public void RegisterAsync(CommandInfo info, Func<CommandArgs, Task<JsonNode?>> handler)
     {
         OperationId.Validate(info.Id);
-        // Async handlers never enter an undo group, so undoable async commands are rejected. A
-        // name is also rejected if it is taken in either table, which keeps sync and async names
-        // disjoint.
-        if (info.Undoable || _commands.ContainsKey(info.Name) || !_asyncCommands.TryAdd(info.Name, (info, handler)))
-            throw new InvalidOperationException("Async commands must be unique and not undoable.");
+        // Async handlers never enter an undo group (the session makes its own Undo steps), so an
+        // async command is registered as not undoable whatever its info says; CommandInfo
+        // defaults to Undoable, and many async registrations leave it at that. A name is
+        // rejected if it is taken in either table, which keeps sync and async names disjoint.
+        info = info with { Undoable = false };
+        if (_commands.ContainsKey(info.Name) || !_asyncCommands.TryAdd(info.Name, (info, handler)))
+            throw new InvalidOperationException("Async commands must be unique: " + info.Name + " is taken.");
     }
 
     public async Task<JsonNode?> ExecuteAsync(string name, JsonObject args)
