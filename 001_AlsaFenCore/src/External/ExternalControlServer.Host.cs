@@ -143,7 +143,6 @@ public sealed partial class ExternalControlServer
     private WebApplication? _app;
     private ExternalTlsIdentity? _tls;
     private UdpClient? _udp;
-    private Task? _receive;
     private Task? _osc;
 
     // Event baselines (PollEvents).

@@ -238,7 +238,6 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
         // those callers still get real answers.
         await DrainOneAsync().ConfigureAwait(false);
         foreach (Client client in _clients.Values) client.Cancel();
-        if (_receive != null) try { await _receive.ConfigureAwait(false); } catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException) { }
         if (_osc != null) try { await _osc.ConfigureAwait(false); } catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException) { }
         foreach (Task process in _processes.Select(item => item.Worker)) try { await process.ConfigureAwait(false); } catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException) { }
         // Anything still in the channel is answered with an error. TryComplete keeps the answer
