@@ -261,7 +261,7 @@ public sealed partial class BrowserViewModel : ObservableObject
             var expanded = presets.Count > 0 && (matching.Count > 0 || _expanded.Contains(device.Type));
             yield return new BrowserItem(device.Type, device.Name,
                 presets.Count > 0 ? $"{detail(device.Type)} · {presets.Count} presets" : detail(device.Type),
-                instrument, BrowserItemKind.Device, CanExpand: presets.Count > 0, Expanded: expanded);
+                instrument, BrowserItemKind.Device, HasPresets: presets.Count > 0, Expanded: expanded);
             if (!expanded)
             {
                 continue;
@@ -296,7 +296,7 @@ public sealed partial class BrowserViewModel : ObservableObject
                 : "Modulator";
             yield return new BrowserItem(device.Type, device.Name,
                 presets.Count > 0 ? $"{detailLabel} · {presets.Count} presets" : detailLabel,
-                instrument, BrowserItemKind.Device, CanExpand: presets.Count > 0, Expanded: expanded);
+                instrument, BrowserItemKind.Device, HasPresets: presets.Count > 0, Expanded: expanded);
             if (!expanded)
             {
                 continue;

@@ -1608,7 +1608,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     public bool CanMoveRight => !IsInstrument && _chain.EffectIndex(this) < (IsClipEffect ? _chain.ClipEffectCountOf(this) : _chain.EffectCount) - 1;
     /// <summary>On the clip track (#1108): its insert effects run over the
     /// whole audio result, one chain for the track.</summary>
-    public bool IsClipEffect => DeviceId != 0 && Owner.Session.IsSessionClipEffect(TrackId, DeviceId);
+    public bool IsClipEffect => DeviceId != 0 && Owner.Session.Project.FindTrack(TrackId)?.ClipEffects.Any(d => d.Id == DeviceId) == true;
 
     public void MoveBy(int delta)
     {

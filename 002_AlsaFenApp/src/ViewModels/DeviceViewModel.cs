@@ -172,6 +172,9 @@ public sealed class DeviceViewModel : ObservableObject
     }
 
     /// <summary>Context-independent built-ins offered by the instrument chooser.</summary>
+    /// <summary>Whether a device type is a built-in MIDI effect (it runs before the instrument).</summary>
+    static bool IsMidiEffectType(string type) => DeviceTypes.FindBuiltIn(type)?.Category == DeviceCategory.MidiEffect;
+
     public static readonly IReadOnlyList<(string? Type, string Name)> InstrumentChoices = [
         (null, "No Instrument"), ("synth", "Synth"), ("sampler", "Sampler"),
         ("drumrack", "Drum Rack")];
@@ -262,10 +265,10 @@ public sealed class DeviceViewModel : ObservableObject
             var midiEffects = track.Devices.Where(d =>
                 DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.Instrument).ToList();
             var clipFx = selectedClip is { } sceneId ? track.ClipEffectsOf(sceneId) : ImmutableList<DeviceModel>.Empty;
-            desired.AddRange(clipFx.Where(d => DawSession.IsMidiEffectType(d.Type)).Select(d => (d.Id, d.Type)));
+            desired.AddRange(clipFx.Where(d => IsMidiEffectType(d.Type)).Select(d => (d.Id, d.Type)));
             desired.AddRange(midiEffects.Select(d => (d.Id, d.Type)));
             if (instrument is not null) desired.Add((0UL, instrument.Type));
-            desired.AddRange(clipFx.Where(d => !DawSession.IsMidiEffectType(d.Type)).Select(d => (d.Id, d.Type)));
+            desired.AddRange(clipFx.Where(d => !IsMidiEffectType(d.Type)).Select(d => (d.Id, d.Type)));
             desired.AddRange(mainFx.Select(d => (d.Id, d.Type)));
         }
         var current = Devices.Select(d => (d.DeviceId, d.Type)).ToList();
@@ -364,7 +367,7 @@ public sealed class DeviceViewModel : ObservableObject
     /// index refers to - the instrument and the UI's brackets are not in that space.</summary>
     public int EffectIndex(DeviceBoxViewModel box) =>
         Devices.Where(d => d.DeviceId != 0 && d.IsClipEffect == box.IsClipEffect &&
-            (!box.IsClipEffect || DawSession.IsMidiEffectType(d.Type) == DawSession.IsMidiEffectType(box.Type)))
+            (!box.IsClipEffect || IsMidiEffectType(d.Type) == IsMidiEffectType(box.Type)))
             .ToList().IndexOf(box);
 
     /// <summary>Track effects, not counting the instrument or clip effects.</summary>
@@ -373,7 +376,7 @@ public sealed class DeviceViewModel : ObservableObject
 
     /// <summary>Clip effects on the same side of the instrument as the given box.</summary>
     public int ClipEffectCountOf(DeviceBoxViewModel box) => Devices.Count(d =>
-        d.IsClipEffect && DawSession.IsMidiEffectType(d.Type) == DawSession.IsMidiEffectType(box.Type));
+        d.IsClipEffect && IsMidiEffectType(d.Type) == IsMidiEffectType(box.Type));
 
     /// <summary>The selected session clip on the rendered track, if it exists.</summary>
     public (ulong trackId, ulong sceneId)? ClipEffectsTarget

@@ -150,7 +150,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             case "stems": _ = SeparateStemsAsync(imported.TrackId, imported.ClipId); break;
             case "deconstruct": _ = DeconstructTrackAsync(imported.TrackId, imported.ClipId); break;
             case "drums": _ = DrumsToDrumRackAsync(imported.TrackId, imported.ClipId); break;
-            case "drums-clip": _ = DrumsToDrumRackAsync(imported.TrackId, imported.ClipId, separateFirst: false, ownTrack: false); break;
+            case "drums-clip": _ = DrumsToDrumRackAsync(imported.TrackId, imported.ClipId, fromStem: false); break;
             case "bass": _ = BassToMidiAsync(imported.TrackId, imported.ClipId); break;
             case "chords": _ = ChordsToMidiAsync(imported.TrackId, imported.ClipId); break;
             default: throw new ArgumentException($"Unknown analysis “{what}”.");

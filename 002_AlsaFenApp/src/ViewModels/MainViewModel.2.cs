@@ -234,10 +234,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         try
         {
             // Warm the analysis cache (pitch-corrected) so the server's own detection agrees.
-            await Task.WhenAll(targets.Select(t => Session.Samples.AnalyzeAsync(t.Clip)));
+            await Task.WhenAll(targets.Select(t => Session.Samples.AnalyzeAsync(t.Clip.FilePath)));
             // Only clips with a usable tuning are sent to clips.tuneRoot.
-            var tunable = targets.Where(t => Session.Samples.TuningCents(t.Clip) is not null).ToArray();
-            var skipped = tunable.Count(t => Session.Samples.TuningCents(t.Clip) is null);
+            var tunable = targets.Where(t => Session.Samples.Analysis(t.Clip.FilePath)?.MidiNote is not null).ToArray();
+            var skipped = tunable.Count(t => Session.Samples.Analysis(t.Clip.FilePath)?.MidiNote is null);
             var result = Execute("clips.tuneRoot",
                 new JsonObject { ["clips"] = new JsonArray(tunable
                     .Select(t => (JsonNode)new JsonObject { ["trackId"] = t.TrackId, ["clipId"] = t.Clip.Id })
