@@ -57,4 +57,15 @@ public static partial class DevicePanels
     /// <summary>Clears the loudness meter's reference track, if it has one.</summary>
     private static void RemoveLoudnessReference(DeviceBoxViewModel box, LoudnessReferenceDisplay reference) =>
         new LoudnessPanel { box = box, reference = reference }.ClearClicked(null, new RoutedEventArgs());
+
+    /// <summary>
+    /// The Stereo Imager's editor for one band (or the Global page), done by its
+    /// StereoImagerPanel part; its own band tabs switch it in place.
+    /// </summary>
+    internal static Control ImagerBand(this PanelBuilder b, int band, bool global)
+    {
+        var panel = new StereoImagerPanel { b = b, box = b.Device, host = new ContentControl() };
+        if (global) panel.ShowGlobal(); else panel.ShowBand(band);
+        return panel.host;
+    }
 }
