@@ -93,7 +93,7 @@ public static partial class DevicePanels
             // "&&" binds tighter than "||". An operator has no page if it is a carrier, or if it
             // is pinned and its mode is "Carrier".
             if (box.Algo().Context(op).IsCarrier ||
-                box.Algo().Context(op).Pinned && box.Parameter<ChoiceParameterViewModel>($"o{op}_mode").Value == "Carrier")
+                box.Algo().Context(op).Pinned && box.Text($"o{op}_mode") == "Carrier")
             {
                 pageHost.Content = new Border();   // a carrier has no page — show nothing
                 return;
@@ -110,8 +110,8 @@ public static partial class DevicePanels
                 2 => PanelBuilder.V(3,
                     PanelBuilder.H(3, b.Box($"o{op}_pitch_semitones", "Pitch", 50), b.Box($"o{op}_pitch_cents", "Fine", 50), b.Pitch($"o{op}_pitch_target", "Ratio", 110)),
                     PanelBuilder.H(2, b.Small($"o{op}_pitch_level_to_cents", "Level→Pit", 56), b.Small($"o{op}_pitch_keyscale", "KeyScale", 56),
-                        b.When(b.Small($"o{op}_pitch_time", "Time", 56), () => box.Parameter<ChoiceParameterViewModel>($"o{op}_pitch_target").Value == "Fixed", $"o{op}_pitch_target"),
-                        b.When(b.Choose($"o{op}_pitch_division", "Time", 56), () => box.Parameter<ChoiceParameterViewModel>($"o{op}_pitch_division").Value != "Free", $"o{op}_pitch_target"))),
+                        b.When(b.Small($"o{op}_pitch_time", "Time", 56), () => box.Text($"o{op}_pitch_target") == "Fixed", $"o{op}_pitch_target"),
+                        b.When(b.Choose($"o{op}_pitch_division", "Time", 56), () => box.Text($"o{op}_pitch_division") != "Free", $"o{op}_pitch_target"))),
                 _ => PanelBuilder.V(3,
                     PanelBuilder.H(3, b.Choose($"o{op}_filter_mode", "Mode", 64), b.Box($"o{op}_filter_cutoff", "Freq", 58), b.Box($"o{op}_filter_drive", "Drive", 58)),
                     PanelBuilder.H(2, b.Small($"o{op}_filter_resonance", "Reso", 52), b.Small($"o{op}_filter_key_track", "KeyTrk", 52), b.Small($"o{op}_filter_level_to_cutoff", "Lvl→Frq", 52))),

@@ -93,19 +93,19 @@ public static partial class DevicePanels
             if (box.Analysis is RoomMeasurement stored)
             {
                 shown = stored;
-                graph.SetRoomCorrection(stored, box.Parameter("range_db")?.Value ?? 15);
-                var speakers = box.Parameter("speakers")?.Value ?? Core.Model.RoomCorrection.MaskBoth;
+                graph.SetRoomCorrection(stored, box.Param("range_db")?.Value ?? 15);
+                var speakers = box.Param("speakers")?.Value ?? Core.Model.RoomCorrection.MaskBoth;
                 // A side value below 0.5 reads as Left, anything else as Right. When the parameter
                 // is missing, SideRight is used as the default.
-                var side = (box.Parameter("side")?.Value ?? Core.Model.RoomCorrection.SideRight) < 0.5 ? "Left" : "Right";
+                var side = (box.Param("side")?.Value ?? Core.Model.RoomCorrection.SideRight) < 0.5 ? "Left" : "Right";
                 // The limit parameter, when present, takes precedence over the limit stored with
                 // the measurement.
-                summary.Text = $"{Core.Model.RoomCorrection.SpeakersName((int)Math.Round(speakers))}  ·  {FormatDb(box.Parameter("limit_db")?.Value ?? stored.LimitDb)} limit  ·  {side} side";
+                summary.Text = $"{Core.Model.RoomCorrection.SpeakersName((int)Math.Round(speakers))}  ·  {FormatDb(box.Param("limit_db")?.Value ?? stored.LimitDb)} limit  ·  {side} side";
             }
             else
             {
                 shown = null;
-                graph.SetRoomCorrection(null, box.Parameter("range_db")?.Value ?? 15);
+                graph.SetRoomCorrection(null, box.Param("range_db")?.Value ?? 15);
                 summary.Text = "No measurement yet";
             }
         }
@@ -123,13 +123,13 @@ public static partial class DevicePanels
             measure.IsEnabled = false;
             try
             {
-                var stimulus = box.Parameter("sweep_level");
+                var stimulus = box.Param("sweep_level");
                 // The sweep length is clamped to the level parameter's own Info range. Without
                 // that parameter the minimum sweep length is used.
-                var seconds = stimulus != null ? Core.Model.RoomCorrection.ClampSeconds(stimulus.Info, box.Parameter("sweep_length")?.Value ?? stimulus.Info.Minimum) : Core.Model.RoomCorrection.MinSweepSeconds;
+                var seconds = stimulus != null ? Core.Model.RoomCorrection.ClampSeconds(stimulus.Info, box.Param("sweep_length")?.Value ?? stimulus.Info.Minimum) : Core.Model.RoomCorrection.MinSweepSeconds;
                 // The speaker mask is rounded and clamped before it becomes walls. Only the first
                 // wall is used for the trace count and the summary.
-                var walls = Core.Model.RoomCorrection.SpeakerWalls(Core.Model.RoomCorrection.ClampMask((int)Math.Round(box.Parameter("speakers")?.Value ?? Core.Model.RoomCorrection.MaskBoth)));
+                var walls = Core.Model.RoomCorrection.SpeakerWalls(Core.Model.RoomCorrection.ClampMask((int)Math.Round(box.Param("speakers")?.Value ?? Core.Model.RoomCorrection.MaskBoth)));
                 var first = RoomCorrectionResponse.ForWall(shown, walls[0]);
                 // The trace count is taken from the measurement shown before this run starts, and
                 // it is captured in the text Describe adds to the new result.
@@ -159,7 +159,7 @@ public static partial class DevicePanels
                 else if (result.Measurement is { } value)
                 {
                     shown = value;
-                    graph.SetRoomCorrection(value, box.Parameter("range_db")?.Value ?? 15);
+                    graph.SetRoomCorrection(value, box.Param("range_db")?.Value ?? 15);
                 }
             }
             finally
