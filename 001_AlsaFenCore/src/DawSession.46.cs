@@ -90,6 +90,33 @@ public sealed partial class DawSession : IDisposable
             return next;
 
         var dropped = new HashSet<(ulong track, ulong device, string param)>();
+        // A Modular device's slot parameters ("x"+n) follow what each slot exposes: a value whose
+        // slot now exposes another module parameter moves to the slot that exposes its old one,
+        // and a value no slot exposes any more is dropped (and noted, so what points at it goes
+        // too). A new device, or one that was not Modular before, keeps its values as given.
+        ImmutableDictionary<string, double> NormalizeModularParams(ulong trackId, ulong deviceId, string type,
+            byte[]? state, ImmutableDictionary<string, double> values, string? beforeType, byte[]? beforeState, bool existed)
+        {
+            var now = Modular.ModularPatch.FromState(state).Exposed;
+            var was = existed && Modular.ModularCatalog.IsModular(beforeType)
+                ? Modular.ModularPatch.FromState(beforeState).Exposed
+                : now;
+            var result = values;
+            foreach (var (key, value) in values)
+            {
+                if (Modular.ModularExposed.SlotOf(key) is not { } slot) continue;
+                var old = was.FirstOrDefault(e => e.Slot == slot);
+                var still = now.FirstOrDefault(e => e.Slot == slot);
+                if (still is not null && (old is null || (old.Module == still.Module && old.Param == still.Param)))
+                    continue;
+                result = result.Remove(key);
+                var moved = old is null ? null : now.FirstOrDefault(e => e.Module == old.Module && e.Param == old.Param);
+                if (moved is not null) result = result.SetItem(moved.ParamId, value);
+                else dropped.Add((trackId, deviceId, key));
+            }
+            return result.Count == values.Count && result.All(kv => values.TryGetValue(kv.Key, out var v) && v == kv.Value)
+                ? values : result;
+        }
         ImmutableList<DeviceModel> RekeyDevices(ulong trackId, ImmutableList<DeviceModel> current,
             Func<ulong, DeviceModel?> old)
         {
@@ -499,11 +526,11 @@ public sealed partial class DawSession : IDisposable
                     ? next.Master.FindDevice(m.SourceDeviceId)
                     : next.FindTrack(m.SourceTrackId)!.FindDevice(m.SourceDeviceId)) is null)
             // Macro mappings also go when the patch no longer assigns the macro to their parameter.
-            || m.IsMacroMapping && AlsaFen.Core.Modular.ModularPatch.AssignedParam(
-                    (m.TargetTrackId == 0
+            || m.IsMacroMapping && ModularSlotGone(
+                    m.TargetTrackId == 0
                         ? next.Master.FindDevice(m.TargetDeviceId)
-                        : next.FindTrack(m.TargetTrackId)!.FindDevice(m.TargetDeviceId))?.State,
-                    m.MacroSlot!.Value) != m.Param);
+                        : next.FindTrack(m.TargetTrackId)!.FindDevice(m.TargetDeviceId),
+                    m.Param));
         // Returns the same project instance when nothing was pruned.
         return pruned.Count != next.Modulations.Count ? next with { Modulations = pruned } : next;
     }

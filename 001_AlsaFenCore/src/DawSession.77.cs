@@ -33,24 +33,13 @@ public sealed partial class DawSession : IDisposable
     public async Task<ClipLevelReport> LevelClipsAsync(
         IEnumerable<(ulong Clip, ulong Take)> clips, ClipLevelOptions options)
     {
-        var targets = clips.ToArray();
-        // The readings go through the sum: exactly what plays in context, with every
-        // overlapping clip already at its new level.
-        ClipLevelMeasurement[] before;
-        // No targets means nothing to measure, and no render session is opened.
-        if (targets.Length == 0) before = [];
-        else
-        {
-            using var handle = BlockRendering();
-            using var session = CreateRenderSession(Project);
-            before = ClipLevels.Measure(session, Project, targets, options.Scope, options.Range);
-        }
-        var entries = ClipLevels.Plan(Project, before, options);
-        if (options.DryRun) return new ClipLevelReport(entries, true);
-        var edit = ClipLevels.Edit(Project, entries);
-        // An edit that returns the same project means nothing changed, so no measuring pass runs.
-        if (edit == Project) return new ClipLevelReport(entries, false);
-        await MeasureAndLevelAsync(edit, entries);
-        return new ClipLevelReport(entries, false);
+        // Each clip is found on the track that holds it, on the arrangement (take 0) or in the
+        // take lane of that id; the levels are then matched like any clip selection.
+        var targets = clips.Select(c => (TrackId: Project.Tracks.FirstOrDefault(t => c.Take == 0
+                    ? t.FindClip(c.Clip) is not null
+                    : t.TakeLanes.Any(l => l.Id == c.Take && l.Clips.Any(x => x.Id == c.Clip)))?.Id
+                ?? throw new ArgumentException($"No clip {c.Clip}."), ClipId: c.Clip))
+            .ToList();
+        return await MatchClipLevelsAsync(options, targets);
     }
 }

@@ -228,6 +228,14 @@ public sealed partial class DawSession
         }
     }
 
+    // ────────────── Modular ──────────────
+
+    /// <summary>Whether a parameter id is a Modular device's slot ("x"+n) that its patch no longer exposes.</summary>
+    private static bool ModularSlotGone(DeviceModel? device, string param) =>
+        device is not null && Modular.ModularCatalog.IsModular(device.Type)
+        && Modular.ModularExposed.SlotOf(param) is { } slot
+        && Modular.ModularPatch.FromState(device.State).Exposed.All(e => e.Slot != slot);
+
     // ────────────── Auto Mix analysis ──────────────
 
     /// <summary>Auto Mix's own device of that name on a track (0 = the master); null when none is there.</summary>
