@@ -220,7 +220,7 @@ public sealed partial class DawSession : IDisposable
         // For example, three devices with next = 10 become 10, 11 and 12, and next ends at 13,
         // which is then stored as the new NextDeviceId.
         var ids = move.ToDictionary(device => device.Id, _ => next++);
-        var placed = move.Select(device => TransferredDevice(device, ids[device.Id])).ToImmutableList();
+        var placed = move.Select(device => device with { Id = ids[device.Id] }).ToImmutableList();
         // The transferred rack becomes top-level on the destination, whatever its parent was on
         // the source.
         var newRack = rack.Remap(id => ids[id]) with { ParentRackId = null };
@@ -228,51 +228,44 @@ public sealed partial class DawSession : IDisposable
         var subIds = subracks.Select(r => r.Id).ToHashSet();
         var newRacks = subracks.Select(r => r.Remap(id => ids.TryGetValue(id, out var mapped) ? mapped : id)).ToImmutableList();
         var lanes = (trackId == 0 ? before.Master.Automation : before.FindTrack(trackId).Automation)
-            .Where(lane => !IsGeneratedLane(lane) && ids.ContainsKey(lane.DeviceId))
-            .Select(lane => lane with { DeviceId = ids[lane.DeviceId] })
+            .Where(lane => lane.Target.Kind == AutomationKind.DeviceParam && ids.ContainsKey(lane.Target.Id))
+            .Select(lane => lane with { Target = lane.Target with { Id = ids[lane.Target.Id] } })
             .ToImmutableList();
         var nextMod = before.NextModulationId;
         // A copy duplicates only modulations whose lane and every source lie inside the copied
         // devices, each with a new id. A move retargets the matching lanes in place and keeps
         // their ids, and sources outside the rack stay pointed at the source track.
         var mods = copy
-            ? before.Modulations.AddRange(before.Modulations.Where(m => m.Lane.TrackId == trackId
-                && ids.ContainsKey(m.Lane.DeviceId)
-                && m.Sources.All(s => s.TrackId == trackId && ids.ContainsKey(s.DeviceId)))
+            ? before.Modulations.AddRange(before.Modulations.Where(m => m.TargetTrackId == trackId
+                && ids.ContainsKey(m.TargetDeviceId)
+                && m.SourceTrackId == trackId && ids.ContainsKey(m.SourceDeviceId))
                 .Select(m => m with
                 {
                     Id = nextMod++,
-                    Lane = m.Lane with { TrackId = toTrackId, DeviceId = ids[m.Lane.DeviceId] },
-                    Sources = m.Sources.Select(s => s with { TrackId = toTrackId, DeviceId = ids[s.DeviceId] }).ToImmutableList(),
+                    TargetTrackId = toTrackId, TargetDeviceId = ids[m.TargetDeviceId],
+                    SourceTrackId = toTrackId, SourceDeviceId = ids[m.SourceDeviceId],
                 }))
-            : before.Modulations.Select(m => m.Lane.TrackId == trackId && ids.ContainsKey(m.Lane.DeviceId)
-                ? m with { Lane = m.Lane with { TrackId = toTrackId, DeviceId = ids[m.Lane.DeviceId] }, Sources = m.Sources.Select(s => s.TrackId == trackId && ids.ContainsKey(s.DeviceId) ? s with { TrackId = toTrackId, DeviceId = ids[s.DeviceId] } : s).ToImmutableList() }
+            : before.Modulations.Select(m => m.TargetTrackId == trackId && ids.ContainsKey(m.TargetDeviceId)
+                ? m.SourceTrackId == trackId && ids.ContainsKey(m.SourceDeviceId)
+                    ? m with { TargetTrackId = toTrackId, TargetDeviceId = ids[m.TargetDeviceId], SourceTrackId = toTrackId, SourceDeviceId = ids[m.SourceDeviceId] }
+                    : m with { TargetTrackId = toTrackId, TargetDeviceId = ids[m.TargetDeviceId] }
                 : m).ToImmutableList();
         Update(
             project =>
             {
-                var mapped = project.WithTransform(toTrackId, track =>
+                var mapped = WithStrip(project, toTrackId, track => track with
                 {
-                    var laneId = track.NextAutomationLaneId;
-                    // Lane ids are pre-incremented, so the first added lane gets
-                    // NextAutomationLaneId + 1, and the counter ends at the last id used.
-                    var added = lanes.Select(lane => lane with { Id = ++laneId, TrackId = toTrackId }).ToImmutableList();
-                    return track with
-                    {
-                        AutomationEnabled = trackId != toTrackId || track.AutomationEnabled,
-                        Devices = track.Devices.InsertRange(index, placed).ToImmutableList(),
-                        Racks = track.Racks.Add(newRack).AddRange(newRacks),
-                        Automation = track.Automation.AddRange(added),
-                        NextAutomationLaneId = laneId,
-                        NextDeviceId = next,
-                    };
+                    Devices = track.Devices.InsertRange(index, placed).ToImmutableList(),
+                    Racks = track.Racks.Add(newRack).AddRange(newRacks),
+                    Automation = track.Automation.AddRange(lanes),
+                    NextDeviceId = next,
                 });
                 if (!copy)
                 {
-                    mapped = mapped.WithTransform(trackId, track => track with
+                    mapped = WithStrip(mapped, trackId, track => track with
                     {
                         Devices = track.Devices.RemoveAll(device => move.Any(moved => moved.Id == device.Id)).ToImmutableList(),
-                        Automation = track.Automation.RemoveAll(lane => ids.ContainsKey(lane.DeviceId)),
+                        Automation = track.Automation.RemoveAll(lane => lane.Target.Kind == AutomationKind.DeviceParam && ids.ContainsKey(lane.Target.Id)),
                         Racks = track.Racks.RemoveAll(r => r.Id == rackId || subIds.Contains(r.Id) || r.Devices.Any(id => ids.ContainsKey(id))),
                     });
                 }
