@@ -283,13 +283,13 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         foreach (var plane in AutoMixPlanes.All.Where(p => p != move.Plane))
         {
             var item = new MenuItem { Header = $"Move to {plane}" };
-            item.Click += (_, _) => _vm.Execute("automix.setTrackPlane", new System.Text.Json.Nodes.JsonObject { ["trackId"] = move.TrackId, ["plane"] = AutoMixPlanes.Id(plane) });
+            item.Click += (_, _) => _vm.Execute("automix.setPlane", new System.Text.Json.Nodes.JsonObject { ["trackId"] = move.TrackId, ["plane"] = AutoMixPlanes.Id(plane) });
             menu.Items.Add(item);
         }
         if (byHand)
         {
             var back = new MenuItem { Header = "Back to its role's plane" };
-            back.Click += (_, _) => _vm.Execute("automix.clearTrackPlane", new System.Text.Json.Nodes.JsonObject { ["trackId"] = move.TrackId });
+            back.Click += (_, _) => _vm.Execute("automix.setPlane", new System.Text.Json.Nodes.JsonObject { ["trackId"] = move.TrackId, ["plane"] = "auto" });
             menu.Items.Add(back);
         }
         chip.ContextMenu = menu;
