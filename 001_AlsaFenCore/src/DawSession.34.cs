@@ -60,7 +60,7 @@ public sealed partial class DawSession : IDisposable
             else
             {
                 Change(t.Name, "fader", Db(old.VolumeDb), Db(t.VolumeDb));
-                Change(t.Name, "pan", PanText(old.Pan), PanText(t.Pan));
+                Change(t.Name, "pan", FormatPan(old.Pan), FormatPan(t.Pan));
                 Change(t.Name, "mute", old.Mute ? "on" : "off", t.Mute ? "on" : "off");
                 Change(t.Name, "output", TrackText(a, old.Output), TrackText(b, t.Output));
                 // Sends are walked in id order over the union of both sides, so a send that was
@@ -78,7 +78,7 @@ public sealed partial class DawSession : IDisposable
         foreach (var old in a.Tracks) if (!unchanged.Contains(old.Id))
                 rows.Add(new LogChange(old.Name, "track", "in the project", "removed"));
         Change("Master", "fader", Db(a.Master.VolumeDb), Db(b.Master.VolumeDb));
-        Change("Master", "pan", PanText(a.Master.Pan), PanText(b.Master.Pan));
+        Change("Master", "pan", FormatPan(a.Master.Pan), FormatPan(b.Master.Pan));
         Devices("Master", a.Master.Devices, b.Master.Devices);
         // Rows past the limit are dropped from the end, so Master changes are the first to be lost
         // when tracks change a lot.
@@ -216,15 +216,12 @@ public sealed partial class DawSession : IDisposable
             // in false instead of spinning forever.
             for (var steps = 0; steps <= Project.Tracks.Count; steps++)
             {
-                // An output of 0 means the Master. A track sent to the Master counts as in the
-                // group when the Master itself feeds that group.
-                if (t.Output == groupId || (t.Output == 0 && Project.Master.Output == groupId)) return true;
-                // A null output reaches nothing, so the chain ends outside the group.
-                if (t.Output == null) return false;
-                // The walk steps to whatever the track feeds, the Master or another track, and
-                // stops when the target no longer exists.
-                if (t.Output == 0) t = Project.Master;
-                else if (Project.FindTrack((ulong)t.Output) is { } via) t = via;
+                if (t.Output == groupId) return true;
+                // The Master (output 0) feeds no group, and no output reaches nothing, so either
+                // ends the chain outside the group.
+                if (t.Output is TrackModel.MasterOutput or TrackModel.NoOutput) return false;
+                // The walk steps to the track this one feeds, and stops when it no longer exists.
+                if (Project.FindTrack(t.Output) is { } via) t = via;
                 else return false;
             }
             return false;
@@ -265,11 +262,13 @@ public sealed partial class DawSession : IDisposable
     public (TrackSide TrackA, TrackSide TrackB)? CompareAutoMixTracks(ulong a, ulong b)
     {
         if (AutoMix is null) return null;
-        static TrackSide Side(ulong id, AutoMixAnalysis analysis)
-            => analysis.Roles.TryGetValue(id, out var r) && r != AutoMixRole.None
-                ? (analysis.SideOf(id) is { } s ? TrackSide.Sided(s) : TrackSide.OffTheChain)
-                : TrackSide.OffTheChain;
-        // Side always yields a value, so the result is null only when there is no analysis.
+        // A track's side is its stem as the analysis heard it; a track the analysis did not hear
+        // has none.
+        static TrackSide? Side(ulong id, AutoMixAnalysis analysis)
+            => analysis.Listening.Stems.FirstOrDefault(s => s.TrackId == id) is { } s
+                ? new TrackSide(id, s.Name ?? "", s.LevelLufs, s.Features.PeakDb, s.Features.CrestDb,
+                    s.Audio.LoudnessRange, s.Audio.Correlation, s.Features.BandShares)
+                : null;
         return Side(a, AutoMix) is { } sa && Side(b, AutoMix) is { } sb ? (sa, sb) : null;
     }
 

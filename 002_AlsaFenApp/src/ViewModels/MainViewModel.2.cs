@@ -31,7 +31,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     /// <summary>Adds a note; location and track are optional (session-level, unplaced notes
     /// are kept). Returns the new note's uid, or null if the command was rejected.</summary>
-    public ulong? AddNote(string text, AnnotationLabel label = AnnotationLabel.Note,
+    public ulong? AddNote(string text, AnnotationLabel label = AnnotationLabel.Idea,
         double? start = null, double length = 0, ulong? trackId = null, ulong? deviceId = null)
     {
         var args = new JsonObject { ["text"] = text, ["label"] = label.ToString().ToLowerInvariant() };
@@ -234,10 +234,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         try
         {
             // Warm the analysis cache (pitch-corrected) so the server's own detection agrees.
-            await Task.WhenAll(targets.Select(t => Session.Samples.AnalyzeAsync(t.Clip)));
+            await Task.WhenAll(targets.Select(t => Session.Samples.AnalyzeAsync(t.Clip.FilePath)));
             // Only clips with a usable tuning are sent to clips.tuneRoot.
-            var tunable = targets.Where(t => Session.Samples.TuningCents(t.Clip) is not null).ToArray();
-            var skipped = tunable.Count(t => Session.Samples.TuningCents(t.Clip) is null);
+            var tunable = targets.Where(t => Session.Samples.Analysis(t.Clip.FilePath)?.MidiNote is not null).ToArray();
+            var skipped = tunable.Count(t => Session.Samples.Analysis(t.Clip.FilePath)?.MidiNote is null);
             var result = Execute("clips.tuneRoot",
                 new JsonObject { ["clips"] = new JsonArray(tunable
                     .Select(t => (JsonNode)new JsonObject { ["trackId"] = t.TrackId, ["clipId"] = t.Clip.Id })
