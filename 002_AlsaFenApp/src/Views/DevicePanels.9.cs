@@ -126,7 +126,7 @@ public static partial class DevicePanels
                 var stimulus = box.Param("sweep_level");
                 // The sweep length is clamped to the level parameter's own Info range. Without
                 // that parameter the minimum sweep length is used.
-                var seconds = stimulus != null ? Core.Model.RoomCorrection.ClampSeconds(stimulus.Info, box.Param("sweep_length")?.Value ?? stimulus.Info.Minimum) : Core.Model.RoomCorrection.MinSweepSeconds;
+                var seconds = stimulus != null ? Core.Model.RoomCorrection.ClampSeconds(stimulus.Info, box.Param("sweep_length")?.Value ?? stimulus.Info.Min) : Core.Model.RoomCorrection.MinSweepSeconds;
                 // The speaker mask is rounded and clamped before it becomes walls. Only the first
                 // wall is used for the trace count and the summary.
                 var walls = Core.Model.RoomCorrection.SpeakerWalls(Core.Model.RoomCorrection.ClampMask((int)Math.Round(box.Param("speakers")?.Value ?? Core.Model.RoomCorrection.MaskBoth)));
@@ -345,7 +345,7 @@ public static partial class DevicePanels
         var shown = -1;
         void Build()
         {
-            var index = Program.ClampInt(System.Math.Round(b.Value("model")), 0, Core.Model.DrumSynthLayout.Count - 1);
+            var index = (int)System.Math.Clamp(System.Math.Round(b.Value("model")), 0, Core.Model.DrumSynthLayout.Count - 1);
             // Only a change of the clamped model index rebuilds the panel, so an update that
             // rounds to the index already shown leaves the existing controls and their state
             // alone. The index is clamped to 0..Count-1, so an out-of-range value still shows the
@@ -370,7 +370,7 @@ public static partial class DevicePanels
         {
             // The selected pad is rounded and clamped to 0..15 to match the sixteen per-pad model
             // parameters subscribed below, so a stray value still picks a real pad.
-            var pad = Program.ClampInt(System.Math.Round(b.Box("SelectedPad")), 0, 15);
+            var pad = (int)System.Math.Clamp(System.Math.Round(b.Value("SelectedPad")), 0, 15);
             var model = (int)System.Math.Round(b.Value(Core.Model.DrumSynthLayout.PadModelParam(pad)));
             // The panel rebuilds when either the pad or that pad's model changes. Changing any
             // other pad's model raises Build too, but it finds the same pair and keeps the current

@@ -276,10 +276,12 @@ public sealed class PanelBuilder
     /// <param name="grow">Stretch across the width the row leaves; false keeps it at its own width.</param>
     /// <param name="pad">The section's inner padding; false puts the content flush to the frame.</param>
     /// <param name="middle">Centre the content vertically in a taller section.</param>
-    public Border Section(string? title, Control content, bool dark = false, bool grow = true, bool pad = true, bool middle = false)
+    /// <param name="bare">No section frame and no padding: the content sits in the row as it is.</param>
+    public Border Section(string? title, Control content, bool dark = false, bool grow = true, bool pad = true, bool middle = false, bool bare = false)
     {
         Control inner = title is null ? content : V(3, new TextBlock { Text = title, Classes = { "sectionTitle" } }, content);
         if (middle) inner.VerticalAlignment = VerticalAlignment.Center;
+        if (bare) return new Border { Child = inner, VerticalAlignment = VerticalAlignment.Stretch, HorizontalAlignment = grow ? HorizontalAlignment.Stretch : HorizontalAlignment.Left };
         return new Border
         {
             Classes = { dark ? "liveDisplay" : "liveSection" }, Padding = pad ? new Thickness(5, 4) : new Thickness(0),
