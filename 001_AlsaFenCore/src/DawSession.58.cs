@@ -100,29 +100,25 @@ public sealed partial class DawSession : IDisposable
         var copies = family.Select(t => t with
         {
             Id = ids[t.Id],
-            Parent = t.Parent == null ? null : ids[t.Parent.Value],
+            // A track inside the family feeds its group's copy; the family's top keeps its output.
+            Output = ids.TryGetValue(t.Output, out ulong output) ? output : t.Output,
             Name = t.Name + " copy",
-            ExternalInput = null,
-            MidiOutput = null,
+            // The MIDI input port is left off so the copy cannot take the original's notes.
+            MidiInputPortId = "",
+            MidiInputPortName = "",
             Devices = RemapDeviceSources(t.Devices, MapSource),
-            Automation = t.Automation.Select(lane => lane with { Id = nextMod++ }).ToList(),
-            Clips = t.Clips.Select(clip => clip with
-            {
-                Id = nextClip++,
-                Instrument = RemapInstrumentSource(clip.Instrument, MapSource)
-            }).ToImmutableList()
+            Instrument = RemapInstrumentSource(t.Instrument, MapSource),
+            Clips = t.Clips.Select(clip => clip with { Id = nextClip++ }).ToImmutableList()
         }).ToImmutableList();
         // Only modulations whose source lies in the family are copied, and only when the target is
-        // in the family or there is none, so the copy never drives a track outside it.
+        // in the family or is the master, so the copy never drives a track outside it.
         ImmutableList<ModulationModel> modulations = source.Modulations.Where(item =>
-            item.Source is { } from && ids.ContainsKey(from.Track) &&
-            !(item.TargetTrack != null && !ids.ContainsKey(item.TargetTrack.Value))).Select(item => item with
+            ids.ContainsKey(item.SourceTrackId) &&
+            (item.TargetTrackId == 0 || ids.ContainsKey(item.TargetTrackId))).Select(item => item with
         {
             Id = nextMod++,
-            TargetTrack = item.TargetTrack == null ? item.TargetTrack : ids[item.TargetTrack.Value],
-            Source = item.Source switch { VocalDynamicsSource dynamics => dynamics with { Track = ids[dynamics.Track], GroupOrdinal = null },
-                ControlAreaSource area => area with { Track = ids[area.Track] },
-                _ => item.Source }
+            SourceTrackId = ids[item.SourceTrackId],
+            TargetTrackId = item.TargetTrackId == 0 ? 0 : ids[item.TargetTrackId],
         }).ToImmutableList();
 
         // Copies go straight after the last track of the original subtree, keeping the family
@@ -268,7 +264,6 @@ public sealed partial class DawSession : IDisposable
             ? track.Clips.Select(c => c with
             {
                 Id = nextClip++,
-                Automation = c.Automation.Select(lane => lane with { Id = nextClip++ }).ToList()
             }).ToImmutableList()
             : ImmutableList<ClipModel>.Empty;
         Update(p => p with
@@ -348,11 +343,11 @@ public sealed partial class DawSession : IDisposable
         ulong next = p.NextClipId;
         // Both the loaded clips and the stored outgoing clips get new ids, so switching back and
         // forth never repeats an id.
-        var clips = chosen.Clips.Select(c => c with { Id = next++, Automation = c.Automation.Select(lane => lane with { Id = next++ }).ToList() }).ToImmutableList();
+        var clips = chosen.Clips.Select(c => c with { Id = next++ }).ToImmutableList();
         var list = track.Alternatives.Select(a => a.Id == track.ActiveAlternative || a.Id == alternativeId
             ? a with
             {
-                Clips = a.Id == alternativeId ? clips : track.Clips.Select(c => c with { Id = next++, Automation = c.Automation.Select(lane => lane with { Id = next++ }).ToList() }).ToImmutableList()
+                Clips = a.Id == alternativeId ? clips : track.Clips.Select(c => c with { Id = next++ }).ToImmutableList()
             }
             : a).ToImmutableList();
         return p with
