@@ -90,8 +90,8 @@ public sealed partial class NotesWindow : Window
     /// <summary>The resource key of the brush for a label.</summary>
     internal static string LabelBrush(AnnotationLabel label) => label switch
     {
-        AnnotationLabel.Modulation => "Nd.Brush.Modulation",
-        AnnotationLabel.Error => "Nd.Brush.Error",
+        AnnotationLabel.Idea => "Nd.Brush.Modulation",
+        AnnotationLabel.Blocker => "Nd.Brush.Error",
         _ => "Nd.Brush.Solo",
     };
 
@@ -185,7 +185,7 @@ public sealed partial class NotesWindow : Window
         var text = await TextPrompt.ShowAsync(this, "Add Note", "Note:", "");
         if (!string.IsNullOrWhiteSpace(text))
         {
-            var id = _vm.AddNote(text, AnnotationLabel.Question, beat, trackId: trackId, deviceId: deviceId);
+            var id = _vm.AddNote(text, AnnotationLabel.Todo, beat, trackId: trackId, deviceId: deviceId);
             // The id may be null when adding fails; then nothing is focused.
             if (id is { } noteId)
             {
@@ -200,7 +200,7 @@ public sealed partial class NotesWindow : Window
         var text = await TextPrompt.ShowAsync(owner, "Add Note", "Note:", "");
         if (!string.IsNullOrWhiteSpace(text))
         {
-            vm.AddNote(text, AnnotationLabel.Question, beat, trackId: trackId, deviceId: deviceId);
+            vm.AddNote(text, AnnotationLabel.Todo, beat, trackId: trackId, deviceId: deviceId);
         }
     }
 
