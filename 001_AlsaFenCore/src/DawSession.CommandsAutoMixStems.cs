@@ -160,21 +160,4 @@ public sealed partial class DawSession
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
     }
-
-    /// <summary>
-    /// The reference-stem cards (refstem:…) from the last automix.compareStems, while the
-    /// project's reference is still the one compared: level, tone and width of each part against
-    /// the reference's stem. Locked tracks are never moved; a track's Mix Space gives its width.
-    /// </summary>
-    private IEnumerable<AutoMixFinding> AutoMixStemFindings(AutoMixListening listening)
-    {
-        if (_autoMixStemComparison is not { } comparison
-            || AutoMixReferenceMeter() is not var (track, id) || LoudnessReference(track, id) != comparison.ReferencePath)
-            return [];
-        return AutoMixReferenceStems.Find(comparison, listening.Stems,
-            trackId => Project.FindTrack(trackId)?.MixLocked == true,
-            trackId => Project.FindTrack(trackId)?.Devices.Find(d => d.Name == AutoMixReferenceStems.EqName) is { } eq
-                ? (eq.Id, eq.Params) : null,
-            trackId => MixSpaceDevice(trackId) is null ? null : MixSpacePlacementOf(trackId).Width).ToList();
-    }
 }
