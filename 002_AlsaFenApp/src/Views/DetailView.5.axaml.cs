@@ -166,7 +166,7 @@ public partial class DetailView : UserControl
             // dragged open while the editor is hidden.
             velocityRow.MinHeight = wasExpanded ? 18 : 32;
             velocityRow.Height = wasExpanded ? new GridLength(18) : velocityHeight;
-            self.VelocityFoldIcon.Kind = wasExpanded ? IconKind.Chevron : IconKind.ChevronDown;
+            self.VelocityFoldIcon.Kind = wasExpanded ? IconKind.ChevronRight : IconKind.ChevronDown;
         };
         self.ExpressionPitchButton.Click += (_, _) => view.ExpressionLane = NoteExpressionKind.Tuning;
         self.ExpressionSlideButton.Click += (_, _) => view.ExpressionLane = NoteExpressionKind.Slide;
@@ -199,15 +199,15 @@ public partial class DetailView : UserControl
         // Losing capture ends the gesture as well, so a drag that is cut off without a release
         // still closes it.
         self.RepitchSlider.PointerCaptureLost += (_, _) => { self._gesture?.Dispose(); self._gesture = null; };
-        self.ClipLengthField.ValueEdited += (_, e) => vm.SetInspectedClipLength(e.Value);
-        self.ClipStartOffsetField.ValueEdited += (_, e) => vm.SetInspectedClipStart(e.Value);
+        self.ClipLengthBox.ValueChanging += (_, e) => vm.SetInspectedClipLength(e.Value);
+        self.ClipStartBox.ValueChanging += (_, e) => vm.SetInspectedClipStart(e.Value);
         // The length field shares the one gesture slot with the repitch slider; starting either
         // one closes whatever the other left open.
-        self.ClipLengthField.EditBegan += (_, _) => { self._gesture?.Dispose(); self._gesture = vm.BeginGesture("Edit Clip Settings"); };
-        self.ClipLengthField.EditEnded += (_, _) => { self._gesture?.Dispose(); self._gesture = null; };
-        self.ChanceField.ValueCommitted += (_, e) => vm.Editor.SetSelectionChance(e.Value);
-        self.VelocityRangeField.ValueCommitted += (_, e) => vm.Editor.SetSelectionVelocityRange(e.Value);
-        self.VelocitySplitWidthField.ValueCommitted += (_, e) => vm.Editor.SetSelectionVelocity(e.Value);
+        self.ClipLengthBox.DragStarted += (_, _) => { self._gesture?.Dispose(); self._gesture = vm.BeginGesture("Edit Clip Settings"); };
+        self.ClipLengthBox.DragCompleted += (_, _) => { self._gesture?.Dispose(); self._gesture = null; };
+        self.MidiChanceBox.ValueChanging += (_, e) => vm.Editor.SetSelectionChance(e.Value);
+        self.MidiVelocityRangeBox.ValueChanging += (_, e) => vm.Editor.SetSelectionVelocityRange(e.Value);
+        self.MidiVelocityBox.ValueChanging += (_, e) => vm.Editor.SetSelectionVelocity(e.Value);
         // The semitone amount comes from the string Tag of the button that raised the event; a
         // missing or non-numeric tag does nothing.
         self.TransposeUpButton.Click += (_, e) => { if (e.Source is Button { Tag: string s } && int.TryParse(s, out int semitones)) vm.TransposeInspectedMidi(semitones); };
@@ -239,7 +239,7 @@ public partial class DetailView : UserControl
             updatingInstrument = true;
             try
             {
-                var values = DeviceViewModel.InstrumentChoices.Select(static c => c.Label).ToList();
+                var values = DeviceViewModel.InstrumentChoices.Select(static c => c.Name).ToList();
                 int selected = vm.Device.InstrumentIndex;
                 // An instrument that is not among the built-in choices is appended as an extra
                 // last entry and selected, so its name still shows; a negative index with an empty
@@ -275,7 +275,7 @@ public partial class DetailView : UserControl
             // appended custom name does nothing.
             if (!updatingInstrument && (self.InstrumentBox.IsDropDownOpen || self.InstrumentBox.IsKeyboardFocusWithin) &&
                 self.InstrumentBox.SelectedIndex >= 0 && self.InstrumentBox.SelectedIndex < DeviceViewModel.InstrumentChoices.Count)
-                vm.Device.SetInstrument(DeviceViewModel.InstrumentChoices[self.InstrumentBox.SelectedIndex].Name);
+                vm.Device.SetInstrument(DeviceViewModel.InstrumentChoices[self.InstrumentBox.SelectedIndex].Type);
         };
         self.InitialDeviceRackView.LoadSampleRequested += async (_, _) =>
         {
