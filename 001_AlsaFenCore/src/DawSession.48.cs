@@ -215,18 +215,18 @@ public sealed partial class DawSession : IDisposable
 		// tracks, while copiedIds still lists only the newly numbered ones.
 		foreach (var (original, copy) in joined) ids[original] = copy;
 
-		// Only root groups are assembled and copied; their children are reached through Assemble
-		// and ExpandTrack, so copying a child on its own as well would duplicate it.
-		originals = originals.Where(TrackPlacement.IsUnjoinedRootGroup).ToList();
-		if (originals.Count == 0) return [];
-		foreach (var track in originals) Assemble(track, !wholeProject);
+		// The roots are the copied tracks whose group is not copied with them; every copied track
+		// that was not joined to one already here is brought over once.
+		var roots = originals.Where(t => !joined.ContainsKey(t.Id)
+			&& (sourceProject.ParentGroup(t) is not { } group || !originalIds.Contains(group.Id))).ToList();
+		if (roots.Count == 0) return [];
 
 		// A whole project brings all of its scenes; single tracks bring the scenes their
 		// session clips and follow actions use.
 		var scenes = Project.Scenes;
 		var nextScene = Project.NextSceneId;
 		var sceneIds = new Dictionary<ulong, ulong>();
-		var tracks = originals.SelectMany(ExpandTrack).ToArray();
+		var tracks = originals.Where(t => copiedIds.Contains(t.Id)).ToArray();
 		if (wholeProject)
 		{
 			foreach (var scene in sourceProject.Scenes)
@@ -255,26 +255,27 @@ public sealed partial class DawSession : IDisposable
 
 		// Clip ids are drawn from one counter across timeline, take-lane and session clips, so
 		// every copied clip gets a distinct id in enumeration order.
-		var copies = originals.Select(t => t with
+		// Outputs, sends and sidechains that point at tracks brought along follow their copies;
+		// the rest point at tracks of the other project and are let go (outputs go to the master).
+		ulong? Mapped(ulong source) => ids.TryGetValue(source, out var copy) ? copy : null;
+		var copies = tracks.Select(t => t with
 		{
 			Id = ids[t.Id],
-			Parent = joined.TryGetValue(t.Id, out var kept)
-				? kept
-				: t.Parent is { } parent
-					? ids.GetValueOrDefault(parent)
-					: null,
-			Clips = [.. t.Clips.Select(c => c.Clone(nextClip++))],
+			Output = t.Output is TrackModel.MasterOutput or TrackModel.NoOutput ? t.Output
+				: Mapped(t.Output) ?? TrackModel.MasterOutput,
+			Sends = t.Sends.Where(kv => ids.ContainsKey(kv.Key)).ToImmutableDictionary(kv => ids[kv.Key], kv => kv.Value),
+			Devices = RemapDeviceSources(t.Devices, Mapped),
+			Instrument = RemapInstrumentSource(t.Instrument, Mapped),
+			Clips = [.. t.Clips.Select(c => c with { Id = nextClip++ })],
 			TakeLanes = [.. t.TakeLanes.Select(takeLane => takeLane with
 			{
-				Clips = [.. takeLane.Clips.Select(c => c.Clone(nextClip++))],
-				Active = 0,
+				Clips = [.. takeLane.Clips.Select(c => c with { Id = nextClip++ })],
 			})],
 			SessionClips = t.SessionClips.ToImmutableDictionary(
-				pair => pair.Key,
+				pair => sceneIds.TryGetValue(pair.Key, out var scene) ? scene : pair.Key,
 				pair => pair.Value with
 				{
-					Clip = pair.Value.Clip.Clone(nextClip++),
-					FollowTarget = pair.Value.FollowTarget is { } target ? ids.GetValueOrDefault(target) : null,
+					Clip = pair.Value.Clip with { Id = nextClip++ },
 					Follow = RemapFollow(pair.Value.Follow, sceneIds),
 				}),
 		}).ToImmutableList();
@@ -285,42 +286,42 @@ public sealed partial class DawSession : IDisposable
 		copies = media.Tracks;
 
 		var mods = sourceProject.Modulations
-			.Where(m => m.Target.TrackId is { } trackId && ids.ContainsKey(trackId))
-			.Select(m => m with { Id = nextMod++, Target = m.Target with { TrackId = ids[m.Target.TrackId!.Value] }, HostDeviceId = null })
+			.Where(m => ids.ContainsKey(m.TargetTrackId) && ids.ContainsKey(m.SourceTrackId))
+			.Select(m => m with { Id = nextMod++, TargetTrackId = ids[m.TargetTrackId], SourceTrackId = ids[m.SourceTrackId] })
 			.ToImmutableList();
 		// Controller mappings come only with a whole project; mapped project targets other than
 		// the mixer are dropped, and automation targets are moved to the new track ids.
 		var mappings = wholeProject
 			? sourceProject.MidiMappings
-				.Where(m => m.Target is AutomationTarget target ? ids.ContainsKey(target.TrackId!.Value)
-					: ((ProjectTarget)m.Target).Kind == ProjectTargetKind.Mixer)
-				.Select(m => m.Target is AutomationTarget target
-					? m with { Target = target with { TrackId = ids[target.TrackId!.Value] } }
-					: m)
+				.Where(m => ids.ContainsKey(m.TrackId))
+				.Select(m => m with { TrackId = ids[m.TrackId] })
 				.ToImmutableList()
 			: [];
 
 		Update(project =>
 		{
-			var placed = TrackPlacement.InsertCopiesNextTo(project, copies, insertAt);
+			// The copies go in at the given place, else before the returns; returns go at the end,
+			// where returns are kept.
+			var plain = copies.Where(t => !t.IsReturn).ToList();
+			var at = Math.Clamp(insertAt ?? project.ReturnsStart, 0, project.ReturnsStart);
+			var placed = project with
+			{
+				Tracks = project.Tracks.InsertRange(at, plain).AddRange(copies.Where(t => t.IsReturn)),
+			};
 			return placed with
 			{
 				Scenes = scenes,
 				NextTrackId = Math.Max(nextTrack, project.NextTrackId),
 				NextClipId = Math.Max(nextClip, project.NextClipId),
-				ReturnsStart = wholeProject ? project.ReturnsStart + copies.Count(t => t.Type == TrackType.Return) : project.ReturnsStart,
 				NextSceneId = Math.Max(nextScene, project.NextSceneId),
 				NextModulationId = Math.Max(nextMod, project.NextModulationId),
 				Modulations = [.. project.Modulations, .. mods],
 				MidiMappings = [.. project.MidiMappings, .. mappings],
-				// Mixer includes only when copying the whole project, not single track selection.
-				IncludesMixer = wholeProject ? project.IncludesMixer || sourceProject.IncludesMixer : project.IncludesMixer,
-				MixWindow = AlsaFen.Core.Mix.MixLayout.Offer(project.MixWindow, sourceProject.MixWindow),
 			};
 		}, label);
 		// The first root copied becomes the selection.
-		SelectTrack(ids[originals[0].Id]);
-		return originals.Select(t => ids[t.Id]).ToArray();
+		SelectTrack(ids[roots[0].Id]);
+		return roots.Select(t => ids[t.Id]).ToArray();
 	}
 
 	private static FollowActionModel? RemapFollow(FollowActionModel? follow, IReadOnlyDictionary<ulong, ulong> scenes) =>
