@@ -173,6 +173,10 @@ public static class LiveResponse
         return Db(Two(each, hz, cutoff, q)) + V(box, "drive");
     }
 
+    /// Both sections of the dual filter in series, the drive counted once.
+    public static double Ladder(DeviceBoxViewModel box, double hz)
+        => Bionic(box, hz, true) + Bionic(box, hz, false) - (V(box, "model") >= 0.5 ? 0 : V(box, "drive"));
+
     /// The saturation curve at the live parameters: drive, bias, curve and mix.
     public static double Saturate(DeviceBoxViewModel box, double x)
     {

@@ -49,7 +49,7 @@ public static partial class DevicePanels
         void Mark(int w)
         {
             selected = w;
-            display.Invalidate();
+            display.InvalidateVisual();
             for (int i = 0; i < buttons.Count; i++)
                 buttons[i].Classes.Set("selected", i == w);
         }
@@ -99,7 +99,7 @@ public static partial class DevicePanels
         void Mark(int w)
         {
             selected = w;
-            display.Invalidate();
+            display.InvalidateVisual();
             for (int i = 0; i < buttons.Count; i++)
                 buttons[i].Classes.Set("selected", i == w);
         }
@@ -152,13 +152,13 @@ public static partial class DevicePanels
         void Mark(int w)
         {
             selected = w;
-            display.Invalidate();
+            display.InvalidateVisual();
         }
 
-        // Steps back with wrap-around, so band 0 goes to the last band, EqLayout.Bands - 1.
-        previous.Click += (_, _) => b.Select(Mod(selected - 1, EqLayout.Bands));
+        // Steps back with wrap-around, so band 0 goes to the last band, MasteringEqLayout.Bands - 1.
+        previous.Click += (_, _) => b.Select(Mod(selected - 1, MasteringEqLayout.Bands));
         // Steps forward with wrap-around, so the last band goes back to 0.
-        next.Click += (_, _) => b.Select(Mod(selected + 1, EqLayout.Bands));
+        next.Click += (_, _) => b.Select(Mod(selected + 1, MasteringEqLayout.Bands));
         add.Click += (_, _) => b.AddMasteringEqBand();
 
         Mark(selected);

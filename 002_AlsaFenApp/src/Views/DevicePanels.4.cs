@@ -182,11 +182,11 @@ public static partial class DevicePanels
             HorizontalContentAlignment = HorizontalAlignment.Center, Name = "MidiFromSource" };
         Hint.SetText(source,
             "MIDI From: the MIDI track whose notes this device plays — its clips and live input, with or without an instrument there. Own Track: the notes of this track.");
-        source.Click += (_, _) => b.OpenMidiFromMenu();
+        source.Click += (_, _) => b.OpenMidiFromMenu(source);
 
         void Refresh()
         {
-            source.Content = box.SourceLabel;
+            source.Content = box.MidiFromName;
         }
 
         Refresh();

@@ -68,4 +68,14 @@ public static partial class DevicePanels
         if (global) panel.ShowGlobal(); else panel.ShowBand(band);
         return panel.host;
     }
+
+    // The four oscillator waves, as the FM operators pick theirs.
+    private static readonly Func<double, double>[] Waves = { Glyph.Sine, Glyph.Triangle, Glyph.Saw, Glyph.Square };
+
+    /// <summary>An oscillator's wave as glyph buttons, two to a row.</summary>
+    private static Control WaveSelector(PanelBuilder b, string id) => b.Segments(id, 2, 26, null, Waves, 16);
+
+    /// <summary>The sequencer's eight step cells of the chosen lane (pitch, pulses, gate, …).</summary>
+    private static void ShowSequencerLane(PanelBuilder b, ContentControl row, string[] ids, int lane) =>
+        new FieldRow { b = b, row = row, ids = ids, field = lane }.Rebuild();
 }

@@ -193,7 +193,7 @@ public static partial class DevicePanels
         // helper. filter_type is listed so the curve redraws when the filter mode changes, not
         // only when cutoff or resonance move.
         var response = b.Display(new FilterResponseDisplay(b.Device, "cutoff", "resonance",
-            hz => SynthFilterResponse(b, hz), () => SynthFilterMarker(b),
+            hz => LiveResponse.Synth(b.Device, hz), () => LiveResponse.Synth(b.Device, b.Value("cutoff", 2400)),
             new[] { "filter_type" }, null, 24, -36), 120, 52);
         var filter = b.Section("Filter", PanelBuilder.H(6,
             PanelBuilder.V(3,

@@ -25,7 +25,7 @@ namespace AlsaFen.App.Views;
 ///    OnBox/OnParam, and Detach drops those handlers when the panel leaves the
 ///    visual tree.
 /// </summary>
-public sealed class PanelBuilder
+public sealed partial class PanelBuilder
 {
     private readonly DeviceBoxViewModel _box;
     private readonly List<(ParamCell cell, ParamViewModel param)> _tracked = new();
@@ -223,6 +223,7 @@ public sealed class PanelBuilder
     {
         // A later panel adopts the device's CHOICE - never rewrites it.
         if (_box.PanelSelection is int stored && stored != current()) apply(stored);
+        _apply = apply;
         // Selected does nothing until this flag is set. The stored choice is adopted above before
         // any write-back can happen.
         _sharing = true;
@@ -247,9 +248,9 @@ public sealed class PanelBuilder
     /// setting. get/set read and write the panel's own value; the button for
     /// the current value is highlighted.
     /// </summary>
-    public Control Tabs(string[] labels, Func<int> get, Action<int> set, double width)
+    public ExcludedPicker Tabs(string[] labels, Func<int> get, Action<int> set, double width)
     {
-        StackPanel row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1 };
+        ExcludedPicker row = new ExcludedPicker { Orientation = Orientation.Horizontal, Spacing = 1 };
         List<Button> buttons = new();
         void Refresh()
         {
@@ -268,6 +269,7 @@ public sealed class PanelBuilder
             row.Children.Add(button);
         }
         Refresh();
+        row.Highlight = Refresh;
         return row;
     }
 
