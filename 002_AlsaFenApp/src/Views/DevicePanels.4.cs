@@ -224,9 +224,9 @@ public static partial class DevicePanels
         Hint.SetText(gain,
             "Sidechain gain: drag vertically (Shift — fine), click to type, Alt-click or Delete resets.");
 
-        // The gesture holds the box reference only between drag start and drag end; outside a drag
-        // it stays null, and plain edits go through Sel without joining a drag.
-        string? gesture = null;
+        // The gesture is open only between drag start and drag end, so every change of one drag
+        // is one undo step; outside a drag each edit is its own step.
+        IDisposable? gesture = null;
         // The loop index doubles as the SidechainPoint value, so the order of pointWords and
         // pointHints must follow the enum order Pre, Post, Mix.
         for (var i = 0; i < 3; i++)
@@ -237,50 +237,44 @@ public static partial class DevicePanels
             var button = new Button { Content = pointWords[i], Width = pointWidth, Classes = { "liveTab" } };
             Hint.SetText(button, pointHints[i]);
             button.Click += (_, _) =>
-                Sel(box, $"Sidechain:{box.Name}:point", null, null, p => p.SidechainPoint = point);
+            {
+                // Only a routed sidechain has a point to move.
+                if (box.Sidechain is { } sidechain) box.SetSidechain(sidechain.SourceTrackId, point, sidechain.GainDb);
+            };
             points.Add(button);
             pointRow.Children.Add(button);
         }
 
         source.Click += (_, _) =>
         {
-            var pick = TwinChoose(box.SidechainSource, box.DaisySurvives,
-                box.SidechainSourceInvalid, TrackExpression.SidechainReceiverNames,
-                "Sidechain", "Audio From");
-            // A null pick means the chooser was dismissed, and nothing changes.
-            if (pick != null)
-                Twin(box, pick,
-                    obj => ((MedExp.Proc)obj!).SetParameter("sources",
-                        GenericProc.SidechainSources(((MedExp.Proc)obj).GetParameterString("sources"),
-                            pick)),
-                    p => InputSourceParsing.SetSidechain(p, pick));
+            // The chooser: no sidechain, then every other track; a dismissed menu changes nothing.
+            var menu = new ContextMenu();
+            var none = new MenuItem { Header = "No Sidechain" };
+            none.Click += (_, _) => box.SetSidechain(0, SidechainPoint.PostFx, 0);
+            menu.Items.Add(none);
+            foreach (var (id, name) in box.SidechainSources)
+            {
+                var item = new MenuItem { Header = name };
+                var pick = id;
+                item.Click += (_, _) => box.SetSidechain(pick, box.Sidechain?.Point ?? SidechainPoint.PostFx, box.Sidechain?.GainDb ?? 0);
+                menu.Items.Add(item);
+            }
+            menu.Open(source);
         };
-        // Capturing the reference at drag start lets every change in the same drag join one
-        // gesture, committed once on release.
-        gain.DragStarted += (_, _) => gesture = box.RefId;
-        gain.DragCompleted += (_, _) => { if (gesture != null) BoxOps.Note.GestureCommit(box, gesture); };
+        gain.DragStarted += (_, _) => gesture ??= box.BeginGesture("Sidechain Gain");
+        gain.DragCompleted += (_, _) => { gesture?.Dispose(); gesture = null; };
         gain.ValueChanging += (_, e) =>
         {
-            // Adjust changes during a drag are sent straight to the running node as a parameter
-            // and counted and marked dirty, avoiding a model edit per mouse move; any other
-            // change, or no running app or node id, stores the gain in the model through Sel.
-            if (e.Kind == NumberChangingKind.Adjust
-                && AlsaFen.App.ApplicationController.Single is AlsaFen.Engine.AppCore app
-                && box.NodeId.HasValue)
-            {
-                ++BoxOps.Note.Ops; Op.SetParameter(app, "ui", box.NodeId.Value, "gain", e.Value);
-                BoxOps.Note.Dirty(box, "ui");
-            }
-            else Sel(box, $"Sidechain:{box.Name}:gain", box.RefId, gesture, p => p.SidechainGain = e.Value);
+            if (box.Sidechain is { } sidechain) box.SetSidechain(sidechain.SourceTrackId, sidechain.Point, e.Value);
         };
 
         void Refresh()
         {
-            source.Content = box.SidechainSourceText;
+            source.Content = box.SidechainSourceName;
             var buttons = points.ToArray();
             // Exactly the button matching the current point is marked used; the rest are cleared.
-            for (var i = 0; i < 3; i++) buttons[i].Classes.Set("channelUsed", box.SidechainPoint == (SidechainPoint)i);
-            gain.Value = box.SidechainGain;
+            for (var i = 0; i < 3; i++) buttons[i].Classes.Set("channelUsed", box.Sidechain?.Point == (SidechainPoint)i);
+            gain.Value = box.Sidechain?.GainDb ?? 0;
         }
 
         Refresh();
@@ -309,13 +303,11 @@ public static partial class DevicePanels
             },
         };
         Hint.SetText(fold, "Sidechain: let this device listen to another track. Click to show the settings.");
-        fold.Click += (_, _) => Sel(box, $"Sidechain:{box.Name}:enable", null, null,
-            p => p.SidechainEnabled = true);
+        fold.Click += (_, _) => box.SidechainExpanded = true;
 
         var hide = new Button { Content = Icons.Make(IconKind.ChevronLeft, 8), Width = 16, Height = 14,
             Padding = new Thickness(0), FontSize = 9, Classes = { "liveTab" }, Name = "SidechainHide" };
-        hide.Click += (_, _) => Sel(box, $"Sidechain:{box.Name}:enable", null, null,
-            p => p.SidechainEnabled = false);
+        hide.Click += (_, _) => box.SidechainExpanded = false;
 
         // Both states sit in one panel and only visibility toggles, so switching the sidechain on
         // or off doesn't rebuild the controls.
@@ -326,7 +318,7 @@ public static partial class DevicePanels
 
         void Refresh()
         {
-            var enabled = box.SidechainEnabled;
+            var enabled = box.SidechainExpanded;
             open.IsVisible = enabled;
             fold.IsVisible = !enabled;
         }

@@ -97,4 +97,16 @@ public sealed partial class PanelBuilder
         }
         Select(band);
     }
+
+    /// <summary>A large knob, dimmed as an overlay when it edits a band that is not active now.</summary>
+    public Control Large(string id, string? label, double width, bool overlay) => Overlaid(Large(id, label, width), overlay);
+
+    /// <summary>A knob, dimmed as an overlay when it edits a band that is not active now.</summary>
+    public Control Knob(string id, string? label, double width, bool overlay) => Overlaid(Knob(id, label, width), overlay);
+
+    private static Control Overlaid(Control cell, bool overlay)
+    {
+        if (overlay) cell.Opacity = 0.45;
+        return cell;
+    }
 }
