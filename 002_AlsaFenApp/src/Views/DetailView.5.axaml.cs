@@ -284,7 +284,7 @@ public partial class DetailView : UserControl
             var files = await host.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions { Title = "Load Sample", AllowMultiple = false, FileTypeFilter = new[] { new Avalonia.Platform.Storage.FilePickerFileType("WAV audio") { Patterns = new[] { "*.wav", "*.wave" } } } });
             // Cancelling returns no files; a file with no local path, such as one from a sandboxed
             // provider, is ignored.
-            if (files.Count > 0 && files[0].TryGetLocalPath() is { } path) vm.Device.LoadSample(path);
+            if (files.Count > 0 && Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(files[0]) is { } path) vm.Device.LoadSample(path);
         };
     }
 }
