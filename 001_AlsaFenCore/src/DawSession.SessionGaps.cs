@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Globalization;
 using AlsaFen.Core.AutoMix;
+using AlsaFen.Core.Mastering;
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
 using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
@@ -36,6 +37,17 @@ public sealed partial class DawSession
     /// </summary>
     private static double MixSpaceTopShare(double distance) =>
         Math.Log(Math.Clamp(distance, 0.5, 40) / 0.5) / Math.Log(80);
+
+    /// <summary>An azimuth spread away from the centre by a factor, kept inside the space; unset stays unset.</summary>
+    private static double? SpreadAzimuth(double? azimuth, double factor) =>
+        azimuth is { } value ? Math.Clamp(value * factor, -90, JumpDegrees) : null;
+
+    /// <summary>The heard mix's loudness with one track's stem moved by <paramref name="db"/>: the stems' powers summed.</summary>
+    private static double HeardMixLufs(IReadOnlyList<AutoMixStem> heard, ulong trackId, double db)
+    {
+        double power = heard.Sum(s => Math.Pow(10, (s.LevelLufs + (s.TrackId == trackId ? db : 0)) / 10));
+        return power > 0 ? 10 * Math.Log10(power) : StemFeatures.SilentLufs;
+    }
 
     /// <summary>Whether the track carries a Mix Space device.</summary>
     private bool HasMixSpace(ulong trackId) =>
@@ -281,6 +293,61 @@ public sealed partial class DawSession
         return newId;
     }
 
+    // ────────────── Session clips ──────────────
+
+    /// <summary>
+    /// Takes a session clip's effects (the source track's clip effects of <paramref name="sceneId"/>)
+    /// along to the clip's new slot: a move within the track only re-files them under
+    /// <paramref name="toSceneId"/>; otherwise they are copied onto the destination with new ids,
+    /// and the clip's automation of them follows the new ids.
+    /// </summary>
+    private static (TrackModel Destination, SessionClipModel Clip) CarryClipEffects(TrackModel source, ulong sceneId,
+        TrackModel destination, ulong toSceneId, SessionClipModel clip, ImmutableList<AutomationLane> automation, bool move)
+    {
+        var effects = source.ClipEffectsOf(sceneId);
+        if (effects.Count == 0) return (destination, clip);
+        if (move)
+            return (destination with
+            {
+                ClipEffects = destination.ClipEffects.Select(d => d.ClipScene == sceneId ? d with { ClipScene = toSceneId } : d).ToImmutableList(),
+            }, clip);
+        ulong next = destination.NextDeviceId;
+        var ids = effects.ToDictionary(d => d.Id, _ => next++);
+        var copies = effects.Select(d => d with { Id = ids[d.Id], ClipScene = toSceneId });
+        var lanes = automation.Select(l => l.Target.Kind == AutomationKind.DeviceParam && ids.TryGetValue(l.Target.Id, out ulong id)
+            ? l with { Target = l.Target with { Id = id } } : l).ToImmutableList();
+        return (destination with { ClipEffects = destination.ClipEffects.AddRange(copies), NextDeviceId = next },
+            clip with { Automation = lanes });
+    }
+
+    // ────────────── Timeline ──────────────
+
+    /// <summary>Tempo map splicing for inserted time.</summary>
+    private static class TempoSplice
+    {
+        /// <summary>The map with every point at or after <paramref name="at"/> moved later by <paramref name="length"/> beats.</summary>
+        public static TempoMapModel Move(TempoMapModel map, double tempo, double at, double length) =>
+            map.Points.Count == 0 ? map : map with
+            {
+                Points = map.Points.Select(p => p.Beat >= at - 1e-9 ? p with { Beat = p.Beat + length } : p).ToImmutableList(),
+            };
+    }
+
+    /// <summary>
+    /// The song's timeline with <paramref name="length"/> beats inserted at <paramref name="at"/>:
+    /// tempo points, chords and markers from there on move later, and a section running across
+    /// the point grows by the inserted length.
+    /// </summary>
+    private static Project InsertTimeline(Project project, double at, double length) => project with
+    {
+        TempoMap = TempoSplice.Move(project.TempoMap, project.Tempo, at, length),
+        Chords = project.Chords.Select(c => c.Start >= at - 1e-9 ? c with { Start = c.Start + length } : c).ToImmutableList(),
+        Markers = project.Markers.Select(m =>
+            m.Start >= at - 1e-9 ? m with { Start = m.Start + length }
+            : m.IsSection && m.End > at + 1e-9 ? m with { Length = m.Length + length }
+            : m).ToImmutableList(),
+    };
+
     // ────────────── Edit passes ──────────────
 
     /// <summary>
@@ -333,6 +400,28 @@ public sealed partial class DawSession
         return held.Count == 0 ? null : held.MaxBy(kv => kv.Value).Key;
     }
 
+    /// <summary>A track's place at a beat as a scene place.</summary>
+    private MixSpaceScenePlace SnapshotPlace(ulong trackId, double beat)
+    {
+        var place = MixSpacePlacementAt(trackId, beat);
+        return new MixSpaceScenePlace(place.Azimuth, place.Distance, place.Height, place.Width);
+    }
+
+    // ────────────── Deconstruct ──────────────
+
+    /// <summary>The integrated loudness of the vocals and drums stems in a stem folder; silence where a stem is missing.</summary>
+    private static (double Vocals, double Drums) StemLevels(string folder)
+    {
+        double Level(string stem)
+        {
+            string path = StemFile(folder, stem);
+            if (!File.Exists(path)) return StemFeatures.SilentLufs;
+            double lufs = MixAnalysis.FromWav(path).IntegratedLufs;
+            return double.IsFinite(lufs) ? lufs : StemFeatures.SilentLufs;
+        }
+        return (Level("Vocals"), Level("Drums"));
+    }
+
     // ────────────── Preflight ──────────────
 
     /// <summary>
@@ -342,14 +431,26 @@ public sealed partial class DawSession
     private static string FixFor(string card, ref AutoMixAnalysis? analysis) =>
         analysis?.Findings.FirstOrDefault(f => f.Id.StartsWith(card, StringComparison.Ordinal) && f.Fixes.Count > 0)?.Id ?? card;
 
-    // ────────────── Reports ──────────────
+    /// <summary>The least distance, in beats, between two warp markers of a clip.</summary>
+    private const double WarpMarkerMinBeatGap = 1.0 / 64;
 
-    /// <summary>A pan as read in a report: "C", or the side and percent ("L 30", "R 100").</summary>
-    private static string PanText(double pan)
+    /// <summary>The grid step, in beats (a 1/64 note), each clip keeps outside a crossfade.</summary>
+    private const double CrossfadeGridStep = 0.0625;
+
+    /// <summary>
+    /// How full a stretch of the song (in seconds) is: how many enabled, unmuted tracks have a
+    /// clip sounding in it — the Quick Check plays the fullest section.
+    /// </summary>
+    private int QuickRangeScore(double startSeconds, double endSeconds)
     {
-        int percent = (int)Math.Round(Math.Abs(pan) * 100);
-        return percent == 0 ? "C" : (pan < 0 ? "L " : "R ") + percent.ToString(CultureInfo.InvariantCulture);
+        var project = Project;
+        double from = project.TempoMap.BeatAtSeconds(startSeconds, project.Tempo);
+        double to = project.TempoMap.BeatAtSeconds(endSeconds, project.Tempo);
+        return project.Tracks.Count(t => !t.Mute && !t.Disabled
+            && t.Clips.Any(c => c.Enabled && c.Start < to && c.End > from));
     }
+
+    // ────────────── Reports ──────────────
 
     /// <summary>Where an output goes, by name: the master, nowhere, or the track's name.</summary>
     private static string TrackText(Project project, ulong id) => id switch
@@ -361,12 +462,6 @@ public sealed partial class DawSession
 
     /// <summary>Text with its numbers formatted the culture-invariant way.</summary>
     private static string Inv(FormattableString text) => FormattableString.Invariant(text);
-
-    /// <summary>Whether two maps hold the same keys with the same values (order aside).</summary>
-    private static bool DictEqual<TKey>(IReadOnlyDictionary<TKey, double> a, IReadOnlyDictionary<TKey, double> b)
-        where TKey : notnull =>
-        ReferenceEquals(a, b)
-        || a.Count == b.Count && a.All(kv => b.TryGetValue(kv.Key, out double value) && value.Equals(kv.Value));
 
     /// <summary>Whether a track filter leaves no track out: no filter, or one naming every track.</summary>
     private bool CoversAllTracks(IEnumerable<ulong>? filter)

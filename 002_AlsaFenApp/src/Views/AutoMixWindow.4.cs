@@ -283,18 +283,30 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         foreach (var plane in AutoMixPlanes.All.Where(p => p != move.Plane))
         {
             var item = new MenuItem { Header = $"Move to {plane}" };
-            item.Click += (_, _) => _vm.Execute("automix.setTrackPlane", new System.Text.Json.Nodes.JsonObject { ["trackId"] = move.TrackId, ["plane"] = AutoMixPlanes.Id(plane) });
+            item.Click += (_, _) => _vm.Execute("automix.setPlane", new System.Text.Json.Nodes.JsonObject { ["trackId"] = move.TrackId, ["plane"] = AutoMixPlanes.Id(plane) });
             menu.Items.Add(item);
         }
         if (byHand)
         {
             var back = new MenuItem { Header = "Back to its role's plane" };
-            back.Click += (_, _) => _vm.Execute("automix.clearTrackPlane", new System.Text.Json.Nodes.JsonObject { ["trackId"] = move.TrackId });
+            back.Click += (_, _) => _vm.Execute("automix.setPlane", new System.Text.Json.Nodes.JsonObject { ["trackId"] = move.TrackId, ["plane"] = "auto" });
             menu.Items.Add(back);
         }
         chip.ContextMenu = menu;
         // A plain click opens the same menu as a right click.
         chip.Click += (_, _) => menu.Open(chip);
         return chip;
+    }
+
+    /// <summary>The actions follow the run and the analysis: none while a run goes (Cancel instead),
+    /// Apply and Preview only for an analysis that is not stale.</summary>
+    private void ShowButtons(AutoMixAnalysis? analysis)
+    {
+        var running = _vm.Session.IsAutoMixRunning;
+        var ready = analysis is { Stale: false } && !running;
+        _analyze.IsEnabled = !running;
+        _apply.IsEnabled = _applyAll.IsEnabled = _preview.IsEnabled = ready;
+        _compare.IsEnabled = _remove.IsEnabled = analysis is not null && !running;
+        _cancel.IsVisible = running;
     }
 }

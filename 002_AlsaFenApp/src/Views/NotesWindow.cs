@@ -90,8 +90,8 @@ public sealed partial class NotesWindow : Window
     /// <summary>The resource key of the brush for a label.</summary>
     internal static string LabelBrush(AnnotationLabel label) => label switch
     {
-        AnnotationLabel.Modulation => "Nd.Brush.Modulation",
-        AnnotationLabel.Error => "Nd.Brush.Error",
+        AnnotationLabel.Idea => "Nd.Brush.Modulation",
+        AnnotationLabel.Blocker => "Nd.Brush.Error",
         _ => "Nd.Brush.Solo",
     };
 
@@ -185,7 +185,7 @@ public sealed partial class NotesWindow : Window
         var text = await TextPrompt.ShowAsync(this, "Add Note", "Note:", "");
         if (!string.IsNullOrWhiteSpace(text))
         {
-            var id = _vm.AddNote(text, AnnotationLabel.Question, beat, trackId: trackId, deviceId: deviceId);
+            var id = _vm.AddNote(text, AnnotationLabel.Todo, beat, trackId: trackId, deviceId: deviceId);
             // The id may be null when adding fails; then nothing is focused.
             if (id is { } noteId)
             {
@@ -195,12 +195,12 @@ public sealed partial class NotesWindow : Window
     }
 
     /// <summary>"Add Note Here": asks for the text and adds it as a question at the given place.</summary>
-    public static async Task AddHereAsync(Window owner, MainViewModel vm, double? beat, ulong? trackId, ulong? deviceId)
+    public static async Task AddHereAsync(Window owner, MainViewModel vm, double? beat, ulong? trackId, ulong? deviceId = null)
     {
         var text = await TextPrompt.ShowAsync(owner, "Add Note", "Note:", "");
         if (!string.IsNullOrWhiteSpace(text))
         {
-            vm.AddNote(text, AnnotationLabel.Question, beat, trackId: trackId, deviceId: deviceId);
+            vm.AddNote(text, AnnotationLabel.Todo, beat, trackId: trackId, deviceId: deviceId);
         }
     }
 
