@@ -40,6 +40,7 @@ public enum IconKind
     Heart,
     HeartOutline,
     Star,
+    StarFilled,
     PlayOutline,
     Speaker,
     Headphones,
