@@ -423,6 +423,8 @@ public sealed class DeviceViewModel : ObservableObject
         else
             _owner.Execute("device.remove", new JsonObject
             { ["trackId"] = box.TrackId, ["deviceId"] = box.DeviceId });
+        // Listeners (the plug-in editor windows) drop what belonged to the removed device.
+        _owner.Timeline.NotifyDevicesDeleted();
     }
 
     public void ToggleBypass(DeviceBoxViewModel box)
