@@ -20,15 +20,15 @@ public sealed partial class DawSession : IDisposable
         var full = Path.GetFullPath(path);
         if (!File.Exists(full))
             throw new ArgumentException($"File not found: {path}");
-        KitLoop? auto = null;
+        Music.LoopTempoGuess? auto = null;
         var rack = Project.FindTrack(trackId)?.Instrument;
-        // Tempo is not guessed for "strata" instruments, which keep their current Loop.
+        // Tempo is not guessed for "strata" instruments, which keep their current sample tempo.
         if (rack?.Type != "strata")
         {
             try
             {
-                // A guessed loop replaces the track's Loop; when no guess is made, the existing
-                // Loop stays.
+                // A loop's guessed tempo becomes the sample's tempo; when the file is no loop, the
+                // existing sample tempo stays.
                 auto = GuessLoopTempo(full, 0, 1);
             }
             catch (EngineException)
@@ -36,10 +36,12 @@ public sealed partial class DawSession : IDisposable
                 // Not a loadable sample; the Sampler load reports the real error.
             }
         }
-        UpdateTrack(trackId, t => t with
+        UpdateTrack(trackId, t =>
         {
-            Instrument = (t.Instrument ?? new InstrumentModel("sampler", ImmutableDictionary<string, double>.Empty)) with { SamplePath = full },
-            Loop = auto ?? t.Loop,
+            var instrument = (t.Instrument ?? new InstrumentModel("sampler", ImmutableDictionary<string, double>.Empty)) with { SamplePath = full };
+            if (auto is { IsLoop: true } loop)
+                instrument = instrument with { Params = instrument.Params.SetItem("sample_bpm", loop.Bpm) };
+            return t with { Instrument = instrument };
         }, "Load Sample");
     }
 
@@ -171,12 +173,10 @@ public sealed partial class DawSession : IDisposable
             var device = RequireDevice(trackId, deviceId.Value);
             if (device.Source is not { Type: "drumrack" } source)
                 throw new ArgumentException("Choose a branch Drum Rack.");
-            // A sidechained device's params live on its source, so the source's id is the member
-            // that gets mapped.
-            UpdateDevices(trackId, devices => devices.MapMember(
-                device.UsesSidechain ? source.Id : deviceId.Value,
-                d => d with { Params = PadSynthParams(d.Params, pad, model, presetId) },
-                "Child synth pad"), $"Set Pad {pad + 1} Synth");
+            // The branch Drum Rack's pads are the device's own params.
+            UpdateDevices(trackId, devices => MapList(devices,
+                d => d.Id == deviceId.Value ? d with { Params = PadSynthParams(d.Params, pad, model, presetId) } : d),
+                $"Set Pad {pad + 1} Synth");
             return;
         }
         if (RequireMidiTrack(trackId).Racks.Any(static r => r.IsParallel))
@@ -212,11 +212,7 @@ public sealed partial class DawSession : IDisposable
             {
                 Instrument = t.Instrument! with
                 {
-                    // The preset marker is removed because the sound no longer matches the preset
-                    // once the model changes.
-                    Params = t.Instrument!.Params
-                        .SetItem(prefix + DrumSynthLayout.ModelParam, number)
-                        .Remove(prefix + DrumSynthLayout.PresetParam),
+                    Params = t.Instrument!.Params.SetItem(prefix + "model", number),
                 },
             }, "Set Drum Model");
             return;
@@ -224,15 +220,9 @@ public sealed partial class DawSession : IDisposable
         var device = RequireDevice(trackId, deviceId);
         if (device.Type != (pad is null ? "drumsynth" : "drumrack"))
             throw new ArgumentException("Choose a Drum Synth or a Drum Rack pad.");
-        UpdateDevices(trackId, devices => devices.MapMember(
-            device.UsesSidechain ? device.Source!.Id : deviceId,
-            d => d with
-            {
-                Params = d.Params
-                    .SetItem(prefix + DrumSynthLayout.ModelParam, number)
-                    .Remove(prefix + DrumSynthLayout.PresetParam),
-            },
-            "Child drum model"), "Set Drum Model");
+        UpdateDevices(trackId, devices => MapList(devices,
+            d => d.Id == deviceId ? d with { Params = d.Params.SetItem(prefix + "model", number) } : d),
+            "Set Drum Model");
     }
 
     // ----- device order -------------------------------------------------------
