@@ -422,73 +422,19 @@ public static partial class DevicePanels
         var load = new Button { Classes = { "liveTab" }, Width = 26, Name = "ImpulseLoadButton",
             Content = Icons.Make(IconKind.Folder, 10) };
         Hint.SetText(load, "Load an impulse response file. You can also drop an audio file on the display.");
-        // The chooser shows the stored display name, not the carried file path.
-        void Show() => chooser.Content = Glyph.Slot(box.String(prefix + "ir_file"));
-        void Load(string? file)
-        {
-            // Nothing is imported without both a file and the device's path, because the import is
-            // placed relative to the device.
-            if (file is null || box.DevicePath is not { } device) return;
-            // The imported file and its display name are stored under separate parameters. The
-            // name drives the chooser label and the menu check mark.
-            box.SetFile(prefix + NoisePresetFactory.IRFileParameter, NoisePresetFactory.ImportIR(device, file));
-            box.SetString(prefix + "ir_file", System.IO.Path.GetFileName(file));
-        }
+        // The chooser's menu and file loading are the impulse chooser's: factory impulses by
+        // group with the current one checked, then loading a file.
+        var impulses = new ImpulseChooser { box = box, chooser = chooser };
+        // The chooser shows the impulse's name, not the carried file path.
+        void Show() => chooser.Content = impulses.CurrentName();
         Show();
-        // Built-in or loaded alike, every IR is one carried file the display reads.
-        EventHandler changed = (_, _) => display.Path = box.RetrieveFile(prefix + NoisePresetFactory.IRFileParameter);
-        // The handler is subscribed only while the chooser is on screen, and removed when it
-        // detaches. Show re-reads the name on every attach, in case it changed while the chooser
-        // was detached.
-        chooser.AttachedToVisualTree += (_, _) => { box.Changed += changed; Show(); };
-        chooser.DetachedFromVisualTree += (_, _) => box.Changed -= changed;
-        load.Click += async (_, _) =>
-        {
-            var file = await VstIO.PickAudioFilesAsync();
-            // Only the first picked file is used. Cancelling the picker gives an empty list and
-            // loads nothing.
-            if (file.Count > 0) Load(file[0]);
-        };
-        chooser.Click += (_, _) =>
-        {
-            // The menu is rebuilt on every click, so the check mark reflects the IR currently
-            // selected.
-            var menu = new ContextMenu { PlacementTarget = chooser };
-            void Select(string name)
-            {
-                // Built-ins go through SelectIR with the prefix rather than through Load, so
-                // ir_file is not rewritten here.
-                box.SetFile(prefix + NoisePresetFactory.IRFileParameter,
-                    NoisePresetFactory.SelectIR(box.DevicePath, prefix, name));
-                Show();
-            }
-            // The built-ins: every style per role, grouped by role.
-            foreach (var (role, ids) in NoisePresetFactory.CatalogRoles)
-            {
-                var header = new MenuItem { Header = role, IsEnabled = false };
-                // Each id is stored in Tag and compared against the stored name to place the check
-                // mark.
-                foreach (var id in ids) header.Items.Add(new MenuItem { Header = Glyph.Slot(id, id == box.String(prefix + "ir_file") ? $"{Glyph.Check} " : ""), Tag = id });
-                // foreach gives a fresh item per iteration, so each handler selects its own id.
-                foreach (var item in header.Items.Cast<MenuItem>()) item.Click += (_, _) => { Select((string)item.Tag!); menu.Close(); };
-                menu.Items.Add(header);
-            }
-            // The user's impulse collections.
-            foreach (var (label, files) in MainWindow.Instance!.ImpulseCollections)
-            {
-                var header = new MenuItem { Header = label, IsEnabled = false };
-                foreach (var (name, path) in files)
-                {
-                    var item = new MenuItem { Header = Glyph.Slot(name), StaysOpenOnClick = true };
-                    // Collection entries are files, so they go through Load and are imported
-                    // exactly like a picked file.
-                    item.Click += (_, _) => { Load(path); menu.Close(); };
-                    header.Items.Add(item);
-                }
-                menu.Items.Add(header);
-            }
-            menu.Open(chooser);
-        };
+        // The display and the label follow every session change while the chooser is on screen,
+        // and the handler is removed when it detaches.
+        EventHandler changed = (_, _) => { display.Refresh(); Show(); };
+        chooser.AttachedToVisualTree += (_, _) => { box.Owner.Session.Changed += changed; Show(); };
+        chooser.DetachedFromVisualTree += (_, _) => box.Owner.Session.Changed -= changed;
+        load.Click += async (_, _) => await impulses.LoadFileAsync();
+        chooser.Click += impulses.OpenMenu;
         return b.Section("Impulse Response", PanelBuilder.V(4,
             b.Display(display, width, height),
             PanelBuilder.H(3, chooser, load, b.Toggle(prefix + "reverse", "Reverse", 56))), true);

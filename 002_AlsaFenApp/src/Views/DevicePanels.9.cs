@@ -84,89 +84,17 @@ public static partial class DevicePanels
             }
         };
 
-        // This holds the measurement the graph currently shows. Refresh and a finished measurement
-        // both set it, and the Measure click reads it to report how many traces the earlier result
-        // averaged.
-        RoomMeasurement? shown = null;
-        void Refresh()
-        {
-            if (box.Analysis is RoomMeasurement stored)
-            {
-                shown = stored;
-                graph.SetRoomCorrection(stored, box.Param("range_db")?.Value ?? 15);
-                var speakers = box.Param("speakers")?.Value ?? Core.Model.RoomCorrection.MaskBoth;
-                // A side value below 0.5 reads as Left, anything else as Right. When the parameter
-                // is missing, SideRight is used as the default.
-                var side = (box.Param("side")?.Value ?? Core.Model.RoomCorrection.SideRight) < 0.5 ? "Left" : "Right";
-                // The limit parameter, when present, takes precedence over the limit stored with
-                // the measurement.
-                summary.Text = $"{Core.Model.RoomCorrection.SpeakersName((int)Math.Round(speakers))}  ·  {FormatDb(box.Param("limit_db")?.Value ?? stored.LimitDb)} limit  ·  {side} side";
-            }
-            else
-            {
-                shown = null;
-                graph.SetRoomCorrection(null, box.Param("range_db")?.Value ?? 15);
-                summary.Text = "No measurement yet";
-            }
-        }
-        Refresh();
-        EventHandler changed = (_, _) => Refresh();
+        // The graph, summary and Measure button are driven by the panel's own state: it reads the
+        // stored correction from the session, refreshes on every session change while the graph
+        // is on screen, and runs the measurement command.
+        var panel = new RoomCorrectionPanel { box = box, graph = graph, summary = summary, measure = measure, status = status };
+        panel.changed = panel.OnChanged;
+        panel.Refresh();
         // The handler is attached while the graph is in the visual tree and detached when it
         // leaves, so the session never keeps a closed panel alive or refreshes its controls.
-        graph.AttachedToVisualTree += (_, _) => box.Owner.Session.Changed += changed;
-        graph.DetachedFromVisualTree += (_, _) => box.Owner.Session.Changed -= changed;
-
-        measure.Click += async (_, _) =>
-        {
-            // The button stays disabled for the whole run so that overlapping measurements cannot
-            // start. The finally block re-enables it even when the run throws.
-            measure.IsEnabled = false;
-            try
-            {
-                var stimulus = box.Param("sweep_level");
-                // The sweep length is clamped to the level parameter's own Info range. Without
-                // that parameter the minimum sweep length is used.
-                var seconds = stimulus != null ? Core.Model.RoomCorrection.ClampSeconds(stimulus.Info, box.Param("sweep_length")?.Value ?? stimulus.Info.Min) : Core.Model.RoomCorrection.MinSweepSeconds;
-                // The speaker mask is rounded and clamped before it becomes walls. Only the first
-                // wall is used for the trace count and the summary.
-                var walls = Core.Model.RoomCorrection.SpeakerWalls(Core.Model.RoomCorrection.ClampMask((int)Math.Round(box.Param("speakers")?.Value ?? Core.Model.RoomCorrection.MaskBoth)));
-                var first = RoomCorrectionResponse.ForWall(shown, walls[0]);
-                // The trace count is taken from the measurement shown before this run starts, and
-                // it is captured in the text Describe adds to the new result.
-                var traces = first == null ? "" : $"  {first.Traces} trace{(first.Traces == 1 ? "" : "s")} averaged.";
-                string Describe(RoomMeasurement? measurement)
-                {
-                    var response = RoomCorrectionResponse.ForWall(measurement, walls[0]);
-                    return response == null
-                        ? "Measurement failed." : $"{walls.Length} speaker{(walls.Length == 1 ? "" : "s")} measured.{traces}  {Core.Model.RoomCorrection.Summarise(response)}";
-                }
-                var result = await MeasurementRunner.Run(box, Core.Model.RoomCorrection.Procedure, Core.Model.RoomCorrection.Specification, Core.Model.RoomCorrection.ClampMask, false,
-                    () => $"Measuring… ({seconds:0.#} s sweep through {(walls.Length == 1 ? Core.Model.RoomCorrection.WallName(walls[0]) : "both speakers")}).",
-                    Describe, box.Analysis);
-                status.Text = result.Text;
-                // A stale result does not update the graph. The dialog offers either to measure
-                // again with the current settings or to reset.
-                if (result.OutOfDate is { } stale)
-                {
-                    if (TopLevel.GetTopLevel(measure) is Window host)
-                    {
-                        StalenessDialog.Ask(
-                            host, "Measure", $"the {string.Join(" and ", stale.Stale)}", $"measure it again with the {string.Join(" and ", stale.Current)}",
-                            onAdapt: () => { status.Text = $"Measuring again with the {string.Join(" and ", stale.Current)}…"; _ = MeasurementRunner.Run(box, Core.Model.RoomCorrection.Procedure, Core.Model.RoomCorrection.Specification, Core.Model.RoomCorrection.ClampMask, true, () => $"Measuring… ({seconds:0.#} s sweep).", Describe, box.Analysis); },
-                            onReset: () => { status.Text = "Settings reset. Measure again."; });
-                    }
-                }
-                else if (result.Measurement is { } value)
-                {
-                    shown = value;
-                    graph.SetRoomCorrection(value, box.Param("range_db")?.Value ?? 15);
-                }
-            }
-            finally
-            {
-                measure.IsEnabled = true;
-            }
-        };
+        graph.AttachedToVisualTree += panel.Attach;
+        graph.DetachedFromVisualTree += panel.Detach;
+        measure.Click += panel.Measure;
         return PanelBuilder.H(3,
             b.Section("Measure", PanelBuilder.V(3,
                 b.Choose("mic_input", "Mic", 96),
@@ -250,7 +178,7 @@ public static partial class DevicePanels
         Core.Model.DrumKind.Hat => IconKind.DrumHat,
         Core.Model.DrumKind.Clap => IconKind.DrumClap,
         Core.Model.DrumKind.Tom => IconKind.DrumTom,
-        Core.Model.DrumKind.Percussion => IconKind.DrumPerc,
+        Core.Model.DrumKind.Perc => IconKind.DrumPerc,
         Core.Model.DrumKind.Cymbal => IconKind.DrumCymbal,
         _ => IconKind.DrumBell,
     };
@@ -295,7 +223,7 @@ public static partial class DevicePanels
                 // first model.
                 if (model.Kind != kind)
                 {
-                    Core.Model.DrumSynthLayout.Reset(box, prefix, System.Linq.Enumerable.First(Core.Model.DrumSynthLayout.Of(kind)), pad);
+                    box.SetDrumModel(Core.Model.DrumSynthLayout.First(kind).Name, pad);
                 }
             }));
         }
@@ -315,7 +243,7 @@ public static partial class DevicePanels
             // already shown would reset its values for nothing, so both cases are skipped.
             if (combo.SelectedIndex >= 0 && combo.SelectedIndex != models.IndexOf(model))
             {
-                Core.Model.DrumSynthLayout.Reset(box, prefix, models[combo.SelectedIndex], pad);
+                box.SetDrumModel(models[combo.SelectedIndex].Name, pad);
             }
         };
 
@@ -345,7 +273,7 @@ public static partial class DevicePanels
         var shown = -1;
         void Build()
         {
-            var index = (int)System.Math.Clamp(System.Math.Round(b.Value("model")), 0, Core.Model.DrumSynthLayout.Count - 1);
+            var index = (int)System.Math.Clamp(System.Math.Round(b.Value("model")), 0, Core.Model.DrumSynthLayout.Models.Count - 1);
             // Only a change of the clamped model index rebuilds the panel, so an update that
             // rounds to the index already shown leaves the existing controls and their state
             // alone. The index is clamped to 0..Count-1, so an out-of-range value still shows the
@@ -381,7 +309,7 @@ public static partial class DevicePanels
                 // Pad parameters carry a two-digit prefix: pad 3 reads "Pad03_model",
                 // "Pad03_decay" and so on. GroupOffset is subtracted from the raw model value
                 // before the layout lookup, while the standalone device passes 0.
-                content.Content = PanelBuilder.H(4, DrumSynthControls(b, box, $"Pad{pad:00}_", Core.Model.DrumSynthLayout.GroupOffset, pad));
+                content.Content = PanelBuilder.H(4, DrumSynthControls(b, box, Core.Model.DrumSynthLayout.PadPrefix(pad), Core.Model.DrumSynthLayout.PadModelOffset, pad));
             }
         }
         Build();
