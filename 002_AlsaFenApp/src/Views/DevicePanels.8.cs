@@ -20,11 +20,13 @@ public static partial class DevicePanels
 	{
 		var voice = 0;
 		var host = new ContentControl();
-		// Every refresh builds all four voice pages anew and shows the one at index voice.
-		void Refresh() => host.Content = BankedPanel.Build(b, new[]
+		// Every refresh builds the page of the voice at index voice.
+		var voices = new HarmonizerVoices { b = b, host = host };
+		void Refresh()
 		{
-			new HarmonyVoice(b, 1), new HarmonyVoice(b, 2), new HarmonyVoice(b, 3), new HarmonyVoice(b, 4),
-		}, ["voice1", "voice2", "voice3", "voice4"], voice);
+			voices.voice = voice;
+			voices.ShowVoice();
+		}
 		void Select(int value)
 		{
 			voice = value;
@@ -34,12 +36,13 @@ public static partial class DevicePanels
 		// The display and the tabs share the same voice index and Select. Choosing a voice in
 		// either one rebuilds the page, and both read the current value through the getter.
 		var display = new HarmonizerDisplay(box, () => voice, Select);
+		voices.display = display;
 		var tabs = b.Tabs(["1", "2", "3", "4"],
 			() => voice, Select, 44);
 		// The first build fills the host before the panel is returned.
 		Refresh();
 		return PanelBuilder.H(3,
-			b.Section(null, PanelBuilder.V(3, b.Display(display, 150, 96), b.Segments("harmony", 3, 50, ["Fixed", "Scale", "MIDI"]), MidiFrom(b, box)), true),
+			b.Section(null, PanelBuilder.V(3, b.Display(display, 150, 96), b.Segments("harmony", 3, 50, ["Fixed", "Scale", "MIDI"]), MidiFrom(b, box, 150)), true),
 			b.Section(null, PanelBuilder.V(3, tabs, host), false),
 			b.Section(null, PanelBuilder.V(3, PanelBuilder.H(2, b.Choose("root", "Key", 50), b.Choose("scale", "Scale", 86)), b.Segments("mode", 2, 69, ["Fast", "HQ"]), b.Toggle("preserve", "Keep Formants", 138)), false),
 			b.Section(null, PanelBuilder.V(3, b.Knob("width", "Width", 52), b.Knob("mix", "Dry/Wet", 52)), false));
@@ -56,72 +59,19 @@ public static partial class DevicePanels
 		Hint.SetText(editButton, "Open the patch editor: add modules and connect them with cables.");
 		editButton.Click += (_, _) => ModularEditor.Open(box, editButton);
 		var summary = new TextBlock { FontSize = 9, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Width = 96 };
-		void Summarise()
-		{
-			// Any failure while reading or parsing the patch leaves the summary blank rather than
-			// breaking panel construction.
-			try
-			{
-				var f = ModularPatch.BlankFile(box);
-				var text = f.Patch ?? "";
-				// Splitting on the keyword and subtracting one gives the number of occurrences.
-				// For example, "module a\nmodule b" splits into 3 pieces, which is 2 modules.
-				var modules = text.Split(new[] { "module " }, StringSplitOptions.None).Length - 1;
-				var parts = text.Split(new[] { "connect " }, StringSplitOptions.None);
-				var cables = parts.Length - 1;
-				var audio = 0;
-				var midi = 0;
-				for (var i = 1; i < parts.Length; i++)
-				{
-					// Only the text after "connect " up to the end of its line counts. Anything
-					// after '#' is dropped, so a ".midi" that appears only in a trailing comment
-					// does not mark the cable as MIDI.
-					var seg = parts[i];
-					var stop = seg.IndexOf('\n');
-					if (stop >= 0)
-					{
-						seg = seg[..stop];
-					}
-
-					seg = seg.Split('#')[0];
-					// Any cable whose endpoint text mentions ".midi" is counted as MIDI.
-					// Everything else is counted as audio, so audio + midi always equals cables.
-					if (seg.Contains(".midi"))
-					{
-						midi++;
-					}
-					else
-					{
-						audio++;
-					}
-				}
-
-				// With no modules the hint is shown instead of the counts, even if stray "connect
-				// " lines are present.
-				summary.Text = modules == 0
-					? "Empty patch — click Edit to add modules"
-					: $"{modules} modules · {cables} cables\n{audio} audio · {midi} MIDI";
-			}
-			catch
-			{
-				summary.Text = "";
-			}
-		}
-
+		// The summary (module and cable counts) is the modular host's: read from the session's
+		// patch, refreshed on every session change while the panel is shown.
+		var modular = new ModularHost { box = box, summary = summary };
+		modular.changed = modular.OnChanged;
 		// This runs once up front so the summary is filled before the first patch change arrives.
-		Summarise();
-		// Follow patch edits only while the panel is shown.
-		EventHandler changed = (_, _) => Summarise();
+		modular.RefreshSummary();
 		// The subscription is tied to the button's presence in the visual tree, so a panel that is
 		// built but never shown, or has been removed, does not keep refreshing. Each attach is
 		// matched by the removal on detach.
-		editButton.AttachedToVisualTree += (_, _) =>
+		editButton.AttachedToVisualTree += modular.Attach;
+		editButton.DetachedFromVisualTree += (sender, e) =>
 		{
-			box.ModularPatchChanged += changed;
-		};
-		editButton.DetachedFromVisualTree += (_, _) =>
-		{
-			box.ModularPatchChanged -= changed;
+			modular.Detach(sender, e);
 			// Removing the panel also closes its patch editor, so no editor stays open without its
 			// panel.
 			ModularEditor.Close(box);
@@ -164,7 +114,7 @@ public static partial class DevicePanels
 	/// is remembered per device.</summary>
 	private static Control? ModularParameters(PanelBuilder b, DeviceBoxViewModel box)
 	{
-		var exposed = box.Parameters.Where(p => p.IsExposed).ToList();
+		var exposed = box.Parameters.Where(p => Core.Modular.ModularExposed.SlotOf(p.Info.Id) != null).ToList();
 		if (exposed.Count == 0) return null;
 		var key = (box.TrackId, box.DeviceId);
 		var pages = (exposed.Count + 7) / 8;
@@ -181,8 +131,8 @@ public static partial class DevicePanels
 		void Build()
 		{
 			title.Text = $"Bank {bank + 1} of {pages}";
-			var start = bank * ModularPatch.PageKnobs;
-			var knobs = exposed.Skip(start).Take(ModularPatch.PageKnobs).ToList();
+			var start = bank * 8;
+			var knobs = exposed.Skip(start).Take(8).ToList();
 			var controls = new List<Control>();
 			// Rows are rounded up: 3 knobs give 1 row, and 5 give 2.
 			var rows = (knobs.Count + 3) / 4;
@@ -196,8 +146,8 @@ public static partial class DevicePanels
 					// shows it.
 					var index = row * 4 + column;
 					cells.Add(index < knobs.Count
-							? b.Knob(ModularPatch.KnobPrefix + (start + index), knobs[index].DisplayName)
-							: new Border { Width = Panels.Knob });
+							? b.Knob(knobs[index].Info.Id, knobs[index].Name[(knobs[index].Name.LastIndexOf('·') + 1)..].Trim(), 46)
+							: new Border { Width = 46 });
 				}
 
 				controls.Add(PanelBuilder.H(2, cells.ToArray()));
@@ -277,16 +227,15 @@ public static partial class DevicePanels
 		// The selection starts on the fourth band. With the default count of 3 the first refresh
 		// moves it to 0.
 		var band = 3;
+		var bands = new ExciterBands { b = b, host = host };
 		void Refresh()
 		{
 			// "bands" is read as a rounded count that defaults to 3. If the selected band is
 			// beyond that count, the selection falls back to the first band.
 			var count = (int)Math.Round(b.Value("bands", 3));
 			if (band >= count) band = 0;
-			host.Content = BankedPanel.Build(b, new[]
-			{
-				new ExciterBand(b, 0), new ExciterBand(b, 1), new ExciterBand(b, 2), new ExciterBand(b, 3),
-			}, ["band1", "band2", "band3", "band4"], band);
+			bands.band = band;
+			bands.ShowBand();
 		}
 
 		Refresh();
@@ -415,14 +364,10 @@ public static partial class DevicePanels
 		var fx = 0;
 		var layerHost = new ContentControl();
 		var fxHost = new ContentControl();
-		void RefreshLayer() => layerHost.Content = BankedPanel.Build(b, new[]
-		{
-			new RiserLayer(b, 0), new RiserLayer(b, 1), new RiserLayer(b, 2), new RiserLayer(b, 3),
-		}, ["noise", "tone", "slide", "transient"], layer);
-		void RefreshFx() => fxHost.Content = BankedPanel.Build(b, new[]
-		{
-			new RiserFx(b, 0), new RiserFx(b, 1),
-		}, ["motion", "space"], fx);
+		// The layer and effect pages are the generator's: noise, tone, roll and hit; motion and space.
+		var pages = new GeneratorPages { b = b, layerHost = layerHost, fxHost = fxHost };
+		void RefreshLayer() => pages.SelectLayer(layer);
+		void RefreshFx() => pages.SelectFx(fx);
 		// Both hosts are filled before the panel is returned, so each starts on its first tab.
 		RefreshLayer();
 		RefreshFx();
