@@ -78,7 +78,7 @@ public static partial class DevicePanels
     {
         // The third part of the sidechain set is not placed on this panel; only the track chooser
         // and its row are used.
-        var (fromTrack, fromRow, _) = SidechainParts(b, box, width: 94, rowWidth: 40);
+        var (fromTrack, fromRow, _) = SidechainParts(b, box, width: 94, pointWidth: 40);
         return PanelBuilder.H(3,
             b.Section(null, PanelBuilder.V(3,
                 b.Display(new PsyBassDisplay(box), 200, 96),
@@ -171,7 +171,7 @@ public static partial class DevicePanels
 
         // Each band switch builds a fresh band section and replaces the host's content; no earlier
         // section is kept.
-        void ShowBand() => host.Content = BandSection(b, stage);
+        void ShowBand() => new FurnaceStagePanel { b = b, host = host, display = display }.SelectStage(stage);
     }
 
     /// Hybrid reverb: the impulse section, the convolution and algorithm settings,

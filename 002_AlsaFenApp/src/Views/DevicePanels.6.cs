@@ -29,12 +29,12 @@ public static partial class DevicePanels
         {
             selected = v;
             // Multi-band view is on when global is set or when the mode parameter already reads 1.
-            bool multi = global || (box.Get("mode") is KnobParamViewModel mode && mode.Value == 1);
+            bool multi = global || (box.Param("mode") is { } mode && mode.Value == 1);
             host.Content = multi ? display : null;
             // The mode is written back only when it differs from the view, so a refresh that
             // changes nothing sends no command.
-            if (box.Get("mode") is KnobParamViewModel m && m.Value != (multi ? 1 : 0)) m.Command(multi ? 1 : 0);
-            curve.Refresh();
+            if (box.Param("mode") is { } m && m.Value != (multi ? 1 : 0)) m.SetValue(multi ? 1 : 0);
+            curve.InvalidateVisual();
         }
         // This runs once after both displays exist, so the host shows the right content before the
         // panel first appears.
@@ -48,13 +48,8 @@ public static partial class DevicePanels
         var learn = new Button { Content = "Learn", Height = 18, Padding = new Avalonia.Thickness(6, 0), Classes = { "liveTab" }, Name = "LinearMultibandLearn" };   // tab geometry, not a full button
         ToolTip.SetTip(learn, "Learn thresholds");
         Hint.SetText(learn, "Learn: set every band's Threshold 6 dB under its measured peak. Play the loudest part first.");
-        learn.Click += (_, _) =>
-        {
-            // Playhead and transfer position both take the owner's current timeline position, read
-            // at click time rather than when the panel is built.
-            long track = box.Owner.Origin.TimelinePosition;
-            box.Owner.Execute("*.learn", new Queries.LearnRequest { TrackId = box.TrackId, View = "attached", DeviceId = box.DeviceId, Playhead = track, TransferPosition = track });
-        };
+        // Learn applies to the whole device, as the multiband panel sends it.
+        learn.Click += new LinearMultibandPanel { b = b, box = box }.LearnClicked;
         return PanelBuilder.H(3,
             b.Section(null, PanelBuilder.V(3, b.Display(display, 236, 112), PanelBuilder.H(4, b.Segments("bands", 4, 18, new[] { "2", "3", "4", "5" }), learn)), pad: true),
             host,
@@ -74,13 +69,15 @@ public static partial class DevicePanels
         // The cast assumes Tabs returns a StackPanel; any other container throws
         // InvalidCastException here.
         var laneTabs = (Avalonia.Controls.StackPanel)b.Tabs(new[] { "Vol", "Filt", "Pan", "Wid", "Time" }, () => lane,
-            v => { lane = v; editor.Refresh(); UpdateLaneControls(); }, width: 31);
+            v => { lane = v; editor.InvalidateVisual(); UpdateLaneControls(); }, width: 31);
         var shapes = new Button { Classes = { "liveChooser" }, Width = 64, HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Left, Name = "ShaperShapes" };
-        Icons.SetText(shapes, IconKind.ChevronDown, "Shapes", labelRight: true);
+        Icons.SetText(shapes, IconKind.ChevronDown, "Shapes");
         Hint.SetText(shapes, "Shape library: load a factory shape into this lane (Kick Duck, Pump, gates…) or, in Steps, a trance-gate pattern.");
         // Regions are numbered one above the lane index, so lane 0 (Vol) is region 1. The scope is
         // built lazily, on each call, from the lane current at click time.
-        shapes.Click += (_, _) => new ShaperDialog(shapes, box, lane, () => ScopeContext.FromDevice(box, region: lane + 1)).Show(TopLevel.GetTopLevel(shapes));
+        // The shape library is the volume shaper panel's menu, for the lane current at click time.
+        var library = new VolumeModulationPanel { b = b, box = box, shapes = shapes, editor = editor, laneControls = laneControls, laneTabs = laneTabs };
+        shapes.Click += (sender, e) => { library.lane = lane; library.OnShapesClick(sender, e); };
         Hint.SetText(editor, "Drag points; click empty space to add, double-click to remove, Cmd/Ctrl+click to type its numbers; drag a segment's square to bend it; Shift snaps. Steps: drag levels, Shift-drag gate length.");
         // The controls are rebuilt on each call. Steps mode gets the shared step parameters, and
         // Curve mode gets the curve{lane}_curve and curve{lane}_amount parameters of the current

@@ -71,13 +71,13 @@ public static partial class DevicePanels
         {
             // Greys out the operators the diagram reports as excluded for the current algorithm,
             // so the tab set tracks algorithm changes.
-            tabs!.Refresh(diagram!.Excluded());
+            tabs!.Refresh(FmAlgorithm.Of(box).Excluded());
             // Clears the page first, so controls bound to the previous operator's ids never stay
             // on screen beside the new operator.
             pageHost.Content = null;
             // A pinned operator (the algorithm keeps it as a carrier) offers no modulator
             // controls — editing a parameter the engine ignores would be actively misleading.
-            operatorHost.Content = box.Algo().Context(op).Pinned
+            operatorHost.Content = FmAlgorithm.Of(box).Context(op).Pinned
                 ? b.Note(Glyph.Triangle, "Pinned as a carrier by the algorithm — it's always an output, so it's left unmodulated and has no modulator controls.")
                 : PanelBuilder.V(3,
                     PanelBuilder.H(1, b.Small($"o{op}_level", "Level", 40), b.Small($"o{op}_attack", "Atk", 40), b.Small($"o{op}_release", "Rel", 40), b.Small($"o{op}_decay", "Dec", 40)),
@@ -92,8 +92,8 @@ public static partial class DevicePanels
         {
             // "&&" binds tighter than "||". An operator has no page if it is a carrier, or if it
             // is pinned and its mode is "Carrier".
-            if (box.Algo().Context(op).IsCarrier ||
-                box.Algo().Context(op).Pinned && box.Text($"o{op}_mode") == "Carrier")
+            if (FmAlgorithm.Of(box).Context(op).IsCarrier ||
+                FmAlgorithm.Of(box).Context(op).Pinned && box.Text($"o{op}_mode") == "Carrier")
             {
                 pageHost.Content = new Border();   // a carrier has no page — show nothing
                 return;
@@ -214,7 +214,7 @@ public static partial class DevicePanels
             // example, picking "To C" with scene 1 gives [2].
             var targets = choice == names[0] ? rest : rest.Where((_, i) => names[i + 1] == choice).ToList();
             // CopyScene is only called with at least one target corner.
-            if (targets.Count > 0) box.CopyScene(scene, targets);
+            if (targets.Count > 0) CopyScene(box, scene, targets);
         };
         // A loadable sample source for the cloud (Cloud Source → Sample); C3 plays
         // it at its own pitch.
@@ -229,11 +229,9 @@ public static partial class DevicePanels
         {
             // Only one sample is used. A file that InternalizeSource cannot bring in (null) is
             // skipped, and the first one that succeeds is loaded.
-            foreach (var file in await VstIO.PickAudioFilesAsync())
+            foreach (var path in await PickAudioFilesAsync(load))
             {
-                var path = MainWindow.InternalizeSource(file, "Samples");
-                if (path is null) continue;
-                box.EditSample(path);
+                box.LoadSample(path);
                 break;
             }
         };
@@ -307,11 +305,9 @@ public static partial class DevicePanels
         {
             // This mirrors the Load Sample button: paths that fail to internalize are skipped, and
             // only the first one that succeeds loads. Handled is set only if a sample was loaded.
-            foreach (var file in DragFormats.AudioPaths(e.DataTransfer))
+            foreach (var path in DragFormats.AudioPaths(e.DataTransfer))
             {
-                var path = MainWindow.InternalizeSource(file, "Samples");
-                if (path is null) continue;
-                box.EditSample(path);
+                box.LoadSample(path);
                 e.Handled = true;
                 break;
             }

@@ -78,4 +78,43 @@ public static partial class DevicePanels
     /// <summary>The sequencer's eight step cells of the chosen lane (pitch, pulses, gate, …).</summary>
     private static void ShowSequencerLane(PanelBuilder b, ContentControl row, string[] ids, int lane) =>
         new FieldRow { b = b, row = row, ids = ids, field = lane }.Rebuild();
+
+    /// <summary>Copies one Strata scene's parameters to the target scenes, as one undo step.</summary>
+    private static void CopyScene(DeviceBoxViewModel box, int scene, IReadOnlyList<int> targets)
+    {
+        using (box.BeginGesture("Copy Scene"))
+            foreach (int other in targets)
+                foreach (string param in StrataLayout.SceneParams)
+                    if (box.Param(StrataLayout.SceneId(scene, param)) is { } source)
+                        box.Param(StrataLayout.SceneId(other, param))?.SetValue(source.Value);
+    }
+
+    /// <summary>Picks audio files from the window holding <paramref name="anchor"/>; none when cancelled.</summary>
+    private static async Task<IReadOnlyList<string>> PickAudioFilesAsync(Control anchor)
+    {
+        if (TopLevel.GetTopLevel(anchor)?.StorageProvider is not { } storage) return [];
+        var files = await storage.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        {
+            Title = "Load Sample",
+            AllowMultiple = false,
+            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Audio") { Patterns = ["*.wav", "*.wave", "*.aif", "*.aiff", "*.flac", "*.mp3"] }],
+        });
+        return files.Select(f => Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(f)).OfType<string>().ToList();
+    }
+
+    /// <summary>
+    /// Whether the hybrid reverb's algorithm has a feature's control: modulation on every
+    /// algorithm but the first, shimmer on the second, gravity on the third.
+    /// </summary>
+    private static bool ReverbAlgorithmShows(PanelBuilder b, string feature)
+    {
+        var algorithm = new AlgorithmPanel { b = b };
+        return feature switch
+        {
+            "modulation" => algorithm.NotFirstAlgorithm(),
+            "shimmer" => algorithm.SecondAlgorithm(),
+            "gravity" => algorithm.ThirdAlgorithm(),
+            _ => true,
+        };
+    }
 }
