@@ -36,7 +36,7 @@ public sealed class MixSpaceMotionGraph : Control
     private ulong? TrackId => _vm.SelectedTrack?.Id;
 
     private IReadOnlyList<MixSpaceKeyframe> Keys() =>
-        TrackId is { } id ? _vm.Session.MixSpaceKeyframesOf(id) : Array.Empty<MixSpaceKeyframe>();
+        TrackId is { } id ? _vm.Session.MixSpaceKeyframes(id) : Array.Empty<MixSpaceKeyframe>();
 
     /// <summary>The beats shown: the song's keyframes and at least 16 bars.</summary>
     private double Span(IReadOnlyList<MixSpaceKeyframe> keys) =>

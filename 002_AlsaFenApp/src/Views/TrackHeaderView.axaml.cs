@@ -66,7 +66,7 @@ menu.Items.Add(new MenuItem
 {
 Header = "Build Smart Macros for Track",
 IsEnabled = !track.IsFrozen,
-}.Also(item => item.Click += (_, _) => track.Owner.BuildSmartMacros(track.Id)));
+}.Also(item => item.Click += (_, _) => track.Owner.BuildSmartMacros(track.Id, null)));
 // Save this track as a template, or insert one.
 menu.Items.Add(TemplateMenus.SaveTracks(track.Owner, track.Id, TopLevel.GetTopLevel(this) as Window));
 menu.Items.Add(TemplateMenus.Insert(track.Owner, track.Select));
@@ -226,9 +226,9 @@ MenuItem Item(TrackViewModel t, MonitorMode mode, string label)
 MenuItem item = new()
 {
 Header = label,
-Icon = t.MonitorMode == mode ? Icons.Check() : null
+Icon = t.Monitor == mode ? Icons.Check() : null
 };
-item.Click += (_, _) => t.SetMonitorModeQuiet(mode);
+item.Click += (_, _) => t.SetMonitor(mode);
 return item;
 }
 }
