@@ -9,52 +9,39 @@ public sealed partial class DawSession : IDisposable
 {
     public IReadOnlyList<SectionEnergy> SectionEnergy(bool loudness = false)
     {
-        var tempo = Project.Tempo;
         var measured = MeasuredSong;
         var sections = ArrangementEnergy.Compute(Project,
-            track => GeneratorRoles.Effective(track),
+            track => ArrangeRole(track).Role,
             // Clips are weighed by their gain only when no measured song is open.
-            loudness && measured == null ? c => Math.Pow(10.0, c.Gain / 20.0)
+            loudness && measured == null ? c => Math.Pow(10.0, c.GainDb / 20.0)
                                          : null);
-        var targets = EnergyTargets.Compute(Project, track => GeneratorRoles.Effective(track),
+        var targets = EnergyTargets.Compute(Project, track => ArrangeRole(track).Role,
             EnergyProfile);
-        if (targets.Any(t => t.Honored))
-            sections = sections.Select(s => TargetedTell(s, tempo)).ToList();
+        if (targets.Any(t => t.Target is not null))
+            sections = sections.Select(s => TargetedTell(s, targets)).ToList();
         if (measured == null) return sections;
-        // Sections covering 2% or less are left out of ranking and loudness.
-        var heard = measured.Sections.Where(s => s.Coverage > 0.02)
-                            .ToDictionary(s => s.BeatAt);
-        double loudest = heard.Values.Select(s => s.Loudness).Where(double.IsFinite).DefaultIfEmpty(double.NaN).Max();
-        var reference = SectionReference;
-        var refLufs = reference == null ? new()
-            : heard.ToDictionary(kv => kv.Key, kv => reference.Sections
-                .Where(s => s.Snapshot == kv.Value.Snapshot).DefaultIfEmpty(reference)
-                .OrderBy(s => Math.Abs(s.BeatAt - kv.Value.BeatAt)).First().Loudness);
-        double refLoudest = refLufs.Values.Where(double.IsFinite).DefaultIfEmpty(double.NaN).Max();
-        return sections.Select(s =>
-        {
-            // The measured window is one bar wide in beats, divided by the latest heard section
-            // start at or before the target; with no such section the divisor is infinity and the
-            // window collapses to the target.
-            double Source(double to) => measured.Window(to - tempo.BeatsPerBar * AudioMath.Micros(Project)
-                                                          / heard.Values.Select(x => x.BeatAt).Where(b => b <= to)
-                                                                 .DefaultIfEmpty(double.PositiveInfinity).Max(),
-                                                        to).Source;
-            // A section start that matches a heard section uses that section's loudness; any other
-            // start measures the window.
-            double Loud(double to) => heard.TryGetValue(s.At, out var h) ? h.Loudness : measured.Window(Source(to), to).Loudness;
-            double ref0 = Rms(reference, Source(reference?.Total ?? 0));
-            double ref1 = Rms(reference, Source(reference?.Total ?? 0) + s.Span * tempo.BeatsPerBar);
-            return s with
+        // Only sections the measurement heard with a finite loudness are ranked; the loudest
+        // of them is the 1 the others' perceived loudness is read against.
+        var heard = measured.Sections.Where(s => s.MarkerId is not null && double.IsFinite(s.Lufs))
+                            .GroupBy(s => s.MarkerId!.Value).ToDictionary(g => g.Key, g => g.First());
+        double loudest = heard.Values.Select(s => s.Lufs).DefaultIfEmpty(double.NaN).Max();
+        return sections.Select(s => heard.TryGetValue(s.MarkerId, out var h) && double.IsFinite(loudest)
+            ? s with
             {
-                LiftDb = ref0 > 0 && ref1 > 0 ? 20.0 * Math.Log10(ref1 / ref0) : null,
-                LoudnessRank = double.IsFinite(loudest) && heard.Count > 1
-                    ? (float)(heard.Values.Count(x => x.Loudness < Loud(s.At) - 0.25) / (double)(heard.Count - 1)) : null,
-                LoudnessLu = double.IsFinite(loudest) ? Loud(s.At) - loudest
-                           : double.IsFinite(refLoudest) ? (refLufs.TryGetValue(s.At, out var l) ? l : Loud(s.At)) - refLoudest : null,
-            };
-        }).ToList();
+                Measured = true,
+                Lufs = h.Lufs,
+                // An amplitude ratio to the loudest section, as the unmeasured loudness is.
+                Loudness = Math.Clamp(Math.Pow(10.0, (h.Lufs - loudest) / 20.0), 0, 1),
+            }
+            : s).ToList();
     }
+
+    /// <summary>A section with the energy target it should sit at, when one applies to it.</summary>
+    private static SectionEnergy TargetedTell(SectionEnergy section, IReadOnlyList<SectionTarget> targets) =>
+        targets.FirstOrDefault(t => t.MarkerId == section.MarkerId) is { Target: { } target } aim
+            ? section with { Target = target, TargetSource = aim.Source }
+            : section;
+
     private TrackModel ReverbReturn() =>
         Project.Tracks.FirstOrDefault(t => t.IsReturn && t.Devices.Any(d => d.Type is "reverb" or "hybridreverb" or "convolution"))
         ?? Project.Tracks.FirstOrDefault(t => t.IsReturn && t.Devices.Count > 0);
