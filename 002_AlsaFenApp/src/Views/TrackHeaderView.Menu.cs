@@ -1,0 +1,28 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+
+namespace AlsaFen.App.Views;
+
+public partial class TrackHeaderView
+{
+    /// <summary>
+    /// The track menu on the close gestures that have no drag to collide with: Ctrl-click and
+    /// middle-click open it at the header, as a right click does (from the constructor).
+    /// </summary>
+    private void WireSubscriptions()
+    {
+        AddHandler(PointerReleasedEvent, (_, e) =>
+        {
+            if ((e.InitialPressMouseButton == MouseButton.Left && e.KeyModifiers.HasFlag(KeyModifiers.Control)) ||
+                e.InitialPressMouseButton == MouseButton.Middle)
+            {
+                if (BuildTrackMenu() is { } menu)
+                {
+                    menu.Open(this);
+                    e.Handled = true;
+                }
+            }
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
+    }
+}
