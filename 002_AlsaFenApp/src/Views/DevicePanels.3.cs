@@ -187,9 +187,9 @@ public static partial class DevicePanels
     /// follows the difference between them.</summary>
     private static Control MatchEq(PanelBuilder b, DeviceBoxViewModel box)
     {
-        var reference = Capture("Reference", "MatchCaptureReference", "Capture the reference: route the reference track to the sidechain (Audio From), press, play it, press again.", 62);
-        var input = Capture("Input", "MatchCaptureInput", "Capture this track's input: press, play the material, press again.", 62);
-        var both = Capture("Both", "MatchCaptureBoth", "Capture the reference (sidechain) and the input at the same time.", 62);
+        var reference = ActionButton("Reference", "MatchCaptureReference", "Capture the reference: route the reference track to the sidechain (Audio From), press, play it, press again.", 62);
+        var input = ActionButton("Input", "MatchCaptureInput", "Capture this track's input: press, play the material, press again.", 62);
+        var both = ActionButton("Both", "MatchCaptureBoth", "Capture the reference (sidechain) and the input at the same time.", 62);
 
         var file = new Button { Content = Icons.Make(IconKind.Folder, size: 10), Width = 26, Height = 16, Padding = new Thickness(0), Classes = { "liveTab" }, Name = "MatchReferenceFile" };
         Hint.SetText(file, "Use the spectrum of an audio file as the reference (WAV, AIFF, FLAC, MP3, OGG).");
@@ -213,17 +213,19 @@ public static partial class DevicePanels
             // Arm only ever receives 1, 2 or 3 here, so the second message shows only if Store is
             // called with 0.
             status.Text = target != 0 ? "Keep the audio flowing" : "Play the other source";
-            box.DSP();
         }
         reference.Click += (_, _) => Store(1);
         input.Click += (_, _) => Store(2);
         both.Click += (_, _) => Store(3);
         // Clear also turns the sidechain route off and resets the local capture code, so the
         // status and the routing agree that nothing is armed.
-        clear.Click += (_, _) => { MatchCapture.Clear(box); MatchCapture.Route(box, false); capturing = 0; status.Text = ""; box.DSP(); };
+        clear.Click += (_, _) => { MatchCapture.Clear(box); MatchCapture.Route(box, false); capturing = 0; status.Text = ""; };
         // A file replaces the reference with the file's audio, passed with its channel count and
         // sample rate; the status text is cleared once it is applied.
-        file.Click += (_, _) => b.PickAudio(a => { MatchCapture.UseFile(box, a.Audio, a.Channels, a.SampleRate); status.Text = ""; box.DSP(); });
+        file.Click += async (_, _) =>
+        {
+            foreach (var path in await PickAudioFilesAsync(file)) { MatchCapture.UseFile(box, path); status.Text = ""; break; }
+        };
 
         // Starts with an empty status line and no capture marked.
         ShowCapture(0);
