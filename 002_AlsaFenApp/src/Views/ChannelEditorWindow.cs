@@ -127,7 +127,7 @@ public sealed class ChannelEditorWindow : Window
                 stripBypass.Classes.Set("on", _strip.Bypass);
         };
 
-        var presets = new Button { Content = Icons.WithText(IconKind.ChevronDown, "Presets", reserveLabelWidthOnTextOnly: true) };
+        var presets = new Button { Content = Icons.WithText(IconKind.ChevronDown, "Presets") };
         presets.Classes.Add("tb");
         presets.Click += (_, _) => ChannelPresetMenu.Build(this, vm, trackId).Open(presets);
         PresetsButton = presets;

@@ -159,7 +159,7 @@ public sealed class ModularEditorWindow : Window
 
         var add = new Button
         {
-            Content = Icons.WithText(IconKind.ChevronDown, "Add Module", labelSize: 8),
+            Content = Icons.WithText(IconKind.ChevronDown, "Add Module", size: 8),
             Classes = { "tb" },
             Height = 22,
             Padding = new Thickness(8, 0),
@@ -171,7 +171,7 @@ public sealed class ModularEditorWindow : Window
 
         var patches = new Button
         {
-            Content = Icons.WithText(IconKind.ChevronDown, "Patches", labelSize: 8),
+            Content = Icons.WithText(IconKind.ChevronDown, "Patches", size: 8),
             Classes = { "tb" },
             Height = 22,
             Padding = new Thickness(8, 0),
