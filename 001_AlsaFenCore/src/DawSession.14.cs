@@ -48,8 +48,8 @@ public sealed partial class DawSession : IDisposable
     {
         var requests = clips.ToList();
         // An empty request returns an empty report without calling the matcher.
-        if (requests.Count == 0) return new([], 0, 0, 0, null);
-        return await ClipLevelMatcher.MatchAsync(Project, requests, options, AudioExportIsolation);
+        if (requests.Count == 0) return new(null, []);
+        return await MatchClipLevelsAsync(options, requests);
     }
 
     private void ReplaceAudioClips(

@@ -229,39 +229,33 @@ public sealed partial class DawSession : IDisposable
     {
         var refs = clips.Distinct().ToArray();
         if (refs.Length == 0) throw new ArgumentException("Select clips to copy.");
+        var sources = new ajq { osp = this };
         var raw = refs.Select(r =>
         {
-            var track = Project.FindTrack(r.track)
-                ?? throw new ArgumentException($"Track {r.track} does not exist.");
-            // A clip id found among the session clips makes this a scene capture; otherwise it
-            // must be an arrangement clip.
-            bool sceneMode = track.SessionClips.TryGetValue(r.clip, out var sessionClip);
-            var arr = sceneMode ? null : track.Clips.FirstOrDefault(c => c.Id == r.clip);
-            if (!sceneMode && arr is null)
-                throw new ArgumentException($"Clip {r.clip} does not exist on track {track.Name}.");
-            ulong? scene = sceneMode ? Project.Scenes.FirstOrDefault(s => track.SessionClips.TryGetValue(s.Id, out var c)
-                && ReferenceEquals(c, sessionClip))?.Id : null;
-            var session = scene is not null ? sessionClip! with { Clip = sessionClip!.Clip.Register(Project.TempoMap) } : null;
-            var arrangement = scene is null ? ArrangementClipTransfer.Capture(track, arr!, Project.TempoMap) : null;
-            var clip = session?.Clip ?? arrangement!.Clip;
+            // The source track (without its content), the clip as session content (an
+            // arrangement clip carries its track's automation sliced to its span) and its places.
+            var (track, content, trackIndex, sceneIndex) = sources.ReadSource(r);
+            // A clip held in a session slot makes this a scene capture; otherwise it is an
+            // arrangement clip.
+            bool sceneMode = Project.FindTrack(r.track)!.SessionClips.Values.Any(s => s.Clip.Id == r.clip);
             // Session items are positioned by scene index and arrangement items by start beat.
-            var at = scene is null ? clip.Start : Project.IndexOfScene(scene.Value);
-            var sceneAt = scene;
-            return (track, session, arrangement, at, sceneAt);
+            var at = sceneMode ? sceneIndex : content.Clip.Start;
+            int? sceneAt = sceneMode ? sceneIndex : null;
+            return (track, content, trackIndex, at, sceneAt);
         }).ToArray();
-        var firstTrack = raw.Min(r => Project.IndexOfTrack(r.track.Id));
-        var firstScene = raw.Min(r => r.sceneAt is { } sa ? Project.IndexOfScene(sa) : -1);
-        var firstBeat = raw.Min(r => r.at);
-        var arrStarts = raw.Select(r => r.at).Distinct().Order().ToArray();
+        var firstTrack = raw.Min(r => r.trackIndex);
+        var firstScene = raw.Min(r => r.sceneAt ?? -1);
+        var firstBeat = raw.Where(r => r.sceneAt is null).Select(r => r.at).DefaultIfEmpty(0).Min();
+        var arrStarts = raw.Where(r => r.sceneAt is null).Select(r => r.at).Distinct().Order().ToArray();
         // Arrangement-relative scene offsets apply only when every copied clip comes from the
         // first track.
-        var fromArrangement = refs.All(r => r.track == raw[0].track.Id
-            && Project.IndexOfTrack(r.track) == firstTrack);
-        var items = raw.Select(r => new ClipTransferItem(r.track, r.session, r.arrangement,
-            Project.IndexOfTrack(r.track.Id) - firstTrack,
-            r.sceneAt is { } sa ? Project.IndexOfScene(sa) - firstScene
-                : fromArrangement ? Project.ArrangementStartBefore(arrStarts,
-                    arrStarts[^1] + (r.session?.Clip ?? r.arrangement!.Clip).Length, r.track.Id) : 0, r.at - firstBeat))
+        var fromArrangement = refs.All(r => r.track == refs[0].track)
+            && raw.All(r => r.trackIndex == firstTrack);
+        // An arrangement clip's start is kept relative to the earliest copied one.
+        var items = raw.Select(r => new ClipTransferItem(r.trackIndex - firstTrack,
+            r.sceneAt is { } sa ? sa - firstScene
+                : fromArrangement ? Array.IndexOf(arrStarts, r.at) : 0, r.track,
+            r.sceneAt is null ? r.content with { Clip = r.content.Clip with { Start = r.at - firstBeat } } : r.content))
             .ToImmutableList();
         // An external drag carries the referenced audio with the snapshot, so
         // the destination project can take the clip without losing the file.
@@ -277,10 +271,7 @@ public sealed partial class DawSession : IDisposable
         { Tracks = items.Select((item, i) => new TrackModel((ulong)(i + 1), TrackType.Audio, $"Track {i}",
             TrackColors.ForIndex(i), 0, 0, false, false, false) with { Clips = [item.Content.Clip] }).ToImmutableList() }, folder);
         return items.Select((item, i) => item with
-        { SessionClip = item.SessionClip is null ? null : item.SessionClip with
-            { Clip = ProjectMedia.WithOwnedMedia(item.SessionClip.Clip, media.Tracks[i].Clips[0]) },
-          ArrangementClip = item.ArrangementClip is null ? null : item.ArrangementClip with
-            { Clip = ProjectMedia.WithOwnedMedia(item.ArrangementClip.Clip, media.Tracks[i].Clips[0]) } })
+        { Content = item.Content with { Clip = ProjectMedia.WithOwnedMedia(item.Content.Clip, media.Tracks[i].Clips[0]) } })
             .ToImmutableList();
     }
 

@@ -200,7 +200,9 @@ public sealed partial class DawSession : IDisposable {
 		var source = Project; var from = plan.SourceFrom; var to = plan.SourceTo; var length = to - from;
 		var nextClip = source.NextClipId; var nextMarker = source.NextMarkerId;
 		var layers = plan.Layers.ToDictionary(l => l.TrackId);
-		var everywhere = AutoArranger.SectionAutomation(plan.Sections, plan.BarLength, plan.Genre);
+		// The source range's automation is laid along every section in whole tiles, as the clips are.
+		var everywhere = plan.Sections.SelectMany(s => Enumerable.Range(0, (int)Math.Ceiling(s.Length / length - 1e-9))
+			.Select(i => (Start: from, End: from + Math.Min(length, s.Length - i * length), At: s.Start + i * length))).ToList();
 		var tracks = source.Tracks.Select(track => {
 			if (track.Type is not (TrackType.Audio or TrackType.Midi) || !layers.TryGetValue(track.Id, out var layer)) return track;
 			var clips = ImmutableList.CreateBuilder<ClipModel>();

@@ -24,7 +24,7 @@ public sealed partial class DawSession : IDisposable
         var order = analysis.Hits
             .Where(h => files.ContainsKey(h.Piece))
             .Select(h => (Hit: h, Level: loudest.GetValueOrDefault(h.Piece)))
-            .Where(p => p.Level >= DrumKitExtractor.MinimumPieceLevelDb)
+            .Where(p => p.Level >= MinimumPieceLevelDb)
             .OrderBy(p => p.Level).ToList();
         bool toKick = kickFit is not null;
 
@@ -43,7 +43,7 @@ public sealed partial class DawSession : IDisposable
             // Rack pads count from 0 at note 36, so a piece on note 38 lands on pad 2.
             var pad = DrumKitExtractor.PadOf(piece) - 36;
             pads = pads.Add(pad, path);
-            if (piece is DrumPiece.HiHatClosed or DrumPiece.HiHatOpen)
+            if (piece is DrumPiece.ClosedHat or DrumPiece.OpenHat)
             {
                 // Close choke: a closed hi-hat cuts the open one's tail.
                 parameters = parameters.SetItem($"p{pad + 1}_choke", 1);
@@ -53,14 +53,12 @@ public sealed partial class DawSession : IDisposable
         }
         UpdateTrack(track, rackTrack => rackTrack with
         {
-            Source = TrackSource.Live,
-            Instrument = "drum_rack",
-            Devices = ImmutableList.Create(new DeviceModel("drum_rack", instanceId: 1, parameters)),
+            Instrument = new InstrumentModel(InstrumentModel.DrumRackType, parameters) { PadSamples = pads },
         }, DrumsToRackLabel);
 
         // Only pieces at or above MinDrumLevelDb become rack notes; the looser MinimumPieceLevelDb
         // filter above still sets which pieces are in the order.
-        var notes = ExplodeStemHits(order.Where(p => p.Level >= MinDrumLevelDb).Select(p => p.Hit), tempo, DrumKitExtractor.PadOf).ToList();
+        var notes = ExplodeStemHits(current, order.Where(p => p.Level >= MinDrumLevelDb).Select(p => p.Hit), tempo, DrumKitExtractor.PadOf).ToList();
         // The id is read before PlaceClip so the new clip can be selected and returned afterwards.
         var drumClipId = Project.NextClipId;
         PlaceClip(track, new MidiClipModel(drumClipId, current.Name + " Drums", current.Start, current.Length,
@@ -80,7 +78,7 @@ public sealed partial class DawSession : IDisposable
             // When toKick is true the kick file is looked up directly, which needs a kick entry in
             // files; this call throws if there is none.
             ApplyKickFit(kickTrckId, 0, files[DrumPiece.Kick], kickFit!);
-            var kickNotes = ExplodeStemHits(order.Where(p => p.Hit.Piece == DrumPiece.Kick).Select(p => p.Hit),
+            var kickNotes = ExplodeStemHits(current, order.Where(p => p.Hit.Piece == DrumPiece.Kick).Select(p => p.Hit),
                 tempo, _ => DrumKitExtractor.PadOf(DrumPiece.Kick)).ToList();
             var kickId = Project.NextClipId;
             PlaceClip(kickTrckId, new MidiClipModel(kickId, current.Name + " Kick", current.Start, current.Length,
@@ -244,15 +242,15 @@ public sealed partial class DawSession : IDisposable
         }
         int slot = DeviceSlot(trackId, deviceId) ?? throw new InvalidOperationException("The Exciter is not loaded.");
 
-        double Learned(int id) => _engine.GetDeviceParameter(trackId, slot, id);
+        double Learned(int id) => _engine.GetDeviceParam(trackId, slot, id);
 
         // The negated comparison also rejects NaN. Only values of 1 or more count as learned.
         if (!(Learned(209) >= 1))
         {
             throw new InvalidOperationException("Nothing learned yet: switch Learn on and play the track for a few seconds.");
         }
-        var spectrum = Enumerable.Range(0, 64).Select(i => Learned(ExciterSpectrumParam + i)).ToArray();
-        var levels = Enumerable.Range(0, 4).Select(i => Learned(ExciterLevelParam + i)).ToArray();
+        var spectrum = Enumerable.Range(0, 64).Select(i => Learned(ExciterLayout.Learned + i)).ToArray();
+        var levels = Enumerable.Range(0, 4).Select(i => Learned(ExciterLayout.LearnedCrest + i)).ToArray();
         // When the device has no target parameter, target 1 is used.
         var result = ExciterAutoSet.Compute(spectrum, levels, (int)Math.Round(device.Param("target") ?? 1));
 

@@ -241,7 +241,7 @@ public sealed partial class DawSession : IDisposable
         // The length rounds up to whole bars and is never shorter than Length. The 1e-9 stops an
         // end that lands exactly on a bar, give or take rounding error, from adding a bar. With at
         // = 8, last end = 16.0000000001 and 4 beats per bar, the length is 8.
-        var length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - at) / bar - 1e-9) * bar, Length);
+        var length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - at) / bar - 1e-9) * bar, ClipModel.MinLength);
         var populated = targets.Where(id => notes.Any(n => n.TrackId == id)).ToArray();
         var scenes = Project.Scenes; var nextScene = Project.NextSceneId;
         if (intoSession)
@@ -249,12 +249,12 @@ public sealed partial class DawSession : IDisposable
             if (sceneId is { } requested)
             {
                 RequireScene(requested);
-                if (populated.Any(trackId => RequireTrack(trackId).FindSessionClip(requested) is not null))
+                if (populated.Any(trackId => RequireTrack(trackId).SessionClips.ContainsKey(requested)))
                     throw new ArgumentException("Capture MIDI requires empty Session slots.");
             }
             else
             {
-                sceneId = scenes.FirstOrDefault(s => populated.All(trackId => RequireTrack(trackId).FindSessionClip(s.Id) is null))?.Id;
+                sceneId = scenes.FirstOrDefault(s => populated.All(trackId => !RequireTrack(trackId).SessionClips.ContainsKey(s.Id)))?.Id;
                 if (sceneId is null)
                 {
                     // No existing scene has empty slots on every populated track, so a new scene
@@ -283,36 +283,35 @@ public sealed partial class DawSession : IDisposable
             // clip end and the length is worked out again. The loop stops once the bar range is
             // free on every populated track.
             at = Math.Ceiling(occupied.Max(c => c.End) / bar - 1e-9) * bar;
-            length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - at) / bar - 1e-9) * bar, Length);
+            length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - at) / bar - 1e-9) * bar, ClipModel.MinLength);
         }
         var nextClip = Project.NextClipId;
         var clips = new Dictionary<ulong, MidiClipModel>();
         foreach (var id in populated)
         {
+            var beatScale = 60 / (detectTempo ? sessionTempo : tempo);
             var clipNotes = notes.Where(n => n.TrackId == id)
                 .Select((n, i) => new NoteModel(
-                    StableNoteId(n.TrackId, n.SessionSlotSceneId, n.Note,
-                        n.ChannelStartBase + Math.Max(0, n.Channel), i),
-                    n.Note, (useSeconds
+                    StableNoteId(n.TrackId, sceneId, n.Pitch, Math.Max(0, n.Channel), i),
+                    n.Pitch, (useSeconds
                         ? n.StartSeconds - secondsOrigin
                         : n.Start - origin) *
-                    60 / (detectTempo ? sessionTempo : tempo), n.Duration * 60 / (detectTempo ? sessionTempo : tempo),
-                    n.Velocity, n.Channel, n.Expression, KeyEnd: n.KeyEnd is { } end
-                        ? (useSeconds ? end - secondsOrigin : end - origin) *
-                          60 / (detectTempo ? sessionTempo : tempo)
-                        : null, VelocityRange: n.VelocityRange))
+                    beatScale, (n.End - n.Start) * beatScale,
+                    n.Velocity) { Channel = n.Channel, Velocity16 = n.Velocity16,
+                        Expression = CapturedExpression(n, ((n.KeyEnd ?? n.End) - n.Start) * beatScale) })
                 .ToImmutableList();
             clips[id] = new MidiClipModel(nextClip++, Project.FindTrack(id)!.Name + " Capture",
                 at, length, clipNotes, clipNotes.Count + 1)
                 { Messages = MidiClipMessages.Normalize(messages.Where(e => e.TrackId == id)
-                    .Select(e => new MidiClipMessage(e.Channel, e.Kind, e.Controller, e.Value,
-                        (useSeconds ? e.Seconds - secondsOrigin : e.Beat - origin) *
-                        60 / (detectTempo ? sessionTempo : tempo)))) };
+                    .Select(e => (Beat: (useSeconds ? e.Seconds - secondsOrigin : e.Beat - origin) * beatScale, Event: e))
+                    .Select(m => m.Event.Kind == MidiEventKind.Midi1
+                        ? new MidiClipMessage(m.Beat, m.Event.Status, m.Event.Data1, m.Event.Data2)
+                        : MidiClipMessage.HiRes(m.Beat, m.Event.Status, m.Event.Data1, m.Event.Value32))) };
         }
         // Scene creation, clip ids and clip placement are committed in a single Update, so undo
         // removes the whole capture at once.
-        Update(p => p with { Scenes = scenes, NextSceneId = nextScene, ComposeSceneId = sceneId ?? p.ComposeSceneId, NextClipId = nextClip, Tracks = MapTracks(p.Tracks, track =>
-            intoSession ? clips.TryGetValue(track.Id, out var session) ? track.WithSession(RequireScene(sceneId!.Value), session) : track
+        Update(p => p with { Scenes = scenes, NextSceneId = nextScene, NextClipId = nextClip, Tracks = MapTracks(p.Tracks, track =>
+            intoSession ? clips.TryGetValue(track.Id, out var session) ? track with { SessionClips = track.SessionClips.SetItem(sceneId!.Value, new SessionClipModel(session)) } : track
             : clips.TryGetValue(track.Id, out var arranged) ? track with { Clips = track.Clips.Add(arranged) } : track) }, "Capture MIDI");
         var created = clips.Select(kv => (kv.Key, kv.Value.Id)).ToArray();
         // Clips are selected only for an arrangement capture; a session capture always has a scene
@@ -336,9 +335,7 @@ public sealed partial class DawSession : IDisposable
         foreach (var kind in NoteExpression.Kinds)
             scaled = scaled.With(kind, expression[kind].Select(p => p with
             {
-                OffsetBeats = p.OffsetBeats * scale,
-                ToOffsetBeats = p.ToOffsetBeats is { } to ? to * scale
-                    : (double?)null
+                Time = p.Time * scale
             }));
         return scaled;
     }
@@ -393,7 +390,7 @@ public sealed partial class DawSession : IDisposable
         // not create an undo step.
         var next = MidiClipMessages.Normalize(messages);
         if (next.SequenceEqual(clip.Messages)) return;
-        UpdateClip(trackId, clipId, c => c with { Messages = next },
+        UpdateClip(trackId, clipId, c => c is MidiClipModel midi ? midi with { Messages = next } : c,
             "Set MIDI Clip Messages");
     }
 }

@@ -581,6 +581,44 @@ public sealed partial class DawSession
         public static bool IsInstrumentPlugin(DeviceModel? device) => device is { IsPlugin: true, Source: not null };
     }
 
+    // ────────────── Drums to Rack ──────────────
+
+    /// <summary>
+    /// The level (dB against the piece's usual peak, as the drum analysis measures it) a piece's
+    /// loudest hit needs for the piece to count at all: the lowest peak the analysis keeps for any
+    /// piece (20·log10 0.12).
+    /// </summary>
+    private const double MinimumPieceLevelDb = -18.4;
+
+    /// <summary>
+    /// The level a piece's loudest hit needs for its hits to become rack notes: the peak the
+    /// analysis holds its main pieces to (20·log10 0.3).
+    /// </summary>
+    private const double MinDrumLevelDb = -10.5;
+
+    /// <summary>How long, in beats, each note made from a drum hit lasts (a 16th).</summary>
+    private const double DrumHitNoteBeats = 0.25;
+
+    /// <summary>
+    /// Drum hits of an audio clip as notes, one each, in time order: at the hit's beat in the clip,
+    /// on the pitch <paramref name="pitchOf"/> gives its piece, with a velocity from its level
+    /// against the loudest hit of the same piece.
+    /// </summary>
+    private static IEnumerable<NoteModel> ExplodeStemHits(AudioClipModel clip, IEnumerable<Stems.DrumHit> hits, double tempo,
+        Func<Stems.DrumPiece, int> pitchOf)
+    {
+        var ordered = hits.OrderBy(h => h.Seconds).ToList();
+        var loudest = ordered.GroupBy(h => h.Piece).ToDictionary(g => g.Key, g => g.Max(h => h.LevelDb));
+        return ordered.Select((h, i) => new NoteModel(i + 1, pitchOf(h.Piece), Math.Max(0, ClipBeatAt(clip, h.Seconds, tempo)),
+            DrumHitNoteBeats, DrumVelocity(h.LevelDb, loudest[h.Piece])));
+    }
+
+    // ────────────── Auto-Arrange ──────────────
+
+    /// <summary>A clip cut to the beats <paramref name="from"/>..<paramref name="to"/>; unchanged when none of it lies there.</summary>
+    private ClipModel Trim(ClipModel clip, double from, double to) =>
+        clip.Slice(from, to, Project.Tempo, Project.TempoMap) ?? clip;
+
     // ────────────── Closure scopes (fields their members read) ──────────────
 
     private sealed partial class ajq
