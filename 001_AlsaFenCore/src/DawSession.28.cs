@@ -40,8 +40,8 @@ public sealed partial class DawSession : IDisposable
         // A measured song is scored on as it stands, over its own range.
         if (MeasuredSong is { } measured)
         {
-            song = song.ScoredOn(new ArrangementContext([.. measured.Tracks.Select(t => (t.TrackId, t.Features))],
-                                                        "measured"), 0) with
+            song = ScoredOn(song, [.. measured.Tracks.Select(t => (t.TrackId, t.Features))],
+                           "measured", 0, targetTrackId, bassTracks) with
             { From = measured.From, To = measured.To };
         }
         else
@@ -60,8 +60,8 @@ public sealed partial class DawSession : IDisposable
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 var measure = await AnalyzeOfflineAsync(new AnalysisOptions(from, to, busy, false, false, false, false),
                     null, cancel);
-                song = song.ScoredOn(new ArrangementContext([.. measure.Tracks.Select(t => (t.TrackId, t.Features))],
-                                                            "render"), watch.Elapsed.TotalSeconds);
+                song = ScoredOn(song, [.. measure.Tracks.Select(t => (t.TrackId, t.Features))],
+                               "render", watch.Elapsed.TotalSeconds, targetTrackId, bassTracks);
             }
         }
         // The cache is written only when the project is still the one the build started from; an
@@ -489,10 +489,10 @@ public sealed partial class DawSession : IDisposable
             // The generator takes the rows' pitches, in row order.
             var generated = MelodyGenerator.Generate(patternBefore.Cycle,
                 options with { StepBeats = patternBefore.StepBeats },
-                patternBefore.Rows.Select(r => r.Pitches.Count > 0 ? r.Pitches[0] : 60).ToList());
+                patternBefore.Rows.Select(r => r.Pitch).ToList());
             EditPattern(trackId, clipId,
-                patternNow => patternNow.Matches(patternBefore)
-                    ? (patternNow with { ShapeVelocity = false }).ApplyFrom(generated)
+                patternNow => patternNow.Pattern == patternBefore
+                    ? patternNow with { Notes = ToCells(generated, patternBefore), NextNoteId = Math.Max(patternNow.NextNoteId, generated.Count + 1) }
                     : patternNow,
                 "Generate Melody");
             return;

@@ -282,13 +282,12 @@ public sealed partial class DawSession : IDisposable
         name = name.Trim();
         if (name.Length is 0 or > 40)
             throw new ArgumentException("A layout needs a name of 1 to 40 characters.");
-        // Only tracks whose role is a key of AutoMixPriorities are saved, and the same filter
+        // Only tracks with an Auto Mix role (stated or heard) are saved, and the same filter
         // picks the tracks when a layout is applied.
-        var roles = MixSpaceTracks.Where(t => AutoMixPriorities.ContainsKey(t.Role)).GroupBy(t => t.Role)
-            .ToDictionary(g => g.Key!, g => g.Select(t => (t, MixSpacePlacementOf(t.Id)))
+        var roles = MixSpaceTracks.Where(t => MixSpaceRoleOf(t.Id) is not null).GroupBy(t => AutoMixRoles.Id(MixSpaceRoleOf(t.Id)!.Value))
+            .ToDictionary(g => g.Key, g => g.Select(t => (t, MixSpacePlacementOf(t.Id)))
                 .Select(x => new MixSpaceScenePlace(
-                    Math.Round(x.Item2.Azimuth, 0), Math.Round(x.Item2.Distance, 2), Math.Round(x.Item2.Height, 2), x.Item2.Width,
-                    MixSpaceLayout.Band(AutoMixProfileOf(x.t.Role.Replace('-', ' ')).Band)))
+                    Math.Round(x.Item2.Azimuth, 0), Math.Round(x.Item2.Distance, 2), Math.Round(x.Item2.Height, 2), x.Item2.Width))
                 .OrderBy(p => p.Azimuth).ToList());
         if (roles.Count == 0) throw new InvalidOperationException("No placed track has a role: give roles (Auto Mix) first.");
         // An existing layout of the same name is replaced whole, with no merge of roles.
@@ -306,7 +305,7 @@ public sealed partial class DawSession : IDisposable
         var applied = 0;
         using (BeginUndoGroup(ApplyLayoutLabel))
         {
-            foreach (var role in MixSpaceTracks.Where(t => AutoMixPriorities.ContainsKey(t.Role)).GroupBy(t => t.Role))
+            foreach (var role in MixSpaceTracks.Where(t => MixSpaceRoleOf(t.Id) is not null).GroupBy(t => AutoMixRoles.Id(MixSpaceRoleOf(t.Id)!.Value)))
             {
                 // A role missing from the layout, or saved with no places, leaves its tracks where
                 // they are.

@@ -233,37 +233,13 @@ public sealed partial class DawSession : IDisposable
         var ranges = segments.Select(s => (s.Section.Start, s.Section.End, s.At)).ToList();
         var tracks = source.Tracks.Select(track =>
         {
-            var model = track with { SessionClips = track.SessionClips.ToImmutableDictionary() };
-            foreach (var source in NonOverlappingMaterial(track.Clips, v => v.Section.Start, ranges))
+            var model = track with { Clips = [] };
+            // Each clip's part inside a section is cut as it stands and placed at every turn of
+            // that section, at the same place relative to the section start.
+            foreach (var clip in track.Clips)
             foreach (var (section, offset) in segments)
-            {
-                // A section that lies inside the material is cut as it stands; otherwise a
-                // nameless marker covering the whole material is used, so part.Start - local.Start
-                // still places the piece relative to the section offset.
-                var local = section.Start + 1e-9 >= source.Start && section.End - 1e-9 <= source.GetEnd(source.Section)
-                    ? section
-                    : new ArrangementMarker(0, "", source.Start, source.GetEnd(source.Section) - source.Start);
-                // Audible and Extended slices take ids from DerivedClipIds; any other kind takes
-                // the next free clip id.
-                var part = source.SliceSection(local, source.Section switch
-                {
-                    MusicalSection.Audible => DerivedClipIds(source.Id, ref nextClip).Audible,
-                    MusicalSection.Extended => DerivedClipIds(source.Id, ref nextClip).Extended,
-                    _ => nextClip++
-                });
-                model = model with { Clips = model.Clips.Add(part with { Start = offset + part.Start - local.Start }) };
-            }
-            foreach (var session in track.SessionClips)
-            foreach (var (section, offset) in segments)
-                if (session.Value.Clip.Start >= section.Start && session.Value.Clip.Start < section.End)
-                    model = model with
-                    {
-                        SessionClips = model.SessionClips.Add(nextClip++, session.Value with
-                        {
-                            Clip = session.Value.Clip with { Start = offset + session.Value.Clip.Start - section.Start },
-                            Automation = TiledAutomation(source, track.Id, session.Value.Automation, model, ranges)
-                        })
-                    };
+                if (clip.Slice(section.Start, section.End, source.Tempo, source.TempoMap) is { } part)
+                    model = model with { Clips = model.Clips.Add(part with { Id = nextClip++, Start = offset + part.Start - section.Start }) };
             return model with { Automation = TiledAutomation(source, track.Id, track.Automation, model, ranges) };
         }).ToImmutableList();
         var master = source.Master with { Automation = TiledAutomation(source, 0, source.Master.Automation, null, ranges) };
@@ -284,7 +260,6 @@ public sealed partial class DawSession : IDisposable
             NextClipId = nextClip,
             NextMarkerId = nextMarker,
             ArrangerChain = [],
-            ActivityLanes = ImmutableList<ActivityLane>.Empty,
             Master = master
         }, "Apply Arranger Chain");
         Locate(0);
@@ -316,7 +291,7 @@ public sealed partial class DawSession : IDisposable
             }
             var points = new List<AutomationPoint>();
             foreach (var (start, end, at) in ranges)
-                points.AddRange(SliceAutomation(lane, start, end, parameter is { Kind: not AutomationValueKind.Continuous }, parameter?.Logarithmic ?? false)
+                points.AddRange(SliceAutomation(lane, start, end, parameter is { Kind: not DeviceParamKind.Continuous }, parameter?.Logarithmic ?? false)
                     .Select(p => p with { Beat = at + p.Beat - start }));
             return lane with { Points = AutomationLane.Sort(points) };
         }).ToImmutableList();

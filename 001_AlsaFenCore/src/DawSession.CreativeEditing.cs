@@ -83,7 +83,7 @@ public sealed partial class DawSession
         // adding warp points never silently discards the clip's own timing.
         var warped = original.IsWarped
             ? original
-            : original.WithPitch(original.PitchSemitones, warp: false, tempo) with
+            : original.WithPitch(original.PitchSemitones, repitch: false, tempo) with
             { Stretch = false };
         // Reached only for a clip that is still unwarped after the conversion above: two markers
         // span the clip, mapping beat 0 to SourceStart and beat Length to the source second its
@@ -394,8 +394,10 @@ public sealed partial class DawSession
             clip.Name + " Melody");
         // Note conversion follows the stored segment order, which SetVariAudioSegments keeps
         // sorted by start.
-        var notes = ImmutableList.ToImmutableList(segments.Select(VariAudioEditing.ToNote));
-        UpdateMidiClip(midiId, clipIdNew, c => c with { Notes = notes },
+        // Each note sounds its segment's target pitch, rounded to the nearest semitone.
+        var notes = ImmutableList.ToImmutableList(segments.Select((s, i) => new NoteModel(i + 1,
+            (int)Math.Clamp(Math.Round(s.TargetPitch), 0, 127), s.StartBeat, s.LengthBeats, 100)));
+        UpdateMidiClip(midiId, clipIdNew, c => c with { Notes = notes, NextNoteId = notes.Count + 1 },
             "Extract MIDI from VariAudio");
         return (midiId, clipIdNew);
     }

@@ -328,7 +328,7 @@ public sealed partial class DawSession
             points.Add(new TempoMapPoint(0, target0 + beatIndex, result.Segments[i].Bpm));
         }
         SetTempoPoints(points);
-        UpdateAudioClip(trackId, clipId, c => c with { Start = target0 - destination, Length = length, Grid = new WarpGrid(markers.ToImmutable()) }, "Adapt Project Tempo");
+        UpdateAudioClip(trackId, clipId, c => c with { Start = target0 - destination, Length = length, Warp = true, Reverse = false, WarpMarkers = markers.ToImmutable() }, "Adapt Project Tempo");
     }
 
     /// <summary>The recording follows the project's tempo: warped beat by beat onto the grid,
@@ -355,7 +355,7 @@ public sealed partial class DawSession
         // Every marker moves by the same amount, so spacing and warp are kept while the first sits
         // at beat zero.
         var shifted = markers.Select(p => p with { Beat = p.Beat - shift }).ToImmutableList();
-        UpdateAudioClip(trackId, clipId, c => c with { Start = c.Start + shift, Length = length - shift, Grid = new WarpGrid(shifted) }, "Adapt Audio to Project");
+        UpdateAudioClip(trackId, clipId, c => c with { Start = c.Start + shift, Length = length - shift, Warp = true, Reverse = false, WarpMarkers = shifted }, "Adapt Audio to Project");
     }
 
     /// <summary>The bar nearest to <paramref name="at"/>, moved on by whole bars until it leaves
