@@ -87,12 +87,15 @@ public sealed partial class DawSession
             if (options.TrackIds is not null && options.TrackIds.Any(id => listen.All(t => t.Id != id)))
                 notes.Add("Some of the tracks asked for do not play in the range and were left out.");
 
-            return new OfflineAnalysis(from, to, mix.Seconds, rate, mix,
+            var analysis = new OfflineAnalysis(from, to, mix.Seconds, rate, mix,
                 listener.Whole.MaxMomentary, listener.Whole.MaxShortTerm,
                 [.. stems.Select(s => new AnalysisTrack(s.TrackId, s.Name ?? project.FindTrack(s.TrackId)?.Name ?? "", s.Audio, s.Features))],
                 [.. skipped.Where(k => options.TrackIds is null || options.TrackIds.Contains(k.TrackId))],
                 options.Conflicts ? AutoMixConflicts.Find(stems, AutoMixPlaceOf, id => stems.First(s => s.TrackId == id).LevelLufs) : [],
                 sectionSegments, barSegments, notes);
+            // A run over the whole mix of the whole song is kept as the song measured.
+            if (options.TrackIds is null) KeepMeasuredSong(analysis);
+            return analysis;
         }
         finally
         {
