@@ -303,7 +303,9 @@ public sealed partial class DawSession : IDisposable
             clips[id] = new MidiClipModel(nextClip++, Project.FindTrack(id)!.Name + " Capture",
                 at, length, clipNotes, clipNotes.Count + 1)
                 { Messages = MidiClipMessages.Normalize(messages.Where(e => e.TrackId == id)
-                    .Select(e => (Beat: (useSeconds ? e.Seconds - secondsOrigin : e.Beat - origin) * beatScale, Event: e))
+                    // Messages run on the capture clock like the notes; the stream state from before the
+                    // first note sits at the clip start.
+                    .Select(e => (Beat: Math.Max(0, (useSeconds ? e.Seconds - secondsOrigin : e.Clock - origin) * beatScale), Event: e))
                     .Select(m => m.Event.Kind == MidiEventKind.Midi1
                         ? new MidiClipMessage(m.Beat, m.Event.Status, m.Event.Data1, m.Event.Data2)
                         : MidiClipMessage.HiRes(m.Beat, m.Event.Status, m.Event.Data1, m.Event.Value32))) };
