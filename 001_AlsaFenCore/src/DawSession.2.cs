@@ -213,16 +213,20 @@ public sealed partial class DawSession : IDisposable {
 			for (var x = 0; x < plan.Sections.Count; x++) {
 				if (!layer.Plays[x]) continue;
 				var section = plan.Sections[x];
-				var cropStart = from + Math.Min(layer.Exit[x], section.Length);
-				var cropEnd = from + Math.Max(layer.Enter[x], 0);
-				var card = layer.Enter[x] - layer.Exit[x];
+				// The layer's staggered window inside the section: 0 and the section's length leave it whole.
+				var enter = section.Start + Math.Max(layer.Enter[x], 0);
+				var exit = section.Start + Math.Min(layer.Exit[x], section.Length);
+				var staggered = layer.Enter[x] > 0 || layer.Exit[x] < section.Length;
 				for (var start = section.Start; start < section.End - 1e-9; start += length) {
 					var cycle = (int)Math.Round((section.Start + start - from) / length);
 					foreach (var original in cycles.GetValueOrDefault(cycle) ?? []) {
 						var latter = original with { Id = nextClip++, Start = start + original.Start - from };
 						// When the layer enters or exits partway through, the copy is cropped to
 						// the part inside the staggered window.
-						if (card != 0) latter = Trim(latter, Math.Max(from + card, cropStart), Math.Max(from + card, cropEnd));
+						if (staggered) {
+							if (latter.Slice(enter, exit, source.Tempo, source.TempoMap) is not { } cropped) continue;
+							latter = cropped;
+						}
 						// Slicing cuts each copy at the tile edge and at the section end, so a
 						// short final tile never spills into the next section.
 						var sliced = latter.Slice(start, Math.Min(start + length, section.End), source.Tempo, source.TempoMap);

@@ -636,12 +636,6 @@ public sealed partial class DawSession
             DrumHitNoteBeats, DrumVelocity(h.LevelDb, loudest[h.Piece])));
     }
 
-    // ────────────── Auto-Arrange ──────────────
-
-    /// <summary>A clip cut to the beats <paramref name="from"/>..<paramref name="to"/>; unchanged when none of it lies there.</summary>
-    private ClipModel Trim(ClipModel clip, double from, double to) =>
-        clip.Slice(from, to, Project.Tempo, Project.TempoMap) ?? clip;
-
     // ────────────── Closure scopes (fields their members read) ──────────────
 
     private sealed partial class ajq
