@@ -623,17 +623,18 @@ public sealed partial class DawSession
     private const double DrumHitNoteBeats = 0.25;
 
     /// <summary>
-    /// Drum hits of an audio clip as notes, one each, in time order: at the hit's beat in the clip,
-    /// on the pitch <paramref name="pitchOf"/> gives its piece, with a velocity from its level
-    /// against the loudest hit of the same piece.
+    /// Drum hits of an audio clip as notes, one each, in time order: at the hit's beat in the clip
+    /// (hits the clip does not play are left out), on the pitch <paramref name="pitchOf"/> gives
+    /// its piece, with a velocity from its level against the loudest hit of the same piece.
     /// </summary>
     private static IEnumerable<NoteModel> ExplodeStemHits(AudioClipModel clip, IEnumerable<Stems.DrumHit> hits, double tempo,
         Func<Stems.DrumPiece, int> pitchOf)
     {
-        var ordered = hits.OrderBy(h => h.Seconds).ToList();
-        var loudest = ordered.GroupBy(h => h.Piece).ToDictionary(g => g.Key, g => g.Max(h => h.LevelDb));
-        return ordered.Select((h, i) => new NoteModel(i + 1, pitchOf(h.Piece), Math.Max(0, ClipBeatAt(clip, h.Seconds, tempo)),
-            DrumHitNoteBeats, DrumVelocity(h.LevelDb, loudest[h.Piece])));
+        var placed = hits.Select(h => (Hit: h, Beat: ClipBeatAt(clip, h.Seconds, tempo)))
+            .Where(p => p.Beat >= 0 && p.Beat < clip.Length).OrderBy(p => p.Beat).ToList();
+        var loudest = placed.GroupBy(p => p.Hit.Piece).ToDictionary(g => g.Key, g => g.Max(p => p.Hit.LevelDb));
+        return placed.Select((p, i) => new NoteModel(i + 1, pitchOf(p.Hit.Piece), p.Beat,
+            DrumHitNoteBeats, DrumVelocity(p.Hit.LevelDb, loudest[p.Hit.Piece])));
     }
 
     // ────────────── Closure scopes (fields their members read) ──────────────
