@@ -623,11 +623,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public IReadOnlyList<(string Group, BrowserItem Item)> InsertChoices(ulong? trackId = null)
     {
         IEnumerable<(string, BrowserItem)> builtIns = DeviceTypes.BuiltIn
-            // Fold/Unfold wrap the clip's own device chain; they are creatable only there.
-            .Where(d => d.Type is not (DeviceTypes.Fold or DeviceTypes.Unfold) || trackId == DawSession.ClipSlotTrackId)
             .Select(d => ("Built-in", new BrowserItem(d.Type, d.Name, "Built-in", false, BrowserItemKind.Device)));
         IEnumerable<(string, BrowserItem)> plugins = Plugins.Plugins
-            .Where(p => trackId != DawSession.ClipSlotTrackId || p.IsEffect)
             .OrderBy(p => p.Vendor, StringComparer.OrdinalIgnoreCase).ThenBy(p => p.Name, StringComparer.OrdinalIgnoreCase)
             .Select(p => (string.IsNullOrWhiteSpace(p.Vendor) ? "Plug-ins" : p.Vendor,
                          new BrowserItem(p.TypeId, p.Name, $"{p.Vendor} · {p.Format.ToUpperInvariant()}", false, BrowserItemKind.Device)));

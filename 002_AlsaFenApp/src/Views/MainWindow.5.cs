@@ -125,8 +125,10 @@ public partial class MainWindow
             null,
             () =>
             {
-                EnergyBar.ClearTargets();
-                vm.RecordArrangementIntent(vm.SectionEnergy);
+                // Without id and target, arrangement.setEnergyTarget clears every section's own
+                // target as one Undo step.
+                if (vm.Execute("arrangement.setEnergyTarget", new System.Text.Json.Nodes.JsonObject()) is not null)
+                    vm.MarkSectionEnergyDirty();
             });
         var profile = new MenuItem { Header = "Energy Profile", Name = "EnergyProfileMenu" };
         // Position 0 is "Off", which has no genre; every genre follows in enum order, so the menu
@@ -135,22 +137,20 @@ public partial class MainWindow
             .Concat(Enum.GetValues<ArrangeGenre>()
                 .Select(g => (AutoArranger.GenreName(g), (ArrangeGenre?)g)))
             .ToList();
-        profile.ItemsSource = options.Select(item =>
+        var optionItems = options.Select(item =>
         {
             var option = new MenuItem { Header = item.Item1, ToggleType = MenuItemToggleType.Radio };
-            option.Click += (_, _) =>
-            {
-                // A null genre maps to the empty profile; any other genre builds a profile from
-                // that genre.
-                EnergyBar.Profile = item.Item2 == null
-                    ? ArrangeProfile.None
-                    : ArrangeProfile.FromGenre(item.Item2.Value);
-                // Each profile change is recorded as arrangement intent, in the same way as target
-                // edits and clears.
-                vm.RecordArrangementIntent(vm.SectionEnergy);
-            };
+            // A null genre turns the profile off; any other genre becomes the project's profile.
+            option.Click += (_, _) => vm.SetEnergyProfile(item.Item2);
             return option;
         }).ToList();
+        profile.ItemsSource = optionItems;
+        MenuItem Operation(string header, string id)
+        {
+            var item = new MenuItem { Header = header };
+            item.Click += (_, _) => vm.Execute(id);
+            return item;
+        }
         var menu = new ContextMenu
         {
             ItemsSource = new object[]
@@ -165,25 +165,60 @@ public partial class MainWindow
         };
         menu.Opening += (_, _) =>
         {
-            foreach (var entry in options)
+            // Off matches only when the profile has no genre; the entry of the project's profile
+            // is checked.
+            var selected = vm.Session.EnergyProfile;
+            for (int i = 0; i < options.Count; i++)
             {
-                // Off matches only when the profile has no genre; the first matching entry is
-                // recorded as the live menu state and the loop stops.
-                var selected = EnergyBar.Profile.Genre;
-                // The second clause restates the null case already covered by comparing nullable
-                // values with ==.
-                if (entry.Item2 == selected || (entry.Item2 == null && selected == null))
-                {
-                    vm.RecordLiveUiState("control:arrangement.energyProfile", entry.Item1);
-                    break;
-                }
+                optionItems[i].IsChecked = options[i].Item2 == selected;
             }
         };
         EnergyBar.ContextMenu = menu;
         EnergyBar.TargetDragging += (section, target) =>
             EnergyBar.StatusText = $"{section.Name}: target {(int)double.Round(target * 100)}%";
-        EnergyBar.TargetChanged += (_, _) => vm.RecordArrangementIntent(vm.SectionEnergy);
-        EnergyBar.TargetCleared += _ => vm.RecordArrangementIntent(vm.SectionEnergy);
+        EnergyBar.TargetChanged += (section, target) => vm.SetSectionEnergyTarget(section, target);
+        EnergyBar.TargetCleared += section => vm.SetSectionEnergyTarget(section, null);
+    }
+
+    /// <summary>
+    /// Renders the mix, measures each section and compares its loudness against the song with
+    /// the same place of a reference track the user picks; the result goes to the status line.
+    /// </summary>
+    private async Task CompareSectionsWithReferenceAsync(MainViewModel vm)
+    {
+        var files = await HostWindow.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        {
+            Title = "Reference Track",
+            AllowMultiple = false,
+            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Audio") { Patterns = ["*.wav", "*.aif", "*.aiff", "*.flac", "*.mp3", "*.ogg"] }],
+        });
+        if (files is not [var file, ..] || Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(file) is not { } path) return;
+        if (_measuringSections) return;
+        _measuringSections = true;
+        var session = vm.Session;
+        try
+        {
+            vm.InfoText = "Comparing the sections with the reference (offline render)…";
+            var analysis = await session.AnalyzeOfflineAsync(
+                new DawSession.AnalysisOptions(null, null, null, false, true, false, false));
+            var curve = await Task.Run(() => LoudnessCurve.FromFile(session.Samples, path, 200));
+            if (session != vm.Session) return; // the project changed while rendering
+            var comparison = DawSession.CompareSectionsWithReference(analysis, curve);
+            EnergyBar.ReferenceFile = path;
+            vm.InfoText = $"Sections against {comparison.Name}"
+                + (double.IsFinite(comparison.Correlation) ? $": shape match {comparison.Correlation:0.00}." : ".")
+                + (comparison.Notes.Count == 0 ? " The sections follow the reference." : " " + string.Join(" ", comparison.Notes));
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException
+            or IOException or OperationCanceledException or UnauthorizedAccessException
+            or Engine.EngineException)
+        {
+            vm.InfoText = "Could not compare the sections: " + ex.Message;
+        }
+        finally
+        {
+            _measuringSections = false;
+        }
     }
 
     /// <summary>
@@ -253,89 +288,21 @@ public partial class MainWindow
     {
         void Refresh()
         {
-            // The pending drag is taken and cleared before any work, so each drag state is applied
-            // to the overlay only once.
-            var drag = _sectionDrag;
-            _sectionDrag = null;
-            foreach (var section in vm.Sections)
-            {
-                // Section menus are rebuilt on every refresh, so they reflect the view model's
-                // current state.
-                section.ContextMenu = SectionsLane.BuildSectionMenu(section, vm);
-            }
-            SectionsLane.Sections = vm.Sections;
-            SectionsLane.Selected = vm.SelectedSection?.Section;
-            SectionsLane.Playhead = vm.Transport.PlayheadOverlayTicks;
-            SectionsLane.CursorTick = vm.Project.CursorTick;
-            SectionsLane.MajorBeatTicks = vm.MajorBeatTicks;
-            SectionsLane.PixelsPerTick = vm.TimeZoom;
-            SectionsLane.SetScrollTicks(vm.ScrollTicks);
-            TimelineRuler.Playhead = vm.Transport.PlayheadOverlayTicks;
-            TimelineRuler.Cursor = vm.Project.CursorTick;
-            TimelineRuler.PixelsPerTick = vm.TimeZoom;
-            TimelineRuler.SetScrollTicks(vm.ScrollTicks);
-            EnergyBar.Sections = vm.SectionEnergy;
-            Tracks.Tracks = vm.Tracks;
-            if (vm.SelectedSection is { } selectedSection)
-            {
-                EnergyBar.EnergyFocus = AlsaFen.Engine.EnergyEnvelopes.CrossfadeFocus(
-                    vm.Session.Project, selectedSection.Section.StartTick, selectedSection.Section.EndTick);
-            }
-            else
-            {
-                EnergyBar.EnergyFocus = null;
-            }
-            var selected = vm.SelectedClip?.ModelClip;
-            // During a move, or with no clip selected, no edit overlay is shown.
-            if (selected == null || drag?.Operation == MainViewModel.ClipDragOperation.Move)
-            {
-                Tracks.Overlay = null;
-            }
-            else
-            {
-                if (drag != null)
-                {
-                    // Writes the dragged start straight onto the model clip before the overlay
-                    // reads it.
-                    selected.StartTick = drag.StartTick;
-                }
-                var selectedTrack = vm.Session.Project.FindTrack(vm.SelectedClip?.TrackId ?? 0);
-                var fadeIn = vm.FadeInActive ? selected.FadeIn : null;
-                var fadeOut = vm.FadeOutActive ? selected.FadeOut : null;
-                // The moving edge of an edited fade takes the dragged value and curve.
-                if (drag != null && (drag.Operation == MainViewModel.ClipDragOperation.FadeIn
-                    || drag.Operation == MainViewModel.ClipDragOperation.FadeOut))
-                {
-                    // Only the fade on the dragged side takes the dragged length and curve; a fade
-                    // that is inactive stays null.
-                    var fade = drag.Operation == MainViewModel.ClipDragOperation.FadeIn
-                        ? fadeIn : fadeOut;
-                    if (fade != null)
-                    {
-                        fade.LengthTicks = drag.FadeLength;
-                        fade.Curve = drag.FadeCurve;
-                    }
-                }
-                Tracks.Overlay = new AlsaFen.Engine.ClipEditOverlay(
-                    selectedTrack != null && AlsaFen.Engine.TrackDsp.IsTempoTrack(selectedTrack),
-                    selected.StartTick, selected.LengthTicks,
-                    selected.Notes.Select(n => new AlsaFen.Engine.OverlayNote(n.StartTick, n.LengthTicks, n.Pitch)).ToList(),
-                    selected.Gain, vm.SnapTicks,
-                    fadeIn, fadeOut);
-                if (drag != null)
-                {
-                    // Cleared after the overlay is built from this drag's values.
-                    drag.MsSyncReady = false;
-                }
-            }
+            // The sections lane (MarkerLane), the ruler and the lanes draw from vm.Timeline and
+            // the session and redraw on their changes; the energy bar's sections and the lanes'
+            // tracks are bound. A view-model change beyond those redraws the sections lane and
+            // the ruler here.
+            SectionsLane.InvalidateVisual();
+            Ruler.InvalidateVisual();
         }
         Refresh();
         // Every property change of the view model triggers a full refresh.
         vm.PropertyChanged += (_, e) => Refresh();
+        // The hybrid panel stands at the right edge, so its handle widens it when dragged left.
         WireResizeHandle(HybridResizeHandle,
-            () => _bottomHeight, v => _bottomHeight = v, 260, vm.SaveSettings);
+            () => -vm.HybridWidth, v => vm.HybridWidth = -v, -260, vm.SaveSettings);
         WireResizeHandle(TrackHeaderResizeHandle,
-            () => TrackColWidth.Value, v => TrackColWidth.Value = v, 236, vm.SaveSettings);
+            () => vm.TrackHeaderWidth, v => vm.TrackHeaderWidth = v, 236, vm.SaveSettings);
         DragDrop.SetAllowDrop(SessionButton, true);
         SessionButton.AddHandler(DragDrop.DragOverEvent, (object? _, DragEventArgs e) =>
         {
@@ -345,20 +312,13 @@ public partial class MainWindow
             e.Handled = true;
         }, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
-        SessionButton.Click += (_, _) => TransportZone.Session = !TransportZone.Session;
-        DjButton.Click += (_, _) =>
+        // The Session, DJ, Hybrid and Matrix buttons run their view operations
+        // (MainWindow.5.axaml.cs).
+        MarkersButton.Click += (_, _) =>
         {
-            // The DJ view and the transport Session view are not shown together; the DJ button
-            // turns Session off first.
-            if (TransportZone.Session)
-            {
-                TransportZone.Session = false;
-            }
-            vm.ShowDj = !vm.ShowDj;
+            SectionsLane.BringIntoView();
+            SectionsLane.Focus();
         };
-        HybridButton.Click += (_, _) => vm.ShowSession = !vm.ShowSession;
-        MatrixButton.Click += (_, _) => MatrixWindow();
-        MarkersButton.Click += (_, _) => SectionsLane.Focus();
         // The sections lane is redrawn on scroll so it keeps in line with the scrolled content.
         HybridScroll.ScrollChanged += (_, _) => SectionsLane.InvalidateVisual();
     }
