@@ -51,8 +51,19 @@ public sealed class VelocityLane : Control
         Application.Current?.TryFindResource(key, Application.Current.ActualThemeVariant, out var value) == true && value is IBrush brush
             ? brush : fallback;
 
-    double Y(double velocity) => 2 + (1 - Math.Clamp(velocity, 0, 127) / 127) * Math.Max(1, Bounds.Height - 4);
-    double VelocityAt(double y) => Math.Clamp((1 - (y - 2) / Math.Max(1, Bounds.Height - 4)) * 127, 1, 127);
+    // The velocity range the lane's height shows (SetZoom); the full 0..127 until zoomed.
+    double _viewMin, _viewMax = 127;
+
+    /// <summary>Shows velocities <paramref name="minimum"/>..<paramref name="maximum"/> over the lane's height.</summary>
+    public void SetZoom(double minimum, double maximum)
+    {
+        _viewMin = Math.Clamp(Math.Min(minimum, maximum - 1), 0, 126);
+        _viewMax = Math.Clamp(Math.Max(maximum, _viewMin + 1), 1, 127);
+        InvalidateVisual();
+    }
+
+    double Y(double velocity) => 2 + (1 - (Math.Clamp(velocity, _viewMin, _viewMax) - _viewMin) / (_viewMax - _viewMin)) * Math.Max(1, Bounds.Height - 4);
+    double VelocityAt(double y) => Math.Clamp(_viewMin + (1 - (y - 2) / Math.Max(1, Bounds.Height - 4)) * (_viewMax - _viewMin), 1, 127);
 
     public override void Render(DrawingContext context)
     {

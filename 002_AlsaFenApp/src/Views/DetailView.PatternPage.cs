@@ -86,6 +86,17 @@ public sealed class PatternPage : DockPanel
         };
     }
 
+    /// <summary>Zooms the step grid by <paramref name="factor"/> around its width; <paramref name="full"/>
+    /// fits the whole pattern into the page's width instead.</summary>
+    public void Zoom(double factor, bool full = false)
+    {
+        double steps = _editor?.Clip?.Pattern is { } p && p.StepBeats > 0 ? p.GridBeats / p.StepBeats : 16;
+        _grid.CellWidth = Math.Clamp(full ? _scroll.Bounds.Width / Math.Max(1, steps) : _grid.CellWidth * factor, 6, 120);
+        _grid.Refresh();
+        _ruler.InvalidateVisual();
+        _lane.InvalidateVisual();
+    }
+
     /// <summary>Gives the toolbar the width left in the toolbar row (it wraps below that).</summary>
     public void FitToolbar(double width) => Toolbar.MaxWidth = Math.Max(0, width);
 
