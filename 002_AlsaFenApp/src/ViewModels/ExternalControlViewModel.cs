@@ -452,9 +452,10 @@ public sealed class ExternalControlViewModel : ObservableObject, IDisposable
 
     private async Task ShutdownAsync()
     {
-        // ConfigureAwait(false) lets shutdown finish without the UI thread, which may already be
-        // closing.
-        await _lifecycle.WaitAsync().ConfigureAwait(false);
+        // The server's DisposeAsync must start on its owner thread, the UI thread that created it
+        // (RestartAsync), so the wait resumes there; only after the dispose has begun may shutdown
+        // finish without the UI thread, which may already be closing.
+        await _lifecycle.WaitAsync();
         try
         {
             var server = _server;
