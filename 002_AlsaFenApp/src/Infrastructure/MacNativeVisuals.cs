@@ -131,7 +131,7 @@ public static class MacNativeVisuals
     {
         if (!OperatingSystem.IsMacOS())
             return null;
-        return EditorCapture.Capture(view, 1, width, height);
+        return AlsaFen.Core.NativeEditorPreview.Capture(view, "NSView", width, height);
     }
 
     /// <summary>
