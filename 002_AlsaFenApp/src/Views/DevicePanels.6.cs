@@ -84,7 +84,7 @@ public static partial class DevicePanels
         // lane, for example curve2_amount for Pan.
         void UpdateLaneControls() => laneControls.Content = box.GetText($"curve{lane}_mode") == "Steps"
             ? b.Section(null, PanelBuilder.H(PanelBuilder.Gap, b.Choose("steps", "Grid", 54), b.Segments("steps_quantize", 2, 40, new[] { "Abs", "Beat" }), b.Small("steps_offset", "Off", 34), b.Toggle("steps_edit", "Edit", 45)), pad: true)
-            : b.Section(null, PanelBuilder.H(PanelBuilder.Gap, b.Choose($"curve{lane}_curve", "Curve", 52), Local(b.Knob($"curve{lane}_amount", "Amount", 50))), pad: true);
+            : b.Section(null, PanelBuilder.H(PanelBuilder.Gap, b.Choose($"curve{lane}_curve", "Curve", 52), b.Knob($"curve{lane}_amount", "Amount", 50)), pad: true);
         // Fills the lane area once at build time; afterwards it changes only on lane switches and
         // vol_mode changes.
         UpdateLaneControls();

@@ -255,6 +255,7 @@ public static partial class DevicePanels
         // a drop or elsewhere.
         b.OnBox("SamplePath", ShowSample);
 
+        var strataPages = new StrataPanel { b = b, box = box, pageHost = pageHost, load = load, sampleName = sampleName };
         // The pad and the A–D tabs both write scene and rebuild both the corner controls and the
         // current page, so they always agree on the edited corner.
         pad = new StrataPadDisplay(box, () => scene, i => { scene = i; UpdatePad(); UpdatePage(); })
@@ -326,37 +327,14 @@ public static partial class DevicePanels
 
         void UpdatePage()
         {
-            var C = "abcd"[scene];
-            // Page indices follow the tab order: 0 Partials, 1 Cloud, 2 Res, 3 Unison, 4 Voice, 5
-            // LFO, and the default arm is FX.
-            pageHost.Content = page switch
-            {
-                0 => PanelBuilder.H(1, Voice("osc1", "One"), Voice("osc2", "Two"), Voice("osc3", "Three")),
-                1 => PanelBuilder.V(3,
-                    // Source owns its own column so the waveform-normalise toggle doesn't
-                    // inflate the row height.
-                    PanelBuilder.H(1, b.Choose($"{C}_cloud_type", "Source", 92), PanelBuilder.V(1.0, b.Spacer(12),
-                        b.When(b.Toggle($"{C}_cloud_normalise", "Norm", 60), () => box.Text($"{C}_cloud_type") == NoisePresetFactory.WaveformSource, $"{C}_cloud_type"))),
-                    PanelBuilder.H(2, b.Small($"{C}_cloud_level", "Level", 46), b.Small($"{C}_cloud_pan", "Pan", 46)),
-                    PanelBuilder.H(2, b.Small($"{C}_cloud_position", "Position", 56), b.Small($"{C}_cloud_warp_amount", "Warping", 56), b.Small($"{C}_cloud_spread", "Spread", 46),
-                        b.When(b.Choose($"{C}_cloud_warp_mode", "Warp", 92), () => box.Text($"{C}_cloud_type") == NoisePresetFactory.WaveformSource)),
-                    PanelBuilder.H(2,
-                        b.When(b.Choose($"{C}_cloud_grain_division", "Rate", 56), () => box.Toggle($"{C}_cloud_grain_sync"), $"{C}_cloud_grain_sync", $"{C}_cloud_type"),
-                        b.When(b.Small($"{C}_cloud_grain_rate", "Rate", 56), () => !box.Toggle($"{C}_cloud_grain_sync"), $"{C}_cloud_grain_sync", $"{C}_cloud_type"),
-                        b.When(b.Small($"{C}_cloud_grain_jitter", "Jitter", 56), () => !box.Toggle($"{C}_cloud_grain_sync"), $"{C}_cloud_grain_sync", $"{C}_cloud_type"),
-                        b.Small($"{C}_cloud_grain_size", "Size", 56), b.When(b.Toggle($"{C}_cloud_grain_sync", "Sync", 44), () => box.Text($"{C}_cloud_type") == NoisePresetFactory.SamplesSource))),
-                2 => PanelBuilder.H(1, b.Small($"{C}_resonator_amount", "Amount", 44), b.Choose($"{C}_resonator_type", "Type", 46), b.Toggle($"{C}_resonator_harmonic", "Harmonic", 44), b.Small($"{C}_resonator_tune", "Tune", 40), b.Small($"{C}_resonator_damping", "Damping", 46), b.Small($"{C}_resonator_bright", "Bright", 44), b.Small($"{C}_resonator_spread", "Spread", 44)),
-                3 => PanelBuilder.H(1, b.Small($"{C}_unison", "Unison", 44), b.Small($"{C}_unison_detune", "Detune", 48), b.Small($"{C}_unison_spread", "Spread", 44), b.Small($"{C}_unison_jitter", "Jitter", 44), b.Small($"{C}_unison_drift", "Drift", 40)),
-                4 => PanelBuilder.V(3,
-                    // Source / Mono own a column each so neither's label inflates the
-                    // row height against its neighbour.
-                    PanelBuilder.H(1, b.Small($"{C}_glide", "Glide", 40), PanelBuilder.V(1.0, b.Spacer(12), b.Choose($"{C}_glide_source", "Source", 46)), b.Small($"{C}_glide_amount", "Time", 44), PanelBuilder.V(1.0, b.Spacer(12), b.Toggle($"{C}_glide_mono", "Mono", 40))),
-                    PanelBuilder.H(1, b.Small($"{C}_hit_time", "Hit Time", 48), b.Choose($"{C}_hit_time_curve", "Curve", 46), b.Small($"{C}_hit_amount", "Hit", 40), PanelBuilder.V(1.0, b.Spacer(12), b.Toggle($"{C}_hit_hold", "Hold", 40))),
-                    PanelBuilder.H(2, b.Small($"{C}_hit_brightness", "Bright", 48), b.Small($"{C}_hit_detune", "Detune", 48), b.Small($"{C}_hit_width", "Width", 48), b.Small($"{C}_hit_velocity", "Velocity", 48)),
-                    b.Note(Glyph.Info, "The pad drives the voicing below. Its orbit, Spin and Jitter subdivisions can only be automated via the XY pad (the parameter list does not expose a cycle to record). The section below animates those numeric targets through a cycle of values.")),
-                5 => PanelBuilder.H(1, b.Choose($"{C}_lfo_shape", "Shape", 64), b.Small($"{C}_lfo_amount", "Amount", 44), b.Small($"{C}_lfo_tilt", "Tilt", 44), b.Small($"{C}_lfo_rate", "Rate", 44)),
-                _ => PanelBuilder.H(1, b.Choose($"{C}_quality", "Quality", 56), b.Small($"{C}_low_cut", "Low Cut", 44), b.Small($"{C}_high_cut", "High Cut", 44), b.Small($"{C}_feedback", "Feedback", 44), b.Small($"{C}_pan", "Pan", 44)),
-            };
+            // The settings pages are the Strata panel's (Partials, Cloud with the sample loader,
+            // Res, Unison, Voice, LFO, FX), in the same tab order. A page rebuilt later takes the
+            // loader and the sample name again, so they leave the previous page's panel first.
+            (load.Parent as Panel)?.Children.Remove(load);
+            (sampleName.Parent as Panel)?.Children.Remove(sampleName);
+            strataPages.page = page;
+            strataPages.scene = scene;
+            strataPages.ShowPage();
         }
 
         return shell;

@@ -158,7 +158,7 @@ public partial class PreferencesWindow : Window
         SyncPluginStatus();
         InitSearch();
         // The crash guard is confirmed only after the window has actually opened.
-        Opened += (_, _) => StartupCrashGuard.Confirm(vm.Session.Engine, vm.Session.SettingsStore, vm.Settings);
+        Opened += (_, _) => StartupCrashGuard.Confirm(vm.Session.Engine, vm.SettingsStore, vm.Settings);
     }
 
     void SelectPage()
