@@ -16,6 +16,13 @@ public partial class PreferencesWindow
     private void Number(DragNumberBox box, Func<double, string> format, Action<double> run) =>
         new PreferenceHandlers { window = this, vm = _vm }.BindNumber(box, format, run);
 
+    // The Control page's key assignments: the key commands window, where every command's key
+    // (controls and transport included) is set.
+    private void OpenControlKeys()
+    {
+        if (_vm is { } vm) KeyCommandsWindow.ShowFor(this, vm);
+    }
+
     /// <summary>The state the window's event handlers share: the window and its view model.</summary>
     private sealed partial class agk
     {
