@@ -1,0 +1,102 @@
+using System.Text.Json.Nodes;
+using AlsaFen.Core.Commands;
+using Xunit;
+
+namespace AlsaFen.Tests.Core;
+
+public sealed class CommandTests : IDisposable
+{
+    private readonly Studio _s = new();
+    public void Dispose() => _s.Dispose();
+
+    [Fact]
+    public void ACommandRunsAsOneUndoStep()
+    {
+        int before = _s.Session.Project.Tracks.Count;
+        var id = _s.NewTrack("audio");
+        Assert.Contains(_s.Session.Project.Tracks, t => t.Id == id);
+
+        Assert.True((bool)_s.Run("edit.undo")!["undone"]!);
+        Assert.Equal(before, _s.Session.Project.Tracks.Count);
+        Assert.True((bool)_s.Run("edit.redo")!["redone"]!);
+        Assert.Contains(_s.Session.Project.Tracks, t => t.Id == id);
+    }
+
+    [Fact]
+    public void BadCallsAreRefusedAndLeaveNoHistory()
+    {
+        var project = _s.Session.Project;
+        Assert.Throws<CommandException>(() => _s.Run("no.such.command"));
+        // An unknown value fails inside the handler; an unknown key and a missing required one before it.
+        Assert.Throws<CommandException>(() => _s.Run("track.create", new() { ["type"] = "Audio" }));
+        Assert.Throws<CommandException>(() => _s.Run("track.create", new() { ["type"] = "audio", ["colour"] = 1 }));
+        Assert.Throws<CommandException>(() => _s.Run("track.create"));
+        Assert.Same(project, _s.Session.Project);
+        Assert.False(_s.Session.CanUndo);
+    }
+
+    [Fact]
+    public void SongStructureIsInsertedAsSectionsInOneStep()
+    {
+        var id = (string)_s.Run("structure.list")!.AsArray()[0]!["id"]!;
+        var ids = _s.Run("structure.apply", new() { ["id"] = id })!["sectionIds"]!.AsArray();
+
+        var sections = _s.Session.Project.Markers.Where(m => m.IsSection).ToList();
+        Assert.Equal(ids.Count, sections.Count);
+        Assert.True(sections.Count > 1);
+        // Laid end to end from beat 0.
+        Assert.Equal(0, sections[0].Start);
+        Assert.Equal(sections[0].Start + sections[0].Length, sections[1].Start);
+
+        Assert.Throws<CommandException>(() => _s.Run("structure.apply", new() { ["id"] = "nope" }));
+        _s.Run("edit.undo");
+        Assert.DoesNotContain(_s.Session.Project.Markers, m => m.IsSection);
+    }
+
+    [Fact]
+    public void DawProjectExportImportsBack()
+    {
+        var track = _s.NewTrack();
+        var clip = (ulong)_s.Run("clip.create", new() { ["trackId"] = track, ["start"] = 4, ["length"] = 8 })!["clipId"]!;
+        _s.Run("note.add", new() { ["trackId"] = track, ["clipId"] = clip, ["pitch"] = 64, ["start"] = 1, ["duration"] = 0.5, ["velocity"] = 90 });
+        _s.Run("song.setTempo", new() { ["bpm"] = 133 });
+        var file = Path.Combine(_s.Dir, "Song");
+
+        var written = _s.Run("project.exportDawProject", new() { ["path"] = file })!;
+        Assert.True(File.Exists(file + ".dawproject"));
+
+        using var other = new Studio();
+        var report = other.Run("project.importDawProject", new() { ["path"] = (string)written["path"]! })!;
+        Assert.Equal(133, other.Session.Project.Tempo, 3);
+        var notes = other.Session.Project.Tracks.SelectMany(t => t.Clips).OfType<AlsaFen.Core.Model.MidiClipModel>().Single(c => c.Notes.Count > 0);
+        Assert.Equal(4, notes.Start, 6);
+        Assert.Equal((64, 1.0, 0.5), (notes.Notes[0].Pitch, notes.Notes[0].Start, notes.Notes[0].Duration));
+        Assert.True(other.Session.IsDirty);
+        Assert.Throws<CommandException>(() => other.Run("project.importDawProject", new() { ["path"] = Path.Combine(_s.Dir, "missing.dawproject") }));
+    }
+
+    [Fact]
+    public void ANordModularPatchImportsIntoTheModularInstrument()
+    {
+        var track = _s.NewTrack();
+        var patch = Path.Combine(_s.Dir, "Lead.pch");
+        // OscA (7) into "2 Outputs" (4), plus a module type no table knows; 4 voices, bend range 2.
+        File.WriteAllText(patch, "[Header]\r\nVersion=Nord Modular patch 3.0\r\n0 127 0 127 2 0 0 4 0 0 0 0 0 0 0 0 0 0 0 0 0 0 0\r\n[/Header]\r\n" +
+            "[ModuleDump]\r\n1\r\n1 7 0 0\r\n2 4 0 6\r\n3 250 1 0\r\n[/ModuleDump]\r\n[CableDump]\r\n1\r\n0 2 0 0 1 0 1\r\n[/CableDump]\r\n");
+        var args = new JsonObject { ["trackId"] = track, ["deviceId"] = 0, ["path"] = patch };
+        // Only a Modular device takes a patch.
+        Assert.Throws<CommandException>(() => _s.Run("modular.importNordModular", args.DeepClone().AsObject()));
+
+        _s.Run("instrument.set", new() { ["trackId"] = track, ["type"] = "modular" });
+        var before = _s.Session.Project.FindTrack(track)!.Instrument;
+        var report = _s.Run("modular.importNordModular", args)!;
+
+        Assert.Equal((3, 2), ((int)report["modules"]!, (int)report["converted"]!));
+        Assert.Single(report["skipped"]!.AsObject());
+        var instrument = _s.Session.Project.FindTrack(track)!.Instrument!;
+        Assert.Equal(4, instrument.Params["voices"]);
+        Assert.NotEqual(before!.State, instrument.State);
+        _s.Run("edit.undo");
+        Assert.Equal(before, _s.Session.Project.FindTrack(track)!.Instrument);
+    }
+}

@@ -1,0 +1,50 @@
+using System.Text.Json.Nodes;
+using AlsaFen.Core;
+using AlsaFen.Core.Commands;
+using AlsaFen.Engine;
+using Xunit;
+
+[assembly: AssemblyFixture(typeof(AlsaFen.Tests.Core.DataDirectory))]
+
+namespace AlsaFen.Tests.Core;
+
+/// <summary>Points the program's data folder (templates, structures, autosave) at a temp folder
+/// for the whole run; AppPaths reads the variable once.</summary>
+public sealed class DataDirectory : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("alsafen-data-").FullName;
+    public DataDirectory() => Environment.SetEnvironmentVariable(AppPaths.OverrideVariable, _dir);
+    public void Dispose() { try { Directory.Delete(_dir, true); } catch (IOException) { } }
+}
+
+/// <summary>A session over the engine stand-in with the app's command registry, in a temp folder.</summary>
+public sealed class Studio : IDisposable
+{
+    public readonly string Dir = Directory.CreateTempSubdirectory("alsafen-core-").FullName;
+    public readonly DawSession Session = new(new AudioEngine(), ownsEngine: true);
+    public readonly CommandRegistry Commands;
+
+    public Studio() => Commands = DawCommands.CreateRegistry(Session);
+
+    public JsonNode? Run(string name, JsonObject? args = null) => Commands.Execute(name, args ?? []);
+
+    public ulong NewTrack(string type = "midi") => (ulong)Run("track.create", new() { ["type"] = type })!["trackId"]!;
+
+    /// <summary>A mono 16-bit 48 kHz WAV of a 441 Hz square wave at half scale.</summary>
+    public string Wav(string name, int frames = 48000)
+    {
+        var path = Path.Combine(Dir, name);
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write("RIFF"u8); w.Write(36 + frames * 2); w.Write("WAVE"u8);
+        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8); w.Write(frames * 2);
+        for (int i = 0; i < frames; i++) w.Write((short)(i / 54 % 2 == 0 ? 16384 : -16384));
+        return path;
+    }
+
+    public void Dispose()
+    {
+        Session.Dispose();
+        Directory.Delete(Dir, true);
+    }
+}
