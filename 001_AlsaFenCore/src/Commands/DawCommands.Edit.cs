@@ -48,9 +48,9 @@ public static partial class DawCommands
         // The undone flag reports whether anything was undone; an empty history gives false rather
         // than an error.
         r.Register(new CommandInfo("edit.undo", "Undo", "Undo the last change.",
-            Result: "{ undone }"), _ => new JsonObject { ["undone"] = s.Undo() });
+            Result: "{ undone }", Undoable: false), _ => new JsonObject { ["undone"] = s.Undo() });
         r.Register(new CommandInfo("edit.redo", "Redo", "Redo the last undone change.",
-            Result: "{ redone }"), _ => new JsonObject { ["redone"] = s.Redo() });
+            Result: "{ redone }", Undoable: false), _ => new JsonObject { ["redone"] = s.Redo() });
 
         // Copy is not flagged as a mutation because it only fills the clipboard and leaves the
         // arrangement unchanged.

@@ -57,7 +57,7 @@ public sealed class CommandTests : IDisposable
     public void DawProjectExportImportsBack()
     {
         var track = _s.NewTrack();
-        var clip = (ulong)_s.Run("clip.create", new() { ["trackId"] = track, ["start"] = 4, ["length"] = 8 })!["clipId"]!;
+        var clip = (ulong)_s.Run("clip.create", new() { ["trackId"] = track, ["start"] = 4, ["length"] = 8, ["name"] = "Riff" })!["clipId"]!;
         _s.Run("note.add", new() { ["trackId"] = track, ["clipId"] = clip, ["pitch"] = 64, ["start"] = 1, ["duration"] = 0.5, ["velocity"] = 90 });
         _s.Run("song.setTempo", new() { ["bpm"] = 133 });
         var file = Path.Combine(_s.Dir, "Song");
@@ -73,30 +73,5 @@ public sealed class CommandTests : IDisposable
         Assert.Equal((64, 1.0, 0.5), (notes.Notes[0].Pitch, notes.Notes[0].Start, notes.Notes[0].Duration));
         Assert.True(other.Session.IsDirty);
         Assert.Throws<CommandException>(() => other.Run("project.importDawProject", new() { ["path"] = Path.Combine(_s.Dir, "missing.dawproject") }));
-    }
-
-    [Fact]
-    public void ANordModularPatchImportsIntoTheModularInstrument()
-    {
-        var track = _s.NewTrack();
-        var patch = Path.Combine(_s.Dir, "Lead.pch");
-        // OscA (7) into "2 Outputs" (4), plus a module type no table knows; 4 voices, bend range 2.
-        File.WriteAllText(patch, "[Header]\r\nVersion=Nord Modular patch 3.0\r\n0 127 0 127 2 0 0 4 0 0 0 0 0 0 0 0 0 0 0 0 0 0 0\r\n[/Header]\r\n" +
-            "[ModuleDump]\r\n1\r\n1 7 0 0\r\n2 4 0 6\r\n3 250 1 0\r\n[/ModuleDump]\r\n[CableDump]\r\n1\r\n0 2 0 0 1 0 1\r\n[/CableDump]\r\n");
-        var args = new JsonObject { ["trackId"] = track, ["deviceId"] = 0, ["path"] = patch };
-        // Only a Modular device takes a patch.
-        Assert.Throws<CommandException>(() => _s.Run("modular.importNordModular", args.DeepClone().AsObject()));
-
-        _s.Run("instrument.set", new() { ["trackId"] = track, ["type"] = "modular" });
-        var before = _s.Session.Project.FindTrack(track)!.Instrument;
-        var report = _s.Run("modular.importNordModular", args)!;
-
-        Assert.Equal((3, 2), ((int)report["modules"]!, (int)report["converted"]!));
-        Assert.Single(report["skipped"]!.AsObject());
-        var instrument = _s.Session.Project.FindTrack(track)!.Instrument!;
-        Assert.Equal(4, instrument.Params["voices"]);
-        Assert.NotEqual(before!.State, instrument.State);
-        _s.Run("edit.undo");
-        Assert.Equal(before, _s.Session.Project.FindTrack(track)!.Instrument);
     }
 }

@@ -28,6 +28,14 @@ public sealed class Studio : IDisposable
 
     public JsonNode? Run(string name, JsonObject? args = null) => Commands.Execute(name, args ?? []);
 
+    /// <summary>Imports a WAV onto a new audio track at beat 0, as a file dropped on the lanes.</summary>
+    public ulong Import(string wav)
+    {
+        var track = NewTrack("audio");
+        Run("audio.import", new() { ["path"] = wav, ["start"] = 0, ["trackId"] = track });
+        return track;
+    }
+
     public ulong NewTrack(string type = "midi") => (ulong)Run("track.create", new() { ["type"] = type })!["trackId"]!;
 
     /// <summary>A mono 16-bit 48 kHz WAV of a 441 Hz square wave at half scale.</summary>

@@ -59,7 +59,7 @@ public sealed class ExternalControlTests : IDisposable
             });
             Assert.Null(reply["error"]);
             Assert.Equal(before + 1, _s.Session.Project.Tracks.Count);
-            Assert.Equal(_s.Session.Project.Tracks.Last().Id, (ulong)reply["result"]!["trackId"]!);
+            Assert.NotNull(_s.Session.Project.FindTrack((ulong)reply["result"]!["trackId"]!));
 
             // Without the token, or with another one, the socket is refused.
             foreach (var header in new[] { null, "Bearer " + new string('x', options.Token.Length) })

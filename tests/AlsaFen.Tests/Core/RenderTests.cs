@@ -12,7 +12,7 @@ public sealed class RenderTests : IDisposable
     [Fact]
     public async Task ExportAudioRendersTheProjectToWav()
     {
-        _s.Run("audio.import", new() { ["path"] = _s.Wav("tone.wav") });
+        _s.Import(_s.Wav("tone.wav"));
         var path = Path.Combine(_s.Dir, "out.wav");
 
         // 120 BPM: beats 0..2 are one second.
@@ -34,8 +34,8 @@ public sealed class RenderTests : IDisposable
     [Fact]
     public async Task AutoMixAnalysesARenderedProject()
     {
-        _s.Run("audio.import", new() { ["path"] = _s.Wav("Kick.wav", 96000) });
-        _s.Run("audio.import", new() { ["path"] = _s.Wav("Bass.wav", 96000) });
+        _s.Import(_s.Wav("Kick.wav", 96000));
+        _s.Import(_s.Wav("Bass.wav", 96000));
 
         var analysis = (await _s.Commands.ExecuteAsync("automix.analyze", new() { ["template"] = "techno" }))!;
 
