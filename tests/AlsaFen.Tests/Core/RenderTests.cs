@@ -16,13 +16,16 @@ public sealed class RenderTests : IDisposable
         var path = Path.Combine(_s.Dir, "out.wav");
 
         // 120 BPM: beats 0..2 are one second.
-        await _s.Commands.ExecuteAsync("project.exportAudio", new() { ["path"] = path, ["start"] = 0, ["end"] = 2, ["sampleRate"] = 48000 });
+        await _s.Commands.ExecuteAsync("project.exportAudio", new() { ["path"] = path, ["start"] = 0, ["end"] = 2, ["sampleRate"] = 48000,
+            ["encoding"] = "pcm16", ["tail"] = 0, ["dither"] = false });
 
         var bytes = File.ReadAllBytes(path);
         Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
         Assert.Equal("WAVE", System.Text.Encoding.ASCII.GetString(bytes, 8, 4));
-        Assert.InRange(bytes.Length, 48000 * 2 * 2, 48000 * 2 * 4 + 4096);
-        Assert.Contains(bytes.Skip(44), b => b != 0);
+        // One second of 16-bit stereo, and the imported tone is in it.
+        Assert.InRange(bytes.Length, 192000 + 44, 192000 + 256);
+        var samples = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, short>(bytes.AsSpan(bytes.Length - 192000)).ToArray();
+        Assert.True(samples.Max(x => Math.Abs((int)x)) > 4000);
 
         // A bad option fails before anything is written.
         var other = Path.Combine(_s.Dir, "bad.wav");
@@ -37,13 +40,13 @@ public sealed class RenderTests : IDisposable
         _s.Import(_s.Wav("Kick.wav", 96000));
         _s.Import(_s.Wav("Bass.wav", 96000));
 
-        var analysis = (await _s.Commands.ExecuteAsync("automix.analyze", new() { ["template"] = "techno" }))!;
+        var analysis = (await _s.Commands.ExecuteAsync("automix.analyze", new() { ["template"] = "techno", ["from"] = 0, ["to"] = 8, ["loop"] = false }))!;
 
         Assert.Null(analysis["cancelled"]);
         Assert.Equal("techno", (string)analysis["template"]!);
         Assert.Equal(2, analysis["tracks"]!.AsArray().Count);
         Assert.True(double.IsFinite((double)analysis["mix"]!["lufs"]!));
         Assert.NotNull(_s.Session.AutoMix);
-        await Assert.ThrowsAsync<CommandException>(() => _s.Commands.ExecuteAsync("automix.analyze", new() { ["template"] = "polka" }));
+        await Assert.ThrowsAsync<CommandException>(() => _s.Commands.ExecuteAsync("automix.analyze", new() { ["template"] = "polka", ["from"] = 0, ["to"] = 8, ["loop"] = false }));
     }
 }
