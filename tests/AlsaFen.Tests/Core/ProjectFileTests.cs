@@ -48,16 +48,33 @@ public sealed class ProjectFileTests : IDisposable
     }
 
     [Fact]
-    public void AManifestFromANewerVersionIsRefused()
+    public void TheSessionSavesAndOpensAProjectAndRefusesANewerFormat()
     {
-        var bundle = Path.Combine(_dir, "New" + ProjectFile.BundleExtension);
-        ProjectFile.Save(bundle, Project.CreateDefault(), new TransportSettings());
+        using var a = new Studio();
+        var audio = a.Import(a.Wav("loop.wav"));
+        var midi = a.NewTrack();
+        var clip = (ulong)a.Run("clip.create", new() { ["trackId"] = midi, ["start"] = 0, ["length"] = 4, ["name"] = "Riff" })!["clipId"]!;
+        a.Run("note.add", new() { ["trackId"] = midi, ["clipId"] = clip, ["pitch"] = 67, ["start"] = 2, ["duration"] = 1 });
+        var bundle = Path.Combine(_dir, "Song" + ProjectFile.BundleExtension);
+        a.Run("project.save", new() { ["path"] = bundle });
+        Assert.False(a.Session.IsDirty);
+
+        using var b = new Studio();
+        b.Run("project.open", new() { ["path"] = bundle });
+        Assert.Equal(a.Session.Project.Tracks.Select(t => (t.Id, t.Name)), b.Session.Project.Tracks.Select(t => (t.Id, t.Name)));
+        var note = Assert.Single(Assert.IsType<MidiClipModel>(Assert.Single(b.Session.Project.FindTrack(midi).Clips)).Notes);
+        Assert.Equal((67, 2.0), (note.Pitch, note.Start));
+        Assert.Single(b.Session.Project.FindTrack(audio).Clips);
+        Assert.False(b.Session.IsDirty);
+
         var manifest = ProjectFile.ManifestPath(bundle);
         File.WriteAllText(manifest, File.ReadAllText(manifest).Replace(
             $"\"version\": {ProjectFile.FormatVersion}", $"\"version\": {ProjectFile.FormatVersion + 1}"));
-
-        var error = Assert.Throws<ProjectFormatException>(() => ProjectFile.Load(bundle));
+        using var c = new Studio();
+        var before = c.Session.Project;
+        var error = Assert.Throws<AlsaFen.Core.Commands.CommandException>(() => c.Run("project.open", new() { ["path"] = bundle }));
         Assert.Contains("newer version", error.Message);
+        Assert.Same(before, c.Session.Project);
     }
 
     [Fact]
