@@ -45,21 +45,28 @@ public sealed class ExternalControlTests : IDisposable
         try
         {
             int before = _s.Session.Project.Tracks.Count;
-            var reply = Pump(server, async () =>
+            var (reply, stale) = Pump(server, async () =>
             {
                 using var ws = new ClientWebSocket();
                 ws.Options.SetRequestHeader("Authorization", "Bearer " + options.Token);
                 await ws.ConnectAsync(new Uri(server.WebSocketUrl), default);
-                var call = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "daw.call",
-                    ["params"] = new JsonObject { ["name"] = "track.create", ["args"] = new JsonObject { ["type"] = "midi" } } };
-                await ws.SendAsync(Encoding.UTF8.GetBytes(call.ToJsonString()), WebSocketMessageType.Text, true, default);
                 var buffer = new byte[65536];
-                var got = await ws.ReceiveAsync(buffer, default);
-                return JsonNode.Parse(buffer.AsSpan(0, got.Count))!;
+                async Task<JsonNode> Call(JsonObject args)
+                {
+                    var call = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "daw.call", ["params"] = args };
+                    await ws.SendAsync(Encoding.UTF8.GetBytes(call.ToJsonString()), WebSocketMessageType.Text, true, default);
+                    var got = await ws.ReceiveAsync(buffer, default);
+                    return JsonNode.Parse(buffer.AsSpan(0, got.Count))!;
+                }
+                var midi = new JsonObject { ["type"] = "midi" };
+                return (await Call(new() { ["name"] = "track.create", ["args"] = midi.DeepClone() }),
+                    // A call made against another project (epoch) is refused.
+                    await Call(new() { ["name"] = "track.create", ["args"] = midi.DeepClone(), ["project"] = 999 }));
             });
             Assert.Null(reply["error"]);
             Assert.Equal(before + 1, _s.Session.Project.Tracks.Count);
             Assert.NotNull(_s.Session.Project.FindTrack((ulong)reply["result"]!["trackId"]!));
+            Assert.Equal(-32002, (int)stale["error"]!["code"]!);
 
             // Without the token, or with another one, the socket is refused.
             foreach (var header in new[] { null, "Bearer " + new string('x', options.Token.Length) })
