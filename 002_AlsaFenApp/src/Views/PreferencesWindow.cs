@@ -157,8 +157,6 @@ public partial class PreferencesWindow : Window
         SyncFolders();
         SyncPluginStatus();
         InitSearch();
-        // The crash guard is confirmed only after the window has actually opened.
-        Opened += (_, _) => StartupCrashGuard.Confirm(vm.Session.Engine, vm.SettingsStore, vm.Settings);
     }
 
     void SelectPage()
