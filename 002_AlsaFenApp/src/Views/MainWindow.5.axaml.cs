@@ -172,6 +172,9 @@ public partial class MainWindow : Window
                 FitDetailToDevices();
             }
         };
+        // The zone widths start as the settings left them; the handler above follows changes.
+        ShowBrowser();
+        ShowMaster();
         // The detail panel opens when the clip editor is asked for (OpenDetailPanel is idempotent).
         vm.ClipEditorOpenRequested += (_, _) => OpenDetailPanel(vm);
         // Raising the panel straight to the mixer line is shutting it,
