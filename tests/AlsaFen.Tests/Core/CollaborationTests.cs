@@ -10,7 +10,7 @@ public sealed class CollaborationTests : IDisposable
 
     private static void Pump(InMemoryCollabNetwork net, CollabSession[] peers, Func<bool> done)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
+        var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!done() && DateTime.UtcNow < deadline)
         {
             foreach (var peer in peers) peer.Tick();

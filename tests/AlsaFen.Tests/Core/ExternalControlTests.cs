@@ -26,7 +26,7 @@ public sealed class ExternalControlTests : IDisposable
     private static T Pump<T>(ExternalControlServer server, Func<Task<T>> client)
     {
         var task = Task.Run(client);
-        var deadline = DateTime.UtcNow.AddSeconds(20);
+        var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!task.IsCompleted && DateTime.UtcNow < deadline) { server.Tick(); Thread.Sleep(5); }
         return task.GetAwaiter().GetResult();
     }

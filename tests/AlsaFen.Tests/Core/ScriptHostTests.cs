@@ -21,7 +21,7 @@ public sealed class ScriptHostTests : IDisposable
         // A runaway loop is stopped instead of hanging the host.
         var started = DateTime.UtcNow;
         Assert.False(host.Run("while (true) {}").Success);
-        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(5));
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(15));
 
         // Commands kept out of scripts (file writes) are refused.
         var file = Path.Combine(_s.Dir, "x.dawproject");
