@@ -1,4 +1,5 @@
 using AlsaFen.Core;
+using AlsaFen.Core.Model;
 using AlsaFen.Core.Plugins;
 using AlsaFen.Engine;
 using Xunit;
@@ -25,6 +26,19 @@ public sealed class FxWorkerTests
                 Assert.True(check.Ok, check.Error);
                 Assert.Equal("complete", check.Stage);
                 Assert.True(check.Blocks > 0);
+
+                // Live hosting of an isolated instrument: the worker opens, but the stand-in has no
+                // FX proxy to link it to, so the device must end up down with the reason, not hang.
+                var track = session.CreateTrack(TrackType.Midi);
+                session.SetInstrument(track, "vst3:stand-in|Synth", "Synth", true);
+                IsolationStatus? status = null;
+                for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline && status?.State is null or IsolationState.Starting; Thread.Sleep(20))
+                {
+                    session.PollIsolatedDevices();
+                    status = session.DeviceIsolation(track, 0);
+                }
+                Assert.Equal(IsolationState.Crashed, status!.State);
+                Assert.Contains("FX proxy", status.Error);
             }
 
             var fx = await host.OpenAsync("clap:stand-in|Delay", 44100, 256, timeout.Token);
