@@ -35,6 +35,10 @@ public sealed class StemWorkerTests
             Assert.False(session.CanSeparateStems);
             var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => session.SeparateStemsAsync(track, clip));
             Assert.Equal(session.StemsUnavailableReason, refused.Message);
+            // Handed a missing model all the same, the worker's error frame carries the runtime's reason.
+            var failed = await Assert.ThrowsAsync<InvalidOperationException>(() => new IsolatedStemSeparation(WorkerProcess.Start)
+                .RunAsync(new StemJob(input, Path.Combine(dir, "out"), Path.Combine(dir, "missing.onnx"), 1), null, default));
+            Assert.Contains("missing.onnx", failed.Message);
 
             // A stand-in model: stems[0, s] = mix * (s + 1), the shapes OnnxStemModel checks.
             var model = Path.Combine(dir, "stand-in.onnx");
