@@ -214,7 +214,7 @@ public sealed class AppSettings
     /// editor listens and closes - its list and captured controls belonged to the discarded
     /// settings, and editing either would revive them.</summary>
     public event EventHandler? ActionMacrosChanged;
-    public List<ActionMacroDefinition>? ActionMacros { get; set; }
+    public List<ActionMacroDefinition>? ActionMacros { get; set; } = [];
     /// <summary>AI Mixer's last-used role↔effect chains, keyed by role (`automix.roleChains`). Starting a
     /// new mix seeds its role chains from these instead of recomputing categories. Absent in older settings files.</summary>
     public Dictionary<string, List<AutoMixSavedDevice>>? AutoMixRoleChains { get; set; }
@@ -227,7 +227,7 @@ public sealed class AppSettings
     /// <summary>Per-song MixSpace arrangements, keyed by song and zone.</summary>
     public Dictionary<string, Dictionary<string, List<MixSpaceScenePlace>>>? MixSpaceLayouts { get; set; }
     /// <summary>MIDI inputs the player switched off in Settings.</summary>
-    public List<string>? DisabledMidiInputs { get; set; }
+    public List<string>? DisabledMidiInputs { get; set; } = [];
     // The resizable surfaces' pixel dimensions.
     public double DetailPanelHeight { get; set; }
     public double MixerPanelHeight { get; set; }
@@ -248,23 +248,23 @@ public sealed class AppSettings
     /// <summary>Magic Wand durable choices: pass mode, model folder,
     /// boldness, and whether vocal selections quantize to the project key.</summary>
     public MagicWandPreferences MagicWand { get; set; } = new();
-    public Dictionary<string, AudioIoConfig>? AudioIo { get; set; }
-    public Dictionary<string, MidiPortNames>? MidiNames { get; set; }
+    public Dictionary<string, AudioIoConfig>? AudioIo { get; set; } = [];
+    public Dictionary<string, MidiPortNames>? MidiNames { get; set; } = [];
     /// <summary>Per-device CV calibration profiles, keyed by the input device's
     /// display name, so a profile never applies to the wrong converter.</summary>
-    public Dictionary<string, Dictionary<int, CvCalibrationProfile>>? CvCalibrations { get; set; }
+    public Dictionary<string, Dictionary<int, CvCalibrationProfile>>? CvCalibrations { get; set; } = [];
     public string Theme { get; set; } = "light";
     public string Language { get; set; } = "";  // "" = system locale; else a translation ID
     public string AccentColor { get; set; } = "";  // empty = shipped default
     /// <summary>One saved accent colour per theme key, beside <see cref="AccentColor"/>.</summary>
-    public Dictionary<string, string>? ThemeAccentColors { get; set; }
+    public Dictionary<string, string>? ThemeAccentColors { get; set; } = [];
     public string WaveformColor { get; set; } = "";  // empty = derive from the theme
     public string SmartTempoOnImport { get; set; } = "off";
     public bool AutoNameTracks { get; set; }
     public bool GhostNotes { get; set; }
     public string GhostNotesSource { get; set; } = GhostNoteSources.Off;
     public int InterfaceScalePercent { get; set; } = 100;
-    public List<string>? PluginFolders { get; set; }
+    public List<string>? PluginFolders { get; set; } = [];
     public bool ShowSelectedPluginsOnly { get; set; }
     public List<string>? SelectedPluginTypes { get; set; } = [];
     public bool ShowBrowser { get; set; }
@@ -298,7 +298,7 @@ public sealed class AppSettings
     public bool DjStackedWaves { get; set; } = true;
     public bool DjAutoGain { get; set; } = true;  // new DJ decks start at 0 dB so they are audible against the click without a fight.
     public bool IsolateNewEffects { get; set; }
-    public List<string>? TrustedPlugins { get; set; }
+    public List<string>? TrustedPlugins { get; set; } = [];
     public bool IsolationSafeLatency { get; set; }
     public bool ExclusiveSolo { get; set; }
     public bool ExclusiveArm { get; set; }
@@ -311,18 +311,18 @@ public sealed class AppSettings
     /// <summary>How moving a mapped manual hardware control interacts with host automation.</summary>
     public string? ControllerTakeover { get; set; }
     /// <summary>LFO-designer preset names starred as favourites; the designer lists them first.</summary>
-    public List<string>? FavoriteLfoPresets { get; set; }
+    public List<string>? FavoriteLfoPresets { get; set; } = [];
     /// <summary>Browser favourite groups (groups + items).</summary>
-    public List<FavoriteGroup>? FavoriteGroups { get; set; }
+    public List<FavoriteGroup>? FavoriteGroups { get; set; } = [];
     /// <summary>Everything the user lets the browser show: the places themselves (folders,
     /// bookmarks) followed by the flags switching the latent ones on. One flat list, so a round
     /// trip through the settings file does not rewrite it.</summary>
-    public List<string>? SamplePlaces { get; set; }
+    public List<string>? SamplePlaces { get; set; } = [];
     public double PreviewVolume { get; set; } = -6;  // dB; lower default so auditioning a sample never surprises.
     public bool AutoPreview { get; set; }
     public bool PreviewLoop { get; set; }
 
-    public Dictionary<string, string>? KeyCommands { get; set; }
+    public Dictionary<string, string>? KeyCommands { get; set; } = [];
 
     public void AddRecent(string projectPath)
     {
