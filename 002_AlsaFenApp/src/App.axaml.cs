@@ -133,7 +133,7 @@ public partial class App : Application
             if (!disabled) CrashReportWindow.ShowFor(main, crashModel);
         }
 
-        PromptLicense(main);
+        var licence = PromptLicense(main);
 
         if (!disabled && main.DataContext is MainViewModel model)
         {
@@ -154,6 +154,8 @@ public partial class App : Application
                 WhatsNewWindow.ShowAfterUpdate(main, model);
             }
         }
+        // The license window stays the first thing the user sees, above the start screen.
+        licence?.Activate();
 
         if (disabled || main.DataContext is not MainViewModel checkModel)
         {
@@ -334,17 +336,18 @@ public partial class App : Application
     /// Opens the license window only for an unlicensed MainViewModel; licensed users and the error
     /// window see nothing, and VIBEDAW_NO_LICENSE_PROMPT=1 skips it.
     /// </summary>
-    static void PromptLicense(Window main)
+    static LicenseWindow? PromptLicense(Window main)
     {
         // Not licensed → the license window is the first thing the user sees.
         if (main.DataContext is MainViewModel { License.IsLicensed: false } model)
         {
             if (Environment.GetEnvironmentVariable("VIBEDAW_NO_LICENSE_PROMPT") == "1")
             {
-                return;
+                return null;
             }
 
-            LicenseWindow.ShowFor(main, model);
+            return LicenseWindow.ShowFor(main, model);
         }
+        return null;
     }
 }
