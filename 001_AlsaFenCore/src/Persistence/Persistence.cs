@@ -229,8 +229,8 @@ public sealed class AppSettings
     /// <summary>MIDI inputs the player switched off in Settings.</summary>
     public List<string>? DisabledMidiInputs { get; set; } = [];
     // The resizable surfaces' pixel dimensions.
-    public double DetailPanelHeight { get; set; }
-    public double MixerPanelHeight { get; set; }
+    public double DetailPanelHeight { get; set; } = 260;
+    public double MixerPanelHeight { get; set; } = 470;
     public double HybridWidth { get; set; }
     public double TrackHeaderWidth { get; set; }
     public double BrowserPlacesWidth { get; set; }
@@ -267,7 +267,7 @@ public sealed class AppSettings
     public List<string>? PluginFolders { get; set; } = [];
     public bool ShowSelectedPluginsOnly { get; set; }
     public List<string>? SelectedPluginTypes { get; set; } = [];
-    public bool ShowBrowser { get; set; }
+    public bool ShowBrowser { get; set; } = true;
     public bool SamplerZeroSnap { get; set; }
     public bool BrowserPluginPictures { get; set; }
     public bool BrowserPluginsByCategory { get; set; }

@@ -65,7 +65,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public const double CollapsedDetailPanelHeight = 160;
     public const double DefaultDetailPanelHeight = 260;
     private DeviceBoxViewModel? _expandedDevice;
-    private bool _showMixer;
+    private bool _showMixer = true;
     private int _preRollBars;
     private bool _punchIn;
     private bool _punchOut;
