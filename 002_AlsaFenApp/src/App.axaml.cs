@@ -124,6 +124,7 @@ public partial class App : Application
         var disabled =
             Environment.GetEnvironmentVariable("VIBEDAW_NO_LICENSE_PROMPT") == "1";
 
+        var shownBefore = main.OwnedWindows.Count;
         // Surface a saved crash report before anything else blocks the user.
         if (main.DataContext is MainViewModel crashModel)
         {
@@ -133,7 +134,7 @@ public partial class App : Application
             if (!disabled) CrashReportWindow.ShowFor(main, crashModel);
         }
 
-        var licence = PromptLicense(main);
+        PromptLicense(main);
 
         if (!disabled && main.DataContext is MainViewModel model)
         {
@@ -154,8 +155,9 @@ public partial class App : Application
                 WhatsNewWindow.ShowAfterUpdate(main, model);
             }
         }
-        // The license window stays the first thing the user sees, above the start screen.
-        licence?.Activate();
+        // The prompts stack in their order, the first on top: the crash report, then the license
+        // window, above the start screen.
+        foreach (var prompt in main.OwnedWindows.Skip(shownBefore).Reverse()) prompt.Activate();
 
         if (disabled || main.DataContext is not MainViewModel checkModel)
         {
@@ -336,18 +338,17 @@ public partial class App : Application
     /// Opens the license window only for an unlicensed MainViewModel; licensed users and the error
     /// window see nothing, and VIBEDAW_NO_LICENSE_PROMPT=1 skips it.
     /// </summary>
-    static LicenseWindow? PromptLicense(Window main)
+    static void PromptLicense(Window main)
     {
         // Not licensed → the license window is the first thing the user sees.
         if (main.DataContext is MainViewModel { License.IsLicensed: false } model)
         {
             if (Environment.GetEnvironmentVariable("VIBEDAW_NO_LICENSE_PROMPT") == "1")
             {
-                return null;
+                return;
             }
 
-            return LicenseWindow.ShowFor(main, model);
+            LicenseWindow.ShowFor(main, model);
         }
-        return null;
     }
 }
