@@ -230,7 +230,7 @@ public sealed class AppSettings
     public List<string>? DisabledMidiInputs { get; set; } = [];
     // The resizable surfaces' pixel dimensions.
     public double DetailPanelHeight { get; set; } = 260;
-    public double MixerPanelHeight { get; set; } = 470;
+    public double MixerPanelHeight { get; set; } = 160;
     public double HybridWidth { get; set; }
     public double TrackHeaderWidth { get; set; }
     public double BrowserPlacesWidth { get; set; }
