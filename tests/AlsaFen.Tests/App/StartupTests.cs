@@ -1,7 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using AlsaFen.App.Views;
 using Xunit;
@@ -13,14 +13,10 @@ public sealed class StartupTests
     /// <summary>The program's App, set up on the desktop lifetime as Program.Main does (on Avalonia's
     /// headless platform here), reaches the main window over the engine stand-in; unlicensed, the
     /// licence prompt opens over it once it is shown, and the title says so.</summary>
-    [Fact]
+    [AvaloniaFact]
     public void TheAppStartsThroughToTheMainWindowAndTheLicencePrompt()
     {
-        Environment.SetEnvironmentVariable("VIBEDAW_NO_SPLASH", "1");
-        var desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        AppBuilder.Configure<AlsaFen.App.App>().UseSkia()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-            .SetupWithLifetime(desktop);
+        var desktop = HeadlessSetup.Desktop;
 
         var main = Assert.IsType<MainWindow>(desktop.MainWindow);
         main.Show();
