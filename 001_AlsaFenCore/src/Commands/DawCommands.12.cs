@@ -15,7 +15,7 @@ public static partial class DawCommands
             "advice with a bar number — a section off its target, a later drop not higher than the one before, a break with little contrast to its drop, an intro or outro much " +
             "longer than the genre's norm, a drop nothing leads into. Advice with a fix runs with arrangement.applyAdvice.",
             [Param("genre", CommandParamType.String,
-                "A genre profile for this call instead of the project's: off, psytrance, techno, house, trance, bass, song or ambient (off — no profile).")],
+                "A genre profile for this call instead of the project's: off, psytrance, techno, house, trance, bass, song or ambient (off — no profile).", false)],
             "{ profile, sections: [{ markerId, name, kind, bar, bars, energy, target, targetSource, normBars }], " +
             "advice: [{ id, kind, markerId, section, beat, bar, position, severity, text, fix: { kind, label, trackId, local } | null }] }", false),
             a => AdviceJson(s, Report(s, a)));
@@ -59,9 +59,9 @@ public static partial class DawCommands
             "deactivated), shorten an intro or outro (the time is deleted on every track), or generate a riser into a drop. One Undo step. Answers the advice that is left.",
             [Param("id", CommandParamType.String, "Advice id (arrangement.advice).", true),
              Param("genre", CommandParamType.String, "A genre profile for this call instead of the project's: " +
-                "off, psytrance, techno, house, trance, bass, song or ambient (off — no profile). Give the same one the advice was read with."),
+                "off, psytrance, techno, house, trance, bass, song or ambient (off — no profile). Give the same one the advice was read with.", false),
              Param("generate", CommandParamType.Boolean,
-                "Allow the fix that generates a transition track (default true; always false from scripts and remote control).")],
+                "Allow the fix that generates a transition track (default true; always false from scripts and remote control).", false)],
             "{ applied, text, advice: [{ id, kind, markerId, section, beat, bar, position, severity, text, fix: { kind, label, trackId, local } | null }] }", true),
             a =>
             {
@@ -166,8 +166,8 @@ public static partial class DawCommands
         // "to" lies further out.
         var window = new[]
         {
-            Param("from", CommandParamType.Number, "Start, beats (default: the loop when it is on, else 4 bars from the bar that plays)."),
-            Param("to", CommandParamType.Number, "End, beats; at most 16 bars are heard.")
+            Param("from", CommandParamType.Number, "Start, beats (default: the loop when it is on, else 4 bars from the bar that plays).", false),
+            Param("to", CommandParamType.Number, "End, beats; at most 16 bars are heard.", false)
         };
         // Not allowed in scripts; the render runs async and can be stopped with
         // device.cancelExplain.
@@ -187,7 +187,7 @@ public static partial class DawCommands
             "Who fills a band. On a track: its devices, ranked by how far the band falls with each one alone bypassed. On the Master (trackId 0): the tracks, each muted in turn in an offline render of the " +
             "Master — the maxTracks loudest in that band; the rest are listed as skipped. The project does not change.",
             [Param("band", CommandParamType.String, "sub, bass, lowMid, mid, presence or air (or 0…5).", true), Param("trackId", CommandParamType.Integer, "Track id (0 — the Master).", true), .. window,
-             Param("maxTracks", CommandParamType.Integer, "On the Master: how many tracks are muted in turn, 1…32 (default 8).")],
+             Param("maxTracks", CommandParamType.Integer, "On the Master: how many tracks are muted in turn, 1…32 (default 8).", false)],
             "{ trackId, track, band, bandName, range, bandDb, from, to, renders, renderSeconds, culprits: [{ id, name, lowersDb, significant, text }], skipped: [{ id, name, why }], notes }", false)
         { AllowInScripts = false, Category = "Mix" }, async a =>
         {

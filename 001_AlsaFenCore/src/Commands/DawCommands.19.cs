@@ -61,16 +61,16 @@ public static partial class DawCommands
         r.Register(new("music.scales", "Musical Scales", "Names of supported scales.", [], Result: "[string]"), _ => new JsonArray(Enum.GetNames<MusicalScaleKind>().Select(n => (JsonNode)JsonValue.Create(char.ToLowerInvariant(n[0]) + n[1..])!).ToArray()));
         r.Register(new("music.chords", "Chord Types", "Names of supported chord voicings.", [], Result: "[string]"), _ => new JsonArray(Chords.Keys.Select(n => (JsonNode)JsonValue.Create(n)!).ToArray()));
         r.Register(new("music.scale", "Scale Notes", "One ascending octave, starting at a MIDI root; no repeated octave note.",
-            [Param("root", CommandParamType.Integer, "MIDI root 0..127.", true), Param("kind", CommandParamType.String, "Scale name; default major.")], Result: "[pitch]"),
+            [Param("root", CommandParamType.Integer, "MIDI root 0..127.", true), Param("kind", CommandParamType.String, "Scale name; default major.", false)], Result: "[pitch]"),
             a => { var root = Pitch(a.Integer("root")); var kind = ScaleKind(a.String("kind", "major")); return Pitches(root, Enumerable.Range(0, 12).Where(step => MusicalScale.Contains(root + step, root, kind))); });
         r.Register(new("music.chord", "Chord Notes", "Root-position chord pitches; errors if a note exceeds MIDI range.",
-            [Param("root", CommandParamType.Integer, "MIDI root 0..127.", true), Param("kind", CommandParamType.String, "Chord type; default major.")], Result: "[pitch]"),
+            [Param("root", CommandParamType.Integer, "MIDI root 0..127.", true), Param("kind", CommandParamType.String, "Chord type; default major.", false)], Result: "[pitch]"),
             a => { var root = Pitch(a.Integer("root")); return Chords.TryGetValue(a.String("kind", "major"), out var chord) ? Pitches(root, chord) : throw new ArgumentException("Unknown chord type."); });
         r.Register(new("music.snap", "Snap Pitch to Scale", "Nearest in-scale MIDI note; ties choose the lower pitch.",
-            [Param("pitch", CommandParamType.Integer, "MIDI pitch.", true), Param("root", CommandParamType.Integer, "Root pitch class or MIDI root.", true), Param("kind", CommandParamType.String, "Scale name; default major.")],
+            [Param("pitch", CommandParamType.Integer, "MIDI pitch.", true), Param("root", CommandParamType.Integer, "Root pitch class or MIDI root.", true), Param("kind", CommandParamType.String, "Scale name; default major.", false)],
             Result: "pitch"), a => JsonValue.Create(MusicalScale.Snap(Pitch(a.Integer("pitch")), Pitch(a.Integer("root")), ScaleKind(a.String("kind", "major")))));
         r.Register(new("music.euclidean", "Euclidean Rhythm", "Evenly distribute pulses over steps, starting with a pulse; rotation shifts right.",
-            [Param("steps", CommandParamType.Integer, "Steps 1..1024.", true), Param("pulses", CommandParamType.Integer, "Pulses 0..steps.", true), Param("rotation", CommandParamType.Integer, "Rotation in steps; default 0.")],
+            [Param("steps", CommandParamType.Integer, "Steps 1..1024.", true), Param("pulses", CommandParamType.Integer, "Pulses 0..steps.", true), Param("rotation", CommandParamType.Integer, "Rotation in steps; default 0.", false)],
             Result: "[boolean]"), a =>
             {
                 var steps = a.Integer("steps"); var pulses = a.Integer("pulses");
@@ -85,7 +85,7 @@ public static partial class DawCommands
                 return new JsonArray(Enumerable.Range(0, steps).Select(i => (JsonNode)(((i - rotation + steps) % steps) * pulses % steps < pulses)).ToArray());
             });
         r.Register(new("music.quantize", "Quantize Note Data", "Return quantized copies of note data; does not edit the project.",
-            [Param("notes", CommandParamType.Json, "Array of MIDI note snapshots (max 1024).", true), Param("grid", CommandParamType.Number, "Grid > 0, in quarter notes.", true), Param("strength", CommandParamType.Number, "Strength 0..1; default 1.")],
+            [Param("notes", CommandParamType.Json, "Array of MIDI note snapshots (max 1024).", true), Param("grid", CommandParamType.Number, "Grid > 0, in quarter notes.", true), Param("strength", CommandParamType.Number, "Strength 0..1; default 1.", false)],
             Result: "[note]"), a =>
             {
                 var grid = a.Number("grid"); var strength = a.Number("strength", 1);
@@ -97,7 +97,7 @@ public static partial class DawCommands
                 return TransformNotes(a, (start, velocity) => { var snapped = Math.Round(start / grid) * grid; var moved = start + (snapped - start) * strength; if (!double.IsFinite(moved)) throw new ArgumentException("Quantization exceeds the timing range."); return (Math.Max(0, moved), velocity); });
             });
         r.Register(new("music.humanize", "Humanize Note Data", "Return note copies with bounded seeded timing/velocity variation; does not edit the project.",
-            [Param("notes", CommandParamType.Json, "Array of MIDI note snapshots (max 1024).", true), Param("time", CommandParamType.Number, "Maximum +/- quarter notes, 0..16; default .02."), Param("velocity", CommandParamType.Integer, "Maximum +/- velocity, 0..127; default 5."), Param("seed", CommandParamType.Integer, "Deterministic seed; default 1.")],
+            [Param("notes", CommandParamType.Json, "Array of MIDI note snapshots (max 1024).", true), Param("time", CommandParamType.Number, "Maximum +/- quarter notes, 0..16; default .02.", false), Param("velocity", CommandParamType.Integer, "Maximum +/- velocity, 0..127; default 5.", false), Param("seed", CommandParamType.Integer, "Deterministic seed; default 1.", false)],
             Result: "[note]"), a =>
             {
                 var time = a.Number("time", .02); var amount = a.Integer("velocity", 5); if (time is < 0 or > 16 || amount is < 0 or > 127) throw new ArgumentException("Humanize time 0..16; velocity 0..127.");
@@ -153,7 +153,7 @@ public static partial class DawCommands
     private static void RegisterPatterns(CommandRegistry r, DawSession s)
     {
         r.Register(new CommandInfo("pattern.create", "Insert Pattern Clip", "Create a repeating step pattern on a MIDI track or in an empty Session slot.",
-            [TrackIdParam, Param("start", CommandParamType.Number, "Arrangement start."), Param("length", CommandParamType.Number, "Event length; default one cycle."), Param("sceneId", CommandParamType.Integer, "Session scene."), Param("steps", CommandParamType.Integer, "1..128 steps."), Param("stepBeats", CommandParamType.Number, "Step resolution in beats.")],
+            [TrackIdParam, Param("start", CommandParamType.Number, "Arrangement start.", false), Param("length", CommandParamType.Number, "Event length; default one cycle.", false), Param("sceneId", CommandParamType.Integer, "Session scene.", false), Param("steps", CommandParamType.Integer, "1..128 steps.", false), Param("stepBeats", CommandParamType.Number, "Step resolution in beats.", false)],
             Result: "{ clipId }", Undoable: true), a =>
         {
             // Omitted values fall back as follows. Length 0 is passed, a scene id of -1 is passed,
@@ -168,14 +168,14 @@ public static partial class DawCommands
             s.ConvertPattern(a.Id("trackId"), a.Id("clipId"), a.Bool("pattern")); return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.configure", "Configure Pattern", "Step count, resolution and swing; resizing a whole single cycle resizes its event too.",
-            [TrackIdParam, ClipIdParam, Param("steps", CommandParamType.Integer, "1..128."), Param("stepBeats", CommandParamType.Number, "Resolution."), Param("swing", CommandParamType.Number, "0..0.5 odd-step delay.")], Result: "null", Undoable: true), a =>
+            [TrackIdParam, ClipIdParam, Param("steps", CommandParamType.Integer, "1..128.", false), Param("stepBeats", CommandParamType.Number, "Resolution.", false), Param("swing", CommandParamType.Number, "0..0.5 odd-step delay.", false)], Result: "null", Undoable: true), a =>
         {
             // Each omitted option is passed as null instead of a default, so ConfigurePattern can
             // tell "not given" apart from a real value.
             s.ConfigurePattern(a.Id("trackId"), a.Id("clipId"), a.HasValue("steps") ? a.Integer("steps") : null, a.HasValue("stepBeats") ? a.Number("stepBeats") : null, a.HasValue("swing") ? a.RequireNumber("swing") : null); return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.setStep", "Edit Pattern Step", "Add/change/remove a cell; all repetitions update together.",
-            [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true), Param("step", CommandParamType.Integer, "0-based step.", true), Param("enabled", CommandParamType.Boolean, "Cell active.", true), Param("velocity", CommandParamType.Integer, "1..127."), Param("gate", CommandParamType.Number, "0.1..1 of step length."), Param("chance", CommandParamType.Number, "0..1 probability.")],
+            [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true), Param("step", CommandParamType.Integer, "0-based step.", true), Param("enabled", CommandParamType.Boolean, "Cell active.", true), Param("velocity", CommandParamType.Integer, "1..127.", false), Param("gate", CommandParamType.Number, "0.1..1 of step length.", false), Param("chance", CommandParamType.Number, "0..1 probability.", false)],
             Result: "null", Undoable: true), a =>
         {
             s.SetPatternStep(a.Id("trackId"), a.Id("clipId"), a.Integer("pitch"), a.Integer("step"), a.Bool("enabled"), a.Integer("velocity", 100), a.Number("gate", 0.8), a.Number("chance", 1));
@@ -191,7 +191,7 @@ public static partial class DawCommands
             s.SetPatternRow(a.Id("trackId"), a.Id("clipId"), a.Integer("pitch"), a.Integer("newPitch"), a.String("name")); return new JsonObject();
         });
         r.Register(new CommandInfo("pattern.setRowOptions", "Edit Pattern Row Options", "A row's own steps, rate, direction and swing, its mute and solo. A value equal to the pattern's makes the row follow the pattern again; a row plays on its own cycle.",
-            [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true), Param("steps", CommandParamType.Integer, "1..128 steps."), Param("stepBeats", CommandParamType.Number, "Step length in beats, one of the pattern resolutions."), Param("direction", CommandParamType.String, "forward, backward, pingpong or random."), Param("swing", CommandParamType.Number, "0..0.5 odd-step delay."), Param("muted", CommandParamType.Boolean, "Row silent."), Param("solo", CommandParamType.Boolean, "Only soloed rows sound.")], Result: "null", Undoable: true), a =>
+            [TrackIdParam, ClipIdParam, Param("pitch", CommandParamType.Integer, "Row note.", true), Param("steps", CommandParamType.Integer, "1..128 steps.", false), Param("stepBeats", CommandParamType.Number, "Step length in beats, one of the pattern resolutions.", false), Param("direction", CommandParamType.String, "forward, backward, pingpong or random.", false), Param("swing", CommandParamType.Number, "0..0.5 odd-step delay.", false), Param("muted", CommandParamType.Boolean, "Row silent.", false), Param("solo", CommandParamType.Boolean, "Only soloed rows sound.", false)], Result: "null", Undoable: true), a =>
         {
             // As in configure, each absent option becomes null. The direction is parsed only when
             // present, so a missing one never fails ParseDirection.

@@ -20,10 +20,10 @@ public static partial class DawCommands
         r.RegisterAsync(new CommandInfo(
             "automix.analyze", "Analyze Auto Mix",
             "Render the stems of the arrangement in one pass on a copy of the project, tell each track's role by its names, spectrum and dynamics, and build a plan of faders, pans and Mix Space places from a genre template, with a report of the tracks that fight and in which band. The project does not change, except that a template chosen here is kept with it (one Undo step).",
-            [Param("template", CommandParamType.String, "psytrance, techno, house or pop; default — the current template."),
-             Param("from", CommandParamType.Number, "Listen only from this beat (with to); the renders after it keep the stretch."),
-             Param("to", CommandParamType.Number, "Up to this beat."),
-             Param("loop", CommandParamType.Boolean, "Listen only to the loop region.")],
+            [Param("template", CommandParamType.String, "psytrance, techno, house or pop; default — the current template.", false),
+             Param("from", CommandParamType.Number, "Listen only from this beat (with to); the renders after it keep the stretch.", false),
+             Param("to", CommandParamType.Number, "Up to this beat.", false),
+             Param("loop", CommandParamType.Boolean, "Listen only to the loop region.", false)],
             "{ template, stale, range, mix: { lufs, truePeak, headroom, lra }, tracks: [...], skipped: [...], plan: [...], roles: [...], conflicts: [...], conflictsAfterPlan: [...] } or { cancelled: true }", Undoable: false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
@@ -196,9 +196,9 @@ public static partial class DawCommands
         r.RegisterAsync(new CommandInfo(
             "automix.apply", "Apply Auto Mix",
             "Apply the Auto Mix plan: faders, pans and Mix Space places, refined on renders of a copy, in one Undo step; then render again and report the mix before and after and the conflicts left. Tracks themselves are not processed.",
-            [Param("levels", CommandParamType.Boolean, "Set the faders (default true)."),
-             Param("space", CommandParamType.Boolean, "Set the pans and Mix Space places (default true)."),
-             Param("trackIds", CommandParamType.Json, "Only these tracks (default all in the plan).")],
+            [Param("levels", CommandParamType.Boolean, "Set the faders (default true).", false),
+             Param("space", CommandParamType.Boolean, "Set the pans and Mix Space places (default true).", false),
+             Param("trackIds", CommandParamType.Json, "Only these tracks (default all in the plan).", false)],
             "{ before, after, rolesBefore, rolesAfter, conflictsBefore, conflictsAfter, plan, renders } or { cancelled: true }", Undoable: false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
@@ -230,7 +230,7 @@ public static partial class DawCommands
             "automix.accept", "Accept Auto Mix Suggestion",
             "Accept one Auto Mix suggestion: its ready fix is one Undo step, then the project is rendered again and the suggestions and the report follow what was measured.",
             [Param("id", CommandParamType.String, "The suggestion's id (automix.state: analysis.findings).", required: true),
-             Param("fix", CommandParamType.String, "Which of its fixes; default — the first.")],
+             Param("fix", CommandParamType.String, "Which of its fixes; default — the first.", false)],
             "{ id, title, fix, outcome, before, after } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
@@ -301,7 +301,7 @@ public static partial class DawCommands
             "automix.listenReference", "Hear the Reference",
             "A/B against the reference: the Loudness Meter holding it plays the reference in step with the song at the mix's loudness (on), or the mix again (off). With a part's suggestion id (refpart:…) the playhead goes to that part first.",
             [Param("on", CommandParamType.Boolean, "Hear the reference (true) or the mix (false).", required: true),
-             Param("id", CommandParamType.String, "A suggestion whose part to go to.")],
+             Param("id", CommandParamType.String, "A suggestion whose part to go to.", false)],
             "{ hearing }", true) { Category = "Mix" },
             a =>
             {
@@ -315,7 +315,7 @@ public static partial class DawCommands
             "automix.preview", "Preview Auto Mix Suggestion",
             "Hear a suggestion's fix before accepting it: applied as offered (a glue or a de-esser at its first guess), no render; automix.endPreview takes it back or accepts it.",
             [Param("id", CommandParamType.String, "The suggestion's id.", required: true),
-             Param("fix", CommandParamType.String, "Which of its fixes; default — the first.")],
+             Param("fix", CommandParamType.String, "Which of its fixes; default — the first.", false)],
             "{ previewing }", true) { Category = "Mix" },
             a =>
             {
@@ -514,7 +514,7 @@ public static partial class DawCommands
             "automix.logChanges", "Auto Mix Log Changes",
             "What changed between the project before one log line and before a later one (or now): faders, pans, mutes, outputs, sends, devices (added, removed, bypassed, parameters, sidechain), the Master, tracks added or removed. Only for steps still in the Undo history; 300 lines at most.",
             [Param("from", CommandParamType.Integer, "The earlier log line, 0 — the oldest.", required: true),
-             Param("to", CommandParamType.Integer, "A later log line; omit for now.")],
+             Param("to", CommandParamType.Integer, "A later log line; omit for now.", false)],
             "{ changes: [{ track, what, from, to }] }", false) { Category = "Mix" },
             a => new JsonObject
             {
@@ -530,7 +530,7 @@ public static partial class DawCommands
             "automix.cardsLike", "Auto Mix Cards Like",
             "The cards on the list of the same kind as this one (its id up to the first ':') that offer the same fix (default its first).",
             [Param("id", CommandParamType.String, "A card.", required: true),
-             Param("fix", CommandParamType.String, "A fix id; default the card's first.")],
+             Param("fix", CommandParamType.String, "A fix id; default the card's first.", false)],
             "{ ids }", false) { Category = "Mix" },
             a => new JsonObject
             {
@@ -541,7 +541,7 @@ public static partial class DawCommands
             "automix.acceptLike", "Accept Auto Mix Cards Like This",
             "Accept the same fix on every card of this card's kind: one Undo step, one render after them all.",
             [Param("id", CommandParamType.String, "A card.", required: true),
-             Param("fix", CommandParamType.String, "A fix id; default the card's first.")],
+             Param("fix", CommandParamType.String, "A fix id; default the card's first.", false)],
             "{ accepted } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
@@ -564,7 +564,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.hearLog", "Hear Before Auto Mix Step",
             "Hear the mix as it was before a step of the log — faders, pans, sends, devices, automation and the Master then, the clips now — for playback only; the same line again, or none, plays the mix as it is. While the Undo history holds that state.",
-            [Param("index", CommandParamType.Integer, "The log line, 0 — the oldest; omit to stop.")],
+            [Param("index", CommandParamType.Integer, "The log line, 0 — the oldest; omit to stop.", false)],
             "{ hearing }", false) { Category = "Mix" },
             a =>
             {
@@ -580,7 +580,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.markProblems", "Auto Mix Problem Markers",
             "A marker at each shown card's worst spot (as Hear the Problem finds it), named \"Auto Mix: \" and the card's title, the most severe first (32 at most); the ones written before go; not taken for the song's parts. clear — only take them away. One Undo step.",
-            [Param("clear", CommandParamType.Boolean, "Only take the markers away.")],
+            [Param("clear", CommandParamType.Boolean, "Only take the markers away.", false)],
             "{ markers }", true) { Category = "Mix" },
             a => new JsonObject
             {
@@ -591,7 +591,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.hearProblem", "Hear Auto Mix Problem",
             "Hear a card's problem where it is worst: the loop on the 4 bars where its tracks sound loudest in its band, the playhead there, its tracks alone (playback only). The same card again, or none, puts the loop back and everything heard.",
-            [Param("id", CommandParamType.String, "The card; omit to stop.")],
+            [Param("id", CommandParamType.String, "The card; omit to stop.", false)],
             "{ hearing, from, to }", false) { Category = "Mix" },
             a =>
             {
@@ -615,9 +615,9 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.partsOptions", "Auto Mix Parts Options",
             "How a listen across the parts hears the song: bars of each part (4, 8 or 16) and which sections (their indexes; all — every one). For this sitting.",
-            [Param("bars", CommandParamType.Number, "4, 8 or 16."),
-             Param("sections", CommandParamType.IntegerList, "Section indexes, 0 — the first."),
-             Param("all", CommandParamType.Boolean, "Every section.")],
+            [Param("bars", CommandParamType.Number, "4, 8 or 16.", false),
+             Param("sections", CommandParamType.IntegerList, "Section indexes, 0 — the first.", false),
+             Param("all", CommandParamType.Boolean, "Every section.", false)],
             "{ bars, sections, plan }", false) { Category = "Mix" },
             a =>
             {
@@ -697,7 +697,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.cardsHere", "Auto Mix Cards Here",
             "The shown cards that matter at a beat (default the playhead): those about tracks that play in its section (else 8 beats either side), and those about the whole mix.",
-            [Param("beat", CommandParamType.Number, "Beat; default the playhead.")],
+            [Param("beat", CommandParamType.Number, "Beat; default the playhead.", false)],
             "{ part, from, to, cards }", false) { Category = "Mix" },
             a =>
             {
@@ -745,7 +745,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.applyRoleNames", "Name Tracks by Role",
             "Rename the tracks given (default all of the plan) after their roles. One Undo step.",
-            [Param("trackIds", CommandParamType.IntegerList, "The tracks; default — all.")],
+            [Param("trackIds", CommandParamType.IntegerList, "The tracks; default — all.", false)],
             "{ renamed }", true) { Category = "Mix" },
             a => new JsonObject
             {
@@ -755,7 +755,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.goal", "Auto Mix Score Goal",
             "The score this project aims for (1…100; omit to clear); Fix to Score takes it by default. One Undo step.",
-            [Param("score", CommandParamType.Integer, "1…100; omit to clear.")],
+            [Param("score", CommandParamType.Integer, "1…100; omit to clear.", false)],
             "{ goal }", true) { Category = "Mix" },
             a =>
             {
@@ -823,7 +823,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.hearVersion", "Hear Render Version",
             "Hear a render-queue job's version (its mutes and gains) live instead of the mix; no job — the mix again. No Undo step, nothing exported.",
-            [Param("job", CommandParamType.String, "The job's name; omit for the mix.")],
+            [Param("job", CommandParamType.String, "The job's name; omit for the mix.", false)],
             "{ hearing }", false) { Category = "Mix" },
             a =>
             {
@@ -891,7 +891,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.bypassTrack", "Hear Track Without Devices",
             "Bypass every device of a track for listening (not its Mix Space), or none again (omit trackId); no Undo step, nothing saved.",
-            [Param("trackId", CommandParamType.Integer, "The track; omit for none.")],
+            [Param("trackId", CommandParamType.Integer, "The track; omit for none.", false)],
             "{ bypassed }", false) { Category = "Mix" },
             a =>
             {
@@ -1018,8 +1018,8 @@ public static partial class DawCommands
         r.RegisterAsync(new CommandInfo(
             "automix.autoFix", "Auto Mix Fix to Score",
             "Accept the most serious safe suggestion, analyze again, and go on until the score reaches the target (or nothing safe is left, or the steps run out); a step that lowered the score is undone.",
-            [Param("target", CommandParamType.Integer, "1…100; default the project's goal."),
-             Param("steps", CommandParamType.Integer, "At most this many steps (1…12, default 12).")],
+            [Param("target", CommandParamType.Integer, "1…100; default the project's goal.", false),
+             Param("steps", CommandParamType.Integer, "At most this many steps (1…12, default 12).", false)],
             "{ steps: [{ card, title, before, after, kept }], score } or { cancelled: true }", false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {
@@ -1165,7 +1165,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.deliverables", "Add Auto Mix Deliverables",
             "Add the usual versions of the mix to the render queue from the analysis's roles: main, instrumental (vocals muted), acappella (only vocals and returns), vocalup / vocaldown (vocals ±1 dB), tv (the lead vocal muted). One Undo step.",
-            [Param("versions", CommandParamType.Json, "[\"main\", \"instrumental\", …]; default all.")],
+            [Param("versions", CommandParamType.Json, "[\"main\", \"instrumental\", …]; default all.", false)],
             "{ jobs }", true) { Category = "Mix" },
             a => new JsonObject
             {
@@ -1259,7 +1259,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.setNote", "Note on Auto Mix Suggestion",
             "Write a note on a suggestion (by its id), kept with the project and shown on its card and in the report; no text — the note goes. One Undo step.",
-            [Param("id", CommandParamType.String, "The suggestion's id.", required: true), Param("note", CommandParamType.String, "Up to 500 characters; omit to remove.")],
+            [Param("id", CommandParamType.String, "The suggestion's id.", required: true), Param("note", CommandParamType.String, "Up to 500 characters; omit to remove.", false)],
             "{ note }", true) { Category = "Mix" },
             a =>
             {
@@ -1305,7 +1305,7 @@ public static partial class DawCommands
             "automix.recallSnapshot", "Recall Mix Snapshot",
             "Put a mix snapshot back: every track it knows takes its fader, pan, sends, devices, automation, mute and solo, the Master its own; clips and tracks made since stay. With trackIds only those tracks (the Master by its id). One Undo step.",
             [Param("name", CommandParamType.String, "The snapshot.", required: true),
-             Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — all and the Master.")],
+             Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — all and the Master.", false)],
             "{ recalled }", true) { Category = "Mix" },
             a =>
             {
@@ -1318,7 +1318,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.hearSnapshot", "Hear Mix Snapshot",
             "Hear a snapshot instead of the mix, at the loudness of the mix now when Auto Mix heard both (no Undo step, the project does not change); no name — the mix again.",
-            [Param("name", CommandParamType.String, "The snapshot; omit for the mix.")],
+            [Param("name", CommandParamType.String, "The snapshot; omit for the mix.", false)],
             "{ hearing, matchDb }", false) { Category = "Mix" },
             a =>
             {
@@ -1333,7 +1333,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.compareSnapshots", "Compare Mix Snapshots",
             "What differs between two snapshots, or a snapshot and the mix now: each track's fader, pan, sends, devices, device settings, automation, mute and solo, and the Master's.",
-            [Param("a", CommandParamType.String, "A snapshot.", required: true), Param("b", CommandParamType.String, "Another; default — the mix now.")],
+            [Param("a", CommandParamType.String, "A snapshot.", required: true), Param("b", CommandParamType.String, "Another; default — the mix now.", false)],
             "{ differences: [{ trackId, track, what, from, to }] }", false) { Category = "Mix" },
             a => new JsonObject
             {
@@ -1345,7 +1345,7 @@ public static partial class DawCommands
             "automix.snapshotsToSections", "Mix Snapshots to Sections",
             "A snapshot for each part of the song: each item names a beat inside a section and a snapshot; the section takes the snapshot's faders, pans and sends as automation, with a short ramp in and out (devices stay). One Undo step.",
             [Param("parts", CommandParamType.Json, "[{ at, snapshot }]: a beat in the section and the snapshot's name.", required: true),
-             Param("fade", CommandParamType.Number, "Beats of the ramp in and out (default 0.25).")],
+             Param("fade", CommandParamType.Number, "Beats of the ramp in and out (default 0.25).", false)],
             "{ sections: [{ start, end, snapshot }] }", true) { Category = "Mix" },
             a =>
             {
@@ -1371,7 +1371,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "automix.speaker", "Hear on a Speaker",
             "Hear the mix as a speaker plays it — phone, laptop, earbuds, car or club (mono) — by an EQ at the end of the Master for playback only (no Undo step, nothing saved); no speaker — as it is. Answers with the heard tracks that speaker takes 6 dB or more from, beyond the mix as a whole.",
-            [Param("speaker", CommandParamType.String, "phone, laptop, earbuds, car or club; omit for none.")],
+            [Param("speaker", CommandParamType.String, "phone, laptop, earbuds, car or club; omit for none.", false)],
             "{ speaker, losses: [{ trackId, name, db }] }", false) { Category = "Mix" },
             a =>
             {
@@ -1394,7 +1394,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "project.setExportTail", "Set Export Tail",
             "Seconds an export runs past the last clip, for reverb and echo tails (0…60); omit for the export window's own 1 s. Saved with the project; one Undo step.",
-            [Param("seconds", CommandParamType.Number, "0…60; omit to clear.")],
+            [Param("seconds", CommandParamType.Number, "0…60; omit to clear.", false)],
             "{ seconds }", true) { Category = "Mix" },
             a =>
             {
@@ -1434,7 +1434,7 @@ public static partial class DawCommands
             "automix.saveRoleChain", "Save Auto Mix Role Chain",
             "Keep a track's devices (not its Mix Space, at most 16) as your own chain for a role (default the track's role): Apply All puts it on the tracks of that role in every project.",
             [TrackIdParam,
-             Param("role", CommandParamType.String, "A role id; default — the track's.")],
+             Param("role", CommandParamType.String, "A role id; default — the track's.", false)],
             "{ devices, roles }", false) { AllowInScripts = false, Category = "Mix" },
             a =>
             {
@@ -1482,9 +1482,9 @@ public static partial class DawCommands
         r.RegisterAsync(new CommandInfo(
             "automix.applyAll", "Apply All Auto Mix",
             "Mix the whole arrangement: the plan of faders, pans and Mix Space places, and on each track a rack \"Auto Mix\" (low cut and EQ, compression, sidechain giving way to other tracks) with its send into the room. Earlier Auto Mix devices are replaced. Levels are fitted on renders, one Undo step, then a new render reports before and after.",
-            [Param("levels", CommandParamType.Boolean, "Set the faders (default true)."),
-             Param("space", CommandParamType.Boolean, "Set the pans, places and room sends (default true)."),
-             Param("trackIds", CommandParamType.Json, "Only these tracks (default all in the plan).")],
+            [Param("levels", CommandParamType.Boolean, "Set the faders (default true).", false),
+             Param("space", CommandParamType.Boolean, "Set the pans, places and room sends (default true).", false),
+             Param("trackIds", CommandParamType.Json, "Only these tracks (default all in the plan).", false)],
             "{ before, after, rolesBefore, rolesAfter, conflictsBefore, conflictsAfter, plan, renders, racks } or { cancelled: true }", Undoable: false) { AllowInScripts = false, Category = "Mix" },
             async a =>
             {

@@ -35,23 +35,23 @@ public static partial class DawCommands
             + "bands are refitted.",
             [TrackIdParam, deviceId,
              Param("mode", CommandParamType.String, "peq (minimum-phase parametric EQ) or fir "
-                 + "(minimum-phase FIR, 256 samples latency)."),
-             Param("smoothing", CommandParamType.Integer, "Smoothing 1/N octave: 3, 6, 12, 24 or 48."),
-             Param("lowHz", CommandParamType.Number, "Lower limit of the correction range, Hz."),
-             Param("highHz", CommandParamType.Number, "Upper limit of the correction range, Hz."),
-             Param("maxBoost", CommandParamType.Number, "Largest boost, dB (0…18)."),
-             Param("maxCut", CommandParamType.Number, "Largest cut, dB (0…30)."),
-             Param("bands", CommandParamType.Integer, "PEQ bands per speaker for the fit (1…20)."),
+                 + "(minimum-phase FIR, 256 samples latency).", false),
+             Param("smoothing", CommandParamType.Integer, "Smoothing 1/N octave: 3, 6, 12, 24 or 48.", false),
+             Param("lowHz", CommandParamType.Number, "Lower limit of the correction range, Hz.", false),
+             Param("highHz", CommandParamType.Number, "Upper limit of the correction range, Hz.", false),
+             Param("maxBoost", CommandParamType.Number, "Largest boost, dB (0…18).", false),
+             Param("maxCut", CommandParamType.Number, "Largest cut, dB (0…30).", false),
+             Param("bands", CommandParamType.Integer, "PEQ bands per speaker for the fit (1…20).", false),
              Param("firTaps", CommandParamType.Integer,
-                 "FIR length at 48 kHz: 4096, 8192, 16384 or 32768."),
+                 "FIR length at 48 kHz: 4096, 8192, 16384 or 32768.", false),
              Param("link", CommandParamType.Boolean,
-                 "One correction for both speakers from the average of all measurements."),
+                 "One correction for both speakers from the average of all measurements.", false),
              Param("autoFit", CommandParamType.Boolean,
-                 "Refit the bands whenever the settings or measurements change."),
-             Param("target", CommandParamType.String, "flat, house or custom."),
-             Param("tilt", CommandParamType.Number, "House curve tilt, dB per octave around 1 kHz."),
-             Param("bassDb", CommandParamType.Number, "House curve bass shelf, dB."),
-             Param("bassHz", CommandParamType.Number, "House curve bass shelf corner, Hz.")],
+                 "Refit the bands whenever the settings or measurements change.", false),
+             Param("target", CommandParamType.String, "flat, house or custom.", false),
+             Param("tilt", CommandParamType.Number, "House curve tilt, dB per octave around 1 kHz.", false),
+             Param("bassDb", CommandParamType.Number, "House curve bass shelf, dB.", false),
+             Param("bassHz", CommandParamType.Number, "House curve bass shelf corner, Hz.", false)],
             "null", true),
             a => RoomCorrectionSet(s, a));
 
@@ -72,7 +72,7 @@ public static partial class DawCommands
             + "measurements are added (one Undo). Repeat at several listening "
             + "positions: they are averaged. Audio must be running.",
             [TrackIdParam, deviceId,
-             Param("speakers", CommandParamType.String, "left, right or both (default: the device's Speakers setting).")],
+             Param("speakers", CommandParamType.String, "left, right or both (default: the device's Speakers setting).", false)],
             "{ added, measurements }", false)
         { AllowInScripts = false, AllowAsyncInActionMacros = false },
             async a => await RoomCorrectionMeasureAsync(s, a));
@@ -97,7 +97,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo("roomcorrection.clearMeasurements",
             "Clear Room Measurements", "Remove the measurements of one speaker or of both.",
             [TrackIdParam, deviceId,
-             Param("channel", CommandParamType.Integer, "0 left, 1 right; omit for both.")],
+             Param("channel", CommandParamType.Integer, "0 left, 1 right; omit for both.", false)],
             "null", true),
             a => RoomCorrectionClearMeasurements(s, a));
 
@@ -142,10 +142,10 @@ public static partial class DawCommands
         r.Register(new CommandInfo("roomcorrection.setBand",
             "Edit Correction Band", "Change a PEQ band (only the given values); turns auto-fit off.",
             [TrackIdParam, deviceId, channel, index,
-             Param("on", CommandParamType.Boolean, "Band on."),
-             Param("hz", CommandParamType.Number, "Frequency, Hz."),
-             Param("gain", CommandParamType.Number, "Gain, dB (within the limits)."),
-             Param("q", CommandParamType.Number, "Q (0.1…40).")],
+             Param("on", CommandParamType.Boolean, "Band on.", false),
+             Param("hz", CommandParamType.Number, "Frequency, Hz.", false),
+             Param("gain", CommandParamType.Number, "Gain, dB (within the limits).", false),
+             Param("q", CommandParamType.Number, "Q (0.1…40).", false)],
             "null", true),
             a => RoomCorrectionSetBand(s, a));
 
@@ -153,8 +153,8 @@ public static partial class DawCommands
             "Add Correction Band", "Add a PEQ band; turns auto-fit off.",
             [TrackIdParam, deviceId, channel,
              Param("hz", CommandParamType.Number, "Frequency, Hz.", required: true),
-             Param("gain", CommandParamType.Number, "Gain, dB."),
-             Param("q", CommandParamType.Number, "Q.")],
+             Param("gain", CommandParamType.Number, "Gain, dB.", false),
+             Param("q", CommandParamType.Number, "Q.", false)],
             "null", true),
             a => RoomCorrectionAddBand(s, a));
 
@@ -254,7 +254,7 @@ public static partial class DawCommands
             "Set Sampler Slices",
             "Set boundaries normalized within the sampler Start/End region and switch to Slice playback.",
             [TrackIdParam,
-             Param("deviceId", CommandParamType.Integer, "Branch instrument, default0."),
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default0.", false),
              Param("boundaries", CommandParamType.Json, "Increasing boundary positions, excluding 0 and 1.", required: true)],
             "null", true),
             a =>
@@ -275,7 +275,7 @@ public static partial class DawCommands
             "Slice Sampler Evenly",
             "Divide the sampler region into equal slices (1…32).",
             [TrackIdParam,
-             Param("deviceId", CommandParamType.Integer, "Branch instrument, default0."),
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default0.", false),
              Param("count", CommandParamType.Integer, "Number of slices.", required: true)],
             "null", true),
             a =>
@@ -292,8 +292,8 @@ public static partial class DawCommands
             "Analyze transients in the current sample region in the background; "
             + "returns boundaries without changing the instrument.",
             [TrackIdParam,
-             Param("deviceId", CommandParamType.Integer, "Branch instrument, default0."),
-             Param("sensitivity", CommandParamType.Number, "0…1, higher detects quieter hits.")],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default0.", false),
+             Param("sensitivity", CommandParamType.Number, "0…1, higher detects quieter hits.", false)],
             "{ boundaries }", false),
             async a => new JsonObject
             {
@@ -309,7 +309,7 @@ public static partial class DawCommands
             "The tempo of the Sampler's sample region: from its name, its length in "
             + "whole bars or the beat analysis.",
             [TrackIdParam,
-             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0.")],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0.", false)],
             "{ bpm, beats, source, loop } or null", false),
             a =>
             {
@@ -331,9 +331,9 @@ public static partial class DawCommands
             "The sample's tempo (0 — unknown) and Sync: a loop follows the project "
             + "tempo, its pitch moving with it.",
             [TrackIdParam,
-             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0."),
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0.", false),
              Param("bpm", CommandParamType.Number, "20…999, or 0.", required: true),
-             Param("sync", CommandParamType.Boolean, "Follow the project tempo.")],
+             Param("sync", CommandParamType.Boolean, "Follow the project tempo.", false)],
             "null", true),
             a =>
             {
@@ -350,7 +350,7 @@ public static partial class DawCommands
             "Slice the loop every N beats of its tempo (0.25 — 1/16, 0.5 — 1/8, 1 — "
             + "beats, 4 — bars), at most 32 slices.",
             [TrackIdParam,
-             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0."),
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0.", false),
              Param("beats", CommandParamType.Number, "Slice length in beats.", required: true)],
             "{ slices }", true),
             a => new JsonObject
@@ -365,7 +365,7 @@ public static partial class DawCommands
             + "MIDI track, in one choke group, with a clip that plays them in order "
             + "at the insert marker.",
             [TrackIdParam,
-             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0.")],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0.", false)],
             "{ trackId, clipId }", false),
             async a =>
             {
@@ -379,8 +379,8 @@ public static partial class DawCommands
             "A MIDI clip on the Sampler's track that plays the slices in order at "
             + "their places in the loop.",
             [TrackIdParam,
-             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0."),
-             Param("start", CommandParamType.Number, "Arrangement start, default 0.")],
+             Param("deviceId", CommandParamType.Integer, "Branch instrument, default 0.", false),
+             Param("start", CommandParamType.Number, "Arrangement start, default 0.", false)],
             "{ clipId }", true),
             a => new JsonObject
             {

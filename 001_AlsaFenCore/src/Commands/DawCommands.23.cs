@@ -28,7 +28,7 @@ public static partial class DawCommands
         });
         r.Register(new("takes.audition", "Audition Take",
             "Hear a take through its channel without changing the comp or Undo.",
-            [trackIdParam, Param("takeId", Size.Integer, "Take id.", true), Param("start", Size.Number, "Optional range start."), Param("end", Size.Number, "Optional range end.")]),
+            [trackIdParam, Param("takeId", Size.Integer, "Take id.", true), Param("start", Size.Number, "Optional range start.", false), Param("end", Size.Number, "Optional range end.", false)]),
             a =>
             {
                 // An omitted start or end is passed as null rather than 0, so the session can tell
@@ -52,7 +52,7 @@ public static partial class DawCommands
         r.Register(new("clip.setCrossfadeShape", "Crossfade Shape",
             "Set matching linear/equal-power fade curves on a linked audio pair.",
             [trackIdParam, Param("leftClipId", Size.Integer, "Left clip id.", true), Param("rightClipId", Size.Integer, "Right clip id.", true),
-             Param("shape", Size.String, "linear or equalPower.", true), Param("curve", Size.Number, "Symmetric easing-1..1; omit to retain.")],
+             Param("shape", Size.String, "linear or equalPower.", true), Param("curve", Size.Number, "Symmetric easing-1..1; omit to retain.", false)],
             Undoable: true), a =>
         {
             // Shape names are matched exactly and are case-sensitive. Any other text is rejected
@@ -69,7 +69,7 @@ public static partial class DawCommands
             return null;
         });
         r.Register(new("takes.capture", "Capture Take", "Preserve current arrangement clips in a take lane.",
-            [trackIdParam, Param("name", Size.String, "Optional name.")], "{id}", true), a =>
+            [trackIdParam, Param("name", Size.String, "Optional name.", false)], "{id}", true), a =>
             new JsonObject { ["id"] = s.CaptureTake(a.Id("trackId"), a.Has("name") ? a.String("name") : null) });
         r.Register(new("takes.rename", "Rename Take", "Rename an archived take.",
             [trackIdParam, Param("takeId", Size.Integer, "Take id.", true), Param("name", Size.String, "Name.", true)], Undoable: true), a =>
@@ -96,7 +96,7 @@ public static partial class DawCommands
     {
         r.Register(new("template.list", "List Templates",
             "Track or project templates: factory ones first, then the user library.",
-            [Param("kind", Size.String, "track or project (default project).")],
+            [Param("kind", Size.String, "track or project (default project).", false)],
             "[{ id, name, kind, factory, description, tracks, includesClips, default }]"), a =>
         {
             // When kind is omitted, project templates are listed.
@@ -116,9 +116,9 @@ public static partial class DawCommands
             "Save tracks (groups with their contents) as a track template: devices, presets, routing, sends with "
             + "their returns, colors and names. Clips only with includeClips.",
             [Param("name", Size.String, "Template name (the same name replaces it).", true),
-             Param("trackIds", Size.IntegerList, "Tracks; default the selected track."),
-             Param("includeClips", Size.Boolean, "Also save clips, takes, Session clips with clip effects and automation."),
-             Param("description", Size.String, "Short description.")], "{ id, name }") { AllowInScripts = false }, a =>
+             Param("trackIds", Size.IntegerList, "Tracks; default the selected track.", false),
+             Param("includeClips", Size.Boolean, "Also save clips, takes, Session clips with clip effects and automation.", false),
+             Param("description", Size.String, "Short description.", false)], "{ id, name }") { AllowInScripts = false }, a =>
         {
             // An explicit trackIds list takes priority over the selection. Each integer is cast to
             // ulong unchecked, so a negative value wraps to a very large id. Without the list, a
@@ -135,7 +135,7 @@ public static partial class DawCommands
         r.Register(new("template.insertTracks", "Insert Track Template",
             "Insert a track template after the selected track; its sends join returns of the same name or bring their own.",
             [Param("id", Size.String, "Template id (see template.list kind=track).", true),
-             Param("index", Size.Integer, "Position among the non-return tracks.")], "{ trackIds }", true) { AllowInScripts = false },
+             Param("index", Size.Integer, "Position among the non-return tracks.", false)], "{ trackIds }", true) { AllowInScripts = false },
             a => new JsonObject
             {
                 ["trackIds"] = new JsonArray(s.InsertTrackTemplate(a.String("id"),
@@ -145,9 +145,9 @@ public static partial class DawCommands
             "Save the project as a project template: tempo, time signature, tracks, returns, Master chain, markers, scale. "
             + "Clips only with includeClips.",
             [Param("name", Size.String, "Template name (the same name replaces it).", true),
-             Param("includeClips", Size.Boolean, "Also save clips, chords and automation."),
-             Param("description", Size.String, "Short description."),
-             Param("makeDefault", Size.Boolean, "Start new projects from it.")], "{ id, name }") { AllowInScripts = false }, a =>
+             Param("includeClips", Size.Boolean, "Also save clips, chords and automation.", false),
+             Param("description", Size.String, "Short description.", false),
+             Param("makeDefault", Size.Boolean, "Start new projects from it.", false)], "{ id, name }") { AllowInScripts = false }, a =>
         {
             TemplateInfo info = s.SaveProjectTemplate(a.String("name"),
                 a.Has("includeClips") && a.Boolean("includeClips"), a.Has("description") ? a.String("description") : "");
@@ -234,12 +234,12 @@ public static partial class DawCommands
         r.Register(new("tempo.addPoint", "Add Tempo Point",
             "Add a BPM point with an outgoing transition.",
             [Param("beat", Size.Number, "Beat 0..1e9.", true), Param("bpm", Size.Number, "BPM 20..999.", true),
-             Param("shape", Size.String, "Step / Linear / Exponential / Bezier to next point.")], "{id}", true), a =>
+             Param("shape", Size.String, "Step / Linear / Exponential / Bezier to next point.", false)], "{id}", true), a =>
             new JsonObject { ["id"] = s.AddTempoPoint(a.Number("beat"), a.Number("bpm"), TempoShapeOf(a.String("shape", nameof(TempoShape.Step)))) });
         r.Register(new("tempo.movePoint", "Move Tempo Point",
             "Move a point or edit BPM; beat 0 is pinned.",
-            [Param("id", Size.Integer, "Point id.", true), Param("beat", Size.Number, "Beat."), Param("bpm", Size.Number, "BPM."),
-             Param("shape", Size.String, "Step / Linear / Exponential / Bezier.")],
+            [Param("id", Size.Integer, "Point id.", true), Param("beat", Size.Number, "Beat.", false), Param("bpm", Size.Number, "BPM.", false),
+             Param("shape", Size.String, "Step / Linear / Exponential / Bezier.", false)],
             Undoable: true), a =>
         {
             // Each omitted field is passed as null. A shape that is present is validated before
@@ -250,9 +250,9 @@ public static partial class DawCommands
         });
         r.Register(new("tempo.setCurve", "Edit Tempo Bezier",
             "Set outgoing Bezier handles; X is segment fraction 0..1, BPM 20..999. Reset restores a straight control polygon.",
-            [Param("id", Size.Integer, "Point id.", true), Param("control1X", Size.Number, "First handle fraction."),
-             Param("control1Bpm", Size.Number, "First handle BPM."), Param("control2X", Size.Number, "Second handle fraction."),
-             Param("control2Bpm", Size.Number, "Second handle BPM."), Param("reset", Size.Boolean, "Restore default handles.")], Undoable: true), a =>
+            [Param("id", Size.Integer, "Point id.", true), Param("control1X", Size.Number, "First handle fraction.", false),
+             Param("control1Bpm", Size.Number, "First handle BPM.", false), Param("control2X", Size.Number, "Second handle fraction.", false),
+             Param("control2Bpm", Size.Number, "Second handle BPM.", false), Param("reset", Size.Boolean, "Restore default handles.", false)], Undoable: true), a =>
         {
             // An omitted handle value is passed as null. An omitted reset counts as false.
             s.SetTempoCurve(a.Id("id"), a.Has("control1X") ? a.Number("control1X") : null,

@@ -46,7 +46,7 @@ public static partial class DawCommands
                 "Insert a point (at most 16 per lane); returns its index.",
                 [TrackIdParam, laneParam, laneKey, Param("x", CommandParamType.Number, "Position 0…1.", true),
                     Param("y", CommandParamType.Number, "Level 0…1.", true),
-                    Param("curve", CommandParamType.Number, "Curve −1…1 (default 0).")],
+                    Param("curve", CommandParamType.Number, "Curve −1…1 (default 0).", false)],
                 "{ index }"),
             a => VolumeShaperAddPoint(s, a));
 
@@ -76,7 +76,7 @@ public static partial class DawCommands
                 "Load a library shape into a lane (see volumeshaper.shapes). setRate (default true) also sets "
                 + "the Rate the shape was drawn for.",
                 [TrackIdParam, laneParam, laneKey, Param("shape", CommandParamType.String, "Shape name, e.g. Kick Duck, Pump, Gate 1/8, Gate 1/16.", true),
-                    Param("setRate", CommandParamType.Boolean, "Also set Rate (sync) to the shape's division.")]),
+                    Param("setRate", CommandParamType.Boolean, "Also set Rate (sync) to the shape's division.", false)]),
             a => VolumeShaperApplyShape(s, a));
 
         r.Register(
@@ -89,8 +89,8 @@ public static partial class DawCommands
             new CommandInfo("volumeshaper.setStep", "Set Gate Step",
                 "Set the level and/or gate length (0…1) of step 1…32.",
                 [TrackIdParam, laneParam, Param("step", CommandParamType.Integer, "Step 1…32.", true),
-                    Param("level", CommandParamType.Number, "Level 0…1."),
-                    Param("gate", CommandParamType.Number, "Gate length 0…1 of the step.")]),
+                    Param("level", CommandParamType.Number, "Level 0…1.", false),
+                    Param("gate", CommandParamType.Number, "Gate length 0…1 of the step.", false)]),
             a => VolumeShaperSetStep(s, a));
     }
 

@@ -69,19 +69,19 @@ public static partial class DawCommands
             { AllowInScripts = true }, a => VariEnabled(s, a));
 
         r.Register(new("SelectedClipVariQuantize", "Quantize Vari-Audio Pitch", "Snap Vari-Audio segment pitch to the equal-tempered grid, or straighten all voiced segments when no segment is selected.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Undoable: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("segmentId", "Segment id", "integer") { Required = false }, new("segmentIds", "Segment ids", "array") { Required = false }], "null", Undoable: true)
             { AllowInScripts = true }, a => VariQuantize(s, a));
 
         r.Register(new("SelectedClipVariStraighten", "Straighten Vari-Audio Pitch", "Move Vari-Audio pitch toward a constant target; amount 0 is a no-op and 1 reaches the target.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("amount", "Amount", "number", DefaultValue: 1, Description: "Amount; finite, normally 0-1"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Undoable: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("amount", "Amount", "number", DefaultValue: 1, Description: "Amount; finite, normally 0-1"), new("segmentId", "Segment id", "integer") { Required = false }, new("segmentIds", "Segment ids", "array") { Required = false }], "null", Undoable: true)
             { AllowInScripts = true }, a => VariStraighten(s, a));
 
         r.Register(new("SelectedClipVariReset", "Reset Vari-Audio Pitch", "Reset authored Vari-Audio pitch and formant corrections to their original values.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("segmentId", "Segment id", "integer"), new("segmentIds", "Segment ids", "array")], "null", Undoable: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("segmentId", "Segment id", "integer") { Required = false }, new("segmentIds", "Segment ids", "array") { Required = false }], "null", Undoable: true)
             { AllowInScripts = true }, a => VariReset(s, a));
 
         r.Register(new("SelectedClipVariTranspose", "Transpose Vari-Audio Notes", "Add semitones to Vari-Audio note pitches, optionally snapping the result to the nearest 12-TET semitone.",
-            [new("trackId", "Track id"), new("clipId", "Clip id"), new("semitones", "Semitones", "number", Description: "Semitones; finite"), new("segmentIds", "Segment ids", "array"), new("snap", "Snap", "boolean", DefaultValue: true)], "null", Undoable: true)
+            [new("trackId", "Track id"), new("clipId", "Clip id"), new("semitones", "Semitones", "number", Description: "Semitones; finite"), new("segmentIds", "Segment ids", "array") { Required = false }, new("snap", "Snap", "boolean", DefaultValue: true)], "null", Undoable: true)
             { AllowInScripts = true }, a => VariTranspose(s, a));
 
         r.Register(new("SelectedClipVariToMidi", "Vari-Audio To MIDI", "Build a MIDI clip from the clip's Vari-Audio notes, using its tempo and guide sequence when present.",

@@ -56,7 +56,7 @@ public static partial class DawCommands
             s.SetClipEnabled(a.Id("trackId"), a.Id("clipId"), a.Boolean("enabled"));
             return null;
         });
-        r.Register(new CommandInfo("clip.create", "Insert MIDI Clip", "Create a MIDI clip; overlapped clips are trimmed.", [TrackIdParam, Param("start", CommandParamType.Number, "Start in beats.", true), Param("length", CommandParamType.Number, "Length in beats.", true), Param("name", CommandParamType.String, "Clip name (default: track name).")], "{ clipId }", Undoable: true), a =>
+        r.Register(new CommandInfo("clip.create", "Insert MIDI Clip", "Create a MIDI clip; overlapped clips are trimmed.", [TrackIdParam, Param("start", CommandParamType.Number, "Start in beats.", true), Param("length", CommandParamType.Number, "Length in beats.", true), Param("name", CommandParamType.String, "Clip name (default: track name).", false)], "{ clipId }", Undoable: true), a =>
         {
             var start = Math.Max(0.0, a.Double("start"));
             var length = Math.Max(1.0 / 16.0, a.Double("length"));
@@ -69,7 +69,7 @@ public static partial class DawCommands
             s.DeleteClip(a.Id("trackId"), a.Id("clipId"));
             return null;
         });
-        r.Register(new CommandInfo("clip.move", "Move Clip", "Move a clip in time and/or to another MIDI track.", [TrackIdParam, ClipIdParam, Param("start", CommandParamType.Number, "New start in beats.", true), Param("toTrackId", CommandParamType.Integer, "Destination track id.")], "null", Undoable: true), a =>
+        r.Register(new CommandInfo("clip.move", "Move Clip", "Move a clip in time and/or to another MIDI track.", [TrackIdParam, ClipIdParam, Param("start", CommandParamType.Number, "New start in beats.", true), Param("toTrackId", CommandParamType.Integer, "Destination track id.", false)], "null", Undoable: true), a =>
         {
             // The track, clip and target types must match; the session throws before anything
             // is changed, and moves the clip's group mates by the same delta.
@@ -120,21 +120,21 @@ public static partial class DawCommands
         [
             TrackIdParam, ClipIdParam,
             Param("mode", CommandParamType.String, "Where to cut: \"grid\", \"transients\", \"bars\" or \"equal\".", true),
-            Param("grid", CommandParamType.Number, "Grid step in beats (grid mode, default 0.25 = 1/16; 1/6 for 1/16 triplets)."),
-            Param("sensitivity", CommandParamType.Number, "Transient sensitivity 0..1 (default 0.5)."),
-            Param("bars", CommandParamType.Integer, "Bars per slice (bars mode, default 1)."),
-            Param("count", CommandParamType.Integer, "Number of equal slices (equal mode, default 8)."),
-            Param("order", CommandParamType.String, "How slices move: \"random\" (default), \"none\" (slice only), \"reverse\", \"swapPairs\" or \"rotate\"."),
-            Param("amount", CommandParamType.Number, "Share of slices that move 0..1 (default 1)."),
-            Param("anchorEvery", CommandParamType.Integer, "Keep slices 0, N, 2N… in place (0 — none)."),
-            Param("reverseChance", CommandParamType.Number, "Chance 0..1 that a slice plays backwards."),
-            Param("repeatChance", CommandParamType.Number, "Chance 0..1 that the previous slice repeats (stutter)."),
-            Param("dropChance", CommandParamType.Number, "Chance 0..1 that a slice is left out (a gap)."),
-            Param("pitchChance", CommandParamType.Number, "Chance 0..1 that a slice is pitched."),
-            Param("pitchRange", CommandParamType.Number, "Largest pitch change in semitones (default 12)."),
-            Param("gainChance", CommandParamType.Number, "Chance 0..1 that a slice is quieter."),
-            Param("gainRange", CommandParamType.Number, "Largest cut in dB (default 6)."),
-            Param("seed", CommandParamType.Integer, "Random seed for a repeatable result.")
+            Param("grid", CommandParamType.Number, "Grid step in beats (grid mode, default 0.25 = 1/16; 1/6 for 1/16 triplets).", false),
+            Param("sensitivity", CommandParamType.Number, "Transient sensitivity 0..1 (default 0.5).", false),
+            Param("bars", CommandParamType.Integer, "Bars per slice (bars mode, default 1).", false),
+            Param("count", CommandParamType.Integer, "Number of equal slices (equal mode, default 8).", false),
+            Param("order", CommandParamType.String, "How slices move: \"random\" (default), \"none\" (slice only), \"reverse\", \"swapPairs\" or \"rotate\".", false),
+            Param("amount", CommandParamType.Number, "Share of slices that move 0..1 (default 1).", false),
+            Param("anchorEvery", CommandParamType.Integer, "Keep slices 0, N, 2N… in place (0 — none).", false),
+            Param("reverseChance", CommandParamType.Number, "Chance 0..1 that a slice plays backwards.", false),
+            Param("repeatChance", CommandParamType.Number, "Chance 0..1 that the previous slice repeats (stutter).", false),
+            Param("dropChance", CommandParamType.Number, "Chance 0..1 that a slice is left out (a gap).", false),
+            Param("pitchChance", CommandParamType.Number, "Chance 0..1 that a slice is pitched.", false),
+            Param("pitchRange", CommandParamType.Number, "Largest pitch change in semitones (default 12).", false),
+            Param("gainChance", CommandParamType.Number, "Chance 0..1 that a slice is quieter.", false),
+            Param("gainRange", CommandParamType.Number, "Largest cut in dB (default 6).", false),
+            Param("seed", CommandParamType.Integer, "Random seed for a repeatable result.", false)
         ];
         r.Register(new CommandInfo("clip.sliceShuffle", "Slice and Shuffle", "Slice an audio clip on the grid, at its transients, by bars or into equal parts, and reorder the slices within the clip (random, reverse, swapped pairs, rotated or not at all) — optionally reversing, repeating, dropping, pitching or turning down slices by chance.", sliceParams, "{ clipIds }", Undoable: true), a => new JsonObject
         {
@@ -148,15 +148,15 @@ public static partial class DawCommands
         });
         CommandParameter[] stripParams =
         [
-            Param("threshold", CommandParamType.Number, "Silence threshold, dBFS peak (−96…0, default −45)."),
-            Param("minSilence", CommandParamType.Number, "Shortest silence that is removed, ms (default 250)."),
-            Param("minSound", CommandParamType.Number, "Shorter sounds (clicks) are removed too, ms (default 40)."),
-            Param("preRoll", CommandParamType.Number, "Audio kept before each sound, ms (default 10)."),
-            Param("postRoll", CommandParamType.Number, "Audio kept after each sound, ms (default 80)."),
-            Param("fade", CommandParamType.Number, "Fade at the cuts, ms (default 5)."),
-            Param("closeGaps", CommandParamType.Boolean, "Move the pieces together so no gaps are left (default false)."),
+            Param("threshold", CommandParamType.Number, "Silence threshold, dBFS peak (−96…0, default −45).", false),
+            Param("minSilence", CommandParamType.Number, "Shortest silence that is removed, ms (default 250).", false),
+            Param("minSound", CommandParamType.Number, "Shorter sounds (clicks) are removed too, ms (default 40).", false),
+            Param("preRoll", CommandParamType.Number, "Audio kept before each sound, ms (default 10).", false),
+            Param("postRoll", CommandParamType.Number, "Audio kept after each sound, ms (default 80).", false),
+            Param("fade", CommandParamType.Number, "Fade at the cuts, ms (default 5).", false),
+            Param("closeGaps", CommandParamType.Boolean, "Move the pieces together so no gaps are left (default false).", false),
         ];
-        r.Register(new CommandInfo("clip.stripSilence", "Strip Silence", "Cut the silence out of audio clips: quiet parts are removed, the sounding pieces stay in place (or close up with closeGaps) with short fades.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips."), .. stripParams], "{ clipIds }", Undoable: true), a =>
+        r.Register(new CommandInfo("clip.stripSilence", "Strip Silence", "Cut the silence out of audio clips: quiet parts are removed, the sounding pieces stay in place (or close up with closeGaps) with short fades.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips.", false), .. stripParams], "{ clipIds }", Undoable: true), a =>
         {
             // With no clips given, the current selection is used. Each element must be a
             // two-element array of [trackId, clipId].
@@ -184,7 +184,7 @@ public static partial class DawCommands
         });
         r.Register(new CommandInfo("clip.duplicate", "Duplicate Clip", "Place a copy right after the clip.", [TrackIdParam, ClipIdParam], "{ clipId }", Undoable: true), a => new JsonObject { ["clipId"] = s.DuplicateClip(a.Id("trackId"), a.Id("clipId")) });
         r.Register(new CommandInfo("clip.split", "Split Clip", "Split a clip at a song position.", [TrackIdParam, ClipIdParam, Param("beat", CommandParamType.Number, "Split position in beats.", true)], "{ clipId }", Undoable: true), a => new JsonObject { ["clipId"] = s.SplitClip(a.Id("trackId"), a.Id("clipId"), a.Double("beat")) });
-        r.Register(new CommandInfo("clip.consolidate", "Consolidate", "Consolidate selected clips or time selection into a new clip (MIDI on MIDI tracks, Audio on Audio tracks, Cmd/Ctrl+J).", [TrackIdParam, Param("from", CommandParamType.Number, "Start beat."), Param("to", CommandParamType.Number, "End beat.")], "{ clipId }", Undoable: true), a => new JsonObject
+        r.Register(new CommandInfo("clip.consolidate", "Consolidate", "Consolidate selected clips or time selection into a new clip (MIDI on MIDI tracks, Audio on Audio tracks, Cmd/Ctrl+J).", [TrackIdParam, Param("from", CommandParamType.Number, "Start beat.", false), Param("to", CommandParamType.Number, "End beat.", false)], "{ clipId }", Undoable: true), a => new JsonObject
         {
             ["clipId"] = s.Consolidate(a.Id("trackId"), a.OptionalNumber("from"), a.OptionalNumber("to"))
         });
@@ -199,7 +199,7 @@ public static partial class DawCommands
             s.SetClipColor(a.Id("trackId"), a.Id("clipId"), a.String("color", "") is { Length: > 0 } color ? color : null);
             return null;
         });
-        r.Register(new CommandInfo("audio.import", "Import Audio", "Import an audio file (WAV, AIFF, FLAC, MP3, OGG Vorbis) as a clip; without an audio track id a new track is created.", [Param("path", CommandParamType.String, "Path to the audio file.", true), Param("start", CommandParamType.Number, "Start in beats (default 0)."), Param("trackId", CommandParamType.Integer, "Audio track id.")], "{ trackId, clipId }", Undoable: true), a =>
+        r.Register(new CommandInfo("audio.import", "Import Audio", "Import an audio file (WAV, AIFF, FLAC, MP3, OGG Vorbis) as a clip; without an audio track id a new track is created.", [Param("path", CommandParamType.String, "Path to the audio file.", true), Param("start", CommandParamType.Number, "Start in beats (default 0).", false), Param("trackId", CommandParamType.Integer, "Audio track id.", false)], "{ trackId, clipId }", Undoable: true), a =>
         {
             // If no audio track id is given, a new audio track is created and named after the file.
             var (trackId, clipId) = s.ImportAudio(a.String("path"), a.Double("start", 0), a.Has("trackId") ? a.Id("trackId") : null);
@@ -221,7 +221,7 @@ public static partial class DawCommands
             s.ResetClipEnvelope(a.Id("trackId"), a.Id("clipId"));
             return null;
         });
-        r.Register(new CommandInfo("clip.setFades", "Set Fades", "Set fade-in/out lengths of an audio clip (beats); omitted values stay.", [TrackIdParam, ClipIdParam, Param("fadeIn", CommandParamType.Number, "Fade-in length in beats."), Param("fadeOut", CommandParamType.Number, "Fade-out length in beats.")], "null", Undoable: true), a =>
+        r.Register(new CommandInfo("clip.setFades", "Set Fades", "Set fade-in/out lengths of an audio clip (beats); omitted values stay.", [TrackIdParam, ClipIdParam, Param("fadeIn", CommandParamType.Number, "Fade-in length in beats.", false), Param("fadeOut", CommandParamType.Number, "Fade-out length in beats.", false)], "null", Undoable: true), a =>
         {
             // An omitted fade keeps its current value.
             var current = s.Project.FindTrack(a.Id("trackId"))?.FindClip(a.Id("clipId")) as AudioClipModel;
@@ -250,9 +250,9 @@ public static partial class DawCommands
         CommandParameter[] beatsParams =
         [
             TrackIdParam, ClipIdParam,
-            Param("preserve", CommandParamType.Number, "0 (transients) or 1/32..16 beats."),
-            Param("loop", CommandParamType.String, "off | forward | backForth."),
-            Param("envelope", CommandParamType.Number, "0..1.")
+            Param("preserve", CommandParamType.Number, "0 (transients) or 1/32..16 beats.", false),
+            Param("loop", CommandParamType.String, "off | forward | backForth.", false),
+            Param("envelope", CommandParamType.Number, "0..1.", false)
         ];
         r.Register(new CommandInfo("clip.setBeatsOptions", "Set Beats Options", "Beats warp mode: preserve (0 — the clip's hitpoints, else a division in beats, e.g. 0.25 = 1/16), what a segment does once its audio runs out (loop: off | forward | backForth) and the transient envelope (0..1, 1 — no decay). Omitted values stay.", beatsParams, "null", Undoable: true), a =>
         {
@@ -293,7 +293,7 @@ public static partial class DawCommands
             s.SetClipOriginalTempo(a.Id("trackId"), a.Id("clipId"), Math.Clamp(a.Double("bpm"), 1.0, 999.0));
             return null;
         });
-        r.Register(new CommandInfo("clip.select", "Select Clip", "Show a clip in the detail view; add: true adds it to (or removes it from) the selection.", [TrackIdParam, ClipIdParam, Param("add", CommandParamType.Boolean, "Toggle the clip in the current selection.")], "null"), a =>
+        r.Register(new CommandInfo("clip.select", "Select Clip", "Show a clip in the detail view; add: true adds it to (or removes it from) the selection.", [TrackIdParam, ClipIdParam, Param("add", CommandParamType.Boolean, "Toggle the clip in the current selection.", false)], "null"), a =>
         {
             // With add, the clip is toggled in the selection. Without it, the selection is
             // replaced by this clip alone.
@@ -304,14 +304,14 @@ public static partial class DawCommands
             return null;
         });
         r.Register(new CommandInfo("clip.selection", "Clip Selection", "Selected clips (the last one is shown in the detail view).", [], "[{ trackId, clipId }]"), a => new JsonArray(s.SelectedClips.Select(c => (JsonNode)new JsonObject { ["trackId"] = c.Track, ["clipId"] = c.Clip }).ToArray()));
-        r.Register(new CommandInfo("clips.setFades", "Set Fades", "Set fade-in/out lengths (beats) of several audio clips at once; omitted values stay per clip.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips."), Param("fadeIn", CommandParamType.Number, "Fade-in length in beats."), Param("fadeOut", CommandParamType.Number, "Fade-out length in beats.")], "null", Undoable: true), a =>
+        r.Register(new CommandInfo("clips.setFades", "Set Fades", "Set fade-in/out lengths (beats) of several audio clips at once; omitted values stay per clip.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips.", false), Param("fadeIn", CommandParamType.Number, "Fade-in length in beats.", false), Param("fadeOut", CommandParamType.Number, "Fade-out length in beats.", false)], "null", Undoable: true), a =>
         {
             var targets = a.JsonArray("clips") is { Count: > 0 } ? ClipList(a, s) : [.. s.SelectedClips];
             // One undo step covers every clip; non-audio clips in the list are skipped.
             s.SetClipsFades(targets, a.OptionalNumber("fadeIn"), a.OptionalNumber("fadeOut"));
             return null;
         });
-        r.Register(new CommandInfo("clips.delete", "Delete Clips", "Delete several clips at once.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips.")], "null", Undoable: true), a =>
+        r.Register(new CommandInfo("clips.delete", "Delete Clips", "Delete several clips at once.", [Param("clips", CommandParamType.Json, "Array of [trackId, clipId]; default — the selected clips.", false)], "null", Undoable: true), a =>
         {
             var targets = a.JsonArray("clips") is { Count: > 0 } ? ClipList(a, s) : [.. s.SelectedClips];
             // One undo step covers every deletion.

@@ -14,11 +14,11 @@ public static partial class DawCommands
 			+ "the tail tone and lows against the bass. The reference is a file (path) or the sample of a Drum Rack pad "
 			+ "(trackId and pad; the mix is then heard without that track). Analyses are cached in the user library.",
 			[
-				Param("path", CommandParamType.String, "Reference sample file."),
-				Param("trackId", CommandParamType.Integer, "MIDI track with a Drum Rack."),
-				Param("pad", CommandParamType.Integer, "Pad 0…15 whose sample is the reference."),
-				Param("folder", CommandParamType.String, "Folder to search, with its subfolders (default: the reference sample's folder)."),
-				Param("limit", CommandParamType.Integer, "Results, 1…500 (default 50).")
+				Param("path", CommandParamType.String, "Reference sample file.", false),
+				Param("trackId", CommandParamType.Integer, "MIDI track with a Drum Rack.", false),
+				Param("pad", CommandParamType.Integer, "Pad 0…15 whose sample is the reference.", false),
+				Param("folder", CommandParamType.String, "Folder to search, with its subfolders (default: the reference sample's folder).", false),
+				Param("limit", CommandParamType.Integer, "Results, 1…500 (default 50).", false)
 			],
 			"{ reference, trackId, pad, candidates, fromCache, decoded, unreadable, context: { tempo, root, scale, bassNote, mixBandDb, bassBandDb, source, from, to, tracks, renderSeconds, note }, results: [{ path, name, score, summary, parts: [{ part, value, weight, loss, reason }] }] }",
 			false) { AllowInScripts = false, Category = "Browser" },
@@ -62,9 +62,9 @@ public static partial class DawCommands
 			+ "sounding. drumrack.auditionCommit keeps the sample (one Undo step), drumrack.auditionCancel restores the pad.",
 			[
 				TrackIdParam, PadParam,
-				Param("path", CommandParamType.String, "Audio file to hear."),
-				Param("paths", CommandParamType.Json, "Array of audio files to step through (instead of path)."),
-				Param("index", CommandParamType.Integer, "Which of paths sounds first: 0… (default 0), −1 — the original.")
+				Param("path", CommandParamType.String, "Audio file to hear.", false),
+				Param("paths", CommandParamType.Json, "Array of audio files to step through (instead of path).", false),
+				Param("index", CommandParamType.Integer, "Which of paths sounds first: 0… (default 0), −1 — the original.", false)
 			],
 			"{ active, trackId, pad, original, path, index, count }",
 			false) { AllowInScripts = false },

@@ -12,19 +12,19 @@ public static partial class DawCommands
         // ArrangeFrom, so any change here alters all three commands together.
         var spec = new[]
         {
-            Param("structureId", CommandParamType.String, "Song structure id (structure.list); default factory:psytrance."),
-            Param("targetBars", CommandParamType.Number, "Target length in bars (drops keep the source length)."),
-            Param("targetMinutes", CommandParamType.Number, "Target length in minutes at the project tempo (instead of targetBars)."),
-            Param("from", CommandParamType.Number, "Source range start, beats (with to); default: time selection, loop or all clips."),
-            Param("to", CommandParamType.Number, "Source range end, beats."),
-            Param("sceneId", CommandParamType.Integer, "Take the peak section from this Session scene instead: its clips laid out from bar 1 to the longest one, shorter ones looping."),
-            Param("progressive", CommandParamType.Boolean, "Layers enter one by one in the intro and leave in the outro (default true)."),
-            Param("genre", CommandParamType.String, "Layer matrix preset: auto (the structure's genre), psytrance, techno, house, trance, bass (DnB, Dubstep), song (Pop, Hip-Hop) or ambient."),
-            Param("matrix", CommandParamType.Json, "Own layer matrix: { trackId: [plays per section] }."),
-            Param("buildUps", CommandParamType.Boolean, "Filter build-ups into every drop: low cut rising on rhythmic layers, high cut opening on melodic ones, up to 16 bars (default true)."),
-            Param("variation", CommandParamType.Number, "Magic Wand strength 0..1 for the second half of MIDI clips in the drops after the first (default 0.4; 0 — none)."),
-            Param("sends", CommandParamType.Boolean, "With buildUps: the reverb send of the melodic layers swells to −8 dB into every drop (first return with a reverb; default true)."),
-            Param("fills", CommandParamType.Boolean, "Drum fills in the last bar before every section change: MIDI by the Magic Wand at strength 0.8, audio by a stuttered eighth-note roll (default true)."),
+            Param("structureId", CommandParamType.String, "Song structure id (structure.list); default factory:psytrance.", false),
+            Param("targetBars", CommandParamType.Number, "Target length in bars (drops keep the source length).", false),
+            Param("targetMinutes", CommandParamType.Number, "Target length in minutes at the project tempo (instead of targetBars).", false),
+            Param("from", CommandParamType.Number, "Source range start, beats (with to); default: time selection, loop or all clips.", false),
+            Param("to", CommandParamType.Number, "Source range end, beats.", false),
+            Param("sceneId", CommandParamType.Integer, "Take the peak section from this Session scene instead: its clips laid out from bar 1 to the longest one, shorter ones looping.", false),
+            Param("progressive", CommandParamType.Boolean, "Layers enter one by one in the intro and leave in the outro (default true).", false),
+            Param("genre", CommandParamType.String, "Layer matrix preset: auto (the structure's genre), psytrance, techno, house, trance, bass (DnB, Dubstep), song (Pop, Hip-Hop) or ambient.", false),
+            Param("matrix", CommandParamType.Json, "Own layer matrix: { trackId: [plays per section] }.", false),
+            Param("buildUps", CommandParamType.Boolean, "Filter build-ups into every drop: low cut rising on rhythmic layers, high cut opening on melodic ones, up to 16 bars (default true).", false),
+            Param("variation", CommandParamType.Number, "Magic Wand strength 0..1 for the second half of MIDI clips in the drops after the first (default 0.4; 0 — none).", false),
+            Param("sends", CommandParamType.Boolean, "With buildUps: the reverb send of the melodic layers swells to −8 dB into every drop (first return with a reverb; default true).", false),
+            Param("fills", CommandParamType.Boolean, "Drum fills in the last bar before every section change: MIDI by the Magic Wand at strength 0.8, audio by a stuttered eighth-note roll (default true).", false),
         };
 
         // Preview only. It calls AutoArrangePlan with the same parsed arguments and returns the
@@ -45,7 +45,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "arrangement.autoArrange", "Auto-Arrange",
             "Build the whole track from the peak section: section markers, copies of the source clips and automation where each role plays (drops as is), loop on the result; one Undo.",
-            [.. spec, Param("transitions", CommandParamType.Boolean, "Add a riser and an impact to every drop (default false).")],
+            [.. spec, Param("transitions", CommandParamType.Boolean, "Add a riser and an impact to every drop (default false).", false)],
             "{ structureId, structureName, genre, sourceFrom, sourceTo, totalBeats, beatsPerBar, " +
             "dropped: [{ trackId, trackName, clips }], warnings, " +
             "sections: [{ name, kind, start, length, energy }], " +

@@ -15,19 +15,19 @@ public static partial class DawCommands
 			+ "The same seed gives the same melody.",
 			[
 				TrackIdParam, ClipIdParam,
-				Param("style", CommandParamType.String, "Pop, Synth, House, Trap, Ambient, Bass, RnB or Classical."),
-				Param("complexity", CommandParamType.Number, "0 simple .. 1 complex."),
-				Param("loudness", CommandParamType.Number, "0 soft .. 1 loud."),
-				Param("root", CommandParamType.Integer, "Root pitch class 0..11 (0 = C)."),
+				Param("style", CommandParamType.String, "Pop, Synth, House, Trap, Ambient, Bass, RnB or Classical.", false),
+				Param("complexity", CommandParamType.Number, "0 simple .. 1 complex.", false),
+				Param("loudness", CommandParamType.Number, "0 soft .. 1 loud.", false),
+				Param("root", CommandParamType.Integer, "Root pitch class 0..11 (0 = C).", false),
 				Param("scale", CommandParamType.String, "Scale: Major, Minor, Dorian, Phrygian, Lydian, Mixolydian, Locrian, "
-					+ "HarmonicMinor, MelodicMinor, MajorPentatonic, MinorPentatonic, Blues or Chromatic."),
-				Param("lowPitch", CommandParamType.Integer, "Lowest MIDI note."),
-				Param("range", CommandParamType.Integer, "Range in semitones (1..48)."),
-				Param("density", CommandParamType.Number, "0..1 share of occupied steps."),
-				Param("stepBeats", CommandParamType.Number, "Rhythm grid in beats."),
-				Param("legato", CommandParamType.Number, "0.1..1 note length to the next note."),
-				Param("leaps", CommandParamType.Number, "0..1 leap probability."),
-				Param("seed", CommandParamType.Integer, "1..999999.")
+					+ "HarmonicMinor, MelodicMinor, MajorPentatonic, MinorPentatonic, Blues or Chromatic.", false),
+				Param("lowPitch", CommandParamType.Integer, "Lowest MIDI note.", false),
+				Param("range", CommandParamType.Integer, "Range in semitones (1..48).", false),
+				Param("density", CommandParamType.Number, "0..1 share of occupied steps.", false),
+				Param("stepBeats", CommandParamType.Number, "Rhythm grid in beats.", false),
+				Param("legato", CommandParamType.Number, "0.1..1 note length to the next note.", false),
+				Param("leaps", CommandParamType.Number, "0..1 leap probability.", false),
+				Param("seed", CommandParamType.Integer, "1..999999.", false)
 			],
 			"null", true),
 			a =>
@@ -65,18 +65,18 @@ public static partial class DawCommands
 			[
 				TrackIdParam, ClipIdParam,
 				Param("style", CommandParamType.String, "Rock, Pop, Funk, HipHop, House, Trap, Breakbeat, Latin, Techno, "
-					+ "Psytrance, Trance, DnB, Garage or Dubstep."),
-				Param("complexity", CommandParamType.Number, "0 simple .. 1 complex."),
-				Param("loudness", CommandParamType.Number, "0 soft .. 1 loud."),
-				Param("fills", CommandParamType.Number, "0..1 fill probability at phrase ends."),
-				Param("swing", CommandParamType.Number, "0..0.5 odd-step delay."),
-				Param("kick", CommandParamType.Boolean, "Play kick."),
-				Param("snare", CommandParamType.Boolean, "Play snare/clap."),
-				Param("hihat", CommandParamType.Boolean, "Play hi-hats."),
-				Param("percussion", CommandParamType.Boolean, "Play percussion and toms."),
-				Param("cymbals", CommandParamType.Boolean, "Play crashes."),
-				Param("seed", CommandParamType.Integer, "1..999999."),
-				Param("keepOtherParts", CommandParamType.Boolean, "Regenerate only the parts switched on and keep the notes of the others.")
+					+ "Psytrance, Trance, DnB, Garage or Dubstep.", false),
+				Param("complexity", CommandParamType.Number, "0 simple .. 1 complex.", false),
+				Param("loudness", CommandParamType.Number, "0 soft .. 1 loud.", false),
+				Param("fills", CommandParamType.Number, "0..1 fill probability at phrase ends.", false),
+				Param("swing", CommandParamType.Number, "0..0.5 odd-step delay.", false),
+				Param("kick", CommandParamType.Boolean, "Play kick.", false),
+				Param("snare", CommandParamType.Boolean, "Play snare/clap.", false),
+				Param("hihat", CommandParamType.Boolean, "Play hi-hats.", false),
+				Param("percussion", CommandParamType.Boolean, "Play percussion and toms.", false),
+				Param("cymbals", CommandParamType.Boolean, "Play crashes.", false),
+				Param("seed", CommandParamType.Integer, "1..999999.", false),
+				Param("keepOtherParts", CommandParamType.Boolean, "Regenerate only the parts switched on and keep the notes of the others.", false)
 			],
 			"null", true),
 			a =>
@@ -127,9 +127,9 @@ public static partial class DawCommands
 			[
 				Param("trackId", CommandParamType.Integer, "Track.", required: true),
 				Param("clipId", CommandParamType.Integer, "Clip.", required: true),
-				Param("base", CommandParamType.Number, "Step length in beats (default 0.25)."),
-				Param("steps", CommandParamType.Integer, "Steps (default 16)."),
-				Param("name", CommandParamType.String, "Name.")
+				Param("base", CommandParamType.Number, "Step length in beats (default 0.25).", false),
+				Param("steps", CommandParamType.Integer, "Steps (default 16).", false),
+				Param("name", CommandParamType.String, "Name.", false)
 			],
 			"{ id }", true),
 			a => new JsonObject
@@ -143,12 +143,12 @@ public static partial class DawCommands
 			"Change a groove's name, base or amounts (0..1; timing up to 1.5).",
 			[
 				Param("id", CommandParamType.Integer, "Groove.", required: true),
-				Param("name", CommandParamType.String, "Name."),
-				Param("base", CommandParamType.Number, "Step length in beats."),
-				Param("quantize", CommandParamType.Number, "0..1."),
-				Param("timing", CommandParamType.Number, "0..1.5."),
-				Param("random", CommandParamType.Number, "0..1."),
-				Param("velocity", CommandParamType.Number, "0..1.")
+				Param("name", CommandParamType.String, "Name.", false),
+				Param("base", CommandParamType.Number, "Step length in beats.", false),
+				Param("quantize", CommandParamType.Number, "0..1.", false),
+				Param("timing", CommandParamType.Number, "0..1.5.", false),
+				Param("random", CommandParamType.Number, "0..1.", false),
+				Param("velocity", CommandParamType.Number, "0..1.", false)
 			],
 			"null", true),
 			a =>
@@ -182,7 +182,7 @@ public static partial class DawCommands
 			[
 				Param("trackId", CommandParamType.Integer, "Track.", required: true),
 				Param("clipId", CommandParamType.Integer, "MIDI clip.", required: true),
-				Param("grooveId", CommandParamType.Integer, "Groove.")
+				Param("grooveId", CommandParamType.Integer, "Groove.", false)
 			],
 			"null", true),
 			a =>

@@ -35,8 +35,8 @@ public static partial class DawCommands
                 TrackIdParam,
                 Param("keyframes", CommandParamType.Json,
                     "[{ beat, azimuth?, distance?, height?, width?, ease? }], at least one; ease (0.7.34) — linear, smooth or hold, on to the next."),
-                Param("merge", CommandParamType.Boolean, "Join the keyframes there are (one at the same beat is replaced); default false."),
-                Param("clearFrom", CommandParamType.Number, "With merge: take away the keyframes after this beat up to the last new one (a recording over them)."),
+                Param("merge", CommandParamType.Boolean, "Join the keyframes there are (one at the same beat is replaced); default false.", false),
+                Param("clearFrom", CommandParamType.Number, "With merge: take away the keyframes after this beat up to the last new one (a recording over them).", false),
             },
             "{ keyframes: [{ beat, azimuth, distance, height, width }] }", Undoable: true),
             a =>
@@ -72,7 +72,7 @@ public static partial class DawCommands
             new[]
             {
                 TrackIdParam,
-                Param("beat", CommandParamType.Number, "Beat; default — the playhead."),
+                Param("beat", CommandParamType.Number, "Beat; default — the playhead.", false),
             },
             "{ keyframes }", Undoable: true),
             a => new JsonObject
@@ -88,12 +88,12 @@ public static partial class DawCommands
             {
                 TrackIdParam,
                 Param("shape", CommandParamType.String, "orbit, pendulum, approach or drift (0.7.36, a slow random wander)."),
-                Param("from", CommandParamType.Number, "First beat; default the playhead."),
-                Param("to", CommandParamType.Number, "Last beat; default 16 beats after from."),
-                Param("period", CommandParamType.Number, "Beats per cycle, 0.25…256; default 4."),
-                Param("swing", CommandParamType.Number, "Degrees of azimuth either way; default 30 (approach 0)."),
-                Param("depth", CommandParamType.Number, "Octaves of distance; default 0.5 for orbit, 1 for approach, 0 for pendulum."),
-                Param("section", CommandParamType.Boolean, "Over the whole section (marker part) that `from` is in, instead of from/to (0.7.32)."),
+                Param("from", CommandParamType.Number, "First beat; default the playhead.", false),
+                Param("to", CommandParamType.Number, "Last beat; default 16 beats after from.", false),
+                Param("period", CommandParamType.Number, "Beats per cycle, 0.25…256; default 4.", false),
+                Param("swing", CommandParamType.Number, "Degrees of azimuth either way; default 30 (approach 0).", false),
+                Param("depth", CommandParamType.Number, "Octaves of distance; default 0.5 for orbit, 1 for approach, 0 for pendulum.", false),
+                Param("section", CommandParamType.Boolean, "Over the whole section (marker part) that `from` is in, instead of from/to (0.7.32).", false),
             },
             "{ keyframes }", Undoable: true),
             a =>
@@ -139,7 +139,7 @@ public static partial class DawCommands
             new[]
             {
                 Param("name", CommandParamType.String, "The scene."),
-                Param("trackIds", CommandParamType.IntegerList, "Only these tracks (0.7.52); the room then stays. Default — the whole scene."),
+                Param("trackIds", CommandParamType.IntegerList, "Only these tracks (0.7.52); the room then stays. Default — the whole scene.", false),
             },
             "{ tracks }", Undoable: true),
             a => new JsonObject { ["tracks"] = s.RecallMixSpaceScene(a.String("name"),
@@ -158,9 +158,9 @@ public static partial class DawCommands
             new[]
             {
                 Param("to", CommandParamType.String, "The scene to arrive at."),
-                Param("from", CommandParamType.String, "The scene to start from; default — where they stand at start."),
-                Param("start", CommandParamType.Number, "First beat; default the playhead."),
-                Param("end", CommandParamType.Number, "Last beat; default 16 beats after start."),
+                Param("from", CommandParamType.String, "The scene to start from; default — where they stand at start.", false),
+                Param("start", CommandParamType.Number, "First beat; default the playhead.", false),
+                Param("end", CommandParamType.Number, "Last beat; default 16 beats after start.", false),
             },
             "{ tracks }", Undoable: true),
             a =>
@@ -224,7 +224,7 @@ public static partial class DawCommands
             new[]
             {
                 Param("parts", CommandParamType.Json, "[{ at, scene }]: a beat in the section and the scene's name."),
-                Param("glide", CommandParamType.Number, "Beats of the glide in and out (default 4)."),
+                Param("glide", CommandParamType.Number, "Beats of the glide in and out (default 4).", false),
             },
             "{ sections: [{ start, end, scene }] }", Undoable: true),
             a =>
@@ -287,7 +287,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.soloArea", "Solo Mix Space Area",
             "Hear only these tracks (an area of the scene): the others are muted for playback only — no Undo step, nothing saved. An empty list ends it.",
-            new[] { Param("trackIds", CommandParamType.IntegerList, "The tracks heard; empty — all again.") },
+            new[] { Param("trackIds", CommandParamType.IntegerList, "The tracks heard; empty — all again.", false) },
             "{ soloed }"),
             a =>
             {
@@ -303,7 +303,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.untangle", "Untangle Mix Space",
             "Find places for all placed tracks at once where they mask each other least, moving them as little as that allows (tracks held to the middle — kick, bass, snare, vocal — stay). One Undo step; apply false only answers.",
-            new[] { Param("apply", CommandParamType.Boolean, "Move them (default true) or only say where.") },
+            new[] { Param("apply", CommandParamType.Boolean, "Move them (default true) or only say where.", false) },
             "{ before, after, moved: [{ trackId, name, fromAzimuth, toAzimuth, fromDistance, toDistance }] }", Undoable: true),
             a =>
             {
@@ -327,8 +327,8 @@ public static partial class DawCommands
             "Hear a saved scene against the mix as it is: its tracks go where it put them as a step the comparison takes back; the same name again, or none, goes back.",
             new[]
             {
-                Param("name", CommandParamType.String, "The scene; empty — back to the mix."),
-                Param("trackIds", CommandParamType.IntegerList, "Only these tracks (0.7.52)."),
+                Param("name", CommandParamType.String, "The scene; empty — back to the mix.", false),
+                Param("trackIds", CommandParamType.IntegerList, "Only these tracks (0.7.52).", false),
             },
             "{ hearing }"),
             a =>
@@ -376,8 +376,8 @@ public static partial class DawCommands
             {
                 Param("from", CommandParamType.Integer, "The track whose movement."),
                 Param("to", CommandParamType.Integer, "The track it goes on."),
-                Param("mirror", CommandParamType.Boolean, "Left for right (default false)."),
-                Param("offset", CommandParamType.Number, "Beats later (default 0; negative — earlier)."),
+                Param("mirror", CommandParamType.Boolean, "Left for right (default false).", false),
+                Param("offset", CommandParamType.Number, "Beats later (default 0; negative — earlier).", false),
             },
             "{ keyframes }", Undoable: true),
             a => new JsonObject
@@ -392,7 +392,7 @@ public static partial class DawCommands
             new[]
             {
                 Param("degrees", CommandParamType.Number, "Degrees, positive — to the right."),
-                Param("trackIds", CommandParamType.IntegerList, "The tracks; default — every placed track."),
+                Param("trackIds", CommandParamType.IntegerList, "The tracks; default — every placed track.", false),
             },
             "{ rotated }", Undoable: true),
             a => new JsonObject
@@ -404,7 +404,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.spotlight", "Mix Space Spotlight",
             "Hear one track in the mix with every other track 10 dB down, for playback only (no Undo step, nothing saved); no track — all as they are.",
-            new[] { Param("trackId", CommandParamType.Integer, "The track; none — end it.") },
+            new[] { Param("trackId", CommandParamType.Integer, "The track; none — end it.", false) },
             "{ spotlight }"),
             a =>
             {
@@ -422,7 +422,7 @@ public static partial class DawCommands
             new[]
             {
                 Param("path", CommandParamType.String, "The file."),
-                Param("names", CommandParamType.Json, "[names] of the scenes; default — all."),
+                Param("names", CommandParamType.Json, "[names] of the scenes; default — all.", false),
             },
             "{ path }")
         { AllowInScripts = false },
@@ -461,10 +461,10 @@ public static partial class DawCommands
             new[]
             {
                 TrackIdParam,
-                Param("left", CommandParamType.Number, "Degrees of the lowest note; default −45."),
-                Param("right", CommandParamType.Number, "Degrees of the highest; default 45."),
-                Param("from", CommandParamType.Number, "First beat; default the song's start."),
-                Param("to", CommandParamType.Number, "Last beat; default its end."),
+                Param("left", CommandParamType.Number, "Degrees of the lowest note; default −45.", false),
+                Param("right", CommandParamType.Number, "Degrees of the highest; default 45.", false),
+                Param("from", CommandParamType.Number, "First beat; default the song's start.", false),
+                Param("to", CommandParamType.Number, "Last beat; default its end.", false),
             },
             "{ keyframes }", Undoable: true),
             a => new JsonObject
@@ -493,7 +493,7 @@ public static partial class DawCommands
             new[]
             {
                 TrackIdParam,
-                Param("steps", CommandParamType.Integer, "Undo steps back; omit for now."),
+                Param("steps", CommandParamType.Integer, "Undo steps back; omit for now.", false),
             },
             "{ hearing }"),
             a =>
@@ -530,10 +530,10 @@ public static partial class DawCommands
             new[]
             {
                 TrackIdParam,
-                Param("leader", CommandParamType.Integer, "The track it follows; omit to stop following."),
-                Param("azimuthOffset", CommandParamType.Number, "Degrees added to the leader's azimuth (−180…180)."),
-                Param("distanceRatio", CommandParamType.Number, "The leader's distance times this (0.25…4)."),
-                Param("lag", CommandParamType.Number, "Beats its written movement comes after the leader's (0…8; 0.7.52)."),
+                Param("leader", CommandParamType.Integer, "The track it follows; omit to stop following.", false),
+                Param("azimuthOffset", CommandParamType.Number, "Degrees added to the leader's azimuth (−180…180).", false),
+                Param("distanceRatio", CommandParamType.Number, "The leader's distance times this (0.25…4).", false),
+                Param("lag", CommandParamType.Number, "Beats its written movement comes after the leader's (0…8; 0.7.52).", false),
             },
             "{ leader, azimuthOffset, distanceRatio, lag }", Undoable: true),
             a =>
@@ -561,10 +561,10 @@ public static partial class DawCommands
             "The placed tracks of a role (its id, e.g. vocal), of a plane (0 — near, 1 — middle, 2 — far), of a colour (as the track's colour is written) or inside a group (0.7.56).",
             new[]
             {
-                Param("role", CommandParamType.String, "A role id."),
-                Param("plane", CommandParamType.Integer, "0…2."),
-                Param("color", CommandParamType.String, "A track colour, e.g. #E5534B."),
-                Param("groupId", CommandParamType.Integer, "A group track."),
+                Param("role", CommandParamType.String, "A role id.", false),
+                Param("plane", CommandParamType.Integer, "0…2.", false),
+                Param("color", CommandParamType.String, "A track colour, e.g. #E5534B.", false),
+                Param("groupId", CommandParamType.Integer, "A group track.", false),
             },
             "{ trackIds }"),
             a =>
@@ -621,7 +621,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.widthBySound", "Mix Space Width by Sound",
             "Set each track's width from how stereo it sounded in the last analysis: mono (correlation 0.95+) 30 %, wide (0.2 or less) 160 %, between in a line; out of phase or not heard stays. One Undo step.",
-            new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — every placed one (pinned stay).") },
+            new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — every placed one (pinned stay).", false) },
             "{ changed }", Undoable: true),
             a => new JsonObject
             {
@@ -631,7 +631,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.heightByTone", "Mix Space Height by Tone",
             "Set the heights from the tone in the last analysis: the brightest highest (3 m), the dullest lowest (−1 m); a kick or bass on the floor. One Undo step.",
-            new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — every placed one (pinned stay).") },
+            new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — every placed one (pinned stay).", false) },
             "{ changed }", Undoable: true),
             a => new JsonObject
             {
@@ -641,7 +641,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.jumps", "Mix Space Jumps",
             "Keyframes in a row that turn a track more than 90° in less than a beat (a hold before them left out).",
-            new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — all.") },
+            new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — all.", false) },
             "{ jumps: [{ trackId, track, from, to, degrees }] }"),
             a => new JsonObject
             {
@@ -652,7 +652,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.smoothJumps", "Smooth Mix Space Jumps",
             "Smooth every jump: the turn stretched to a beat where the keyframes around leave room, else eased in and out. One Undo step.",
-            new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — all.") },
+            new[] { Param("trackIds", CommandParamType.IntegerList, "Only these tracks; default — all.", false) },
             "{ smoothed }", Undoable: true),
             a => new JsonObject
             {
@@ -675,7 +675,7 @@ public static partial class DawCommands
             new[]
             {
                 Param("trackIds", CommandParamType.IntegerList, "The tracks."),
-                Param("beat", CommandParamType.Number, "Beat; default the playhead."),
+                Param("beat", CommandParamType.Number, "Beat; default the playhead.", false),
             },
             "{ tracks }", Undoable: true),
             a => new JsonObject
@@ -751,9 +751,9 @@ public static partial class DawCommands
             new[]
             {
                 Param("trackIds", CommandParamType.IntegerList, "The tracks."),
-                Param("azimuth", CommandParamType.Number, "Degrees to add (±180)."),
-                Param("distance", CommandParamType.Number, "Times (0.1…10)."),
-                Param("height", CommandParamType.Number, "Metres to add (±6)."),
+                Param("azimuth", CommandParamType.Number, "Degrees to add (±180).", false),
+                Param("distance", CommandParamType.Number, "Times (0.1…10).", false),
+                Param("height", CommandParamType.Number, "Metres to add (±6).", false),
             },
             "{ moved }", Undoable: true),
             a => new JsonObject
@@ -778,9 +778,9 @@ public static partial class DawCommands
             "Move placed tracks a little at random — azimuth ±3°, distance ±10 %, height ±0.2 m, times amount — so the scene is not too even; pinned tracks stay. The same seed moves them the same way. One Undo step.",
             new[]
             {
-                Param("trackIds", CommandParamType.IntegerList, "The tracks; default — all placed."),
-                Param("amount", CommandParamType.Number, "0…3, default 1."),
-                Param("seed", CommandParamType.Integer, "Repeatable randomness."),
+                Param("trackIds", CommandParamType.IntegerList, "The tracks; default — all placed.", false),
+                Param("amount", CommandParamType.Number, "0…3, default 1.", false),
+                Param("seed", CommandParamType.Integer, "Repeatable randomness.", false),
             },
             "{ moved }", Undoable: true),
             a => new JsonObject
@@ -825,7 +825,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.makeWay", "Make Way for the Vocal",
             "While the vocal sings, the placed tracks that share its mids stand further back (depth times), gliding back in the gaps. One Undo step.",
-            new[] { Param("depth", CommandParamType.Number, "1.05…2 times as far; default 1.3.") },
+            new[] { Param("depth", CommandParamType.Number, "1.05…2 times as far; default 1.3.", false) },
             "{ moved }", Undoable: true),
             a => new JsonObject { ["moved"] =
                 new JsonArray(s.MakeWayForVocal(a.OptionalNumber("depth") ?? 1.3).Select(id => (JsonNode)id).ToArray()) });
@@ -843,7 +843,7 @@ public static partial class DawCommands
             new[]
             {
                 Param("a", CommandParamType.String, "A scene."),
-                Param("b", CommandParamType.String, "Another; default — now."),
+                Param("b", CommandParamType.String, "Another; default — now.", false),
             },
             "{ moves: [{ trackId, track, azimuth, distance, height, width, missing }] }"),
             a => new JsonObject { ["moves"] = new JsonArray(s.CompareMixSpaceScenes(a.String("a"),
@@ -866,7 +866,7 @@ public static partial class DawCommands
             new[]
             {
                 Param("factor", CommandParamType.Number, "0.25…2; over 1 wider."),
-                Param("trackIds", CommandParamType.IntegerList, "The tracks; default — every placed one."),
+                Param("trackIds", CommandParamType.IntegerList, "The tracks; default — every placed one.", false),
             },
             "{ moved }", Undoable: true),
             a => new JsonObject
@@ -931,7 +931,7 @@ public static partial class DawCommands
             new[]
             {
                 TrackIdParam,
-                Param("other", CommandParamType.Integer, "The track to pair it with; omit to unlink."),
+                Param("other", CommandParamType.Integer, "The track to pair it with; omit to unlink.", false),
             },
             "{ linked }", Undoable: true),
             a =>
@@ -975,7 +975,7 @@ public static partial class DawCommands
             {
                 TrackIdParam,
                 Param("keyframes", CommandParamType.Json, "[{ beat, azimuth?, distance?, height?, width? }]."),
-                Param("at", CommandParamType.Number, "Beat; default the playhead."),
+                Param("at", CommandParamType.Number, "Beat; default the playhead.", false),
             },
             "{ keyframes }", Undoable: true),
             a =>
@@ -1004,10 +1004,10 @@ public static partial class DawCommands
             {
                 TrackIdParam,
                 Param("op", CommandParamType.String, "reverse, stretch or repeat."),
-                Param("from", CommandParamType.Number, "First beat; default the first keyframe."),
-                Param("to", CommandParamType.Number, "Last beat; default the last keyframe."),
-                Param("factor", CommandParamType.Number, "For stretch: 0.25…4, default 2."),
-                Param("times", CommandParamType.Integer, "For repeat: 1…16, default 1."),
+                Param("from", CommandParamType.Number, "First beat; default the first keyframe.", false),
+                Param("to", CommandParamType.Number, "Last beat; default the last keyframe.", false),
+                Param("factor", CommandParamType.Number, "For stretch: 0.25…4, default 2.", false),
+                Param("times", CommandParamType.Integer, "For repeat: 1…16, default 1.", false),
             },
             "{ keyframes }", Undoable: true),
             a => new JsonObject
@@ -1035,11 +1035,11 @@ public static partial class DawCommands
             {
                 TrackIdParam,
                 Param("beat", CommandParamType.Number, "The keyframe's beat."),
-                Param("newBeat", CommandParamType.Number, "Its new beat."),
-                Param("azimuth", CommandParamType.Number, "Degrees."),
-                Param("distance", CommandParamType.Number, "Metres."),
-                Param("height", CommandParamType.Number, "Metres."),
-                Param("width", CommandParamType.Number, "0…2."),
+                Param("newBeat", CommandParamType.Number, "Its new beat.", false),
+                Param("azimuth", CommandParamType.Number, "Degrees.", false),
+                Param("distance", CommandParamType.Number, "Metres.", false),
+                Param("height", CommandParamType.Number, "Metres.", false),
+                Param("width", CommandParamType.Number, "0…2.", false),
             },
             "{ keyframes }", Undoable: true),
             a => new JsonObject
@@ -1064,8 +1064,8 @@ public static partial class DawCommands
             new[]
             {
                 Param("path", CommandParamType.String, "The .svg file."),
-                Param("width", CommandParamType.Integer, "Pixels (default 840)."),
-                Param("height", CommandParamType.Integer, "Pixels (default 480)."),
+                Param("width", CommandParamType.Integer, "Pixels (default 840).", false),
+                Param("height", CommandParamType.Integer, "Pixels (default 480).", false),
             },
             "{ path }")
         { AllowInScripts = false },
@@ -1097,10 +1097,10 @@ public static partial class DawCommands
             new[]
             {
                 TrackIdParam,
-                Param("from", CommandParamType.Number, "First beat (default 0)."),
-                Param("to", CommandParamType.Number, "Last beat (default the song's end)."),
-                Param("low", CommandParamType.Number, "Height of the lowest note, metres (default −0.5)."),
-                Param("high", CommandParamType.Number, "Height of the highest, metres (default 1.5)."),
+                Param("from", CommandParamType.Number, "First beat (default 0).", false),
+                Param("to", CommandParamType.Number, "Last beat (default the song's end).", false),
+                Param("low", CommandParamType.Number, "Height of the lowest note, metres (default −0.5).", false),
+                Param("high", CommandParamType.Number, "Height of the highest, metres (default 1.5).", false),
             },
             "{ keyframes }", Undoable: true),
             a => new JsonObject
@@ -1115,7 +1115,7 @@ public static partial class DawCommands
             new[]
             {
                 TrackIdParam,
-                Param("depth", CommandParamType.Number, "Octaves of distance either way (default 0.5)."),
+                Param("depth", CommandParamType.Number, "Octaves of distance either way (default 0.5).", false),
             },
             "{ keyframes }", Undoable: true),
             a => new JsonObject
@@ -1143,7 +1143,7 @@ public static partial class DawCommands
             new[]
             {
                 TrackIdParam,
-                Param("within", CommandParamType.Number, "Beats (default 2)."),
+                Param("within", CommandParamType.Number, "Beats (default 2).", false),
             },
             "{ moved }", Undoable: true),
             a => new JsonObject
@@ -1206,7 +1206,7 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.mirror", "Mirror Mix Space",
             "Left for right: the tracks given (default every placed track) to the mirrored azimuth; a moving place gets its keyframes mirrored. One Undo step.",
-            new[] { Param("trackIds", CommandParamType.IntegerList, "The tracks; default — every placed track.") },
+            new[] { Param("trackIds", CommandParamType.IntegerList, "The tracks; default — every placed track.", false) },
             "{ mirrored }", Undoable: true),
             a => new JsonObject
             {
@@ -1219,7 +1219,7 @@ public static partial class DawCommands
             new[]
             {
                 Param("stage", CommandParamType.String, "club, band, orchestra or podcast."),
-                Param("magnet", CommandParamType.Boolean, "Move a track off one it masks afterwards (default true)."),
+                Param("magnet", CommandParamType.Boolean, "Move a track off one it masks afterwards (default true).", false),
             },
             "{ placed, moved: [{ trackId, name, azimuth, distance }] }", Undoable: true),
             a =>
@@ -1243,8 +1243,8 @@ public static partial class DawCommands
             new[]
             {
                 TrackIdParam,
-                Param("from", CommandParamType.Number, "First beat; default 0."),
-                Param("to", CommandParamType.Number, "Last beat; default the end."),
+                Param("from", CommandParamType.Number, "First beat; default 0.", false),
+                Param("to", CommandParamType.Number, "Last beat; default the end.", false),
             },
             "{ removed }", Undoable: true),
             a => new JsonObject
@@ -1268,8 +1268,8 @@ public static partial class DawCommands
         r.Register(new CommandInfo(
             "mixspace.placeAll", "Place All Tracks in Mix Space",
             "Add Mix Space to every audio, MIDI and group track that has none (they start where their pan points); then, unless magnet is false, a newly placed track that masks another goes to the nearest free spot. One Undo step.",
-            new[] { Param("magnet", CommandParamType.Boolean, "Move newly placed tracks off the ones they mask (default true)."),
-                    Param("heights", CommandParamType.Boolean, "Raise each new track by its brightness (default true).") },
+            new[] { Param("magnet", CommandParamType.Boolean, "Move newly placed tracks off the ones they mask (default true).", false),
+                    Param("heights", CommandParamType.Boolean, "Raise each new track by its brightness (default true).", false) },
             "{ placed, moved: [{ trackId, name, azimuth, distance }] }", Undoable: true),
             a =>
             {

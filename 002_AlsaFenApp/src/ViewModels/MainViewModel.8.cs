@@ -192,8 +192,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 		this.Commands.Register(new CommandInfo("io.setAudioPair", "Set Channel Pair",
 			"Enable a channel pair of the current audio device as stereo and/or mono and name it.",
 			[new("direction", CommandParamType.String, "input or output.", Required: true), new("pair", CommandParamType.Integer, "Pair index (0 = channels 1/2).", Required: true),
-			 new("stereo", CommandParamType.Boolean, "Stereo pair enabled."), new("monoA", CommandParamType.Boolean, "First channel as mono."), new("monoB", CommandParamType.Boolean, "Second channel as mono."),
-			 new("stereoName", CommandParamType.String, "Name of the stereo pair."), new("nameA", CommandParamType.String, "Name of the first channel."), new("nameB", CommandParamType.String, "Name of the second channel.")],
+			 new("stereo", CommandParamType.Boolean, "Stereo pair enabled.", Required: false), new("monoA", CommandParamType.Boolean, "First channel as mono.", Required: false), new("monoB", CommandParamType.Boolean, "Second channel as mono.", Required: false),
+			 new("stereoName", CommandParamType.String, "Name of the stereo pair.", Required: false), new("nameA", CommandParamType.String, "Name of the first channel.", Required: false), new("nameB", CommandParamType.String, "Name of the second channel.", Required: false)],
 			Result: "null") { AllowInScripts = false, Category = "Settings" },
 			a =>
 			{
@@ -218,8 +218,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 			});
 		this.Commands.Register(new CommandInfo("io.setMidiNames", "Name MIDI Port",
 			"Set the alias of a MIDI port and/or the name of one of its channels.",
-			[new("portId", CommandParamType.String, "MIDI port id.", Required: true), new("alias", CommandParamType.String, "Port alias (empty: the device name)."),
-			 new("channel", CommandParamType.Integer, "Channel 1..16 to name."), new("name", CommandParamType.String, "Channel name.")],
+			[new("portId", CommandParamType.String, "MIDI port id.", Required: true), new("alias", CommandParamType.String, "Port alias (empty: the device name).", Required: false),
+			 new("channel", CommandParamType.Integer, "Channel 1..16 to name.", Required: false), new("name", CommandParamType.String, "Channel name.", Required: false)],
 			Result: "null") { AllowInScripts = false, Category = "Settings" },
 			a =>
 			{
