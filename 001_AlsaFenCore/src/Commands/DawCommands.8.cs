@@ -46,8 +46,8 @@ public static partial class DawCommands
     private static CommandParameter ClipIdParam
         => Param("clipId", CommandParamType.Integer, "Clip id.", true);
 
-    private static CommandParameter NoteIdsParam(string what = "Notes to change; omit for all notes of the clip.")
-        => Param("noteIds", CommandParamType.IntegerList, what);
+    private static CommandParameter NoteIdsParam(string what = "Notes to change; omit for all notes of the clip.", bool required = false)
+        => Param("noteIds", CommandParamType.IntegerList, what, required);
 
     private static void RegisterClips(CommandRegistry r, DawSession s)
     {

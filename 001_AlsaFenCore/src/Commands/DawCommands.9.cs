@@ -56,7 +56,7 @@ public static partial class DawCommands
             return new JsonObject { ["added"] = notes.Length, ["firstNoteId"] = first == 0 ? null : (long?)first };
         });
         r.Register(new CommandInfo("note.remove", "Delete Notes", "Delete notes.",
-            [TrackIdParam, ClipIdParam, NoteIdsParam("Notes to delete.")]), _ =>
+            [TrackIdParam, ClipIdParam, NoteIdsParam("Notes to delete.", true)]), _ =>
         { s.RemoveNotes(_.Id("trackId"), _.Id("clipId"), NoteIds(_)!); return null; });
         r.Register(new CommandInfo("note.move", "Move Notes", "Move notes in time and pitch.",
             [TrackIdParam, ClipIdParam, NoteIdsParam("Notes to change; omit for all notes of the clip."),

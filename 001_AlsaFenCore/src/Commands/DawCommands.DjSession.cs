@@ -76,7 +76,7 @@ public static partial class DawCommands
         Command("dj.setLoop", "DJ Beat Loop", p => s.LoopDj(p.Integer("deck"), p.Boolean("enabled"),
                 p.Number("start", 0), p.Number("length", 4)),
             deck, Param("enabled", CommandParamType.Boolean, "Loop on/off."),
-            Param("start", CommandParamType.Number, "Local beat."), Param("length", CommandParamType.Number, "Length in quarter notes."));
+            Param("start", CommandParamType.Number, "Local beat.", required: false), Param("length", CommandParamType.Number, "Length in quarter notes.", required: false));
         // The two null arguments leave those mixer settings as they are; every other omitted value
         // is also passed as null, meaning unchanged.
         Command("dj.setMixer", "DJ Deck Mixer", p => s.MixDj(p.Integer("deck"), p.OptionalNumber("volume"),
