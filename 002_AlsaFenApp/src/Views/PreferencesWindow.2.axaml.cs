@@ -25,17 +25,13 @@ public partial class PreferencesWindow : Window
             "Scroll: keep the playhead in the middle",
             "Off: the view stays"
         };
+        var h = new PreferenceHandlers { window = this, vm = vm };
         // The chosen index maps into FollowModes, so its order must match the three labels above.
-        Select(PlayheadFollowBox, i => vm.Execute("preferences.setTimelineFollowMode",
-            new System.Text.Json.Nodes.JsonObject { ["mode"] = FollowModes[i] }));
-        Wire(TrackCpuBox, v => vm.Execute("preferences.setShowTrackCpu",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
-        Wire(ShowDisabledTracksBox, v => vm.Execute("preferences.setShowDisabledTracks",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
-        Wire(AutomationFollowsBox, v => vm.Execute("preferences.setAutomationFollowsTouched",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
-        Wire(ParameterUsageBox, v => vm.Execute("preferences.setParameterUsage",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
+        Select(PlayheadFollowBox, h.SetPlayheadFollow);
+        Wire(TrackCpuBox, h.SetTrackCpu);
+        Wire(ShowDisabledTracksBox, h.SetShowDisabledTracks);
+        Wire(AutomationFollowsBox, h.SetAutomationFollowsTouched);
+        Wire(ParameterUsageBox, h.SetParameterUsage);
         foreach (var (name, hex) in WaveformPresets)
         {
             var chip = new Button
@@ -75,15 +71,11 @@ public partial class PreferencesWindow : Window
         }).ToArray();
         Select(PreferredFormatBox, i => vm.Execute("preferences.setPreferredPluginFormat",
             new System.Text.Json.Nodes.JsonObject { ["format"] = _pluginFormats[i] }));
-        Wire(AutoOpenEditorsBox, v => vm.Execute("preferences.setAutoOpenPluginEditors",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
-        Wire(OpenLastProjectBox, v => vm.Execute("preferences.setOpenLastProjectAtStart",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
+        Wire(AutoOpenEditorsBox, h.SetAutoOpenPluginEditors);
+        Wire(OpenLastProjectBox, h.SetOpenLastProject);
         // Shown rounded to a whole number, so 4.6 displays as "5".
-        Number(BackupsBox, v => $"{Math.Round(v):0}", v => vm.Execute("recovery.setBackupsKept",
-            new System.Text.Json.Nodes.JsonObject { ["count"] = v }));
-        Number(UndoStepsBox, v => $"{Math.Round(v):0}", v => vm.Execute("preferences.setUndoSteps",
-            new System.Text.Json.Nodes.JsonObject { ["count"] = v }));
+        Number(BackupsBox, v => $"{Math.Round(v):0}", h.SetProjectBackups);
+        Number(UndoStepsBox, v => $"{Math.Round(v):0}", h.SetUndoSteps);
         ExportSettingsButton.Click += async (_, _) => await PickExportAsync();
         ImportSettingsButton.Click += async (_, _) => await PickImportAsync();
         // The button stays visible only while an import is still pending after the cancel command
@@ -93,21 +85,16 @@ public partial class PreferencesWindow : Window
             vm.Execute("preferences.cancelSettingsImport", null);
             CancelImportButton.IsVisible = vm.SettingsImportPending;
         };
-        Wire(ExclusiveSoloBox, v => vm.Execute("preferences.setExclusiveSolo",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
-        Wire(ExclusiveArmBox, v => vm.Execute("preferences.setExclusiveArm",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
+        Wire(ExclusiveSoloBox, h.SetExclusiveSolo);
+        Wire(ExclusiveArmBox, h.SetExclusiveArm);
         // Values within 0.05 dB of zero show as "0 dB" rather than "+0.0" or "−0.0"; -3.25 shows
         // as "−3.3 dB" with the invariant culture.
         Number(NewTrackVolumeBox,
             v => Math.Abs(v) < 0.05 ? "0 dB" : v.ToString("+0.0;−0.0",
                 System.Globalization.CultureInfo.InvariantCulture) + " dB",
-            v => vm.Execute("preferences.setNewTrackVolumeDb",
-                new System.Text.Json.Nodes.JsonObject { ["db"] = v }));
-        Wire(DjAutoGainBox, v => vm.Execute("preferences.setDjAutoGain",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
-        Wire(DjStackedWavesBox, v => vm.Execute("preferences.setDjStackedWaves",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
+            h.SetNewTrackVolume);
+        Wire(DjAutoGainBox, h.SetDjAutoGain);
+        Wire(DjStackedWavesBox, h.SetDjStackedWaves);
         TakeoverBox.ItemsSource = new[]
         {
             "Pick up: wait until the fader reaches the value",
@@ -116,8 +103,7 @@ public partial class PreferencesWindow : Window
         // The chosen index maps into TakeoverModes, so its order must match the two labels above.
         Select(TakeoverBox, i => vm.Execute("preferences.setControllerTakeover",
             new System.Text.Json.Nodes.JsonObject { ["mode"] = TakeoverModes[i] }));
-        Wire(AutoUpdateBox, v => vm.Execute("preferences.setUpdatesAutoCheck",
-            new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
+        Wire(AutoUpdateBox, h.SetAutoUpdateCheck);
         CheckUpdatesButton.Click += (_, _) => vm.Execute("preferences.checkForUpdates", null);
         // Only ShowTrackCpu is synced on its own; any other change resyncs every control, since
         // one command can touch several settings.
