@@ -51,8 +51,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
 				}
 				case "target":
 					a.Only("action", "section", "target");
-					return Batch("Set Energy Target", () => Op("section.energyTarget",
-						new JsonObject { ["markerId"] = Range(a).Item1.ToString(), ["target"] = a.Number("target") })!);
+					return Batch("Set Energy Target", () => SetEnergy(a));
 				case "profile":
 					a.Only("action", "genre");
 					Op("arrangement.setEnergyProfile", new JsonObject { ["genre"] = a.Text("genre") });
@@ -87,8 +86,8 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
 						foreach (var track in ids)
 							ApplyRemote("arrangement.setLayer", new JsonObject
 							{
-								["markerId"] = section.ToString(),
-								["trackId"] = track.ToString(),
+								["sectionId"] = section,
+								["trackId"] = track,
 								["on"] = on
 							});
 						return (JsonNode)new JsonObject
@@ -104,32 +103,13 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
 					return Op("arrangement.autoArrangePlan", AutoArrangeArgs(a))!;
 				case "build":
 					a.Only(["action", .. ArrangeOptions, "transitions"]);
-					return Batch("Auto-Arrange", () =>
-					{
-						var result = Op("arrangement.autoArrange", AutoArrangeArgs(a))!;
-						// Without 'transitions' the auto-arrange result is returned as it is. With
-						// it, both results go under one undo label.
-						if (!a.Flag("transitions"))
-							return result;
-						var transitions = Op("arrangement.transitions", new JsonObject
-						{
-							["gapBars"] = 0.5d,
-							["create"] = true
-						})!;
-						return new JsonObject
-						{
-							["arrangement"] = (JsonNode)result,
-							["transitions"] = (JsonNode)transitions,
-							["reviewRequired"] = result["reviewRequired"]?.DeepClone()
-								?? transitions["reviewRequired"]?.DeepClone()
-						};
-					});
+					return Batch("Auto-Arrange", () => AutoArrange(a));
 				case "sections":
 					a.Only("action", "structure", "at", "replace", "setTempo");
-					return Batch("Insert Song Structure", () => Op("song.insertStructure",
+					return Batch("Insert Song Structure", () => Op("structure.apply",
 						new JsonObject
 						{
-							["structureId"] = a.Text("structure"),
+							["id"] = a.Text("structure"),
 							["start"] = a.Has("at")
 								? a.Position("at", Signature)
 								: Geometry.Quantize(S.GetTransportState().Beat, Bar),
@@ -138,11 +118,11 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
 						})!);
 				case "insert":
 					a.Only("action", "at", "bars");
-					return Batch("Insert Bars", () => Op("edit.insertTime",
+					return Batch("Insert Bars", () => Op("edit.insertSilence",
 						new JsonObject
 						{
-							["at"] = a.Position("at", Signature),
-							["bars"] = a.IntOr("bars", 1, 0, 400)
+							["beat"] = a.Position("at", Signature),
+							["length"] = a.IntOr("bars", 1, 0, 400) * Bar
 						})!);
 				case "delete":
 				case "duplicate":
@@ -165,16 +145,11 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
 								$"({cut} clips are cut)? Undo brings them back.");
 					}
 					return Batch(a.Text("action") == "delete" ? "Delete Bars" : "Duplicate Bars",
-						() => Op($"edit.{a.Text("action")}", new JsonObject
-						{
-							["from"] = from,
-							["to"] = to
-						})!);
+						() => EditSpan(a, from, to));
 				}
 				case "duplicate_tracks":
 					a.Only("action", "trackIds");
-					return Batch("Duplicate Tracks", () => Op("edit.duplicateTracks",
-						new JsonObject { ["trackIds"] = TrackIdsArg(a) })!);
+					return Batch("Duplicate Tracks", () => DuplicateBranch(a));
 				default:
 					throw a.Fail("'action' is structures, sections, plan, build, energy, " +
 						"advice, fix, target, profile, matrix, layer, insert, delete, duplicate " +

@@ -23,14 +23,14 @@ public sealed partial class ExternalControlServer
                     JsonObject snooze = new() { ["id"] = a.Text("id"), ["state"] = "snoozed" };
                     if (a.Has("days")) snooze["days"] = a.Int("days");
                     if (a.Has("until")) snooze["until"] = a.Text("until");
-                    return Batch("Snooze Finish Item", () => Op("finish.setState", snooze));
+                    return Batch("Snooze Finish Item", () => Op("finish.setItemState", snooze));
                 case "na" or "clear":
                     a.Only("action", "id");
-                    // Both actions share a single setState command and differ only in the state
+                    // Both actions share the finish.setItemState command and differ only in the state
                     // value sent.
                     string state = a.Text("action") == "na" ? "notApplicable" : "clear";
                     return Batch(state == "clear" ? "Clear Finish Item" : "Mark Finish Item Not Applicable", () =>
-                        Op("finish.setState", new JsonObject { ["id"] = a.Text("id"), ["state"] = state }));
+                        Op("finish.setItemState", new JsonObject { ["id"] = a.Text("id"), ["state"] = state }));
                 case "deadline":
                     a.Only("action", "date", "target", "clear");
                     JsonObject deadline = [];

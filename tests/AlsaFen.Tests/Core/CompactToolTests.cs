@@ -1,0 +1,55 @@
+using System.Reflection;
+using System.Text.Json.Nodes;
+using AlsaFen.Core.External;
+using AlsaFen.Core.Persistence;
+using Xunit;
+
+namespace AlsaFen.Tests.Core;
+
+public sealed class CompactToolTests : IDisposable
+{
+    private readonly Studio _s = new();
+    private readonly ExternalControlServer _server = new(new ExternalControlPreferences(), null, null);
+    public void Dispose() { _server.DisposeAsync().AsTask().GetAwaiter().GetResult(); _s.Dispose(); }
+
+    /// <summary>One MCP compact tool call, through the server's own request handler as the MCP endpoint hands it on
+    /// (its arguments parsed from JSON text, as they arrive).</summary>
+    private JsonNode Tool(string tool, JsonObject args)
+    {
+        var request = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "daw.compact", ["params"] = new JsonObject { ["tool"] = tool, ["args"] = JsonNode.Parse(args.ToJsonString()) } };
+        var reply = (JsonNode)typeof(ExternalControlServer).GetMethod("ExecuteRpc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_server, [null, request])!;
+        Assert.Null(reply["error"]?.ToJsonString());
+        return reply["result"]!;
+    }
+
+    [Fact]
+    public void ArrangeAndFinishActionsReachTheirCommands()
+    {
+        _server.SetTarget(_s.Session, _s.Commands);
+        _s.Run("marker.add", new() { ["name"] = "Intro", ["start"] = 0, ["length"] = 16 });
+        _s.Run("marker.add", new() { ["name"] = "Drop", ["start"] = 16, ["length"] = 16 });
+        var track = _s.NewTrack();
+        _s.Run("clip.create", new() { ["trackId"] = track, ["start"] = 0, ["length"] = 32 });
+        var epoch = Tool("gas_connect", [])["projectEpoch"]!.GetValue<long>();
+        JsonNode Arrange(JsonObject args) { args["projectEpoch"] = epoch; return Tool("gas_arrange", args); }
+
+        // layer: the track stops playing in the Drop; its clip there is deactivated, the Intro part plays.
+        Arrange(new() { ["action"] = "layer", ["trackIds"] = new JsonArray(track), ["section"] = "Drop", ["on"] = false });
+        var clips = _s.Session.Project.FindTrack(track)!.Clips;
+        Assert.Equal([(0.0, true), (16.0, false)], clips.OrderBy(c => c.Start).Select(c => (c.Start, c.Enabled)));
+
+        // target sets the section's energy target; insert moves what follows by whole bars.
+        Arrange(new() { ["action"] = "target", ["section"] = "Drop", ["target"] = 0.8 });
+        Assert.Equal(0.8, _s.Session.Project.Markers.Single(m => m.Name == "Drop").EnergyTarget);
+        Arrange(new() { ["action"] = "insert", ["at"] = "5|1", ["bars"] = 2 });
+        Assert.Equal(24.0, _s.Session.Project.Markers.Single(m => m.Name == "Drop").Start);
+
+        var copies = Arrange(new() { ["action"] = "duplicate_tracks", ["trackIds"] = new JsonArray(track) })["trackIds"]!.AsArray();
+        Assert.NotNull(_s.Session.Project.FindTrack(copies.Single()!.GetValue<ulong>()));
+
+        // gas_finish na marks a Finish Line item not applicable.
+        var item = _s.Run("finish.status")!["items"]![0]!["id"]!.GetValue<string>();
+        Tool("gas_finish", new() { ["action"] = "na", ["id"] = item, ["projectEpoch"] = epoch });
+        Assert.True(_s.Session.Project.FinishLine.Marks.ContainsKey(item));
+    }
+}
