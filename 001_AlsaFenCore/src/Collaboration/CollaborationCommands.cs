@@ -53,15 +53,15 @@ public static class CollaborationCommands
             a => Guard(async () => new JsonObject
             { ["invite"] = await service.InviteAsync(session, a.String("role"), default) }));
 
-        // joinTarget is invoked only when the command runs, not at registration, so each join can
-        // receive a freshly created session.
+        // joinTarget is invoked only once the server accepted the invitation, not at registration, so
+        // each join receives a freshly created session and a refused code opens none.
         r.RegisterAsync(new CommandInfo("collab.join", "Accept Invitation",
             "Join a shared project with an invitation link or code; it opens in a new project tab.",
             new[] { new CommandParameter("invite", CommandParamType.String,
-                "raltezo://collab/join/… link or the 43-character code.", true) }, "{sessionId}", false)
+                "gasstudio://collab/join/… link or the 43-character code.", true) }, "{sessionId}", false)
         { AllowInScripts = false, Category = Category },
             a => Guard(async () => new JsonObject
-            { ["sessionId"] = await service.JoinAsync(a.String("invite"), joinTarget(), default) }));
+            { ["sessionId"] = await service.JoinAsync(a.String("invite"), joinTarget, default) }));
 
         // Leave returns null to match its "null" result schema; the same applies to kick and
         // setRole.

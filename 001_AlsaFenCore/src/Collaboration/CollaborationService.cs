@@ -165,23 +165,23 @@ public sealed class CollaborationService
         return CollabServerClient.InviteLink(invite);
     }
 
-    /// <summary>Join a shared session by invitation link (or its 43-char code): the room's current state is imported into <paramref name="target"/> — a fresh open
-    /// tab — and that tab taken over by the shared room. Returns the room's session id.</summary>
-    public async Task<string> JoinAsync(string invitation, DawSession target, CancellationToken ct)
+    /// <summary>Join a shared session by invitation link (or its 43-char code): once the server accepted the code, the room's current state is
+    /// imported into the session <paramref name="target"/> gives — a fresh open tab — and that tab taken over by the shared room. Returns the room's session id.</summary>
+    public async Task<string> JoinAsync(string invitation, Func<DawSession> target, CancellationToken ct)
     {
         var invite = CollabServerClient.ParseInvite(invitation)
             ?? throw new ArgumentException("Paste the invitation link (gasstudio://collab/join/…) or its 43-character code.");
-        // Checked after parsing but before the identity and server calls, so a bad link or an
-        // already shared tab costs no network round trip.
-        if (_active.ContainsKey(target))
-            throw new InvalidOperationException("This project tab is already shared.");
         var (_, userId) = await IdentityAsync(ct);
         var api = NewApi();
         try
         {
             var label = await api.JoinAsync(invite, ct);
+            // The target (a new tab) is made only after the server accepted the code.
+            var session = target();
+            if (_active.ContainsKey(session))
+                throw new InvalidOperationException("This project tab is already shared.");
             // A joiner is seated as editor locally, whatever role the invitation carries.
-            Start(target, api, label, userId, "editor", host: false);
+            Start(session, api, label, userId, "editor", host: false);
             return label;
         }
         catch
