@@ -4,9 +4,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using static AlsaFen.ServerStandIn.ServerStandIn;
+using static AlsaFen.Stubs.ServerStandIn;
 
-namespace AlsaFen.ServerStandIn;
+namespace AlsaFen.Stubs;
 
 /// <summary>
 /// The collaboration part of the server stand-in, in memory: dev tokens, rooms with an owner and members

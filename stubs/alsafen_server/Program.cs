@@ -2,7 +2,7 @@
 // Usage, from this folder: dotnet run -- PORT
 // It listens on 127.0.0.1:PORT, serves appcast.xml from the current folder and stores crash
 // reports in its crash-reports/ folder.
-using AlsaFen.ServerStandIn;
+using AlsaFen.Stubs;
 
 if (args.Length < 1 || !int.TryParse(args[0], out var port) || port is < 1 or > 65535)
 {

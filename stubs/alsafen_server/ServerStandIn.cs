@@ -2,7 +2,7 @@ using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-namespace AlsaFen.ServerStandIn;
+namespace AlsaFen.Stubs;
 
 /// <summary>
 /// Stand-in of the outside server the program names with <c>VIBEDAW_LICENSE_SERVER</c>, listening on
