@@ -137,6 +137,8 @@ public sealed class UpdateWindow : Window, IApplicationWindow
         // if it is absent.
         if (!(bool)result["available"]! || (automatic && ((bool?)result["skipped"]).GetValueOrDefault()))
         {
+            // A manual check answers in the status line when the server offers nothing newer.
+            if (!automatic && !(bool)result["available"]!) vm.InfoText = $"GAS Music Studio {result["current"]} is up to date.";
             return false;
         }
         var version = (string?)result["version"];
