@@ -57,7 +57,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         foreach (var model in p.Tracks)
         {
             live.Add(model.Id);
-            if (!_trackCache.TryGetValue(model.Id, out var vm))
+            // An id reused by a track of another type gets a fresh view model.
+            if (!_trackCache.TryGetValue(model.Id, out var vm) || vm.Type != model.Type)
             {
                 vm = new TrackViewModel(this, model.Id, model.Type);
                 _trackCache[model.Id] = vm;
