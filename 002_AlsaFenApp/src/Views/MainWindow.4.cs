@@ -93,6 +93,8 @@ public partial class MainWindow : Window
 			if (created is not null && Workspace is { } tabs)
 			{
 				await tabs.CloseAsync(created);
+				// Closing the tab activates the first one; the tab the import started from comes back.
+				if (tabs.Projects.FirstOrDefault(p => p.ViewModel == vm) is { } origin) tabs.Activate(origin);
 				vm.InfoText = error;
 			}
 			return;
@@ -135,28 +137,27 @@ public partial class MainWindow : Window
 		if (ViewModel is not { } vm) return;
 		if (path is null)
 		{
-			var file = await HostWindow.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+			// A project is a folder (NAME.ndproj holding project.json).
+			var folder = await HostWindow.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
 			{
 				Title = "Open Project",
 				AllowMultiple = false,
-				FileTypeFilter = [new FilePickerFileType("GAS Music Studio project") { Patterns = ["*.ndproj"] }],
 			});
-			if (file is not [{ } chosen] || chosen.TryGetLocalPath() is not { } localPath) return;
+			if (folder is not [{ } chosen] || chosen.TryGetLocalPath() is not { } localPath) return;
 			path = localPath;
 		}
-		// Each project opens in its own tab.
-		if (Workspace is { } workspace)
+		if (Workspace is null)
 		{
-			workspace.NewProject(path);
-			return;
+			if (!await ConfirmDiscardAsync()) return;
+			// The previous project is gone for good (Don't Save included): its
+			// autosave must not come back as a bogus recovery offer.
+			vm.Session.ClearAutosave();
 		}
-		if (!await ConfirmDiscardAsync()) return;
-		// The previous project is gone for good (Don't Save included): its
-		// autosave must not come back as a bogus recovery offer.
-		vm.Session.ClearAutosave();
 		try
 		{
-			if (vm.Execute("project.open", new JsonObject { ["path"] = path }) is null) return;
+			// Each project opens in its own tab.
+			if (Workspace is { } workspace) workspace.NewProject(path);
+			else if (vm.Execute("project.open", new JsonObject { ["path"] = path }) is null) return;
 			RememberRecent(vm, path);
 		}
 		catch (Exception ex) when (ex is IOException or ProjectFormatException or EngineException)

@@ -214,7 +214,8 @@ public sealed class StartWindow : Window, IApplicationWindow
 
     /// <summary>
     /// The Open tile: the file is picked over the host (this window closes at once), then opened
-    /// the way the start screen opens a project.
+    /// the way the start screen opens a project. A project is a folder, so its project.json is
+    /// picked and the folder opened.
     /// </summary>
     private static async System.Threading.Tasks.Task OpenPickedAsync(MainWindow host)
     {
@@ -223,9 +224,10 @@ public sealed class StartWindow : Window, IApplicationWindow
         {
             Title = "Open Project",
             AllowMultiple = false,
-            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Project, Live set or DAWproject") { Patterns = ["*.ndproj", "*.als", "*.dawproject"] }],
+            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Project, Live set or DAWproject") { Patterns = ["project.json", "*.als", "*.dawproject"] }],
         });
-        if (files is [{ } file] && Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(file) is { } path) await host.OpenFromStartAsync(path);
+        if (files is [{ } file] && Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(file) is { } path)
+            await host.OpenFromStartAsync(Path.GetFileName(path) == "project.json" ? Path.GetDirectoryName(path)! : path);
     }
 
     private Button Tile(string name, IconKind icon, string title, string detail, Action action)
