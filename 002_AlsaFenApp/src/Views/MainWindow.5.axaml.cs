@@ -32,10 +32,15 @@ public partial class MainWindow : Window
         else vm.SetInfo("Enter a numeric curve between-100 and100%.");
     }
 
-    /// <summary>The layout's part of opening (called from <see cref="OnOpened"/>): zone widths and the panels' wiring.</summary>
+    /// <summary>Set once <see cref="OpenLayout"/> has wired this window's panels.</summary>
+    private bool _layoutOpened;
+
+    /// <summary>The layout's part of opening (called once, from <see cref="OnOpened"/> or a tab's
+    /// <see cref="ResumeProject"/>): zone widths and the panels' wiring.</summary>
     private void OpenLayout()
     {
-        if (ViewModel is not { } vm) return;
+        if (_layoutOpened || ViewModel is not { } vm) return;
+        _layoutOpened = true;
         double pinnedBrowserWidth = 0, pinnedMasterWidth = 0;
         double? widthBeforePictures = null;
         void FitPictureWidth()
@@ -137,6 +142,7 @@ public partial class MainWindow : Window
         {
             ClipLevelsWindow.ShowFor(HostWindow, report);
         }
+        vm.ClipLevelsMatched += OpenClipLevels;
 
         vm.PropertyChanged += (_, e) =>
         {
