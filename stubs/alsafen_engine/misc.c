@@ -557,7 +557,9 @@ ND_EXPORT int32_t nd_launcher_launch(nd_engine *e, uint64_t trackId, int32_t slo
     (void)quantizeBeats;
     nd_lock(e);
     nd_track *t = nd_find_track(e, trackId, 1);
-    if (t) { t->launcher.Playing = slot < 0 ? -1 : slot; t->launcher.Queued = -1; t->launcher.Position = 0; t->launcher.Overriding = slot >= 0; }
+    /* Launches take effect at once; with a slot playing nothing is queued (-2), since Queued -1
+       beside a playing slot marks a queued stop. */
+    if (t) { t->launcher.Playing = slot < 0 ? -1 : slot; t->launcher.Queued = slot < 0 ? -1 : -2; t->launcher.Position = 0; t->launcher.Overriding = slot >= 0; }
     nd_unlock(e);
     return t ? ND_OK : nd_fail(ND_OUT_OF_MEMORY, "Out of memory.");
 }
