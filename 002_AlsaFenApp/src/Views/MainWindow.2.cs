@@ -118,10 +118,12 @@ public partial class MainWindow : Window
 
         void ApplyLayout()
         {
-            BrowserColumn.MinWidth = BrowserColumn.MaxWidth = vm.ShowBrowser ? 170 : 0;
+            // The browser fills its zone, whose width the splitter and the settings set.
+            BrowserColumn.MaxWidth = vm.ShowBrowser ? double.PositiveInfinity : 0;
             BrowserSplitter.Width = vm.ShowBrowser ? 5 : 0;
-            MasterDeviceColumn.MinWidth = MasterDeviceColumn.MaxWidth = vm.ShowMixer ? 100 : 0;
-            MasterDeviceSplitter.Width = vm.ShowMixer ? 5 : 0;
+            // The Right Zone holds the master channel strip.
+            MasterDeviceColumn.MinWidth = MasterDeviceColumn.MaxWidth = vm.ShowMasterZone ? 100 : 0;
+            MasterDeviceSplitter.Width = vm.ShowMasterZone ? 5 : 0;
         }
         ApplyLayout();
 
@@ -141,6 +143,7 @@ public partial class MainWindow : Window
         {
             if (e.PropertyName == nameof(vm.ShowBrowser) ||
                 e.PropertyName == nameof(vm.ShowMixer) ||
+                e.PropertyName == nameof(vm.ShowMasterZone) ||
                 e.PropertyName == nameof(vm.SelectedTrack) ||
                 e.PropertyName == nameof(vm.ExpandedDevice))
             {
@@ -705,6 +708,8 @@ public partial class MainWindow : Window
         if (_projectDisposed || ViewModel is not { } vm)
             return;
 
+        // A tab's window is never opened itself, so its layout is wired on its first resume.
+        OpenLayout();
         ApplyTransportPosition(vm);
         // Re-enable the MIDI inputs the settings allow.
         if (vm.StartAudioOnOpen)
