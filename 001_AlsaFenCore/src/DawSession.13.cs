@@ -324,26 +324,22 @@ public sealed partial class DawSession : IDisposable
             // and section fixups are skipped.
             if (!CoversAllTracks(trackIds?.ToHashSet()))
                 return;
-            var length = end - start;
             Update(p =>
             {
-                // Tempo points strictly inside the range are dropped, and those at or after its
-                // end move right by its length. Sections that start before the range but reach
-                // into it are cut at its start.
+                // The paste already moved the tempo points, chords and markers at or after the
+                // range's end right by its length. Tempo points strictly inside the range are
+                // dropped, and sections that start before the range but reach into it are cut at
+                // its start.
                 return p with
                 {
                     TempoMap = p.TempoMap with
                     {
                         Points = ImmutableList.ToImmutableList(
-                            p.TempoMap.Points.Where(point => point.Beat < start + 1e-9)
-                                .Concat(p.TempoMap.Points.Where(point => point.Beat >= end - 1e-9)
-                                    .Select(point => point with { Beat = point.Beat + length }))),
+                            p.TempoMap.Points.Where(point => point.Beat < start + 1e-9 || point.Beat >= end - 1e-9)),
                     },
                     Markers = ImmutableList.ToImmutableList(p.Markers.Select(s =>
-                        !s.IsSection ? s :
-                        s.Start >= end - 1e-9 ? s with { Start = s.Start + length } :
-                        s.End <= start + 1e-9 ? s :
-                        s with { Length = Math.Max(s.Start, Math.Min(s.End, start)) - s.Start })),
+                        !s.IsSection || s.Start >= start - 1e-9 || s.End <= start + 1e-9 ? s :
+                        s with { Length = start - s.Start })),
                 };
             }, "Duplicate Time");
         }
