@@ -620,7 +620,7 @@ public sealed partial class DawSession : IDisposable
         CollectRecordings(target);
         CaptureLoopers(target);
         CapturePluginStates(null, false, false);
-        ProjectFile.Save(target, Project, TransportForSave());
+        ProjectFile.Save(target, Project, TransportForSave(), backup: true);
         StoreAutoMix(target);
         ProjectPath = target;
         _savedState = Project;

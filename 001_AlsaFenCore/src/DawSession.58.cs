@@ -283,7 +283,7 @@ public sealed partial class DawSession : IDisposable
             : a).ToImmutableList();
         return p with
         {
-            Tracks = MapTracks(p.Tracks, t => t.Id != trackId ? t : t with { Clips = clips, Alternatives = list }),
+            Tracks = MapTracks(p.Tracks, t => t.Id != trackId ? t : t with { Clips = clips, Alternatives = list, ActiveAlternative = alternativeId }),
             NextClipId = next
         };
     }

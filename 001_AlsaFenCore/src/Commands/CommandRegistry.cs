@@ -41,7 +41,7 @@ public sealed class CommandRegistry(DawSession session)
             {
                 return await command.Handler(new CommandArgs(command.Info, args));
             }
-            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException or ProjectFormatException or EngineException)
+            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException or ProjectFormatException or EngineException or FormatException or System.Net.Http.HttpRequestException)
             {
                 throw new CommandException(name, exception.Message, exception);
             }
@@ -120,7 +120,7 @@ public sealed class CommandRegistry(DawSession session)
         {
             throw;
         }
-        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException or ProjectFormatException or EngineException)
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException or ProjectFormatException or EngineException or FormatException or System.Net.Http.HttpRequestException)
         {
             throw new CommandException(name, exception.Message, exception);
         }

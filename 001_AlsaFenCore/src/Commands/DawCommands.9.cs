@@ -34,7 +34,7 @@ public static partial class DawCommands
              Param("velocityRange", CommandParamType.Integer, "Random +/- velocity 0..126 (default 0).", false),
              Param("channel", CommandParamType.Integer, "MIDI channel0..15, default0.", false)],
             Result: "{ noteId }"), _ =>
-            new JsonObject { ["noteId"] = (long)s.AddNote(_.Id("trackId"), _.Id("clipId"), _.Integer("pitch"),
+            new JsonObject { ["noteId"] = s.AddNote(_.Id("trackId"), _.Id("clipId"), _.Integer("pitch"),
                 _.Number("start"), _.Number("duration"), _.Has("velocity") ? _.Integer("velocity") : 100,
                 _.Number("chance", 1), _.Has("velocityRange") ? _.Integer("velocityRange") : 0,
                 (byte)_.Integer("channel", 0)) });

@@ -165,7 +165,7 @@ private sealed partial class CompactTools(ExternalControlServer server, string t
             "gas_overview" => Overview(a.Only("offset")),
             "gas_read" => Read(a),
             "gas_library" => Library(a.Only("kind", "type", "role", "query", "offset", "limit")),
-            "gas_song" => Song(a.Only("tempo", "timeSignature", "root", "scale", "loop", "sections", "markers", "deleteMarkers")),
+            "gas_song" => Batch("Edit Song", () => Structure(a.Only("tempo", "timeSignature", "root", "scale", "loop", "sections", "markers", "deleteMarkers"))),
             "gas_tracks" => Tracks(a.Only("create", "update", "delete", "group", "templates")),
             "gas_clips" => Clips(a.Only("write", "edit")),
             "gas_pattern" => Patterns(a.Only("patterns")),

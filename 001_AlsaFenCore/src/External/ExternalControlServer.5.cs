@@ -18,7 +18,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
             var args = request["params"] as JsonObject ?? new JsonObject();
             // A client with a device is handled only by ExecutePhone and never reaches the methods
             // below.
-            if (client?.Device is not null) return ExecutePhone(client, method, args);
+            if (client?.Device is not null) return new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id?.DeepClone(), ["result"] = ExecutePhone(client, method, args) };
             JsonNode result;
             switch (method)
             {

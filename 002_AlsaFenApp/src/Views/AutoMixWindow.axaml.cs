@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
 using AlsaFen.Core.AutoMix;
@@ -77,13 +78,21 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         };
         _render.Click += async (_, _) =>
         {
+            var file = await StorageProvider.SaveFilePickerAsync(new() { Title = "Render Auto Mix", SuggestedFileName = (vm.Session.ProjectName ?? "Song") + ".wav", DefaultExtension = "wav" });
+            if (file?.TryGetLocalPath() is not { } path) return;
             _status.Text = "Rendering the finished file.";
-            var result = await vm.ExecuteAsync("automix.render", null);
+            // The whole song as a 24-bit WAV, brought to the loudness target (−14 LUFS) under the
+            // true-peak ceiling and measured.
+            var result = await vm.ExecuteAsync("project.exportAudio", new JsonObject
+            {
+                ["path"] = path, ["start"] = 0, ["end"] = Math.Max(vm.Session.MasteringEnd, vm.Timeline.Signature.BeatsPerBar),
+                ["normalize"] = "loudness", ["analyze"] = true,
+            });
             // On a failed render the session's InfoText carries the reason. The format string
             // shows a positive boost with +, a negative one with a minus sign, and zero as a plain
             // 0, for example 1.24 becomes "+1.2".
             _status.Text = result is null ? vm.InfoText
-                : $"Finished file: {(string?)result["path"]} — {(string?)result["android"]} on your phone and in the car. It came up {(double?)result["boostDb"]:+0.0;−0.0;0} dB. Render Auto Mix keeps the 24-bit and the MP3. Six more formats: File → Deliverables, a checkbox each and one click.";
+                : $"Finished file: {(string?)result["path"]} at {(double?)result["loudness"]?["integrated"]:0.0} LUFS. It came up {(double?)result["loudness"]?["gain"]:+0.0;−0.0;0} dB. More versions: Deliverables…, then File → Render Queue.";
             Show(Tab.Suggestions);
         };
         _deleteTemplate.Click += (_, _) =>
@@ -188,8 +197,8 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         _autoFix.Click += (_, _) => ShowAutoFix();
         _build.Click += async (_, _) =>
         {
-            _status.Text = "Running the pipeline and the gates.";
-            await vm.ExecuteAsync("automix.build", null);
+            Begin("Running the pipeline and the gates.");
+            End(await vm.ExecuteAsync("automix.apply", null));
             Show(Tab.Plan);
         };
 

@@ -26,7 +26,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
 
     private readonly MainViewModel _vm;
     private readonly HashSet<int> _withdrawPicked = [];
-    private IReadOnlyList<AlsaFen.Core.AutoMix.AutoMixTemplate> _templates;
+    private IReadOnlyList<AlsaFen.Core.AutoMix.AutoMixTemplate> _templates = [];
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(100) };
     private readonly DispatcherTimer _idle = new() { Interval = TimeSpan.FromSeconds(1) };
     private AlsaFen.Core.Model.Project _seen;

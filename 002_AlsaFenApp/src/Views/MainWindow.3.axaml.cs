@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Platform.Storage;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
@@ -61,7 +62,7 @@ public partial class MainWindow : Window
             Operation("file.save", "File", "Save", "Mod+S", () => SaveAsync(false)), Operation("file.saveAs", "File", "Save As…", "Mod+Shift+S", () => SaveAsync(true)),
             Operation("file.collectAndSave", "File", "Collect All and Save", null, actions.CollectAndSave),
             Operation("file.saveProjectTemplate", "File", "Save as Project Template…", null, actions.SaveTemplate), Operation("file.saveDefaultTemplate", "File", "Save as Default Template", null, actions.SaveDefaultTemplate),
-            Operation("file.projectSamples", "File", "View Project Samples…", null, () => new ProjectSamplesWindow(vm).Show()), Operation("file.exportAudio", "File", "Export Audio…", "Mod+Shift+R", actions.ExportAudio), null, Operation("file.preferences", "File", "Preferences…", "Mod+OemComma", actions.ShowPreferences), Operation("file.license", "File", "License…", null, actions.ShowLicense), Operation("file.keyCommands", "File", "Key Commands…", null, actions.ShowKeyCommands));
+            Operation("file.projectSamples", "File", "View Project Samples…", null, () => new ProjectSamplesWindow(vm).Show()), Operation("file.exportAudio", "File", "Export Audio…", "Mod+Shift+R", actions.ExportAudio), Operation("file.renderQueue", "File", "Render Queue…", null, () => RenderQueueAsync(vm)), null, Operation("file.preferences", "File", "Preferences…", "Mod+OemComma", actions.ShowPreferences), Operation("file.license", "File", "License…", null, actions.ShowLicense), Operation("file.keyCommands", "File", "Key Commands…", null, actions.ShowKeyCommands));
 
         var editMenu = Group("Edit",
             Operation("edit.undo", "Edit", "Undo", "Mod+Z", actions.Undo), Operation("edit.redo", "Edit", "Redo", "Mod+Shift+Z", actions.Redo), Operation("edit.toggleClips", "Edit", "Activate/Deactivate Clips", "D0", vm.ToggleSelectedClips), null,
@@ -102,7 +103,7 @@ public partial class MainWindow : Window
             Group("Audition Transitions", [Operation("transport.auditionTransitions", "Transport", "Audition Transitions", null, actions.AuditionAll), Operation("transport.auditionUnreviewed", "Transport", "Audition Unreviewed Transitions", null, actions.AuditionUnreviewed), Operation("transport.auditionWeak", "Transport", "Audition Weak Transitions", null, actions.AuditionWeak), Operation("transport.auditionDrops", "Transport", "Audition Transitions around Drops", null, actions.AuditionDrops), null, Operation("transport.auditionNext", "Transport", "Next Transition", null, actions.AuditionNext), Operation("transport.auditionPrevious", "Transport", "Previous Transition", null, actions.AuditionPrevious), Operation("transport.auditionReplay", "Transport", "Replay Transition", null, actions.AuditionReplay), Operation("transport.auditionMarkWeak", "Transport", "Mark Transition Weak", null, actions.MarkWeak), Operation("transport.auditionMarkOk", "Transport", "Mark Transition OK", null, actions.MarkGood), Operation("transport.auditionGenerate", "Transport", "Generate Transition Here", null, vm.GenerateAuditionedTransition), Operation("transport.auditionStop", "Transport", "Stop Auditioning Transitions", null, actions.AuditionStop), null, .. AlsaFen.Core.TransportSettings.AuditionBarChoices.Select(actions.AuditionBarsItem)]));
 
         var optionsMenu = Group("Options",
-            Operation("options.automationArm", "Options", "Automation Arm", null, vm.ToggleAutomationArm), Operation("options.automationFollowsTouched", "Options", "Automation Follows Last Touched", null, actions.ToggleAutomationFollowsTouched), Operation("options.reEnableAutomation", "Options", "Re-enable Automation", null, vm.ReEnableAutomation), Operation("options.midiMapMode", "Options", "MIDI Map Mode", "Mod+M", vm.ToggleMidiMapMode), Operation("view.keystep", "Options", "KeyStep 37 mk2…", null, () => KeyStepWindow.ShowFor(HostWindow, vm)), Operation("view.cvRoutes", "Options", "CV Routes…", null, () => CvRoutesWindow.ShowFor(HostWindow, vm)), null, Operation("options.rescanPlugins", "Options", "Rescan Plug-ins", null, () => vm.Execute("plugin.scan")));
+            Operation("options.automationArm", "Options", "Automation Arm", null, vm.ToggleAutomationArm), Operation("options.automationFollowsTouched", "Options", "Automation Follows Last Touched", null, actions.ToggleAutomationFollowsTouched), Operation("options.reEnableAutomation", "Options", "Re-enable Automation", null, vm.ReEnableAutomation), Operation("options.midiMapMode", "Options", "MIDI Map Mode", "Mod+M", vm.ToggleMidiMapMode), Operation("view.keystep", "Options", "KeyStep 37 mk2…", null, () => KeyStepWindow.ShowFor(HostWindow, vm)), Operation("view.cvRoutes", "Options", "CV Routes…", null, () => CvRoutesWindow.ShowFor(HostWindow, vm)), null, Operation("options.rescanPlugins", "Options", "Rescan Plug-ins", null, () => vm.InfoText = (bool?)vm.Execute("plugin.scan")?["started"] == true ? "Scanning the plug-in folders…" : "No plug-in scan started: there is no plug-in scanner, or a scan is already running."));
 
         // Narrow, widen and triplet each set a quantize value and also set GridDivision to "None".
         // Snap to Grid below sets only the quantize value and leaves the division as it is.
@@ -120,7 +121,7 @@ public partial class MainWindow : Window
         // runs. Any added later appear only after the menu is rebuilt.
         var scriptsMenu = Group("Scripts",
             new[]{ Item("Open Script Editor", () => vm.Execute("view.showScripts")), Operation("view.actionMacros", "Action Macros", "Action Macros…", null, () => ActionMacrosWindow.ShowFor(HostWindow, vm)),
-                Group("Run Action Macro", vm.ActionMacros.Select(m => Item(m.Name, () => vm.Execute("actionMacros.run", new JsonObject { ["id"] = m.Id }))).ToArray()), Operation("actionMacros.stop", "Action Macros", "Stop Action Macro", null, () => vm.Execute("actionMacros.stop")) }
+                Group("Run Action Macro", vm.ActionMacros.Select(m => Item(m.Name, () => vm.Execute("actionMacros.runAsync", new JsonObject { ["id"] = m.Id }))).ToArray()), Operation("actionMacros.stop", "Action Macros", "Stop Action Macro", null, () => vm.Execute("actionMacros.stop")) }
                 .Concat(vm.Scripts.Host.UserCommands.Select(n => Item(n, () => vm.Scripts.Host.InvokeUserCommand(n)))).ToArray());
 
         // Set before the Collaborate menu is built.
@@ -155,6 +156,26 @@ public partial class MainWindow : Window
             foreach (var node in menu) WindowMenu.Items.Add(ToMenuItem(node, b));
             WindowMenu.IsVisible = true;
         }
+    }
+
+    /// <summary>
+    /// File ▸ Render Queue: renders the queue's enabled jobs (render.run) into a chosen folder and
+    /// says on the status line which files it wrote, or that the queue is empty.
+    /// </summary>
+    private async Task RenderQueueAsync(MainViewModel vm)
+    {
+        var queue = vm.Session.Project.RenderQueue;
+        if (!queue.Any(j => j.Enabled))
+        {
+            vm.InfoText = queue.Count == 0 ? "The render queue is empty: add versions from Auto Mix ▸ Deliverables." : "No job in the render queue is enabled.";
+            return;
+        }
+        var folders = await HostWindow.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "Render Queue: choose a folder" });
+        if (folders.Count == 0 || folders[0].TryGetLocalPath() is not { } folder) return;
+        vm.InfoText = "Rendering the render queue…";
+        if (await vm.ExecuteAsync("render.run", new JsonObject { ["folder"] = folder }) is not { } result) return;
+        var files = result["results"]!.AsArray().SelectMany(r => r!["files"]!.AsArray()).Select(f => Path.GetFileName((string)f!)).ToList();
+        vm.InfoText = $"Rendered {files.Count} file{(files.Count == 1 ? "" : "s")} into {folder}: {string.Join(", ", files)}";
     }
 
     /// <summary>

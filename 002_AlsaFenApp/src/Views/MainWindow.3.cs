@@ -48,14 +48,14 @@ public partial class MainWindow : Window
             // Both the header and the click command check midi.Pattern. The click checks it again
             // when it fires, so the command matches the clip's state at click time.
             var pattern = new MenuItem { Header = midi.Pattern is null ? "Convert to Pattern (Quantize)" : "Convert Pattern to MIDI" };
-            pattern.Click += (_, _) => vm.Execute(midi.Pattern is null ? "clip.midiToPattern" : "clip.patternToMidi", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id });
+            pattern.Click += (_, _) => vm.Execute("pattern.convert", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["pattern"] = midi.Pattern is null });
             items.Items.Add(pattern);
         }
         var copy = new MenuItem { Header = "Copy to Session" };
         foreach (var scene in vm.Session.Scenes)
         {
             var item = new MenuItem { Header = scene.Name };
-            item.Click += (_, _) => vm.Execute("clip.copyToSession", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["sceneId"] = scene.Id });
+            item.Click += (_, _) => vm.Execute("session.fromArrangement", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["sceneId"] = scene.Id });
             copy.Items.Add(item);
         }
         items.Items.Add(copy);
@@ -82,16 +82,16 @@ public partial class MainWindow : Window
             var repitch = new MenuItem { Header = "Repitch (pitch changes duration)", ToggleType = MenuItemToggleType.CheckBox, IsChecked = audioMode.Repitch };
             // Each toggle sends the negation of the value read when the command fires, not the
             // checkbox state.
-            repitch.Click += (_, _) => vm.Execute("clip.setProperty", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["property"] = "repitch", ["value"] = !audioMode.Repitch });
+            repitch.Click += (_, _) => vm.Execute("clip.setPitch", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["pitch"] = audioMode.PitchSemitones, ["repitch"] = !audioMode.Repitch });
             var stretch = new MenuItem { Header = "Stretch (resize without changing pitch)", ToggleType = MenuItemToggleType.CheckBox, IsChecked = audioMode.Stretch };
-            stretch.Click += (_, _) => vm.Execute("clip.setProperty", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["property"] = "stretch", ["value"] = !audioMode.Stretch });
+            stretch.Click += (_, _) => vm.Execute("clip.setStretch", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["enabled"] = !audioMode.Stretch });
             // Formant is enabled only when pitch is preserved. It is disabled when VariAudio is on
             // or when Repitch lets pitch change duration.
             var preservesPitch = !audioMode.VariAudio && !audioMode.Repitch;
             var formant = new MenuItem { Header = "Formant (keep timbre when transposing)", ToggleType = MenuItemToggleType.CheckBox, IsChecked = audioMode.FormantPreserved, IsEnabled = preservesPitch };
-            formant.Click += (_, _) => vm.Execute("clip.setProperty", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["property"] = "formant", ["value"] = !audioMode.FormantPreserved });
+            formant.Click += (_, _) => vm.Execute("clip.setFormant", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["enabled"] = !audioMode.FormantPreserved });
             var reverse = new MenuItem { Header = "Reverse Clip", InputGesture = new KeyGesture(Key.R, KeyModifiers.None), ToggleType = MenuItemToggleType.CheckBox, IsChecked = audioMode.Reverse };
-            reverse.Click += (_, _) => vm.Execute("clip.setProperty", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["property"] = "reverse", ["value"] = !audioMode.Reverse });
+            reverse.Click += (_, _) => vm.Execute("clip.setReverse", new JsonObject { ["trackId"] = track.Id, ["clipId"] = clip.Id, ["reverse"] = !audioMode.Reverse });
             items.Items.Add(repitch);
             items.Items.Add(stretch);
             items.Items.Add(formant);

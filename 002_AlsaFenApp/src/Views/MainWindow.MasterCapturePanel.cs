@@ -34,8 +34,10 @@ public sealed class MasterCapturePanel : Border, IDisposable
         save.Click += async (_, _) =>
         {
             if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } storage) return;
-            var file = await storage.SaveFilePickerAsync(new() { Title = "Save Master Capture", SuggestedFileName = "Capture.wav", DefaultExtension = "wav" });
-            if (file?.TryGetLocalPath() is { } path) Run("capture.save", new JsonObject { ["path"] = path });
+            var folders = await storage.OpenFolderPickerAsync(new() { Title = "Save Master Capture" });
+            if (folders.Count > 0 && folders[0].TryGetLocalPath() is { } folder
+                && await _vm.ExecuteAsync("capture.save", Selection("folder", folder)) is { } saved)
+                _vm.InfoText = "Saved the Master capture to " + (string?)saved["path"];
             Refresh();
         };
         Child = new DockPanel
@@ -49,7 +51,7 @@ public sealed class MasterCapturePanel : Border, IDisposable
                     {
                         new TextBlock { Text = "Megasampler", VerticalAlignment = VerticalAlignment.Center, FontWeight = Avalonia.Media.FontWeight.SemiBold },
                         Command("Start", "capture.start"), Command("Pause", "capture.stop"), Command("Freeze", "capture.freeze"),
-                        Command("Follow", "capture.follow"), Command("Insert", "capture.insert"), save, Command("Clear", "capture.clear"),
+                        Command("Follow", "capture.follow"), Command("Insert", "capture.insert", () => Selection("start", _vm.Session.GetTransportState().Beat)), save, Command("Clear", "capture.clear"),
                     },
                 },
                 _status,
@@ -59,6 +61,10 @@ public sealed class MasterCapturePanel : Border, IDisposable
         AttachedToVisualTree += (_, _) => { Refresh(); _poll.Start(); };
         DetachedFromVisualTree += (_, _) => _poll.Stop();
     }
+
+    /// <summary>The whole frozen snapshot in seconds, with one more argument.</summary>
+    private JsonObject Selection(string name, JsonNode value) =>
+        new() { ["from"] = 0, ["to"] = _vm.Session.MasterRecorder.Frozen?.Duration ?? 0, [name] = value };
 
     private JsonNode? Run(string command, JsonObject? args = null)
     {

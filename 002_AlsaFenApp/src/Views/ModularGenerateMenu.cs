@@ -56,12 +56,12 @@ public static class ModularGenerateMenu
         try
         {
             var report = vm.Execute("modular.generatePatch", new System.Text.Json.Nodes.JsonObject { ["trackId"] = trackId, ["deviceId"] = deviceId, ["category"] = category.ToString() });
-            // Set only after Execute returns, so a command that throws leaves the previous
+            // A null report means the command failed and the status line already says why.
+            if (report is null) return;
+            // Set only after a report comes back, so a command that fails leaves the previous
             // "Another" category in place.
             _last = category;
-            // The report may be null; the message then shows empty name and seed rather than
-            // failing.
-            vm.SetInfo($"Generated “{report?["name"]}” ({ModularGenerator.Title(category)}, seed {report?["seed"]}). Undo returns the patch before.");
+            vm.SetInfo($"Generated “{report["name"]}” ({ModularGenerator.Title(category)}, seed {report["seed"]}). Undo returns the patch before.");
         }
         catch (CommandException failure)
         {

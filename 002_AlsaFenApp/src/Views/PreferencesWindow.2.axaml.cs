@@ -118,7 +118,7 @@ public partial class PreferencesWindow : Window
             new System.Text.Json.Nodes.JsonObject { ["mode"] = TakeoverModes[i] }));
         Wire(AutoUpdateBox, v => vm.Execute("preferences.setUpdatesAutoCheck",
             new System.Text.Json.Nodes.JsonObject { ["on"] = v }));
-        CheckUpdatesButton.Click += (_, _) => vm.Execute("preferences.checkForUpdates", null);
+        CheckUpdatesButton.Click += (_, _) => _ = UpdateWindow.CheckAndShowAsync(this, vm, automatic: false);
         // Only ShowTrackCpu is synced on its own; any other change resyncs every control, since
         // one command can touch several settings.
         PropertyChangedEventHandler changed = (_, e) =>

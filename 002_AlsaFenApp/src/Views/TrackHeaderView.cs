@@ -161,7 +161,7 @@ public partial class TrackHeaderView : UserControl
             // The track is selected first because these commands are run with null arguments and
             // act on the session selection.
             track.Owner.Session.SelectTrack(track.Id);
-            track.Owner.Execute("view.render", null);
+            track.Owner.Execute("file.exportAudio", null);
         };
         yield return render;
 
