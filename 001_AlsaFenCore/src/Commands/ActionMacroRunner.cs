@@ -263,10 +263,12 @@ public static class ActionMacroRunner
                         (prepared[i].OperationId == "workspace.copyClip" && rawArgs?["toTrackId"] is not null);
                     // A step is retargeted only when it names no project and it either writes a
                     // copy destination or is not a transfer out of the current project.
-                    if (rawArgs is not null && !explicitTarget && (copyDestination || transferSource is null || projectId != transferSource))
+                    // A step that resolves to the project it is already bound to runs there as it is.
+                    if (rawArgs is not null && !explicitTarget && (copyDestination || transferSource is null || projectId != transferSource)
+                        && workspace.ResolveProject(info, rawArgs, null) is var destination && !ReferenceEquals(destination.Session, current.Target.Session))
                     {
                         CheckBinding();
-                        var project = workspace.ResolveProject(info, rawArgs, null);
+                        var project = destination;
                         var key = project.Session;
                         // Steps registered only in raw form cannot be retargeted across projects
                         // and are refused.

@@ -368,8 +368,8 @@ public sealed class ProjectTabs {
         vm.AttachActionMacroWorkspace(tab.Id,
             (info, args, result) => {
                 // For activateProject the destination is the requested id; for new or open project
-                // it is the id in the command result; a step with no result yet stays in this tab.
-                var id = info.Id == "workspace.activateProject" ? args["id"]!.GetValue<string>() : result?["id"]?.GetValue<string>() ?? tab.Id;
+                // it is the id in the command result; any other step goes to the active tab.
+                var id = info.Id == "workspace.activateProject" ? args["id"]!.GetValue<string>() : result?["id"]?.GetValue<string>() ?? (Active ?? tab).Id;
                 var target = _projects.FirstOrDefault(p => p.Id == id) ?? throw new ArgumentException("The macro destination tab is no longer open.");
                 return target.ViewModel.CaptureActionMacroTarget(target.Id);
             },

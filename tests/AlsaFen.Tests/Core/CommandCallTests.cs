@@ -85,4 +85,13 @@ public sealed class CommandCallTests : IDisposable
         var error = Assert.Throws<CommandException>(() => _s.Run("modular.importNordModular", new() { ["trackId"] = track, ["deviceId"] = 0, ["path"] = bad }));
         Assert.Contains("Nord Modular", error.Message);
     }
+
+    [Fact]
+    public async Task MegasamplerSaveAndInsertWithTheBarsArgumentsAskForAFrozenSnapshot()
+    {
+        // The engine stand-in captures no Master audio, so the bar's whole-snapshot range is 0..0.
+        var save = await Assert.ThrowsAsync<CommandException>(() => _s.Commands.ExecuteAsync("capture.save", new() { ["from"] = 0, ["to"] = 0, ["folder"] = _s.Dir }));
+        var insert = await Assert.ThrowsAsync<CommandException>(() => _s.Commands.ExecuteAsync("capture.insert", new() { ["from"] = 0, ["to"] = 0, ["start"] = 0 }));
+        Assert.All(new[] { save, insert }, e => Assert.Contains("Freeze", e.Message));
+    }
 }
