@@ -105,7 +105,11 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         // The tab count is taken before minor suggestions are folded away, so it includes them.
         _cardsTab.Content = findings.Count == 0 ? "Suggestions" : $"Suggestions ({findings.Count})";
 
-        // The tools live in one row above the cards: show, order, and where they start.
+        // The tools live in one row above the cards: show, order, and where they start. The
+        // first time, they are taken out of the rows the window's layout first put them in.
+        if (_cardTools is null)
+            foreach (var tool in new Control[] { _cardFilter, _cardSort, _showFrom })
+                (tool.Parent as Panel)?.Children.Remove(tool);
         _cardTools ??= new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6,
             Children = { Dim("Show"), _cardFilter, Dim("Order"), _cardSort, _showFrom } };
         // The tool row is built once and reused, and is re-added after Clear so the same controls

@@ -198,7 +198,12 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         _build.Click += async (_, _) =>
         {
             Begin("Running the pipeline and the gates.");
-            End(await vm.ExecuteAsync("automix.apply", null));
+            // The command's defaults, spelled out: faders and places on every track of the plan.
+            End(await vm.ExecuteAsync("automix.apply", new JsonObject
+            {
+                ["levels"] = true, ["space"] = true,
+                ["trackIds"] = new JsonArray([.. (vm.Session.AutoMix?.Plan.Moves ?? []).Select(m => (JsonNode)m.TrackId)]),
+            }));
             Show(Tab.Plan);
         };
 
