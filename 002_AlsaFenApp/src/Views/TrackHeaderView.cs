@@ -169,7 +169,7 @@ public partial class TrackHeaderView : UserControl
         mix.Click += (_, _) =>
         {
             track.Owner.Session.SelectTrack(track.Id);
-            track.Owner.Execute("view.mixAssist", null);
+            track.Owner.Execute("view.autoMix", null);
         };
         yield return mix;
     }
