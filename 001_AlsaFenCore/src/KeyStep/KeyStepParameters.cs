@@ -103,7 +103,7 @@ public static class KeyStepParameters
             Choice(0x8005, "cv.mod2MaxVolt", "Mod 2 Max", "CV", "5 V", "8 V", "10 V"),
             Choice(0x6004, "controls.velocityCurve", "Velocity Curve", "Controls", "Linear", "Logarithmic", "Exponential", "Full"),
             Choice(0x6005, "controls.aftertouchCurve", "Aftertouch Curve", "Controls", "Linear", "Logarithmic", "Exponential"),
-            new KeyStepParam(0x6002, "controls.aftertouchSensitivity", "Aftertouch Sensitivity", "Controls") { Raw = true },
+            Choice(0x6002, "controls.aftertouchSensitivity", "Aftertouch Sensitivity", "Controls", "Low", "Medium", "High"),
             Choice(0x6006, "misc.ledIntensity", "LED Intensity", "Misc", "Low", "Medium", "High"),
             Choice(0x0A000, "scale.globalScale", "Global Scale", "Scale", ScaleNames),
             Choice(0x0A001, "scale.globalRoot", "Global Root", "Scale", Notes),

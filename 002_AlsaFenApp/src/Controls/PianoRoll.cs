@@ -39,13 +39,15 @@ public sealed class PianoRoll : Control
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
-        if (_editor is not null) { _editor.PropertyChanged -= OnChanged; _editor.View.PropertyChanged -= OnChanged; }
+        if (_editor is not null) { _editor.PropertyChanged -= OnChanged; _editor.View.PropertyChanged -= OnChanged; _editor.Changed -= OnEdited; }
         _editor = Editor;
-        if (_editor is not null) { _editor.PropertyChanged += OnChanged; _editor.View.PropertyChanged += OnChanged; }
+        if (_editor is not null) { _editor.PropertyChanged += OnChanged; _editor.View.PropertyChanged += OnChanged; _editor.Changed += OnEdited; }
         InvalidateVisual();
     }
 
     private void OnChanged(object? sender, PropertyChangedEventArgs e) => InvalidateVisual();
+
+    private void OnEdited(object? sender, EventArgs e) => InvalidateVisual();
 
     private IBrush Brush(string key, IBrush fallback) =>
         this.TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush brush ? brush : fallback;
@@ -78,6 +80,13 @@ public sealed class PianoRoll : Control
         var fill = Brush("Nd.Brush.Range", Brushes.SeaGreen);
         var selectedFill = Brush("Nd.Brush.DisplayAccent", Brushes.Orange);
         var border = new Pen(Brushes.Black, 1);
+        // Ghost notes of the other MIDI clips sit under the clip's own notes, faint in their clip colour.
+        foreach (var ghost in editor.Ghosts)
+        {
+            var rect = new Rect(view.X(ghost.Start), view.Y(ghost.Pitch) + 1, Math.Max(2, ghost.Duration * view.PixelsPerBeat - 1), Math.Max(2, view.KeyHeight - 2));
+            if (rect.Right < 0 || rect.X > size.Width || rect.Bottom < 0 || rect.Y > size.Height) continue;
+            context.DrawRectangle(new SolidColorBrush(Color.TryParse(ghost.Color, out var c) ? c : Colors.Gray, 0.35), null, rect, 2, 2);
+        }
         foreach (var note in clip.Notes)
         {
             bool selected = editor.Selection.Contains(note.Id);
@@ -149,10 +158,12 @@ public sealed class PianoRoll : Control
         base.OnPointerReleased(e);
         if (_press is null) return;
         _press = null;
+        // Releasing the capture raises OnPointerCaptureLost, which clears the drag state, so it is
+        // read first.
+        var (moved0, (beats, pitch)) = (_moved, _offset);
         e.Pointer.Capture(null);
-        if (!_moved || Editor is not { Clip: { } clip } editor || _offset == (0, 0)) { _moved = false; InvalidateVisual(); return; }
         _moved = false;
-        var (beats, pitch) = _offset;
+        if (!moved0 || Editor is not { Clip: { } clip } editor || (beats, pitch) == (0, 0)) { InvalidateVisual(); return; }
         var moved = clip.Notes.Where(n => editor.Selection.Contains(n.Id))
             .Select(n => n with { Start = Math.Max(0, n.Start + beats), Pitch = Math.Clamp(n.Pitch + pitch, 0, 127) }).ToList();
         if (moved.Count > 0) editor.UpdateNotes(moved, "Move Notes");
