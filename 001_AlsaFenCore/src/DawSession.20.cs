@@ -134,10 +134,10 @@ public sealed partial class DawSession : IDisposable
     {
         if (channel is < 0 or > 15) throw new ArgumentException("MIDI channel must be0..15.");
         ValidateNote(pitch, start, duration, velocity, chance, velocityRange);
-        // The id is read before the update; AddNotes uses the same pattern, starting at NextNoteId
-        // and counting up from it.
+        // The id is read before the update and NextNoteId moves past it; AddNotes uses the same
+        // pattern, starting at NextNoteId and counting up from it.
         var id = RequireMidiClip(trackId, clipId).NextNoteId;
-        UpdateMidiClip(trackId, clipId, c => c with { Notes = c.Notes.Add(new NoteModel(id, pitch, start, duration, velocity) { Channel = channel, Chance = chance, VelocityRange = velocityRange }) }, "Add Note");
+        UpdateMidiClip(trackId, clipId, c => c with { Notes = c.Notes.Add(new NoteModel(id, pitch, start, duration, velocity) { Channel = channel, Chance = chance, VelocityRange = velocityRange }), NextNoteId = id + 1 }, "Add Note");
         return id;
     }
 
@@ -155,7 +155,8 @@ public sealed partial class DawSession : IDisposable
         {
             Notes = (replace ? c.Notes.Clear() : c.Notes).AddRange(
                 notes.Select((n, i) => new NoteModel(first + i, n.Pitch, n.Start, n.Duration,
-                    n.Velocity) { Chance = n.Chance }))
+                    n.Velocity) { Chance = n.Chance })),
+            NextNoteId = first + notes.Count,
         }, "Add Notes");
         return Enumerable.Range(first, notes.Count).ToArray();
     }

@@ -56,7 +56,7 @@ public static partial class DawCommands
             s.SetClipEnabled(a.Id("trackId"), a.Id("clipId"), a.Boolean("enabled"));
             return null;
         });
-        r.Register(new CommandInfo("clip.create", "Insert MIDI Clip", "Create a MIDI clip; overlapped clips are trimmed.", [TrackIdParam, Param("start", CommandParamType.Number, "Start in beats.", true), Param("length", CommandParamType.Number, "Length in beats.", true), Param("name", CommandParamType.String, "Clip name (default: track name).")], "{ clipId }", Undoable: true), a =>
+        r.Register(new CommandInfo("clip.create", "Insert MIDI Clip", "Create a MIDI clip; overlapped clips are trimmed.", [TrackIdParam, Param("start", CommandParamType.Number, "Start in beats.", true), Param("length", CommandParamType.Number, "Length in beats.", true), Param("name", CommandParamType.String, "Clip name (default: track name).", false)], "{ clipId }", Undoable: true), a =>
         {
             var start = Math.Max(0.0, a.Double("start"));
             var length = Math.Max(1.0 / 16.0, a.Double("length"));

@@ -258,7 +258,8 @@ public sealed class ClipEditorViewModel : ObservableObject
     {
         if (IsGroup) return AddNoteMany(pitch, start, duration, velocity);
         if (Clip is not { } clip) return null;
-        var noteId = _owner.Execute("note.add", new JsonObject
+        // note.add answers the id as a long.
+        var noteId = (int?)_owner.Execute("note.add", new JsonObject
         {
             ["trackId"] = _trackId,
             ["clipId"] = clip.Id,
@@ -266,7 +267,7 @@ public sealed class ClipEditorViewModel : ObservableObject
             ["start"] = start,
             ["duration"] = duration,
             ["velocity"] = velocity,
-        })?["noteId"]?.GetValue<int>();
+        })?["noteId"]?.GetValue<long>();
         // A newly added note replaces the selection, so a follow-up drag or nudge acts on it.
         if (noteId is { } id) Select([id]);
         return noteId;
@@ -396,7 +397,7 @@ public sealed class ClipEditorViewModel : ObservableObject
         using (BeginGesture("Duplicate Notes"))
             foreach (var note in originals)
             {
-                var created = _owner.Execute("note.add", new JsonObject
+                var created = (int?)_owner.Execute("note.add", new JsonObject
                 {
                     ["trackId"] = _trackId,
                     ["clipId"] = clip.Id,
@@ -406,7 +407,7 @@ public sealed class ClipEditorViewModel : ObservableObject
                     ["velocity"] = note.Velocity,
                     ["chance"] = note.Chance,
                     ["velocityRange"] = note.VelocityRange,
-                })?["noteId"]?.GetValue<int>();
+                })?["noteId"]?.GetValue<long>();
                 if (created is { } id) ids.Add(id);
             }
         Select(ids);
@@ -949,8 +950,8 @@ public sealed class ClipEditorViewModel : ObservableObject
                     ["start"] = start,
                     ["duration"] = duration,
                     ["velocity"] = velocity,
-                })?["noteId"]?.GetValue<int>() is { } noteId
-                    && _viewIds.TryGetValue(new NoteKey(source.TrackId, source.Clip.Id, noteId), out var viewId))
+                })?["noteId"]?.GetValue<long>() is long noteId
+                    && _viewIds.TryGetValue(new NoteKey(source.TrackId, source.Clip.Id, (int)noteId), out var viewId))
                     viewIds.Add(viewId);
             }
         Select(viewIds);
@@ -989,8 +990,8 @@ public sealed class ClipEditorViewModel : ObservableObject
                         ["pitch"] = note.Pitch, ["start"] = note.Start + span,
                         ["duration"] = note.Duration, ["velocity"] = note.Velocity,
                         ["chance"] = note.Chance, ["velocityRange"] = note.VelocityRange,
-                    })?["noteId"]?.GetValue<int>() is { } noteId
-                    && _viewIds.TryGetValue(new NoteKey(key.TrackId, key.ClipId, noteId), out var viewId))
+                    })?["noteId"]?.GetValue<long>() is long noteId
+                    && _viewIds.TryGetValue(new NoteKey(key.TrackId, key.ClipId, (int)noteId), out var viewId))
                     viewIds.Add(viewId);
         Select(viewIds);
     }
