@@ -293,7 +293,6 @@ public partial class MainWindow : Window
         // A non-finite natural height means no cap, rather than a MaxHeight of NaN or infinity
         // from the measure.
         row.MaxHeight = double.IsFinite(natural) ? natural : double.PositiveInfinity;
-        row.Height = new GridLength(_detailShut ?? root.DetailPanelHeight);
     }
 
     /// <summary>The Session area claims what the Detail side leaves, and hands it back when it closes.</summary>
