@@ -136,8 +136,8 @@ public partial class DetailView : UserControl
         // the editor view of whatever pianorolly piano roll is being shown (the clip's own, or a pattern tab's);
         // the roll, the timeline and the gestures all read this state
         var view = vm.Editor.View;
-        // Every toolbar control's handler (WireToolbars); the velocity row is the clip page's third.
-        WireToolbars(this, vm, view, ClipPage.RowDefinitions[2]);
+        // Every toolbar control's handler (WireToolbars); the velocity row is the notes area's third.
+        WireToolbars(this, vm, view, NotesArea.RowDefinitions[2]);
         // chromatic scale choices for each selector (C = 0)
         RootNoteBox.ItemsSource = MainViewModel.NoteNames;
         RootNoteBox.SelectedIndex = vm.RootNote;
