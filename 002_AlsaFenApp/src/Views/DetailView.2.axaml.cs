@@ -127,7 +127,9 @@ public partial class DetailView : UserControl
         // the toolbar doesn't fit: the excess collapses into a "more" menu, and back in when there's room for it
         _clipOverflow ??= new(ClipTools, ClipMoreButton, [ExpressionButton, DrumsButton, ToolsButton, MelodyButton, DoubleDurationButton, HalveDurationButton, QuantizeButton,
             TuningButton, GhostSourceButton, GhostButton, ScaleMenuButton, ScaleModeButton, WandButton, TripletButton], () => ClipTools.Bounds.Width, ClipTitle);
-        _audioOverflow ??= new(AudioTools, AudioMoreButton, [ConvertSamplerButton, PitchEnabledToggle, PitchEnvelopeToggle, RestoreAudioButton, AudioAmplifyButton, AudioAttenuateButton, AudioTrimButton, PencilButton],
+        Control[] audioFirst = [ConvertSamplerButton, PitchEnabledToggle, PitchEnvelopeToggle, RestoreAudioButton, AudioAmplifyButton, AudioAttenuateButton, AudioTrimButton, PencilButton];
+        // After those, the rest of the audio row folds from its right end.
+        _audioOverflow ??= new(AudioTools, AudioMoreButton, [.. audioFirst, .. AudioTools.Children.Reverse().Except(audioFirst)],
             () => AudioTools.Bounds.Width);
         // a pattern clip's two pages: its step cells, or its envelopes
         PatternStepsTab.Click += (_, _) => vm.ShowSessionEnvelope = false;

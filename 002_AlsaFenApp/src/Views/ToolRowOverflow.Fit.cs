@@ -18,10 +18,12 @@ internal sealed partial class ToolRowOverflow
         if (_fitting) return;
         var available = _available();
         if (double.IsNaN(available) || available <= 0) return;
-        // The width the row would need with every control back in it: what it measures now plus
-        // the remembered widths of the folded ones.
+        // The width the row would need with every control back in it: what its controls measure
+        // now (the row's own desired width stops at the width it is given) plus the remembered
+        // widths of the folded ones.
         var folded = _order.Take(_collapsed).Sum(Width);
-        var full = _row.DesiredSize.Width - (_more.IsVisible ? MoreWidth : 0) + folded;
+        var shown = _row.Children.Where(c => c.IsVisible).Sum(c => c.DesiredSize.Width + _row.Spacing) - _row.Spacing;
+        var full = shown - (_more.IsVisible ? MoreWidth : 0) + folded;
         var count = 0;
         var need = full;
         while (count < _order.Length && need > available)

@@ -66,12 +66,10 @@ public sealed class DetailPanelTests : IDisposable
     }
 
     /// <summary>Notes drawn in the MIDI editor get their own ids; dragging one in the piano roll moves
-    /// it a beat later and leaves the other; the expression lane adds a point to the selected note;
-    /// the audio clip view edits the audio editor's clip.</summary>
+    /// it a beat later and leaves the other; the expression lane adds a point to the selected note.</summary>
     [AvaloniaFact]
     public void NotesAreDrawnDraggedAndGivenExpressionInTheClipEditors()
     {
-        Assert.Same(_vm.AudioEditor, _detail.AudioWave.Editor);
         var track = (ulong)_vm.Execute("track.create", new JsonObject { ["type"] = "midi" })!["trackId"]!;
         var clip = (ulong)_vm.Execute("clip.create", new JsonObject { ["trackId"] = track, ["start"] = 0, ["length"] = 4 })!["clipId"]!;
         _session.SelectClip(track, clip);
@@ -121,5 +119,30 @@ public sealed class DetailPanelTests : IDisposable
         var center = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), _window)!.Value;
         var hit = Assert.IsAssignableFrom<Visual>(_window.InputHitTest(center));
         Assert.True(hit == button || hit.GetVisualAncestors().Contains(button));
+    }
+
+    /// <summary>An audio clip opens in the audio editor, and the audio tool row, too long for the
+    /// panel, folds its excess into the chevron's menu instead of running off the edge.</summary>
+    [AvaloniaFact]
+    public void TheAudioEditorShowsTheClipAndFoldsItsToolRow()
+    {
+        var wav = Path.Combine(_dir, "tone.wav");
+        using (var w = new BinaryWriter(File.Create(wav)))
+        {
+            w.Write("RIFF"u8); w.Write(36 + 96000); w.Write("WAVE"u8);
+            w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
+            w.Write("data"u8); w.Write(96000);
+            for (int i = 0; i < 48000; i++) w.Write((short)(i / 54 % 2 == 0 ? 16384 : -16384));
+        }
+        var track = (ulong)_vm.Execute("track.create", new JsonObject { ["type"] = "audio" })!["trackId"]!;
+        var clip = (ulong)_vm.Execute("audio.import", new JsonObject { ["path"] = wav, ["start"] = 0, ["trackId"] = track })!["clipId"]!;
+        _session.SelectClip(track, clip);
+        Dispatcher.UIThread.RunJobs();
+        _window.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(_vm.AudioEditor, _detail.AudioWave.Editor);
+        Assert.Equal(clip, _detail.AudioWave.Editor!.Clip!.Id);
+        Assert.True(_detail.AudioToolsCollapsed > 0);
+        Assert.True(_detail.AudioMoreButton.IsVisible);
     }
 }
