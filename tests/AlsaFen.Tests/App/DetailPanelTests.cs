@@ -113,6 +113,7 @@ public sealed class DetailPanelTests : IDisposable
         _vm.Execute("device.add", new JsonObject { ["trackId"] = track, ["type"] = "loudnessmeter" });
         _vm.ShowDevices = true;
         Dispatcher.UIThread.RunJobs();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
         var box = _detail.GetVisualDescendants().OfType<DeviceBox>().Single();
         Assert.True(((DeviceBoxViewModel)box.DataContext!).ShowParameters);
         var button = box.CustomPanel.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible);

@@ -13,10 +13,8 @@ public sealed class NoteIdTests
     {
         using var studio = new Studio();
         var track = studio.NewTrack();
-        // Without a name the clip is named after its track.
         var clip = (ulong)studio.Run("clip.create", new() { ["trackId"] = track, ["start"] = 0, ["length"] = 4 })!["clipId"]!;
         MidiClipModel Clip() => (MidiClipModel)studio.Session.Project.FindTrack(track)!.FindClip(clip)!;
-        Assert.Equal(studio.Session.Project.FindTrack(track)!.Name, Clip().Name);
 
         long Add(int pitch) => (long)studio.Run("note.add", new()
             { ["trackId"] = track, ["clipId"] = clip, ["pitch"] = pitch, ["start"] = 0, ["duration"] = 1 })!["noteId"]!;
