@@ -258,8 +258,7 @@ public sealed class ClipEditorViewModel : ObservableObject
     {
         if (IsGroup) return AddNoteMany(pitch, start, duration, velocity);
         if (Clip is not { } clip) return null;
-        // note.add answers the id as a long.
-        var noteId = (int?)_owner.Execute("note.add", new JsonObject
+        var noteId = _owner.Execute("note.add", new JsonObject
         {
             ["trackId"] = _trackId,
             ["clipId"] = clip.Id,
@@ -267,7 +266,7 @@ public sealed class ClipEditorViewModel : ObservableObject
             ["start"] = start,
             ["duration"] = duration,
             ["velocity"] = velocity,
-        })?["noteId"]?.GetValue<long>();
+        })?["noteId"]?.GetValue<int>();
         // A newly added note replaces the selection, so a follow-up drag or nudge acts on it.
         if (noteId is { } id) Select([id]);
         return noteId;
@@ -397,7 +396,7 @@ public sealed class ClipEditorViewModel : ObservableObject
         using (BeginGesture("Duplicate Notes"))
             foreach (var note in originals)
             {
-                var created = (int?)_owner.Execute("note.add", new JsonObject
+                var created = _owner.Execute("note.add", new JsonObject
                 {
                     ["trackId"] = _trackId,
                     ["clipId"] = clip.Id,
@@ -407,7 +406,7 @@ public sealed class ClipEditorViewModel : ObservableObject
                     ["velocity"] = note.Velocity,
                     ["chance"] = note.Chance,
                     ["velocityRange"] = note.VelocityRange,
-                })?["noteId"]?.GetValue<long>();
+                })?["noteId"]?.GetValue<int>();
                 if (created is { } id) ids.Add(id);
             }
         Select(ids);
@@ -950,8 +949,8 @@ public sealed class ClipEditorViewModel : ObservableObject
                     ["start"] = start,
                     ["duration"] = duration,
                     ["velocity"] = velocity,
-                })?["noteId"]?.GetValue<long>() is long noteId
-                    && _viewIds.TryGetValue(new NoteKey(source.TrackId, source.Clip.Id, (int)noteId), out var viewId))
+                })?["noteId"]?.GetValue<int>() is { } noteId
+                    && _viewIds.TryGetValue(new NoteKey(source.TrackId, source.Clip.Id, noteId), out var viewId))
                     viewIds.Add(viewId);
             }
         Select(viewIds);
@@ -990,8 +989,8 @@ public sealed class ClipEditorViewModel : ObservableObject
                         ["pitch"] = note.Pitch, ["start"] = note.Start + span,
                         ["duration"] = note.Duration, ["velocity"] = note.Velocity,
                         ["chance"] = note.Chance, ["velocityRange"] = note.VelocityRange,
-                    })?["noteId"]?.GetValue<long>() is long noteId
-                    && _viewIds.TryGetValue(new NoteKey(key.TrackId, key.ClipId, (int)noteId), out var viewId))
+                    })?["noteId"]?.GetValue<int>() is { } noteId
+                    && _viewIds.TryGetValue(new NoteKey(key.TrackId, key.ClipId, noteId), out var viewId))
                     viewIds.Add(viewId);
         Select(viewIds);
     }

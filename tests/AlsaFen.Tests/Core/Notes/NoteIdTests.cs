@@ -16,7 +16,7 @@ public sealed class NoteIdTests
         var clip = (ulong)studio.Run("clip.create", new() { ["trackId"] = track, ["start"] = 0, ["length"] = 4 })!["clipId"]!;
         MidiClipModel Clip() => (MidiClipModel)studio.Session.Project.FindTrack(track)!.FindClip(clip)!;
 
-        long Add(int pitch) => (long)studio.Run("note.add", new()
+        int Add(int pitch) => (int)studio.Run("note.add", new()
             { ["trackId"] = track, ["clipId"] = clip, ["pitch"] = pitch, ["start"] = 0, ["duration"] = 1 })!["noteId"]!;
         var (first, second) = (Add(60), Add(64));
         studio.Run("note.addMany", new()
