@@ -1130,6 +1130,30 @@ ND_CHECK_OFFSET(NdWarpMarker, Seconds, 8);
 #define ND_MIDI_QUEUE 128
 #define ND_MAX_DEVICE_SLOTS 64
 #define ND_DJ_DECKS 4
+#define ND_MAX_PARAMS 256
+#define ND_CAPTURE_QUEUE 1024
+#define ND_STANDIN_DEVICE_ID "standin"
+
+/* One parameter of a built-in device type (devices.c); labels are '|'-separated enum labels. */
+typedef struct nd_param_def {
+    const char *id, *name, *unit;
+    float min, max, def;
+    uint32_t kind;          /* 0 continuous, 1 integer, 2 enum, 3 toggle */
+    int32_t log;
+    const char *labels;
+} nd_param_def;
+
+/* One built-in device type and its parameters, in engine index order. */
+typedef struct nd_type_def {
+    const char *id, *name;
+    const nd_param_def *params;
+    uint32_t count;
+} nd_type_def;
+
+ND_HIDDEN extern const nd_type_def nd_device_types[];
+ND_HIDDEN extern const uint32_t nd_device_type_total;
+/* The built-in type with this id, or NULL. */
+ND_HIDDEN const nd_type_def *nd_find_type(const char *id);
 
 /* One loaded sample: interleaved float frames. */
 typedef struct nd_sample {
@@ -1152,7 +1176,7 @@ typedef struct nd_device {
     char type_id[256];
     int bypass;
     uint32_t param_count;
-    float params[256];
+    float params[ND_MAX_PARAMS];
     uint8_t *state;
     uint32_t state_size;
 } nd_device;
@@ -1232,6 +1256,12 @@ struct nd_engine {
     int system_capture, extended_capture, script_capture;
     char clock_output[256];
     uint64_t capture_generation;
+    double clock_beats, clock_seconds;      /* free-running stream clock (advances while rendering) */
+    NdCapturedMidi captured[ND_CAPTURE_QUEUE];
+    uint32_t captured_head, captured_count;
+    uint64_t captured_dropped;
+    NdRecordedMidi recorded[ND_CAPTURE_QUEUE];
+    uint32_t recorded_head, recorded_count;
 
     uint64_t next_proxy_token;
     float cv_from[16][32], cv_to[16][32];

@@ -272,6 +272,7 @@ ND_EXPORT int32_t nd_transport_stop(nd_engine *e)
     ENGINE_OR_FAIL(e);
     nd_lock(e);
     e->t.Playing = 0;
+    e->t.Recording = 0;
     e->t.CountingIn = 0;
     e->t.CountInRemaining = 0;
     nd_unlock(e);
@@ -326,7 +327,11 @@ ND_EXPORT int32_t nd_transport_set_loop_skip(nd_engine *e, int32_t skip)
 ND_EXPORT int32_t nd_transport_set_record(nd_engine *e, int32_t enabled)
 {
     ENGINE_OR_FAIL(e);
-    nd_lock(e); e->t.Recording = enabled != 0; nd_unlock(e);
+    /* Record from stop rolls the transport. */
+    nd_lock(e);
+    e->t.Recording = enabled != 0;
+    if (enabled) e->t.Playing = 1;
+    nd_unlock(e);
     return ND_OK;
 }
 
@@ -777,6 +782,8 @@ static void render_locked(nd_engine *e, float *master, uint32_t frames, const ui
                 e->t.Beat = e->t.LoopStart + (e->t.Beat - e->t.LoopEnd);
         }
         if (playing) { e->t.SampleTime += n; sync_seconds(e); }
+        e->clock_beats += n * step;
+        e->clock_seconds += (double)n / e->sample_rate;
         for (size_t ti = 0; ti < e->track_count; ti++) {
             nd_track *t = &e->tracks[ti];
             if (!t->listed) continue;

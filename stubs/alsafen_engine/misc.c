@@ -32,36 +32,124 @@ static int32_t text_out(const char *text, size_t length, uint8_t *buffer, uint32
 
 /* ---- Device types and devices ---------------------------------------------------------------- */
 
-ND_EXPORT uint32_t nd_device_type_count(void) { return 0; }
+ND_EXPORT uint32_t nd_device_type_count(void) { return nd_device_type_total; }
 
 ND_EXPORT int32_t nd_device_type_info(uint32_t index, uint8_t *id, uint32_t idCapacity, uint8_t *name, uint32_t nameCapacity)
 {
-    (void)id; (void)idCapacity; (void)name; (void)nameCapacity;
-    return nd_fail(ND_MISSING, "No device type %u: the engine stand-in lists none.", index);
+    if (index >= nd_device_type_total) return nd_fail(ND_MISSING, "No device type %u.", index);
+    if (id) nd_copy_text(id, idCapacity, nd_device_types[index].id);
+    if (name) nd_copy_text(name, nameCapacity, nd_device_types[index].name);
+    return ND_OK;
 }
 
-ND_EXPORT int32_t nd_device_type_accepts_sidechain(const char *typeId) { (void)typeId; return 0; }
+/* The built-in types that take a sidechain input (as 001_AlsaFenCore DeviceTypes.AcceptsSidechain). */
+static const char *const sidechain_types[] = {
+    "compressor", "autofilter", "phasealign", "gate", "glue", "multiband", "envfollow", "dynamiceq", "envfilter",
+    "vocoder", "kbcheck", "matcheq", "psybass", "spacer", "volumeshaper", "masteringeq", "vintagecomp",
+};
+
+ND_EXPORT int32_t nd_device_type_accepts_sidechain(const char *typeId)
+{
+    for (size_t i = 0; typeId && i < sizeof sidechain_types / sizeof sidechain_types[0]; i++)
+        if (strcmp(sidechain_types[i], typeId) == 0) return 1;
+    return 0;
+}
 
 ND_EXPORT int32_t nd_device_type_param_count(const char *typeId, uint32_t *count)
 {
     if (!typeId || !count) return nd_fail(ND_INVALID_ARGUMENT, "Bad parameter count request.");
-    *count = 0;
+    const nd_type_def *t = nd_find_type(typeId);
+    *count = t ? t->count : 0;
     return ND_OK;
+}
+
+/* The n-th '|'-separated label of a list: its start and length, or NULL past the end. */
+static const char *label_at(const char *labels, uint32_t n, size_t *length)
+{
+    const char *p = labels;
+    if (!p || !*p) return NULL;
+    for (uint32_t i = 0; i < n; i++) {
+        p = strchr(p, '|');
+        if (!p) return NULL;
+        p++;
+    }
+    const char *end = strchr(p, '|');
+    *length = end ? (size_t)(end - p) : strlen(p);
+    return p;
+}
+
+static uint32_t label_count(const char *labels)
+{
+    size_t length;
+    uint32_t n = 0;
+    while (label_at(labels, n, &length)) n++;
+    return n;
+}
+
+/* Fills a parameter description; up to 8 labels sit inline in 24-byte strides (the caller
+   fetches longer lists one label at a time). */
+static void fill_info(const nd_param_def *d, NdParamInfo *info)
+{
+    memset(info, 0, sizeof *info);
+    nd_copy_text(info->Id, sizeof info->Id, d->id);
+    nd_copy_text(info->Name, sizeof info->Name, d->name);
+    nd_copy_text(info->Unit, sizeof info->Unit, d->unit);
+    info->Min = d->min;
+    info->Max = d->max;
+    info->DefaultValue = d->def;
+    info->Kind = d->kind;
+    info->Logarithmic = d->log;
+    uint32_t n = label_count(d->labels);
+    info->EnumCount = n < 8 ? n : 8;
+    for (uint32_t i = 0; i < info->EnumCount; i++) {
+        size_t length;
+        const char *label = label_at(d->labels, i, &length);
+        if (length > 23) length = 23;
+        memcpy(info->EnumLabels + i * 24, label, length);
+    }
+}
+
+static const nd_param_def *type_param(const char *typeId, uint32_t index)
+{
+    const nd_type_def *t = nd_find_type(typeId);
+    return t && index < t->count ? &t->params[index] : NULL;
 }
 
 ND_EXPORT int32_t nd_device_type_param_info(const char *typeId, uint32_t index, NdParamInfo *info)
 {
-    if (info) memset(info, 0, sizeof *info);
-    return nd_fail(ND_INVALID_ARGUMENT, "Device type %s has no parameter %u.", typeId ? typeId : "", index);
+    const nd_param_def *d = type_param(typeId, index);
+    if (!info) return nd_fail(ND_INVALID_ARGUMENT, "No info out pointer.");
+    if (!d) { memset(info, 0, sizeof *info); return nd_fail(ND_INVALID_ARGUMENT, "Device type %s has no parameter %u.", typeId ? typeId : "", index); }
+    fill_info(d, info);
+    return ND_OK;
 }
 
 ND_EXPORT int32_t nd_device_type_param_enum_label(const char *typeId, uint32_t param, uint32_t index, uint8_t *label, uint32_t capacity, uint32_t *count)
 {
-    (void)typeId; (void)param; (void)index;
     if (!count) return nd_fail(ND_INVALID_ARGUMENT, "No count out pointer.");
-    *count = 0;
+    const nd_param_def *d = type_param(typeId, param);
+    *count = d ? label_count(d->labels) : 0;
     if (label && capacity) label[0] = 0;
+    size_t length;
+    const char *text = d ? label_at(d->labels, index, &length) : NULL;
+    if (text && label && capacity) {
+        if (length >= capacity) length = capacity - 1;
+        memcpy(label, text, length);
+        label[length] = 0;
+    }
     return ND_OK;
+}
+
+/* Gives a device slot a type: its parameters start at the type's defaults. */
+static void init_device(nd_device *d, const char *typeId)
+{
+    free(d->state);
+    memset(d, 0, sizeof *d);
+    d->used = typeId[0] != 0;
+    nd_copy_text((uint8_t *)d->type_id, sizeof d->type_id, typeId);
+    const nd_type_def *t = nd_find_type(d->type_id);
+    d->param_count = t ? (t->count < ND_MAX_PARAMS ? t->count : ND_MAX_PARAMS) : 0;
+    for (uint32_t i = 0; i < d->param_count; i++) d->params[i] = t->params[i].def;
 }
 
 /* The device stored in a track's slot (0 the instrument, n the effect n - 1), or NULL. */
@@ -87,13 +175,7 @@ ND_EXPORT int32_t nd_track_set_instrument(nd_engine *e, uint64_t trackId, const 
     if (!typeId) return nd_fail(ND_INVALID_ARGUMENT, "No instrument type.");
     nd_lock(e);
     nd_track *t = nd_find_track(e, trackId, 1);
-    if (t) {
-        nd_device *d = &t->devices[0];
-        free(d->state);
-        memset(d, 0, sizeof *d);
-        d->used = typeId[0] != 0;
-        nd_copy_text((uint8_t *)d->type_id, sizeof d->type_id, typeId);
-    }
+    if (t) init_device(&t->devices[0], typeId);
     nd_unlock(e);
     return t ? ND_OK : nd_fail(ND_OUT_OF_MEMORY, "Out of memory.");
 }
@@ -110,13 +192,13 @@ ND_EXPORT int32_t nd_track_set_effects(nd_engine *e, uint64_t trackId, NdEffectD
         const NdEffectDesc *fx = slot - 1 < count ? &effects[slot - 1] : NULL;
         /* A slot keeping the same type keeps its parameters and state. */
         if (fx && d->used && strncmp(d->type_id, (const char *)fx->TypeId, sizeof d->type_id) == 0) { d->bypass = fx->Bypass; continue; }
-        free(d->state);
-        memset(d, 0, sizeof *d);
-        if (!fx) continue;
+        if (!fx) { free(d->state); memset(d, 0, sizeof *d); continue; }
+        char type[sizeof d->type_id];
+        memcpy(type, fx->TypeId, sizeof type);
+        type[sizeof type - 1] = 0;
+        init_device(d, type);
         d->used = 1;
         d->bypass = fx->Bypass;
-        memcpy(d->type_id, fx->TypeId, sizeof d->type_id);
-        d->type_id[sizeof d->type_id - 1] = 0;
     }
     nd_unlock(e);
     return ND_OK;
@@ -135,7 +217,7 @@ ND_EXPORT int32_t nd_device_set_bypass(nd_engine *e, uint64_t trackId, uint32_t 
 ND_EXPORT int32_t nd_device_set_param(nd_engine *e, uint64_t trackId, uint32_t slot, uint32_t index, float value)
 {
     ENGINE_OR_FAIL(e);
-    if (index >= 256) return nd_fail(ND_INVALID_ARGUMENT, "Parameter %u is out of range.", index);
+    if (index >= ND_MAX_PARAMS) return nd_fail(ND_INVALID_ARGUMENT, "Parameter %u is out of range.", index);
     nd_lock(e);
     nd_device *d = device_at(e, trackId, slot, 0);
     if (d) d->params[index] = value;
@@ -146,7 +228,7 @@ ND_EXPORT int32_t nd_device_set_param(nd_engine *e, uint64_t trackId, uint32_t s
 ND_EXPORT int32_t nd_device_get_param(nd_engine *e, uint64_t trackId, uint32_t slot, uint32_t index, float *value)
 {
     ENGINE_OR_FAIL(e);
-    if (!value || index >= 256) return nd_fail(ND_INVALID_ARGUMENT, "Parameter %u is out of range.", index);
+    if (!value || index >= ND_MAX_PARAMS) return nd_fail(ND_INVALID_ARGUMENT, "Parameter %u is out of range.", index);
     *value = 0;
     nd_lock(e);
     nd_device *d = device_at(e, trackId, slot, 0);
@@ -179,6 +261,7 @@ ND_EXPORT int32_t nd_device_param_count(nd_engine *e, uint64_t trackId, uint32_t
     *count = 0;
     nd_lock(e);
     nd_device *d = device_at(e, trackId, slot, 0);
+    if (d) *count = d->param_count;
     nd_unlock(e);
     return d ? ND_OK : no_device(trackId, slot);
 }
@@ -186,9 +269,15 @@ ND_EXPORT int32_t nd_device_param_count(nd_engine *e, uint64_t trackId, uint32_t
 ND_EXPORT int32_t nd_device_param_info(nd_engine *e, uint64_t trackId, uint32_t slot, uint32_t index, NdParamInfo *info)
 {
     ENGINE_OR_FAIL(e);
-    (void)trackId; (void)slot;
-    if (info) memset(info, 0, sizeof *info);
-    return nd_fail(ND_INVALID_ARGUMENT, "The device has no parameter %u.", index);
+    if (!info) return nd_fail(ND_INVALID_ARGUMENT, "No info out pointer.");
+    memset(info, 0, sizeof *info);
+    nd_lock(e);
+    nd_device *d = device_at(e, trackId, slot, 0);
+    const nd_param_def *p = d && index < d->param_count ? type_param(d->type_id, index) : NULL;
+    if (p) fill_info(p, info);
+    nd_unlock(e);
+    if (!d) return no_device(trackId, slot);
+    return p ? ND_OK : nd_fail(ND_INVALID_ARGUMENT, "The device has no parameter %u.", index);
 }
 
 ND_EXPORT int32_t nd_device_load_state(nd_engine *e, uint64_t trackId, uint32_t slot, uint8_t *data, uint32_t size)
@@ -445,17 +534,78 @@ ND_EXPORT int32_t nd_midi_send_sysex8(nd_engine *e, const char *outputId, uint8_
 ND_EXPORT int32_t nd_midi_send_short(nd_engine *e, const char *destinationId, uint8_t *bytes, uint32_t count) { (void)e; (void)bytes; (void)count; return no_output(destinationId); }
 ND_EXPORT int32_t nd_midi_send_midi2(nd_engine *e, const char *outputId, uint32_t *words, uint32_t count) { (void)e; (void)words; (void)count; return no_output(outputId); }
 
+/* A message played into the engine (the computer keyboard, scripts): each track taking the live
+   input hears it; it joins the capture history and, while recording, the armed tracks' takes. */
+static int32_t play_message(nd_engine *e, uint8_t kind, uint8_t status, uint8_t data1, uint8_t data2, uint32_t value)
+{
+    ENGINE_OR_FAIL(e);
+    nd_lock(e);
+    for (size_t i = 0; i < e->track_count; i++) {
+        nd_track *t = &e->tracks[i];
+        if (!t->listed || !t->live_input) continue;
+        if (e->captured_count == ND_CAPTURE_QUEUE) { e->captured_head = (e->captured_head + 1) % ND_CAPTURE_QUEUE; e->captured_count--; e->captured_dropped++; }
+        NdCapturedMidi *c = &e->captured[(e->captured_head + e->captured_count++) % ND_CAPTURE_QUEUE];
+        memset(c, 0, sizeof *c);
+        c->Clock = e->clock_beats;
+        c->Beat = e->t.Beat;
+        c->TrackId = t->id;
+        c->Generation = e->capture_generation;
+        c->Status = status; c->Data1 = data1; c->Data2 = data2; c->Kind = kind; c->Value = value;
+        c->Playing = e->t.Playing != 0;
+        c->Seconds = e->clock_seconds;
+        if (!(e->t.Recording && e->t.Playing && t->desc.Arm)) continue;
+        if (e->recorded_count == ND_CAPTURE_QUEUE) { e->recorded_head = (e->recorded_head + 1) % ND_CAPTURE_QUEUE; e->recorded_count--; }
+        NdRecordedMidi *r = &e->recorded[(e->recorded_head + e->recorded_count++) % ND_CAPTURE_QUEUE];
+        memset(r, 0, sizeof *r);
+        r->Beat = e->t.Beat;
+        r->TrackId = t->id;
+        r->Status = status; r->Data1 = data1; r->Data2 = data2; r->Kind = kind; r->Value = value;
+    }
+    nd_unlock(e);
+    return ND_OK;
+}
+
+ND_EXPORT int32_t nd_midi_send(nd_engine *e, uint8_t status, uint8_t data1, uint8_t data2) { return play_message(e, 0, status, data1, data2, 0); }
+
+ND_EXPORT int32_t nd_midi_send_event(nd_engine *e, uint8_t kind, uint8_t status, uint8_t data1, uint8_t data2, uint32_t value)
+{
+    return play_message(e, kind, status, data1, data2, value);
+}
+
 ND_EXPORT int32_t nd_engine_read_captured_midi(nd_engine *e, NdCapturedMidi *events, uint32_t capacity, uint32_t *count, NdMidiCaptureState *state)
 {
     ENGINE_OR_FAIL(e);
-    (void)events; (void)capacity;
-    if (!count || !state) return nd_fail(ND_INVALID_ARGUMENT, "Bad capture read.");
-    *count = 0;
+    if (!count || !state || (capacity && !events)) return nd_fail(ND_INVALID_ARGUMENT, "Bad capture read.");
     memset(state, 0, sizeof *state);
     nd_lock(e);
-    state->Clock = (double)e->t.SampleTime / e->sample_rate;
-    state->Seconds = state->Clock;
+    uint32_t n = 0;
+    while (n < capacity && e->captured_count) {
+        events[n++] = e->captured[e->captured_head];
+        e->captured_head = (e->captured_head + 1) % ND_CAPTURE_QUEUE;
+        e->captured_count--;
+    }
+    *count = n;
+    state->Clock = e->clock_beats;
+    state->Seconds = e->clock_seconds;
     state->Generation = e->capture_generation;
+    state->Dropped = e->captured_dropped;
+    e->captured_dropped = 0;
+    nd_unlock(e);
+    return ND_OK;
+}
+
+ND_EXPORT int32_t nd_engine_read_recorded_midi(nd_engine *e, NdRecordedMidi *events, uint32_t capacity, uint32_t *count)
+{
+    ENGINE_OR_FAIL(e);
+    if (!count || (capacity && !events)) return nd_fail(ND_INVALID_ARGUMENT, "Bad recorded MIDI read.");
+    nd_lock(e);
+    uint32_t n = 0;
+    while (n < capacity && e->recorded_count) {
+        events[n++] = e->recorded[e->recorded_head];
+        e->recorded_head = (e->recorded_head + 1) % ND_CAPTURE_QUEUE;
+        e->recorded_count--;
+    }
+    *count = n;
     nd_unlock(e);
     return ND_OK;
 }
@@ -811,10 +961,23 @@ ND_EXPORT int32_t nd_fx_proxy_create(nd_engine *e, const char *typeId, NdParamIn
    setters (routing, modulation, tuning, sends, automation, MIDI clips and the like) are
    accepted: the stand-in renders audio clips only. */
 
+/* One output device: the stand-in's own stream (stereo out, one stereo input carrying silence). */
 ND_EXPORT int32_t nd_audio_list_output_devices(NdAudioDeviceInfo* devices, uint32_t capacity, uint32_t* count)
 {
-    if (count) memset(count, 0, sizeof *count);
-    (void)devices; (void)capacity;
+    if (!count || (capacity && !devices)) return nd_fail(ND_INVALID_ARGUMENT, "Bad device list.");
+    *count = 1;
+    if (capacity == 0) return ND_OK;
+    NdAudioDeviceInfo *d = &devices[0];
+    memset(d, 0, sizeof *d);
+    nd_copy_text(d->Id, sizeof d->Id, ND_STANDIN_DEVICE_ID);
+    nd_copy_text(d->Name, sizeof d->Name, "Stand-in Output (no sound)");
+    d->OutputChannels = 2;
+    d->InputChannels = 2;
+    d->CurrentSampleRate = 48000;
+    d->IsDefault = 1;
+    static const uint32_t rates[] = { 44100, 48000, 88200, 96000 };
+    d->SampleRateCount = 4;
+    memcpy(d->SampleRates, rates, sizeof rates);
     return ND_OK;
 }
 
@@ -1008,14 +1171,6 @@ ND_EXPORT int32_t nd_engine_read_master_capture(nd_engine* e, float* stereo, uin
     if (count) memset(count, 0, sizeof *count);
     if (overflow) memset(overflow, 0, sizeof *overflow);
     (void)stereo; (void)frames;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_engine_read_recorded_midi(nd_engine* e, NdRecordedMidi* events, uint32_t capacity, uint32_t* count)
-{
-    ENGINE_OR_FAIL(e);
-    if (count) memset(count, 0, sizeof *count);
-    (void)events; (void)capacity;
     return ND_OK;
 }
 
@@ -1317,20 +1472,6 @@ ND_EXPORT int32_t nd_midi_release_input_source(nd_engine* e, const char* sourceI
 {
     ENGINE_OR_FAIL(e);
     (void)sourceId;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_midi_send(nd_engine* e, uint8_t status, uint8_t data1, uint8_t data2)
-{
-    ENGINE_OR_FAIL(e);
-    (void)status; (void)data1; (void)data2;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_midi_send_event(nd_engine* e, uint8_t kind, uint8_t status, uint8_t data1, uint8_t data2, uint32_t value)
-{
-    ENGINE_OR_FAIL(e);
-    (void)kind; (void)status; (void)data1; (void)data2; (void)value;
     return ND_OK;
 }
 

@@ -1,0 +1,102 @@
+using AlsaFen.Core;
+using AlsaFen.Core.Model;
+using Xunit;
+
+namespace AlsaFen.Tests.Core;
+
+/// <summary>The built-in devices over the engine stand-in: parameters by id, kept in the project,
+/// and the features that set them (channel strip, Mix Space, Mastering Assistant, Bass to MIDI, CV routes).</summary>
+public sealed class BuiltInDeviceTests
+{
+    [Fact]
+    public void AKnobTurnedOnADeviceIsKeptThroughSaveAndOpen()
+    {
+        using var studio = new Studio();
+        var track = studio.NewTrack("audio");
+        var delay = (ulong)studio.Run("device.add", new() { ["trackId"] = track, ["type"] = "delay" })!["deviceId"]!;
+        studio.Run("device.setParam", new() { ["trackId"] = track, ["deviceId"] = delay, ["param"] = "feedback", ["value"] = 0.62 });
+        var path = Path.Combine(studio.Dir, "knob.ndproj");
+        studio.Run("project.save", new() { ["path"] = path });
+
+        studio.Run("project.open", new() { ["path"] = path });
+
+        Assert.Equal(0.62, studio.Session.GetDeviceParam(track, delay, "feedback"), 3);
+    }
+
+    [Fact]
+    public void TheChannelStripHasEveryParameterTheChannelEditorShows()
+    {
+        using var studio = new Studio();
+        var track = studio.NewTrack("audio");
+        var ids = studio.Session.DeviceParameters(track, ChannelModel.PreId).Concat(studio.Session.DeviceParameters(track, ChannelModel.StripId))
+            .Select(p => p.Id).ToHashSet();
+
+        Assert.All(ChannelStripLayout.Modules.SelectMany(m => m.Params.Append(m.On ?? "gain")), id => Assert.Contains(id, ids));
+        studio.Run("channel.setParam", new() { ["trackId"] = track, ["section"] = "pre", ["param"] = "gain", ["value"] = -6 });
+        Assert.Equal(-6, studio.Session.GetDeviceParam(track, ChannelModel.PreId, "gain"), 3);
+    }
+
+    [Fact]
+    public void AMixSpacePositionSetsTheAzimuth()
+    {
+        using var studio = new Studio();
+        var track = studio.NewTrack("audio");
+
+        var placed = studio.Run("mixspace.setPosition", new() { ["trackId"] = track, ["azimuth"] = -40, ["distance"] = 3 })!;
+
+        Assert.Equal(-40, studio.Session.GetDeviceParam(track, (ulong)placed["deviceId"]!, "azimuth"), 3);
+    }
+
+    [Fact]
+    public async Task TheMasteringAssistantBuildsItsChainOnTheMaster()
+    {
+        using var studio = new Studio();
+        studio.Import(studio.Wav("mix.wav", 48000 * 4));
+
+        await studio.Commands.ExecuteAsync("master.assistant", new());
+
+        var types = studio.Session.Project.Master.Devices.Select(d => d.Type).ToList();
+        Assert.Contains("masteringeq", types);
+        Assert.Contains("maximizer", types);
+    }
+
+    [Fact]
+    public async Task BassToMidiWritesNotesForPsyBass()
+    {
+        using var studio = new Studio();
+        var source = studio.Import(Sine(studio, "bass.wav", 110, 8));
+        var clip = studio.Session.Project.FindTrack(source)!.Clips[0].Id;
+
+        var result = (await studio.Commands.ExecuteAsync("audio.bassToMidi", new() { ["trackId"] = source, ["clipId"] = clip, ["fromStem"] = false }))!;
+
+        Assert.True((int)result["notes"]! > 0);
+        Assert.Equal("psybass", studio.Session.Project.FindTrack((ulong)result["trackId"]!)!.Instrument!.Type);
+    }
+
+    [Fact]
+    public void ACvOutputPortIsListedInTheCvRoutes()
+    {
+        using var studio = new Studio();
+        var track = studio.NewTrack("audio");
+        var cv = studio.Session.AddDevice(track, "cvout");
+        var port = studio.Session.DeviceParameters(track, cv).First(p => p.Unit == "out");
+
+        studio.Session.SetDeviceParam(track, cv, port.Id, 3);
+
+        Assert.Contains(studio.Session.CvRoutes(), r => !r.Input && r.Channel == 3);
+    }
+
+    /// <summary>Half-second notes of a sine at <paramref name="hz"/> with half-second rests, 16-bit mono 48 kHz.</summary>
+    private static string Sine(Studio studio, string name, double hz, int seconds)
+    {
+        var path = Path.Combine(studio.Dir, name);
+        int frames = 48000 * seconds;
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write("RIFF"u8); w.Write(36 + frames * 2); w.Write("WAVE"u8);
+        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8); w.Write(frames * 2);
+        for (int i = 0; i < frames; i++)
+            w.Write((short)(i % 48000 < 24000 ? 16000 * Math.Sin(2 * Math.PI * hz * i / 48000) : 0));
+        return path;
+    }
+}
