@@ -1181,6 +1181,13 @@ typedef struct nd_device {
     uint32_t state_size;
 } nd_device;
 
+/* One launcher slot of a track: a copy of its clip (audio clips render like arrangement clips). */
+typedef struct nd_slot {
+    int used, is_audio, loop;
+    double length;
+    nd_clip clip;
+} nd_slot;
+
 typedef struct nd_track {
     uint64_t id;
     int listed;             /* in the latest nd_engine_set_tracks list */
@@ -1195,6 +1202,8 @@ typedef struct nd_track {
     char midi_port[256];
     NdMeter meter;
     NdLauncherState launcher;
+    nd_slot *slots;
+    uint32_t slot_count;
 } nd_track;
 
 typedef struct nd_midi_queue {
@@ -1270,6 +1279,10 @@ struct nd_engine {
 
 /* Finds a track by id; creates it when create is set (NULL when out of memory or absent). */
 ND_HIDDEN nd_track *nd_find_track(nd_engine *e, uint64_t id, int create);
+/* Copies a caller's audio clip and its gain points (NULL pointers cleared); 0 when out of memory. */
+ND_HIDDEN int nd_copy_clip(nd_clip *out, const NdAudioClip *c);
+/* Frees every launcher slot of a track. */
+ND_HIDDEN void nd_free_slots(nd_track *t);
 /* Finds a loaded sample by id, or NULL. */
 ND_HIDDEN nd_sample *nd_find_sample(nd_engine *e, uint64_t id);
 /* Reads a WAV file (PCM 8/16/24/32-bit, float 32/64-bit, extensible) into a new sample. */

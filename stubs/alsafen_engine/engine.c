@@ -103,6 +103,30 @@ static void free_clips(nd_track *t)
     t->clip_count = 0;
 }
 
+void nd_free_slots(nd_track *t)
+{
+    for (uint32_t i = 0; i < t->slot_count; i++) free(t->slots[i].clip.gains);
+    free(t->slots);
+    t->slots = NULL;
+    t->slot_count = 0;
+}
+
+int nd_copy_clip(nd_clip *out, const NdAudioClip *c)
+{
+    memset(out, 0, sizeof *out);
+    out->clip = *c;
+    out->clip.WarpMarkers = out->clip.PitchPoints = out->clip.Hitpoints = 0;
+    out->clip.GainPoints = 0;
+    out->clip.GainPointCount = 0;
+    if (c->GainPointCount && c->GainPoints) {
+        out->gains = malloc(c->GainPointCount * sizeof(NdClipGainPoint));
+        if (!out->gains) return 0;
+        memcpy(out->gains, (const void *)c->GainPoints, c->GainPointCount * sizeof(NdClipGainPoint));
+        out->clip.GainPointCount = c->GainPointCount;
+    }
+    return 1;
+}
+
 static void free_devices(nd_track *t)
 {
     for (int i = 0; i < ND_MAX_DEVICE_SLOTS; i++) free(t->devices[i].state);
@@ -177,7 +201,7 @@ ND_EXPORT void nd_engine_destroy(intptr_t handle)
     nd_engine *e = (nd_engine *)handle;
     if (!e) return;
     stop_audio_thread(e);
-    for (size_t i = 0; i < e->track_count; i++) { free_clips(&e->tracks[i]); free_devices(&e->tracks[i]); }
+    for (size_t i = 0; i < e->track_count; i++) { free_clips(&e->tracks[i]); free_devices(&e->tracks[i]); nd_free_slots(&e->tracks[i]); }
     free(e->tracks);
     for (size_t i = 0; i < e->sample_count; i++) { free(e->samples[i]->data); free(e->samples[i]); }
     free(e->samples);
@@ -433,17 +457,7 @@ ND_EXPORT int32_t nd_track_set_audio_clips(nd_engine *e, uint64_t trackId, NdAud
             free(copy);
             return nd_fail(ND_INVALID_ARGUMENT, "Clip %u has a bad position or length.", i);
         }
-        copy[i].clip = *c;
-        copy[i].clip.WarpMarkers = copy[i].clip.PitchPoints = copy[i].clip.Hitpoints = 0;
-        copy[i].clip.GainPoints = 0;
-        copy[i].clip.GainPointCount = 0;
-        if (c->GainPointCount && c->GainPoints) {
-            copy[i].gains = malloc(c->GainPointCount * sizeof(NdClipGainPoint));
-            if (copy[i].gains) {
-                memcpy(copy[i].gains, (const void *)c->GainPoints, c->GainPointCount * sizeof(NdClipGainPoint));
-                copy[i].clip.GainPointCount = c->GainPointCount;
-            }
-        }
+        nd_copy_clip(&copy[i], c);
     }
     nd_lock(e);
     nd_track *t = nd_find_track(e, trackId, 1);
@@ -730,6 +744,23 @@ static void clip_at(nd_engine *e, const nd_clip *c, double b, double tempo, floa
     *r += vr * g;
 }
 
+/* Plays the track's launched slot for n frames from its launcher position (in place of its
+   arrangement clips), looping or ending at the clip length. */
+static void launcher_block(nd_engine *e, nd_track *t, uint32_t n, double step, double tempo, float *l, float *r)
+{
+    int32_t index = t->launcher.Playing;
+    nd_slot *slot = (uint32_t)index < t->slot_count && t->slots[index].used ? &t->slots[index] : NULL;
+    for (uint32_t i = 0; i < n && slot; i++) {
+        double length = slot->length > 0 ? slot->length : slot->clip.clip.Length;
+        if (t->launcher.Position >= length) {
+            if (!slot->loop || length <= 0) { t->launcher.Playing = -1; t->launcher.Overriding = 0; t->launcher.Position = 0; return; }
+            t->launcher.Position = fmod(t->launcher.Position, length);
+        }
+        if (slot->is_audio) clip_at(e, &slot->clip, slot->clip.clip.Start + t->launcher.Position, tempo, &l[i], &r[i]);
+        t->launcher.Position += step;
+    }
+}
+
 /* Post-fader gains of a track into the master: its own volume and pan, then those of the group
    or return tracks it is routed through. Returns 0 when it does not reach the master. */
 static int route_gains(nd_engine *e, const nd_track *t, int any_solo, float *gl, float *gr)
@@ -789,7 +820,9 @@ static void render_locked(nd_engine *e, float *master, uint32_t frames, const ui
             if (!t->listed) continue;
             memset(l, 0, sizeof l);
             memset(r, 0, sizeof r);
-            if (playing)
+            if (playing && t->launcher.Playing >= 0)
+                launcher_block(e, t, n, step, tempo, l, r);
+            else if (playing)
                 for (uint32_t i = 0; i < n; i++)
                     for (uint32_t c = 0; c < t->clip_count; c++) clip_at(e, &t->clips[c], beats[i], tempo, &l[i], &r[i]);
             if (t->tone_on) {

@@ -701,6 +701,38 @@ ND_EXPORT int32_t nd_dj_state(nd_engine *e, uint32_t deck, NdDjState *state)
 
 /* ---- Clip launcher ------------------------------------------------------------------------------ */
 
+/* Keeps a copy of one launcher slot's clip (NULL clears the slot). */
+ND_EXPORT int32_t nd_launcher_set_clip(nd_engine *e, uint64_t trackId, uint32_t slot, NdLauncherClip *clip)
+{
+    ENGINE_OR_FAIL(e);
+    if (slot >= 4096) return nd_fail(ND_INVALID_ARGUMENT, "Launcher slot %u is out of range.", slot);
+    if (clip && (!isfinite(clip->Length) || clip->Length < 0)) return nd_fail(ND_INVALID_ARGUMENT, "A launcher clip needs a length >= 0.");
+    nd_slot copy;
+    memset(&copy, 0, sizeof copy);
+    if (clip) {
+        copy.used = 1;
+        copy.is_audio = clip->IsAudio != 0;
+        copy.loop = clip->Loop != 0;
+        copy.length = clip->Length;
+        if (copy.is_audio && !nd_copy_clip(&copy.clip, &clip->Audio)) return nd_fail(ND_OUT_OF_MEMORY, "Out of memory.");
+    }
+    nd_lock(e);
+    nd_track *t = nd_find_track(e, trackId, 1);
+    if (t && slot >= t->slot_count) {
+        nd_slot *grown = realloc(t->slots, (slot + 1) * sizeof *grown);
+        if (grown) {
+            memset(grown + t->slot_count, 0, (slot + 1 - t->slot_count) * sizeof *grown);
+            t->slots = grown;
+            t->slot_count = slot + 1;
+        }
+    }
+    int ok = t && slot < t->slot_count;
+    if (ok) { free(t->slots[slot].clip.gains); t->slots[slot] = copy; }
+    nd_unlock(e);
+    if (!ok) { free(copy.clip.gains); return nd_fail(ND_OUT_OF_MEMORY, "Out of memory."); }
+    return ND_OK;
+}
+
 ND_EXPORT int32_t nd_launcher_launch(nd_engine *e, uint64_t trackId, int32_t slot, double quantizeBeats)
 {
     ENGINE_OR_FAIL(e);
@@ -1370,13 +1402,6 @@ ND_EXPORT void nd_hands_stop(void)
 
 ND_EXPORT int32_t nd_hands_supported(void)
 {
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_launcher_set_clip(nd_engine* e, uint64_t trackId, uint32_t slot, NdLauncherClip* clip)
-{
-    ENGINE_OR_FAIL(e);
-    (void)trackId; (void)slot; (void)clip;
     return ND_OK;
 }
 
