@@ -1133,6 +1133,7 @@ ND_CHECK_OFFSET(NdWarpMarker, Seconds, 8);
 #define ND_MAX_PARAMS 256
 #define ND_CAPTURE_QUEUE 1024
 #define ND_STANDIN_DEVICE_ID "standin"
+#define ND_MASTER_CAPTURE_FRAMES 262144u
 
 /* One parameter of a built-in device type (devices.c); labels are '|'-separated enum labels. */
 typedef struct nd_param_def {
@@ -1265,6 +1266,9 @@ struct nd_engine {
     int system_capture, extended_capture, script_capture;
     char clock_output[256];
     uint64_t capture_generation;
+    float *master_ring;                     /* stereo frames of the master while capture is on */
+    uint32_t master_head, master_count;
+    int master_overflow;
     double clock_beats, clock_seconds;      /* free-running stream clock (advances while rendering) */
     NdCapturedMidi captured[ND_CAPTURE_QUEUE];
     uint32_t captured_head, captured_count;

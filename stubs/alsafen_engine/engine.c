@@ -208,6 +208,7 @@ ND_EXPORT void nd_engine_destroy(intptr_t handle)
     free(e->tempo_map);
     free(e->system_queue);
     free(e->extended_queue);
+    free(e->master_ring);
     pthread_mutex_destroy(&e->lock);
     free(e);
 }
@@ -901,12 +902,64 @@ static void render_locked(nd_engine *e, float *master, uint32_t frames, const ui
     }
 }
 
+/* While master capture is on, queues the rendered master (its first two channels) for
+   nd_engine_read_master_capture; a full queue drops its oldest frames and reports the gap. */
+static void capture_master(nd_engine *e, const float *master, uint32_t frames)
+{
+    if (!e->master_capture || !e->master_ring) return;
+    uint32_t ch = e->channels;
+    for (uint32_t i = 0; i < frames; i++) {
+        if (e->master_count == ND_MASTER_CAPTURE_FRAMES) {
+            e->master_head = (e->master_head + 1) % ND_MASTER_CAPTURE_FRAMES;
+            e->master_count--;
+            e->master_overflow = 1;
+        }
+        uint32_t at = (e->master_head + e->master_count++) % ND_MASTER_CAPTURE_FRAMES;
+        e->master_ring[at * 2] = master[(size_t)i * ch];
+        e->master_ring[at * 2 + 1] = master[(size_t)i * ch + (ch > 1)];
+    }
+}
+
+ND_EXPORT int32_t nd_engine_set_master_capture(nd_engine *e, int32_t enabled)
+{
+    ENGINE_OR_FAIL(e);
+    float *ring = enabled ? calloc((size_t)ND_MASTER_CAPTURE_FRAMES * 2, sizeof(float)) : NULL;
+    if (enabled && !ring) return nd_fail(ND_OUT_OF_MEMORY, "Out of memory.");
+    nd_lock(e);
+    e->master_capture = enabled != 0;
+    if (enabled && !e->master_ring) { e->master_ring = ring; ring = NULL; }
+    nd_unlock(e);
+    free(ring);
+    return ND_OK;
+}
+
+ND_EXPORT int32_t nd_engine_read_master_capture(nd_engine *e, float *stereo, uint32_t frames, uint32_t *count, int32_t *overflow)
+{
+    ENGINE_OR_FAIL(e);
+    if (!count || !overflow || (frames && !stereo)) return nd_fail(ND_INVALID_ARGUMENT, "Bad master capture read.");
+    nd_lock(e);
+    uint32_t n = 0;
+    while (n < frames && e->master_count) {
+        stereo[n * 2] = e->master_ring[e->master_head * 2];
+        stereo[n * 2 + 1] = e->master_ring[e->master_head * 2 + 1];
+        e->master_head = (e->master_head + 1) % ND_MASTER_CAPTURE_FRAMES;
+        e->master_count--;
+        n++;
+    }
+    *count = n;
+    *overflow = e->master_overflow;
+    e->master_overflow = 0;
+    nd_unlock(e);
+    return ND_OK;
+}
+
 ND_EXPORT int32_t nd_engine_render(nd_engine *e, float *output, uint32_t frames)
 {
     ENGINE_OR_FAIL(e);
     if (frames && !output) return nd_fail(ND_INVALID_ARGUMENT, "No output buffer.");
     nd_lock(e);
     render_locked(e, output, frames, NULL, NULL, 0, 1);
+    capture_master(e, output, frames);
     nd_unlock(e);
     return ND_OK;
 }
@@ -1016,7 +1069,7 @@ static void *audio_loop(void *arg)
     float *scratch = malloc((size_t)block * e->channels * sizeof(float));
     while (!e->audio_stop && scratch) {
         nd_lock(e);
-        if (!e->offline) render_locked(e, scratch, block, NULL, NULL, 0, 1);
+        if (!e->offline) { render_locked(e, scratch, block, NULL, NULL, 0, 1); capture_master(e, scratch, block); }
         double seconds = (double)block / e->sample_rate;
         nd_unlock(e);
         struct timespec ts = { (time_t)seconds, (long)((seconds - (double)(time_t)seconds) * 1e9) };

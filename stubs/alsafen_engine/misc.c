@@ -1197,15 +1197,6 @@ ND_EXPORT int32_t nd_engine_pending_takes(nd_engine* e, uint32_t* count)
     return ND_OK;
 }
 
-ND_EXPORT int32_t nd_engine_read_master_capture(nd_engine* e, float* stereo, uint32_t frames, uint32_t* count, int32_t* overflow)
-{
-    ENGINE_OR_FAIL(e);
-    if (count) memset(count, 0, sizeof *count);
-    if (overflow) memset(overflow, 0, sizeof *overflow);
-    (void)stereo; (void)frames;
-    return ND_OK;
-}
-
 ND_EXPORT int32_t nd_engine_read_recorded_takes(nd_engine* e, NdRecordedTake* takes, uint32_t capacity, uint32_t* count)
 {
     ENGINE_OR_FAIL(e);
@@ -1225,13 +1216,6 @@ ND_EXPORT int32_t nd_engine_set_macro_range(nd_engine* e, uint64_t id, float min
 {
     ENGINE_OR_FAIL(e);
     (void)id; (void)min; (void)max;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_engine_set_master_capture(nd_engine* e, int32_t enabled)
-{
-    ENGINE_OR_FAIL(e);
-    (void)enabled;
     return ND_OK;
 }
 
