@@ -1255,8 +1255,11 @@ struct nd_engine {
     double preview_position;     /* seconds into the sample */
 
     NdDjState dj[ND_DJ_DECKS];
+    nd_clip dj_clip[ND_DJ_DECKS];           /* the loaded clip (beats at dj_source_tempo) */
+    double dj_source_tempo[ND_DJ_DECKS];
+    float dj_volume[ND_DJ_DECKS], dj_trim_db[ND_DJ_DECKS];
     int dj_enabled;
-    float dj_crossfade;
+    float dj_crossfade;                     /* -1 deck A (0) .. 1 deck B (1) */
 
     nd_midi_queue midi_input, midi_captured;
     NdMidiSystemMessage *system_queue;

@@ -180,10 +180,10 @@ ND_EXPORT int32_t nd_engine_create(const NdEngineConfig *config, nd_engine **out
     e->tone_freq = 440.0f;
     e->tone_gain = 0.25f;
     e->cv_full_scale = 10.0f;
-    e->dj_crossfade = 0.5f;
+    e->dj_crossfade = 0.0f;
     e->audio_threads = 0;
     nd_audio_config_init(&e->audio);
-    for (int d = 0; d < ND_DJ_DECKS; d++) e->dj[d].Tempo = 120.0;
+    for (int d = 0; d < ND_DJ_DECKS; d++) { e->dj[d].Tempo = 120.0; e->dj_volume[d] = 1.0f; }
     e->system_queue = calloc(ND_MIDI_QUEUE, sizeof *e->system_queue);
     e->extended_queue = calloc(ND_MIDI_QUEUE, sizeof *e->extended_queue);
     if (!e->system_queue || !e->extended_queue) {
@@ -209,6 +209,7 @@ ND_EXPORT void nd_engine_destroy(intptr_t handle)
     free(e->system_queue);
     free(e->extended_queue);
     free(e->master_ring);
+    for (int d = 0; d < ND_DJ_DECKS; d++) free(e->dj_clip[d].gains);
     pthread_mutex_destroy(&e->lock);
     free(e);
 }
@@ -762,6 +763,38 @@ static void launcher_block(nd_engine *e, nd_track *t, uint32_t n, double step, d
     }
 }
 
+/* Mixes the playing DJ decks into n master frames: each from its position at its tempo, by its
+   volume, trim and the crossfader (decks 0 and 2 on side A, 1 and 3 on side B); advances the
+   positions and keeps each deck's peak. */
+static void dj_block(nd_engine *e, float *master, uint32_t off, uint32_t n)
+{
+    uint32_t ch = e->channels;
+    for (int d = 0; d < ND_DJ_DECKS; d++) {
+        NdDjState *st = &e->dj[d];
+        float peak = 0;
+        if (st->Loaded && st->Playing) {
+            float x = e->dj_crossfade < -1 ? -1 : e->dj_crossfade > 1 ? 1 : e->dj_crossfade;
+            float side = d % 2 == 0 ? (x > 0 ? 1 - x : 1) : (x < 0 ? 1 + x : 1);
+            float gain = e->dj_volume[d] * (float)pow(10.0, e->dj_trim_db[d] / 20.0) * side;
+            double step = st->Tempo / 60.0 / e->sample_rate;
+            for (uint32_t i = 0; i < n; i++) {
+                if (st->LoopEnabled && st->LoopEnd > st->LoopStart && st->Beat >= st->LoopEnd)
+                    st->Beat = st->LoopStart + fmod(st->Beat - st->LoopStart, st->LoopEnd - st->LoopStart);
+                if (st->Beat >= st->Length) { st->Beat = st->Length; st->Playing = 0; break; }
+                float l = 0, r = 0;
+                clip_at(e, &e->dj_clip[d], e->dj_clip[d].clip.Start + st->Beat, e->dj_source_tempo[d], &l, &r);
+                l *= gain; r *= gain;
+                if (fabsf(l) > peak) peak = fabsf(l);
+                if (fabsf(r) > peak) peak = fabsf(r);
+                master[(off + i) * ch] += l;
+                if (ch > 1) master[(off + i) * ch + 1] += r;
+                st->Beat += step;
+            }
+        }
+        st->Peak = peak;
+    }
+}
+
 /* Post-fader gains of a track into the master: its own volume and pan, then those of the group
    or return tracks it is routed through. Returns 0 when it does not reach the master. */
 static int route_gains(nd_engine *e, const nd_track *t, int any_solo, float *gl, float *gr)
@@ -863,6 +896,7 @@ static void render_locked(nd_engine *e, float *master, uint32_t frames, const ui
             t->meter.Rms[1] = (float)sqrt(sum_r / n);
         }
         if (!master) continue;
+        if (e->dj_enabled) dj_block(e, master, off, n);
         if (e->preview_playing) {
             nd_sample *s = nd_find_sample(e, e->preview_id);
             for (uint32_t i = 0; i < n && s && e->preview_playing; i++) {

@@ -626,6 +626,8 @@ ND_EXPORT int32_t nd_dj_load(nd_engine *e, uint32_t deck, const NdAudioClip *cli
 {
     DECK_OR_FAIL(e, deck);
     if (!clip || !(tempo > 0)) return nd_fail(ND_INVALID_ARGUMENT, "A deck needs a clip and a tempo.");
+    nd_clip copy;
+    if (!nd_copy_clip(&copy, clip)) return nd_fail(ND_OUT_OF_MEMORY, "Out of memory.");
     nd_lock(e);
     NdDjState *d = &e->dj[deck];
     memset(d, 0, sizeof *d);
@@ -634,6 +636,9 @@ ND_EXPORT int32_t nd_dj_load(nd_engine *e, uint32_t deck, const NdAudioClip *cli
     d->Tempo = tempo;
     d->LoopEnabled = loop != 0;
     d->LoopEnd = clip->Length;
+    free(e->dj_clip[deck].gains);
+    e->dj_clip[deck] = copy;
+    e->dj_source_tempo[deck] = tempo;
     nd_unlock(e);
     return d->Loaded ? ND_OK : nd_fail(ND_MISSING, "No sample %llu.", (unsigned long long)clip->SampleId);
 }
@@ -643,7 +648,11 @@ ND_EXPORT int32_t nd_dj_clear(nd_engine *e)
     ENGINE_OR_FAIL(e);
     nd_lock(e);
     memset(e->dj, 0, sizeof e->dj);
-    for (int d = 0; d < ND_DJ_DECKS; d++) e->dj[d].Tempo = 120.0;
+    for (int d = 0; d < ND_DJ_DECKS; d++) {
+        e->dj[d].Tempo = 120.0;
+        free(e->dj_clip[d].gains);
+        memset(&e->dj_clip[d], 0, sizeof e->dj_clip[d]);
+    }
     nd_unlock(e);
     return ND_OK;
 }
@@ -686,8 +695,8 @@ ND_EXPORT int32_t nd_dj_loop_quantized(nd_engine *e, uint32_t deck, int32_t enab
 ND_EXPORT int32_t nd_dj_mix(nd_engine *e, uint32_t deck, float volume, float trim, float low, float mid, float high, int32_t cue)
 {
     DECK_OR_FAIL(e, deck);
-    (void)volume; (void)trim; (void)low; (void)mid; (void)high;
-    nd_lock(e); e->dj[deck].Cue = cue != 0; nd_unlock(e);
+    (void)low; (void)mid; (void)high;
+    nd_lock(e); e->dj[deck].Cue = cue != 0; e->dj_volume[deck] = volume; e->dj_trim_db[deck] = trim; nd_unlock(e);
     return ND_OK;
 }
 
