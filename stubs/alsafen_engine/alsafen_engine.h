@@ -1205,6 +1205,10 @@ typedef struct nd_track {
     NdLauncherState launcher;
     nd_slot *slots;
     uint32_t slot_count;
+    int input_first, input_channels;    /* audio input (first channel, -1 none; 1 or 2 channels) */
+    int take_open;                      /* recording a take: from take_start, take_frames so far */
+    double take_start;
+    uint64_t take_frames;
 } nd_track;
 
 typedef struct nd_midi_queue {
@@ -1272,6 +1276,8 @@ struct nd_engine {
     float *master_ring;                     /* stereo frames of the master while capture is on */
     uint32_t master_head, master_count;
     int master_overflow;
+    NdRecordedTake *takes;                  /* finished takes not yet read */
+    uint32_t take_count, take_serial;
     double clock_beats, clock_seconds;      /* free-running stream clock (advances while rendering) */
     NdCapturedMidi captured[ND_CAPTURE_QUEUE];
     uint32_t captured_head, captured_count;
@@ -1288,6 +1294,9 @@ struct nd_engine {
 ND_HIDDEN nd_track *nd_find_track(nd_engine *e, uint64_t id, int create);
 /* Copies a caller's audio clip and its gain points (NULL pointers cleared); 0 when out of memory. */
 ND_HIDDEN int nd_copy_clip(nd_clip *out, const NdAudioClip *c);
+/* Ends every open take: writes each as a WAV of the input (silence) in the record folder and
+   queues it for nd_engine_read_recorded_takes. Called with the engine locked. */
+ND_HIDDEN void nd_finish_takes(nd_engine *e);
 /* Frees every launcher slot of a track. */
 ND_HIDDEN void nd_free_slots(nd_track *t);
 /* Finds a loaded sample by id, or NULL. */

@@ -12,6 +12,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
+#include <errno.h>
+#include <sys/stat.h>
 
 #define PI 3.14159265358979323846
 #define NO_OUTPUT UINT64_MAX
@@ -85,6 +87,7 @@ nd_track *nd_find_track(nd_engine *e, uint64_t id, int create)
     t->desc.Volume = 1.0f;
     t->midi_channel = -1;
     t->launcher.Playing = t->launcher.Queued = -1;
+    t->input_channels = 2;
     return t;
 }
 
@@ -209,6 +212,7 @@ ND_EXPORT void nd_engine_destroy(intptr_t handle)
     free(e->system_queue);
     free(e->extended_queue);
     free(e->master_ring);
+    free(e->takes);
     for (int d = 0; d < ND_DJ_DECKS; d++) free(e->dj_clip[d].gains);
     pthread_mutex_destroy(&e->lock);
     free(e);
@@ -297,6 +301,7 @@ ND_EXPORT int32_t nd_transport_stop(nd_engine *e)
 {
     ENGINE_OR_FAIL(e);
     nd_lock(e);
+    nd_finish_takes(e);
     e->t.Playing = 0;
     e->t.Recording = 0;
     e->t.CountingIn = 0;
@@ -355,6 +360,7 @@ ND_EXPORT int32_t nd_transport_set_record(nd_engine *e, int32_t enabled)
     ENGINE_OR_FAIL(e);
     /* Record from stop rolls the transport. */
     nd_lock(e);
+    if (!enabled) nd_finish_takes(e);
     e->t.Recording = enabled != 0;
     if (enabled) e->t.Playing = 1;
     nd_unlock(e);
@@ -746,6 +752,56 @@ static void clip_at(nd_engine *e, const nd_clip *c, double b, double tempo, floa
     *r += vr * g;
 }
 
+/* While recording, each armed audio track with an input takes n more frames of its input (the
+   stand-in's one stereo input carries silence); a take opens at the beat it starts on. */
+static void record_block(nd_engine *e, double beat, uint32_t n)
+{
+    for (size_t i = 0; i < e->track_count; i++) {
+        nd_track *t = &e->tracks[i];
+        if (!t->listed || !t->desc.Arm || t->desc.Kind != 0 || t->input_first < 0) continue;
+        if (!t->take_open) { t->take_open = 1; t->take_start = beat; t->take_frames = 0; }
+        t->take_frames += n;
+    }
+}
+
+/* Creates a folder and its missing parents. */
+static void make_folders(const char *path)
+{
+    char buffer[1024];
+    nd_copy_text((uint8_t *)buffer, sizeof buffer, path);
+    for (char *p = buffer + 1; *p; p++)
+        if (*p == '/') { *p = 0; if (mkdir(buffer, 0777) != 0 && errno != EEXIST) return; *p = '/'; }
+    mkdir(buffer, 0777);
+}
+
+void nd_finish_takes(nd_engine *e)
+{
+    if (e->record_folder[0]) make_folders(e->record_folder);
+    for (size_t i = 0; i < e->track_count; i++) {
+        nd_track *t = &e->tracks[i];
+        if (!t->take_open) continue;
+        t->take_open = 0;
+        uint32_t channels = t->input_channels == 1 ? 1 : 2;
+        NdRecordedTake take;
+        memset(&take, 0, sizeof take);
+        snprintf((char *)take.Path, sizeof take.Path, "%s/Take %llu-%u.wav", e->record_folder[0] ? e->record_folder : ".",
+                 (unsigned long long)t->id, ++e->take_serial);
+        float *silence = calloc((size_t)t->take_frames * channels + 1, sizeof(float));
+        if (!silence || nd_wav_write((const char *)take.Path, silence, t->take_frames, channels, e->sample_rate) != ND_OK) { free(silence); continue; }
+        free(silence);
+        take.StartBeat = t->take_start;
+        take.EndBeat = e->t.Beat;
+        take.Frames = t->take_frames;
+        take.TrackId = t->id;
+        take.SampleRate = e->sample_rate;
+        take.Channels = channels;
+        NdRecordedTake *grown = realloc(e->takes, (e->take_count + 1) * sizeof *grown);
+        if (!grown) continue;
+        e->takes = grown;
+        e->takes[e->take_count++] = take;
+    }
+}
+
 /* Plays the track's launched slot for n frames from its launcher position (in place of its
    arrangement clips), looping or ending at the clip length. */
 static void launcher_block(nd_engine *e, nd_track *t, uint32_t n, double step, double tempo, float *l, float *r)
@@ -846,6 +902,7 @@ static void render_locked(nd_engine *e, float *master, uint32_t frames, const ui
             if (e->t.LoopEnabled && e->t.LoopEnd > e->t.LoopStart && e->t.Beat >= e->t.LoopEnd)
                 e->t.Beat = e->t.LoopStart + (e->t.Beat - e->t.LoopEnd);
         }
+        if (playing && e->t.Recording) record_block(e, beats[0], n);
         if (playing) { e->t.SampleTime += n; sync_seconds(e); }
         e->clock_beats += n * step;
         e->clock_seconds += (double)n / e->sample_rate;
@@ -1175,7 +1232,7 @@ ND_EXPORT int32_t nd_engine_audio_get_status(nd_engine *e, NdAudioStatus *status
     status->SampleRate = e->sample_rate;
     status->RequestedBufferSize = e->audio.BufferSize;
     status->BufferSize = e->audio.BufferSize ? e->audio.BufferSize : e->max_block;
-    status->InputChannels = e->audio.InputChannels;
+    status->InputChannels = e->audio.InputChannels < 2 ? e->audio.InputChannels : 2;   /* one stereo input */
     status->Latency = 0;
     memcpy(status->DeviceId, e->audio.DeviceId, sizeof status->DeviceId);
     status->DeviceId[sizeof status->DeviceId - 1] = 0;

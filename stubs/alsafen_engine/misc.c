@@ -708,6 +708,49 @@ ND_EXPORT int32_t nd_dj_state(nd_engine *e, uint32_t deck, NdDjState *state)
     return ND_OK;
 }
 
+/* ---- Recorded takes and audio inputs ------------------------------------------------------------ */
+
+ND_EXPORT int32_t nd_track_set_audio_input(nd_engine *e, uint64_t trackId, int32_t firstChannel, int32_t channels)
+{
+    ENGINE_OR_FAIL(e);
+    if (channels < 1 || channels > 2) return nd_fail(ND_INVALID_ARGUMENT, "A track input is 1 or 2 channels.");
+    nd_lock(e);
+    nd_track *t = nd_find_track(e, trackId, 1);
+    if (t) { t->input_first = firstChannel < 0 ? -1 : firstChannel; t->input_channels = channels; }
+    nd_unlock(e);
+    return t ? ND_OK : nd_fail(ND_OUT_OF_MEMORY, "Out of memory.");
+}
+
+/* Takes still being recorded. */
+ND_EXPORT int32_t nd_engine_pending_takes(nd_engine *e, uint32_t *count)
+{
+    ENGINE_OR_FAIL(e);
+    if (!count) return nd_fail(ND_INVALID_ARGUMENT, "No count out pointer.");
+    nd_lock(e);
+    uint32_t n = 0;
+    for (size_t i = 0; i < e->track_count; i++) n += e->tracks[i].take_open != 0;
+    *count = n;
+    nd_unlock(e);
+    return ND_OK;
+}
+
+/* Hands out finished takes, oldest first. */
+ND_EXPORT int32_t nd_engine_read_recorded_takes(nd_engine *e, NdRecordedTake *takes, uint32_t capacity, uint32_t *count)
+{
+    ENGINE_OR_FAIL(e);
+    if (!count || (capacity && !takes)) return nd_fail(ND_INVALID_ARGUMENT, "Bad take read.");
+    nd_lock(e);
+    uint32_t n = capacity < e->take_count ? capacity : e->take_count;
+    if (n) {
+        memcpy(takes, e->takes, n * sizeof *takes);
+        memmove(e->takes, e->takes + n, (e->take_count - n) * sizeof *e->takes);
+        e->take_count -= n;
+    }
+    *count = n;
+    nd_unlock(e);
+    return ND_OK;
+}
+
 /* ---- Clip launcher ------------------------------------------------------------------------------ */
 
 /* Keeps a copy of one launcher slot's clip (NULL clears the slot). */
@@ -1199,21 +1242,6 @@ ND_EXPORT int32_t nd_engine_panic(nd_engine* e)
     return ND_OK;
 }
 
-ND_EXPORT int32_t nd_engine_pending_takes(nd_engine* e, uint32_t* count)
-{
-    ENGINE_OR_FAIL(e);
-    if (count) memset(count, 0, sizeof *count);
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_engine_read_recorded_takes(nd_engine* e, NdRecordedTake* takes, uint32_t capacity, uint32_t* count)
-{
-    ENGINE_OR_FAIL(e);
-    if (count) memset(count, 0, sizeof *count);
-    (void)takes; (void)capacity;
-    return ND_OK;
-}
-
 ND_EXPORT int32_t nd_engine_set_loop_take_recording(nd_engine* e, int32_t enabled)
 {
     ENGINE_OR_FAIL(e);
@@ -1572,13 +1600,6 @@ ND_EXPORT int32_t nd_track_read_signal(nd_engine* e, uint64_t trackId, float* le
     ENGINE_OR_FAIL(e);
     if (count) memset(count, 0, sizeof *count);
     (void)trackId; (void)left; (void)right; (void)capacity;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_track_set_audio_input(nd_engine* e, uint64_t trackId, int32_t firstChannel, int32_t channels)
-{
-    ENGINE_OR_FAIL(e);
-    (void)trackId; (void)firstChannel; (void)channels;
     return ND_OK;
 }
 
