@@ -986,11 +986,6 @@ ND_EXPORT int32_t nd_matcheq_analyse_file(uint8_t *path, uint8_t *buffer, uint32
     return unsupported("Match EQ file analysis");
 }
 
-ND_EXPORT int32_t nd_modular_catalog(uint8_t *buffer, uint32_t capacity, uint32_t *size)
-{
-    return text_out("[]", 2, buffer, capacity, size);
-}
-
 ND_EXPORT int32_t nd_convolution_factory_get(uint32_t index, NdFactoryImpulse *info)
 {
     if (info) memset(info, 0, sizeof *info);
