@@ -5,10 +5,13 @@
  * This stand-in exports every entry point that 003_AlsaFenEngine/src/Interop/NativeMethods*.cs
  * declares, with the same struct layouts, so that the managed engine wrapper, Core, the app and
  * the tests can run. Its behaviour is deliberately plain: it keeps per-engine state, setters store
- * and getters return what was stored, listings are empty, WAV samples are read into memory and the
- * render call mixes the audio clips of the tracks it was given (position, clip gain, fades, track
- * volume, pan, mute and solo), plus the test tone, and advances the transport while playing.
- * There are no audio or MIDI devices, no plug-ins, no DSP effects and no analysis.
+ * and getters return what was stored, WAV samples are read into memory and the render call mixes
+ * the audio clips of the tracks it was given (position, clip gain, fades, track volume, pan, mute
+ * and solo), launched clips, playing DJ decks, the test tone and sample preview, and advances the
+ * transport while playing. It lists the built-in device types with their parameters (devices.c),
+ * the Modular catalogue (modular.c) and one output device with one stereo input carrying
+ * silence; it keeps played MIDI, the master capture and recorded takes. There are no real audio
+ * or MIDI ports, no plug-ins, no DSP (devices pass audio through) and no analysis.
  *
  * The struct layouts below mirror the C# structs (LP64: x86-64 and arm64); the static asserts
  * check every size and field offset against the managed layout.

@@ -1,7 +1,8 @@
 /*
  * engine.c - PLAIN STAND-IN of the native AlsaFen engine (not the real engine): engine lifetime,
- * errors, transport, tracks, audio clips, samples, the render calls and the (device-less) audio
- * stream. See alsafen_engine.h for what the stand-in does and does not do.
+ * errors, transport, tracks, audio clips, samples, the render calls (arrangement clips, launched
+ * clips, DJ decks), the master capture, audio takes recorded from the silent input and the
+ * (device-less) audio stream. See alsafen_engine.h for what the stand-in does and does not do.
  */
 #define _POSIX_C_SOURCE 200809L
 #include "alsafen_engine.h"

@@ -1,8 +1,10 @@
 /*
- * misc.c - PLAIN STAND-IN of the native AlsaFen engine (not the real engine): devices, MIDI
- * ports and queues, DJ decks, the clip launcher, CV, hands, FX links and the analysis entry
- * points. The stand-in has no devices, plug-ins, ports or analysers: listings are empty, setters
- * store and getters return what was stored, and measurement or analysis calls report Unsupported.
+ * misc.c - PLAIN STAND-IN of the native AlsaFen engine (not the real engine): devices (the
+ * built-in types of devices.c, values kept per slot, audio passed through), MIDI ports and
+ * queues, notes played into the engine (capture history, recording on armed tracks), DJ deck
+ * controls, the clip launcher, recorded takes, CV, hands, FX links and the analysis entry points.
+ * There are no plug-ins, MIDI ports or analysers: those listings are empty and measurement or
+ * analysis calls report Unsupported.
  */
 #define _POSIX_C_SOURCE 200809L
 #include "alsafen_engine.h"
