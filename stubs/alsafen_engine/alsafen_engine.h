@@ -5,10 +5,13 @@
  * This stand-in exports every entry point that 003_AlsaFenEngine/src/Interop/NativeMethods*.cs
  * declares, with the same struct layouts, so that the managed engine wrapper, Core, the app and
  * the tests can run. Its behaviour is deliberately plain: it keeps per-engine state, setters store
- * and getters return what was stored, listings are empty, WAV samples are read into memory and the
- * render call mixes the audio clips of the tracks it was given (position, clip gain, fades, track
- * volume, pan, mute and solo), plus the test tone, and advances the transport while playing.
- * There are no audio or MIDI devices, no plug-ins, no DSP effects and no analysis.
+ * and getters return what was stored, WAV samples are read into memory and the render call mixes
+ * the audio clips of the tracks it was given (position, clip gain, fades, track volume, pan, mute
+ * and solo), launched clips, playing DJ decks, the test tone and sample preview, and advances the
+ * transport while playing. It lists the built-in device types with their parameters (devices.c),
+ * the Modular catalogue (modular.c) and one output device with one stereo input carrying
+ * silence; it keeps played MIDI, the master capture and recorded takes. There are no real audio
+ * or MIDI ports, no plug-ins, no DSP (devices pass audio through) and no analysis.
  *
  * The struct layouts below mirror the C# structs (LP64: x86-64 and arm64); the static asserts
  * check every size and field offset against the managed layout.
@@ -1130,6 +1133,31 @@ ND_CHECK_OFFSET(NdWarpMarker, Seconds, 8);
 #define ND_MIDI_QUEUE 128
 #define ND_MAX_DEVICE_SLOTS 64
 #define ND_DJ_DECKS 4
+#define ND_MAX_PARAMS 256
+#define ND_CAPTURE_QUEUE 1024
+#define ND_STANDIN_DEVICE_ID "standin"
+#define ND_MASTER_CAPTURE_FRAMES 262144u
+
+/* One parameter of a built-in device type (devices.c); labels are '|'-separated enum labels. */
+typedef struct nd_param_def {
+    const char *id, *name, *unit;
+    float min, max, def;
+    uint32_t kind;          /* 0 continuous, 1 integer, 2 enum, 3 toggle */
+    int32_t log;
+    const char *labels;
+} nd_param_def;
+
+/* One built-in device type and its parameters, in engine index order. */
+typedef struct nd_type_def {
+    const char *id, *name;
+    const nd_param_def *params;
+    uint32_t count;
+} nd_type_def;
+
+ND_HIDDEN extern const nd_type_def nd_device_types[];
+ND_HIDDEN extern const uint32_t nd_device_type_total;
+/* The built-in type with this id, or NULL. */
+ND_HIDDEN const nd_type_def *nd_find_type(const char *id);
 
 /* One loaded sample: interleaved float frames. */
 typedef struct nd_sample {
@@ -1152,10 +1180,17 @@ typedef struct nd_device {
     char type_id[256];
     int bypass;
     uint32_t param_count;
-    float params[256];
+    float params[ND_MAX_PARAMS];
     uint8_t *state;
     uint32_t state_size;
 } nd_device;
+
+/* One launcher slot of a track: a copy of its clip (audio clips render like arrangement clips). */
+typedef struct nd_slot {
+    int used, is_audio, loop;
+    double length;
+    nd_clip clip;
+} nd_slot;
 
 typedef struct nd_track {
     uint64_t id;
@@ -1171,6 +1206,12 @@ typedef struct nd_track {
     char midi_port[256];
     NdMeter meter;
     NdLauncherState launcher;
+    nd_slot *slots;
+    uint32_t slot_count;
+    int input_first, input_channels;    /* audio input (first channel, -1 none; 1 or 2 channels) */
+    int take_open;                      /* recording a take: from take_start, take_frames so far */
+    double take_start;
+    uint64_t take_frames;
 } nd_track;
 
 typedef struct nd_midi_queue {
@@ -1221,8 +1262,11 @@ struct nd_engine {
     double preview_position;     /* seconds into the sample */
 
     NdDjState dj[ND_DJ_DECKS];
+    nd_clip dj_clip[ND_DJ_DECKS];           /* the loaded clip (beats at dj_source_tempo) */
+    double dj_source_tempo[ND_DJ_DECKS];
+    float dj_volume[ND_DJ_DECKS], dj_trim_db[ND_DJ_DECKS];
     int dj_enabled;
-    float dj_crossfade;
+    float dj_crossfade;                     /* -1 deck A (0) .. 1 deck B (1) */
 
     nd_midi_queue midi_input, midi_captured;
     NdMidiSystemMessage *system_queue;
@@ -1232,6 +1276,17 @@ struct nd_engine {
     int system_capture, extended_capture, script_capture;
     char clock_output[256];
     uint64_t capture_generation;
+    float *master_ring;                     /* stereo frames of the master while capture is on */
+    uint32_t master_head, master_count;
+    int master_overflow;
+    NdRecordedTake *takes;                  /* finished takes not yet read */
+    uint32_t take_count, take_serial;
+    double clock_beats, clock_seconds;      /* free-running stream clock (advances while rendering) */
+    NdCapturedMidi captured[ND_CAPTURE_QUEUE];
+    uint32_t captured_head, captured_count;
+    uint64_t captured_dropped;
+    NdRecordedMidi recorded[ND_CAPTURE_QUEUE];
+    uint32_t recorded_head, recorded_count;
 
     uint64_t next_proxy_token;
     float cv_from[16][32], cv_to[16][32];
@@ -1240,6 +1295,13 @@ struct nd_engine {
 
 /* Finds a track by id; creates it when create is set (NULL when out of memory or absent). */
 ND_HIDDEN nd_track *nd_find_track(nd_engine *e, uint64_t id, int create);
+/* Copies a caller's audio clip and its gain points (NULL pointers cleared); 0 when out of memory. */
+ND_HIDDEN int nd_copy_clip(nd_clip *out, const NdAudioClip *c);
+/* Ends every open take: writes each as a WAV of the input (silence) in the record folder and
+   queues it for nd_engine_read_recorded_takes. Called with the engine locked. */
+ND_HIDDEN void nd_finish_takes(nd_engine *e);
+/* Frees every launcher slot of a track. */
+ND_HIDDEN void nd_free_slots(nd_track *t);
 /* Finds a loaded sample by id, or NULL. */
 ND_HIDDEN nd_sample *nd_find_sample(nd_engine *e, uint64_t id);
 /* Reads a WAV file (PCM 8/16/24/32-bit, float 32/64-bit, extensible) into a new sample. */

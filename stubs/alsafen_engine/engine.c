@@ -1,7 +1,8 @@
 /*
  * engine.c - PLAIN STAND-IN of the native AlsaFen engine (not the real engine): engine lifetime,
- * errors, transport, tracks, audio clips, samples, the render calls and the (device-less) audio
- * stream. See alsafen_engine.h for what the stand-in does and does not do.
+ * errors, transport, tracks, audio clips, samples, the render calls (arrangement clips, launched
+ * clips, DJ decks), the master capture, audio takes recorded from the silent input and the
+ * (device-less) audio stream. See alsafen_engine.h for what the stand-in does and does not do.
  */
 #define _POSIX_C_SOURCE 200809L
 #include "alsafen_engine.h"
@@ -12,6 +13,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
+#include <errno.h>
+#include <sys/stat.h>
 
 #define PI 3.14159265358979323846
 #define NO_OUTPUT UINT64_MAX
@@ -85,6 +88,7 @@ nd_track *nd_find_track(nd_engine *e, uint64_t id, int create)
     t->desc.Volume = 1.0f;
     t->midi_channel = -1;
     t->launcher.Playing = t->launcher.Queued = -1;
+    t->input_channels = 2;
     return t;
 }
 
@@ -101,6 +105,30 @@ static void free_clips(nd_track *t)
     free(t->clips);
     t->clips = NULL;
     t->clip_count = 0;
+}
+
+void nd_free_slots(nd_track *t)
+{
+    for (uint32_t i = 0; i < t->slot_count; i++) free(t->slots[i].clip.gains);
+    free(t->slots);
+    t->slots = NULL;
+    t->slot_count = 0;
+}
+
+int nd_copy_clip(nd_clip *out, const NdAudioClip *c)
+{
+    memset(out, 0, sizeof *out);
+    out->clip = *c;
+    out->clip.WarpMarkers = out->clip.PitchPoints = out->clip.Hitpoints = 0;
+    out->clip.GainPoints = 0;
+    out->clip.GainPointCount = 0;
+    if (c->GainPointCount && c->GainPoints) {
+        out->gains = malloc(c->GainPointCount * sizeof(NdClipGainPoint));
+        if (!out->gains) return 0;
+        memcpy(out->gains, (const void *)c->GainPoints, c->GainPointCount * sizeof(NdClipGainPoint));
+        out->clip.GainPointCount = c->GainPointCount;
+    }
+    return 1;
 }
 
 static void free_devices(nd_track *t)
@@ -156,10 +184,10 @@ ND_EXPORT int32_t nd_engine_create(const NdEngineConfig *config, nd_engine **out
     e->tone_freq = 440.0f;
     e->tone_gain = 0.25f;
     e->cv_full_scale = 10.0f;
-    e->dj_crossfade = 0.5f;
+    e->dj_crossfade = 0.0f;
     e->audio_threads = 0;
     nd_audio_config_init(&e->audio);
-    for (int d = 0; d < ND_DJ_DECKS; d++) e->dj[d].Tempo = 120.0;
+    for (int d = 0; d < ND_DJ_DECKS; d++) { e->dj[d].Tempo = 120.0; e->dj_volume[d] = 1.0f; }
     e->system_queue = calloc(ND_MIDI_QUEUE, sizeof *e->system_queue);
     e->extended_queue = calloc(ND_MIDI_QUEUE, sizeof *e->extended_queue);
     if (!e->system_queue || !e->extended_queue) {
@@ -177,13 +205,16 @@ ND_EXPORT void nd_engine_destroy(intptr_t handle)
     nd_engine *e = (nd_engine *)handle;
     if (!e) return;
     stop_audio_thread(e);
-    for (size_t i = 0; i < e->track_count; i++) { free_clips(&e->tracks[i]); free_devices(&e->tracks[i]); }
+    for (size_t i = 0; i < e->track_count; i++) { free_clips(&e->tracks[i]); free_devices(&e->tracks[i]); nd_free_slots(&e->tracks[i]); }
     free(e->tracks);
     for (size_t i = 0; i < e->sample_count; i++) { free(e->samples[i]->data); free(e->samples[i]); }
     free(e->samples);
     free(e->tempo_map);
     free(e->system_queue);
     free(e->extended_queue);
+    free(e->master_ring);
+    free(e->takes);
+    for (int d = 0; d < ND_DJ_DECKS; d++) free(e->dj_clip[d].gains);
     pthread_mutex_destroy(&e->lock);
     free(e);
 }
@@ -271,7 +302,9 @@ ND_EXPORT int32_t nd_transport_stop(nd_engine *e)
 {
     ENGINE_OR_FAIL(e);
     nd_lock(e);
+    nd_finish_takes(e);
     e->t.Playing = 0;
+    e->t.Recording = 0;
     e->t.CountingIn = 0;
     e->t.CountInRemaining = 0;
     nd_unlock(e);
@@ -326,7 +359,12 @@ ND_EXPORT int32_t nd_transport_set_loop_skip(nd_engine *e, int32_t skip)
 ND_EXPORT int32_t nd_transport_set_record(nd_engine *e, int32_t enabled)
 {
     ENGINE_OR_FAIL(e);
-    nd_lock(e); e->t.Recording = enabled != 0; nd_unlock(e);
+    /* Record from stop rolls the transport. */
+    nd_lock(e);
+    if (!enabled) nd_finish_takes(e);
+    e->t.Recording = enabled != 0;
+    if (enabled) e->t.Playing = 1;
+    nd_unlock(e);
     return ND_OK;
 }
 
@@ -428,17 +466,7 @@ ND_EXPORT int32_t nd_track_set_audio_clips(nd_engine *e, uint64_t trackId, NdAud
             free(copy);
             return nd_fail(ND_INVALID_ARGUMENT, "Clip %u has a bad position or length.", i);
         }
-        copy[i].clip = *c;
-        copy[i].clip.WarpMarkers = copy[i].clip.PitchPoints = copy[i].clip.Hitpoints = 0;
-        copy[i].clip.GainPoints = 0;
-        copy[i].clip.GainPointCount = 0;
-        if (c->GainPointCount && c->GainPoints) {
-            copy[i].gains = malloc(c->GainPointCount * sizeof(NdClipGainPoint));
-            if (copy[i].gains) {
-                memcpy(copy[i].gains, (const void *)c->GainPoints, c->GainPointCount * sizeof(NdClipGainPoint));
-                copy[i].clip.GainPointCount = c->GainPointCount;
-            }
-        }
+        nd_copy_clip(&copy[i], c);
     }
     nd_lock(e);
     nd_track *t = nd_find_track(e, trackId, 1);
@@ -725,6 +753,105 @@ static void clip_at(nd_engine *e, const nd_clip *c, double b, double tempo, floa
     *r += vr * g;
 }
 
+/* While recording, each armed audio track with an input takes n more frames of its input (the
+   stand-in's one stereo input carries silence); a take opens at the beat it starts on. */
+static void record_block(nd_engine *e, double beat, uint32_t n)
+{
+    for (size_t i = 0; i < e->track_count; i++) {
+        nd_track *t = &e->tracks[i];
+        if (!t->listed || !t->desc.Arm || t->desc.Kind != 0 || t->input_first < 0) continue;
+        if (!t->take_open) { t->take_open = 1; t->take_start = beat; t->take_frames = 0; }
+        t->take_frames += n;
+    }
+}
+
+/* Creates a folder and its missing parents. */
+static void make_folders(const char *path)
+{
+    char buffer[1024];
+    nd_copy_text((uint8_t *)buffer, sizeof buffer, path);
+    for (char *p = buffer + 1; *p; p++)
+        if (*p == '/') { *p = 0; if (mkdir(buffer, 0777) != 0 && errno != EEXIST) return; *p = '/'; }
+    mkdir(buffer, 0777);
+}
+
+void nd_finish_takes(nd_engine *e)
+{
+    if (e->record_folder[0]) make_folders(e->record_folder);
+    for (size_t i = 0; i < e->track_count; i++) {
+        nd_track *t = &e->tracks[i];
+        if (!t->take_open) continue;
+        t->take_open = 0;
+        uint32_t channels = t->input_channels == 1 ? 1 : 2;
+        NdRecordedTake take;
+        memset(&take, 0, sizeof take);
+        snprintf((char *)take.Path, sizeof take.Path, "%s/Take %llu-%u.wav", e->record_folder[0] ? e->record_folder : ".",
+                 (unsigned long long)t->id, ++e->take_serial);
+        float *silence = calloc((size_t)t->take_frames * channels + 1, sizeof(float));
+        if (!silence || nd_wav_write((const char *)take.Path, silence, t->take_frames, channels, e->sample_rate) != ND_OK) { free(silence); continue; }
+        free(silence);
+        take.StartBeat = t->take_start;
+        take.EndBeat = e->t.Beat;
+        take.Frames = t->take_frames;
+        take.TrackId = t->id;
+        take.SampleRate = e->sample_rate;
+        take.Channels = channels;
+        NdRecordedTake *grown = realloc(e->takes, (e->take_count + 1) * sizeof *grown);
+        if (!grown) continue;
+        e->takes = grown;
+        e->takes[e->take_count++] = take;
+    }
+}
+
+/* Plays the track's launched slot for n frames from its launcher position (in place of its
+   arrangement clips), looping or ending at the clip length. */
+static void launcher_block(nd_engine *e, nd_track *t, uint32_t n, double step, double tempo, float *l, float *r)
+{
+    int32_t index = t->launcher.Playing;
+    nd_slot *slot = (uint32_t)index < t->slot_count && t->slots[index].used ? &t->slots[index] : NULL;
+    for (uint32_t i = 0; i < n && slot; i++) {
+        double length = slot->length > 0 ? slot->length : slot->clip.clip.Length;
+        if (t->launcher.Position >= length) {
+            if (!slot->loop || length <= 0) { t->launcher.Playing = -1; t->launcher.Overriding = 0; t->launcher.Position = 0; return; }
+            t->launcher.Position = fmod(t->launcher.Position, length);
+        }
+        if (slot->is_audio) clip_at(e, &slot->clip, slot->clip.clip.Start + t->launcher.Position, tempo, &l[i], &r[i]);
+        t->launcher.Position += step;
+    }
+}
+
+/* Mixes the playing DJ decks into n master frames: each from its position at its tempo, by its
+   volume, trim and the crossfader (decks 0 and 2 on side A, 1 and 3 on side B); advances the
+   positions and keeps each deck's peak. */
+static void dj_block(nd_engine *e, float *master, uint32_t off, uint32_t n)
+{
+    uint32_t ch = e->channels;
+    for (int d = 0; d < ND_DJ_DECKS; d++) {
+        NdDjState *st = &e->dj[d];
+        float peak = 0;
+        if (st->Loaded && st->Playing) {
+            float x = e->dj_crossfade < -1 ? -1 : e->dj_crossfade > 1 ? 1 : e->dj_crossfade;
+            float side = d % 2 == 0 ? (x > 0 ? 1 - x : 1) : (x < 0 ? 1 + x : 1);
+            float gain = e->dj_volume[d] * (float)pow(10.0, e->dj_trim_db[d] / 20.0) * side;
+            double step = st->Tempo / 60.0 / e->sample_rate;
+            for (uint32_t i = 0; i < n; i++) {
+                if (st->LoopEnabled && st->LoopEnd > st->LoopStart && st->Beat >= st->LoopEnd)
+                    st->Beat = st->LoopStart + fmod(st->Beat - st->LoopStart, st->LoopEnd - st->LoopStart);
+                if (st->Beat >= st->Length) { st->Beat = st->Length; st->Playing = 0; break; }
+                float l = 0, r = 0;
+                clip_at(e, &e->dj_clip[d], e->dj_clip[d].clip.Start + st->Beat, e->dj_source_tempo[d], &l, &r);
+                l *= gain; r *= gain;
+                if (fabsf(l) > peak) peak = fabsf(l);
+                if (fabsf(r) > peak) peak = fabsf(r);
+                master[(off + i) * ch] += l;
+                if (ch > 1) master[(off + i) * ch + 1] += r;
+                st->Beat += step;
+            }
+        }
+        st->Peak = peak;
+    }
+}
+
 /* Post-fader gains of a track into the master: its own volume and pan, then those of the group
    or return tracks it is routed through. Returns 0 when it does not reach the master. */
 static int route_gains(nd_engine *e, const nd_track *t, int any_solo, float *gl, float *gr)
@@ -776,13 +903,18 @@ static void render_locked(nd_engine *e, float *master, uint32_t frames, const ui
             if (e->t.LoopEnabled && e->t.LoopEnd > e->t.LoopStart && e->t.Beat >= e->t.LoopEnd)
                 e->t.Beat = e->t.LoopStart + (e->t.Beat - e->t.LoopEnd);
         }
+        if (playing && e->t.Recording) record_block(e, beats[0], n);
         if (playing) { e->t.SampleTime += n; sync_seconds(e); }
+        e->clock_beats += n * step;
+        e->clock_seconds += (double)n / e->sample_rate;
         for (size_t ti = 0; ti < e->track_count; ti++) {
             nd_track *t = &e->tracks[ti];
             if (!t->listed) continue;
             memset(l, 0, sizeof l);
             memset(r, 0, sizeof r);
-            if (playing)
+            if (playing && t->launcher.Playing >= 0)
+                launcher_block(e, t, n, step, tempo, l, r);
+            else if (playing)
                 for (uint32_t i = 0; i < n; i++)
                     for (uint32_t c = 0; c < t->clip_count; c++) clip_at(e, &t->clips[c], beats[i], tempo, &l[i], &r[i]);
             if (t->tone_on) {
@@ -822,6 +954,7 @@ static void render_locked(nd_engine *e, float *master, uint32_t frames, const ui
             t->meter.Rms[1] = (float)sqrt(sum_r / n);
         }
         if (!master) continue;
+        if (e->dj_enabled) dj_block(e, master, off, n);
         if (e->preview_playing) {
             nd_sample *s = nd_find_sample(e, e->preview_id);
             for (uint32_t i = 0; i < n && s && e->preview_playing; i++) {
@@ -861,12 +994,64 @@ static void render_locked(nd_engine *e, float *master, uint32_t frames, const ui
     }
 }
 
+/* While master capture is on, queues the rendered master (its first two channels) for
+   nd_engine_read_master_capture; a full queue drops its oldest frames and reports the gap. */
+static void capture_master(nd_engine *e, const float *master, uint32_t frames)
+{
+    if (!e->master_capture || !e->master_ring) return;
+    uint32_t ch = e->channels;
+    for (uint32_t i = 0; i < frames; i++) {
+        if (e->master_count == ND_MASTER_CAPTURE_FRAMES) {
+            e->master_head = (e->master_head + 1) % ND_MASTER_CAPTURE_FRAMES;
+            e->master_count--;
+            e->master_overflow = 1;
+        }
+        uint32_t at = (e->master_head + e->master_count++) % ND_MASTER_CAPTURE_FRAMES;
+        e->master_ring[at * 2] = master[(size_t)i * ch];
+        e->master_ring[at * 2 + 1] = master[(size_t)i * ch + (ch > 1)];
+    }
+}
+
+ND_EXPORT int32_t nd_engine_set_master_capture(nd_engine *e, int32_t enabled)
+{
+    ENGINE_OR_FAIL(e);
+    float *ring = enabled ? calloc((size_t)ND_MASTER_CAPTURE_FRAMES * 2, sizeof(float)) : NULL;
+    if (enabled && !ring) return nd_fail(ND_OUT_OF_MEMORY, "Out of memory.");
+    nd_lock(e);
+    e->master_capture = enabled != 0;
+    if (enabled && !e->master_ring) { e->master_ring = ring; ring = NULL; }
+    nd_unlock(e);
+    free(ring);
+    return ND_OK;
+}
+
+ND_EXPORT int32_t nd_engine_read_master_capture(nd_engine *e, float *stereo, uint32_t frames, uint32_t *count, int32_t *overflow)
+{
+    ENGINE_OR_FAIL(e);
+    if (!count || !overflow || (frames && !stereo)) return nd_fail(ND_INVALID_ARGUMENT, "Bad master capture read.");
+    nd_lock(e);
+    uint32_t n = 0;
+    while (n < frames && e->master_count) {
+        stereo[n * 2] = e->master_ring[e->master_head * 2];
+        stereo[n * 2 + 1] = e->master_ring[e->master_head * 2 + 1];
+        e->master_head = (e->master_head + 1) % ND_MASTER_CAPTURE_FRAMES;
+        e->master_count--;
+        n++;
+    }
+    *count = n;
+    *overflow = e->master_overflow;
+    e->master_overflow = 0;
+    nd_unlock(e);
+    return ND_OK;
+}
+
 ND_EXPORT int32_t nd_engine_render(nd_engine *e, float *output, uint32_t frames)
 {
     ENGINE_OR_FAIL(e);
     if (frames && !output) return nd_fail(ND_INVALID_ARGUMENT, "No output buffer.");
     nd_lock(e);
     render_locked(e, output, frames, NULL, NULL, 0, 1);
+    capture_master(e, output, frames);
     nd_unlock(e);
     return ND_OK;
 }
@@ -976,7 +1161,7 @@ static void *audio_loop(void *arg)
     float *scratch = malloc((size_t)block * e->channels * sizeof(float));
     while (!e->audio_stop && scratch) {
         nd_lock(e);
-        if (!e->offline) render_locked(e, scratch, block, NULL, NULL, 0, 1);
+        if (!e->offline) { render_locked(e, scratch, block, NULL, NULL, 0, 1); capture_master(e, scratch, block); }
         double seconds = (double)block / e->sample_rate;
         nd_unlock(e);
         struct timespec ts = { (time_t)seconds, (long)((seconds - (double)(time_t)seconds) * 1e9) };
@@ -1048,7 +1233,7 @@ ND_EXPORT int32_t nd_engine_audio_get_status(nd_engine *e, NdAudioStatus *status
     status->SampleRate = e->sample_rate;
     status->RequestedBufferSize = e->audio.BufferSize;
     status->BufferSize = e->audio.BufferSize ? e->audio.BufferSize : e->max_block;
-    status->InputChannels = e->audio.InputChannels;
+    status->InputChannels = e->audio.InputChannels < 2 ? e->audio.InputChannels : 2;   /* one stereo input */
     status->Latency = 0;
     memcpy(status->DeviceId, e->audio.DeviceId, sizeof status->DeviceId);
     status->DeviceId[sizeof status->DeviceId - 1] = 0;
