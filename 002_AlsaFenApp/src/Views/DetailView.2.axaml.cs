@@ -131,6 +131,9 @@ public partial class DetailView : UserControl
         // After those, the rest of the audio row folds from its right end.
         _audioOverflow ??= new(AudioTools, AudioMoreButton, [.. audioFirst, .. AudioTools.Children.Reverse().Except(audioFirst)],
             () => AudioTools.Bounds.Width);
+        // The clip's field row folds from its right end; a pattern clip's own tabs and tools stay in the row.
+        Control[] patternTools = [PatternEnvelopesTab, PatternStepsTab, PatternTitle, PatternToolbarHost];
+        _fieldsOverflow ??= new(ClipFields, FieldsMoreButton, ClipFields.Children.Reverse().Except(patternTools), () => ClipFields.Bounds.Width);
         // a pattern clip's two pages: its step cells, or its envelopes
         PatternStepsTab.Click += (_, _) => vm.ShowSessionEnvelope = false;
         PatternEnvelopesTab.Click += (_, _) => vm.ShowSessionEnvelope = true;

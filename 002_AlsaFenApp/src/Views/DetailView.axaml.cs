@@ -20,6 +20,7 @@ public partial class DetailView : UserControl
     /// </summary>
     private ToolRowOverflow? _clipOverflow;
     private ToolRowOverflow? _audioOverflow;
+    private ToolRowOverflow? _fieldsOverflow;
     private DragEventArgs? _handledBrowserDrop;
     private IDisposable? _gesture;
 
