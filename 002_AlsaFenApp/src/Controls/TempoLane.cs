@@ -105,7 +105,7 @@ public sealed class TempoLane : Control
             c.DrawEllipse(Brush("Accent"), null, p, 3.5, 3.5);
             c.DrawText(new FormattedText(points[i].Bpm.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture),
                 System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
-                AlsaFen.App.Themes.Typography.Regular, 9, Brush("TextDim")), new Point(p.X + 6, Math.Clamp(p.Y - 12, 0, Bounds.Height - 14)));
+                AlsaFen.App.Themes.Typography.Regular, 9, Brush("TextDim")), new Point(p.X + 6, Math.Clamp(p.Y - 12, 0, Math.Max(0, Bounds.Height - 14))));
         }
         var selected = SelectedCurve;
         if (selected is not null)
