@@ -117,9 +117,10 @@ public partial class DetailView : UserControl
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
-        // Every handler below captures this view model; each further context change adds another
-        // set on top.
-        if (ViewModel is not { } vm) return;
+        // Every handler below captures this view model, so they are wired once per view model: a
+        // tab moving this view into its page hands it the same view model again.
+        if (ViewModel is not { } vm || ReferenceEquals(vm, _wiredViewModel)) return;
+        _wiredViewModel = vm;
         // the toolbar strips' hosted tools: the pattern page's and the midi envelopes drawer's, and the latter's width tracking
         PatternToolbarHost.Content = PatternPage.Toolbar;
         EnvelopeToolbarHost.Content = ClipEnvelopes.Toolbar;

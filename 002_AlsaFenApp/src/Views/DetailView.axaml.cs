@@ -21,6 +21,7 @@ public partial class DetailView : UserControl
     private ToolRowOverflow? _clipOverflow;
     private ToolRowOverflow? _audioOverflow;
     private ToolRowOverflow? _fieldsOverflow;
+    private MainViewModel? _wiredViewModel;
     private DragEventArgs? _handledBrowserDrop;
     private IDisposable? _gesture;
 
