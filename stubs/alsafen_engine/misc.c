@@ -3,8 +3,9 @@
  * built-in types of devices.c, values kept per slot, audio passed through), MIDI ports and
  * queues, notes played into the engine (capture history, recording on armed tracks), DJ deck
  * controls, the clip launcher, recorded takes, CV, hands, FX links and the analysis entry points.
- * There are no plug-ins, MIDI ports or analysers: those listings are empty and measurement or
- * analysis calls report Unsupported.
+ * A plug-in device passes audio through and its editor is a blank surface. There are no plug-in
+ * binaries, MIDI ports or analysers: those listings are empty and measurement or analysis calls
+ * report Unsupported.
  */
 #define _POSIX_C_SOURCE 200809L
 #include "alsafen_engine.h"
@@ -332,12 +333,52 @@ ND_EXPORT int32_t nd_drum_rack_load_pad(nd_engine *e, uint64_t trackId, uint32_t
 ND_EXPORT int32_t nd_device_load_sample(nd_engine *e, uint64_t trackId, uint32_t slot, const char *path) { (void)trackId; (void)slot; return check_audio_file(e, path); }
 ND_EXPORT int32_t nd_device_load_pad_sample(nd_engine *e, uint64_t trackId, uint32_t slot, uint32_t pad, const char *path) { (void)trackId; (void)slot; (void)pad; return check_audio_file(e, path); }
 
+/* A plug-in device's editor is a blank surface of ND_EDITOR_WIDTH by ND_EDITOR_HEIGHT: the stand-in
+   draws nothing into the parent view, so the host window shows its own empty area. */
+#define ND_EDITOR_WIDTH 480u
+#define ND_EDITOR_HEIGHT 320u
+
+/* A plug-in type as DeviceTypes.IsPlugin reads it: its format, a colon, and a '|' in the id. */
+static int is_plugin_type(const char *type)
+{
+    return (strncmp(type, "clap:", 5) == 0 || strncmp(type, "vst3:", 5) == 0 || strncmp(type, "au:", 3) == 0)
+        && strchr(type, '|') != NULL;
+}
+
+ND_EXPORT int32_t nd_device_has_editor(nd_engine *e, uint64_t trackId, uint32_t slot)
+{
+    if (!e) return 0;
+    nd_lock(e);
+    nd_device *d = device_at(e, trackId, slot, 0);
+    int has = d && is_plugin_type(d->type_id);
+    nd_unlock(e);
+    return has;
+}
+
 ND_EXPORT int32_t nd_device_open_editor(nd_engine *e, uint64_t trackId, uint32_t slot, intptr_t parent, uint32_t *width, uint32_t *height)
 {
-    (void)e; (void)trackId; (void)slot; (void)parent;
+    ENGINE_OR_FAIL(e);
+    (void)parent;
     if (width) *width = 0;
     if (height) *height = 0;
-    return unsupported("A plug-in editor");
+    nd_lock(e);
+    nd_device *d = device_at(e, trackId, slot, 0);
+    int plugin = d && is_plugin_type(d->type_id);
+    nd_unlock(e);
+    if (!d) return no_device(trackId, slot);
+    if (!plugin) return nd_fail(ND_UNSUPPORTED, "The device in slot %u of track %llu has no editor.", slot, (unsigned long long)trackId);
+    if (width) *width = ND_EDITOR_WIDTH;
+    if (height) *height = ND_EDITOR_HEIGHT;
+    return ND_OK;
+}
+
+ND_EXPORT int32_t nd_device_close_editor(nd_engine *e, uint64_t trackId, uint32_t slot)
+{
+    ENGINE_OR_FAIL(e);
+    nd_lock(e);
+    nd_device *d = device_at(e, trackId, slot, 0);
+    nd_unlock(e);
+    return d ? ND_OK : no_device(trackId, slot);
 }
 
 ND_EXPORT int32_t nd_editor_window_open(nd_engine *e, uint64_t trackId, uint32_t slot, const char *title, intptr_t *window)
@@ -1099,13 +1140,6 @@ ND_EXPORT int32_t nd_cv_sampling_status(nd_engine* e, uint64_t trackId, uint32_t
     return ND_OK;
 }
 
-ND_EXPORT int32_t nd_device_close_editor(nd_engine* e, uint64_t trackId, uint32_t slot)
-{
-    ENGINE_OR_FAIL(e);
-    (void)trackId; (void)slot;
-    return ND_OK;
-}
-
 ND_EXPORT int32_t nd_device_discard_editor_changes(nd_engine* e, uint64_t trackId, uint32_t slot)
 {
     ENGINE_OR_FAIL(e);
@@ -1143,13 +1177,6 @@ ND_EXPORT int32_t nd_device_get_modulator_phase(nd_engine* e, uint64_t trackId, 
 {
     ENGINE_OR_FAIL(e);
     if (value) memset(value, 0, sizeof *value);
-    (void)trackId; (void)slot;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_device_has_editor(nd_engine* e, uint64_t trackId, uint32_t slot)
-{
-    ENGINE_OR_FAIL(e);
     (void)trackId; (void)slot;
     return ND_OK;
 }

@@ -22,6 +22,8 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     private readonly DeviceViewModel _chain;
     /// <summary>Whether the project named an isolated plug-in that isn't loaded.</summary>
     private readonly bool _wasPlaceholder;
+    /// <summary>Whether the device had an engine slot when the card was built (a deferred plug-in has none yet).</summary>
+    private readonly bool _hadSlot;
     private double _modulatorOutput;
     private string _name;
     private bool _bypass;
@@ -66,6 +68,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
         else if (!IsMissing)
         {
             var slot = s.DeviceSlot(trackId, deviceId);
+            _hadSlot = slot is not null;
             // A device with no engine slot keeps an empty parameter list; HasEditor stays false,
             // so the parameters show by default.
             if (slot is { } realSlot)
@@ -284,6 +287,8 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
             : device!.RunsIsolated;
         if (runsIsolated != IsIsolated) return true;
         if (session.IsIsolatedPlaceholder(TrackId, DeviceId) != _wasPlaceholder) return true;
+        // A plug-in whose deferred load has since given it a slot now has its editor and parameters.
+        if (!IsIsolated && !IsMissing && !_hadSlot && session.DeviceSlot(TrackId, DeviceId) is not null) return true;
         // An isolated device whose parameter list was empty at build time but is now filled has
         // finished starting up, and its card must be rebuilt to show the list.
         if (IsIsolated && (HasEditor != session.IsolatedHasEditor(TrackId, DeviceId) || (Parameters.Count == 0 && session.DeviceParameters(TrackId, DeviceId).Count > 0)))

@@ -36,6 +36,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public void ShowAddedDeviceEditor(ulong trackId, ulong deviceId)
     {
         if (Session.SelectedTrackId != trackId) Session.SelectTrack(trackId);
+        // The added plug-in loads now rather than on a later tick, so its card knows its editor.
+        Session.FlushPendingPlugins();
 
         var device = Device.Devices.FirstOrDefault(d => d.DeviceId == deviceId);
         if (device is null || !device.IsPlugin || device.IsMissing) return;
