@@ -1,0 +1,58 @@
+using System.IO.Compression;
+using AlsaFen.Core.Commands;
+using AlsaFen.Core.Model;
+using Xunit;
+
+namespace AlsaFen.Tests.Core.Interchange;
+
+public sealed class AbletonImportTests : IDisposable
+{
+    private readonly Studio _s = new();
+    public void Dispose() => _s.Dispose();
+
+    private string Set(string name, string xml)
+    {
+        var path = Path.Combine(_s.Dir, name);
+        using var gz = new GZipStream(File.Create(path), CompressionLevel.Fastest);
+        gz.Write(System.Text.Encoding.UTF8.GetBytes(xml));
+        return path;
+    }
+
+    [Fact]
+    public void ALiveSetBecomesTheProjectWithItsTracksClipsNotesAndLocators()
+    {
+        var path = Set("Demo.als", """
+            <Ableton Creator="Ableton Live 11.3"><LiveSet>
+              <MasterTrack><DeviceChain><Mixer><Tempo><Manual Value="128"/></Tempo></Mixer></DeviceChain></MasterTrack>
+              <Tracks>
+                <MidiTrack Id="5"><Name><EffectiveName Value="Bass"/></Name><DeviceChain><MainSequencer><ClipTimeable><ArrangerAutomation><Events>
+                  <MidiClip Time="8"><CurrentStart Value="8"/><CurrentEnd Value="12"/>
+                    <Notes><KeyTracks><KeyTrack><MidiKey Value="40"/><Notes><MidiNoteEvent Time="1" Duration="0.5" Velocity="100"/></Notes></KeyTrack></KeyTracks></Notes>
+                  </MidiClip>
+                </Events></ArrangerAutomation></ClipTimeable></MainSequencer></DeviceChain></MidiTrack>
+                <AudioTrack Id="6"><Name><EffectiveName Value="Vox"/></Name></AudioTrack>
+              </Tracks>
+              <Locators><Locators><Locator><Name Value="Drop"/><Time Value="16"/></Locator></Locators></Locators>
+            </LiveSet></Ableton>
+            """);
+
+        var report = _s.Run("project.importAbleton", new() { ["path"] = path })!;
+
+        var p = _s.Session.Project;
+        Assert.Equal(("Demo", 2, 1), ((string)report["name"]!, (int)report["tracks"]!, (int)report["notes"]!));
+        Assert.Equal(128, p.Tempo, 6);
+        Assert.Equal(["Bass", "Vox"], p.Tracks.Select(t => t.Name));
+        var clip = Assert.IsType<MidiClipModel>(Assert.Single(p.Tracks[0].Clips));
+        Assert.Equal((8.0, 4.0, 40, 1.0), (clip.Start, clip.Length, clip.Notes[0].Pitch, clip.Notes[0].Start));
+        Assert.Equal(("Drop", 16.0), (p.Markers[0].Name, p.Markers[0].Start));
+    }
+
+    [Fact]
+    public void AFileThatIsNotALiveSetIsRefusedAndTheProjectStays()
+    {
+        var before = _s.Session.Project;
+        Assert.Throws<CommandException>(() => _s.Run("project.importAbleton", new() { ["path"] = Set("Other.als", "<Bitwig><LiveSet/></Bitwig>") }));
+        Assert.Throws<CommandException>(() => _s.Run("project.importAbleton", new() { ["path"] = Set("Broken.als", "<Ableton><LiveSet>") }));
+        Assert.Same(before, _s.Session.Project);
+    }
+}
