@@ -1,0 +1,81 @@
+using System.Text.Json.Nodes;
+using AlsaFen.Core.Model;
+using Xunit;
+
+namespace AlsaFen.Tests.Core.Editing;
+
+public sealed class ClipProcessingTests : IDisposable
+{
+    private readonly Studio _s = new();
+    public void Dispose() => _s.Dispose();
+
+    /// <summary>A mono 48 kHz WAV of square-wave parts, each (seconds, level); level 0 is silence.</summary>
+    private string Wav(string name, params (double Seconds, short Level)[] parts)
+    {
+        var frames = parts.Sum(p => (int)(p.Seconds * 48000));
+        var path = Path.Combine(_s.Dir, name);
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write("RIFF"u8); w.Write(36 + frames * 2); w.Write("WAVE"u8);
+        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8); w.Write(frames * 2);
+        foreach (var (seconds, level) in parts)
+            for (int i = 0; i < (int)(seconds * 48000); i++) w.Write((short)(i / 54 % 2 == 0 ? level : -level));
+        return path;
+    }
+
+    private AudioClipModel[] Clips(ulong track) =>
+        _s.Session.Project.FindTrack(track)!.Clips.OfType<AudioClipModel>().OrderBy(c => c.Start).ToArray();
+
+    [Fact]
+    public void StripSilenceKeepsTheSoundingPartsWithTheirRolls()
+    {
+        var track = _s.Import(Wav("gap.wav", (1, 16384), (1, 0), (1, 16384)));
+        var clip = Clips(track)[0].Id;
+        // The arguments StripSilenceWindow sends with its default options.
+        _s.Run("clip.stripSilence", new()
+        {
+            ["clips"] = new JsonArray(new JsonArray(track, clip)), ["threshold"] = -45, ["minSilence"] = 250, ["minSound"] = 40,
+            ["preRoll"] = 10, ["postRoll"] = 80, ["fade"] = 5, ["closeGaps"] = false,
+        });
+        var kept = Clips(track);
+        Assert.Equal(2, kept.Length);
+        // 120 BPM: the sound ends at beat 2 (+80 ms = 0.16 beats) and starts again at 4 (−10 ms = 0.02 beats).
+        Assert.Equal(0, kept[0].Start, 3);
+        Assert.Equal(2.16, kept[0].End, 2);
+        Assert.Equal(3.98, kept[1].Start, 2);
+        Assert.Equal(6, kept[1].End, 2);
+    }
+
+    [Fact]
+    public void SliceAndShuffleReversesEqualSlicesWithinTheClip()
+    {
+        var track = _s.Import(Wav("four.wav", (2, 16384)));
+        var clip = Clips(track)[0].Id;
+        // The arguments SliceShuffleWindow sends, with a seed.
+        var ids = _s.Run("clip.sliceShuffle", new()
+        {
+            ["trackId"] = track, ["clipId"] = clip, ["mode"] = "equal", ["grid"] = 0.25, ["sensitivity"] = 0.5, ["bars"] = 1, ["count"] = 4,
+            ["order"] = "reverse", ["amount"] = 1, ["anchorEvery"] = 0, ["reverseChance"] = 0, ["repeatChance"] = 0, ["dropChance"] = 0,
+            ["pitchChance"] = 0, ["pitchRange"] = 12, ["gainChance"] = 0, ["gainRange"] = 6, ["seed"] = 1,
+        })!["clipIds"]!.AsArray();
+        var slices = Clips(track);
+        Assert.Equal(4, ids.Count);
+        Assert.Equal([0.0, 1.0, 2.0, 3.0], slices.Select(c => c.Start));
+        // Two seconds in four slices: the last half second plays first.
+        Assert.Equal([1.5, 1.0, 0.5, 0.0], slices.Select(c => Math.Round(c.SourceStart, 3)));
+    }
+
+    [Fact]
+    public async Task MatchClipLevelsBringsLoudAndQuietClipsToOneLevel()
+    {
+        var track = _s.Import(Wav("loud.wav", (1, 16384)));
+        _s.Run("audio.import", new() { ["path"] = Wav("quiet.wav", (1, 4096)), ["start"] = 4, ["trackId"] = track });
+        var result = await _s.Commands.ExecuteAsync("clips.matchLevels", new JsonObject { ["trackId"] = track });
+        Assert.Equal(2, (int)result!["changed"]!);
+        var clips = Clips(track);
+        // A quarter of the amplitude is 12 dB quieter; they meet in between.
+        Assert.Equal(12.04, clips[1].GainDb - clips[0].GainDb, 1);
+        _s.Run("edit.undo");
+        Assert.All(Clips(track), c => Assert.Equal(0, c.GainDb));
+    }
+}
