@@ -1,0 +1,45 @@
+using System.Text.Json.Nodes;
+using AlsaFen.Core.Commands;
+using Xunit;
+
+namespace AlsaFen.Tests.Core;
+
+public sealed class DeviceRackTests : IDisposable
+{
+    private readonly Studio _s = new();
+    public void Dispose() => _s.Dispose();
+
+    [Fact]
+    public void ConsecutiveDevicesGroupIntoARackThatBypassesAndUngroupsBack()
+    {
+        var track = _s.NewTrack("audio");
+        var ids = new[] { "utility", "compressor", "utility" }
+            .Select(t => (ulong)_s.Run("device.add", new() { ["trackId"] = track, ["type"] = t })!["deviceId"]!).ToArray();
+
+        // As DeviceViewModel.GroupSelected sends it.
+        var rack = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(ids[0], ids[1]) })!["rackId"]!;
+        var listed = Assert.Single(_s.Run("rack.list", new() { ["trackId"] = track })!.AsArray())!;
+        Assert.Equal(rack, (ulong)listed["rackId"]!);
+        // The rack's Macro Rack controller leads its devices.
+        Assert.Equal([rack, ids[0], ids[1]], listed["deviceIds"]!.AsArray().Select(n => (ulong)n!));
+
+        _s.Run("rack.setBypass", new() { ["trackId"] = track, ["rackId"] = rack, ["bypass"] = true });
+        Assert.True((bool)_s.Run("rack.list", new() { ["trackId"] = track })![0]!["bypass"]!);
+
+        _s.Run("rack.ungroup", new() { ["trackId"] = track, ["rackId"] = rack });
+        Assert.Empty(_s.Run("rack.list", new() { ["trackId"] = track })!.AsArray());
+        Assert.Equal(ids, _s.Session.Project.FindTrack(track)!.Devices.Where(d => ids.Contains(d.Id)).Select(d => d.Id));
+    }
+
+    [Fact]
+    public void GroupingNeedsAnUnbrokenRunOfExistingDevices()
+    {
+        var track = _s.NewTrack("audio");
+        var ids = Enumerable.Range(0, 3)
+            .Select(_ => (ulong)_s.Run("device.add", new() { ["trackId"] = track, ["type"] = "utility" })!["deviceId"]!).ToArray();
+        Assert.Throws<CommandException>(() => _s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(ids[0], ids[2]) }));
+        Assert.Throws<CommandException>(() => _s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(ids[0], 999) }));
+        Assert.Throws<CommandException>(() => _s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray() }));
+        Assert.Empty(_s.Run("rack.list", new() { ["trackId"] = track })!.AsArray());
+    }
+}
