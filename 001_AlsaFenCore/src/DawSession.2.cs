@@ -208,7 +208,7 @@ public sealed partial class DawSession : IDisposable {
 			var clips = ImmutableList.CreateBuilder<ClipModel>();
 			// Clips are bucketed by how many source lengths their start lies from `from`; clips
 			// inside the range fall in cycle 0.
-			var cycles = track.Clips.GroupBy(c => (int)Math.Round((c.Start - from) / length)).ToDictionary(g => g.Key, g => g.ToList());
+			var cycles = track.Clips.GroupBy(c => (int)Math.Floor((c.Start - from) / length + 1e-9)).ToDictionary(g => g.Key, g => g.ToList());
 			var automation = TiledAutomation(source, track.Id, track.Automation, null, everywhere);
 			for (var x = 0; x < plan.Sections.Count; x++) {
 				if (!layer.Plays[x]) continue;
@@ -218,8 +218,8 @@ public sealed partial class DawSession : IDisposable {
 				var exit = section.Start + Math.Min(layer.Exit[x], section.Length);
 				var staggered = layer.Enter[x] > 0 || layer.Exit[x] < section.Length;
 				for (var start = section.Start; start < section.End - 1e-9; start += length) {
-					var cycle = (int)Math.Round((section.Start + start - from) / length);
-					foreach (var original in cycles.GetValueOrDefault(cycle) ?? []) {
+					// Every tile repeats the clips of the source range.
+					foreach (var original in cycles.GetValueOrDefault(0) ?? []) {
 						var latter = original with { Id = nextClip++, Start = start + original.Start - from };
 						// When the layer enters or exits partway through, the copy is cropped to
 						// the part inside the staggered window.
