@@ -1,0 +1,29 @@
+using AlsaFen.Core;
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace AlsaFen.Tests.App;
+
+public sealed class NotesFinishLineTests
+{
+    [AvaloniaFact]
+    public void ABlockerNoteCountsUntilDoneAndTheFinishLineFixUnsolosATrack()
+    {
+        using var app = new AppStudio();
+        var kick = app.NewTrack();
+        app.Run("track.rename", new() { ["trackId"] = kick, ["name"] = "Kick" });
+
+        var note = (ulong)app.Run("notes.add", new() { ["text"] = "Kick too loud", ["label"] = "blocker", ["start"] = 8, ["trackId"] = kick })!["id"]!;
+        var listed = app.Run("notes.list", new() { ["label"] = "blocker" })!;
+        Assert.Equal((1, "Kick too loud", "3.1"), ((int)listed["openBlockers"]!, (string)listed["notes"]![0]!["text"]!, (string)listed["notes"]![0]!["position"]!));
+        app.Run("notes.setStatus", new() { ["id"] = note, ["status"] = "done" });
+        Assert.Equal(0, (int)app.Run("notes.list")!["openBlockers"]!);
+
+        app.Run("track.setSolo", new() { ["trackId"] = kick, ["solo"] = true, ["exclusive"] = false });
+        var solo = app.Vm.FinishStatus().Find(FinishLine.MixSolo)!;
+        Assert.Equal(FinishState.Fail, solo.State);
+        Assert.True(app.Vm.RunFinishFix(FinishLine.MixSolo));
+        Assert.False(app.Session.Project.FindTrack(kick)!.Solo);
+        Assert.Equal(FinishState.Pass, app.Vm.FinishStatus().Find(FinishLine.MixSolo)!.State);
+    }
+}
