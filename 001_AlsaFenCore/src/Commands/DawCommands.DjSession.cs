@@ -135,6 +135,6 @@ public static partial class DawCommands
             deck);
         // Returns null for now and always does; a script may call it.
         r.Register(new CommandInfo("dj.state", "DJ State", "Performance state of both decks, cue points and mixer.",
-            Array.Empty<CommandParameter>(), "null") { AllowInScripts = true }, _ => null);
+            Array.Empty<CommandParameter>(), "null") { AllowInScripts = true }, _ => System.Text.Json.JsonSerializer.SerializeToNode(new { enabled = s.DjEnabled, autoGain = s.DjAutoGain, crossfader = s.DjCrossfader, phonesMix = s.DjPhonesMix, phonesGain = s.DjPhonesGain, decks = s.DjDecks, engine = new[] { s.GetDjState(0), s.GetDjState(1) } }, System.Text.Json.JsonSerializerOptions.Web));
     }
 }
