@@ -1,0 +1,39 @@
+using System.Text.Json.Nodes;
+using AlsaFen.Core.Commands;
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace AlsaFen.Tests.App;
+
+public sealed class ActionMacrosTests
+{
+    private static JsonObject Step(string op, JsonObject args) => new() { ["operationId"] = op, ["arguments"] = args };
+    private static JsonObject Ref(int step) => new() { ["$result"] = step, ["path"] = "/trackId" };
+
+    [AvaloniaFact]
+    public void ASavedMacroRunsItsStepsWithEarlierResultsAsOneUndoStep()
+    {
+        using var app = new AppStudio();
+        var before = app.Session.Project.Tracks.Count;
+        var id = (string)app.Run("actionMacros.save", new()
+        {
+            ["name"] = " Bass Setup ",
+            ["steps"] = new JsonArray(
+                Step("track.create", new() { ["type"] = "midi" }),
+                Step("track.rename", new() { ["trackId"] = Ref(1), ["name"] = "Bass" }),
+                Step("clip.create", new() { ["trackId"] = Ref(1), ["start"] = 4, ["length"] = 8, ["name"] = "Line" })),
+        })!["id"]!;
+        Assert.Equal("Bass Setup", app.Store.Load().ActionMacros.Single(m => m.Id == id).Name);
+
+        app.Run("actionMacros.run", new() { ["id"] = id });
+        var bass = app.Session.Project.Tracks.Single(t => t.Name == "Bass");
+        Assert.Equal((4.0, 8.0), (bass.Clips[0].Start, bass.Clips[0].Length));
+        app.Run("edit.undo");
+        Assert.Equal(before, app.Session.Project.Tracks.Count);
+
+        // A step may only cite an earlier one, and only operations that exist.
+        Assert.Throws<CommandException>(() => app.Run("actionMacros.save", new() { ["name"] = "x", ["steps"] = new JsonArray(Step("track.rename", new() { ["trackId"] = Ref(1), ["name"] = "x" })) }));
+        Assert.Throws<CommandException>(() => app.Run("actionMacros.save", new() { ["name"] = "x", ["steps"] = new JsonArray(Step("no.such", new())) }));
+        Assert.Single(app.Vm.ActionMacros);
+    }
+}
