@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using AlsaFen.Core.Commands;
 using AlsaFen.Core.Model;
 using Xunit;
@@ -48,5 +49,22 @@ public sealed class ArrangementEditingTests : IDisposable
         var midi = _s.NewTrack();
         Assert.Throws<CommandException>(() => _s.Run("clip.setCrossfade", new() { ["trackId"] = midi, ["leftClipId"] = left, ["rightClipId"] = right, ["length"] = 1 }));
         Assert.All(Clips(track), c => Assert.Equal((0.0, 0.0), (c.FadeIn, c.FadeOut)));
+    }
+
+    [Fact]
+    public void AnExistingCrossfadeResizesAboutItsCentreAndZeroRestoresTheCut()
+    {
+        var track = _s.Import(_s.Wav("four.wav", 4 * 48000));
+        var left = Clips(track)[0].Id;
+        var right = (ulong)_s.Run("clip.split", new() { ["trackId"] = track, ["clipId"] = left, ["beat"] = 4 })!["clipId"]!;
+        JsonObject Fade(double length) => new() { ["trackId"] = track, ["leftClipId"] = left, ["rightClipId"] = right, ["length"] = length };
+
+        _s.Run("clip.setCrossfade", Fade(1));
+        _s.Run("clip.setCrossfade", Fade(2));
+        Assert.Equal((5.0, 3.0, 1.5), (Clips(track)[0].End, Clips(track)[1].Start, Clips(track)[1].SourceStart));
+        _s.Run("clip.setCrossfade", Fade(0));
+        Assert.Equal([(0.0, 4.0, 0.0), (4.0, 8.0, 2.0)], Clips(track).Select(c => (c.Start, c.End, c.SourceStart)));
+        // A shape needs a crossfade to reshape.
+        Assert.Throws<CommandException>(() => _s.Run("clip.setCrossfadeShape", new() { ["trackId"] = track, ["leftClipId"] = left, ["rightClipId"] = right, ["shape"] = "linear", ["curve"] = 0 }));
     }
 }
