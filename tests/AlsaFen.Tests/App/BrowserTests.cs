@@ -44,6 +44,12 @@ public sealed class BrowserTests
         browser.SetTagFilter(["hats"]);
         Assert.Equal(hat, Assert.Single(browser.Items).Path);
         browser.SetTagFilter([]);
+        // A search term matches a tag ("Hats" is kept as the Hi-Hat tag) as well as the path; every term must match.
+        browser.Search = "#hi-hat";
+        Assert.Equal(hat, Assert.Single(browser.Items).Path);
+        browser.Search = "kick hats";
+        Assert.Empty(browser.Items);
+        browser.ClearSearch();
 
         await browser.FindSimilarAsync(kickItem);
         Assert.True(browser.IsSimilarityActive);

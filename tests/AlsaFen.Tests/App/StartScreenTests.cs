@@ -40,4 +40,25 @@ public sealed class StartScreenTests
         Assert.Null(app.Session.ProjectPath);
         start.Close(); main.Close();
     }
+
+    [AvaloniaFact]
+    public void WithChangesOpenATemplateTileStartsItInANewTabAndKeepsTheProject()
+    {
+        using var app = new AppStudio();
+        app.Run("song.setTempo", new() { ["bpm"] = 140 });
+        var id = (string)app.Run("template.saveProject", new() { ["name"] = "Start Tab " + Guid.NewGuid().ToString("N"), ["includeClips"] = false, ["makeDefault"] = false, ["description"] = "" })!["id"]!;
+        app.Run("song.setTempo", new() { ["bpm"] = 90 });
+        var main = app.Window();
+
+        var start = StartWindow.ShowFor(main, app.Vm);
+        Dispatcher.UIThread.RunJobs();
+        start.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Tag, id)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+
+        var tabs = main.Workspace!;
+        Assert.Equal(2, tabs.Projects.Count);
+        Assert.Equal(140, tabs.Active!.ViewModel.Session.Project.Tempo, 3);
+        Assert.Equal(90, app.Session.Project.Tempo, 3);
+        start.Close(); main.Close();
+    }
 }
