@@ -20,7 +20,7 @@ public sealed class StartScreenTests
         app.NewTrack("audio"); app.NewTrack("midi");
         app.Run("song.setTempo", new() { ["bpm"] = 97 });
         var tracks = app.Session.Project.Tracks.Count;
-        var id = (string)app.Run("template.saveProject", new() { ["name"] = "Start Band " + Guid.NewGuid().ToString("N"), ["includeClips"] = false, ["makeDefault"] = false, ["description"] = "" })!["id"]!;
+        var id = (string)app.Run("template.saveProject", new() { ["name"] = "Start Band " + Guid.NewGuid().ToString("N"), ["includeClips"] = false, ["makeDefault"] = false })!["id"]!;
         var saved = (string)app.Run("project.save", new() { ["path"] = Path.Combine(app.Dir, "Song") })!["path"]!;
         app.Run("project.new");
         app.Vm.Settings.AddRecent(Path.Combine(app.Dir, "Gone"));
@@ -46,7 +46,7 @@ public sealed class StartScreenTests
     {
         using var app = new AppStudio();
         app.Run("song.setTempo", new() { ["bpm"] = 140 });
-        var id = (string)app.Run("template.saveProject", new() { ["name"] = "Start Tab " + Guid.NewGuid().ToString("N"), ["includeClips"] = false, ["makeDefault"] = false, ["description"] = "" })!["id"]!;
+        var id = (string)app.Run("template.saveProject", new() { ["name"] = "Start Tab " + Guid.NewGuid().ToString("N"), ["includeClips"] = false, ["makeDefault"] = false })!["id"]!;
         app.Run("song.setTempo", new() { ["bpm"] = 90 });
         var main = app.Window();
 

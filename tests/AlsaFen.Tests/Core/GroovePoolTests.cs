@@ -24,8 +24,8 @@ public sealed class GroovePoolTests : IDisposable
     {
         var swung = Sixteenths(0.08);
         var straight = Sixteenths(0);
-        // GroovePoolWindow sends the clip alone; the step, count and name the command now requires are its defaults.
-        var groove = (ulong)_s.Run("groove.extract", new() { ["trackId"] = swung.Track, ["clipId"] = swung.Clip, ["base"] = 0.25, ["steps"] = 16, ["name"] = "Swing" })!["id"]!;
+        // As GroovePoolWindow sends it: the clip alone.
+        var groove = (ulong)_s.Run("groove.extract", new() { ["trackId"] = swung.Track, ["clipId"] = swung.Clip })!["id"]!;
         _s.Run("clip.setGroove", new() { ["trackId"] = straight.Track, ["clipId"] = straight.Clip, ["grooveId"] = groove });
         _s.Run("clip.commitGroove", new() { ["trackId"] = straight.Track, ["clipId"] = straight.Clip });
 

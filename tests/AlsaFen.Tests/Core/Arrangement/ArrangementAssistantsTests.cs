@@ -1,4 +1,3 @@
-using AlsaFen.Core;
 using AlsaFen.Core.Model;
 using Xunit;
 
@@ -23,23 +22,26 @@ public sealed class ArrangementAssistantsTests : IDisposable
     {
         var kick = Loop("Kick");
         var bass = Loop("Bass", 12);
-        // What AutoArrangeWindow sends, with a bar count and the loop as the source; the filter
-        // build-ups read device parameters of the engine stand-in and stay off here.
-        var plan = _s.Session.AutoArrange(new AutoArrangeOptions
+        _s.Run("song.setLoop", new() { ["enabled"] = true, ["start"] = 0, ["end"] = 16 });
+        // What AutoArrangeWindow sends for one minute; the filter build-ups read device
+        // parameters of the engine stand-in and stay off here.
+        var plan = _s.Run("arrangement.autoArrange", new()
         {
-            StructureId = (string)_s.Run("structure.list")![0]!["id"]!, TargetBars = 32, From = 0, To = 16,
-            Genre = "techno", Transitions = false, Variation = 0, Fills = false, BuildUps = false,
-        });
+            ["structureId"] = (string)_s.Run("structure.list")![0]!["id"]!, ["targetMinutes"] = 1, ["progressive"] = true,
+            ["transitions"] = false, ["buildUps"] = false, ["variation"] = 0, ["sends"] = true, ["fills"] = false, ["genre"] = "techno",
+        })!;
 
+        var planned = plan["sections"]!.AsArray().Select(x => ((string)x!["name"]!, (double)x["start"]!, (double)x["length"]!, (string)x["kind"]!)).ToList();
         var sections = _s.Session.Project.Markers.Where(m => m.IsSection).ToList();
-        Assert.Equal(plan.Sections.Select(x => (x.Name, x.Start)), sections.Select(m => (m.Name, m.Start)));
-        Assert.Equal(plan.Sections[^1].End, plan.TotalBeats);
-        var kickPlays = plan.Layers.Single(l => l.TrackId == kick).Plays.Count(p => p);
-        Assert.True(kickPlays > 1);
-        Assert.True(_s.Session.Project.FindTrack(kick)!.Clips.Count >= kickPlays);
-        // The bass riff in the last bar of the source comes back in the last bar of each drop.
-        var drops = plan.Sections.Where(x => x.Kind == SectionKind.Drop).Select(x => x.Start + 12);
-        Assert.Subset(_s.Session.Project.FindTrack(bass)!.Clips.Select(c => c.Start).ToHashSet(), drops.ToHashSet());
+        Assert.Equal(planned.Select(x => (x.Item1, x.Item2)), sections.Select(m => (m.Name, m.Start)));
+        Assert.Equal(planned[^1].Item2 + planned[^1].Item3, (double)plan["totalBeats"]!);
+        bool[] Plays(ulong track) => plan["layers"]!.AsArray().Single(l => (ulong)l!["trackId"]! == track)!["plays"]!.AsArray().Select(p => (bool)p!).ToArray();
+        Assert.True(Plays(kick).Count(p => p) > 1);
+        Assert.True(_s.Session.Project.FindTrack(kick)!.Clips.Count >= Plays(kick).Count(p => p));
+        // The bass riff in the last bar of the source comes back in the last bar of each drop it plays in.
+        var drops = planned.Where((x, i) => x.Item4 == "drop" && Plays(bass)[i]).Select(x => x.Item2 + 12).ToHashSet();
+        Assert.NotEmpty(drops);
+        Assert.Subset(_s.Session.Project.FindTrack(bass)!.Clips.Select(c => c.Start).ToHashSet(), drops);
 
         _s.Run("edit.undo");
         Assert.DoesNotContain(_s.Session.Project.Markers, m => m.IsSection);
@@ -54,12 +56,12 @@ public sealed class ArrangementAssistantsTests : IDisposable
         _s.Run("marker.add", new() { ["name"] = "Intro", ["start"] = 0, ["length"] = 4 * 64 });
         _s.Run("marker.add", new() { ["name"] = "Drop", ["start"] = 4 * 64, ["length"] = 64 });
 
-        // The genre the project has, passed as the command now requires it.
-        var report = _s.Run("arrangement.advice", new() { ["genre"] = "techno" })!;
+        var report = _s.Run("arrangement.advice")!;
         var norm = (double)report["sections"]![0]!["normBars"]!;
         var advice = report["advice"]!.AsArray();
         var shorten = advice.Single(a => (string?)a!["fix"]?["kind"] == "shorten")!;
-        _s.Run("arrangement.applyAdvice", new() { ["id"] = (string)shorten["id"]!, ["genre"] = "techno", ["generate"] = false });
+        // As MainViewModel.ApplyAdvice sends it.
+        _s.Run("arrangement.applyAdvice", new() { ["id"] = (string)shorten["id"]! });
 
         var intro = _s.Session.Project.Markers.Single(m => m.Name == "Intro");
         Assert.Equal(norm * 4, intro.Length);
