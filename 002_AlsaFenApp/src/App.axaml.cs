@@ -67,9 +67,10 @@ public partial class App : Application
             {
                 var main = CreateMainWindow();
                 desktop.MainWindow = main;
-                // Prompts wait for Opened so their owner is on screen, as in the splash path where
-                // they follow Show.
-                main.Opened += (_, _) => ShowStartupPrompts(main);
+                // Prompts wait for Opened so their owner is on screen, and run after the window has
+                // finished opening (audio started on its model), as in the splash path where they
+                // follow Show.
+                main.Opened += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowStartupPrompts(main));
             }
             else
             {
