@@ -55,4 +55,35 @@ public sealed class AbletonImportTests : IDisposable
         Assert.Throws<CommandException>(() => _s.Run("project.importAbleton", new() { ["path"] = Set("Broken.als", "<Ableton><LiveSet>") }));
         Assert.Same(before, _s.Session.Project);
     }
+
+    [Fact]
+    public void AudioClipsFindTheirSamplesBesideTheSetAndAMissingOneIsReported()
+    {
+        Directory.CreateDirectory(Path.Combine(_s.Dir, "Samples"));
+        var loop = Path.Combine(_s.Dir, "Samples", "loop.wav");
+        File.Move(_s.Wav("loop.wav"), loop);
+        var path = Set("Audio.als", """
+            <Ableton Creator="Ableton Live 11.3"><LiveSet>
+              <MasterTrack><DeviceChain><Mixer><TimeSignature><Manual Value="302"/></TimeSignature></Mixer></DeviceChain></MasterTrack>
+              <Tracks>
+                <AudioTrack Id="6"><Name><EffectiveName Value="Drums"/></Name><DeviceChain><Mixer><Volume><Manual Value="0.5"/></Volume><Pan><Manual Value="-0.5"/></Pan></Mixer><MainSequencer><Sample><ArrangerAutomation><Events>
+                  <AudioClip Time="4"><CurrentStart Value="4"/><CurrentEnd Value="6"/><IsWarped Value="false"/><SampleRef><FileRef><RelativePath Value="Samples/loop.wav"/><Path Value="/nowhere/loop.wav"/></FileRef></SampleRef></AudioClip>
+                  <AudioClip Time="8"><CurrentStart Value="8"/><CurrentEnd Value="10"/><IsWarped Value="false"/><SampleRef><FileRef><RelativePath Value="Samples/gone.wav"/></FileRef></SampleRef></AudioClip>
+                </Events></ArrangerAutomation></Sample></MainSequencer></DeviceChain></AudioTrack>
+              </Tracks>
+              <Transport><LoopOn Value="true"/><LoopStart Value="8"/><LoopLength Value="8"/></Transport>
+            </LiveSet></Ableton>
+            """);
+
+        var report = _s.Run("project.importAbleton", new() { ["path"] = path })!;
+
+        var p = _s.Session.Project;
+        var drums = p.Tracks.Single();
+        var missing = Path.Combine(_s.Dir, "Samples", "gone.wav");
+        Assert.Equal(missing, (string)Assert.Single(report["missingFiles"]!.AsArray())!);
+        Assert.Equal([(4.0, loop), (8.0, missing)], drums.Clips.OfType<AudioClipModel>().Select(c => (c.Start, c.FilePath)));
+        // Live's 302 is 6/8; linear volume 0.5 is −6 dB.
+        Assert.Equal(("6/8", -6.02, -0.5), (p.TimeSignature.ToString(), Math.Round(drums.VolumeDb, 2), drums.Pan));
+        Assert.Equal((true, 8.0, 16.0), (p.Loop.Enabled, p.Loop.Start, p.Loop.End));
+    }
 }
