@@ -30,4 +30,21 @@ public sealed class ProjectTabsTests
         Assert.False(app.Vm.Settings.SecondWindow.Open);
         main.Close();
     }
+
+    [AvaloniaFact]
+    public async Task ClosingATabActivatesTheOtherAndClosingTheLastOpensAFreshProject()
+    {
+        using var app = new AppStudio();
+        var main = app.Window();
+        var tabs = main.Workspace!;
+        var first = tabs.Projects[0];
+
+        Assert.True(await tabs.CloseAsync(tabs.NewProject()));
+        Assert.Same(first, Assert.Single(tabs.Projects));
+        Assert.Same(first, tabs.Active);
+        Assert.True(await tabs.CloseAsync(first));
+        Assert.NotSame(first, Assert.Single(tabs.Projects));
+        Assert.True(app.Session.IsDisposed);
+        main.Close();
+    }
 }
