@@ -26,4 +26,19 @@ public sealed class NotesFinishLineTests
         Assert.False(app.Session.Project.FindTrack(kick)!.Solo);
         Assert.Equal(FinishState.Pass, app.Vm.FinishStatus().Find(FinishLine.MixSolo)!.State);
     }
+
+    [AvaloniaFact]
+    public void ANoteFixRunsAndMarksTheNoteDoneAsOneUndoStepAndOnlyAnUndoableOperationCanBeOne()
+    {
+        using var app = new AppStudio();
+        var fix = new System.Text.Json.Nodes.JsonObject { ["operation"] = "song.setTempo", ["args"] = new System.Text.Json.Nodes.JsonObject { ["bpm"] = 99 }, ["title"] = "Tempo 99" };
+        var note = (ulong)app.Run("notes.add", new() { ["text"] = "Too fast", ["fix"] = fix })!["id"]!;
+
+        Assert.True(app.Vm.RunNoteFix(note));
+        Assert.Equal((99.0, "done"), (Math.Round(app.Session.Project.Tempo, 3), (string)app.Run("notes.list")!["notes"]![0]!["status"]!));
+        app.Run("edit.undo");
+        Assert.Equal((120.0, "open"), (Math.Round(app.Session.Project.Tempo, 3), (string)app.Run("notes.list")!["notes"]![0]!["status"]!));
+        var export = new System.Text.Json.Nodes.JsonObject { ["operation"] = "project.exportAudio", ["args"] = new System.Text.Json.Nodes.JsonObject(), ["title"] = "Export" };
+        Assert.Throws<AlsaFen.Core.Commands.CommandException>(() => app.Run("notes.add", new() { ["text"] = "Export", ["fix"] = export }));
+    }
 }
