@@ -78,4 +78,28 @@ public sealed class ClipProcessingTests : IDisposable
         _s.Run("edit.undo");
         Assert.All(Clips(track), c => Assert.Equal(0, c.GainDb));
     }
+
+    [Fact]
+    public void WithCloseGapsTheSoundingPiecesMoveTogether()
+    {
+        var track = _s.Import(Wav("gap.wav", (1, 16384), (1, 0), (1, 16384)));
+        _s.Run("clip.stripSilence", new() { ["clips"] = new JsonArray(new JsonArray(track, Clips(track)[0].Id)), ["closeGaps"] = true });
+        var kept = Clips(track);
+        // The second piece (from 1.99 s in the file) starts where the first ends.
+        Assert.Equal(kept[0].End, kept[1].Start, 6);
+        Assert.Equal(1.99, kept[1].SourceStart, 2);
+    }
+
+    [Fact]
+    public async Task AClipThatWouldPassTheGainLimitIsHeldBackAndReported()
+    {
+        var track = _s.Import(Wav("hot.wav", (1, 32000)));
+        _s.Run("audio.import", new() { ["path"] = Wav("soft.wav", (1, 1000)), ["start"] = 4, ["trackId"] = track });
+        var result = await _s.Commands.ExecuteAsync("clips.matchLevels", new JsonObject { ["trackId"] = track, ["target"] = -3 });
+        var statuses = result!["clips"]!.AsArray().Select(c => (string)c!["status"]!).ToArray();
+        Assert.Equal(["matched", "heldbygainlimit"], statuses);
+        // −30 dBFS would need +27 dB; the default limit is +12.
+        Assert.Equal((-2.8, 12.0), (Math.Round(Clips(track)[0].GainDb, 1), Clips(track)[1].GainDb));
+        Assert.Contains("1 clip held back by the gain limit", (string)result["summary"]!);
+    }
 }
