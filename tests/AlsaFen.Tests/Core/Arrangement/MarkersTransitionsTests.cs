@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using AlsaFen.Core.Commands;
 using Xunit;
 
@@ -30,5 +31,26 @@ public sealed class MarkersTransitionsTests : IDisposable
         Assert.True((bool)_s.Run("transport.auditionStop")!["stopped"]!);
         t = _s.Session.GetTransportState();
         Assert.Equal((false, 20.0, true), (t.Playing, t.Beat, t.LoopEnabled));
+    }
+
+    [Fact]
+    public void TheAuditionModesPickTheUnreviewedOrWeakJointsAndCanStartFromASection()
+    {
+        Marker("Intro", 0, 16); var build = Marker("Build", 16, 16); var drop = Marker("Drop", 32, 16); Marker("Outro", 48, 16);
+        _s.Run("marker.setTransitionState", new() { ["id"] = build, ["state"] = "ok" });
+        _s.Run("marker.setTransitionState", new() { ["id"] = drop, ["state"] = "weak" });
+        (int Count, double Beat) Start(JsonObject args)
+        {
+            var state = _s.Run("transport.auditionTransitions", args)!;
+            _s.Run("transport.auditionStop");
+            return ((int)state["count"]!, (double)state["joint"]!["beat"]!);
+        }
+
+        // OK and Weak are both reviewed: only the joint into the Outro is left.
+        Assert.Equal((1, 48.0), Start(new() { ["mode"] = "unreviewed" }));
+        Assert.Equal((1, 32.0), Start(new() { ["mode"] = "weak" }));
+        Assert.Equal((3, 32.0), Start(new() { ["startId"] = drop }));
+        Assert.Throws<CommandException>(() => _s.Run("transport.auditionTransitions", new() { ["mode"] = "loud" }));
+        Assert.Throws<CommandException>(() => _s.Run("transport.auditionTransitions", new() { ["bars"] = 9 }));
     }
 }
