@@ -1,6 +1,9 @@
 using System.Text.Json.Nodes;
 using AlsaFen.Core.Commands;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
 using Xunit;
 
 namespace AlsaFen.Tests.App;
@@ -35,5 +38,25 @@ public sealed class ActionMacrosTests
         Assert.Throws<CommandException>(() => app.Run("actionMacros.save", new() { ["name"] = "x", ["steps"] = new JsonArray(Step("track.rename", new() { ["trackId"] = Ref(1), ["name"] = "x" })) }));
         Assert.Throws<CommandException>(() => app.Run("actionMacros.save", new() { ["name"] = "x", ["steps"] = new JsonArray(Step("no.such", new())) }));
         Assert.Single(app.Vm.ActionMacros);
+    }
+
+    [AvaloniaFact]
+    public void AMacrosShortcutRunsItAndIsRemovedWithIt()
+    {
+        using var app = new AppStudio();
+        var main = app.Window();
+        var id = (string)app.Run("actionMacros.save", new() { ["name"] = "Add", ["steps"] = new JsonArray(Step("track.create", new() { ["type"] = "midi" })) })!["id"]!;
+        app.Run("keycommands.assign", new() { ["id"] = id, ["gesture"] = "Mod+Alt+B" });
+        var before = app.Session.Project.Tracks.Count;
+
+        main.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control | RawInputModifiers.Alt);
+        main.KeyReleaseQwerty(PhysicalKey.B, RawInputModifiers.Control | RawInputModifiers.Alt);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(before + 1, app.Session.Project.Tracks.Count);
+
+        app.Run("actionMacros.delete", new() { ["id"] = id });
+        Assert.False(app.Store.Load().KeyCommands!.ContainsKey(id));
+        Assert.DoesNotContain(app.Run("keycommands.list")!.AsArray(), k => (string)k!["id"]! == id);
+        main.Close();
     }
 }
