@@ -127,7 +127,9 @@ public partial class DetailView : UserControl
         // the toolbar doesn't fit: the excess collapses into a "more" menu, and back in when there's room for it
         _clipOverflow ??= new(ClipTools, ClipMoreButton, [ExpressionButton, DrumsButton, ToolsButton, MelodyButton, DoubleDurationButton, HalveDurationButton, QuantizeButton,
             TuningButton, GhostSourceButton, GhostButton, ScaleMenuButton, ScaleModeButton, WandButton, TripletButton], () => ClipTools.Bounds.Width, ClipTitle);
-        _audioOverflow ??= new(AudioTools, AudioMoreButton, [ConvertSamplerButton, PitchEnabledToggle, PitchEnvelopeToggle, RestoreAudioButton, AudioAmplifyButton, AudioAttenuateButton, AudioTrimButton, PencilButton],
+        Control[] audioFirst = [ConvertSamplerButton, PitchEnabledToggle, PitchEnvelopeToggle, RestoreAudioButton, AudioAmplifyButton, AudioAttenuateButton, AudioTrimButton, PencilButton];
+        // After those, the rest of the audio row folds from its right end.
+        _audioOverflow ??= new(AudioTools, AudioMoreButton, [.. audioFirst, .. AudioTools.Children.Reverse().Except(audioFirst)],
             () => AudioTools.Bounds.Width);
         // a pattern clip's two pages: its step cells, or its envelopes
         PatternStepsTab.Click += (_, _) => vm.ShowSessionEnvelope = false;
@@ -136,8 +138,8 @@ public partial class DetailView : UserControl
         // the editor view of whatever pianorolly piano roll is being shown (the clip's own, or a pattern tab's);
         // the roll, the timeline and the gestures all read this state
         var view = vm.Editor.View;
-        // Every toolbar control's handler (WireToolbars); the velocity row is the clip page's third.
-        WireToolbars(this, vm, view, ClipPage.RowDefinitions[2]);
+        // Every toolbar control's handler (WireToolbars); the velocity row is the notes area's third.
+        WireToolbars(this, vm, view, NotesArea.RowDefinitions[2]);
         // chromatic scale choices for each selector (C = 0)
         RootNoteBox.ItemsSource = MainViewModel.NoteNames;
         RootNoteBox.SelectedIndex = vm.RootNote;
