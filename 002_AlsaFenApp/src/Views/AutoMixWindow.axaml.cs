@@ -59,8 +59,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         };
         _analyze.Click += async (_, _) =>
         {
-            _status.Text = "Analyzing.";
-            await vm.ExecuteAsync("automix.analyze", null);
+            await AnalyzeAsync();
             // The window moves on to the Heard step even when the analysis returned nothing. The
             // status line is left for the session to report.
             Show(Tab.Suggestions);
@@ -416,6 +415,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         _idle.Start();
         _liveTimer.Tick += LiveTick;
         _liveTimer.Start();
+        _vm.Session.Changed += OnSessionChanged;
 
         Rebuild();
     }
