@@ -90,10 +90,6 @@ public sealed partial class DawSession
             }
         }
 
-        // Kept stems leave the heard list here, after the silence check and role guessing. They
-        // still take part in the input-peak lookup below.
-        heard.RemoveAll(s => kept.Any(k => k.TrackId == s.TrackId));
-
         var reference = await Task.Run(() => MeasureAutoMixReference(token), token);
         // Input peaks: from the latest listening that heard a track, otherwise rendered with the track's devices bypassed.
         var inputs = new Dictionary<ulong, double>();

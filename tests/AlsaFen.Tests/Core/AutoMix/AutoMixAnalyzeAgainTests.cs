@@ -1,0 +1,20 @@
+using Xunit;
+
+namespace AlsaFen.Tests.Core.AutoMix;
+
+public sealed class AutoMixAnalyzeAgainTests
+{
+    [Fact]
+    public async Task AnalyzingAnUnchangedProjectAgainStillHearsEveryTrack()
+    {
+        using var studio = new Studio();
+        var a = studio.Import(studio.Wav("a.wav"));
+        var b = studio.Import(studio.Wav("b.wav"));
+        await studio.Commands.ExecuteAsync("automix.analyze", []);
+
+        // The second listen reuses both stems, as nothing changed; the plan and roles keep them.
+        var again = await studio.Commands.ExecuteAsync("automix.analyze", []);
+        Assert.Equal([a, b], studio.Session.AutoMix!.Listening.Stems.Select(s => s.TrackId).Order());
+        Assert.Equal(2, again!["plan"]!.AsArray().Count);
+    }
+}
