@@ -81,7 +81,7 @@ public sealed class MasterCapturePanel : Border, IDisposable
         if (!IsEffectivelyVisible) return;
         if (Run("capture.state") is not JsonObject state) return;
         bool running = state["running"]?.GetValue<bool>() ?? false, frozen = state["frozen"]?.GetValue<bool>() ?? false;
-        _status.Text = (running ? $"Keeping the last {state["seconds"]} s of the Master" : "Paused")
+        _status.Text = (running ? $"Keeping the last {(double?)state["seconds"]:0.0} s of the Master" : "Paused")
                        + (frozen ? " · frozen snapshot ready" : "");
     }
 
