@@ -1289,6 +1289,10 @@ struct nd_engine {
     uint32_t recorded_head, recorded_count;
 
     uint64_t next_proxy_token;
+    struct nd_fx_proxy **proxies;           /* FX proxies (fxlink.c), by token */
+    uint32_t proxy_count;
+    const float *input;                     /* the input block of the render under way, or NULL */
+    uint32_t input_channels;
     float cv_from[16][32], cv_to[16][32];
     uint32_t cv_points[16];
 };
@@ -1300,6 +1304,13 @@ ND_HIDDEN int nd_copy_clip(nd_clip *out, const NdAudioClip *c);
 /* Ends every open take: writes each as a WAV of the input (silence) in the record folder and
    queues it for nd_engine_read_recorded_takes. Called with the engine locked. */
 ND_HIDDEN void nd_finish_takes(nd_engine *e);
+/* Passes n frames of a track through its FX proxy devices (slot type "fxipc:<token>"). Called
+   with the engine locked. */
+ND_HIDDEN void nd_fx_proxy_run(nd_engine *e, nd_track *t, float *l, float *r, uint32_t n);
+/* The delay in frames of a track's FX proxy devices. Called with the engine locked. */
+ND_HIDDEN uint32_t nd_fx_proxy_latency(nd_engine *e, const nd_track *t);
+/* Frees every FX proxy of an engine. */
+ND_HIDDEN void nd_fx_proxy_free_all(nd_engine *e);
 /* Frees every launcher slot of a track. */
 ND_HIDDEN void nd_free_slots(nd_track *t);
 /* Finds a loaded sample by id, or NULL. */

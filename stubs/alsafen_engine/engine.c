@@ -214,6 +214,7 @@ ND_EXPORT void nd_engine_destroy(intptr_t handle)
     free(e->extended_queue);
     free(e->master_ring);
     free(e->takes);
+    nd_fx_proxy_free_all(e);
     for (int d = 0; d < ND_DJ_DECKS; d++) free(e->dj_clip[d].gains);
     pthread_mutex_destroy(&e->lock);
     free(e);
@@ -924,6 +925,13 @@ static void render_locked(nd_engine *e, float *master, uint32_t frames, const ui
                     t->tone_phase = fmod(t->tone_phase + 2 * PI * t->tone_freq / e->sample_rate, 2 * PI);
                 }
             }
+            /* A track monitoring its input (MonitorMode.In) takes its input channels of the block. */
+            if (e->input && t->monitor == 2 && t->input_first >= 0 && (uint32_t)t->input_first < e->input_channels) {
+                uint32_t ic = e->input_channels, a = (uint32_t)t->input_first;
+                uint32_t b = t->input_channels == 2 && a + 1 < ic ? a + 1 : a;
+                for (uint32_t i = 0; i < n; i++) { l[i] += e->input[(off + i) * ic + a]; r[i] += e->input[(off + i) * ic + b]; }
+            }
+            if (e->proxy_count) nd_fx_proxy_run(e, t, l, r, n);
             float gl = 0, gr = 0;
             int audible = route_gains(e, t, any_solo, &gl, &gr);
             /* The track's own fader (volume, pan, mute), without its routing. */
@@ -1056,11 +1064,19 @@ ND_EXPORT int32_t nd_engine_render(nd_engine *e, float *output, uint32_t frames)
     return ND_OK;
 }
 
-/* The stand-in has no inputs to monitor: the input block is not mixed in. */
+/* Renders with an input block (inputChannels interleaved): tracks monitoring their input hear it. */
 ND_EXPORT int32_t nd_engine_render_input(nd_engine *e, float *input, uint32_t inputChannels, float *output, uint32_t frames)
 {
-    (void)input; (void)inputChannels;
-    return nd_engine_render(e, output, frames);
+    ENGINE_OR_FAIL(e);
+    if (frames && !output) return nd_fail(ND_INVALID_ARGUMENT, "No output buffer.");
+    nd_lock(e);
+    e->input = inputChannels ? input : NULL;
+    e->input_channels = inputChannels;
+    render_locked(e, output, frames, NULL, NULL, 0, 1);
+    e->input = NULL;
+    capture_master(e, output, frames);
+    nd_unlock(e);
+    return ND_OK;
 }
 
 ND_EXPORT int32_t nd_engine_render_hosted(nd_engine *e, float *input, uint32_t inputChannels, float *output, uint32_t frames)

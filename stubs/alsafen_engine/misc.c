@@ -2,7 +2,7 @@
  * misc.c - PLAIN STAND-IN of the native AlsaFen engine (not the real engine): devices (the
  * built-in types of devices.c, values kept per slot, audio passed through), MIDI ports and
  * queues, notes played into the engine (capture history, recording on armed tracks), DJ deck
- * controls, the clip launcher, recorded takes, CV, hands, FX links and the analysis entry points.
+ * controls, the clip launcher, recorded takes, CV, hands and the analysis entry points.
  * A plug-in device passes audio through and its editor is a blank surface. There are no plug-in
  * binaries, MIDI ports or analysers: those listings are empty and measurement or analysis calls
  * report Unsupported.
@@ -1051,7 +1051,7 @@ ND_EXPORT int32_t nd_drum_synth_preview(uint32_t model, float transpose, float d
     return unsupported("The drum synth preview");
 }
 
-/* ---- Hands, FX links and proxies ---------------------------------------------------------------- */
+/* ---- Hands ---------------------------------------------------------------------------------- */
 
 ND_EXPORT int32_t nd_hands_start(void) { return unsupported("Hand tracking"); }
 ND_EXPORT int32_t nd_hands_set_camera(const char *id) { return nd_fail(ND_MISSING, "No camera %s.", id ? id : ""); }
@@ -1061,22 +1061,6 @@ ND_EXPORT int32_t nd_hands_read(NdHandFrame *frame)
     if (!frame) return nd_fail(ND_INVALID_ARGUMENT, "No frame out pointer.");
     memset(frame, 0, sizeof *frame);
     return ND_OK;
-}
-
-ND_EXPORT int32_t nd_fx_link_open(const char *path, uint32_t parameterCount, double sampleRate, uint32_t *quantum, intptr_t *link)
-{
-    (void)path; (void)parameterCount; (void)sampleRate;
-    if (quantum) *quantum = 0;
-    if (link) *link = 0;
-    return unsupported("An FX link");
-}
-
-ND_EXPORT int32_t nd_fx_proxy_create(nd_engine *e, const char *typeId, NdParamInfo *parameters, uint32_t count, uint32_t workerLatency,
-                                     const char *linkPath, int32_t instrument, uint32_t quantum, uint32_t pipeline, uint64_t *token)
-{
-    (void)e; (void)typeId; (void)parameters; (void)count; (void)workerLatency; (void)linkPath; (void)instrument; (void)quantum; (void)pipeline;
-    if (token) *token = 0;
-    return unsupported("A hosted FX proxy");
 }
 
 
@@ -1346,82 +1330,6 @@ ND_EXPORT int32_t nd_external_ping_status(nd_engine* e, uint64_t trackId, uint32
     return ND_OK;
 }
 
-ND_EXPORT void nd_fx_link_beat(intptr_t link)
-{
-    (void)link;
-}
-
-ND_EXPORT uint64_t nd_fx_link_bytes(void)
-{
-    return 0;
-}
-
-ND_EXPORT void nd_fx_link_close(intptr_t link)
-{
-    (void)link;
-}
-
-ND_EXPORT int32_t nd_fx_link_push_editor_change(intptr_t link, uint32_t index, float value, int32_t* accepted)
-{
-    if (accepted) memset(accepted, 0, sizeof *accepted);
-    (void)link; (void)index; (void)value;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_fx_link_read(intptr_t link, NdFxProxyFrame* frame, float* pcm, uint32_t capacity, float* parameters, uint32_t parameterCapacity, FxMidiEvent* events, uint32_t eventCapacity, int32_t* available)
-{
-    if (frame) memset(frame, 0, sizeof *frame);
-    if (available) memset(available, 0, sizeof *available);
-    (void)link; (void)pcm; (void)capacity; (void)parameters; (void)parameterCapacity; (void)events; (void)eventCapacity;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_fx_link_write(intptr_t link, uint64_t epoch, uint64_t sequence, float* pcm, uint32_t samples, int32_t* accepted)
-{
-    if (accepted) memset(accepted, 0, sizeof *accepted);
-    (void)link; (void)epoch; (void)sequence; (void)pcm; (void)samples;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_fx_proxy_fail(nd_engine* e, uint64_t token)
-{
-    ENGINE_OR_FAIL(e);
-    (void)token;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_fx_proxy_get_status(nd_engine* e, uint64_t token, NdFxProxyStatus* status)
-{
-    ENGINE_OR_FAIL(e);
-    if (status) memset(status, 0, sizeof *status);
-    (void)token;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_fx_proxy_read(nd_engine* e, uint64_t token, NdFxProxyFrame* frame, float* pcm, uint32_t capacity, float* parameters, uint32_t parameterCapacity, int32_t* available)
-{
-    ENGINE_OR_FAIL(e);
-    if (frame) memset(frame, 0, sizeof *frame);
-    if (available) memset(available, 0, sizeof *available);
-    (void)token; (void)pcm; (void)capacity; (void)parameters; (void)parameterCapacity;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_fx_proxy_release(nd_engine* e, uint64_t token)
-{
-    ENGINE_OR_FAIL(e);
-    (void)token;
-    return ND_OK;
-}
-
-ND_EXPORT int32_t nd_fx_proxy_submit(nd_engine* e, uint64_t token, uint64_t epoch, uint64_t sequence, float* pcm, uint32_t samples, int32_t* accepted)
-{
-    ENGINE_OR_FAIL(e);
-    if (accepted) memset(accepted, 0, sizeof *accepted);
-    (void)token; (void)epoch; (void)sequence; (void)pcm; (void)samples;
-    return ND_OK;
-}
-
 ND_EXPORT int32_t nd_hands_camera_access(void)
 {
     return ND_OK;
@@ -1605,11 +1513,15 @@ ND_EXPORT int32_t nd_roomeq_summary_of(uint8_t* state, uint32_t size, double sam
     return ND_OK;
 }
 
+/* A track's latency is that of its FX proxy devices (fxlink.c); other devices add none. */
 ND_EXPORT int32_t nd_track_get_latency(nd_engine* e, uint64_t trackId, uint32_t* samples)
 {
     ENGINE_OR_FAIL(e);
     if (samples) memset(samples, 0, sizeof *samples);
-    (void)trackId;
+    nd_lock(e);
+    nd_track *t = nd_find_track(e, trackId, 0);
+    if (t && samples) *samples = nd_fx_proxy_latency(e, t);
+    nd_unlock(e);
     return ND_OK;
 }
 

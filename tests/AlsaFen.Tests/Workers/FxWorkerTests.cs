@@ -27,18 +27,29 @@ public sealed class FxWorkerTests
                 Assert.Equal("complete", check.Stage);
                 Assert.True(check.Blocks > 0);
 
-                // Live hosting of an isolated instrument: the worker opens, but the stand-in has no
-                // FX proxy to link it to, so the device must end up down with the reason, not hang.
-                var track = session.CreateTrack(TrackType.Midi);
-                session.SetInstrument(track, "vst3:stand-in|Synth", "Synth", true);
+                // Live hosting of an isolated effect: the worker runs, the engine's FX proxy sends
+                // the track's tone through the link and plays what the worker returns.
+                var track = session.CreateTrack(TrackType.Audio);
+                var device = session.AddDevice(track, "vst3:stand-in|Gain", isolated: true);
                 IsolationStatus? status = null;
                 for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline && status?.State is null or IsolationState.Starting; Thread.Sleep(20))
                 {
                     session.PollIsolatedDevices();
-                    status = session.DeviceIsolation(track, 0);
+                    status = session.DeviceIsolation(track, device);
                 }
-                Assert.Equal(IsolationState.Crashed, status!.State);
-                Assert.Contains("FX proxy", status.Error);
+                Assert.Equal(IsolationState.Running, status!.State);
+                session.Engine.SetTrackTestTone(track, true);
+                var master = new float[1024];
+                var heard = 0f;
+                for (var deadline = DateTime.UtcNow.AddSeconds(10); heard == 0 && DateTime.UtcNow < deadline; Thread.Sleep(5))
+                {
+                    session.Engine.Render(master);
+                    heard = master.Max(MathF.Abs);
+                }
+                Assert.True(heard > 0.1f);
+                status = session.DeviceIsolation(track, device);
+                Assert.True(status!.Delivered > 0);
+                Assert.NotNull(status.ProcessId);
             }
 
             var fx = await host.OpenAsync("clap:stand-in|Delay", 44100, 256, timeout.Token);
