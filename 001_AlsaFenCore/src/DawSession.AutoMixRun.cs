@@ -22,9 +22,6 @@ public sealed partial class DawSession
         var chosen = options.TrackIds?.ToHashSet() ?? analysis.Plan.Moves.Select(m => m.TrackId).ToHashSet();
         foreach (var track in chosen)
             _ = analysis.Plan.Move(track) ?? throw new ArgumentException($"Track {track} is not in the plan.");
-        // This runs after validation, so a track with an entry in analysis.Roles must still be in
-        // the plan. It is then dropped, and no change is ever applied to it.
-        chosen.RemoveWhere(analysis.Roles.ContainsKey);
 
         using var run = BeginAutoMixRun(progress, cancel, out var report, out var token);
 
@@ -55,8 +52,7 @@ public sealed partial class DawSession
             step = 0.6 / 3;
         }
 
-        var roles = analysis.Roles.Where(r => !chosen.Contains(r.Key))
-            .ToDictionary(r => r.Key, r => r.Value);
+        var roles = analysis.Roles.ToDictionary(r => r.Key, r => r.Value);
         var plan = WithLockedParts(AutoMixPlanner.Build(stems, roles, template,
             AutoMixPlaceOf, AutoMixChosenPlanes(stems)));
         var planned = AutoMixConflicts.Find(stems, id => plan.Move(id)?.Place ?? AutoMixPlaceOf(id),
@@ -73,8 +69,6 @@ public sealed partial class DawSession
         // With levels off, Refine gets an empty set, so no track's level is driven toward its
         // target.
         IReadOnlySet<ulong> levelled = options.Levels ? chosen : new HashSet<ulong>();
-        var automated = plan.Moves.Where(m => chosen.Contains(m.TrackId) && m.VolumeLaneOffset != null)
-            .Select(m => m.TrackId).ToHashSet();
 
         // A chain's trim keeps it level-neutral: after a pass the track should sound where its
         // dry stem did, moved by the plan's fader change. A miss of half a dB or more moves the
@@ -95,7 +89,7 @@ public sealed partial class DawSession
         (Project Project, List<AutoMixStem> Stems)? last = null;
         for (var pass = 0; pass < 3; pass++)
         {
-            var copy = WithAutoMixPlan(listening, plan, options, automated, chains);
+            var copy = WithAutoMixPlan(listening, plan, options, chosen, chains);
             List<AutoMixStem> listen;
             List<ulong> render;
             // After the first pass, only the tracks returned by AutoMixGainStep are re-rendered,

@@ -349,6 +349,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             _status.Text = _vm.Session.AutoMix is { Stale: true }
                 ? "Cancelled during the check: the change is applied (one Undo step), the render after it did not finish."
                 : "Cancelled: nothing has changed.";
+        else _status.Text = "Finished.";
     }
 
     /// <summary>
