@@ -1,11 +1,5 @@
-using System.Collections.Immutable;
-using System.Globalization;
 using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.Mastering;
 using AlsaFen.Core.Model;
-using AlsaFen.Engine;
-using System.Text;
-using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
 using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 
 namespace AlsaFen.Core;

@@ -1,12 +1,3 @@
-using System.Collections.Immutable;
-using System.Globalization;
-using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.Mastering;
-using AlsaFen.Core.Model;
-using AlsaFen.Engine;
-using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
-using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
-
 namespace AlsaFen.Core;
 
 public sealed partial class DawSession

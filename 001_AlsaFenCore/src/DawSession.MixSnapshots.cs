@@ -1,15 +1,5 @@
 using System.Collections.Immutable;
-using System.Globalization;
-using AlsaFen.Core.AutoMix;
-using AlsaFen.Core.Mastering;
 using AlsaFen.Core.Model;
-using AlsaFen.Engine;
-using System.Text.Json.Nodes;
-using AlsaFen.Core.Editing;
-using AlsaFen.Core.Persistence;
-using AlsaFen.Core.Modular;
-using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
-using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 
 namespace AlsaFen.Core;
 

@@ -1,12 +1,4 @@
-using System.Collections.Immutable;
-using System.Text.Json.Nodes;
-using AlsaFen.Core.Editing;
-using AlsaFen.Core.Persistence;
-using AlsaFen.Core.Modular;
-using AlsaFen.Core.AutoMix;
 using AlsaFen.Core.Model;
-using AutomationTarget = AlsaFen.Core.Model.AutomationTarget;
-using AutomationPoint = AlsaFen.Core.Model.AutomationPoint;
 
 namespace AlsaFen.Core;
 
