@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using AlsaFen.Core.External;
 using AlsaFen.Core.Persistence;
 using Xunit;
+using static AlsaFen.Tests.Core.ExternalControlTests;
 
 namespace AlsaFen.Tests.Core;
 
@@ -16,22 +17,6 @@ public sealed class ExternalControlCallTests : IDisposable
 {
     private readonly Studio _s = new();
     public void Dispose() => _s.Dispose();
-
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
-    }
-
-    /// <summary>Runs the client on the pool while this (owner) thread ticks the server, as the app's heartbeat does.</summary>
-    private static T Pump<T>(ExternalControlServer server, Func<Task<T>> client)
-    {
-        var task = Task.Run(client);
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!task.IsCompleted && DateTime.UtcNow < deadline) { server.Tick(); Thread.Sleep(5); }
-        return task.GetAwaiter().GetResult();
-    }
 
     private ExternalControlServer Start(ExternalControlPreferences options, RemoteDeviceStore? remote = null)
     {

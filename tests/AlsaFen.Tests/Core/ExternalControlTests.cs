@@ -15,7 +15,7 @@ public sealed class ExternalControlTests : IDisposable
     private readonly Studio _s = new();
     public void Dispose() => _s.Dispose();
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         using var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -23,7 +23,7 @@ public sealed class ExternalControlTests : IDisposable
     }
 
     /// <summary>Runs the client on the pool while this (owner) thread ticks the server, as the app's heartbeat does.</summary>
-    private static T Pump<T>(ExternalControlServer server, Func<Task<T>> client)
+    internal static T Pump<T>(ExternalControlServer server, Func<Task<T>> client)
     {
         var task = Task.Run(client);
         var deadline = DateTime.UtcNow.AddSeconds(30);
