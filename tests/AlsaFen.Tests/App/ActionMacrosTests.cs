@@ -1,9 +1,7 @@
 using System.Text.Json.Nodes;
 using AlsaFen.Core.Commands;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Threading;
 using Xunit;
 
 namespace AlsaFen.Tests.App;
@@ -49,9 +47,7 @@ public sealed class ActionMacrosTests
         app.Run("keycommands.assign", new() { ["id"] = id, ["gesture"] = "Mod+Alt+B" });
         var before = app.Session.Project.Tracks.Count;
 
-        main.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control | RawInputModifiers.Alt);
-        main.KeyReleaseQwerty(PhysicalKey.B, RawInputModifiers.Control | RawInputModifiers.Alt);
-        Dispatcher.UIThread.RunJobs();
+        AppStudio.Press(main, PhysicalKey.B, RawInputModifiers.Control | RawInputModifiers.Alt);
         Assert.Equal(before + 1, app.Session.Project.Tracks.Count);
 
         app.Run("actionMacros.delete", new() { ["id"] = id });

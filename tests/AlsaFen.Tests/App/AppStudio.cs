@@ -1,6 +1,9 @@
 using System.Text.Json.Nodes;
 using AlsaFen.App.ViewModels;
 using AlsaFen.App.Views;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Threading;
 using AlsaFen.Core;
 using AlsaFen.Core.Persistence;
@@ -31,6 +34,14 @@ public sealed class AppStudio : IDisposable
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;
+    }
+
+    /// <summary>Presses and releases a key on the window and runs what it queued.</summary>
+    public static void Press(Window window, PhysicalKey key, RawInputModifiers modifiers = RawInputModifiers.None)
+    {
+        window.KeyPressQwerty(key, modifiers);
+        window.KeyReleaseQwerty(key, modifiers);
+        Dispatcher.UIThread.RunJobs();
     }
 
     public JsonNode? Run(string name, JsonObject? args = null) => Vm.Commands.Execute(name, args ?? []);

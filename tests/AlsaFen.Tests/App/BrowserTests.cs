@@ -10,18 +10,14 @@ public sealed class BrowserTests
     private static string Wav(string path, int halfPeriod, short level)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        const int frames = 24000;
-        using var w = new BinaryWriter(File.Create(path));
-        w.Write("RIFF"u8); w.Write(36 + frames * 2); w.Write("WAVE"u8);
-        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(frames * 2);
+        if (halfPeriod > 0)
+            return Core.Studio.WriteWav(path, Enumerable.Range(0, 24000).Select(i => (short)(i / halfPeriod % 2 == 0 ? level : -level)).ToArray());
         uint seed = 1;
-        for (int i = 0; i < frames; i++)
+        return Core.Studio.WriteWav(path, Enumerable.Range(0, 24000).Select(_ =>
         {
             seed = seed * 1664525 + 1013904223;
-            w.Write(halfPeriod > 0 ? (short)(i / halfPeriod % 2 == 0 ? level : -level) : (short)((int)(seed >> 16) % level));
-        }
-        return path;
+            return (short)((int)(seed >> 16) % level);
+        }).ToArray());
     }
 
     [AvaloniaFact]

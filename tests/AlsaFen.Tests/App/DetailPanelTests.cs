@@ -127,14 +127,7 @@ public sealed class DetailPanelTests : IDisposable
     [AvaloniaFact]
     public void TheAudioEditorShowsTheClipAndFoldsItsToolRow()
     {
-        var wav = Path.Combine(_dir, "tone.wav");
-        using (var w = new BinaryWriter(File.Create(wav)))
-        {
-            w.Write("RIFF"u8); w.Write(36 + 96000); w.Write("WAVE"u8);
-            w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
-            w.Write("data"u8); w.Write(96000);
-            for (int i = 0; i < 48000; i++) w.Write((short)(i / 54 % 2 == 0 ? 16384 : -16384));
-        }
+        var wav = Core.Studio.SquareWav(Path.Combine(_dir, "tone.wav"));
         var track = (ulong)_vm.Execute("track.create", new JsonObject { ["type"] = "audio" })!["trackId"]!;
         var clip = (ulong)_vm.Execute("audio.import", new JsonObject { ["path"] = wav, ["start"] = 0, ["trackId"] = track })!["clipId"]!;
         _session.SelectClip(track, clip);

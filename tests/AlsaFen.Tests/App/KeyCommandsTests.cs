@@ -1,8 +1,6 @@
 using AlsaFen.Core.Commands;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Threading;
 using Xunit;
 
 namespace AlsaFen.Tests.App;
@@ -14,7 +12,7 @@ public sealed class KeyCommandsTests
     {
         using var app = new AppStudio();
         var main = app.Window();
-        void Press(PhysicalKey key) { main.KeyPressQwerty(key, RawInputModifiers.None); main.KeyReleaseQwerty(key, RawInputModifiers.None); Dispatcher.UIThread.RunJobs(); }
+        void Press(PhysicalKey key) => AppStudio.Press(main, key);
         string? Gesture(string id) => (string?)app.Run("keycommands.list")!.AsArray().Single(k => (string)k!["id"]! == id)!["gesture"];
 
         // H zooms in by default; given to Automation Mode it leaves Zoom In without a key.

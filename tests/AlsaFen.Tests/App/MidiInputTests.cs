@@ -1,9 +1,7 @@
 using AlsaFen.Core.Model;
 using AlsaFen.Engine;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Threading;
 using Xunit;
 
 namespace AlsaFen.Tests.App;
@@ -15,7 +13,7 @@ public sealed class MidiInputTests
     {
         using var app = new AppStudio();
         var main = app.Window();
-        void Press(PhysicalKey key) { main.KeyPressQwerty(key, RawInputModifiers.None); main.KeyReleaseQwerty(key, RawInputModifiers.None); Dispatcher.UIThread.RunJobs(); }
+        void Press(PhysicalKey key) => AppStudio.Press(main, key);
 
         Press(PhysicalKey.A);
         Assert.True(app.Vm.AutomationMode);

@@ -87,16 +87,7 @@ public sealed class BuiltInDeviceTests
     }
 
     /// <summary>Half-second notes of a sine at <paramref name="hz"/> with half-second rests, 16-bit mono 48 kHz.</summary>
-    private static string Sine(Studio studio, string name, double hz, int seconds)
-    {
-        var path = Path.Combine(studio.Dir, name);
-        int frames = 48000 * seconds;
-        using var w = new BinaryWriter(File.Create(path));
-        w.Write("RIFF"u8); w.Write(36 + frames * 2); w.Write("WAVE"u8);
-        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(frames * 2);
-        for (int i = 0; i < frames; i++)
-            w.Write((short)(i % 48000 < 24000 ? 16000 * Math.Sin(2 * Math.PI * hz * i / 48000) : 0));
-        return path;
-    }
+    private static string Sine(Studio studio, string name, double hz, int seconds) =>
+        Studio.WriteWav(Path.Combine(studio.Dir, name), Enumerable.Range(0, 48000 * seconds)
+            .Select(i => (short)(i % 48000 < 24000 ? 16000 * Math.Sin(2 * Math.PI * hz * i / 48000) : 0)).ToArray());
 }

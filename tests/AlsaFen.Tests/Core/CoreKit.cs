@@ -39,14 +39,20 @@ public sealed class Studio : IDisposable
     public ulong NewTrack(string type = "midi") => (ulong)Run("track.create", new() { ["type"] = type })!["trackId"]!;
 
     /// <summary>A mono 16-bit 48 kHz WAV of a 441 Hz square wave at half scale.</summary>
-    public string Wav(string name, int frames = 48000)
+    public string Wav(string name, int frames = 48000) => SquareWav(Path.Combine(Dir, name), frames);
+
+    /// <summary>A mono 16-bit 48 kHz WAV of a 441 Hz square wave at the given level.</summary>
+    public static string SquareWav(string path, int frames = 48000, short level = 16384) =>
+        WriteWav(path, Enumerable.Range(0, frames).Select(i => (short)(i / 54 % 2 == 0 ? level : -level)).ToArray());
+
+    /// <summary>Writes the samples as a mono 16-bit 48 kHz WAV.</summary>
+    public static string WriteWav(string path, short[] samples)
     {
-        var path = Path.Combine(Dir, name);
         using var w = new BinaryWriter(File.Create(path));
-        w.Write("RIFF"u8); w.Write(36 + frames * 2); w.Write("WAVE"u8);
+        w.Write("RIFF"u8); w.Write(36 + samples.Length * 2); w.Write("WAVE"u8);
         w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(frames * 2);
-        for (int i = 0; i < frames; i++) w.Write((short)(i / 54 % 2 == 0 ? 16384 : -16384));
+        w.Write("data"u8); w.Write(samples.Length * 2);
+        foreach (var sample in samples) w.Write(sample);
         return path;
     }
 

@@ -10,18 +10,9 @@ public sealed class ClipProcessingTests : IDisposable
     public void Dispose() => _s.Dispose();
 
     /// <summary>A mono 48 kHz WAV of square-wave parts, each (seconds, level); level 0 is silence.</summary>
-    private string Wav(string name, params (double Seconds, short Level)[] parts)
-    {
-        var frames = parts.Sum(p => (int)(p.Seconds * 48000));
-        var path = Path.Combine(_s.Dir, name);
-        using var w = new BinaryWriter(File.Create(path));
-        w.Write("RIFF"u8); w.Write(36 + frames * 2); w.Write("WAVE"u8);
-        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(frames * 2);
-        foreach (var (seconds, level) in parts)
-            for (int i = 0; i < (int)(seconds * 48000); i++) w.Write((short)(i / 54 % 2 == 0 ? level : -level));
-        return path;
-    }
+    private string Wav(string name, params (double Seconds, short Level)[] parts) =>
+        Studio.WriteWav(Path.Combine(_s.Dir, name), parts.SelectMany(p =>
+            Enumerable.Range(0, (int)(p.Seconds * 48000)).Select(i => (short)(i / 54 % 2 == 0 ? p.Level : -p.Level))).ToArray());
 
     private AudioClipModel[] Clips(ulong track) =>
         _s.Session.Project.FindTrack(track)!.Clips.OfType<AudioClipModel>().OrderBy(c => c.Start).ToArray();
