@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using AlsaFen.Core;
 using AlsaFen.Core.Commands;
+using AlsaFen.Core.Model;
 using AlsaFen.Engine;
 using Xunit;
 
@@ -35,6 +36,10 @@ public sealed class Studio : IDisposable
         Run("audio.import", new() { ["path"] = wav, ["start"] = 0, ["trackId"] = track });
         return track;
     }
+
+    /// <summary>The track's audio clips in timeline order.</summary>
+    public AudioClipModel[] AudioClips(ulong track) =>
+        Session.Project.FindTrack(track)!.Clips.OfType<AudioClipModel>().OrderBy(c => c.Start).ToArray();
 
     public ulong NewTrack(string type = "midi") => (ulong)Run("track.create", new() { ["type"] = type })!["trackId"]!;
 

@@ -10,36 +10,33 @@ public sealed class ArrangementEditingTests : IDisposable
     private readonly Studio _s = new();
     public void Dispose() => _s.Dispose();
 
-    private AudioClipModel[] Clips(ulong track) =>
-        _s.Session.Project.FindTrack(track)!.Clips.OfType<AudioClipModel>().OrderBy(c => c.Start).ToArray();
-
     [Fact]
     public void SplitCrossfadeAndDuplicateEditTheClipsAndUndoWalksBack()
     {
         // Four seconds: eight beats at 120 BPM.
         var track = _s.Import(_s.Wav("four.wav", 4 * 48000));
-        var whole = Assert.Single(Clips(track));
+        var whole = Assert.Single(_s.AudioClips(track));
         var right = (ulong)_s.Run("clip.split", new() { ["trackId"] = track, ["clipId"] = whole.Id, ["beat"] = 4 })!["clipId"]!;
-        Assert.Equal([(0.0, 4.0), (4.0, 4.0)], Clips(track).Select(c => (c.Start, c.Length)));
-        Assert.Equal(2.0, Clips(track)[1].SourceStart, 6);
+        Assert.Equal([(0.0, 4.0), (4.0, 4.0)], _s.AudioClips(track).Select(c => (c.Start, c.Length)));
+        Assert.Equal(2.0, _s.AudioClips(track)[1].SourceStart, 6);
 
         _s.Run("clip.setCrossfade", new() { ["trackId"] = track, ["leftClipId"] = whole.Id, ["rightClipId"] = right, ["length"] = 1 });
-        var (l, r) = (Clips(track)[0], Clips(track)[1]);
+        var (l, r) = (_s.AudioClips(track)[0], _s.AudioClips(track)[1]);
         // Centred on the cut: the left clip runs on to 4.5, the right one starts at 3.5.
         Assert.Equal((4.5, 1.0, 3.5, 1.0), (l.End, l.FadeOut, r.Start, r.FadeIn));
 
         var copy = (ulong)_s.Run("clip.duplicate", new() { ["trackId"] = track, ["clipId"] = right })!["clipId"]!;
-        Assert.Equal(r.End, Clips(track).Single(c => c.Id == copy).Start, 6);
+        Assert.Equal(r.End, _s.AudioClips(track).Single(c => c.Id == copy).Start, 6);
 
         for (int i = 0; i < 3; i++) _s.Run("edit.undo");
-        Assert.Equal((0.0, 8.0), (Assert.Single(Clips(track)).Start, Clips(track)[0].Length));
+        Assert.Equal((0.0, 8.0), (Assert.Single(_s.AudioClips(track)).Start, _s.AudioClips(track)[0].Length));
     }
 
     [Fact]
     public void CrossfadesNeedTouchingNeighboursAndRoomInBothClips()
     {
         var track = _s.Import(_s.Wav("four.wav", 4 * 48000));
-        var left = Clips(track)[0].Id;
+        var left = _s.AudioClips(track)[0].Id;
         var right = (ulong)_s.Run("clip.split", new() { ["trackId"] = track, ["clipId"] = left, ["beat"] = 4 })!["clipId"]!;
         var far = (ulong)_s.Run("clip.split", new() { ["trackId"] = track, ["clipId"] = right, ["beat"] = 6 })!["clipId"]!;
         Assert.Throws<CommandException>(() => _s.Run("clip.setCrossfade", new() { ["trackId"] = track, ["leftClipId"] = left, ["rightClipId"] = far, ["length"] = 1 }));
@@ -48,22 +45,22 @@ public sealed class ArrangementEditingTests : IDisposable
         Assert.Throws<CommandException>(() => _s.Run("clip.setCrossfade", new() { ["trackId"] = track, ["leftClipId"] = right, ["rightClipId"] = far, ["length"] = 4 }));
         var midi = _s.NewTrack();
         Assert.Throws<CommandException>(() => _s.Run("clip.setCrossfade", new() { ["trackId"] = midi, ["leftClipId"] = left, ["rightClipId"] = right, ["length"] = 1 }));
-        Assert.All(Clips(track), c => Assert.Equal((0.0, 0.0), (c.FadeIn, c.FadeOut)));
+        Assert.All(_s.AudioClips(track), c => Assert.Equal((0.0, 0.0), (c.FadeIn, c.FadeOut)));
     }
 
     [Fact]
     public void AnExistingCrossfadeResizesAboutItsCentreAndZeroRestoresTheCut()
     {
         var track = _s.Import(_s.Wav("four.wav", 4 * 48000));
-        var left = Clips(track)[0].Id;
+        var left = _s.AudioClips(track)[0].Id;
         var right = (ulong)_s.Run("clip.split", new() { ["trackId"] = track, ["clipId"] = left, ["beat"] = 4 })!["clipId"]!;
         JsonObject Fade(double length) => new() { ["trackId"] = track, ["leftClipId"] = left, ["rightClipId"] = right, ["length"] = length };
 
         _s.Run("clip.setCrossfade", Fade(1));
         _s.Run("clip.setCrossfade", Fade(2));
-        Assert.Equal((5.0, 3.0, 1.5), (Clips(track)[0].End, Clips(track)[1].Start, Clips(track)[1].SourceStart));
+        Assert.Equal((5.0, 3.0, 1.5), (_s.AudioClips(track)[0].End, _s.AudioClips(track)[1].Start, _s.AudioClips(track)[1].SourceStart));
         _s.Run("clip.setCrossfade", Fade(0));
-        Assert.Equal([(0.0, 4.0, 0.0), (4.0, 8.0, 2.0)], Clips(track).Select(c => (c.Start, c.End, c.SourceStart)));
+        Assert.Equal([(0.0, 4.0, 0.0), (4.0, 8.0, 2.0)], _s.AudioClips(track).Select(c => (c.Start, c.End, c.SourceStart)));
         // A shape needs a crossfade to reshape.
         Assert.Throws<CommandException>(() => _s.Run("clip.setCrossfadeShape", new() { ["trackId"] = track, ["leftClipId"] = left, ["rightClipId"] = right, ["shape"] = "linear", ["curve"] = 0 }));
     }
