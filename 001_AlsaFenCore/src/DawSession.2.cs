@@ -206,9 +206,8 @@ public sealed partial class DawSession : IDisposable {
 		var tracks = source.Tracks.Select(track => {
 			if (track.Type is not (TrackType.Audio or TrackType.Midi) || !layers.TryGetValue(track.Id, out var layer)) return track;
 			var clips = ImmutableList.CreateBuilder<ClipModel>();
-			// Clips are bucketed by how many source lengths their start lies from `from`; clips
-			// inside the range fall in cycle 0.
-			var cycles = track.Clips.GroupBy(c => (int)Math.Floor((c.Start - from) / length + 1e-9)).ToDictionary(g => g.Key, g => g.ToList());
+			// The clips whose start lies inside the source range, less than one source length from `from`.
+			var sourceClips = track.Clips.Where(c => (int)Math.Floor((c.Start - from) / length + 1e-9) == 0).ToList();
 			var automation = TiledAutomation(source, track.Id, track.Automation, null, everywhere);
 			for (var x = 0; x < plan.Sections.Count; x++) {
 				if (!layer.Plays[x]) continue;
@@ -219,7 +218,7 @@ public sealed partial class DawSession : IDisposable {
 				var staggered = layer.Enter[x] > 0 || layer.Exit[x] < section.Length;
 				for (var start = section.Start; start < section.End - 1e-9; start += length) {
 					// Every tile repeats the clips of the source range.
-					foreach (var original in cycles.GetValueOrDefault(0) ?? []) {
+					foreach (var original in sourceClips) {
 						var latter = original with { Id = nextClip++, Start = start + original.Start - from };
 						// When the layer enters or exits partway through, the copy is cropped to
 						// the part inside the staggered window.
