@@ -94,8 +94,9 @@ public sealed partial class DawSession
         // Input peaks: from the latest listening that heard a track, otherwise rendered with the track's devices bypassed.
         var inputs = new Dictionary<ulong, double>();
         var missing = new List<ulong>();
-        // The loop takes heard and kept track ids, limited to tracks fingerprinted in this pass.
-        foreach (ulong id in heard.Concat(stems.Where(s => kept.Any(k => k.TrackId == s.TrackId))).Where(s => prints.ContainsKey(s.TrackId)).Select(st => st.TrackId).ToList())
+        // The loop takes the heard track ids (kept ones among them) and the kept ones that came out
+        // silent, limited to tracks fingerprinted in this pass.
+        foreach (ulong id in heard.Concat(stems.Where(s => s.Features.IsSilent && kept.Any(k => k.TrackId == s.TrackId))).Where(s => prints.ContainsKey(s.TrackId)).Select(st => st.TrackId).ToList())
         {
             // If the generation changed, or no listening ever printed this track, its input peak
             // must be rendered anew.
