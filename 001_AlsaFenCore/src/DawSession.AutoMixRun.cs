@@ -52,7 +52,7 @@ public sealed partial class DawSession
             step = 0.6 / 3;
         }
 
-        var roles = analysis.Roles.ToDictionary(r => r.Key, r => r.Value);
+        var roles = analysis.Roles;
         var plan = WithLockedParts(AutoMixPlanner.Build(stems, roles, template,
             AutoMixPlaceOf, AutoMixChosenPlanes(stems)));
         var planned = AutoMixConflicts.Find(stems, id => plan.Move(id)?.Place ?? AutoMixPlaceOf(id),
