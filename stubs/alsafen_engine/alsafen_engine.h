@@ -1326,6 +1326,8 @@ ND_HIDDEN int32_t nd_wav_write(const char *path, const float *data, uint64_t fra
 ND_HIDDEN int32_t nd_fail(int32_t code, const char *format, ...);
 /* Copies text into a fixed zero-terminated UTF-8 field of capacity bytes (cut when longer). */
 ND_HIDDEN void nd_copy_text(uint8_t *field, size_t capacity, const char *text);
+/* Copies text (with its terminator when it fits) into a caller buffer and reports its size. */
+ND_HIDDEN int32_t nd_text_out(const char *text, size_t length, uint8_t *buffer, uint32_t capacity, uint32_t *size);
 
 /* Locks and unlocks one engine's state. */
 ND_HIDDEN void nd_lock(nd_engine *e);

@@ -21,8 +21,7 @@ static int32_t unsupported(const char *what)
     return nd_fail(ND_UNSUPPORTED, "%s is not available in the engine stand-in (no devices, plug-ins or analysis).", what);
 }
 
-/* Copies text (with its terminator when it fits) into a caller buffer and reports its size. */
-static int32_t text_out(const char *text, size_t length, uint8_t *buffer, uint32_t capacity, uint32_t *size)
+int32_t nd_text_out(const char *text, size_t length, uint8_t *buffer, uint32_t capacity, uint32_t *size)
 {
     if (!size) return nd_fail(ND_INVALID_ARGUMENT, "No size out pointer.");
     *size = (uint32_t)length;
@@ -1001,13 +1000,13 @@ ND_EXPORT int32_t nd_roomeq_process(uint8_t *state, uint32_t size, double sample
 {
     (void)sampleRate; (void)fit;
     if (size && !state) return nd_fail(ND_INVALID_ARGUMENT, "No state.");
-    return text_out((const char *)state, size, buffer, capacity, outSize);
+    return nd_text_out((const char *)state, size, buffer, capacity, outSize);
 }
 
 ND_EXPORT int32_t nd_roomeq_parse_calibration(uint8_t *text, uint32_t size, uint8_t *buffer, uint32_t capacity, uint32_t *outSize)
 {
     if (size && !text) return nd_fail(ND_INVALID_ARGUMENT, "No text.");
-    return text_out((const char *)text, size, buffer, capacity, outSize);
+    return nd_text_out((const char *)text, size, buffer, capacity, outSize);
 }
 
 ND_EXPORT int32_t nd_matcheq_curve(nd_engine *e, uint64_t trackId, uint32_t slot, uint32_t kind, uint32_t pair, float *db, uint32_t count)

@@ -510,10 +510,5 @@ ND_EXPORT int32_t nd_modular_catalog(uint8_t *buffer, uint32_t capacity, uint32_
     if (!size) return nd_fail(ND_INVALID_ARGUMENT, "No size out pointer.");
     pthread_once(&catalog_once, build_catalog);
     if (!catalog) return nd_fail(ND_OUT_OF_MEMORY, "Out of memory.");
-    *size = (uint32_t)catalog_length;
-    if (!buffer || capacity == 0) return ND_OK;
-    if (catalog_length > capacity) return nd_fail(ND_INVALID_ARGUMENT, "Buffer too small: %u bytes needed.", (unsigned)catalog_length);
-    memcpy(buffer, catalog, catalog_length);
-    if (catalog_length < capacity) buffer[catalog_length] = 0;
-    return ND_OK;
+    return nd_text_out(catalog, catalog_length, buffer, capacity, size);
 }
