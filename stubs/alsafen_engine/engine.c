@@ -1053,17 +1053,6 @@ ND_EXPORT int32_t nd_engine_read_master_capture(nd_engine *e, float *stereo, uin
     return ND_OK;
 }
 
-ND_EXPORT int32_t nd_engine_render(nd_engine *e, float *output, uint32_t frames)
-{
-    ENGINE_OR_FAIL(e);
-    if (frames && !output) return nd_fail(ND_INVALID_ARGUMENT, "No output buffer.");
-    nd_lock(e);
-    render_locked(e, output, frames, NULL, NULL, 0, 1);
-    capture_master(e, output, frames);
-    nd_unlock(e);
-    return ND_OK;
-}
-
 /* Renders with an input block (inputChannels interleaved): tracks monitoring their input hear it. */
 ND_EXPORT int32_t nd_engine_render_input(nd_engine *e, float *input, uint32_t inputChannels, float *output, uint32_t frames)
 {
@@ -1077,6 +1066,11 @@ ND_EXPORT int32_t nd_engine_render_input(nd_engine *e, float *input, uint32_t in
     capture_master(e, output, frames);
     nd_unlock(e);
     return ND_OK;
+}
+
+ND_EXPORT int32_t nd_engine_render(nd_engine *e, float *output, uint32_t frames)
+{
+    return nd_engine_render_input(e, NULL, 0, output, frames);
 }
 
 ND_EXPORT int32_t nd_engine_render_hosted(nd_engine *e, float *input, uint32_t inputChannels, float *output, uint32_t frames)
