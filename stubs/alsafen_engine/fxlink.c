@@ -37,7 +37,7 @@ typedef struct nd_fx_proxy {
     fx_shared *shm;
     size_t size;
     int mapped;                          /* 1 mmap of the link file, 0 in-process memory */
-    uint32_t quantum, pipeline, latency, param_count, instrument;
+    uint32_t quantum, latency, param_count;
     float *pending;                      /* input frames waiting for a whole quantum */
     uint32_t pending_frames;
     float *fifo;                         /* returned frames waiting to play (a ring) */
@@ -205,6 +205,7 @@ ND_EXPORT int32_t nd_fx_proxy_create(nd_engine *e, const char *typeId, NdParamIn
                                      const char *linkPath, int32_t instrument, uint32_t quantum, uint32_t pipeline, uint64_t *token)
 {
     ENGINE_OR_FAIL(e);
+    (void)instrument;
     if (token) *token = 0;
     if (!typeId || !token || (count && !parameters)) return nd_fail(ND_INVALID_ARGUMENT, "Bad FX proxy arguments.");
     if (quantum < 16 || quantum > 4096 || pipeline < quantum || pipeline > 65536 || count > 4096)
@@ -212,6 +213,7 @@ ND_EXPORT int32_t nd_fx_proxy_create(nd_engine *e, const char *typeId, NdParamIn
     size_t size = shared_size(quantum, count);
     nd_fx_proxy *p = calloc(1, sizeof *p);
     if (!p) return nd_fail(ND_OUT_OF_MEMORY, "Out of memory.");
+    p->size = size;
     if (linkPath) {
         int fd = open(linkPath, O_RDWR | O_CREAT | O_TRUNC, 0600);
         if (fd < 0) { free(p); return nd_fail(ND_DEVICE, "Cannot create the FX link %s.", linkPath); }
@@ -228,13 +230,10 @@ ND_EXPORT int32_t nd_fx_proxy_create(nd_engine *e, const char *typeId, NdParamIn
     p->fifo = calloc((size_t)p->fifo_capacity * 2, sizeof(float));
     nd_fx_proxy **grown = realloc(e->proxies, (e->proxy_count + 1) * sizeof *grown);
     if (grown) e->proxies = grown;
-    if (!p->shm || !p->pending || !p->fifo || !grown) { p->size = size; free_proxy(p); return nd_fail(ND_OUT_OF_MEMORY, "Out of memory."); }
-    p->size = size;
+    if (!p->shm || !p->pending || !p->fifo || !grown) { free_proxy(p); return nd_fail(ND_OUT_OF_MEMORY, "Out of memory."); }
     p->quantum = quantum;
-    p->pipeline = pipeline;
     p->latency = workerLatency + pipeline;
     p->param_count = count;
-    p->instrument = instrument != 0;
     p->fifo_count = pipeline;   /* the pipeline starts as silence */
     fx_shared *s = p->shm;
     s->quantum = quantum;
