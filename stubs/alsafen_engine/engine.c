@@ -778,11 +778,11 @@ static void make_folders(const char *path)
 
 void nd_finish_takes(nd_engine *e)
 {
-    if (e->record_folder[0]) make_folders(e->record_folder);
     for (size_t i = 0; i < e->track_count; i++) {
         nd_track *t = &e->tracks[i];
         if (!t->take_open) continue;
         t->take_open = 0;
+        if (e->record_folder[0]) make_folders(e->record_folder);
         uint32_t channels = t->input_channels == 1 ? 1 : 2;
         NdRecordedTake take;
         memset(&take, 0, sizeof take);
