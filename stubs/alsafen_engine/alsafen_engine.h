@@ -1324,6 +1324,8 @@ ND_HIDDEN int32_t nd_wav_write(const char *path, const float *data, uint64_t fra
 
 /* Sets the calling thread's last error text and returns code. */
 ND_HIDDEN int32_t nd_fail(int32_t code, const char *format, ...);
+/* Returns ND_INVALID_ARGUMENT from the calling entry point when it was given no engine. */
+#define ENGINE_OR_FAIL(e) do { if (!(e)) return nd_fail(ND_INVALID_ARGUMENT, "No engine."); } while (0)
 /* Copies text into a fixed zero-terminated UTF-8 field of capacity bytes (cut when longer). */
 ND_HIDDEN void nd_copy_text(uint8_t *field, size_t capacity, const char *text);
 /* Copies text (with its terminator when it fits) into a caller buffer and reports its size. */

@@ -233,8 +233,6 @@ ND_EXPORT uint32_t nd_engine_sample_rate(nd_engine *e)
 
 ND_EXPORT void nd_engine_idle(nd_engine *e) { (void)e; }
 
-#define ENGINE_OR_FAIL(e) do { if (!(e)) return nd_fail(ND_INVALID_ARGUMENT, "No engine."); } while (0)
-
 ND_EXPORT int32_t nd_engine_set_offline_rendering(nd_engine *e, int32_t offline)
 {
     ENGINE_OR_FAIL(e);

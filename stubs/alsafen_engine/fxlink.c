@@ -18,7 +18,6 @@
 #include <sys/stat.h>
 #include <unistd.h>
 
-#define ENGINE_OR_FAIL(e) do { if (!(e)) return nd_fail(ND_INVALID_ARGUMENT, "No engine."); } while (0)
 #define FX_MAGIC 0x4b4e4c46u   /* "FLNK" */
 #define FX_SLOTS 8u            /* quanta each way the link holds */
 

@@ -14,8 +14,6 @@
 #include <stdlib.h>
 #include <string.h>
 
-#define ENGINE_OR_FAIL(e) do { if (!(e)) return nd_fail(ND_INVALID_ARGUMENT, "No engine."); } while (0)
-
 static int32_t unsupported(const char *what)
 {
     return nd_fail(ND_UNSUPPORTED, "%s is not available in the engine stand-in (no devices, plug-ins or analysis).", what);
