@@ -233,8 +233,6 @@ ND_EXPORT uint32_t nd_engine_sample_rate(nd_engine *e)
 
 ND_EXPORT void nd_engine_idle(nd_engine *e) { (void)e; }
 
-#define ENGINE_OR_FAIL(e) do { if (!(e)) return nd_fail(ND_INVALID_ARGUMENT, "No engine."); } while (0)
-
 ND_EXPORT int32_t nd_engine_set_offline_rendering(nd_engine *e, int32_t offline)
 {
     ENGINE_OR_FAIL(e);
@@ -778,11 +776,11 @@ static void make_folders(const char *path)
 
 void nd_finish_takes(nd_engine *e)
 {
-    if (e->record_folder[0]) make_folders(e->record_folder);
     for (size_t i = 0; i < e->track_count; i++) {
         nd_track *t = &e->tracks[i];
         if (!t->take_open) continue;
         t->take_open = 0;
+        if (e->record_folder[0]) make_folders(e->record_folder);
         uint32_t channels = t->input_channels == 1 ? 1 : 2;
         NdRecordedTake take;
         memset(&take, 0, sizeof take);
@@ -1053,17 +1051,6 @@ ND_EXPORT int32_t nd_engine_read_master_capture(nd_engine *e, float *stereo, uin
     return ND_OK;
 }
 
-ND_EXPORT int32_t nd_engine_render(nd_engine *e, float *output, uint32_t frames)
-{
-    ENGINE_OR_FAIL(e);
-    if (frames && !output) return nd_fail(ND_INVALID_ARGUMENT, "No output buffer.");
-    nd_lock(e);
-    render_locked(e, output, frames, NULL, NULL, 0, 1);
-    capture_master(e, output, frames);
-    nd_unlock(e);
-    return ND_OK;
-}
-
 /* Renders with an input block (inputChannels interleaved): tracks monitoring their input hear it. */
 ND_EXPORT int32_t nd_engine_render_input(nd_engine *e, float *input, uint32_t inputChannels, float *output, uint32_t frames)
 {
@@ -1077,6 +1064,11 @@ ND_EXPORT int32_t nd_engine_render_input(nd_engine *e, float *input, uint32_t in
     capture_master(e, output, frames);
     nd_unlock(e);
     return ND_OK;
+}
+
+ND_EXPORT int32_t nd_engine_render(nd_engine *e, float *output, uint32_t frames)
+{
+    return nd_engine_render_input(e, NULL, 0, output, frames);
 }
 
 ND_EXPORT int32_t nd_engine_render_hosted(nd_engine *e, float *input, uint32_t inputChannels, float *output, uint32_t frames)
