@@ -33,6 +33,10 @@ public sealed class CommandRegistry(DawSession session)
             throw new InvalidOperationException("Async commands must be unique: " + info.Name + " is taken.");
     }
 
+    /// <summary>The failures a command reports to its caller as a <see cref="CommandException"/> with their message.</summary>
+    private static bool IsCommandError(Exception exception) =>
+        exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException or ProjectFormatException or EngineException or FormatException or System.Net.Http.HttpRequestException;
+
     public async Task<JsonNode?> ExecuteAsync(string name, JsonObject args)
     {
         if (_asyncCommands.TryGetValue(name, out var command))
@@ -41,7 +45,7 @@ public sealed class CommandRegistry(DawSession session)
             {
                 return await command.Handler(new CommandArgs(command.Info, args));
             }
-            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException or ProjectFormatException or EngineException or FormatException or System.Net.Http.HttpRequestException)
+            catch (Exception exception) when (IsCommandError(exception))
             {
                 throw new CommandException(name, exception.Message, exception);
             }
@@ -120,7 +124,7 @@ public sealed class CommandRegistry(DawSession session)
         {
             throw;
         }
-        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException or ProjectFormatException or EngineException or FormatException or System.Net.Http.HttpRequestException)
+        catch (Exception exception) when (IsCommandError(exception))
         {
             throw new CommandException(name, exception.Message, exception);
         }
