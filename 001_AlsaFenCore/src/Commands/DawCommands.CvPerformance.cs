@@ -81,8 +81,10 @@ public static partial class DawCommands
         DjRegister("DjTempoMarkerMove", "Move DJ Tempo Marker", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("index", "Marker index", "integer"), new Param("beat", "Beat", "number")], a => s.MoveDjTempoMarker(a.Integer("deck"), a.Integer("index"), a.Number("beat")));
         DjRegister("DjTempoMarkerBpm", "Set DJ Tempo Marker BPM", [new Param("deck", "Deck", "integer", DefaultValue: 0), new Param("index", "Marker index", "integer"), new Param("bpm", "BPM", "number")], a => s.SetDjTempoMarkerBpm(a.Integer("deck"), a.Integer("index"), a.Number("bpm")));
         DjRegister("DjSuggestedApply", "Apply Suggested Markers", [new Param("deck", "Deck", "integer", DefaultValue: 0)], a => s.ApplyDjSuggestedMarkers(a.Integer("deck")));
-        // The engine snapshot always covers decks 0 and 1; serializing with the web defaults gives
-        // camelCase property names.
-        r.Register(new("DjState", "Get DJ State", "Retained DJ state.", [], "object", Undoable: false) { AllowInScripts = true }, _ => JsonSerializer.SerializeToNode(new { enabled = s.DjEnabled, autoGain = s.DjAutoGain, crossfader = s.DjCrossfader, phonesMix = s.DjPhonesMix, phonesGain = s.DjPhonesGain, decks = s.DjDecks, engine = new[] { s.GetDjState(0), s.GetDjState(1) } }, JsonSerializerOptions.Web));
+        r.Register(new("DjState", "Get DJ State", "Retained DJ state.", [], "object", Undoable: false) { AllowInScripts = true }, _ => DjStateJson(s));
     }
+
+    /// <summary>The DJ state (DjState, dj.state): mode, mixer, the decks and the engine's deck states. The engine
+    /// snapshot always covers decks 0 and 1; serializing with the web defaults gives camelCase property names.</summary>
+    private static JsonNode? DjStateJson(DawSession s) => JsonSerializer.SerializeToNode(new { enabled = s.DjEnabled, autoGain = s.DjAutoGain, crossfader = s.DjCrossfader, phonesMix = s.DjPhonesMix, phonesGain = s.DjPhonesGain, decks = s.DjDecks, engine = new[] { s.GetDjState(0), s.GetDjState(1) } }, JsonSerializerOptions.Web);
 }

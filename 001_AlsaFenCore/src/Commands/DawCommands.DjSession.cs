@@ -133,8 +133,7 @@ public static partial class DawCommands
             Param("bpm", CommandParamType.Number, "Half to double the deck grid tempo.", true));
         Command("dj.applyTempoSuggestions", "Apply Detected DJ Tempo Changes", p => s.ApplyDjSuggestedMarkers(p.Integer("deck")),
             deck);
-        // Returns null for now and always does; a script may call it.
         r.Register(new CommandInfo("dj.state", "DJ State", "Performance state of both decks, cue points and mixer.",
-            Array.Empty<CommandParameter>(), "null") { AllowInScripts = true }, _ => System.Text.Json.JsonSerializer.SerializeToNode(new { enabled = s.DjEnabled, autoGain = s.DjAutoGain, crossfader = s.DjCrossfader, phonesMix = s.DjPhonesMix, phonesGain = s.DjPhonesGain, decks = s.DjDecks, engine = new[] { s.GetDjState(0), s.GetDjState(1) } }, System.Text.Json.JsonSerializerOptions.Web));
+            Array.Empty<CommandParameter>(), "null") { AllowInScripts = true }, _ => DjStateJson(s));
     }
 }
