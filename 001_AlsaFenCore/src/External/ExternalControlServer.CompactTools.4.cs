@@ -16,18 +16,8 @@ public sealed partial class ExternalControlServer
             return list is JsonArray items ? items.DeepClone().AsArray() : throw new CommandException(ToolName, $"{command} gave no {key}.");
         }
 
-        /// <summary>Copies the optional clip reference (trackId and clipId) of the call into <paramref name="args"/>.</summary>
-        private static void ClipRef(JsonObject args, Fields a)
-        {
-            if (a.Has("trackId")) args["trackId"] = a.Id("trackId");
-            if (a.Has("clipId")) args["clipId"] = a.Id("clipId");
-        }
-
         /// <summary>Runs one remote command inside the tool's unit of work.</summary>
         private JsonNode ApplyRemote(string name, JsonObject args) => Op(name, args);
-
-        /// <summary>The call's 'trackIds' as a JSON array of ids.</summary>
-        private static JsonArray TrackIdsArg(Fields a) => new([.. a.Ids("trackIds").Select(id => (JsonNode?)id)]);
     }
 
     /// <summary>Beat arithmetic of the compact tools.</summary>

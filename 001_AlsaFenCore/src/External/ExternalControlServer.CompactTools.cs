@@ -57,38 +57,6 @@ public sealed partial class ExternalControlServer
             })]);
         }
 
-        private JsonNode Song(Fields a) => Batch("Edit Song", () =>
-        {
-            if (a.Has("key"))
-            {
-                Op("song.key", new JsonObject { ["key"] = a.Text("key") });
-            }
-            if (a.Has("chordMap"))
-            {
-                // A 'sec' value is required whenever 'chordMap' is present, including for "clear".
-                var sec = a.Int("sec");
-                if (a.Text("chordMap") == "clear")
-                {
-                    Op("song.chordMap.clear", new JsonObject { ["sec"] = sec });
-                    // Clearing returns straight away, so no set fields are applied in the same
-                    // call. 'key' is handled above, so a key change still happens.
-                    return null;
-                }
-                var map = new JsonObject { ["sec"] = sec };
-                ClipRef(map, a);
-                foreach (var field in new[] { "degree", "quality", "inversion", "offset" })
-                {
-                    if (a.Has(field))
-                    {
-                        // Each value is deep-cloned because a JsonNode can only have one parent.
-                        map[field] = a.Node(field).DeepClone();
-                    }
-                }
-                Op("song.chordMap.set", map);
-            }
-            return null;
-        });
-
         private JsonNode Tracks(Fields a)
         {
             // Removing a track that still has clips costs a confirmation.
