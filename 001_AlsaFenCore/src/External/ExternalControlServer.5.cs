@@ -17,10 +17,10 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
             var method = request["method"]!.GetValue<string>();
             var args = request["params"] as JsonObject ?? new JsonObject();
             // A client with a device is handled only by ExecutePhone and never reaches the methods
-            // below.
-            if (client?.Device is not null) return new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id?.DeepClone(), ["result"] = ExecutePhone(client, method, args) };
-            JsonNode result;
-            switch (method)
+            // below; its answer goes out in the same reply.
+            JsonNode? result;
+            if (client?.Device is not null) result = ExecutePhone(client, method, args);
+            else switch (method)
             {
             case "daw.writeScript" or "daw.applyScript" or "daw.scriptSource" or "daw.inspectScript":
                 // A non-null client is a socket connection; script services accept only requests
