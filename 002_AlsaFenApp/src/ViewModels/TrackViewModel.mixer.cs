@@ -431,6 +431,17 @@ public sealed partial class TrackViewModel
     // ---- metering ---------------------------------------------
     public event EventHandler? MeterChanged;
 
+    /// <summary>
+    /// The readouts the UI tick sets while audio runs (UpdateMeter, UpdateCpu, UpdateLoudness):
+    /// views that draw none of them leave these changes alone.
+    /// </summary>
+    internal static readonly IReadOnlySet<string> TickReadouts = new HashSet<string>
+    {
+        nameof(TruePeakHold), nameof(TruePeakText), nameof(IsClipping), nameof(PeakHoldText), nameof(IsPeakOver),
+        nameof(CpuPercent), nameof(CpuText),
+        nameof(LoudnessMomentaryText), nameof(LoudnessShortTermText), nameof(LoudnessIntegratedText), nameof(LoudnessRangeText),
+    };
+
     public double MeterPeakLeft { get; private set; }
     public double MeterPeakRight { get; private set; }
     public double MeterRmsLeft { get; private set; }
