@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
+using AlsaFen.App.Infrastructure;
 using AlsaFen.App.ViewModels;
 using AlsaFen.Core.Model;
 
@@ -85,7 +86,7 @@ public sealed class PianoRoll : Control
         {
             var rect = new Rect(view.X(ghost.Start), view.Y(ghost.Pitch) + 1, Math.Max(2, ghost.Duration * view.PixelsPerBeat - 1), Math.Max(2, view.KeyHeight - 2));
             if (rect.Right < 0 || rect.X > size.Width || rect.Bottom < 0 || rect.Y > size.Height) continue;
-            context.DrawRectangle(new SolidColorBrush(Color.TryParse(ghost.Color, out var c) ? c : Colors.Gray, 0.35), null, rect, 2, 2);
+            context.DrawRectangle(DrawingCache.Brush(Color.TryParse(ghost.Color, out var c) ? c : Colors.Gray, 0.35), null, rect, 2, 2);
         }
         foreach (var note in clip.Notes)
         {
