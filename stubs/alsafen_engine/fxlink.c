@@ -227,9 +227,7 @@ ND_EXPORT int32_t nd_fx_proxy_create(nd_engine *e, const char *typeId, NdParamIn
     p->fifo_capacity = pipeline + quantum;
     p->pending = calloc((size_t)quantum * 2, sizeof(float));
     p->fifo = calloc((size_t)p->fifo_capacity * 2, sizeof(float));
-    nd_fx_proxy **grown = realloc(e->proxies, (e->proxy_count + 1) * sizeof *grown);
-    if (grown) e->proxies = grown;
-    if (!p->shm || !p->pending || !p->fifo || !grown) { free_proxy(p); return nd_fail(ND_OUT_OF_MEMORY, "Out of memory."); }
+    if (!p->shm || !p->pending || !p->fifo) { free_proxy(p); return nd_fail(ND_OUT_OF_MEMORY, "Out of memory."); }
     p->quantum = quantum;
     p->latency = workerLatency + pipeline;
     p->param_count = count;
@@ -241,7 +239,11 @@ ND_EXPORT int32_t nd_fx_proxy_create(nd_engine *e, const char *typeId, NdParamIn
     s->epoch = 1;
     for (uint32_t i = 0; i < count; i++) param_block(s)[i] = parameters[i].DefaultValue;
     __atomic_store_n(&s->magic, FX_MAGIC, __ATOMIC_RELEASE);
+    /* The list grows under the lock: the audio thread reads it while rendering. */
     nd_lock(e);
+    nd_fx_proxy **grown = realloc(e->proxies, (e->proxy_count + 1) * sizeof *grown);
+    if (!grown) { nd_unlock(e); free_proxy(p); return nd_fail(ND_OUT_OF_MEMORY, "Out of memory."); }
+    e->proxies = grown;
     p->token = ++e->next_proxy_token;
     e->proxies[e->proxy_count++] = p;
     nd_unlock(e);
