@@ -1089,10 +1089,10 @@ ND_EXPORT int32_t nd_engine_render_track(nd_engine *e, uint64_t trackId, float *
     if (!was) { nd_unlock(e); return nd_fail(ND_OUT_OF_MEMORY, "Out of memory."); }
     for (size_t i = 0; i < e->track_count; i++) { was[i] = e->tracks[i].listed; if (e->tracks[i].id != trackId) e->tracks[i].listed = 0; }
     uint64_t id = trackId;
-    int tone = e->tone_on, preview = e->preview_playing;
-    e->tone_on = 0; e->preview_playing = 0;
+    int tone = e->tone_on, preview = e->preview_playing, dj = e->dj_enabled;
+    e->tone_on = 0; e->preview_playing = 0; e->dj_enabled = 0;
     render_locked(e, master, frames, &id, &stereo, 1, 1);
-    e->tone_on = tone; e->preview_playing = preview;
+    e->tone_on = tone; e->preview_playing = preview; e->dj_enabled = dj;
     for (size_t i = 0; i < e->track_count; i++) e->tracks[i].listed = was[i];
     free(was);
     nd_unlock(e);
@@ -1138,8 +1138,8 @@ ND_EXPORT int32_t nd_track_bounce(nd_engine *e, uint64_t trackId, double startBe
     int *was = calloc(e->track_count + 1, sizeof *was);
     if (!out || !scratch || !was) { free(out); free(scratch); free(was); nd_unlock(e); return nd_fail(ND_OUT_OF_MEMORY, "Out of memory."); }
     for (size_t i = 0; i < e->track_count; i++) { was[i] = e->tracks[i].listed; if (e->tracks[i].id != trackId) e->tracks[i].listed = 0; }
-    int tone = e->tone_on, preview = e->preview_playing;
-    e->tone_on = 0; e->preview_playing = 0;
+    int tone = e->tone_on, preview = e->preview_playing, dj = e->dj_enabled;
+    e->tone_on = 0; e->preview_playing = 0; e->dj_enabled = 0;
     e->t.Beat = startBeat; e->t.Playing = 1; e->t.LoopEnabled = 0;
     uint64_t id = trackId;
     for (uint64_t done = 0; done < frames;) {
@@ -1148,7 +1148,7 @@ ND_EXPORT int32_t nd_track_bounce(nd_engine *e, uint64_t trackId, double startBe
         render_locked(e, scratch, n, &id, &stem, 1, 1);
         done += n;
     }
-    e->tone_on = tone; e->preview_playing = preview;
+    e->tone_on = tone; e->preview_playing = preview; e->dj_enabled = dj;
     for (size_t i = 0; i < e->track_count; i++) e->tracks[i].listed = was[i];
     e->t = saved;
     nd_unlock(e);
