@@ -16,7 +16,7 @@
 
 static int32_t unsupported(const char *what)
 {
-    return nd_fail(ND_UNSUPPORTED, "%s is not available in the engine stand-in (no devices, plug-ins or analysis).", what);
+    return nd_fail(ND_UNSUPPORTED, "%s is not available in the engine stand-in (no audio hardware, plug-in binaries or analysers).", what);
 }
 
 int32_t nd_text_out(const char *text, size_t length, uint8_t *buffer, uint32_t capacity, uint32_t *size)
@@ -1064,7 +1064,7 @@ ND_EXPORT int32_t nd_hands_read(NdHandFrame *frame)
 /* ---- Everything else: accepted and forgotten, with empty results ---------------------------- */
 /* Listings report zero entries, status reads report an idle zeroed state, and the remaining
    setters (routing, modulation, tuning, sends, automation, MIDI clips and the like) are
-   accepted: the stand-in renders audio clips only. */
+   accepted and leave what the stand-in renders unchanged. */
 
 /* One output device: the stand-in's own stream (stereo out, one stereo input carrying silence). */
 ND_EXPORT int32_t nd_audio_list_output_devices(NdAudioDeviceInfo* devices, uint32_t capacity, uint32_t* count)
