@@ -224,10 +224,10 @@ public sealed class StartWindow : Window, IApplicationWindow
         {
             Title = "Open Project",
             AllowMultiple = false,
-            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Project, Live set or DAWproject") { Patterns = ["project.json", "*.als", "*.dawproject"] }],
+            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Project, Live set or DAWproject") { Patterns = [ProjectFile.ManifestName, "*.als", "*.dawproject"] }],
         });
         if (files is [{ } file] && Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(file) is { } path)
-            await host.OpenFromStartAsync(Path.GetFileName(path) == "project.json" ? Path.GetDirectoryName(path)! : path);
+            await host.OpenFromStartAsync(Path.GetFileName(path) == ProjectFile.ManifestName ? Path.GetDirectoryName(path)! : path);
     }
 
     private Button Tile(string name, IconKind icon, string title, string detail, Action action)
