@@ -149,7 +149,7 @@ public partial class MainWindow : Window
             {
                 ApplyLayoutAndMixerFit();
             }
-            if (e.PropertyName == nameof(vm.ShowMasterZone) || e.PropertyName == nameof(vm.ShowTrackCpu))
+            if (e.PropertyName == nameof(vm.ShowTrackCpu))
             {
                 FitMixerPanel(vm);
             }
