@@ -134,6 +134,6 @@ public static partial class DawCommands
         Command("dj.applyTempoSuggestions", "Apply Detected DJ Tempo Changes", p => s.ApplyDjSuggestedMarkers(p.Integer("deck")),
             deck);
         r.Register(new CommandInfo("dj.state", "DJ State", "Performance state of both decks, cue points and mixer.",
-            Array.Empty<CommandParameter>(), "null") { AllowInScripts = true }, _ => DjStateJson(s));
+            Array.Empty<CommandParameter>(), "object") { AllowInScripts = true }, _ => DjStateJson(s));
     }
 }
