@@ -303,7 +303,7 @@ public sealed class AppSettings
     public bool ExclusiveSolo { get; set; }
     public bool ExclusiveArm { get; set; }
     public double NewTrackVolumeDb { get; set; }
-    public int UndoSteps { get; set; }
+    public int UndoSteps { get; set; } = 200;
     public string PlayheadFollow { get; set; } = "follow";   // bar | page | follow | scroll | free-play
     public string PreferredPluginFormat { get; set; } = "";  // "" = always ask when multiple formats exist.
     /// <summary>Whether an application-owned editor follows the host's play state automatically.</summary>
@@ -318,7 +318,7 @@ public sealed class AppSettings
     /// bookmarks) followed by the flags switching the latent ones on. One flat list, so a round
     /// trip through the settings file does not rewrite it.</summary>
     public List<string>? SamplePlaces { get; set; } = [];
-    public double PreviewVolume { get; set; } = -6;  // dB; lower default so auditioning a sample never surprises.
+    public double PreviewVolume { get; set; } = 0.5;  // 0..1 gain (about -6 dB); lower default so auditioning a sample never surprises.
     public bool AutoPreview { get; set; }
     public bool PreviewLoop { get; set; }
 
@@ -486,7 +486,7 @@ public sealed class SettingsStore
             settings.Recovery.Normalize();
             settings.HiddenTrackControls ??= [];
             // Example: a stored 0 becomes 10 and 5000 becomes 1000; a default-constructed
-            // AppSettings, returned on the early and failure paths, keeps 0.
+            // AppSettings, returned on the early and failure paths, keeps its 200.
             settings.UndoSteps = Math.Clamp(settings.UndoSteps, 10, 1000);
             // Clamping holds new-track volume between -60 dB and +6 dB.
             settings.NewTrackVolumeDb = Math.Clamp(settings.NewTrackVolumeDb, -60, 6);

@@ -268,11 +268,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // the hidden list.
             if (!TrackControlOptions.Any(o => o.Item1 == id))
                 throw new ArgumentException($"Unknown track control: {id}");
-            // All copies of the id are removed first, and the id is added back once only when it
-            // should be hidden. The list never holds duplicates, and calling this again gives the
-            // same result.
-            Settings.HiddenTrackControls.RemoveAll(x => x == id);
-            if (!a.Boolean("visible")) Settings.HiddenTrackControls.Add(id);
+            // AppSettings.SetTrackControlVisible keeps the hidden list free of duplicates and
+            // starts one when the settings have none yet.
+            Settings.SetTrackControlVisible(id, a.Boolean("visible"));
             // Master is not in _trackCache, so it is appended to refresh its controls as well.
             foreach (var track in _trackCache.Values.Append(Master)) track.RaiseTrackControls();
             Raise(nameof(TrackControlOptions));

@@ -35,4 +35,19 @@ public sealed class PreferencesTests
         }
         finally { app.Run("preferences.setTheme", new() { ["theme"] = theme }); }
     }
+
+    [AvaloniaFact]
+    public void OnAFirstStartATrackControlHidesAndEditsUndoOneByOne()
+    {
+        using var app = new AppStudio();
+        var tracks = app.Session.Project.Tracks.Count;
+        app.NewTrack(); app.NewTrack(); app.NewTrack();
+        app.Run("preferences.setTrackControl", new() { ["control"] = "mute", ["visible"] = false });
+        Assert.False(app.Vm.Tracks[0].ShowMuteControl);
+        Assert.False(app.Store.Load().TrackControlVisible("mute"));
+
+        app.Run("edit.undo");
+        app.Run("edit.undo");
+        Assert.Equal(tracks + 1, app.Session.Project.Tracks.Count);
+    }
 }
