@@ -118,12 +118,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
 						})!);
 				case "insert":
 					a.Only("action", "at", "bars");
-					return Batch("Insert Bars", () => Op("edit.insertSilence",
-						new JsonObject
-						{
-							["beat"] = a.Position("at", Signature),
-							["length"] = a.IntOr("bars", 1, 0, 400) * Bar
-						})!);
+					return Batch("Insert Bars", () => InsertBars(a));
 				case "delete":
 				case "duplicate":
 				{

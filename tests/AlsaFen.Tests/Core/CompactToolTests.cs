@@ -16,10 +16,15 @@ public sealed class CompactToolTests : IDisposable
     /// (its arguments parsed from JSON text, as they arrive).</summary>
     private JsonNode Tool(string tool, JsonObject args)
     {
-        var request = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "daw.compact", ["params"] = new JsonObject { ["tool"] = tool, ["args"] = JsonNode.Parse(args.ToJsonString()) } };
-        var reply = (JsonNode)typeof(ExternalControlServer).GetMethod("ExecuteRpc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_server, [null, request])!;
+        var reply = Reply(tool, args);
         Assert.Null(reply["error"]?.ToJsonString());
         return reply["result"]!;
+    }
+
+    private JsonNode Reply(string tool, JsonObject args)
+    {
+        var request = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "daw.compact", ["params"] = new JsonObject { ["tool"] = tool, ["args"] = JsonNode.Parse(args.ToJsonString()) } };
+        return (JsonNode)typeof(ExternalControlServer).GetMethod("ExecuteRpc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_server, [null, request])!;
     }
 
     [Fact]
@@ -51,5 +56,20 @@ public sealed class CompactToolTests : IDisposable
         var item = _s.Run("finish.status")!["items"]![0]!["id"]!.GetValue<string>();
         Tool("gas_finish", new() { ["action"] = "na", ["id"] = item, ["projectEpoch"] = epoch });
         Assert.True(_s.Session.Project.FinishLine.Marks.ContainsKey(item));
+    }
+
+    [Fact]
+    public void InsertAnswersTheSectionsAndRefusesZeroBars()
+    {
+        _server.SetTarget(_s.Session, _s.Commands);
+        _s.Run("marker.add", new() { ["name"] = "Drop", ["start"] = 16, ["length"] = 16 });
+        var epoch = Tool("gas_connect", [])["projectEpoch"]!.GetValue<long>();
+
+        var answer = Tool("gas_arrange", new() { ["action"] = "insert", ["at"] = "1|1", ["bars"] = 2, ["projectEpoch"] = epoch });
+        Assert.Equal("Drop@7|1", string.Join(",", answer["sections"]!.AsArray().Select(s => $"{s!["name"]}@{s["at"]}")));
+
+        // bars: 0 is refused and nothing moves.
+        Assert.NotNull(Reply("gas_arrange", new() { ["action"] = "insert", ["at"] = "1|1", ["bars"] = 0, ["projectEpoch"] = epoch })["error"]);
+        Assert.Equal(24.0, _s.Session.Project.Markers.Single(m => m.Name == "Drop").Start);
     }
 }
