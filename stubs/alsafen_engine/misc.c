@@ -11,6 +11,7 @@
 #include "alsafen_engine.h"
 
 #include <math.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -1001,10 +1002,35 @@ ND_EXPORT int32_t nd_roomeq_process(uint8_t *state, uint32_t size, double sample
     return nd_text_out((const char *)state, size, buffer, capacity, outSize);
 }
 
+/* A microphone calibration file: each line that starts with two numbers, "Hz dB" (spaces, tabs,
+ * commas or semicolons between them; further columns ignored), becomes a "cal Hz dB" line of the
+ * room correction state. Header and other lines are skipped; a text with no such line is refused. */
 ND_EXPORT int32_t nd_roomeq_parse_calibration(uint8_t *text, uint32_t size, uint8_t *buffer, uint32_t capacity, uint32_t *outSize)
 {
     if (size && !text) return nd_fail(ND_INVALID_ARGUMENT, "No text.");
-    return nd_text_out((const char *)text, size, buffer, capacity, outSize);
+    /* A point line of at least 4 bytes ("1 1\n") writes at most 40 ("cal " and two %.9g numbers). */
+    char *in = malloc((size_t)size + 1), *out = malloc((size_t)size * 10 + 64);
+    if (!in || !out) { free(in); free(out); return nd_fail(ND_OUT_OF_MEMORY, "Out of memory."); }
+    if (size) memcpy(in, text, size);
+    in[size] = 0;
+    size_t length = 0;
+    for (char *line = in, *next; line; line = next)
+    {
+        next = strchr(line, '\n');
+        if (next) *next++ = 0;
+        char *end;
+        double hz = strtod(line, &end);
+        if (end == line) continue;
+        line = end + strspn(end, " \t,;");
+        double db = strtod(line, &end);
+        if (end == line || !isfinite(hz) || !isfinite(db)) continue;
+        length += (size_t)sprintf(out + length, "cal %.9g %.9g\n", hz, db);
+    }
+    free(in);
+    int32_t result = length ? nd_text_out(out, length, buffer, capacity, outSize)
+                            : nd_fail(ND_INVALID_ARGUMENT, "No \"Hz dB\" lines in the calibration file.");
+    free(out);
+    return result;
 }
 
 ND_EXPORT int32_t nd_matcheq_curve(nd_engine *e, uint64_t trackId, uint32_t slot, uint32_t kind, uint32_t pair, float *db, uint32_t count)
