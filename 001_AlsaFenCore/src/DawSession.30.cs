@@ -238,10 +238,11 @@ public sealed partial class DawSession : IDisposable
         var secondsOrigin = notes.Min(n => n.StartSeconds);
         var messages = _midiCapture.Messages(targets.ToArray(),
             notes.Min(n => n.Start), _midiCaptureClock);
-        // The length rounds up to whole bars and is never shorter than Length. The 1e-9 stops an
-        // end that lands exactly on a bar, give or take rounding error, from adding a bar. With at
-        // = 8, last end = 16.0000000001 and 4 beats per bar, the length is 8.
-        var length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - at) / bar - 1e-9) * bar, ClipModel.MinLength);
+        // The length, from the clip start on the capture clock (origin) to the last note end, rounds
+        // up to whole bars and is never shorter than MinLength. The 1e-9 stops an end that lands
+        // exactly on a bar, give or take rounding error, from adding a bar. With origin = 8, last
+        // end = 16.0000000001 and 4 beats per bar, the length is 8.
+        var length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - origin) / bar - 1e-9) * bar, ClipModel.MinLength);
         var populated = targets.Where(id => notes.Any(n => n.TrackId == id)).ToArray();
         var scenes = Project.Scenes; var nextScene = Project.NextSceneId;
         if (intoSession)
@@ -283,7 +284,7 @@ public sealed partial class DawSession : IDisposable
             // clip end and the length is worked out again. The loop stops once the bar range is
             // free on every populated track.
             at = Math.Ceiling(occupied.Max(c => c.End) / bar - 1e-9) * bar;
-            length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - at) / bar - 1e-9) * bar, ClipModel.MinLength);
+            length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - origin) / bar - 1e-9) * bar, ClipModel.MinLength);
         }
         var nextClip = Project.NextClipId;
         var clips = new Dictionary<ulong, MidiClipModel>();

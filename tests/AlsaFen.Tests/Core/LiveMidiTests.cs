@@ -37,6 +37,23 @@ public sealed class LiveMidiTests
     }
 
     [Fact]
+    public void APhrasePlayedAfterTheStreamRanIsCapturedIntoABarAndAgainBesideIt()
+    {
+        using var studio = new Studio();
+        var track = studio.NewTrack("midi");
+        studio.Run("track.setArm", new() { ["trackId"] = track, ["arm"] = true });
+        // Ten seconds of stream put the phrase 20 beats into the capture clock, as in the program.
+        var block = new float[12000 * 2];
+        for (var i = 0; i < 40; i++) studio.Session.Engine.Render(block);
+
+        Play(studio, 60, 64);
+        var first = studio.Session.CaptureMidi(track);
+        var second = studio.Session.CaptureMidi(track);
+
+        Assert.Equal([(0d, 4d), (4d, 4d)], new[] { first, second }.Select(c => (c.Start, c.Length)));
+    }
+
+    [Fact]
     public void RecordFromStopRollsAndRecordsThePhraseOnTheArmedTrack()
     {
         using var studio = new Studio();
