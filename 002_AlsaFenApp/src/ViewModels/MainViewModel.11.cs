@@ -406,13 +406,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         string name = session.Project.FindTrack(trackId)?.FindClip(clipId)?.Name ?? "the clip";
         InfoText = "Separating stems of " + name + "…";
-        Action<double> progress = fraction =>
+        // The progress callback fires on the worker's reader thread, so the status text is set on
+        // the UI thread. The view model can be disposed or the session replaced before the posted
+        // action runs; both checks keep a stale run from writing over the status text.
+        Action<double> progress = fraction => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            // The progress callback can fire after the view model is disposed or the session
-            // replaced; both checks keep a stale run from writing over the status text.
             if (!_disposed && ReferenceEquals(session, Session))
                 InfoText = $"Separating stems of {name}… {fraction:P0}";
-        };
+        });
         session.StemSeparationProgress += progress;
         var args = new JsonObject { ["trackId"] = trackId, ["clipId"] = clipId };
         if (stems != null && stems.Count > 0)

@@ -70,7 +70,7 @@ public sealed class StemWorkerTests
     }
 
     /// <summary>ONNX ModelProto (opset 13): Unsqueeze(mix [1,2,N], axes 1), Concat x4 on axis 1, Mul by [1,2,3,4].</summary>
-    static byte[] ScaleModel()
+    internal static byte[] ScaleModel()
     {
         byte[] Shape(params long[] dims) => P.Msg(1, P.Int(1, 1), P.Msg(2, dims.Select(d => P.Msg(1, P.Int(1, d))).ToArray()));
         byte[] Tensor(string name, int type, long[] dims, byte[] raw) =>
