@@ -56,7 +56,7 @@ public sealed partial class DawSession : IDisposable
                 _autoMixReferenceFiles[path] = (writtenPart, reference);
                 parts.Add(reference);
             }
-            catch (Exception exception) when (exception is IOException or ArgumentException or InvalidOperationException)
+            catch (Exception exception) when (exception is IOException or ArgumentException or InvalidOperationException or EngineException)
             {
                 // A part that cannot be read is simply not measured; the next one is.
             }
