@@ -181,10 +181,12 @@ public sealed class MasteringAssistantWindow : Window, IBusyWindow
             existing.FillTargets();
             existing.Activate();
         }
-        // The reference is selected only when the session currently has one; otherwise the request
-        // is ignored and the current target stays.
+        // The reference is selected only when the session currently has one that can be measured;
+        // otherwise the current target stays and the result line says why.
         if (reference && existing._reference != null)
             existing._target.SelectedIndex = Targets.Length;
+        else if (reference)
+            existing._result.Text = "Load a reference track into a Loudness Meter of the project first.";
         return existing;
     }
 
