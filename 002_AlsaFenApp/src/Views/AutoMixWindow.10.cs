@@ -47,8 +47,10 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         // A cancelled prompt or a blank name saves nothing and leaves the window as it was.
         if (string.IsNullOrWhiteSpace(name))
             return;
-        _vm.Execute("automix.saveTemplate",
-            new() { ["name"] = name });
+        // A refused save (no analysis yet, a genre's name) tells why on the status line.
+        if (_vm.Execute("automix.saveTemplate",
+            new() { ["name"] = name }) is null)
+            _status.Text = _vm.InfoText;
         Rebuild();
     }
 
@@ -108,7 +110,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
     Border? TiltKnob(string group, double db, string target)
     {
         var label = new TextBlock { FontSize = 9 };
-        var knob = new Slider { Minimum = -6, Maximum = 6, Value = db, Width = 110 };
+        var knob = new Slider { Minimum = -DawSession.MaxTiltDb, Maximum = DawSession.MaxTiltDb, Value = db, Width = 110 };
         AutoMixGlyphs.GiveTicks(knob);
         // The group name must be at least one character long, or group[0] throws; the amount
         // prints with a true minus sign and a bare 0 at zero, as in "Bass +1.5".

@@ -172,7 +172,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         // The command carries the inverse of the current state. The status below reads the session
         // again after the call, so it reflects what actually took effect.
         var result = _vm.Execute("automix.previewPlan", new JsonObject { ["on"] = !_vm.Session.PreviewingAutoMixPlan });
-        _status.Text = _vm.Session.PreviewingAutoMixPlan
+        _status.Text = result is null ? _vm.InfoText : _vm.Session.PreviewingAutoMixPlan
             ? $"Hearing the plan{(result?["matchDb"] is { } db && (double)db != 0 ? $", the Master {(double)db:+0.0;−0.0} dB to keep the loudness" : "")}. Apply to make it real."
             : "The mix again.";
         ShowButtons(_vm.Session.AutoMix);

@@ -2,8 +2,10 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Threading;
+using AlsaFen.Core;
 using AlsaFen.Core.AutoMix;
 using AlsaFen.App.ViewModels;
 
@@ -183,6 +185,10 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             var analysis = session.AutoMix;
             var result = session.AutoMixLastResult;
             ShowTemplates();
+            // Use Genre takes the template the analysis sounds like; with no guess it has none.
+            _useGenre.Tag = session.AutoMixGenreGuess?.TemplateId;
+            _useGenre.IsEnabled = _useGenre.Tag is not null;
+            ShowSnapshots(_snapshot.SelectedItem as string);
             _rows.Children.Clear();
             if (analysis != null)
                 foreach (var stem in analysis.Listening.Stems)
@@ -190,6 +196,16 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             ShowCards(analysis);
             // A stale analysis shows an empty spectrum rather than an outdated one.
             _spectrum.Show(analysis != null && !analysis.Stale ? analysis.Listening : null);
+            // The balance knobs, one per group, are made again only when a stored tilt differs
+            // from its knob, so a knob being dragged stays under the pointer.
+            var tilts = DawSession.TiltGroups.Keys.Select(session.AutoMixTilt).ToList();
+            if (!_tilt.GetLogicalDescendants().OfType<Slider>().Select(k => Math.Round(k.Value, 1)).SequenceEqual(tilts))
+            {
+                _tilt.Children.Clear();
+                foreach (var (group, roles) in DawSession.TiltGroups)
+                    _tilt.Children.Add(TiltKnob(group, session.AutoMixTilt(group), string.Join(", ", roles.Select(AutoMixRoles.Name)))!);
+            }
+            ShowStemCompare(analysis);
             ShowStage(analysis, result);
             var skipped = analysis?.Listening.Skipped ?? Array.Empty<AutoMixSkipped>();
             _skipped.IsVisible = skipped.Count > 0;

@@ -125,6 +125,9 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         ToolTip.SetTip(_compareStems, "Split the reference into drums, bass, other and vocals with the stem model, render the project's parts the same way by their roles, and compare each part's level, tone and width with the reference's. The differences come as suggestions with ready fixes. The stems of the reference are kept, so comparing again only renders the project.");
         _compareStems.Click += async (_, _) => await CompareStems();
         _stemNote[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Nd.Brush.TextDim");
+        // They are taken out of the rows the window's layout first put them in.
+        foreach (var part in new Control[] { _compareStems, _stemTable, _stemNote })
+            (part.Parent as Panel)?.Children.Remove(part);
         _stemSection = StemSection();
         _toneView.Children.Add(_stemSection);
     }

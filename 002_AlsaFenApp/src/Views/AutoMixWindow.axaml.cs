@@ -75,6 +75,8 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 : "Preview A/B ready: the mix again vs your template (uncalibrated, no peak guard; the true render comes at Render Auto Mix). Compare to carry it — it stays on the render list.";
             Show(Tab.Suggestions);
         };
+        _saveTemplate.Click += (_, _) => SaveTilt();
+        _apply.Click += (_, _) => StartApply();
         _render.Click += async (_, _) =>
         {
             var file = await StorageProvider.SaveFilePickerAsync(new() { Title = "Render Auto Mix", SuggestedFileName = (vm.Session.ProjectName ?? "Song") + ".wav", DefaultExtension = "wav" });
@@ -112,7 +114,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         _remove.Click += (_, _) =>
             _vm.Execute("automix.remove", null);
         _cancel.Click += (_, _) => _vm.Execute("automix.cancel", null);
-        _meter.Click += (_, _) =>
+        _mixSpace.Click += (_, _) =>
         {
             if (Owner is Window owner)
             {
@@ -123,7 +125,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         _compareBefore.Click += (_, _) => _vm.Execute("automix.compareBefore",
             new JsonObject { ["on"] = !_vm.Session.ComparingBeforeAutoMix });
         _showMix.Click += (_, _) => ShowCards(_vm.Session.AutoMix);
-        _keepSnapshot.Click += (_, _) =>
+        _saveSnapshot.Click += (_, _) =>
         {
             var taken = _vm.Session.MixSnapshots;
             // Snapshot names are the first free letter from A to Z. Once all 26 are taken, the
@@ -166,11 +168,11 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             // follows the session.
             ShowSnapshots(_snapshot.SelectedItem as string);
         };
-        _snapshotDiff.Click += (_, _) =>
+        _diffSnapshot.Click += (_, _) =>
         {
             ShowSnapshotDifferences();
         };
-        _snapshotSections.Click += (_, _) =>
+        _snapshotSection.Click += (_, _) =>
         {
             if (_snapshot.SelectedItem is not string name)
             {
@@ -295,7 +297,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             _compareA.SelectedIndex = index;
             _compareB.SelectedIndex = sources.Count - 1;
         }
-        _timeline.Click += (_, _) => ShowGlide();
+        _glideSnapshot.Click += (_, _) => ShowGlide();
         _speaker.SelectionChanged += (_, _) =>
         {
             if (_building || _speaker.SelectedIndex < 0)
@@ -385,10 +387,10 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                     _ => result?["reason"] is { } r ? "Nothing marked: " + (string)r + "." : vm.InfoText,
                 };
         };
-        _partsOptions.Click += (_, _) => ShowPartsOptions();
-        _active.Click += (_, _) => ShowPartsTable();
+        _parts.Click += (_, _) => ShowPartsOptions();
+        _partsTable.Click += (_, _) => ShowPartsTable();
         _scoreNow.Click += (_, _) => ShowCards(_vm.Session.AutoMix);
-        _ventureDetails.Click += (_, _) => ShowRoleNames();
+        _roleNames.Click += (_, _) => ShowRoleNames();
         _markProblemsMenu.Click += (_, _) =>
         {
             var analysis = _vm.Session.AutoMix;
@@ -416,6 +418,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         _liveTimer.Tick += LiveTick;
         _liveTimer.Start();
         _vm.Session.Changed += OnSessionChanged;
+        BuildStemCompare();
 
         Rebuild();
     }
