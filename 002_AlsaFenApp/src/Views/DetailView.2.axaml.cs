@@ -153,7 +153,7 @@ public partial class DetailView : UserControl
         ScaleBox.SelectedIndex = (int)vm.Scale;
 
         HookGesture(HitpointSensitivityBox, vm.AudioEditor, "Set Hitpoint Threshold", vm.AudioEditor.SetHitpointSensitivity);
-        HitpointSensitivityBox.Formatter = v => $"{v:0}%";
+        HitpointSensitivityBox.Formatter = v => $"{v * 100:0}%";
 
         MidiScopeBox.ItemsSource = new[] { "Current Clip", "Selected Clips", "Track Clips" };
         MidiScaleBox.ItemsSource = new[] { "Chromatic", "Major", "Minor", "Major Pent.", "Minor Pent." };
