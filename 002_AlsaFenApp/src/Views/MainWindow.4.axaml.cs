@@ -140,15 +140,16 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The start screen's Open: the project opens in the active view; the empty tab it
-    /// leaves behind is closed.
+    /// The start screen's Open: the project opens in the active view, an Ableton Live set or a
+    /// DAWproject is imported as a drop is; the empty tab it leaves behind is closed.
     /// </summary>
     internal async Task OpenFromStartAsync(string path)
     {
         // The pristine tab is captured before opening, since opening can make another tab the
         // active one.
         var pristine = PristineTab;
-        await ActiveView.OpenProjectAsync(path);
+        await (IsAbletonSet(path) ? ActiveView.ImportAbletonAsync(path)
+            : IsDawProject(path) ? ActiveView.ImportDawProjectAsync(path) : ActiveView.OpenProjectAsync(path));
         // The leftover tab is closed only when it is still in the workspace, is no longer active,
         // and is still untouched; if the project opened into that same tab, or the user edited it
         // in the meantime, it stays.
