@@ -196,7 +196,7 @@ public partial class MainWindow : Window
 			}
 			else if (vm.Execute("project.openBackup", new JsonObject
 				{ ["path"] = bundle, ["backup"] = backup.Path }) is null) return true;
-			RememberRecent(vm, bundle);
+			ActiveView.RememberRecent(vm, bundle);
 			vm.InfoText = "Opened the backup from " + backup.Label
 				+ "; save to replace the damaged project";
 		}
