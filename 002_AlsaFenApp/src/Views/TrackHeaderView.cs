@@ -1,7 +1,9 @@
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
 using AlsaFen.App.Controls;
 using AlsaFen.App.Infrastructure;
 using AlsaFen.App.ViewModels;
@@ -156,12 +158,16 @@ public partial class TrackHeaderView : UserControl
     public static IEnumerable<MenuItem> RenderItems(TrackViewModel track)
     {
         MenuItem render = new() { Header = "Render" };
-        render.Click += (_, _) =>
+        render.Click += async (_, _) =>
         {
-            // The track is selected first because these commands are run with null arguments and
-            // act on the session selection.
-            track.Owner.Session.SelectTrack(track.Id);
-            track.Owner.Execute("file.exportAudio", null);
+            // Only this track's audio: project.exportStems renders the tracks it is given, into a
+            // folder named after the track inside the folder chosen.
+            if (Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow: { } host }) return;
+            var folders = await host.StorageProvider.OpenFolderPickerAsync(new() { Title = "Render " + track.Name });
+            if (folders.Count == 0 || folders[0].TryGetLocalPath() is not { } folder) return;
+            if (await track.Owner.ExecuteAsync("project.exportStems", new JsonObject
+                { ["folder"] = folder, ["job"] = new JsonObject { ["name"] = track.Name, ["tracks"] = new JsonArray(track.Id) } }) is { } result)
+                track.Owner.InfoText = "Rendered " + string.Join(", ", result["files"]!.AsArray().Select(f => (string?)f));
         };
         yield return render;
 
