@@ -281,10 +281,9 @@ public sealed partial class DawSession : IDisposable
                 .ToArray();
             if (occupied.Length == 0) break;
             // When a clip is in the way, the start jumps to the bar after the latest overlapping
-            // clip end and the length is worked out again. The loop stops once the bar range is
-            // free on every populated track.
+            // clip end; the length, measured on the capture clock, stays. The loop stops once the
+            // bar range is free on every populated track.
             at = Math.Ceiling(occupied.Max(c => c.End) / bar - 1e-9) * bar;
-            length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - origin) / bar - 1e-9) * bar, ClipModel.MinLength);
         }
         var nextClip = Project.NextClipId;
         var clips = new Dictionary<ulong, MidiClipModel>();
