@@ -113,7 +113,8 @@ public sealed class DetailPanelTests : IDisposable
         _vm.Execute("device.add", new JsonObject { ["trackId"] = track, ["type"] = "loudnessmeter" });
         _vm.ShowDevices = true;
         Dispatcher.UIThread.RunJobs();
-        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        // Hit testing reads the rendered frame, so one is rendered and waited for first.
+        _window.CaptureRenderedFrame();
         var box = _detail.GetVisualDescendants().OfType<DeviceBox>().Single();
         Assert.True(((DeviceBoxViewModel)box.DataContext!).ShowParameters);
         var button = box.CustomPanel.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible);
