@@ -225,7 +225,11 @@ public sealed partial class DawSession : IDisposable
         var clockNote = notes[0];
         var bar = Project.TimeSignature.BeatsPerBar;
         var intoSession = sessionView || sceneId is not null;
-        var sessionTempo = Project.TempoMap.BpmAt(_engine.GetTransportState().Beat, tempo);
+        // The capture clock counts beats at the session's tempo, and a last phrase's seconds turn
+        // into those beats at it. A clip at a detected tempo scales the beats by the ratio of the
+        // two tempos; otherwise the clip keeps the clock's beats.
+        var sessionTempo = Project.TempoMap.BpmAt(_engine.GetTransportState().Beat, Project.Tempo);
+        var beatScale = tempo / Project.Tempo;
         // The clip starts on the bar that contains the first note's song beat, clamped at zero.
         // With 4 beats per bar and a song beat of 9.5, floor(9.5 / 4) * 4 = 8.
         var at = Math.Max(0, Math.Floor(
@@ -242,7 +246,7 @@ public sealed partial class DawSession : IDisposable
         // up to whole bars and is never shorter than MinLength. The 1e-9 stops an end that lands
         // exactly on a bar, give or take rounding error, from adding a bar. With origin = 8, last
         // end = 16.0000000001 and 4 beats per bar, the length is 8.
-        var length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - origin) / bar - 1e-9) * bar, ClipModel.MinLength);
+        var length = Math.Max(Math.Ceiling((notes.Max(n => n.End) - origin) * beatScale / bar - 1e-9) * bar, ClipModel.MinLength);
         var populated = targets.Where(id => notes.Any(n => n.TrackId == id)).ToArray();
         var scenes = Project.Scenes; var nextScene = Project.NextSceneId;
         if (intoSession)
@@ -289,12 +293,11 @@ public sealed partial class DawSession : IDisposable
         var clips = new Dictionary<ulong, MidiClipModel>();
         foreach (var id in populated)
         {
-            var beatScale = 60 / (detectTempo ? sessionTempo : tempo);
             var clipNotes = notes.Where(n => n.TrackId == id)
                 .Select((n, i) => new NoteModel(
                     StableNoteId(n.TrackId, sceneId, n.Pitch, Math.Max(0, n.Channel), i),
                     n.Pitch, (useSeconds
-                        ? n.StartSeconds - secondsOrigin
+                        ? (n.StartSeconds - secondsOrigin) * sessionTempo / 60
                         : n.Start - origin) *
                     beatScale, (n.End - n.Start) * beatScale,
                     n.Velocity) { Channel = n.Channel, Velocity16 = n.Velocity16,
@@ -305,7 +308,7 @@ public sealed partial class DawSession : IDisposable
                 { Messages = MidiClipMessages.Normalize(messages.Where(e => e.TrackId == id)
                     // Messages run on the capture clock like the notes; the stream state from before the
                     // first note sits at the clip start.
-                    .Select(e => (Beat: Math.Max(0, (useSeconds ? e.Seconds - secondsOrigin : e.Clock - origin) * beatScale), Event: e))
+                    .Select(e => (Beat: Math.Max(0, (useSeconds ? (e.Seconds - secondsOrigin) * sessionTempo / 60 : e.Clock - origin) * beatScale), Event: e))
                     .Select(m => m.Event.Kind == MidiEventKind.Midi1
                         ? new MidiClipMessage(m.Beat, m.Event.Status, m.Event.Data1, m.Event.Data2)
                         : MidiClipMessage.HiRes(m.Beat, m.Event.Status, m.Event.Data1, m.Event.Value32))) };

@@ -28,12 +28,29 @@ public sealed class LiveMidiTests
         using var studio = new Studio();
         var track = studio.NewTrack("midi");
         studio.Run("track.setArm", new() { ["trackId"] = track, ["arm"] = true });
+        // At 120 BPM notes played half a second apart and held a quarter second are a beat apart
+        // and half a beat long.
+        (double, double)[] Notes(AlsaFen.Core.MidiCaptureResult r) =>
+            ((MidiClipModel)studio.Session.Project.FindTrack(track)!.Clips.First(c => c.Id == r.Clips.Single().ClipId)).Notes
+                .OrderBy(n => n.Start).Select(n => (Math.Round(n.Start, 6), Math.Round(n.Duration, 6))).ToArray();
 
-        Play(studio, 60, 64, 67);
-        var clip = studio.Session.CaptureMidi(track).Clips.Single().ClipId;
+        // During playback the phrase keeps its place in the bar: song beat 10.5 is 2.5 into the clip at 8.
+        studio.Run("transport.play");
+        var block = new float[12000 * 2];
+        for (var i = 0; i < 21; i++) studio.Session.Engine.Render(block);
+        Play(studio, 60, 64);
+        var played = studio.Session.CaptureMidi(track);
+        Assert.Equal(8, played.Start);
+        Assert.Equal([(2.5, 0.5), (3.5, 0.5)], Notes(played));
 
-        var notes = ((MidiClipModel)studio.Session.Project.FindTrack(track)!.Clips.First(c => c.Id == clip)).Notes;
-        Assert.Equal([60, 64, 67], notes.OrderBy(n => n.Start).Select(n => n.Pitch));
+        studio.Run("transport.stop");
+        studio.Session.ClearCapturedMidi();
+        Play(studio, 60, 62, 64, 65, 67);
+        var phrase = studio.Session.CaptureMidi(track, detectTempo: true);
+        var stopped = studio.Session.CaptureMidi(track);
+        (double, double)[] beats = [(0, 0.5), (1, 0.5), (2, 0.5), (3, 0.5), (4, 0.5)];
+        Assert.Equal((120d, 8d), (phrase.DetectedTempo, stopped.Length));
+        Assert.Equal([beats, beats], [Notes(phrase), Notes(stopped)]);
     }
 
     [Fact]
