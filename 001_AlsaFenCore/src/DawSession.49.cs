@@ -288,12 +288,13 @@ public sealed partial class DawSession : IDisposable
             : devices.FindIndex(d => selected.Contains(d.Id)), new DeviceModel(id, MacroRackType, "Macro Rack")) : devices;
         if (trackId == 0)
         {
-            Update(p => p with { Master = p.Master with { Devices = placed, Racks = nestedRacks } },
-                "Group Devices into Rack");
+            Update(p => p with { Master = p.Master with { Devices = placed, Racks = nestedRacks,
+                NextDeviceId = controller == null ? id + 1 : p.Master.NextDeviceId } }, "Group Devices into Rack");
         }
         else
         {
-            UpdateTrack(trackId, t => t with { Devices = placed, Racks = nestedRacks }, "Group Devices into Rack");
+            UpdateTrack(trackId, t => t with { Devices = placed, Racks = nestedRacks,
+                NextDeviceId = controller == null ? id + 1 : t.NextDeviceId }, "Group Devices into Rack");
         }
         return id;
     }

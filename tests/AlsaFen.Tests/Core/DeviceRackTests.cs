@@ -22,6 +22,13 @@ public sealed class DeviceRackTests : IDisposable
         Assert.Equal(rack, (ulong)listed["rackId"]!);
         // The rack's Macro Rack controller leads its devices.
         Assert.Equal([rack, ids[0], ids[1]], listed["deviceIds"]!.AsArray().Select(n => (ulong)n!));
+        // A device added afterwards takes the id after the controller's, on a track and on the master.
+        var added = (ulong)_s.Run("device.add", new() { ["trackId"] = track, ["type"] = "utility" })!["deviceId"]!;
+        Assert.Equal(rack + 1, added);
+        var master = new[] { "utility", "compressor" }
+            .Select(t => (ulong)_s.Run("device.add", new() { ["trackId"] = 0, ["type"] = t })!["deviceId"]!).ToArray();
+        var masterRack = (ulong)_s.Run("rack.create", new() { ["trackId"] = 0, ["deviceIds"] = new JsonArray(master[0], master[1]) })!["rackId"]!;
+        Assert.Equal(masterRack + 1, (ulong)_s.Run("device.add", new() { ["trackId"] = 0, ["type"] = "utility" })!["deviceId"]!);
 
         _s.Run("rack.setBypass", new() { ["trackId"] = track, ["rackId"] = rack, ["bypass"] = true });
         Assert.True((bool)_s.Run("rack.list", new() { ["trackId"] = track })![0]!["bypass"]!);
