@@ -313,9 +313,9 @@ public sealed partial class DawSession : IDisposable
                         ? new MidiClipMessage(m.Beat, m.Event.Status, m.Event.Data1, m.Event.Data2)
                         : MidiClipMessage.HiRes(m.Beat, m.Event.Status, m.Event.Data1, m.Event.Value32))) };
         }
-        // Scene creation, clip ids and clip placement are committed in a single Update, so undo
-        // removes the whole capture at once.
-        Update(p => p with { Scenes = scenes, NextSceneId = nextScene, NextClipId = nextClip, Tracks = MapTracks(p.Tracks, track =>
+        // The applied tempo, scene creation, clip ids and clip placement are committed in a single
+        // Update, so undo removes the whole capture at once.
+        Update(p => p with { Tempo = tempo, Scenes = scenes, NextSceneId = nextScene, NextClipId = nextClip, Tracks = MapTracks(p.Tracks, track =>
             intoSession ? clips.TryGetValue(track.Id, out var session) ? track with { SessionClips = track.SessionClips.SetItem(sceneId!.Value, new SessionClipModel(session)) } : track
             : clips.TryGetValue(track.Id, out var arranged) ? track with { Clips = track.Clips.Add(arranged) } : track) }, "Capture MIDI");
         var created = clips.Select(kv => (kv.Key, kv.Value.Id)).ToArray();

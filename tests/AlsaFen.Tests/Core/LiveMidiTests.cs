@@ -46,11 +46,21 @@ public sealed class LiveMidiTests
         studio.Run("transport.stop");
         studio.Session.ClearCapturedMidi();
         Play(studio, 60, 62, 64, 65, 67);
-        var phrase = studio.Session.CaptureMidi(track, detectTempo: true);
         var stopped = studio.Session.CaptureMidi(track);
         (double, double)[] beats = [(0, 0.5), (1, 0.5), (2, 0.5), (3, 0.5), (4, 0.5)];
-        Assert.Equal((120d, 8d), (phrase.DetectedTempo, stopped.Length));
-        Assert.Equal([beats, beats], [Notes(phrase), Notes(stopped)]);
+        Assert.Equal(8d, stopped.Length);
+        Assert.Equal(beats, Notes(stopped));
+
+        // Detect Tempo in an empty stopped project at 100 BPM: the phrase is at 120 BPM, which the
+        // project takes, and its notes sit a beat apart at it.
+        using var empty = new Studio();
+        track = empty.NewTrack("midi");
+        empty.Session.SetTempo(100);
+        Play(empty, 60, 62, 64, 65, 67);
+        var phrase = empty.Session.CaptureMidi(track, detectTempo: true);
+        Assert.Equal((120d, true, 120d, 8d), (phrase.DetectedTempo, phrase.TempoApplied, empty.Session.Project.Tempo, phrase.Length));
+        Assert.Equal(beats, ((MidiClipModel)empty.Session.Project.FindTrack(track)!.Clips.Single()).Notes
+            .OrderBy(n => n.Start).Select(n => (Math.Round(n.Start, 6), Math.Round(n.Duration, 6))));
     }
 
     [Fact]
