@@ -471,11 +471,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         string name = session.Project.FindTrack(trackId)?.FindClip(clipId)?.Name ?? "the clip";
         InfoText = fromStem ? "Separating the drums of " + name + "…" : "Finding the drums of " + name + "…";
-        Action<double> progress = fraction =>
+        Action<double> progress = fraction => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
             if (!_disposed && ReferenceEquals(session, Session))
                 InfoText = $"Separating the drums of {name}… {fraction:P0}";
-        };
+        });
         session.StemSeparationProgress += progress;
         var args = new JsonObject
         {
@@ -526,11 +526,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         string name = session.Project.FindTrack(trackId)?.FindClip(clipId)?.Name ?? "the clip";
         InfoText = fromStem ? "Separating the bass of " + name + "…" : "Finding the bass notes of " + name + "…";
-        Action<double> progress = fraction =>
+        Action<double> progress = fraction => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
             if (!_disposed && ReferenceEquals(session, Session))
                 InfoText = $"Separating the bass of {name}… {fraction:P0}";
-        };
+        });
         session.StemSeparationProgress += progress;
         var args = new JsonObject
         {

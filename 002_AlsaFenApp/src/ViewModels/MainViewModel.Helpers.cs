@@ -36,14 +36,15 @@ public sealed partial class MainViewModel
     /// <summary>Whether a clip is open in the inspector (a Session slot's or the arrangement's).</summary>
     private bool HasInspectedClip => InspectedClip is not null;
 
-    /// <summary>Stem separation progress: the status line's running task ("…") with its percentage.</summary>
-    private void OnProgress(double fraction)
+    /// <summary>Stem separation progress: the status line's running task ("…") with its percentage,
+    /// set on the UI thread since the worker's reader thread reports it.</summary>
+    private void OnProgress(double fraction) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
     {
         if (_disposed) return;
         var text = InfoText ?? "";
         int cut = text.IndexOf('…');
         InfoText = (cut >= 0 ? text[..(cut + 1)] : text) + $" {fraction:P0}";
-    }
+    });
 
     /// <summary>A scriptable Magic Wand setting: a command of the "Magic Wand" category that returns its result.</summary>
     private void Op(string id, string title, string description, IReadOnlyList<CommandParameter> parameters, Func<CommandArgs, JsonNode?> run) =>
