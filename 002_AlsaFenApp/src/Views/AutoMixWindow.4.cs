@@ -189,6 +189,16 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             _useGenre.Tag = session.AutoMixGenreGuess?.TemplateId;
             _useGenre.IsEnabled = _useGenre.Tag is not null;
             ShowSnapshots(_snapshot.SelectedItem as string);
+            // One entry per heard run to compare, and the mix with the render queue's jobs to hear;
+            // each list is replaced only when it changed, so a choice made in it stays chosen.
+            var runs = session.AutoMixHistory.Select(h => $"Run {h.Index + 1}").ToList();
+            if (_compareA.ItemsSource is not List<string> shownRuns || !shownRuns.SequenceEqual(runs))
+            {
+                _compareA.ItemsSource = runs;
+                _compareB.ItemsSource = runs.ToList();
+            }
+            var versions = new[] { "The Mix" }.Concat(session.Project.RenderQueue.Select(j => j.Name)).ToList();
+            if (_version.ItemsSource is not List<string> shownVersions || !shownVersions.SequenceEqual(versions)) _version.ItemsSource = versions;
             _rows.Children.Clear();
             if (analysis != null)
                 foreach (var stem in analysis.Listening.Stems)

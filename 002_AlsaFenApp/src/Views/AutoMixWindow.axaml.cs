@@ -210,6 +210,13 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
 
         _references.SelectionChanged += (_, _) => ShowCards(_vm.Session.AutoMix);
         _templateReference.SelectionChanged += (_, _) => ShowCards(_vm.Session.AutoMix);
+        // Show lists All and the kinds by their enum names, which the card filter compares; Show
+        // from lists the thresholds of ShowFromValues in order. Show and Order re-show the cards.
+        _cardFilter.ItemsSource = new[] { "All" }.Concat(Enum.GetNames<AutoMixFindingKind>()).ToList();
+        _cardFilter.SelectedIndex = 0;
+        _showFrom.ItemsSource = ShowFromValues.Select(v => v == 0 ? "Every severity" : "Severity from " + Share(v)).ToList();
+        _cardFilter.SelectionChanged += (_, _) => ShowCards(_vm.Session.AutoMix);
+        _cardSort.SelectionChanged += (_, _) => ShowCards(_vm.Session.AutoMix);
         _preflight.Click += (_, _) => ShowPreflight();
         _referenceLibrary.Click += (_, _) =>
         {

@@ -70,4 +70,49 @@ public sealed class AutoMixWindowTests
         Assert.Contains("render queue is empty", Named<TextBlock>(window, "_status").Text);
         main.Close();
     }
+
+    [AvaloniaFact]
+    public async Task DropDownsHearStreamingAndSpeakersPickCardsCompareRunsAndHearVersions()
+    {
+        using var app = new AppStudio();
+        var (main, window) = await Analysed(app);
+        var status = Named<TextBlock>(window, "_status");
+        List<string> Cards() => [.. Named<StackPanel>(window, "_cards").GetLogicalDescendants().OfType<Control>()
+            .Where(c => c.Name?.StartsWith("AutoMixCard:") == true).Select(c => c.Name!["AutoMixCard:".Length..])];
+
+        Named<ComboBox>(window, "_streaming").SelectedIndex = 1;
+        Assert.Matches(@"^Spotify: the mix plays [+−]\d+\.\d dB\.$", status.Text);
+        Named<ComboBox>(window, "_speaker").SelectedIndex = 1;
+        Assert.StartsWith("On the Phone: ", status.Text);
+        Assert.Equal("phone", app.Session.HearingSpeaker);
+
+        // A second analysis of the same mix, as Analyze runs it: the two runs side by side.
+        await window.AnalyzeAsync();
+        Assert.Equal(["Run 1", "Run 2"], (IEnumerable<string>)Named<ComboBox>(window, "_compareB").ItemsSource!);
+        Named<ComboBox>(window, "_compareA").SelectedIndex = 0;
+        Named<ComboBox>(window, "_compareB").SelectedIndex = 1;
+        Assert.StartsWith("Loudness ", Named<TextBlock>(window, "_comparison").Text);
+
+        // Order by name, then one kind, then All from the highest threshold on.
+        var titles = app.Session.AutoMix!.Findings.ToDictionary(f => f.Id, f => f.Title);
+        Named<ComboBox>(window, "_cardSort").SelectedIndex = 1;
+        Assert.Equal(Cards().OrderBy(id => titles[id], StringComparer.CurrentCultureIgnoreCase), Cards());
+        Named<ComboBox>(window, "_cardFilter").SelectedItem = "Balance";
+        Assert.Equal(["balance:kick", "balance:pad"], Cards());
+        Named<ComboBox>(window, "_cardFilter").SelectedItem = "All";
+        Named<ComboBox>(window, "_showFrom").SelectedIndex = 4;
+        Assert.Equal(0.5, app.Session.Project.MixShowFrom);
+        Assert.Equal(app.Session.AutoMix!.Findings.Where(f => f.Severity >= 0.5).Select(f => f.Id).Order(), Cards().Order());
+
+        // A render queue version heard, then the mix again.
+        app.Run("automix.deliverables", new JsonObject { ["versions"] = new JsonArray("main") });
+        Dispatcher.UIThread.RunJobs();
+        var version = Named<ComboBox>(window, "_version");
+        Assert.Equal(["The Mix", "Main"], (IEnumerable<string>)version.ItemsSource!);
+        version.SelectedItem = "Main";
+        Assert.Equal("Main", app.Session.HearingRenderVersion);
+        version.SelectedItem = "The Mix";
+        Assert.Null(app.Session.HearingRenderVersion);
+        main.Close();
+    }
 }
