@@ -17,7 +17,9 @@ public sealed class ArrangePresetStore
 
     public string Path { get; }
 
-    public IReadOnlyList<ArrangePreset> All()
+    public IReadOnlyList<ArrangePreset> All() => Load(lenient: true);
+
+    private IReadOnlyList<ArrangePreset> Load(bool lenient)
     {
         try
         {
@@ -48,7 +50,7 @@ public sealed class ArrangePresetStore
             }
             return result;
         }
-        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { return []; }
+        catch (Exception e) when (lenient && (e is IOException or JsonException or UnauthorizedAccessException)) { return []; }
     }
 
     public ArrangePreset? Find(string id) => All().FirstOrDefault(p => p.Id == id);
@@ -59,7 +61,7 @@ public sealed class ArrangePresetStore
         var valid = ArrangePresets.Validated(preset);
         // Replacement matches on Name ignoring case, so "Verse" replaces "verse" and names stay
         // unique.
-        var kept = All().Where(p => !string.Equals(p.Name, valid.Name, StringComparison.OrdinalIgnoreCase));
+        var kept = Load(lenient: false).Where(p => !string.Equals(p.Name, valid.Name, StringComparison.OrdinalIgnoreCase));
         Write(kept.Append(valid));
         return valid;
     }
