@@ -160,11 +160,12 @@ public static class AudioExport
             sync.Warning += problem => throw new InvalidOperationException($"Export failed: {problem}");
             // Disabled tracks are first removed from the engine's view, then each remaining track
             // is stripped to what affects audio.
-            var engineProject = DisabledTracks.EngineView(project) with
+            var engineView = DisabledTracks.EngineView(project);
+            var engineProject = engineView with
             {
                 // The timeline loop is an app-transport concern; an export always renders its own range.
                 Loop = new LoopRegion(false, 0, 16, false, false, false),
-                Tracks = project.Tracks.Select(t => t with
+                Tracks = engineView.Tracks.Select(t => t with
                 {
                     // Editing controls produce no audio; clips are cut to the exported range.
                     Arm=false, Monitor=MonitorMode.Off, TakeLanes=[],
@@ -242,7 +243,7 @@ public static class AudioExport
         string temporary = Path.Combine(Path.GetDirectoryName(path)!, $".{Path.GetFileName(path)}.{Guid.NewGuid():N}.tmp");
         try
         {
-            using var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 65536);
+            using var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Delete, 65536);
             var writeOptions = options with { Normalize = AudioNormalization.None, Analyze = false };
             float scale = (float)Math.Pow(10, gain / 20);
             // Without normalization the meter reads the samples while they are written.
