@@ -522,9 +522,10 @@ public static class AutoMixFindings
     {
         foreach (var back in plan.Moves.Where(m => m.Place is not null))
         {
-            // A track whose fader the balance findings already lower is not also a depth problem.
+            // A track whose fader or volume envelope the balance findings already lower is not also a depth problem.
             if (balance.Any(f => f.Tracks.Contains(back.TrackId)
-                                 && f.Fixes[0].Actions.OfType<AutoMixSetFader>().Any(a => a.TrackId == back.TrackId && a.Db < back.FaderNow)))
+                                 && (f.Fixes[0].Actions.OfType<AutoMixSetFader>().Any(a => a.TrackId == back.TrackId && a.Db < back.FaderNow)
+                                     || f.Fixes[0].Actions.OfType<AutoMixOffsetVolume>().Any(a => a.TrackId == back.TrackId && a.Db < 0))))
                 continue;
 
             var s = stems[back.TrackId];
@@ -555,8 +556,10 @@ public static class AutoMixFindings
             var fixes = new List<AutoMixFix>
             {
                 new AutoMixFix("behind", T($"Lower {s.Name} by {best.Deficit:0.0} dB"),
-                    "Only the fader moves: the track is not processed.",
-                    [new AutoMixSetFader(s.TrackId, Decibels.Clamp(back.FaderNow - best.Deficit))])
+                    s.FaderAutomated ? "Only the volume envelope moves: the track is not processed." : "Only the fader moves: the track is not processed.",
+                    [s.FaderAutomated
+                        ? new AutoMixOffsetVolume(s.TrackId, -best.Deficit)
+                        : new AutoMixSetFader(s.TrackId, Decibels.Clamp(back.FaderNow - best.Deficit))])
             };
             // A dip answers the same band without touching the fader, but only when the pair
             // does not have one yet.
