@@ -68,6 +68,7 @@ public static class AutoMixReturnCards
     public static IEnumerable<AutoMixFinding> ReturnEsses(IReadOnlyList<AutoMixStem> stems,
         IReadOnlyDictionary<ulong, AutoMixRole> roles, Project project)
     {
+        var done = new HashSet<ulong>();
         foreach (var stem in stems.Where(s => roles.GetValueOrDefault(s.TrackId) is AutoMixRole.Vocal && !s.Features.IsSilent))
         {
             // A missing measurement or a negative ratio means no sibilance can be judged, so the
@@ -80,6 +81,8 @@ public static class AutoMixReturnCards
                 && r.Devices.Any(d => d.Type is "reverb" or "convolution" && !d.Bypass)
                 && !r.Devices.Any(d => d.Name == ReturnDeEssName)))
             {
+                // Each return is reported once, even when several vocals send to it.
+                if (!done.Add(ret.Id)) continue;
                 // This estimates the level arriving at the return: the voice level without its
                 // fader, plus the send. For example, −20 − (−3) + (−12) = −29 dB. It is clamped to
                 // −60–0 dB.
