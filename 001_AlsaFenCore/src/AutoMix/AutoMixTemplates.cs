@@ -97,8 +97,8 @@ public static class AutoMixTemplates
         {
             Id = own.Id,
             Name = own.Name,
-            MixLufs = own.MixLufs,
-            HeadroomDb = own.HeadroomDb,
+            MixLufs = own.MixLufs != 0 ? own.MixLufs : template.MixLufs,
+            HeadroomDb = own.HeadroomDb != 0 ? own.HeadroomDb : template.HeadroomDb,
             Roles = roles,
         };
     }
@@ -144,8 +144,8 @@ public sealed record AutoMixUserTemplate
     public string Name { get; init; } = "";
     public string Base { get; init; } = AutoMixTemplates.DefaultId;
     /// <summary>
-    /// Left at 0 when a file omits it. It does not fall back to the genre's loudness, because From
-    /// copies the value as it stands.
+    /// Left at 0 when a file omits it. From then falls back to the genre's loudness, as it does
+    /// for a headroom of 0.
     /// </summary>
     public double MixLufs { get; init; }
     public double HeadroomDb { get; init; }
