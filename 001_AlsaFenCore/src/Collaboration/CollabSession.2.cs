@@ -390,6 +390,7 @@ public sealed partial class CollabSession : IUndoOverride, IDisposable
             // We built an operation that cannot apply on top of the agreed state; drop it and revert to the agreed
             // state instead of failing the session.
             _pending.Clear();
+            _sentPending = 0;
             Notice?.Invoke("Your unconfirmed changes conflicted with a collaborator and were discarded: " + ex.Message);
             _needsRebuild = true;
             return;
@@ -649,7 +650,7 @@ public sealed partial class CollabSession : IUndoOverride, IDisposable
             ["format"] = 79,
             ["name"] = _options.DisplayName,
             ["doc"] = DocumentId.Length > 0 ? DocumentId : null,
-            ["lastSeq"] = _canonical is null ? (long)-1 : (long)Seq,
+            ["lastSeq"] = _canonical is null || _canonicalInvalid ? (long)-1 : (long)Seq,
         });
     }
 
