@@ -170,7 +170,7 @@ public sealed partial class CollabSession
         {
             foreach (var step in op.Steps.Where(s => s.HasValue))
             {
-                CollectReferences(step.Value, step.Path[^1], references);
+                CollectReferences(step.Value, step.Path.Count > 1 && RefMapKeys.Contains(step.Path[^2]) ? "file" : step.Path[^1], references);
             }
         }
 
