@@ -313,8 +313,10 @@ public sealed class P2pCollabTransport : ICollabTransport, IDisposable
     private static async Task<IPEndPoint?> Resolve(string host, int port)
     {
         if (IPAddress.TryParse(host, out var ip)) return new IPEndPoint(ip, port);
-        // Only IPv4 addresses are used from DNS; a host with none is skipped.
-        var first = (await Dns.GetHostAddressesAsync(host)).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+        // Only IPv4 addresses are used from DNS; a host with none, or that fails to resolve, is skipped.
+        IPAddress? first;
+        try { first = (await Dns.GetHostAddressesAsync(host)).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork); }
+        catch (SocketException) { return null; }
         return first is not null ? new IPEndPoint(first, port) : null;
     }
 
