@@ -80,9 +80,9 @@ public static partial class DawCommands
                 ? a.Id("clipId")
                 : s.SelectedClips.FirstOrDefault(c => c.Track == trackId).Clip;
             // When the requested track has no selected clip, FirstOrDefault yields a default tuple
-            // whose clipId is 0, so the first selected clip overrides the chosen track as well as
-            // the clip.
-            if (clipId == 0 && s.SelectedClips.Count > 0)
+            // whose clipId is 0; unless trackId was given, the first selected clip then overrides
+            // the chosen track as well as the clip.
+            if (clipId == 0 && !a.Has("trackId") && s.SelectedClips.Count > 0)
                 (trackId, clipId) = s.SelectedClips[0];
             // A clipId of 0 is treated as "none found" here, so a clip whose real id is 0 can
             // never be picked implicitly.
