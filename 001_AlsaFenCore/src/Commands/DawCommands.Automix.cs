@@ -118,10 +118,10 @@ public static partial class DawCommands
         ["score"] = a.Score, ["scoreBefore"] = a.ScoreBefore, ["summary"] = a.Summary,
         ["history"] = new System.Text.Json.Nodes.JsonArray(s.AutoMixHistory.Select(h => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonObject
         {
-            // History rounds its values directly instead of using R1, so a non-finite LUFS or peak
-            // is not mapped to -99. Only a non-finite correlation becomes null.
-            ["lufs"] = System.Math.Round(h.Lufs, 1), ["truePeak"] = System.Math.Round(h.TruePeakDb, 1),
-            ["lra"] = System.Math.Round(h.LoudnessRange, 1),
+            // History values go through R1, so a non-finite LUFS, peak or range becomes -99.
+            // Only a non-finite correlation becomes null.
+            ["lufs"] = R1(h.Lufs), ["truePeak"] = R1(h.TruePeakDb),
+            ["lra"] = R1(h.LoudnessRange),
             ["correlation"] = double.IsFinite(h.Correlation) ? System.Math.Round(h.Correlation, 2) : null,
             ["tracks"] = h.Tracks,
         }).ToArray()),
