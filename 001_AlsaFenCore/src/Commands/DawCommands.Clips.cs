@@ -24,7 +24,8 @@ public static partial class DawCommands {
             [I("trackId", "uint64"), I("start", "number?"), I("name", "string?"), I("length", "number?")],
             ReturnsId("clipId"),
             j => new JsonObject {
-                ["clipId"] = s.CreateMidiClip(j.Id("trackId"), j.Number("start"), j.Number("length"),
+                ["clipId"] = s.CreateMidiClip(j.Id("trackId"), s.ClosestPositionOrPlayhead(j.OptionalNumber("start")),
+                    j.Number("length", s.Project.TimeSignature.BeatsPerBar),
                     j.Has("name") ? j.String("name") : null)
             },
             rollback: "clips.delete");
@@ -162,11 +163,11 @@ public static partial class DawCommands {
             [I("scope", "string"), paramGain, I("clipIds", "uint64[]?"), B("apply", "true"),
                 D("target", "number?"), D("maxGainDb", "6")],
             new Json("{ clips: ClipLevelEntry[], summary: ClipLevelSummary, changed: integer, target: number }"), async j => {
-                // When maxGain is absent, a fresh ClipLevelOptions supplies its default, so the
+                // When maxGainDb is absent, a fresh ClipLevelOptions supplies its default, so the
                 // fallback stays in one place.
                 var options = new ClipLevelOptions {
                     TargetDb = j.OptionalNumber("target"),
-                    MaxGainDb = j.OptionalNumber("maxGain") ?? new ClipLevelOptions().MaxGainDb
+                    MaxGainDb = j.OptionalNumber("maxGainDb") ?? new ClipLevelOptions().MaxGainDb
                 };
                 // With trackId present the targets come from that track, and the session flag
                 // widens the scope; otherwise ClipList builds them from the request.
@@ -230,8 +231,8 @@ public static partial class DawCommands {
             [I("trackId", "uint64"), I("clipId", "uint64"), S("color", "string?")], NoOut,
             j => {
                 // An empty string maps to null, which resets the clip to its default color.
-                string raw = j.String("color");
-                s.SetClipColor(j.Id("trackId"), j.Id("clipId"), raw.Length == 0 ? null : raw);
+                string? raw = j.Has("color") ? j.String("color") : null;
+                s.SetClipColor(j.Id("trackId"), j.Id("clipId"), string.IsNullOrEmpty(raw) ? null : raw);
                 return null;
             },
             rollback: "Set the clip's color back");
