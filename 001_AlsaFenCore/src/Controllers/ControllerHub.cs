@@ -154,15 +154,18 @@ public sealed class ControllerHub
 
         var seen = new HashSet<string>(StringComparer.Ordinal);
         var usedOutputs = new HashSet<string>(StringComparer.Ordinal);
+        var present = new HashSet<string>(StringComparer.Ordinal);
 
         foreach (var input in inputs)
         {
             if (Apc40Protocol.Detect(input.Name) is not { } model) continue;
+            present.Add(input.Id);
 
             // Isolation happens before the enabled, connected and claim checks, so a supported
             // port stays out of the matrix even when this hub cannot drive it.
             Isolate(input.Id);
             if (!input.Enabled || !input.Connected) continue;
+            if (seen.Contains(input.Name)) continue;
             // Claimed ports go into seen only after a successful claim; a port another hub holds
             // is treated as absent and its surface here is disconnected below.
             if (!Claim(input.Name)) continue;
@@ -190,6 +193,13 @@ public sealed class ControllerHub
         // ToList because Disconnect runs callbacks while the dictionary is being enumerated.
         foreach (var surface in _known.Values.Where(s => s.Connected && !seen.Contains(s.PortName)).ToList())
             Disconnect(surface);
+
+        foreach (var id in _isolated.Where(i => !present.Contains(i)).ToList())
+        {
+            try { _ports.Isolate(id, false); }
+            catch (EngineException) { /* port gone already */ }
+            _isolated.Remove(id);
+        }
     }
 
     /// <summary>
