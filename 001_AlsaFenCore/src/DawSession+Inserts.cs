@@ -107,7 +107,11 @@ public sealed partial class DawSession
             // list order matters here.
             candidateAfter = dest.TakeWhile(d => positions.TryGetValue(d.Id, out var p) && p < slot).Count();
         }
-        RequireRackBoundary(toTrackId, candidateAfter, sameTrack && !copy ? rack?.Id : null);
+        // The rack boundary check counts the moved devices that still stand before the slot, so its
+        // index is one in the current list.
+        RequireRackBoundary(toTrackId, sameTrack && !copy && rack is not null
+            ? dest.TakeWhile(d => movedIds.Contains(d.Id) || positions.TryGetValue(d.Id, out var p) && p < slot).Count()
+            : candidateAfter, sameTrack && !copy ? rack?.Id : null);
         // The first occupied slot at or after the target; with none, no shift is needed.
         var conflict = positions.Values.Where(p => p >= slot).DefaultIfEmpty(slot + movedIds.Length).Min();
         // E.g. moving 3 devices to slot 4 when slot 5 is the next occupied: 4+3-5 gives a shift of

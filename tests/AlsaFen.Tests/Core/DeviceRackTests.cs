@@ -49,4 +49,18 @@ public sealed class DeviceRackTests : IDisposable
         Assert.Throws<CommandException>(() => _s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray() }));
         Assert.Empty(_s.Run("rack.list", new() { ["trackId"] = track })!.AsArray());
     }
+
+    [Fact]
+    public void ARackMovedLaterLandsBesideAnotherRackNeverInsideIt()
+    {
+        var track = _s.NewTrack("audio");
+        var ids = Enumerable.Range(0, 5)
+            .Select(_ => (ulong)_s.Run("device.add", new() { ["trackId"] = track, ["type"] = "utility" })!["deviceId"]!).ToArray();
+        var first = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(ids[0], ids[1]) })!["rackId"]!;
+        var second = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(ids[3], ids[4]) })!["rackId"]!;
+        // Slots: first rack 0-2, ids[2] 3, second rack 4-6. Slot 5 lies inside the second rack.
+        Assert.Throws<CommandException>(() => _s.Run("insert.transfer", new() { ["trackId"] = track, ["deviceId"] = ids[0], ["toTrackId"] = track, ["slot"] = 5 }));
+        _s.Run("insert.transfer", new() { ["trackId"] = track, ["deviceId"] = ids[0], ["toTrackId"] = track, ["slot"] = 4 });
+        Assert.Equal([ids[2], first, ids[0], ids[1], second, ids[3], ids[4]], _s.Session.Project.FindTrack(track)!.Devices.Select(d => d.Id));
+    }
 }
