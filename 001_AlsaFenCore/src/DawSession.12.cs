@@ -18,7 +18,7 @@ public sealed partial class DawSession : IDisposable
         // When freezing, the original track together with its MIDI mappings and modulations is
         // kept inside FrozenTrack; a bounce in place discards them.
         var replacement=new TrackModel(nextTrack,TrackType.Audio,track.Name,track.Color,track.VolumeDb,track.Pan,track.Mute,track.Solo,false){Clips=ImmutableList.Create<ClipModel>(new AudioClipModel(clipId,freeze?$"{track.Name} (Frozen)":$"{track.Name} Bounce",start,length,path)),Output=track.Output,Sends=track.Sends,Automation=retainedAutomation,Frozen=freeze?new FrozenTrack(track,Project.MidiMappings.Where(m=>m.TrackId==trackId).ToImmutableList(),Project.Modulations.Where(m=>m.SourceTrackId==trackId||m.TargetTrackId==trackId).ToImmutableList()):null};
-        Update(p=>p with{Tracks=p.Tracks.SetItem(index,replacement),NextTrackId=nextTrack+1,NextClipId=clipId+1},label);
+        Update(p=>p with{Tracks=p.Tracks.SetItem(index,replacement),MidiMappings=p.MidiMappings.RemoveAll(m=>m.TrackId==trackId),Modulations=p.Modulations.RemoveAll(m=>m.SourceTrackId==trackId||m.TargetTrackId==trackId),NextTrackId=nextTrack+1,NextClipId=clipId+1},label);
         // Selection follows the replaced track because its id changes.
         if(SelectedTrackId==trackId)SelectedTrackId=nextTrack;
         RaiseChanged();

@@ -40,6 +40,17 @@ public sealed class FreezeBounceTests : IDisposable
     }
 
     [Fact]
+    public void FreezeSetsTheTrackMidiMappingsAsideAndUnfreezeBringsThemBack()
+    {
+        var track = _s.Import(_s.Wav("one.wav"));
+        _s.Run("midi.map", new() { ["source"] = "cc:1:7", ["trackId"] = track, ["target"] = "volume" });
+        var frozen = (ulong)_s.Run("track.freeze", new() { ["trackId"] = track })!["trackId"]!;
+        Assert.Empty(_s.Session.Project.MidiMappings);
+        var back = (ulong)_s.Run("track.unfreeze", new() { ["trackId"] = frozen })!["trackId"]!;
+        Assert.Equal(back, Assert.Single(_s.Session.Project.MidiMappings).TrackId);
+    }
+
+    [Fact]
     public void AFrozenTrackIsNotFrozenAgainAndOnlyAFrozenOneFlattens()
     {
         var track = _s.Import(_s.Wav("one.wav"));
