@@ -276,8 +276,8 @@ public sealed partial class DawSession : IDisposable
             ulong first = track.NextDeviceId;
             // Each package device id is mapped to the id it is expected to take on the target,
             // starting from the track's next device id; for example, with a next id of 5 and two
-            // devices, 5 maps to 6 and 6 maps to 7.
-            var ids = package.Tracks[0].Devices.Select((_, i) => (first + (ulong)i, first + (ulong)i + 1)).ToDictionary(p => p.Item1, p => p.Item2);
+            // devices, the first maps to 5 and the second to 6.
+            var ids = package.Tracks[0].Devices.Select((d, i) => (d.Id, first + (ulong)i)).ToDictionary(p => p.Item1, p => p.Item2);
             importedAutomation = [.. package.Tracks[0].Automation.Select(l => l.Target.Kind == AutomationKind.DeviceParam && ids.TryGetValue(l.Target.Id, out var mapped) ? l with { Target = l.Target with { Id = mapped } } : l)];
             ulong nextMod = Project.NextModulationId;
             // Only modulations whose source and target devices are both mapped are kept, and each
