@@ -38,8 +38,8 @@ public sealed partial class DawSession : IDisposable
             var delta = newStart - clip.Start;
             prepared.Add((trackId, clip, newStart, tgtId, delta));
         }
-        // If every delta is below 1e-9, nothing changes and no undo group is opened.
-        if (prepared.All(p => Math.Abs(p.Delta) < 1e-9)) return;
+        // If every delta is below 1e-9 and no clip changes track, nothing changes and no undo group is opened.
+        if (prepared.All(p => Math.Abs(p.Delta) < 1e-9 && p.TgtId == p.SrcId)) return;
 
         using (BeginUndoGroup("Move Clips"))
         {
@@ -57,7 +57,7 @@ public sealed partial class DawSession : IDisposable
                 if (sameTrackRanges.Count > 0)
                     UpdateTrack(srcId, t => MoveAutomationInRanges(t, sameTrackRanges), "Move Clips");
 
-                foreach (var cross in movesForTrack.Where(p => p.TgtId != p.SrcId && Math.Abs(p.Delta) >= 1e-9).GroupBy(p => p.TgtId))
+                foreach (var cross in movesForTrack.Where(p => p.TgtId != p.SrcId).GroupBy(p => p.TgtId))
                 {
                     var tgtId = cross.Key;
                     var ranges = cross.Select(p => (p.Clip.Start, p.Clip.End, p.Delta)).ToList();

@@ -64,4 +64,17 @@ public sealed class ArrangementEditingTests : IDisposable
         // A shape needs a crossfade to reshape.
         Assert.Throws<CommandException>(() => _s.Run("clip.setCrossfadeShape", new() { ["trackId"] = track, ["leftClipId"] = left, ["rightClipId"] = right, ["shape"] = "linear", ["curve"] = 0 }));
     }
+
+    [Fact]
+    public void ClipsMovedTogetherToAnotherTrackAtTheSameStartLeaveTheirTrack()
+    {
+        var (from, to) = (_s.NewTrack(), _s.NewTrack());
+        var a = (ulong)_s.Run("clip.create", new() { ["trackId"] = from, ["start"] = 0, ["length"] = 4 })!["clipId"]!;
+        var b = (ulong)_s.Run("clip.create", new() { ["trackId"] = from, ["start"] = 4, ["length"] = 4 })!["clipId"]!;
+        _s.Run("clips.move", new() { ["moves"] = new JsonArray(
+            new JsonObject { ["trackId"] = from, ["clipId"] = a, ["start"] = 0.0, ["toTrackId"] = to },
+            new JsonObject { ["trackId"] = from, ["clipId"] = b, ["start"] = 4.0, ["toTrackId"] = to }) });
+        Assert.Empty(_s.Session.Project.FindTrack(from)!.Clips);
+        Assert.Equal([a, b], _s.Session.Project.FindTrack(to)!.Clips.Select(c => c.Id).Order());
+    }
 }
