@@ -312,7 +312,7 @@ public sealed partial class DawSession : IDisposable
         _recordGroup?.Dispose();
         _recordGroup = null;
         FinishSlotRecording();
-        _engine.SetLoopTakeRecording(true);
+        _engine.SetLoopTakeRecording(false);
         Commit();
     }
     /// <summary>Discards a running recording's pending takes and stops it.</summary>
@@ -370,6 +370,9 @@ public sealed partial class DawSession : IDisposable
         UpdateTrack(trackId, track => track with
         {
             Clips = track.Clips.Select(c => c.Id != clipId ? c : change(c)).ToImmutableList(),
+            SessionClips = track.SessionClips.ToImmutableDictionary(
+                kv => kv.Key,
+                kv => kv.Value.Clip.Id != clipId ? kv.Value : kv.Value with { Clip = change(kv.Value.Clip) }),
         }, label);
     }
     /// <summary>

@@ -23,4 +23,16 @@ public sealed class SessionLaunchTests
         studio.Session.Engine.Render(block);
         Assert.Equal(0f, studio.Session.Engine.ReadMeter(track).PeakLeft);
     }
+
+    [Fact]
+    public void AClipInASessionSlotIsRenamedThere()
+    {
+        using var studio = new Studio();
+        var track = studio.NewTrack("audio");
+        var scene = studio.Session.Project.Scenes[0].Id;
+        studio.Run("session.importAudio", new() { ["trackId"] = track, ["sceneId"] = scene, ["path"] = studio.Wav("loop.wav") });
+        var clip = Assert.Single(studio.Session.Project.FindTrack(track)!.SessionClips.Values).Clip.Id;
+        studio.Run("clip.rename", new() { ["trackId"] = track, ["clipId"] = clip, ["name"] = "Verse" });
+        Assert.Equal("Verse", Assert.Single(studio.Session.Project.FindTrack(track)!.SessionClips.Values).Clip.Name);
+    }
 }
