@@ -47,7 +47,7 @@ public sealed partial class DawSession : IDisposable
         else
         {
             var busy = AutoMixTracks(p).Item1.Where(EngineSync.Routes)
-                                       .Select(t => t.Id).ToList();
+                                       .Select(t => t.Id).Where(id => id != targetTrackId).ToList();
             // With no end of song, no routed tracks, or a range that starts past the end, there is
             // nothing to render, and the mix is left out of the score.
             if (MasteringEnd <= 0 || busy.Count == 0 || from >= MasteringEnd)
