@@ -132,7 +132,7 @@ public sealed partial class DawSession : IDisposable
         // has begun it only has its follow length recomputed.
         if (run.Version == 0 || now < run.FillAnchor - 1e-9)
         {
-            run.FillAnchor = run.End - run.Beats;
+            run.FillAnchor = Math.Max(run.End - run.Beats, run.Start);
             // The tuple names swap on the way in: the fill's scene slot is passed as the follow
             // target and the spare slot as the slot.
             foreach (var (track, clip, slot) in run.Fills)
