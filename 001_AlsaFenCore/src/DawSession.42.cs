@@ -231,13 +231,12 @@ public sealed partial class DawSession : IDisposable
         {
             var place = MixSpacePlacementAt(trackId, x.Key);
             // Loud beats come closer: the distance shifts by the beat's place between the quietest
-            // and loudest, minus the loud offset. The two extremes differ because seconds holds at
-            // least two beats, but equal levels would divide by zero here.
-            var distance = place.Distance + (x.Value - sorted[0]) /
-                (sorted[^1] - sorted[0]) * (loud - quiet) - loud;
-            // The key is a whole beat, yet it is passed through toBeat again as if it were a frame
-            // index.
-            var beat = Math.Round(toBeat(x.Key * listening.FrameSeconds), 4);
+            // and loudest, minus the loud offset. When every beat has the same level, the place
+            // between them is taken as zero.
+            var distance = place.Distance + (sorted[^1] == sorted[0] ? 0 : (x.Value - sorted[0]) /
+                (sorted[^1] - sorted[0])) * (loud - quiet) - loud;
+            // The key is already the whole beat the breakpoint sits on.
+            var beat = (double)x.Key;
             return new MixSpaceKeyframe(beat, place.Azimuth,
                 Math.Round(Math.Clamp(distance, 0, 4), 3), place.Height, place.Width, "smooth");
         }).ToList();
