@@ -90,6 +90,16 @@ public sealed partial class DawSession : IDisposable
             return next;
 
         var dropped = new HashSet<(ulong track, ulong device, string param)>();
+        static IEnumerable<string> ExposedIds(string type, byte[]? state)
+            => (state is null ? Modular.ModularCatalog.DefaultPatch(type) : Modular.ModularPatch.FromState(state))
+                .Exposed.Select(e => e.ParamId);
+        void Drop(ulong trackId, ulong deviceId, string type, byte[]? state, string? oldType, byte[]? oldState)
+        {
+            if (oldType is null || !Modular.ModularCatalog.IsModular(oldType)) return;
+            var kept = ExposedIds(type, state).ToHashSet();
+            foreach (var id in ExposedIds(oldType, oldState).Where(id => !kept.Contains(id)))
+                dropped.Add((trackId, deviceId, id));
+        }
         // A Modular device's slot parameters ("x"+n) follow what each slot exposes: a value whose
         // slot now exposes another module parameter moves to the slot that exposes its old one,
         // and a value no slot exposes any more is dropped (and noted, so what points at it goes
@@ -131,6 +141,7 @@ public sealed partial class DawSession : IDisposable
                 if (before is not null && before.Type == device.Type && before.State == device.State &&
                     ReferenceEquals(before.Params, device.Params))
                     continue;
+                Drop(trackId, device.Id, device.Type, device.State, before?.Type, before?.State);
                 var fixedParams = NormalizeModularParams(trackId, device.Id, device.Type, device.State, device.Params,
                     before?.Type, before?.State, before is not null);
                 if (!ReferenceEquals(fixedParams, device.Params))
@@ -154,6 +165,7 @@ public sealed partial class DawSession : IDisposable
             {
                 // The instrument is normalized under device id 0, the same key that automation,
                 // MIDI mappings and modulations use to target an instrument.
+                Drop(track.Id, 0, instrument.Type, instrument.State, old?.Instrument?.Type, old?.Instrument?.State);
                 var fixedInstrument = NormalizeModularParams(track.Id, 0, instrument.Type, instrument.State, instrument.Params,
                     old?.Instrument?.Type, old?.Instrument?.State, old?.Instrument is not null);
                 if (!ReferenceEquals(fixedInstrument, instrument.Params))
