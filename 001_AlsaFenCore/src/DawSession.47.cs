@@ -202,17 +202,18 @@ public sealed partial class DawSession : IDisposable
         UpdateClip(trackId, clipId, _ => edited, "Convert MIDI to Pattern (Quantize)");
     }
 
-    /// <summary>Changes the pattern's own grid. Positions are proportional in storage, so the groove survives.</summary>
+    /// <summary>Changes the pattern's own grid. Notes keep their step index, so the groove survives.</summary>
     public void ConfigurePattern(ulong trackId, ulong clipId,
             int? steps = null, double? stepBeats = null, double? swing = null) =>
-        EditPattern(trackId, clipId, c => c with
+        EditPattern(trackId, clipId, c =>
         {
-            Pattern = c.Pattern! with
+            PatternModel pattern = c.Pattern! with
             {
                 Steps = steps ?? c.Pattern!.Steps,
                 StepBeats = stepBeats ?? c.Pattern!.StepBeats,
                 Swing = swing ?? c.Pattern!.Swing,
-            },
+            };
+            return steps is null && stepBeats is null ? c with { Pattern = pattern } : Reshape(c, c.Pattern!, pattern);
         }, "Configure Pattern");
 
     private static MidiClipModel Reshape(MidiClipModel c, PatternModel old, PatternModel pattern)
@@ -362,6 +363,8 @@ public sealed partial class DawSession : IDisposable
         {
             Pattern = c.Pattern!.WithRow(pitch,
                     row => row with { Pitch = newPitch, Name = name }),
+            Notes = c.Notes.Select(n => n.Pitch == pitch ? n with { Pitch = newPitch } : n)
+                    .ToImmutableList(),
         }, "Edit Pattern Row");
 
     /// <summary>A fresh row above the rest (rows are ordered lowest first), one empty pad further.</summary>

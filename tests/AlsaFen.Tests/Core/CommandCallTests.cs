@@ -49,6 +49,23 @@ public sealed class CommandCallTests : IDisposable
     }
 
     [Fact]
+    public void APatternStepFollowsItsRowAndTheGrid()
+    {
+        var track = _s.NewTrack();
+        var clip = (ulong)_s.Run("pattern.create", new() { ["trackId"] = track })!["clipId"]!;
+        JsonObject Args() => new() { ["trackId"] = track, ["clipId"] = clip };
+        var step = Args(); step["pitch"] = 36; step["step"] = 2; step["enabled"] = true;
+        _s.Run("pattern.setStep", step);
+
+        var grid = Args(); grid["stepBeats"] = 0.5;
+        _s.Run("pattern.configure", grid);
+        var row = Args(); row["pitch"] = 36; row["newPitch"] = 35; row["name"] = "Kick";
+        _s.Run("pattern.setRow", row);
+        var note = Assert.Single(((MidiClipModel)_s.Session.Project.FindTrack(track)!.FindClip(clip)!).Notes);
+        Assert.Equal((35, 1.0), (note.Pitch, note.Start));
+    }
+
+    [Fact]
     public void SwitchingBackToTheFirstAlternativeMakesItActive()
     {
         var track = _s.Import(_s.Wav("tone.wav"));
