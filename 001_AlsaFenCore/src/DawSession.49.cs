@@ -244,7 +244,7 @@ public sealed partial class DawSession : IDisposable
             }
         }
         // The smallest rack covering the whole selection becomes the new rack's parent.
-        var parent = existing.Where(r => r.Devices.All(selected.Contains))
+        var parent = existing.Where(r => !selected.Contains(r.Id) && selected.All(r.Devices.Contains))
             .OrderBy(r => r.Devices.Count).FirstOrDefault();
         if (parent?.IsParallel == true && !parent.Chains.Any(c => c.Devices.All(selected.Contains)))
         {
