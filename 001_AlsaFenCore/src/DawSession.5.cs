@@ -104,9 +104,11 @@ public sealed partial class DawSession : IDisposable
             Tracks = [.. project.Tracks.Select(t =>
             {
                 if (!tracks.Contains(t.Id)) return t;
-                // Only top-level racks named with the Auto Mix prefix go; nested racks are removed
-                // with their parent through its device list.
+                // Top-level racks named with the Auto Mix prefix go, together with every rack nested
+                // inside them.
                 var racks = t.Racks.Where(r => r.Name == AutoMixDevicePrefix && r.ParentRackId is null).ToList();
+                for (var i = 0; i < racks.Count; i++)
+                    racks.AddRange(t.Racks.Where(r => r.ParentRackId == racks[i].Id));
                 // The removal set holds rack ids as well as device ids, so automation aimed at
                 // either is dropped.
                 var gone = racks.SelectMany(r => r.Devices).Concat(racks.Select(r => r.Id)).ToHashSet();
@@ -151,7 +153,7 @@ public sealed partial class DawSession : IDisposable
             changes["low_cut"] = style.RoomLowCutHz;
         // Damping only moves downward: an unset value counts as MaxValue and is always lowered to
         // the style's value.
-        if ((room.Param("damping") ?? double.MaxValue) > style.RoomDampingHz)
+        if (style.RoomDampingHz > 0 && (room.Param("damping") ?? double.MaxValue) > style.RoomDampingHz)
             changes["damping"] = style.RoomDampingHz;
         return changes;
     }
