@@ -223,8 +223,8 @@ public sealed partial class DawSession : IDisposable
         var placed = move.Select(device => device with { Id = ids[device.Id] }).ToImmutableList();
         // The transferred rack becomes top-level on the destination, whatever its parent was on
         // the source.
-        var newRack = rack.Remap(id => ids[id]) with { ParentRackId = null };
-        var subracks = RacksOf(trackId).Where(r => r.Id != rackId && r.Devices.Any(id => ids.ContainsKey(id))).ToArray();
+        var newRack = (rack with { ParentRackId = null }).Remap(id => ids[id]);
+        var subracks = RacksOf(trackId).Where(r => r.Id != rackId && IsRackWithin(trackId, r.Id, rackId)).ToArray();
         var subIds = subracks.Select(r => r.Id).ToHashSet();
         var newRacks = subracks.Select(r => r.Remap(id => ids.TryGetValue(id, out var mapped) ? mapped : id)).ToImmutableList();
         var lanes = (trackId == 0 ? before.Master.Automation : before.FindTrack(trackId).Automation)
@@ -266,7 +266,7 @@ public sealed partial class DawSession : IDisposable
                     {
                         Devices = track.Devices.RemoveAll(device => move.Any(moved => moved.Id == device.Id)).ToImmutableList(),
                         Automation = track.Automation.RemoveAll(lane => lane.Target.Kind == AutomationKind.DeviceParam && ids.ContainsKey(lane.Target.Id)),
-                        Racks = track.Racks.RemoveAll(r => r.Id == rackId || subIds.Contains(r.Id) || r.Devices.Any(id => ids.ContainsKey(id))),
+                        Racks = track.Racks.RemoveAll(r => r.Id == rackId || subIds.Contains(r.Id) || r.Devices.All(id => ids.ContainsKey(id))),
                     });
                 }
                 return mapped with { Modulations = mods, NextModulationId = nextMod };

@@ -39,6 +39,22 @@ public sealed class DeviceRackTests : IDisposable
     }
 
     [Fact]
+    public void MovingANestedRackToAnotherChannelLeavesItsParentRack()
+    {
+        var track = _s.NewTrack("audio");
+        var other = _s.NewTrack("audio");
+        var ids = Enumerable.Range(0, 3)
+            .Select(_ => (ulong)_s.Run("device.add", new() { ["trackId"] = track, ["type"] = "utility" })!["deviceId"]!).ToArray();
+        var inner = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(ids[0], ids[1]) })!["rackId"]!;
+        var outer = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(ids[1], ids[2]) })!["rackId"]!;
+
+        _s.Run("rack.transfer", new() { ["trackId"] = track, ["rackId"] = inner, ["toTrackId"] = other, ["index"] = 0 });
+        var left = Assert.Single(_s.Run("rack.list", new() { ["trackId"] = track })!.AsArray())!;
+        Assert.Equal(outer, (ulong)left["rackId"]!);
+        Assert.Single(_s.Run("rack.list", new() { ["trackId"] = other })!.AsArray());
+    }
+
+    [Fact]
     public void GroupingNeedsAnUnbrokenRunOfExistingDevices()
     {
         var track = _s.NewTrack("audio");
