@@ -148,7 +148,7 @@ public sealed partial class DawSession : IDisposable
                 else
                 {
                     // Fuera del canal directo, el envío a la sala se apaga.
-                    track = track with { Sends = track.Sends.SetItem(room.Id, 0d) };
+                    track = track with { Sends = track.Sends.Remove(room.Id) };
                 }
             }
             // An explicit fader level from the move replaces whatever the space step set on
