@@ -146,8 +146,7 @@ public sealed partial class DawSession : IDisposable
         internal bool IsFree(ulong id) => !session.IsSpacePinned(id);
 
         /// <summary>
-        /// The lower bound is fixed at -90 while the upper bound is JumpDegrees, so the clamp range
-        /// is not symmetric.
+        /// The turned azimuth is clamped to -90..JumpDegrees, the same 90 degrees on either side.
         /// </summary>
         internal double Turn(double azimuth) => Math.Clamp(azimuth + degrees, -90, JumpDegrees);
 
