@@ -98,16 +98,18 @@ public sealed partial class DawSession
         // silent, limited to tracks fingerprinted in this pass.
         foreach (ulong id in heard.Concat(stems.Where(s => s.Features.IsSilent && kept.Any(k => k.TrackId == s.TrackId))).Where(s => prints.ContainsKey(s.TrackId)).Select(st => st.TrackId).ToList())
         {
-            // If the generation changed, or no listening ever printed this track, its input peak
-            // must be rendered anew.
-            if (_autoMixGeneration != ProjectGeneration || _autoMixListenings.LastOrDefault(l => l.TrackPrints.ContainsKey(id)) is not { } previous)
+            // If the generation changed, or no listening of the same range and parts holds an input
+            // peak for this track under its current print, its input peak must be rendered anew.
+            if (_autoMixGeneration != ProjectGeneration || _autoMixListenings.LastOrDefault(l => l.Range == _autoMixRange && SameAutoMixParts(l.Parts)
+                && l.InputPeaks is { } ip && ip.ContainsKey(id)
+                && l.TrackPrints.TryGetValue(id, out var tp) && AutoMixFingerprintEquals(tp, prints[id])) is not { } previous)
             {
                 missing.Add(id);
                 continue;
             }
 
-            // The newest listening that printed the track is assumed to hold an InputPeaks entry
-            // for it.
+            // The newest listening found above holds an InputPeaks entry for the track under the
+            // same range, parts and print.
             inputs[id] = previous.InputPeaks[id];
         }
 

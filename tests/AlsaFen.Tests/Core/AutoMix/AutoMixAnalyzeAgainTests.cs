@@ -17,4 +17,17 @@ public sealed class AutoMixAnalyzeAgainTests
         Assert.Equal([a, b], studio.Session.AutoMix!.Listening.Stems.Select(s => s.TrackId).Order());
         Assert.Equal(2, again!["plan"]!.AsArray().Count);
     }
+
+    [Fact]
+    public async Task ATrackSilentAtTheFirstListenIsHeardWhenItSoundsAtTheNext()
+    {
+        using var studio = new Studio();
+        studio.Import(studio.Wav("a.wav"));
+        var b = studio.Import(Studio.SquareWav(Path.Combine(studio.Dir, "quiet.wav"), level: 0));
+        await studio.Commands.ExecuteAsync("automix.analyze", []);
+
+        studio.Run("audio.import", new() { ["path"] = studio.Wav("b.wav"), ["start"] = 0, ["trackId"] = b });
+        await studio.Commands.ExecuteAsync("automix.analyze", []);
+        Assert.Contains(studio.Session.AutoMix!.Listening.Stems, s => s.TrackId == b);
+    }
 }
