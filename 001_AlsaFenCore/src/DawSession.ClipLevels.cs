@@ -23,7 +23,7 @@ public sealed partial class DawSession
 
         // Duplicate pairs are removed so each clip is measured, reported and edited only once. The
         // entries array follows this order, so the report matches the request order.
-        var requested = clips.Distinct().ToList();
+        var requested = (clips ?? Enumerable.Empty<(ulong TrackId, ulong ClipId)>()).Distinct().ToList();
         var entries = new ClipLevelEntry[requested.Count];
         var audio = new List<(int Index, ulong TrackId, AudioClipModel Clip, bool InSession)>();
         for (var i = 0; i < requested.Count; i++)
