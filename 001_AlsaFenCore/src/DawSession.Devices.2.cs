@@ -49,7 +49,7 @@ public sealed partial class DawSession : IDisposable
         // re-added to avoid duplicates.
         return ids.Count == 0 ? racks : [.. racks.Select(r =>
             !r.Chains.Any(c => c.Devices.Contains(anchor)) ? r
-                : r with {Chains = [.. r.Chains.Select(c => c with
+                : r with {Devices = r.Devices.RemoveAll(ids.Contains).AddRange(ids), Chains = [.. r.Chains.Select(c => c with
                 {Devices = c.Devices.RemoveAll(ids.Contains).AddRange(c.Devices.Contains(anchor) ? ids : [])})]})];
     }
 
