@@ -32,7 +32,7 @@ namespace AlsaFen.Core {
             DeviceRackModel rack = RequireRack(trackId, rackId);
             if (track.Instrument is not { } instrument)
                 throw new ArgumentException("The rack has no primary instrument.");
-            if (track.Devices.Any(d => DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.Instrument))
+            if (track.Devices.Any(d => DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.MidiEffect))
                 throw new ArgumentException("Place MIDI effects before the instrument rack.");
             // Three consecutive ids are taken from the track counter. For example, with
             // NextDeviceId 10 the instrument becomes 10 and the chain mixers 11 and 12, and 13 is
