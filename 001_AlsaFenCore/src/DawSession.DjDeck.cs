@@ -246,10 +246,11 @@ public sealed partial class DawSession
         if (bpm is null && offset is null) throw new ArgumentException("Set the grid tempo, the offset or both.");
         if (offset is { } grid && (!double.IsFinite(grid) || grid < 0 || grid >= 4 || grid >= state.Length))
             throw new ArgumentException("Grid offset must be 0..4 beats and inside the clip.");
-        // A bpm equal to the current grid tempo counts as no tempo change, so the null check above
-        // guarantees that offset has a value.
+        // A bpm equal to the current grid tempo counts as no tempo change; without an offset as
+        // well, nothing changes.
         if (bpm is not { } tempo || Math.Abs(tempo - old.SourceTempo) < 1e-9)
         {
+            if (offset is null) return;
             // Only the offset changes here: marker 0 moves to the new offset and every later
             // marker moves by the same delta. Markers pushed to or before the new offset, or past
             // the clip end, are dropped.
