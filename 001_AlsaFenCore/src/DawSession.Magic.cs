@@ -29,9 +29,9 @@ public sealed partial class DawSession
 				generated.Select(n => (n.Pitch, n.Start, n.Duration, n.Velocity)).ToList(), MagicWandLabel);
 		}
 		var rows = pattern.Rows;
-		// Notes from firstStep on are dropped here, so the generated notes replace that part of
-		// the pattern.
-		var withExisting = clip.Notes.Where(n => pattern.Step(n) < firstStep).ToList();
+		// Notes from firstStep up to the range end are dropped here, so the generated notes replace
+		// that part of the pattern.
+		var withExisting = clip.Notes.Where(n => pattern.Step(n) < firstStep || pattern.Step(n) * stepBeats >= end - 1e-9).ToList();
 		var nextId = clip.NextNoteId;
 		// Steps between the old length and firstStep are filled by repeating the old loop: with 16
 		// steps, step 20 copies step 4, under fresh ids.
