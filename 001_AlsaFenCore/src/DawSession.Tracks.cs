@@ -170,6 +170,7 @@ public sealed partial class DawSession : IDisposable
         var ids = Project.Tracks.Where(t =>
                 (t.Type is TrackType.Audio or TrackType.Midi) && !t.IsGroup && !t.IsReturn &&
                 t.Frozen is null && t.Clips.Count == 0 &&
+                t.Instrument is null && t.Devices.Count == 0 && t.Sends.Count == 0 &&
                 t.TakeLanes.All(l => l.Clips.Count == 0) && t.SessionClips.Count == 0 &&
                 t.Automation.All(l => l.Points.Count == 0))
             .Select(t => t.Id).ToList();

@@ -36,6 +36,21 @@ public sealed class CommandTests : IDisposable
     }
 
     [Fact]
+    public void DeleteUnusedTracksKeepsTracksWithAnInstrumentOrDevices()
+    {
+        var empty = _s.NewTrack("audio");
+        var synth = _s.NewTrack();
+        _s.Run("instrument.set", new() { ["trackId"] = synth, ["type"] = "modular" });
+        var effect = _s.NewTrack("audio");
+        _s.Run("device.add", new() { ["trackId"] = effect, ["type"] = "utility" });
+
+        _s.Run("track.deleteUnused");
+        Assert.Null(_s.Session.Project.FindTrack(empty));
+        Assert.NotNull(_s.Session.Project.FindTrack(synth));
+        Assert.NotNull(_s.Session.Project.FindTrack(effect));
+    }
+
+    [Fact]
     public void SongStructureIsInsertedAsSectionsInOneStep()
     {
         var id = (string)_s.Run("structure.list")!.AsArray()[0]!["id"]!;
