@@ -265,10 +265,10 @@ public static class SampleSimilarity
             Array.Copy(magnitudes, previous, magnitudes.Length);
 
             // low/mid/high/presence band split
-            int lowEnd = Math.Min(FftSize / 2, (int)Math.Round(300.0 * (FftSize / 2) / sampleRate));
-            int midEnd = Math.Min(FftSize / 2, (int)Math.Round(1_200.0 * (FftSize / 2) / sampleRate));
-            int highEnd = Math.Min(FftSize / 2, (int)Math.Round(5_000.0 * (FftSize / 2) / sampleRate));
-            int presenceEnd = Math.Min(FftSize / 2, (int)Math.Round(12_000.0 * (FftSize / 2) / sampleRate));
+            int lowEnd = Math.Min(FftSize / 2, (int)Math.Round(300.0 * FftSize / sampleRate));
+            int midEnd = Math.Min(FftSize / 2, (int)Math.Round(1_200.0 * FftSize / sampleRate));
+            int highEnd = Math.Min(FftSize / 2, (int)Math.Round(5_000.0 * FftSize / sampleRate));
+            int presenceEnd = Math.Min(FftSize / 2, (int)Math.Round(12_000.0 * FftSize / sampleRate));
 
             double lowEnergy = 0, midEnergy = 0, highEnergy = 0, presenceEnergy = 0;
             for (int k = 0; k < lowEnd; k++) lowEnergy += spectrum[k];

@@ -21,4 +21,13 @@ public sealed class TrackRolesTests
         // The auto-named "Hats 2" still states its role.
         Assert.Equal(TrackRole.Hats, TrackRoles.FromRoleName("Hats 2"));
     }
+
+    [Fact]
+    public void AShortLowToneSoundsLikeAKick()
+    {
+        // Half a second of a 200 Hz tone: its energy sits in the band below 300 Hz.
+        var tone = Enumerable.Range(0, 24000).Select(i => (float)(0.5 * Math.Sin(2 * Math.PI * 200 * i / 48000.0))).ToArray();
+        var embedding = AlsaFen.Core.Editing.SampleSimilarity.ExtractEmbedding(tone, 48000);
+        Assert.Equal(TrackRole.Kick, TrackRoles.FromSound(embedding, 0.5).Role);
+    }
 }
