@@ -71,7 +71,8 @@ public static class VariAudioEditing
             int pad = gap - track.Count;
             // Pads are spread evenly between the last kept pitch and b[0], with neither endpoint
             // repeated. With pad 3 from 60 to 64, this adds 61, 62 and 63.
-            for (int k = 1; k <= pad; k++) track.Add(track[^1] + (b[0] - track[^1]) * k / (pad + 1));
+            double from = track[^1];
+            for (int k = 1; k <= pad; k++) track.Add(from + (b[0] - from) * k / (pad + 1));
             track.AddRange(b);
             double representative = MedianPitch(track, first.DetectedPitch);
             merged = merged with
