@@ -47,8 +47,9 @@ public sealed class RemoteDeviceStore
     return d.Public;}}
     public bool Contains(string deviceId){lock(_gate)return _devices.Any(d=>d.Id==deviceId);}
     public void Rename(string deviceId,string? name){lock(_gate){var d=_devices.FirstOrDefault(d=>d.Id==deviceId)??throw new ArgumentException("Remote device not found.");d.Name=Clean(name,d.Name);Save();}Changed?.Invoke(this,EventArgs.Empty);}
-    public bool Revoke(string deviceId){bool r;lock(_gate){r=_devices.RemoveAll(d=>d.Id==deviceId)>0;
-        if(r)Save();
+    public bool Revoke(string deviceId){bool r;lock(_gate){var revoked=_devices.FindAll(d=>d.Id==deviceId);r=_devices.RemoveAll(d=>d.Id==deviceId)>0;
+        // A failed write puts the device back, so the list in memory and the file still agree.
+        if(r)try{Save(true);}catch{_devices.AddRange(revoked);throw;}
     }if(r)Changed?.Invoke(this,EventArgs.Empty);return r;}
     /// <summary>
     /// Control characters are removed and the name is cut to 40 characters, then trimmed again. An
@@ -65,9 +66,10 @@ public sealed class RemoteDeviceStore
     private void Load(){if(_path==null||!File.Exists(_path))return;try{using var s=File.OpenRead(_path);foreach(var d in JsonSerializer.Deserialize(s,RemoteDevicesJsonContext.Default.RemoteDevicesFile)?.Devices??[]){if(d.Id.Length>0&&d.TokenHash.Length==64&&_devices.Count<MaxDevices)_devices.Add(d with{Name=Clean(d.Name,"Phone")});}}catch(Exception ex)when(ex is JsonException or IOException or UnauthorizedAccessException){_devices.Clear();}}
     /// <summary>
     /// Writing to a temp file and then moving it replaces the file whole. On Unix, the temp file is
-    /// created owner-only. Write failures are swallowed, so the list in memory stays authoritative.
+    /// created owner-only. Unless strict, write failures are swallowed, so the list in memory stays authoritative.
     /// </summary>
-    private void Save(){if(_path==null)return;var folder=Path.GetDirectoryName(_path)!;Directory.CreateDirectory(folder);var temp=Path.Combine(folder,$".remote-devices.{Guid.NewGuid():N}.tmp");try{using(var f=new FileStream(temp,new FileStreamOptions{Mode=FileMode.CreateNew,Access=FileAccess.Write,Share=FileShare.None,UnixCreateMode=OperatingSystem.IsWindows()?null:UnixFileMode.UserRead|UnixFileMode.UserWrite}))f.Write(JsonSerializer.SerializeToUtf8Bytes(new RemoteDevicesFile{Devices=[.. _devices]},RemoteDevicesJsonContext.Default.RemoteDevicesFile));File.Move(temp,_path,true);}catch(Exception ex)when(ex is IOException or UnauthorizedAccessException){}finally{if(File.Exists(temp))File.Delete(temp);}}
+    private void Save()=>Save(false);
+    private void Save(bool strict){if(_path==null)return;var folder=Path.GetDirectoryName(_path)!;Directory.CreateDirectory(folder);var temp=Path.Combine(folder,$".remote-devices.{Guid.NewGuid():N}.tmp");try{using(var f=new FileStream(temp,new FileStreamOptions{Mode=FileMode.CreateNew,Access=FileAccess.Write,Share=FileShare.None,UnixCreateMode=OperatingSystem.IsWindows()?null:UnixFileMode.UserRead|UnixFileMode.UserWrite}))f.Write(JsonSerializer.SerializeToUtf8Bytes(new RemoteDevicesFile{Devices=[.. _devices]},RemoteDevicesJsonContext.Default.RemoteDevicesFile));File.Move(temp,_path,true);}catch(Exception ex)when(!strict&&(ex is IOException or UnauthorizedAccessException)){}finally{if(File.Exists(temp))File.Delete(temp);}}
     internal sealed record Entry{public string Id{get;set;}="";public string Name{get;set;}="";public string TokenHash{get;set;}="";public DateTime CreatedUtc{get;set;}public DateTime LastSeenUtc{get;set;}[JsonIgnore]public RemoteDevice Public=>new(Id,Name,CreatedUtc,LastSeenUtc);}
     internal sealed class RemoteDevicesFile{public List<Entry> Devices{get;set;}=[];}
 }

@@ -77,7 +77,11 @@ public partial class PreferencesWindow
                 Name = "RemoteDeviceRemove_" + device.Id,
                 Content = "Remove",
             };
-            remove.Click += (_, _) => external.RemoteDevices.Revoke(device.Id);
+            remove.Click += (_, _) =>
+            {
+                try { external.RemoteDevices.Revoke(device.Id); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { SaveStatusText.Text = ex.Message; }
+            };
 
             // Column 0 (Auto) holds the name box, column 1 (*) takes the spare width for the
             // last-seen text, and column 2 (Auto) holds the button.
