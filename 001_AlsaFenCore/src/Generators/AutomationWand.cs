@@ -89,7 +89,7 @@ public static class AutomationWand
         /// window straight and well clear of the noise is a straight line,
         /// provided the last bars head the same way as the run.
         var finalBars = Math.Clamp(Math.Max(
-            (int)Math.Round(2 * bar / Step), n / 4), 4, n);
+            (int)Math.Round(2 * bar / Step), n / 4), Math.Min(4, n), n);
         var (tailSlope, _, tailR2) = Fit(samples, n - finalBars, n);
         var (runSlope, _, runR2) = Fit(samples, runStart, n);
         var slopePerBeat = runSlope;
