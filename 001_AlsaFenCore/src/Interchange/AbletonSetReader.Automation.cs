@@ -118,18 +118,27 @@ public static partial class AbletonSetReader
                 return TempoMapModel.Empty;
             }
 
-            // A point followed by one at the same beat is a step; a later point at the same
-            // beat replaces the earlier one.
+            // A point followed by one at the same beat is a step; it moves just before that beat,
+            // and any further point at the same beat replaces the one before it.
             var built = new List<TempoMapPoint>();
             for (int i = 0; i < events.Count && built.Count < 4096; i++)
             {
                 double bpm = Math.Clamp(events[i].Bpm, 20, 999);
                 // Example: events at beat 8 at 120 BPM and beat 8 at 140 BPM. The 120 point is a
-                // step, and the 140 point then replaces it at beat 8, keeping the later value.
+                // step that moves to just before beat 8, so the tempo reaches 120 there and then
+                // jumps to the 140 point at beat 8.
                 bool step = i + 1 < events.Count && events[i + 1].Beat - events[i].Beat < 1e-9;
                 if (built.Count > 0 && Math.Abs(built[^1].Beat - events[i].Beat) < 1e-9)
                 {
-                    built.RemoveAt(built.Count - 1);
+                    double tail = events[i].Beat - 1e-9;
+                    if (built.Count > 1 && built[^2].Beat < tail)
+                    {
+                        built[^1] = built[^1] with { Beat = tail };
+                    }
+                    else
+                    {
+                        built.RemoveAt(built.Count - 1);
+                    }
                 }
                  // Points are capped at 4096, matching the window cap, so a dense envelope cannot
                  // grow without limit.

@@ -48,6 +48,24 @@ public sealed class AbletonImportTests : IDisposable
     }
 
     [Fact]
+    public void ATempoJumpHoldsTheOldTempoUpToItsBeat()
+    {
+        var path = Set("Jump.als", """
+            <Ableton Creator="Ableton Live 11.3"><LiveSet><MasterTrack>
+              <AutomationEnvelopes><Envelopes><AutomationEnvelope><EnvelopeTarget><PointeeId Value="9"/></EnvelopeTarget>
+                <Automation><Events><FloatEvent Time="0" Value="120"/><FloatEvent Time="8" Value="120"/><FloatEvent Time="8" Value="140"/><FloatEvent Time="16" Value="160"/></Events></Automation>
+              </AutomationEnvelope></Envelopes></AutomationEnvelopes>
+              <DeviceChain><Mixer><Tempo><Manual Value="120"/><AutomationTarget Id="9"/></Tempo></Mixer></DeviceChain>
+            </MasterTrack></LiveSet></Ableton>
+            """);
+
+        _s.Run("project.importAbleton", new() { ["path"] = path });
+
+        var map = _s.Session.Project.TempoMap;
+        Assert.Equal((120.0, 140.0, 150.0), (map.BpmAt(6, 0), map.BpmAt(8, 0), map.BpmAt(12, 0)));
+    }
+
+    [Fact]
     public void AFileThatIsNotALiveSetIsRefusedAndTheProjectStays()
     {
         var before = _s.Session.Project;
