@@ -461,6 +461,7 @@ internal sealed class CubaseArchive
                 o += 8;
                 return new CubaseAttribute();
             case 201:
+                if (depth > 48) throw new CubaseFormatException("attributes nested too deep");
                 // a list of composites, each with its own kind; the maps among
                 // them are kept
                 uint entry = U32(o);
