@@ -934,7 +934,10 @@ public static class DawProjectReader
         {
           if (!(inner.End > from) || !(inner.Start < to))
             continue;
-          yield return inner with { Start = start + sourceOffset + (inner.Start - from) };
+          var piece = inner.Slice(Math.Max(inner.Start, from), Math.Min(inner.End, to), _tempo, null);
+          if (piece is null)
+            continue;
+          yield return piece with { Start = start + sourceOffset + (piece.Start - from) };
         }
       }
     }
