@@ -329,13 +329,13 @@ public static class DawProjectWriter
 				var element = Device(instrument.Type, instrument.DisplayName, instrument.Params, instrument.State,
 					"instrument", enabled: true, trackName);
 				// If a track has both a sample and pads, the second "comment" attribute replaces
-				// the first, because XElement.Add with an existing attribute name throws. Keep
-				// this in mind before editing.
+				// the first. SetAttributeValue is used because XElement.Add with an existing
+				// attribute name throws. Keep this in mind before editing.
 				if (instrument.SamplePath is { } sample)
 					element.Add(new XAttribute("comment", "sample: " + MediaEntry(sample)));
 				if (instrument.PadSamples.Count > 0)
-					element.Add(new XAttribute("comment",
-						"pads: " + string.Join(";", instrument.PadSamples.Select(p => $"{p.Key}={MediaEntry(p.Value)}"))));
+					element.SetAttributeValue("comment",
+						"pads: " + string.Join(";", instrument.PadSamples.Select(p => $"{p.Key}={MediaEntry(p.Value)}")));
 				result.Add(element);
 			}
 

@@ -75,6 +75,9 @@ public sealed class CommandTests : IDisposable
         var clip = (ulong)_s.Run("clip.create", new() { ["trackId"] = track, ["start"] = 4, ["length"] = 8, ["name"] = "Riff" })!["clipId"]!;
         _s.Run("note.add", new() { ["trackId"] = track, ["clipId"] = clip, ["pitch"] = 64, ["start"] = 1, ["duration"] = 0.5, ["velocity"] = 90 });
         _s.Run("song.setTempo", new() { ["bpm"] = 133 });
+        // A sampler that also holds pad samples exports too.
+        _s.Run("instrument.loadSample", new() { ["trackId"] = track, ["path"] = _s.Wav("one.wav") });
+        _s.Run("drumrack.loadPad", new() { ["trackId"] = track, ["pad"] = 0, ["path"] = _s.Wav("kick.wav") });
         var file = Path.Combine(_s.Dir, "Song");
 
         var written = _s.Run("project.exportDawProject", new() { ["path"] = file })!;
