@@ -235,17 +235,17 @@ public sealed class IsolatedAudioExport(Func<System.Diagnostics.ProcessStartInfo
 		{
 			try{process.Kill(true);}catch(Exception kill){Fail(kill);}
 			try{await process.WaitForExitAsync().ConfigureAwait(false);}catch(Exception wait){Fail(wait);}
-			throw;
 		}
 		catch(Exception error){Fail(error);}
-		// Readers are stopped only after exit, so output written before exit is read first.
-		stop.Cancel();readersStop.Cancel();
+		// Readers are stopped only after exit and after reaching end of output, so output written before exit is read first.
 		var done2=Task.WhenAll(reader,errors,monitor);
 		// The drain tasks get five seconds before the run fails.
 		var finished=await Task.WhenAny(done2,Task.Delay(TimeSpan.FromSeconds(5))).ConfigureAwait(false);
 		if(finished!=done2)Fail(new AudioExportWorkerException(stage,"Worker pipe drain timeout."));
+		stop.Cancel();readersStop.Cancel();
 		// A recorded failure takes precedence over the exit code and the done check.
 		lock(gate)if(failure!=null)throw failure;
+		cancellation.ThrowIfCancellationRequested();
 		if(process.ExitCode!=0)throw new AudioExportWorkerException(stage,$"Exited {process.ExitCode}: {diagnostic}");
 		if(!done)throw new AudioExportWorkerException(stage,"Worker ended without a protocol response.");
 	}

@@ -47,6 +47,24 @@ public sealed class AudioExportWorkerTests
         finally { Directory.Delete(dir, true); }
     }
 
+    [Fact]
+    public async Task AWorkerErrorFrameFailsTheExportWithTheWorkersMessage()
+    {
+        var dir = Directory.CreateTempSubdirectory("alsafen-export-").FullName;
+        try
+        {
+            // A worker that answers with an error frame and then stalls until it is killed.
+            var export = new IsolatedAudioExport(() => new System.Diagnostics.ProcessStartInfo("/bin/sh")
+            {
+                ArgumentList = { "-c", """read -r line; t=$(printf '%s' "$line" | sed 's/.*"token":"\([0-9a-f]*\)".*/\1/'); printf 'NDRENDER %s {"protocol":1,"kind":"error","message":"boom"}\n' "$t"; exec sleep 30""" }
+            });
+            var options = new AudioExportOptions(0, 2, 48000, AudioExportFormat.Wav, AudioExportEncoding.Pcm16, TailSeconds: 0, Dither: false);
+            var error = await Assert.ThrowsAsync<AudioExportWorkerException>(() => export.RenderAsync(Project.CreateDefault(), Path.Combine(dir, "mix.wav"), options));
+            Assert.Equal("boom", error.Message);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
     static void AssertTone(string path)
     {
         var bytes = File.ReadAllBytes(path);
