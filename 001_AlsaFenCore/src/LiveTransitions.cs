@@ -275,7 +275,7 @@ public static class LiveTransitions
     ///     and at least -8 dB so even a quiet Send is heard.
     /// </summary>
     internal static double SwellPeak(double rest) =>
-        rest < -8 ? -8 : Math.Min(rest + 6, 0);
+        Math.Max(-8, Math.Min(rest + 6, 0));
 
     /// <summary>
     ///     A Swell: the Send rises from the transition's start to its peak and
