@@ -36,6 +36,7 @@ public sealed class LoudnessMeter
     private readonly List<double> _blocks = [];     // gated program blocks (mean-square)
     private readonly List<double> _shortTerm = [];  // short-term blocks (mean-square), for LRA
     private double? _integrated, _range;            // cached, invalidated when the program changes
+    private double _truePeak;                       // externally measured true peak, linear
 
     public LoudnessMeter(uint sampleRate, bool truePeak = true)
     {
@@ -67,7 +68,7 @@ public sealed class LoudnessMeter
     public double SamplePeak { get; private set; }
 
     /// <summary>True peak (ITU-R BS.1770 §4.1.1), linear — 4×-oversampled polyphase detection, not sample peak.</summary>
-    public double TruePeak => Math.Max(SamplePeak, Math.Max(_peakLeft?.Peak ?? 0, _peakRight?.Peak ?? 0));
+    public double TruePeak => Math.Max(Math.Max(SamplePeak, _truePeak), Math.Max(_peakLeft?.Peak ?? 0, _peakRight?.Peak ?? 0));
 
     /// <summary>Seconds of program analysed so far.</summary>
     public double Seconds => _subBlocks * SubBlockSeconds;
@@ -88,6 +89,7 @@ public sealed class LoudnessMeter
         // -∞ rather than 0 so the first real reading always becomes the maximum.
         MaxMomentary = MaxShortTerm = Momentary = ShortTerm = double.NegativeInfinity;
         SamplePeak = 0;
+        _truePeak = 0;
         _integrated = _range = null;
     }
 
@@ -181,10 +183,13 @@ public sealed class LoudnessMeter
     }
 
     /// <summary>
-    /// Folds externally measured sample and true peaks into the sample peak.
+    /// Folds externally measured sample and true peaks into the sample and true peaks.
     /// </summary>
-    public void AddPeaks(double samplePeak, double truePeak) =>
-        SamplePeak = Math.Max(SamplePeak, Math.Max(samplePeak, truePeak));
+    public void AddPeaks(double samplePeak, double truePeak)
+    {
+        SamplePeak = Math.Max(SamplePeak, samplePeak);
+        _truePeak = Math.Max(_truePeak, truePeak);
+    }
 
     /// <summary>
     /// Mean of the newest count sub-blocks; count must not exceed the ring length or _subBlocks.
