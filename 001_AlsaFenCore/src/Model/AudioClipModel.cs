@@ -676,7 +676,7 @@ public sealed record AudioClipModel : ClipModel
         // material.
         var minBeat = Reverse
             ? 0
-            : Start + (HasPitchAutomation
+            : Start + (Repitch && HasPitchAutomation
                 ? SourcePitchCurve.BeatAtDistance(
                     -SourceStart * tempo / 60)
                 : -SourceStart / SecondsPerBeat(tempo));

@@ -155,7 +155,7 @@ public sealed record TempoMapModel(bool Enabled, ImmutableList<TempoMapPoint> Po
     public double SourceElapsedSeconds(AudioClipModel clip, double relativeBeat, double baseTempo)
     {
         if (!Enabled || clip.IsWarped) return clip.SourceElapsedSeconds(relativeBeat, baseTempo);
-        if (!clip.HasPitchAutomation) return Duration(clip.Start, clip.Start + relativeBeat, baseTempo) * clip.PlaybackRate;
+        if (!clip.Repitch || !clip.HasPitchAutomation) return Duration(clip.Start, clip.Start + relativeBeat, baseTempo) * clip.PlaybackRate;
         RepitchMath curve = clip.SourcePitchCurve;
         // The range is always integrated forwards from the smaller end, and the sign is restored
         // at the end.
