@@ -43,7 +43,7 @@ public static class ClipEditing
             // The part of this clip before the incoming one keeps its time; the part after keeps theirs too,
             // so the sound doesn't jump just because it had to move out of the way.
             if (other.Start < clip.Start && clip.Start - other.Start >= 0.0625)
-                kept.Add(other.Split(clip.Start, other.Id, tempo, map)?.Item1 ?? other);
+                kept.Add(other.Split(clip.Start, other.Id, tempo, map)?.Item1 ?? other.Slice(other.Start, clip.Start, tempo, map)!);
             // A remainder shorter than 0.0625 seconds is dropped instead of kept, so a clip barely
             // covered on one side is swallowed on that side.
             if (other.End > clip.End && other.End - clip.End >= 0.0625)

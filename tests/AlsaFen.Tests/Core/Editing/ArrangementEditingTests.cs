@@ -33,6 +33,14 @@ public sealed class ArrangementEditingTests : IDisposable
     }
 
     [Fact]
+    public void APlacedClipCutsAClipThatReachesIntoItByLessThanASixteenth()
+    {
+        var existing = new MidiClipModel(1, "a", 0, 4, [], 0);
+        var placed = ClipEditing.Place([existing], new MidiClipModel(2, "b", 3.97, 4, [], 0), () => 3, 120);
+        Assert.Equal([(0.0, 3.97), (3.97, 4.0)], placed.Select(c => (c.Start, c.Length)));
+    }
+
+    [Fact]
     public void CrossfadesNeedTouchingNeighboursAndRoomInBothClips()
     {
         var track = _s.Import(_s.Wav("four.wav", 4 * 48000));
