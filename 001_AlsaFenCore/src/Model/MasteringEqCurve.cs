@@ -70,10 +70,10 @@ public static class MasteringEqCurve
                 var pairs = order / 2;
                 for (var k = 1; k <= pairs; k++)
                 {
-                    // Q_k = 1 / (2 cos(pi (2k-1) / (2n))); the last second-order pair
+                    // Q_k = 1 / (2 cos(pi (2k-1) / (2n))), or pi 2k / (2n) when n is odd; the last second-order pair
                     // is scaled by the user's Q relative to Butterworth. An odd order
                     // also chains its real first-order section, which has no scale.
-                    var q2 = 1 / (2 * Math.Cos((2 * k - 1) * Math.PI / (2 * order)));
+                    var q2 = 1 / (2 * Math.Cos((order % 2 == 0 ? 2 * k - 1 : 2 * k) * Math.PI / (2 * order)));
                     // 0.7071… is the Butterworth Q of a second-order section, so with Q = 0.7071
                     // the scale is 1 and the shape stays Butterworth. Only the section with the
                     // highest Q_k is scaled.
