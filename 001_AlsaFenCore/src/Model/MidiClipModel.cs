@@ -45,8 +45,8 @@ public sealed record MidiClipModel(ulong Id, string Name, double Start, double L
             // Swung late is still more of this note, not the downbeat of the next clip.
             onset = Math.Clamp(onset, Start, Math.BitDecrement(Start + Length));
             // Duration is recomputed from the moved onset so a late note still ends by the clip
-            // end, but never drops below MinLength.
-            yield return (onset, Math.Max(MinLength, Math.Min(d, Start + Length - onset)),
+            // end.
+            yield return (onset, Math.Min(d, Start + Length - onset),
                 n with
                 {
                     Velocity = velocity
