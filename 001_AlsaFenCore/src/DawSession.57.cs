@@ -33,7 +33,8 @@ public sealed partial class DawSession : IDisposable
         // index is left to CopyTracks.
         if (SelectedTrackId is not { } selected || Project.FindTrack(selected) is not { IsReturn: false } start) return null;
         var top = start;
-        while (Project.ParentGroup(top) is { } group) top = group;
+        // The walk is capped by the track count, so a cycle in group outputs still ends.
+        for (int steps = 0; steps <= Project.Tracks.Count && Project.ParentGroup(top) is { } group; steps++) top = group;
         var subtree = Project.Subtree(top.Id);
         // Inserts after the last track in the outermost group's subtree, so the template never
         // lands inside a group.

@@ -165,7 +165,9 @@ public sealed partial class DawSession : IDisposable
         {
             // Walks up the parent groups, so a track nested anywhere under the spotted track
             // counts as inside the spot.
-            for (var a = t; a is not null; a = project.ParentGroup(a))
+            // The walk is capped by the track count, so a cycle in group outputs still ends.
+            int steps = 0;
+            for (var a = t; a is not null && steps <= project.Tracks.Count; a = project.ParentGroup(a), steps++)
                 if (a.Id == spot.TrackId)
                     return true;
             return false;

@@ -110,7 +110,9 @@ public sealed partial class DawSession : System.IDisposable
             AlsaFen.Core.Model.TrackModel track = t;
             // This walks up through parent groups, so a track counts as soloed when it or any
             // group above it is in the solo set. The walk ends when ParentGroup returns null.
-            while ((object)track != null)
+            // The walk is capped by the track count, so a cycle in group outputs still ends.
+            int steps = 0;
+            while ((object)track != null && steps++ <= this.project.Tracks.Count)
             {
                 if (this.solo.Item1.Contains(track.Id))
                 {

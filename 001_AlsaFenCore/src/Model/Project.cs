@@ -130,10 +130,11 @@ public sealed record Project(
     /// <summary>Whether the track sits at or under an ancestor (the group itself counts).</summary>
     public bool IsWithin(TrackModel track, ulong ancestorId)
     {
-        // Unlike Depth, this walk has no cap, so a cycle in group outputs that never reaches
-        // ancestorId would loop forever. Starting at the track itself makes the group count as
+        // Like Depth, this walk is capped by Tracks.Count, so a cycle in group outputs that never
+        // reaches ancestorId still ends. Starting at the track itself makes the group count as
         // within itself.
-        for (var t = track; t is not null; t = ParentGroup(t)) if (t.Id == ancestorId) return true;
+        int steps = 0;
+        for (var t = track; t is not null && steps <= Tracks.Count; t = ParentGroup(t), steps++) if (t.Id == ancestorId) return true;
         return false;
     }
 

@@ -79,7 +79,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // Walk every enclosing group, not just the direct parent. A folded, hidden or (unless
             // shown) disabled group at any depth hides everything beneath it. A group whose view
             // model is not cached yet counts as unfolded.
-            while (parent is not null)
+            // The walk is capped by the track count, so a cycle in group outputs still ends.
+            for (int steps = 0; parent is not null && steps <= p.Tracks.Count; steps++)
             {
                 if ((_trackCache.TryGetValue(parent.Id, out var parentVm) && parentVm.IsFolded) || parent.Hidden ||
                     (parent.Disabled && !_showDisabledTracks)) { hidden = true; break; }
