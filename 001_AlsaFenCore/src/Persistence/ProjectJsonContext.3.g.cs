@@ -109,8 +109,14 @@ namespace AlsaFen.Core.Persistence {
 
             writer.WriteStartObject();
             writer.WriteNumber(PropName_id, value.Id);
-            writer.WriteNumber(PropName_start, value.Start);
-            writer.WriteNumber(PropName_length, value.Length);
+            if (double.IsFinite(value.Start))
+                writer.WriteNumber(PropName_start, value.Start);
+            else
+                writer.WriteString(PropName_start, value.Start.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            if (double.IsFinite(value.Length))
+                writer.WriteNumber(PropName_length, value.Length);
+            else
+                writer.WriteString(PropName_length, value.Length.ToString(System.Globalization.CultureInfo.InvariantCulture));
             writer.WriteString(PropName_symbol, value.Symbol);
             writer.WriteEndObject();
         }
