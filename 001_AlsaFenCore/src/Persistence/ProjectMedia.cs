@@ -109,7 +109,7 @@ public static class ProjectMedia
                 : null,
             Devices = RemapDevices(track.Devices, Map),
             ClipEffects = track.ClipEffects.Count == 0 ? track.ClipEffects
-                : track.ClipEffects.Select(d => d with { State = DeviceMedia.Remap(d.Type, RemapPatch(d.Type, d.State, Map), Map) }).ToImmutableList(),
+                : RemapDevices(track.ClipEffects.ToImmutableList(), Map),
             Frozen = track.Frozen is { } frozen ? frozen with { Source = Track(frozen.Source) } : null,
         };
 
