@@ -275,11 +275,11 @@ public sealed class TemplateLibrary
         // The extra characters are invalid on Windows, so a name saved on one platform stays valid
         // on another.
         var invalid = Path.GetInvalidFileNameChars().Concat(['/', '\\', ':', '*', '?', '"', '<', '>', '|']).ToHashSet();
-        var safe = new string(trimmed.Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c).ToArray())
-            .TrimStart('.');
+        var safe = new string(trimmed.Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c)
+            .SkipWhile(c => c == '.' || char.IsWhiteSpace(c)).ToArray());
         // An all-dot name becomes "_"; names are cut to 80 characters, for example a 100-character
         // name keeps its first 80.
-        return safe.Length == 0 ? "_" : safe[..Math.Min(safe.Length, 80)];
+        return safe.Length == 0 ? "_" : safe[..Math.Min(safe.Length, 80)].TrimEnd();
     }
 
     private static TemplateInfo? ReadInfo(string bundle, TemplateKind kind)
