@@ -183,10 +183,10 @@ public sealed class SampleLibrary
         var sample = Load(clip);
         // A source range may extend past either file edge; frames outside the
         // file contribute nothing.
-        var first = Math.Max(0, clip.SourceSeconds(0, tempo));
-        // Clamped to first so a reversed or empty range measures nothing instead of going
-        // negative.
-        var last = Math.Max(first, clip.SourceSeconds(clip.Length, tempo));
+        var first = Math.Max(0, Math.Min(clip.SourceSeconds(0, tempo), clip.SourceSeconds(clip.Length, tempo)));
+        // A reversed range is read in ascending order; clamped to first so an empty range
+        // measures nothing instead of going negative.
+        var last = Math.Max(first, Math.Max(clip.SourceSeconds(0, tempo), clip.SourceSeconds(clip.Length, tempo)));
         var from = Math.Max(0L, (long)Math.Floor(first * sample.Info.SampleRate));
         var to = Math.Min((long)sample.Info.Frames, (long)Math.Ceiling(last * sample.Info.SampleRate));
         // Timeline seconds per beat, to weight each frame by the time it occupies.
@@ -507,6 +507,7 @@ public sealed class SampleLibrary
     {
         string? error = null;
         try { Load(full); } catch (EngineException e) { error = e.Detail; }
+        catch (Exception e) when (e is IOException or ObjectDisposedException) { error = e.Message; }
         lock (_lock)
         {
             _loading.Remove(full);
