@@ -186,7 +186,7 @@ public static partial class SampleTags
             var token = tokens[i];
             // The minor is often set apart - "Bass_Gm_140", "Lead E min" - and is still the file's key.
             if (i + 1 < tokens.Count && Regex.IsMatch(tokens[i + 1], "^(m|min|minor|maj|major)$", RegexOptions.IgnoreCase))
-                token += tokens[i + 1];
+                token += tokens[i + 1].ToLowerInvariant();
 
             var match = KeyPattern().Match(token);
             if (!match.Success)
@@ -225,7 +225,7 @@ public static partial class SampleTags
         if (trimmed.Length == 0)
             return "";
         // A known word is stored as its tag name: "kik" or "BD" gives "Kick".
-        if (TagOfWord.TryGetValue(trimmed, out var category))
+        if (!Categories.Contains(trimmed, StringComparer.OrdinalIgnoreCase) && TagOfWord.TryGetValue(trimmed, out var category))
             return category;
         // A category typed in another case, e.g. "drum & bass", is stored under its shown name
         // "Drum & Bass".
