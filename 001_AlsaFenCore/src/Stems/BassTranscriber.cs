@@ -57,7 +57,7 @@ public static class BassTranscriber
     /// else the deepest dip if it is at most 0.35. Returns NaN when no confident period. The chosen lag is refined
     /// by parabolic interpolation through its neighbours. <paramref name="octave"/>
     /// is the octave vote when an alternative lag also fits (+1: lag/2 competitive, the pitch
-    /// may be up an octave; -1: 2*lag competitive, down an octave; 0: unambiguous).</summary>
+    /// may be up an octave; -1: 2*lag clearly better, down an octave; 0: unambiguous).</summary>
     internal static double Yin(ReadOnlySpan<float> x, double rate, double minHz = 30, double maxHz = 400)
         => Yin(x, rate, minHz, maxHz, out _);
 
@@ -99,12 +99,12 @@ public static class BassTranscriber
             for (int lag = minLag; lag < maxLag; lag++) if (cmnd[lag] < dip) { dip = cmnd[lag]; best = lag; }
             if (dip > 0.35) return double.NaN;
         }
-        // A period whose double or half lag fits almost as well is flagged for the octave vote.
+        // A period whose half lag fits almost as well, or whose double lag fits clearly better, is flagged for the octave vote.
         var chosenCmnd = cmnd[best];
-        // Doubling is checked before halving, so a period that has both alternatives near its
-        // score votes down, not up.
-        if (2 * best <= maxLag && Lowest(cmnd, 2 * best) <= chosenCmnd + 0.08) octave = -1;
-        else if (best / 2 >= minLag && Lowest(cmnd, best / 2) <= chosenCmnd + 0.08) octave = 1;
+        // Halving is checked first; a periodic frame's double lag always fits about as well as
+        // its period, so doubling votes down only when it fits clearly better.
+        if (best / 2 >= minLag && Lowest(cmnd, best / 2) <= chosenCmnd + 0.08) octave = 1;
+        else if (2 * best <= maxLag && Lowest(cmnd, 2 * best) + 0.08 <= chosenCmnd) octave = -1;
         // Parabolic (quadratic) dip interpolation in the CMND at fractional lag, not the integer lag.
         double refined = best;
         // Parabolic vertex: with a=0.3, b=0.1, c=0.2 the shift is 0.5*0.1/0.3, about 0.17, so lag
