@@ -237,6 +237,7 @@ public sealed class UpdateService(string server, string currentVersion, string c
             string script = Path.Combine(folder, "install-update.cmd");
             File.WriteAllText(script, $"""
                 @echo off
+                chcp 65001 >nul
                 rem DradaZa update helper: waits for the app to exit, installs silently, starts it.
                 :wait
                 tasklist /FI "PID eq {pid}" 2>nul | find "{pid}" >nul && (timeout /t 1 /nobreak >nul & goto wait)
