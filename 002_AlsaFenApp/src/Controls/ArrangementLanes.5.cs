@@ -359,7 +359,7 @@ public sealed partial class ArrangementLanes : Control
         var beat = state.Beat(position.X);
         _createMidiEnd = e.KeyModifiers.HasFlag(KeyModifiers.Alt)
             ? Math.Max(0, beat)
-            : state.SnapBeat(beat);
+            : Math.Max(0, state.SnapBeat(beat));
         // Moving more than 3 px sideways counts as a drag. The flag stays set once set, even if
         // the pointer returns to the start.
         _createMidiMoved |= Math.Abs(position.X - _createMidiPress.X) > 3;
