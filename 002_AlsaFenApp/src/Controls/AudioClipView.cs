@@ -1064,7 +1064,7 @@ public sealed class AudioClipView : Control
 		}
 		if (_draggedPitchBeat is { } oldBeat)
 		{
-			double beat = editor.SnapBeat(BeatOf(clip, p.X), e.KeyModifiers.HasFlag(KeyModifiers.Alt));
+			double beat = Math.Clamp(editor.SnapBeat(BeatOf(clip, p.X), e.KeyModifiers.HasFlag(KeyModifiers.Alt)), 0, clip.Length);
 			double pitch = PitchOf(p.Y);
 			bool old = clip.PitchEnvelope.First(q => q.Beat == oldBeat).Hold;
 			// Any point already at the target beat is replaced, so two points never share a beat.
