@@ -125,7 +125,7 @@ public sealed partial class ArrangementLanes
                 break;
             }
             case DragMode.Move:
-                _previewStart = Snap(_dragClip.Start + beat - _dragAnchorBeat); _previewLength = _dragClip.Length;
+                _previewStart = Math.Max(0, Snap(_dragClip.Start + beat - _dragAnchorBeat)); _previewLength = _dragClip.Length;
                 // Only a track of the same type takes the clip: audio clips cannot become MIDI and vice versa.
                 var candidate = HitLane(point.Y).Item1;
                 if (candidate?.Type == _dragTrack?.Type) _previewTrack = candidate;
