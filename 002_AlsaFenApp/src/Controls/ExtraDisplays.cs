@@ -294,7 +294,7 @@ public sealed class StepGrid : LiveDisplay
         // Any movement cancels the pending double-click restore.
         _clicked = null;
         var position = e.GetPosition(this);
-        var step = StepAt(position.X, Bounds.Size);
+        var step = _lane() == 0 ? _dragStep : StepAt(position.X, Bounds.Size);
         var lane = P($"s{step + 1}_{Lanes[_lane()]}");
         if (lane is null) return;
         if (_lane() == 0)
