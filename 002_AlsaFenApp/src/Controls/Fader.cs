@@ -94,7 +94,7 @@ public sealed class Fader : Control, INumericEntryTarget
         // before entry opens.
         if (e.ClickCount == 2 && !_moved || NumericEntry.IsCommandClick(e))
         {
-            if (_beforeJump is { } was) Commit(was);
+            if (e.ClickCount == 2 && _beforeJump is { } was) Commit(was);
             _beforeJump = null;
             BeginNumericEntry();
             return;
