@@ -287,7 +287,7 @@ public sealed class PhaserDisplay : LiveDisplay
         double low = XOf(centre * Math.Pow(2, -extent), size.Width), high = XOf(centre * Math.Pow(2, extent), size.Width);
         ctx.DrawRectangle(Alpha("Nd.Brush.DisplayAccent", .1), null, new Rect(low, 0, Math.Max(1, high - low), size.Height));
         // The meter value (0..1) places the current sweep position inside the shaded range.
-        double live = centre * Math.Pow(2, extent * Box.MeterValue);
+        double live = centre * Math.Pow(2, extent * (2 * Box.MeterValue - 1));
         var points = new List<Point>();
         for (double x = 0; x <= size.Width; x += 1.5) points.Add(new(x, YOfDb(Curve(HzOf(x, size.Width), live), size.Height, 12, -36)));
         ctx.DrawGeometry(Alpha("Nd.Brush.Range", .14), null, LiveDisplay.Polyline(points, true, size.Height));
