@@ -162,7 +162,7 @@ public sealed class KeyStepStepGrid : KeyStepControl
         else
         {
             int step = StepAt(at.X), pitch = PitchAt(at.Y);
-            var ordinary = _pattern.Notes(step).ToList();
+            var ordinary = _pattern.Notes(step).Where(n => n.Pitch != pitch).ToList();
             // A full step ignores the click. No mode is set and the pointer is not captured.
             if (ordinary.Count >= 8) return;
             var added = new KeyStepNote(pitch, 100, 2);
