@@ -267,7 +267,7 @@ public sealed class DynamicEqDisplay : LiveDisplay
         double GainMeterTopY(double db) => size.Height * Math.Clamp(-db / 60, 0, 1);
         // The de-esser reuses this geometry (one uniform stage display) to show its *effect* rather than EQ bands:
         // the shaping response, the live level, and the two crossover dots.
-        double plotWidth = PlotWidth(size);
+        double plotWidth = Math.Max(1, PlotWidth(size));
         var plotSize = new Size(plotWidth, size.Height);
         FrequencyGrid(ctx, plotSize, Top, Bottom, 6);
         Spectrum(ctx, size, plotWidth); // the incoming sibilance the duck is reacting to
