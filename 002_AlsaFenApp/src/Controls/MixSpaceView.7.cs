@@ -79,6 +79,7 @@ public sealed partial class MixSpaceView : Control
     {
         base.OnPointerCaptureLost(e);
         EndSoloBox();
+        StopHearingMasked();
         EndDrag();
     }
 
