@@ -133,6 +133,7 @@ internal sealed class ClipCarry
     {
         var routedEvent = new DragEventArgs(routed, _data, target,
             target is Visual v ? _top.TranslatePoint(p, v) ?? p : p, modifiers);
+        routedEvent.DragEffects = DragDropEffects.Copy | DragDropEffects.Move;
         target.RaiseEvent(routedEvent);
         return routedEvent;
     }
