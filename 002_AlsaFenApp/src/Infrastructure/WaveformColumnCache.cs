@@ -187,6 +187,7 @@ public sealed class WaveformColumnCache
         int bestShift = 0, bestFrom = 0, bestTo = 0;
         foreach (var candidate in candidates)
         {
+            if (candidate.Key.Curve) continue;
             // Shift is how many columns the candidate sits ahead of the view; reverse flips the
             // sign. Example: candidate at 10.0 s, key at 10.5 s, 0.01 s per pixel gives a shift of
             // 50, so new column i reads candidate column i + 50.
