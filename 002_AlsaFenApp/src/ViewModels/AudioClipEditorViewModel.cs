@@ -438,14 +438,10 @@ public sealed class AudioClipEditorViewModel(MainViewModel owner) : ObservableOb
             segments = await Owner.Session.Samples.VariAudioSegmentsAsync(clip, Tempo);
             Dispatcher.UIThread.Post(() =>
             {
-                // A different clip took over meanwhile; the flag is left set in that case, so
-                // later detection for this editor is refused until a load finishes on the matching
-                // clip.
-                if (Clip?.Id != clip.Id)
-                    return;
-                // Detected segments are stored only if the clip still has none, so edits made
-                // during detection win.
-                if (clip.VariAudioSegments.Count == 0 && segments.Count > 0)
+                // Detected segments are stored only if the clip is still shown and still has
+                // none, so edits made during detection win. The busy flag is cleared either way,
+                // so detection can start for a clip that took over meanwhile.
+                if (Clip?.Id == clip.Id && clip.VariAudioSegments.Count == 0 && segments.Count > 0)
                     Owner.Session.SetVariAudioSegments(_trackId, clip.Id, segments);
                 _isVariAudioDetecting = false;
                 Raise(nameof(IsVariAudioDetecting));
