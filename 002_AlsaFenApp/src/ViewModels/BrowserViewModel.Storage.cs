@@ -149,9 +149,9 @@ public sealed partial class BrowserViewModel : ObservableObject
             var terms = query.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             try
             {
-                // At most 1000 audio files are looked at: scanning a huge
+                // At most 1000 audio and MIDI files are looked at: scanning a huge
                 // tree would otherwise take long.
-                foreach (var file in EnumerateCandidateAudioFiles(full, 1000))
+                foreach (var file in EnumerateCandidateAudioFiles(full, 1000, withMidi: true))
                 {
                     var name = Path.GetFileNameWithoutExtension(file);
                     var relative = Path.GetRelativePath(full, file);
@@ -181,9 +181,9 @@ public sealed partial class BrowserViewModel : ObservableObject
         AddFolder(full, 0);
         return result;
     }
-    /// <summary>Audio files under the folder and its visible subfolders, at
-    /// most <paramref name="maxCount"/> of them.</summary>
-    IEnumerable<string> EnumerateCandidateAudioFiles(string scopeFolder, int maxCount = 2000)
+    /// <summary>Audio files, and MIDI files too when <paramref name="withMidi"/> is set, under the
+    /// folder and its visible subfolders, at most <paramref name="maxCount"/> of them.</summary>
+    IEnumerable<string> EnumerateCandidateAudioFiles(string scopeFolder, int maxCount = 2000, bool withMidi = false)
     {
         var count = 0;
         var pendingFolders = new Stack<string>();
@@ -206,8 +206,9 @@ public sealed partial class BrowserViewModel : ObservableObject
             try { files = Directory.GetFiles(folder); } catch { /* unreadable folder */ }
             foreach (var f in files)
             {
-                // Only audio files count towards maxCount; MIDI files are never returned.
-                if (AudioExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
+                // Only the files returned count towards maxCount.
+                if (AudioExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())
+                    || withMidi && DawSession.IsMidiLibraryFile(f))
                 {
                     yield return f;
                     // Stops right at maxCount, even partway through a folder.

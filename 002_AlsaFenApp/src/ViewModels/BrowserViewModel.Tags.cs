@@ -88,9 +88,9 @@ public sealed partial class BrowserViewModel : ObservableObject
             if (_chipSource != (folder, _tagRevision))
             {
                 var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                // Counts cover at most 1000 audio files under the folder, so chips on a huge tree
-                // are partial.
-                foreach (var path in EnumerateCandidateAudioFiles(folder, 1000))
+                // Counts cover at most 1000 audio and MIDI files under the folder, so chips on a
+                // huge tree are partial.
+                foreach (var path in EnumerateCandidateAudioFiles(folder, 1000, withMidi: true))
                 {
                     foreach (var tag in TagStore.Tags(path, _section.Key)) { counts[tag] = counts.GetValueOrDefault(tag) + 1; }
                 }

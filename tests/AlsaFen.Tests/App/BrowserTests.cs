@@ -28,6 +28,8 @@ public sealed class BrowserTests
         var kick = Wav(Path.Combine(place, "Drums", "kick.wav"), 120, 20000);
         var kick2 = Wav(Path.Combine(place, "Drums", "kick soft.wav"), 110, 12000);
         var hat = Wav(Path.Combine(place, "hat.wav"), 0, 8000);
+        var groove = Path.Combine(place, "Drums", "groove.mid");
+        File.WriteAllBytes(groove, "MThd"u8.ToArray());
         var browser = app.Vm.Browser;
         browser.AddSamplePlace(place);
 
@@ -45,6 +47,10 @@ public sealed class BrowserTests
         Assert.Equal(hat, Assert.Single(browser.Items).Path);
         browser.Search = "kick hats";
         Assert.Empty(browser.Items);
+        // A search finds MIDI clip files as well as samples.
+        browser.Search = "groove";
+        var clip = Assert.Single(browser.Items);
+        Assert.Equal((groove, BrowserItemKind.Clip), (clip.Path, clip.Kind));
         browser.ClearSearch();
 
         await browser.FindSimilarAsync(kickItem);
