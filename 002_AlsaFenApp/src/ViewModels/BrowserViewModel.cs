@@ -29,6 +29,7 @@ public sealed partial class BrowserViewModel : ObservableObject
     string? _sampleFolder;
     string? _pluginVendor;
     string? _previewing;
+    string? _previewRequest;
     string? _similaritySourcePath;
     bool _isSimilaritySearching;
     readonly List<BrowserItem> _similarityItems = [];
@@ -526,6 +527,11 @@ public sealed partial class BrowserViewModel : ObservableObject
             return;
         }
         await ShowPreviewAsync(path);
+        // A newer selection took over while this one was reading.
+        if (_previewRequest != path)
+        {
+            return;
+        }
         if (AutoPreview)
         {
             await PreviewAsync(item);
@@ -535,7 +541,13 @@ public sealed partial class BrowserViewModel : ObservableObject
     public AudioEngine Engine => _owner.Session.Engine;
     async Task ShowPreviewAsync(string path)
     {
+        _previewRequest = path;
         var loaded = await _owner.Session.Samples.PreloadAsync([path]);
+        // Only the latest request may show its preview.
+        if (_previewRequest != path)
+        {
+            return;
+        }
         // Preload returns the paths that failed. Preview shows only when none failed and the cache
         // holds the sample.
         Preview = loaded.Count == 0 && _owner.Session.Samples.TryGet(path, out var cached)
