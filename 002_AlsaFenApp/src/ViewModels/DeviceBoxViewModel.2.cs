@@ -680,19 +680,19 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     public void HotSwapLoad(string path)
     {
         if (IsDrumRack)
-            Owner.Execute("drumrack.loadPad", new JsonObject
+            Owner.Execute(DeviceId == 0 ? "drumrack.loadPad" : "device.loadInstrumentPad", SourceArgs(new JsonObject
             {
                 ["trackId"] = TrackId,
                 ["pad"] = SelectedPad,
                 ["path"] = path,
-            });
+            }));
         else
-            Owner.Execute("instrument.loadSample", new JsonObject
+            Owner.Execute(DeviceId == 0 ? "instrument.loadSample" : "device.loadInstrumentSample", SourceArgs(new JsonObject
             {
                 ["trackId"] = TrackId,
                 ["path"] = path,
-            });
-        Owner.AutoNameAfterSampleAsync(TrackId, path);
+            }));
+        if (DeviceId == 0) Owner.AutoNameAfterSampleAsync(TrackId, path);
         // Drum pads start at MIDI note 36, so pad 3 sounds note 39. A sampler plays its root note,
         // or 60 when that parameter is missing.
         var note = IsDrumRack ? 36 + SelectedPad : (int)Math.Round(Param("root_note")?.Value ?? 60);
