@@ -261,9 +261,9 @@ public sealed class DeviceViewModel : ObservableObject
             // A device whose type is not a built-in has no category and counts as a main effect
             // here, so it lands after the instrument.
             var mainFx = track.Devices.Where(d =>
-                DeviceTypes.FindBuiltIn(d.Type)?.Category != DeviceCategory.Instrument).ToList();
+                !IsMidiEffectType(d.Type)).ToList();
             var midiEffects = track.Devices.Where(d =>
-                DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.Instrument).ToList();
+                IsMidiEffectType(d.Type)).ToList();
             var clipFx = selectedClip is { } sceneId ? track.ClipEffectsOf(sceneId) : ImmutableList<DeviceModel>.Empty;
             desired.AddRange(clipFx.Where(d => IsMidiEffectType(d.Type)).Select(d => (d.Id, d.Type)));
             desired.AddRange(midiEffects.Select(d => (d.Id, d.Type)));

@@ -123,6 +123,17 @@ public sealed class DetailPanelTests : IDisposable
         Assert.True(hit == button || hit.GetVisualAncestors().Contains(button));
     }
 
+    /// <summary>A MIDI track's MIDI effect stands before its instrument in the device chain.</summary>
+    [AvaloniaFact]
+    public void AMidiEffectStandsBeforeTheInstrument()
+    {
+        var track = (ulong)_vm.Execute("track.create", new JsonObject { ["type"] = "midi" })!["trackId"]!;
+        _vm.Execute("instrument.set", new JsonObject { ["trackId"] = track, ["type"] = "synth" });
+        _vm.Execute("device.add", new JsonObject { ["trackId"] = track, ["type"] = "chord" });
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["chord", "synth"], _vm.Device.Devices.Select(d => d.Type));
+    }
+
     /// <summary>An audio clip opens in the audio editor, and the audio tool row, too long for the
     /// panel, folds its excess into the chevron's menu instead of running off the edge.</summary>
     [AvaloniaFact]
