@@ -540,7 +540,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             // When the track was not yet in the set, the anchor is added as well so the first
             // toggle keeps the earlier selection.
-            if (!_multiSelection.Remove(track.Id)) _multiSelection.Add(anchor);
+            if (!_multiSelection.Remove(track.Id)) { _multiSelection.Add(anchor); _multiSelection.Add(track.Id); }
             // Toggling the anchor itself moves the anchor to another selected track instead of
             // leaving the selection empty.
             if (track.Id == anchor && _multiSelection.Count > 0) Session.SelectTrack(_multiSelection.First());
