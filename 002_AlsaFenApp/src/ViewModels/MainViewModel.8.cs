@@ -246,6 +246,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 		var run = ++this._kickDeconstructRun;
 		var session = Session;
 		IsDeconstructingKick = true;
+		Raise(nameof(IsDeconstructingKick));
 		InfoText = $"Deconstructing {Path.GetFileName(path)}…";
 		var args = new JsonObject { ["trackId"] = trackId, ["path"] = path };
 		if (deviceId != 0) args["deviceId"] = deviceId;
@@ -266,7 +267,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 		finally
 		{
 			// A stale run leaves the flag alone, since a newer deconstruction is still in flight.
-			if (run == this._kickDeconstructRun) IsDeconstructingKick = false;
+			if (run == this._kickDeconstructRun)
+			{
+				IsDeconstructingKick = false;
+				Raise(nameof(IsDeconstructingKick));
+			}
 		}
 	}
 
