@@ -270,6 +270,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             if (bypass.IsChecked == true)
                 _vm.Execute("automix.bypassTrack", new());
         }
+        alone.DetachedFromVisualTree += OnPanelClosed;
 
         return new Border
         {
@@ -312,10 +313,6 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             .ToList();
         var with = new ComboBox { Width = 280 };
         with.ItemsSource = others.Select(x => x.Name).ToList();
-        // Picking the first entry raises SelectionChanged, so a comparison shows right away; with
-        // no other stems the default line stays.
-        if (with.Items.Count > 0)
-            with.SelectedIndex = 0;
         var againstLine = Dim($"Loudness · crest · range · width over the same stretch");
         // This track's value / the other's, with the unit.
         static string Pair(double a, double b, string unit) => $"{N(a)}/{N(b)}{unit}";
@@ -337,6 +334,10 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
                 $"Loudness {Pair(a.Lufs, b.Lufs, " LUFS")} · crest {Pair(a.CrestDb, b.CrestDb, " dB")} · range {Pair(a.Range, b.Range, " LU")} · width {a.Correlation:0.00}/{b.Correlation:0.00}\n" +
                 $"Bands: {bands}";
         };
+        // Picking the first entry raises SelectionChanged, so a comparison shows right away; with
+        // no other stems the default line stays.
+        if (with.Items.Count > 0)
+            with.SelectedIndex = 0;
         return new Border
         {
             Padding = new Thickness(8, 0, 8, 4),
