@@ -193,7 +193,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
         _live.Text = (lufs is { } l ? $"Here: {l:0.0} LUFS heard (target {_vm.Session.AutoMixTargetLufs:0.0})" : "Here: not analyzed") +
             (double.IsFinite(dbfs) ? $" · peak {dbfs:0.0} dBFS" : "");
     }
-    private void OnTogglePlaying(object? sender, EventArgs e) => _liveTimer.Stop();
+    private void OnTogglePlaying(object? sender, EventArgs e) => _liveTimer.Start();
 
     private void Window_Closed(object? sender, EventArgs e)
     {
