@@ -224,9 +224,8 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             undo.Click += (_, _) => _ = WithdrawAsync([index]);
             var pick = new CheckBox { Name = $"AutoMixWithdrawPick:{index}", IsChecked = _withdrawPicked.Contains(index),
                 VerticalAlignment = VerticalAlignment.Top };
-            // Ticking only updates the set and does not redraw, so the Undo Selected count catches
-            // up on the next refresh.
-            pick.IsCheckedChanged += (_, _) => { if (pick.IsChecked == true) _withdrawPicked.Add(index); else _withdrawPicked.Remove(index); };
+            // Ticking updates the set and redraws, so the Undo Selected count and state follow.
+            pick.IsCheckedChanged += (_, _) => { if (pick.IsChecked == true) _withdrawPicked.Add(index); else _withdrawPicked.Remove(index); ShowCards(analysis); };
             _cards.Children.Add(new DockPanel { Children = { Docked(undo, Dock.Right), Docked(pick, Dock.Left), line } });
         }
     }

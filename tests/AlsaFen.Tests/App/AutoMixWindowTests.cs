@@ -54,6 +54,28 @@ public sealed class AutoMixWindowTests
     }
 
     [AvaloniaFact]
+    public async Task TickingTwoAcceptedFixesEnablesUndoSelected()
+    {
+        using var app = new AppStudio();
+        var (main, window) = await Analysed(app);
+        var cards = Named<StackPanel>(window, "_cards");
+        // Two suggestions accepted from their cards, one after the other.
+        foreach (var (accept, count) in new[] { ("AutoMixAccept:balance:kick:level", 1), ("AutoMixAccept:abruptend:fade", 2) })
+        {
+            Click(cards.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == accept));
+            for (int i = 0; i < 250 && app.Session.AutoMixAcceptedNow.Count < count; i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(20); }
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        foreach (var pick in cards.GetLogicalDescendants().OfType<CheckBox>().Where(c => c.Name?.StartsWith("AutoMixWithdrawPick:") == true).ToList())
+            pick.IsChecked = true;
+        var undoSelected = cards.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == "AutoMixWithdrawSelected");
+        Assert.True(undoSelected.IsEnabled);
+        Assert.Equal("Undo Selected (2)", undoSelected.Content);
+        main.Close();
+    }
+
+    [AvaloniaFact]
     public async Task HearPlanAndCheckDeliverablesRunFromTheirButtons()
     {
         using var app = new AppStudio();
