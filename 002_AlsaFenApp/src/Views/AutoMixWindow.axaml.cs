@@ -55,6 +55,7 @@ public sealed partial class AutoMixWindow : Window, IBusyWindow
             if (_useGenre.Tag is string genre)
             {
                 _vm.Execute("automix.setTemplate", new JsonObject { ["template"] = genre });
+                Rebuild();
             }
         };
         _analyze.Click += async (_, _) =>
