@@ -157,6 +157,7 @@ public sealed class AutoSamplerWindow : Window
 
     private void Summarize()
     {
+        if (_running) return;
         var plan = Plan();
         try
         {
