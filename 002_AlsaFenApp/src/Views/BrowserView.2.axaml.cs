@@ -351,9 +351,10 @@ public partial class BrowserView : UserControl
         var point = e.GetCurrentPoint(ItemList);
         if (point.Properties.IsRightButtonPressed && item != null && Browser is { } rightBrowser)
         {
-            // The pressed row becomes selected before the menu is built, so the menu reflects the
-            // pressed row.
-            ItemList.SelectedItem = item;
+            // A pressed row outside the selection becomes selected before the menu is built, so the
+            // menu reflects the pressed row; a row inside it keeps the whole selection.
+            if (ItemList.SelectedItems?.Contains(item) != true)
+                ItemList.SelectedItem = item;
             ItemMenu(rightBrowser, item).Open(ItemList);
             e.Handled = true;
             return;
