@@ -19,8 +19,8 @@ public static partial class DevicePanels
         var host = new ContentControl();
         // Both displays are declared first so that Refresh can capture them; Refresh must not run
         // before both are assigned at 21 and 22, or it dereferences null.
-        LinearMultibandDisplay display = null!; LinearMultibandCurveDisplay curve = null!;
-        display = new LinearMultibandDisplay(box, () => selected, v => Refresh(v));
+        LinearMultibandDisplay display = null!; LinearMultibandCurveDisplay curve = null!; Control displayView = null!;
+        display = new LinearMultibandDisplay(box, () => selected, v => Refresh(v)); displayView = b.Display(display, 236, 112);
         // The curve shows band -1 while global is set, and the selected band otherwise.
         curve = new LinearMultibandCurveDisplay(box, () => global ? -1 : selected);
         // One path for every selection change: it stores the band, decides whether the per-band
@@ -30,7 +30,7 @@ public static partial class DevicePanels
             selected = v;
             // Multi-band view is on when global is set or when the mode parameter already reads 1.
             bool multi = global || (box.Param("mode") is { } mode && mode.Value == 1);
-            host.Content = multi ? display : null;
+            host.Content = multi ? displayView : null;
             // The mode is written back only when it differs from the view, so a refresh that
             // changes nothing sends no command.
             if (box.Param("mode") is { } m && m.Value != (multi ? 1 : 0)) m.SetValue(multi ? 1 : 0);
@@ -51,7 +51,7 @@ public static partial class DevicePanels
         // Learn applies to the whole device, as the multiband panel sends it.
         learn.Click += new LinearMultibandPanel { b = b, box = box }.LearnClicked;
         return PanelBuilder.H(3,
-            b.Section(null, PanelBuilder.V(3, b.Display(display, 236, 112), PanelBuilder.H(4, b.Segments("bands", 4, 18, new[] { "2", "3", "4", "5" }), learn)), pad: true),
+            b.Section(null, PanelBuilder.V(3, PanelBuilder.H(4, b.Segments("bands", 4, 18, new[] { "2", "3", "4", "5" }), learn)), pad: true),
             host,
             b.Section(null, b.Display(curve, 96, 132), pad: true));
     }
@@ -91,9 +91,9 @@ public static partial class DevicePanels
         // Only vol_mode triggers a rebuild here, so a mode change for another lane shows once its
         // tab is selected again.
         b.OnParam("vol_mode", UpdateLaneControls);
-        // The Curve/Steps selector is visible only while lane 0 is not in Steps mode.
+        // The Curve/Steps selector stays visible in both modes.
         return PanelBuilder.H(3,
-            b.Section(null, PanelBuilder.V(3, PanelBuilder.H(3, laneTabs, shapes), b.Display(editor, 222, 100), b.When(b.Segments("vol_mode", 2, 56, new[] { "Curve", "Steps" }), () => box.GetText("curve0_mode") != "Steps")), pad: true),
+            b.Section(null, PanelBuilder.V(3, PanelBuilder.H(3, laneTabs, shapes), b.Display(editor, 222, 100), b.Segments("vol_mode", 2, 56, new[] { "Curve", "Steps" })), pad: true),
             b.Section(null, PanelBuilder.V(3, PanelBuilder.H(2, b.Toggle("sync", "Sync", 36), b.When(b.Choose("rate", "Rate", 62), () => box.GetText("sync") == "On", "sync"), b.When(b.Box("hz", "Rate", 62), () => box.GetText("sync") != "On", "sync")), PanelBuilder.H(1, b.Small("phase", "Phase", 50), b.Small("smooth", "Smooth", 50)),
                 b.Toggle("lookahead", "Lookahead", 101)), pad: false),
             b.Section(null, PanelBuilder.V(3, b.Segments("trigger", 3, 36, new[] { "Song", "MIDI", "Audio" }),
