@@ -241,7 +241,11 @@ public static partial class DevicePanels
 		Refresh();
 		// Changing the band count rebuilds the pages so the selection can be corrected.
 		b.OnParam("bands", Refresh);
-		var tabs = b.Tabs(["1", "2", "3", "4"], () => band, value => band = value, 30);
+		var tabs = b.Tabs(["1", "2", "3", "4"], () => band, value =>
+		{
+			bands.SelectBand(value);
+			band = bands.band;
+		}, 30);
 		return PanelBuilder.H(3,
 			b.Section(null, PanelBuilder.V(3, b.Display(new ExciterDisplay(box), 250, 112), tabs), true),
 			host,

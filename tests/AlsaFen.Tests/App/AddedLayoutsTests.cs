@@ -93,6 +93,29 @@ public sealed class AddedLayoutsTests
         window.Close();
     }
 
+    /// <summary>The linear multiband panel builds with its mode at multi-band, and the exciter's
+    /// band tabs show the clicked band.</summary>
+    [AvaloniaFact]
+    public void TheLinearMultibandPanelOpensInMultiBandModeAndExciterTabsShowTheirBand()
+    {
+        using var app = new AppStudio();
+        var detail = new DetailView();
+        var window = Host(app, detail);
+        var track = app.NewTrack("audio");
+        var multiband = (ulong)app.Run("device.add", new() { ["trackId"] = track, ["type"] = "linmultiband" })!["deviceId"]!;
+        app.Run("device.setParam", new() { ["trackId"] = track, ["deviceId"] = multiband, ["param"] = "mode", ["value"] = 1 });
+        app.Run("device.add", new() { ["trackId"] = track, ["type"] = "exciter" });
+        app.Vm.ShowDevices = true;
+        Dispatcher.UIThread.RunJobs();
+
+        var exciter = detail.GetVisualDescendants().OfType<DeviceBox>().Last().CustomPanel;
+        exciter.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "2") && b.Classes.Contains("blue"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.UpdateLayout();
+        Assert.Contains(exciter.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Band 2");
+        window.Close();
+    }
+
     /// <summary>The start screen's Open imports an Ableton Live set and a DAWproject as a drop does,
     /// each into its own tab, and closes the untouched tab it leaves behind.</summary>
     [AvaloniaFact]
