@@ -173,7 +173,7 @@ public sealed class ExplainChainWindow : Window
     {
         // Only one render runs at a time: a second call while Running is set does nothing and
         // starts no parallel run.
-        if (Running == null) Running = ExplainAsync();
+        if (Running == null) { var t = ExplainAsync(); Running = t.IsCompleted ? null : t; }
     }
 
     private async Task ExplainAsync()
@@ -366,7 +366,7 @@ public sealed class ExplainChainWindow : Window
         {
             // An existing window is repointed only when a track was given explicitly; otherwise it
             // keeps the user's current choice.
-            if (trackId.HasValue && existing.TargetId != track) existing.FillTargets(track);
+            if (trackId.HasValue && existing.TargetId != track) { existing.FillTargets(track); existing.ShowRows(); }
             existing.Activate();
         }
         // Explain runs only when no render is already in progress, matching the guard inside
