@@ -230,7 +230,7 @@ public partial class MainWindow : Window
 
         // Heights persist on the final drag release only.
         ExpandedDevicePanel.HeightDragCompleted += (_, _) =>
-            vm.ExpandedPanelHeight = ExpandedDevicePanel.Height;
+            vm.ExpandedPanelHeight = ExpandedDevicePanel.MaxHeight;
 
         vm.Device.Devices.CollectionChanged += (_, _) => FitMixerPanel(vm);
         FitMixerPanel(vm);
