@@ -26,7 +26,7 @@ public partial class MainWindow : Window
             // The prompt is prefilled with the current fades, written with at most two decimals,
             // e.g. "0.25, 0.5". A null reply means the dialog was cancelled.
             string? input = await TextPrompt.ShowAsync(owner.HostWindow, "Set Fades",
-                "Fade In, Fade Out (beats, e.g. 0.25, 0.5):", $"{audioMode.FadeIn:0.##}, {audioMode.FadeOut:0.##}");
+                "Fade In, Fade Out (beats, e.g. 0.25, 0.5):", FormattableString.Invariant($"{audioMode.FadeIn:0.##}, {audioMode.FadeOut:0.##}"));
             if (input is null)
             {
                 return;
