@@ -166,11 +166,11 @@ public partial class MainWindow : Window
     {
         int[] denominators = { 1, 2, 4, 8, 16, 32 };
         int index = Array.IndexOf(denominators, current);
-        // Moves exactly one step along the table per edit, so a drag from 4 up to 5 gives 8 rather
-        // than rounding back to 4. Only values more than half a unit away from the current one
-        // count as a move.
-        if (value > current + 0.5 && index < denominators.Length - 1) return denominators[index + 1];
-        if (value < current - 0.5 && index > 0) return denominators[index - 1];
+        // Moves one step along the table when the value lies short of the neighbouring entry, so a
+        // drag from 4 up to 5 gives 8 rather than rounding back to 4. Only values more than half a
+        // unit away from the current one count as a move.
+        if (value > current + 0.5 && index >= 0 && index < denominators.Length - 1 && value < denominators[index + 1]) return denominators[index + 1];
+        if (value < current - 0.5 && index > 0 && value > denominators[index - 1]) return denominators[index - 1];
         // Handles typed values and any current denominator outside the table (IndexOf gives -1).
         // The nearest entry wins, so 12 gives 8 or 16 by distance, and ties go to the earlier,
         // smaller entry.
