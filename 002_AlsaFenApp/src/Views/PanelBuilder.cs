@@ -227,12 +227,15 @@ public sealed partial class PanelBuilder
         // Selected does nothing until this flag is set. The stored choice is adopted above before
         // any write-back can happen.
         _sharing = true;
-        Subscribe(_box, nameof(DeviceBoxViewModel.PanelSelection), () =>
+        Action sync = () =>
         {
             // Applying only when the stored value differs from the panel's own keeps an apply that
             // raises PanelSelection again from looping.
             if (_box.PanelSelection is int stored && stored != current()) apply(stored);
-        });
+        };
+        Subscribe(_box, nameof(DeviceBoxViewModel.PanelSelection), sync);
+        // Also re-checked on attach, in case another panel changed the selection meanwhile.
+        _visibilityUpdates.Add(sync);
     }
 
     /// <summary>Record that the user chose a selection, so other panels sharing
@@ -324,6 +327,8 @@ public sealed partial class PanelBuilder
         // IsVisible free for other logic.
         void Update() => host.IsVisible = predicate();
         Update();
+        // Re-run on attach, in case a watched parameter changed while the panel was away.
+        _visibilityUpdates.Add(Update);
         foreach (string id in ids)
         {
             ParamViewModel? param = _box.Param(id);
