@@ -85,9 +85,13 @@ public partial class SessionEnvelopeView : UserControl
 
     private void Wire(DragNumberBox box, Action<SessionEnvelopeViewModel, double> action)
     {
-        box.DragStarted += (_, _) => _gesture = Vm?.Owner.BeginGesture("Edit Clip Envelope Point");
+        box.DragStarted += (_, _) =>
+        {
+            _gesture?.Dispose();
+            _gesture = Vm?.Owner.BeginGesture("Edit Clip Envelope Point");
+        };
         // A drag ending without DragCompleted leaves the gesture open; detaching disposes it, and
-        // a later DragStarted overwrites the field without disposing the previous one.
+        // a later DragStarted disposes it before beginning another.
         box.DragCompleted += (_, _) =>
         {
             _gesture?.Dispose();
