@@ -29,6 +29,8 @@ public sealed class SliceShuffleWindow : Window
     private readonly ulong _clipId;
     private SliceShuffleOptions _options;
     private bool _applied;
+    // The window whose run each session applied last.
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DawSession, SliceShuffleWindow> s_lastApplied = new();
 
     private readonly Button _again;
     private readonly TextBlock _status = new()
@@ -394,7 +396,8 @@ public sealed class SliceShuffleWindow : Window
     private bool CanVary()
         // Something else was done since Apply (another command or an
         // undo): varying now would undo that.
-        => _applied && _vm.Session.UndoLabel == "Slice and Shuffle";
+        => _applied && s_lastApplied.TryGetValue(_vm.Session, out var last) && last == this
+            && _vm.Session.UndoLabel == "Slice and Shuffle";
 
     private void Apply()
     {
@@ -405,6 +408,7 @@ public sealed class SliceShuffleWindow : Window
         // _applied is only set after a successful run, so Another Variation stays disabled until
         // something has really been placed.
         _applied = true;
+        s_lastApplied.AddOrUpdate(_vm.Session, this);
         _again.IsEnabled = true;
         // Saving after each Apply keeps the settings in step even if the window is later closed
         // abnormally.
