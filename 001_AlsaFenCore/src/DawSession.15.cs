@@ -229,7 +229,7 @@ public sealed partial class DawSession : IDisposable
     {
         var refs = clips.Distinct().ToArray();
         if (refs.Length == 0) throw new ArgumentException("Select clips to copy.");
-        var sources = new ajq { osp = this };
+        var sources = new ClipTransferScope { session = this };
         var raw = refs.Select(r =>
         {
             // The source track (without its content), the clip as session content (an

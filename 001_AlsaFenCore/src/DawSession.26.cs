@@ -72,18 +72,18 @@ public sealed partial class DawSession : IDisposable
         if (toKick)
         {
             // The kick track is placed directly after the rack track, so the rack comes first.
-            var kickTrckId = CreateTrack(TrackType.Midi, Project.IndexOfTrack(track) + 1);
-            SetInstrument(kickTrckId, "kick");
-            RenameTrack(kickTrckId, current.Name + " Kick");
+            var kickTrackId = CreateTrack(TrackType.Midi, Project.IndexOfTrack(track) + 1);
+            SetInstrument(kickTrackId, "kick");
+            RenameTrack(kickTrackId, current.Name + " Kick");
             // When toKick is true the kick file is looked up directly, which needs a kick entry in
             // files; this call throws if there is none.
-            ApplyKickFit(kickTrckId, 0, files[DrumPiece.Kick], kickFit!);
+            ApplyKickFit(kickTrackId, 0, files[DrumPiece.Kick], kickFit!);
             var kickNotes = ExplodeStemHits(current, order.Where(p => p.Hit.Piece == DrumPiece.Kick).Select(p => p.Hit),
                 tempo, _ => DrumKitExtractor.PadOf(DrumPiece.Kick)).ToList();
             var kickId = Project.NextClipId;
-            PlaceClip(kickTrckId, new MidiClipModel(kickId, current.Name + " Kick", current.Start, current.Length,
+            PlaceClip(kickTrackId, new MidiClipModel(kickId, current.Name + " Kick", current.Start, current.Length,
                 kickNotes.ToImmutableList(), kickNotes.Count + 1, null), DrumsToRackLabel);
-            kickTrack = kickTrckId;
+            kickTrack = kickTrackId;
             kickClip = kickId;
             noteCount += kickNotes.Count;
             // The kick is put at the front so the summary lists it first.

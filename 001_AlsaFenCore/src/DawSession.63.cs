@@ -6,22 +6,22 @@ public sealed partial class DawSession : IDisposable
 {
     public sealed partial record DeconstructResult
     {
-        private double ijm = Seconds;
-        private IReadOnlyList<string> ijn = Notes;
-        private ulong? ijo = ChordsTrackId;
-        private string ijp = Progression;
+        private double _seconds = Seconds;
+        private IReadOnlyList<string> _notes = Notes;
+        private ulong? _chordsTrackId = ChordsTrackId;
+        private string _progression = Progression;
 
         /// <summary>The length, in seconds.</summary>
-        public double Seconds { get => ijm; init => ijm = value; }
+        public double Seconds { get => _seconds; init => _seconds = value; }
 
         /// <summary>Notes gathered while deconstructing.</summary>
-        public IReadOnlyList<string> Notes { get => ijn; init => ijn = value; }
+        public IReadOnlyList<string> Notes { get => _notes; init => _notes = value; }
 
         /// <summary>The chord track id, if one was made.</summary>
-        public ulong? ChordsTrackId { get => ijo; init => ijo = value; }
+        public ulong? ChordsTrackId { get => _chordsTrackId; init => _chordsTrackId = value; }
 
         /// <summary>The chord progression, as text.</summary>
-        public string Progression { get => ijp; init => ijp = value; }
+        public string Progression { get => _progression; init => _progression = value; }
     }
 
     /// <summary>One pad of the drum rack: its name, pitch, hit count and the file it sits on.</summary>

@@ -10,32 +10,32 @@ public sealed partial class DawSession : IDisposable
 {
     public sealed partial record AnalysisSegment
     {
-        private double iuk = PeakDb;
-        private double iul = MaxShortTermLufs;
-        private double ium;
-        private double iun;
-        private double iuo;
-        private string iup = "";
+        private double _peakDb = PeakDb;
+        private double _maxShortTermLufs = MaxShortTermLufs;
+        private double _fromFraction;
+        private double _toFraction;
+        private double _energy;
+        private string _note = "";
 
         /// <summary>
         /// Init-only accessors over backing fields, so a segment's values are fixed once the object
         /// initializer has run.
         /// </summary>
-        public double PeakDb { get => iuk; init => iuk = value; }
+        public double PeakDb { get => _peakDb; init => _peakDb = value; }
 
-        public double MaxShortTermLufs { get => iul; init => iul = value; }
+        public double MaxShortTermLufs { get => _maxShortTermLufs; init => _maxShortTermLufs = value; }
 
         /// <summary>
         /// FromFraction and ToFraction locate the segment as fractions of the analysed span rather
         /// than as seconds.
         /// </summary>
-        public double FromFraction { get => ium; init => ium = value; }
+        public double FromFraction { get => _fromFraction; init => _fromFraction = value; }
 
-        public double ToFraction { get => iun; init => iun = value; }
+        public double ToFraction { get => _toFraction; init => _toFraction = value; }
 
-        public double Energy { get => iuo; init => iuo = value; }
+        public double Energy { get => _energy; init => _energy = value; }
 
-        public string Note { get => iup; init => iup = value; }
+        public string Note { get => _note; init => _note = value; }
     }
 
     /// <summary>

@@ -11,11 +11,11 @@ public sealed partial class DawSession : IDisposable
     private sealed partial class ListeningMatch
     {
         internal bool Matches(AutoMixListening l) =>
-            l.Range == mpt.session._autoMixRange
-            && mpt.session.SameAutoMixParts(l.Parts)
+            l.Range == scope.session._autoMixRange
+            && scope.session.SameAutoMixParts(l.Parts)
             && (l.InputPeaks?.ContainsKey(id) ?? false)
             && l.TrackPrints.TryGetValue(id, out var print)
-            && AutoMixFingerprintEquals(print, mpt.prints[id]);
+            && AutoMixFingerprintEquals(print, scope.prints[id]);
     }
 
     private sealed class TiltScope

@@ -7,11 +7,11 @@ namespace AlsaFen.Core;
 
 public sealed partial class DawSession : System.IDisposable
 {
-    private sealed partial class sv
+    private sealed partial class CollisionBandScope
     {
         internal bool[] BandFrames(int band)
         {
-            return AlsaFen.Core.AutoMix.StemFeatures.Frames(this.ncg.nce.mine.Features, this.theirs.Features, AlsaFen.Core.DawSession.MixSpaceBandGroups[band]).Item1;
+            return AlsaFen.Core.AutoMix.StemFeatures.Frames(this.pair.walk.mine.Features, this.theirs.Features, AlsaFen.Core.DawSession.MixSpaceBandGroups[band]).Item1;
         }
 
         internal void CloseBand(int band, double at)
@@ -25,7 +25,7 @@ public sealed partial class DawSession : System.IDisposable
                 // The band is still reset below either way.
                 if (at - openedAt >= 1d)
                 {
-                    this.ncg.nce.found.Add(new AlsaFen.Core.DawSession.MixSpaceCollision(this.ncg.other.Id, this.ncg.other.Name, band, openedAt, at));
+                    this.pair.walk.found.Add(new AlsaFen.Core.DawSession.MixSpaceCollision(this.pair.other.Id, this.pair.other.Name, band, openedAt, at));
                 }
             }
             // The band is always cleared, even when nothing was recorded, so a later open starts a
@@ -920,13 +920,13 @@ public sealed partial class DawSession : System.IDisposable
 
         internal AlsaFen.Core.Model.MidiClipModel Apply(AlsaFen.Core.Model.MidiClipModel c)
         {
-            AlsaFen.Core.DawSession.vm scope = new AlsaFen.Core.DawSession.vm();
+            AlsaFen.Core.DawSession.PadClipScope scope = new AlsaFen.Core.DawSession.PadClipScope();
             scope.c = c;
             scope.p = scope.c.Pattern;
-            System.Collections.Generic.List<AlsaFen.Core.Model.PatternRow> lanes = System.Linq.Enumerable.ToList<AlsaFen.Core.Model.PatternRow>(System.Linq.Enumerable.Where<AlsaFen.Core.Model.PatternRow>((System.Collections.Generic.IEnumerable<AlsaFen.Core.Model.PatternRow>)scope.p.Rows, new System.Func<AlsaFen.Core.Model.PatternRow, bool>(scope.nht)));
+            System.Collections.Generic.List<AlsaFen.Core.Model.PatternRow> lanes = System.Linq.Enumerable.ToList<AlsaFen.Core.Model.PatternRow>(System.Linq.Enumerable.Where<AlsaFen.Core.Model.PatternRow>((System.Collections.Generic.IEnumerable<AlsaFen.Core.Model.PatternRow>)scope.p.Rows, new System.Func<AlsaFen.Core.Model.PatternRow, bool>(scope.KeepsLane)));
             // Pads come first, then earlier rows whose pitch no pad uses. The total is capped at
             // 32 rows, so trailing free lanes are cut first.
-            System.Collections.Immutable.ImmutableList<AlsaFen.Core.Model.PatternRow> rows = System.Collections.Immutable.ImmutableList.ToImmutableList<AlsaFen.Core.Model.PatternRow>(System.Linq.Enumerable.Take<AlsaFen.Core.Model.PatternRow>(System.Linq.Enumerable.Concat<AlsaFen.Core.Model.PatternRow>(System.Linq.Enumerable.Select<AlsaFen.Core.Model.PatternRow, AlsaFen.Core.Model.PatternRow>((System.Collections.Generic.IEnumerable<AlsaFen.Core.Model.PatternRow>)pads, new System.Func<AlsaFen.Core.Model.PatternRow, AlsaFen.Core.Model.PatternRow>(scope.nhu)), System.Linq.Enumerable.Where<AlsaFen.Core.Model.PatternRow>((System.Collections.Generic.IEnumerable<AlsaFen.Core.Model.PatternRow>)lanes, this.laneFilter ?? (this.laneFilter = new System.Func<AlsaFen.Core.Model.PatternRow, bool>(this.IsFreeLane)))), 32));
+            System.Collections.Immutable.ImmutableList<AlsaFen.Core.Model.PatternRow> rows = System.Collections.Immutable.ImmutableList.ToImmutableList<AlsaFen.Core.Model.PatternRow>(System.Linq.Enumerable.Take<AlsaFen.Core.Model.PatternRow>(System.Linq.Enumerable.Concat<AlsaFen.Core.Model.PatternRow>(System.Linq.Enumerable.Select<AlsaFen.Core.Model.PatternRow, AlsaFen.Core.Model.PatternRow>((System.Collections.Generic.IEnumerable<AlsaFen.Core.Model.PatternRow>)pads, new System.Func<AlsaFen.Core.Model.PatternRow, AlsaFen.Core.Model.PatternRow>(scope.TakeOverOldRow)), System.Linq.Enumerable.Where<AlsaFen.Core.Model.PatternRow>((System.Collections.Generic.IEnumerable<AlsaFen.Core.Model.PatternRow>)lanes, this.laneFilter ?? (this.laneFilter = new System.Func<AlsaFen.Core.Model.PatternRow, bool>(this.IsFreeLane)))), 32));
             return scope.c with
             {
                 Pattern = scope.p with
@@ -944,7 +944,7 @@ public sealed partial class DawSession : System.IDisposable
         }
     }
 
-    private sealed partial class vm
+    private sealed partial class PadClipScope
     {
         public AlsaFen.Core.Model.MidiClipModel c;
 

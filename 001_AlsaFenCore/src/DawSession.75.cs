@@ -7,15 +7,15 @@ namespace AlsaFen.Core;
 
 public sealed partial class DawSession : IDisposable
 {
-    private sealed partial class abv
+    private sealed partial class ClipPlacementScope
     {
         internal Project WithPlaced(Project p)
-            => p with { Tracks = MapTracks(p.Tracks, nyv ??= PlaceInTrack), NextClipId = nextId };
+            => p with { Tracks = MapTracks(p.Tracks, placeInTrack ??= PlaceInTrack), NextClipId = nextId };
 
         internal TrackModel PlaceInTrack(TrackModel t)
         {
             if (t.Id == trackId)
-                return t with { Clips = t.Clips.RemoveAll(nyu ??= IsReplaced).AddRange(placed).OrderBy(c => c.Start).ToImmutableList() };
+                return t with { Clips = t.Clips.RemoveAll(isReplaced ??= IsReplaced).AddRange(placed).OrderBy(c => c.Start).ToImmutableList() };
             return t;
         }
 

@@ -8,7 +8,7 @@ namespace AlsaFen.Core;
 
 public sealed partial class DawSession : IDisposable
 {
-    private sealed partial class ajq
+    private sealed partial class ClipTransferScope
     {
         /// <summary>
         /// Resolves a (track id, clip id) key into a copy of the source track stripped of its clip
@@ -17,8 +17,8 @@ public sealed partial class DawSession : IDisposable
         /// </summary>
         internal (TrackModel track, SessionClipModel content, int trackIndex, int scene) ReadSource((ulong, ulong) key)
         {
-            TrackModel track = osp.Project.FindTrack(key.Item1) ?? throw new ArgumentException("Unknown source track.");
-            ClipModel clip = osp.RequireEditableClip(key.Item1, key.Item2);
+            TrackModel track = session.Project.FindTrack(key.Item1) ?? throw new ArgumentException("Unknown source track.");
+            ClipModel clip = session.RequireEditableClip(key.Item1, key.Item2);
             KeyValuePair<ulong, SessionClipModel> existing = track.SessionClips.FirstOrDefault(s => s.Value.Clip.Id == clip.Id);
             // An existing session slot holding the same clip id is reused as is. Otherwise the
             // clip is wrapped fresh, carrying only enabled automation lanes that have points,
@@ -27,21 +27,21 @@ public sealed partial class DawSession : IDisposable
             {
                 Automation = track.Automation
                     .Where(l => l.Enabled && l.Points.Count > 0)
-                    .Select(l => osp.SliceAutomation(track.Id, l, clip.Start, clip.End))
+                    .Select(l => session.SliceAutomation(track.Id, l, clip.Start, clip.End))
                     .ToImmutableList()
             };
             // The returned track keeps its settings but drops clips, session clips, take lanes and
             // frozen state, so the copy carries no content of its own. Scene is 0 when the clip
             // came from the arrangement rather than from a session slot.
             return (track with { Clips = [], SessionClips = ImmutableDictionary<ulong, SessionClipModel>.Empty, TakeLanes = [], Frozen = null }, content,
-                osp.Project.IndexOfTrack(track.Id), existing.Value is null ? 0 : osp.Project.IndexOfScene(existing.Key));
+                session.Project.IndexOfTrack(track.Id), existing.Value is null ? 0 : session.Project.IndexOfScene(existing.Key));
         }
 
         internal bool HasClip((ulong, ulong) k)
         {
             // FindTrack's result is dereferenced directly, so an unknown track id throws here
             // instead of returning false.
-            return osp.Project.FindTrack(k.Item1).FindClip(k.Item2) != null;
+            return session.Project.FindTrack(k.Item1).FindClip(k.Item2) != null;
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ public sealed partial class DawSession : IDisposable
     {
         public ClipModel clip;
         public TrackModel track;
-        public DawSession.ajq scope;
+        public DawSession.ClipTransferScope scope;
 
         internal bool MatchesClip(KeyValuePair<ulong, SessionClipModel> s)
         {
@@ -72,7 +72,7 @@ public sealed partial class DawSession : IDisposable
 
         internal AutomationLane Slice(AutomationLane l)
         {
-            return scope.osp.SliceAutomation(track.Id, l, clip.Start, clip.End);
+            return scope.session.SliceAutomation(track.Id, l, clip.Start, clip.End);
         }
     }
     private sealed class MediaClipScope
@@ -644,7 +644,7 @@ public sealed partial class DawSession : IDisposable
             return kv.Value.Clip.Id == clipId;
         }
     }
-    private sealed partial class amy
+    private sealed partial class BeatScaleScope
     {
         public double ratio;
         public Func<AutomationPoint, AutomationPoint> scalePoint;
@@ -663,7 +663,7 @@ public sealed partial class DawSession : IDisposable
 
         internal AutomationLane ScaleLane(AutomationLane l)
         {
-            return l with { Points = l.Points.Select(scalePoint ??= ozt).ToImmutableList() };
+            return l with { Points = l.Points.Select(scalePoint ??= ScaleAutomationPoint).ToImmutableList() };
         }
     }
 }

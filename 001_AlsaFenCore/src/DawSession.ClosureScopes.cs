@@ -8,9 +8,9 @@ public sealed partial class DawSession
 {
     // ────────────── Closure scopes (fields their members read) ──────────────
 
-    private sealed partial class ajq
+    private sealed partial class ClipTransferScope
     {
-        public DawSession osp;
+        public DawSession session;
         public int firstTrack;
         public int firstScene;
         public bool fromArrangement;
@@ -18,20 +18,20 @@ public sealed partial class DawSession
         public double firstBeat;
     }
 
-    private sealed partial class amy
+    private sealed partial class BeatScaleScope
     {
         /// <summary>An automation point moved like the markers and gain points: its beat scaled by the ratio.</summary>
-        private AutomationPoint ozt(AutomationPoint p) => p with { Beat = p.Beat * ratio };
+        private AutomationPoint ScaleAutomationPoint(AutomationPoint p) => p with { Beat = p.Beat * ratio };
     }
 
-    private sealed partial class abv
+    private sealed partial class ClipPlacementScope
     {
         public ulong trackId;
         public ulong clipId;
         public ulong nextId;
         public IEnumerable<ClipModel> placed = [];
-        public Func<TrackModel, TrackModel>? nyv;
-        public Predicate<ClipModel>? nyu;
+        public Func<TrackModel, TrackModel>? placeInTrack;
+        public Predicate<ClipModel>? isReplaced;
     }
 
     /// <summary>The listenings being checked and the prints they are checked against.</summary>
@@ -43,7 +43,7 @@ public sealed partial class DawSession
 
     private sealed partial class ListeningMatch
     {
-        public ListeningScope mpt;
+        public ListeningScope scope;
         public ulong id;
     }
 
@@ -57,26 +57,26 @@ public sealed partial class DawSession
     /// <summary>The other track a walk compares against.</summary>
     private sealed class CollisionPair
     {
-        public CollisionWalk nce;
+        public CollisionWalk walk;
         public TrackModel other;
     }
 
-    private sealed partial class sv
+    private sealed partial class CollisionBandScope
     {
-        public CollisionPair ncg;
+        public CollisionPair pair;
         public AutoMixStem theirs;
         public double?[] open = new double?[3];
     }
 
     // ────────────── Closure scopes (members their users read) ──────────────
 
-    private sealed partial class vm
+    private sealed partial class PadClipScope
     {
         /// <summary>A row of the old pattern is kept as a lane while the clip still plays notes on it.</summary>
-        internal bool nht(PatternRow r) => c.Notes.Any(n => n.Pitch == r.Pitch);
+        internal bool KeepsLane(PatternRow r) => c.Notes.Any(n => n.Pitch == r.Pitch);
 
         /// <summary>A pad takes over the settings of the old row on its pitch, under the pad's name.</summary>
-        internal PatternRow nhu(PatternRow pad) =>
+        internal PatternRow TakeOverOldRow(PatternRow pad) =>
             p.Rows.FirstOrDefault(r => r.Pitch == pad.Pitch) is { } old ? old with { Name = pad.Name } : pad;
     }
 }

@@ -124,7 +124,7 @@ public static class AutoMixReport
                 // bar is a plain 2 dB. For example, a +3.5 dB gap with a 1.0 dB spread is 2.5 over
                 // and is flagged.
                 var large = double.IsFinite(d)
-                    && Math.Abs(d) - (refer.ToneSpread is { } sprd && k < sprd.Length ? sprd[k] : 0) >= 2;
+                    && Math.Abs(d) - (refer.ToneSpread is { } toneSpread && k < toneSpread.Length ? toneSpread[k] : 0) >= 2;
                 b.Append(T($"<tr><td>{AutoMixTone.Regions[k].Item1}</td>") +
                            T($"<td class=\"n{(large ? " warn" : "")}\">{(double.IsFinite(d) ? N(d, "+0.0;−0.0;0.0") + " dB" : "—")}</td></tr>"));
             }
@@ -268,20 +268,20 @@ public static class AutoMixReport
         var s = new StringBuilder(T($"<svg viewBox=\"0 0 {W} {Hh}\" role=\"img\" aria-label=\"The mix's spectrum against the reference's\">"));
         // Region bands are drawn first so the curves sit on top of them.
         foreach (var (name, _, _, _, _, lo, hi, _) in AutoMixTone.Regions)
-            s.Append(T($"<rect x=\"{hln(lo):0.#}\" y=\"0\" width=\"{hln(hi) - hln(lo):0.#}\" height=\"{Hh}\" ") +
+            s.Append(T($"<rect x=\"{FrequencyX(lo):0.#}\" y=\"0\" width=\"{FrequencyX(hi) - FrequencyX(lo):0.#}\" height=\"{Hh}\" ") +
                        "fill=\"currentColor\" opacity=\"0.06\"/>" +
-                       T($"<text x=\"{hln(lo) + 3:0.#}\" y=\"{Hh - 6}\" font-size=\"11\" fill=\"currentColor\" opacity=\"0.6\">{name}</text>"));
+                       T($"<text x=\"{FrequencyX(lo) + 3:0.#}\" y=\"{Hh - 6}\" font-size=\"11\" fill=\"currentColor\" opacity=\"0.6\">{name}</text>"));
 
         // Each curve skips bands at or below −85 dB and draws no more points than there are band
         // centers; the first kept point starts the path with M, the rest continue it with L.
         string Line(double[] db) => string.Join(" ", Enumerable.Range(0, Math.Min(db.Length, centers.Length))
             .Where(i => db[i] > -85).Select((i, k) =>
-                T($"{(k == 0 ? "M" : "L")}{hln(centers[i]):0.#},{Y(db[i]):0.#}")));
+                T($"{(k == 0 ? "M" : "L")}{FrequencyX(centers[i]):0.#},{Y(db[i]):0.#}")));
 
         s.Append(T($"<path d=\"{Line(r)}\" fill=\"none\" stroke=\"currentColor\" stroke-opacity=\"0.5\" stroke-width=\"1.5\"/>"));
         s.Append(T($"<path d=\"{Line(m)}\" fill=\"none\" stroke=\"#1f8fbf\" stroke-width=\"2\"/>"));
         foreach (var hz in new double[] { 100, 1000, 10000 })
-            s.Append(T($"<text x=\"{hln(hz) + 3:0.#}\" y=\"12\" font-size=\"11\" fill=\"currentColor\" opacity=\"0.6\">") +
+            s.Append(T($"<text x=\"{FrequencyX(hz) + 3:0.#}\" y=\"12\" font-size=\"11\" fill=\"currentColor\" opacity=\"0.6\">") +
                        T($"{(hz >= 1000 ? $"{hz / 1000:0}k" : $"{hz:0}")}</text>"));
         s.Append(T($"<text x=\"{W - 200}\" y=\"12\" font-size=\"11\" fill=\"#1f8fbf\">— mix</text>") +
                    T($"<text x=\"{W - 140}\" y=\"12\" font-size=\"11\" fill=\"currentColor\" opacity=\"0.7\">— reference</text></svg>"));
@@ -293,5 +293,5 @@ public static class AutoMixReport
     }
 
     // Log-frequency position from 20 Hz to 20 kHz across the 880-unit width.
-    internal static double hln(double hz) => Math.Log(Math.Clamp(hz, 20, 20_000) / 20) / Math.Log(1000) * 880;
+    internal static double FrequencyX(double hz) => Math.Log(Math.Clamp(hz, 20, 20_000) / 20) / Math.Log(1000) * 880;
 }

@@ -19,17 +19,17 @@ internal sealed partial class NordModularConverter
         return select;
     }
 
-    public NordModularConverter(NordModularFile file) => fji = file;
+    public NordModularConverter(NordModularFile file) => _file = file;
 
     /// <summary>Runs the mapping: module declarations, cable resolution, per-module voicing,
     /// cable pass, macro bindings, then the layout pass.</summary>
     public NordModularImport Run()
     {
-        foreach (var module in fji.Modules)
+        foreach (var module in _file.Modules)
             (module.Area == 0 ? _common : _poly)[module.Index] = module;
         ResolveCables();
 
-        foreach (var module in fji.Modules)
+        foreach (var module in _file.Modules)
         {
             // Per-module state is reset before mapping. Approx, Skip and the connector helpers all
             // read it.
@@ -63,15 +63,15 @@ internal sealed partial class NordModularConverter
         }.Validated();
 
         // File warnings are appended after the notes gathered during conversion.
-        _notes.AddRange(fji.Warnings);
-        var report = new NordModularReport(fji.Name, fji.Modules.Count, _modules.Count,
+        _notes.AddRange(_file.Warnings);
+        var report = new NordModularReport(_file.Name, _file.Modules.Count, _modules.Count,
             _exact, _approx, _skipped, _notes)
         {
             Source = G2 ? "Nord Modular G2" : "Nord Modular"
         };
         // The voice count is held to 1–16 and the bend range to 0–96, whatever the file holds.
-        return new NordModularImport(patch, Math.Clamp(fji.Voices, 1, 16),
-            Math.Clamp(fji.BendRange, 0, 96), defaults, report);
+        return new NordModularImport(patch, Math.Clamp(_file.Voices, 1, 16),
+            Math.Clamp(_file.BendRange, 0, 96), defaults, report);
     }
 
     // ---- Cables ---------------------------------------------------------------------------
@@ -88,7 +88,7 @@ internal sealed partial class NordModularConverter
             return end;
         }
 
-        foreach (var cable in fji.Cables)
+        foreach (var cable in _file.Cables)
         {
             var a = (Area: cable.Area, Module: cable.A.Module, Connector: cable.A.Connector, Output: cable.A.Output);
             var b = (Area: cable.Area, Module: cable.B.Module, Connector: cable.B.Connector, Output: cable.B.Output);

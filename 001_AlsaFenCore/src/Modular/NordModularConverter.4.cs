@@ -523,8 +523,8 @@ internal sealed partial class NordModularConverter
 
         // Only morph groups 0 to 3 are taken. Morph groups get macro numbers before panel knobs
         // do, and numbering stops after macro 8.
-        var groups = fji.Morphs.Select(m => m.Group).Where(g => g is >= 0 and < 4).Distinct().Order().ToList();
-        var knobs = fji.Knobs.Select(k => k.Knob).Distinct().Order().ToList();
+        var groups = _file.Morphs.Select(m => m.Group).Where(g => g is >= 0 and < 4).Distinct().Order().ToList();
+        var knobs = _file.Knobs.Select(k => k.Knob).Distinct().Order().ToList();
 
         var macroOf = new Dictionary<int, int>();
         var groupOf = new Dictionary<int, int>();
@@ -551,7 +551,7 @@ internal sealed partial class NordModularConverter
             groupOf[knob] = next++;
         }
 
-        foreach (var morph in fji.Morphs)
+        foreach (var morph in _file.Morphs)
         {
             // A morph whose group got no macro, or whose parameter has no link, is counted as
             // missed and left out.
@@ -570,10 +570,10 @@ internal sealed partial class NordModularConverter
             var start = MetaToRead(morph.Area, morph.Module, morph.Param);
             // The morph range is added to the starting value and kept within 0 to 127.
             EmitAssign(macro, link, start, Math.Clamp(start + morph.Range, 0, 127));
-            values[macro - 1] = Math.Clamp(fji.MorphValues.ElementAtOrDefault(morph.Group) / 127.0, 0, 1);
+            values[macro - 1] = Math.Clamp(_file.MorphValues.ElementAtOrDefault(morph.Group) / 127.0, 0, 1);
         }
 
-        foreach (var knob in fji.Knobs)
+        foreach (var knob in _file.Knobs)
         {
             if (!groupOf.TryGetValue(knob.Knob, out var macro))
             {

@@ -29,7 +29,7 @@ internal sealed partial class NordModularConverter
                 // Output 3 deliberately shares source port 2 with output 2, so release velocity
                 // carries note-on velocity.
                 Out(3, keyb, 2, 1, Domain.Norm);
-                if (fji.OctaveShift != 0) Approx("octave shift of the patch is not applied");
+                if (_file.OctaveShift != 0) Approx("octave shift of the patch is not applied");
                 if (OutputUsed(3))
                     Approx("release velocity follows the note-on velocity");
                 break;
@@ -548,7 +548,7 @@ internal sealed partial class NordModularConverter
                     Approx("the 1/96 clock runs at most 50 Hz unless divided");
                 }
                 if (sync)
-                    _notes.Add($"Clocks follow the song tempo (the patch was set to {(fji.Tempo > 0 ? fji.Tempo : bpm):0} BPM).");
+                    _notes.Add($"Clocks follow the song tempo (the patch was set to {(_file.Tempo > 0 ? _file.Tempo : bpm):0} BPM).");
                 if (P(4, 0) > 0) Approx("swing ignored");
                 break;
             }

@@ -4,7 +4,7 @@ namespace AlsaFen.Core.Modular;
 
 internal sealed partial class NordModularConverter
 {
-    private NordModularFile fji;
+    private NordModularFile _file;
     private readonly List<ModularModule> _modules = [];
     private readonly List<ModularCable> _cables = [];
     private readonly Dictionary<Key, List<Target>> _inputs = new();
@@ -27,7 +27,7 @@ internal sealed partial class NordModularConverter
     private string? _approxWhy;
     private bool _skip;
     public static IReadOnlyCollection<int> G2KnownTypes => G2Names.Keys;
-    private bool G2 => fji.Generation == 2;
+    private bool G2 => _file.Generation == 2;
     private static bool G2Supported(NordModularModule m) => G2Names.ContainsKey(m.Type) && !G2Unsupported.Contains(m.Type) && G2ParamCounts[m.Type] == m.Params.Count;
     private static string G2TypeName(NordModularModule m) => G2Names.TryGetValue(m.Type, out string? name) ? name : Regex.Match(m.Name, @"^([A-Za-z][A-Za-z0-9&+\-]*?)\d+$") is { Success: true } match ? match.Groups[1].Value : $"Type {m.Type}";
     private int Mode(int index, int fallback = 0) => index < _current.Modes.Count ? _current.Modes[index] : fallback;
@@ -39,7 +39,7 @@ internal sealed partial class NordModularConverter
     /// </summary>
     private static double G2Bpm(int v) => v < 32 ? v * 2.0 + 24.0 : v <= 96 ? v + 56.0 : (v - 96) * 2.0 + 152.0;
     private static double GainDb(int v) => ((Math.Clamp(v, 0, 127) - 64) / 64.0) * 18.0;
-    private double Tempo => fji.Tempo > 0d ? fji.Tempo : 120d;
+    private double Tempo => _file.Tempo > 0d ? _file.Tempo : 120d;
     /// <summary>
     /// The input mode picks a level and bias, and the output mode then scales and shifts that
     /// result; e.g. input 2 with output 1 gives scale -1 and offset -1·1 + 1 = 0.

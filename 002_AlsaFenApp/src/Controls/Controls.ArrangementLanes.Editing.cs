@@ -115,10 +115,10 @@ public sealed partial class ArrangementLanes
                 if (_dragGroup.Min(pair => pair.C.Start) + requested < 0) requested = -_dragGroup.Min(pair => pair.C.Start);
                 _previewStart = _dragClip.Start + requested; _previewLength = _dragClip.Length;
                 // Move the selected clips together in every selected audio and MIDI track.
-                var mooved = HitLane(point.Y).Item1;
+                var hoveredTrack = HitLane(point.Y).Item1;
                 // The track offset between the anchor's track and the hovered lane is applied to
                 // the anchor track for the preview.
-                int delta = GroupTrackDelta(mooved);
+                int delta = GroupTrackDelta(hoveredTrack);
                 if (delta != 0 && Tracks is { Count: > 0 } tracks)
                     _previewTrack = tracks[TrackIndexOf(tracks, _dragTrack!) + delta];
                 else _previewTrack = _dragTrack;

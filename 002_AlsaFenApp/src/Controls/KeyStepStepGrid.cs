@@ -199,8 +199,8 @@ public sealed class KeyStepStepGrid : KeyStepControl
                 // On a same-step move every note is counted, so the eight-note cap below applies
                 // only when the note lands on a different step; a note already at the target pitch
                 // there is dropped from the count because it gets replaced.
-                var removedFromTarget = _pattern.Notes(target).Where(n => n.Pitch != newPitch || target == selected.step).ToList();
-                if (target != selected.step && removedFromTarget.Count >= 8) break;
+                var keptAtTarget = _pattern.Notes(target).Where(n => n.Pitch != newPitch || target == selected.step).ToList();
+                if (target != selected.step && keptAtTarget.Count >= 8) break;
                 // The current note is taken from the pattern rather than from _origin, so a
                 // velocity or length changed during the drag goes along with the move.
                 var moved = _pattern.Notes(selected.step).First(n => n.Pitch == selected.pitch) with { Pitch = newPitch };

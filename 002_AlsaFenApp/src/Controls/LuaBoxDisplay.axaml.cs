@@ -241,11 +241,11 @@ public sealed class DynamicEqDisplay : LiveDisplay
             if (Dynamic(b))
             {
                 // A tinted range between the static gain and the dynamic target, with a dot at the live gain.
-                double static_ = StaticGain(b), targetY = YOfDb(static_ + V(DynamicEqLayout.Param(b, "range")), size.Height, Top, Bottom);
+                double staticGain = StaticGain(b), targetY = YOfDb(staticGain + V(DynamicEqLayout.Param(b, "range")), size.Height, Top, Bottom);
                 // Minimum keeps the rectangle's height positive whether range is positive or
                 // negative.
                 ctx.DrawRectangle(Alpha("Nd.Brush.DisplayAccent2", 0.3), null, new Rect(p.X - 1.5, Math.Min(p.Y, targetY), 3, Math.Abs(targetY - p.Y)));
-                ctx.DrawEllipse(Brush("Nd.Brush.DisplayAccent2"), null, new Point(p.X, YOfDb(static_ + LiveGain(b), size.Height, Top, Bottom)), 2.5, 2.5);
+                ctx.DrawEllipse(Brush("Nd.Brush.DisplayAccent2"), null, new Point(p.X, YOfDb(staticGain + LiveGain(b), size.Height, Top, Bottom)), 2.5, 2.5);
             }
             bool enabled = On(b);
             string color = i + 1 == selected ? "Nd.Brush.DisplayAccent" : enabled ? "Nd.Brush.Range" : "Nd.Brush.DisplayScale";

@@ -175,7 +175,7 @@ public sealed class WaveformColumnCache
     /// <summary>Returns the cached entry in the same series whose mapping differs from the key
     /// only by a whole-pixel translation and overlaps it most, with the shift and the overlap
     /// range, or a null entry.</summary>
-    private (WaveformColumns? Entry, int Shift, int FromSource, int CountSource) FindShifted(ColumnKey key)
+    private (WaveformColumns? Entry, int Shift, int From, int To) FindShifted(ColumnKey key)
     {
         var series = new SeriesKey(key.Serial, key.Channel, key.SecondsPerPixel, key.Reverse);
         if (!_series.TryGetValue(series, out var candidates))

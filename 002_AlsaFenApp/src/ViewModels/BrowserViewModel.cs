@@ -496,9 +496,9 @@ public sealed partial class BrowserViewModel : ObservableObject
         // Selecting a preset while a device of its kind is being hot-swapped
         // applies it to that device.
         if (item?.Kind == BrowserItemKind.Preset && item.Preset is { } presetId
-            && _owner.HotSwap is { } hot0 && hot0.HotSwapsPresetsOf(item.TypeId))
+            && _owner.HotSwap is { } hotSwap && hotSwap.HotSwapsPresetsOf(item.TypeId))
         {
-            hot0.ApplyPreset(presetId);
+            hotSwap.ApplyPreset(presetId);
             return;
         }
         if (item is not { Kind: BrowserItemKind.Sample, Path: { } path })

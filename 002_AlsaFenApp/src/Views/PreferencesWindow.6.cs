@@ -22,7 +22,7 @@ namespace AlsaFen.App.Views;
 
 public partial class PreferencesWindow : Window
 {
-    private sealed partial class agk
+    private sealed partial class WindowHandlers
     {
         internal void OnRefreshDevices(
             object a,
@@ -31,11 +31,11 @@ public partial class PreferencesWindow : Window
         {
             // The device list is read again while the current device, rate and output selection
             // are passed back in, so a refresh keeps what the user chose where possible.
-            ibd.FillDevices(
-                ibd.ReadDevices(),
-                ibd.SelectedDeviceId,
-                ibd.SelectedRate,
-                ibd.SelectedOutputs
+            window.FillDevices(
+                window.ReadDevices(),
+                window.SelectedDeviceId,
+                window.SelectedRate,
+                window.SelectedOutputs
             );
         }
 
@@ -44,7 +44,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            IoConfigWindow.ShowFor(ibd, ibd._vm, true);
+            IoConfigWindow.ShowFor(window, window._vm, true);
         }
 
         internal void OnOpenOutputConfig(
@@ -52,7 +52,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            IoConfigWindow.ShowFor(ibd, ibd._vm, false);
+            IoConfigWindow.ShowFor(window, window._vm, false);
         }
 
         internal void OnRefreshMidi(
@@ -60,7 +60,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            ibd.FillMidiInputs();
+            window.FillMidiInputs();
         }
 
         internal void OnApply(
@@ -68,7 +68,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            ibd.Apply();
+            window.Apply();
         }
 
         internal void OnCloseClick(
@@ -76,7 +76,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            ibd.Close();
+            window.Close();
         }
 
         internal void OnTestToneClick(
@@ -89,7 +89,7 @@ public partial class PreferencesWindow : Window
                 "audio.setTestTone",
                 new JsonObject
                 {
-                    ["enabled"] = ibd.TestToneButton.IsChecked == true,
+                    ["enabled"] = window.TestToneButton.IsChecked == true,
                 }
             );
         }
@@ -100,9 +100,9 @@ public partial class PreferencesWindow : Window
         )
         {
             // Selection changes made while syncing do not trigger another validation sync.
-            if (!ibd._syncing)
+            if (!window._syncing)
             {
-                ibd.SyncPluginValidation();
+                window.SyncPluginValidation();
             }
         }
 
@@ -113,21 +113,21 @@ public partial class PreferencesWindow : Window
         {
             // This is set first so that posted callbacks and awaited plugin checks that finish
             // after closing see the window as closed and leave its controls alone.
-            ibd._closed = true;
+            window._closed = true;
             // The proxy key command is removed while the window closes.
             vm.KeyCommands.Remove("preferences.checkFxProxy");
             // The FX runtime check is cancelled only when this window started it. A check started
             // elsewhere keeps running after the window closes.
-            if (ibd._ownsRuntimeCheck)
+            if (window._ownsRuntimeCheck)
             {
                 vm.Session.CancelFxRuntimeCheck();
             }
             // Every event subscription that points back at this window is removed here, so nothing
             // calls into it after close.
-            vm.Plugins.Changed -= ibd.OnPluginsChanged;
-            vm.Session.Engine.PluginValidation.Changed -= ibd.OnValidationChanged;
-            vm.Session.Changed -= ibd.OnSessionChanged;
-            vm.PropertyChanged -= ibd.OnViewModelChanged;
+            vm.Plugins.Changed -= window.OnPluginsChanged;
+            vm.Session.Engine.PluginValidation.Changed -= window.OnValidationChanged;
+            vm.Session.Changed -= window.OnSessionChanged;
+            vm.PropertyChanged -= window.OnViewModelChanged;
             // The test tone is always switched off on close, so it cannot keep playing once its
             // toggle button is gone.
             vm.Execute(
@@ -141,21 +141,21 @@ public partial class PreferencesWindow : Window
             EventArgs b
         )
         {
-            // The callback is cached in ibg, so every scaling change posts the same delegate
+            // The callback is cached in refreshLimits, so every scaling change posts the same delegate
             // instead of building a new closure each time. Posting defers the limit and scaling
             // refresh until the dispatcher next runs, which may be after the window has closed.
             // The _closed check covers that case.
             Dispatcher.UIThread.Post(
-                ibg
+                refreshLimits
                     ??= () =>
                     {
                         // A scaling change can be posted just before the window closes, so this
                         // guard stops the refresh from touching a closed window.
-                        if (ibd._closed)
+                        if (window._closed)
                         {
                             return;
                         }
-                        ibd.UpdateWindowLimits();
+                        window.UpdateWindowLimits();
                         InterfaceScaling.Refresh(vm);
                     }
             );
@@ -170,7 +170,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            await ibd.PickFolderAsync(true);
+            await window.PickFolderAsync(true);
         }
 
         internal async void OnPickOtherFolder(
@@ -178,7 +178,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            await ibd.PickFolderAsync(false);
+            await window.PickFolderAsync(false);
         }
 
         internal async void OnCheckPlugin(
@@ -186,7 +186,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            await ibd.CheckSelectedPluginAsync();
+            await window.CheckSelectedPluginAsync();
         }
 
         internal async void OnCheckFxRuntime(
@@ -194,7 +194,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            await ibd.CheckSelectedFxRuntimeAsync(false);
+            await window.CheckSelectedFxRuntimeAsync(false);
         }
     }
 
@@ -203,7 +203,7 @@ public partial class PreferencesWindow : Window
         public PropertyChangedEventHandler licenseChanged;
         public string[] smartModes;
         public KeyCommand proxyOperation;
-        public agk owner;
+        public WindowHandlers owner;
 
         internal void OnClosedUnsubscribe(
             object a,
@@ -222,7 +222,7 @@ public partial class PreferencesWindow : Window
         {
             // The selected index is also used to look up smartModes, so the array order must match
             // the combo box items.
-            if (!owner.ibd._syncing && owner.ibd.SmartTempoBox.SelectedIndex >= 0)
+            if (!owner.window._syncing && owner.window.SmartTempoBox.SelectedIndex >= 0)
             {
                 owner.vm.Execute(
                     "preferences.setSmartTempoOnImport",
@@ -230,7 +230,7 @@ public partial class PreferencesWindow : Window
                     {
                         ["mode"] =
                             smartModes[
-                                owner.ibd.SmartTempoBox.SelectedIndex
+                                owner.window.SmartTempoBox.SelectedIndex
                             ],
                     }
                 );
@@ -257,7 +257,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            if (!parent.owner.ibd._syncing)
+            if (!parent.owner.window._syncing)
             {
                 parent.owner.vm.Execute(
                     "preferences.setTrackControl",
@@ -281,7 +281,7 @@ public partial class PreferencesWindow : Window
             Avalonia.Interactivity.RoutedEventArgs b
         )
         {
-            parent.owner.ibd.SetAccent(hex);
+            parent.owner.window.SetAccent(hex);
         }
     }
 

@@ -24,10 +24,10 @@ public partial class PreferencesWindow
     }
 
     /// <summary>The state the window's event handlers share: the window and its view model.</summary>
-    private sealed partial class agk
+    private sealed partial class WindowHandlers
     {
-        public PreferencesWindow ibd;
+        public PreferencesWindow window;
         public MainViewModel vm;
-        public Action? ibg;
+        public Action? refreshLimits;
     }
 }
