@@ -12,7 +12,7 @@ namespace AlsaFen.Core.Persistence {
     using System.Text.Json.Serialization.Metadata;
 
     /// <summary>
-    /// Provide StJson-generated metadata for type <see cref="global::AlsaFen.Core.Persistence.ProjectJsonContext"/>.
+    /// Provide System.Text.Json-generated metadata for type <see cref="global::AlsaFen.Core.Persistence.ProjectJsonContext"/>.
     /// </summary>
     [System.Text.Json.Serialization.JsonSourceGenerationOptionsAttribute(WriteIndented = true, PropertyNamingPolicy = System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase, NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals)]
     [System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::AlsaFen.Core.Persistence.ProjectDto))]
