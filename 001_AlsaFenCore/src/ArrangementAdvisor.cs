@@ -2,7 +2,7 @@ namespace AlsaFen.Core;
 using AlsaFen.Core.Model;
 
 /// <summary>
-/// Reads a project's arrangement and warns about what is off (#360). Each section's energy
+/// Reads a project's arrangement and warns about what is off. Each section's energy
 /// is held against the target the genre or the composer sets for it, and the advisor also
 /// looks at how the sections relate: a drop that is no higher than the drop before it, a
 /// break that gives the drop after it too little contrast, a section longer than its genre's

@@ -6,9 +6,8 @@ namespace AlsaFen.Core;
 /// <summary>One DJ deck: plain data that projects an Audio track onto extraction clip slot zero.
 /// It deliberately does NOT derive from <see cref="AudioClipModel"/>: an Audio track IS one clip
 /// flattened across all scenes, so an AudioClipModel "Deck" would be a second clip of the same
-/// buffer — the duplicate-source defect (ARCH-058, HARN-31). Track, source, tempo and transport
-/// are canonical fields the project writer must store once and the view must display unchanged
-/// (design.md §5.4, conversion contract).</summary>
+/// buffer — the duplicate-source defect. Track, source, tempo and transport
+/// are canonical fields the project writer must store once and the view must display unchanged.</summary>
 public sealed record DjDeckModel(
     ulong TrackId = 0,
     ulong SceneId = 0,
@@ -25,7 +24,7 @@ public sealed record DjDeckModel(
     public ulong TrackId { get; init; } = TrackId;
 
     /// <summary>Scene of the project this model is a view over; <see cref="DjDeckModelStore"/> is
-    /// keyed per Audio track (ADR-059). Zero = scene unknown (bare model / legacy callers).</summary>
+    /// keyed per Audio track. Zero = scene unknown (bare model / legacy callers).</summary>
     public ulong SceneId { get; init; } = SceneId;
 
     /// <summary>must be tempo-adapted extraction output, never raw source.</summary>
@@ -40,7 +39,7 @@ public sealed record DjDeckModel(
     // -- Playback state (first pass: display + layout only) ---------------------------------
     public double Volume { get; init; } = Volume;
 
-    /// <summary>Per-band trim in dB like TrackEq's three-band stage (A101-030).</summary>
+    /// <summary>Per-band trim in dB like TrackEq's three-band stage.</summary>
     public double Trim { get; init; } = Trim;
 
     /// <summary>
@@ -57,9 +56,9 @@ public sealed record DjDeckModel(
     /// </summary>
     public bool Cue { get; init; } = Cue;
 
-    // -- DJ behaviors (design.md §3): null SamplerSettings = identity; ADR-059 round-trip keeps
+    // -- DJ behaviors: null SamplerSettings = identity; round-trip keeps
     //    null (= default) and non-default values; DjDeckControls are the authority -------------
-    /// <summary>Loop player (A101-032).</summary>
+    /// <summary>Loop player.</summary>
     public bool Loop { get; init; }
 
     /// <summary>
@@ -81,7 +80,7 @@ public sealed record DjDeckModel(
     /// </summary>
     public double LoopLength { get; init; }
 
-    /// <summary>Ruler beat labels (A101-020): 8 labels starting at 1.</summary>
+    /// <summary>Ruler beat labels: 8 labels starting at 1.</summary>
     public IReadOnlyList<double?> Points { get; init; } = Array.AsReadOnly([(double?)null, null, null, null, null, null, null, null]);
 
     /// <summary>
@@ -89,9 +88,9 @@ public sealed record DjDeckModel(
     /// </summary>
     public bool Quantize { get; init; } = true;
 
-    // -- Effects (A101-022) ------------------------------------------------------------------
+    // -- Effects -----------------------------------------------------------------------------
     /// <summary>Low/high filter position: midpoint off, <c>&lt; 0.5</c> low-pass to the left,
-    /// <c>&gt; 0.5</c> high-pass to the right (A101-013).</summary>
+    /// <c>&gt; 0.5</c> high-pass to the right.</summary>
     public double Filter { get; init; }
 
     /// <summary>
@@ -110,24 +109,24 @@ public sealed record DjDeckModel(
     /// </summary>
     public double FxAmount { get; init; } = 0.5;
 
-    // -- Loop geometry (A101-032) --------------------------------------------------------------
+    // -- Loop geometry -------------------------------------------------------------------------
     public double LoopSize { get; init; } = 4;
 
     /// <summary>Frozen audible-loop window start in seconds (the in/out hotcue).</summary>
     public double? LoopIn { get; init; }
 
-    // -- Tempo markers (C14b; design.md §7.1 #12, ADR-088). A nonempty list REPLACES the
-    //    flat source_tempo+grid_offset constraint wholesale — these are the C45 markers moved onto
+    // -- Tempo markers. A nonempty list REPLACES the
+    //    flat source_tempo+grid_offset constraint wholesale — these are the markers moved onto
     //    the deck because extraction bakes tempo-adapted output at extract time: a deck that keeps
     //    flat metadata after beats/bands are baked into the clip is a second incompatible source of
-    //    truth (the same one-concept-two-fields hazard the marker-primacy lesson exists for,
-    //    ADR-086). Empty = a truthful flat grid from source_tempo+grid_offset, written back as an
+    //    truth (the same one-concept-two-fields hazard the marker-primacy lesson exists for).
+    //    Empty = a truthful flat grid from source_tempo+grid_offset, written back as an
     //    absent field exactly as before.
     /// <summary>Logical-second positions + tempo stops, ascending by position with the first at
     /// logical second 0.</summary>
     public IReadOnlyList<DjTempoMarker> TempoMarkers { get; init; } = [];
 
-    /// <summary>Analyzer proposal awaiting one explicit confirm (C45 semantics preserved): never
+    /// <summary>Analyzer proposal awaiting one explicit confirm: never
     /// used for transport, never bakes anything, written under its own key.</summary>
     public IReadOnlyList<DjTempoMarker> SuggestedMarkers { get; init; } = [];
 

@@ -8,7 +8,7 @@ namespace AlsaFen.Core.AutoMix
 {
     /// <summary>
     /// Two whole-project audits: a delay whose feedback never comes down, and two hard
-    /// compressors stacked on one part where one would serve (#549).
+    /// compressors stacked on one part where one would serve.
     /// </summary>
     /// <remarks>
     /// Both are structural: the runaway delay is checked regardless of what is in it, and
@@ -46,7 +46,7 @@ namespace AlsaFen.Core.AutoMix
         private static bool IsDrum(AutoMixRole r) => r is AutoMixRole.Kick or AutoMixRole.Snare
             or AutoMixRole.Percussion or AutoMixRole.Drums;
 
-        /// <summary>The runaway delay (#549).</summary>
+        /// <summary>The runaway delay.</summary>
         /// <remarks>
         /// The master can ring too, and routes every stem, so it is checked as a source of
         /// its own rather than being swept into each track's chain: a feedback card on a
@@ -89,7 +89,7 @@ namespace AlsaFen.Core.AutoMix
             }
         }
 
-        /// <summary>Two hard compressors stacked on one part (#549).</summary>
+        /// <summary>Two hard compressors stacked on one part.</summary>
         /// <remarks>
         /// On the stem's own track. Silent stems are skipped, and drum parts are exempt
         /// rather than judged. Compressors keyed by a sidechain are not counted.

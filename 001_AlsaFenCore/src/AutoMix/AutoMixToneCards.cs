@@ -7,7 +7,7 @@ using AlsaFen.Engine;
 
 namespace AlsaFen.Core.AutoMix;
 
-/// Auto Mix cards built from what the mix sounds like (PLAN.md §21): vocals
+/// Auto Mix cards built from what the mix sounds like: vocals
 /// coming through the reverb, low-mid mud, a bassline whose notes swing, a
 /// kick off the key.
 public static class AutoMixToneCards
@@ -20,7 +20,7 @@ public static class AutoMixToneCards
     public const double ReverbDuckThresholdDb = -18;
 
     /// The reverbs carrying the vocal, and a compressor at the end of each of
-    /// them that listens to the vocal (PLAN.md §21): while it sings the tail
+    /// them that listens to the vocal: while it sings the tail
     /// steps back, and in the pauses it comes back. Compression, not an
     /// envelope.
     public static IEnumerable<AutoMixFinding> ReverbDuck(
@@ -111,7 +111,7 @@ public static class AutoMixToneCards
     public const double ScorePerSeverity = 15;
 
     /// The mud is pinned on the stems whose own sound lives there and that
-    /// add the most of it to the mix (PLAN.md §21); one card, a cut on each.
+    /// add the most of it to the mix; one card, a cut on each.
     public static AutoMixFinding? Mud(
         AutoMixListening listening, IReadOnlyDictionary<ulong, AutoMixRole> roles,
         Func<ulong, bool> cut)
@@ -310,8 +310,8 @@ public static class AutoMixToneCards
                 : Array.Empty<AutoMixFix>());
     }
 
-    /// The student sees findings on a 0–100 mistake-free scale (PLAN.md
-    /// §21): every point of severity costs the same, clamped to 0–100;
+    /// The student sees findings on a 0–100 mistake-free scale:
+    /// every point of severity costs the same, clamped to 0–100;
     /// zero findings is 100.
     public static int Score(IEnumerable<double> severities)
         => (int)Math.Round(Math.Clamp(100 - severities.Sum() * ScorePerSeverity, 0, 100));

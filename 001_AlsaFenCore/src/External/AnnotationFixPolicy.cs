@@ -129,7 +129,7 @@ public static class AnnotationFixPolicy
 
    /// <summary>Runs a Finish Line item's DECLARED Fix as ONE Undo step named
    /// "Fix: &lt;item title&gt;" - the item's title, not the row's, so the mark's
-   /// step stays the item's step (terminology.md, Finish Line; PLAN.md §8.14).
+   /// step stays the item's step.
    /// The stored args are re-read and re-validated, the ARGUMENT SCHEMA included
    /// - a file edit that broke the schema fails near the program, at press, as
    /// ArgumentException, never as an engine throw. Never done-marks a note:

@@ -9,7 +9,7 @@ using AlsaFen.Core.Model;
 namespace AlsaFen.Core.Interchange;
 
 /// <summary>
-/// Maps Ableton Live's stock devices onto ours (BUILD_PLAN §9d–e): the value axes convert, and where a
+/// Maps Ableton Live's stock devices onto ours: the value axes convert, and where a
 /// device genuinely differs (Echo, Reverb, Saturator, ...) the nearest of ours is chosen and a warning
 /// says what is missing.
 /// </summary>
@@ -22,7 +22,7 @@ public static class LiveDevices
     private static double Bool01(double v) => v >= 0.5 ? 1 : 0;
 
     /// <summary>
-    /// The automation bridge (BUILD_PLAN §9c): a Live automation target (by its Id) → the device and
+    /// The automation bridge: a Live automation target (by its Id) → the device and
     /// parameter it moves in OUR document, with the value curve of the automation (percent / 100, dB as
     /// Live stores it, semitones — whatever the mapping owns).
     /// </summary>
@@ -277,7 +277,7 @@ public static class LiveDevices
     };
 
     /// <summary>
-    /// The MIDI toys (BUILD_PLAN §9d) — the forms that have an equal of their own, named for Live and
+    /// The MIDI toys — the forms that have an equal of their own, named for Live and
     /// honestly reported when the shape or the extras do not carry across. Null when the node is no MIDI
     /// toy of ours.
     /// </summary>
@@ -377,7 +377,7 @@ public static class LiveDevices
         }
     }
 
-    /// <summary>Maps a Live instrument node (Operator, Wavetable, Drift, Analog) onto ours (BUILD_PLAN §9d); null when not one.</summary>
+    /// <summary>Maps a Live instrument node (Operator, Wavetable, Drift, Analog) onto ours; null when not one.</summary>
     public static InstrumentModel? MapInstrument(XElement d, List<string> warnings, string trackName, Targets? targets = null)
     {
         var p = new Params(d, targets);
@@ -643,7 +643,7 @@ public static class LiveDevices
             // The converted value is stored under our key, and the same converter is kept for
             // automation. Automation values therefore go through exactly this curve.
             _values[id] = convert(Value(_device, live));
-            // The automation bridge (§9c): the same Live parameter, reached through automation.
+            // The automation bridge: the same Live parameter, reached through automation.
             if (_targets is not null)
             {
                 var target = node.Element("AutomationTarget")?.Attribute("Id")?.Value;

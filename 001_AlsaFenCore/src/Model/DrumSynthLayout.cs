@@ -1,9 +1,9 @@
 namespace AlsaFen.Core.Model;
 
 /// <summary>
-/// The drum synth plugin's synthesis models and their named, ranged controls (plan 306).
+/// The drum synth plugin's synthesis models and their named, ranged controls.
 /// Every model offers the same transparent set — tune, decay, colour, amount, volume — plus
-/// the velocity stack (§9.4 of 305). A model's controls are dynamic device parameters (§9.7):
+/// the velocity stack. A model's controls are dynamic device parameters:
 /// <see cref="DeviceParam.DynamicOf(string, double, double, double)"/> carries each one's range,
 /// so the engine's shared parameter layer moves them like automation, envelopes and the rest.
 /// Which controls are audible per model — the per-model 〈Char〉 panel — is a UI concern layered
@@ -19,7 +19,7 @@ public static class DrumSynthLayout
 
     /// <summary>
     /// Each pad's model selector: first visible parameter, after kit's nine. A separate
-    /// parameter per pad — the kit's exclusive-list primitive (plan 302) cannot restart a
+    /// parameter per pad — the kit's exclusive-list primitive cannot restart a
     /// recompile per pad, so a selector that recompiles live is its own parameter each.
     /// </summary>
     public const int PadModelOffset = 1;
@@ -121,8 +121,8 @@ public static class DrumSynthLayout
 
     // --- the kit integration -------------------------------------------------
 
-    /// <summary>One pad's parameter-name prefix (plan 306): every pad parameter already
-    /// carries the runtime's <c>p{pad+1}_</c> prefix (plan 307), and the drum synth's
+    /// <summary>One pad's parameter-name prefix: every pad parameter already
+    /// carries the runtime's <c>p{pad+1}_</c> prefix, and the drum synth's
     /// names extend it — <c>p1_sy_model</c>, <c>p1_sy_transpose</c>…</summary>
     public static string PadPrefix(int pad) => $"p{pad + 1}_sy_";
 
@@ -146,7 +146,7 @@ public static class DrumSynthLayout
 
     /// <summary>One model's control ids in display order. <c>drumsynth_layout_test</c> opens
     /// the device and reads every id, and the instrument splits its ids by this exact
-    /// list — so a mismatch fails the expansion loudly (plan 306, the §6.5 finding).</summary>
+    /// list — so a mismatch fails the expansion loudly.</summary>
     public static readonly string[] ParamIds =
         ["model", "transpose", "decay", "color", "amount", "volume",
          "velvol_on", "velvol", "veltim_on", "veltim"];

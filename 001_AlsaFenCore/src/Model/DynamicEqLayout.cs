@@ -3,8 +3,8 @@ using System.Collections.Immutable;
 namespace AlsaFen.Core.Model;
 
 /// <summary>
-/// Parameter and output wire layout for the native Dynamic EQ (plan 111). Dynamic EQ is
-/// MONO→MONO (plan 324): one stem's filter, copied per lane; linked sidechain survives the
+/// Parameter and output wire layout for the native Dynamic EQ. Dynamic EQ is
+/// MONO→MONO: one stem's filter, copied per lane; linked sidechain survives the
 /// copy as the SCLINK input — the lane's own signal by default, the sidechain wire when
 /// connected.
 /// </summary>
@@ -75,7 +75,7 @@ public static class DynamicEqLayout
 }
 
 /// <summary>
-/// The exciter's Auto-Set pass (plan 223): a fixed target tilt compared with the learned
+/// The exciter's Auto-Set pass: a fixed target tilt compared with the learned
 /// spectrum. The maths lives here, testable by value (no engine); the caller applies the
 /// result through <c>World.ApplyParameters</c>.
 /// </summary>
@@ -224,7 +224,7 @@ public static class ExciterAutoSet
         string Summary);
 }
 
-/// <summary>Parameter contract for the native Exciter processor (plan 223).</summary>
+/// <summary>Parameter contract for the native Exciter processor.</summary>
 public static class ExciterLayout
 {
     public const string Type = "exciter";
@@ -237,7 +237,7 @@ public static class ExciterLayout
     public const double SpectrumLowHz = 20;
     public const double SpectrumHighHz = 20000;
 
-    /// <summary>The fixed duration of the learn pass in seconds (plan 224), whatever the
+    /// <summary>The fixed duration of the learn pass in seconds, whatever the
     /// project's frame rate, so the learnt shape is tempo- and fps-invariant.</summary>
     public const double LearnTargetSeconds = 6;
     /// <summary>The consumed GUI display-data contract (parameter-contract.json
@@ -302,7 +302,7 @@ public sealed record FinishLineState
     /// </summary>
     public bool IsEmpty => Marks.Count == 0 && Deadline is null && TargetPercent == DefaultTarget;
 
-    /// <summary>Order-insensitive value equality (plan 317): the marks compare by value,
+    /// <summary>Order-insensitive value equality: the marks compare by value,
     /// where <see cref="ImmutableSortedDictionary{TKey,TValue}"/>'s own equality is
     /// reference-based.</summary>
     public bool Equals(FinishLineState? other)

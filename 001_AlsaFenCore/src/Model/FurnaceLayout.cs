@@ -22,12 +22,12 @@ public static class FurnaceLayout
     /// <summary>
     /// The exposed stage chain (0 = Single (one stage), 1 = Serial, 2 =
     /// Parallel, 3 = Multiband, 4 = Mid/Side) — how many of the stages it
-    /// compiles run (plan 84).
+    /// compiles run.
     /// </summary>
     public static int StagesUsed(int routing) => routing switch
     {
         0 => 1, // Single
-        4 => 2, // Mid/Side — two stages on the M and S channels (plan 252)
+        4 => 2, // Mid/Side — two stages on the M and S channels
         _ => Stages,
     };
 

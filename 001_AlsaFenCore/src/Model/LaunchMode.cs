@@ -1,6 +1,6 @@
 namespace AlsaFen.Core.Model;
 
-/// <summary>How a clip reacts to the launch button, mirroring Ableton's launch modes (ADR 0011 §2).</summary>
+/// <summary>How a clip reacts to the launch button, mirroring Ableton's launch modes.</summary>
 public enum LaunchMode
 {
     /// <summary>Press starts it (with quantization); a second press stops it.</summary>

@@ -1,4 +1,4 @@
 namespace AlsaFen.Core.Model;
 
-/// <summary>Where on a track a stem is tapped (ADR 0079 §9).</summary>
+/// <summary>Where on a track a stem is tapped.</summary>
 public enum StemTap { PostFader, PreFader }

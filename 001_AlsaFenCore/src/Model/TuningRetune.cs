@@ -1,5 +1,5 @@
 namespace AlsaFen.Core.Model;
 
-/// <summary>How a track retunes its notes (ADR 0007). Off keeps fixed steps; Mpe retunes each note on its own
+/// <summary>How a track retunes its notes. Off keeps fixed steps; Mpe retunes each note on its own
 /// member channel; PitchBend bends the whole track.</summary>
 public enum TuningRetune { Off, Mpe, PitchBend }

@@ -88,11 +88,11 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     public ulong TrackId { get; }
     public ulong DeviceId { get; }
     public string Type { get; }
-    /// <summary>This device's group (stage #1105 slice 1), null when it lives
+    /// <summary>This device's group, null when it lives
     /// in the flat list.</summary>
     public DeviceRackModel? Rack => Owner.Session.RackOfDevice(TrackId, DeviceId);
     /// <summary>The group's controller knob — the one the track's list shows
-    /// openly even with the group folded (stage #1105 slice 6).</summary>
+    /// openly even with the group folded.</summary>
     public bool IsRackController => Rack?.Id == DeviceId;
 
     private bool _rackExpanded;
@@ -253,13 +253,13 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
         ["enabled"] = !IsIsolated,
     });
 
-    /// <summary>Whether this plug-in type is trusted, per format (#1096).</summary>
+    /// <summary>Whether this plug-in type is trusted, per format.</summary>
     public bool IsTrusted => Owner.IsPluginTrusted(Type);
 
     public void ToggleTrusted() => Owner.Execute(
         "preferences.setPluginTrusted", new JsonObject { ["type"] = Type, ["enabled"] = !IsTrusted });
 
-    /// <summary>A plug-in that is listed as its state (#1447) rather than
+    /// <summary>A plug-in that is listed as its state rather than
     /// loaded: opening it would be the crash the listing exists to prevent.</summary>
     public bool IsLoading => !IsIsolated && _wasPlaceholder && DeviceTypes.IsPlugin(Type);
 
@@ -293,7 +293,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
         // finished starting up, and its card must be rebuilt to show the list.
         if (IsIsolated && (HasEditor != session.IsolatedHasEditor(TrackId, DeviceId) || (Parameters.Count == 0 && session.DeviceParameters(TrackId, DeviceId).Count > 0)))
             return true;
-        // Same plug-in, different surface (#1083): a modular device's
+        // Same plug-in, different surface: a modular device's
         // parameters are its own after a load, and the open panel still shows
         // the old ones until it is rebuilt.
         return ModularCatalog.IsModular(Type)
@@ -304,7 +304,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     public bool HasEditor { get; }
 
     /// <summary>The device's editor, as reported by the plug-in about its own
-    /// surface (#1432). Absent before the device ever ran, or after the cache
+    /// surface. Absent before the device ever ran, or after the cache
     /// was cleared.</summary>
     public Bitmap? PluginThumbnail => Owner.PluginThumbnails.Get(Owner.Session.ProjectGeneration, TrackId, DeviceId, Type);
     public bool HasPluginThumbnail => PluginThumbnail is not null;
@@ -435,7 +435,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     private int _selectedMacro;
     public bool IsLfo => Type == "lfo";
     /// <summary>The polyphonic <c>cv_in</c> ("CV To Poly"): up to 16 CV lanes
-    /// driving per-voice voltage sources (#1060).</summary>
+    /// driving per-voice voltage sources.</summary>
     public bool IsCvIn => Type == "cvin";
     public bool IsArpStep => Type == "arpstep";
     public int StepPage { get => _stepPage; set { if (Set(ref _stepPage, Math.Clamp(value, 0, 1))) { RefreshVisibleParameters(); Raise(nameof(StepNotesPage)); Raise(nameof(StepTimingPage)); } } }
@@ -874,7 +874,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     /// <summary>Drum machines get the 16-pad editor instead of knob panels.</summary>
     public bool IsDrumRack => Type == "drumrack";
     public ObservableCollection<PadViewModel> Pads { get; } = new();
-    /// <summary>The pad the editor's knob panels edit (#901: select a pad and
+    /// <summary>The pad the editor's knob panels edit (select a pad and
     /// its own synth's knobs appear).</summary>
     public int SelectedPad
     {
@@ -943,7 +943,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     ["shape", "skew", "steps", "jitter", "smooth", "bipolar", "cv_out", "rate", "sync_rate", "sync", "amount", "offset", "phase", "cv_range"];
 
     /// <summary>A sampler's controls in four families, each filling one device
-    /// window (#1084): sample and loop, pitch, filter, amplitude. Slice rows
+    /// window: sample and loop, pitch, filter, amplitude. Slice rows
     /// join the first page while a layout is sampled.</summary>
     private static readonly string[][] SamplerOrder =
     [
@@ -971,7 +971,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
         // The LFO shows its free rate or its synced rate, whichever is in use.
         var sync = Type == "lfo" && Param("sync") is { IsOn: true };
         if (IsDrumRack)
-            // The selected pad's synth (#928) replaces its sample knobs.
+            // The selected pad's synth replaces its sample knobs.
             return Parameters.Where(p => !p.Info.Id.StartsWith('p') || !char.IsDigit(p.Info.Id[1]) || IsSelectedPadParam(p.Info.Id)).ToList();
         if (Type == "lfo")
             return LfoOrder.Where(id => id != (sync ? "rate" : "sync_rate")).Select(Param).OfType<ParamViewModel>().ToList();
@@ -979,7 +979,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
             return StepOrder[StepPage].Select(Param).OfType<ParamViewModel>().ToList();
         if (IsSampler)
         {
-            // The slice rows (#929) share the first window with the sampler's
+            // The slice rows share the first window with the sampler's
             // own controls.
             var rows = SamplerOrder[SamplerPage].Where(id => (!id.StartsWith("slice_", StringComparison.Ordinal) || IsSlice)
                     && (!id.StartsWith("loop_", StringComparison.Ordinal) || !IsSlice)).Concat(SelectedSliceParamIds);
@@ -993,7 +993,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
             : Parameters.ToList();
     }
     /// <summary>The selected pad's own synth parameters (<c>p{n}_sy_…</c>),
-    /// shown in place of its sample knobs (#901).</summary>
+    /// shown in place of its sample knobs.</summary>
     private bool IsSelectedPadParam(string id)
     {
         // Pad parameter ids count from 1, so pad index 0 uses the prefix "p1_".
@@ -1056,7 +1056,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
             RefreshVisibleParameters();
     }
 
-    /// <summary>Gives one pad its own synth (#901): <c>model</c> and
+    /// <summary>Gives one pad its own synth: <c>model</c> and
     /// <c>preset</c> travel together; null leaves that part alone.</summary>
     public void SetPadSynth(int pad, string? model, string? preset = null)
     {
@@ -1069,7 +1069,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     }
 
     /// <summary>Picks a model for every pad (<c>pad = null</c>) or one pad's
-    /// own synth (#1052).</summary>
+    /// own synth.</summary>
     public void SetDrumModel(string model, int? pad)
     {
         var args = new JsonObject
@@ -1147,7 +1147,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     /// slice's start), the display's slice markers.</summary>
     public IReadOnlyList<double> SliceBoundaries =>
         Enumerable.Range(1, SliceCount - 1).Select(i => Param($"slice_{i:00}")?.Value ?? 1).ToArray();
-    /// <summary>One undo entry for the whole chain (#987).</summary>
+    /// <summary>One undo entry for the whole chain.</summary>
     public void SetSlices(IEnumerable<double> boundaries) => _chain.Owner.Execute("sampler.setSlices", new JsonObject
     {
         ["trackId"] = TrackId,
@@ -1162,7 +1162,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     });
     public bool IsTempoSync => IsSampler && Param("sync") is { Value: >= 0.5 };
     public bool IsTempoWarp => IsSampler && Param("warp") is { Value: >= 0.5 };
-    /// <summary>The loop's own tempo, 0 while unknown (#1104).</summary>
+    /// <summary>The loop's own tempo, 0 while unknown.</summary>
     public double SampleTempo
     {
         get => Param("sample_bpm")?.Value ?? 0;
@@ -1229,7 +1229,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
         catch (CommandException e) { owner.SetInfo(e.Message); }
     }
 
-    /// <summary>The project-wide zero-crossing snap (#1086), held by the
+    /// <summary>The project-wide zero-crossing snap, held by the
     /// session, so every sampler follows one setting.</summary>
     public bool ZeroSnap => _chain.Owner.Session.SamplerZeroSnap;
 
@@ -1259,7 +1259,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     }
 
     /// <summary>Converts the current slice layout into a clip from the start
-    /// marker that plays each slice once (#1297).</summary>
+    /// marker that plays each slice once.</summary>
     public void SlicesToClip()
     {
         try
@@ -1334,7 +1334,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     public (float[] Data, int Channels)? KickReferenceWave => _kickReferenceWave;
 
     /// <summary>The "Deconstruct from audio" button's handler: builds this
-    /// kick's parameters from <paramref name="path"/> (#1052).</summary>
+    /// kick's parameters from <paramref name="path"/>.</summary>
     public Task DeconstructKickAsync(string path)
         => _chain.Owner.DeconstructKickAsync(TrackId, DeviceId, path);
 
@@ -1611,7 +1611,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     public void OpenEditor() => _chain.OpenEditor(this);
     public bool CanMoveLeft => !IsInstrument && _chain.EffectIndex(this) > 0;
     public bool CanMoveRight => !IsInstrument && _chain.EffectIndex(this) < (IsClipEffect ? _chain.ClipEffectCountOf(this) : _chain.EffectCount) - 1;
-    /// <summary>On the clip track (#1108): its insert effects run over the
+    /// <summary>On the clip track: its insert effects run over the
     /// whole audio result, one chain for the track.</summary>
     public bool IsClipEffect => DeviceId != 0 && Owner.Session.Project.FindTrack(TrackId)?.ClipEffects.Any(d => d.Id == DeviceId) == true;
 
@@ -1619,7 +1619,7 @@ public sealed class DeviceBoxViewModel : Infrastructure.ObservableObject, IParam
     {
         if (IsRackController)
         {
-            // A group's controller moves the group (#1105 slice 3): it hops
+            // A group's controller moves the group: it hops
             // over a neighbouring device, or a neighbouring group whole.
             var flat = Owner.Session.DevicesOf(TrackId);
             var rack = Rack!;

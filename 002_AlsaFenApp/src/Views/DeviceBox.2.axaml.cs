@@ -14,7 +14,7 @@ namespace AlsaFen.App.Views;
 
 /// <summary>
 /// One plugin as a box in a rack: its name, on/off and remove, over a hand-made editor or the automatic parameter UI.
-/// The box claims no drag, pointer or keyboard of its own, so plugins decide those for themselves as ever (issue #170).
+/// The box claims no drag, pointer or keyboard of its own, so plugins decide those for themselves as ever.
 /// </summary>
 public partial class DeviceBox : UserControl
 {
@@ -87,7 +87,7 @@ public partial class DeviceBox : UserControl
 
     /// <summary>The menu of what this modifier can be aimed at, grouped by the device it belongs to.</summary>
     /// <remarks>
-    /// Public so the rack chip of a macro can offer the same list as the button on its window (issue #173): one place decides what
+    /// Public so the rack chip of a macro can offer the same list as the button on its window: one place decides what
     /// is a legal target, and two surfaces that each carried their own copy of that decision would drift.
     /// </remarks>
     public static ContextMenu TargetMenu(DeviceBoxViewModel box)
@@ -252,7 +252,7 @@ public partial class DeviceBox : UserControl
 
     /// <summary>
     /// What can be done with a pad, as one menu rather than many buttons a small pad has not the area to carry.
-    /// Shared for the same reason as <see cref="TargetMenu"/> (issue #217): a second copy of this menu elsewhere
+    /// Shared for the same reason as <see cref="TargetMenu"/>: a second copy of this menu elsewhere
     /// would be the drift that one decision exists to prevent.
     /// </summary>
     internal static ContextMenu PadMenu(PadViewModel pad)
@@ -282,7 +282,7 @@ public partial class DeviceBox : UserControl
         menu.Items.Add(changeSynth);
         menu.Items.Add(new Separator());
         // Only a rack's own sample: a chain's pads are inserts on different source tracks, and a search over
-        // them would offer nothing that acts on them (issue #89).
+        // them would offer nothing that acts on them.
         item("Find Samples That Fit", pad is { HasSample: true, Rack.DeviceId: 0 }, () => pad.FindSamples());
         item("Clear Pad", pad.HasContent, () => pad.ClearPad());
         return menu;
@@ -338,7 +338,7 @@ public partial class DeviceBox : UserControl
         box.Select(e.KeyModifiers.HasFlag(KeyModifiers.Shift),
             (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Meta)) != 0);
 
-        // A title bar doubles as the collapse control (task #152): double-clicking it folds the device to its strip.
+        // A title bar doubles as the collapse control: double-clicking it folds the device to its strip.
         if (e.ClickCount == 2)
         {
             box.ToggleCollapsed();
@@ -368,7 +368,7 @@ public partial class DeviceBox : UserControl
         await DragFormats.StartAsync(press, DragFormats.Device, box);
     }
 
-    /// <summary>Everything a device can be asked. Public so the rack chip's menu is this menu (issue #173), not an
+    /// <summary>Everything a device can be asked. Public so the rack chip's menu is this menu, not an
     /// echo of it that has to be kept in step by hand.</summary>
     public static ContextMenu ContextMenuFor(DeviceBoxViewModel box)
     {
@@ -394,7 +394,7 @@ public partial class DeviceBox : UserControl
         item(box.IsCollapsed ? "Expand Device" : "Collapse Device", true, box.ToggleCollapsed);
         item("Group Selected Devices into Rack", true, box.GroupSelected);
         item("Add Note Here…", !box.IsMissing, () => _ = AddNoteAsync(box));
-        // An existing rack rebuilds in place rather than grouping again (task #174); a missing device cannot be built on.
+        // An existing rack rebuilds in place rather than grouping again; a missing device cannot be built on.
         item(box.IsMacroRack ? "Rebuild Smart Macros" : "Build Smart Macros",
             !box.IsMissing && (box.IsMacroRack || !box.IsModulator), () => box.Owner.BuildSmartMacros(box.TrackId, box.DeviceId));
         // A kick designer can deconstruct a kick drum sample into this layer's editable parameters.

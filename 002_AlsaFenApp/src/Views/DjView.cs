@@ -20,7 +20,7 @@ using AlsaFen.App.ViewModels;
 using AlsaFen.Core;
 using AlsaFen.Core.Model;
 
-// The DJ tab (ADR-000148): a Virtual-DJ-style console between the session and
+// The DJ tab: a Virtual-DJ-style console between the session and
 // the tracks — two decks with their own waveforms, transport and volumes, an
 // equal-power crossfader in the middle and the clips to play at the bottom.
 namespace AlsaFen.App.Views;
@@ -84,11 +84,11 @@ public sealed partial class DjView : UserControl
 		HorizontalContentAlignment = HorizontalAlignment.Center
 	};
 	// Tempo changes speed and pitch together, like a turntable (keylock off);
-	// editable in the waveform area, like clip tempo elsewhere (ADR-000148).
+	// editable in the waveform area, like clip tempo elsewhere.
 	private readonly DragNumberBox[] _tempoBox = [TempoBox("DjTempoA"), TempoBox("DjTempoB")];
 	// The pitch readout beside the tempo.
 	private readonly TextBlock[] _pitch = [new TextBlock(), new TextBlock()];
-	// Beat loops: the size pads and the loop group (In / Out / ½ / 2, ADR-000150);
+	// Beat loops: the size pads and the loop group (In / Out / ½ / 2);
 	// the Loop toggle uses the last size.
 	private readonly Button[][] _loopSizes = [new Button[9], new Button[9]];
 	private readonly Button[][] _loopEdit = [new Button[4], new Button[4]];
@@ -98,14 +98,14 @@ public sealed partial class DjView : UserControl
 	private readonly DragNumberBox[] _fxWet = [new DragNumberBox(), new DragNumberBox()];
 	private readonly DragNumberBox[] _fxAmount = [new DragNumberBox(), new DragNumberBox()];
 	private readonly TextBlock[] _fxAmountCaption = [new TextBlock(), new TextBlock()];
-	// Tempo segments (ADR-000191): the selected segment's tempo display and the
+	// Tempo segments: the selected segment's tempo display and the
 	// marker row (add / remove / nudge / apply-suggestions).
 	private readonly DragNumberBox[] _segmentBpm = [new DragNumberBox(), new DragNumberBox()];
 	private readonly Button[][] _markerButtons = [new Button[5], new Button[5]];
 	private readonly Border[][] _points = [new Border[8], new Border[8]];
 	private readonly TextBlock[][] _pointTimes = [new TextBlock[8], new TextBlock[8]];
 	private readonly DragNumberBox[][] _eq = [new DragNumberBox[4], new DragNumberBox[4]];
-	// Kill = cut the band to −24 dB, click again restores the remembered gain (ADR-000160).
+	// Kill = cut the band to −24 dB, click again restores the remembered gain.
 	private readonly Button[][] _kills = [new Button[3], new Button[3]];
 	/// <summary>
 	/// Per deck and band (0 low, 1 mid, 2 high) the gain before a kill; null means the band is not
@@ -117,14 +117,14 @@ public sealed partial class DjView : UserControl
 	private readonly DjMeter[] _meters = [new DjMeter(), new DjMeter()];
 	private readonly DjScrollingWave[] _waves =
 		[new DjScrollingWave { Deck = 0, Name = "DjWaveA" }, new DjScrollingWave { Deck = 1, Name = "DjWaveB" }];
-	// The stacked waveforms (ADR-000176, user request 3): both decks full width,
+	// The stacked waveforms: both decks full width,
 	// one under the other — the other layout behind the Split / Stacked toggle.
 	private readonly DjScrollingWave[] _stackedWaves =
 		[new DjScrollingWave { Deck = 0, Name = "DjStackedWaveA" }, new DjScrollingWave { Deck = 1, Name = "DjStackedWaveB" }];
 	// Per deck the display grid: waveform, overview and monitor rows, weighted
 	// by the wave layout.
 	private readonly Grid[] _screens = new Grid[2];
-	// The split/stacked page switch of the mixer title (user request 3).
+	// The split/stacked page switch of the mixer title.
 	private readonly Button _splitTab;
 	private readonly Button _stackTab;
 	private readonly Button _sessionTab;
@@ -138,7 +138,7 @@ public sealed partial class DjView : UserControl
 	private Border? _stackedHost;
 	private Border? _launcherHost;
 	private Border? _playlistHost;
-	// The overview lane below each big wave (ADR-000225, user request 3): the
+	// The overview lane below each big wave: the
 	// whole track at once with its marks.
 	private readonly DjOverview[] _overviews = [new DjOverview { Deck = 0 }, new DjOverview { Deck = 1 }];
 	// Reload detection: reloading the same clip must rebuild the scrolling
@@ -289,7 +289,7 @@ public sealed partial class DjView : UserControl
 		VerticalAlignment = VerticalAlignment.Center
 	};
 
-	// A device frame (ADR-000157, user request 1): deck, mixer and bottom panel
+	// A device frame: deck, mixer and bottom panel
 	// each sit inside a card like the factory chains, with the header above the
 	// body. The call sites keep their own panel colour — this is only the card
 	// around it — and a header strip completes the device look.
@@ -314,11 +314,11 @@ public sealed partial class DjView : UserControl
 
 	private void Seek(int deck, double beat) => Run("dj.seek", Args(deck, ("beat", JsonValue.Create(beat))));
 
-	// A tempo marker retimed by dragging it in the scrolling waveform (ADR-000191).
+	// A tempo marker retimed by dragging it in the scrolling waveform.
 	private void MoveMarker(int deck, int index, double beat) =>
 		Run("dj.moveTempoMarker", Args(deck, ("index", JsonValue.Create(index)), ("beat", JsonValue.Create(beat))));
 
-	// Both decks at once, one under the other (ADR-000176, user request 3): the
+	// Both decks at once, one under the other: the
 	// same waveform widget as the split layout, so its hot-cue ticks behave
 	// identically.
 	private Border BuildStackedWaves()
@@ -327,7 +327,7 @@ public sealed partial class DjView : UserControl
 		for (var d = 0; d < 2; d++)
 		{
 			var deck = d;
-			// A badge identifies the deck (ADR-000193, user request 3): A/B, orange
+			// A badge identifies the deck: A/B, orange
 			// or blue; its title and time follow it.
 			var badge = new Border
 			{
@@ -409,8 +409,8 @@ public sealed partial class DjView : UserControl
 		header.Children.Add(_clipNames[deck]);
 		header.Children.Add(_imports[deck]);
 
-		// The source field loads the deck with one click (ADR-000148, user
-		// request): a menu of the enabled Session audio clips — launch them from
+		// The source field loads the deck with one click:
+		// a menu of the enabled Session audio clips — launch them from
 		// Session view; here you choose which one goes to this deck.
 		_sourcePick[deck].Classes.Add("liveChooser");
 		_sourcePick[deck].Height = 18;
@@ -431,12 +431,12 @@ public sealed partial class DjView : UserControl
 		row.Children.Add(_sourcePick[deck]);
 		row.Children.Add(_load[deck]);
 
-		// The waveform fills the deck's free vertical space (ADR-000193): the
+		// The waveform fills the deck's free vertical space: the
 		// overview and the monitor keep their natural heights.
 		_waves[deck].MinHeight = 56;
 		_waves[deck].Seek = beat => Seek(deck, beat);
 		_waves[deck].MoveMarker = (i, beat) => MoveMarker(deck, i, beat);
-		// The whole-track lane below it (ADR-000225).
+		// The whole-track lane below it.
 		_overviews[deck].MinHeight = 28;
 		_overviews[deck].Seek = beat => Seek(deck, beat);
 		_overviews[deck].MoveMarker = (i, beat) => MoveMarker(deck, i, beat);
@@ -541,7 +541,7 @@ public sealed partial class DjView : UserControl
 		gridRow.Children.Add(gridLabel);
 		gridRow.Children.Add(gridButtons);
 
-		// Tempo segments (ADR-000191), the block above the beat loops: the
+		// Tempo segments, the block above the beat loops: the
 		// current segment's tempo (editable; drag or double-click types), and
 		// the marker column right of it — add (nearest beat), delete the
 		// current, nudge it one beat, apply suggestions.
@@ -622,7 +622,7 @@ public sealed partial class DjView : UserControl
 			grid.Children.Add(loop);
 		}
 
-		// Loop In / Out / ½ / ×2 (ADR-000150): set a loop by hand — In the
+		// Loop In / Out / ½ / ×2: set a loop by hand — In the
 		// start, Out the end — or halve / double its length.
 		(string Label, string name, string command, string hint)[] edits =
 			[("In", "In", "dj.loopIn", "Loop In: start point at the current position (nearest beat with Q)."),
@@ -674,7 +674,7 @@ public sealed partial class DjView : UserControl
 		beatLoops.Children.Add(loopRow);
 
 		// The deck effect: a chooser plus the two sliders, caption + slider per
-		// column (ADR-000150).
+		// column.
 		_fxPick[deck].Classes.Add("liveChooser");
 		_fxPick[deck].Height = 18;
 		_fxPick[deck].Width = 84;
@@ -770,7 +770,7 @@ public sealed partial class DjView : UserControl
 			Grid.SetRow(body[i], i);
 			panel.Children.Add(body[i]);
 		}
-		// The deck device frame (ADR-000157, user request 1): its body is the
+		// The deck device frame: its body is the
 		// section-grid panel above; the card stacks the header strip and the body.
 		var frame = DeviceFrame("DjDeck" + letter, header, panel, new Thickness(0));
 		// The browser's drag pattern: dragover copies only when this drop would
@@ -787,9 +787,9 @@ public sealed partial class DjView : UserControl
 		return frame;
 	}
 
-	// A Session clip or an audio file dropped on a paused deck loads it
-	// (ADR-000148, user request, point 4). DropOnDeck also handles the
-	// second drag source, the audio browser (ADR-000185, point 12): an audio
+	// A Session clip or an audio file dropped on a paused deck loads it.
+	// DropOnDeck also handles the
+	// second drag source, the audio browser: an audio
 	// file of any usual format imports as a Session audio clip and loads there.
 	public bool CanDropOnDeck(int deck, IDataTransfer data) => DropTarget(deck, data) is not null;
 
@@ -811,7 +811,7 @@ public sealed partial class DjView : UserControl
 	}
 
 	// The drop target: a Session choice of this session or the single
-	// audio-file path of a browser or OS file drag (ADR-000185).
+	// audio-file path of a browser or OS file drag.
 	private object? DropTarget(int deck, IDataTransfer data)
 	{
 		// No view model, or a playing deck, means no drop target; DragOver then shows None and
@@ -863,7 +863,7 @@ public sealed partial class DjView : UserControl
 				_eq[deck][band] = knob;
 				knob.Name = "DjEq" + letter + label;
 				// The kill button beside each EQ knob; the trim row holds the
-				// Auto Gain button instead (ADR-000150).
+				// Auto Gain button instead.
 				var stackCell = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto"), ColumnSpacing = 2 };
 				stackCell.HorizontalAlignment = HorizontalAlignment.Center;
 				stackCell.Children.Add(new StackPanel { Children = { Caption(label, 9), knob } });
@@ -933,10 +933,10 @@ public sealed partial class DjView : UserControl
 				stackCell.Children.Add(cutBpm);
 				column.Children.Add(stackCell);
 			}
-			// The bipolar filter knob below the EQ (ADR-000158, user request 2).
+			// The bipolar filter knob below the EQ.
 			var filter = _filter[deck] = Dial(-1, 1, 0);
 			filter.Name = "DjFilter" + letter;
-			filter.Origin = 0; // LP below the centre, HP above it (ADR-000176, user request 2)
+			filter.Origin = 0; // LP below the centre, HP above it
 			// Negative values read as low-pass, positive as high-pass, both as a percentage of the
 			// half range.
 			filter.Formatter = v => Math.Abs(v) < 0.005 ? "Off" : v < 0 ? "LP " + (-v * 100).ToString("0", CultureInfo.InvariantCulture) + "%" : "HP " + (v * 100).ToString("0", CultureInfo.InvariantCulture) + "%";
@@ -957,8 +957,8 @@ public sealed partial class DjView : UserControl
 			};
 			Hint.SetText(_phones[deck], "Pre-fader listen on outputs 3/4 (headphones).");
 			column.Children.Add(_phones[deck]);
-			// The level meter beside the channel fader (ADR-000176 user request 2;
-			// the fader widens to the factory's 26 px to match).
+			// The level meter beside the channel fader
+			// (the fader widens to the factory's 26 px to match).
 			_meters[deck].Width = 6;
 			_meters[deck].Height = 84;
 			_volumes[deck].Width = 26;
@@ -1010,7 +1010,7 @@ public sealed partial class DjView : UserControl
 		// The title row: the device name at the left and the waveform page
 		// switch at the right end.
 		var title = new TextBlock { Text = "Mixer", Classes = { "deviceName" }, VerticalAlignment = VerticalAlignment.Center };
-		// The waveform page switch (user request 3): split decks below or both
+		// The waveform page switch: split decks below or both
 		// waveforms above one another.
 		Hint.SetText(_splitTab, "Waveforms: each deck shows its own, left and right.");
 		Hint.SetText(_stackTab, "Waveforms: both decks full width, one under the other.");
@@ -1073,7 +1073,7 @@ public sealed partial class DjView : UserControl
 		Hint.SetText(_playlistTab, "Playlist: Session audio clips by track, with A/B load buttons.");
 		_sessionTab.Click += (_, _) => ShowPlaylist(false);
 		_playlistTab.Click += (_, _) => ShowPlaylist(true);
-		// One baseline for the tabs (ADR-000194, user request): Session and
+		// One baseline for the tabs: Session and
 		// Playlist start at the panel's left inset, while Stop All stays alone
 		// at the right end of the same line.
 		var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto"), ColumnSpacing = 1 };
@@ -1088,7 +1088,7 @@ public sealed partial class DjView : UserControl
 		host.Children.Add(_launcherHost);
 		host.Children.Add(_playlistHost);
 		ShowPlaylist(false);
-		// Its own device frame (ADR-000157, user request 1).
+		// Its own device frame.
 		return DeviceFrame("DjSession", header, host, new Thickness(0));
 	}
 
@@ -1248,12 +1248,11 @@ public sealed partial class DjView : UserControl
 		menu.Open(_fxPick[deck]);
 	}
 
-	// The index of the tempo segment at the deck's playhead (ADR-000191, user
-	// request 3).
+	// The index of the tempo segment at the deck's playhead.
 	private static int CurrentSegment(MainViewModel vm, int deck) =>
 		vm.Session.DjDecks[deck].Grid.Segment(vm.Session.GetDjState(deck).Beat);
 
-	// The marker row (ADR-000191, user request 4): add a marker on the nearest
+	// The marker row: add a marker on the nearest
 	// beat, delete the current segment's one, nudge it one beat, apply the
 	// tempo-detection suggestions.
 	private void EditMarkers(int deck, int action)
@@ -1301,8 +1300,8 @@ public sealed partial class DjView : UserControl
 		return args;
 	}
 
-	// Every change goes through the view model's command dispatch
-	// (ADR-000145), then the view refreshes.
+	// Every change goes through the view model's command dispatch,
+	// then the view refreshes.
 	private void Run(string id, JsonObject args)
 	{
 		// Refreshes even without a view model, so the controls fall back to their empty state.
@@ -1335,7 +1334,7 @@ public sealed partial class DjView : UserControl
 			vm.DjTick += Changed;
 			vm.PropertyChanged += ViewModelChanged;
 			// The deck's Import button imports an audio file into a new clip and
-			// loads it on that deck (ADR-000148, user request 3); registered once
+			// loads it on that deck; registered once
 			// here so the dispatch can invoke it.
 			for (var d = 0; d < 2; d++)
 			{
@@ -1350,7 +1349,7 @@ public sealed partial class DjView : UserControl
 		Refresh();
 	}
 
-	// The session launcher mounts only while the DJ tab is shown (ADR-000144).
+	// The session launcher mounts only while the DJ tab is shown.
 	private void AttachLauncher()
 	{
 		// Mounting and unmounting only on change keeps the launcher from being re-parented on
@@ -1379,7 +1378,7 @@ public sealed partial class DjView : UserControl
 
 	// The Import button's file dialog (audio browser-comparable filter); the
 	// import and load run through the command dispatch like the loads. Cancel
-	// creates nothing (ADR-000148, user request 3).
+	// creates nothing.
 	private async Task ImportAudioAsync(int deck)
 	{
 		if (_vm is not { } vm || TopLevel.GetTopLevel(this) is not { } top)
@@ -1428,7 +1427,7 @@ public sealed partial class DjView : UserControl
 	}
 
 	// The audio clips of the session: the enabled audio clips, named by track,
-	// scene and clip (ADR-000144).
+	// scene and clip.
 	private sealed record Choice(ulong Track, ulong Scene, string Label, string Clip)
 	{
 		public override string ToString() => Label;
