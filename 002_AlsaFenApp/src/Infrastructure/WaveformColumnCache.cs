@@ -135,7 +135,7 @@ public sealed class WaveformColumnCache
         var rms = entry.RmsBuffer.AsSpan(0, columns);
         var source = Enabled ? FindShifted(key) : (null, 0, 0, 0);
 
-        if (source.Item1 is null)
+        if (source.Entry is null)
         {
             waveform.ComputeColumns(key.Channel, key.StartSeconds, key.SecondsPerPixel,
                 key.Reverse, 0, min, max, rms);
@@ -143,32 +143,32 @@ public sealed class WaveformColumnCache
         }
 
         Shifts++;
-        ReadOnlySpan<float> sourceMin = source.Item1!.Min;
+        ReadOnlySpan<float> sourceMin = source.Entry!.Min;
         // The source index is the destination index plus the shift, so the copy starts at from +
         // shift in the candidate and writes at from in the new entry.
-        sourceMin.Slice(source.Item3 + source.Item2, source.Item4 - source.Item3)
-            .CopyTo(min.Slice(source.Item3));
-        ReadOnlySpan<float> sourceMax = source.Item1.Max;
-        sourceMax.Slice(source.Item3 + source.Item2, source.Item4 - source.Item3)
-            .CopyTo(max.Slice(source.Item3));
-        ReadOnlySpan<float> sourceRms = source.Item1.Rms;
-        sourceRms.Slice(source.Item3 + source.Item2, source.Item4 - source.Item3)
-            .CopyTo(rms.Slice(source.Item3));
+        sourceMin.Slice(source.From + source.Shift, source.To - source.From)
+            .CopyTo(min.Slice(source.From));
+        ReadOnlySpan<float> sourceMax = source.Entry.Max;
+        sourceMax.Slice(source.From + source.Shift, source.To - source.From)
+            .CopyTo(max.Slice(source.From));
+        ReadOnlySpan<float> sourceRms = source.Entry.Rms;
+        sourceRms.Slice(source.From + source.Shift, source.To - source.From)
+            .CopyTo(rms.Slice(source.From));
         // Columns before the overlap are still missing; this only happens when the shift is
         // negative.
-        if (source.Item3 > 0)
+        if (source.From > 0)
         {
             waveform.ComputeColumns(key.Channel, key.StartSeconds, key.SecondsPerPixel,
-                key.Reverse, 0, min.Slice(0, source.Item3), max.Slice(0, source.Item3),
-                rms.Slice(0, source.Item3));
+                key.Reverse, 0, min.Slice(0, source.From), max.Slice(0, source.From),
+                rms.Slice(0, source.From));
         }
-        if (source.Item4 < columns)
+        if (source.To < columns)
         {
             // The fifth argument is the first column index, so the tail computes from the same
             // start and scale as a full compute would.
             waveform.ComputeColumns(key.Channel, key.StartSeconds, key.SecondsPerPixel,
-                key.Reverse, source.Item4, min.Slice(source.Item4), max.Slice(source.Item4),
-                rms.Slice(source.Item4));
+                key.Reverse, source.To, min.Slice(source.To), max.Slice(source.To),
+                rms.Slice(source.To));
         }
     }
 

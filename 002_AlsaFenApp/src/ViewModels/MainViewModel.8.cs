@@ -16,8 +16,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	{
 		// The lane is always visible while the project has chords, whatever the stored preference
 		// says.
-		get => this._showChordLane || Session.Project.Chords.Count > 0;
-		set => Set(ref this._showChordLane, value, nameof(ShowChordLane));
+		get => _showChordLane || Session.Project.Chords.Count > 0;
+		set => Set(ref _showChordLane, value, nameof(ShowChordLane));
 	}
 
 	private void RaiseHarmony()
@@ -43,7 +43,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 			}
 			// Toggles the stored preference rather than ShowChordLane, whose getter is forced true
 			// while the project has chords.
-			ShowChordLane = !this._showChordLane;
+			ShowChordLane = !_showChordLane;
 		});
 		RegisterUiOperation("song.toggleScaleMode", "Song", "Scale Mode On / Off", null, () => ScaleMode = !ScaleMode);
 	}
@@ -127,7 +127,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	{
 		// Tracks recheck their inputs first, so listeners of IoNamesChanged see the availability
 		// that matches the new names.
-		foreach (var track in this.Tracks) track.RefreshInputAvailability();
+		foreach (var track in Tracks) track.RefreshInputAvailability();
 		IoNamesChanged?.Invoke(this, EventArgs.Empty);
 	}
 
@@ -145,7 +145,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
 	private void RegisterIoOperations()
 	{
-		this.Commands.Register(new CommandInfo("cv.interfacePresets", "CV Interface Presets",
+		Commands.Register(new CommandInfo("cv.interfacePresets", "CV Interface Presets",
 			"DC-coupled audio interfaces with their CV full scale and channel layout.", [], Result: "[{ id, name, fullScale, inputs, outputs, cvInputs, cvOutputs, notes }]") { Category = "CV" },
 			_ => new JsonArray(CvInterfacePresets.All.Select(p => (JsonNode)new JsonObject
 			{
@@ -158,7 +158,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 				["cvOutputs"] = new JsonArray(p.CvOutputs.Select(c => (JsonNode)c).ToArray()),
 				["notes"] = p.Notes,
 			}).ToArray()));
-		this.Commands.Register(new CommandInfo("cv.applyInterfacePreset", "Apply CV Interface Preset",
+		Commands.Register(new CommandInfo("cv.applyInterfacePreset", "Apply CV Interface Preset",
 			"Name and lay out the current audio device's channels as a DC-coupled interface (ES-8, ES-9…) and set the CV full scale. Returns the channel counts to enable in Preferences → Audio.",
 			[new("preset", CommandParamType.String, "Preset id (cv.interfacePresets).", Required: true)],
 			Result: "{ inputs, outputs, cvOutputs }") { AllowInScripts = false, Category = "Settings" },
@@ -172,7 +172,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 					["cvOutputs"] = new JsonArray(preset.CvOutputs.Select(c => (JsonNode)c).ToArray()),
 				};
 			});
-		this.Commands.Register(new CommandInfo("io.config", "Input/Output Config",
+		Commands.Register(new CommandInfo("io.config", "Input/Output Config",
 			"Channel pairs of the current audio device (stereo/mono, names) and MIDI port names.", [], Result: "{ device, inputs, outputs, midi }") { Category = "Settings" },
 			_ =>
 			{
@@ -189,7 +189,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 					}))),
 				};
 			});
-		this.Commands.Register(new CommandInfo("io.setAudioPair", "Set Channel Pair",
+		Commands.Register(new CommandInfo("io.setAudioPair", "Set Channel Pair",
 			"Enable a channel pair of the current audio device as stereo and/or mono and name it.",
 			[new("direction", CommandParamType.String, "input or output.", Required: true), new("pair", CommandParamType.Integer, "Pair index (0 = channels 1/2).", Required: true),
 			 new("stereo", CommandParamType.Boolean, "Stereo pair enabled.", Required: false), new("monoA", CommandParamType.Boolean, "First channel as mono.", Required: false), new("monoB", CommandParamType.Boolean, "Second channel as mono.", Required: false),
@@ -216,7 +216,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 				});
 				return null;
 			});
-		this.Commands.Register(new CommandInfo("io.setMidiNames", "Name MIDI Port",
+		Commands.Register(new CommandInfo("io.setMidiNames", "Name MIDI Port",
 			"Set the alias of a MIDI port and/or the name of one of its channels.",
 			[new("portId", CommandParamType.String, "MIDI port id.", Required: true), new("alias", CommandParamType.String, "Port alias (empty: the device name).", Required: false),
 			 new("channel", CommandParamType.Integer, "Channel 1..16 to name.", Required: false), new("name", CommandParamType.String, "Channel name.", Required: false)],
@@ -243,7 +243,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	{
 		// Each call takes a new run number; only the latest run clears IsDeconstructingKick, so an
 		// older run finishing late cannot hide the busy state of a newer one.
-		var run = ++this._kickDeconstructRun;
+		var run = ++_kickDeconstructRun;
 		var session = Session;
 		IsDeconstructingKick = true;
 		Raise(nameof(IsDeconstructingKick));
@@ -267,7 +267,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 		finally
 		{
 			// A stale run leaves the flag alone, since a newer deconstruction is still in flight.
-			if (run == this._kickDeconstructRun)
+			if (run == _kickDeconstructRun)
 			{
 				IsDeconstructingKick = false;
 				Raise(nameof(IsDeconstructingKick));
@@ -277,8 +277,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
 	/// <summary>The Kick Designer currently shown (selected device on the selected track, else the first one).</summary>
 	public DeviceBoxViewModel? ShownKickDesigner()
-		=> this.Device.Devices.FirstOrDefault(d => d.IsKickDesigner && d.IsSelected)
-			?? this.Device.Devices.FirstOrDefault(d => d.IsKickDesigner);
+		=> Device.Devices.FirstOrDefault(d => d.IsKickDesigner && d.IsSelected)
+			?? Device.Devices.FirstOrDefault(d => d.IsKickDesigner);
 
 	/// <summary>Brings the selected preview sample (or <paramref name="path"/>) into the shown Kick Designer.</summary>
 	public void DeconstructBrowserSample(string? path = null)
@@ -310,12 +310,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
 	public bool AutomationFollowsTouched
 	{
-		get => this.Settings.AutomationFollowsTouched;
+		get => Settings.AutomationFollowsTouched;
 		set
 		{
 			// Skips saving and notifying when the value does not change.
-			if (this.Settings.AutomationFollowsTouched == value) return;
-			this.Settings.AutomationFollowsTouched = value;
+			if (Settings.AutomationFollowsTouched == value) return;
+			Settings.AutomationFollowsTouched = value;
 			SaveSettings();
 			Raise(nameof(AutomationFollowsTouched));
 		}
@@ -327,7 +327,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	/// </summary>
 	public void NoteTouched(ulong trackId, AutomationTarget target)
 	{
-		this.Touched.Note(trackId, target);
+		Touched.Note(trackId, target);
 		// The control is always remembered; its automation lane only switches while write mode is
 		// on and following is enabled.
 		if (AutomationMode && AutomationFollowsTouched)
@@ -342,7 +342,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	/// Track id 0 stands for the master track.
 	/// </summary>
 	private TrackViewModel? TrackById(ulong trackId)
-		=> trackId == 0 ? this.Master : this.Tracks.FirstOrDefault(t => t.Id == trackId);
+		=> trackId == 0 ? Master : Tracks.FirstOrDefault(t => t.Id == trackId);
 
 	private bool IsAutomatable(ulong trackId, AutomationTarget target)
 		=> AutomationChoices(trackId).Any(c => c.Target == target);
@@ -354,7 +354,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	public IReadOnlyList<(ulong TrackId, AutomationTarget Target, string Title)> TouchedChoices(ulong? trackId = null)
 	{
 		var result = new List<(ulong, AutomationTarget, string)>();
-		foreach (var (id, target) in this.Touched.Items)
+		foreach (var (id, target) in Touched.Items)
 		{
 			// With a track given, only that track's touches are listed, and titles leave off the
 			// track name.
@@ -409,8 +409,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	/// <summary>The pending live transition, shown in the status bar.</summary>
 	public string LiveTransitionText
 	{
-		get => this._liveTransitionText;
-		private set => Set(ref this._liveTransitionText, value, nameof(LiveTransitionText));
+		get => _liveTransitionText;
+		private set => Set(ref _liveTransitionText, value, nameof(LiveTransitionText));
 	}
 	public bool TransitionHold => Session.TransitionHold;
 
@@ -425,11 +425,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 		var pending = Session.LiveTransition;
 		var text = pending is null ? "" : LiveTransitionSummary(pending);
 		var note = Session.LiveTransitionNote;
-		var noteChanged = note != this._liveTransitionNote;
-		this._liveTransitionNote = note;
+		var noteChanged = note != _liveTransitionNote;
+		_liveTransitionNote = note;
 		// When the summary is unchanged, a new note is shown only if no transition is pending, so
 		// it does not replace the pending-transition text.
-		if (text == this._liveTransitionText)
+		if (text == _liveTransitionText)
 		{
 			if (noteChanged && note is not null && text.Length == 0) InfoText = note;
 			return;
@@ -450,7 +450,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
 	internal string LiveTransitionSummary(DawSession.LiveTransitionStatus t)
 	{
-		var bar = MusicalPosition.FromBeats(t.Boundary, this.Session.Project.TimeSignature).Bar;
+		var bar = MusicalPosition.FromBeats(t.Boundary, Session.Project.TimeSignature).Bar;
 		var what = t.Style == SceneTransitionStyle.Off ? "Launch" : LiveTransitions.Title(t.Style);
 		// Held takes precedence over running; a transition that is neither shows as waiting.
 		var state = t.Held ? " — held (release to launch)" : t.Running ? "" : " — waiting";
