@@ -289,22 +289,22 @@ public sealed partial class DawSession : IDisposable
             // modulations exist when it plays.
             _sync.Apply(Project, true);
         }
-        ulong id2 = Project.NextClipId;
+        ulong clipId = Project.NextClipId;
         // Session slots play from zero, so the requested position applies only to arrangement
         // placement.
         var clip = source with
         {
-            Id = id2,
+            Id = clipId,
             Start = sceneId is null ? at : 0
         };
         if (sceneId is { } scene)
             SetSessionClip(target, scene,
-                new(clip) { Automation = importedAutomation }, "Import MIDI Clip", id2 + 1);
+                new(clip) { Automation = importedAutomation }, "Import MIDI Clip", clipId + 1);
         else
         {
             PlaceClip(target, clip, "Import MIDI Clip");
             BakeSessionAutomation(target, at, clip.Length, importedAutomation);
         }
-        return (target, id2);
+        return (target, clipId);
     }
 }

@@ -83,11 +83,11 @@ public sealed partial class DawSession : IDisposable
         }
         if (DeviceTypes.FindBuiltIn(all[current].Type)?.Category == DeviceCategory.MidiEffect)
         {
-            var current_rack = RackOfDevice(trackId, deviceId);
-            if (current_rack is not null)
+            var deviceRack = RackOfDevice(trackId, deviceId);
+            if (deviceRack is not null)
             {
-                var parallel = current_rack.IsParallel
-                    ? current_rack
+                var parallel = deviceRack.IsParallel
+                    ? deviceRack
                     : RacksOf(trackId)
                         .Where(rack => rack.IsParallel && rack.Devices.Contains(deviceId))
                         .OrderBy(rack => rack.Devices.Count)

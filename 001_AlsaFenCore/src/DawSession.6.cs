@@ -163,11 +163,11 @@ public sealed partial class DawSession : IDisposable
             if (options.Levels && move.VolumeLaneOffset is { } offset && fader != null)
             {
                 // La curva de volumen se desplaza con el corrector.
-                if (track.FindLane(AutomationTarget.Volume) is { } volumE)
+                if (track.FindLane(AutomationTarget.Volume) is { } volumeLane)
                 {
                     track = track with
                     {
-                        Automation = track.Automation.Replace(volumE, volumE with
+                        Automation = track.Automation.Replace(volumeLane, volumeLane with
                         {
                             Points = AutomationLane.Sort(OffsetVolumePoints(fader.Points, offset)),
                         })

@@ -38,7 +38,7 @@ public sealed partial class DawSession
 		for (var step = pattern.Steps; step < firstStep; step++)
 			foreach (var note in clip.Notes.Where(n => pattern.Step(n) == step % pattern.Steps))
 				withExisting.Add(note with { Id = nextId++, Start = step * stepBeats });
-		var added32 = new List<int>();
+		var addedIds = new List<int>();
 		foreach (var generatedNote in generated.OrderBy(n => n.Start).ThenBy(n => n.Pitch))
 		{
 			var step = (int)Math.Round(generatedNote.Start / stepBeats);
@@ -55,18 +55,18 @@ public sealed partial class DawSession
 			// A generated note on an occupied cell keeps that note's id and wins only when it is
 			// louder; it is never added twice.
 			var match = withExisting.FindIndex(c => c.Pitch == generatedNote.Pitch && (int)Math.Round(c.Start / stepBeats) == step);
-			var note2 = new NoteModel(match >= 0 ? withExisting[match].Id : nextId, generatedNote.Pitch,
+			var snapped = new NoteModel(match >= 0 ? withExisting[match].Id : nextId, generatedNote.Pitch,
 				step * stepBeats, Math.Clamp(generatedNote.Duration, 0.0078125, stepBeats),
 				Math.Clamp(generatedNote.Velocity, 1, 127));
 			if (match >= 0)
 			{
 				if (generatedNote.Velocity > withExisting[match].Velocity)
-					withExisting[match] = note2;
+					withExisting[match] = snapped;
 			}
 			else
 			{
-				withExisting.Add(note2);
-				added32.Add(nextId++);
+				withExisting.Add(snapped);
+				addedIds.Add(nextId++);
 			}
 		}
 		// The step count never shrinks, because needs is at least the old Steps.
@@ -85,7 +85,7 @@ public sealed partial class DawSession
 			PlaceClip(trackId, edited, MagicWandLabel);
 		else
 			UpdateClip(trackId, clipId, _ => edited, MagicWandLabel);
-		return added32;
+		return addedIds;
 	}
 
 	public AutomationWandResult PreviewAutomationWand(ulong trackId, AutomationTarget target, double start, double end,

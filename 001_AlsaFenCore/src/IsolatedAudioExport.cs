@@ -238,10 +238,10 @@ public sealed class IsolatedAudioExport(Func<System.Diagnostics.ProcessStartInfo
 		}
 		catch(Exception error){Fail(error);}
 		// Readers are stopped only after exit and after reaching end of output, so output written before exit is read first.
-		var done2=Task.WhenAll(reader,errors,monitor);
+		var drained=Task.WhenAll(reader,errors,monitor);
 		// The drain tasks get five seconds before the run fails.
-		var finished=await Task.WhenAny(done2,Task.Delay(TimeSpan.FromSeconds(5))).ConfigureAwait(false);
-		if(finished!=done2)Fail(new AudioExportWorkerException(stage,"Worker pipe drain timeout."));
+		var finished=await Task.WhenAny(drained,Task.Delay(TimeSpan.FromSeconds(5))).ConfigureAwait(false);
+		if(finished!=drained)Fail(new AudioExportWorkerException(stage,"Worker pipe drain timeout."));
 		stop.Cancel();readersStop.Cancel();
 		// A recorded failure takes precedence over the exit code and the done check.
 		lock(gate)if(failure!=null)throw failure;

@@ -205,11 +205,11 @@ public static partial class SampleTags
 
             // "sharp" and "flat" are written as "#" and "b": "Ebmaj" gives "Eb major", "F#m" gives
             // "F# minor".
-            var name2 = char.ToUpperInvariant(match.Groups[1].Value[0])
+            var tonic = char.ToUpperInvariant(match.Groups[1].Value[0])
                       + (accent is "#" or "sharp" ? "#" : accent is "b" or "flat" ? "b" : "");
             // With no quality, or with "maj", "major" or "dur", the key is taken as major.
             var minor = quality is "m" or "min" or "minor" or "moll";
-            return $"{name2} {(minor ? "minor" : "major")}";
+            return $"{tonic} {(minor ? "minor" : "major")}";
         }
         return null;
     }

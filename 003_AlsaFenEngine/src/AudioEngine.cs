@@ -1147,11 +1147,10 @@ public sealed partial class AudioEngine : IDisposable
         return new SampleInfo(info.Frames, info.Duration, (int)info.Channels, (int)info.SampleRate, (int)info.PeakLevels);
     }
 
-    public (int FramesPerPeak, long Frames) GetPeakLevel(ulong sampleId, int level)
+    public (int FramesPerPeak, long BlockCount) GetPeakLevel(ulong sampleId, int level)
     {
-        Check(NativeMethods.SamplePeakLevel(Handle, sampleId, checked((uint)level), out var frames, out var resolution));
-        // The native values are returned in swapped positions against the tuple element names.
-        return ((int)frames, (long)resolution);
+        Check(NativeMethods.SamplePeakLevel(Handle, sampleId, checked((uint)level), out var blockSize, out var blockCount));
+        return ((int)blockSize, (long)blockCount);
     }
 
     public int ReadPeaks(ulong sampleId, int channel, int level, long start, Span<float> min, Span<float> max, Span<float> rms)

@@ -53,9 +53,9 @@ public sealed partial class CollabSession
                 {
                     if (RefMapKeys.Contains(childKey) && child is JsonObject map)
                     {
-                        foreach (var (_, ref_) in map)
+                        foreach (var (_, mediaRef) in map)
                         {
-                            if (ref_ is JsonValue mr && mr.TryGetValue<string>(out var s2) && s2.StartsWith("cas:", StringComparison.Ordinal))
+                            if (mediaRef is JsonValue mr && mr.TryGetValue<string>(out var s2) && s2.StartsWith("cas:", StringComparison.Ordinal))
                             {
                                 into.Add(s2);
                             }

@@ -154,13 +154,13 @@ public static partial class DawCommands {
             rollback: "Slip the clip's content back");
 
         // Schema for trackId with an extra description, since it is optional only in some scopes.
-        CommandParameter paramGain = I("trackId", "uint64?") with {
+        CommandParameter trackIdParam = I("trackId", "uint64?") with {
             Description =
                 "Track for session scope; omit with scope=\"selected\" or \"import\""
         };
         // No rollback is registered, even when apply is true.
         r.Register("clips.setLevels", "Preview or set clip gains together to match a target gain density",
-            [I("scope", "string"), paramGain, I("clipIds", "uint64[]?"), B("apply", "true"),
+            [I("scope", "string"), trackIdParam, I("clipIds", "uint64[]?"), B("apply", "true"),
                 D("target", "number?"), D("maxGainDb", "6")],
             new Json("{ clips: ClipLevelEntry[], summary: ClipLevelSummary, changed: integer, target: number }"), async j => {
                 // When maxGainDb is absent, a fresh ClipLevelOptions supplies its default, so the

@@ -38,8 +38,8 @@ public sealed class ControllerHub
     /// </summary>
     private readonly Dictionary<string, ControlSurface> _known = new(StringComparer.Ordinal);
 
-    /// <summary>Names of the ports isolated on the engine by this hub.</summary>
-    private readonly HashSet<string> _isolated = new(StringComparer.Ordinal);
+    /// <summary>Ids of the MIDI inputs isolated on the engine by this hub.</summary>
+    private readonly HashSet<string> _isolatedInputs = new(StringComparer.Ordinal);
 
     /// <summary>
     /// Port name -> the hub currently driving it. There may be several
@@ -194,11 +194,11 @@ public sealed class ControllerHub
         foreach (var surface in _known.Values.Where(s => s.Connected && !seen.Contains(s.PortName)).ToList())
             Disconnect(surface);
 
-        foreach (var id in _isolated.Where(i => !present.Contains(i)).ToList())
+        foreach (var id in _isolatedInputs.Where(i => !present.Contains(i)).ToList())
         {
             try { _ports.Isolate(id, false); }
             catch (EngineException) { /* port gone already */ }
-            _isolated.Remove(id);
+            _isolatedInputs.Remove(id);
         }
     }
 
@@ -235,7 +235,7 @@ public sealed class ControllerHub
                 }
 
         // An isolated port without a connected surface: still swallowed.
-        return _isolated.Contains(message.SourceId)
+        return _isolatedInputs.Contains(message.SourceId)
             ? ControllerInput.Handled
             : ControllerInput.NotController;
     }
@@ -309,14 +309,14 @@ public sealed class ControllerHub
             Disconnect(surface);
         }
 
-        foreach (var input in _isolated)
+        foreach (var input in _isolatedInputs)
         {
             // Un-isolation runs even for ports whose surface was never connected, since Scan
             // isolates every detected port.
             try { _ports.Isolate(input, false); }
             catch (EngineException) { /* port gone already */ }
         }
-        _isolated.Clear();
+        _isolatedInputs.Clear();
         _nextScan = 0;
 
         using (ClaimsLock.EnterScope())
@@ -359,11 +359,11 @@ public sealed class ControllerHub
 
     private void Isolate(string inputId)
     {
-        if (_isolated.Contains(inputId)) return;
+        if (_isolatedInputs.Contains(inputId)) return;
         try
         {
             _ports.Isolate(inputId, true);
-            _isolated.Add(inputId);
+            _isolatedInputs.Add(inputId);
         }
         catch (EngineException e)
         {

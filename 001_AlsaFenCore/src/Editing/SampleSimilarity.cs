@@ -242,10 +242,10 @@ public static class SampleSimilarity
             double peakMag = 0;
             for (int k = 1; k <= FftSize / 2; k++)
                 if (magnitudes[k] > peakMag) peakMag = magnitudes[k];
-            // Despite the name this is the mean magnitude over bins 1..N/2, the crest ratio's
+            // The mean magnitude over bins 1..N/2, the crest ratio's
             // denominator.
-            double rmsFrame = totalEnergy / denominatorCount;
-            double crestFrame = rmsFrame > 1e-12 ? peakMag / rmsFrame : 1.0;
+            double meanMagnitude = totalEnergy / denominatorCount;
+            double crestFrame = meanMagnitude > 1e-12 ? peakMag / meanMagnitude : 1.0;
             // A crest of 20 or more saturates this axis at 1.
             crestSum += Math.Clamp(crestFrame / 20.0, 0, 1);
 

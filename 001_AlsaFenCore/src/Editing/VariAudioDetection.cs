@@ -192,11 +192,11 @@ public static class VariAudioDetection
             if (from >= clipLengthBeats) continue;
             // Counts the leading frames that fall before beat 0. They are dropped from the
             // micropitch so it starts where the clamped note starts.
-            var pretimeBeats = 0; for (; from < 0 && pretimeBeats < lags.Count; pretimeBeats++) if (beatAt(pretime + pretimeBeats * frameSeconds) >= 0) break;
+            var leadingFrames = 0; for (; from < 0 && leadingFrames < lags.Count; leadingFrames++) if (beatAt(pretime + leadingFrames * frameSeconds) >= 0) break;
             // Start is clamped to 0 and the length is cut at the clip end. Ids are 1-based and
             // follow the order in which notes are kept.
             segments.Add(new VariAudioSegment(nextId++, Math.Max(0, from), Math.Min(clipLengthBeats - Math.Max(0, from), from + span - Math.Max(0, from)),
-                noteHz, 0, 0, lags.Skip(pretimeBeats).ToImmutableList(), frameSeconds));
+                noteHz, 0, 0, lags.Skip(leadingFrames).ToImmutableList(), frameSeconds));
         }
 
         return segments;

@@ -342,7 +342,7 @@ internal sealed partial class NordModularConverter
     /// <summary>
     /// A filter with several outputs splits into one engine filter per output used.
     /// </summary>
-    private void MultiOutputFilter(int freq, double kbt, int res, (int From, int Port)? mod, int audio)
+    private void MultiOutputFilter(int freq, double kbt, int res, (int From, int Amount)? mod, int audio)
     {
         // Output slots 0, 1 and 2 map to engine filter types 1, 2 and 0. Only the outputs in use
         // get their own filter, and each one repeats the same cutoff, key tracking and audio
@@ -367,16 +367,16 @@ internal sealed partial class NordModularConverter
     /// <summary>
     /// A filter's cutoff inputs: the key tracking and the connected modulators.
     /// </summary>
-    private void FilterInputs(int filter, double kbt, (int From, int Port)[] mods)
+    private void FilterInputs(int filter, double kbt, (int From, int Amount)[] mods)
     {
         if (kbt != 0)
         {
             Cable(NoteNorm(), 0, filter, 1, 64 * kbt);
         }
 
-        foreach (var (from, port) in mods)
+        foreach (var (from, amount) in mods)
         {
-            In(from, filter, 1, 64 * TypeIII(port), Domain.Norm);
+            In(from, filter, 1, 64 * TypeIII(amount), Domain.Norm);
         }
     }
 

@@ -109,7 +109,7 @@ public static class ProjectMedia
                 : null,
             Devices = RemapDevices(track.Devices, Map),
             ClipEffects = track.ClipEffects.Count == 0 ? track.ClipEffects
-                : RemapDevices(track.ClipEffects.ToImmutableList(), Map),
+                : RemapDevices(track.ClipEffects, Map),
             Frozen = track.Frozen is { } frozen ? frozen with { Source = Track(frozen.Source) } : null,
         };
 

@@ -196,7 +196,7 @@ public static class BassTranscriber
 
         // 5) Note assembly.
         var notes = new List<BassNote>();
-        var slips = new List<int>();   // per-note octave vote, -1/0/+1, for post-assembly correction
+        var octaveVotes = new List<int>();   // per-note octave vote, -1/0/+1, for post-assembly correction
         int? first = null;
         double envelopePeak = -120, noteStart = 0;
         var pitches = new List<double>(); var votesInNote = new List<int>();
@@ -209,7 +209,7 @@ public static class BassTranscriber
         void Close(double end)
         {
             // An open note with no pitches is dropped and its state cleared, so the notes and
-            // slips lists stay the same length.
+            // octaveVotes lists stay the same length.
             if (first == null || pitches.Count == 0) { first = null; envelopePeak = -120; unvoiced = 0; moved = 0; pitches.Clear(); votesInNote.Clear(); return; }
             // Notes shorter than 30ms are discarded, together with their octave vote.
             if (end - noteStart >= 0.03)
@@ -221,7 +221,7 @@ public static class BassTranscriber
                 int down = votesInNote.Count(v => v < 0), up = votesInNote.Count(v => v > 0);
                 // A vote counts only when it holds a strict majority of the note's frames; a tie
                 // gives 0.
-                slips.Add(down * 2 > votesInNote.Count ? -1 : up * 2 > votesInNote.Count ? 1 : 0);
+                octaveVotes.Add(down * 2 > votesInNote.Count ? -1 : up * 2 > votesInNote.Count ? 1 : 0);
             }
             first = null; envelopePeak = -120; unvoiced = 0; moved = 0; pitches.Clear(); votesInNote.Clear();
         }
@@ -292,7 +292,7 @@ public static class BassTranscriber
         }
         // Whatever note is still open is closed half a hop past the last frame's centre.
         Close(Time(count - 1) + 0.005);
-        FixOctaves(notes, slips);
+        FixOctaves(notes, octaveVotes);
         // Levels become relative to the loudest note; the stem's own loudness is the track fader's job.
         double loudest = notes.Count > 0 ? notes.Max(n => n.LevelDb) : 0;
         return notes.Select(n => n with { LevelDb = n.LevelDb - loudest }).ToList();
@@ -301,20 +301,20 @@ public static class BassTranscriber
     /// <summary>A note whose octave votes mostly lean one way is moved an octave that way when that lands it
     /// at least 6 semitones closer to the median pitch of up to four notes on either side (notes without an
     /// octave vote are preferred when there are at least two).</summary>
-    internal static void FixOctaves(List<BassNote> notes, IReadOnlyList<int> slips)
+    internal static void FixOctaves(List<BassNote> notes, IReadOnlyList<int> octaveVotes)
     {
         for (int i = 0; i < notes.Count; i++)
         {
-            if (slips[i] == 0) continue;
+            if (octaveVotes[i] == 0) continue;
             // Up to four notes on each side; hi is exclusive, so i + 5 includes note i + 4.
             int lo = Math.Max(0, i - 4), hi = Math.Min(notes.Count, i + 5);
             var others = Enumerable.Range(lo, hi - lo).Where(k => k != i).ToList();
-            var clean = others.Where(k => slips[k] == 0).Select(k => notes[k].Pitch).ToList();
+            var clean = others.Where(k => octaveVotes[k] == 0).Select(k => notes[k].Pitch).ToList();
             var mode = clean.Count >= 2 ? clean : others.Select(k => notes[k].Pitch).ToList();
             if (mode.Count == 0) continue;
             // An even count takes the upper of the two middle pitches.
             int anchor = mode.OrderBy(p => p).ElementAt(mode.Count / 2);
-            int flipped = notes[i].Pitch + 12 * slips[i];
+            int flipped = notes[i].Pitch + 12 * octaveVotes[i];
             // With anchor 40 and a note at 52 voting -1, flipping gives 40, which is 12 closer, so
             // the note moves.
             if (Math.Abs(flipped - anchor) + 6 <= Math.Abs(notes[i].Pitch - anchor))
