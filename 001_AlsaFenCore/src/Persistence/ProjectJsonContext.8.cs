@@ -1,7 +1,0 @@
-using System.Text.Json.Serialization;
-
-namespace AlsaFen.Core.Persistence;
-
-[JsonSourceGenerationOptions(WriteIndented = true, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals)]
-[JsonSerializable(typeof(ProjectDto))]
-internal sealed partial class ProjectJsonContext : JsonSerializerContext;
