@@ -313,7 +313,7 @@ public partial class MainWindow
         }, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         // The Session, DJ, Hybrid and Matrix buttons run their view operations
-        // (MainWindow.5.axaml.cs).
+        // (MainWindow.OpenLayout.cs).
         MarkersButton.Click += (_, _) =>
         {
             SectionsLane.BringIntoView();
