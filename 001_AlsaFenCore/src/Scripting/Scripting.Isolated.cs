@@ -173,8 +173,11 @@ public sealed class IsolatedScriptProcess(Func<ProcessStartInfo> startInfo)
         {
             process.Refresh();
             // 268_435_456 bytes is 256 MiB; exceeding it cancels the run, which then fails through
-            // the cancelled read or write.
-            if (process.WorkingSet64 > 268_435_456)
+            // the cancelled read or write. A process that exits between the checks ends the watch.
+            long workingSet;
+            try { workingSet = process.WorkingSet64; }
+            catch (InvalidOperationException) when (process.HasExited) { return; }
+            if (workingSet > 268_435_456)
             {
                 stop.Cancel();
                 return;
