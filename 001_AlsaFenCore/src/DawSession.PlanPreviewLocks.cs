@@ -297,8 +297,8 @@ public sealed partial class DawSession : IDisposable
         foreach (ulong id in from.Keys.Union(to.Keys))
         {
             MixSpaceScenePlace? x = from.GetValueOrDefault(id), y = to.GetValueOrDefault(id);
-            // A track present in only one scene is reported with a unit ratio and names the scene
-            // it belongs to. When b is null, the current handles are shown as "now".
+            // A track present in only one scene is reported with a unit ratio, and Missing names the
+            // scene it is missing from. When b is null, the current handles are shown as "now".
             if (x is null || y is null) { moves.Add(new SceneMove(id, Name(id), 0, 1, 0, 0, x is not null ? b ?? "now" : a)); continue; }
             // Distance is a ratio rather than a difference, and the divisor is held at HoldGap or
             // more so a track at zero distance cannot divide by zero.
