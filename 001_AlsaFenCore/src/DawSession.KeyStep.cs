@@ -487,7 +487,7 @@ public sealed partial class DawSession : IDisposable
 			RecordingQueued(_engine.GetTransportState()));
 	}
 
-	/// <summary>A scene row as a whole: active if any of its clips play, playing only once all of them have arrived.</summary>
+	/// <summary>A scene row as a whole: playing if any of its clips play, active only once all of them play.</summary>
 	public SessionSceneState SceneState(ulong sceneId)
 	{
 		int scene = Project.IndexOfScene(sceneId);
