@@ -18,7 +18,7 @@ public static partial class DevicePanels
         int selected = 0; bool global = false;
         var host = new ContentControl();
         // Both displays are declared first so that Refresh can capture them; Refresh must not run
-        // before both are assigned at 21 and 22, or it dereferences null.
+        // before display and curve are both assigned below, or it dereferences null.
         LinearMultibandDisplay display = null!; LinearMultibandCurveDisplay curve = null!; Control displayView = null!;
         display = new LinearMultibandDisplay(box, () => selected, v => Refresh(v)); displayView = b.Display(display, 236, 112);
         // The curve shows band -1 while global is set, and the selected band otherwise.
