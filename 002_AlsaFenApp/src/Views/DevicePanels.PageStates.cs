@@ -432,8 +432,8 @@ public static partial class DevicePanels
 
         internal void SelectBand(int i)
         {
-            // The clamp allows an index equal to the band count, so with 3 bands an index of 3
-            // shows "Band 4".
+            // The clamp allows an index equal to the stored "bands" value, one less than the band
+            // count, so a stored 3 (four bands) lets an index of 3 show "Band 4".
             band = Math.Min(i, (int)Math.Round(b.Value("bands", 3)));
             ShowBand();
         }
