@@ -349,14 +349,14 @@ public partial class MainWindow : Window
         double availableHeight = MainArea.RowDefinitions[0].ActualHeight;
         // The mixer keeps MinZoneAboveMixer free above it but is never shorter than 160; with no
         // measured height yet the stored height is used as is.
-        double oneShotPanelHeight = availableHeight > 0
+        double mixerHeight = availableHeight > 0
             ? Math.Min(vm.MixerPanelHeight, Math.Max(160, availableHeight - MinZoneAboveMixer))
             : vm.MixerPanelHeight;
         // Updates go through a 0.5 tolerance so repeated fits from LayoutUpdated and SizeChanged
         // do not reassign equal values and retrigger layout.
-        if (Math.Abs(MixerPanel.Height - oneShotPanelHeight) > 0.5 || double.IsNaN(MixerPanel.Height))
+        if (Math.Abs(MixerPanel.Height - mixerHeight) > 0.5 || double.IsNaN(MixerPanel.Height))
         {
-            MixerPanel.Height = oneShotPanelHeight;
+            MixerPanel.Height = mixerHeight;
         }
 
         double expandedHeight = availableHeight > 0
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
 
         // Keep the zone clear of the floating mixer while no expanded device is shown.
         double bottomMargin = vm.ShowMixer && vm.ExpandedDevice is null
-            ? oneShotPanelHeight + MixerPanel.Margin.Bottom
+            ? mixerHeight + MixerPanel.Margin.Bottom
             : 0;
         if (Math.Abs(ZoneArea.Margin.Bottom - bottomMargin) > 0.5)
         {
