@@ -47,16 +47,16 @@ namespace AlsaFen.Core {
             };
             ImmutableList<DeviceModel> effects = [.. track.Devices.Where(d => DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.AudioEffect)];
             // Single throws unless exactly one track device is listed in this rack.
-            DeviceModel firstEffect = track.Devices.Single(d => rack.Devices.Contains(d.Id));
+            DeviceModel rackDevice = track.Devices.Single(d => rack.Devices.Contains(d.Id));
             // Resulting order: that rack device, the instrument, the track's effects, then the two
             // chain mixers. The second Insert(0) pushes the rack device ahead of the instrument.
-            ImmutableList<DeviceModel> block = effects.Insert(0, firstInstrument).Insert(0, firstEffect)
+            ImmutableList<DeviceModel> block = effects.Insert(0, firstInstrument).Insert(0, rackDevice)
                 .Add(ChainMixer(branch1, "Chain 1", false)).Add(ChainMixer(branch2, "Chain 2", true));
             ImmutableList<DeviceRackModel> racks = [.. track.Racks.Select(r => {
                 if (r.Id != rackId) {
                     // Other racks drop that device id so it is listed only in the rack being made
                     // parallel.
-                    return r with { Devices = [.. r.Devices.Where(d => d != firstEffect.Id)] };
+                    return r with { Devices = [.. r.Devices.Where(d => d != rackDevice.Id)] };
                 }
                 return r with { Devices = [.. block.Select(d => d.Id)], InstrumentRack = true };
             })];
