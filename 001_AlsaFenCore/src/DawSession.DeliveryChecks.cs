@@ -210,14 +210,14 @@ public sealed partial class DawSession : IDisposable
         var rms = Enumerable.Range(0, frames).Select(k => RmsAt(f, k)).ToArray();
         // Frames are timed in seconds and the placement lane runs on beats: each audible frame's
         // loudness is gathered into the whole beat it falls in.
-        var seconds = new SortedDictionary<int, List<double>>();
+        var powersByBeat = new SortedDictionary<int, List<double>>();
         for (var k = 0; k < frames; k++)
-            if (rms[k] > 1e-9) (seconds.TryGetValue((int)Math.Floor(toBeat(k * listening.FrameSeconds)),
-                out var s) ? s : seconds[(int)Math.Floor(toBeat(k * listening.FrameSeconds))] = []).Add(rms[k]);
-        if (seconds.Count < 2) throw new ArgumentException("Too little of this track to follow.");
+            if (rms[k] > 1e-9) (powersByBeat.TryGetValue((int)Math.Floor(toBeat(k * listening.FrameSeconds)),
+                out var s) ? s : powersByBeat[(int)Math.Floor(toBeat(k * listening.FrameSeconds))] = []).Add(rms[k]);
+        if (powersByBeat.Count < 2) throw new ArgumentException("Too little of this track to follow.");
         // The mean power of each beat becomes decibels: a mean of 0.01 gives -20 dB.
-        var conversation = seconds.ToDictionary(x => x.Key, x => 10 * Math.Log10(x.Value.Average()));
-        var sorted = conversation.Values.Order().ToList();
+        var beatLevelsDb = powersByBeat.ToDictionary(x => x.Key, x => 10 * Math.Log10(x.Value.Average()));
+        var sorted = beatLevelsDb.Values.Order().ToList();
         double dipAt(double share)
         {
             // The 10th and 90th percentiles of the beat levels; the level above the quietest is
@@ -227,7 +227,7 @@ public sealed partial class DawSession : IDisposable
             return Math.Round(Math.Clamp((at - sorted[0]) * span / 30, 0, span), 3);
         }
         var quiet = dipAt(0.1); var loud = dipAt(0.9);
-        var keyframes = conversation.Take(512).Select(x =>
+        var keyframes = beatLevelsDb.Take(512).Select(x =>
         {
             var place = MixSpacePlacementAt(trackId, x.Key);
             // Loud beats come closer: the distance shifts by the beat's place between the quietest
