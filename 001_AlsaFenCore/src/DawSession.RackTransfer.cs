@@ -109,18 +109,17 @@ public sealed partial class DawSession : IDisposable
         foreach (var rack in RacksOf(trackId))
         {
             var start = all.FindIndex(device => rack.Devices.Contains(device.Id));
-            // This holds the last index of the rack's devices, not a length; the span checks below
-            // are inclusive.
-            var length = all.FindLastIndex(device => rack.Devices.Contains(device.Id));
+            // The index of the rack's last device; the span checks below are inclusive.
+            var last = all.FindLastIndex(device => rack.Devices.Contains(device.Id));
             if (rack.IsParallel && deviceId != rack.Id
                 && index <= all.FindIndex(device => device.Id == rack.Id)
-                && current >= start && current <= length)
+                && current >= start && current <= last)
             {
                 throw new ArgumentException("The parallel rack controller stays before its branches.");
             }
             // A device may not cross a rack boundary in either direction; it has to stay inside or
             // stay outside every rack.
-            if ((current >= start && current <= length) != (index >= start && index <= length))
+            if ((current >= start && current <= last) != (index >= start && index <= last))
             {
                 throw new ArgumentException("Move the whole rack, transfer the device to another channel, or ungroup it first.");
             }
