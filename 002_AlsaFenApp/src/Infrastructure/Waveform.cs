@@ -311,20 +311,20 @@ public sealed class Waveform
             return level;
         }
 
-        var (blockSize, frames) = _engine.GetPeakLevel(_sampleId, index);
+        var (blockSize, blockCount) = _engine.GetPeakLevel(_sampleId, index);
         var min = new float[Channels][];
         var max = new float[Channels][];
         var rms = new float[Channels][];
         for (var ch = 0; ch < Channels; ch++)
         {
-            min[ch] = new float[frames];
-            max[ch] = new float[frames];
-            rms[ch] = new float[frames];
-            for (long i = 0; i < frames; i += ReadBatch)
+            min[ch] = new float[blockCount];
+            max[ch] = new float[blockCount];
+            rms[ch] = new float[blockCount];
+            for (long i = 0; i < blockCount; i += ReadBatch)
             {
                 // Offsets are cast to int because managed arrays are int-indexed, so a level
                 // longer than int.MaxValue entries cannot be held.
-                var n = (int)Math.Min(ReadBatch, frames - i);
+                var n = (int)Math.Min(ReadBatch, blockCount - i);
                 _engine.ReadPeaks(
                     _sampleId,
                     ch,
