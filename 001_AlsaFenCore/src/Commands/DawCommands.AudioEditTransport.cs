@@ -37,9 +37,8 @@ public static partial class DawCommands
             // trackId and sceneId are passed as null when absent, not as 0, so the session can
             // tell "no target" from an id; start defaults to beat 0.
             var imported = s.ImportLibraryClip(a.String("path"), a.Number("start", 0), a.Has("trackId") ? a.Id("trackId") : null, a.Has("sceneId") ? a.Id("sceneId") : null);
-            // Item1 is the track and Item2 the clip, matching the "{ trackId, clipId }" result
-            // shape.
-            return new JsonObject { ["trackId"]=imported.Item1, ["clipId"]=imported.Item2 };
+            // The result matches the "{ trackId, clipId }" shape.
+            return new JsonObject { ["trackId"]=imported.TrackId, ["clipId"]=imported.ClipId };
         });
     }
 
