@@ -112,7 +112,7 @@ public sealed partial class DawSession : System.IDisposable
             // group above it is in the solo set. The walk ends when ParentGroup returns null.
             // The walk is capped by the track count, so a cycle in group outputs still ends.
             int steps = 0;
-            while ((object)track != null && steps++ <= this.project.Tracks.Count)
+            while (track is not null && steps++ <= this.project.Tracks.Count)
             {
                 if (this.solo.Item1.Contains(track.Id))
                 {
@@ -157,7 +157,7 @@ public sealed partial class DawSession : System.IDisposable
         internal bool HasActiveClips(ulong id)
         {
             AlsaFen.Core.Model.TrackModel track = this.session.Project.FindTrack(id);
-            if ((object)track != null)
+            if (track is not null)
             {
                 System.Collections.Generic.IReadOnlyList<AlsaFen.Core.Model.TrackModel> tracks;
                 // A group counts as active when any track in its Subtree has a clip overlapping
@@ -206,7 +206,7 @@ public sealed partial class DawSession : System.IDisposable
             {
                 AlsaFen.Core.Model.TrackModel track = this.session.Project.FindTrack(id);
                 bool orphan;
-                if ((object)track == null || track.IsReturn)
+                if (track is null || track.IsReturn)
                 {
                     orphan = true;
                 }
@@ -235,7 +235,7 @@ public sealed partial class DawSession : System.IDisposable
             if (id != 0ul)
             {
                 AlsaFen.Core.Model.TrackModel track = this.session.Project.FindTrack(id);
-                if ((object)track != null && !track.IsReturn)
+                if (track is not null && !track.IsReturn)
                 {
                     return this.HasActiveClips(id);
                 }
@@ -260,7 +260,7 @@ public sealed partial class DawSession : System.IDisposable
         {
             // Pinned tracks and tracks without a mix-space device are skipped. A null trackIds
             // means every remaining track may be scattered.
-            return !t.SpacePinned && (object)this.session.MixSpaceDevice(t.Id) != null && (this.trackIds == null || System.Linq.Enumerable.Contains<ulong>((System.Collections.Generic.IEnumerable<ulong>)this.trackIds, t.Id));
+            return !t.SpacePinned && this.session.MixSpaceDevice(t.Id) is not null && (this.trackIds == null || System.Linq.Enumerable.Contains<ulong>((System.Collections.Generic.IEnumerable<ulong>)this.trackIds, t.Id));
         }
 
         internal double NextSigned()
@@ -408,7 +408,7 @@ public sealed partial class DawSession : System.IDisposable
                     // immutable instance skips the work.
                     if ((old == null) || !(old.Type == d.Type) || old.State != d.State || old.Params != d.Params)
                     {
-                        System.Collections.Immutable.ImmutableDictionary<string, double> values = this.RebindParams(trackId, d.Id, d.Type, d.State, d.Params, old?.Type, old?.State, (object)old != null);
+                        System.Collections.Immutable.ImmutableDictionary<string, double> values = this.RebindParams(trackId, d.Id, d.Type, d.State, d.Params, old?.Type, old?.State, old is not null);
                         // SetItem is called only when RebindParams produced a new dictionary, so
                         // an untouched list keeps its identity.
                         if (values != d.Params)
@@ -529,18 +529,18 @@ public sealed partial class DawSession : System.IDisposable
             // endpoint there.
             if (trackId == 0ul)
             {
-                return (deviceId != 0ul) && ((object)this.next.Master.FindDevice(deviceId) != null);
+                return (deviceId != 0ul) && (this.next.Master.FindDevice(deviceId) is not null);
             }
             AlsaFen.Core.Model.TrackModel track = this.next.FindTrack(trackId);
-            if ((object)track != null)
+            if (track is not null)
             {
                 if (deviceId != 0ul)
                 {
-                    return !((object)track.FindDevice(deviceId) == null);
+                    return track.FindDevice(deviceId) is not null;
                 }
                 // On an ordinary track, device id 0 refers to the instrument, so it exists only
                 // when the track has one.
-                return !((object)track.Instrument == null);
+                return track.Instrument is not null;
             }
             return false;
         }
