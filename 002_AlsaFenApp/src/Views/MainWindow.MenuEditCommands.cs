@@ -90,7 +90,7 @@ public partial class MainWindow
 
     private void PunchToggle()
     {
-        vm.Execute("song.toggleLoop");
+        vm.Execute("song.setPunch", new JsonObject { ["punchIn"] = !timeline.Loop.PunchIn, ["punchOut"] = !timeline.Loop.PunchIn });
     }
 
     private void Skip()
