@@ -9,9 +9,9 @@ internal sealed class ExpressionRecorder
     private readonly List<ExpressionPoint>[] _lanes = { new(), new(), new() };
 
     /// <summary>The lane a raw event carries, or null when it drives no expression.</summary>
-    public static NoteExpressionKind? Lane(byte status, byte data2, MidiEventKind kind) => kind switch {
+    public static NoteExpressionKind? Lane(byte status, byte data1, MidiEventKind kind) => kind switch {
         MidiEventKind.PerNotePitchBend => NoteExpressionKind.Pitch,
-        MidiEventKind.ControlChange when data2 == 74 => NoteExpressionKind.Slide,
+        MidiEventKind.ControlChange when status is >= 0xB0 and <= 0xBF && data1 == 74 => NoteExpressionKind.Slide,
         MidiEventKind.Midi2Channel when status is >= 0xA0 and <= 0xAF => NoteExpressionKind.Pressure,
         _ => null,
     };

@@ -56,7 +56,7 @@ internal sealed class MidiCaptureBuffer
         var note = (e.TrackId, e.Channel);
         // Expression events only attach to a note that is held and not yet released. Their time is
         // relative to the note's start. A pedal-held note after key-up takes no more expression.
-        if (ExpressionRecorder.Lane(e.Status, e.Data2, e.Kind) is { } kind)
+        if (ExpressionRecorder.Lane(e.Status, e.Data1, e.Kind) is { } kind)
         {
             if (_open.TryGetValue(key, out var held) && !held.Released)
             {

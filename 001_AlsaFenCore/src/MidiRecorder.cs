@@ -63,7 +63,7 @@ public sealed class MidiRecorder
             // expression check and records nothing.
             Complete(e.TrackId, e.Data1, open, e.Beat);
         }
-        else if (ExpressionRecorder.Lane(e.Status, e.Data2, e.Kind) is { } lane &&
+        else if (ExpressionRecorder.Lane(e.Status, e.Data1, e.Kind) is { } lane &&
                  _open.TryGetValue((e.TrackId, e.Status & 0x0F, e.Data1), out var note))
         {
             // Expression times are relative to the note's start, so the curve moves with the note
