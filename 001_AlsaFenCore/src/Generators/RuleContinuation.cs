@@ -401,7 +401,7 @@ public sealed class RuleContinuation : IContinuationModel
             if (score <= bestScore) continue;
             // A missing third is supplied as major when the key holds the root's major third or
             // the key is major, otherwise as minor. A missing fifth becomes a perfect fifth.
-            if (third == 0) third = key.Contains(key.Root + root + 4) || key.Kind == MusicalScaleKind.Major ? 4 : 3;
+            if (third == 0) third = key.Contains(root + 4) || key.Kind == MusicalScaleKind.Major ? 4 : 3;
             fifth = fifth > 0 ? fifth : 7;
             var tones = new List<int> { root, (root + third) % 12, (root + fifth) % 12 };
             if (seventh > 0) tones.Add((root + seventh) % 12);
