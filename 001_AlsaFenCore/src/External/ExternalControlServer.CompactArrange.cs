@@ -70,10 +70,10 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
 					// (Start, Start + Length) of a section marker, so a match is expected when
 					// 'section' was given.
 					var (start, _) = Range(a);
-					// Searches every marker, not only section markers, so any marker starting at
-					// the same position within Geometry.Near is taken.
+					// Only section markers are searched, so a point marker at the same position
+					// within Geometry.Near is passed over.
 					var section = S.Project.Markers
-						.First(m => Geometry.Near(m.Start, start)).Id;
+						.First(m => m.IsSection && Geometry.Near(m.Start, start)).Id;
 					var ids = a.Ids("trackIds").ToList();
 					// Rejected here, before Batch, so an empty list never opens an empty undo
 					// step.

@@ -59,6 +59,24 @@ public sealed class CompactToolTests : IDisposable
     }
 
     [Fact]
+    public void LayerSetsTheSectionEvenWithAPointMarkerAtItsStart()
+    {
+        _server.SetTarget(_s.Session, _s.Commands);
+        _s.Run("marker.add", new() { ["name"] = "Cue", ["start"] = 16 });
+        _s.Run("marker.add", new() { ["name"] = "Intro", ["start"] = 0, ["length"] = 16 });
+        _s.Run("marker.add", new() { ["name"] = "Drop", ["start"] = 16, ["length"] = 16 });
+        var track = _s.NewTrack();
+        _s.Run("clip.create", new() { ["trackId"] = track, ["start"] = 0, ["length"] = 32 });
+        var epoch = Tool("gas_connect", [])["projectEpoch"]!.GetValue<long>();
+
+        var answer = Tool("gas_arrange", new() { ["action"] = "layer", ["trackIds"] = new JsonArray(track), ["section"] = "Drop", ["on"] = false, ["projectEpoch"] = epoch });
+        var drop = _s.Session.Project.Markers.Single(m => m.Name == "Drop");
+        Assert.Equal(drop.Id.ToString(), answer["section"]!.GetValue<string>());
+        var clips = _s.Session.Project.FindTrack(track)!.Clips;
+        Assert.Equal([(0.0, true), (16.0, false)], clips.OrderBy(c => c.Start).Select(c => (c.Start, c.Enabled)));
+    }
+
+    [Fact]
     public void InsertAnswersTheSectionsAndRefusesZeroBars()
     {
         _server.SetTarget(_s.Session, _s.Commands);
