@@ -116,7 +116,7 @@ public sealed partial class ExternalControlServer : IAsyncDisposable
                 {
                     'x' => 100,
                     'X' => 127,
-                    'o' => MaxWatchSeconds,
+                    'o' => 60,
                     '1' or '2' or '3' or '4' or '5' or '6' or '7' or '8' or '9' => (mark - '0') * 14,
                     '-' or '.' => 0,
                     _ => -1,

@@ -77,6 +77,20 @@ public sealed class CompactToolTests : IDisposable
     }
 
     [Fact]
+    public void AGhostStepIsWrittenSoft()
+    {
+        _server.SetTarget(_s.Session, _s.Commands);
+        var track = _s.NewTrack();
+        var epoch = Tool("gas_connect", [])["projectEpoch"]!.GetValue<long>();
+
+        var written = Tool("gas_pattern", new() { ["projectEpoch"] = epoch, ["patterns"] = new JsonArray(new JsonObject
+            { ["trackId"] = track, ["at"] = "1|1", ["steps"] = 4, ["rows"] = new JsonObject { ["C1"] = "x.o." } }) })["written"]![0]!;
+        var state = _s.Run("pattern.state", new() { ["trackId"] = track, ["clipId"] = written["clipId"]!.GetValue<ulong>() })!;
+        Assert.Equal([(0, 100), (2, 60)], state["cells"]!.AsArray()
+            .Select(c => (c!["step"]!.GetValue<int>(), c["velocity"]!.GetValue<int>())).OrderBy(c => c.Item1));
+    }
+
+    [Fact]
     public void InsertAnswersTheSectionsAndRefusesZeroBars()
     {
         _server.SetTarget(_s.Session, _s.Commands);
