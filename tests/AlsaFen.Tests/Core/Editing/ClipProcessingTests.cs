@@ -68,6 +68,18 @@ public sealed class ClipProcessingTests : IDisposable
     }
 
     [Fact]
+    public async Task SetLevelsWithApplyFalseOnlyPreviewsTheGains()
+    {
+        var track = _s.Import(Wav("loud.wav", (1, 16384)));
+        _s.Run("audio.import", new() { ["path"] = Wav("quiet.wav", (1, 4096)), ["start"] = 4, ["trackId"] = track });
+        var commands = new AlsaFen.Core.Commands.CommandRegistry(_s.Session);
+        AlsaFen.Core.Commands.DawCommands.RegisterClips(commands, new("null"), _s.Session);
+        var result = await commands.ExecuteAsync("clips.setLevels", new JsonObject { ["scope"] = "track", ["trackId"] = track, ["apply"] = false });
+        Assert.Equal(2, (int)result!["changed"]!);
+        Assert.All(_s.AudioClips(track), c => Assert.Equal(0, c.GainDb));
+    }
+
+    [Fact]
     public void WithCloseGapsTheSoundingPiecesMoveTogether()
     {
         var track = _s.Import(Wav("gap.wav", (1, 16384), (1, 0), (1, 16384)));
