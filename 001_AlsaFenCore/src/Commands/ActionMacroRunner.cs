@@ -289,15 +289,19 @@ public static class ActionMacroRunner
                         var selection = project.Selection.Where(p =>
                             (copy ? p.Key is "$trackId" or "$clipId" : p.Key == "$" + info.ProjectionKey))
                             .ToDictionary(p => p.Key, p => p.Value);
-                        var resolved = (JsonObject)Resolve(prepared[i].Arguments, selection)!;
+                        // The step's own arguments are resolved, as the prepared ones already carry
+                        // the starting project's selection.
+                        var resolved = (JsonObject)Resolve(macro.Steps[i].Arguments, selection)!;
                         project.Commands.ValidateArguments(prepared[i].OperationId,
                             ActionMacroResults.ValidationArguments(resolved, info, i + 1));
                         var key2 = project.Session;
                         registry = project.Commands; current = new(project);
                         if (!binding.TryAdd(key2, current)) current = binding[key2];
-                        // The project ID is written into the arguments so the owning registry sees
-                        // an explicit target; the session name is used when the project has no ID.
-                        rawArgs!["project"] = project.ProjectId ?? key2.ProjectName;
+                        // The step runs with the target's selection; the project ID is written into
+                        // the arguments so the owning registry sees an explicit target; the session
+                        // name is used when the project has no ID.
+                        rawArgs = ActionMacroResults.Resolve(resolved, i + 1, results);
+                        rawArgs["project"] = project.ProjectId ?? key2.ProjectName;
                         prepared[i] = new(prepared[i].OperationId, rawArgs);
                     }
                 }

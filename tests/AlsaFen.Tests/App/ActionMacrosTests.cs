@@ -38,6 +38,32 @@ public sealed class ActionMacrosTests
         Assert.Single(app.Vm.ActionMacros);
     }
 
+    [Fact]
+    public async Task AStepMovedToAnotherProjectUsesThatProjectsSelection()
+    {
+        using var first = new AlsaFen.Tests.Core.Studio();
+        using var other = new AlsaFen.Tests.Core.Studio();
+        var selected = first.NewTrack();
+        other.NewTrack();
+        var target = other.NewTrack();
+        // A rename that accepts the project argument the runner writes into a step it moves.
+        foreach (var studio in new[] { first, other })
+            studio.Commands.Register(new CommandInfo("tab.renameTrack", "Rename Track", "Rename a track.",
+                [new("trackId", CommandParamType.Integer, "Track."), new("name", CommandParamType.String, "Name."),
+                    new("project", CommandParamType.String, "Project tab.", false)]),
+                a => { studio.Session.RenameTrack(a.Id("trackId"), a.String("name")); return null; });
+        var macro = new ActionMacroDefinition(ActionMacroDefinition.NewId(), "Name",
+            [new("tab.renameTrack", new() { ["trackId"] = "$trackId", ["name"] = "Lead" })]);
+        var workspace = new ActionMacroWorkspace((_, _, _) => new ActionMacroTarget(other.Session, other.Commands,
+            new Dictionary<string, JsonNode?> { ["$trackId"] = target }, "other"));
+
+        await ActionMacroRunner.RunAsync(first.Session, first.Commands, macro,
+            new Dictionary<string, JsonNode?> { ["$trackId"] = selected }, workspace: workspace, projectId: "first");
+
+        Assert.Equal("Lead", other.Session.Project.FindTrack(target).Name);
+        Assert.DoesNotContain(other.Session.Project.Tracks, t => t.Id != target && t.Name == "Lead");
+    }
+
     [AvaloniaFact]
     public void AMacrosShortcutRunsItAndIsRemovedWithIt()
     {
