@@ -28,4 +28,19 @@ public sealed class DjSessionTests : IDisposable
         Assert.Throws<CommandException>(() => _s.Run("dj.setCue", new() { ["deck"] = 0, ["point"] = 2, ["beat"] = 99 }));
         Assert.Throws<CommandException>(() => _s.Run("dj.setCue", new() { ["deck"] = 0, ["point"] = 8, ["beat"] = 0 }));
     }
+
+    [Fact]
+    public void DjImportTrackAnswersWithTheImportedTrackAndFile()
+    {
+        var commands = new CommandRegistry(_s.Session);
+        typeof(DawCommands).GetMethod("RegisterDjCommands", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .Invoke(null, [commands, _s.Session]);
+        var path = _s.Wav("tune.wav");
+
+        var result = commands.Execute("DjImportTrack", new() { ["deck"] = 0, ["path"] = path })!;
+
+        var track = _s.Session.Project.FindTrack((ulong)result["trackId"]!);
+        Assert.Equal(track.Name, (string)result["trackName"]!);
+        Assert.Equal(Path.GetFullPath(path), (string)result["assetPath"]!);
+    }
 }
