@@ -11,7 +11,8 @@ public sealed partial class DawSession
     /// </summary>
     /// <param name="options">How to measure and match. Unreported means the defaults.</param>
     /// <param name="clips">The clips to measure, as <c>trackId:clipId</c> pairs.</param>
-    public async Task<ClipLevelReport> MatchClipLevelsAsync(ClipLevelOptions? options = null, IEnumerable<(ulong TrackId, ulong ClipId)>? clips = null)
+    /// <param name="apply">False reports the planned gains and edits no clip.</param>
+    public async Task<ClipLevelReport> MatchClipLevelsAsync(ClipLevelOptions? options = null, IEnumerable<(ulong TrackId, ulong ClipId)>? clips = null, bool apply = true)
     {
         // Options are validated once here, so the background measuring and the planning below both
         // use the same checked settings.
@@ -129,7 +130,7 @@ public sealed partial class DawSession
                 }
             }
             // All gain changes are applied in one call under one label.
-            ReplaceAudioClips(edits, MatchClipLevelsLabel);
+            if (apply) ReplaceAudioClips(edits, MatchClipLevelsLabel);
         }
         else
         {

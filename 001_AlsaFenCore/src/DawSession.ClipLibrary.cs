@@ -44,12 +44,12 @@ public sealed partial class DawSession : IDisposable
 
     public async Task<AlsaFen.Core.Editing.ClipLevelReport> MatchClipLevelsAsync(
         IEnumerable<(ulong TrackId, ulong ClipId)> clips,
-        AlsaFen.Core.Editing.ClipLevelOptions? options = null)
+        AlsaFen.Core.Editing.ClipLevelOptions? options = null, bool apply = true)
     {
         var requests = clips.ToList();
         // An empty request returns an empty report without calling the matcher.
         if (requests.Count == 0) return new(null, []);
-        return await MatchClipLevelsAsync(options, requests);
+        return await MatchClipLevelsAsync(options, requests, apply);
     }
 
     private void ReplaceAudioClips(

@@ -177,11 +177,8 @@ public static partial class DawCommands {
                 // An empty target list is rejected before any analysis runs.
                 if (targets.Count == 0)
                     throw new ArgumentException("The track has no clips.");
-                var report = await s.MatchClipLevelsAsync(targets, options);
-                // A preview (apply false) reports the planned gains and takes the match's own Undo
-                // step back, so no clip gain is left changed.
-                if (!(j.OptionalBoolean("apply") ?? true) && report.Changed.Any() && s.UndoLabel == DawSession.MatchClipLevelsLabel)
-                    s.Undo();
+                // A preview (apply false) reports the planned gains and changes no clip.
+                var report = await s.MatchClipLevelsAsync(targets, options, j.OptionalBoolean("apply") ?? true);
                 return new JsonObject {
                     ["changed"] = report.Changed.Count(),
                     ["target"] = report.TargetDb,
