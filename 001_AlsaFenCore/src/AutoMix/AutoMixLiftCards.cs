@@ -120,10 +120,10 @@ public static partial class AutoMixLiftCards
 
         // Which tracks are opened up rather than raised, and whether a
         // track still has width to give.
-        bool isDrum(ulong id)
+        bool isPad(ulong id)
         {
             var r = roles.GetValueOrDefault(id);
-            return r is AutoMixRole.Drums or AutoMixRole.Percussion;
+            return r is AutoMixRole.Pad;
         }
         // A track whose width is unknown (null) is not widened.
         bool hasRoomToOpen(ulong id) => widthOf(id) is double w && w < PadWidth;
@@ -164,15 +164,14 @@ public static partial class AutoMixLiftCards
             if (dDb >= MinLiftDb || (w2 - w1) >= MinWider)
                 continue;
 
-            // Drums and percussion are widened when they have room rather than raised; the rest
-            // are raised.
-            var liftDrums = drums.Where(isDrum).ToList();
-            var rest = drums.Except(liftDrums).ToList();
-            // If every playing track is drums or percussion, no volume lift is offered and the
-            // section is skipped.
+            // Pads are widened when they have room rather than raised; the rest are raised.
+            var pads = drums.Where(isPad).ToList();
+            var rest = drums.Except(pads).ToList();
+            // If every playing track is a pad, no volume lift is offered and the section is
+            // skipped.
             if (rest.Count == 0)
                 continue;
-            var open = liftDrums.Where(hasRoomToOpen).ToList();
+            var open = pads.Where(hasRoomToOpen).ToList();
 
             string nameOf(ulong id) =>
                 listening.Stems.First(s => s.TrackId == id).Name;
