@@ -197,7 +197,9 @@ public sealed partial class DawSession : IDisposable
 
         // LUFS is converted to linear power, so -10 LUFS becomes 0.1.
         var power = level.ToDictionary(s => s.TrackId, s => Math.Pow(10, s.LevelLufs / 10));
-        var mix = 10 * Math.Log10(level.Sum(s => power[s.TrackId]) / level.Sum(s => power[s.TrackId]));
+        // The mix's own loss on the speaker: the stems' power through its band response against their power as they are.
+        var mix = 10 * Math.Log10(level.Sum(s => power[s.TrackId] * s.Features.BandShares.Zip(info.BandDb, (share, db) => share * Math.Pow(10, db / 10)).Sum())
+            / level.Sum(s => power[s.TrackId]));
 
         // A stem's level through the speaker's band response, against the mix's.
         MixSpeakerLoss Loss(AutoMixStem stem)

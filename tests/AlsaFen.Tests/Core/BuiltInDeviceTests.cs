@@ -48,6 +48,24 @@ public sealed class BuiltInDeviceTests
     }
 
     [Fact]
+    public async Task ASpeakerListsOnlyTheTracksItTakesMoreFromThanFromTheWholeMix()
+    {
+        using var studio = new Studio();
+        // Four seconds of a 100 Hz sine at half scale: all of it in the band a phone plays 18 dB down.
+        var bass = studio.Import(Studio.WriteWav(Path.Combine(studio.Dir, "bass.wav"),
+            [.. Enumerable.Range(0, 48000 * 4).Select(i => (short)(16384 * Math.Sin(2 * Math.PI * 100 * i / 48000)))]));
+        await studio.Commands.ExecuteAsync("automix.analyze", []);
+
+        // Alone, the bass is the whole mix, and the phone takes no more from it than from the mix.
+        Assert.Empty(studio.Run("automix.speaker", new() { ["speaker"] = "phone" })!["losses"]!.AsArray());
+
+        studio.Import(studio.Wav("mid.wav", 48000 * 4));
+        await studio.Commands.ExecuteAsync("automix.analyze", []);
+        var loss = Assert.Single(studio.Run("automix.speaker", new() { ["speaker"] = "phone" })!["losses"]!.AsArray());
+        Assert.Equal(bass, (ulong)loss!["trackId"]!);
+    }
+
+    [Fact]
     public async Task TheMasteringAssistantBuildsItsChainOnTheMaster()
     {
         using var studio = new Studio();
