@@ -239,13 +239,13 @@ public sealed partial class DawSession : IDisposable {
 			Automation = TiledAutomation(source, 0, source.Master.Automation, null, everywhere),
 		};
 		var markers = ImmutableList.CreateBuilder<ArrangementMarker>();
-		// Automatically made markers are replaced; user labels are kept and copied into every
-		// drop.
+		// Automatically made markers are replaced; user labels in the source range are copied into
+		// every drop.
 		var labels = source.Markers.Where(IsNotAuto).ToList();
 		foreach (var section in plan.Sections) {
 			markers.Add(new ArrangementMarker(nextMarker++, section.Name, section.Start, section.Length));
 			if (section.Kind == SectionKind.Drop)
-				foreach (var label in labels.Where(m => plan.Sections.Any(s => m.Start >= s.Start - 1e-9 && m.Start < s.End - 1e-9)))
+				foreach (var label in labels.Where(m => m.Start >= from - 1e-9 && m.Start < to - 1e-9))
 					markers.Add(label with { Id = nextMarker++, Start = section.Start + label.Start - from });
 		}
 		// Playback is stopped so the transport never plays a project that is half replaced.

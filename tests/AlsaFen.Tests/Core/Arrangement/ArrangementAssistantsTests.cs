@@ -49,6 +49,26 @@ public sealed class ArrangementAssistantsTests : IDisposable
     }
 
     [Fact]
+    public void OnlyTheLabelsOfTheSourceRangeAreCopiedIntoTheDrops()
+    {
+        Loop("Kick");
+        _s.Run("song.setLoop", new() { ["enabled"] = true, ["start"] = 0, ["end"] = 16 });
+        _s.Run("marker.add", new() { ["name"] = "Hit", ["start"] = 4 });
+        _s.Run("marker.add", new() { ["name"] = "Later", ["start"] = 40 });
+
+        var plan = _s.Run("arrangement.autoArrange", new()
+        {
+            ["structureId"] = (string)_s.Run("structure.list")![0]!["id"]!, ["targetMinutes"] = 1, ["progressive"] = true,
+            ["transitions"] = false, ["buildUps"] = false, ["variation"] = 0, ["sends"] = true, ["fills"] = false, ["genre"] = "techno",
+        })!;
+
+        var drops = plan["sections"]!.AsArray().Where(x => (string)x!["kind"]! == "drop").Select(x => (double)x!["start"]! + 4).ToList();
+        Assert.NotEmpty(drops);
+        Assert.Equal(drops, _s.Session.Project.Markers.Where(m => m.Name == "Hit").Select(m => m.Start));
+        Assert.DoesNotContain(_s.Session.Project.Markers, m => m.Name == "Later");
+    }
+
+    [Fact]
     public void AnIntroFarPastTheGenreNormIsAdvisedAndShortenedByItsFix()
     {
         Loop("Kick");
