@@ -8,7 +8,7 @@ namespace AlsaFen.Core.Persistence;
 public static partial class ProjectFile
 {
     private static ImmutableList<ClipModel> ReadClips(List<ClipDto> clips, HashSet<ulong> clipIds, TrackType type,
-        string? bundlePath, double tempo, bool preserveCrossfades = false)
+        string? bundlePath, double tempo, bool preserveCrossfades = false, ulong firstSplitId = 1)
     {
         var b = ImmutableList.CreateBuilder<ClipModel>();
         foreach (var x in clips ?? [])
@@ -125,10 +125,10 @@ public static partial class ProjectFile
         result = result.Select(c => automation.TryGetValue(c.Id, out var lanes) ? c with { Envelopes = lanes } : c).ToImmutableList();
         var preserved = ImmutableList<ClipModel>.Empty;
         // Split ids start above every id already claimed in this file, including clips of other
-        // tracks sharing clipIds, so pieces created by overlap placement cannot collide. With ids
-        // 3, 7 and 12 registered, the first split gets 13; each one issued is added to clipIds as
-        // well.
-        var nextSplit = clipIds.Count == 0 ? 1UL : clipIds.Max() + 1;
+        // tracks sharing clipIds, and at firstSplitId at the least, so pieces created by overlap
+        // placement cannot collide with clips read later either. With ids 3, 7 and 12 registered,
+        // the first split gets 13; each one issued is added to clipIds as well.
+        var nextSplit = Math.Max(firstSplitId, clipIds.Count == 0 ? 1UL : clipIds.Max() + 1);
         foreach (var clip in result.OrderBy(c => c.Start))
         {
             var deserialised = clip;

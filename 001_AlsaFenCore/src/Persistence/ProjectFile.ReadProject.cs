@@ -32,6 +32,10 @@ public static partial class ProjectFile
         var tracks = System.Collections.Immutable.ImmutableList.CreateBuilder<TrackModel>();
         var ids = new HashSet<ulong>();
         var clipIds = new HashSet<ulong>();
+        // Clips split on load get ids above every clip id in the file, session clips included.
+        var firstSplitId = (dto.Tracks ?? []).Where(t => t != null)
+            .SelectMany(t => (t.Clips ?? []).Concat((t.SessionClips ?? []).Select(s => s?.Clip)))
+            .Where(c => c != null).Select(c => c!.Id).DefaultIfEmpty().Max() + 1;
         // Ids of the return tracks in this file, for validating frozen sends.
         var returnIds = (dto.Tracks ?? [])
             .Where(t => t?.Type == "return").Select(t => t.Id).ToHashSet();
@@ -55,7 +59,7 @@ public static partial class ProjectFile
             // so clip ids stay unique project-wide.
             var clips = type is TrackType.Audio or TrackType.Midi
                 ? ReadClips(t.Clips, clipIds, type, bundlePath,
-                    Math.Clamp(Finite(songDto.Tempo, 120), 20, 999), dto.Version >= 20)
+                    Math.Clamp(Finite(songDto.Tempo, 120), 20, 999), dto.Version >= 20, firstSplitId)
                 : System.Collections.Immutable.ImmutableList<ClipModel>.Empty;
             var takeLanes = type is TrackType.Audio or TrackType.Midi
                 ? ReadTakeLanes(t.TakeLanes, type, bundlePath, dto.Version >= 20)

@@ -78,6 +78,29 @@ public sealed class ProjectFileTests : IDisposable
     }
 
     [Fact]
+    public void AClipSplitOnLoadTakesNoIdOfALaterTrack()
+    {
+        var project = Project.CreateDefault();
+        // Clip 2 sits inside clip 1, so loading splits clip 1 and the tail needs a new id; the
+        // next track already uses id 3.
+        project = project with
+        {
+            Tracks = project.Tracks
+                .SetItem(0, project.Tracks[0] with { Clips = [new MidiClipModel(1, "Long", 0, 8, [], 1, null), new MidiClipModel(2, "Inside", 2, 2, [], 1, null)] })
+                .SetItem(1, project.Tracks[1] with { Clips = [new MidiClipModel(3, "Later", 0, 4, [], 1, null)] }),
+            NextClipId = 4,
+        };
+        var bundle = Path.Combine(_dir, "Split" + ProjectFile.BundleExtension);
+
+        ProjectFile.Save(bundle, project, new TransportSettings());
+        var loaded = ProjectFile.Load(bundle).Project;
+
+        Assert.Equal([1UL, 2UL, 4UL], loaded.Tracks[0].Clips.Select(c => c.Id).Order());
+        Assert.Equal(3UL, Assert.Single(loaded.Tracks[1].Clips).Id);
+        Assert.Equal(5UL, loaded.NextClipId);
+    }
+
+    [Fact]
     public void SettingsRoundTripAndFactoryPresetsBuild()
     {
         var store = new SettingsStore(Path.Combine(_dir, "settings.json"));
