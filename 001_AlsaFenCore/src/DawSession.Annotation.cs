@@ -104,10 +104,11 @@ public sealed partial class DawSession : IDisposable
         {
             if (note.DeviceId is not { } device || note.TrackId is not { } track) return note;
             var owner = next.FindTrack(track);
-            // Device 0 counts as present only while the track has an instrument; a note whose
-            // device is gone keeps its text, prefixed with the old device id, and loses only the
-            // DeviceId.
-            if (device == 0 ? owner?.Instrument is not null : owner?.FindDevice(device) is not null) return note;
+            // Track 0 is the master, whose devices are looked up on the master; elsewhere device 0
+            // counts as present only while the track has an instrument. A note whose device is
+            // gone keeps its text, prefixed with the old device id, and loses only the DeviceId.
+            if (track == 0 ? next.Master.FindDevice(device) is not null
+                : device == 0 ? owner?.Instrument is not null : owner?.FindDevice(device) is not null) return note;
             changed = true;
             return note with { DeviceId = null, Text = $"[deleted device: {note.DeviceId}] {note.Text}" };
         }).ToImmutableList();

@@ -28,6 +28,19 @@ public sealed class NotesFinishLineTests
     }
 
     [AvaloniaFact]
+    public void ANoteOnAMasterDeviceKeepsItsDevice()
+    {
+        using var app = new AppStudio();
+        var device = (ulong)app.Run("device.add", new() { ["trackId"] = 0, ["type"] = "utility" })!["deviceId"]!;
+
+        var note = (ulong)app.Run("notes.add", new() { ["text"] = "Check the master", ["trackId"] = 0, ["deviceId"] = device })!["id"]!;
+        app.NewTrack();
+
+        var kept = app.Session.FindAnnotation(note)!;
+        Assert.Equal((device, "Check the master"), (kept.DeviceId, kept.Text));
+    }
+
+    [AvaloniaFact]
     public void ANoteFixRunsAndMarksTheNoteDoneAsOneUndoStepAndOnlyAnUndoableOperationCanBeOne()
     {
         using var app = new AppStudio();
