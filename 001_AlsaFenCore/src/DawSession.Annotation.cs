@@ -282,10 +282,10 @@ public sealed partial class DawSession : IDisposable
                 // (the master) the type stays null.
                 var type = lane.Target.Id == 0 ? model?.Instrument?.Type : model?.FindDevice(lane.Target.Id)?.Type;
                 // Without a known built-in type the parameter list comes from DeviceParameters,
-                // but only when the model is the project's own track object; for any other track
-                // object the list is empty, so the lane is sliced as continuous and linear.
+                // but only when the model is the project's own track apart from its clips; for any
+                // other track the list is empty, so the lane is sliced as continuous and linear.
                 IReadOnlyList<DeviceParamInfo> parameters = type is null || DeviceTypes.IsPlugin(type)
-                    ? model is not null && source.FindTrack(track) != model
+                    ? model is not null && source.FindTrack(track) with { Clips = model.Clips } != model
                         ? Array.Empty<DeviceParamInfo>() : DeviceParameters(track, lane.Target.Id)
                     : EngineSync.Parameters(type);
                 parameter = parameters.FirstOrDefault(p => p.Id == lane.Target.Param);

@@ -13,6 +13,26 @@ public sealed class MarkersTransitionsTests : IDisposable
         (ulong)_s.Run("marker.add", new() { ["name"] = name, ["start"] = start, ["length"] = length })!["id"]!;
 
     [Fact]
+    public void ApplyingTheChainKeepsAPlugInsSteppedLaneSteppedOnATrackWithClips()
+    {
+        var track = _s.NewTrack();
+        _s.Run("clip.create", new() { ["trackId"] = track, ["start"] = 0, ["length"] = 8 });
+        // An isolated plug-in without a worker stands in as a placeholder with these parameters.
+        const string type = "vst3:stand-in|Stepper";
+        AlsaFen.Core.Plugins.IsolatedDevices.RememberParameters(type,
+            [new AlsaFen.Engine.DeviceParamInfo(0, "mode", "Mode", "", 0, 4, 0, AlsaFen.Engine.DeviceParamKind.Integer, false, [])]);
+        var device = _s.Session.AddDevice(track, type, isolated: true);
+        var target = AlsaFen.Core.Model.AutomationTarget.Device(device, "mode");
+        _s.Session.SetAutomationPoints(track, target, [new(0, 0, 0), new(4, 4, 0)]);
+        _s.Session.SetArrangerChain([new(Marker("Half", 0, 2))]);
+
+        _s.Session.ApplyArrangerChain();
+
+        var lane = _s.Session.Project.FindTrack(track)!.Automation.Single(l => l.Target == target);
+        Assert.Equal([0.0, 0.0], lane.Points.Select(p => p.Value));
+    }
+
+    [Fact]
     public void AMarkerLocatesAndTheAuditionPlaysAroundEachSectionBoundaryThenReturns()
     {
         Marker("Verse", 0, 16); Marker("Chorus", 16, 16); Marker("Outro", 32, 8);
