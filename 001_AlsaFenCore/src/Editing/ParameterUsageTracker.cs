@@ -95,13 +95,11 @@ public sealed class ParameterUsageTracker
     }
 
     /// <summary>
-    /// Runs on the caller's thread up to here, so each save captures the state right after its own
-    /// Record.
+    /// Each save takes its snapshot under the save lock when it runs, so whichever save writes
+    /// last writes the newest state, whatever order the thread pool runs them in.
     /// </summary>
     private void ScheduleSave()
     {
-        // Snapshot synchronously to avoid concurrently serializing a mutating collection.
-        var snapshot = Snapshot();
         // Whole file is rewritten on every Record; the lock keeps two writers from interleaving
         // bytes in the same file.
         ThreadPool.QueueUserWorkItem(_ =>
@@ -110,6 +108,8 @@ public sealed class ParameterUsageTracker
             {
                 try
                 {
+                    // Snapshot copies the entries, so Record may go on while it is serialized.
+                    var snapshot = Snapshot();
                     var dir = Path.GetDirectoryName(_filePath);
                     if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                     // File.Create truncates, so the file always holds just the latest written
