@@ -104,10 +104,11 @@ public sealed partial class DawSession : IDisposable
         {
             if (note.DeviceId is not { } device || note.TrackId is not { } track) return note;
             var owner = next.FindTrack(track);
-            // Device 0 counts as present only while the track has an instrument; a note whose
-            // device is gone keeps its text, prefixed with the old device id, and loses only the
-            // DeviceId.
-            if (device == 0 ? owner?.Instrument is not null : owner?.FindDevice(device) is not null) return note;
+            // Track 0 is the master, whose devices are looked up on the master; elsewhere device 0
+            // counts as present only while the track has an instrument. A note whose device is
+            // gone keeps its text, prefixed with the old device id, and loses only the DeviceId.
+            if (track == 0 ? next.Master.FindDevice(device) is not null
+                : device == 0 ? owner?.Instrument is not null : owner?.FindDevice(device) is not null) return note;
             changed = true;
             return note with { DeviceId = null, Text = $"[deleted device: {note.DeviceId}] {note.Text}" };
         }).ToImmutableList();
@@ -281,10 +282,10 @@ public sealed partial class DawSession : IDisposable
                 // (the master) the type stays null.
                 var type = lane.Target.Id == 0 ? model?.Instrument?.Type : model?.FindDevice(lane.Target.Id)?.Type;
                 // Without a known built-in type the parameter list comes from DeviceParameters,
-                // but only when the model is the project's own track object; for any other track
-                // object the list is empty, so the lane is sliced as continuous and linear.
+                // but only when the model is the project's own track apart from its clips; for any
+                // other track the list is empty, so the lane is sliced as continuous and linear.
                 IReadOnlyList<DeviceParamInfo> parameters = type is null || DeviceTypes.IsPlugin(type)
-                    ? model is not null && source.FindTrack(track) != model
+                    ? model is not null && source.FindTrack(track) with { Clips = model.Clips } != model
                         ? Array.Empty<DeviceParamInfo>() : DeviceParameters(track, lane.Target.Id)
                     : EngineSync.Parameters(type);
                 parameter = parameters.FirstOrDefault(p => p.Id == lane.Target.Param);
