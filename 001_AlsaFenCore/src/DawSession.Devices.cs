@@ -45,7 +45,9 @@ namespace AlsaFen.Core {
                 Isolated = instrument.Isolated, Params = instrument.Params, State = instrument.State,
                 Source = instrument with { Params = System.Collections.Immutable.ImmutableDictionary<string, double>.Empty, State = null },
             };
-            ImmutableList<DeviceModel> effects = [.. track.Devices.Where(d => DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.AudioEffect)];
+            // The rack's controller is itself an audio effect; it leads the block, so it is not
+            // taken again as an effect.
+            ImmutableList<DeviceModel> effects = [.. track.Devices.Where(d => !rack.Devices.Contains(d.Id) && DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.AudioEffect)];
             // Single throws unless exactly one track device is listed in this rack.
             DeviceModel rackDevice = track.Devices.Single(d => rack.Devices.Contains(d.Id));
             // Resulting order: that rack device, the instrument, the track's effects, then the two

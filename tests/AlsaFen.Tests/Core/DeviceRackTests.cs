@@ -79,4 +79,21 @@ public sealed class DeviceRackTests : IDisposable
         _s.Run("insert.transfer", new() { ["trackId"] = track, ["deviceId"] = ids[0], ["toTrackId"] = track, ["slot"] = 4 });
         Assert.Equal([ids[2], first, ids[0], ids[1], second, ids[3], ids[4]], _s.Session.Project.FindTrack(track)!.Devices.Select(d => d.Id));
     }
+    [Fact]
+    public void AnInstrumentRackMadeParallelCarriesTheInstrumentAndEffectsInItsFirstChain()
+    {
+        var track = _s.NewTrack("midi");
+        _s.Run("instrument.set", new() { ["trackId"] = track, ["type"] = "synth" });
+        var fx = (ulong)_s.Run("device.add", new() { ["trackId"] = track, ["type"] = "utility" })!["deviceId"]!;
+        var rack = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(0ul) })!["rackId"]!;
+
+        _s.Run("rack.setParallel", new() { ["trackId"] = track, ["rackId"] = rack, ["parallel"] = true });
+        var devices = _s.Session.Project.FindTrack(track)!.Devices;
+        // The rack's controller is listed once, ahead of the moved instrument.
+        Assert.Equal(devices.Select(d => d.Id).Distinct(), devices.Select(d => d.Id));
+        var synth = Assert.Single(devices, d => d.Source is not null);
+        var made = Assert.Single(_s.Session.RacksOf(track), r => r.Id == rack);
+        Assert.Equal(2, made.Chains.Count);
+        Assert.Equal([synth.Id, fx, made.Chains[0].Id], made.Chains[0].Devices);
+    }
 }
