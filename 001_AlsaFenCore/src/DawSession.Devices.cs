@@ -57,8 +57,8 @@ namespace AlsaFen.Core {
             ImmutableList<DeviceRackModel> racks = [.. track.Racks.Select(r => {
                 if (r.Id != rackId) {
                     // Other racks drop that device id so it is listed only in the rack being made
-                    // parallel.
-                    return r with { Devices = [.. r.Devices.Where(d => d != rackDevice.Id)] };
+                    // parallel; a top-level rack of the moved effects now sits in its first chain.
+                    return r with { Devices = [.. r.Devices.Where(d => d != rackDevice.Id)], ParentRackId = r.ParentRackId ?? rackId };
                 }
                 return r with { Devices = [.. block.Select(d => d.Id)], InstrumentRack = true };
             })];
@@ -73,9 +73,9 @@ namespace AlsaFen.Core {
             Project before = Project;
             // For an isolated instrument, the block takes the state the isolation host cached for
             // the track instrument (id 0) rather than the model copy.
-            ChangeDevices(() => UpdateRackDevices(trackId, rack, updated, instrument.RunsIsolated
+            ChangeDevices(() => UpdateTrack(trackId, t => t with { Racks = racks, NextDeviceId = instrumentId + 3, Devices = instrument.RunsIsolated
                 ? block.Select(d => d.Id == firstInstrument.Id ? d with { State = Isolation.CachedState(trackId, 0) } : d).ToImmutableList()
-                : block, instrumentId + 3, "Make Parallel"), () => _sync.IsRackMissing(trackId, rackId), before);
+                : block }, "Make Parallel"), () => _sync.IsRackMissing(trackId, rackId), before);
             // Polling lets the isolation host reconcile its workers with the changed project right
             // away.
             if (instrument.RunsIsolated) PollIsolatedDevices();

@@ -79,6 +79,7 @@ public sealed class DeviceRackTests : IDisposable
         _s.Run("insert.transfer", new() { ["trackId"] = track, ["deviceId"] = ids[0], ["toTrackId"] = track, ["slot"] = 4 });
         Assert.Equal([ids[2], first, ids[0], ids[1], second, ids[3], ids[4]], _s.Session.Project.FindTrack(track)!.Devices.Select(d => d.Id));
     }
+
     [Fact]
     public void AnInstrumentRackMadeParallelCarriesTheInstrumentAndEffectsInItsFirstChain()
     {
@@ -95,5 +96,22 @@ public sealed class DeviceRackTests : IDisposable
         var made = Assert.Single(_s.Session.RacksOf(track), r => r.Id == rack);
         Assert.Equal(2, made.Chains.Count);
         Assert.Equal([synth.Id, fx, made.Chains[0].Id], made.Chains[0].Devices);
+    }
+
+    [Fact]
+    public void AnInstrumentRackMadeParallelKeepsAnEffectRackAfterItNestedInItsFirstChain()
+    {
+        var track = _s.NewTrack("midi");
+        _s.Run("instrument.set", new() { ["trackId"] = track, ["type"] = "synth" });
+        var fx = new[] { "utility", "compressor" }
+            .Select(t => (ulong)_s.Run("device.add", new() { ["trackId"] = track, ["type"] = t })!["deviceId"]!).ToArray();
+        var effects = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(fx[0], fx[1]) })!["rackId"]!;
+        var rack = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(0ul) })!["rackId"]!;
+
+        _s.Run("rack.setParallel", new() { ["trackId"] = track, ["rackId"] = rack, ["parallel"] = true });
+        var made = Assert.Single(_s.Session.RacksOf(track), r => r.Id == rack);
+        Assert.True(made.IsParallel);
+        Assert.Contains(effects, made.Chains[0].Devices);
+        Assert.Equal(rack, Assert.Single(_s.Session.RacksOf(track), r => r.Id == effects).ParentRackId);
     }
 }
