@@ -72,8 +72,9 @@ namespace AlsaFen.Core {
             racks = AddRackMembers(racks.Replace(current, updated), rackId, [instrumentId, branch1, branch2]);
             Project before = Project;
             // For an isolated instrument, the block takes the state the isolation host cached for
-            // the track instrument (id 0) rather than the model copy.
-            ChangeDevices(() => UpdateTrack(trackId, t => t with { Racks = racks, NextDeviceId = instrumentId + 3, Devices = instrument.RunsIsolated
+            // the track instrument (id 0) rather than the model copy. The track instrument is
+            // cleared, since it now plays from the first chain.
+            ChangeDevices(() => UpdateTrack(trackId, t => t with { Instrument = null, Racks = racks, NextDeviceId = instrumentId + 3, Devices = instrument.RunsIsolated
                 ? block.Select(d => d.Id == firstInstrument.Id ? d with { State = Isolation.CachedState(trackId, 0) } : d).ToImmutableList()
                 : block }, "Make Parallel"), () => _sync.IsRackMissing(trackId, rackId), before);
             // Polling lets the isolation host reconcile its workers with the changed project right

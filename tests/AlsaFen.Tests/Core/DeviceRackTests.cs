@@ -99,6 +99,22 @@ public sealed class DeviceRackTests : IDisposable
     }
 
     [Fact]
+    public void AnInstrumentRackMadeParallelTakesOverTheTrackInstrumentSoItsSecondChainTakesOne()
+    {
+        var track = _s.NewTrack("midi");
+        _s.Run("instrument.set", new() { ["trackId"] = track, ["type"] = "synth" });
+        var rack = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(0ul) })!["rackId"]!;
+
+        _s.Run("rack.setParallel", new() { ["trackId"] = track, ["rackId"] = rack, ["parallel"] = true });
+        // The instrument now plays only from its chain, not also as the track instrument.
+        Assert.Null(_s.Session.Project.FindTrack(track)!.Instrument);
+        // As a browser instrument dropped on the second chain sends it.
+        var chain = _s.Session.RacksOf(track).Single(r => r.Id == rack).Chains[1].Id;
+        var sampler = (ulong)_s.Run("rack.setChainInstrument", new() { ["trackId"] = track, ["rackId"] = rack, ["chainId"] = chain, ["type"] = "sampler" })!["deviceId"]!;
+        Assert.Contains(sampler, _s.Session.RacksOf(track).Single(r => r.Id == rack).Chains[1].Devices);
+    }
+
+    [Fact]
     public void AnInstrumentRackMadeParallelKeepsAnEffectRackAfterItNestedInItsFirstChain()
     {
         var track = _s.NewTrack("midi");
