@@ -471,7 +471,7 @@ public sealed partial class DawSession : IDisposable
 			// One undo step for the knob and the stored parameter.
 			SetKick(trackId, deviceId, instrument.Params.SetItem("tune", target), instrument.SamplePath, TuneKickLabel);
 		}
-		int hz = ExplainMaxDevices + target;
+		int hz = KickLayout.FirstNote + target;
 		return new(target, hz, KickLayout.NoteHz(hz), target - from, stuck);
 	}
 
