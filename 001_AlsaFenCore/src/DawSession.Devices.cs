@@ -45,7 +45,9 @@ namespace AlsaFen.Core {
                 Isolated = instrument.Isolated, Params = instrument.Params, State = instrument.State,
                 Source = instrument with { Params = System.Collections.Immutable.ImmutableDictionary<string, double>.Empty, State = null },
             };
-            ImmutableList<DeviceModel> effects = [.. track.Devices.Where(d => DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.AudioEffect)];
+            // The rack's controller is itself an audio effect; it leads the block, so it is not
+            // taken again as an effect.
+            ImmutableList<DeviceModel> effects = [.. track.Devices.Where(d => !rack.Devices.Contains(d.Id) && DeviceTypes.FindBuiltIn(d.Type)?.Category == DeviceCategory.AudioEffect)];
             // Single throws unless exactly one track device is listed in this rack.
             DeviceModel rackDevice = track.Devices.Single(d => rack.Devices.Contains(d.Id));
             // Resulting order: that rack device, the instrument, the track's effects, then the two
@@ -55,8 +57,8 @@ namespace AlsaFen.Core {
             ImmutableList<DeviceRackModel> racks = [.. track.Racks.Select(r => {
                 if (r.Id != rackId) {
                     // Other racks drop that device id so it is listed only in the rack being made
-                    // parallel.
-                    return r with { Devices = [.. r.Devices.Where(d => d != rackDevice.Id)] };
+                    // parallel; a top-level rack of the moved effects now sits in its first chain.
+                    return r with { Devices = [.. r.Devices.Where(d => d != rackDevice.Id)], ParentRackId = r.ParentRackId ?? rackId };
                 }
                 return r with { Devices = [.. block.Select(d => d.Id)], InstrumentRack = true };
             })];
@@ -70,10 +72,11 @@ namespace AlsaFen.Core {
             racks = AddRackMembers(racks.Replace(current, updated), rackId, [instrumentId, branch1, branch2]);
             Project before = Project;
             // For an isolated instrument, the block takes the state the isolation host cached for
-            // the track instrument (id 0) rather than the model copy.
-            ChangeDevices(() => UpdateRackDevices(trackId, rack, updated, instrument.RunsIsolated
+            // the track instrument (id 0) rather than the model copy. The track instrument is
+            // cleared, since it now plays from the first chain.
+            ChangeDevices(() => UpdateTrack(trackId, t => t with { Instrument = null, Racks = racks, NextDeviceId = instrumentId + 3, Devices = instrument.RunsIsolated
                 ? block.Select(d => d.Id == firstInstrument.Id ? d with { State = Isolation.CachedState(trackId, 0) } : d).ToImmutableList()
-                : block, instrumentId + 3, "Make Parallel"), () => _sync.IsRackMissing(trackId, rackId), before);
+                : block }, "Make Parallel"), () => _sync.IsRackMissing(trackId, rackId), before);
             // Polling lets the isolation host reconcile its workers with the changed project right
             // away.
             if (instrument.RunsIsolated) PollIsolatedDevices();

@@ -79,4 +79,55 @@ public sealed class DeviceRackTests : IDisposable
         _s.Run("insert.transfer", new() { ["trackId"] = track, ["deviceId"] = ids[0], ["toTrackId"] = track, ["slot"] = 4 });
         Assert.Equal([ids[2], first, ids[0], ids[1], second, ids[3], ids[4]], _s.Session.Project.FindTrack(track)!.Devices.Select(d => d.Id));
     }
+
+    [Fact]
+    public void AnInstrumentRackMadeParallelCarriesTheInstrumentAndEffectsInItsFirstChain()
+    {
+        var track = _s.NewTrack("midi");
+        _s.Run("instrument.set", new() { ["trackId"] = track, ["type"] = "synth" });
+        var fx = (ulong)_s.Run("device.add", new() { ["trackId"] = track, ["type"] = "utility" })!["deviceId"]!;
+        var rack = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(0ul) })!["rackId"]!;
+
+        _s.Run("rack.setParallel", new() { ["trackId"] = track, ["rackId"] = rack, ["parallel"] = true });
+        var devices = _s.Session.Project.FindTrack(track)!.Devices;
+        // The rack's controller is listed once, ahead of the moved instrument.
+        Assert.Equal(devices.Select(d => d.Id).Distinct(), devices.Select(d => d.Id));
+        var synth = Assert.Single(devices, d => d.Source is not null);
+        var made = Assert.Single(_s.Session.RacksOf(track), r => r.Id == rack);
+        Assert.Equal(2, made.Chains.Count);
+        Assert.Equal([synth.Id, fx, made.Chains[0].Id], made.Chains[0].Devices);
+    }
+
+    [Fact]
+    public void AnInstrumentRackMadeParallelTakesOverTheTrackInstrumentSoItsSecondChainTakesOne()
+    {
+        var track = _s.NewTrack("midi");
+        _s.Run("instrument.set", new() { ["trackId"] = track, ["type"] = "synth" });
+        var rack = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(0ul) })!["rackId"]!;
+
+        _s.Run("rack.setParallel", new() { ["trackId"] = track, ["rackId"] = rack, ["parallel"] = true });
+        // The instrument now plays only from its chain, not also as the track instrument.
+        Assert.Null(_s.Session.Project.FindTrack(track)!.Instrument);
+        // As a browser instrument dropped on the second chain sends it.
+        var chain = _s.Session.RacksOf(track).Single(r => r.Id == rack).Chains[1].Id;
+        var sampler = (ulong)_s.Run("rack.setChainInstrument", new() { ["trackId"] = track, ["rackId"] = rack, ["chainId"] = chain, ["type"] = "sampler" })!["deviceId"]!;
+        Assert.Contains(sampler, _s.Session.RacksOf(track).Single(r => r.Id == rack).Chains[1].Devices);
+    }
+
+    [Fact]
+    public void AnInstrumentRackMadeParallelKeepsAnEffectRackAfterItNestedInItsFirstChain()
+    {
+        var track = _s.NewTrack("midi");
+        _s.Run("instrument.set", new() { ["trackId"] = track, ["type"] = "synth" });
+        var fx = new[] { "utility", "compressor" }
+            .Select(t => (ulong)_s.Run("device.add", new() { ["trackId"] = track, ["type"] = t })!["deviceId"]!).ToArray();
+        var effects = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(fx[0], fx[1]) })!["rackId"]!;
+        var rack = (ulong)_s.Run("rack.create", new() { ["trackId"] = track, ["deviceIds"] = new JsonArray(0ul) })!["rackId"]!;
+
+        _s.Run("rack.setParallel", new() { ["trackId"] = track, ["rackId"] = rack, ["parallel"] = true });
+        var made = Assert.Single(_s.Session.RacksOf(track), r => r.Id == rack);
+        Assert.True(made.IsParallel);
+        Assert.Contains(effects, made.Chains[0].Devices);
+        Assert.Equal(rack, Assert.Single(_s.Session.RacksOf(track), r => r.Id == effects).ParentRackId);
+    }
 }
