@@ -198,17 +198,22 @@ public sealed partial class DawSession : IDisposable
         // LUFS is converted to linear power, so -10 LUFS becomes 0.1.
         var power = level.ToDictionary(s => s.TrackId, s => Math.Pow(10, s.LevelLufs / 10));
         // The mix's own loss on the speaker: the stems' power through its band response against their power as they are.
-        var mix = 10 * Math.Log10(level.Sum(s => power[s.TrackId] * s.Features.BandShares.Zip(info.BandDb, (share, db) => share * Math.Pow(10, db / 10)).Sum())
-            / level.Sum(s => power[s.TrackId]));
+        var mix = 10 * Math.Log10(level.Sum(s => power[s.TrackId] * Heard(s)) / level.Sum(s => power[s.TrackId]));
 
-        // A stem's level through the speaker's band response, against the mix's.
-        MixSpeakerLoss Loss(AutoMixStem stem)
+        // The share of a stem's power that the speaker's band response lets through.
+        double Heard(AutoMixStem stem)
         {
             var shares = stem.Features.BandShares;
             double heard = 0;
             for (int i = 0; i < shares.Length && i < info.BandDb.Length; i++)
                 heard += shares[i] * Math.Pow(10, info.BandDb[i] / 10);
-            double db = Math.Round(10 * Math.Log10(Math.Max(heard, 1e-12)) - mix, 1);
+            return heard;
+        }
+
+        // A stem's level through the speaker's band response, against the mix's.
+        MixSpeakerLoss Loss(AutoMixStem stem)
+        {
+            double db = Math.Round(10 * Math.Log10(Math.Max(Heard(stem), 1e-12)) - mix, 1);
             return new MixSpeakerLoss(stem.TrackId, Project.FindTrack(stem.TrackId)?.Name ?? "", db);
         }
         var result = new List<MixSpeakerLoss>();
